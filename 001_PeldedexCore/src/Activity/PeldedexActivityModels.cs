@@ -1,0 +1,63 @@
+using System;
+using Peldedex.Core.Persistence;
+
+namespace Peldedex.Core.Activity;
+
+/// <summary>
+/// Members take implicit values from their position. Add new ones at the end so existing values
+/// don't shift.
+/// </summary>
+public enum PeldedexActivityOperation
+{
+    ServerBackup,
+    ServerRestore,
+    WorldImport,
+    WorldExport,
+    ServerUpdate,
+    ServerInstall,
+    ServerStart,
+    ServerStop,
+    ServerRestart,
+    ServerSettings,
+    ServerRemove,
+    WindowsFirewall,
+    ExternalPortTest,
+    ScheduleOverride,
+    RemotePortal,
+    Discord,
+    PeldedexUpdate,
+    HostMaintenance,
+    HostPower,
+    Diagnostics,
+    ServerOrder,
+    [Obsolete("Peldedex Satellite was removed in 0.9.271; kept only so older activity ledgers still read.")]
+    Satellite,
+    Notifications,
+    ManagedPorts,
+    ServerDuplicate,
+    ServerUpdateRetry,
+    UpdateAll,
+}
+
+public enum PeldedexActivityOrigin
+{
+    Service,
+    Native,
+    LocalWeb,
+    RemotePortal,
+    Discord,
+    Scheduler,
+    Recovery,
+}
+
+/// <summary>
+/// Running is the only status that paging leaves out when includeRunning is false.
+/// </summary>
+public enum PeldedexActivityStatus
+{
+    Running,
+    Completed,
+    Failed,
+    Unavailable,
+    Stopped,
+}

@@ -1,0 +1,63 @@
+namespace Peldedex.Core.Ipc;
+
+/// <summary>
+/// Payload del método <see cref="IpcMethods.RollBackWorld"/>. Acciona la reversión
+/// manual de los datos de UN mundo concreto a un punto de reversión.
+/// </summary>
+public sealed record RollBackWorldPayload(Guid ProfileId, string PointId);
+
+/// <summary>
+/// Un punto de reversión disponible y el momento en que se capturó.
+/// </summary>
+public sealed record WorldRollbackPointItem(string PointId, DateTimeOffset CapturedAtUtc);
+
+/// <summary>
+/// Resultado del método <see cref="IpcMethods.GetWorldRollbackStatus"/>: soporte del
+/// save de un mundo, si su reversión periódica está activa (y los minutos
+/// configurados), los puntos de reversión disponibles, detalle legible y, si los hay,
+/// el último intento y el último problema.
+/// </summary>
+public sealed record WorldRollbackStatusResult(
+    Guid ProfileId,
+    bool Supported,
+    bool Enabled,
+    IReadOnlyList<WorldRollbackPointItem> Points,
+    int IntervalMinutes,
+    int KeepMinutes,
+    string Detail,
+    DateTimeOffset? LastAttemptUtc = null,
+    string? LastProblem = null);
+
+/// <summary>
+/// Resultado del método <see cref="IpcMethods.RollBackWorld"/>: el punto de
+/// reversión al que se revirtió, el instante al que se revirtió, la copia de
+/// seguridad previa, el número de archivos restaurados, el reinicio y detalle legible.
+/// </summary>
+public sealed record RollBackWorldResult(
+    string PointId,
+    DateTimeOffset RolledBackToUtc,
+    string SafetyBackupId,
+    int FilesRestored,
+    bool Restarted,
+    string Detail);
+
+/// <summary>
+/// Payload del método <see cref="IpcMethods.ApplyServerFirewallRules"/>. Aplica (o
+/// repara) las reglas del cortafuegos del servidor para UN perfil. Si <see
+/// cref="AllowPublicFirewallProfile"/> vale true, también se aplican al perfil de red
+/// Público.
+/// </summary>
+public sealed record ApplyServerFirewallRulesPayload(Guid ProfileId, bool? AllowPublicFirewallProfile);
+
+/// <summary>
+/// Payload del método <see cref="IpcMethods.SaveServerSettings"/>. Escribe en el
+/// server.properties de UN perfil los ajustes seleccionados (clave → valor).
+/// </summary>
+public sealed record SaveServerSettingsPayload(Guid ProfileId, IReadOnlyDictionary<string, string> Settings);
+
+/// <summary>
+/// Payload del método <see cref="IpcMethods.ReorderServers"/>. Fija el orden de los
+/// servidores según los identificadores recibidos, de arriba abajo: el primer id de la
+/// lista queda el primero, el siguiente el segundo…
+/// </summary>
+public sealed record ReorderServersPayload(IReadOnlyList<Guid> ProfileIds);

@@ -1,0 +1,10 @@
+namespace Peldedex.Core.Packages;
+
+/// <summary>
+/// Normal is member zero, so an unset window state means Normal.
+/// </summary>
+public enum GameAdapterWindowState
+{
+    Normal,
+    Minimized,
+}

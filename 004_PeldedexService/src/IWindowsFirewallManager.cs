@@ -1,0 +1,12 @@
+using System.IO.Pipes;
+using System.Net.Sockets;
+using Peldedex.Core.Security;
+
+namespace Peldedex.Service;
+
+internal interface IWindowsFirewallManager
+{
+    Task EnsureInboundRuleAsync(FirewallRulePlan plan, CancellationToken cancellationToken);
+    Task RemoveRuleAsync(string name, CancellationToken cancellationToken);
+    Task<int> RemoveVerifiedTemporaryRulesAsync(string executablePath, CancellationToken cancellationToken);
+}

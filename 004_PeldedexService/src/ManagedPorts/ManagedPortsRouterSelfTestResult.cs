@@ -1,0 +1,11 @@
+using Peldedex.Core.ManagedPorts;
+using Peldedex.Core.MikroTik;
+
+namespace Peldedex.Service.ManagedPorts;
+
+/// <summary>
+/// Outcome of a router self-test; Detail is carried whether or not it passed.
+/// </summary>
+internal sealed record ManagedPortsRouterSelfTestResult(
+    bool Passed,
+    string Detail);

@@ -1,0 +1,6 @@
+namespace Peldedex.Service.ManagedPorts;
+
+/// <summary>
+/// Both stands for one redirect that covers TCP and UDP together.
+/// </summary>
+internal enum OpenWrtRedirectProtocol { Tcp, Udp, Both }

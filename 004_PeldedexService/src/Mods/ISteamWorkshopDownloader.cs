@@ -1,0 +1,19 @@
+namespace Peldedex.Service.Mods;
+
+using Peldedex.Core.Mods;
+using System.Diagnostics.CodeAnalysis;
+
+/// <summary>Downloads one public Workshop item by documented argv into NotDownloaded staging; verifies directory and Peldedex manifest before any commit.</summary>
+[ExcludeFromCodeCoverage(Justification = "Live SteamCMD Workshop download; path, redaction, and timeout policy are covered.")]
+internal interface ISteamWorkshopDownloader
+{
+    /// <summary>
+    /// The item id is a string while the app id is numeric; the returned directory stays staged
+    /// until a caller commits it.
+    /// </summary>
+    Task<(string StagedDirectory, long SizeBytes)> DownloadAsync(
+        long workshopAppId, string itemId,
+        ModContentStore store,
+        Func<string, Task> progress,
+        CancellationToken cancellationToken);
+}

@@ -1,0 +1,14 @@
+namespace Peldedex.Service.RemotePortal;
+
+using System.Diagnostics.CodeAnalysis;
+
+/// <summary>The real implementation DPAPI-protects the remote-portal API key at rest.</summary>
+[ExcludeFromCodeCoverage(Justification = "OS data-protection native seam; public APIs use the same vocabulary")]
+internal interface IRemotePortalSecretProtector
+{
+    /// <summary>
+    /// Give Unprotect the same purpose string that was given to Protect.
+    /// </summary>
+    string Protect(string plaintext, string purpose);
+    string Unprotect(string ciphertext, string purpose);
+}

@@ -1,0 +1,16 @@
+namespace Peldedex.Service.RemotePortal;
+
+using System.Diagnostics.CodeAnalysis;
+
+/// <summary>Non-production test seam. It returns the already selected bundle and its package-exact length/SHA bound.</summary>
+[ExcludeFromCodeCoverage(Justification = "Non-production test bytes seam.")]
+internal interface IRemotePortalUpdatePackageSource
+{
+    string PackageFileName { get; }
+    /// <summary>
+    /// Size and SHA-256 bound the exact bytes ReadPackageAsync must return for this file name.
+    /// </summary>
+    long ExactPackageSize { get; }
+    string ExactPackageSha256 { get; }
+    Task<byte[]> ReadPackageAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,647 @@
+using Peldedex.Core.Configuration;
+using Peldedex.Core.Packages;
+using Peldedex.Core.Runtime;
+using Peldedex.Service.GameAdapters;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace Peldedex.Service.Supervisor;
+
+internal sealed partial class GameServerSupervisor : IAsyncDisposable
+{
+    private void EnsureSaveFoldersLinked(
+        ServerProfile profile,
+        Peldedex.Core.Packages.CompiledGameAdapterPackageV2 package,
+        CancellationToken cancellationToken)
+    {
+        Service.SaveFolders.SaveFolderLinker linker = new(
+            dyc,
+            Core.SaveTransfer.ClientUserFolders.Current());
+        var links = package.Manifest.SaveData.LinkedFolders;
+        var sources = links
+            .Select(link => linker.DataPath(link, profile.Id))
+            .ToArray();
+        // The guard covers the data path of every declared link, not only the ones reported below.
+        var allowOff = Backups.SignedSaveWriterGuard.Create(dyc, package, _untrackedGameProcessQuery, sources);
+        foreach (var report in linker.EnsureLinked(profile.Id, package.Manifest.PackageId, links, profile.GameSettings, allowOff, Service.SaveFolders.SaveFolderLinkScope.Steps, cancellationToken))
+        {
+            Service.SaveFolders.SaveFolderLinkScope.Record(report);
+            if (report.Outcome != Service.SaveFolders.SaveFolderLinkOutcome.Linked)
+            {
+                // Single requires exactly one link with the report's id; a missing or duplicate id
+                // throws.
+                var link = links.Single(link => link.Id == report.LinkId);
+                dyf.LogWarning("Save folder {LinkId} of profile {ProfileId}: {Outcome}. Game path {GamePath}, Data path {DataPath}",
+                    report.LinkId, profile.Id, report.Outcome, linker.GamePath(link, profile.GameSettings), linker.DataPath(link, profile.Id));
+            }
+        }
+    }
+
+    private async Task PlaceStarterWorldAsync(
+        ServerProfile profile,
+        Peldedex.Core.Packages.CompiledGameAdapterPackageV2 package,
+        CancellationToken cancellationToken)
+    {
+        var boundaryResolver = new Backups.PortableSaveProvider(dyc, dyp, _untrackedGameProcessQuery);
+        var initializer = new Games.PortableStarterWorldInitializer(dyc, boundaryResolver.ResolveAsync);
+        var placed = await initializer.EnsureReadyAsync(
+            profile, package, Service.SaveFolders.SaveFolderLinkScope.Steps, cancellationToken).ConfigureAwait(false);
+        if (placed)
+        {
+            // A placed starter world is reported with the Linked outcome so it shows with the link
+            // results.
+            Service.SaveFolders.SaveFolderLinkScope.Record(new Service.SaveFolders.SaveFolderLinkReport(
+                "starter-world", Service.SaveFolders.SaveFolderLinkOutcome.Linked,
+                "Placed the starter world that comes with the game in this server's Data folder."));
+            dyf.LogWarning("Placed the starter world of package {PackageId} for profile {ProfileId}",
+                package.Manifest.PackageId, profile.Id);
+        }
+    }
+
+    private void RemoveSaveFolderLinks(
+        ServerProfile profile,
+        Peldedex.Core.Packages.CompiledGameAdapterPackageV2 package)
+    {
+        // Packages that declare no linked folders have nothing to remove.
+        if (!Service.SaveFolders.SaveFolderLinker.Declares(package))
+        {
+            return;
+        }
+
+        var removed = new Service.SaveFolders.SaveFolderLinker(dyc, Core.SaveTransfer.ClientUserFolders.Current()).RemoveLinks(profile.Id, package.Manifest.SaveData.LinkedFolders);
+        dyf.LogWarning("Removed {Count} save-folder link(s) of profile {ProfileId}", removed, profile.Id);
+    }
+
+    /// <summary>
+    /// Each access builds a new store. Methods read it once into a local so all their steps use one
+    /// instance.
+    /// </summary>
+    private Peldedex.Service.Packages.SharedGameFilesStore SharedGameFiles => new(dyc);
+
+    private async Task EnsureSharedGameFilesReadyForStartAsync(
+        ServerProfile profile,
+        Peldedex.Core.Packages.CompiledGameAdapterPackageV2? package,
+        CancellationToken cancellationToken)
+    {
+        var store = SharedGameFiles;
+        // Built packages are handled by EnsureBuiltServerFolderReadyForStartAsync, so they are
+        // skipped here.
+        if (Peldedex.Core.Packages.GameAdapterBuiltServerFolder.IsBuilt(package?.Manifest))
+        {
+            return;
+        }
+
+        // No package, no install copy or no share record means this server does not share files,
+        // and nothing is done.
+        if (package is not { } gamePackage || profile.InstallCopy is null || store.Read(profile.Id) is not { } record)
+        {
+            return;
+        }
+
+        if (gamePackage.Manifest.Distribution.SharedFiles is null)
+        {
+            throw new InvalidOperationException(
+                $"{profile.DisplayName} shares the first server's game files, but this game's package no longer allows that. Remove this server and add it again.");
+        }
+        var existing = await dyd.ListAsync(cancellationToken).ConfigureAwait(false);
+        var first = Service.Packages.SharedGameFilesServers.FirstServerOf(existing, profile);
+        // Starting during the first server's install would sync from a half-written tree.
+        if (first is not null && await _installationStore.GetAsync(first.Id, cancellationToken).ConfigureAwait(false)
+            is { State: GamePackageInstallationState.Installing })
+        {
+            throw new InvalidOperationException(
+                $"{profile.DisplayName} shares {first.DisplayName}'s game files, which are being installed or updated. Start it when that has finished.");
+        }
+
+        var plan = Peldedex.Service.Packages.SharedGameFilesPlan.For(dyc, gamePackage.Manifest);
+        var force = Peldedex.Service.Packages.SharedGameFilesEngine.Sync(dyc, plan, record, store, null, cancellationToken).Item2;
+        // Nothing changed and nothing kept means the tree was already current. Manifest copy and
+        // log are skipped.
+        if (!force.Changed && force.FilesKept == 0)
+        {
+            return;
+        }
+
+        // An app id of 0 counts as none. The first candidate manifest that exists is copied.
+        if (profile.Package.Distribution.SteamAppId is { } appId and not 0)
+        {
+            Peldedex.Service.Packages.SharedGameFilesEngine.CopySteamManifest(
+                plan,
+                Peldedex.Service.SteamCmd.SteamCmdInstallationCoordinator.SteamAppManifestCandidates(dyc, plan.BaseRelativePath, appId)
+                    .FirstOrDefault(File.Exists));
+        }
+
+        dyf.LogWarning(
+            "Shared game files of profile {ProfileId} were brought up to date before its start: {LinksMade} links made, {LinksRemoved} removed, {FilesCopied} files copied, {FilesRemoved} removed, {FilesKept} kept",
+            profile.Id, force.LinksMade, force.LinksRemoved, force.FilesCopied, force.FilesRemoved, force.FilesKept);
+    }
+
+    private Task EnsureBuiltServerFolderReadyForStartAsync(
+        ServerProfile profile,
+        Peldedex.Core.Packages.CompiledGameAdapterPackageV2 package,
+        Peldedex.Service.Packages.SharedGameFilesStore store,
+        CancellationToken cancellationToken)
+    {
+        // Only built packages with a share record get checked. Everything else returns at once.
+        if (!Peldedex.Core.Packages.GameAdapterBuiltServerFolder.IsBuilt(package?.Manifest))
+        {
+            return Task.CompletedTask;
+        }
+
+        if (store.Read(profile.Id) is not { } record)
+        {
+            return Task.CompletedTask;
+        }
+
+        var path = Backups.BuiltSaveLocationResolver.ServerFolderFor(dyc, profile);
+        var check = new Peldedex.Service.Games.DirectoryFingerprint(
+            Backups.BuiltSaveLocationResolver.DownloadsDirectoryFor(dyc, profile), cancellationToken);
+        return Task.Run(() =>
+        {
+            string current;
+            // A read, permission or hashing failure while fingerprinting counts as a changed
+            // download. The start is refused instead of guessed at.
+            try
+            {
+                current = check.Compute();
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+            {
+                throw BuiltDownloadChanged(profile, package!, Path.Combine(path, "."), exception);
+            }
+
+            // Any fingerprint difference refuses the start. Touch runs only after a match.
+            if (current != record.DownloadFingerprint) throw BuiltDownloadChanged(profile, package!, path, inner: null);
+            store.Touch(profile.Id, Path.Combine(path, Service.LinuxGsm.LinuxGsmInstallationCoordinator.ExecutableFileName), current);
+            dyf.LogWarning(
+                "Built game files of profile {ProfileId} were brought up to date from their downloads before its start (there was no install to sync)",
+                profile.Id);
+        }, cancellationToken);
+    }
+
+    private static InvalidOperationException BuiltDownloadChanged(
+        ServerProfile profile, Peldedex.Core.Packages.CompiledGameAdapterPackageV2 package, string changedPath, Exception? inner) => new InvalidOperationException(
+        $"{changedPath} in {profile.DisplayName}'s verified game files was changed, added or removed, so Peldedex did not start it. " +
+        $"Files saved in its linked folders ({string.Join(", ", package.Manifest.Distribution.SharedFiles?.Folders ?? Array.Empty<string>())}) change those game files. " +
+        "Put the original back, or back up its worlds, remove the server and add it again.", inner);
+
+    /// <summary>
+    /// Call before removing anything. Dependent servers must go first, and the message says nothing
+    /// was removed.
+    /// </summary>
+    private async Task EnsureNoServerSharesGameFilesOfAsync(ServerProfile profile, CancellationToken cancellationToken)
+    {
+        var store = SharedGameFiles;
+        var profiles = await dyd.ListAsync(cancellationToken).ConfigureAwait(false);
+        var sharing = Service.Packages.SharedGameFilesServers.SharingWith(store, profiles, profile);
+        if (sharing.Count == 0)
+        {
+            return;
+        }
+
+        var names = string.Join(", ", sharing.Select(other => other.DisplayName));
+        throw new InvalidOperationException(sharing.Count == 1
+            ? $"{names} shares this server's game files. Remove it first, then this server. Nothing was removed."
+            : $"These servers share this server's game files: {names}. Remove them first, then this server. Nothing was removed.");
+    }
+
+    private void RemoveSharedGameFileLinks(
+        ServerProfile profile,
+        Peldedex.Core.Packages.CompiledGameAdapterPackageV2? package,
+        List<string> removalPlan)
+    {
+        var store = SharedGameFiles;
+        if (store.Read(profile.Id) is not { } record)
+        {
+            return;
+        }
+
+        // Recorded folders are joined with the package's current list. That way links are also
+        // removed for folders the package added or dropped since recording.
+        var folders = record.Folders.Concat(package?.Manifest.Distribution.SharedFiles?.Folders ?? Array.Empty<string>());
+        var removed = Peldedex.Service.Packages.SharedGameFilesEngine.RemoveLinks(dyc, profile.Package.Distribution.InstallDirectoryRelativePath, folders);
+        // The record file is only queued in removalPlan, not deleted here. The caller decides when
+        // it goes.
+        removalPlan.Add(store.PathFor(profile.Id));
+        dyf.LogWarning("Removed {Count} shared game file link(s) of profile {ProfileId}", removed, profile.Id);
+    }
+
+    private async Task RecoverSharedGameFilesAsync(CancellationToken cancellationToken)
+    {
+        var profiles = await dyd.ListAsync(cancellationToken).ConfigureAwait(false);
+        var recovered = Peldedex.Service.Packages.SharedGameFilesRecovery.RecoverLeftovers(dyc, profiles, dyf, new Peldedex.Service.SaveFolders.SaveFolderLinker(dyc, Core.SaveTransfer.ClientUserFolders.Current(), profilesRoot: dyc.ProfilesDirectory));
+        dyf.LogWarning("File-move recovery: {Recovered} competing copy/copies set back aside", recovered);
+    }
+
+    /// <summary>
+    /// Shutdown audit. It refuses while maintenance runs or while any profile is not
+    /// authoritatively stopped. The first gate check fails fast, before initialization or waiting
+    /// on _lifecycle.
+    /// </summary>
+    public async Task EnsureSafeToShutdownAsync(CancellationToken cancellationToken)
+    {
+        if (_maintenanceGate.HasActiveMaintenanceOperations)
+        {
+            throw new InvalidOperationException("Peldedex is performing a server maintenance operation. Wait for it to finish before exiting Peldedex.");
+        }
+
+        await EnsureInitializedAsync(cancellationToken);
+        await _lifecycle.WaitAsync(cancellationToken);
+        try
+        {
+            // A reservation can win between these checks without owning _lifecycle, so the
+            // decision and terminal audit are still repeated after the final lock below.
+            if (_maintenanceGate.HasActiveMaintenanceOperations)
+            {
+                throw new InvalidOperationException("Peldedex is performing a server maintenance operation. Wait for it to finish before exiting Peldedex.");
+            }
+
+            var oldProfiles = await dyd.ListAsync(cancellationToken);
+            foreach (var storedProfile in oldProfiles)
+            {
+                // A true result means the console-owner check covered this profile. Only on false
+                // do the held and inventory checks below run.
+                var profile = await ResolveRuntimeProfileAsync(storedProfile, cancellationToken).ConfigureAwait(false);
+                if (!await RequireConsoleOwnerSafeToLeaveIfSelectedAsync(profile, cancellationToken).ConfigureAwait(false))
+                {
+                    if (dyq?.IsHeld(storedProfile.Id) ?? false)
+                    {
+                        // A held profile is judged by its stored status instead of a live
+                        // inventory. A missing status counts as Stopped.
+                        var held = await dye.GetAsync(storedProfile.Id, cancellationToken).ConfigureAwait(false)
+                            ?? ServerStatus.Stopped(storedProfile.Id);
+                        if (!IsAuthoritativelyStopped(held))
+                        {
+                            throw new InvalidOperationException("A save-recovery-held server still has process identity evidence; stop it safely before exiting.");
+                        }
+                        continue;
+                    }
+
+                    // Named for use under _lifecycle, which this method holds for the whole loop.
+                    var status = await GetSchemaV2InventoryUnderLifecycleAsync(profile, cancellationToken).ConfigureAwait(false);
+                    if (!IsAuthoritativelyStopped(status))
+                    {
+                        throw new InvalidOperationException(
+                            $"Stop every managed server before exiting Peldedex. {profile.DisplayName} is currently {status.State.ToString().ToLowerInvariant()}.");
+                    }
+                }
+            }
+        }
+        finally { _lifecycle.Release(); }
+    }
+
+    internal Task PrepareToStopGamesAndShutdownAsync(CancellationToken cancellationToken)
+    {
+        return PrepareShutdownAsync(ShutdownReservationMode.StopGames, cancellationToken);
+    }
+
+    /// <summary>
+    /// The console-owner check runs before PrepareShutdownAsync, so a refusal leaves no update
+    /// reservation behind.
+    /// </summary>
+    internal async Task PrepareToLeaveGamesRunningForUpdateAsync(CancellationToken cancellationToken)
+    {
+        await EnsureInitializedAsync(cancellationToken).ConfigureAwait(false);
+        await RequireConsoleOwnersSafeForUpdateAsync(cancellationToken).ConfigureAwait(false);
+        await PrepareShutdownAsync(ShutdownReservationMode.LeaveGamesRunningForUpdate, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// EnsureInitializedAsync runs before the reservation, so a failed initialization leaves no
+    /// shutdown reserved.
+    /// </summary>
+    private async Task PrepareShutdownAsync(ShutdownReservationMode mode, CancellationToken cancellationToken)
+    {
+        await EnsureInitializedAsync(cancellationToken).ConfigureAwait(false);
+        await _maintenanceGate.ReserveShutdown(mode).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// After the reservation, every step uses CancellationToken.None. That keeps a caller's
+    /// cancellation from abandoning shutdown with only some games stopped.
+    /// </summary>
+    internal async Task StopAllGamesForShutdownAsync(CancellationToken cancellationToken)
+    {
+        await PrepareToStopGamesAndShutdownAsync(cancellationToken).ConfigureAwait(false);
+        await _commands.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+        try
+        {
+            var profiles = await dyd.ListAsync(CancellationToken.None).ConfigureAwait(false);
+            foreach (var profile in profiles)
+            {
+                var selectedProfile = await ResolveRuntimeProfileAsync(profile, CancellationToken.None).ConfigureAwait(false);
+                if (await IsConsoleOwnerProfileAsync(selectedProfile, CancellationToken.None).ConfigureAwait(false))
+                {
+                    // A console owner is stopped only if its state is not Stopped. It must then
+                    // pass the leave-safely check.
+                    if ((await GetConsoleOwnerStatusAsync(selectedProfile, CancellationToken.None).ConfigureAwait(false)).State != ServerState.Stopped)
+                    {
+                        await StopOperationAsync(profile.Id, CancellationToken.None).ConfigureAwait(false);
+                    }
+                    await RequireConsoleOwnerSafeToLeaveIfSelectedAsync(selectedProfile, CancellationToken.None).ConfigureAwait(false);
+                }
+                else if (!IsAuthoritativelyStopped(await GetStatusAsync(profile.Id, CancellationToken.None).ConfigureAwait(false)))
+                {
+                    await StopOperationAsync(profile.Id, CancellationToken.None).ConfigureAwait(false);
+                }
+            }
+
+            // The handoff record is deleted only after every game was stopped, so no handoff
+            // outlives a stop-games shutdown.
+            _updateHandoffStore.Delete();
+            // The 15 s bound keeps shutdown from hanging on an observer. On timeout the exception
+            // leaves _commands released and the reservation in place.
+            if (!await DetachExitObserversAsync(TimeSpan.FromSeconds(15)).ConfigureAwait(false))
+            {
+                throw new TimeoutException(
+                    "Peldedex stopped the managed games but could not detach every process observer within the bounded shutdown window. Service remains open and quiesced; retry after the observer finishes detaching.");
+            }
+        }
+        finally { _commands.Release(); }
+    }
+
+    /// <summary>
+    /// Lock order is _commands, then _lifecycle, as elsewhere in this file. Taking them in the
+    /// reverse order could deadlock.
+    /// </summary>
+    internal async Task CommitLeaveGamesRunningForUpdateAsync(CancellationToken cancellationToken)
+    {
+        await PrepareToLeaveGamesRunningForUpdateAsync(cancellationToken).ConfigureAwait(false);
+        await _commands.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+        try
+        {
+            await _lifecycle.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+            try
+            {
+                var candidates = await VerifyUpdateHandoffCandidatesCoreAsync().ConfigureAwait(false);
+                foreach (var candidate in candidates)
+                {
+                    // Each candidate's status is saved before the handoff list, so every entry in
+                    // that list already has a persisted status.
+                    await dye.SaveAsync(candidate, CancellationToken.None).ConfigureAwait(false);
+                }
+                await _updateHandoffStore.SaveAsync(candidates, CancellationToken.None).ConfigureAwait(false);
+                // The flag is set before observers are cancelled, so anything reacting to the
+                // cancellation sees the handoff as committed.
+                _updateHandoffCommitted = true;
+                _observerShutdown.Cancel();
+                dyf.LogInformation("Committed a same-root Service update handoff for {RunningCount} verified game process(es)", candidates.Count);
+                return;
+            }
+            finally { _lifecycle.Release(); }
+        }
+        finally
+        {
+            _commands.Release();
+        }
+    }
+
+    /// <summary>
+    /// Only long-running games that are Running and have a full identity (pid, start time,
+    /// executable) qualify. A candidate must also re-wrap as a process and match a fresh probe.
+    /// Anything that fails a step is skipped, so an empty list is a valid result.
+    /// </summary>
+    private async Task<IReadOnlyList<ServerStatus>> VerifyUpdateHandoffCandidatesCoreAsync()
+    {
+        var profiles = await dyd.ListAsync(CancellationToken.None).ConfigureAwait(false);
+        var candidates = new List<ServerStatus>();
+        foreach (var profile in profiles
+            .Where(profile => profile.LongRunningProcessConfiguration().ProcessModel == Peldedex.Core.Packages.GameAdapterProcessModel.LongRunning))
+        {
+            var fresh = await ResolveRuntimeProfileAsync(profile, CancellationToken.None).ConfigureAwait(false);
+            var status = await dye.GetAsync(profile.Id, CancellationToken.None).ConfigureAwait(false)
+                ?? ServerStatus.Stopped(profile.Id);
+            if (status.State is not ServerState.Running
+                || !status.ProcessId.HasValue || !status.ProcessStartedAtUtc.HasValue
+                || status.ExecutablePath is null)
+            {
+                continue;
+            }
+
+            var process = _harness.TryWrap(
+                fresh,
+                status.ProcessId,
+                status.ProcessStartedAtUtc,
+                status.ExecutablePath,
+                status.PortableRootPath);
+            if (process is null)
+            {
+                continue;
+            }
+
+            var boundary = new GameAdapterV2RunProbeBoundary();
+            foreach (var check in await GameAdapterV2MetadataProbeEngine.CaptureAsync(
+                fresh,
+                CancellationToken.None,
+                new GameAdapterV2ExactProgramSource(process.ProcessId, process.ExecutablePath, process.ProcessStartedAtUtc)).ConfigureAwait(false))
+            {
+                boundary.Record(check.Evaluation);
+            }
+
+            if ((await boundary.MatchOnceAsync(CancellationToken.None).ConfigureAwait(false)) is not { } match)
+            {
+                continue;
+            }
+
+            // The probe lease is acquired here and the matched executable identity is moved into
+            // it.
+            var lease = _runtimeProbeLeases.Acquire(ServerProfileIdentity.From(fresh),
+                new Core.Packages.PackageIdentity(fresh.PackageId, fresh.PackageSchemaVersion, fresh.PackageVersion, fresh.PackageSourceSha256));
+            match.ExecutableIdentity.Transfer(lease, _runtimeProbeLeases);
+            candidates.Add(status with
+            {
+                State = ServerState.Running,
+                MatchedStartToken = status.MatchedStartToken ?? ServerMatchedStartToken.Create(match.ConfiguredStartCommand),
+            });
+        }
+
+        return candidates;
+    }
+
+    internal async Task CommitSafeShutdownAsync(CancellationToken cancellationToken)
+    {
+        // The audit runs once before taking _lifecycle and again inside it. The commit below
+        // happens under the same lock as the final audit.
+        await EnsureSafeToShutdownAsync(cancellationToken).ConfigureAwait(false);
+        await _lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var profiles = await dyd.ListAsync(cancellationToken).ConfigureAwait(false);
+            foreach (var storedProfile in profiles)
+            {
+                var profile = await ResolveRuntimeProfileAsync(storedProfile, cancellationToken).ConfigureAwait(false);
+                if (!await RequireConsoleOwnerSafeToLeaveIfSelectedAsync(profile, cancellationToken).ConfigureAwait(false))
+                {
+                    if (dyq?.IsHeld(storedProfile.Id) ?? false)
+                    {
+                        var held = await dye.GetAsync(storedProfile.Id, cancellationToken).ConfigureAwait(false)
+                            ?? ServerStatus.Stopped(storedProfile.Id);
+                        if (!IsAuthoritativelyStopped(held))
+                        {
+                            throw new InvalidOperationException("A save-recovery-held server still has process identity evidence; stop it safely before exiting.");
+                        }
+                        continue;
+                    }
+                    var status = await GetSchemaV2InventoryUnderLifecycleAsync(profile, cancellationToken).ConfigureAwait(false);
+                    if (!IsAuthoritativelyStopped(status))
+                    {
+                        throw new InvalidOperationException(
+                            $"Stop every managed server before exiting Peldedex. {profile.DisplayName} is currently {status.State.ToString().ToLowerInvariant()}.");
+                    }
+                }
+            }
+            _maintenanceGate.CommitStopGamesShutdown();
+        }
+        finally
+        {
+            _lifecycle.Release();
+        }
+    }
+
+    internal Task CommitSafeReplacementShutdownAsync(CancellationToken cancellationToken)
+    {
+        return CommitSafeShutdownAsync(cancellationToken);
+    }
+
+    internal static bool IsSafeStateForShutdown(ServerState state) =>
+        state is ServerState.Stopped or ServerState.Installing;
+
+    /// <summary>
+    /// Installing counts as safe only when no process, executable, portable root or provisioning
+    /// evidence remains. A Stopped state with a stale pid fails this test.
+    /// </summary>
+    internal static bool IsAuthoritativelyStopped(ServerStatus status)
+    {
+        ArgumentNullException.ThrowIfNull(status);
+        return IsSafeStateForShutdown(status.State)
+            && status.ProcessId is null
+            && status.ProcessStartedAtUtc is null
+            && status.ExecutablePath is null
+            && status.PortableRootPath is null
+            && status.ProvisioningKind == ServerProvisioningKind.None
+            && status.ProvisioningStartedAtUtc is null;
+    }
+
+    private IDisposable BeginMaintenanceOperation() => _maintenanceGate.BeginMaintenanceOperation();
+
+    private IDisposable BeginOperatorLifecycleCommand()
+        => _maintenanceGate.BeginOperatorLifecycleCommand();
+
+    internal bool ShutdownRequested => IsShutdownRequested();
+
+    private bool IsShutdownRequested() => _maintenanceGate.IsShutdownRequested;
+
+    /// <summary>
+    /// Returns false on timeout and true once every observer has ended, including faulted ones.
+    /// </summary>
+    private async Task<bool> DetachExitObserversAsync(TimeSpan timeout)
+    {
+        if (timeout <= TimeSpan.Zero)
+        {
+            throw new ArgumentOutOfRangeException(nameof(timeout));
+        }
+        // Cancel first so the observers have a reason to finish. Called with none registered, this
+        // still cancels them.
+        _observerShutdown.Cancel();
+        // Distinct avoids awaiting the same task twice when one observer is registered under
+        // several keys.
+        var observers = _exitObservers.Values.Distinct().ToArray();
+        if (observers.Length == 0)
+        {
+            return true;
+        }
+
+        var completion = Task.WhenAll(observers);
+        // The delay is never cancelled, so it may keep running after the observers complete.
+        if (await Task.WhenAny(completion, Task.Delay(timeout)).ConfigureAwait(false) != completion)
+        {
+            dyf.LogWarning(
+                "Timed out after {TimeoutSeconds} seconds while detaching game-process observers; Service teardown will leave their synchronization objects undisposed rather than block the update",
+                timeout.TotalSeconds);
+            // The dictionary is not cleared on timeout, so a retry awaits the same observers
+            // again.
+            return false;
+        }
+
+        try
+        {
+            await completion.ConfigureAwait(false);
+        }
+        catch (Exception exception)
+        {
+            // A faulted observer is logged rather than rethrown, so one bad observer does not
+            // block shutdown.
+            dyf.LogWarning(exception, "A game-process observer faulted while Service detached for shutdown");
+        }
+        _exitObservers.Clear();
+        return true;
+    }
+
+    private Peldedex.Core.Runtime.GameStallWarning? ObserveStall(
+        ServerProfile profile,
+        Peldedex.Core.Packages.CompiledGameAdapterPackageV2? package,
+        GameAdapterV2RunProbeBoundary boundary,
+        GameAdapterV2ProbeEvaluation evaluation,
+        DateTimeOffset sampledAt)
+    {
+        // Requires a non-null package; null throws here. No rules, or an empty list, means stall
+        // detection is off.
+        var rules = package!.Manifest.StallRules;
+        if (rules is not { Count: > 0 })
+        {
+            return null;
+        }
+
+        GameStallWarning? previous, current;
+        // Creation and observation share one lock, so concurrent samples cannot create two
+        // detectors or interleave updates.
+        lock (boundary.StallGate)
+        {
+            // One detector per boundary lifetime.
+            boundary.StallDetector ??= new GameStallDetector(rules);
+            previous = boundary.StallDetector.Current;
+            current = boundary.StallDetector.Observe(sampledAt, evaluation.StallCounts);
+        }
+
+        // Alerts fire only on transitions: none to some starts a stall, some to none clears it. A
+        // continuing stall alerts once.
+        if (previous is null && current is not null)
+        {
+            dyf.LogWarning("Stall detected for {PackageId} profile {ProfileId}: {Summary}",
+                profile.Package.PackageId, profile.Id, current.Summary);
+            NotifyUnexpectedExitAsync(profile, FormatStallStarted(
+                profile.DisplayName, current, IsConsoleStall(rules, current)), Discord.DiscordAlert.Stall);
+            dyu?.RecordStallStartedAsync(profile.Id, profile.DisplayName, profile.Package.PackageId,
+                current.SinceUtc, string.Join(", ", current.Tripped.Select(reading => reading.DisplayName)));
+        }
+        else if (previous is not null && current is null)
+        {
+            dyf.LogInformation("Stall cleared for {PackageId} profile {ProfileId}", profile.Package.PackageId, profile.Id);
+            NotifyUnexpectedExitAsync(profile, FormatStallCleared(
+                profile.DisplayName, IsConsoleStall(rules, previous)), Discord.DiscordAlert.StallRecovery);
+            dyu?.RecordStallClearedAsync(profile.Id, previous.SinceUtc, sampledAt);
+        }
+        return current;
+    }
+
+    /// <summary>
+    /// Console wording is used only if every tripped reading comes from a rule with a probe. A mix
+    /// uses the log wording. With no tripped readings, All is true.
+    /// </summary>
+    private static bool IsConsoleStall(IReadOnlyList<Peldedex.Core.Packages.GameAdapterStallRuleDefinition> rules, Peldedex.Core.Runtime.GameStallWarning warning)
+        => warning.Tripped.All(reading => rules.Any(rule => rule.Id == reading.RuleId && rule.ProbeId is not null));
+
+    internal static string FormatStallStarted(string serverName, Peldedex.Core.Runtime.GameStallWarning warning, bool console = false)
+        => console
+            ? $"{serverName} may be frozen. The server is still running, but its console has stopped answering ({warning.Summary}). Peldedex will not restart it on its own; restart it from Peldedex or the Remote Portal if players are stuck."
+            : $"{serverName} may be unplayable. The server is still running, but its log shows {warning.Summary}. Peldedex will not restart it on its own; restart it from Peldedex or the Remote Portal if players are stuck.";
+
+    internal static string FormatStallCleared(string serverName, bool console = false)
+        => console
+            ? $"{serverName}'s console is answering again. The stall warning has cleared."
+            : $"{serverName}'s log is back to normal. The stall warning has cleared.";
+
+    public async Task<ServerStatus> StartAsync(Guid profileId, string? transientPassword, CancellationToken cancellationToken)
+        => await StartAsync(profileId, transientPassword, evidenceOnlyRevival: false, cancellationToken)
+            .ConfigureAwait(false);
+}

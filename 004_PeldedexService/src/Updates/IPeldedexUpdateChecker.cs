@@ -1,0 +1,16 @@
+namespace Peldedex.Service.Updates;
+
+using Peldedex.Core.Updates;
+using System.Diagnostics.CodeAnalysis;
+
+/// <summary>Network-facing coarse metadata seam. Adds no filesystem, power, process, IPC or GUI authority.</summary>
+[ExcludeFromCodeCoverage(Justification = "Live HTTPS reconnaissance; request/comparison/response policy covered by deterministic fakes")]
+internal interface IPeldedexUpdateChecker
+{
+    Task<PeldedexUpdateCheckResult> CheckAsync(CancellationToken cancellationToken);
+    /// <summary>
+    /// Preparation takes the apply token the caller expects, which ties it to one earlier check
+    /// result.
+    /// </summary>
+    Task<PeldedexUpdatePreparationResult> PrepareAsync(string expectedApplyToken, CancellationToken cancellationToken);
+}

@@ -1,0 +1,20 @@
+namespace Peldedex.Service.Updates;
+
+using System.Diagnostics.CodeAnalysis;
+using Peldedex.Core.Runtime;
+
+/// <summary>Service-owned, process-bound operation state.</summary>
+[ExcludeFromCodeCoverage(Justification = "Local file IO; prior/new root separation, no live-game guard, top-only file, and root clearing covered")]
+internal interface IServiceUpdateHandoffStore
+{
+    /// <summary>
+    /// Saves the servers that are running at hand-off time.
+    /// </summary>
+    Task SaveAsync(IReadOnlyList<ServerStatus> runningServers, CancellationToken cancellationToken);
+    Task<ServiceUpdateHandoffManifest?> ReadAsync(CancellationToken cancellationToken);
+    /// <summary>
+    /// ReadAsync may return null; check IsForCurrentRoot before acting on a manifest.
+    /// </summary>
+    bool IsForCurrentRoot(ServiceUpdateHandoffManifest manifest);
+    void Delete();
+}

@@ -1,0 +1,2 @@
+// The process exit code is whatever Run returns.
+return Peldedex.GameAdapterSdk.SdkCommand.Run(args, Console.Out);
