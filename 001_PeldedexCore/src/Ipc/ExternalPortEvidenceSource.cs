@@ -7,5 +7,6 @@ public enum ExternalPortEvidenceSource
 {
     None = 0,
     RemotePortalNonce = 1,
-    SteamA2s = 2
+    SteamA2s = 2,
+    PeldedexCaNonce = 3
 }

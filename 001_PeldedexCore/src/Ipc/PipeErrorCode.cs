@@ -10,5 +10,8 @@ public enum PipeErrorCode
     Conflict = 2,
     AccessDenied = 3,
     OperationFailed = 4,
-    IncompatibleClient = 5
+    IncompatibleClient = 5,
+    VersionMismatch = 6,
+    ServiceConflict = 7,
+    UnknownOperation = 8
 }

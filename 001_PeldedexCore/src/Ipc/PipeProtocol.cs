@@ -27,69 +27,10 @@ public enum DuplicateWorldChoice
     NewWorld,
 }
 
-public enum ExternalPortEvidenceSource
-{
-    None,
-    RemotePortalNonce,
-    SteamA2s,
-    PeldedexCaNonce,
-}
-
-/// <summary>
-/// Ready is the zero value, so an unset availability reads as Ready.
-/// </summary>
-public enum ExternalPortTestAvailability
-{
-    Ready,
-    PortalUnavailable,
-    PackageNotInstalled,
-    NoFixedExternalPorts,
-    ServerMustBeStopped,
-    OperationInProgress,
-}
-
-public enum PerformanceMetricReliability
-{
-    Unavailable,
-    Estimated,
-    OperatingSystem,
-    Firmware,
-}
-
-public enum PerformanceNoticeSeverity
-{
-    Information,
-    Warning,
-    Critical,
-}
-
-/// <summary>
-/// Client and service must use this exact name to connect. The v1 suffix is part of the name, so
-/// changing it leaves older clients unable to reach the service.
-/// </summary>
-public static class PipeEndpoint
-{
-    public const string ServicePipeName = "Peldedex.Service.v1";
-}
-
-/// <summary>
-/// Values follow declaration order, so adding a code anywhere but the end renumbers the codes after
-/// it.
-/// </summary>
-public enum PipeErrorCode
-{
-    InvalidRequest,
-    NotFound,
-    Conflict,
-    AccessDenied,
-    OperationFailed,
-    IncompatibleClient,
-}
-
 /// <summary>
 /// Each number is the operation's value on the pipe, so an existing number must not change. Unknown
 /// takes 0, the value of an unset field. Members are not in numeric order: 120 to 125 come before
-/// 101, and 116 comes after 132. Gaps such as 4, 24 and 28 are unassigned. Check the whole list
+/// 101, and 116 comes after 132. 67 and 68 are retired and stay unassigned. Check the whole list
 /// before picking a new number, because a duplicate value compiles without error.
 /// </summary>
 public enum PipeOperation
@@ -98,6 +39,7 @@ public enum PipeOperation
     Ping = 1,
     ListServers = 2,
     GetServerProfile = 3,
+    SaveServerProfile = 4,
     GetServerStatus = 5,
     GetServerLog = 6,
     StartServer = 7,
@@ -117,17 +59,21 @@ public enum PipeOperation
     GetServerManagementDetails = 21,
     SaveServerSettings = 22,
     RemoveGame = 23,
+    ListGamePackages = 24,
     AddGameServer = 25,
     GetGamePackageInstallation = 26,
     InstallGamePackage = 27,
+    AddDefaultCoreKeeperServer = 28,
     GetHostPowerStatus = 29,
     SetScheduleOverride = 30,
-    SetWindowsSleepTimeout = 31,
+    SetHostWindowsSleepTimeout = 31,
     CheckForPeldedexUpdate = 32,
     ShutdownService = 33,
     GetRemotePortalStatus = 34,
     SaveRemotePortalConfiguration = 35,
     TestRemotePortalConnection = 36,
+    SetRemoteStartPassword = 37,
+    ClearRemoteStartPassword = 38,
     TestExternalAccess = 39,
     ReorderServers = 40,
     PrepareBackupDownload = 41,
@@ -159,6 +105,8 @@ public enum PipeOperation
     TakeOverManagedPortsProfile = 69,
     UpdateServerAdapterPackage = 70,
     RunMissedHostSchedule = 71,
+    CapturePreChangeManagedPortsRouterEvidence = 72,
+    CaptureFinalManagedPortsRouterEvidence = 73,
     GetFeedbackStatus = 74,
     BeginFeedbackPairing = 75,
     SetFeedbackUsage = 76,
@@ -174,6 +122,8 @@ public enum PipeOperation
     AcknowledgeFeedbackDiagnosticUncertainty = 86,
     DeleteOldManagedPortRule = 87,
     PauseGamePackageInstallation = 88,
+    LoadManagedPortsRouter = 89,
+    LoadManagedPortsCandidate = 90,
     GetElevationApprovalStatus = 91,
     RegisterElevationApproval = 92,
     UnregisterElevationApproval = 93,
@@ -237,21 +187,22 @@ public enum PipeOperation
     ActivateLicenceCode = 202,
     PrepareGamePackage = 203,
     GetPeldedexSettingsBackupStatus = 220,
-    CreateRestorePhrase = 221,
-    ConfirmRestorePhrase = 222,
-    RevealRestorePhrase = 223,
-    SetPeldedexSettingsBackup = 224,
+    CreatePeldedexSettingsBackupPhrase = 221,
+    ConfirmPeldedexSettingsBackupPhrase = 222,
+    RevealPeldedexSettingsBackupPhrase = 223,
+    SetPeldedexSettingsBackupEnabled = 224,
     BackUpPeldedexSettingsNow = 225,
     InspectPeldedexSettingsBackup = 226,
-    RestorePeldedexSettings = 227,
+    RestorePeldedexSettingsBackup = 227,
     ListOffsitePeldedexSettings = 228,
-    SetEmptySleep = 229,
+    SetHostEmptySleep = 229,
+    StayHostAwakeOnce = 230,
     GetWakeRelayStatus = 231,
     CreateWakePairing = 232,
     RemoveWakePairing = 233,
     GetGameUpdateSwitches = 234,
     SetGameUpdateSwitch = 235,
-    SleepNow = 236,
+    SleepHostNow = 236,
     GetUsageStatistics = 237,
     SetUsageStatistics = 238,
     SendLogToDevelopers = 239,
@@ -267,11 +218,12 @@ public enum RouterPathProbeAvailability
     Available,
 }
 
-public enum SaveProviderPresentationKind
+public enum SatelliteActivityKind
 {
-    StandardWorlds,
-    SignedPlanSaveData,
-    SessionSlotWorldSet,
+    Connected,
+    Sync,
+    Transfer,
+    Return,
 }
 
 public enum ServerBackupKind
