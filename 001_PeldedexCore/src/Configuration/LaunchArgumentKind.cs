@@ -9,5 +9,7 @@ public enum LaunchArgumentKind
     PeldedexRootRelativePath = 1,
     ProfilePort = 2,
     PeldedexRootRelativePathWithPrefix = 3,
-    ProfilePortWithPrefix = 4
+    ProfilePortWithPrefix = 4,
+    PeldedexRootRelativeJavaClassPathDirectory = 5,
+    ModIdList = 6
 }

@@ -5,7 +5,7 @@ namespace Peldedex.Core.Configuration;
 public sealed record ServerProfile
 {
 
-    public int SchemaVersion { get; init; } = ServerProfileSchema.CurrentVersion;
+    public int SchemaVersion { get; init; } = SchemaVersions.ServerProfileV2;
 
     /// <summary>
     /// Omitted from the JSON when null, so profiles without a V2 adapter package serialize without

@@ -8,11 +8,6 @@ public sealed record GamePackageArtworkItem(string PackageId, string ArtworkPngB
 public sealed record GamePackageArtworkResult(
 	IReadOnlyList<GamePackageArtworkItem> Items);
 
-public sealed record ServerAdapterPackageUpdateResult(
-	string PreviousVersion,
-	string CurrentVersion,
-	string Message);
-
 public sealed record GetManagedPortsStatusPayload(
 	[property: JsonRequired]
 	bool ForceRefresh)

@@ -41,23 +41,3 @@ public sealed record RollBackWorldResult(
     bool Restarted,
     string Detail);
 
-/// <summary>
-/// Payload del método <see cref="IpcMethods.ApplyServerFirewallRules"/>. Aplica (o
-/// repara) las reglas del cortafuegos del servidor para UN perfil. Si <see
-/// cref="AllowPublicFirewallProfile"/> vale true, también se aplican al perfil de red
-/// Público.
-/// </summary>
-public sealed record ApplyServerFirewallRulesPayload(Guid ProfileId, bool? AllowPublicFirewallProfile);
-
-/// <summary>
-/// Payload del método <see cref="IpcMethods.SaveServerSettings"/>. Escribe en el
-/// server.properties de UN perfil los ajustes seleccionados (clave → valor).
-/// </summary>
-public sealed record SaveServerSettingsPayload(Guid ProfileId, IReadOnlyDictionary<string, string> Settings);
-
-/// <summary>
-/// Payload del método <see cref="IpcMethods.ReorderServers"/>. Fija el orden de los
-/// servidores según los identificadores recibidos, de arriba abajo: el primer id de la
-/// lista queda el primero, el siguiente el segundo…
-/// </summary>
-public sealed record ReorderServersPayload(IReadOnlyList<Guid> ProfileIds);

@@ -1,9 +1,6 @@
 namespace Peldedex.Core.Ipc;
 using System;
 using System.Collections.Generic;
-using Peldedex.Core.Config;
-using Peldedex.Core.Gsi;
-using Peldedex.Core.Host;
 using Peldedex.Core.Mods;
 using Peldedex.Core.Packages;
 

@@ -52,15 +52,6 @@ public sealed record ServerManagementSummaryResult(
     public bool SupportsWorldRollback { get; init; }
 }
 
-public sealed record SaveServerSettingsResult(
-    Guid ProfileId,
-    IReadOnlyList<EditableServerSetting> Settings,
-    DateTimeOffset SavedAtUtc);
-
-public sealed record WebServerActionPayload(Guid ProfileId, WebServerActionKind Action);
-
-public sealed record ApplyGamePackageCatalogUpdatePayload(string? ExpectedUpdateToken);
-
 public sealed record GamePackageArtworkPayload(IReadOnlyList<string> PackageIds)
 {
     /// <summary>The Library has an open-ended catalog. Keep the request bounded rather than forcing several IPC round-trips.</summary>

@@ -596,7 +596,7 @@ public static class PipeContractValidator
                     "The host schedule request is invalid.", exception);
             }
         }
-        else if (request.Operation == PipeOperation.SetEmptySleep)
+        else if (request.Operation == PipeOperation.SetHostEmptySleep)
         {
             SetEmptySleepPayload emptySleep =
                 request.GetRequiredPayload<SetEmptySleepPayload>();
@@ -606,7 +606,7 @@ public static class PipeContractValidator
                     "Choose between 5 and 60 minutes.");
             }
         }
-        else if (request.Operation == PipeOperation.SetWindowsSleepTimeout)
+        else if (request.Operation == PipeOperation.SetHostWindowsSleepTimeout)
         {
             SetWindowsSleepTimeoutPayload windows =
                 request.GetRequiredPayload<SetWindowsSleepTimeoutPayload>();
@@ -1376,7 +1376,7 @@ public static class PipeContractValidator
                 throw new InvalidDataException("The game package ID is invalid.");
             }
         }
-        else if (request.Operation == PipeOperation.ConfirmRestorePhrase)
+        else if (request.Operation == PipeOperation.ConfirmPeldedexSettingsBackupPhrase)
         {
             ConfirmRestorePhrasePayload confirm =
                 request.GetRequiredPayload<ConfirmRestorePhrasePayload>();
@@ -1388,7 +1388,7 @@ public static class PipeContractValidator
             }
             PeldedexSettingsBackupRules.ValidatePhrase(confirm.Phrase);
         }
-        else if (request.Operation == PipeOperation.SetPeldedexSettingsBackup)
+        else if (request.Operation == PipeOperation.SetPeldedexSettingsBackupEnabled)
         {
             request.GetRequiredPayload<SetPeldedexSettingsBackupPayload>();
         }
@@ -1399,7 +1399,7 @@ public static class PipeContractValidator
             PeldedexSettingsBackupRules.ValidateSource(inspect.Source);
             PeldedexSettingsBackupRules.ValidatePhrase(inspect.Phrase);
         }
-        else if (request.Operation == PipeOperation.RestorePeldedexSettings)
+        else if (request.Operation == PipeOperation.RestorePeldedexSettingsBackup)
         {
             RestorePeldedexSettingsPayload restore =
                 request.GetRequiredPayload<RestorePeldedexSettingsPayload>();

@@ -26,15 +26,15 @@ public static class PipeOperationTimeouts
                 or PipeOperation.RunOffsiteBackupsNow
                 or PipeOperation.ExportOffsiteKeys
                 or PipeOperation.RestoreOffsiteKeys => TimeSpan.FromSeconds(20),
-            PipeOperation.ConfirmRestorePhrase
-                or PipeOperation.SetPeldedexSettingsBackup
+            PipeOperation.ConfirmPeldedexSettingsBackupPhrase
+                or PipeOperation.SetPeldedexSettingsBackupEnabled
                 or PipeOperation.BackUpPeldedexSettingsNow
                 or PipeOperation.InspectPeldedexSettingsBackup => TimeSpan.FromSeconds(60),
-            PipeOperation.RestorePeldedexSettings => TimeSpan.FromMinutes(5),
+            PipeOperation.RestorePeldedexSettingsBackup => TimeSpan.FromMinutes(5),
             PipeOperation.ListOffsitePeldedexSettings => TimeSpan.FromSeconds(60),
             PipeOperation.GetPeldedexSettingsBackupStatus
-                or PipeOperation.CreateRestorePhrase
-                or PipeOperation.RevealRestorePhrase =>
+                or PipeOperation.CreatePeldedexSettingsBackupPhrase
+                or PipeOperation.RevealPeldedexSettingsBackupPhrase =>
                 TimeSpan.FromSeconds(20),
             PipeOperation.ActivateLicenceCode => TimeSpan.FromSeconds(30),
             PipeOperation.InstallGamePackage => TimeSpan.FromHours(4),
@@ -87,12 +87,12 @@ public static class PipeOperationTimeouts
             PipeOperation.GetHostPowerStatus or
             PipeOperation.SetScheduleOverride or
             PipeOperation.SetHostSchedule or
-            PipeOperation.SetEmptySleep or
+            PipeOperation.SetHostEmptySleep or
             PipeOperation.GetWakeRelayStatus or
             PipeOperation.CreateWakePairing or
             PipeOperation.RemoveWakePairing or
-            PipeOperation.SleepNow => TimeSpan.FromSeconds(35),
-            PipeOperation.SetWindowsSleepTimeout => TimeSpan.FromSeconds(45),
+            PipeOperation.SleepHostNow => TimeSpan.FromSeconds(35),
+            PipeOperation.SetHostWindowsSleepTimeout => TimeSpan.FromSeconds(45),
             PipeOperation.CheckForPeldedexUpdate => TimeSpan.FromSeconds(15),
             PipeOperation.PreparePeldedexUpdate => TimeSpan.FromMinutes(15),
             PipeOperation.CheckForRemotePortalUpdate => TimeSpan.FromSeconds(30),

@@ -6,13 +6,7 @@ using Peldedex.Core;
 
 namespace Peldedex.Core.Ipc;
 
-public sealed record SaveManagedPortsConfigurationPayload(Peldedex.Core.ManagedPorts.ManagedPortsSavePayload Value);
-
-public sealed record ApplyManagedPortsPayload(Peldedex.Core.ManagedPorts.ManagedPortsApplyPayload Value);
-
 public sealed record MoveManagedPortsTargetPayload(Guid ProfileId, string TargetIpv4);
-
-public sealed record TakeOverManagedPortsProfilePayload(Guid ProfileId);
 
 /// <summary>
 /// JsonRequired makes deserialization throw when DriverId is absent from the JSON, instead of

@@ -4,16 +4,6 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Describes an offline import of a world archive into a managed world. World archives contain saved player world data and never include game files.
-/// An optional suggested settings token lets the UI ask the user whether to copy settings; the app always applies the imported world data.
-/// </summary>
-/// <param name="ProfileId">Identifier of the profile that should receive the imported world files.</param>
-/// <param name="ArchivePath">Absolute path of the world archive to import.</param>
-/// <param name="SettingsSuggestionToken">Optional opaque token identifying reusable settings offered by the frontend.</param>
-/// <param name="ApplySettingIds">Optional list of settings to copy after importing the world files.</param>
-public sealed record ImportWorldArchivePayload(Guid ProfileId, string ArchivePath, string? SettingsSuggestionToken = null, IReadOnlyList<string>? ApplySettingIds = null);
-
-/// <summary>
 /// Carries a typed destructive confirmation before app-managed game files are removed.
 /// Continuity fork codes and blocked-server records stay in the database; this action only removes local game files.
 /// </summary>

@@ -8,7 +8,7 @@ public sealed record StartServerPayload(Guid ProfileId, string? TransientPasswor
 
 public sealed record RestartServerPayload(Guid ProfileId, string? TransientPassword = null);
 
-public sealed record RestoreServerBackupPayload(Guid ProfileId, string BackupId, string? SelectedWorldId = null);
+public sealed record RestoreServerBackupPayload(Guid ProfileId, string BackupId, string? SelectedWorldId = null, bool RestoreSettings = false);
 
 public sealed record PrepareBackupDownloadPayload(Guid ProfileId, string BackupId);
 

@@ -3,31 +3,9 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 
 using Peldedex.Core.Configuration;
-using Peldedex.Core.ProcessManagement;
 using Peldedex.Core.Runtime;
 
 namespace Peldedex.Core.Ipc;
-/// <summary>
-///     Указывает, какой мир дублируется в новый GameServer.
-/// </summary>
-public enum DuplicateWorldChoice
-{
-    /// <summary>
-    ///     Последний успешный bootstrap-бэкап мира.
-    /// </summary>
-    LatestBackup = 0,
-
-    /// <summary>
-    ///     Последний экспорт мира из списка экспортов.
-    /// </summary>
-    LatestExport = 1,
-
-    /// <summary>
-    ///     Явно выбранный архив экспорта.
-    /// </summary>
-    SpecifiedExport = 2,
-}
-
 /// <summary>
 ///     Параметры дублирования GameServer-профиля.
 /// </summary>
@@ -72,31 +50,3 @@ public sealed record DuplicateGameServerResult(
     string Message,
     bool GameFilesShared = false);
 
-/// <summary>
-///     Постоянный portable-путь для клиентского скачивания.
-/// </summary>
-public sealed record FileDownloadDescriptor(
-    string FileName,
-    string PortableRelativePath,
-    long SizeBytes,
-    string Sha256,
-    string ContentType);
-
-/// <summary>
-///     Подготовленный к отдаче файл bootstrap-бэкапа.
-/// </summary>
-public sealed record PrepareBackupDownloadResult(
-    FileDownloadDescriptor Download);
-
-/// <summary>
-///     Экспортированный мир, готовый к клиентскому скачиванию.
-/// </summary>
-public sealed record ExportWorldsResult(
-    FileDownloadDescriptor Download,
-    ServerBackupItem Export);
-
-/// <summary>
-///     Диагностический bundle, готовый к клиентскому скачиванию.
-/// </summary>
-public sealed record CreateDiagnosticBundleResult(
-    FileDownloadDescriptor Download);

@@ -19,7 +19,7 @@ internal sealed class FirewallPipeHandlers
     /// changes this result. The RemoveServerFirewall entry is never consulted.
     /// </summary>
     internal static bool CanMutateWindowsFirewall(Hosting.PipeClientKind clientKind) =>
-        PipeOperationTable.Entries[Core.Ipc.PipeOperation.ApplyServerFirewall].Allows(clientKind);
+        PipeOperationTable.Entries[Core.Ipc.PipeOperation.ApplyServerFirewallRules].Allows(clientKind);
 
     private async Task<Core.Ipc.PipeResponse> GetServerFirewallStatusAsync(PipeCall call) =>
         Core.Ipc.PipeResponse.Succeeded(
@@ -128,10 +128,10 @@ internal sealed class FirewallPipeHandlers
     internal static IEnumerable<PipeOperationEntry> Operations { get; } =
     [
         // Status only: readable by any trusted caller.
-        new(Core.Ipc.PipeOperation.GetServerFirewall, PipeClients.All,
+        new(Core.Ipc.PipeOperation.GetServerFirewallStatus, PipeClients.All,
             (h, call) => h.Firewall.GetServerFirewallStatusAsync(call)),
 
-        new(Core.Ipc.PipeOperation.ApplyServerFirewall, PipeClients.DesktopOnly,
+        new(Core.Ipc.PipeOperation.ApplyServerFirewallRules, PipeClients.DesktopOnly,
             (h, call) => h.Firewall.ChangeFirewallAsync(call, apply: true))
         {
             DeniedMessage = FirewallChangesDenied,
@@ -140,7 +140,7 @@ internal sealed class FirewallPipeHandlers
             AccessCheck = PipeAccessCheck.AfterAdmission,
             MayElevate = true
         },
-        new(Core.Ipc.PipeOperation.RemoveServerFirewall, PipeClients.DesktopOnly,
+        new(Core.Ipc.PipeOperation.RemoveServerFirewallRules, PipeClients.DesktopOnly,
             (h, call) => h.Firewall.ChangeFirewallAsync(call, apply: false))
         {
             DeniedMessage = FirewallChangesDenied,
@@ -150,7 +150,7 @@ internal sealed class FirewallPipeHandlers
 
         // Approval of running Peldedex's quick install tools: status, registering and
         // unregistering are available to any trusted caller.
-        new(Core.Ipc.PipeOperation.GetElevationApproval, PipeClients.All,
+        new(Core.Ipc.PipeOperation.GetElevationApprovalStatus, PipeClients.All,
             (h, call) => Task.FromResult(h.Firewall.GetElevationApprovalStatus(call))),
         new(Core.Ipc.PipeOperation.RegisterElevationApproval, PipeClients.All,
             (h, call) => h.Firewall.RegisterElevationApprovalAsync(call))
