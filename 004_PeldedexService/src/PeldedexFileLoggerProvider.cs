@@ -7,7 +7,7 @@ using Peldedex.Core.Diagnostics;
 using Peldedex.Core.Persistence;
 using Microsoft.Extensions.Logging;
 
-namespace Peldedex.Service;
+namespace Peldedex.Service.Hosting;
 
 internal sealed class PeldedexFileLoggerProvider : ILoggerProvider
 {

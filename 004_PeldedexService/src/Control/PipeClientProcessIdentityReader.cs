@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using Peldedex.Service.Firewall;
+using Peldedex.Service.Hosting;
 
 namespace Peldedex.Service.Control;
 

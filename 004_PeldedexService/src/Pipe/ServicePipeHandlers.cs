@@ -38,7 +38,7 @@ internal sealed class ServicePipeHandlers
             new PingResult(PipeHandlerContext.GetServiceVersion(), DateTimeOffset.UtcNow));
 
     /// <summary>
-    /// Clients are accepted only at contract revision 54. ShutdownServiceForReplacementAsync checks
+    /// Clients are accepted only at contract revision 55. ShutdownServiceForReplacementAsync checks
     /// the same number, so change both together.
     /// </summary>
     private PipeResponse GetProtocolCompatibility(PipeCall call) =>
@@ -46,8 +46,8 @@ internal sealed class ServicePipeHandlers
         {
             ServiceVersion = PipeHandlerContext.GetServiceVersion(),
             PipeSchemaVersion = 1,
-            MinimumClientContractRevision = 54,
-            MaximumClientContractRevision = 54,
+            MinimumClientContractRevision = 55,
+            MaximumClientContractRevision = 55,
             ServicePortableRootPath = context.Paths.RootDirectory,
             ServiceInstanceId = serviceInstanceId
         });
@@ -81,7 +81,7 @@ internal sealed class ServicePipeHandlers
         // same-root requester is refused.
         if (!VersionsEqual(payload.RequestingDesktopVersion, serviceVersion)
             || !VersionsEqual(payload.ExpectedServiceVersion, serviceVersion)
-            || payload.ExpectedServiceContractRevision != 54
+            || payload.ExpectedServiceContractRevision != 55
             || payload.ExpectedServiceInstanceId != serviceInstanceId
             || !PathSafety.PathsEqual(payload.ExpectedServicePortableRootPath, context.Paths.RootDirectory)
             || PathSafety.PathsEqual(payload.RequestingPortableRootPath, context.Paths.RootDirectory))
