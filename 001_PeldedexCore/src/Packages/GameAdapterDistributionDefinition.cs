@@ -4,7 +4,7 @@ namespace Peldedex.Core.Packages;
 
 public sealed record GameAdapterDistributionDefinition
 {
-    public GameAdapterDistributionKind Kind { get; init; } = GameAdapterDistributionKind.None;
+    public GameAdapterDistributionKind Kind { get; init; }
     public uint SteamAppId { get; init; }
     public required string InstallDirectoryRelativePath { get; init; }
     public bool ValidateBeforeLaunch { get; init; }
@@ -37,6 +37,10 @@ public sealed record GameAdapterHttpsZipDistributionDefinition
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<GameAdapterHttpsRawFileDefinition>? RawFiles { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public GameAdapterHttpsZipTreeDefinition? Tree { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public GameAdapterHttpsZipDotNetRuntimeDefinition? DotNetRuntime { get; init; }
 }
 
 public sealed record GameAdapterHttpsRawFileDefinition

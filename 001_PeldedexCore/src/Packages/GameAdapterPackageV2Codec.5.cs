@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Peldedex.Core;
-using Peldedex.Core.Execution;
 
 namespace Peldedex.Core.Packages;
 

@@ -63,17 +63,3 @@ public sealed record GameAdapterOutputCaptureDefinition
 
     public required int MaximumLineCharacters { get; init; }
 }
-
-public sealed record GameAdapterConsoleOwnerDefinition
-{
-    public required GameAdapterConsoleOwnerProviderKind Provider { get; init; }
-
-    public required string BaseSettingsDocumentId { get; init; }
-
-    public required string LaunchConfigRelativePath { get; init; }
-
-    /// <summary>
-    /// Required like the other owner fields; an owner cannot be created without every value.
-    /// </summary>
-    public required int AutocreateSize { get; init; }
-}

@@ -125,3 +125,17 @@ public sealed record GameAdapterPlayerMessageDefinition
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? CommandSuffix { get; init; }
 }
+
+public sealed record GameAdapterConsoleOwnerDefinition
+{
+    public required GameAdapterConsoleOwnerProviderKind Provider { get; init; }
+
+    public required string BaseSettingsDocumentId { get; init; }
+
+    public required string LaunchConfigRelativePath { get; init; }
+
+    /// <summary>
+    /// Required like the other owner fields; an owner cannot be created without every value.
+    /// </summary>
+    public required int AutocreateSize { get; init; }
+}

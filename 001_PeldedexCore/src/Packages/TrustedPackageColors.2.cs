@@ -2,7 +2,14 @@ using System.Globalization;
 
 namespace Peldedex.Core.Packages;
 
-public readonly record struct TrustedPackageColor(byte Red, byte Green, byte Blue);
+/// <summary>
+/// CssHex writes each channel as two lowercase hex digits; for example (255, 128, 0) gives
+/// "#ff8000".
+/// </summary>
+public readonly record struct TrustedPackageColor(byte Red, byte Green, byte Blue)
+{
+    public string CssHex => $"#{Red:x2}{Green:x2}{Blue:x2}";
+}
 
 /// <summary>
 /// Dependency-free, code-owned presentation colours. Arbitrary package metadata is never accepted;

@@ -136,12 +136,3 @@ public static class WindRoseProfileFactory
         return profile;
     }
 }
-
-/// <summary>
-/// CssHex writes each channel as two lowercase hex digits; for example (255, 128, 0) gives
-/// "#ff8000".
-/// </summary>
-public readonly record struct TrustedPackageColor(byte Red, byte Green, byte Blue)
-{
-    public string CssHex => $"#{Red:x2}{Green:x2}{Blue:x2}";
-}
