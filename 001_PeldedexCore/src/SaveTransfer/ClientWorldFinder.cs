@@ -100,7 +100,7 @@ public static class ClientWorldFinder
     {
         switch (world.Shape)
         {
-            case GameAdapterClientWorldShape.WorldFolder:
+            case GameAdapterClientWorldShape.Folder:
                 foreach (var directory in SafeDirectories(folder.Path))
                 {
                     var name = Path.GetFileName(directory);
@@ -112,7 +112,7 @@ public static class ClientWorldFinder
                 yield break;
 
             case GameAdapterClientWorldShape.FileSet:
-            case GameAdapterClientWorldShape.Directory:
+            case GameAdapterClientWorldShape.SingleFile:
                 // World folders count only when WorldFolders is explicitly true; excluded folder
                 // names are dropped here.
                 var folderNames = world.WorldFolders == true
@@ -196,7 +196,7 @@ public static class ClientWorldFinder
             var complete = extensions.All(extension => members.Any(member =>
                 string.Equals(member.Extension, extension, StringComparison.OrdinalIgnoreCase)));
 
-            // Only FileSet drops incomplete sets; Directory yields any group, and a matching world
+            // Only FileSet drops incomplete sets; SingleFile yields any group, and a matching world
             // folder always counts.
             if (world.Shape == GameAdapterClientWorldShape.FileSet && !complete && !byFolder)
             {

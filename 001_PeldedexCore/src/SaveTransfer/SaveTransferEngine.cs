@@ -1,11 +1,8 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.IO.Compression;
-using Peldedex.Core.Catalog;
 using Peldedex.Core.IO;
 using Peldedex.Core.Packages;
-using Peldedex.Core.ServerPacks;
-using Peldedex.Core.Std;
 
 namespace Peldedex.Core.SaveTransfer;
 
@@ -66,7 +63,7 @@ public sealed class SaveTransferEngine
             1,
             game.PackageId,
             world.Name,
-            SaveTransferDirection.Pull,
+            SaveTransferDirection.ClientToServer,
             GameBuild: game.ClientSteamAppId is { } appId ? steam?.FindApp(appId)?.BuildId : null,
             LeftBehindBuild: null,
             SaveSetSteamId64: world.Folder.SteamId64?.ToString(CultureInfo.InvariantCulture),
@@ -126,7 +123,7 @@ public sealed class SaveTransferEngine
 
         // What this place already contains, and the name the world will end up with.
         IReadOnlyList<string> takenNames;
-        if (world.Shape == GameAdapterClientWorldShape.FolderPerWorld)
+        if (world.Shape == GameAdapterClientWorldShape.Folder)
         {
             if (!IsPlainName(progressionWorld))
             {
@@ -160,7 +157,7 @@ public sealed class SaveTransferEngine
 
         // Whatever carries the same name is this game's prior progress; the real game would write over it.
         var displaced = new List<string>();
-        if (world.Shape == GameAdapterClientWorldShape.FolderPerWorld)
+        if (world.Shape == GameAdapterClientWorldShape.Folder)
         {
             var candidate = Path.Combine(target.Path, finalName);
             if (Directory.Exists(candidate) || File.Exists(candidate))
@@ -202,7 +199,7 @@ public sealed class SaveTransferEngine
         {
             var installed = steam?.FindApp(appId)?.BuildId;
             // Only a pulled manifest's build is compared with the installed build.
-            if (installed is not null && manifest.Direction == SaveTransferDirection.Pull
+            if (installed is not null && manifest.Direction == SaveTransferDirection.ClientToServer
                 && installed != manifest.GameBuild)
             {
                 warnings.Add($"The world comes from game build {manifest.GameBuild}; this PC has build {installed}.");
@@ -272,7 +269,7 @@ public sealed class SaveTransferEngine
 
             progress?.Report(("Copy the world", 0.8));
             var world = game.World;
-            if (world.Shape == GameAdapterClientWorldShape.FolderPerWorld)
+            if (world.Shape == GameAdapterClientWorldShape.Folder)
             {
                 // The staging folder itself becomes the world folder under the final name.
                 Directory.Move(staging, Path.Combine(plan.Target.Path, plan.FinalName));

@@ -89,7 +89,7 @@ public static class ServerWorldTransfer
         // in.
         foreach (var (name, (any, items)) in byRoot.OrderBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase))
         {
-            if (world.Shape == GameAdapterClientWorldDefinitionShape.ByFolder)
+            if (world.Shape == GameAdapterClientWorldShape.Folder)
             {
                 // Folder-shaped worlds come only from subfolders, so loose files at the root are
                 // dropped.
@@ -312,7 +312,7 @@ public static class ServerWorldTransfer
         string path,
         string serverName)
     {
-        if (game.World.Shape == GameAdapterClientWorldDefinitionShape.ByFolder)
+        if (game.World.Shape == GameAdapterClientWorldShape.Folder)
             return serverName + '/' + path;
         var folder = manifest.WorldName + "/";
         if (path.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
@@ -356,7 +356,7 @@ public sealed class SteamKeyValue
 {
     private readonly List<SteamKeyValue> _children = [];
 
-    internal SteamKeyValue(string key, string value)
+    internal SteamKeyValue(string key, string? value)
     {
         Key = key;
         Value = value;
@@ -366,7 +366,7 @@ public sealed class SteamKeyValue
     public string Key { get; }
 
     /// <summary>Gets the value, when this node holds one.</summary>
-    public string Value { get; }
+    public string? Value { get; }
 
     /// <summary>Gets the child nodes.</summary>
     public IReadOnlyList<SteamKeyValue> Children => _children;
