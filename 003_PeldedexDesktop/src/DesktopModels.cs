@@ -160,21 +160,6 @@ internal enum FirstRunSetupDestination
     PeldedexUpdate
 }
 
-/// <summary>
-/// Public, so MoveWorldsServer used in its members must be public too, or this does not compile.
-/// </summary>
-public interface IMoveWorldsHost
-{
-    IReadOnlyList<MoveWorldsServer> ServersFor(string packageId);
-
-    Task ImportIntoServerAsync(MoveWorldsServer server, string gameName, string importZip);
-
-    /// <summary>
-    /// The outcome is nullable, so a message can be sent with no success or failure attached.
-    /// </summary>
-    void Notify(string message, bool? succeeded);
-}
-
 internal enum DiscordBadgeTone
 {
     Connected,

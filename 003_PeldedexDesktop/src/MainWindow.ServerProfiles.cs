@@ -8,7 +8,3 @@ using Wpf = System.Windows.Controls;
 
 namespace Peldedex.Desktop;
 
-/// <summary>
-/// A target server that worlds can move to, identified by its profile id.
-/// </summary>
-public sealed record MoveWorldsServer(Guid ProfileId, string Name);
