@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -222,7 +223,7 @@ internal sealed class SatelliteReceiver : IAsyncDisposable
         {
             ServerProfileStore store = new(Paths);
             ServerProfile? profile = await store.GetAsync(profileId, cancellationToken);
-            if (profile is not null && profile.Package.SatelliteTransferSafety.Provider == GameAdapterSatelliteTransferSafetyProviderKind.IcarusDirectory)
+            if (profile is not null && profile.Package.SatelliteTransferSafety.Provider == GameAdapterSatelliteTransferSafetyProviderKind.IcarusLobbyAndSaveSet)
             {
                 try
                 {
@@ -263,7 +264,7 @@ internal sealed class SatelliteReceiver : IAsyncDisposable
         {
             ServerProfile profile = await new ServerProfileStore(Paths).GetAsync(profileId, cancellationToken)
                 ?? throw new InvalidDataException("The staged server profile is missing.");
-            if (profile.Package.SatelliteTransferSafety.Provider == GameAdapterSatelliteTransferSafetyProviderKind.IcarusDirectory)
+            if (profile.Package.SatelliteTransferSafety.Provider == GameAdapterSatelliteTransferSafetyProviderKind.IcarusLobbyAndSaveSet)
             {
                 await VerifyIcarusMigrationReadyAsync(profile.Package.SatelliteTransferSafety, cancellationToken).ConfigureAwait(false);
             }
