@@ -181,7 +181,7 @@ public static class DiscordCommandParser
         var tied = false;
         // Distinct ignores case, so the same prefix registered twice is not treated as a tie with
         // itself. The tie check below compares the same way.
-        foreach (var prefix in (IEnumerable<string>)[.. registrations.Select(item => item.Prefix), managerPrefix]
+        foreach (var prefix in registrations.Select(item => item.Prefix).Append(managerPrefix)
             .Where(prefix => !string.IsNullOrWhiteSpace(prefix))
             .Distinct(StringComparer.OrdinalIgnoreCase))
         {

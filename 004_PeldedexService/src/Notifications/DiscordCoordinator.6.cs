@@ -59,7 +59,7 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
 
         // An Override command with no on/off value is answered as a status query, with the same
         // reply as ManagerStatus.
-        if (command.Kind == DiscordCommandKind.ManagerStatus || (command.Kind == DiscordCommandKind.Override && !command.OverrideEnabled.HasValue))
+        if (command.Kind == DiscordCommandKind.ManagerStatus || (command.Kind == DiscordCommandKind.ScheduleOverride && !command.OverrideEnabled.HasValue))
         {
             var status = await _power.GetStatusAsync (token).ConfigureAwait (false);
             var overrideText = !status.Override.Enabled
@@ -70,7 +70,7 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
             return (null, "Manager status: Schedule Override is " + overrideText + ".");
         }
 
-        if (command.Kind == DiscordCommandKind.Override)
+        if (command.Kind == DiscordCommandKind.ScheduleOverride)
         {
             // OverrideEnabled always has a value here, because the status branch above has already
             // taken every Override command without one.
@@ -122,7 +122,7 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
             }
         }
 
-        if (command.Kind == DiscordCommandKind.Sleep)
+        if (command.Kind == DiscordCommandKind.SleepStatus)
         {
             var status = await _power.GetStatusAsync (token).ConfigureAwait (false);
             // Invariant culture keeps the "h:mm tt" output the same on any host locale, for
@@ -130,7 +130,7 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
             return (null, $"Sleep status: {(status.Schedule.Enabled ? "enabled" : "disabled")}; scheduled for {status.Schedule.SleepLocalTime.ToString ("h:mm tt", CultureInfo.InvariantCulture)}; last decision: {status.Schedule.LastDecision}. {DiscordSafety.Present (status.Schedule.LastDecisionDetail, "No sleep decision has been recorded.")}");
         }
 
-        if (command.Kind == DiscordCommandKind.Games)
+        if (command.Kind == DiscordCommandKind.UpdateStatus)
         {
             var profiles = await _supervisor.ListAsync (token).ConfigureAwait (false);
             // The lookups run concurrently. Task.WhenAll returns results in input order, so the
@@ -139,7 +139,7 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
             return (null, lines.Length == 0 ? "No installed game packages are configured." : string.Join ("\n", lines));
         }
 
-        if (command.Kind == DiscordCommandKind.Servers)
+        if (command.Kind == DiscordCommandKind.ServerReport)
         {
             var profiles = await _supervisor.ListAsync (token).ConfigureAwait (false);
             var lines = new List<string> (profiles.Count);

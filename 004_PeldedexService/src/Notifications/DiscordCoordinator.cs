@@ -243,7 +243,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         _liveStatus?.Reset();
         // The bridge counts as enabled when either outbound messages or bot commands are on.
         var enabled = payload.Configuration.Enabled || payload.Configuration.BotCommandsEnabled;
-        SetState(enabled ? DiscordConnectionState.Connecting : DiscordConnectionState.Disabled, enabled
+        SetState(enabled ? DiscordConnectionState.Idle : DiscordConnectionState.Disabled, enabled
             ? "Discord settings were saved. The bridge will connect when complete authorization is configured."
             : "Discord integration is disabled.");
         return await GetStatusAsync(token).ConfigureAwait(false);
@@ -439,7 +439,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
     protected override void OnRunFailed(Exception exception)
     {
         _logger.LogWarning("Discord bridge cycle did not complete ({FailureType}).", exception.GetType().Name);
-        SetState(DiscordConnectionState.Reconnecting, "Discord is temporarily unavailable. Server management continues normally.");
+        SetState(DiscordConnectionState.Unavailable, "Discord is temporarily unavailable. Server management continues normally.");
         // The failure count is capped at 6 so the shift stays small. The delay is 5 * 2^failures
         // seconds, capped at 300: 1 failure gives 10s, 3 give 40s, 5 give 160s, and 6 would give
         // 320s but is cut to 300s. The count returns to zero only after a full successful poll.
@@ -468,7 +468,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         if (!configuration.BotCommandsEnabled)
         {
             SetState(
-                secrets.Webhooks.Count > 0 ? DiscordConnectionState.Connecting : DiscordConnectionState.MissingAuthorization,
+                secrets.Webhooks.Count > 0 ? DiscordConnectionState.Idle : DiscordConnectionState.NotConfigured,
                 secrets.Webhooks.Count > 0
                     ? "Discord outbound notifications are configured. Bot commands are disabled."
                     : "Add the shared outbound webhook before Discord notifications can be delivered.");
@@ -476,14 +476,14 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         }
         if (string.IsNullOrWhiteSpace(secrets.BotToken))
         {
-            SetState(DiscordConnectionState.MissingAuthorization, "Add a bot token before authenticated Discord commands can run.");
+            SetState(DiscordConnectionState.NotConfigured, "Add a bot token before authenticated Discord commands can run.");
             return;
         }
         // Bot commands read from the channel of the shared webhook, so without it there is nowhere
         // to poll.
         if (!TryGetSharedWebhook(secrets, out _))
         {
-            SetState(DiscordConnectionState.MissingAuthorization, "Add the shared Discord webhook before bot commands can derive their channel.");
+            SetState(DiscordConnectionState.NotConfigured, "Add the shared Discord webhook before bot commands can derive their channel.");
             return;
         }
         await PollAsync(configuration, secrets, stoppingToken).ConfigureAwait(false);
@@ -511,7 +511,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         // the exponential backoff in OnRunFailed is not applied.
         if (!response.IsSuccessStatusCode)
         {
-            SetState(DiscordConnectionState.Reconnecting, "Discord is temporarily unavailable. Server management continues normally.");
+            SetState(DiscordConnectionState.Unavailable, "Discord is temporarily unavailable. Server management continues normally.");
             return;
         }
         using var document = await ReadJsonAsync(response, token).ConfigureAwait(false);

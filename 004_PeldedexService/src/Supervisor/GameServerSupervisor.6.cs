@@ -610,7 +610,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             dyf.LogWarning("Stall detected for {PackageId} profile {ProfileId}: {Summary}",
                 profile.Package.PackageId, profile.Id, current.Summary);
             NotifyUnexpectedExitAsync(profile, FormatStallStarted(
-                profile.DisplayName, current, IsConsoleStall(rules, current)), Discord.DiscordAlert.Stall);
+                profile.DisplayName, current, IsConsoleStall(rules, current)), Discord.DiscordAlert.Warning);
             dyu?.RecordStallStartedAsync(profile.Id, profile.DisplayName, profile.Package.PackageId,
                 current.SinceUtc, string.Join(", ", current.Tripped.Select(reading => reading.DisplayName)));
         }
@@ -618,7 +618,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         {
             dyf.LogInformation("Stall cleared for {PackageId} profile {ProfileId}", profile.Package.PackageId, profile.Id);
             NotifyUnexpectedExitAsync(profile, FormatStallCleared(
-                profile.DisplayName, IsConsoleStall(rules, previous)), Discord.DiscordAlert.StallRecovery);
+                profile.DisplayName, IsConsoleStall(rules, previous)), Discord.DiscordAlert.Resolved);
             dyu?.RecordStallClearedAsync(profile.Id, previous.SinceUtc, sampledAt);
         }
         return current;
