@@ -78,7 +78,7 @@ public static class SleepTimerActivity
             UpdatedAtUtc = nowUtc,
             Stop = new PeldedexActivityStop(
                 CanStop: true,
-                Running: false,
+                Stopping: false,
                 Detail: StopDetail),
         };
     }
