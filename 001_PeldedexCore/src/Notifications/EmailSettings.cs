@@ -15,7 +15,7 @@ public sealed record EmailSettings
 
     public int Port { get; init; } = 587;
 
-    public SmtpSecurityMode Security { get; init; } = SmtpSecurityMode.Automatic;
+    public SmtpSecurityMode Security { get; init; } = SmtpSecurityMode.StartTls;
 
     public string Username { get; init; } = string.Empty;
 

@@ -3,7 +3,6 @@ namespace Peldedex.Core.Notifications;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Updating;
 
 /// <summary>
 /// One game, as the digest understands it. Everything here arrives already filtered and

@@ -104,9 +104,9 @@ public static class PlayerWarningPlan
         Math.Max(1, (int)Math.Ceiling(remaining.TotalMinutes - 0.05));
 
     /// <summary>
-    /// Only ScheduledClose uses the closing wording. Every other reason reads as an update restart.
+    /// Only HostSleep uses the closing wording. Every other reason reads as an update restart.
     /// </summary>
-    public static string Countdown(PlannedStopReason reason, int minutes) => reason == PlannedStopReason.ScheduledClose
+    public static string Countdown(PlannedStopReason reason, int minutes) => reason == PlannedStopReason.HostSleep
         ? minutes == 1 ? "This server closes for the day in 1 minute." : $"This server closes for the day in {minutes} minutes."
         : minutes == 1
         ? "This server restarts for a game update in 1 minute."

@@ -3,22 +3,6 @@ using System.Text;
 
 namespace Peldedex.Core.Notifications;
 
-/// <summary>Whether the host staged a backup set off the machine.</summary>
-public enum DigestOffsiteKind
-{
-    /// <summary>No destination configured - nothing left the computer.</summary>
-    None,
-
-    /// <summary>A remote storage provider.</summary>
-    Cloud,
-
-    /// <summary>A file share or auxiliary disk, assumed reachable.</summary>
-    Network,
-
-    /// <summary>The host's file-sync tool writes the backup folder.</summary>
-    FileSync,
-}
-
 /// <summary>The host posture that fed the automatic sleep policy.</summary>
 /// <param name="ScheduleOn"><see langword="false"/> when automatic sleep is disabled entirely, so there was
 /// no policy and nothing to report about them.</param>

@@ -269,7 +269,7 @@ internal sealed class WeeklyDigestCoordinator : PeriodicWorker
             {
                 // Connection, timeout and certificate failures, and SMTP 4xx replies, which are
                 // transient, are retried. A 5xx reply is final.
-                emailRetryable = exception.Kind is SmtpFailureKind.ConnectionFailed or SmtpFailureKind.TimedOut or SmtpFailureKind.CertificateRejected ||
+                emailRetryable = exception.Kind is SmtpFailureKind.Connect or SmtpFailureKind.Timeout or SmtpFailureKind.Tls ||
                     exception.ReplyCode is >= 400 and < 500;
                 details.Add("Email: " + exception.Message);
             }
