@@ -345,7 +345,7 @@ public static class OfficialEndpointOptionsLoader
 			{
 				PathCheck.OutsideRoot => throw new InvalidDataException("The official endpoint settings path is outside its trusted application root."),
 				PathCheck.ReparsePoint => throw new InvalidDataException("The official endpoint settings path crosses a reparse point."),
-				_ => PathCheck.Inside
+				_ => PathCheck.Plain
 			};
 	}
 }

@@ -65,6 +65,23 @@ public sealed class PeldedexUpdateEndpoint
             "https://downloads.example/portable/updates/");
     }
 
+    /// <summary>
+    /// The endpoint this build updates from. A build that requires a licence takes its updates
+    /// from the licensed feed while the settings still name the public default; settings that name
+    /// another endpoint are used as given, by every build.
+    /// </summary>
+    public static PeldedexUpdateEndpoint ForBuild(string manifestUri, string packageBaseUri, bool licenceRequired)
+    {
+        PeldedexUpdateEndpoint configured = Create(manifestUri, packageBaseUri);
+        bool publicDefault = string.Equals(
+                manifestUri, Configuration.OfficialEndpointOptions.DefaultPeldedexUpdateManifestUri, StringComparison.Ordinal)
+            && string.Equals(
+                packageBaseUri, Configuration.OfficialEndpointOptions.DefaultPeldedexUpdatePackageBaseUri, StringComparison.Ordinal);
+        return licenceRequired && publicDefault
+            ? Create(PeldedexLicensedUpdateFeed.ManifestUri, PeldedexLicensedUpdateFeed.BaseUri)
+            : configured;
+    }
+
     private static Uri ParseHttpsUri(string value, bool requireTrailingSlash)
     {
         // Checks run on the raw string before Uri parsing, so percent escapes, backslashes and
