@@ -23,10 +23,10 @@ using Microsoft.AspNetCore.Http.Json;
 using Microsoft.Net.Http.Headers;
 
 var commandLine = WebCommandLine.Parse(args);
-var paths = new PeldedexPaths();
+var paths = PeldedexPaths.Discover(AppContext.BaseDirectory, commandLine.HomeDirectory);
 // Picks the web port before the host is built, because the listen URL must be fixed before Kestrel
 // starts. The probe uses the same interface choice, loopback or all, that the listener will bind.
-int? webPort = LocalWebPortSelection.Choose(paths, port => LocalWebPortSelection.IsFree(commandLine.LoopbackOnly, port));
+int? webPort = LocalWebPortSelection.Choose(port => LocalWebPortSelection.IsFree(commandLine.LoopbackOnly, port));
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 {
     Args = args,
@@ -39,7 +39,10 @@ builder.Services.Configure<JsonOptions>(options =>
 builder.Services.AddSingleton(_ => new PeldedexServiceClient(paths.RootDirectory));
 // Dashboard snapshots are reused for 3 seconds, so browsers polling together share one round of
 // pipe calls. Start, stop and restart invalidate it so the next read shows the change.
-builder.Services.AddSingleton(new WebSnapshotCache<WebDashboardResponse>(TimeSpan.FromSeconds(3)));
+builder.Services.AddSingleton(new WebSnapshotCache<WebDashboardResponse>(TimeProvider.System, TimeSpan.FromSeconds(3)));
+
+builder.Services.AddSingleton(new WebRequestSecurity(webPort.Value));
+builder.Services.AddSingleton(_ => WebAccessGate.Create(paths));
 
 builder.WebHost.ConfigureKestrel(options =>
 {
@@ -69,8 +72,27 @@ app.Lifetime.ApplicationStarted.Register(() =>
 
 // The security middleware is registered before static files, so static assets pass through it as
 // well as API routes.
-app.UseMiddleware<WebSecurityMiddleware>();
+app.UseMiddleware<WebRequestSecurityMiddleware>();
+app.UseMiddleware<WebAccessGateMiddleware>();
 app.UseStaticFiles();
+
+app.MapGet("/api/security/csrf", (WebRequestSecurity security) => Results.Ok(new { token = security.IssueCsrfToken() }));
+app.MapGet("/api/access/status", async (HttpContext context, WebAccessGate gate) =>
+    Results.Ok(await gate.StatusAsync(context)));
+// A failed login still returns the status object, with 401, so the page can show it.
+app.MapPost("/api/access/login", async (WebAccessLoginPayload payload, HttpContext context, WebAccessGate gate) =>
+{
+    var status = await gate.LoginAsync(payload.Password, payload.Remember, context);
+    return status.Authenticated
+        ? Results.Ok(status)
+        : Results.Json(status, statusCode: StatusCodes.Status401Unauthorized);
+});
+// Logout only clears the cookie and never contacts the service.
+app.MapPost("/api/access/logout", (HttpContext context) =>
+{
+    WebAccessGate.ClearCookie(context.Response);
+    return Results.NoContent();
+});
 
 app.MapGet(
     "/api/health",
@@ -83,7 +105,7 @@ app.MapGet(
             var result = await service.SendAsync<PingResult>(PipeOperation.Ping, token);
             return Results.Ok(WebApiPresentation.CreateHealth(
                 result,
-                WebApiPresentation.GetLocalAddresses(),
+                WebCommandLine.ApiVersion,
                 webPort.Value,
                 Environment.MachineName));
         }
@@ -101,7 +123,7 @@ app.MapGet("/api/ui-language", async (PeldedexServiceClient service, Cancellatio
 {
     try
     {
-        var response = await service.SendAsync<UiLanguageSettingResult>(PipeOperation.UiLanguage, token);
+        var response = await service.SendAsync<UiLanguageSettingResult>(PipeOperation.GetUiLanguage, token);
         return Results.Ok(new { success = true, language = response.Language });
     }
     catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
@@ -142,7 +164,7 @@ app.MapGet(
                     {
                         var id = new ServerIdPayload(server.ProfileId);
                         var management = await service.SendAsync<ServerIdPayload, ServerManagementSummaryResult>(
-                            PipeOperation.GetManagementSummary,
+                            PipeOperation.GetServerManagementSummary,
                             id,
                             failed.Token);
                         ServerFirewallStatusResult? firewall = null;
@@ -216,7 +238,7 @@ app.MapGet(
             if (maximum is < 1 or > 1000)
                 throw new ArgumentException("Maximum must be zero to 1000.");
             return Results.Ok(await service.SendAsync<ServerLogChunkResult>(
-                PipeOperation.ReadManagedLog,
+                PipeOperation.GetServerLog,
                 new ReadManagedLogPayload(profileId, offset ?? 0, maximum),
                 token));
         }
@@ -232,7 +254,7 @@ app.MapGet(
     {
         try
         {
-            return Results.Ok(await service.SendAsync<ServerModsResult>(PipeOperation.ListServerMods, new ServerIdPayload(profileId), token));
+            return Results.Ok(await service.SendAsync<ServerModsResult>(PipeOperation.GetServerMods, new ServerIdPayload(profileId), token));
         }
         catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
         {
@@ -412,7 +434,7 @@ app.MapPatch("/api/empty-sleep", async (HttpRequest request, PeldedexServiceClie
     {
         var body = await request.ReadFromJsonAsync<EmptySleepRequest>(token);
         var status = await service.SendAsync<EmptySleepPayload, ServersMachineControlStatus>(
-            PipeOperation.SetServersMachineControl,
+            PipeOperation.SetHostEmptySleep,
             new EmptySleepPayload(body!.Enabled, body.DelayMinutes),
             token);
         return Results.Ok(status);

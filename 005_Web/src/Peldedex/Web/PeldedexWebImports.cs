@@ -34,7 +34,7 @@ internal sealed record WebServerPlayerActivity(
     IReadOnlyList<string> WeekPlayerNames,
     IReadOnlyList<PlayerActivityDailySummary> Daily);
 
-internal sealed record WebCommandLine(string HomeDirectory, bool LoopbackOnly)
+internal sealed partial record WebCommandLine(string HomeDirectory, bool LoopbackOnly)
 {
     /// <summary>
     /// Matching is ordinal and case-sensitive. Each option is accepted at most once, and any other

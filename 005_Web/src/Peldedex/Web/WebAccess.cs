@@ -11,7 +11,7 @@ namespace Peldedex.Web;
 /// Decides who may use the remote control. It caches the password verifier briefly and tracks
 /// wrong-password streaks per remote address.
 /// </summary>
-internal sealed class WebAccessGate
+internal sealed partial class WebAccessGate
 {
     internal const string CookieName = "Peldedex-Access";
     internal static readonly TimeSpan RememberedLifetime = TimeSpan.FromDays(30);

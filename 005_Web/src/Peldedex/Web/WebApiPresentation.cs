@@ -10,7 +10,7 @@ namespace Peldedex.Web;
 /// Maps service results into browser-facing records. Free text is checked against fixed rules and
 /// replaced by fixed fallbacks when it fails them; it is never partly repaired.
 /// </summary>
-internal static class WebApiPresentation
+internal static partial class WebApiPresentation
 {
     /// <summary>
     /// Shown in place of any LastError text. Only whether an error exists reaches the browser,
