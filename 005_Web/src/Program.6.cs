@@ -22,14 +22,11 @@ using Peldedex.Web;
 using Microsoft.AspNetCore.Http.Json;
 using Microsoft.Net.Http.Headers;
 
-// Upload cap for mod files: 20 * 1024 * 1024 = 20,971,520 bytes, checked against Content-Length
-// before any body bytes are read.
-const int MaxAuxiliaryUploadBytes = 20 * 1024 * 1024;
 var commandLine = WebCommandLine.Parse(args);
-var paths = new PeldedexPaths();
+var paths = PeldedexPaths.Discover(AppContext.BaseDirectory, commandLine.HomeDirectory);
 // Picks the web port before the host is built, because the listen URL must be fixed before Kestrel
 // starts. The probe uses the same interface choice, loopback or all, that the listener will bind.
-int? webPort = LocalWebPortSelection.Choose(paths, port => LocalWebPortSelection.IsFree(commandLine.LoopbackOnly, port));
+int? webPort = LocalWebPortSelection.Choose(port => LocalWebPortSelection.IsFree(commandLine.LoopbackOnly, port));
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 {
     Args = args,
@@ -42,7 +39,10 @@ builder.Services.Configure<JsonOptions>(options =>
 builder.Services.AddSingleton(_ => new PeldedexServiceClient(paths.RootDirectory));
 // Dashboard snapshots are reused for 3 seconds, so browsers polling together share one round of
 // pipe calls. Start, stop and restart invalidate it so the next read shows the change.
-builder.Services.AddSingleton(new WebSnapshotCache<WebDashboardResponse>(TimeSpan.FromSeconds(3)));
+builder.Services.AddSingleton(new WebSnapshotCache<WebDashboardResponse>(TimeProvider.System, TimeSpan.FromSeconds(3)));
+
+builder.Services.AddSingleton(new WebRequestSecurity(webPort.Value));
+builder.Services.AddSingleton(_ => WebAccessGate.Create(paths));
 
 builder.WebHost.ConfigureKestrel(options =>
 {
@@ -72,8 +72,27 @@ app.Lifetime.ApplicationStarted.Register(() =>
 
 // The security middleware is registered before static files, so static assets pass through it as
 // well as API routes.
-app.UseMiddleware<WebSecurityMiddleware>();
+app.UseMiddleware<WebRequestSecurityMiddleware>();
+app.UseMiddleware<WebAccessGateMiddleware>();
 app.UseStaticFiles();
+
+app.MapGet("/api/security/csrf", (WebRequestSecurity security) => Results.Ok(new { token = security.IssueCsrfToken() }));
+app.MapGet("/api/access/status", async (HttpContext context, WebAccessGate gate) =>
+    Results.Ok(await gate.StatusAsync(context)));
+// A failed login still returns the status object, with 401, so the page can show it.
+app.MapPost("/api/access/login", async (WebAccessLoginPayload payload, HttpContext context, WebAccessGate gate) =>
+{
+    var status = await gate.LoginAsync(payload.Password, payload.Remember, context);
+    return status.Authenticated
+        ? Results.Ok(status)
+        : Results.Json(status, statusCode: StatusCodes.Status401Unauthorized);
+});
+// Logout only clears the cookie and never contacts the service.
+app.MapPost("/api/access/logout", (HttpContext context) =>
+{
+    WebAccessGate.ClearCookie(context.Response);
+    return Results.NoContent();
+});
 
 app.MapGet(
     "/api/health",
@@ -86,7 +105,7 @@ app.MapGet(
             var result = await service.SendAsync<PingResult>(PipeOperation.Ping, token);
             return Results.Ok(WebApiPresentation.CreateHealth(
                 result,
-                WebApiPresentation.GetLocalAddresses(),
+                WebCommandLine.ApiVersion,
                 webPort.Value,
                 Environment.MachineName));
         }
@@ -104,7 +123,7 @@ app.MapGet("/api/ui-language", async (PeldedexServiceClient service, Cancellatio
 {
     try
     {
-        var response = await service.SendAsync<UiLanguageSettingResult>(PipeOperation.UiLanguage, token);
+        var response = await service.SendAsync<UiLanguageSettingResult>(PipeOperation.GetUiLanguage, token);
         return Results.Ok(new { success = true, language = response.Language });
     }
     catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
@@ -145,7 +164,7 @@ app.MapGet(
                     {
                         var id = new ServerIdPayload(server.ProfileId);
                         var management = await service.SendAsync<ServerIdPayload, ServerManagementSummaryResult>(
-                            PipeOperation.GetManagementSummary,
+                            PipeOperation.GetServerManagementSummary,
                             id,
                             failed.Token);
                         ServerFirewallStatusResult? firewall = null;
@@ -219,7 +238,7 @@ app.MapGet(
             if (maximum is < 1 or > 1000)
                 throw new ArgumentException("Maximum must be zero to 1000.");
             return Results.Ok(await service.SendAsync<ServerLogChunkResult>(
-                PipeOperation.ReadManagedLog,
+                PipeOperation.GetServerLog,
                 new ReadManagedLogPayload(profileId, offset ?? 0, maximum),
                 token));
         }
@@ -235,7 +254,7 @@ app.MapGet(
     {
         try
         {
-            return Results.Ok(await service.SendAsync<ServerModsResult>(PipeOperation.ListServerMods, new ServerIdPayload(profileId), token));
+            return Results.Ok(await service.SendAsync<ServerModsResult>(PipeOperation.GetServerMods, new ServerIdPayload(profileId), token));
         }
         catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
         {
@@ -264,158 +283,7 @@ app.MapPost(
         }
     });
 
-// PUT and DELETE both clear one staged change. The request body is never read.
-app.MapMethods(
-    "/api/servers/staged-mods/{change:guid}",
-    [HttpMethods.Put, HttpMethods.Delete],
-    async (Guid change, HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
-    {
-        try
-        {
-            return Results.Ok(await service.SendAsync<ClearStagedModChangePayload, ServerModsResult>(
-                PipeOperation.ClearStagedModChange,
-                new ClearStagedModChangePayload(change),
-                token));
-        }
-        catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-        {
-            return WebApiPresentation.Failure(exception);
-        }
-    });
 
-app.MapMethods(
-    "/api/servers/staged-mods",
-    [HttpMethods.Put, HttpMethods.Delete],
-    async (HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
-    {
-        try
-        {
-            return Results.Ok(await service.SendAsync<ServerModsResult>(PipeOperation.ClearStagedModChanges, token));
-        }
-        catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-        {
-            return WebApiPresentation.Failure(exception);
-        }
-    });
-
-app.MapPost(
-    "/api/servers/{profileId:guid}/mods/revert",
-    async (Guid profileId, HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
-    {
-        try
-        {
-            var body = await request.ReadFromJsonAsync<RevertModRequest>(token);
-            return Results.Ok(await service.SendAsync<RevertStagedModPayload, ServerModsResult>(
-                PipeOperation.RevertStagedMod,
-                new RevertStagedModPayload(profileId, body!.Path),
-                token));
-        }
-        catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-        {
-            return WebApiPresentation.Failure(exception);
-        }
-    });
-
-app.MapPost(
-    "/api/servers/{profileId:guid}/mods/upload",
-    async (Guid profileId, HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
-    {
-        try
-        {
-            return Results.Ok(await service.SendAsync<UploadModPayload, ServerModsResult>(
-                PipeOperation.UploadMod,
-                await ReadAuxiliaryUploadAsync(profileId, request, token),
-                token));
-        }
-        catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-        {
-            return WebApiPresentation.Failure(exception);
-        }
-    });
-
-app.MapGet(
-    "/api/servers/{profileId:guid}/whitelist",
-    async (Guid profileId, PeldedexServiceClient service, CancellationToken token) =>
-    {
-        try
-        {
-            return Results.Ok(await service.SendAsync<ServerWhitelistResult>(PipeOperation.GetServerWhitelist, new ServerIdPayload(profileId), token));
-        }
-        catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-        {
-            return WebApiPresentation.Failure(exception);
-        }
-    });
-
-app.MapPost(
-    "/api/servers/{profileId:guid}/whitelist/enabled",
-    async (Guid profileId, HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
-    {
-        try
-        {
-            // The body is a bare JSON boolean, true or false, not an object.
-            var enabled = await request.ReadFromJsonAsync<bool>(token);
-            return Results.Ok(await service.SendAsync<SetServerWhitelistEnabledPayload, ServerWhitelistResult>(
-                PipeOperation.SetServerWhitelistEnabled,
-                new SetServerWhitelistEnabledPayload(profileId, enabled),
-                token));
-        }
-        catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-        {
-            return WebApiPresentation.Failure(exception);
-        }
-    });
-
-app.MapPost(
-    "/api/servers/{profileId:guid}/whitelist",
-    async (Guid profileId, HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
-    {
-        try
-        {
-            var body = await request.ReadFromJsonAsync<WhitelistPlayerRequest>(token);
-            return Results.Ok(await service.SendAsync<SetServerWhitelistPlayerPayload, ServerWhitelistResult>(
-                PipeOperation.SetServerWhitelistPlayer,
-                new SetServerWhitelistPlayerPayload(profileId, body!.Name, body.Remove),
-                token));
-        }
-        catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-        {
-            return WebApiPresentation.Failure(exception);
-        }
-    });
-
-app.MapGet(
-    "/api/servers/{profileId:guid}/console-session",
-    async (Guid profileId, PeldedexServiceClient service, CancellationToken token) =>
-    {
-        try
-        {
-            return Results.Ok(await service.SendAsync<ServerConsoleSessionTokenResult>(PipeOperation.OpenServerConsoleSession, new ServerIdPayload(profileId), token));
-        }
-        catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-        {
-            return WebApiPresentation.Failure(exception);
-        }
-    });
-
-app.MapPost(
-    "/api/servers/{profileId:guid}/console",
-    async (Guid profileId, HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
-    {
-        try
-        {
-            var body = await request.ReadFromJsonAsync<ConsoleCommandRequest>(token);
-            return Results.Ok(await service.SendAsync<SendServerConsoleCommandPayload, ConsoleCommandResult>(
-                PipeOperation.SendServerConsoleCommand,
-                new SendServerConsoleCommandPayload(profileId, body!.Command),
-                token,
-                TimeSpan.FromSeconds(Math.Max(30, WebCommandLine.MaximumSupportedWaitSeconds + 10))));
-        }
-        catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-        {
-            return WebApiPresentation.Failure(exception);
-        }
-    });
 
 app.MapPost("/api/servers/{profileId:guid}/world/restore",
     async (Guid profileId, string? backupId, HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
@@ -534,57 +402,6 @@ app.MapPost("/api/support/developer-log", async (SendLogWebRequest request, Peld
     }
 });
 
-app.MapGet("/api/update", async (PeldedexServiceClient service, CancellationToken token) =>
-{
-    try
-    {
-        var status = await service.SendAsync<UpdateStatusResult>(PipeOperation.GetUpdateStatus, token);
-        return Results.Ok(new { Sent = true, Status = status });
-    }
-    catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-    {
-        return WebApiPresentation.Failure(exception);
-    }
-});
-
-app.MapPost("/api/update", async (PeldedexServiceClient service, CancellationToken token) =>
-{
-    try
-    {
-        var status = await service.SendAsync<UpdateStatusResult>(
-            PipeOperation.StartUpdateUninstall,
-            token);
-        return Results.Ok(new
-        {
-            Sent = true,
-            status.FailureReason,
-            status.Reference,
-            Status = status
-        });
-    }
-    catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-    {
-        return WebApiPresentation.Failure(exception);
-    }
-});
-
-app.MapPost("/api/ports/retry", async (PeldedexServiceClient service, CancellationToken token) =>
-{
-    try
-    {
-        var status = await service.SendAsync<ManagedPortsStatus>(PipeOperation.RetryManagedPorts, token);
-        return Results.Ok(new
-        {
-            Sent = true,
-            status.LastError,
-            Status = status
-        });
-    }
-    catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-    {
-        return WebApiPresentation.Failure(exception);
-    }
-});
 
 app.MapPatch("/api/schedule", async (HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
 {
@@ -617,7 +434,7 @@ app.MapPatch("/api/empty-sleep", async (HttpRequest request, PeldedexServiceClie
     {
         var body = await request.ReadFromJsonAsync<EmptySleepRequest>(token);
         var status = await service.SendAsync<EmptySleepPayload, ServersMachineControlStatus>(
-            PipeOperation.SetServersMachineControl,
+            PipeOperation.SetHostEmptySleep,
             new EmptySleepPayload(body!.Enabled, body.DelayMinutes),
             token);
         return Results.Ok(status);
@@ -772,77 +589,6 @@ static void ConfigureServerMutationEndpoints(
             return WebApiPresentation.Failure(exception);
         }
     });
-}
-
-static async Task<AuxiliaryFileUploadPayload> ReadAuxiliaryUploadAsync(Guid profileId, HttpRequest request, CancellationToken token)
-{
-    // Rejects a missing, zero or chunked length as well as anything over 20 MiB. The length must
-    // be known up front because it sizes the buffer below.
-    if (request.ContentLength is not > 0 or > MaxAuxiliaryUploadBytes)
-        throw new ArgumentException("Choose a JAR up to 20 MiB.");
-    if (request.HasFormContentType)
-        throw new ArgumentException("Send the mod file as raw bytes, not form data.");
-    // After parsing, the media type must match the upload type and the normalized header must be
-    // exactly that type plus "; charset=utf-8", compared case-insensitively. Any other parameter
-    // or charset is rejected.
-    if (request.ContentType is not { } contentType ||
-        !MediaTypeHeaderValue.TryParse(contentType, out var mediaType) ||
-        !string.Equals(mediaType.MediaType.Value, PeldedexPipeProtocol.AuxiliaryFileUploadContentType, StringComparison.OrdinalIgnoreCase) ||
-        mediaType.ToString() is not { } normalizedContentType ||
-        !string.Equals(normalizedContentType, PeldedexPipeProtocol.AuxiliaryFileUploadContentType + "; charset=utf-8", StringComparison.OrdinalIgnoreCase))
-    {
-        throw new ArgumentException("Retry the browser upload from Peldedex.");
-    }
-
-    // The name arrives percent-encoded because header values are limited to ASCII. It is decoded
-    // before validation.
-    var filename = request.Headers.TryGetValue("X-Peldedex-File-Name", out var values)
-        ? Uri.UnescapeDataString(values.ToString())
-        : throw new ArgumentException("The uploaded file name is missing.");
-    var bytes = Encoding.UTF8.GetBytes(filename);
-    // Byte count equals character count only when every character is ASCII, so any non-ASCII name
-    // is rejected. Length must be 1 to 255 bytes.
-    if (bytes.Length is 0 or > 255 || bytes.Length != filename.Length)
-        throw new ArgumentException("Choose a file name up to 255 bytes.");
-    if (request.Headers.TryGetValue(HeaderNames.ContentMD5, out var digestValues) &&
-        !string.Equals(digestValues.ToString(), "B4kubgseYTRJPluAQPP220Hg1YQ=", StringComparison.Ordinal))
-        throw new ArgumentException("Retry the browser upload from Peldedex.");
-    if (request.Headers.TryGetValue(HeaderNames.IfMatch, out var ifMatchValues))
-        _ = EditableManifestDocument.ParseRevision(ifMatchValues.ToString());
-
-    var expectedSha256 = request.Headers.TryGetValue("X-Peldedex-SHA256", out var sha256Values)
-        ? sha256Values.ToString().Trim().ToLowerInvariant()
-        : throw new ArgumentException("Retry the browser upload from Peldedex.");
-    // A SHA-256 digest is 32 bytes, which is 64 hex characters. It was trimmed and lowercased
-    // above, so only 0-9 and a-f are accepted here.
-    if (expectedSha256.Length is not 64 ||
-        expectedSha256.Any(character => character is not ((>= '0' and <= '9') or (>= 'a' and <= 'f'))))
-        throw new ArgumentException("Retry the browser upload from Peldedex.");
-
-    var content = new byte[request.ContentLength.Value];
-    var offset = 0;
-    // ReadAsync may return fewer bytes than requested, so reading loops until the declared length
-    // is filled.
-    while (offset < content.Length)
-    {
-        var received = await request.Body.ReadAsync(content.AsMemory(offset, content.Length - offset), token);
-        // Zero bytes means the stream ended before Content-Length was reached.
-        if (received is 0)
-        {
-            throw new EndOfStreamException("The -raw.jar upload ended early.");
-        }
-        offset += received;
-    }
-
-    // The digest is computed over exactly the declared number of bytes. Any bytes sent past
-    // Content-Length are never read.
-    var actualSha256 = Convert.ToHexString(SHA256.HashData(content)).ToLowerInvariant();
-    if (!string.Equals(actualSha256, expectedSha256, StringComparison.Ordinal))
-    {
-        throw new InvalidDataException("The -raw.jar upload did not arrive intact. Retry the upload from Peldedex.");
-    }
-
-    return new AuxiliaryFileUploadPayload(profileId, filename, content);
 }
 
 sealed record ScheduleOverrideRequest(bool Enabled, int? DurationHours = null, bool AllNight = false);
