@@ -7,7 +7,7 @@ namespace Peldedex.Desktop;
 /// <summary>
 /// Gives a window Peldedex's templated frame and a custom caption area.
 /// </summary>
-internal static class PeldedexWindowChrome
+internal static partial class PeldedexWindowChrome
 {
     internal const string FrameName = "PeldedexWindowFrame";
     /// <summary>
