@@ -7,22 +7,24 @@ public partial class CrashRecoveryWindow : Window
 {
     private readonly PortableCrashDiagnostics _diagnostics;
     private readonly CrashDiagnosticRecord? _record;
+    private readonly Func<bool>? _restart;
 
     /// <summary>
     /// The window only reads the record; a null record means no report was written and disables
     /// export instead of failing.
     /// </summary>
-    internal CrashRecoveryWindow(PortableCrashDiagnostics diagnostics, CrashDiagnosticRecord? record, bool isStartupRecovery)
+    internal CrashRecoveryWindow(PortableCrashDiagnostics diagnostics, CrashDiagnosticRecord? record, bool isStartupRecovery, Func<bool>? restart = null)
     {
         InitializeComponent();
         NativeWindowChrome.Attach(this);
         NativeDialogPlacement.Attach(this);
         _diagnostics = diagnostics;
         _record = record;
+        _restart = restart;
         IntroText.Text = isStartupRecovery
             ? "Peldedex found a diagnostic from the previous Desktop launch. You can save a private ZIP for troubleshooting before continuing."
             : "Peldedex Desktop encountered an unexpected problem and stopped safely. You can save a private ZIP for troubleshooting before closing.";
-        CloseButton.Content = isStartupRecovery ? "Continue to Peldedex" : "Close Peldedex";
+        CloseButton.Content = isStartupRecovery ? "Continue to Peldedex" : restart is null ? "Close Peldedex" : "Restart Peldedex";
         ReportPathText.Text = record is null ? "Peldedex could not write a report. Check that the portable Logs folder is writable." : record.ReportPath;
         // Without a record the button stays disabled, so the click handler's own null check is
         // only a second guard.
@@ -72,5 +74,9 @@ public partial class CrashRecoveryWindow : Window
         }
     }
 
-    private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
+    private void CloseButton_Click(object sender, RoutedEventArgs e)
+    {
+        _restart?.Invoke();
+        Close();
+    }
 }

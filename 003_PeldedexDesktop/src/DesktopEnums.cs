@@ -55,7 +55,7 @@ internal enum ServerTileSortMode
 
 internal enum WebRuntimeAvailability
 {
-    Available,
+    Compatible,
     Missing,
     Unknown,
 }
