@@ -8,6 +8,39 @@ internal static class CoreKeeperCompressedDataValidator
 
     private const int BufferSize = 64 * 1024;
 
+    /// <summary>
+    /// Decodes the whole GZip stream without keeping it and returns its decoded length; refuses a stream
+    /// that isn't GZip, is damaged, or decodes to more than <paramref name="limit"/> bytes.
+    /// </summary>
+    internal static long EnsureValid(Func<Stream> openStream, string description, long limit)
+    {
+        if (!HasGZipHeader(openStream))
+        {
+            throw new CoreKeeperMigrationException($"{description} is not compressed Core Keeper data.");
+        }
+        try
+        {
+            using var stream = openStream();
+            using var gzip = new GZipStream(stream, CompressionMode.Decompress);
+            var buffer = new byte[BufferSize];
+            long total = 0;
+            int read;
+            while ((read = gzip.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                total += read;
+                if (total > limit)
+                {
+                    throw new CoreKeeperMigrationException($"{description} exceeds Peldedex's safe decoded-size limit.");
+                }
+            }
+            return total;
+        }
+        catch (Exception exception) when (exception is InvalidDataException or IOException)
+        {
+            throw new CoreKeeperMigrationException($"{description} is damaged and could not be decoded safely.", exception);
+        }
+    }
+
     private static bool HasGZipHeader(Func<Stream> openStream)
     {
         try

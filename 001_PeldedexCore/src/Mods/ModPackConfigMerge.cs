@@ -77,7 +77,7 @@ public static class ModPackConfigMerge
             // untouched; an edited one is kept with no new default.
             if (diskSha512.TryGetValue(text, out var value4) && value4 != null)
             {
-                items.Add(new ModConfigMergeItem(text, before2.ConfigRootIndex, before2.RelativePath, ((!(value4 == before2.Sha512)) ? ModConfigMergeAction.KeepMine : ModConfigMergeAction.RemoveStale), null, null));
+                items.Add(new ModConfigMergeItem(text, before2.ConfigRootIndex, before2.RelativePath, ((!(value4 == before2.Sha512)) ? ModConfigMergeAction.KeepMine : ModConfigMergeAction.Remove), null, null));
             }
         }
         return items.OrderBy(item => item.Key, System.StringComparer.Ordinal).ToArray();
@@ -87,7 +87,7 @@ public static class ModPackConfigMerge
     public static string Describe(IReadOnlyList<ModConfigMergeItem> items)
     {
         var num = items.Count((ModConfigMergeItem item) => item.Action == ModConfigMergeAction.TakeNew);
-        // Requiring NewDefault leaves kept dropped files out of the count. RemoveStale rows are
+        // Requiring NewDefault leaves kept dropped files out of the count. Remove rows are
         // never summarised.
         var num2 = items.Count((ModConfigMergeItem item) => item.Action == ModConfigMergeAction.KeepMine && item.NewDefault != null);
         var num3 = items.Count((ModConfigMergeItem item) => item.Action == ModConfigMergeAction.Conflict);

@@ -181,8 +181,3 @@ public static class ModIdList
     public static string Format(IReadOnlyList<string> ids) => string.Join(',', ids);
 }
 
-public sealed record ModPackModCandidate(
-    string FileName, string Sha512, long Size, string DownloadUrl, string ArchivePath);
-
-public sealed record ModPackConfigCandidate(
-    int ConfigRootIndex, string RelativePath, string ArchivePath, string Sha512, long Size);

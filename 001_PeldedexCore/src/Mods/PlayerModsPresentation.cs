@@ -68,7 +68,7 @@ public static class PlayerModsPresentation {
     // required or optional mod exists.
     return new ServerPlayerModsItem(delivery, summary, required, optional, serverOnly,
       collection is null || required.Count == 0 ? null : WorkshopCollectionUrlPrefix + collection,
-      ClientPackAvailable: delivery is GameAdapterModPlayerDownloads.ClientPack && required.Count + optional.Count > 0,
+      CanSaveClientPack: delivery is GameAdapterModPlayerDownloads.ClientPack && required.Count + optional.Count > 0,
       Share: share);
   }
 
