@@ -8,7 +8,7 @@ using Peldedex.Core.Packages;
 namespace Peldedex.GameAdapterSdk;
 internal sealed class SdkInputException(string category):Exception(category){internal string Category=>category;}
 internal sealed record CapabilityCheck(string Id,bool Declared,string Limitation);
-internal static class SdkCommand
+internal static partial class SdkCommand
 {
     internal static readonly JsonSerializerOptions Json=CreateJson();
     internal static string CanonicalPayload(byte[] bytes)
