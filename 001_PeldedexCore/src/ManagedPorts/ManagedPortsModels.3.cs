@@ -13,10 +13,10 @@ public sealed record ManagedPortsConfiguration
     public string LastMatchedRouterDriverId { get; init; } = string.Empty;
 
     /// <summary>
-    /// The Automatic default is left out when written and restored on read.
+    /// The Auto default is left out when written and restored on read.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ManagedPortsRouterSelectionMode RouterSelectionMode { get; init; } = ManagedPortsRouterSelectionMode.Automatic;
+    public ManagedPortsRouterSelectionMode RouterSelectionMode { get; init; } = ManagedPortsRouterSelectionMode.Auto;
 
     /// <summary>
     /// This is left out when null, so automatic selection writes no manual driver.

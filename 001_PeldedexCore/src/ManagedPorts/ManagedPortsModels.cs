@@ -40,6 +40,8 @@ public sealed record ManagedPortsStatus(
             false,
             "Save the router address and password; Peldedex then identifies the router firmware itself.");
 
+    public IReadOnlyList<ManagedPortsRouterCandidate> RouterCandidates { get; init; } = [];
+
     public ManagedPortsUntestedRouterPackage? UntestedRouterPackage { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]

@@ -54,12 +54,6 @@ public enum ManagedPortsHostReservationState
     AddressTaken,
 }
 
-public enum ManagedPortsRouterSelectionMode
-{
-    Auto,
-    Manual,
-}
-
 [JsonConverter(typeof(JsonStringEnumConverter<RouterPackageGuidanceKind>))]
 public enum RouterPackageGuidanceKind
 {

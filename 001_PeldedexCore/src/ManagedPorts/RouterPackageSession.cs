@@ -63,30 +63,3 @@ public sealed record RouterPackageSession
 	[ JsonIgnore( Condition = JsonIgnoreCondition.WhenWritingNull ) ]
 	public IReadOnlyList< string > ? OtherUserMarkers { get; init; }
 }
-/// <summary>Names the way a router signs in.</summary>
-public enum RouterPackageSessionKind
-{
-	/// <summary>
-	/// Basic is value zero, so an unset numeric kind reads as Basic. HTTP Basic sends the
-	/// credentials, only encoded, with every request.
-	/// </summary>
-	Basic,
-
-	/// <summary>
-	/// HTTP Digest answers a server challenge with a hash, so the password itself is not sent.
-	/// </summary>
-	Digest,
-
-	Form,
-
-	/// <summary>
-	/// The Header property names the header that carries the sign-in.
-	/// </summary>
-	Header,
-
-	/// <summary>
-	/// Members are numbered by position, so adding one anywhere but the end renumbers those after
-	/// it.
-	/// </summary>
-	CookiePost
-}
