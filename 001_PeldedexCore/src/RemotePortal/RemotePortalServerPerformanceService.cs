@@ -33,25 +33,3 @@ public sealed record RemotePortalModHistorySnapshot(
     [property: JsonPropertyName("Outcome")] string Outcome,
     [property: JsonPropertyName("Changes")] IReadOnlyList<string> Changes,
     [property: JsonPropertyName("Detail")] string Detail);
-
-public sealed record RemotePortalPerformanceSnapshot
-{
-    [JsonPropertyName("GeneratedAt")]
-    public DateTimeOffset GeneratedAt { get; init; }
-
-    /// <summary>
-    /// required makes System.Text.Json reject a payload lacking Static or System, whereas a missing
-    /// GeneratedAt silently stays at its default value.
-    /// </summary>
-    [JsonPropertyName("Static")]
-    public required RemotePortalPerformanceStaticSnapshot Static { get; init; }
-
-    [JsonPropertyName("System")]
-    public required RemotePortalPerformanceSystemSnapshot System { get; init; }
-
-    /// <summary>
-    /// When absent from the JSON, Servers stays an empty list rather than null.
-    /// </summary>
-    [JsonPropertyName("Servers")]
-    public IReadOnlyList<RemotePortalServerPerformanceSnapshot> Servers { get; init; } = [];
-}

@@ -43,6 +43,10 @@ public sealed record RemotePortalSnapshot
     [JsonPropertyName("ScheduleOverride")]
     public RemotePortalScheduleOverrideSnapshot ScheduleOverride { get; init; } = new(false);
 
+    [JsonPropertyName("EmptySleep")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public RemotePortalEmptySleepSnapshot? EmptySleep { get; init; }
+
     [JsonPropertyName("Servers")]
     public IReadOnlyList<RemotePortalServerSnapshot> Servers { get; init; } = Array.Empty<RemotePortalServerSnapshot>();
 
@@ -68,4 +72,30 @@ public sealed record RemotePortalSnapshot
 
     [JsonPropertyName("ManagedPorts")]
     public ManagedPortsStatus? ManagedPorts { get; init; }
+
+    [JsonPropertyName("PackageArtwork")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public IReadOnlyDictionary<string, string>? PackageArtwork { get; init; }
+
+    [JsonPropertyName("UiLanguage")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? UiLanguage { get; init; }
+
+    [JsonPropertyName("Translations")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public IReadOnlyDictionary<string, string>? Translations { get; init; }
 }
+
+/// <summary>
+/// EmptySleep is omitted from the parent snapshot when null. Once present, its nullable times are
+/// written according to the options.
+/// </summary>
+public sealed record RemotePortalEmptySleepSnapshot(
+    [property: JsonPropertyName("Phase")] string Phase,
+    [property: JsonPropertyName("DelayMinutes")] int DelayMinutes,
+    [property: JsonPropertyName("SleepAtUtc")] DateTimeOffset? SleepAtUtc,
+    [property: JsonPropertyName("CountdownStartedUtc")] DateTimeOffset? CountdownStartedUtc,
+    [property: JsonPropertyName("Blocker")] string? Blocker,
+    [property: JsonPropertyName("BlockerSubject")] string? BlockerSubject,
+    [property: JsonPropertyName("LastPlayerLeftUtc")] DateTimeOffset? LastPlayerLeftUtc,
+    [property: JsonPropertyName("WaitingForFirstPlayer")] bool WaitingForFirstPlayer);

@@ -16,19 +16,6 @@ public sealed record RemotePortalUpdateInstallResponse
     public bool RolledBack { get; init; }
 }
 
-public enum RemotePortalUpdatePhase
-{
-    Idle,
-    Checking,
-    Available,
-    Downloading,
-    ReadyToInstall,
-    Installing,
-    RestartRequired,
-    Failed,
-    Unsupported
-}
-
 public sealed record RemotePortalUpdatePersistentState
 {
     /// <summary>
