@@ -1,7 +1,5 @@
 using System.IO.Compression;
 using System.Security.Cryptography.X509Certificates;
-using System.Windows;
-using System.Windows.Controls;
 using Peldedex.Core;
 using Peldedex.Core.Updates;
 

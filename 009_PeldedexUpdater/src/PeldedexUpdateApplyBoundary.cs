@@ -853,8 +853,8 @@ internal static partial class PeldedexUpdateApplyBoundary
     private static void EnsureNoReparseTraversal(string path)
     {
         // includeTarget is false because callers check the target's own attributes separately.
-        if (PathSafety.CheckAncestry(path, MissingPathComponent.AllIndividualFilesAndDirectories,
-                includeTarget: false, FileAttributes.ReparsePoint) != PathCheck.None)
+        if (PathSafety.CheckAncestry(path, MissingPathComponent.Refuse,
+                includeTarget: false, FileAttributes.ReparsePoint) != PathCheck.Plain)
             throw new InvalidDataException("Updater staging paths must not traverse reparse points.");
     }
 }

@@ -2,6 +2,7 @@ namespace Peldedex.Updater;
 
 internal enum UpdateCompanionObservation
 {
+    NotRunning,
     NotThisInstallation,
     Companion,
     FirewallHelper,

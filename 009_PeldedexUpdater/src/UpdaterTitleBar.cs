@@ -12,7 +12,7 @@ using System.Windows.Shell;
 
 namespace Peldedex.Updater;
 
-internal static class UpdaterTitleBar
+internal static partial class UpdaterTitleBar
 {
     internal const double CaptionHeight = 38;
 
