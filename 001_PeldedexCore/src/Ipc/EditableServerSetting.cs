@@ -61,4 +61,11 @@ public sealed record EditableServerSetting(
     /// False for legacy desktop fallbacks still synthesized from bootstrap refresh.
     /// </summary>
     public bool IsPackageDeclared { get; init; }
+
+    /// <summary>
+    /// The package's labels for a Boolean setting's true and false values; null when it declares none.
+    /// </summary>
+    public string? TrueLabel { get; init; }
+
+    public string? FalseLabel { get; init; }
 }
