@@ -26,3 +26,10 @@ public sealed record RunMissedHostScheduleResult(
 public sealed record SetWindowsSleepTimeoutPayload(
     uint? AcTimeoutMinutes,
     uint? DcTimeoutMinutes);
+
+/// <summary>
+/// Turns sleeping the host after its servers stand empty on or off, with the wait in minutes.
+/// </summary>
+public sealed record SetEmptySleepPayload(
+    bool Enabled,
+    int DelayMinutes);

@@ -7,6 +7,12 @@ namespace Peldedex.Core.Ipc;
 public sealed record RollBackWorldPayload(Guid ProfileId, string PointId);
 
 /// <summary>
+/// Payload del método SaveWorldRollbackSettings: activa o desactiva la reversión periódica
+/// de UN mundo.
+/// </summary>
+public sealed record WorldRollbackSettingsPayload(Guid ProfileId, bool Enabled);
+
+/// <summary>
 /// Un punto de reversión disponible y el momento en que se capturó.
 /// </summary>
 public sealed record WorldRollbackPointItem(string PointId, DateTimeOffset CapturedAtUtc);

@@ -75,6 +75,17 @@ public sealed class PeldedexServiceTerminalAdmissionClosedException : InvalidOpe
 /// <summary>A request exceeded Peldedex's explicit IPC timeout for one operation.</summary>
 public sealed class PeldedexServiceRequestTimeoutException : TimeoutException
 {
+    public PeldedexServiceRequestTimeoutException(
+        PipeOperation operation,
+        TimeSpan timeout,
+        Exception? innerException = null)
+        : base(
+            $"Peldedex.Service did not answer the {operation} request within {timeout.TotalSeconds:0} seconds.",
+            innerException)
+    {
+        Operation = operation;
+    }
+
     /// <summary>
     /// The operation whose timeout elapsed, as chosen by GetEffectiveOperation rather than read
     /// from request.Operation.

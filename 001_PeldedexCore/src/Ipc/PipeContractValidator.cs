@@ -487,7 +487,7 @@ public static class PipeContractValidator
             }
         }
         else if (request.Operation is PipeOperation.InstallGamePackage or
-            PipeOperation.CheckGamePackageUpdate or
+            PipeOperation.GetGamePackageInstallation or
             PipeOperation.PauseGamePackageInstallation)
         {
             // InstallGamePackage uses its own payload type, while the other two use
@@ -882,8 +882,8 @@ public static class PipeContractValidator
                     "The mod file request is invalid.");
             }
         }
-        else if (request.Operation is PipeOperation.ReserveManagedPortsHostProfile
-            or PipeOperation.RefreshManagedPortsHostReservation)
+        else if (request.Operation is PipeOperation.ReserveManagedPortsHostAddress
+            or PipeOperation.RemoveManagedPortsHostReservation)
         {
             ManagedPortsHardwareAddress.ValidatePayload(
                 request.GetRequiredPayload<ManagedPortsHostReservationPayload>());
@@ -974,8 +974,8 @@ public static class PipeContractValidator
                     "The external-port test profile ID must not be empty.");
             }
         }
-        else if (request.Operation is PipeOperation.GetRemotePortalUpdateStatus or
-            PipeOperation.CheckRemotePortalUpdateNow)
+        else if (request.Operation is PipeOperation.CheckForRemotePortalUpdate or
+            PipeOperation.InstallRemotePortalUpdate)
         {
             // These operations accept no path, URL, package, command, or
             // caller-selected Remote Portal field.
