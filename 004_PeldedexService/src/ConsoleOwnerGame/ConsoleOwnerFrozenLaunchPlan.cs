@@ -8,8 +8,6 @@ using System.Security.Principal;
 using System.Threading.Channels;
 using Peldedex.Core;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Console;
-using Peldedex.Core.Games.Terraria;
 using Peldedex.Core.Paths;
 using Peldedex.Service.ConsoleOwner;
 using Peldedex.Service.GameAdapters;

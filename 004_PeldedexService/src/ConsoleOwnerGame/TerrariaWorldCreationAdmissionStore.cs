@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using Peldedex.Core.Backups;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;

@@ -1,6 +1,5 @@
 using System.Net.Security;
 using System.Net.Sockets;
-using Peldedex.Core.Games;
 
 namespace Peldedex.Service.GameAdapters;
 

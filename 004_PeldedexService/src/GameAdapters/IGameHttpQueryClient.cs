@@ -1,4 +1,3 @@
-using Peldedex.Core.Games;
 
 namespace Peldedex.Service.GameAdapters;
 

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Net.Sockets;
-using Peldedex.Core.Games;
 
 namespace Peldedex.Service.GameAdapters;
 

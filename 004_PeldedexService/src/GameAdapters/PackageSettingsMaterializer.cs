@@ -4,7 +4,6 @@ using Peldedex.Core.Configuration;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Presentation;
 using Peldedex.Service.ConsoleOwnerGame;
-using Peldedex.Service.Host;
 
 namespace Peldedex.Service.GameAdapters;
 

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Games;
 using Peldedex.Core.Packages;
 using Microsoft.Win32;
 

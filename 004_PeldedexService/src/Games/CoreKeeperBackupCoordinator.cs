@@ -13,7 +13,6 @@ using Peldedex.Service.Backups;
 using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Firewall;
 using Peldedex.Service.Hosting;
-using Peldedex.Service.Layout;
 using Peldedex.Service.Supervisor;
 using Microsoft.Extensions.Logging;
 

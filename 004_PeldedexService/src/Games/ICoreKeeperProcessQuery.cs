@@ -1,8 +1,6 @@
 using System.Runtime.Versioning;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Games;
 using Peldedex.Core.Runtime;
-using Peldedex.Service.ExecutionIncidents;
 
 namespace Peldedex.Service.Games;
 

@@ -1,5 +1,4 @@
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Games;
 using Peldedex.Core.Runtime;
 
 namespace Peldedex.Service.Games;

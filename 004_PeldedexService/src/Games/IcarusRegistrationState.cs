@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Peldedex.Core.Games;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Runtime;
 

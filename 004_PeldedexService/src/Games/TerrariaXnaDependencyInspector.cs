@@ -1,5 +1,4 @@
 using System.Reflection.PortableExecutable;
-using Peldedex.Core.Games;
 using Microsoft.Win32;
 
 namespace Peldedex.Service.Games;

@@ -3,7 +3,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using Peldedex.Core.Configuration;
 using Peldedex.Service.Backups;
-using Peldedex.Core.Games;
 using Microsoft.Win32;
 
 namespace Peldedex.Service.Games;

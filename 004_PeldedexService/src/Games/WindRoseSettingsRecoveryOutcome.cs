@@ -1,4 +1,3 @@
-using Peldedex.Core.Database;
 using Peldedex.Core.Updates;
 
 namespace Peldedex.Service.Games;

@@ -1,8 +1,6 @@
 using System.Text.Json;
-using Peldedex.Core.Adapters;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
-using Peldedex.Core.Services;
 
 namespace Peldedex.Service.Packages;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Peldedex.Core.Exceptions;
 using Peldedex.Core.Paths;
 
 namespace Peldedex.Service.Packages;

@@ -1,4 +1,3 @@
-using Peldedex.Core.Services;
 using System.Security.Cryptography;
 
 namespace Peldedex.Service.SteamCmd;

@@ -65,7 +65,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         IReadOnlyList<GameAdapterHttpsZipFileDefinition> builtFiles;
         try
         {
-            var boundDownloads = _distributionOwnership
+            var boundDownloads = _officialDistribution
                 ?? throw new InvalidOperationException("The official distribution ownership service is unavailable.");
             builtFiles = await boundDownloads.GetVerifiedFilesForBuiltServerAsync(
                 profile,

@@ -3,15 +3,8 @@ using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.Secrets;
-using Peldedex.Service.Console;
 using Peldedex.Service.ConsoleOwnerGame;
 using Peldedex.Service.GameAdapters;
-using Peldedex.Service.Logging;
-using Peldedex.Service.Metrics;
-using Peldedex.Service.PolicyGuard;
-using Peldedex.Service.ServerCommands;
-using Peldedex.Service.Telemetry;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Concurrent;
@@ -39,11 +32,11 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             return await GetConsoleOwnerStatusAsync(profile, cancellationToken).ConfigureAwait(false);
         }
 
-        var status = await _profileRepository.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
+        var status = await _profiles.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
         if (status is null)
         {
             status = ServerStatus.Stopped(profile.Id);
-            await _profileRepository.SaveAsync(status, cancellationToken).ConfigureAwait(false);
+            await _profiles.SaveAsync(status, cancellationToken).ConfigureAwait(false);
             return status;
         }
 
@@ -97,7 +90,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                         LastError =
                             "Peldedex recovered an interrupted signed server start after confirming no signed launcher or server process remains. The server can be started again."
                     };
-                    await _profileRepository.SaveAsync(recovered, cancellationToken).ConfigureAwait(false);
+                    await _profiles.SaveAsync(recovered, cancellationToken).ConfigureAwait(false);
                     _logger.LogWarning(
                         "Recovered interrupted signed server start for profile {ProfileId}; no matching process remains",
                         profile.Id);
@@ -145,7 +138,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 // Service could inspect it. Clear the stale live identity without
                 // treating it as proof that a second server is running.
                 var reconciled = ReconcileUnavailableProcess(status, _time.GetUtcNow());
-                await _profileRepository
+                await _profiles
                     .SaveAsync(reconciled, cancellationToken)
                     .ConfigureAwait(false);
                 return reconciled;
@@ -169,7 +162,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 PortableRootPath = _paths.RootDirectory,
                 ExecutablePath = executablePath
             };
-            await _profileRepository.SaveAsync(status, cancellationToken).ConfigureAwait(false);
+            await _profiles.SaveAsync(status, cancellationToken).ConfigureAwait(false);
         }
 
         // Command stops need redirected standard input on a process this service already holds. An
@@ -186,7 +179,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 LastError =
                     "Terraria is still running, but this Service does not retain its saving-stop input channel. Process identity and world files are preserved; PID adoption cannot recreate that channel."
             };
-            await _profileRepository.SaveAsync(pidOnly, cancellationToken).ConfigureAwait(false);
+            await _profiles.SaveAsync(pidOnly, cancellationToken).ConfigureAwait(false);
             return pidOnly;
         }
 

@@ -1,6 +1,5 @@
 using System.Security.Principal;
 using System.Text.Json;
-using Peldedex.Core.Environment;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Packages;
@@ -29,7 +28,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         await _lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var profile = await _profileStore.ReadUncheckedAsync(profileId, cancellationToken).ConfigureAwait(false)
+            var profile = await _profiles.ReadUncheckedAsync(profileId, cancellationToken).ConfigureAwait(false)
                 ?? throw new KeyNotFoundException("The requested server profile was not found.");
             // The profile must carry the ID it was looked up by.
             if (profile.Id != profileId)
@@ -41,13 +40,13 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 throw new InvalidOperationException("Peldedex can run this server, so remove it with Remove game on its page. Nothing was removed.");
             }
             RequireNoServerOnlyOperation(profileId);
-            var retired = (await _profileStore.ListRetiredAsync(cancellationToken).ConfigureAwait(false))
+            var retired = (await _profiles.ListRetiredAsync(cancellationToken).ConfigureAwait(false))
                 .FirstOrDefault(item => item.ProfileId == profileId);
             // A retired entry's recorded folders take precedence over the folders the profile
             // lists.
             var recordedFolders = (retired?.GameFolders) ?? ServerProfileStore.GameFoldersOf(profile);
-            var folders = recordedFolders.Select(_stateStore.ResolveRootRelative).ToArray();
-            var runtime = await _serverRuntimeStore.GetAsync(profileId, cancellationToken).ConfigureAwait(false);
+            var folders = recordedFolders.Select(_paths.ResolveRootRelative).ToArray();
+            var runtime = await _runtimeStates.GetAsync(profileId, cancellationToken).ConfigureAwait(false);
             // && binds tighter than ||: a live recorded process blocks removal, and the folder
             // probe runs only when there is at least one folder.
             if (runtime?.ProcessId is int processId && IsAlive(processId)
@@ -58,7 +57,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             var name = string.IsNullOrWhiteSpace(profile.DisplayName) ? "Server" : profile.DisplayName;
             var installDirectory = profile.Package?.Distribution?.InstallDirectoryRelativePath;
             var gameFolderEligible = installDirectory is { Length: > 0 }
-                && Directory.Exists(_stateStore.ResolveRootRelative(installDirectory));
+                && Directory.Exists(_paths.ResolveRootRelative(installDirectory));
             string? gameFolderToDelete = null;
             if (deleteGameFolder && gameFolderEligible)
             {
@@ -74,7 +73,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             {
                 var storedBuiltServerDirectory = GameAdapterBuiltServerFolder
                     .DownloadDirectoryFor(installDirectory.Replace('\\', '/').Trim().TrimEnd('/'));
-                if (Directory.Exists(_stateStore.ResolveRootRelative(storedBuiltServerDirectory)))
+                if (Directory.Exists(_paths.ResolveRootRelative(storedBuiltServerDirectory)))
                 {
                     builtServerFolderToDelete = await CheckGameFolderDeletableAsync(
                         profile,
@@ -84,15 +83,15 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             }
             var paths = new[]
             {
-                _stateStore.GetProfilePath(profileId),
-                _stateStore.GetServerRuntimeStatePath(profileId),
-                _stateStore.GetGamePackageInstallationStatePath(profileId),
+                _paths.GetProfilePath(profileId),
+                _paths.GetServerRuntimeStatePath(profileId),
+                _paths.GetGamePackageInstallationStatePath(profileId),
             };
             // Every record is checked before anything is deleted, so a reparse point found here
             // aborts with folders and records all still in place.
             foreach (var file in paths.Where(File.Exists))
             {
-                FirewallCommand.EnsureNoReparsePointTraversal(_stateStore.RootDirectory, file);
+                FirewallCommand.EnsureNoReparsePointTraversal(_paths.RootDirectory, file);
                 if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) != 0)
                 {
                     throw new InvalidOperationException("Peldedex refused to remove a server record that is a reparse point. Nothing was removed.");

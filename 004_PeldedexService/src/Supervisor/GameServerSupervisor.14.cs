@@ -19,7 +19,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         await _lifecycle.WaitAsync(token).ConfigureAwait(false);
         try
         {
-            foreach (var storedProfile in await _profileStore.ListAsync(token).ConfigureAwait(false))
+            foreach (var storedProfile in await _profiles.ListAsync(token).ConfigureAwait(false))
             {
                 var profile = await ResolveRuntimeProfileAsync(storedProfile, token).ConfigureAwait(false);
                 var package = (await ResolveSchemaV2RuntimeAsync(profile, token)
@@ -54,7 +54,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         CancellationToken cancellationToken)
     {
         // When no maintenance service is set, this availability check is skipped.
-        _profileMaintenance?.EnsureAvailable(profile.Id);
+        _savePublicationRecovery?.EnsureAvailable(profile.Id);
         var portableSaveProviderBinding = await NamedSaveProviderBinding.ResolveAsync(
             _paths,
             _gameAdapterCatalog,

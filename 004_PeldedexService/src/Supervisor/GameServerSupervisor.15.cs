@@ -20,7 +20,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 			new List<ServerStatus>();
 
 		foreach (var configuredProfile in
-			await _configurations.ListAsync(cancellationToken)
+			await _profiles.ListAsync(cancellationToken)
 				.ConfigureAwait(false))
 		{
 			var profile =
@@ -76,7 +76,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 				adapter.CompiledPackageV2?.Manifest.Process.NativeFileOutput
 				is null
 					? null
-					: await new NativeFileOutputRunStore(_portableRoot)
+					: await new NativeFileOutputRunStore(_paths)
 						.TryReadAsync(
 							adapter,
 							previousStatus,
@@ -125,7 +125,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 					Path.TrimEndingDirectorySeparator(
 						Path.GetFullPath(
 							previousStatus.PortableRootPath)),
-					_portableRoot.RootDirectory,
+					_paths.RootDirectory,
 					StringComparison.OrdinalIgnoreCase))
 			{
 				throw new InvalidOperationException(
@@ -140,7 +140,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 				previousStatus with
 				{
 					PortableRootPath =
-						_portableRoot.RootDirectory
+						_paths.RootDirectory
 				};
 			var identityVerification =
 				await _runningProcessVerifier
@@ -169,7 +169,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 						DesiredServerState.Running,
 					UpdatedAtUtc = _time.GetUtcNow(),
 					PortableRootPath =
-						_portableRoot.RootDirectory,
+						_paths.RootDirectory,
 					LastError = null
 				});
 		}

@@ -75,7 +75,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         catch (Exception ex)
             when (ex is InvalidDataException or ArgumentException)
         {
-            dyf.LogWarning(
+            _logger.LogWarning(
                 ex,
                 "Diagnostics left out the game log of profile {ProfileId} because its profile could not be verified",
                 profile.Id);
@@ -100,12 +100,12 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             ?? probe?.SourceRelativePath;
         if (relativePath is null)
         {
-            return dyc.ResolveRootRelative(
+            return _paths.ResolveRootRelative(
                 $"Logs/Servers/{profile.Id:D}/{profile.Package.PackageId}-launcher.log");
         }
         // "{profile-id}" is matched case-sensitively and replaced with the hyphenated GUID form,
         // without braces.
-        return dyc.ResolveRootRelative(
+        return _paths.ResolveRootRelative(
             relativePath.Replace(
                 "{profile-id}",
                 profile.Id.ToString("D"),
@@ -124,7 +124,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         }
         catch (Exception exception)
         {
-            dyf.LogError(
+            _logger.LogError(
                 exception,
                 "Game-server output capture failed for profile {ProfileId}",
                 profileId);
@@ -137,7 +137,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     private Task<DiagnosticSecretSnapshot> GetDiagnosticSecretsAsync(
         IReadOnlyCollection<ServerProfile> profiles,
         CancellationToken cancellationToken)
-        => new GameServerDiagnosticSecrets(dyn, dyg, dyf)
+        => new GameServerDiagnosticSecrets(_diagnosticSecretProviders, _remoteStartPasswordCleaner, _logger)
             .CollectAsync(profiles, cancellationToken);
 
     private static IReadOnlyList<string> GetProfileGameSecrets(ServerProfile profile)

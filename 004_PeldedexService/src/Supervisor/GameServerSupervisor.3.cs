@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
 using Peldedex.Core.Ipc;
-using Peldedex.Core.Profiles;
 using Peldedex.Core.Runtime;
 using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Updates;

@@ -7,9 +7,7 @@ using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.Validation;
 using Peldedex.Service.GameAdapters;
-using Peldedex.Service.Runtime;
 using Peldedex.Service.Updates;
 using Microsoft.Extensions.Logging;
 
@@ -76,8 +74,8 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 recordedStatus.ProcessId != durable.ProcessId ||
                 recordedStatus.ProcessStartedAtUtc != durable.ProcessStartedAtUtc ||
                 !string.Equals(durable.ExecutablePath, recordedStatus.ExecutablePath, StringComparison.OrdinalIgnoreCase) ||
-                !string.Equals(recordedStatus.PortableRootPath, paths.RootDirectory, StringComparison.OrdinalIgnoreCase) ||
-                !string.Equals(durable.PortableRootPath, paths.RootDirectory, StringComparison.OrdinalIgnoreCase))
+                !string.Equals(recordedStatus.PortableRootPath, _paths.RootDirectory, StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(durable.PortableRootPath, _paths.RootDirectory, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException($"The durable process identity for {profile.DisplayName} no longer matches its update handoff.");
             }
@@ -260,7 +258,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             if (status.PortableRootPath is not null &&
                 !string.Equals(
                     Path.TrimEndingDirectorySeparator(Path.GetFullPath(status.PortableRootPath)),
-                    paths.RootDirectory,
+                    _paths.RootDirectory,
                     StringComparison.OrdinalIgnoreCase))
             {
                 return false;
@@ -347,7 +345,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             "Signed game removal requires the exact verified schema-v2 process contract.");
         var executables = package.Manifest.Process.ManagedExecutableRelativePaths
             .Concat(package.Manifest.Process.AuxiliaryExecutableRelativePaths)
-            .Select(paths.ResolveRootRelative)
+            .Select(_paths.ResolveRootRelative)
             .Select(Path.GetFullPath)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Empty stems are dropped, and stems shared by several executables are queried once.
@@ -401,7 +399,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         !string.IsNullOrWhiteSpace(status.ExecutablePath) &&
         string.Equals(
             Path.GetFullPath(status.ExecutablePath),
-            Path.GetFullPath(Peldedex.Core.Configuration.ProfileResolution.ResolveExecutable(profile, paths)),
+            Path.GetFullPath(Peldedex.Core.Configuration.ProfileResolution.ResolveExecutable(profile, _paths)),
             StringComparison.OrdinalIgnoreCase);
 
     // Reordering stays silent: it rejects every stale/invalid validated snapshot and never starts, stops, rewrites or preflights a process.

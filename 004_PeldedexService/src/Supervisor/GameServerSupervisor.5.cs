@@ -19,25 +19,20 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Peldedex.Core.Backup;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Installation;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Runtime;
 using Peldedex.Discord;
-using Peldedex.Core.Validation;
-using Peldedex.Core.Logging;
 using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Backups;
-using Peldedex.Service.CoreKeeper;
 using Peldedex.Service.Firewall;
 using Peldedex.Service.Games;
 using Peldedex.Service.ConsoleOwnerGame;
 using PeldedexProtocol = Peldedex.Core.Ipc.LocalControlProtocol;
 using Peldedex.Service.Packages;
 using Peldedex.Service.RemotePortal;
-using Peldedex.Service.Steam;
 using Peldedex.Service.SteamCmd;
 using Microsoft.Extensions.Logging;
 
@@ -54,7 +49,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         profile = await ResolveRuntimeProfileAsync(profile, cancellationToken).ConfigureAwait(false);
         // This existence check runs before GetOrAdd, so an unknown id never gets an entry in
         // _profileCommands.
-        if (await dyd.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false) is null)
+        if (await _profiles.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false) is null)
         {
             throw new KeyNotFoundException("The requested server profile was not found.");
         }
@@ -65,16 +60,16 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         {
             // Lock order here is per-profile semaphore, then the temporary endpoint gate, then
             // _lifecycle. ApplyCompatibleCatalogPackageUpdateAsync takes the same semaphore before
-            // _lifecycle. When dyi is null, no gate is taken.
-            await using var temporaryEndpointGate = dyi is null
+            // _lifecycle. When _temporaryExternalEndpoints is null, no gate is taken.
+            await using var temporaryEndpointGate = _temporaryExternalEndpoints is null
                 ? null
-                : await dyi.AcquireForProfileMutationAsync(profile.Id, cancellationToken).ConfigureAwait(false);
+                : await _temporaryExternalEndpoints.AcquireForProfileMutationAsync(profile.Id, cancellationToken).ConfigureAwait(false);
             await _lifecycle.WaitAsync(cancellationToken);
             try
             {
                 // The profile is read again under _lifecycle because the copy checked before the
                 // locks may have changed while waiting.
-                var existing = await dyd.GetAsync(profile.Id, cancellationToken);
+                var existing = await _profiles.GetAsync(profile.Id, cancellationToken);
                 if (existing is null)
                 {
                     throw new KeyNotFoundException("The requested server profile was not found.");
@@ -93,8 +88,8 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                     throw new InvalidOperationException(
                         "Stop the server before changing its profile.");
                 }
-                await dyd.SaveAsync(profile, cancellationToken);
-                dyf.LogInformation(
+                await _profiles.SaveAsync(profile, cancellationToken);
+                _logger.LogInformation(
                     "Saved trusted {PackageId} profile {ProfileId}",
                     profile.Package.PackageId,
                     profile.Id);
@@ -119,14 +114,14 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(profile);
         profile = await ResolveRuntimeProfileAsync(profile, cancellationToken).ConfigureAwait(false);
 
-        var existing = await dyd.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false)
+        var existing = await _profiles.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false)
             ?? throw new KeyNotFoundException("The requested server profile was not found.");
         existing = await ResolveRuntimeProfileAsync(existing, cancellationToken).ConfigureAwait(false);
         await RequireConsoleOwnerExternalMutationAsync(existing, cancellationToken).ConfigureAwait(false);
         await RequireConsoleOwnerExternalMutationAsync(profile, cancellationToken).ConfigureAwait(false);
 
-        await dyd.SaveAsync(profile, cancellationToken).ConfigureAwait(false);
-        dyf.LogInformation("Saved imported profile settings for {ProfileId}", profile.Id);
+        await _profiles.SaveAsync(profile, cancellationToken).ConfigureAwait(false);
+        _logger.LogInformation("Saved imported profile settings for {ProfileId}", profile.Id);
     }
 
     internal async Task<ServerAdapterPackageUpdateResult> ApplyAdapterPackageUpdateAsync(
@@ -171,7 +166,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 && status.ProvisioningKind == ServerProvisioningKind.None;
             if (live)
             {
-                var currentLive = await dyp.ResolveAsync(current, token)
+                var currentLive = await _runtimeProfileResolver.ResolveAsync(current, token)
                     .ConfigureAwait(false);
                 if (!GameAdapterProfileV2Updater.CanApplyWhileRunning(
                         current,
@@ -197,7 +192,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 throw new InvalidOperationException(
                     "Wait until the server finishes starting, stopping or updating before changing its package.");
             }
-            await dyd.SaveAsync(updated, token).ConfigureAwait(false);
+            await _profiles.SaveAsync(updated, token).ConfigureAwait(false);
             // The probe boundary is dropped only after a successful save. Any throw above leaves
             // it unchanged.
             _packageV2ProbeBoundaries.Remove(profileId);
@@ -227,9 +222,9 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             await _lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                if (dyq?.IsHeld(profileId) == true)
+                if (_savePublicationRecovery?.IsHeld(profileId) == true)
                     return false;
-                var existing = await dyd.GetAsync(profileId, cancellationToken).ConfigureAwait(false)
+                var existing = await _profiles.GetAsync(profileId, cancellationToken).ConfigureAwait(false)
                     ?? throw new KeyNotFoundException("The requested server profile was not found.");
                 ServerProfileValidator.ValidateAndThrow(existing);
                 ServerProfile updated;
@@ -237,7 +232,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                     || existing.AdapterPackageV2 is not { } identity
                     || !GameAdapterProfileV2Updater.TryMaterializeCompatibleUpdate(existing, next, out updated, false))
                     return false;
-                var resolver = dyp
+                var resolver = _runtimeProfileResolver
                     ?? throw new InvalidOperationException("Catalog repair requires the exact installed adapter resolver.");
                 var installedAtIdentity = await resolver.ResolveRetainedPackageMetadataAsync(
                     existing.Package.PackageId,
@@ -255,14 +250,14 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                         installedAtIdentity,
                         next))
                     return false;
-                var status = await dye.GetAsync(profileId, cancellationToken).ConfigureAwait(false);
+                var status = await _runtimeStates.GetAsync(profileId, cancellationToken).ConfigureAwait(false);
                 // Two states are accepted: authoritatively stopped, or running with no
                 // provisioning. A null status or any transitional state returns false.
                 if (status is null ||
                     (!IsAuthoritativelyStopped(status) && (status.State != ServerState.Running || status.ProvisioningKind != ServerProvisioningKind.None)))
                     return false;
                 var selected = await resolver.ResolveAsync(updated, cancellationToken).ConfigureAwait(false);
-                new ConsoleOwnerGameProfileHoldGuard(dyc).RequireExternalMutation(selected, cancellationToken);
+                new ConsoleOwnerGameProfileHoldGuard(_paths).RequireExternalMutation(selected, cancellationToken);
                 try
                 {
                     await RequireSettledSavePublicationsBeforeAdapterUpdateAsync(updated, cancellationToken).ConfigureAwait(false);
@@ -282,11 +277,11 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                     // For a running server under a package with native file output, an existing
                     // run record for this process is also required.
                     if (next.Manifest.Process.NativeFileOutput is not null
-                        && await new NativeFileOutputRunStore(dyc).TryReadAsync(selected, status, cancellationToken).ConfigureAwait(false) is null)
+                        && await new NativeFileOutputRunStore(_paths).TryReadAsync(selected, status, cancellationToken).ConfigureAwait(false) is null)
                         return false;
                 }
                 // The resolved selected.Profile is saved, not the unresolved materialization.
-                await dyd.SaveAsync(selected.Profile, cancellationToken).ConfigureAwait(false);
+                await _profiles.SaveAsync(selected.Profile, cancellationToken).ConfigureAwait(false);
                 _packageV2ProbeBoundaries.Remove(profileId);
                 return true;
             }
@@ -306,11 +301,11 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         CancellationToken token)
     {
         var profile = selected.Profile;
-        dyq?.EnsureAvailable(profile.Id);
-        var journal = HttpsZipBinaryPublicationCoordinator.GetJournalPath(dyc, profile.Id);
+        _savePublicationRecovery?.EnsureAvailable(profile.Id);
+        var journal = HttpsZipBinaryPublicationCoordinator.GetJournalPath(_paths, profile.Id);
         // The reparse-point check runs before Path.Exists, so the existence test does not follow a
         // link outside the root directory.
-        FirewallCommand.EnsureNoReparsePointTraversal(dyc.RootDirectory, journal);
+        FirewallCommand.EnsureNoReparsePointTraversal(_paths.RootDirectory, journal);
         if (Path.Exists(journal))
             throw new InvalidOperationException("Complete the existing save/settings/binary recovery in the previous compatible app before changing this adapter. All journals and game data were retained.");
         var hasAuthoritativeSave = selected.CompiledPackageV2.Manifest.SaveData.Roots.Any(static root =>
@@ -319,14 +314,14 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         // provider.
         if (hasAuthoritativeSave)
             hasAuthoritativeSave = await NamedSaveProviderBinding.HasPendingForVerifiedCandidateAsync(
-                dyc,
+                _paths,
                 selected,
                 GetWindRoseSettingsTransactionCoordinator(),
                 GetWindRoseWorldCoordinator(),
                 token).ConfigureAwait(false);
         if (hasAuthoritativeSave
-            || new PortableSaveProvider(dyc, dyp, _untrackedGameProcessQuery).HasIncompleteForVerifiedCandidate(selected)
-            || new StarRuptureSaveProvider(dyc, dyp, _untrackedGameProcessQuery).HasIncompleteForVerifiedCandidate(selected))
+            || new PortableSaveProvider(_paths, _runtimeProfileResolver, _untrackedGameProcessQuery).HasIncompleteForVerifiedCandidate(selected)
+            || new StarRuptureSaveProvider(_paths, _runtimeProfileResolver, _untrackedGameProcessQuery).HasIncompleteForVerifiedCandidate(selected))
         {
             throw new InvalidOperationException("Complete the existing save/settings/binary recovery in the previous compatible app before changing this adapter. All journals and game data were retained.");
         }
@@ -335,9 +330,9 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         {
             // Single() assumes the Conan backup root is the only save root. With more roots it
             // throws InvalidOperationException.
-            var save = dyc.ResolveRootRelative(saveData.Roots.Single().RelativePath
+            var save = _paths.ResolveRootRelative(saveData.Roots.Single().RelativePath
                 .Replace("{profile-id}", profile.Id.ToString("D"), StringComparison.Ordinal));
-            if (new ConanSaveBackupStore(dyc).HasIncompleteTransactions(save))
+            if (new ConanSaveBackupStore(_paths).HasIncompleteTransactions(save))
                 throw new InvalidOperationException("Complete the existing save/settings/binary recovery in the previous compatible app before changing this adapter. All journals and game data were retained.");
         }
     }
@@ -351,7 +346,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     {
         var installRelative = profile.Package.Distribution.InstallDirectoryRelativePath;
         // The profile's own retired entry is excluded, so it cannot keep its own folder.
-        var retiredInstalls = (await dyd.ListRetiredAsync(cancellationToken).ConfigureAwait(false))
+        var retiredInstalls = (await _profiles.ListRetiredAsync(cancellationToken).ConfigureAwait(false))
             .Where(retired => retired.Id != profile.Id)
             .SelectMany(retired => retired.GameFolders)
             .ToArray();
@@ -362,21 +357,21 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 
         removalPlan.RemoveAll(target => string.Equals(
             target,
-            dyc.ResolveRootRelative(installRelative),
+            _paths.ResolveRootRelative(installRelative),
             StringComparison.OrdinalIgnoreCase));
         // The SteamCMD app manifest is kept as well, but only when the profile has no InstallCopy
         // and has a Steam app id.
         if (!profile.InstallCopy.HasValue &&
             profile.Package.Distribution.SteamAppId is { } appId)
         {
-            var manifest = dyc.ResolveRootRelative($"Runtime/SteamCMD/steamapps/appmanifest_{appId}.acf");
+            var manifest = _paths.ResolveRootRelative($"Runtime/SteamCMD/steamapps/appmanifest_{appId}.acf");
             removalPlan.RemoveAll(target => string.Equals(
                 target,
                 manifest,
                 StringComparison.OrdinalIgnoreCase));
         }
 
-        dyf.LogWarning(
+        _logger.LogWarning(
             "Kept the game folder of profile {ProfileId}: an older setup Peldedex no longer runs still uses it",
             profile.Id);
         // Returns true when the folder was kept, and false when no other retired setup uses it and
@@ -389,7 +384,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         // This is the full path of the portable steamcmd.exe, not a directory. Only processes
         // started from exactly that file block removal.
         var installDirectory = Path.GetFullPath(
-            dyc.ResolveRootRelative("Runtime/SteamCMD/steamcmd.exe"));
+            _paths.ResolveRootRelative("Runtime/SteamCMD/steamcmd.exe"));
         foreach (var process in Process.GetProcessesByName("steamcmd"))
         {
             using (process)

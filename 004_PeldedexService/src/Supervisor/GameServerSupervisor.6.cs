@@ -15,14 +15,14 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         CancellationToken cancellationToken)
     {
         Service.SaveFolders.SaveFolderLinker linker = new(
-            dyc,
+            _paths,
             Core.SaveTransfer.ClientUserFolders.Current());
         var links = package.Manifest.SaveData.LinkedFolders;
         var sources = links
             .Select(link => linker.DataPath(link, profile.Id))
             .ToArray();
         // The guard covers the data path of every declared link, not only the ones reported below.
-        var allowOff = Backups.SignedSaveWriterGuard.Create(dyc, package, _untrackedGameProcessQuery, sources);
+        var allowOff = Backups.SignedSaveWriterGuard.Create(_paths, package, _untrackedGameProcessQuery, sources);
         foreach (var report in linker.EnsureLinked(profile.Id, package.Manifest.PackageId, links, profile.GameSettings, allowOff, Service.SaveFolders.SaveFolderLinkScope.Steps, cancellationToken))
         {
             Service.SaveFolders.SaveFolderLinkScope.Record(report);
@@ -31,7 +31,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 // Single requires exactly one link with the report's id; a missing or duplicate id
                 // throws.
                 var link = links.Single(link => link.Id == report.LinkId);
-                dyf.LogWarning("Save folder {LinkId} of profile {ProfileId}: {Outcome}. Game path {GamePath}, Data path {DataPath}",
+                _logger.LogWarning("Save folder {LinkId} of profile {ProfileId}: {Outcome}. Game path {GamePath}, Data path {DataPath}",
                     report.LinkId, profile.Id, report.Outcome, linker.GamePath(link, profile.GameSettings), linker.DataPath(link, profile.Id));
             }
         }
@@ -42,8 +42,8 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         Peldedex.Core.Packages.CompiledGameAdapterPackageV2 package,
         CancellationToken cancellationToken)
     {
-        var boundaryResolver = new Backups.PortableSaveProvider(dyc, dyp, _untrackedGameProcessQuery);
-        var initializer = new Games.PortableStarterWorldInitializer(dyc, boundaryResolver.ResolveAsync);
+        var boundaryResolver = new Backups.PortableSaveProvider(_paths, _runtimeProfileResolver, _untrackedGameProcessQuery);
+        var initializer = new Games.PortableStarterWorldInitializer(_paths, boundaryResolver.ResolveAsync);
         var placed = await initializer.EnsureReadyAsync(
             profile, package, Service.SaveFolders.SaveFolderLinkScope.Steps, cancellationToken).ConfigureAwait(false);
         if (placed)
@@ -53,7 +53,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             Service.SaveFolders.SaveFolderLinkScope.Record(new Service.SaveFolders.SaveFolderLinkReport(
                 "starter-world", Service.SaveFolders.SaveFolderLinkOutcome.Linked,
                 "Placed the starter world that comes with the game in this server's Data folder."));
-            dyf.LogWarning("Placed the starter world of package {PackageId} for profile {ProfileId}",
+            _logger.LogWarning("Placed the starter world of package {PackageId} for profile {ProfileId}",
                 package.Manifest.PackageId, profile.Id);
         }
     }
@@ -68,15 +68,15 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             return;
         }
 
-        var removed = new Service.SaveFolders.SaveFolderLinker(dyc, Core.SaveTransfer.ClientUserFolders.Current()).RemoveLinks(profile.Id, package.Manifest.SaveData.LinkedFolders);
-        dyf.LogWarning("Removed {Count} save-folder link(s) of profile {ProfileId}", removed, profile.Id);
+        var removed = new Service.SaveFolders.SaveFolderLinker(_paths, Core.SaveTransfer.ClientUserFolders.Current()).RemoveLinks(profile.Id, package.Manifest.SaveData.LinkedFolders);
+        _logger.LogWarning("Removed {Count} save-folder link(s) of profile {ProfileId}", removed, profile.Id);
     }
 
     /// <summary>
     /// Each access builds a new store. Methods read it once into a local so all their steps use one
     /// instance.
     /// </summary>
-    private Peldedex.Service.Packages.SharedGameFilesStore SharedGameFiles => new(dyc);
+    private Peldedex.Service.Packages.SharedGameFilesStore SharedGameFiles => new(_paths);
 
     private async Task EnsureSharedGameFilesReadyForStartAsync(
         ServerProfile profile,
@@ -103,7 +103,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             throw new InvalidOperationException(
                 $"{profile.DisplayName} shares the first server's game files, but this game's package no longer allows that. Remove this server and add it again.");
         }
-        var existing = await dyd.ListAsync(cancellationToken).ConfigureAwait(false);
+        var existing = await _profiles.ListAsync(cancellationToken).ConfigureAwait(false);
         var first = Service.Packages.SharedGameFilesServers.FirstServerOf(existing, profile);
         // Starting during the first server's install would sync from a half-written tree.
         if (first is not null && await _installationStore.GetAsync(first.Id, cancellationToken).ConfigureAwait(false)
@@ -113,8 +113,8 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 $"{profile.DisplayName} shares {first.DisplayName}'s game files, which are being installed or updated. Start it when that has finished.");
         }
 
-        var plan = Peldedex.Service.Packages.SharedGameFilesPlan.For(dyc, gamePackage.Manifest);
-        var force = Peldedex.Service.Packages.SharedGameFilesEngine.Sync(dyc, plan, record, store, null, cancellationToken).Item2;
+        var plan = Peldedex.Service.Packages.SharedGameFilesPlan.For(_paths, gamePackage.Manifest);
+        var force = Peldedex.Service.Packages.SharedGameFilesEngine.Sync(_paths, plan, record, store, null, cancellationToken).Item2;
         // Nothing changed and nothing kept means the tree was already current. Manifest copy and
         // log are skipped.
         if (!force.Changed && force.FilesKept == 0)
@@ -127,11 +127,11 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         {
             Peldedex.Service.Packages.SharedGameFilesEngine.CopySteamManifest(
                 plan,
-                Peldedex.Service.SteamCmd.SteamCmdInstallationCoordinator.SteamAppManifestCandidates(dyc, plan.BaseRelativePath, appId)
+                Peldedex.Service.SteamCmd.SteamCmdInstallationCoordinator.SteamAppManifestCandidates(_paths, plan.BaseRelativePath, appId)
                     .FirstOrDefault(File.Exists));
         }
 
-        dyf.LogWarning(
+        _logger.LogWarning(
             "Shared game files of profile {ProfileId} were brought up to date before its start: {LinksMade} links made, {LinksRemoved} removed, {FilesCopied} files copied, {FilesRemoved} removed, {FilesKept} kept",
             profile.Id, force.LinksMade, force.LinksRemoved, force.FilesCopied, force.FilesRemoved, force.FilesKept);
     }
@@ -153,9 +153,9 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             return Task.CompletedTask;
         }
 
-        var path = Backups.BuiltSaveLocationResolver.ServerFolderFor(dyc, profile);
+        var path = Backups.BuiltSaveLocationResolver.ServerFolderFor(_paths, profile);
         var check = new Peldedex.Service.Games.DirectoryFingerprint(
-            Backups.BuiltSaveLocationResolver.DownloadsDirectoryFor(dyc, profile), cancellationToken);
+            Backups.BuiltSaveLocationResolver.DownloadsDirectoryFor(_paths, profile), cancellationToken);
         return Task.Run(() =>
         {
             string current;
@@ -173,7 +173,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             // Any fingerprint difference refuses the start. Touch runs only after a match.
             if (current != record.DownloadFingerprint) throw BuiltDownloadChanged(profile, package!, path, inner: null);
             store.Touch(profile.Id, Path.Combine(path, Service.LinuxGsm.LinuxGsmInstallationCoordinator.ExecutableFileName), current);
-            dyf.LogWarning(
+            _logger.LogWarning(
                 "Built game files of profile {ProfileId} were brought up to date from their downloads before its start (there was no install to sync)",
                 profile.Id);
         }, cancellationToken);
@@ -192,7 +192,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     private async Task EnsureNoServerSharesGameFilesOfAsync(ServerProfile profile, CancellationToken cancellationToken)
     {
         var store = SharedGameFiles;
-        var profiles = await dyd.ListAsync(cancellationToken).ConfigureAwait(false);
+        var profiles = await _profiles.ListAsync(cancellationToken).ConfigureAwait(false);
         var sharing = Service.Packages.SharedGameFilesServers.SharingWith(store, profiles, profile);
         if (sharing.Count == 0)
         {
@@ -219,18 +219,18 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         // Recorded folders are joined with the package's current list. That way links are also
         // removed for folders the package added or dropped since recording.
         var folders = record.Folders.Concat(package?.Manifest.Distribution.SharedFiles?.Folders ?? Array.Empty<string>());
-        var removed = Peldedex.Service.Packages.SharedGameFilesEngine.RemoveLinks(dyc, profile.Package.Distribution.InstallDirectoryRelativePath, folders);
+        var removed = Peldedex.Service.Packages.SharedGameFilesEngine.RemoveLinks(_paths, profile.Package.Distribution.InstallDirectoryRelativePath, folders);
         // The record file is only queued in removalPlan, not deleted here. The caller decides when
         // it goes.
         removalPlan.Add(store.PathFor(profile.Id));
-        dyf.LogWarning("Removed {Count} shared game file link(s) of profile {ProfileId}", removed, profile.Id);
+        _logger.LogWarning("Removed {Count} shared game file link(s) of profile {ProfileId}", removed, profile.Id);
     }
 
     private async Task RecoverSharedGameFilesAsync(CancellationToken cancellationToken)
     {
-        var profiles = await dyd.ListAsync(cancellationToken).ConfigureAwait(false);
-        var recovered = Peldedex.Service.Packages.SharedGameFilesRecovery.RecoverLeftovers(dyc, profiles, dyf, new Peldedex.Service.SaveFolders.SaveFolderLinker(dyc, Core.SaveTransfer.ClientUserFolders.Current(), profilesRoot: dyc.ProfilesDirectory));
-        dyf.LogWarning("File-move recovery: {Recovered} competing copy/copies set back aside", recovered);
+        var profiles = await _profiles.ListAsync(cancellationToken).ConfigureAwait(false);
+        var recovered = Peldedex.Service.Packages.SharedGameFilesRecovery.RecoverLeftovers(_paths, profiles, _logger, new Peldedex.Service.SaveFolders.SaveFolderLinker(_paths, Core.SaveTransfer.ClientUserFolders.Current(), profilesRoot: _paths.ProfilesDirectory));
+        _logger.LogWarning("File-move recovery: {Recovered} competing copy/copies set back aside", recovered);
     }
 
     /// <summary>
@@ -256,7 +256,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 throw new InvalidOperationException("Peldedex is performing a server maintenance operation. Wait for it to finish before exiting Peldedex.");
             }
 
-            var oldProfiles = await dyd.ListAsync(cancellationToken);
+            var oldProfiles = await _profiles.ListAsync(cancellationToken);
             foreach (var storedProfile in oldProfiles)
             {
                 // A true result means the console-owner check covered this profile. Only on false
@@ -264,11 +264,11 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 var profile = await ResolveRuntimeProfileAsync(storedProfile, cancellationToken).ConfigureAwait(false);
                 if (!await RequireConsoleOwnerSafeToLeaveIfSelectedAsync(profile, cancellationToken).ConfigureAwait(false))
                 {
-                    if (dyq?.IsHeld(storedProfile.Id) ?? false)
+                    if (_savePublicationRecovery?.IsHeld(storedProfile.Id) ?? false)
                     {
                         // A held profile is judged by its stored status instead of a live
                         // inventory. A missing status counts as Stopped.
-                        var held = await dye.GetAsync(storedProfile.Id, cancellationToken).ConfigureAwait(false)
+                        var held = await _runtimeStates.GetAsync(storedProfile.Id, cancellationToken).ConfigureAwait(false)
                             ?? ServerStatus.Stopped(storedProfile.Id);
                         if (!IsAuthoritativelyStopped(held))
                         {
@@ -326,7 +326,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         await _commands.WaitAsync(CancellationToken.None).ConfigureAwait(false);
         try
         {
-            var profiles = await dyd.ListAsync(CancellationToken.None).ConfigureAwait(false);
+            var profiles = await _profiles.ListAsync(CancellationToken.None).ConfigureAwait(false);
             foreach (var profile in profiles)
             {
                 var selectedProfile = await ResolveRuntimeProfileAsync(profile, CancellationToken.None).ConfigureAwait(false);
@@ -378,14 +378,14 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 {
                     // Each candidate's status is saved before the handoff list, so every entry in
                     // that list already has a persisted status.
-                    await dye.SaveAsync(candidate, CancellationToken.None).ConfigureAwait(false);
+                    await _runtimeStates.SaveAsync(candidate, CancellationToken.None).ConfigureAwait(false);
                 }
                 await _updateHandoffStore.SaveAsync(candidates, CancellationToken.None).ConfigureAwait(false);
                 // The flag is set before observers are cancelled, so anything reacting to the
                 // cancellation sees the handoff as committed.
                 _updateHandoffCommitted = true;
                 _observerShutdown.Cancel();
-                dyf.LogInformation("Committed a same-root Service update handoff for {RunningCount} verified game process(es)", candidates.Count);
+                _logger.LogInformation("Committed a same-root Service update handoff for {RunningCount} verified game process(es)", candidates.Count);
                 return;
             }
             finally { _lifecycle.Release(); }
@@ -403,13 +403,13 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     /// </summary>
     private async Task<IReadOnlyList<ServerStatus>> VerifyUpdateHandoffCandidatesCoreAsync()
     {
-        var profiles = await dyd.ListAsync(CancellationToken.None).ConfigureAwait(false);
+        var profiles = await _profiles.ListAsync(CancellationToken.None).ConfigureAwait(false);
         var candidates = new List<ServerStatus>();
         foreach (var profile in profiles
             .Where(profile => profile.LongRunningProcessConfiguration().ProcessModel == Peldedex.Core.Packages.GameAdapterProcessModel.LongRunning))
         {
             var fresh = await ResolveRuntimeProfileAsync(profile, CancellationToken.None).ConfigureAwait(false);
-            var status = await dye.GetAsync(profile.Id, CancellationToken.None).ConfigureAwait(false)
+            var status = await _runtimeStates.GetAsync(profile.Id, CancellationToken.None).ConfigureAwait(false)
                 ?? ServerStatus.Stopped(profile.Id);
             if (status.State is not ServerState.Running
                 || !status.ProcessId.HasValue || !status.ProcessStartedAtUtc.HasValue
@@ -466,15 +466,15 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         await _lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var profiles = await dyd.ListAsync(cancellationToken).ConfigureAwait(false);
+            var profiles = await _profiles.ListAsync(cancellationToken).ConfigureAwait(false);
             foreach (var storedProfile in profiles)
             {
                 var profile = await ResolveRuntimeProfileAsync(storedProfile, cancellationToken).ConfigureAwait(false);
                 if (!await RequireConsoleOwnerSafeToLeaveIfSelectedAsync(profile, cancellationToken).ConfigureAwait(false))
                 {
-                    if (dyq?.IsHeld(storedProfile.Id) ?? false)
+                    if (_savePublicationRecovery?.IsHeld(storedProfile.Id) ?? false)
                     {
-                        var held = await dye.GetAsync(storedProfile.Id, cancellationToken).ConfigureAwait(false)
+                        var held = await _runtimeStates.GetAsync(storedProfile.Id, cancellationToken).ConfigureAwait(false)
                             ?? ServerStatus.Stopped(storedProfile.Id);
                         if (!IsAuthoritativelyStopped(held))
                         {
@@ -555,7 +555,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         // The delay is never cancelled, so it may keep running after the observers complete.
         if (await Task.WhenAny(completion, Task.Delay(timeout)).ConfigureAwait(false) != completion)
         {
-            dyf.LogWarning(
+            _logger.LogWarning(
                 "Timed out after {TimeoutSeconds} seconds while detaching game-process observers; Service teardown will leave their synchronization objects undisposed rather than block the update",
                 timeout.TotalSeconds);
             // The dictionary is not cleared on timeout, so a retry awaits the same observers
@@ -571,7 +571,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         {
             // A faulted observer is logged rather than rethrown, so one bad observer does not
             // block shutdown.
-            dyf.LogWarning(exception, "A game-process observer faulted while Service detached for shutdown");
+            _logger.LogWarning(exception, "A game-process observer faulted while Service detached for shutdown");
         }
         _exitObservers.Clear();
         return true;
@@ -607,19 +607,19 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         // continuing stall alerts once.
         if (previous is null && current is not null)
         {
-            dyf.LogWarning("Stall detected for {PackageId} profile {ProfileId}: {Summary}",
+            _logger.LogWarning("Stall detected for {PackageId} profile {ProfileId}: {Summary}",
                 profile.Package.PackageId, profile.Id, current.Summary);
             NotifyUnexpectedExitAsync(profile, FormatStallStarted(
                 profile.DisplayName, current, IsConsoleStall(rules, current)), Discord.DiscordAlert.Warning);
-            dyu?.RecordStallStartedAsync(profile.Id, profile.DisplayName, profile.Package.PackageId,
+            _historyRecorder?.RecordStallStartedAsync(profile.Id, profile.DisplayName, profile.Package.PackageId,
                 current.SinceUtc, string.Join(", ", current.Tripped.Select(reading => reading.DisplayName)));
         }
         else if (previous is not null && current is null)
         {
-            dyf.LogInformation("Stall cleared for {PackageId} profile {ProfileId}", profile.Package.PackageId, profile.Id);
+            _logger.LogInformation("Stall cleared for {PackageId} profile {ProfileId}", profile.Package.PackageId, profile.Id);
             NotifyUnexpectedExitAsync(profile, FormatStallCleared(
                 profile.DisplayName, IsConsoleStall(rules, previous)), Discord.DiscordAlert.Resolved);
-            dyu?.RecordStallClearedAsync(profile.Id, previous.SinceUtc, sampledAt);
+            _historyRecorder?.RecordStallClearedAsync(profile.Id, previous.SinceUtc, sampledAt);
         }
         return current;
     }

@@ -28,14 +28,14 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         bool allowDesktopFirewallMutation,
         CancellationToken cancellationToken)
     {
-        dyq?.EnsureAvailable(profileId);
+        _savePublicationRecovery?.EnsureAvailable(profileId);
         RejectRetiredTransientPassword(transientPassword);
 
         using var _ = BeginMaintenanceOperation();
         using var operatorLifecycleCommand = BeginOperatorLifecycleCommand();
         await EnsureInitializedAsync(cancellationToken).ConfigureAwait(false);
         var startProfile =
-            await dyd.GetAsync(profileId, cancellationToken).ConfigureAwait(false)
+            await _profiles.GetAsync(profileId, cancellationToken).ConfigureAwait(false)
             ?? throw new KeyNotFoundException(
                 "The requested server profile was not found.");
         startProfile = await ResolveRuntimeProfileAsync(
@@ -112,14 +112,14 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         bool allowDesktopFirewallMutation,
         CancellationToken cancellationToken)
     {
-        dyq?.EnsureAvailable(profileId);
+        _savePublicationRecovery?.EnsureAvailable(profileId);
         RejectRetiredTransientPassword(transientPassword);
 
         using var _ = BeginMaintenanceOperation();
         using var operatorLifecycleCommand = BeginOperatorLifecycleCommand();
         await EnsureInitializedAsync(cancellationToken);
         var restartProfile =
-            await dyd.GetAsync(profileId, cancellationToken)
+            await _profiles.GetAsync(profileId, cancellationToken)
             ?? throw new KeyNotFoundException(
                 "The requested server profile was not found.");
         restartProfile = await ResolveRuntimeProfileAsync(
@@ -241,7 +241,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             IcarusRegistrationPlan? currentPlan;
             try
             {
-                var current = await dyd.GetAsync(profileId, cancellationToken)
+                var current = await _profiles.GetAsync(profileId, cancellationToken)
                     .ConfigureAwait(false);
                 if (current is null || _serverOnlyOperations.ContainsKey(profileId))
                 {
@@ -250,7 +250,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 
                 selected = await ResolveSchemaV2RuntimeAsync(current, cancellationToken)
                     .ConfigureAwait(false);
-                currentPlan = IcarusRegistrationPlan.TryCreate(selected, dyc);
+                currentPlan = IcarusRegistrationPlan.TryCreate(selected, _paths);
                 // Paths compare case-insensitively, and the executable list must match in the same
                 // order. A reordered list counts as a different plan.
                 if (currentPlan is null
@@ -274,7 +274,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 if (!IcarusProcessRunIdentity.TryCreate(
                         currentPlan,
                         status,
-                        dyc,
+                        _paths,
                         out var currentIdentity)
                     || !expectedIdentity.Matches(currentIdentity))
                 {
@@ -326,7 +326,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 // evidence check. The second read excludes a concurrent manual
                 // stop/start or configuration-driven recreation that could
                 // otherwise satisfy the first observation.
-                var current = await dyd.GetAsync(profileId, cancellationToken)
+                var current = await _profiles.GetAsync(profileId, cancellationToken)
                     .ConfigureAwait(false);
                 if (current is null || _serverOnlyOperations.ContainsKey(profileId))
                 {
@@ -335,7 +335,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 
                 selected = await ResolveSchemaV2RuntimeAsync(current, cancellationToken)
                     .ConfigureAwait(false);
-                currentPlan = IcarusRegistrationPlan.TryCreate(selected, dyc);
+                currentPlan = IcarusRegistrationPlan.TryCreate(selected, _paths);
                 if (currentPlan is null
                     || !currentPlan.GameLogPath.Equals(
                         expectedPlan.GameLogPath,
@@ -355,7 +355,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 if (!IcarusProcessRunIdentity.TryCreate(
                         currentPlan,
                         status,
-                        dyc,
+                        _paths,
                         out var currentIdentity)
                     || !expectedIdentity.Matches(currentIdentity))
                 {
@@ -435,9 +435,9 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             .ConfigureAwait(false);
         EnsureInstallationReadyForStart(installation);
 
-        if (dyk is not null)
+        if (_startFirewallPrerequisite is not null)
         {
-            await dyk.EnsureReadyAsync(
+            await _startFirewallPrerequisite.EnsureReadyAsync(
                     profile,
                     false,
                     cancellationToken)
@@ -448,11 +448,11 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         // existence tests, so File.Exists and Directory.Exists run on the same paths that passed
         // that check.
         var executablePath = Path.GetFullPath(
-            ProfileResolution.ResolveExecutable(profile, dyc));
+            ProfileResolution.ResolveExecutable(profile, _paths));
         var workingDirectory = Path.GetFullPath(
-            ProfileResolution.ResolveWorkingDirectory(profile, dyc));
-        FirewallCommand.EnsureNoReparsePointTraversal(dyc.RootDirectory, executablePath);
-        FirewallCommand.EnsureNoReparsePointTraversal(dyc.RootDirectory, workingDirectory);
+            ProfileResolution.ResolveWorkingDirectory(profile, _paths));
+        FirewallCommand.EnsureNoReparsePointTraversal(_paths.RootDirectory, executablePath);
+        FirewallCommand.EnsureNoReparsePointTraversal(_paths.RootDirectory, workingDirectory);
         if (!File.Exists(executablePath))
         {
             throw new FileNotFoundException(
@@ -476,7 +476,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     {
         var selected = await ResolveSchemaV2RuntimeAsync(profile, cancellationToken)
             .ConfigureAwait(false);
-        return IcarusRegistrationPlan.TryCreate(selected, dyc) is not null;
+        return IcarusRegistrationPlan.TryCreate(selected, _paths) is not null;
     }
 
     /// <summary>
@@ -487,7 +487,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         ServerProfile profile,
         CancellationToken cancellationToken)
     {
-        var profiles = await dyd.ListAsync(cancellationToken).ConfigureAwait(false);
+        var profiles = await _profiles.ListAsync(cancellationToken).ConfigureAwait(false);
         ServerPortConflictValidator.ValidateOrThrow(profile, profiles);
     }
 
@@ -501,11 +501,11 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         bool allowDesktopFirewallMutation,
         CancellationToken cancellationToken)
     {
-        dyq?.EnsureAvailable(profileId);
+        _savePublicationRecovery?.EnsureAvailable(profileId);
         await EnsureInitializedAsync(cancellationToken);
-        await using var temporaryEndpointGate = dyi is null
+        await using var temporaryEndpointGate = _temporaryExternalEndpoints is null
             ? null
-            : await dyi
+            : await _temporaryExternalEndpoints
                 .AcquireForProfileMutationAsync(profileId, cancellationToken)
                 .ConfigureAwait(false);
         await _lifecycle.WaitAsync(cancellationToken);
@@ -517,7 +517,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             RequireNoServerOnlyOperation(profileId);
 
             var profile =
-                await dyd.GetAsync(profileId, cancellationToken)
+                await _profiles.GetAsync(profileId, cancellationToken)
                 ?? throw new KeyNotFoundException(
                     "The requested server profile was not found.");
 
@@ -531,7 +531,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         }
         catch (Exception exception)
         {
-            dyf.LogError(
+            _logger.LogError(
                 exception,
                 "Game-server start failed for profile {ProfileId}",
                 profileId);
@@ -595,7 +595,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         if (package is not null
             && package.Manifest.SaveData.Roots.Any(root => root.SelectImportedSubdirectory))
         {
-            PortableSaveDirectoryChoices.RequireConfigured(dyc, resolved, cancellationToken);
+            PortableSaveDirectoryChoices.RequireConfigured(_paths, resolved, cancellationToken);
         }
         // Returns early unless some save root uses the StarRupture world provider.
         if (package is null
@@ -605,7 +605,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             return;
         }
         await new StarRuptureStarterWorldInitializer(
-                dyc,
+                _paths,
                 _untrackedGameProcessQuery,
                 null,
                 null,

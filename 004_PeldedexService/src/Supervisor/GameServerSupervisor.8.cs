@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Text.Encodings.Web;
 using System.Globalization;
 using System.Text.Json;
-using Peldedex.Core.Audit;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.IO;
 using Peldedex.Core.Notifications;
@@ -16,7 +15,6 @@ using Peldedex.Core.Runtime;
 using Peldedex.Service.ConsoleOwnerGame;
 using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Packages;
-using Peldedex.Service.Watchdog;
 
 namespace Peldedex.Service.Supervisor;
 internal sealed partial class GameServerSupervisor : IAsyncDisposable
@@ -411,7 +409,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         using var operatorCommand = BeginOperatorLifecycleCommand();
         await EnsureInitializedAsync(cancellationToken).ConfigureAwait(false);
         // An unknown profile fails here, before a per-profile gate is created for it.
-        _ = await _profileStore.GetAsync(profileId, cancellationToken)
+        _ = await _profiles.GetAsync(profileId, cancellationToken)
             ?? throw new KeyNotFoundException("The requested server profile was not found.");
 
         // Keep the same per-profile ordering as start: an initial save,
@@ -440,7 +438,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         {
             // The profile is read again under the lifecycle lock because it may have changed while
             // waiting.
-            var profile = await _profileStore.GetAsync(profileId, cancellationToken)
+            var profile = await _profiles.GetAsync(profileId, cancellationToken)
                 ?? throw new KeyNotFoundException("The requested server profile was not found.");
             profile = await ResolveRuntimeProfileAsync(profile, cancellationToken).ConfigureAwait(false);
             return await StopSchemaV2OperationAsync(profile, cancellationToken).ConfigureAwait(false);

@@ -8,17 +8,14 @@ using System.Security.Principal;
 using System.Text;
 using Peldedex.Core.Activity;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.GameInstallation;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Runtime;
 using PeldedexNetworkEndpoint = Peldedex.Core.Diagnostics.NetworkEndpoint;
-using Peldedex.Discord.WorldPulse;
 using Peldedex.Service.Activity;
 using Peldedex.Service.GameAdapters;
-using Peldedex.Service.Scheduling;
 using Microsoft.Extensions.Logging;
 
 namespace Peldedex.Service.Supervisor;
@@ -39,12 +36,12 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         bool releaseSharedLock = false)
     {
         ArgumentNullException.ThrowIfNull(operation);
-        dyq?.EnsureAvailable(profileId);
+        _savePublicationRecovery?.EnsureAvailable(profileId);
         IDisposable? maintenance = BeginMaintenanceOperation();
         try
         {
         await EnsureInitializedAsync(cancellationToken);
-        if (await dyd.GetAsync(profileId, cancellationToken).ConfigureAwait(false) is null)
+        if (await _profiles.GetAsync(profileId, cancellationToken).ConfigureAwait(false) is null)
         {
             throw new KeyNotFoundException("The requested server profile was not found.");
         }
@@ -57,13 +54,13 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         await _lifecycle.WaitAsync(cancellationToken);
         try
         {
-            ServerProfile profile = await dyd.GetAsync(profileId, cancellationToken)
+            ServerProfile profile = await _profiles.GetAsync(profileId, cancellationToken)
                 ?? throw new KeyNotFoundException("The requested server profile was not found.");
             profile = await ResolveRuntimeProfileAsync(profile, cancellationToken).ConfigureAwait(false);
             await RequireConsoleOwnerExternalMutationAsync(profile, cancellationToken).ConfigureAwait(false);
             // A missing status record is treated as corrupt data, not as stopped. Without durable
             // evidence the server might still be running.
-            ServerStatus status = await dye.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false)
+            ServerStatus status = await _runtimeStates.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false)
                 ?? throw new InvalidDataException("The schema-v2 server profile has no durable stopped-state evidence.");
             if (!IsAuthoritativelyStopped(status))
             {
@@ -77,7 +74,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             // id, compared case-insensitively. If any other profile shares it, the operation runs
             // with the gate held, on the path below.
             bool sharedInstallation = releaseSharedLock &&
-                (await dyd.ListAsync(cancellationToken).ConfigureAwait(false)).Any(
+                (await _profiles.ListAsync(cancellationToken).ConfigureAwait(false)).Any(
                     other => other.Id != profile.Id &&
                         string.Equals(other.Package.PackageId, profile.Package.PackageId, StringComparison.OrdinalIgnoreCase));
             T result;
@@ -105,13 +102,13 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 // this operation needs; its start command will revalidate the
                 // complete risk and ownership snapshot when it fairly retakes
                 // the lifecycle gate.
-                status = await dye.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
+                status = await _runtimeStates.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
                 // A server that left the stopped state is only logged here. The result is still
                 // returned, and the snapshot check below still runs.
                 if (status is null ||
                     !IsAuthoritativelyStopped(status))
                 {
-                    dyf.LogError(
+                    _logger.LogError(
                         "{PackageId} profile {ProfileId} did not stay stopped during a backup, restore or import (now {State})",
                         profile.Package.PackageId,
                         profile.Id,
@@ -124,7 +121,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             }
             // The profile is re-read after the operation so that changes made during it are seen.
             // This read goes by profileId, which is the same id as profile.Id.
-            ServerProfile updatedCurrent = await dyd.GetAsync(profileId, cancellationToken).ConfigureAwait(false)
+            ServerProfile updatedCurrent = await _profiles.GetAsync(profileId, cancellationToken).ConfigureAwait(false)
                 ?? throw new InvalidDataException("The schema-v2 server profile disappeared during the stopped lifecycle operation.");
             ServerProfile updated = await ResolveRuntimeProfileAsync(updatedCurrent, cancellationToken).ConfigureAwait(false);
             // Unless the caller opts in, any change to the resolved profile during the operation
@@ -171,7 +168,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         await _lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            ServerProfile profile = await dyd.GetAsync(profileId, cancellationToken).ConfigureAwait(false)
+            ServerProfile profile = await _profiles.GetAsync(profileId, cancellationToken).ConfigureAwait(false)
                 ?? throw new KeyNotFoundException("The requested server profile was not found.");
             profile = await ResolveRuntimeProfileAsync(profile, cancellationToken).ConfigureAwait(false);
             ServerStatus inventory = await GetSchemaV2InventoryUnderLifecycleAsync(profile, cancellationToken).ConfigureAwait(false);
@@ -204,7 +201,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     {
         using IDisposable? maintenance = BeginMaintenanceOperation();
         await EnsureInitializedAsync(cancellationToken).ConfigureAwait(false);
-        if (await dyd.GetAsync(profileId, cancellationToken).ConfigureAwait(false) is null)
+        if (await _profiles.GetAsync(profileId, cancellationToken).ConfigureAwait(false) is null)
         {
             throw new KeyNotFoundException("The requested server profile was not found.");
         }
@@ -216,11 +213,11 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         if (command is not null) await command.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            // With no dyi, no endpoint lease is taken, and the flag passed to the operation is
+            // With no _temporaryExternalEndpoints, no endpoint lease is taken, and the flag passed to the operation is
             // false.
-            IAsyncDisposable? endpoints = dyi is null
+            IAsyncDisposable? endpoints = _temporaryExternalEndpoints is null
                 ? null
-                : await dyi.AcquireForProfileMutationAsync(
+                : await _temporaryExternalEndpoints.AcquireForProfileMutationAsync(
                     profileId, cancellationToken).ConfigureAwait(false);
             try
             {
@@ -249,7 +246,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             await operation().ConfigureAwait(false);
             return true;
         }).ConfigureAwait(false);
-        ServerProfile updatedCurrent = await dyd.GetAsync(
+        ServerProfile updatedCurrent = await _profiles.GetAsync(
             expectedProfile.Id,
             cancellationToken).ConfigureAwait(false)
             ?? throw new InvalidDataException(
@@ -282,7 +279,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         await _lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            IReadOnlyList<ServerProfile> profiles = await dyd.ListAsync(cancellationToken).ConfigureAwait(false);
+            IReadOnlyList<ServerProfile> profiles = await _profiles.ListAsync(cancellationToken).ConfigureAwait(false);
             // Only ids of profiles that still exist are passed, so receipts for removed profiles
             // are left out.
             return await store.GetRecentForInstalledProfilesAsync(
@@ -458,7 +455,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     internal async Task<IReadOnlyList<ServerProfile>> ListProfilesInTileOrderAsync(
         CancellationToken cancellationToken)
     {
-        IReadOnlyList<ServerProfile> profiles = await dyd.ListAsync(cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<ServerProfile> profiles = await _profiles.ListAsync(cancellationToken).ConfigureAwait(false);
         ServerCatalog catalog = await _catalogStore.GetAsync(cancellationToken).ConfigureAwait(false);
         return ApplyProfileOrder(profiles, catalog);
     }
@@ -487,7 +484,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         }
         try
         {
-            ServerSaveAccessStore.Write(dyc, profileId, roots);
+            ServerSaveAccessStore.Write(_paths, profileId, roots);
             // The cache is updated only after a successful write. Exceptions other than IO and
             // access failures propagate.
             _rememberedSaveRoots[profileId] = fingerprint;

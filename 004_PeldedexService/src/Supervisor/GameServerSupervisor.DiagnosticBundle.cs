@@ -45,7 +45,7 @@ internal sealed partial class GameServerSupervisor
 		var unavailable = new List<string>();
 		var included = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-		foreach (var path in EnumerateDiagnosticLogFiles(paths.LogsDirectory, maximumDiagnosticLogFiles))
+		foreach (var path in EnumerateDiagnosticLogFiles(_paths.LogsDirectory, maximumDiagnosticLogFiles))
 		{
 			cancellationToken.ThrowIfCancellationRequested();
 			var info = new FileInfo(path);
@@ -54,7 +54,7 @@ internal sealed partial class GameServerSupervisor
 			if (info.Length > maximumDiagnosticLogBytes || (info.Attributes & FileAttributes.ReparsePoint) != 0)
 				continue;
 			// ZIP entry names use '/', so Windows separators are converted.
-			var relative = Path.GetRelativePath(paths.LogsDirectory, path).Replace('\\', '/');
+			var relative = Path.GetRelativePath(_paths.LogsDirectory, path).Replace('\\', '/');
 			var content = await ReadSharedDiagnosticLogAsync(path, maximumDiagnosticLogBytes, cancellationToken);
 			if (content is null)
 			{
@@ -85,7 +85,7 @@ internal sealed partial class GameServerSupervisor
 
 			// Game logs inside the service logs directory were already added by the first pass, so
 			// they are skipped here.
-			if (!File.Exists(gameLogPath) || PathSafety.IsAtOrWithin(paths.LogsDirectory, gameLogPath))
+			if (!File.Exists(gameLogPath) || PathSafety.IsAtOrWithin(_paths.LogsDirectory, gameLogPath))
 				continue;
 			var content = await ReadSharedDiagnosticLogAsync(gameLogPath, maximumDiagnosticLogBytes, cancellationToken);
 			var entryName = $"Servers/{profile.Id:D}/{profile.Package.PackageId}-current-game.log";
@@ -117,7 +117,7 @@ internal sealed partial class GameServerSupervisor
 				var logDirectory = Path.GetDirectoryName(gameLogPath);
 				if (string.IsNullOrWhiteSpace(logDirectory) ||
 					!Directory.Exists(logDirectory) ||
-					PathSafety.IsAtOrWithin(paths.LogsDirectory, logDirectory))
+					PathSafety.IsAtOrWithin(_paths.LogsDirectory, logDirectory))
 					continue;
 
 				// The crash folder is a sibling of the game log's folder. For example,

@@ -4,42 +4,33 @@ using System.Runtime.CompilerServices;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Diagnostics;
 using Peldedex.Core.Ipc;
-using Peldedex.Core.Memory;
 using Peldedex.Core.Packages;
-using Peldedex.Core.Protocols;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.Security;
 using Peldedex.Service.ConsoleOwner;
 using Peldedex.Service.Firewall;
 using Peldedex.Service.GameAdapters;
-using Peldedex.Service.GameServers;
-using Peldedex.Service.Players;
-using Peldedex.Service.Processes;
-using Peldedex.Service.SavedFolders;
-using Peldedex.Service.SchemaAdapters;
-using Peldedex.Service.WindRoseAdapters;
 using Microsoft.Extensions.Logging;
 
 namespace Peldedex.Service.Supervisor;
 
 internal sealed partial class GameServerSupervisor
 {
-public async Task<RemoveGameResult> RemoveAsync(Guid profileId, string confirmation, CancellationToken cancellationToken)
+public async Task<RemoveGameResult> RemoveGameAsync(Guid profileId, string confirmation, CancellationToken cancellationToken)
 {
-_sharedOperationPolicy?.EnsureAvailable(profileId);
+_savePublicationRecovery?.EnsureAvailable(profileId);
 // Ordinal comparison, so "remove" or "Remove" is rejected. This is checked before any lock is
 // taken.
 if (!string.Equals(confirmation, "REMOVE", StringComparison.Ordinal)) throw new ArgumentException("Type the exact uppercase word REMOVE to remove this game.", nameof(confirmation));
 using var maintenanceOperation = BeginMaintenanceOperation();
-await EnsureInitializedAsync(cancellationToken); var profile = await _profileStore.GetAsync(profileId, cancellationToken).ConfigureAwait(false) ?? throw new KeyNotFoundException("The requested server profile was not found."); profile = await ResolveRuntimeProfileAsync(profile, cancellationToken).ConfigureAwait(false);
+await EnsureInitializedAsync(cancellationToken); var profile = await _profiles.GetAsync(profileId, cancellationToken).ConfigureAwait(false) ?? throw new KeyNotFoundException("The requested server profile was not found."); profile = await ResolveRuntimeProfileAsync(profile, cancellationToken).ConfigureAwait(false);
 await using var registrationMutation = await _icarusRegistrationMutationGate.AcquireAsync(profileId, cancellationToken).ConfigureAwait(false);
-await using IAsyncDisposable? profileMutation = _profileMutationCoordinator == null ? null : await _profileMutationCoordinator.AcquireForProfileMutationAsync(profileId, cancellationToken).ConfigureAwait(false);
+await using IAsyncDisposable? profileMutation = _temporaryExternalEndpoints == null ? null : await _temporaryExternalEndpoints.AcquireForProfileMutationAsync(profileId, cancellationToken).ConfigureAwait(false);
 await _lifecycle.WaitAsync(cancellationToken);
 try
 {
 // Re-read under the lifecycle lock, because the profile read above happens before any lock is
 // taken and may have been deleted since.
-var lockedProfileCandidate = await _profileStore.GetAsync(profileId, cancellationToken);
+var lockedProfileCandidate = await _profiles.GetAsync(profileId, cancellationToken);
 if (lockedProfileCandidate == null)
 {
 throw new KeyNotFoundException("The requested server profile was not found.");
@@ -61,13 +52,13 @@ EnsureNoSignedInstallationProcess(adapterRuntime);
 // check.
 if (adapterRuntime.CompiledPackageV2?.Manifest.Distribution.Kind == GameAdapterDistributionKind.OfficialLockfileSource)
 {
-if (_officialDistributionVerifier == null) throw new InvalidOperationException("The official distribution ownership service is unavailable.");
-await _officialDistributionVerifier.VerifyForRemovalAsync(profile, cancellationToken).ConfigureAwait(false);
+if (_officialDistribution == null) throw new InvalidOperationException("The official distribution ownership service is unavailable.");
+await _officialDistribution.VerifyForRemovalAsync(profile, cancellationToken).ConfigureAwait(false);
 }
 var packageStatus = await _installationStore.GetAsync(profile.Id, cancellationToken); if (packageStatus?.State == GamePackageInstallationState.Installing) throw new InvalidOperationException("Wait for the SteamCMD package installation to finish before removing this game."); EnsurePortableSteamCmdIsStoppedForRemoval();
 await using var firewallMutation = await _firewallMutationGate.AcquireAsync(profile.Id, cancellationToken).ConfigureAwait(false);
 await using var playerMutation = await _playerActivityMutationGate.AcquireAsync(profile.Id, cancellationToken).ConfigureAwait(false);
-var planner = new GameServerRemovalPlanner(_portableServerPaths, _icarusRegistrationStateStore, _officialDistributionVerifier);
+var planner = new GameServerRemovalPlanner(_portableServerPaths, _icarusRegistrationStateStore, _officialDistribution);
 var removalPlan = planner.BuildPermanentRemovalPlan(profile, adapterRuntime);
 var keepRetainedSetupFolder = await KeepFolderOfRetiredSetupAsync(profile, removalPlan, cancellationToken).ConfigureAwait(false);
 // Must pass before any link or folder is touched; a failure here leaves the game fully installed.
