@@ -35,6 +35,7 @@ public enum PeldedexLimitReason
     None,
     DemoBuild,
     NoLicence,
+    WorldsLimit,
 }
 
 /// <summary>

@@ -33,6 +33,12 @@ public sealed class PeldedexUpdateEndpoint
     public Uri PackageBaseUri { get; }
 
     /// <summary>
+    /// Gets whether this endpoint is the licensed feed, whose downloads carry the licence proof.
+    /// </summary>
+    public bool RequiresLicence =>
+        string.Equals(ManifestUri.AbsoluteUri, PeldedexLicensedUpdateFeed.ManifestUri, StringComparison.Ordinal);
+
+    /// <summary>
     /// Validates a deliberately paired manifest and package-base URI configuration.
     /// </summary>
     /// <param name="manifestUri">The exact HTTPS manifest URI without credentials, traversal, or query.</param>

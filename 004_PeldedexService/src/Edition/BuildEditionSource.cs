@@ -60,6 +60,6 @@ public sealed class BuildEditionSource : IEditionSource
             PeldedexEditionKind.Demo,
             testMinutes,
             "Demo build",
-            limitReason: PeldedexLimitReason.BuildDemo);
+            limitReason: PeldedexLimitReason.DemoBuild);
     }
 }

@@ -24,3 +24,6 @@ public interface ILicenceServer
     Task<LicenceServerAnswer> ActivateSteamAsync(string steamTicket, string token, string next, CancellationToken cancellationToken);
     Task<LicenceServerAnswer> RenewAsync(string licenceId, string token, string next, CancellationToken cancellationToken);
 }
+
+/// <summary>The licence server's reply to one request: its outcome and the signed licence it returned.</summary>
+public sealed record LicenceServerAnswer(LicenceServerOutcome Outcome, string? LicenceDocument = null);

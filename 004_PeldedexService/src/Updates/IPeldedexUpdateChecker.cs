@@ -4,7 +4,6 @@ using Peldedex.Core.Updates;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Network-facing coarse metadata seam. Adds no filesystem, power, process, IPC or GUI authority.</summary>
-[ExcludeFromCodeCoverage(Justification = "Live HTTPS reconnaissance; request/comparison/response policy covered by deterministic fakes")]
 internal interface IPeldedexUpdateChecker
 {
     Task<PeldedexUpdateCheckResult> CheckAsync(CancellationToken cancellationToken);

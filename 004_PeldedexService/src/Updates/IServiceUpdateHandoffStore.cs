@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using Peldedex.Core.Runtime;
 
 /// <summary>Service-owned, process-bound operation state.</summary>
-[ExcludeFromCodeCoverage(Justification = "Local file IO; prior/new root separation, no live-game guard, top-only file, and root clearing covered")]
 internal interface IServiceUpdateHandoffStore
 {
     /// <summary>

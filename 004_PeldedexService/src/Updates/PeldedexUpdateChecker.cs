@@ -137,20 +137,20 @@ internal sealed class PeldedexUpdateChecker : IPeldedexUpdateChecker
             if (verified.Version.CompareTo(_parsedCurrentVersion) <= 0)
             {
                 _candidate = null;
-                return new(PeldedexUpdateAvailability.UpToDate, _currentVersion, available, _endpoint.ManifestUri.AbsoluteUri, checkedAtUtc, "Peldedex " + _currentVersion + " is current according to the signed update feed.", false, null);
+                return new(PeldedexUpdateAvailability.Current, _currentVersion, available, _endpoint.ManifestUri.AbsoluteUri, checkedAtUtc, "Peldedex " + _currentVersion + " is current according to the signed update feed.", false, null);
             }
             // A newer release exists, but a full install may not apply it without a valid licence:
             // say so, and keep nothing to apply, rather than offering a download that would be refused.
             if (_endpoint.RequiresLicence && !HasLicence)
             {
                 _candidate = null;
-                return new(PeldedexUpdateAvailability.UpdateAvailable, _currentVersion, available, _endpoint.ManifestUri.AbsoluteUri, checkedAtUtc, NeedsLicenceSummary(available), false, null);
+                return new(PeldedexUpdateAvailability.Available, _currentVersion, available, _endpoint.ManifestUri.AbsoluteUri, checkedAtUtc, NeedsLicenceSummary(available), false, null);
             }
             // 32 random bytes become a 64-character lowercase hex token, which must be passed back
             // to PrepareAsync.
             string applyToken = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
             _candidate = new(verified, applyToken, checkedAtUtc);
-            return new(PeldedexUpdateAvailability.UpdateAvailable, _currentVersion, available, _endpoint.ManifestUri.AbsoluteUri, checkedAtUtc, "Signed Peldedex " + available + " is available and ready to download.", true, applyToken);
+            return new(PeldedexUpdateAvailability.Available, _currentVersion, available, _endpoint.ManifestUri.AbsoluteUri, checkedAtUtc, "Signed Peldedex " + available + " is available and ready to download.", true, applyToken);
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
@@ -380,7 +380,7 @@ internal sealed class PeldedexUpdateChecker : IPeldedexUpdateChecker
         if (!info.Exists) throw new DirectoryNotFoundException("The updater directory is missing.");
         // Every ancestor of the path is checked, so a link higher up cannot redirect the
         // directory.
-        if (PathSafety.CheckAncestry(info.FullName, MissingPathComponent.Allow, true, FileAttributes.ReparsePoint) != PathCheck.Ok)
+        if (PathSafety.CheckAncestry(info.FullName, MissingPathComponent.Skip, true, FileAttributes.ReparsePoint) != PathCheck.Plain)
             throw new InvalidDataException("Updater paths must not traverse links.");
     }
 
