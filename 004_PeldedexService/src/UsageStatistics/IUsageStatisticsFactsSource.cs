@@ -4,7 +4,6 @@ using Peldedex.Core.UsageStatistics;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Server-side aggregate facts provider. Production v1 reads Peldedex's read-only public observations; metric creation, storage, and sending remain unavailable.</summary>
-[ExcludeFromCodeCoverage(Justification = "Total server-owned live facts provider; boundary values validated by producer and pipe reader")]
 internal interface IUsageStatisticsFactsSource
 {
     /// <summary>
