@@ -48,6 +48,8 @@ public enum GameAdapterConnectionIdentifierKind
     GameId,
     JoinCode,
     InviteCode,
+    SteamConnectionAddress,
+    FriendServerCode,
 }
 
 public enum GameAdapterConsoleOwnerProviderKind
@@ -107,6 +109,8 @@ public enum GameAdapterExternalProbeKind
     TcpConnect,
     UdpDatagram,
     SteamA2s,
+    None,
+    Http,
 }
 
 public enum GameAdapterFirewallDirection
@@ -122,6 +126,7 @@ public enum GameAdapterFirewallProfile
 {
     Domain,
     Private,
+    Public,
 }
 
 public enum GameAdapterFirstRunProviderKind
@@ -215,6 +220,7 @@ public enum GameAdapterPrerequisiteKind
     SteamCmdClientLibraries32,
     SteamCmdClientLibraries64,
     WindowsVisualCppX86,
+    HttpsZip,
 }
 
 public enum GameAdapterProbeMatchKind
@@ -235,6 +241,7 @@ public enum GameAdapterProbeMatchKind
     UnrealEventLogPattern,
     SampQueryResponding,
     DatedLogPattern,
+    TextPrefix,
 }
 
 public enum GameAdapterProbeResultKind
@@ -249,6 +256,13 @@ public enum GameAdapterProbeResultKind
     FirstRunComplete,
     RegistrationSuccess,
     RegistrationFailure,
+    Listening,
+    CurrentPlayersAndMax,
+    PartialExtract,
+    RunningAndPartialExtract,
+    IdentityAndPartialExtract,
+    VersionAndPartialExtract,
+    BoundedValueText,
 }
 
 public enum GameAdapterProbeSourceKind
@@ -263,6 +277,7 @@ public enum GameAdapterProbeSourceKind
     TcpConsoleQuery,
     HttpJsonQuery,
     SampQuery,
+    TextPrefix,
 }
 
 public enum GameAdapterProbeValuePredicate
@@ -354,4 +369,5 @@ public enum GameAdapterSettingsWriteMode
     CreateOrPreserveUnknown,
     NativeFirstRunThenPreserveUnknown,
     ExistingOnly,
+    FixedRegionProjection,
 }

@@ -14,6 +14,18 @@ public sealed record GameAdapterDistributionDefinition
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public GameAdapterHttpsZipDistributionDefinition? HttpsZip { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public GameAdapterSharedFilesDefinition? SharedFiles { get; init; }
+}
+
+/// <summary>
+/// Folders of the install that servers of one package share, and the paths below them each
+/// server keeps for itself.
+/// </summary>
+public sealed record GameAdapterSharedFilesDefinition
+{
+    public required IReadOnlyList<string> Folders { get; init; }
+    public required IReadOnlyList<string> PerServerPaths { get; init; }
 }
 
 public sealed record GameAdapterHttpsZipDistributionDefinition

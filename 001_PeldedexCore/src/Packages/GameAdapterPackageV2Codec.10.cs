@@ -28,7 +28,7 @@ public static partial class GameAdapterPackageV2Codec
         foreach (var setting in settings.Where(setting => setting.RequiresExplicitAcceptance))
         {
             if (minimum < new Version(0,9,123) || setting.Kind != GameAdapterSettingKind.Boolean ||
-                !setting.Required || setting.DefaultKind != GameAdapterValueKind.Literal || setting.DefaultValue != "false")
+                !setting.Required || setting.DefaultKind != GameAdapterDefaultValueKind.Literal || setting.DefaultValue != "false")
                 throw new InvalidDataException("Explicit acceptance requires host123, a required Boolean and a literal false default.");
         }
     }
@@ -51,7 +51,7 @@ public static partial class GameAdapterPackageV2Codec
         // accepted only for the exact official terraria package with no first-run, watchdog or
         // launcher handoff.
         if (minimum < new Version(0,9,nativeSave ? 110 : save ?97:90) || manifest.PackageId != "terraria" ||
-            manifest.PublisherId != "peldedex-official" || owner.Provider != GameAdapterConsoleOwnerProvider.TerrariaStartupCounterRedirect ||
+            manifest.PublisherId != "peldedex-official" || owner.Provider != GameAdapterConsoleOwnerProviderKind.TerrariaOfficial1458 ||
             owner.AutocreateSize != 1 || (manifest.Process.StopKind != GameAdapterStopKind.TerrariaStdinSave &&
             manifest.Process.StopKind != GameAdapterStopKind.TerrariaStdinSaveExit &&
             manifest.Process.StopKind != GameAdapterStopKind.KillProcessTree)
@@ -169,7 +169,7 @@ public static partial class GameAdapterPackageV2Codec
                 throw InvalidConsole();
             var rule = manifest.Firewall[0];
             if (rule.Protocol != GameAdapterNetworkProtocol.Tcp || rule.Direction != GameAdapterFirewallDirection.Inbound ||
-                rule.ExternalProbe != GameAdapterFirewallExternalProbe.None || rule.PortId != ports[0].SourceValue || rule.StartOffset != 0 ||
+                rule.ExternalProbe != GameAdapterExternalProbeKind.None || rule.PortId != ports[0].SourceValue || rule.StartOffset != 0 ||
                 rule.EndOffset != 0 || rule.When is not null || rule.ExecutableRelativePath != manifest.Launch.ExecutableRelativePath ||
                 !rule.NetworkProfiles.Contains(GameAdapterFirewallProfile.Private))
                 throw InvalidConsole();
@@ -197,7 +197,7 @@ public static partial class GameAdapterPackageV2Codec
         // Only the Core Keeper save-and-exit stop is gated here; every other stop kind passes
         // through.
         if (process.StopKind != GameAdapterStopKind.CoreKeeperCloseSaveExit) return;
-        if (minimum < new Version(0, 9, 126) || manifest.PackageId != "core-keeper" || manifest.PublisherId != "peldedex-official" || manifest.Distribution.Kind != GameAdapterDistributionKind.Steam ||
+        if (minimum < new Version(0, 9, 126) || manifest.PackageId != "core-keeper" || manifest.PublisherId != "peldedex-official" || manifest.Distribution.Kind != GameAdapterDistributionKind.SteamCmd ||
             manifest.Distribution.SteamAppId != 1963720 || manifest.Launch.ExecutableRelativePath != CoreKeeperServerExecutableRelativePath ||
             process.ManagedExecutableRelativePaths.Count != 1 || process.ManagedExecutableRelativePaths[0] != CoreKeeperServerExecutableRelativePath ||
             process.AuxiliaryExecutableRelativePaths.Count != 0 || process.LauncherHandoffTimeoutSeconds != 0 || process.ConsoleOwner is not null ||

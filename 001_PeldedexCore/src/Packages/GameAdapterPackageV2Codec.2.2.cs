@@ -83,7 +83,7 @@ public static partial class GameAdapterPackageV2Codec
                 probe.SourceKind != GameAdapterProbeSourceKind.TextPrefix ||
                 probe.MatchKind != GameAdapterProbeMatchKind.TextPrefix ||
                 probe.Result is not
-                    (GameAdapterProbeResultKind.ReadyForConnections or
+                    (GameAdapterProbeResultKind.Ready or
                      GameAdapterProbeResultKind.Listening) ||
                 prefixes.Distinct(StringComparer.Ordinal).Count() != prefixes.Count)
             {
@@ -101,7 +101,7 @@ public static partial class GameAdapterPackageV2Codec
         // output, and needs a settings document written by the game's own first run that then
         // keeps unknown keys.
         if (minimum >= new Version(0, 9, 119)
-            && manifest.Process.FirstRun is { Provider: GameAdapterFirstRunProviderKind.Probe } firstRun
+            && manifest.Process.FirstRun is { Provider: GameAdapterFirstRunProviderKind.ProbeSet } firstRun
             && (!firstRun.StopAfterCompletion
                 || manifest.Process.OutputCapture is not null
                 || manifest.Process.NativeFileOutput is not null
@@ -226,7 +226,7 @@ public static partial class GameAdapterPackageV2Codec
                     && setting.Required
                     && setting.Minimum == 300
                     && setting.Maximum == 300
-                    && setting.DefaultKind == GameAdapterDefaultValueKind.Fixed
+                    && setting.DefaultKind == GameAdapterDefaultValueKind.Literal
                     && setting.DefaultValue == "300"))
                 throw new InvalidDataException("StarRupture saves require host 0.9.73, its measured native root/userdir, stopped atomic publication and reviewed protected password settings.");
         }

@@ -206,7 +206,7 @@ public static partial class GameAdapterPackageV2Codec
                     || !settings.TryGetValue(value.ValueSettingId, out var setting)
                     || setting.Kind != GameAdapterSettingKind.Integer || !setting.Required
                     || setting.Minimum != value.MinimumPort || setting.Maximum != value.MaximumPort
-                    || setting.DefaultKind != GameAdapterSettingDefaultKind.Literal
+                    || setting.DefaultKind != GameAdapterDefaultValueKind.Literal
                     || setting.DefaultValue != value.DefaultPort.ToString(CultureInfo.InvariantCulture))
                 {
                     throw new InvalidDataException("A setting-bound port requires one unique integer setting with the same bounds and default.");
@@ -252,7 +252,7 @@ public static partial class GameAdapterPackageV2Codec
             value.ExecutableRelativePath,
             distribution,
             "launch executable",
-            managedRootAllowed: false);
+            allowInstallDirectoryItself: false);
         // The exact template or anything below it is treated as per-profile data. Every other
         // value must lie under the install directory.
         if (value.WorkingDirectoryRelativePath is "Data/Servers/{profile-id}"
@@ -282,7 +282,7 @@ public static partial class GameAdapterPackageV2Codec
                 value.WorkingDirectoryRelativePath,
                 distribution,
                 "working directory",
-                managedRootAllowed: true);
+                allowInstallDirectoryItself: true);
         }
         // A null argument list is rejected, but an empty one is accepted.
         if (value.Arguments == null || value.Arguments.Count > 128)
@@ -338,7 +338,7 @@ public static partial class GameAdapterPackageV2Codec
             case GameAdapterValueKind.Port when ports.ContainsKey(value):
                 break;
             case GameAdapterValueKind.RootRelativePath:
-                RequireApprovedDataPath(value, distribution, "launch path value", managedRootAllowed: true);
+                RequireApprovedDataPath(value, distribution, "launch path value", allowLogs: true);
                 break;
             // ProfileId is accepted only with the value "D".
             case GameAdapterValueKind.ProfileId when value is "D":
@@ -381,7 +381,7 @@ public static partial class GameAdapterPackageV2Codec
             switch (probe.SourceKind, probe.MatchKind)
             {
                 case (GameAdapterProbeSourceKind.LogFile,
-                    GameAdapterProbeMatchKind.Regex
+                    GameAdapterProbeMatchKind.TextPattern
                     or GameAdapterProbeMatchKind.ValheimActiveSession
                     or GameAdapterProbeMatchKind.UnrealReadyLogMarker
                     or GameAdapterProbeMatchKind.UnrealWorldLogPattern):
@@ -393,7 +393,7 @@ public static partial class GameAdapterPackageV2Codec
                     // The pattern must be exactly one non-empty literal part, so no captures or
                     // other parts are allowed.
                     if (probe.MatchKind == GameAdapterProbeMatchKind.UnrealReadyLogMarker
-                        && (probe.Result != GameAdapterProbeResultKind.ReadyToConnect
+                        && (probe.Result != GameAdapterProbeResultKind.Ready
                             || probe.Pattern is not [{ Kind: GameAdapterPatternPartKind.Literal, Value.Length: > 0 }]))
                     {
                         throw new InvalidDataException(
@@ -403,13 +403,13 @@ public static partial class GameAdapterPackageV2Codec
                         probe.SourceRelativePath,
                         distribution,
                         "log probe source",
-                        managedRootAllowed: true);
+                        allowLogs: true);
                     // Log probes must be tied to the current run and carry none of the
                     // structured-file, port or capture fields.
                     if (!probe.CurrentRunOnly || probe.PortId != null || probe.JsonPointer != null
                         || probe.IniSection != null || probe.IniKey != null
                         || probe.ExpectedValue != null
-                        || probe.ValuePredicate != GameAdapterProbeValuePredicate.None
+                        || probe.ValuePredicate != GameAdapterProbeValuePredicate.Equals
                         || probe.MinimumLength != 0 || probe.MaximumLength != 0
                         || probe.CaptureName != null)
                     {
@@ -437,7 +437,7 @@ public static partial class GameAdapterPackageV2Codec
                         probe.SourceRelativePath,
                         distribution,
                         "text probe source",
-                        managedRootAllowed: false);
+                        allowLogs: false);
                     RequireEmpty(probe.Pattern, "text probe pattern");
                     // Only this one exact field combination is accepted for the Core Keeper
                     // GameInfo probe. The source must be GameInfo.txt directly under the install
@@ -463,7 +463,7 @@ public static partial class GameAdapterPackageV2Codec
                         probe.SourceRelativePath,
                         distribution,
                         "JSON probe source",
-                        managedRootAllowed: false);
+                        allowLogs: false);
                     ValidateJsonPointer(probe.JsonPointer, "JSON probe pointer");
                     ValidateStructuredProbePredicate(probe);
                     RequireEmpty(probe.Pattern, "JSON probe pattern");
@@ -478,7 +478,7 @@ public static partial class GameAdapterPackageV2Codec
                         probe.SourceRelativePath,
                         distribution,
                         "INI probe source",
-                        managedRootAllowed: false);
+                        allowLogs: false);
                     RequireBoundedScalar(probe.IniSection, 128, "INI probe section", allowEmpty: false);
                     RequireBoundedScalar(probe.IniKey, 128, "INI probe key", allowEmpty: false);
                     ValidateStructuredProbePredicate(probe);
@@ -494,7 +494,7 @@ public static partial class GameAdapterPackageV2Codec
                         probe.SourceRelativePath,
                         distribution,
                         "binary world metadata source",
-                        managedRootAllowed: false);
+                        allowLogs: false);
                     // This cannot be null here, because the check before the switch required
                     // BinaryString for this matcher.
                     probe.BinaryString.ValidateAndThrow();
@@ -518,7 +518,7 @@ public static partial class GameAdapterPackageV2Codec
                         probe.SourceRelativePath,
                         distribution,
                         "filesystem probe source",
-                        managedRootAllowed: false);
+                        allowLogs: false);
                     RequireEmpty(probe.Pattern, "filesystem probe pattern");
                     if (probe.PortId != null || probe.JsonPointer != null
                         || probe.IniSection != null || probe.IniKey != null
@@ -537,14 +537,14 @@ public static partial class GameAdapterPackageV2Codec
                 case (GameAdapterProbeSourceKind.GameSpy4,
                     GameAdapterProbeMatchKind.GameSpy4Responding):
                     if (probe.SourceKind == GameAdapterProbeSourceKind.GameSpy4
-                        && probe.Result is not (GameAdapterProbeResultKind.ReadyToConnect
+                        && probe.Result is not (GameAdapterProbeResultKind.Ready
                             or GameAdapterProbeResultKind.WorldName))
                     {
                         throw new InvalidDataException(
                             "GameSpy4 status supplies response/roster or bounded world evidence, not independently logged events.");
                     }
                     if (probe.MatchKind == GameAdapterProbeMatchKind.SteamA2sInfoResponding
-                        && probe.Result != GameAdapterProbeResultKind.ReadyToConnect)
+                        && probe.Result != GameAdapterProbeResultKind.Ready)
                     {
                         throw new InvalidDataException(
                             "Steam A2S INFO is response/count evidence, not a named player event.");
@@ -556,7 +556,7 @@ public static partial class GameAdapterPackageV2Codec
                         || probe.IniSection != null || probe.IniKey != null
                         || probe.ExpectedValue != null || probe.CurrentRunOnly
                         || probe.Pattern.Count != 0
-                        || probe.ValuePredicate != GameAdapterProbeValuePredicate.None
+                        || probe.ValuePredicate != GameAdapterProbeValuePredicate.Equals
                         || probe.MinimumLength != 0 || probe.MaximumLength != 0
                         || probe.CaptureName != null)
                     {

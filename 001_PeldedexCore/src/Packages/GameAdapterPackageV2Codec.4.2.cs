@@ -45,7 +45,7 @@ public static partial class GameAdapterPackageV2Codec
             // the timeout range.
             if (firstRun.TimeoutSeconds is < 1 or > 600 || firstRun.CompletionProbeIds is null ||
                 firstRun.CompletionProbeIds.Count > 8 ||
-                (firstRun.Provider == GameAdapterFirstRunProviderKind.DeclaredProbes &&
+                (firstRun.Provider == GameAdapterFirstRunProviderKind.ProbeSet &&
                  firstRun.CompletionProbeIds.Count == 0) ||
                 (firstRun.Provider == GameAdapterFirstRunProviderKind.WindRoseNativeIdentity &&
                  firstRun.CompletionProbeIds.Count != 0))
@@ -112,8 +112,8 @@ public static partial class GameAdapterPackageV2Codec
             var connectionOnly = minimum >= new Version(0, 9, 106) &&
                                  process.ConsoleOwner is null &&
                                  process.StopKind is
-                                     GameAdapterStopKind.GracefulStdinSaveAndQuit or
-                                     GameAdapterStopKind.WindowMessage &&
+                                     GameAdapterStopKind.StdinCommandSaveExit or
+                                     GameAdapterStopKind.CloseMainWindowThenKill &&
                                  !supportsConnectionTest;
             // Unconfirmed-only also forces ReadyProbeMatch to Any, so the declaration has a single
             // canonical form.
@@ -144,7 +144,7 @@ public static partial class GameAdapterPackageV2Codec
             // only when CurrentRunOnly is set. Every other source kind is rejected.
             if (probe.SourceKind is not GameAdapterProbeSourceKind.SteamA2s
                     and not GameAdapterProbeSourceKind.GameSpy4 &&
-                (probe.SourceKind != GameAdapterProbeSourceKind.LogLine || !probe.CurrentRunOnly))
+                (probe.SourceKind != GameAdapterProbeSourceKind.LogFile || !probe.CurrentRunOnly))
             {
                 throw new InvalidDataException(
                     "Ready/failure state must come from current-run log evidence or a live local A2S response.");
@@ -186,7 +186,7 @@ public static partial class GameAdapterPackageV2Codec
         {
             if (value.ActivityLogProbeId is null ||
                 !probes.TryGetValue(value.ActivityLogProbeId, out var activityProbe) ||
-                activityProbe.SourceKind != GameAdapterProbeSourceKind.LogLine ||
+                activityProbe.SourceKind != GameAdapterProbeSourceKind.LogFile ||
                 !activityProbe.CurrentRunOnly ||
                 value.CurrentPlayersProbeId is not null ||
                 value.JoinProbeIds.Count != 0 || value.LeaveProbeIds.Count != 0)
@@ -548,7 +548,7 @@ public static partial class GameAdapterPackageV2Codec
                 // SingleOrDefault throws if two settings share this ID.
                 var importSettingDefinition = manifest.Settings.SingleOrDefault(setting => setting.Id == importSetting);
                 if (minimum < new Version(0, 9, 120) ||
-                    root.Provider != GameAdapterSaveRootProvider.PortableDirectory ||
+                    root.Provider != GameAdapterSaveProviderKind.PortableDirectory ||
                     !value.SupportsImport || importSettingDefinition is null ||
                     !importSettingDefinition.Required ||
                     importSettingDefinition.Kind != GameAdapterSettingKind.Text ||
@@ -570,7 +570,7 @@ public static partial class GameAdapterPackageV2Codec
                 if (root.SelectImportedSubdirectory &&
                     (minimum < new Version(0, 9, 121) ||
                      (importSettingDefinition.DefaultKind !=
-                          GameAdapterDefaultValueKind.LiteralText &&
+                          GameAdapterDefaultValueKind.Literal &&
                       (minimum < new Version(0, 9, 123) ||
                        importSettingDefinition.DefaultKind !=
                            GameAdapterDefaultValueKind.RandomName))))
@@ -584,17 +584,18 @@ public static partial class GameAdapterPackageV2Codec
                 throw new InvalidDataException(
                     "Automatic imported-folder selection needs its signed import setting binding.");
             }
-            if (root.Provider == GameAdapterSaveRootProvider.PortableDirectory &&
+            if (root.Provider == GameAdapterSaveProviderKind.PortableDirectory &&
                 // The dedicated-server profile subtree is authorized by its
                 // signed profile binding, not by the WindRose install auth.
                 !root.RelativePath.StartsWith(
                     "Data/Servers/{profile-id}/", StringComparison.Ordinal))
             {
-                PortableInstallSaveRootAuthority.ValidateDeclaration(manifest, root);
+                // PortableInstallSaveRootAuthority.ValidateDeclaration(manifest, root) stands in Backup files not in the build yet.
+                throw new InvalidDataException("Native install-tree portable save roots cannot be verified on this build.");
             }
             if (root.IncludeGlobs.Concat(root.ExcludeGlobs).Contains("**/*", StringComparer.Ordinal))
             {
-                if (root.Provider != GameAdapterSaveRootProvider.PortableDirectory ||
+                if (root.Provider != GameAdapterSaveProviderKind.PortableDirectory ||
                     minimum < new Version(0, 9, 119))
                 {
                     throw new InvalidDataException(
@@ -603,9 +604,9 @@ public static partial class GameAdapterPackageV2Codec
             }
             // Portable roots need at least one include glob. Other providers may declare no globs
             // at all. Duplicates within either list are rejected.
-            if ((root.Provider == GameAdapterSaveRootProvider.PortableDirectory &&
+            if ((root.Provider == GameAdapterSaveProviderKind.PortableDirectory &&
                  root.IncludeGlobs.Count == 0) ||
-                (root.Provider != GameAdapterSaveRootProvider.PortableDirectory &&
+                (root.Provider != GameAdapterSaveProviderKind.PortableDirectory &&
                  (root.IncludeGlobs.Count != 0 || root.ExcludeGlobs.Count != 0)) ||
                 root.IncludeGlobs.Concat(root.ExcludeGlobs).Any(pattern => !IsSafeGlob(pattern)) ||
                 root.IncludeGlobs.Distinct(StringComparer.Ordinal).Count() != root.IncludeGlobs.Count ||
@@ -618,7 +619,7 @@ public static partial class GameAdapterPackageV2Codec
             if (root.RequiredFiles is not null)
             {
                 if (minimum < new Version(0, 9, 108) ||
-                    root.Provider != GameAdapterSaveRootProvider.PortableDirectory)
+                    root.Provider != GameAdapterSaveProviderKind.PortableDirectory)
                 {
                     throw new InvalidDataException(
                         "Required save members require a portable-directory root and Peldedex 0.9.108 or newer.");

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Peldedex.Core.Networking;
+using Peldedex.Core.IO;
 using Peldedex.Core.Paths;
 
 namespace Peldedex.Core.Packages;
@@ -18,7 +19,7 @@ public static partial class GameAdapterPackageV2Codec
     {
         // A missing declaration and an explicit Disabled declaration are treated alike. An
         // explicit Disabled one must still leave every value at its default.
-        if (value is null || value.Provider == GameAdapterSatelliteTransferSafetyProviderKind.Disabled)
+        if (value is null || value.Provider == GameAdapterSatelliteTransferSafetyProviderKind.None)
         {
             if (value is not null && (value.LobbyLogRelativePath is not null || value.SaveDataRelativePath is not null || value.EmptyServerDelaySeconds != 0))
                 throw new InvalidDataException("A disabled Satellite safety declaration must not carry values.");
@@ -78,7 +79,7 @@ public static partial class GameAdapterPackageV2Codec
             // && binds tighter than ||, so this rejects two cases: no external probe with a
             // non-TCP protocol, and an HTTP or TCP probe with a non-UDP protocol.
             if (value.ExternalProbe == GameAdapterExternalProbeKind.None && value.Protocol != GameAdapterNetworkProtocol.Tcp ||
-                value.ExternalProbe is GameAdapterExternalProbeKind.Http or GameAdapterExternalProbeKind.Tcp && value.Protocol != GameAdapterNetworkProtocol.Udp)
+                value.ExternalProbe is GameAdapterExternalProbeKind.Http or GameAdapterExternalProbeKind.TcpConnect && value.Protocol != GameAdapterNetworkProtocol.Udp)
                 throw new InvalidDataException("The external probe kind does not match the declared network protocol.");
         }
     }
@@ -257,7 +258,8 @@ public static partial class GameAdapterPackageV2Codec
             }
             else if (file.Path == "assets/starrupture-starter-world.zip")
             {
-                Backup.StarRuptureStarterWorldAsset.Validate(content);
+                // Backup.StarRuptureStarterWorldAsset.Validate(content) needs the StarRupture save store, not in the build yet.
+                throw new InvalidDataException("The StarRupture starter world cannot be verified on this build.");
             }
             else
             {
@@ -434,7 +436,7 @@ public static partial class GameAdapterPackageV2Codec
         }
     }
 
-    private static void RequireApprovedDataPath(string value, GameAdapterDistributionDefinition distribution, string description, bool allowLogs)
+    private static void RequireApprovedDataPath(string value, GameAdapterDistributionDefinition distribution, string description, bool allowLogs = false)
     {
         RequirePathTemplate(value, description);
         // Each root prefix ends in '/', so the root directory itself is never accepted as a data

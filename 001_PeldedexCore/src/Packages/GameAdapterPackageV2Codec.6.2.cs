@@ -76,7 +76,7 @@ public static partial class GameAdapterPackageV2Codec
     /// A current text log is a TextLog source with a Regex match that is limited to the current
     /// run.
     /// </summary>
-    private static bool IsCurrentTextLog(GameAdapterProbeDefinition probe) => probe.SourceKind == GameAdapterProbeSourceKind.TextLog && probe.MatchKind == GameAdapterProbeMatchKind.Regex && probe.CurrentRunOnly;
+    private static bool IsCurrentTextLog(GameAdapterProbeDefinition probe) => probe.SourceKind == GameAdapterProbeSourceKind.LogFile && probe.MatchKind == GameAdapterProbeMatchKind.TextPattern && probe.CurrentRunOnly;
 
     private static void ValidateStoreUrl(string? value, Version minimum)
     {
@@ -187,17 +187,17 @@ public static partial class GameAdapterPackageV2Codec
         var passwordRequests = CredentialSettings(binding, settings);
         // Equal text defaults are refused only when both defaults are Text. Other default kinds
         // fall through to the NotEqual constraint check below.
-        if (passwordRequests.Admin.DefaultKind == GameAdapterSettingValueKind.Text && passwordRequests.Join.DefaultKind == GameAdapterSettingValueKind.Text && passwordRequests.Admin.DefaultValue == passwordRequests.Join.DefaultValue)
+        if (passwordRequests.Admin.DefaultKind == GameAdapterDefaultValueKind.Literal && passwordRequests.Join.DefaultKind == GameAdapterDefaultValueKind.Literal && passwordRequests.Admin.DefaultValue == passwordRequests.Join.DefaultValue)
             throw InvalidRoles();
         // At least one of the two password settings must declare a NotEqual constraint against the
         // other. Either direction is enough.
-        if (!passwordRequests.Admin.Constraints.Any(c => c.Kind == GameAdapterSettingConstraintKind.NotEqual && c.OtherSettingId == passwordRequests.Join.Id) && !passwordRequests.Join.Constraints.Any(c => c.Kind == GameAdapterSettingConstraintKind.NotEqual && c.OtherSettingId == passwordRequests.Admin.Id))
+        if (!passwordRequests.Admin.Constraints.Any(c => c.Kind == GameAdapterSettingConstraintKind.DistinctFrom && c.OtherSettingId == passwordRequests.Join.Id) && !passwordRequests.Join.Constraints.Any(c => c.Kind == GameAdapterSettingConstraintKind.DistinctFrom && c.OtherSettingId == passwordRequests.Admin.Id))
             throw InvalidRoles();
         return;
 
         (GameAdapterSettingDefinition Admin, GameAdapterSettingDefinition Join) RoleCredentials(GameAdapterRoleCredentialsDefinition binding, IReadOnlyDictionary<string, GameAdapterSettingDefinition> settings)
         {
-            if (!settings.TryGetValue(binding.AdminRoleSettingId, out var admin) || admin.Kind != GameAdapterSettingKind.Text || !admin.Required || admin.DefaultKind != GameAdapterSettingValueKind.Text || admin.DefaultValue is null || EnshroudedRoleCredentialProvider.RoleIdentity(admin.DefaultValue).Length is 0 || !settings.TryGetValue(binding.JoinRoleSettingId, out var join) || join.Kind != GameAdapterSettingKind.Text || !join.Required || join.DefaultKind != GameAdapterSettingValueKind.Text || join.DefaultValue is null || EnshroudedRoleCredentialProvider.RoleIdentity(join.DefaultValue).Length is 0)
+            if (!settings.TryGetValue(binding.AdminRoleSettingId, out var admin) || admin.Kind != GameAdapterSettingKind.Text || !admin.Required || admin.DefaultKind != GameAdapterDefaultValueKind.Literal || admin.DefaultValue is null || EnshroudedRoleCredentialProvider.RoleIdentity(admin.DefaultValue).Length is 0 || !settings.TryGetValue(binding.JoinRoleSettingId, out var join) || join.Kind != GameAdapterSettingKind.Text || !join.Required || join.DefaultKind != GameAdapterDefaultValueKind.Literal || join.DefaultValue is null || EnshroudedRoleCredentialProvider.RoleIdentity(join.DefaultValue).Length is 0)
                 throw InvalidRoles();
             return (admin, join);
         }

@@ -48,14 +48,20 @@ public static partial class GameAdapterPackageV2Codec
             : value.Length <= maximum && (value.Length > 0 || !required) && !value.Any(char.IsControl)
               && string.Equals(value, value.Trim(), StringComparison.Ordinal);
 
-    private static void RequireBoundedScalar(string? value, int maximum, string description, bool required = true)
+    private static void RequireBoundedScalar(string? value, int maximum, string description, bool required = true, bool allowEmpty = false)
     {
-        if (!IsBoundedScalar(value, maximum, required))
+        if (!IsBoundedScalar(value, maximum, required && !allowEmpty))
             throw new InvalidDataException($"The {description} is absent, too long, or not plain single-line text.");
     }
 
     private static void RequireDisplayText(string? value, int maximum, string description) =>
         RequireBoundedScalar(value, maximum, description, required: true);
+
+    private static void RequireEmpty(IReadOnlyList<GameAdapterPatternPart>? value, string description)
+    {
+        if (value is { Count: > 0 })
+            throw new InvalidDataException($"The {description} must be empty.");
+    }
 
     private static void RequireEmpty(string? value, string description)
     {

@@ -64,6 +64,12 @@ public sealed record GameAdapterPackageV2Manifest
     public required IReadOnlyList<GameAdapterPrerequisiteDefinition> Prerequisites { get; init; }
 
     public required IReadOnlyList<GameAdapterPackageFile> Files { get; init; }
+
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public IReadOnlyList<GameAdapterStallRuleDefinition>? StallRules { get; init; }
+
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public GameAdapterModsDefinition? Mods { get; init; }
 }
 
 public sealed record GameAdapterPresentationDefinition

@@ -50,6 +50,9 @@ public sealed record GameAdapterProbeDefinition
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<string>? AmbiguousLinePrefixes { get; init; }
 
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public IReadOnlyList<string>? ClearLines { get; init; }
+
     public GameAdapterProbeResultKind Result { get; init; }
 
     public bool CurrentRunOnly { get; init; }

@@ -16,4 +16,7 @@ public enum GameAdapterStopKind
     ConsoleBreakSaveExit,
     TcpConsoleCommandSaveExit,
     HttpPostSaveExit,
+    TerrariaStdinSave,
+    CommandThenProcessTree,
+    GracefulClosePath,
 }
