@@ -89,6 +89,23 @@ public static partial class GameAdapterPackageV2Codec
     /// <summary>
     /// Setting text within its length and its character policy.
     /// </summary>
+    /// <summary>
+    /// Whether a value fits its setting's kind, bounds, character policy and declared choices.
+    /// </summary>
+    internal static bool IsAcceptedSettingValue(GameAdapterSettingDefinition definition, string? value) =>
+        value is not null && definition.Kind switch
+        {
+            GameAdapterSettingKind.Integer => int.TryParse(value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int number)
+                && value == number.ToString(CultureInfo.InvariantCulture)
+                && (definition.Minimum is null || number >= definition.Minimum) && (definition.Maximum is null || number <= definition.Maximum),
+            GameAdapterSettingKind.Boolean => value is "true" or "false",
+            GameAdapterSettingKind.Text or GameAdapterSettingKind.Password =>
+                (value.Length > 0 || !definition.Required) && IsValidSettingText(value, definition.MaximumLength, definition.CharacterPolicy)
+                && (definition.Kind != GameAdapterSettingKind.Text || definition.CharacterPolicy == GameAdapterCharacterPolicy.MapList
+                    || definition.Choices is not { Count: > 0 } choices || choices.Any(choice => string.Equals(choice.Value, value, StringComparison.Ordinal))),
+            _ => false,
+        };
+
     private static bool IsValidSettingText(string? value, int maximumLength, GameAdapterCharacterPolicy policy)
     {
         if (value is null || value.Length > maximumLength || value.Any(char.IsControl)) return false;
