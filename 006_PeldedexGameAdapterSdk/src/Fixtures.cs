@@ -36,8 +36,7 @@ internal static class SdkFixtureRunner
             var verified = GameAdapterPackageV2Codec.VerifyArchive(
                 input,
                 new OfficialPublicTrust(),
-                host,
-                signatureVerified: true);
+                host);
 
             manifest = GameAdapterPackageV2Compiler.Compile(verified).Manifest;
         }

@@ -52,7 +52,7 @@ internal static partial class SdkCommand
         // Both bounds are inclusive, and a null maximum leaves the upper end open.
         bool hostCompatible=host>=ParseVersion(manifest.MinimumPeldedexVersion)&&(manifest.MaximumPeldedexVersion is null||host<=ParseVersion(manifest.MaximumPeldedexVersion));
         var ledger=VerificationLedger.Build(ids,evidence);
-        var passwordSettings=manifest.Settings.Where(setting=>setting.Kind==GameAdapterSettingKind.VisibleSecret).ToArray();
+        var passwordSettings=manifest.Settings.Where(setting=>setting.Kind==GameAdapterSettingKind.Password).ToArray();
         // Any secret setting without a RandomPassword default, or with a MaximumLength below 12,
         // makes the whole policy unsafe.
         bool unsafePasswordDefault=passwordSettings.Any(setting=>setting.DefaultKind!=GameAdapterDefaultValueKind.RandomPassword||setting.MaximumLength<12);
