@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
 using Peldedex.Core.Diagnostics;
-using Peldedex.Core.Security;
 
 namespace Peldedex.Service;
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.Security;
 
 namespace Peldedex.Service;
 

@@ -2,8 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
-using Peldedex.Core.Security;
-using Peldedex.Service.Infrastructure;
 
 namespace Peldedex.Service;
 

@@ -1,6 +1,5 @@
 using System.IO.Pipes;
 using System.Net.Sockets;
-using Peldedex.Core.Security;
 
 namespace Peldedex.Service;
 

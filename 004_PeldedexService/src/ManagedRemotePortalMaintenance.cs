@@ -4,7 +4,6 @@ using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.RemotePortal;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.Security;
 using Peldedex.Core.Updates;
 
 namespace Peldedex.Service;

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Security;
 using Microsoft.Win32.SafeHandles;
 
 namespace Peldedex.Service;

@@ -2,8 +2,6 @@ using System.Management;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Extensions;
-using Peldedex.Core.Hardware;
 using Peldedex.Core.Ipc;
 using Microsoft.Win32;
 

@@ -1,5 +1,4 @@
 using System.Net.NetworkInformation;
-using Peldedex.Core.Discord.Commands;
 using Peldedex.Core.Activity;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Notifications;
@@ -9,7 +8,6 @@ using Peldedex.Service.Activity;
 using Peldedex.Service.Backups;
 using Peldedex.Service.Notifications;
 using Peldedex.Service.Packages;
-using Peldedex.Service.Platform;
 using Peldedex.Service.SteamCmd;
 using Peldedex.Service.Supervisor;
 using Microsoft.Extensions.Hosting;

@@ -4,7 +4,6 @@ using Peldedex.Core.ManagedPorts;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Reads and mutates the curated OPNsense DNAT model through the web/API layer.</summary>
-[ExcludeFromCodeCoverage(Justification = "Live OPNsense PHP session and API client; pure resolver, constructor, apply, and redaction seams are covered.")]
 internal interface IOpnSenseDnatClient
 {
     /// <summary>

@@ -4,7 +4,6 @@ using Peldedex.Core.ManagedPorts;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Bounded typed pfSense DHCP selectors. Delete is the only mutation exposed.</summary>
-[ExcludeFromCodeCoverage(Justification = "Repository-test-derived authenticated HTTPS and ETag-preflighted DHCP mutation seam; response validation, ETag logic, path-prefix mutator detection, constructor, and redaction are covered.")]
 internal interface IPfSenseDhcpClient
 {
     Task<IReadOnlyList<PfSenseDhcpInterface>> ReadDhcpInterfacesAsync(PfSenseSession session, CancellationToken cancellationToken);

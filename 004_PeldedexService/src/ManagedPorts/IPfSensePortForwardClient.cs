@@ -4,7 +4,6 @@ using Peldedex.Core.ManagedPorts;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Reads and mutates only the curated pfSense legacy redirect model.</summary>
-[ExcludeFromCodeCoverage(Justification = "Live pfSense HTTPS session client; shape parsing, edit-list scope, constructors, and redaction are covered.")]
 internal interface IPfSensePortForwardClient
 {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net;
 
 /// <summary>Bounded UDP exchange seam for RFC 6886/6887 provider adapters.</summary>
-[ExcludeFromCodeCoverage(Justification = "Live UDP sockets and interface-address sockets; parser, retry, and typed client behavior use an injected transport.")]
 internal interface IPortMappingTransport
 {
     /// <summary>

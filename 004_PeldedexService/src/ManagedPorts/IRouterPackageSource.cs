@@ -4,7 +4,6 @@ using Peldedex.Core.ManagedPorts;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Returns verified bytes from the service-owned router package cache.</summary>
-[ExcludeFromCodeCoverage(Justification = "Live OpenWrt feed/package download; manifest cache verification is covered.")]
 internal interface IRouterPackageSource
 {
     /// <summary>

@@ -4,7 +4,6 @@ using Peldedex.Core.ManagedPorts;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Bounded local SSDP/UPnP IGD HTTP transport seam.</summary>
-[ExcludeFromCodeCoverage(Justification = "Live multicast SSDP and IGD HTTP/SOAP client; hostile XML, SOAP faults, typed loopback refusal, and retained identity are covered.")]
 internal interface IUpnpIgdTransport
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using Peldedex.Core.Configuration;
 using Peldedex.Core.ManagedPorts;
-using Peldedex.Core.ManagedPorts.DdWrt;
 using Peldedex.Core.Networking;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Ipc;

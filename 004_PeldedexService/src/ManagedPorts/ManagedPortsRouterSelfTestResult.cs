@@ -1,5 +1,4 @@
 using Peldedex.Core.ManagedPorts;
-using Peldedex.Core.MikroTik;
 
 namespace Peldedex.Service.ManagedPorts;
 

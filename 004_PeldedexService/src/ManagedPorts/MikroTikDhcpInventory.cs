@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 using Peldedex.Core.ManagedPorts;
-using Peldedex.Core.MikroTik;
 
 namespace Peldedex.Service.ManagedPorts;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Data;
 using Peldedex.Core.ManagedPorts;
 using Peldedex.Core.Networking;
 using Peldedex.Service.Activity;

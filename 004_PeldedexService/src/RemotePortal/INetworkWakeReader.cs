@@ -4,7 +4,6 @@ using Peldedex.Core.Power;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Reads host adapter/firmware truth only for the selected interface. It never arms wake or sends packets.</summary>
-[ExcludeFromCodeCoverage(Justification = "Native adapter context.")]
 internal interface INetworkWakeReader
 {
     /// <summary>

@@ -4,7 +4,6 @@ using Peldedex.Core.RemotePortal;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Service-owned remote-portal update status/check/install seam.</summary>
-[ExcludeFromCodeCoverage(Justification = "Live signed HTTPS, Ed25519, ZIP extraction, atomic storage, and IPC adapter.")]
 internal interface IRemotePortalUpdateCoordinator
 {
     /// <summary>

@@ -3,7 +3,6 @@ namespace Peldedex.Service.RemotePortal;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Non-production test seam. It returns the already selected bundle and its package-exact length/SHA bound.</summary>
-[ExcludeFromCodeCoverage(Justification = "Non-production test bytes seam.")]
 internal interface IRemotePortalUpdatePackageSource
 {
     string PackageFileName { get; }

@@ -4,7 +4,6 @@ using Peldedex.Core.RemotePortal;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Strict offline Ed25519 manifest seam. No portal-private key is installed by this code.</summary>
-[ExcludeFromCodeCoverage(Justification = "Offline Kid-change test seam.")]
 internal interface IRemotePortalUpdateTrust
 {
     bool IsConfigured { get; }

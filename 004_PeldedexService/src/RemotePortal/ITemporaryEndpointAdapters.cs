@@ -4,7 +4,6 @@ using Peldedex.Core.Configuration;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Loopback port availability seam. No helper owns sockets in this service slice.</summary>
-[ExcludeFromCodeCoverage(Justification = "Native listener capability probe; public DTO and state policy are pure-tested.")]
 internal interface ITemporaryEndpointAvailabilityProbe
 {
     /// <summary>
@@ -14,7 +13,6 @@ internal interface ITemporaryEndpointAvailabilityProbe
 }
 
 /// <summary>No production elevated-helper protocol exists in this foundation.</summary>
-[ExcludeFromCodeCoverage(Justification = "OS helper trust boundary; orchestration and recovery are pure-tested against fakes.")]
 internal interface ITemporaryEndpointHelperRunner
 {
     /// <summary>

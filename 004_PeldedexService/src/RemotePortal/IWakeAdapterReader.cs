@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 /// <summary>
 /// Null means no adapter was read; the flag reports whether sleep wake was proven.
 /// </summary>
-[ExcludeFromCodeCoverage(Justification = "Native adapter/firmware read and POST-only seam; policy is pure-tested")]
 internal interface IWakeAdapterReader
 {
     /// <summary>Returns network-wake power/disabled flags; false when unavailable or a wake-armed configuration cannot be proven sleep-enabled, never guessed.</summary>

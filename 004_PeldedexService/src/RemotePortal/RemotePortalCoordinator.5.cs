@@ -7,7 +7,6 @@ using Peldedex.Core.Ipc;
 using Peldedex.Core.Packages;
 using Peldedex.Core.RemotePortal;
 using Peldedex.Service.ManagedPorts;
-using Peldedex.Service.Security;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
