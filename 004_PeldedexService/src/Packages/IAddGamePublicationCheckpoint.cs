@@ -4,7 +4,6 @@ using Peldedex.Core.Configuration;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Service test seam. The production checkpoint stops after the profile is durable and before ready/running, so a stuck worker sees no completion until release and no staging cleanup runs.</summary>
-[ExcludeFromCodeCoverage(Justification = "Compile-safe test seam; stage/finalize and checkpoint partitioning are covered against fakes.")]
 internal interface IAddGamePublicationCheckpoint
 {
     /// <summary>

@@ -3,7 +3,6 @@ namespace Peldedex.Service.Packages;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Provides durable, read-only provider ownership counts. Live consumers fail closed if the catalogue or schema is unavailable.</summary>
-[ExcludeFromCodeCoverage(Justification = "Compile-safe seam; catalogue-backed counting and removal gating are covered.")]
 internal interface IGameAdapterPackageProfileCountSource
 {
     /// <summary>

@@ -4,7 +4,6 @@ using Peldedex.Core.Packages;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Production local v2 runtime admission. Catalogue refresh deliberately cannot call this seam.</summary>
-[ExcludeFromCodeCoverage(Justification = "Compile-safe test seam; local demand, version floor, cached fallback, expiry, and reconciliation are covered.")]
 internal interface IGameAdapterPackageV2ActivationValidator
 {
     /// <summary>

@@ -4,7 +4,6 @@ using Peldedex.Core.Packages;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Maps a non-secret publisher id to a production trust profile. No current production profile exists; activation remains absent and capacity-gated.</summary>
-[ExcludeFromCodeCoverage(Justification = "Fail-closed lookup seam; unknown and unsupported publishers are covered.")]
 internal interface IGameAdapterPackageV2TrustResolver
 {
     /// <summary>

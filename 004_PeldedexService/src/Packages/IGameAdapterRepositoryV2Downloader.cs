@@ -3,7 +3,6 @@ namespace Peldedex.Service.Packages;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>OS transport. Production callers must give the bearer pinned-TLS transport and already require HTTPS/the exact public endpoint.</summary>
-[ExcludeFromCodeCoverage(Justification = "Native network transport; bearer scope and redacted error policy are covered.")]
 internal interface IGameAdapterRepositoryV2Downloader
 {
     /// <summary>

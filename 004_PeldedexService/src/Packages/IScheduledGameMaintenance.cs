@@ -3,7 +3,6 @@ namespace Peldedex.Service.Packages;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Thin service-orchestration seam. A reservation hides the real supervisor lease and process until the scheduler releases or kills the stop/update/restore sequence.</summary>
-[ExcludeFromCodeCoverage(Justification = "Compile-safe seam with pure/file-backed tests for stop→backup→update→restore; failed non-updating backup restarts exactly once, while failed updates stay stopped.")]
 internal interface IScheduledGameMaintenance
 {
     /// <summary>

@@ -4,7 +4,6 @@ using Peldedex.Core.Configuration;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Verify the completed executable with Steam's public Authenticode certificate.</summary>
-[ExcludeFromCodeCoverage(Justification = "Native Windows Authenticode API wrapper; explicit behavior is covered through the injected verifier and orchestration tests")]
 internal interface ISteamCmdExecutableVerifier
 {
     /// <summary>

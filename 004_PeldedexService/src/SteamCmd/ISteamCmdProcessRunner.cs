@@ -3,7 +3,6 @@ namespace Peldedex.Service.SteamCmd;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Run Valve's official PowerShell bootstrap with an argv-safe process interface in a trusted Windows scratch root.</summary>
-[ExcludeFromCodeCoverage(Justification = "Live Steam bootstrap and host process code; exact paths/argv, exit, lock, redirection, and each lifecycle transition using the real Win32 verifier are asserted with fakes/observer")]
 internal interface ISteamCmdProcessRunner
 {
     /// <summary>

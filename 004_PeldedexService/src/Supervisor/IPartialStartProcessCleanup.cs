@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Cleans a process the Service alone holds only until a compatible helper supplies a stronger proven identity.</summary>
-[ExcludeFromCodeCoverage(Justification = "Live Windows/Linux runtime;  graceful/forced cleanup of an unpromoted process is covered")]
 internal interface IPartialStartProcessCleanup
 {
     /// <summary>

@@ -3,7 +3,6 @@ namespace Peldedex.Service.Supervisor;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Test-only, service-internal seam. The product supporter does not implement it itself until separately proven.</summary>
-[ExcludeFromCodeCoverage(Justification = "Test-only internal removal seam; v1 clearing and recovery reconciliation are covered.")]
 internal interface IPermanentGameRemovalCheckpoint
 {
     /// <summary>

@@ -2,7 +2,6 @@ namespace Peldedex.Service.Supervisor;
 
 using System.Diagnostics.CodeAnalysis;
 
-[ExcludeFromCodeCoverage(Justification = "Radical seam for a service-owned transient file; symlink/file/as-is journal is unconditionally pure-tested")]
 internal interface IRunningGameFileSystemQuery
 {
     /// <summary>

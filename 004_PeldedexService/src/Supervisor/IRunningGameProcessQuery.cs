@@ -4,7 +4,6 @@ using Peldedex.Core.Configuration;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Deny-by-default service-owned process identity.</summary>
-[ExcludeFromCodeCoverage(Justification = "Thin live process snapshot adapter; pure decision table asserts every status, profile, durable-identity, and process result.")]
 internal interface IRunningGameProcessQuery
 {
     /// <summary>

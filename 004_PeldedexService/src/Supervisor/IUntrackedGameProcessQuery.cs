@@ -3,7 +3,6 @@ namespace Peldedex.Service.Supervisor;
 using System.Diagnostics.CodeAnalysis;
 
 internal enum UntrackedGameProcessState { NoTrustedProcess, TrustedProcessFound, InspectionFailed }
-[ExcludeFromCodeCoverage(Justification = "Thin live process snapshot adapter; trusted/none/failure decision table is covered")]
 internal interface IUntrackedGameProcessQuery
 {
     /// <summary>

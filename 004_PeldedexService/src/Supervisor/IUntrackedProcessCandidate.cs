@@ -3,7 +3,6 @@ namespace Peldedex.Service.Supervisor;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>OS process snapshot without reading CommandLine, environment, console, memory, or world files.</summary>
-[ExcludeFromCodeCoverage(Justification = "live process snapshot facade;  image wait/trusted/inspection-failure semantics are covered")]
 internal interface IUntrackedProcessCandidate : IDisposable
 {
     bool HasExited { get; }

@@ -55,8 +55,8 @@ internal sealed class WindowsDedicatedServerWindowPoller : IDedicatedServerWindo
             // The process may have exited during enumeration.
             if (process.HasExited)
                 return DedicatedServerWindowResult.Unavailable;
-            // No visible window also yields Pending, not Verified.
-            return found && !pending ? DedicatedServerWindowResult.Verified : DedicatedServerWindowResult.Pending;
+            // No visible window also yields Waiting, not Minimized.
+            return found && !pending ? DedicatedServerWindowResult.Minimized : DedicatedServerWindowResult.Waiting;
         }
         catch (ArgumentException)
         {
