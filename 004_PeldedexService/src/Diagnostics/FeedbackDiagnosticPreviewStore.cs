@@ -9,7 +9,7 @@ using Peldedex.Core.Feedback;
 using Peldedex.Core.Paths;
 using Peldedex.Service.Activity;
 using Peldedex.Service.RemotePortal;
-using static Peldedex.Service.Diagnostics.DiagnosticPreparationFailure;
+using static Peldedex.Service.DiagnosticPreparationFailure;
 
 namespace Peldedex.Service.Diagnostics;
 
