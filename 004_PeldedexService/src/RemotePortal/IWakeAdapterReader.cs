@@ -8,5 +8,5 @@ using System.Diagnostics.CodeAnalysis;
 internal interface IWakeAdapterReader
 {
     /// <summary>Returns network-wake power/disabled flags; false when unavailable or a wake-armed configuration cannot be proven sleep-enabled, never guessed.</summary>
-    (string Description, string Luid, string Physical, bool SleepCapabilityProven)? Read();
+    (string Name, string Description, string HardwareAddress, bool IsWireless)? Read();
 }
