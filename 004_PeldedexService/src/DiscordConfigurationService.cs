@@ -7,6 +7,8 @@ using Peldedex.Core.Persistence;
 using Peldedex.Core.Serialization;
 using System.Collections.Immutable;
 using Peldedex.Core.Discord;
+using Peldedex.Service.Diagnostics;
+using Peldedex.Service.RemotePortal;
 
 namespace Peldedex.Service;
 

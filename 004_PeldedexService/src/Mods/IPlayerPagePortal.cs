@@ -4,7 +4,6 @@ using Peldedex.Core.Mods;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Loopback-only HTTP player page. It serves only the read-only selected mod list and redacts every gamertag.</summary>
-[ExcludeFromCodeCoverage(Justification = "Sockets/listener.")]
 internal interface IPlayerPagePortal
 {
     /// <summary>

@@ -8,7 +8,6 @@ using Peldedex.Service.GameAdapters;
 using System.Diagnostics.CodeAnalysis;
 
 // Scope: the service's only general process/lifecycle boundary. Failure policy: a caller must hold the server lock; admission snapshots run before a real provider start. Redaction: never pass SteamCMD identity or raw logs here.
-[ExcludeFromCodeCoverage(Justification = "Compile-safe service boundary; deterministic admission/backup pure decisions are covered.")]
 internal interface IServerModLifecycle
 {
     /// <summary>

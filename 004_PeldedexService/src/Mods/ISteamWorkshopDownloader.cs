@@ -4,7 +4,6 @@ using Peldedex.Core.Mods;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Downloads one public Workshop item by documented argv into NotDownloaded staging; verifies directory and Peldedex manifest before any commit.</summary>
-[ExcludeFromCodeCoverage(Justification = "Live SteamCMD Workshop download; path, redaction, and timeout policy are covered.")]
 internal interface ISteamWorkshopDownloader
 {
     /// <summary>

@@ -94,7 +94,7 @@ internal sealed class DiscordLiveStatusPublisher
                 var result = await _transport
                     .EditAsync(destination, id, message, cancellationToken)
                     .ConfigureAwait(false);
-                if (result.Outcome == DiscordMessageOutcome.Success)
+                if (result.Outcome == DiscordMessageOutcome.Ok)
                 {
                     Remember(destination, snapshot, content, now, "The live status message was updated");
                     return;
@@ -102,8 +102,8 @@ internal sealed class DiscordLiveStatusPublisher
                 // Only a vanished message or a refused webhook falls through to posting a new one.
                 // Rate limits and transient failures stop here, so one failed edit cannot leave a
                 // second message.
-                if (result.Outcome is not (DiscordMessageOutcome.MessageUnavailable or
-                    DiscordMessageOutcome.WebhookUnavailable))
+                if (result.Outcome is not (DiscordMessageOutcome.Missing or
+                    DiscordMessageOutcome.Forbidden))
                 {
                     Block(result, now, "Discord did not accept the live status edit");
                     return;
@@ -118,7 +118,7 @@ internal sealed class DiscordLiveStatusPublisher
                 .ConfigureAwait(false);
             // A message without an ID could never be edited, so no state is saved and the attempt
             // backs off like a refusal.
-            if (posted.Outcome != DiscordMessageOutcome.Success || string.IsNullOrEmpty(posted.MessageId))
+            if (posted.Outcome != DiscordMessageOutcome.Ok || string.IsNullOrEmpty(posted.MessageId))
             {
                 Block(posted, now, "Discord did not accept the live status message");
                 return;
@@ -177,7 +177,7 @@ internal sealed class DiscordLiveStatusPublisher
     private static string ServerLine(DiscordLiveStatusServer server, Func<string, string> t)
     {
         var parts = new List<string?> { t(server.State.ToString()) };
-        if (server.State == ServerState.Started)
+        if (server.State == ServerState.Running)
         {
             // Renders as "3/10 players", or "?/10 players" when the count is unknown; "/max" is
             // left out when the maximum is unknown.
@@ -188,7 +188,7 @@ internal sealed class DiscordLiveStatusPublisher
         }
 
         var text = string.Join(" · ", parts);
-        if (server.State == ServerState.Started && !string.IsNullOrWhiteSpace(server.JoinValue))
+        if (server.State == ServerState.Running && !string.IsNullOrWhiteSpace(server.JoinValue))
             text += $"\n{t(server.JoinLabel ?? "Join")}: `{server.JoinValue.Replace("`", "'", StringComparison.Ordinal)}`";
         return text;
     }
@@ -207,9 +207,9 @@ internal sealed class DiscordLiveStatusPublisher
 
     private static string Marker(ServerState state) => state switch
     {
-        ServerState.Started => "🟢",
-        ServerState.Starting or ServerState.RestartRequired or ServerState.Stopping => "🟡",
-        ServerState.Faulted => "🔴",
+        ServerState.Running => "🟢",
+        ServerState.Starting or ServerState.Updating or ServerState.Stopping => "🟡",
+        ServerState.Error => "🔴",
         _ => "⚫"
     };
 

@@ -6,4 +6,13 @@ namespace Peldedex.Service.Notifications;
 internal sealed record DiscordMessageResult(
     DiscordMessageOutcome Outcome,
     string? MessageId = null,
-    TimeSpan? RetryAfter = null);
+    TimeSpan? RetryAfter = null)
+{
+    internal static DiscordMessageResult Success { get; } = new(DiscordMessageOutcome.Ok);
+    internal static DiscordMessageResult MessageUnavailable { get; } = new(DiscordMessageOutcome.Missing);
+    internal static DiscordMessageResult WebhookUnavailable { get; } = new(DiscordMessageOutcome.Forbidden);
+    internal static DiscordMessageResult TransientFailure { get; } = new(DiscordMessageOutcome.Failed);
+    internal static DiscordMessageResult MalformedResponse { get; } = new(DiscordMessageOutcome.Failed);
+    internal static DiscordMessageResult RateLimited(TimeSpan? retryAfter) => new(DiscordMessageOutcome.RateLimited, null, retryAfter);
+    internal static DiscordMessageResult Sent(string? messageId) => new(DiscordMessageOutcome.Ok, messageId);
+}

@@ -20,10 +20,10 @@ internal sealed class EmailNotificationChannel : IEmailNotificationChannel
     internal static readonly Activity.ProgressedChange TestChange = new(
         Title: "Sending test email",
         Steps: ["Read email settings", "Send test email"],
-        SubjectKind: "test-email",
-        ActivityOperation: Core.Activity.PeldedexActivityOperation.EmailTest,
-        SubjectDescription: "Test email",
-        SuccessDetail: "The test email was accepted by the mail server.");
+        Topic: "test-email",
+        ActivityKind: Core.Activity.PeldedexActivityOperation.Notifications,
+        ActivityTitle: "Test email",
+        CompletedMessage: "The test email was accepted by the mail server.");
 
     private readonly EmailSecretStore store;
     private readonly ISmtpTransport transport;
@@ -78,7 +78,7 @@ internal sealed class EmailNotificationChannel : IEmailNotificationChannel
                     : $"Email is set up for {stored.Settings.Recipients.Count} recipient(s) through {EmailSettingsValidator.DescribeServer(stored.Settings)}. Use Send test email to check it.");
             return new EmailStatusResult(
                 Configured: stored is not null,
-                PasswordPresent: !string.IsNullOrEmpty(stored?.Password),
+                HasPassword: !string.IsNullOrEmpty(stored?.Password),
                 Settings: stored?.Settings ?? new EmailSettings(),
                 LastSuccessAtUtc: _lastSuccessAtUtc,
                 LastFailureAtUtc: _lastFailureAtUtc,
@@ -119,9 +119,9 @@ internal sealed class EmailNotificationChannel : IEmailNotificationChannel
         // No server name, username, recipient, password, raw body, attachment or environment value.
         var message = new EmailMessage(
             Subject: "Peldedex test email",
-            TextBody: "Peldedex can send email: this test used the saved mail server and recipients.\n\n" +
+            PlainText: "Peldedex can send email: this test used the saved mail server and recipients.\n\n" +
                       "Sent by Peldedex Dedicated Server Manager.",
-            HtmlBody: "<!DOCTYPE html><html><body style=\"font-family:Segoe UI,Arial,sans-serif\">" +
+            Html: "<!DOCTYPE html><html><body style=\"font-family:Segoe UI,Arial,sans-serif\">" +
                       "<h2>Peldedex test email</h2>" +
                       "<p>Peldedex can send email: this test used the saved mail server and recipients.</p>" +
                       "<p style=\"color:#8a93a3;font-size:12px\">Sent by Peldedex Dedicated Server Manager.</p>" +

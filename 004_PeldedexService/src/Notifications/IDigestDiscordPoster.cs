@@ -3,7 +3,6 @@ namespace Peldedex.Service.Notifications;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Abstract seam: real HTTP to Discord webhook for the front-page digest, outbound-only.</summary>
-[ExcludeFromCodeCoverage(Justification = "Live network HTTP; path chunking, HTTPS-only query redaction, and bounded verification are covered.")]
 internal interface IDigestDiscordPoster
 {
     Task<bool> IsOutboundReadyAsync(CancellationToken cancellationToken);

@@ -8,7 +8,6 @@ using System.Diagnostics.CodeAnalysis;
 internal enum DiscordMessageOutcome { Ok, Missing, Forbidden, RateLimited, Failed }
 
 /// <summary>Bounded, outbound-only message bridge.</summary>
-[ExcludeFromCodeCoverage(Justification = "Shared native message client is probe-tested, including session-global 429 and webhook query false-404 recovery; adapter wrapper mapping is pure-tested.")]
 internal interface IDiscordLiveStatusTransport
 {
     Task<DiscordMessageResult> PostAsync(DiscordLiveStatusDestination destination, DiscordLiveStatusMessage message, CancellationToken cancellationToken);

@@ -4,7 +4,6 @@ using Peldedex.Core.Notifications;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>Reads last-7-days per-game states, update evidence starts, and crash evidence; never loads message text.</summary>
-[ExcludeFromCodeCoverage(Justification = "Thin reads; full-calendar/overlap semantics are covered.")]
 internal interface IWeeklyDigestSources
 {
     /// <summary>

@@ -21,7 +21,7 @@ internal sealed class WeeklyDigestCoordinator : PeriodicWorker
 {
     internal static readonly TimeSpan TickInterval = TimeSpan.FromMinutes(1);
     internal static readonly ProgressedChange SendChange =
-        new("Sending weekly digest", ["Read digest settings", "Build report", "Post if Discord is on", "Send if email is on", "Save send result"], "send-digest", PeldedexActivityOperation.WeeklyDigest, "Weekly digest");
+        new("Sending weekly digest", ["Read digest settings", "Build report", "Post if Discord is on", "Send if email is on", "Save send result"], "send-digest", PeldedexActivityOperation.Notifications, "Weekly digest", string.Empty);
     internal static readonly TimeSpan RetryInterval = TimeSpan.FromMinutes(5);
     internal static readonly TimeSpan RetryWindow = TimeSpan.FromDays(1);
     internal static readonly TimeSpan LateLimit = TimeSpan.FromDays(2);

@@ -3,7 +3,6 @@ namespace Peldedex.Service.RemotePortal;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>The real implementation DPAPI-protects the remote-portal API key at rest.</summary>
-[ExcludeFromCodeCoverage(Justification = "OS data-protection native seam; public APIs use the same vocabulary")]
 internal interface IRemotePortalSecretProtector
 {
     /// <summary>

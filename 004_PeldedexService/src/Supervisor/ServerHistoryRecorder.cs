@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -275,10 +276,10 @@ internal sealed class ServerHistoryRecorder(PeldedexPaths paths, TimeProvider ti
             if (sample.StallSinceUtc is { } started
                 && sample.Running
                 && live.StallSinceUtc != started
-                && !working.HasEvent(ServerHistoryEventKind.Stalled, started))
+                && !working.HasEvent(ServerHistoryEventKind.StallWarning, started))
             {
                 // The duration stays empty until the stall clears.
-                working.AddEvent(new ServerHistoryEvent(started, ServerHistoryEventKind.Stalled, null));
+                working.AddEvent(new ServerHistoryEvent(started, ServerHistoryEventKind.StallWarning, null));
             }
 
             // A stall that has ended gets its duration once: measured to this sample, or to the last
@@ -292,7 +293,7 @@ internal sealed class ServerHistoryRecorder(PeldedexPaths paths, TimeProvider ti
                 var seconds = (int)Math.Clamp((ended - wasStarted).TotalSeconds, 0, int.MaxValue);
                 // This fills only a missing duration, so a value written by
                 // RecordStallClearedAsync is kept.
-                working.UpdateEvent(ServerHistoryEventKind.Stalled, wasStarted,
+                working.UpdateEvent(ServerHistoryEventKind.StallWarning, wasStarted,
                     item => item.DurationSeconds is null ? item with { DurationSeconds = seconds } : item);
             }
 
@@ -351,10 +352,10 @@ internal sealed class ServerHistoryRecorder(PeldedexPaths paths, TimeProvider ti
         => UpdateEventsAsync(profileId, displayName, packageId, working =>
         {
             // One event, rewritten: a stall already recorded must not leave a second copy.
-            if (!working.UpdateEvent(ServerHistoryEventKind.Stalled, sinceUtc,
+            if (!working.UpdateEvent(ServerHistoryEventKind.StallWarning, sinceUtc,
                 item => item with { Detail = item.Detail ?? Bound(reason) }))
             {
-                working.AddEvent(new ServerHistoryEvent(sinceUtc, ServerHistoryEventKind.Stalled, null, Bound(reason)));
+                working.AddEvent(new ServerHistoryEvent(sinceUtc, ServerHistoryEventKind.StallWarning, null, Bound(reason)));
             }
         }, cancellationToken);
 
@@ -364,12 +365,12 @@ internal sealed class ServerHistoryRecorder(PeldedexPaths paths, TimeProvider ti
             // Example: a stall from 12:00:00 to 12:01:30 lasts 90 s. A clear time before the start
             // gives 0.
             var seconds = (int)Math.Clamp((clearedUtc - sinceUtc).TotalSeconds, 0, int.MaxValue);
-            if (!working.UpdateEvent(ServerHistoryEventKind.Stalled, sinceUtc,
+            if (!working.UpdateEvent(ServerHistoryEventKind.StallWarning, sinceUtc,
                 item => item with { DurationSeconds = seconds }))
             {
                 // A clear arriving without a recorded start still leaves one Stalled event, with
                 // its duration.
-                working.AddEvent(new ServerHistoryEvent(sinceUtc, ServerHistoryEventKind.Stalled, seconds));
+                working.AddEvent(new ServerHistoryEvent(sinceUtc, ServerHistoryEventKind.StallWarning, seconds));
             }
         }, cancellationToken);
 
