@@ -5,9 +5,8 @@ using System.Diagnostics.CodeAnalysis;
 /// <summary>
 /// Null means no adapter was read; the flag reports whether sleep wake was proven.
 /// </summary>
-[ExcludeFromCodeCoverage(Justification = "Native adapter/firmware read and POST-only seam; policy is pure-tested")]
 internal interface IWakeAdapterReader
 {
     /// <summary>Returns network-wake power/disabled flags; false when unavailable or a wake-armed configuration cannot be proven sleep-enabled, never guessed.</summary>
-    (string Description, string Luid, string Physical, bool SleepCapabilityProven)? Read();
+    (string Name, string Description, string HardwareAddress, bool IsWireless)? Read();
 }

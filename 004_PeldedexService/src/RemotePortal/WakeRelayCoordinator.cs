@@ -310,7 +310,7 @@ internal sealed class WakeRelayCoordinator
             var pairingString = WakePairingString.Encode(new WakePairingString.Content(
                 WakePairingString.WakeUrl(portal.Configuration.PortalUrl, wakeId),
                 key,
-                adapter.MacAddress,
+                adapter.HardwareAddress,
                 HostPcName.Current,
                 discord));
             // The Portal is asked again, so the returned status shows whether it now holds this
