@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Peldedex.Core.IO;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 

@@ -228,6 +228,7 @@ internal sealed class SatelliteReceiver : IAsyncDisposable
                 try
                 {
                     await Task.Delay(TimeSpan.FromSeconds(profile.Package.SatelliteTransferSafety.EmptyServerDelaySeconds), cancellationToken).ConfigureAwait(false);
+                    await VerifyIcarusLobbyAsync(profile.Package.SatelliteTransferSafety, cancellationToken).ConfigureAwait(false);
                     await VerifyIcarusMigrationReadyAsync(profile.Package.SatelliteTransferSafety, cancellationToken).ConfigureAwait(false);
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or JsonException)
