@@ -86,6 +86,7 @@ internal sealed class SatelliteReceiver : IAsyncDisposable
         await gate.WaitAsync(cancellationToken);
         try
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(StageMarkerPath(profileId))!);
             File.Delete(StageMarkerPath(profileId));
             PublishStatus("Preparing to receive direct game files from Peldedex Host…");
             WriteLog($"Direct file sync started for server {profileId:D}.");
