@@ -86,6 +86,7 @@ internal sealed class SatelliteReceiver : IAsyncDisposable
         await gate.WaitAsync(cancellationToken);
         try
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(StageMarkerPath(profileId))!);
             File.Delete(StageMarkerPath(profileId));
             PublishStatus("Preparing to receive direct game files from Peldedex Host…");
             WriteLog($"Direct file sync started for server {profileId:D}.");
@@ -228,6 +229,7 @@ internal sealed class SatelliteReceiver : IAsyncDisposable
                 try
                 {
                     await Task.Delay(TimeSpan.FromSeconds(profile.Package.SatelliteTransferSafety.EmptyServerDelaySeconds), cancellationToken).ConfigureAwait(false);
+                    await VerifyIcarusLobbyAsync(profile.Package.SatelliteTransferSafety, cancellationToken).ConfigureAwait(false);
                     await VerifyIcarusMigrationReadyAsync(profile.Package.SatelliteTransferSafety, cancellationToken).ConfigureAwait(false);
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or JsonException)
