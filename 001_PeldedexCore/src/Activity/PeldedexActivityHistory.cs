@@ -6,9 +6,6 @@ using Peldedex.Core.Persistence;
 
 namespace Peldedex.Core.Activity;
 
-/// <summary>A request for one page of the activity history, newest first.</summary>
-public sealed record PeldedexActivityHistoryPagePayload(int PageIndex = 0, bool IncludeRunning = true);
-
 /// <summary>The requested historical page. <c>RetentionDays</c> lets the screen state the boundary honestly.</summary>
 public sealed record PeldedexActivityHistoryPageResult(
     DateTimeOffset GeneratedAtUtc,

@@ -12,7 +12,7 @@ namespace Peldedex.Core.Backup;
 /// Callers supply the roots and the file selection; the store enumerates the
 /// current save itself.
 /// </summary>
-public sealed class WorldRollbackPointStore
+public sealed partial class WorldRollbackPointStore
 {
     /// <summary>
     /// Checked inside Fingerprint's loop, so listing stops at the 100,001st selected file rather
@@ -29,9 +29,6 @@ public sealed class WorldRollbackPointStore
     internal const string StagingPrefix = ".staging-";
     internal const string AsidePrefix = ".aside-";
     internal const string RestoreJournalName = "restore-journal.json";
-
-    // The UTC creation time is the point ID: filesystem-safe and already sorted.
-    private const string PointIdFormat = "yyyyMMdd'T'HHmmss'Z'";
 
     private readonly PeldedexPaths _paths;
     private readonly TimeProvider _time;
@@ -55,20 +52,6 @@ public sealed class WorldRollbackPointStore
         }
         return _paths.ResolveRootRelative($"Data/RollbackPoints/Servers/{profileId:D}");
     }
-
-    /// <summary>
-    /// The format is 8 date digits, 'T', 6 time digits and 'Z', 16 characters, so any other width
-    /// is refused before parsing.
-    /// </summary>
-    public static bool IsPointId(string? value) =>
-        value is not null &&
-        value.Length == 16 &&
-        DateTime.TryParseExact(
-            value,
-            PointIdFormat,
-            CultureInfo.InvariantCulture,
-            DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal,
-            out _);
 
     public IReadOnlyList<WorldRollbackPoint> List(Guid profileId)
     {

@@ -260,6 +260,10 @@ public enum ServerModStageAction
     InstallPack,
     RemovePack,
     ChooseConfig,
+    Install,
+    Upload,
+    AddSource,
+    AddWorkshopMap,
 }
 
 /// <summary>
