@@ -112,7 +112,7 @@ internal sealed class DiagnosticsViewModel : ViewModelBase
     {
         try
         {
-            FullDebugLogsSettingResult result = await _shell.Client.SendAsync<FullDebugLogsSettingResult>(PipeOperation.ReadFullDebugLogs);
+            FullDebugLogsSettingResult result = await _shell.Client.SendAsync<FullDebugLogsSettingResult>(PipeOperation.GetFullDebugLogs);
             FullDebugLogsEnabled = result.Enabled;
             ShowConfirmed(result.Enabled);
         }

@@ -89,7 +89,7 @@ internal sealed class DiscordViewModel : ViewModelBase
         private set => SetProperty(ref _testProgress, value);
     }
 
-    public Task<DiscordStatusResult> ReadStatusAsync() => shell.Client.SendAsync<DiscordStatusResult>(PipeOperation.DiscordStatus);
+    public Task<DiscordStatusResult> ReadStatusAsync() => shell.Client.SendAsync<DiscordStatusResult>(PipeOperation.GetDiscordStatus);
 
     public Task<DiscordStatusResult> SaveAsync(SaveDiscordConfigurationPayload payload)
         => shell.Client.SendAsync<SaveDiscordConfigurationPayload, DiscordStatusResult>(PipeOperation.SaveDiscordConfiguration, payload);
@@ -114,7 +114,7 @@ internal sealed class DiscordViewModel : ViewModelBase
             ? "everyone in the shared webhook channel"
             : $"{status.ConfiguredMutatingUserCount} explicit user ID(s)";
         string state = configured
-            ? status.ConnectionState == DiscordConnectionState.NotTested
+            ? status.ConnectionState == DiscordConnectionState.Idle
                 ? "Not checked"
                 : status.ConnectionState.ToString()
             : "Not configured";
@@ -153,7 +153,7 @@ internal sealed class DiscordViewModel : ViewModelBase
         // With configured left at its default, Unavailable falls through to its enum name.
         BadgeText = state is DiscordConnectionState.Connected ? "Connected"
             : !configured ? "Not configured"
-            : state == DiscordConnectionState.NotTested ? "Not checked"
+            : state == DiscordConnectionState.Idle ? "Not checked"
             : state.ToString();
     }
 
@@ -182,7 +182,7 @@ internal sealed class DiscordViewModel : ViewModelBase
                 // ConfigureAwait(true) resumes on the captured context, so the property setters
                 // below run where the operation started.
                 DiscordStatusResult status = await OperationProgressWatcher.RunAsync(
-                    operationId => shell.Client.SendAsync<object?, DiscordStatusResult>(PipeOperation.DiscordTest, null, operationId),
+                    operationId => shell.Client.SendAsync<object?, DiscordStatusResult>(PipeOperation.TestDiscordConnection, null, operationId),
                     shell.Client.ReadOperationProgressAsync,
                     update => TestProgress = OperationProgressPresentationRules.Next(TestProgress, update)).ConfigureAwait(true);
                 // _testRunning is still true here, so this Present keeps CanTest false; the

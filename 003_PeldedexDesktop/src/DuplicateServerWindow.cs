@@ -321,7 +321,7 @@ public partial class DuplicateServerWindow : Window
     {
         try
         {
-            var report = await _client.SendAsync<PeldedexActivityReportResult>(PipeOperation.GetActivityReport, default);
+            var report = await _client.SendAsync<PeldedexActivityReportResult>(PipeOperation.GetPeldedexActivity, default);
             // A null result means the report has no progress for this server, and the last shown
             // step stays.
             if (DuplicateServerPresentation.Progress(report.Activities, _source.Id) is { } progress)

@@ -159,7 +159,7 @@ public partial class EmptySleepPanel : UserControl
         try
         {
             var result = await shell.Client.SendAsync<SetEmptySleepPayload, HostPowerStatus>(
-                PipeOperation.SetEmptySleep,
+                PipeOperation.SetHostEmptySleep,
                 new SetEmptySleepPayload(enabled, minutes));
 
             // Cleared before Render, because Render skips the toggle and keeps it disabled while
@@ -198,7 +198,7 @@ public partial class EmptySleepPanel : UserControl
         SleepNowButton.IsEnabled = false;
         try
         {
-            var result = await _shell.Client.SendAsync<HostPowerStatus>(PipeOperation.SleepNow);
+            var result = await _shell.Client.SendAsync<HostPowerStatus>(PipeOperation.SleepHostNow);
             Render(result.EmptySleep);
             _shell.Feedback(
                 "Servers are being saved, stopped and backed up, then this PC goes to sleep.",
@@ -233,7 +233,7 @@ public partial class EmptySleepPanel : UserControl
 
         try
         {
-            var status = await _shell.Client.SendAsync<WakeRelayStatus>(PipeOperation.GetWakeRelay);
+            var status = await _shell.Client.SendAsync<WakeRelayStatus>(PipeOperation.GetWakeRelayStatus);
             RenderWakeRelay(status);
         }
         catch (Exception ex)

@@ -77,7 +77,7 @@ public partial class FeedbackCard : UserControl
         catch (Exception) { _status = _status with { Detail = "Feedback could not complete the operation. No game operation was changed. Check the link status or try again." }; }
         finally { _busy = false; Render(_status); }
     }
-    private async void Link_Click(object sender, RoutedEventArgs e) => await RunAsync(() => _client.SendAsync<FeedbackStatusResult>(PipeOperation.StartFeedbackLink));
+    private async void Link_Click(object sender, RoutedEventArgs e) => await RunAsync(() => _client.SendAsync<FeedbackStatusResult>(PipeOperation.BeginFeedbackPairing));
     private async void Usage_Click(object sender, RoutedEventArgs e)
     {
         // IsChecked already holds the new state here, so it is the requested value rather than the
@@ -115,7 +115,7 @@ public partial class FeedbackCard : UserControl
             "Forget this installation locally?",
             "This removes only local credentials and stops local usage sharing. It does NOT confirm remote revocation. You must also remove the old installation from your Peldedex.example profile, especially after moving to another Windows identity. Continue?",
             "Yes, forget locally", DsmDialogKind.Warning, "No", true))
-            await RunAsync(() => _client.SendAsync<ForgetFeedbackPayload, FeedbackStatusResult>(PipeOperation.ForgetLocalFeedbackState, new ForgetFeedbackPayload(true)));
+            await RunAsync(() => _client.SendAsync<ForgetFeedbackPayload, FeedbackStatusResult>(PipeOperation.ForgetFeedbackLink, new ForgetFeedbackPayload(true)));
     }
     /// <summary>
     /// A null or blank code does nothing; a clipboard failure falls back to manual copying.

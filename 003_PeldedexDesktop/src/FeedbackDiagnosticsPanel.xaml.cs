@@ -59,7 +59,7 @@ public partial class FeedbackDiagnosticsPanel
         if (!_busy) return;
         _generation++;
         _operation?.Cancel();
-        try { _result = await _client.SendAsync<FeedbackDiagnosticsResult>(PipeOperation.CancelFeedbackDiagnostic); }
+        try { _result = await _client.SendAsync<FeedbackDiagnosticsResult>(PipeOperation.CancelFeedbackDiagnostics); }
         catch (Exception) { }
     }
     private async Task RefreshLocalAsync()
@@ -71,7 +71,7 @@ public partial class FeedbackDiagnosticsPanel
         var generation = _generation;
         try
         {
-            var status = await _client.SendAsync<FeedbackDiagnosticsResult>(PipeOperation.FeedbackDiagnosticsStatus);
+            var status = await _client.SendAsync<FeedbackDiagnosticsResult>(PipeOperation.GetFeedbackDiagnostics);
             if (generation == _generation) Apply(status);
         }
         catch (Exception)
@@ -164,7 +164,7 @@ public partial class FeedbackDiagnosticsPanel
                 if (generation != _generation) return;
                 try
                 {
-                    var status = await _client.SendAsync<FeedbackDiagnosticsResult>(PipeOperation.FeedbackDiagnosticsStatus);
+                    var status = await _client.SendAsync<FeedbackDiagnosticsResult>(PipeOperation.GetFeedbackDiagnostics);
                     if (generation == _generation) Apply(status);
                 }
                 catch (Exception)
@@ -185,7 +185,7 @@ public partial class FeedbackDiagnosticsPanel
         if (!_linked || ReportPicker.SelectedItem is not FeedbackDiagnosticReport report || report.AttachmentPresent) return;
         ClearReview();
         await RunProgressAsync(
-            PipeOperation.PrepareFeedbackDiagnostic,
+            PipeOperation.CreateFeedbackDiagnosticPreview,
             new CreateFeedbackDiagnosticPreviewPayload(report.Id),
             PrepareProgressHost,
             "Preparing log preview",
@@ -204,7 +204,7 @@ public partial class FeedbackDiagnosticsPanel
         Render();
         try
         {
-            var page = await _client.SendAsync<ReadFeedbackDiagnosticPreviewPayload, FeedbackDiagnosticPreviewPage>(PipeOperation.ReadFeedbackDiagnosticPreviewPage, new(preview.PreviewId, offset), operation.Token);
+            var page = await _client.SendAsync<ReadFeedbackDiagnosticPreviewPayload, FeedbackDiagnosticPreviewPage>(PipeOperation.ReadFeedbackDiagnosticPreview, new(preview.PreviewId, offset), operation.Token);
             // The preview may have been replaced while the page was loading. Text from another
             // preview must not count as read.
             if (generation == _generation && _result.Preview?.PreviewId == preview.PreviewId) { PreviewText.Text = page.Text; _nextOffset = page.NextOffset; _previewRead = true; }
@@ -266,7 +266,7 @@ public partial class FeedbackDiagnosticsPanel
                 if (generation == _generation)
                     Notify(
                         result.State == succeededState
-                            ? operation == PipeOperation.PrepareFeedbackDiagnostic
+                            ? operation == PipeOperation.CreateFeedbackDiagnosticPreview
                                 ? "The local diagnostic preview is ready for review."
                                 : "The website confirmed the diagnostic upload."
                             : result.Detail,
@@ -309,7 +309,7 @@ public partial class FeedbackDiagnosticsPanel
         _generation++; _operation?.Cancel(); ClearReview();
         try
         {
-            var result = await _client.SendAsync<FeedbackDiagnosticsResult>(PipeOperation.CancelFeedbackDiagnostic);
+            var result = await _client.SendAsync<FeedbackDiagnosticsResult>(PipeOperation.CancelFeedbackDiagnostics);
             // The service reply is applied without a generation check, because this is the latest
             // action.
             Apply(result); Notify(_result.Detail, false);

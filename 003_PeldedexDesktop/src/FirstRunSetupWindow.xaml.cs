@@ -91,7 +91,7 @@ public partial class FirstRunSetupWindow : Window
             // result and words that case itself.
             PeldedexUpdateCheckResult? result = _snapshot.SteamManaged
                 ? null
-                : await DesktopServiceClients.Create().SendAsync<PeldedexUpdateCheckResult>(PipeOperation.CheckPeldedexUpdate);
+                : await DesktopServiceClients.Create().SendAsync<PeldedexUpdateCheckResult>(PipeOperation.CheckForPeldedexUpdate);
             ShowPeldedexUpdate(FirstRunSetupRules.DescribePeldedexUpdate(_snapshot.SteamManaged, result));
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
@@ -130,7 +130,7 @@ public partial class FirstRunSetupWindow : Window
         {
             GameListStatusText.Text = "Game list: checking peldedex.ca…";
             GamePackageCatalogResult result = await client.SendAsync<GamePackageCatalogResult>(
-                PipeOperation.RefreshGamePackageCatalog);
+                PipeOperation.RefreshGamePackages);
             if (GameGalleryRefreshRules.ShouldActivateOnOpen(result)
                 || GameGalleryRefreshRules.ShouldAutomaticallyActivate(result))
             {

@@ -692,7 +692,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
             // Both send the same operation for this profile.
             Task<BlockedServerBackupResult> backupRequest = request?.Invoke()
                 ?? _client.SendAsync<ServerIdPayload, BlockedServerBackupResult>(
-                    PipeOperation.BackupBlockedServerSaves, new(entry.ProfileId));
+                    PipeOperation.BackupBlockedServer, new(entry.ProfileId));
             BlockedServerBackupResult result = await backupRequest;
             Feedback(BlockedBackupToast(entry.DisplayName, result.ArchivePath), FeedbackKind.Success);
         }
@@ -729,7 +729,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
         return BackupBlockedServerSavesAsync(entry, panel is null
             ? null
             : () => panel.RunRequestAsync<ServerIdPayload, BlockedServerBackupResult>(
-                _client, PipeOperation.BackupBlockedServerSaves, new(entry.ProfileId)));
+                _client, PipeOperation.BackupBlockedServer, new(entry.ProfileId)));
     }
 
     internal static string BlockedBackupToast(string displayName, string archivePath) =>
@@ -1085,7 +1085,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
                 _serverFirewallStatuses[entry.ProfileId] = result;
                 IReadOnlyList<ServerListItem> serverList =
                     await _client.SendAsync<IReadOnlyList<ServerListItem>>(
-                        PipeOperation.GetServerList);
+                        PipeOperation.ListServers);
                 UpdateServerCards(serverList);
                 Feedback(result.Summary, FeedbackKind.Success, activityTitle);
             });
@@ -1120,7 +1120,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
             _serverFirewallStatuses[entry.ProfileId] = result;
             IReadOnlyList<ServerListItem> serverList =
                 await _client.SendAsync<IReadOnlyList<ServerListItem>>(
-                    PipeOperation.GetServerList);
+                    PipeOperation.ListServers);
             UpdateServerCards(serverList);
             Feedback(result.Summary, result.AllRulesPresent ? FeedbackKind.Success : FeedbackKind.Warning, activityTitle);
         });
@@ -1150,7 +1150,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
             try
             {
                 ServerExternalPortTestResult result = await _client.SendAsync<TestServerExternalPortPayload, ServerExternalPortTestResult>(
-                    PipeOperation.TestServerExternalPort,
+                    PipeOperation.TestExternalAccess,
                     new(entry.ProfileId));
                 // Refresh immediately rather than waiting for the next background cadence.
                 await Host.RefreshRemotePortalAsync();
@@ -1172,7 +1172,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
                             : FeedbackKind.Warning,
                     terminalActivityStatus: progress.Outcome == NativeExternalPortTestOutcome.Unavailable ? "Unavailable" : null);
                 IReadOnlyList<ServerListItem> serverList =
-                    await _client.SendAsync<IReadOnlyList<ServerListItem>>(PipeOperation.GetServerList);
+                    await _client.SendAsync<IReadOnlyList<ServerListItem>>(PipeOperation.ListServers);
                 UpdateServerCards(serverList);
             }
             catch (Exception exception)
@@ -1397,7 +1397,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
         try
         {
             GameUpdateSwitchesResult result = await _client.SendAsync<SetGameUpdateSwitchPayload, GameUpdateSwitchesResult>(
-                PipeOperation.SetGameUpdates, new(entry.ProfileId, enabled));
+                PipeOperation.SetGameUpdateSwitch, new(entry.ProfileId, enabled));
             _gameUpdatesOff = result.Off.ToHashSet();
         }
         catch (Exception exception) when (exception is IOException or InvalidOperationException or TimeoutException or InvalidDataException)
@@ -1747,7 +1747,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
         try
         {
             GamePackageCatalogResult catalog = await _client.SendAsync<GamePackageCatalogResult>(
-                PipeOperation.GetGamePackageCatalog);
+                PipeOperation.ListGamePackages);
             // The whole version map is replaced with the catalog's.
             _availableAdapterPackageVersions = catalog.AvailablePackageVersions;
         }
@@ -1792,7 +1792,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
         try
         {
             result = await _client.SendAsync<ServerIdPayload, GamePackageInstallationResult>(
-                PipeOperation.GetGamePackageInstallationStatus, new(server.ProfileId));
+                PipeOperation.GetGamePackageInstallation, new(server.ProfileId));
         }
         catch
         {
@@ -1881,7 +1881,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
             try
             {
                 _connectionTests[server.ProfileId] = await _client.SendAsync<ServerIdPayload, ConnectionTestResult>(
-                    PipeOperation.TestConnection, new(server.ProfileId));
+                    PipeOperation.TestServerConnection, new(server.ProfileId));
             }
             catch
             {

@@ -38,7 +38,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
             await StopCurrentWebCompanionAsync();
             SetShutdownProgress("Peldedex Service is finishing or safely cancelling maintenance, stopping managed servers cleanly, and closing…");
             // No ShutdownStep here; StopCurrentServiceCompanionAsync records its own steps.
-            await StopCurrentServiceCompanionAsync(PipeOperation.FullShutdown);
+            await StopCurrentServiceCompanionAsync(PipeOperation.ShutdownServiceAndGames);
 
             ShutdownStep("Closing Desktop");
             _terminalShutdownRetry = null;
@@ -53,7 +53,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
             if (_terminalRequestWasSent)
             {
                 _terminalShutdownRetry = new TerminalShutdownRetry(
-                    PipeOperation.FullShutdown,
+                    PipeOperation.ShutdownServiceAndGames,
                     Array.Empty<string>());
                 ResumeAfterTerminalFailure();
                 ShowShutdownFailure(exception);
@@ -91,7 +91,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
             SetShutdownProgress("Stopping the verified local Web companion…");
             await StopCurrentWebCompanionAsync();
             SetShutdownProgress("Verifying the running game-process identities and preparing the Service for an in-place update…");
-            await StopCurrentServiceCompanionAsync(PipeOperation.CloseForUpdateHandoff);
+            await StopCurrentServiceCompanionAsync(PipeOperation.ShutdownServiceForUpdate);
 
             ShutdownStep("Closing Desktop");
             _terminalShutdownRetry = null;
@@ -104,7 +104,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
             {
                 // The update handoff keeps the names so the retry dialog can list them.
                 _terminalShutdownRetry = new TerminalShutdownRetry(
-                    PipeOperation.CloseForUpdateHandoff,
+                    PipeOperation.ShutdownServiceForUpdate,
                     runningServers.Select(static server => server.DisplayName).ToArray());
                 ResumeAfterTerminalFailure();
                 ShowShutdownFailure(exception);
@@ -127,7 +127,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         var operation = retry.Operation;
         // Only the handoff asks again, letting the user switch to a full shutdown. A full shutdown
         // is retried without a prompt.
-        if (operation == PipeOperation.CloseForUpdateHandoff)
+        if (operation == PipeOperation.ShutdownServiceForUpdate)
         {
             ShutdownOverlay.Visibility = Visibility.Collapsed;
             // With no names captured, the dialog shows a generic warning instead of an empty list.
@@ -151,14 +151,14 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
                 return;
             }
             operation = choice == DsmDialogChoice.Primary
-                ? PipeOperation.CloseForUpdateHandoff
-                : PipeOperation.FullShutdown;
+                ? PipeOperation.ShutdownServiceForUpdate
+                : PipeOperation.ShutdownServiceAndGames;
         }
 
         // Stores the chosen operation so a further failure retries that one.
         _terminalShutdownRetry = new TerminalShutdownRetry(operation, retry.RunningServerNames);
         ShutdownOverlay.Visibility = Visibility.Visible;
-        BeginShutdownSteps(operation == PipeOperation.CloseForUpdateHandoff, retry.RunningServerNames);
+        BeginShutdownSteps(operation == PipeOperation.ShutdownServiceForUpdate, retry.RunningServerNames);
         try
         {
             SetShutdownProgress("Reconnecting to the verified shutdown coordinator…");
@@ -172,7 +172,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
             ShutdownStep("Stopping Local Web", "Peldedex.Web");
             SetShutdownProgress("Stopping the verified local Web companion…");
             await StopCurrentWebCompanionAsync();
-            SetShutdownProgress(operation == PipeOperation.CloseForUpdateHandoff
+            SetShutdownProgress(operation == PipeOperation.ShutdownServiceForUpdate
                 ? "Retrying the verified running-server update handoff…"
                 : "Retrying the authoritative clean server shutdown…");
             await StopCurrentServiceCompanionAsync(operation);
@@ -413,14 +413,14 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         _webReady = false;
     }
 
-    private async Task StopCurrentServiceCompanionAsync(PipeOperation operation = PipeOperation.FullShutdown)
+    private async Task StopCurrentServiceCompanionAsync(PipeOperation operation = PipeOperation.ShutdownServiceAndGames)
     {
         var executable = FindServiceExecutable();
         var companions = _companionProcesses.FindExpectedCompanions(PeldedexCompanionKind.Service, executable, _paths.RootDirectory);
         try
         {
             ShutdownStep(
-                operation == PipeOperation.CloseForUpdateHandoff ? "Handing servers to update" : "Saving and stopping servers",
+                operation == PipeOperation.ShutdownServiceForUpdate ? "Handing servers to update" : "Saving and stopping servers",
                 _shutdownServerNames.Count == 0 ? null : string.Join(", ", _shutdownServerNames));
             var coordinatorRecoveryAttempts = 0;
             while (true)
@@ -476,7 +476,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
                     {
                         continue;
                     }
-                    SetShutdownProgress(operation == PipeOperation.CloseForUpdateHandoff
+                    SetShutdownProgress(operation == PipeOperation.ShutdownServiceForUpdate
                         ? "Peldedex Service is still completing the verified running-server update handoff…"
                         : "Peldedex Service is still finishing maintenance and cleanly stopping the managed servers…");
                 }

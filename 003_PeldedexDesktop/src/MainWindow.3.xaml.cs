@@ -266,7 +266,7 @@ public partial class MainWindow : IDesktopShell, IPeldedexUpdateHandoff, IGameSe
         _hostStatsRefreshing = true;
         try
         {
-            PerformanceDashboardResult dashboard = await _client.SendAsync<PerformanceDashboardResult>(PipeOperation.LoadPerformanceDashboard);
+            PerformanceDashboardResult dashboard = await _client.SendAsync<PerformanceDashboardResult>(PipeOperation.GetPerformanceDashboard);
             HostPerformanceSample? sample = dashboard.Host.Current;
             // The current sample is appended to the history, and DistinctBy on the timestamp keeps
             // the first occurrence. If the history already holds that sample, the chart does not

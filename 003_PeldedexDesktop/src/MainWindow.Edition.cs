@@ -224,7 +224,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         try
         {
             var status = await _client.SendAsync<ElevationApprovalStatus>(
-                PipeOperation.GetElevationApproval, CancellationToken.None);
+                PipeOperation.GetElevationApprovalStatus, CancellationToken.None);
             PresentAdminApproval(status);
         }
         catch (Exception exception)
@@ -359,7 +359,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         try
         {
             var edition = await _client.SendAsync<PeldedexEditionStatus>(
-                PipeOperation.GetPeldedexEdition, CancellationToken.None);
+                PipeOperation.GetEditionStatus, CancellationToken.None);
             ApplyEdition(edition);
         }
         catch (Exception exception) when (!IsServiceConnectionFailure(exception))

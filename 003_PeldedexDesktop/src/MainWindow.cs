@@ -232,7 +232,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
     {
         // ProfileId is dereferenced right after, so a profile must be loaded here.
         _page.EnsureProfileLoaded();
-        var status = await _client.SendAsync<ServerIdPayload, ServerStatus>(PipeOperation.GetStatus,
+        var status = await _client.SendAsync<ServerIdPayload, ServerStatus>(PipeOperation.GetServerStatus,
             new ServerIdPayload(_page.ProfileId!.Value));
         // Marked online only after GetStatus succeeds; a failure leaves the engine state
         // unchanged.
@@ -320,7 +320,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         try
         {
             var telemetry = await _client.SendAsync<ServerIdPayload, ServerTelemetryResult>(
-                PipeOperation.GetTelemetry, new ServerIdPayload(profileId));
+                PipeOperation.GetServerTelemetry, new ServerIdPayload(profileId));
             ServerEditor.ShowPlayers(telemetry);
         }
         catch

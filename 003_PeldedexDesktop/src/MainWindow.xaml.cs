@@ -70,7 +70,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
     {
         try
         {
-            var status = await _client.SendAsync<PeldedexEditionStatus>(PipeOperation.DismissUpgradePrompt);
+            var status = await _client.SendAsync<PeldedexEditionStatus>(PipeOperation.AcknowledgeEditionUpgrade);
             ApplyEdition(status);
         }
         catch (Exception exception) { ShowTileFeedback("The summary could not be hidden: " + exception.Message, false); }
@@ -92,7 +92,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
             try
             {
                 var response = await _client.SendAsync<ServerIdPayload, ServerBackupCatalogResult>(
-                    PipeOperation.ListGameServerBackups, new ServerIdPayload(card.ProfileId));
+                    PipeOperation.GetServerBackups, new ServerIdPayload(card.ProfileId));
                 count += response.Backups.Count;
             }
             catch (Exception exception) when (!IsServiceConnectionFailure(exception)) { }
@@ -127,7 +127,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         try
         {
             await _client.SendAsync<SetUiLanguagePayload, UiLanguageSettingResult>(
-                PipeOperation.SetUiLanguageSetting, new SetUiLanguagePayload(chosen));
+                PipeOperation.SetUiLanguage, new SetUiLanguagePayload(chosen));
         }
         catch (Exception exception) when (IsServiceRequestFailure(exception))
         {
@@ -153,7 +153,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         string language;
         try
         {
-            language = (await _client.SendAsync<UiLanguageSettingResult>(PipeOperation.GetUiLanguageSetting)).Language;
+            language = (await _client.SendAsync<UiLanguageSettingResult>(PipeOperation.GetUiLanguage)).Language;
         }
         catch (Exception exception) when (IsServiceRequestFailure(exception)) { return; }
         finally { _languageRequestRunning = false; }

@@ -612,7 +612,7 @@ internal sealed class ModsWindow : Window
 			_alerts.Children.Add(Alert((pending.IsRollback ? "Rollback" : "Change") + " waiting. " + pending.WaitingFor,
 				MakeButton("Cancel", "SecondaryButtonStyle", async () =>
 				{
-					await RunAsync(PipeOperation.CancelPendingServerModChange, new ServerIdPayload(_profileId), "Cancelling…");
+					await RunAsync(PipeOperation.CancelPendingServerMods, new ServerIdPayload(_profileId), "Cancelling…");
 				}, "Cancels the waiting change. Nothing on disk has changed yet.")));
 		if (result.RecoveryRestorePointId is { } recovery)
 			_alerts.Children.Add(Alert("A mod change was interrupted. The server will not start until it is recovered.", MakeButton("Recover", "DangerButtonStyle", async () =>
@@ -1223,7 +1223,7 @@ internal sealed class ModsWindow : Window
 		try
 		{
 			pack = await _packProgress.RunRequestAsync<ServerIdPayload, ServerModClientPackResult>(
-				_client, PipeOperation.ServerModClientPack, new ServerIdPayload(_profileId));
+				_client, PipeOperation.BuildServerModClientPack, new ServerIdPayload(_profileId));
 		}
 		catch (Exception ex)
 		{

@@ -96,7 +96,7 @@ internal sealed class HostScheduleViewModel : ViewModelBase
             try
             {
                 Render(await _shell.Client.SendAsync<HostPowerStatus>(
-                    PipeOperation.GetHostScheduleStatus));
+                    PipeOperation.GetHostPowerStatus));
             }
             catch (Exception exception)
             {
@@ -118,7 +118,7 @@ internal sealed class HostScheduleViewModel : ViewModelBase
         {
             // The cached status is used when there is one. Otherwise a fresh one is fetched but
             // not rendered.
-            var status = Status ?? await _shell.Client.SendAsync<HostPowerStatus>(PipeOperation.GetHostScheduleStatus);
+            var status = Status ?? await _shell.Client.SendAsync<HostPowerStatus>(PipeOperation.GetHostPowerStatus);
             if (!NativePresentationRules.CanRunMissedSchedule(status))
             {
                 throw new InvalidOperationException("There is no eligible missed or failed schedule. Check Availability; scheduled mode must be enabled and Schedule Override must be off.");
@@ -199,7 +199,7 @@ internal sealed class HostScheduleViewModel : ViewModelBase
         {
             // The cached status is used when there is one. Otherwise a fresh one is fetched, and
             // the toggle direction is the opposite of its override state.
-            var status = Status ?? await _shell.Client.SendAsync<HostPowerStatus>(PipeOperation.GetHostScheduleStatus);
+            var status = Status ?? await _shell.Client.SendAsync<HostPowerStatus>(PipeOperation.GetHostPowerStatus);
             var enable = !status.Override.Enabled;
             // The caller's selection is asked for only when enabling. Disabling sends no duration
             // and no All Night.
@@ -238,7 +238,7 @@ internal sealed class HostScheduleViewModel : ViewModelBase
                     : "Disabling the host Schedule Override…",
                 FeedbackKind.Warning);
             var result = await RunHostPowerProgressAsync(
-                PipeOperation.SetHostScheduleOverride,
+                PipeOperation.SetScheduleOverride,
                 new SetScheduleOverridePayload(
                     enable,
                     "Changed from Peldedex Desktop",
@@ -286,7 +286,7 @@ internal sealed class HostScheduleViewModel : ViewModelBase
                 $"Applying Windows idle sleep — plugged in {FormatSleepMinutes(m)}; preserving the existing battery value…",
                 FeedbackKind.Warning);
             var response = await RunHostPowerProgressAsync(
-                PipeOperation.SetWindowsSleepTimeout,
+                PipeOperation.SetHostWindowsSleepTimeout,
                 new SetWindowsSleepTimeoutPayload(
                     m,
                     currentMinutes),

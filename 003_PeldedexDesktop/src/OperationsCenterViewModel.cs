@@ -238,7 +238,7 @@ internal sealed class OperationsCenterViewModel : ViewModelBase
         try
         {
             var report = await Shell.Client.SendAsync<PeldedexActivityReportResult>(
-                PipeOperation.ListActivities);
+                PipeOperation.GetPeldedexActivity);
             var durable = new List<ActivityEntry>();
             foreach (var activity in report.Activities
                 .OrderByDescending(activity => activity.UpdatedAtUtc)
@@ -347,7 +347,7 @@ internal sealed class OperationsCenterViewModel : ViewModelBase
             var page = await Shell.Client.SendAsync<
                 PeldedexActivityHistoryPagePayload,
                 PeldedexActivityHistoryPageResult>(
-                PipeOperation.ListActivityPage,
+                PipeOperation.GetPeldedexActivityHistoryPage,
                 // A live refresh always identifies the loaded page, so later
                 // activity does not silently change current history.
                 new PeldedexActivityHistoryPagePayload(

@@ -61,7 +61,7 @@ namespace Peldedex.Desktop
             {
                 PeldedexSettingsBackupStatus status =
                     await _client.SendAsync<PeldedexSettingsBackupStatus>(
-                        PipeOperation.PeldedexSettingsBackupStatus);
+                        PipeOperation.GetPeldedexSettingsBackupStatus);
                 Render(status);
             }
             catch (Exception)
@@ -160,7 +160,7 @@ namespace Peldedex.Desktop
             try
             {
                 RestorePhraseResult result =
-                    await _client.SendAsync<RestorePhraseResult>(PipeOperation.PeldedexSettingsBackupPhrase);
+                    await _client.SendAsync<RestorePhraseResult>(PipeOperation.CreatePeldedexSettingsBackupPhrase);
                 // Setup state is entered only after a phrase arrives. On failure, the Render in
                 // finally turns the toggle back off.
                 _settingUp = true;
@@ -220,7 +220,7 @@ namespace Peldedex.Desktop
             {
                 ConfirmRestorePhraseResult result =
                     await _client.SendAsync<ConfirmRestorePhrasePayload, ConfirmRestorePhraseResult>(
-                        PipeOperation.PeldedexSettingsBackupConfirm,
+                        PipeOperation.ConfirmPeldedexSettingsBackupPhrase,
                         new ConfirmRestorePhrasePayload(ConfirmPhraseText.Text));
                 // The setup panel and the typed words are kept so they can be corrected. The new
                 // status is stored but not rendered.
@@ -269,7 +269,7 @@ namespace Peldedex.Desktop
             {
                 PeldedexSettingsBackupStatus status =
                     await _client.SendAsync<SetPeldedexSettingsBackupPayload, PeldedexSettingsBackupStatus>(
-                        PipeOperation.PeldedexSettingsBackupSetEnabled,
+                        PipeOperation.SetPeldedexSettingsBackupEnabled,
                         new SetPeldedexSettingsBackupPayload(on));
                 _busy = false;
                 Render(status);
@@ -302,7 +302,7 @@ namespace Peldedex.Desktop
             {
                 PeldedexSettingsBackupStatus status =
                     await BackupProgress.RunRequestAsync<object, PeldedexSettingsBackupStatus>(
-                        _client, PipeOperation.PeldedexSettingsBackupNow, null);
+                        _client, PipeOperation.BackUpPeldedexSettingsNow, null);
                 _busy = false;
                 Render(status);
                 var (message, succeeded) = PeldedexSettingsPresentation.BackedUp(status);
@@ -334,7 +334,7 @@ namespace Peldedex.Desktop
             try
             {
                 RestorePhraseResult result =
-                    await _client.SendAsync<RestorePhraseResult>(PipeOperation.PeldedexSettingsBackupRevealPhrase);
+                    await _client.SendAsync<RestorePhraseResult>(PipeOperation.RevealPeldedexSettingsBackupPhrase);
                 RevealedPhraseText.Text = result.Phrase;
                 RevealedPhrasePanel.Visibility = Visibility.Visible;
                 RevealPhraseButton.Content = "Hide restore phrase";

@@ -69,7 +69,7 @@ public sealed partial class PeldedexSettingsRestoreWindow
         IReadOnlyList<PeldedexSettingsBackupSummary> local = Array.Empty<PeldedexSettingsBackupSummary>();
         try
         {
-            local = (await _client.SendAsync<PeldedexSettingsBackupStatus>(PipeOperation.PeldedexSettingsBackupStatus)).Backups;
+            local = (await _client.SendAsync<PeldedexSettingsBackupStatus>(PipeOperation.GetPeldedexSettingsBackupStatus)).Backups;
         }
         catch (Exception exception)
         {
@@ -91,7 +91,7 @@ public sealed partial class PeldedexSettingsRestoreWindow
         ListProgress.Show(OperationProgressPresentationRules.Starting("Looking for settings backups in your offsite locations…"));
         try
         {
-            var offsite = await _client.SendAsync<OffsitePeldedexSettingsResult>(PipeOperation.FindOffsitePeldedexSettingsBackups);
+            var offsite = await _client.SendAsync<OffsitePeldedexSettingsResult>(PipeOperation.ListOffsitePeldedexSettings);
             ShowChoices(local, offsite.Backups);
             OffsiteProblemsText.Text = string.Join(" ", offsite.Problems);
             OffsiteProblemsText.Visibility = offsite.Problems.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
@@ -367,7 +367,7 @@ public sealed partial class PeldedexSettingsRestoreWindow
         {
             var result = await WorkProgress.RunRequestAsync<RestorePeldedexSettingsPayload, RestorePeldedexSettingsResult>(
                 _client,
-                PipeOperation.RestorePeldedexSettings,
+                PipeOperation.RestorePeldedexSettingsBackup,
                 new RestorePeldedexSettingsPayload(choice.Source, PeldedexSettingsPresentation.Phrase(PhraseText.Text), ticked.Select(row => row.Id).ToArray()));
             // A phrase problem means nothing was restored. The groups stay on screen so the phrase
             // can be fixed and Restore tried again.

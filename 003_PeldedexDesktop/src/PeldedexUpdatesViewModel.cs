@@ -106,7 +106,7 @@ internal sealed class PeldedexUpdatesViewModel : ViewModelBase
             try
             {
                 result = await shell.Client.SendAsync<PeldedexUpdateCheckResult>(
-                    PipeOperation.CheckPeldedexForUpdates);
+                    PipeOperation.CheckForPeldedexUpdate);
             }
             catch
             {
@@ -185,7 +185,7 @@ internal sealed class PeldedexUpdatesViewModel : ViewModelBase
         try
         {
             PeldedexUpdateCheckResult result = await shell.Client.SendAsync<PeldedexUpdateCheckResult>(
-                PipeOperation.CheckPeldedexForUpdates);
+                PipeOperation.CheckForPeldedexUpdate);
             ShowCheckResult(result);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)

@@ -178,7 +178,7 @@ public partial class PlayerWarningsCard
         try
         {
             var settings = new PlayerWarningSettings { Enabled = WarningsEnabledToggle.IsChecked == true, LeadMinutes = SelectedLead() };
-            var status = await _client.SendAsync<PlayerWarningSettings, PlayerWarningStatusResult>(PipeOperation.SetPlayerWarningSettings, settings);
+            var status = await _client.SendAsync<PlayerWarningSettings, PlayerWarningStatusResult>(PipeOperation.SavePlayerWarningSettings, settings);
             ShowInline(null);
             // The service clamps the lead into its own limits; acknowledge only a
             // value it did not have to adjust.

@@ -520,7 +520,7 @@ public partial class RemotePortalCard : UserControl
                     SetPortalUpdateProgress(
                         "Rechecking the bundled signed Portal update before retry…");
                     var recheck = await _client.SendAsync<RemotePortalStatusResult>(
-                        PipeOperation.CheckRemotePortalUpdate);
+                        PipeOperation.CheckForRemotePortalUpdate);
                     RenderStatus(recheck, populateInputs: false);
                     update = recheck.PortalUpdate;
                 }
@@ -1211,7 +1211,7 @@ public partial class RemotePortalCard : UserControl
         try
         {
             var status = await _client.SendAsync<RemotePortalStatusResult>(
-                PipeOperation.CheckRemotePortalUpdate);
+                PipeOperation.CheckForRemotePortalUpdate);
             // RenderStatus queues a check of its own, but the in-progress flag set above makes
             // that call return.
             RenderStatus(status, populateInputs: false);

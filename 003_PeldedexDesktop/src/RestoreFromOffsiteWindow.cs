@@ -55,7 +55,7 @@ public partial class RestoreFromOffsiteWindow : Window
     {
         try
         {
-            _status = await _client.SendAsync<OffsiteBackupStatus>(PipeOperation.OffsiteBackupStatus);
+            _status = await _client.SendAsync<OffsiteBackupStatus>(PipeOperation.GetOffsiteBackupStatus);
             RenderSources(_status);
         }
         catch (Exception ex)

@@ -313,7 +313,7 @@ internal sealed class ServerPageViewModel(IDesktopShell shell, GameServersViewMo
         foreach (var server in list.Where(server => server.RetiredMessage is null))
         {
             var loadedProfile = await owner.Client.SendAsync<ServerIdPayload, ServerProfile>(
-                PipeOperation.GetServer,
+                PipeOperation.GetServerProfile,
                 new ServerIdPayload(server.ProfileId), CancellationToken.None);
             servers.Profiles[loadedProfile.Id] = loadedProfile;
             var loadedInstallation = await owner.Client.SendAsync<ServerIdPayload, GamePackageInstallationResult>(
@@ -429,7 +429,7 @@ internal sealed class ServerPageViewModel(IDesktopShell shell, GameServersViewMo
             PipeOperation.SaveServerSettings,
             new SaveServerSettingsPayload(snapshotProfileId, settings), CancellationToken.None);
         var profile = await owner.Client.SendAsync<ServerIdPayload, ServerProfile>(
-            PipeOperation.GetServer,
+            PipeOperation.GetServerProfile,
             new ServerIdPayload(snapshotProfileId), CancellationToken.None);
         // The generation is marked persisted even when the result is no longer current. Edits up
         // to requestedGeneration did reach the service; only newer ones stay pending.

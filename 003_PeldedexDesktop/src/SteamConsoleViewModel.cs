@@ -68,7 +68,7 @@ internal sealed class SteamConsoleViewModel(IDesktopShell shell, OperationsCente
         try
         {
             var result = await shell.Client.SendAsync<SteamConsolePayload, SteamConsoleResult>(
-                PipeOperation.SteamConsoleGet,
+                PipeOperation.GetSteamConsole,
                 new SteamConsolePayload(null, Guid.ParseExact(key[2..], "N"), console.SessionId, console.After));
             console.Loaded = true;
             console.Failure = null;

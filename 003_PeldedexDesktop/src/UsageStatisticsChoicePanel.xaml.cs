@@ -48,7 +48,7 @@ public partial class UsageStatisticsChoicePanel : UserControl
         {
             // A known answer is shown as given, and no request is made.
             var result = known ?? await client
-                .SendAsync<UsageStatisticsResult>(PipeOperation.UsageStatisticsGet)
+                .SendAsync<UsageStatisticsResult>(PipeOperation.GetUsageStatistics)
                 .ConfigureAwait(true);
             // Show runs only after a successful read. Until then the buttons keep their disabled
             // state from the XAML.
@@ -119,7 +119,7 @@ public partial class UsageStatisticsChoicePanel : UserControl
         {
             var saved = await _client
                 .SendAsync<SetUsageStatisticsPayload, UsageStatisticsResult>(
-                    PipeOperation.UsageStatisticsSet,
+                    PipeOperation.SetUsageStatistics,
                     new SetUsageStatisticsPayload(share))
                 .ConfigureAwait(true);
             // The marks and preview come from the Service's reply, not from the button that was

@@ -54,7 +54,7 @@ internal sealed class WebAccessPasswordViewModel(IDesktopShell shell) : ViewMode
         try
         {
             var result = await shell.Client
-                .SendAsync<WebAccessPasswordStatusResult>(PipeOperation.WebAccessPasswordGet)
+                .SendAsync<WebAccessPasswordStatusResult>(PipeOperation.GetWebAccessPasswordStatus)
                 .ConfigureAwait(true);
             ShowState(result.State);
         }
@@ -141,7 +141,7 @@ internal sealed class WebAccessPasswordViewModel(IDesktopShell shell) : ViewMode
         {
             var result = await shell.Client
                 .SendAsync<SetWebAccessPasswordPayload, WebAccessPasswordStatusResult>(
-                    PipeOperation.WebAccessPasswordSet,
+                    PipeOperation.SetWebAccessPassword,
                     new SetWebAccessPasswordPayload(password))
                 .ConfigureAwait(true);
             ShowState(result.State);
@@ -182,7 +182,7 @@ internal sealed class WebAccessPasswordViewModel(IDesktopShell shell) : ViewMode
         try
         {
             var result = await shell.Client
-                .SendAsync<WebAccessPasswordStatusResult>(PipeOperation.WebAccessPasswordClear)
+                .SendAsync<WebAccessPasswordStatusResult>(PipeOperation.ClearWebAccessPassword)
                 .ConfigureAwait(true);
             ShowState(result.State);
             // The message repeats the new Status. If the Service still reports a password after

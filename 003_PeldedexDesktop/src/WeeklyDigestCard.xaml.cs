@@ -55,7 +55,7 @@ public partial class WeeklyDigestCard : UserControl
         if (!IsLoaded) return;
         try
         {
-            var status = await _client.SendAsync<WeeklyDigestStatusResult>(PipeOperation.WeeklyDigestGet);
+            var status = await _client.SendAsync<WeeklyDigestStatusResult>(PipeOperation.GetWeeklyDigestStatus);
             Render(status);
         }
         catch (Exception)
@@ -186,7 +186,7 @@ public partial class WeeklyDigestCard : UserControl
         SetEnabled(_status is not null);
         try
         {
-            var preview = await _client.SendAsync<WeeklyDigestPreviewResult>(PipeOperation.WeeklyDigestPreview);
+            var preview = await _client.SendAsync<WeeklyDigestPreviewResult>(PipeOperation.PreviewWeeklyDigest);
             ShowPreview(preview.Text);
         }
         catch (Exception exception)
@@ -351,7 +351,7 @@ public partial class WeeklyDigestCard : UserControl
                 SendByEmail = DigestEmailToggle.IsChecked ?? false,
             };
             var status = await _client.SendAsync<WeeklyDigestSettings, WeeklyDigestStatusResult>(
-                PipeOperation.WeeklyDigestSave, settings);
+                PipeOperation.SaveWeeklyDigestSettings, settings);
             ShowInline(DigestValidationText, null);
             // While the box has focus the user's typing is left alone. Otherwise it shows the
             // normalized form.
@@ -435,7 +435,7 @@ public partial class WeeklyDigestCard : UserControl
             // differs from its saved value and saves again later.
             var sent = EmailControls.ToDictionary(control => control, SavedField.Read);
             await _client.SendAsync<SaveEmailSettingsPayload, EmailStatusResult>(
-                PipeOperation.EmailSettingsSave, draft.Payload);
+                PipeOperation.SaveEmailSettings, draft.Payload);
             _rendering = true;
             try
             {
@@ -451,7 +451,7 @@ public partial class WeeklyDigestCard : UserControl
 
             // The email save returns only the email status, so the full status is read again to
             // redraw the card.
-            var status = await _client.SendAsync<WeeklyDigestStatusResult>(PipeOperation.WeeklyDigestGet);
+            var status = await _client.SendAsync<WeeklyDigestStatusResult>(PipeOperation.GetWeeklyDigestStatus);
             Render(status);
             // Render no longer acknowledges fields after the first load, so the password baseline
             // is reset here.
@@ -473,13 +473,13 @@ public partial class WeeklyDigestCard : UserControl
 
     private async void SendDigestNow_Click(object sender, RoutedEventArgs e)
         => await RunMessagingActionAsync<WeeklyDigestSendResult>(
-            PipeOperation.WeeklyDigestSendNow, SendDigestProgress,
+            PipeOperation.SendWeeklyDigestNow, SendDigestProgress,
             "Sending the weekly digest…", result => "Digest sent. " + result.Detail,
             "The weekly digest was not sent: ");
 
     private async void TestEmail_Click(object sender, RoutedEventArgs e)
         => await RunMessagingActionAsync<EmailStatusResult>(
-            PipeOperation.EmailSendTest, TestEmailProgress, "Sending a test email…", _ =>
+            PipeOperation.SendTestEmail, TestEmailProgress, "Sending a test email…", _ =>
                 "The test email was accepted by the mail server. Check the recipients' inboxes (and spam folders).");
 
     /// <summary>

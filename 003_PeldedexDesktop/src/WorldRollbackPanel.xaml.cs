@@ -83,7 +83,7 @@ public partial class WorldRollbackPanel : UserControl
         try
         {
             var status = await _client.SendAsync<ServerIdPayload, WorldRollbackStatusResult>(
-                PipeOperation.WorldRollbackStatus,
+                PipeOperation.GetWorldRollback,
                 new ServerIdPayload(ProfileId));
             Render(status);
         }
@@ -180,7 +180,7 @@ public partial class WorldRollbackPanel : UserControl
         try
         {
             var status = await _client.SendAsync<WorldRollbackSettingsPayload, WorldRollbackStatusResult>(
-                PipeOperation.WorldRollbackSettings,
+                PipeOperation.SaveWorldRollbackSettings,
                 new WorldRollbackSettingsPayload(ProfileId, enabled));
             ShowInline(null);
             _busy = false;
