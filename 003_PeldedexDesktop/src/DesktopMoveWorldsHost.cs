@@ -1,5 +1,4 @@
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Services.Transfer;
 
 namespace Peldedex.Desktop;
 

@@ -1,10 +1,8 @@
 using System.Globalization;
 using System.Text.Json;
 using Peldedex.Core.Activity;
-using Peldedex.Core.Backups;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Ipc;
-using Peldedex.Core.Logging;
 using Peldedex.Core.Packages;
 
 namespace Peldedex.Desktop;

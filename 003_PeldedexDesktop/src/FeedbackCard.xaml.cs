@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Peldedex.Core.Feedback;
 using Peldedex.Core.Ipc;
-using Peldedex.Core.Telemetry;
 
 namespace Peldedex.Desktop;
 

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Peldedex.Core;
 using Peldedex.Core.Activity;
-using Peldedex.Core.Compatibility;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Packages;
@@ -15,7 +14,6 @@ using Peldedex.Core.Paths;
 using Peldedex.Core.Presentation;
 using Peldedex.Core.RemotePortal;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.RuntimeSources;
 
 namespace Peldedex.Desktop;
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Peldedex.Core.Ipc;
 using Ipc = Peldedex.Core.Ipc;
 
 namespace Peldedex.Desktop;

@@ -9,9 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Peldedex.Core;
-using Peldedex.Core.Dsm;
 using Peldedex.Core.Ipc;
-using ServerResetMode = Peldedex.Core.Ipc.ResetMode;
 
 namespace Peldedex.Desktop;
 

@@ -15,7 +15,6 @@ using Peldedex.Core.Ipc;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Runtime;
 using Peldedex.Core;
-using AppIcons = Peldedex.Desktop.Views.Icons;
 using SelectionRadioButton = System.Windows.Controls.RadioButton;
 
 namespace Peldedex.Desktop;

@@ -1,9 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Peldedex.Core.Edition;
-using Peldedex.Core.Fleet;
 using Peldedex.Core.Ipc;
-using Peldedex.Core.Overview;
 
 namespace Peldedex.Desktop;
 

@@ -17,18 +17,12 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Peldedex.Core.Activity;
 using Peldedex.Core.Edition;
-using Peldedex.Core.Game;
-using Peldedex.Core.Gsp;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Localization;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.Supervision;
-using Peldedex.Core.Telemetry;
 using Peldedex.Core.Updates;
-using Peldedex.Core.Web;
-using Peldedex.Desktop.Templates;
 
 namespace Peldedex.Desktop;
 

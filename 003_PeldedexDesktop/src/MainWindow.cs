@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
+using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -8,22 +9,15 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Peldedex.Core;
-using Peldedex.Core.Acquisition;
 using Peldedex.Core.Activity;
 using Peldedex.Core.Diagnostics;
-using Peldedex.Core.Intake;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Networking;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
-using Peldedex.Core.Platform;
 using Peldedex.Core.Persistence;
-using Peldedex.Core.Profiles;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.Security;
 using Peldedex.Core.Updates;
-using Peldedex.Core.Players;
-using Peldedex.Core.ReportedPlayerAddresses;
 
 namespace Peldedex.Desktop;
 

@@ -1,8 +1,6 @@
 using Peldedex.Core.Edition;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Paths;
-using Peldedex.Desktop.Models;
-using Peldedex.Desktop.ViewModels;
 using System.Security.Principal;
 using System.Diagnostics.CodeAnalysis;
 using System.ComponentModel;

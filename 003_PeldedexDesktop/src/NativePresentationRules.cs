@@ -600,7 +600,7 @@ internal static class NativePresentationRules
                     candidate.DriverId, name, "⟳", RouterChipLook.Testing,
                     $"Testing whether the router runs {name}.", $"Testing {name}"),
                 ManagedPortsRouterCandidateState.NoMatch => new RouterChip(
-                    candidate.DriverId, name, "●", matched ? RouterChipLook.Neutral : RouterChipLook.NotDetected,
+                    candidate.DriverId, name, "●", matched ? RouterChipLook.Neutral : RouterChipLook.Dimmed,
                     $"The router did not answer as {name}.", $"{name} rejected"),
                 _ => new RouterChip(candidate.DriverId, name, "●", RouterChipLook.Neutral,
                     $"{name} is compiled into this Peldedex build.", $"{name} supported")

@@ -1,5 +1,5 @@
 using System.Windows; using System.Windows.Controls;
-using Peldedex.Core.Ipc; using Peldedex.Core.Versioning;
+using Peldedex.Core.Ipc;
 
 namespace Peldedex.Desktop;
 

@@ -24,18 +24,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Maintenance;
 using Peldedex.Core.Networking;
-using Peldedex.Core.Observability;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.Security;
-using Peldedex.Core.Security.Encryption;
-using Peldedex.Core.Security.Encryption.Aead;
-using Peldedex.Core.Security.Encryption.Registry;
-using Peldedex.Core.Security.Encryption.Transport;
-using Peldedex.Core.Security.Registry;
-using Peldedex.Core.Supervision;
 
 namespace Peldedex.Desktop;
 

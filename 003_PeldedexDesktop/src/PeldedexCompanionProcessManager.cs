@@ -1,4 +1,3 @@
-using Peldedex.Core.Success;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;

@@ -1,3 +1,4 @@
+using System.IO;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Runtime;
 using Peldedex.Core.Updates;

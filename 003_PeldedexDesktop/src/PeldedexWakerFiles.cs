@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Peldedex.Desktop;
 
 /// <summary>Copies out the wake client bundled with the Desktop application.</summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using Peldedex.Core.Diagnostics;
 using Peldedex.Core.Paths;

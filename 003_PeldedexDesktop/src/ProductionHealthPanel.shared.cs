@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Peldedex.Core.AppIdentity;
-using Peldedex.Core.Operations;
 using Peldedex.Core.Presentation;
 
 namespace Peldedex.Desktop;

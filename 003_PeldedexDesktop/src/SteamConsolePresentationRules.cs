@@ -1,3 +1,5 @@
+using Peldedex.Core.Ipc;
+
 namespace Peldedex.Desktop;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Peldedex.Core.Domain;
 using Peldedex.Core.Ipc;
 
 namespace Peldedex.Desktop;

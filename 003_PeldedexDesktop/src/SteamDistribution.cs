@@ -1,3 +1,4 @@
+using System.IO;
 using Peldedex.Core.Paths;
 
 namespace Peldedex.Desktop;
