@@ -59,3 +59,21 @@ internal enum WebRuntimeAvailability
     Missing,
     Unknown,
 }
+
+internal enum FirstRunSetupDestination
+{
+    None,
+    GameGallery,
+    GameServers,
+    ManagedPorts,
+    Discord,
+    PeldedexUpdate
+}
+
+internal enum FeedbackKind
+{
+    Info,
+    Success,
+    Warning,
+    Error
+}

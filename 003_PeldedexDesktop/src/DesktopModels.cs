@@ -150,16 +150,6 @@ internal enum DashboardPage
     Settings
 }
 
-internal enum FirstRunSetupDestination
-{
-    None,
-    GameGallery,
-    GameServers,
-    ManagedPorts,
-    Discord,
-    PeldedexUpdate
-}
-
 internal enum DiscordBadgeTone
 {
     Connected,
@@ -168,13 +158,6 @@ internal enum DiscordBadgeTone
     Warning
 }
 
-internal enum FeedbackKind
-{
-    Info,
-    Success,
-    Warning,
-    Error
-}
 
 internal enum ExternalPortTone
 {

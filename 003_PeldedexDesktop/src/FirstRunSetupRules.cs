@@ -107,8 +107,8 @@ internal static class FirstRunSetupRules {
         // falls to the summary row. That row has no UpdateToVersion, so nothing is offered to
         // apply.
         return result.Availability switch {
-            PeldedexUpdateAvailability.UpToDate => new FirstRunPeldedexUpdateStep($"Peldedex is up to date ({result.CurrentVersion}).", "GoodBrush"),
-            PeldedexUpdateAvailability.UpdateAvailable when result is { CanApply: true, ApplyToken: { Length: > 0 }, AvailableVersion: { Length: > 0 } } =>
+            PeldedexUpdateAvailability.Current => new FirstRunPeldedexUpdateStep($"Peldedex is up to date ({result.CurrentVersion}).", "GoodBrush"),
+            PeldedexUpdateAvailability.Available when result is { CanApply: true, ApplyToken: { Length: > 0 }, AvailableVersion: { Length: > 0 } } =>
                 new($"Peldedex {result.AvailableVersion} is available; this is {result.CurrentVersion}. Update now, then carry on here.", "WarningBrush", result.AvailableVersion),
             _ => new FirstRunPeldedexUpdateStep($"Peldedex update: {result.Summary}", "WarningBrush")
         };

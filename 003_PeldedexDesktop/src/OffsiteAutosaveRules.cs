@@ -19,7 +19,7 @@ internal static class OffsiteAutosaveRules
     /// <summary>Подпись места.</summary>
     internal static string Name(OffsiteTargetKind kind) => kind switch
     {
-        OffsiteTargetKind.B2 => "Backblaze B2",
+        OffsiteTargetKind.BackblazeB2 => "Backblaze B2",
         OffsiteTargetKind.S3 => "S3 storage",
         _ => "Backup folder"
     };
@@ -43,7 +43,7 @@ internal static class OffsiteAutosaveRules
         bool haveKeyId = inputs.KeyId.Length > 0, haveSecret = inputs.Secret.Length > 0;
         switch (kind)
         {
-            case OffsiteTargetKind.B2:
+            case OffsiteTargetKind.BackblazeB2:
                 if (haveKeyId && !haveSecret)
                     return new Problem("Enter the application key too.", OffsiteField.Secret, true);
                 if (haveSecret && !haveKeyId)
@@ -88,7 +88,7 @@ internal static class OffsiteAutosaveRules
                         OffsiteField.KeyId, true);
                 return null;
 
-            case OffsiteTargetKind.BackupFolder:
+            case OffsiteTargetKind.LocalDrive:
                 // Папка без ключей: включённая папка требует только путь.
                 if (inputs.On && string.IsNullOrWhiteSpace(inputs.Name))
                     return new Problem("Choose the folder to turn backup folder copies on.",
@@ -116,7 +116,7 @@ internal static class OffsiteAutosaveRules
         // folder fields.
         return kind switch
         {
-            OffsiteTargetKind.B2 => payload with
+            OffsiteTargetKind.BackblazeB2 => payload with
             {
                 B2Enabled = inputs.On, B2BucketName = Blank(inputs.Name),
                 B2RetentionCount = retention, B2KeyId = Blank(inputs.KeyId),

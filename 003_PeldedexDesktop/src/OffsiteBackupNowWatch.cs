@@ -27,8 +27,8 @@ internal sealed class OffsiteBackupNowWatch
         if (target is { } place) return [place];
         var all = new List<OffsiteTargetKind>();
         // Failures are listed in this order.
-        if (configuration.DriveEnabled) all.Add(OffsiteTargetKind.BackupFolder);
-        if (configuration.B2Enabled) all.Add(OffsiteTargetKind.B2);
+        if (configuration.DriveEnabled) all.Add(OffsiteTargetKind.LocalDrive);
+        if (configuration.B2Enabled) all.Add(OffsiteTargetKind.BackblazeB2);
         if (configuration.S3Enabled) all.Add(OffsiteTargetKind.S3);
         return all;
     }
@@ -82,7 +82,7 @@ internal sealed class OffsiteBackupNowWatch
 
     private static string Lower(OffsiteTargetKind kind) => kind switch
     {
-        OffsiteTargetKind.B2 => "Backblaze B2",
+        OffsiteTargetKind.BackblazeB2 => "Backblaze B2",
         OffsiteTargetKind.S3 => "S3 storage",
         _ => "the backup folder"
     };

@@ -96,13 +96,13 @@ public partial class OffsiteBackupsCard : UserControl
         {
             // A place with unsaved edits keeps what the user entered instead of the service's
             // stored values.
-            if (!_drafts.Contains(OffsiteTargetKind.LocalFolder))
+            if (!_drafts.Contains(OffsiteTargetKind.LocalDrive))
             {
                 DriveEnabledToggle.IsChecked = configuration.DriveEnabled;
                 Show(DriveFolderText, configuration.DriveFolder);
                 Show(DriveRetentionText, Retention(configuration.DriveRetentionCount));
             }
-            if (!_drafts.Contains(OffsiteTargetKind.B2))
+            if (!_drafts.Contains(OffsiteTargetKind.BackblazeB2))
             {
                 B2EnabledToggle.IsChecked = configuration.B2Enabled;
                 Show(B2BucketText, configuration.B2BucketName);
@@ -131,9 +131,9 @@ public partial class OffsiteBackupsCard : UserControl
         var (keysLabel, keysBrush) = OffsitePresentationRules.KeysBadge(status);
         SetBadge(KeysBadge, KeysBadgeText, keysLabel, keysBrush);
 
-        var b2 = status.Targets.FirstOrDefault(target => target.Target == OffsiteTargetKind.B2);
+        var b2 = status.Targets.FirstOrDefault(target => target.Target == OffsiteTargetKind.BackblazeB2);
         var s3 = status.Targets.FirstOrDefault(target => target.Target == OffsiteTargetKind.S3);
-        var drive = status.Targets.FirstOrDefault(target => target.Target == OffsiteTargetKind.LocalFolder);
+        var drive = status.Targets.FirstOrDefault(target => target.Target == OffsiteTargetKind.LocalDrive);
         RenderTarget(b2, B2Badge, B2BadgeText, B2StatusText, B2CopiesValue, B2SpaceValue, B2NewestValue);
         B2ServersValue.Text = b2?.ServersCovered is { } b2Count ? b2Count.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) : "—";
         RenderTarget(s3, S3Badge, S3BadgeText, S3StatusText, S3CopiesValue, S3SpaceValue, S3NewestValue);
@@ -268,9 +268,9 @@ public partial class OffsiteBackupsCard : UserControl
     private static OffsiteTargetKind KindOf(object sender) =>
         (sender as FrameworkElement)?.Tag as string switch
         {
-            "B2" => OffsiteTargetKind.B2,
+            "B2" => OffsiteTargetKind.BackblazeB2,
             "S3" => OffsiteTargetKind.S3,
-            _ => OffsiteTargetKind.LocalFolder,
+            _ => OffsiteTargetKind.LocalDrive,
         };
 
     private void Field_Changed(object sender, RoutedEventArgs e)
@@ -315,13 +315,13 @@ public partial class OffsiteBackupsCard : UserControl
             DriveFolderText.Text = dialog.FolderName;
             // Setting the text above already queued a timed save. This saves at once, and because
             // it clears _typed first, the later tick finds nothing to do.
-            _ = SaveTargetAsync(OffsiteTargetKind.LocalFolder);
+            _ = SaveTargetAsync(OffsiteTargetKind.LocalDrive);
         }
     }
 
     private OffsiteLocationInputs Inputs(OffsiteTargetKind kind) => kind switch
     {
-        OffsiteTargetKind.B2 => new OffsiteLocationInputs(
+        OffsiteTargetKind.BackblazeB2 => new OffsiteLocationInputs(
             B2EnabledToggle.IsChecked == true, B2BucketText.Text, null, null, B2RetentionText.Text,
             B2KeyIdBox.Password, B2KeyBox.Password, _status?.HasB2Credentials == true),
         OffsiteTargetKind.S3 => new OffsiteLocationInputs(
@@ -380,7 +380,7 @@ public partial class OffsiteBackupsCard : UserControl
         _rendering = true;
         try
         {
-            if (kind == OffsiteTargetKind.B2) { B2KeyIdBox.Clear(); B2KeyBox.Clear(); }
+            if (kind == OffsiteTargetKind.BackblazeB2) { B2KeyIdBox.Clear(); B2KeyBox.Clear(); }
             if (kind == OffsiteTargetKind.S3) { S3KeyIdBox.Clear(); S3SecretBox.Clear(); }
         }
         finally
@@ -393,7 +393,7 @@ public partial class OffsiteBackupsCard : UserControl
     {
         var (text, boxes) = kind switch
         {
-            OffsiteTargetKind.B2 => (B2ProblemText, new Dictionary<OffsiteField, Control>
+            OffsiteTargetKind.BackblazeB2 => (B2ProblemText, new Dictionary<OffsiteField, Control>
             {
                 [OffsiteField.Name] = B2BucketText, [OffsiteField.Retention] = B2RetentionText,
                 [OffsiteField.KeyId] = B2KeyIdBox, [OffsiteField.Secret] = B2KeyBox,
@@ -441,7 +441,7 @@ public partial class OffsiteBackupsCard : UserControl
         // The drive values are copied from the last status, so this save leaves the drive place as
         // it was.
         var configuration = _status?.Configuration ?? new OffsiteBackupConfiguration();
-        await ForgetAsync(OffsiteTargetKind.B2, new OffsiteBackupSettingsPayload(
+        await ForgetAsync(OffsiteTargetKind.BackblazeB2, new OffsiteBackupSettingsPayload(
             false, configuration.B2BucketName, configuration.B2RetentionCount, null, null, true,
             configuration.DriveEnabled, configuration.DriveFolder, configuration.DriveRetentionCount, null),
             "The saved B2 keys were removed.");
@@ -498,13 +498,13 @@ public partial class OffsiteBackupsCard : UserControl
         => await BackupNowAsync(null);
 
     private async void B2BackupNow_Click(object sender, RoutedEventArgs e)
-        => await BackupNowAsync(OffsiteTargetKind.B2);
+        => await BackupNowAsync(OffsiteTargetKind.BackblazeB2);
 
     private async void S3BackupNow_Click(object sender, RoutedEventArgs e)
         => await BackupNowAsync(OffsiteTargetKind.S3);
 
     private async void DriveBackupNow_Click(object sender, RoutedEventArgs e)
-        => await BackupNowAsync(OffsiteTargetKind.LocalFolder);
+        => await BackupNowAsync(OffsiteTargetKind.LocalDrive);
 
     private async Task BackupNowAsync(OffsiteTargetKind? target)
     {

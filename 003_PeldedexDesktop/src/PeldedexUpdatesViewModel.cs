@@ -92,7 +92,7 @@ internal sealed class PeldedexUpdatesViewModel : ViewModelBase
             // is captured before the pending update is cleared below.
             bool confirmingAvailableUpdate = _pendingUpdate is
             {
-                Availability: PeldedexUpdateAvailability.UpdateAvailable,
+                Availability: PeldedexUpdateAvailability.Available,
                 CanApply: true,
                 ApplyToken.Length: > 0,
                 AvailableVersion.Length: > 0
@@ -118,10 +118,10 @@ internal sealed class PeldedexUpdatesViewModel : ViewModelBase
 
             ShowCheckResult(result);
             shell.Feedback(
-                result.Availability == PeldedexUpdateAvailability.UpdateAvailable && result.CanApply
+                result.Availability == PeldedexUpdateAvailability.Available && result.CanApply
                     ? $"Peldedex {result.AvailableVersion} is ready to download and install."
                     : result.Summary,
-                result.Availability == PeldedexUpdateAvailability.UpToDate
+                result.Availability == PeldedexUpdateAvailability.Current
                     ? FeedbackKind.Success
                     : FeedbackKind.Warning,
                 announceAssertive: false);
@@ -130,7 +130,7 @@ internal sealed class PeldedexUpdatesViewModel : ViewModelBase
             // version. The token comes from this check, not the earlier one.
             if (confirmingAvailableUpdate && _pendingUpdate is
                 {
-                    Availability: PeldedexUpdateAvailability.UpdateAvailable,
+                    Availability: PeldedexUpdateAvailability.Available,
                     CanApply: true,
                     ApplyToken.Length: > 0,
                     AvailableVersion.Length: > 0
@@ -146,7 +146,7 @@ internal sealed class PeldedexUpdatesViewModel : ViewModelBase
         // non-empty apply token. Otherwise the button goes back to a plain check.
         _pendingUpdate = result is
         {
-            Availability: PeldedexUpdateAvailability.UpdateAvailable,
+            Availability: PeldedexUpdateAvailability.Available,
             CanApply: true,
             ApplyToken.Length: > 0
         } ? result : null;
@@ -154,9 +154,9 @@ internal sealed class PeldedexUpdatesViewModel : ViewModelBase
             ? "Check for Updates"
             : $"Update to {result.AvailableVersion}";
         // UpToDate shows good and UpdateAvailable shows warning. Any other availability shows bad.
-        StatusBrushKey = result.Availability == PeldedexUpdateAvailability.UpToDate
+        StatusBrushKey = result.Availability == PeldedexUpdateAvailability.Current
             ? "GoodBrush"
-            : result.Availability == PeldedexUpdateAvailability.UpdateAvailable
+            : result.Availability == PeldedexUpdateAvailability.Available
                 ? "WarningBrush"
                 : "BadBrush";
         Status =
