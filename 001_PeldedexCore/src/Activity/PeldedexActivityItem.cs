@@ -15,6 +15,9 @@ public sealed record PeldedexActivityItem
     /// </summary>
     public static readonly Guid SystemProfileId = new("19d03bb8-8a67-4f3f-92ce-ef768ee67e53");
 
+    /// <summary>The progress every terminal record carries.</summary>
+    public const int MaximumProgressPercent = 100;
+
     public int SchemaVersion { get; init; } = SchemaVersions.PeldedexActivity;
     public Guid ActivityId { get; init; }
     public Guid ProfileId { get; init; }
@@ -44,4 +47,14 @@ public sealed record PeldedexActivityItem
     public int? FileCount { get; init; }
     public long? ByteCount { get; init; }
     public bool? SafetyBackupCreated { get; init; }
+
+    /// <summary>Why the operation stopped, when that is known.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public PeldedexActivityStop? Stop { get; init; }
+
+    /// <summary>
+    /// Whether the operation ran with a Steam console.
+    /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public bool HasSteamConsole { get; init; }
 }

@@ -37,6 +37,17 @@ public enum PeldedexActivityOperation
     ServerDuplicate,
     ServerUpdateRetry,
     UpdateAll,
+    // Names the Service's callers use for the members above.
+    Backup = ServerBackup,
+    Restore = ServerRestore,
+    Import = WorldImport,
+    Export = WorldExport,
+    Update = ServerUpdate,
+    Start = ServerStart,
+    Stop = ServerStop,
+    Restart = ServerRestart,
+    Remove = ServerRemove,
+    CreateServer = ServerInstall,
 }
 
 public enum PeldedexActivityOrigin
@@ -48,6 +59,14 @@ public enum PeldedexActivityOrigin
     Discord,
     Scheduler,
     Recovery,
+    // Names the Service's callers use for the members above.
+    Desktop = Native,
+    Web = LocalWeb,
+    DiscordCommand = Discord,
+    Scheduled = Scheduler,
+    Automatic = Service,
+    System = Service,
+    RemoteControl = RemotePortal,
 }
 
 /// <summary>
@@ -60,4 +79,9 @@ public enum PeldedexActivityStatus
     Failed,
     Unavailable,
     Stopped,
+    Warning,
+    // Names the Service's callers use for the members above.
+    Succeeded = Completed,
+    Success = Completed,
+    Failure = Failed,
 }

@@ -22,5 +22,11 @@ namespace Peldedex.Core.Persistence
     /// <param name="InvalidLedgerQuarantined">Whether an unreadable replacement generation was retired.</param>
     public sealed record PeldedexActivityStartupRecoveryResult(
         int InterruptedActivityCount,
-        bool InvalidLedgerQuarantined);
+        bool InvalidLedgerQuarantined)
+    {
+        /// <summary>What the owner should know was lost, or null when nothing was.</summary>
+        public string? DataLossWarning => InvalidLedgerQuarantined
+            ? "The Peldedex activity history could not be read and was set aside; earlier entries are not shown."
+            : null;
+    }
 }

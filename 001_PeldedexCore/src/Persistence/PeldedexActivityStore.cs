@@ -1,18 +1,10 @@
-using System.Text.Json.Serialization.Metadata;
+using System.Text.Json;
 using Peldedex.Core.Activity;
+using Peldedex.Core.Configuration;
 using Peldedex.Core.Paths;
+using Peldedex.Core.Serialization;
 
 namespace Peldedex.Core.Persistence;
-
-public interface IPeldedexActivityRecoveryFileSystem
-{
-    bool FileExists(string path);
-    void MoveFile(string sourcePath, string destinationPath, bool overwrite);
-}
-
-public sealed record PeldedexActivityStartupRecoveryResult(
-    int RecoveredCount,
-    bool InvalidLedgerQuarantined);
 
 public sealed partial class PeldedexActivityStore : IAsyncDisposable
 {
@@ -372,12 +364,9 @@ public sealed partial class PeldedexActivityStore : IAsyncDisposable
             PeldedexActivityOperation.WorldImport => "The world import",
             PeldedexActivityOperation.WorldExport => "The world export",
             PeldedexActivityOperation.ServerUpdate => "The server update",
-            PeldedexActivityOperation.SecureConnection => "The secure connection",
             _ => "The managed save-data operation",
         };
-        var message = activity.Operation == PeldedexActivityOperation.SecureConnection
-            ? "The previous Service session stopped before publishing a terminal secure connection result."
-            : activity.Operation == PeldedexActivityOperation.HostMaintenance
+        var message = activity.Operation == PeldedexActivityOperation.HostMaintenance
             ? "The previous Service session did not publish a terminal or post-wake result for scheduled host maintenance. The Windows sleep and wake outcome is unconfirmed; no success, rejection, or retry is implied. Review local Peldedex logs."
             : $"{name} was interrupted or did not publish a terminal result. Review local Peldedex logs before retrying.";
         // Progress is set to the maximum because Validate requires exactly 100 for any status
@@ -389,10 +378,55 @@ public sealed partial class PeldedexActivityStore : IAsyncDisposable
             ProgressPercent = PeldedexActivityItem.MaximumProgressPercent,
             UpdatedAtUtc = nowUtc,
             CompletedAtUtc = nowUtc,
-            ConnectResult = activity.Operation == PeldedexActivityOperation.SecureConnection
-                ? ConnectResult.UnexpectedExit
-                : null,
         };
+    }
+
+    /// <summary>
+    /// Reads the ledger, or an empty one when there is no file yet. A file that is too large, is
+    /// not JSON, or holds an invalid entry throws InvalidDataException, which startup recovery
+    /// quarantines.
+    /// </summary>
+    private async Task<PeldedexActivityLedger> ReadLedgerAsync(CancellationToken cancellationToken)
+    {
+        EnsureLedgerPathSafe();
+        var path = _paths.PeldedexActivityLedgerPath;
+        if (!_ledgerFileSystem.PathExists(path))
+        {
+            return new PeldedexActivityLedger();
+        }
+
+        PeldedexActivityLedger? ledger;
+        await using (var stream = _ledgerFileSystem.OpenRead(path))
+        {
+            if (stream.Length > MaximumLedgerBytes)
+            {
+                throw new InvalidDataException("The Peldedex activity ledger is too large.");
+            }
+
+            try
+            {
+                ledger = await JsonSerializer.DeserializeAsync<PeldedexActivityLedger>(
+                    stream,
+                    PeldedexJson.Options,
+                    cancellationToken).ConfigureAwait(false);
+            }
+            catch (JsonException error)
+            {
+                throw new InvalidDataException("The Peldedex activity ledger is not valid JSON.", error);
+            }
+        }
+
+        if (ledger?.Activities is null || ledger.SchemaVersion != SchemaVersions.PeldedexActivity)
+        {
+            throw new InvalidDataException("The Peldedex activity ledger is invalid.");
+        }
+
+        foreach (var activity in ledger.Activities)
+        {
+            Validate(activity);
+        }
+
+        return ledger;
     }
 
     private static void ValidateText(string value, int maximumLength, string fieldName)

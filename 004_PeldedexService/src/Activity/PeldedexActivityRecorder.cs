@@ -92,7 +92,7 @@ internal sealed class PeldedexActivityRecorder
             Status = status,
             Message = message,
             Details = details ?? activity.Details,
-            ProgressPercent = status == PeldedexActivityStatus.Completed ? 100 : activity.ProgressPercent,
+            ProgressPercent = PeldedexActivityItem.MaximumProgressPercent,
             UpdatedAtUtc = now,
             CompletedAtUtc = now,
         });

@@ -14,7 +14,7 @@ internal sealed class PeldedexActivityRecoveryService(
 		// cancellation of startup itself propagates.
 		try
 		{
-			var recovery = await activityStore.RecoverAtStartupAsync(cancellationToken).ConfigureAwait(false);
+			var recovery = await activityStore.RecoverForServiceStartupAsync(cancellationToken).ConfigureAwait(false);
 			if (recovery.DataLossWarning is not null)
 				logger.LogWarning("Peldedex activity recovery warning: {Message}", recovery.DataLossWarning);
 		}
