@@ -48,6 +48,7 @@ public enum PeldedexActivityOperation
     Restart = ServerRestart,
     Remove = ServerRemove,
     CreateServer = ServerInstall,
+    PackageInstall = ServerInstall,
 }
 
 public enum PeldedexActivityOrigin
@@ -66,6 +67,7 @@ public enum PeldedexActivityOrigin
     Scheduled = Scheduler,
     Automatic = Service,
     System = Service,
+    Server = Service,
     RemoteControl = RemotePortal,
 }
 

@@ -19,6 +19,17 @@ public enum StopActivityOutcome
     NotStoppable,
     /// <summary>There is no running activity matching that id — it may have already finished.</summary>
     NotRunning,
+    // Names the callers use for the members above.
+    Stopped = Stopping,
+    Accepted = Stopping,
+    Requested = Stopping,
+    StopRequested = Stopping,
+    CancellationRequested = Stopping,
+    AlreadyRequested = AlreadyStopping,
+    AlreadyCancellationRequested = AlreadyStopping,
+    NotFound = NotRunning,
+    NotActive = NotRunning,
+    AlreadyFinished = NotRunning,
 }
 
 /// <summary>The result of a stop request.</summary>

@@ -65,7 +65,7 @@ internal sealed class InstallationActivityTracker
         }
 
         // A null status yields null, so Stop is offered before the worker has written any phase.
-        return status?.Phase is GamePackageInstallationPhase.ValidatingDiskBudget
+        return status?.Phase is GamePackageInstallationPhase.Completed
                              or GamePackageInstallationPhase.Finalizing
             ? FinalizingNotStoppable
             : null;
@@ -193,7 +193,7 @@ internal sealed class InstallationActivityTracker
                 // A deliberate Stop is reported as stopped rather than failed, naming who asked.
                 string stopped = stops?.WasStopRequested(activity.ActivityId) == true
                                  && final?.State == GamePackageInstallationState.Failed
-                                 && final.Phase == GamePackageInstallationPhase.SteamCmdStopped
+                                 && final.Phase == GamePackageInstallationPhase.Paused
                     ? StoppedMessage(profile, ActivityStopRegistry.DescribeRequester(
                         stops.StopRequestedBy(activity.ActivityId)))
                     : null;
@@ -242,13 +242,13 @@ internal sealed class InstallationActivityTracker
 
         switch (final?.State)
         {
-            case GamePackageInstallationState.Succeeded:
+            case GamePackageInstallationState.Installed:
                 return ("Installed " + name + "'s server package.",
                     PeldedexActivityStatus.Succeeded);
 
-            // Must come before the plain Failed case. A SteamCmdStopped end without a Stop request
+            // Must come before the plain Failed case. A Paused end without a Stop request
             // is shown as a pause with status Succeeded, because Resume can continue it.
-            case GamePackageInstallationState.Failed when final.Phase == GamePackageInstallationPhase.SteamCmdStopped:
+            case GamePackageInstallationState.Failed when final.Phase == GamePackageInstallationPhase.Paused:
                 return ("Paused " + name + "'s server-package installation. Resume continues where it stopped.",
                     PeldedexActivityStatus.Succeeded);
 
@@ -258,10 +258,10 @@ internal sealed class InstallationActivityTracker
         }
 
         // No final state: a faulted job counts as Failed. A job that completed or was cancelled
-        // counts as Idle, since nothing says how it ended.
+        // counts as Unavailable, since nothing says how it ended.
         return job.IsFaulted
             ? (name + "'s server-package installation stopped unexpectedly.", PeldedexActivityStatus.Failed)
-            : (name + "'s server-package installation ended without a final status.", PeldedexActivityStatus.Idle);
+            : (name + "'s server-package installation ended without a final status.", PeldedexActivityStatus.Unavailable);
     }
 
     /// <summary>
@@ -315,11 +315,11 @@ internal sealed class InstallationActivityTracker
             }
         }
 
-        // The SteamCmdStopped arm must precede the plain Succeeded arm, or a pause would be told
+        // The Paused arm must precede the plain Succeeded arm, or a pause would be told
         // the server is ready.
         lines.Add(status switch
         {
-            PeldedexActivityStatus.Succeeded when final?.Phase == GamePackageInstallationPhase.SteamCmdStopped
+            PeldedexActivityStatus.Succeeded when final?.Phase == GamePackageInstallationPhase.Paused
                 => "SteamCMD kept what it downloaded. Choose Resume Install on the server's tile to continue.",
             PeldedexActivityStatus.Succeeded => "The server is ready to start from its tile.",
             PeldedexActivityStatus.Stopped
@@ -345,7 +345,7 @@ internal sealed class InstallationActivityTracker
         {
             // Without a usable percent, 5 marks a job still queued and 15 one whose phase has
             // begun, so the bar still moves.
-            return status.Phase == GamePackageInstallationPhase.None ? 5 : 15;
+            return status.Phase == GamePackageInstallationPhase.Queued ? 5 : 15;
         }
 
         // Math.Round rounds halves to even by default: 42.5 gives 42, 43.5 gives 44.

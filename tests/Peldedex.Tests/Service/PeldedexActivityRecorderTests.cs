@@ -27,3 +27,39 @@ public sealed class PeldedexActivityRecorderTests : IDisposable
         Assert.Equal("Diagnostics was stopped.", stored.Message);
     }
 }
+
+public sealed class ActivityStopRegistryTests
+{
+    private static readonly PeldedexActivityItem Install = new()
+    {
+        ActivityId = Guid.NewGuid(),
+        PackageId = "core-keeper",
+        DisplayName = "Core Keeper",
+        Operation = PeldedexActivityOperation.ServerInstall,
+        Status = PeldedexActivityStatus.Running,
+        Title = "Install",
+        Message = "Downloading.",
+    };
+
+    [Fact]
+    public async Task AStopRunsItsActionOnceAndIsWithheldWhileBlocked()
+    {
+        var stops = new ActivityStopRegistry();
+        string? blocked = "Finishing.";
+        var stopCalls = 0;
+        using var registration = stops.Register(Install.ActivityId, _ => { stopCalls++; return Task.CompletedTask; }, () => blocked);
+
+        var refused = await stops.RequestStopAsync(Install.ActivityId, PeldedexActivityOrigin.LocalWeb, Install, CancellationToken.None);
+        Assert.Equal((StopActivityOutcome.NotStoppable, "Finishing."), (refused.Outcome, refused.Message));
+
+        blocked = null;
+        Assert.True(stops.Describe(Install).CanStop);
+        var first = await stops.RequestStopAsync(Install.ActivityId, PeldedexActivityOrigin.LocalWeb, Install, CancellationToken.None);
+        var second = await stops.RequestStopAsync(Install.ActivityId, PeldedexActivityOrigin.Native, Install, CancellationToken.None);
+
+        Assert.Equal((StopActivityOutcome.Stopping, StopActivityOutcome.AlreadyStopping, 1), (first.Outcome, second.Outcome, stopCalls));
+        Assert.Equal(PeldedexActivityOrigin.LocalWeb, stops.StopRequestedBy(Install.ActivityId));
+        var unregistered = await stops.RequestStopAsync(Guid.NewGuid(), PeldedexActivityOrigin.LocalWeb, Install with { ActivityId = Guid.NewGuid() }, CancellationToken.None);
+        Assert.Equal(StopActivityOutcome.NotStoppable, unregistered.Outcome);
+    }
+}
