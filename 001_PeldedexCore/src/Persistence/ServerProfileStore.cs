@@ -19,6 +19,12 @@ public sealed class RetiredServerProfileException : InvalidOperationException
     public const string OwnerMessage =
         "Peldedex can no longer run this server's older setup. Back up its saves, then add the game again from the gallery and copy the saves into the new server.";
 
+    public RetiredServerProfileException(Guid profileId, string message = OwnerMessage)
+        : base(message)
+    {
+        ProfileId = profileId;
+    }
+
     public Guid ProfileId { get; }
 }
 
