@@ -799,7 +799,7 @@ public static class PipeContractValidator
             // Reference makes the ?. tests false, so absent values pass the bounds.
             if (change.ProfileId == Guid.Empty ||
                 !Enum.IsDefined(change.Action) ||
-                addsMod == (change.ProjectId is not null) ||
+                addsMod != (change.ProjectId is not null) ||
                 !validIdentity || owned && string.IsNullOrWhiteSpace(change.Reference) ||
                 change.Reference?.Length > 300 ||
                 change.Reference?.Any(char.IsControl) == true ||
@@ -1781,12 +1781,12 @@ public static class PipeContractValidator
     {
         try
         {
-            // Only InvalidDataException is caught and rewrapped with a general message; other
+            // Only ArgumentException is caught and rewrapped with a general message; other
             // exception types pass through.
             RemotePortalConfigurationValidator.NormalizeAndValidate(
                 configuration);
         }
-        catch (InvalidDataException exception)
+        catch (ArgumentException exception)
         {
             throw new InvalidDataException(
                 "The remote portal configuration is invalid.",

@@ -322,6 +322,7 @@ public enum GameAdapterSaveProviderKind
     IcarusProspects,
     ConanSqliteWorldSet,
     StarRuptureWorldSet,
+    SignedPlanSaveData,
 }
 
 /// <summary>

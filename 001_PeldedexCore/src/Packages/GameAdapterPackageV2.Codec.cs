@@ -39,7 +39,6 @@ public static partial class GameAdapterPackageV2Codec
     /// This resolves to "Data/Servers/{profile-id}/Peldedex-Mods".
     /// </summary>
     public const string ModStateRelativePath = $"{ProfileDataPrefix}Peldedex-Mods";
-    public const int MaximumPlayerMessageLength = 120;
     internal const int MaximumPlayerMessagePrefixLength = 32, MaximumPlayerMessageSuffixLength = 8;
     public const int MaximumHttpsRawFiles = 8;
     public const string SeedFileContentDestination = "Content";

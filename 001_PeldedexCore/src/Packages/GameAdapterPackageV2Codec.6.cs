@@ -277,15 +277,6 @@ public static partial class GameAdapterPackageV2Codec
         }
     }
 
-    // One Steam Workshop map tag: 1 to 40 characters with no surrounding spaces, made of letters, digits
-    // and a few punctuation marks.
-    public static bool IsWorkshopTag(string tag)
-        => tag is not null
-           && tag.Length is >= 1 and <= 40
-           && tag.Trim().Length == tag.Length
-           && tag.All(character => char.IsAsciiLetterOrDigit(character) || character is ' ' or '+' or '-' or '_'
-               or '.' or '\'' or '/' or '&');
-
     // Managed mods need stopped backup and restore, so a restore brings back the mods its saves ran with,
     // and declared readiness evidence to confirm a modded start. Their folders stay clear of the save roots
     // and of Peldedex's own mod records.
