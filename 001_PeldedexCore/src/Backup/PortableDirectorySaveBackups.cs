@@ -31,8 +31,8 @@ internal sealed class PortableInstallSaveRootAuthority {
         // Any one failed condition rejects the whole declaration. Import alone needs the higher
         // minimum version, and backup and restore must be both on or both off. Braces and tildes
         // are refused so the path stays literal and cannot expand.
-        if(!Version.TryParse(manifest.MinimumPeldedexVersion,out var minimum)||minimum<new Version(0,9,119)||manifest.Distribution.Kind!=Packages.GameAdapterDistributionKind.SteamCmdApp||manifest.Presentation.MaximumInstances!=1
-            ||save.Roots.Count!=1||!save.RequiresStoppedServer||save.SupportsBackup!=save.SupportsRestore||(save.SupportsImport&&minimum<new Version(0,9,120))||root.Provider!=Packages.GameAdapterRuleProvider.Authored
+        if(!Version.TryParse(manifest.MinimumPeldedexVersion,out var minimum)||minimum<new Version(0,9,119)||manifest.Distribution.Kind!=Packages.GameAdapterDistributionKind.SteamCmd||manifest.Presentation.MaximumInstances!=1
+            ||save.Roots.Count!=1||!save.RequiresStoppedServer||save.SupportsBackup!=save.SupportsRestore||(save.SupportsImport&&minimum<new Version(0,9,120))||root.Provider!=Packages.GameAdapterSaveProviderKind.PortableDirectory
             ||root.RelativePath.IndexOfAny(['{','}','~'])>=0||install.Contains('~')||!root.RelativePath.StartsWith(install+"/",StringComparison.Ordinal))
             throw new InvalidDataException("Native portable saves require host119, one literal stopped Steam install subtree, single-instance ownership and paired backup/restore; import additionally requires host120.");
         // The overlap test runs both ways, so a save root may neither sit inside one of these

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Peldedex.Core.IO;
 
 namespace Peldedex.Core.Backup;
 

@@ -569,7 +569,7 @@ public sealed partial class WorldRollbackPointStore
         return PathSafety.CheckUnderRoot(
             root,
             directory,
-            ReparseWalk.AllExisting with { IncludeRoot = false }) != PathContainment.Contained;
+            ReparseWalk.AllExisting with { IncludeRoot = false }) != PathCheck.Plain;
     }
 
     private static void CopyShared(string source, string destination, CancellationToken cancellationToken)

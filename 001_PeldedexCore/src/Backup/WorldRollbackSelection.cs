@@ -44,7 +44,7 @@ public sealed class WorldRollbackSelection
         // File-backup roots keep their own includes; other providers use the live includes, and an
         // empty list there throws in the constructor. Excludes are merged without duplicates.
         return new WorldRollbackSelection(
-            root.Provider == GameSaveProvider.FileBackup
+            root.Provider == GameAdapterSaveProviderKind.PortableDirectory
                 ? root.IncludeGlobs
                 : live.IncludeGlobs ?? [],
             [.. root.ExcludeGlobs.Concat(live.ExcludeGlobs ?? []).Distinct(

@@ -590,8 +590,7 @@ public static partial class GameAdapterPackageV2Codec
                 !root.RelativePath.StartsWith(
                     "Data/Servers/{profile-id}/", StringComparison.Ordinal))
             {
-                // PortableInstallSaveRootAuthority.ValidateDeclaration(manifest, root) stands in Backup files not in the build yet.
-                throw new InvalidDataException("Native install-tree portable save roots cannot be verified on this build.");
+                PortableInstallSaveRootAuthority.ValidateDeclaration(manifest, root);
             }
             if (root.IncludeGlobs.Concat(root.ExcludeGlobs).Contains("**/*", StringComparer.Ordinal))
             {
