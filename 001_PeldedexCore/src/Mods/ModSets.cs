@@ -166,7 +166,7 @@ public static class ModIdList
     public static IReadOnlyList<string> Ids(IReadOnlyList<ModSetEntry> mods)
     {
         var ids = mods.Where(mod => mod.Enabled
-            && mod.Source is ModSourceKind.Modrinth or ModSourceKind.Catalog)
+            && mod.Source is ModSourceKind.Modrinth or ModSourceKind.CurseForge)
             .Select(mod => mod.ProjectId).ToArray();
         // Ids must be numeric and unique by ordinal comparison. Any failure rejects the whole
         // list.
