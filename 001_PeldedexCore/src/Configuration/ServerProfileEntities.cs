@@ -20,6 +20,7 @@ public sealed record ServerProfile
     /// </summary>
     public Guid Id { get; init; } = Guid.NewGuid();
     public required string DisplayName { get; init; }
+    public string? RouterNameBasis { get; init; }
     public required GamePackageMetadata Package { get; init; }
     public required ProcessLaunchConfiguration Launch { get; init; }
     public ServerNetworkConfiguration Network { get; init; } = new();
