@@ -16,4 +16,10 @@ public sealed record ServerListItem(
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public DateTimeOffset? CrashRecoveryDetectedAtUtc { get; init; } = CrashRecoveryDetectedAtUtc;
+
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? RetiredMessage { get; init; }
+
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public IReadOnlyList<RetiredServerSetting>? RetiredSettings { get; init; }
 }
