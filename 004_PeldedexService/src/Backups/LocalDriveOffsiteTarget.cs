@@ -206,7 +206,7 @@ internal sealed class LocalDriveOffsiteTarget : IOffsiteTarget
 
     private static void EnsureNotLinked(string directory)
     {
-        if (PathSafety.IsReparsePoint(directory, MissingPathComponent.Ignore)) throw new InvalidDataException("Peldedex does not follow links on the offsite drive.");
+        if (PathSafety.IsReparsePoint(directory, MissingPathComponent.Skip)) throw new InvalidDataException("Peldedex does not follow links on the offsite drive.");
     }
 
     private string PathOf(Guid profileId, string fileName)

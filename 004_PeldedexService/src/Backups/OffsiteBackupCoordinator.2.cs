@@ -42,7 +42,7 @@ internal sealed partial class OffsiteBackupCoordinator
     {
         steps?.Report(1, FindServersChange.Steps[0]);
         var configuration = await GetConfigurationAsync(cancellationToken).ConfigureAwait(false);
-        var localServers = await hgd.ListLocalServersAsync(cancellationToken).ConfigureAwait(false);
+        var localServers = await _local.ListLocalServersAsync(cancellationToken).ConfigureAwait(false);
         var removedServers = await GetRemovedAsync(cancellationToken).ConfigureAwait(false);
         var links = await _json.ReadAsync<Dictionary<Guid, Guid>>(SourcesPath, cancellationToken)
             .ConfigureAwait(false) ?? [];
@@ -53,7 +53,7 @@ internal sealed partial class OffsiteBackupCoordinator
         {
             try
             {
-                var target = await hge.CreateAsync(kind, configuration, cancellationToken).ConfigureAwait(false);
+                var target = await _targets.CreateAsync(kind, configuration, cancellationToken).ConfigureAwait(false);
                 var ids = await target.ListServerIdsAsync(cancellationToken).ConfigureAwait(false);
                 // Backups filed under PeldedexSettingsProfileId are not treated as a server.
                 foreach (var id in ids.Where(id => id != PeldedexSettingsProfileId))
@@ -166,13 +166,13 @@ internal sealed partial class OffsiteBackupCoordinator
         var newestOffsite = backups.Max(backup => (DateTimeOffset?)backup.CreatedAtUtc);
         var newer = false;
         // A blocked owner's catalog is never read, so newer stays false.
-        if (!owner.Blocked && await hgd.GetCatalogAsync(owner.ProfileId, cancellationToken)
+        if (!owner.Blocked && await _local.GetCatalogAsync(owner.ProfileId, cancellationToken)
             .ConfigureAwait(false) is { } catalog)
         {
             // Only local backups that have a settings file count as newer.
             newer = catalog.Backups.Any(item =>
                 (newestOffsite is null || item.CreatedAtUtc > newestOffsite) &&
-                hgd.SettingsPath(owner.ProfileId, item.BackupId) is not null);
+                _local.SettingsPath(owner.ProfileId, item.BackupId) is not null);
         }
 
         return new OffsiteLocalMatch(owner.ProfileId, owner.DisplayName, owner.PackageDisplayName, owner.Blocked,
@@ -194,7 +194,7 @@ internal sealed partial class OffsiteBackupCoordinator
         {
             try
             {
-                var target = await hge.CreateAsync(kind, configuration, cancellationToken).ConfigureAwait(false);
+                var target = await _targets.CreateAsync(kind, configuration, cancellationToken).ConfigureAwait(false);
                 var backups = await target.ListAsync(sourceProfileId, cancellationToken).ConfigureAwait(false);
                 copies.AddRange(backups.Where(item => item.BackupId == backupId).Select(item => (target, item)));
             }
@@ -203,7 +203,7 @@ internal sealed partial class OffsiteBackupCoordinator
             {
                 // Unreadable targets are logged and skipped, but cancellation is excluded here and
                 // still propagates.
-                hgh.LogInformation(
+                _logger.LogInformation(
                     "Offsite target {Target} was not readable while looking for saved settings ({FailureType})", kind,
                     exception.GetType().Name);
             }

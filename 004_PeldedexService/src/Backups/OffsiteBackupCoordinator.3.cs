@@ -9,7 +9,7 @@ namespace Peldedex.Service.Backups;
 
 internal sealed partial class OffsiteBackupCoordinator
 {
-    internal string DownloadStagingDirectory => Path.Combine(hgb.OffsiteBackupStagingDirectory, "Download");
+    internal string DownloadStagingDirectory => Path.Combine(_paths.OffsiteBackupStagingDirectory, "Download");
 
     /// <summary>
     /// Copies the chosen offsite backup from its provider and verifies it the same way an upload
@@ -30,7 +30,7 @@ internal sealed partial class OffsiteBackupCoordinator
         {
             throw new InvalidOperationException(TargetLabel(kind) + " is not set up.");
         }
-        var target = await hge.CreateAsync(kind, configuration, cancellationToken).ConfigureAwait(false);
+        var target = await _targets.CreateAsync(kind, configuration, cancellationToken).ConfigureAwait(false);
         var objects = await ListWithSourceAsync(target, profileId, cancellationToken).ConfigureAwait(false);
         // The backup is matched by BackupId in the current listing. If it has since been removed,
         // the request fails and nothing is downloaded.
@@ -54,7 +54,7 @@ internal sealed partial class OffsiteBackupCoordinator
         OffsiteDecryptResult decrypted;
         if (item.Encrypted)
         {
-            var keyring = await hgc.GetKeyringAsync(cancellationToken).ConfigureAwait(false);
+            var keyring = await _secrets.GetKeyringAsync(cancellationToken).ConfigureAwait(false);
             try
             {
                 await using var input = new FileStream(downloaded, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true);
@@ -117,7 +117,7 @@ internal sealed partial class OffsiteBackupCoordinator
         {
             // The staged file must resolve inside RootDirectory. The relative path is also what
             // DescribeDownloadAsync receives.
-            var relative = Path.GetRelativePath(hgb.RootDirectory, plain).Replace('\\', '/');
+            var relative = Path.GetRelativePath(_paths.RootDirectory, plain).Replace('\\', '/');
             if (relative.StartsWith("../", StringComparison.Ordinal) || Path.IsPathFullyQualified(relative))
             {
                 throw new InvalidDataException("Peldedex's offsite download folder is outside its portable folder.");
@@ -190,7 +190,7 @@ internal sealed partial class OffsiteBackupCoordinator
         // Only a real pause — and the pause alone, so shutdown still wins — is folded in. Sleep stops
         // the network mid-copy; that throws OperationCanceledException, which must not be read here
         // as "stopping".
-        using var passTokenSource = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, hgg.PauseToken);
+        using var passTokenSource = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, _signal.PauseToken);
         var cancellationToken = passTokenSource.Token;
         var started = _time.GetUtcNow();
         lock (_state)
@@ -215,8 +215,8 @@ internal sealed partial class OffsiteBackupCoordinator
         try
         {
             // Only cloud targets get a key. A null key means drive copies are stored unencrypted.
-            key = IsCloud(kind) ? await hgc.GetOrCreateEncryptionKeyAsync(cancellationToken).ConfigureAwait(false) : null;
-            var target = await hge.CreateAsync(kind, configuration, cancellationToken).ConfigureAwait(false);
+            key = IsCloud(kind) ? await _secrets.GetOrCreateEncryptionKeyAsync(cancellationToken).ConfigureAwait(false) : null;
+            var target = await _targets.CreateAsync(kind, configuration, cancellationToken).ConfigureAwait(false);
             // A provider reconnected or raised in the schedule starts only from then on: what it
             // already holds is never counted as newly copied.
             var enabledAt = kind switch
@@ -226,7 +226,7 @@ internal sealed partial class OffsiteBackupCoordinator
                 _ => configuration.DriveEnabledAtUtc
             };
             var removedServers = await GetRemovedAsync(cancellationToken).ConfigureAwait(false);
-            foreach (var (profileId, profileLabel) in await hgd.ListProfilesAsync(cancellationToken).ConfigureAwait(false))
+            foreach (var (profileId, profileLabel) in await _local.ListProfilesAsync(cancellationToken).ConfigureAwait(false))
             {
                 // A server the operator removed is not read or backed up again.
                 if (removedServers.ContainsKey(profileId))
@@ -234,7 +234,7 @@ internal sealed partial class OffsiteBackupCoordinator
                     continue;
                 }
                 var serverName = ActivityDetailText.Label(profileLabel, "A game server");
-                var catalog = await hgd.GetCatalogAsync(profileId, cancellationToken).ConfigureAwait(false);
+                var catalog = await _local.GetCatalogAsync(profileId, cancellationToken).ConfigureAwait(false);
                 // A server with no catalog is skipped entirely and adds nothing to the provider
                 // summary.
                 if (catalog is null)
@@ -246,7 +246,7 @@ internal sealed partial class OffsiteBackupCoordinator
                 // provider holds; nothing is copied or removed for it.
                 if (catalog.Backups.Count == 0)
                 {
-                    RememberCopies(await hge.CreateAsync(kind, configuration, cancellationToken).ConfigureAwait(false) is null
+                    RememberCopies(await _targets.CreateAsync(kind, configuration, cancellationToken).ConfigureAwait(false) is null
                         ? Array.Empty<OffsiteObject>()
                         : await target.ListAsync(profileId, cancellationToken).ConfigureAwait(false),
                         ref stored, ref storedBytes, ref servers, ref newest);
@@ -336,7 +336,7 @@ internal sealed partial class OffsiteBackupCoordinator
             {
                 _state[kind].LastProblem = "Paused for scheduled sleep; resumes after wake.";
             }
-            hgh.LogInformation("Offsite copy to {Target} paused for scheduled sleep after {Uploaded} upload(s)", kind, uploaded);
+            _logger.LogInformation("Offsite copy to {Target} paused for scheduled sleep after {Uploaded} upload(s)", kind, uploaded);
             return true;
         }
         catch (Exception exception) when (IsTargetFailure(exception, stoppingToken)
@@ -375,7 +375,7 @@ internal sealed partial class OffsiteBackupCoordinator
             }
             if (critical)
             {
-                hgh.LogWarning("The offsite backup folder has not been reachable for over a day ({FailureType})", exception.GetType().Name);
+                _logger.LogWarning("The offsite backup folder has not been reachable for over a day ({FailureType})", exception.GetType().Name);
                 if (alert)
                 {
                     var folderMessage = $"Offsite copy to {TargetLabel(kind)} did not finish: {FolderMissingForADayMessage} Local backups are unaffected; Peldedex keeps checking.";
@@ -384,17 +384,17 @@ internal sealed partial class OffsiteBackupCoordinator
                             "Not reachable since: " + ActivityDetailText.When(since, _time))).ConfigureAwait(false);
                     try
                     {
-                        await hgf.NotifyAsync(folderMessage, stoppingToken).ConfigureAwait(false);
+                        await _notifier.NotifyAsync(folderMessage, stoppingToken).ConfigureAwait(false);
                     }
                     catch (Exception notifyException) when (notifyException is not OperationCanceledException)
                     {
-                        hgh.LogWarning("The offsite failure Discord notice was not delivered ({FailureType})", notifyException.GetType().Name);
+                        _logger.LogWarning("The offsite failure Discord notice was not delivered ({FailureType})", notifyException.GetType().Name);
                     }
                 }
             }
             else
             {
-                hgh.LogInformation("Offsite copy to the backup folder is waiting: the folder is not reachable ({FailureType})", exception.GetType().Name);
+                _logger.LogInformation("Offsite copy to the backup folder is waiting: the folder is not reachable ({FailureType})", exception.GetType().Name);
             }
             // Returning false marks the pass as unfinished for the caller, as with any other
             // target failure.
@@ -419,7 +419,7 @@ internal sealed partial class OffsiteBackupCoordinator
                     state.NotifiedAtUtc = now;
                 }
             }
-            hgh.LogWarning("Offsite copy to {Target} failed ({FailureType}); local backups are unaffected", kind, exception.GetType().Name);
+            _logger.LogWarning("Offsite copy to {Target} failed ({FailureType}); local backups are unaffected", kind, exception.GetType().Name);
             var failureMessage = $"Offsite copy to {TargetLabel(kind)} did not finish: {message} Local backups are unaffected; Peldedex retries automatically.";
             await RecordAsync(kind, PeldedexActivityStatus.Failure, failureMessage, stoppingToken,
                 DescribeFailure(kind, message, working, copiedLines, removedLines, null)).ConfigureAwait(false);
@@ -427,11 +427,11 @@ internal sealed partial class OffsiteBackupCoordinator
             {
                 try
                 {
-                    await hgf.NotifyAsync(failureMessage, stoppingToken).ConfigureAwait(false);
+                    await _notifier.NotifyAsync(failureMessage, stoppingToken).ConfigureAwait(false);
                 }
                 catch (Exception notifyException) when (notifyException is not OperationCanceledException)
                 {
-                    hgh.LogWarning("The offsite failure Discord notice was not delivered ({FailureType})", notifyException.GetType().Name);
+                    _logger.LogWarning("The offsite failure Discord notice was not delivered ({FailureType})", notifyException.GetType().Name);
                 }
             }
             return false;
@@ -456,7 +456,7 @@ internal sealed partial class OffsiteBackupCoordinator
         {
             return downloaded.ToArray();
         }
-        var keyring = await hgc.GetKeyringAsync(cancellationToken).ConfigureAwait(false);
+        var keyring = await _secrets.GetKeyringAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             downloaded.Position = 0;
@@ -479,7 +479,7 @@ internal sealed partial class OffsiteBackupCoordinator
     {
         var stored = await UploadCopyAsync(target, profileId, item, key, cancellationToken, null).ConfigureAwait(false);
         // The saved server settings travel as a companion of the backup, never as new availability.
-        var settingsPath = hgd.SettingsPath(profileId, item.BackupId);
+        var settingsPath = _local.SettingsPath(profileId, item.BackupId);
         if (settingsPath is null)
         {
             return stored;
@@ -490,9 +490,9 @@ internal sealed partial class OffsiteBackupCoordinator
             // HasSettings is set on the returned copy only after the companion upload succeeds.
             return stored with { HasSettings = true };
         }
-        Directory.CreateDirectory(hgb.OffsiteBackupStagingDirectory);
+        Directory.CreateDirectory(_paths.OffsiteBackupStagingDirectory);
         // A unique scratch name keeps concurrent uploads from writing to the same temporary file.
-        var encrypted = Path.Combine(hgb.OffsiteBackupStagingDirectory, Guid.NewGuid().ToString("N") + ".kenc.tmp");
+        var encrypted = Path.Combine(_paths.OffsiteBackupStagingDirectory, Guid.NewGuid().ToString("N") + ".kenc.tmp");
         try
         {
             await using (var input = new FileStream(settingsPath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true))

@@ -27,14 +27,14 @@ internal sealed partial class OffsiteBackupCoordinator
         // All parsed key arrays are wiped in the finally block, whether logging and returning
         // succeed or not. The key id comes from the first key in the file.
         var configuration = await GetConfigurationAsync(cancellationToken).ConfigureAwait(false);
-        var backup = await hgc.ExportKeysAsync(
+        var backup = await _secrets.ExportKeysAsync(
                 configuration, _time.GetUtcNow(), Environment.MachineName, cancellationToken)
             .ConfigureAwait(false);
         var read = OffsiteKeysFile.Read(backup);
         try
         {
             var keyId = OffsiteBackupEnvelope.KeyId(read.Keys[0]);
-            hgh.LogInformation(
+            _logger.LogInformation(
                 "Offsite keys {KeyId} exported to Peldedex Desktop", keyId);
             return new OffsiteKeysExport(keyId, backup);
         }
@@ -61,15 +61,15 @@ internal sealed partial class OffsiteBackupCoordinator
         string? sourcePath = null)
     {
         var backupPath = sourcePath
-            ?? await hgd.ResolveBackupPathAsync(profileId, item.BackupId, cancellationToken).ConfigureAwait(false);
+            ?? await _local.ResolveBackupPathAsync(profileId, item.BackupId, cancellationToken).ConfigureAwait(false);
         if (key is null)
         {
             return await CopyPlainAsync(target, profileId, item, backupPath, cancellationToken).ConfigureAwait(false);
         }
-        Directory.CreateDirectory(hgb.OffsiteBackupStagingDirectory);
+        Directory.CreateDirectory(_paths.OffsiteBackupStagingDirectory);
         // The random name keeps concurrent passes apart, and the ".kenc.tmp" suffix is the pattern
         // RemoveStaleStaging sweeps if this pass dies before its finally runs.
-        var encrypted = Path.Combine(hgb.OffsiteBackupStagingDirectory, Guid.NewGuid().ToString("N") + ".kenc.tmp");
+        var encrypted = Path.Combine(_paths.OffsiteBackupStagingDirectory, Guid.NewGuid().ToString("N") + ".kenc.tmp");
         try
         {
             OffsiteEnvelopeResult envelope;
@@ -96,7 +96,7 @@ internal sealed partial class OffsiteBackupCoordinator
             {
                 throw new OffsiteVerificationException("The offsite copy's recorded checksum does not match the local backup.");
             }
-            hgh.LogInformation("Offsite copy to {Target} verified for profile {ProfileId} ({Bytes} bytes)",
+            _logger.LogInformation("Offsite copy to {Target} verified for profile {ProfileId} ({Bytes} bytes)",
                 target.Kind, profileId, envelope.CipherLength);
             return objectResult;
         }
@@ -156,7 +156,7 @@ internal sealed partial class OffsiteBackupCoordinator
         {
             throw new OffsiteVerificationException("The offsite copy's recorded checksum does not match the local backup.");
         }
-        hgh.LogInformation("Offsite copy to {Target} verified for profile {ProfileId} ({Bytes} bytes)",
+        _logger.LogInformation("Offsite copy to {Target} verified for profile {ProfileId} ({Bytes} bytes)",
             target.Kind, profileId, hashes.PlainLength);
         return objectResult;
     }
@@ -169,7 +169,7 @@ internal sealed partial class OffsiteBackupCoordinator
         try
         {
             // reuses the target's own checks for which folders a destination may be
-            _ = new LocalDriveOffsiteTarget(folder, hgb.RootDirectory);
+            _ = new LocalDriveOffsiteTarget(folder, _paths.RootDirectory);
             return true;
         }
         catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
@@ -205,7 +205,7 @@ internal sealed partial class OffsiteBackupCoordinator
         string? details = null)
     {
         // With no activity recorder, passes are not recorded and nothing is logged.
-        if (hgi is null)
+        if (_activity is null)
         {
             return;
         }
@@ -213,15 +213,15 @@ internal sealed partial class OffsiteBackupCoordinator
         {
             // The entry is begun and completed at once, so each pass appears as a single finished
             // operation.
-            var item = await hgi.BeginSystemAsync(PeldedexActivityOperation.Backup,
+            var item = await _activity.BeginSystemAsync(PeldedexActivityOperation.Backup,
                     "Offsite copy to " + TargetLabel(kind), "Copying backups to " + TargetLabel(kind) + ".", cancellationToken,
                     PeldedexActivityOrigin.Scheduled)
                 .ConfigureAwait(false);
-            await hgi.CompleteOperationAsync(item, message, status, details).ConfigureAwait(false);
+            await _activity.CompleteOperationAsync(item, message, status, details).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            hgh.LogWarning(
+            _logger.LogWarning(
                 "Could not record the offsite copy in Recent Operations ({FailureType})", exception.GetType().Name);
         }
     }
@@ -229,13 +229,13 @@ internal sealed partial class OffsiteBackupCoordinator
     {
         try
         {
-            if (!Directory.Exists(hgb.OffsiteBackupStagingDirectory))
+            if (!Directory.Exists(_paths.OffsiteBackupStagingDirectory))
             {
                 return;
             }
             /* A file untouched for hours was left by a pass that died (power, forced kill). */
             var cutoff = _time.GetUtcNow().UtcDateTime.AddHours(-6);
-            foreach (var file in Directory.EnumerateFiles(hgb.OffsiteBackupStagingDirectory, "*.kenc.tmp"))
+            foreach (var file in Directory.EnumerateFiles(_paths.OffsiteBackupStagingDirectory, "*.kenc.tmp"))
             {
                 if (File.GetLastWriteTimeUtc(file) < cutoff)
                 {
@@ -245,7 +245,7 @@ internal sealed partial class OffsiteBackupCoordinator
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            hgh.LogWarning("Stale offsite staging files could not be removed ({FailureType})", exception.GetType().Name);
+            _logger.LogWarning("Stale offsite staging files could not be removed ({FailureType})", exception.GetType().Name);
         }
     }
     private static void TryDeleteDirectory(string directory)
@@ -424,8 +424,8 @@ internal sealed partial class OffsiteBackupCoordinator
         // The settings backup is uploaded only when no remote copy already has this object id.
         if (remote.All(copy => copy.BackupId != objectId))
         {
-            Directory.CreateDirectory(hgb.OffsiteBackupStagingDirectory);
-            var zip = Path.Combine(hgb.OffsiteBackupStagingDirectory, Guid.NewGuid().ToString("N") + ".settings.zip.tmp");
+            Directory.CreateDirectory(_paths.OffsiteBackupStagingDirectory);
+            var zip = Path.Combine(_paths.OffsiteBackupStagingDirectory, Guid.NewGuid().ToString("N") + ".settings.zip.tmp");
             try
             {
                 var settingsText = newest.Value.Text;
@@ -472,13 +472,13 @@ internal sealed partial class OffsiteBackupCoordinator
     // the newest Peldedex settings backup on this PC whose file name matches its content
     private (string Text, PeldedexSettingsBackupContent Content)? NewestLocalPeldedexSettings()
     {
-        if (!Directory.Exists(hgb.PeldedexSettingsBackupsDirectory))
+        if (!Directory.Exists(_paths.PeldedexSettingsBackupsDirectory))
         {
             return null;
         }
         // Files are tried in descending ordinal name order; the first one that parses and whose
         // name matches its BackupId is returned.
-        foreach (var file in Directory.EnumerateFiles(hgb.PeldedexSettingsBackupsDirectory, "*.peldedex-settings.json")
+        foreach (var file in Directory.EnumerateFiles(_paths.PeldedexSettingsBackupsDirectory, "*.peldedex-settings.json")
             .OrderByDescending(file => Path.GetFileName(file), StringComparer.Ordinal))
         {
             try

@@ -37,7 +37,7 @@ sealed partial class OffsiteBackupCoordinator
         {
             try
             {
-                var target = await hge.CreateAsync(kind, configuration, cancellationToken)
+                var target = await _targets.CreateAsync(kind, configuration, cancellationToken)
                     .ConfigureAwait(false);
                 var objects = await target.ListAsync(PeldedexSettingsProfileId, cancellationToken)
                     .ConfigureAwait(false);
@@ -72,7 +72,7 @@ sealed partial class OffsiteBackupCoordinator
             throw new InvalidDataException("Choose one Peldedex settings backup.");
         // Each fetch gets its own staging folder named by a fresh GUID, so concurrent fetches do
         // not share files.
-        var staging = Path.Combine(hgb.OffsiteBackupStagingDirectory,
+        var staging = Path.Combine(_paths.OffsiteBackupStagingDirectory,
             "Settings-" + Guid.NewGuid().ToString("N"));
         try
         {
@@ -112,7 +112,7 @@ sealed partial class OffsiteBackupCoordinator
         if (profileId == Guid.Empty)
             throw new ArgumentException("A server ID is required.", nameof(profileId));
         var configuration = await GetConfigurationAsync(cancellationToken).ConfigureAwait(false);
-        var localCatalog = await hgd.GetCatalogAsync(profileId, cancellationToken)
+        var localCatalog = await _local.GetCatalogAsync(profileId, cancellationToken)
             .ConfigureAwait(false);
         // A missing local catalog yields an empty set, so every copy is then marked as not held
         // locally.
@@ -124,7 +124,7 @@ sealed partial class OffsiteBackupCoordinator
         {
             try
             {
-                var target = await hge.CreateAsync(kind, configuration, cancellationToken)
+                var target = await _targets.CreateAsync(kind, configuration, cancellationToken)
                     .ConfigureAwait(false);
                 var objects = await ListWithSourceAsync(target, profileId, cancellationToken)
                     .ConfigureAwait(false);

@@ -20,7 +20,7 @@ internal sealed partial class OffsiteBackupCoordinator {
 
             try {
                 DateTimeOffset now = _time.GetUtcNow();
-                await _keyStore.RestoreKeysAsync(file, now, cancellationToken).ConfigureAwait(false);
+                await _secrets.RestoreKeysAsync(file, now, cancellationToken).ConfigureAwait(false);
 
                 OffsiteBackupConfiguration configuration = await GetConfigurationAsync(cancellationToken).ConfigureAwait(false);
                 OffsiteBackupConfiguration updated = configuration;
@@ -110,7 +110,7 @@ internal sealed partial class OffsiteBackupCoordinator {
 
         try {
             steps?.Report(2, OffsiteRestoreSteps[1]);
-            ServerBackupCatalogResult? catalog = await _localBackups.GetCatalogAsync(payload.ProfileId, cancellationToken).ConfigureAwait(false);
+            ServerBackupCatalogResult? catalog = await _local.GetCatalogAsync(payload.ProfileId, cancellationToken).ConfigureAwait(false);
 
             if (catalog is null) {
                 throw new NotSupportedException("This server has no reviewed backup support.");
@@ -131,8 +131,8 @@ internal sealed partial class OffsiteBackupCoordinator {
             steps?.Report(5, OffsiteRestoreSteps[4]);
 
             // An existing local settings file is never overwritten by the offsite companion.
-            if (archive.HasSettings && _localBackups.SettingsPath(payload.ProfileId, payload.BackupId) is null) {
-                await _localBackups.WriteSettingsAsync(
+            if (archive.HasSettings && _local.SettingsPath(payload.ProfileId, payload.BackupId) is null) {
+                await _local.WriteSettingsAsync(
                     payload.ProfileId,
                     payload.BackupId,
                     await ReadSettingsCompanionAsync(target, archive, cancellationToken).ConfigureAwait(false),
@@ -158,7 +158,7 @@ internal sealed partial class OffsiteBackupCoordinator {
                 File.SetLastWriteTimeUtc(archivePath, archive.CreatedAtUtc.UtcDateTime);
                 File.Move(archivePath, localPath, overwrite: false);
 
-                ServerBackupCatalogResult? refreshed = await _localBackups.GetCatalogAsync(payload.ProfileId, cancellationToken).ConfigureAwait(false);
+                ServerBackupCatalogResult? refreshed = await _local.GetCatalogAsync(payload.ProfileId, cancellationToken).ConfigureAwait(false);
 
                 // If the rescanned catalog does not list the moved file, it goes back into
                 // staging. That way the finally deletes it instead of leaving an unlisted file in
@@ -171,7 +171,7 @@ internal sealed partial class OffsiteBackupCoordinator {
                 _logger.LogInformation("Offsite backup copy returned to the local catalog for profile {ProfileId} from {Target}", payload.ProfileId, payload.Target);
             }
 
-            return await _localBackups.RestoreAsync(
+            return await _local.RestoreAsync(
                 new RestoreServerBackupPayload(payload.ProfileId, payload.BackupId, payload.SelectedWorldId, false),
                 cancellationToken,
                 LocalRestoreSteps(steps)

@@ -26,7 +26,7 @@ internal sealed partial class OffsiteBackupCoordinator
         try
         {
             var current = await GetConfigurationAsync(cancellationToken).ConfigureAwait(false);
-            var secretsBefore = await _offsite.DescribeAsync(cancellationToken).ConfigureAwait(false);
+            var secretsBefore = await _secrets.DescribeAsync(cancellationToken).ConfigureAwait(false);
             // True when B2 will hold credentials after this save: they are not being cleared, and
             // either some are already stored or the form supplies a key ID.
             var replacingKeyAccount = !payload.ClearB2Credentials &&
@@ -110,19 +110,19 @@ internal sealed partial class OffsiteBackupCoordinator
 
             // Secrets are applied before the configuration is written, so a failure here leaves
             // the configuration file unchanged.
-            await _offsite.ApplyAsync(payload, cancellationToken).ConfigureAwait(false);
+            await _secrets.ApplyAsync(payload, cancellationToken).ConfigureAwait(false);
 
             if (config.B2Enabled || config.S3Enabled)
             {
                 // Creating the key here means the first push that needs it finds it.
-                var key = await _offsite.GetOrCreateEncryptionKeyAsync(cancellationToken).ConfigureAwait(false);
+                var key = await _secrets.GetOrCreateEncryptionKeyAsync(cancellationToken).ConfigureAwait(false);
                 // Only the key's existence matters here, so its bytes are wiped at once.
                 CryptographicOperations.ZeroMemory(key);
             }
 
             await _json.WriteAsync(_paths.OffsiteBackupConfigurationPath, config, cancellationToken)
                 .ConfigureAwait(false);
-            _log.LogInformation(
+            _logger.LogInformation(
                 "Offsite backup settings saved; B2 {B2Enabled}, drive {DriveEnabled}", config.B2Enabled, config.DriveEnabled);
         }
         finally
@@ -134,7 +134,7 @@ internal sealed partial class OffsiteBackupCoordinator
         // S3, even if S3 stays on.
         if (payload.B2Enabled || payload.DriveEnabled || payload.S3 is { Enabled: true })
         {
-            Signal.Notify();
+            _signal.Notify();
         }
         return await GetStatusAsync(cancellationToken).ConfigureAwait(false);
     }
