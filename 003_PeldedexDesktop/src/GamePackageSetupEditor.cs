@@ -120,7 +120,7 @@ internal sealed class GamePackageSetupEditor(Panel panel)
                 // ProblemCount. The length cap is passed only for writable String fields.
                 _problemBoxes.Add(field.Id, FieldProblemBox.Wrap(
                     textBox,
-                    field.Kind == GamePackageSetupFieldKind.String && !field.IsReadOnly
+                    field.Kind == GamePackageSetupFieldKind.Text && !field.IsReadOnly
                         ? field.Maximum
                         : null));
                 // Whole numbers are typed with the number keys.
@@ -237,7 +237,7 @@ internal sealed class GamePackageSetupEditor(Panel panel)
                     || (field.Maximum is { } maximum && number > maximum))
                     throw new InvalidOperationException($"{field.DisplayName} must be a whole number{FormatRange(field)}.");
             }
-            else if (field.Kind == GamePackageSetupFieldKind.String
+            else if (field.Kind == GamePackageSetupFieldKind.Text
                 && ((field.Minimum is { } minimumLength && value.Length < minimumLength)
                     || (field.Maximum is { } maximumLength && value.Length > maximumLength)
                     || value.Any(char.IsControl)))

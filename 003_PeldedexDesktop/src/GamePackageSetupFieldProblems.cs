@@ -26,7 +26,7 @@ internal static class GamePackageSetupFieldProblems
                 return RangeSentence($"{number} is out of range: enter a whole number", field);
             return null;
         }
-        if (field.Kind != GamePackageSetupFieldKind.String)
+        if (field.Kind != GamePackageSetupFieldKind.Text)
             return null;
         // Empty text under a positive Minimum gets this message instead of "Too short". With
         // Minimum 1, this is the only check below the limit.

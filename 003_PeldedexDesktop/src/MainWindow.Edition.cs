@@ -385,7 +385,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         // Without an installed licence the badge, the button and the licence
         // code box ask for a licence code.
         var needsLicence = demo
-            && edition.LimitedBecause == PeldedexLimitReason.NoLicenceInstalled;
+            && edition.LimitedBecause == PeldedexLimitReason.NoLicence;
         DemoEditionBadgeText.Text = needsLicence ? "NO LICENCE" : "DEMO";
         DemoEditionBadge.ToolTip = needsLicence
             ? "This Peldedex has no licence yet: one game, 2 hours per start. Enter your licence code to remove the limits. Nothing you set up is lost."

@@ -69,7 +69,7 @@ sealed class MapsWindow : Window
         InputPlaceholder.SetText(_link, "Paste a Workshop link or ID");
         _sort.Items.Add(new ComboBoxItem { Content = "Most popular", Tag = ModSearchSort.Popular });
         _sort.Items.Add(new ComboBoxItem { Content = "Trending", Tag = ModSearchSort.Trending });
-        _sort.Items.Add(new ComboBoxItem { Content = "Recently updated", Tag = ModSearchSort.RecentlyUpdated });
+        _sort.Items.Add(new ComboBoxItem { Content = "Recently updated", Tag = ModSearchSort.Updated });
         _sort.SelectedIndex = 0;
         _mode.Items.Add(new ComboBoxItem { Content = "All game modes", Tag = null });
         _mode.SelectedIndex = 0;

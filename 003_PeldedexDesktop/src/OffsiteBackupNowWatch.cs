@@ -54,9 +54,9 @@ internal sealed class OffsiteBackupNowWatch
         // Nothing is reported while a pass runs, even if every place already has a new attempt.
         if (status.PassRunning) return null;
         var results = new List<OffsiteTargetStatus>();
-        foreach (OffsiteTargetKind place in _places)
+        foreach (OffsiteTargetKind kind in _places)
         {
-            var target = status.Targets.FirstOrDefault(target => target.Target == place);
+            var target = status.Targets.FirstOrDefault(target => target.Target == kind);
             // A place missing from the status, or whose last attempt is older than the start,
             // keeps the watch waiting. An attempt at the exact start instant counts.
             if (target?.LastAttemptUtc is not { } done || done < _startedUtc) return null;

@@ -52,7 +52,7 @@ internal static class RestoreFromOffsiteRules
         }
 
         // An empty list falls back to S3Compatible rather than to the enum default.
-        return targets.Contains(OffsiteTargetKind.OneDriveSync) ? OffsiteTargetKind.OneDriveSync : targets.FirstOrDefault(OffsiteTargetKind.S3Compatible);
+        return targets.Contains(OffsiteTargetKind.OneDriveSync) ? OffsiteTargetKind.OneDriveSync : targets.FirstOrDefault(OffsiteTargetKind.S3);
     }
 
     /// <summary>Whether a server can be set up from offsite copies here, and why when it can not.</summary>

@@ -12,7 +12,7 @@ internal static class ServerBackupRows
         target switch
         {
             OffsiteTargetKind.BackblazeB2 => "Backblaze B2",
-            OffsiteTargetKind.S3Compatible => "S3 storage",
+            OffsiteTargetKind.S3 => "S3 storage",
             _ => "Backup folder",
         };
 }

@@ -25,7 +25,7 @@ internal sealed class SuccessfulInstallationFeedbackTracker
     /// started counts; anything else reports no completion, visible at full opacity.
     /// </summary>
     internal SuccessfulInstallationFeedback Observe(GamePackageInstallationStatus? status)
-        => status is { State: GamePackageInstallationState.Completed,
+        => status is { State: GamePackageInstallationState.Installed,
                        StartedAtUtc: { } started, CompletedAtUtc: { } completed } &&
            status.ProfileId != Guid.Empty && completed >= started
             ? ObserveCompletion(status.ProfileId, status.PackageId, started, completed)
