@@ -7,17 +7,15 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Peldedex.Core;
-using Peldedex.Core.Branding;
 using Peldedex.Core.Diagnostics;
-using Peldedex.Core.Instances;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Localization;
 using Peldedex.Core.ManagedPorts;
 using Peldedex.Core.Mods;
 using Peldedex.Core.Networking;
 using Peldedex.Core.Paths;
-using Peldedex.Core.Server;
-using Peldedex.Core.Versioning;
+using Peldedex.Core.Power;
+using Peldedex.Core.Runtime;
 using Peldedex.Web;
 using Microsoft.AspNetCore.Http.Json;
 using Microsoft.Net.Http.Headers;
@@ -135,89 +133,6 @@ app.MapGet("/api/ui-language", async (PeldedexServiceClient service, Cancellatio
 });
 
 app.MapGet(
-    "/api/dashboard",
-    async (PeldedexServiceClient service, WebSnapshotCache<WebDashboardResponse> cache, CancellationToken token) =>
-    {
-        try
-        {
-            return Results.Ok(await cache.GetAsync(async cancellationToken =>
-            {
-                var servers = await service.SendAsync<IReadOnlyList<ServerListItem>>(
-                    PipeOperation.ListServers,
-                    cancellationToken);
-
-                // At most 6 per-server summary requests are in flight at once, however many
-                // servers are listed.
-                using var gate = new SemaphoreSlim(6);
-                // Cancelled by the first tile that fails, so the tiles still waiting on the gate
-                // or the pipe stop early instead of finishing work whose result is discarded.
-                using var failed = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-                async Task<WebServerTile> ReadTileAsync(ServerListItem server)
-                {
-                    // Retired servers are built from the list item alone. They never take a gate
-                    // slot or make a pipe call.
-                    if (server.RetiredMessage is not null)
-                        return WebApiPresentation.CreateRetiredServerTile(server);
-
-                    await gate.WaitAsync(failed.Token);
-                    try
-                    {
-                        var id = new ServerIdPayload(server.ProfileId);
-                        var management = await service.SendAsync<ServerIdPayload, ServerManagementSummaryResult>(
-                            PipeOperation.GetServerManagementSummary,
-                            id,
-                            failed.Token);
-                        ServerFirewallStatusResult? firewall = null;
-                        string? firewallError = null;
-                        // Firewall status is fetched only for servers that report Windows Firewall
-                        // support.
-                        if (management.Capabilities.SupportsWindowsFirewall)
-                        {
-                            try
-                            {
-                                firewall = await service.SendAsync<ServerIdPayload, ServerFirewallStatusResult>(
-                                    PipeOperation.GetServerFirewall,
-                                    id,
-                                    failed.Token);
-                            }
-                            catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-                            {
-                                // A service-unavailable firewall read degrades to a message on
-                                // that one tile. It does not fail the whole dashboard.
-                                firewallError = "Windows Firewall status is temporarily unavailable.";
-                            }
-                        }
-                        return WebApiPresentation.CreateServerTile(management, firewall, true, firewallError);
-                    }
-                    catch
-                    {
-                        // Cancel before rethrowing so sibling tiles see the cancellation.
-                        // Task.WhenAll then faults with this exception, and nothing is cached.
-                        failed.Cancel();
-                        throw;
-                    }
-                    finally
-                    {
-                        gate.Release();
-                    }
-                }
-
-                // Tiles come back in the same order as the server list, regardless of which
-                // finishes first.
-                var tiles = await Task.WhenAll(servers.Select(ReadTileAsync));
-                return new WebDashboardResponse(
-                    WebCommandLine.ApiVersion,
-                    DateTimeOffset.UtcNow,
-                    tiles);
-            }, token));
-        }
-        catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-        {
-            return WebApiPresentation.Failure(exception);
-        }
-    });
-
-app.MapGet(
     "/api/servers/{profileId:guid}/log",
     async (
         Guid profileId,
@@ -237,9 +152,9 @@ app.MapGet(
                 : 200;
             if (maximum is < 1 or > 1000)
                 throw new ArgumentException("Maximum must be zero to 1000.");
-            return Results.Ok(await service.SendAsync<ServerLogChunkResult>(
+            return Results.Ok(await service.SendAsync<ServerIdPayload, ServerLogResult>(
                 PipeOperation.GetServerLog,
-                new ReadManagedLogPayload(profileId, offset ?? 0, maximum),
+                new ServerIdPayload(profileId),
                 token));
         }
         catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
@@ -254,7 +169,7 @@ app.MapGet(
     {
         try
         {
-            return Results.Ok(await service.SendAsync<ServerModsResult>(PipeOperation.GetServerMods, new ServerIdPayload(profileId), token));
+            return Results.Ok(await service.SendAsync<ServerIdPayload, ServerModsResult>(PipeOperation.GetServerMods, new ServerIdPayload(profileId), token));
         }
         catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
         {
@@ -387,7 +302,7 @@ app.MapPost("/api/support/developer-log", async (SendLogWebRequest request, Peld
                 PipeOperation.SendLogToDevelopers,
                 new SendLogToDevelopersPayload(description),
                 token)
-            : new SendLogToDevelopersResult(false, null, DeveloperLogSendFailure.Failed, null);
+            : new SendLogToDevelopersResult(false, null, DeveloperLogSendFailure.InvalidDescription, null);
         return Results.Ok(new
         {
             success = true,
@@ -403,39 +318,14 @@ app.MapPost("/api/support/developer-log", async (SendLogWebRequest request, Peld
 });
 
 
-app.MapPatch("/api/schedule", async (HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
-{
-    try
-    {
-        var body = await request.ReadFromJsonAsync<ScheduleOverrideRequest>(token);
-        var status = await service.SendAsync<ScheduleOverridePayload, SchedulerControlStatus>(
-            PipeOperation.SetScheduleOverride,
-            new ScheduleOverridePayload(body!.Enabled, body.DurationHours, body.AllNight),
-            token);
-        return Results.Ok(new
-        {
-            Sent = true,
-            status.Enabled,
-            status.DurationHours,
-            status.AllNight,
-            status.RemainingSeconds,
-            Status = status.Summary
-        });
-    }
-    catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-    {
-        return WebApiPresentation.Failure(exception);
-    }
-});
-
 app.MapPatch("/api/empty-sleep", async (HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
 {
     try
     {
         var body = await request.ReadFromJsonAsync<EmptySleepRequest>(token);
-        var status = await service.SendAsync<EmptySleepPayload, ServersMachineControlStatus>(
+        var status = await service.SendAsync<SetEmptySleepPayload, HostPowerStatus>(
             PipeOperation.SetHostEmptySleep,
-            new EmptySleepPayload(body!.Enabled, body.DelayMinutes),
+            new SetEmptySleepPayload(body!.Enabled, body.DelayMinutes),
             token);
         return Results.Ok(status);
     }
@@ -512,23 +402,15 @@ static void ConfigureServerMutationEndpoints(
     {
         try
         {
-            var result = await serviceClient.SendAsync<ServerIdPayload, StartServerResult>(
+            // The Service answers with the server's status; a refused start comes back as an
+            // exception, so no refusal is read here.
+            await serviceClient.SendAsync<StartServerPayload, ServerStatus>(
                 PipeOperation.StartServer,
-                new ServerIdPayload(profileId),
+                new StartServerPayload(profileId),
                 token);
-            // Refused starts return 409 and leave the dashboard cache alone, since nothing
-            // changed.
-            if (!result.Accepted)
-            {
-                return Results.Conflict(new WebMutationResponse(
-                    false, "start-refused", null, null, WebApiPresentation.StartRefusalMessage(result.Refusal), result.Refusal.ToString()));
-            }
-
-            // An empty or null reference from the service is replaced with "started".
-            var reference = result.Reference is { Length: > 0 } ? result.Reference : "started";
             dashboardCache.Invalidate();
             return Results.Ok(new WebMutationResponse(
-                true, "start", reference, PipeMessageProtocol.Delivered, null, result.Refusal.ToString()));
+                true, "start", "started", PipeMessageProtocol.Delivered));
         }
         catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
         {
@@ -540,7 +422,7 @@ static void ConfigureServerMutationEndpoints(
     {
         try
         {
-            var status = await serviceClient.SendAsync<ServerIdPayload, ManagedServerStatus>(
+            var status = await serviceClient.SendAsync<ServerIdPayload, ServerStatus>(
                 PipeOperation.StopServer,
                 new ServerIdPayload(profileId),
                 token);
@@ -548,7 +430,8 @@ static void ConfigureServerMutationEndpoints(
             return Results.Ok(new WebMutationResponse(
                 true,
                 "stop",
-                status.ParkingReason == ManagedServerParkingReason.Stopped
+                null,
+                status.State == ServerState.Stopped
                     ? PipeMessageProtocol.Confirmed
                     : PipeMessageProtocol.Delivered));
         }
@@ -562,27 +445,13 @@ static void ConfigureServerMutationEndpoints(
     {
         try
         {
-            var result = await serviceClient.SendAsync<ServerIdPayload, StartServerResult>(
+            await serviceClient.SendAsync<RestartServerPayload, ServerStatus>(
                 PipeOperation.RestartServer,
-                new ServerIdPayload(profileId),
+                new RestartServerPayload(profileId),
                 token);
-            // Unlike start, the cache is invalidated before the acceptance check, so even a
-            // refused restart forces a fresh dashboard read.
             dashboardCache.Invalidate();
-            if (!result.Accepted)
-            {
-                return Results.Conflict(new WebMutationResponse(
-                    false,
-                    "restart-refused",
-                    result.Reference,
-                    null,
-                    WebApiPresentation.StartRefusalMessage(result.Refusal),
-                    result.Refusal.ToString()));
-            }
-
-            var reference = result.Reference is { Length: > 0 } ? result.Reference : "restart started";
             return Results.Ok(new WebMutationResponse(
-                true, "restart", reference, PipeMessageProtocol.Delivered));
+                true, "restart", "restart started", PipeMessageProtocol.Delivered));
         }
         catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
         {
@@ -591,5 +460,4 @@ static void ConfigureServerMutationEndpoints(
     });
 }
 
-sealed record ScheduleOverrideRequest(bool Enabled, int? DurationHours = null, bool AllNight = false);
 sealed record EmptySleepRequest(bool Enabled, int DelayMinutes);

@@ -92,8 +92,8 @@ public sealed class WebAppTests
     {
         using var factory = new WebFactory(IPAddress.Loopback);
         var client = factory.CreateClient();
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.GetAsync("/api/dashboard")).StatusCode);
         var id = Guid.NewGuid();
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.GetAsync($"/api/servers/{id}/log")).StatusCode);
         foreach (var action in new[] { "start", "stop", "restart" })
             Assert.Equal(HttpStatusCode.ServiceUnavailable, (await PostAsync(client, $"/api/servers/{id}/{action}")).StatusCode);
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.GetAsync($"/api/servers/{id}/mods")).StatusCode);
@@ -109,13 +109,14 @@ public sealed class WebAppTests
         {
             using var factory = new WebFactory(IPAddress.Parse("203.0.113.7"));
             var client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/dashboard")).StatusCode);
+            var log = $"/api/servers/{Guid.NewGuid()}/log";
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync(log)).StatusCode);
             Assert.Equal("/login.html", (await client.GetAsync("/instances")).Headers.Location?.OriginalString);
             Assert.Equal(HttpStatusCode.Unauthorized,
                 (await PostAsync(client, "/api/access/login", new { password = "wrong", remember = false })).StatusCode);
             var login = await PostAsync(client, "/api/access/login", new { password = "correct horse battery", remember = true });
             Assert.Equal(HttpStatusCode.OK, login.StatusCode);
-            using var request = new HttpRequestMessage(HttpMethod.Get, "/api/dashboard");
+            using var request = new HttpRequestMessage(HttpMethod.Get, log);
             request.Headers.Add("Cookie", login.Headers.GetValues("Set-Cookie").First().Split(';')[0]);
             Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.SendAsync(request)).StatusCode);
         }

@@ -1,4 +1,3 @@
-using Peldedex.Core.Profiles;
 using Peldedex.Core.Runtime;
 
 namespace Peldedex.Web;

@@ -1,17 +1,9 @@
-using Peldedex.Core.Backend;
 using Peldedex.Core.Backup;
 using Peldedex.Core.Backup.Offsite;
 using Peldedex.Core.Diagnostics;
-using Peldedex.Core.Fps;
-using Peldedex.Core.Game;
 using Peldedex.Core.Mods;
-using Peldedex.Core.Platform.Linux;
-using Peldedex.Core.Platform.Windows;
 using Peldedex.Core.Power;
-using Peldedex.Core.Profiles;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.State;
-using Peldedex.Core.Performance;
 namespace Peldedex.Web;
 
 internal sealed record WakePairingRequest(

@@ -20,18 +20,6 @@ internal static partial class WebApiPresentation
         "The dedicated server reported an error. Open the Operations Center or download diagnostics for local details.";
 
     /// <summary>
-    /// AppName is always true, so the dashboard can recognise a response from this service.
-    /// </summary>
-    internal static WebHealthResponse CreateHealth(PingResult ping, string version, int webPort,
-        string computerName) =>
-        new(
-            AppName: true,
-            Version: version,
-            ServiceVersion: ping.ServiceVersion,
-            WebPort: webPort,
-            ComputerName: computerName);
-
-    /// <summary>
     /// The two availability flags only change the state messages. The activity lists are still
     /// built from whatever results are passed in.
     /// </summary>
@@ -626,44 +614,6 @@ internal static partial class WebApiPresentation
                 $"{message} Peldedex could not confirm the selected settings outcome; local recovery is required before WindRose is started.",
             _ => message
         };
-    }
-
-    /// <summary>
-    /// Exception messages are never shown, except for the demo limit. Timeouts and I/O failures map
-    /// to 503 and everything else to 400.
-    /// </summary>
-    internal static WebFailureResponse CreateOperatorFailure(Exception exception)
-    {
-        ArgumentNullException.ThrowIfNull(exception);
-
-        var statusCode = exception is TimeoutException or IOException
-            ? StatusCodes.Status503ServiceUnavailable
-            : StatusCodes.Status400BadRequest;
-        // Matched by the exact ordinal message prefix. Changing that text where it is thrown
-        // silently disables the guidance and its code.
-        var requiresInitialWindRoseStart = exception is InvalidOperationException invalidOperation &&
-            invalidOperation.Message.StartsWith(
-                "Start WindRose once so it can generate its server identity",
-                StringComparison.Ordinal);
-        // The demo limit is tested first, so it always yields 400 with its own message and the
-        // "demo-limit" code.
-        return exception is Core.Edition.DemoLimitException demoLimit
-            ? new(
-                StatusCodes.Status400BadRequest,
-                false,
-                demoLimit.Message,
-                "demo-limit")
-            : new(
-                statusCode,
-                false,
-                statusCode == StatusCodes.Status503ServiceUnavailable
-                    ? "The local Peldedex service could not complete the request. Retry, then use Download Logs for local diagnostic details."
-                    : requiresInitialWindRoseStart
-                    ? "Start WindRose once and let it create its first server identity and world, then stop it before importing. Peldedex needs that game-created ServerDescription.json to safely select the imported world."
-                    : "Peldedex refused the request. Review the visible settings and the Operations Center for details.",
-                requiresInitialWindRoseStart
-                    ? "windrose-initialization-required"
-                    : null);
     }
 
     private static WebServerStatus CreateStatus(
