@@ -47,7 +47,7 @@ app.MapGet(
                             try
                             {
                                 firewall = await service.SendAsync<ServerIdPayload, ServerFirewallStatusResult>(
-                                    PipeOperation.GetServerFirewall,
+                                    PipeOperation.GetServerFirewallStatus,
                                     id,
                                     failed.Token);
                             }
