@@ -21,7 +21,7 @@ public sealed record RouterPackage
     public required string MinimumPeldedexVersion { get; init; }
     public required string DisplayName { get; init; }
     public required string ShortName { get; init; }
-    public string Scheme { get; init; } = RouterSchemes.Http;
+    public string Scheme { get; init; } = "http";
     public int? Port { get; init; }
     /// <summary>
     /// Written only when true.
@@ -34,15 +34,15 @@ public sealed record RouterPackage
     public required RouterPackageDetect Detect { get; init; }
     public required IReadOnlyList<RouterPackageForwardTable> Forwards { get; init; }
     /// <summary>
-    /// When absent, this is the empty table rather than null.
+    /// Null for a router whose address reservations Peldedex does not set.
     /// </summary>
-    public RouterPackageReservationTable Reservations { get; init; } = RouterPackageReservationTable.Empty;
+    public RouterPackageReservationTable? Reservations { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public RouterPackageReservationTable? AlternativeReservations { get; init; }
     /// <summary>
-    /// When absent, this falls back to Unavailable rather than null.
+    /// Null for a router Peldedex signs in to and changes.
     /// </summary>
-    public RouterPackageGuidance Guidance { get; init; } = RouterPackageGuidance.Unavailable;
+    public RouterPackageGuidance? Guidance { get; init; }
     /// <summary>
     /// Omitted from the written JSON when there is nothing to do after saving.
     /// </summary>

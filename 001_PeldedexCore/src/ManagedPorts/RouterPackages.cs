@@ -160,20 +160,19 @@ public static class RouterPackageText {
 		"Peldedex reads your router but changes nothing until you choose Try it in Managed Ports.";
 
 	/// <summary>What Peldedex says when no DHCP server it can use serves this PC's network; null when one does</summary>
-	public static string? NoServingService(RouterPackageServingRoutine routine) => routine switch {
-		RouterPackageServingRoutine.None or RouterPackageServingRoutine.OpnSenseIscDhcpdV4 =>
+	public static string? NoServingService(RouterPackageServingRoutine? routine) => routine switch {
+		null =>
 			"Peldedex reserves addresses only through OPNsense's Dnsmasq or Kea DHCP, and neither hands out addresses on this PC's network. If OPNsense gives this PC its address with ISC DHCP, add a DHCP reservation for this adapter in the router's admin page.",
 		RouterPackageServingRoutine.OpnSenseDnsmasq or
-		RouterPackageServingRoutine.OpnSenseKea_4 or
-		RouterPackageServingRoutine.OpenWrtOdhcpd or
-		RouterPackageServingRoutine.OpenWrtDnsmasq =>
+		RouterPackageServingRoutine.OpnSenseKea or
+		RouterPackageServingRoutine.OpenWrtDhcp =>
 			null,
 		_ => throw new ArgumentOutOfRangeException(nameof(routine)),
 	};
 
 	/// <summary>What the driver says when the router admits its configuration has nothing to add the forward to</summary>
 	public static string MissingRequirement(RouterPackageRequirementKind kind) => kind switch {
-		RouterPackageRequirementKind.MikrotikInterfaceList =>
+		RouterPackageRequirementKind.WanInterfaceList =>
 			"RouterOS has no interface list named \"WAN\". Peldedex forwards only traffic arriving on that " +
 			"list so LAN access to the router is never redirected. Add your internet interface to a " +
 			"\"WAN\" list (/interface list add name=WAN; /interface list member add list=WAN " +

@@ -1,0 +1,26 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Peldedex.Core.Licensing;
+using Peldedex.Core.ManagedPorts;
+
+namespace Peldedex.Tests.Core;
+
+public sealed class RouterGrantTests
+{
+    /// <summary>A grant signed by any key but peldedex.ca's pinned one is no grant.</summary>
+    [Fact]
+    public void GrantSignedByAnUnpinnedKeyIsRefused()
+    {
+        const string document = """{"kind":"router-grant","installation":"i","family":"mikrotik-rest","licensed":true,"issuedAtUtc":"2026-12-01T00:00:00Z"}""";
+        using var forger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var signature = forger.SignData(Encoding.UTF8.GetBytes(document), HashAlgorithmName.SHA256,
+            DSASignatureFormat.Rfc3279DerSequence);
+        var signed = new SignedDocument(1, document, Convert.ToBase64String(signature), "licence-2026-11");
+        var header = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(signed))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+        Assert.Null(RouterGrant.ReadHeader(header, "mikrotik-rest"));
+        Assert.Null(RouterGrant.Read(signed with { KeyId = "unknown" }, "mikrotik-rest"));
+    }
+}
