@@ -48,14 +48,20 @@ public static partial class GameAdapterPackageV2Codec
             : value.Length <= maximum && (value.Length > 0 || !required) && !value.Any(char.IsControl)
               && string.Equals(value, value.Trim(), StringComparison.Ordinal);
 
-    private static void RequireBoundedScalar(string? value, int maximum, string description, bool required = true)
+    private static void RequireBoundedScalar(string? value, int maximum, string description, bool required = true, bool allowEmpty = false)
     {
-        if (!IsBoundedScalar(value, maximum, required))
+        if (!IsBoundedScalar(value, maximum, required && !allowEmpty))
             throw new InvalidDataException($"The {description} is absent, too long, or not plain single-line text.");
     }
 
     private static void RequireDisplayText(string? value, int maximum, string description) =>
         RequireBoundedScalar(value, maximum, description, required: true);
+
+    private static void RequireEmpty(IReadOnlyList<GameAdapterPatternPart>? value, string description)
+    {
+        if (value is { Count: > 0 })
+            throw new InvalidDataException($"The {description} must be empty.");
+    }
 
     private static void RequireEmpty(string? value, string description)
     {
@@ -83,6 +89,23 @@ public static partial class GameAdapterPackageV2Codec
     /// <summary>
     /// Setting text within its length and its character policy.
     /// </summary>
+    /// <summary>
+    /// Whether a value fits its setting's kind, bounds, character policy and declared choices.
+    /// </summary>
+    internal static bool IsAcceptedSettingValue(GameAdapterSettingDefinition definition, string? value) =>
+        value is not null && definition.Kind switch
+        {
+            GameAdapterSettingKind.Integer => int.TryParse(value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int number)
+                && value == number.ToString(CultureInfo.InvariantCulture)
+                && (definition.Minimum is null || number >= definition.Minimum) && (definition.Maximum is null || number <= definition.Maximum),
+            GameAdapterSettingKind.Boolean => value is "true" or "false",
+            GameAdapterSettingKind.Text or GameAdapterSettingKind.Password =>
+                (value.Length > 0 || !definition.Required) && IsValidSettingText(value, definition.MaximumLength, definition.CharacterPolicy)
+                && (definition.Kind != GameAdapterSettingKind.Text || definition.CharacterPolicy == GameAdapterCharacterPolicy.MapList
+                    || definition.Choices is not { Count: > 0 } choices || choices.Any(choice => string.Equals(choice.Value, value, StringComparison.Ordinal))),
+            _ => false,
+        };
+
     private static bool IsValidSettingText(string? value, int maximumLength, GameAdapterCharacterPolicy policy)
     {
         if (value is null || value.Length > maximumLength || value.Any(char.IsControl)) return false;
