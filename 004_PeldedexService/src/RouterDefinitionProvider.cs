@@ -1,4 +1,4 @@
-using ManagedPorts = Peldedex.Core.ManagedPorts;
+using CoreManagedPorts = Peldedex.Core.ManagedPorts;
 
 namespace Peldedex.Service;
 
@@ -10,14 +10,14 @@ internal sealed class RouterDefinitionProvider
 {
 	internal static readonly TimeSpan RefreshInterval = TimeSpan.FromMinutes(5);
 
-	private readonly Func<CancellationToken, Task<ManagedPorts.VerifiedRouterDefinitionsV1>>? loadVerified;
+	private readonly Func<CancellationToken, Task<CoreManagedPorts.VerifiedRouterDefinitionsV1>>? loadVerified;
 	private readonly Version peldedex;
 	private readonly TimeProvider time;
 	private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1);
 	private DateTimeOffset? loadedAt;
-	private ManagedPorts.RouterDefinitionSet current = ManagedPorts.RouterDefinitionSet.BuiltIn;
+	private CoreManagedPorts.RouterDefinitionSet current = CoreManagedPorts.RouterDefinitionSet.BuiltIn;
 
-	internal RouterDefinitionProvider(Func<CancellationToken, Task<ManagedPorts.VerifiedRouterDefinitionsV1>>? loadVerified, Version peldedex, TimeProvider? clock = null)
+	internal RouterDefinitionProvider(Func<CancellationToken, Task<CoreManagedPorts.VerifiedRouterDefinitionsV1>>? loadVerified, Version peldedex, TimeProvider? clock = null)
 	{
 		this.loadVerified = loadVerified;
 		this.peldedex = peldedex ?? throw new ArgumentNullException(nameof(peldedex));
@@ -26,9 +26,9 @@ internal sealed class RouterDefinitionProvider
 
 	internal static RouterDefinitionProvider BuiltInOnly { get; } = new RouterDefinitionProvider(null, new Version(0, 0, 0));
 
-	internal ManagedPorts.RouterDefinitionSet Current => Volatile.Read(ref current);
+	internal CoreManagedPorts.RouterDefinitionSet Current => Volatile.Read(ref current);
 
-	internal async Task<ManagedPorts.RouterDefinitionSet> GetAsync(CancellationToken cancellationToken)
+	internal async Task<CoreManagedPorts.RouterDefinitionSet> GetAsync(CancellationToken cancellationToken)
 	{
 		if (loadVerified == null)
 		{
@@ -56,10 +56,10 @@ internal sealed class RouterDefinitionProvider
 
 			try
 			{
-				ManagedPorts.VerifiedRouterDefinitionsV1 verified = await loadVerified(cancellationToken).ConfigureAwait(false);
+				CoreManagedPorts.VerifiedRouterDefinitionsV1 verified = await loadVerified(cancellationToken).ConfigureAwait(false);
 				// A null result or null definition list combines as no verified definitions.
-				IEnumerable<ManagedPorts.RouterDefinition> definitions = (IEnumerable<ManagedPorts.RouterDefinition>?)verified?.Document.Definitions ?? Array.Empty<ManagedPorts.RouterDefinition>();
-				Volatile.Write(ref current, ManagedPorts.RouterDefinitionSet.Combine(definitions, peldedex));
+				IEnumerable<CoreManagedPorts.RouterDefinition> definitions = (IEnumerable<CoreManagedPorts.RouterDefinition>?)verified?.Document.Definitions ?? Array.Empty<CoreManagedPorts.RouterDefinition>();
+				Volatile.Write(ref current, CoreManagedPorts.RouterDefinitionSet.Combine(definitions, peldedex));
 			}
 			catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
 			{

@@ -61,5 +61,10 @@ internal sealed class DhcpReservationSnapshotStore(PeldedexPaths paths, TimeProv
 /// </summary>
 internal sealed class DhcpReservationGuardException : InvalidOperationException
 {
+    /// <summary>The message is the summary followed by the details.</summary>
+    public DhcpReservationGuardException(string publicSummary, string details)
+        : base(string.IsNullOrWhiteSpace(details) ? publicSummary : publicSummary + " " + details) =>
+        PublicSummary = publicSummary;
+
     public string PublicSummary { get; }
 }

@@ -1,0 +1,12 @@
+namespace Peldedex.Service.ManagedPorts;
+
+/// <summary>The MikroTik driver's reservation naming, shared by the drivers that mark reservations with a comment.</summary>
+internal static class MikroTikManagedPortsRouterDriver
+{
+    /// <summary>
+    /// The comment a Peldedex reservation carries: the "*Peldedex" mark the drivers recognise their
+    /// own reservations by, then this PC's host name.
+    /// </summary>
+    internal static string ReservationComment(string hostName) =>
+        string.IsNullOrWhiteSpace(hostName) ? "*Peldedex" : "*Peldedex " + hostName.Trim();
+}
