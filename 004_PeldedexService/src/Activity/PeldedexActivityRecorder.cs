@@ -83,7 +83,7 @@ internal sealed class PeldedexActivityRecorder
     public Task<PeldedexActivityItem> CompleteOperationAsync(
         PeldedexActivityItem activity,
         string message,
-        PeldedexActivityStatus status,
+        PeldedexActivityStatus status = PeldedexActivityStatus.Completed,
         string? details = null)
     {
         var now = _time.GetUtcNow();

@@ -69,7 +69,7 @@ internal sealed class NotificationPipeHandlers
                 call.Request.GetRequiredPayload<SaveEmailSettingsPayload>(), call.CancellationToken),
             _ => "The email settings were saved.",
             call.CancellationToken,
-            details: result => ActivityDetailText.Lines(
+            detail: result => ActivityDetailText.Lines(
                 $"Email: {(result.Configured ? "set up" : "not fully set up yet")}",
                 $"Password: {(result.HasPassword ? "saved, protected for this PC and never shown" : "not saved")}",
                 result.Configured

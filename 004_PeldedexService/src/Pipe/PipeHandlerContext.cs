@@ -222,8 +222,15 @@ internal sealed class PipeHandlerContext
     internal ServerFirewallCoordinator RequireServerFirewall()
         => ServerFirewall ?? throw new InvalidOperationException("Windows Firewall inspection is unavailable in this isolated service host.");
 
+    private readonly SemaphoreSlim serializedChanges = new(1, 1);
+
+    private sealed class SerializedTurn(SemaphoreSlim gate) : IDisposable
+    {
+        public void Dispose() => gate.Release();
+    }
+
     // Broadcasts the operation's step list, runs it, and closes the topic.
-    // completedMessage, resultStatus and completedDetails let the caller
+    // topOutcome, topOutcomeStatus and completedDetails let the caller
     // derive the recorded outcome from the result; with recordActivity false
     // no Activity row is written at all.
     internal async System.Threading.Tasks.Task<T> WithProgressAsync<T>(
@@ -231,11 +238,16 @@ internal sealed class PipeHandlerContext
         PipeClientKind clientKind,
         ProgressedChange change,
         Func<IOperationSteps, System.Threading.Tasks.Task<T>> run,
-        Func<T, string> completedMessage = null,
-        Func<T, PeldedexActivityStatus> resultStatus = null,
+        Func<T, string> topOutcome = null,
+        Func<T, PeldedexActivityStatus> topOutcomeStatus = null,
         bool recordActivity = true,
-        Func<T, string> completedDetails = null)
+        Func<T, string> completedDetails = null,
+        bool serialized = false,
+        bool exposeDetail = false)
     {
+        // A serialized change waits for the one before it; the others run side by side.
+        if (serialized) await serializedChanges.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+        using var serializedTurn = serialized ? new SerializedTurn(serializedChanges) : null;
         // Disposing steps closes the live topic, so it ends on every path out of this method,
         // including when the Activity row cannot be started.
         using var steps = OperationProgress.Start(
@@ -263,7 +275,7 @@ internal sealed class PipeHandlerContext
             var result = await run(operationSteps).ConfigureAwait(false);
             // With none of the result callbacks given, any result that returns counts as success
             // with change.CompletedMessage.
-            if (completedMessage is null && resultStatus is null && completedDetails is null)
+            if (topOutcome is null && topOutcomeStatus is null && completedDetails is null)
             {
                 steps.Succeed();
                 if (activitySteps is not null)
@@ -274,8 +286,8 @@ internal sealed class PipeHandlerContext
             {
                 // A missing completedMessage falls back to change.CompletedMessage, and a missing
                 // resultStatus means Succeeded.
-                var message = completedMessage?.Invoke(result) ?? change.CompletedMessage;
-                var status = resultStatus?.Invoke(result) ?? PeldedexActivityStatus.Succeeded;
+                var message = topOutcome?.Invoke(result) ?? change.CompletedMessage;
+                var status = topOutcomeStatus?.Invoke(result) ?? PeldedexActivityStatus.Succeeded;
                 // Any status other than Succeeded closes the live list as failed, using the
                 // completion message as the reason, even though nothing threw.
                 if (status == PeldedexActivityStatus.Succeeded) steps.Succeed();
@@ -297,6 +309,7 @@ internal sealed class PipeHandlerContext
             steps.Fail(exception switch
             {
                 OperationCanceledException => "The change was stopped before it finished.",
+                _ when exposeDetail => exception.Message,
                 DhcpReservationGuardException guard => guard.PublicSummary,
                 InvalidOperationException or InvalidDataException => exception.Message,
                 _ => "The change could not complete. Peldedex Activity has the details.",
@@ -392,7 +405,7 @@ internal sealed class PipeHandlerContext
         }
     }
 
-    internal async Task<PipeResponse> RecordProfileActivityAsync<TResult>(PipeRequest request, Guid profileId, PeldedexActivityOperation operationKind, PeldedexActivityOrigin origin, Func<System.Threading.Tasks.Task<TResult>> operation, Func<TResult, string> completedMessage, CancellationToken cancellationToken, Func<ServerProfile, TResult, string> details = null)
+    internal async Task<PipeResponse> RecordProfileActivityAsync<TResult>(PipeRequest request, Guid profileId, PeldedexActivityOperation operationKind, PeldedexActivityOrigin origin, Func<System.Threading.Tasks.Task<TResult>> operation, Func<TResult, string> completedMessage, CancellationToken cancellationToken, Func<ServerProfile, TResult, string> detail = null)
     {
         var profile = await Supervisor.GetProfileAsync(profileId, cancellationToken).ConfigureAwait(false);
         var activity = await ActivityRecorder.BeginAsync(profile, operationKind, cancellationToken, origin).ConfigureAwait(false);
@@ -410,7 +423,7 @@ internal sealed class PipeHandlerContext
             // from BeginAsync.
             if (linkSteps is not null) activity = await linkSteps.FlushAsync().ConfigureAwait(false);
             // Link lines are appended after the caller's details.
-            await ActivityRecorder.CompleteOperationAsync(activity, completedMessage(result), PeldedexActivityStatus.Succeeded, WithLinkLines(details?.Invoke(profile, result), linkScope.Lines())).ConfigureAwait(false);
+            await ActivityRecorder.CompleteOperationAsync(activity, completedMessage(result), PeldedexActivityStatus.Succeeded, WithLinkLines(detail?.Invoke(profile, result), linkScope.Lines())).ConfigureAwait(false);
             return PipeResponse.Succeeded(request.RequestId, result);
         }
         catch (Exception exception)
@@ -429,13 +442,13 @@ internal sealed class PipeHandlerContext
         => linkLines.Count == 0 ? details : ActivityDetailText.Lines([details, .. linkLines]);
 
     // For an operation that has no server profile to record against.
-    internal async Task<PipeResponse> RecordSystemActivityAsync<TResult>(PipeRequest request, PeldedexActivityOperation operationKind, string title, string startMessage, PeldedexActivityOrigin origin, Func<System.Threading.Tasks.Task<TResult>> operation, Func<TResult, string> completedMessage, CancellationToken cancellationToken, Func<TResult, PeldedexActivityStatus> resultStatus = null, Func<TResult, string> details = null)
+    internal async Task<PipeResponse> RecordSystemActivityAsync<TResult>(PipeRequest request, PeldedexActivityOperation operationKind, string title, string startMessage, PeldedexActivityOrigin origin, Func<System.Threading.Tasks.Task<TResult>> operation, Func<TResult, string> completedMessage, CancellationToken cancellationToken, Func<TResult, PeldedexActivityStatus> selectStatus = null, Func<TResult, string> detail = null)
     {
         var activity = await ActivityRecorder.BeginSystemAsync(operationKind, title, startMessage, cancellationToken, origin).ConfigureAwait(false);
         try
         {
             var result = await operation().ConfigureAwait(false);
-            await ActivityRecorder.CompleteOperationAsync(activity, completedMessage(result), resultStatus?.Invoke(result) ?? PeldedexActivityStatus.Succeeded, details?.Invoke(result)).ConfigureAwait(false);
+            await ActivityRecorder.CompleteOperationAsync(activity, completedMessage(result), selectStatus?.Invoke(result) ?? PeldedexActivityStatus.Succeeded, detail?.Invoke(result)).ConfigureAwait(false);
             return PipeResponse.Succeeded(request.RequestId, result);
         }
         catch (Exception exception)
