@@ -22,5 +22,5 @@ internal sealed class PeldedexCaProbeException(PeldedexCaProbeFailure failure, s
 	: Exception(message, innerException)
 {
 	public PeldedexCaProbeFailure Failure { get; } = failure;
-	public TimeSpan? RetryAfter { get; }
+	public TimeSpan? RetryAfter { get; init; }
 }
