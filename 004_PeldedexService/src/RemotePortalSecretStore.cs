@@ -11,6 +11,8 @@ using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.RemotePortal;
 using Peldedex.Core.Serialization;
+using Peldedex.Service.Diagnostics;
+using Peldedex.Service.RemotePortal;
 
 namespace Peldedex.Service;
 
