@@ -4,29 +4,36 @@ using Peldedex.Satellite;
 
 namespace Peldedex.Tests.Satellite;
 
-// The receiver listens on its own LAN port; the tests reach it on this machine.
-public sealed class SatelliteReceiverTests : IAsyncLifetime
+// The receiver listens on its own fixed LAN port; the tests reach it on this machine. One receiver serves
+// the whole class, so the port is bound once.
+public sealed class SatelliteReceiverFixture : IAsyncLifetime
 {
-    private readonly string _applicationDirectory = Path.Combine(Path.GetTempPath(), "peldedex-satellite-" + Guid.NewGuid().ToString("N"));
-    private readonly HttpClient _client = new() { BaseAddress = new Uri("http://127.0.0.1:48177") };
-    private readonly Guid _profileId = Guid.NewGuid();
+    public string ApplicationDirectory { get; } = Path.Combine(Path.GetTempPath(), "peldedex-satellite-" + Guid.NewGuid().ToString("N"));
+    public HttpClient Client { get; } = new() { BaseAddress = new Uri("http://127.0.0.1:48177") };
     private SatelliteReceiver _receiver = null!;
-
-    private string RuntimeRoot => Path.Combine(_applicationDirectory, "Peldedex Satellite Runtime");
 
     public async Task InitializeAsync()
     {
-        Directory.CreateDirectory(_applicationDirectory);
-        _receiver = new SatelliteReceiver(_applicationDirectory, _ => { });
+        Directory.CreateDirectory(ApplicationDirectory);
+        _receiver = new SatelliteReceiver(ApplicationDirectory, _ => { });
         await _receiver.StartAsync();
     }
 
     public async Task DisposeAsync()
     {
         await _receiver.DisposeAsync();
-        _client.Dispose();
-        Directory.Delete(_applicationDirectory, recursive: true);
+        Client.Dispose();
+        Directory.Delete(ApplicationDirectory, recursive: true);
     }
+}
+
+public sealed class SatelliteReceiverTests(SatelliteReceiverFixture receiver) : IClassFixture<SatelliteReceiverFixture>
+{
+    private readonly string _applicationDirectory = receiver.ApplicationDirectory;
+    private readonly HttpClient _client = receiver.Client;
+    private readonly Guid _profileId = Guid.NewGuid();
+
+    private string RuntimeRoot => Path.Combine(_applicationDirectory, "Peldedex Satellite Runtime");
 
     [Fact]
     public async Task AStagedFileLandsUnderTheRuntimeRootAndAPathOutOfItIsRefused()
