@@ -172,7 +172,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         };
     }
 
-    private async Task<ResolvedGameAdapterRuntimeProfile> RecoverWindRoseSignedSettingsAsync(
+    private async Task<ResolvedGameAdapterRuntimeProfile> RecoverSignedWindRoseStateAsync(
         ResolvedGameAdapterRuntimeProfile selected,
         CancellationToken cancellationToken)
     {
