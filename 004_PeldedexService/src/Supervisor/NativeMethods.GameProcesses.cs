@@ -41,6 +41,32 @@ internal static partial class NativeMethods
     [DllImport("kernel32.dll", SetLastError = true)]
     internal static extern uint GetFileType(IntPtr file);
 
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct ByHandleFileTime
+    {
+        public uint LowDateTime;
+        public uint HighDateTime;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct ByHandleFileInformation
+    {
+        public uint FileAttributes;
+        public ByHandleFileTime CreationTime;
+        public ByHandleFileTime LastAccessTime;
+        public ByHandleFileTime LastWriteTime;
+        public uint VolumeSerialNumber;
+        public uint FileSizeHigh;
+        public uint FileSizeLow;
+        public uint NumberOfLinks;
+        public uint FileIndexHigh;
+        public uint FileIndexLow;
+    }
+
+    [DllImport("kernel32.dll", EntryPoint = "GetFileInformationByHandle", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    internal static extern bool GetFileInformationByHandleIntoByHandleFileInformation(SafeFileHandle file, out ByHandleFileInformation information);
+
     [DllImport("kernel32.dll", EntryPoint = "GetFinalPathNameByHandleW", CharSet = CharSet.Unicode, SetLastError = true)]
     internal static extern uint GetFinalPathNameByHandle(SafeFileHandle file, StringBuilder path, uint pathCapacity, uint flags);
 
