@@ -136,9 +136,8 @@ internal sealed class BackupPipeHandlers(PipeHandlerContext context)
                         new CreateServerBackupPayload(
                             profileId, request.GetRequiredPayload<ServerIdPayload>().DisplayName),
                         cancellationToken, steps),
-                    (completed, result) => ActivityRecorder.CompleteBackupAsync(
-                        completed, activity.StopId, result, context.ServerStatuses.Current(profileId)),
-                    cancellationToken, activity.StopId, steps),
+                    ActivityRecorder.CompleteBackupAsync,
+                    cancellationToken),
                 cancellationToken).ConfigureAwait(false);
     }
 
