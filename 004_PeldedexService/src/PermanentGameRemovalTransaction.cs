@@ -1,7 +1,8 @@
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Domain;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
+using Peldedex.Service.RemotePortal;
+using Peldedex.Service.Supervisor;
 using Microsoft.Extensions.Logging;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -14,7 +15,7 @@ internal sealed class PermanentGameRemovalTransaction
     private readonly PeldedexPaths _paths;
     private readonly ServerCatalogStore _catalogStore;
     private readonly IRemoteStartPasswordCleaner? _secretStore;
-    private readonly ILogger<CoreKeeperSupervisor> _logger;
+    private readonly ILogger<GameServerSupervisor> _logger;
     private readonly IPermanentGameRemovalCheckpoint? _checkpoint;
     private readonly AtomicJsonStore _json = new();
 
@@ -22,7 +23,7 @@ internal sealed class PermanentGameRemovalTransaction
         PeldedexPaths paths,
         ServerCatalogStore catalogStore,
         IRemoteStartPasswordCleaner? secretStore,
-        ILogger<CoreKeeperSupervisor> logger,
+        ILogger<GameServerSupervisor> logger,
         IPermanentGameRemovalCheckpoint? checkpoint = null)
     {
         _paths = paths;

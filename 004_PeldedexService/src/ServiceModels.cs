@@ -8,6 +8,7 @@ using System.Timers;
 using Peldedex.Core;
 using Peldedex.Core.Configuration;
 using Peldedex.Discord;
+using Peldedex.Service.RemotePortal;
 
 namespace Peldedex.Service;
 
