@@ -30,6 +30,9 @@ public sealed record OfficialEndpointOptions
 
     public string PeldedexUpdatePackageBaseUri { get; init; } = DefaultPeldedexUpdatePackageBaseUri;
 
+    /// <summary>The licence server's base address; it keeps its trailing slash.</summary>
+    public string LicenceServiceBaseUri { get; init; } = Peldedex.Core.Licensing.LicenceService.DefaultBaseUri;
+
     /// <summary>
     /// Empty strings switch every official endpoint off; the validator throws on empty catalog
     /// addresses, so these options must not be passed to it.

@@ -92,7 +92,7 @@ internal static class PeldedexServiceHostComposition
                     AllowAutoRedirect = false,
                     UseCookies = false
                 }),
-                new Uri("https://peldedex.example/peldedex/licence/v2/"),
+                new Uri(officialEndpoints.LicenceServiceBaseUri),
                 LicenceFiles.LicencePath(provider.GetRequiredService<PeldedexPaths>()),
                 provider.GetRequiredService<TimeProvider>(),
                 provider.GetRequiredService<ILoggerFactory>().CreateLogger<PeldedexCaRequestSigner>()));
@@ -123,7 +123,7 @@ internal static class PeldedexServiceHostComposition
                 AllowAutoRedirect = false,
                 UseCookies = false
             }),
-            new Uri("https://peldedex.example/peldedex/licence/v2/"),
+            new Uri(officialEndpoints.LicenceServiceBaseUri),
             provider.GetRequiredService<IPeldedexCaRequestSigner>()));
         services.AddSingleton(provider => new LicenceMaintenance(
             provider.GetRequiredService<PeldedexPaths>(),
