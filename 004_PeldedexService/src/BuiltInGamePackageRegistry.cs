@@ -5,6 +5,10 @@ using Peldedex.Core.Activity;
 using Peldedex.Core.Packages;
 using Peldedex.Core.ManagedPorts;
 using Peldedex.Core.Runtime;
+using Peldedex.Service.Activity;
+using Peldedex.Service.GameAdapters;
+using Peldedex.Service.Packages;
+using Peldedex.Service.SteamCmd;
 
 namespace Peldedex.Service;
 
@@ -16,7 +20,7 @@ internal sealed partial class BuiltInGamePackageRegistry
 {
     private Peldedex.Core.Paths.PeldedexPaths bsd; private ServerProfileStore bse;
     private ServerRuntimeStateStore bsf; private GamePackageInstallationStatusStore bsg;
-    private CoreKeeperSupervisor bsh; private IOnlineGamePackageCatalog bsi;
+    private Supervisor.GameServerSupervisor bsh; private IOnlineGamePackageCatalog bsi;
     private SteamCmdInstallationCoordinator? bsj;
     private PackageSettingsMaterializer? bsk; private IAddGamePublicationCheckpoint? bsl;
     private GameAdapterGalleryRepositoryV2Orchestrator? bsm;
@@ -37,7 +41,7 @@ internal sealed partial class BuiltInGamePackageRegistry
 
     public BuiltInGamePackageRegistry(Peldedex.Core.Paths.PeldedexPaths paths, ServerProfileStore profileStore,
         ServerRuntimeStateStore runtimeStore, GamePackageInstallationStatusStore installationStore,
-        CoreKeeperSupervisor supervisor, IOnlineGamePackageCatalog onlineCatalog,
+        Supervisor.GameServerSupervisor supervisor, IOnlineGamePackageCatalog onlineCatalog,
         SteamCmdInstallationCoordinator? installationCoordinator = null,
         PackageSettingsMaterializer? settingsMaterializer = null,
         IAddGamePublicationCheckpoint? publicationCheckpoint = null,
