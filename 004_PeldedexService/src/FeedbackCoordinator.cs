@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using Peldedex.Core.Feedback;
 
-namespace Peldedex.Service;
+namespace Peldedex.Service.Diagnostics;
 
 sealed class FeedbackCoordinator
 {

@@ -5,6 +5,7 @@ using Peldedex.Core.Diagnostics;
 using Peldedex.Core.Feedback;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
+using Peldedex.Service.Diagnostics;
 
 namespace Peldedex.Service;
 

@@ -2,6 +2,8 @@ using Peldedex.Core;
 using System.Security.Cryptography;
 using System.Text;
 
+using Peldedex.Service.Diagnostics;
+
 namespace Peldedex.Service;
 
 internal interface IDiagnosticSecretProvider

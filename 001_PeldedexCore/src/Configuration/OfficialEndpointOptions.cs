@@ -33,6 +33,9 @@ public sealed record OfficialEndpointOptions
     /// <summary>The licence server's base address; it keeps its trailing slash.</summary>
     public string LicenceServiceBaseUri { get; init; } = Peldedex.Core.Licensing.LicenceService.DefaultBaseUri;
 
+    /// <summary>The Feedback website's base address.</summary>
+    public string FeedbackServiceBaseUri { get; init; } = "https://portal.example/";
+
     /// <summary>
     /// Empty strings switch every official endpoint off; the validator throws on empty catalog
     /// addresses, so these options must not be passed to it.
