@@ -15,7 +15,6 @@ using Peldedex.Core.Ipc;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Runtime;
 using Peldedex.Core;
-using AppIcons = Peldedex.Desktop.Views.Icons;
 using SelectionRadioButton = System.Windows.Controls.RadioButton;
 
 namespace Peldedex.Desktop;
@@ -266,7 +265,7 @@ public partial class MainWindow : IDesktopShell, IPeldedexUpdateHandoff, IGameSe
         _hostStatsRefreshing = true;
         try
         {
-            PerformanceDashboardResult dashboard = await _client.SendAsync<PerformanceDashboardResult>(PipeOperation.LoadPerformanceDashboard);
+            PerformanceDashboardResult dashboard = await _client.SendAsync<PerformanceDashboardResult>(PipeOperation.GetPerformanceDashboard);
             HostPerformanceSample? sample = dashboard.Host.Current;
             // The current sample is appended to the history, and DistinctBy on the timestamp keeps
             // the first occurrence. If the history already holds that sample, the chart does not

@@ -1,4 +1,3 @@
-using Peldedex.Core.Domain;
 using Peldedex.Core.Ipc;
 
 namespace Peldedex.Desktop;
@@ -68,7 +67,7 @@ internal sealed class SteamConsoleViewModel(IDesktopShell shell, OperationsCente
         try
         {
             var result = await shell.Client.SendAsync<SteamConsolePayload, SteamConsoleResult>(
-                PipeOperation.SteamConsoleGet,
+                PipeOperation.GetSteamConsole,
                 new SteamConsolePayload(null, Guid.ParseExact(key[2..], "N"), console.SessionId, console.After));
             console.Loaded = true;
             console.Failure = null;
