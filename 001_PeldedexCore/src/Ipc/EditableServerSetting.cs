@@ -68,4 +68,7 @@ public sealed record EditableServerSetting(
     public string? TrueLabel { get; init; }
 
     public string? FalseLabel { get; init; }
+
+    /// <summary>True when the value is a package-declared map list.</summary>
+    public bool IsMapList { get; init; }
 }

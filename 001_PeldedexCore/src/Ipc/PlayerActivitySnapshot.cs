@@ -14,6 +14,10 @@ public sealed record PlayerActivitySnapshot(
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public bool? RosterIsReliable { get; init; }
 
+    /// <summary>When each player on the roster came online, keyed by name.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public IReadOnlyDictionary<string, DateTimeOffset>? OnlineSinceUtc { get; init; }
+
     /// <summary>
     /// Excluded from JSON because it is derived. A missing RosterIsReliable (null) counts as
     /// reliable, so only an explicit false withholds the roster when IsReliable is true.

@@ -9,4 +9,6 @@ public enum GamePackageInstallationState
     Installing,
     Installed,
     Failed,
+    PackageUnavailable = NotInstalled,
+    InstallOrUpdate = Installing,
 }
