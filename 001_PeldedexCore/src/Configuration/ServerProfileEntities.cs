@@ -28,6 +28,12 @@ public sealed record ServerProfile
         new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     public bool ManageWindowsFirewall { get; init; } = true;
     public bool AllowPublicFirewallProfile { get; init; }
+    /// <summary>
+    /// The numbered copy of a shared game install this server runs from; null for the package's
+    /// own install. Omitted from the JSON when null.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    public int? InstallCopy { get; init; }
 }
 
 

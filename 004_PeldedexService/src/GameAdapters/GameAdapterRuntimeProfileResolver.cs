@@ -9,22 +9,10 @@ namespace Peldedex.Service.GameAdapters;
 /// Turns a saved profile or a retained identity into a package that matches publisher, key,
 /// sequence and both hashes exactly. Any mismatch throws.
 /// </summary>
-internal sealed class GameAdapterRuntimeProfileResolver
+internal sealed partial class GameAdapterRuntimeProfileResolver
 {
     private readonly Func<ExactGameAdapterPackageV2Selection, CancellationToken, Task<ActiveGameAdapterPackageV2>> _loadExactVerified;
     private readonly Func<ExactGameAdapterPackageV2Selection, CancellationToken, Task<ActiveGameAdapterPackageV2>> _loadExactMetadata;
-
-    /// <summary>
-    /// If the coordinator is null the first argument throws, so the second argument never
-    /// dereferences it.
-    /// </summary>
-    internal GameAdapterRuntimeProfileResolver(GameAdapterRepositoryV2ActivationCoordinator activationCoordinator)
-        : this(
-            (activationCoordinator ?? throw new ArgumentNullException(nameof(activationCoordinator)))
-                .LoadExactRetainedPackageAsync,
-            activationCoordinator.LoadExactRetainedMetadataAsync)
-    {
-    }
 
     private GameAdapterRuntimeProfileResolver(
         Func<ExactGameAdapterPackageV2Selection, CancellationToken, Task<ActiveGameAdapterPackageV2>> loadExactVerified,
