@@ -5,7 +5,7 @@ namespace Peldedex.Core.Configuration;
 public sealed record ServerProfile
 {
 
-    public int SchemaVersion { get; init; } = SchemaVersions.ServerProfileV2;
+    public int SchemaVersion { get; init; } = SchemaVersions.ServerProfile;
 
     /// <summary>
     /// Omitted from the JSON when null, so profiles without a V2 adapter package serialize without

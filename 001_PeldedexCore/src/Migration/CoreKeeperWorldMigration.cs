@@ -633,16 +633,16 @@ public sealed partial class CoreKeeperWorldMigration
                 }
                 Directory.Move(destination, rollback);
                 _checkpoint?.Invoke(name.Equals("worlds", StringComparison.Ordinal)
-                    ? CoreKeeperMigrationCheckpoint.WorldsOriginalRetained
-                    : CoreKeeperMigrationCheckpoint.ServerMapsOriginalRetained);
+                    ? CoreKeeperMigrationCheckpoint.OriginalWorldsMoved
+                    : CoreKeeperMigrationCheckpoint.OriginalServerMapsMoved);
             }
 
             // When a directory had no original, this move creates it. Recovery from Prepared then
             // finds it and moves it aside as discarded when staged no longer holds it.
             Directory.Move(staged, destination);
             _checkpoint?.Invoke(name.Equals("worlds", StringComparison.Ordinal)
-                ? CoreKeeperMigrationCheckpoint.WorldsStagedCopyPublished
-                : CoreKeeperMigrationCheckpoint.ServerMapsStagedCopyPublished);
+                ? CoreKeeperMigrationCheckpoint.NewWorldsPublished
+                : CoreKeeperMigrationCheckpoint.NewServerMapsPublished);
         }
 
         // Committed is written only after both directories are published. A crash before this

@@ -1,3 +1,5 @@
+using Peldedex.Core.Configuration;
+
 namespace Peldedex.Core.Packages;
 
 /// <summary>
@@ -18,7 +20,7 @@ public static class GameAdapterProfileV2Materializer
         ArgumentNullException.ThrowIfNull(manifest);
         ArgumentNullException.ThrowIfNull(setup);
         GameAdapterPackageV2Codec.ValidateManifestAndThrow(manifest);
-        IReadOnlyDictionary<string, string> settings = ResolveSettings(manifest, setup.Settings);
+        IReadOnlyDictionary<string, string> settings = ResolveSettings(manifest, setup.Settings, generate: false);
         RequireCurrentSettingRules(manifest, settings);
 
         var activePorts = manifest.Ports.Where(port => IsActive(port.When, settings)).ToArray();
@@ -42,6 +44,124 @@ public static class GameAdapterProfileV2Materializer
             [.. activePorts.Select(port => port.Id)],
             [.. firewall.Select(rule => rule.Id)],
             arguments);
+    }
+
+    /// <summary>
+    /// The schema-v2 profile a compiled package runs with for one setup: settings from the setup
+    /// over the manifest's defaults (random names and passwords generated), the active ports with
+    /// their setup values or defaults, and the firewall rules and launch arguments those settings
+    /// switch on. Values saved under older rules pass when the setup says so.
+    /// </summary>
+    public static ServerProfile Materialize(
+        CompiledGameAdapterPackageV2 package,
+        GameAdapterProfileSetupV2 setup)
+    {
+        ArgumentNullException.ThrowIfNull(package);
+        ArgumentNullException.ThrowIfNull(setup);
+        var manifest = package.Manifest;
+        IReadOnlyDictionary<string, string> settings = ResolveSettings(manifest, setup.Settings, generate: true);
+        if (!setup.AcceptValuesSavedBeforeCurrentRules)
+            RequireCurrentSettingRules(manifest, settings);
+
+        var ports = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        foreach (var unknown in setup.Ports.Keys.Where(key => !package.PortsById.ContainsKey(key)))
+            throw new ArgumentException($"The setup names an unknown port '{unknown}'.");
+        foreach (var port in manifest.Ports.Where(port => IsActive(port.When, settings)))
+        {
+            int value = setup.Ports.TryGetValue(port.Id, out int given) ? given : port.DefaultPort;
+            if (value < port.MinimumPort || value > port.MaximumPort)
+                throw new ArgumentException($"The port '{port.Id}' is outside its declared range.");
+            ports[port.Id] = value;
+        }
+
+        var id = setup.ProfileId ?? Guid.NewGuid();
+        var arguments = package.ArgumentList
+            .Where(argument => IsActive(argument.When, settings)
+                && (argument.Kind != GameAdapterValueKind.Port || ports.ContainsKey(argument.Value)))
+            .Select(argument => ToLaunchArgument(argument, settings, id))
+            .ToArray();
+        var firewall = package.FirewallById.Values
+            .Where(rule => ports.ContainsKey(rule.Requirement.PortName) && IsActive(rule.When, settings))
+            .Select(rule => rule.Requirement)
+            .OrderBy(rule => rule.Id, StringComparer.Ordinal)
+            .ToArray();
+        return new ServerProfile
+        {
+            SchemaVersion = SchemaVersions.ServerProfileV2,
+            AdapterPackageV2 = new GameAdapterProfileV2Identity
+            {
+                PublisherId = manifest.PublisherId,
+                SigningKeyId = package.SigningKeyId,
+                Sequence = manifest.Sequence,
+                UnsignedEnvelopeSha256 = package.UnsignedEnvelopeSha256,
+                ArchiveSha256 = package.ArchiveSha256
+            },
+            Id = id,
+            DisplayName = setup.ServerName ?? package.PackageMetadata.DisplayName,
+            RouterNameBasis = setup.RouterNameBasis,
+            Package = package.PackageMetadata with { FirewallRequirements = firewall },
+            Launch = new ProcessLaunchConfiguration
+            {
+                ExecutableRelativePath = manifest.Launch.ExecutableRelativePath,
+                WorkingDirectoryRelativePath = manifest.Launch.WorkingDirectoryRelativePath,
+                Arguments = arguments
+            },
+            Network = new ServerNetworkConfiguration { Ports = ports },
+            GameSettings = new Dictionary<string, string>(settings, StringComparer.OrdinalIgnoreCase),
+            ManageWindowsFirewall = (setup.ManageWindowsFirewall ?? true) && package.Capabilities.SupportsWindowsFirewall,
+            AllowPublicFirewallProfile = setup.AllowPublicFirewallProfile
+        };
+    }
+
+    /// <summary>
+    /// One value per declared setting to show before a server exists: the literal default, a
+    /// sample generated name, or empty for a password generated at creation.
+    /// </summary>
+    public static IReadOnlyDictionary<string, string> PreviewDefaultSettings(GameAdapterPackageV2Manifest manifest)
+    {
+        ArgumentNullException.ThrowIfNull(manifest);
+        return manifest.Settings.ToDictionary(
+            setting => setting.Id,
+            setting => setting.DefaultKind switch
+            {
+                GameAdapterDefaultValueKind.RandomName => DefaultGameName.Sample(setting.CharacterPolicy),
+                GameAdapterDefaultValueKind.Literal => setting.DefaultValue ?? string.Empty,
+                _ => string.Empty
+            },
+            StringComparer.Ordinal);
+    }
+
+    private static LaunchArgument ToLaunchArgument(
+        GameAdapterLaunchValue argument,
+        IReadOnlyDictionary<string, string> settings,
+        Guid profileId)
+    {
+        string Text(string value) => argument.Prefix + value + argument.Suffix;
+        return argument.Kind switch
+        {
+            GameAdapterValueKind.Literal => LaunchArgument.Literal(Text(argument.Value)),
+            GameAdapterValueKind.Setting => LaunchArgument.Literal(Text(settings.GetValueOrDefault(argument.Value, string.Empty))),
+            GameAdapterValueKind.SettingFirstItem => LaunchArgument.Literal(Text(GameAdapterMapList.First(settings[argument.Value]))),
+            GameAdapterValueKind.ProfileId => LaunchArgument.Literal(Text(profileId.ToString(argument.Value))),
+            GameAdapterValueKind.Port => argument.Prefix is null
+                ? LaunchArgument.ProfilePort(argument.Value)
+                : LaunchArgument.ProfilePortWithPrefix(argument.Prefix, argument.Value),
+            GameAdapterValueKind.RootRelativePath => argument.Prefix is null
+                ? LaunchArgument.RootRelativePath(argument.Value)
+                : LaunchArgument.RootRelativePathWithPrefix(argument.Prefix, argument.Value),
+            GameAdapterValueKind.JavaClassPathDirectory => new LaunchArgument
+            {
+                Kind = LaunchArgumentKind.PeldedexRootRelativeJavaClassPathDirectory,
+                Value = argument.Value
+            },
+            GameAdapterValueKind.ModIdList => new LaunchArgument
+            {
+                Kind = LaunchArgumentKind.ModIdList,
+                Value = argument.Value,
+                Prefix = argument.Prefix
+            },
+            _ => throw new InvalidDataException("A launch value source is unsupported.")
+        };
     }
 
     /// <summary>
@@ -90,7 +210,8 @@ public static class GameAdapterProfileV2Materializer
 
     private static IReadOnlyDictionary<string, string> ResolveSettings(
         GameAdapterPackageV2Manifest manifest,
-        IReadOnlyDictionary<string, string> given)
+        IReadOnlyDictionary<string, string> given,
+        bool generate)
     {
         var byId = manifest.Settings.ToDictionary(setting => setting.Id, StringComparer.Ordinal);
         foreach (string id in given.Keys)
@@ -106,7 +227,11 @@ public static class GameAdapterProfileV2Materializer
             else if (definition.DefaultKind == GameAdapterDefaultValueKind.Literal && definition.DefaultValue is not null)
                 resolved[definition.Id] = definition.DefaultValue;
             else if (definition.DefaultKind == GameAdapterDefaultValueKind.RandomName)
-                resolved[definition.Id] = DefaultGameName.Sample(definition.CharacterPolicy);
+                resolved[definition.Id] = generate
+                    ? DefaultGameName.Create(definition.CharacterPolicy)
+                    : DefaultGameName.Sample(definition.CharacterPolicy);
+            else if (definition.DefaultKind == GameAdapterDefaultValueKind.RandomPassword && generate)
+                resolved[definition.Id] = TemporaryGamePassword.Create();
         }
         return resolved;
     }
