@@ -49,7 +49,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     /// Returns normally only when no store reports pending work. The first pending store found
     /// throws, and the later stores are not checked.
     /// </summary>
-    private async Task RequireNoPendingSaveWorkAsync(
+    private async Task RequireSettledSavePublicationsBeforeAdapterUpdateAsync(
         ServerProfile profile,
         CancellationToken cancellationToken)
     {

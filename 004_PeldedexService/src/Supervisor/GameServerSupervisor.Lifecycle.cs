@@ -1,7 +1,9 @@
 using System.Diagnostics;
+using System.Net.Sockets;
 using Peldedex.Core.Activity;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Ipc;
+using Peldedex.Core.Packages;
 using Peldedex.Core.Runtime;
 using Peldedex.Discord;
 using Peldedex.Service.GameAdapters;
@@ -435,5 +437,134 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         // An unexpected exit counts as poll-reconciled only if the current record equals what
         // reconciliation would produce from the observed identity at the same update time.
         return current == ReconcileUnavailableProcess(observedIdentity, current.UpdatedAtUtc);
+    }
+    public async ValueTask DisposeAsync()
+    {
+        // Observers end first. On a timeout the synchronization objects they may still use are
+        // left undisposed rather than block teardown; game processes are never stopped here.
+        if (!await DetachExitObserversAsync(TimeSpan.FromSeconds(15)).ConfigureAwait(false))
+        {
+            return;
+        }
+
+        foreach (Process process in _ownedProcesses.Values)
+        {
+            process.Dispose();
+        }
+        _ownedProcesses.Clear();
+        foreach (SemaphoreSlim gate in _profileCommands.Values)
+        {
+            gate.Dispose();
+        }
+        _observerShutdown.Dispose();
+        _diagnosticBundleGate.Dispose();
+        _commands.Dispose();
+        _lifecycle.Dispose();
+    }
+
+    /// <summary>
+    /// Every console-owner profile must be safe to leave with the original Service before games
+    /// are left running for an update; the first that is not throws.
+    /// </summary>
+    private async Task RequireConsoleOwnersSafeForUpdateAsync(CancellationToken cancellationToken)
+    {
+        foreach (ServerProfile stored in await _profiles.ListAsync(cancellationToken).ConfigureAwait(false))
+        {
+            if (stored.SchemaVersion != 2)
+            {
+                continue;
+            }
+
+            ResolvedGameAdapterRuntimeProfile selected = await ResolveSchemaV2RuntimeAsync(stored, cancellationToken).ConfigureAwait(false);
+            if (await IsConsoleOwnerProfileAsync(selected.Profile, cancellationToken).ConfigureAwait(false))
+            {
+                await RequireConsoleOwnerLifecycle()
+                    .RequireSafeToLeaveOriginalServiceAsync(selected.Profile.Id, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The maximum the running server advertises over its local Steam query, asked at most once
+    /// per retry interval and remembered for the run it came from. Null when the package declares
+    /// no Steam query, the server is not running or gives no maximum.
+    /// </summary>
+    private async Task<int?> ResolveAdvertisedMaximumPlayersAsync(
+        ServerProfile profile,
+        CompiledGameAdapterPackageV2 package,
+        ServerStatus status,
+        CancellationToken cancellationToken)
+    {
+        if (status.State != ServerState.Running || status.ProcessStartedAtUtc is not { } startedAtUtc)
+        {
+            return null;
+        }
+        if (_advertisedMaximumPlayers.TryGetValue(profile.Id, out var remembered) && remembered.Item1 == startedAtUtc)
+        {
+            return remembered.Item2;
+        }
+
+        GameAdapterProbeDefinition? query = package.ProbesById.Values
+            .Where(probe => probe.SourceKind == GameAdapterProbeSourceKind.SteamA2s && probe.PortId is not null)
+            .OrderBy(probe => probe.Id, StringComparer.Ordinal)
+            .FirstOrDefault();
+        DateTimeOffset now = _time.GetUtcNow();
+        if (query is null
+            || (_advertisedMaximumPlayersAttemptAt.TryGetValue(profile.Id, out DateTimeOffset attemptedAt)
+                && now - attemptedAt < AdvertisedMaximumPlayersRetry))
+        {
+            return null;
+        }
+
+        _advertisedMaximumPlayersAttemptAt[profile.Id] = now;
+        try
+        {
+            int port = checked(profile.Network.GetRequiredPort(query.PortId!) + query.PortOffset);
+            var info = await _advertisedLimitQuery.QueryLocalAsync(port, cancellationToken).ConfigureAwait(false);
+            if (info?.MaximumPlayers is not int maximum)
+            {
+                return null;
+            }
+            _advertisedMaximumPlayers[profile.Id] = (startedAtUtc, maximum);
+            return maximum;
+        }
+        catch (Exception exception) when (exception is SocketException or TimeoutException or IOException
+            or InvalidDataException or OverflowException or KeyNotFoundException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Copies a file the game may still be writing into the bundle entry, which it closes. False
+    /// when the file cannot be read or grows past maximumBytes.
+    /// </summary>
+    private static async Task<bool> CopySharedDiagnosticBinaryAsync(
+        string path,
+        Stream destination,
+        long maximumBytes,
+        CancellationToken cancellationToken)
+    {
+        await using (destination.ConfigureAwait(false))
+        {
+            try
+            {
+                await using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 65536, FileOptions.SequentialScan | FileOptions.Asynchronous);
+                if (input.Length > maximumBytes) return false;
+                var buffer = new byte[65536];
+                long copied = 0;
+                while (true)
+                {
+                    var read = await input.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
+                    if (read == 0) return true;
+                    copied += read;
+                    if (copied > maximumBytes) return false;
+                    await destination.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
+                }
+            }
+            catch (IOException) { return false; }
+            catch (UnauthorizedAccessException) { return false; }
+        }
     }
 }
