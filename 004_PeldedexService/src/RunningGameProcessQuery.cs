@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using Peldedex.Service.NativeState;
+using Peldedex.Service.Hosting;
+using Peldedex.Service.Supervisor;
 using Microsoft.Win32.SafeHandles;
 
 namespace Peldedex.Service;
