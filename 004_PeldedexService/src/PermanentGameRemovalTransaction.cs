@@ -1,6 +1,7 @@
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
+using Peldedex.Service.ConsoleOwner;
 using Peldedex.Service.RemotePortal;
 using Peldedex.Service.Supervisor;
 using Microsoft.Extensions.Logging;
@@ -15,7 +16,7 @@ internal sealed class PermanentGameRemovalTransaction
     private readonly PeldedexPaths _paths;
     private readonly ServerCatalogStore _catalogStore;
     private readonly IRemoteStartPasswordCleaner? _secretStore;
-    private readonly ILogger<GameServerSupervisor> _logger;
+    private readonly ILogger _logger;
     private readonly IPermanentGameRemovalCheckpoint? _checkpoint;
     private readonly AtomicJsonStore _json = new();
 
@@ -23,7 +24,7 @@ internal sealed class PermanentGameRemovalTransaction
         PeldedexPaths paths,
         ServerCatalogStore catalogStore,
         IRemoteStartPasswordCleaner? secretStore,
-        ILogger<GameServerSupervisor> logger,
+        ILogger logger,
         IPermanentGameRemovalCheckpoint? checkpoint = null)
     {
         _paths = paths;
