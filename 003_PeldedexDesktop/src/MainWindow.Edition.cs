@@ -17,18 +17,12 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Peldedex.Core.Activity;
 using Peldedex.Core.Edition;
-using Peldedex.Core.Game;
-using Peldedex.Core.Gsp;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Localization;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.Supervision;
-using Peldedex.Core.Telemetry;
 using Peldedex.Core.Updates;
-using Peldedex.Core.Web;
-using Peldedex.Desktop.Templates;
 
 namespace Peldedex.Desktop;
 
@@ -224,7 +218,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         try
         {
             var status = await _client.SendAsync<ElevationApprovalStatus>(
-                PipeOperation.GetElevationApproval, CancellationToken.None);
+                PipeOperation.GetElevationApprovalStatus, CancellationToken.None);
             PresentAdminApproval(status);
         }
         catch (Exception exception)
@@ -359,7 +353,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         try
         {
             var edition = await _client.SendAsync<PeldedexEditionStatus>(
-                PipeOperation.GetPeldedexEdition, CancellationToken.None);
+                PipeOperation.GetEditionStatus, CancellationToken.None);
             ApplyEdition(edition);
         }
         catch (Exception exception) when (!IsServiceConnectionFailure(exception))
@@ -391,7 +385,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         // Without an installed licence the badge, the button and the licence
         // code box ask for a licence code.
         var needsLicence = demo
-            && edition.LimitedBecause == PeldedexLimitReason.NoLicenceInstalled;
+            && edition.LimitedBecause == PeldedexLimitReason.NoLicence;
         DemoEditionBadgeText.Text = needsLicence ? "NO LICENCE" : "DEMO";
         DemoEditionBadge.ToolTip = needsLicence
             ? "This Peldedex has no licence yet: one game, 2 hours per start. Enter your licence code to remove the limits. Nothing you set up is lost."
