@@ -109,7 +109,8 @@ public static class GameAdapterProfileV2Materializer
             Network = new ServerNetworkConfiguration { Ports = ports },
             GameSettings = new Dictionary<string, string>(settings, StringComparer.OrdinalIgnoreCase),
             ManageWindowsFirewall = (setup.ManageWindowsFirewall ?? true) && package.Capabilities.SupportsWindowsFirewall,
-            AllowPublicFirewallProfile = setup.AllowPublicFirewallProfile
+            AllowPublicFirewallProfile = setup.AllowPublicFirewallProfile,
+            InstallCopy = package.InstallCopy
         };
     }
 
