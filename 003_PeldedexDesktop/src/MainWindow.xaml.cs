@@ -58,7 +58,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         try
         {
             _editionCheckRequested = true;
-            ShowTileFeedback("Checking whether this is the full version…");
+            ShowTileFeedback("Checking whether this is the full version…", null);
             await RefreshEditionBestEffortAsync();
         }
         finally { CheckEditionNowButton.IsEnabled = true; }
@@ -227,7 +227,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         _licenceCodeBusy = true;
         try
         {
-            ShowTileFeedback("Checking the licence code with activation.example…");
+            ShowTileFeedback("Checking the licence code with activation.example…", null);
             var result = await _client.SendAsync<ActivateLicenceCodePayload, LicenceActivationResult>(
                 PipeOperation.ActivateLicenceCode,
                 new ActivateLicenceCodePayload(entry.Code));
