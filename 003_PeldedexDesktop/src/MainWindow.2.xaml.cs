@@ -291,8 +291,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         }
         SetFeedback(
             "Peldedex stayed open: " + exception.Message,
-            FeedbackKind.Error,
-            pin: false);
+            FeedbackKind.Error);
         OfferHardShutdown(
             exception.Message + "\n\nPeldedex did not force-stop an unverified process. A server whose clean stop already completed remains stopped.",
             afterFailure: true);
@@ -435,7 +434,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
                 {
                     // With no Service process found, an unverifiable process from the same
                     // executable path blocks the restart instead of being started over or stopped.
-                    if (companions.Count == 0 && await WaitForServiceRemnantsAsync(executable) == ServiceRemnant.Unknown)
+                    if (companions.Count == 0 && await WaitForServiceRemnantsAsync(executable) == PeldedexCompanionProcessManager.ServiceRemnant.Unknown)
                     {
                         throw new InvalidOperationException(
                             "A process is running from Peldedex.Service.exe, but its Peldedex assembly identity could not be verified. It was not stopped.");
@@ -491,7 +490,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
             await PeldedexCompanionProcessManager.WaitForExitAsync(companions[0], timeout: TimeSpan.FromMinutes(10));
             // After the expected process exits, any other same-path process that is neither gone
             // nor a known helper keeps Desktop open.
-            if (await WaitForServiceRemnantsAsync(executable) == ServiceRemnant.Unknown)
+            if (await WaitForServiceRemnantsAsync(executable) == PeldedexCompanionProcessManager.ServiceRemnant.Unknown)
             {
                 throw new InvalidOperationException(
                     "Service accepted shutdown but another process from Peldedex.Service.exe is still running (" +
@@ -506,10 +505,10 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         }
     }
 
-    private async Task<ServiceRemnant> WaitForServiceRemnantsAsync(string executable)
+    private async Task<PeldedexCompanionProcessManager.ServiceRemnant> WaitForServiceRemnantsAsync(string executable)
     {
         var remnant = _companionProcesses.ClassifyServiceRemnants(executable);
-        if (remnant != ServiceRemnant.KnownHelpers)
+        if (remnant != PeldedexCompanionProcessManager.ServiceRemnant.KnownHelpers)
         {
             return remnant;
         }

@@ -166,7 +166,7 @@ public partial class MainWindow : IDesktopShell, IPeldedexUpdateHandoff, IGameSe
     {
         // Transitional states count as running, so a starting, patching or stopping server stays
         // in the panel until it settles.
-        ServerCardViewModel[] running = _servers.Cards.Where(static card => card.State is ServerState.Online or ServerState.Starting or ServerState.Patching or ServerState.Stopping).ToArray();
+        ServerCardViewModel[] running = _servers.Cards.Where(static card => card.State is ServerState.Running or ServerState.Starting or ServerState.Updating or ServerState.Stopping).ToArray();
         // The collection is replaced only when the sequence of cards differs, so a refresh with no
         // change does not clear and rebuild the bound items.
         if (!running.SequenceEqual(_runningNow))
@@ -243,6 +243,7 @@ public partial class MainWindow : IDesktopShell, IPeldedexUpdateHandoff, IGameSe
                     ? "Loading player activity…"
                     : "This server has no player-activity data yet."),
                 fontSize: 14,
+                weight: FontWeights.Normal,
                 foreground: (Brush)FindResource(_playerActivityProblem is null ? "MutedBrush" : "BadBrush")));
             return;
         }
@@ -392,8 +393,8 @@ public partial class MainWindow : IDesktopShell, IPeldedexUpdateHandoff, IGameSe
         string query = QuickJumpSearchBox.Text.Trim();
         QuickJumpEntry[] matches = _quickJumpEntries
             .Where(entry => query.Length == 0
-                || entry.Title.Contains(query, StringComparison.CurrentCultureIgnoreCase)
-                || entry.Location.Contains(query, StringComparison.CurrentCultureIgnoreCase)
+                || entry.Label.Contains(query, StringComparison.CurrentCultureIgnoreCase)
+                || entry.Group.Contains(query, StringComparison.CurrentCultureIgnoreCase)
                 || entry.Detail.Contains(query, StringComparison.CurrentCultureIgnoreCase))
             .ToArray();
         QuickJumpResultsList.ItemsSource = matches;

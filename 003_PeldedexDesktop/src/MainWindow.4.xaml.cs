@@ -67,7 +67,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
 
     void IServerPageHost.Feedback(string message, FeedbackKind kind,
         string? activityTitle, string? terminalActivityStatus)
-        => SetFeedback(message, kind, activityTitle: activityTitle,
+        => SetFeedback(message, kind, activityTitleOverride: activityTitle,
             terminalActivityStatus: terminalActivityStatus);
 
     ActiveFirewallProfile IServerPageHost.ActiveFirewallProfile
@@ -102,7 +102,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         Guid profileId)
         => RemotePortalSection.GetExternalPortTestStatus(profileId);
     Task IGameServersHost.RefreshRemotePortalAsync()
-        => RemotePortalSection.RefreshStatusBestEffortAsync(interactive: true);
+        => RemotePortalSection.RefreshStatusBestEffortAsync(force: true);
     void IGameServersHost.ShowTileRecentLog(ServerCardViewModel tile, string text)
         => UpdateTileRecentLog(tile, text);
 
@@ -284,9 +284,9 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         {
             await EnsureServiceAsync();
             await LoadProfileAsync();
-            await HostPowerCard.ViewModel.RefreshBestEffortAsync(forceDiagnostics: true);
+            await HostPowerCard.ViewModel.RefreshBestEffortAsync(force: true);
             if (_page.ProfileId.HasValue) await RefreshAsync();
-            await RemotePortalSection.RefreshStatusBestEffortAsync(interactive: true);
+            await RemotePortalSection.RefreshStatusBestEffortAsync(force: true);
             SetFeedback("Peldedex's local engine is ready again.", FeedbackKind.Success);
         }
         catch (Exception recoveryError)
@@ -425,14 +425,14 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         var initialState = await ProbeWebControlAsync();
         if (initialState == WebProbeState.Ready)
         {
-            SetWebState(ReadinessState.Ready, LocalWebReadyText());
+            SetWebState(ReadinessState.Ready, LocalWebReadyText(engineConnecting: false));
             return;
         }
         // A 503 from health means Web itself is serving and is waiting for the engine. It counts
         // as ready, and no second process is started.
         if (initialState == WebProbeState.WaitingForEngine)
         {
-            SetWebState(ReadinessState.Ready, LocalWebReadyText(waitingForEngine: true));
+            SetWebState(ReadinessState.Ready, LocalWebReadyText(engineConnecting: true));
             return;
         }
         try
@@ -461,8 +461,8 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
                     if (probe is WebProbeState.Ready or WebProbeState.WaitingForEngine)
                     {
                         SetWebState(ReadinessState.Ready, probe == WebProbeState.Ready
-                            ? LocalWebReadyText()
-                            : LocalWebReadyText(waitingForEngine: true));
+                            ? LocalWebReadyText(engineConnecting: false)
+                            : LocalWebReadyText(engineConnecting: true));
                         return;
                     }
 
@@ -608,8 +608,8 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         if (state is WebProbeState.Ready or WebProbeState.WaitingForEngine)
         {
             SetWebState(ReadinessState.Ready, state == WebProbeState.Ready
-                ? LocalWebReadyText()
-                : LocalWebReadyText(waitingForEngine: true));
+                ? LocalWebReadyText(engineConnecting: false)
+                : LocalWebReadyText(engineConnecting: true));
             return;
         }
 

@@ -156,8 +156,8 @@ public partial class MainWindow
         // With today as day 0, the window covers days -6 through 0, seven calendar days.
         // DefaultIfEmpty gives 0 when no day falls in range, where Max alone would throw.
         int sevenDayPeak = server.Daily
-            .Where(day => day.DayUtc >= DateTime.UtcNow.Date.AddDays(-6))
-            .Select(day => day.PeakOnlinePlayers)
+            .Where(day => day.Date >= DateOnly.FromDateTime(DateTime.UtcNow.Date.AddDays(-6)))
+            .Select(day => day.PeakOnlinePlayers ?? 0)
             .DefaultIfEmpty(0)
             .Max();
         UniformGrid metrics = new() { Columns = 3, Margin = new(0, 0, 0, 11) };
@@ -182,7 +182,7 @@ public partial class MainWindow
         trend.SetData([
             new DsmChartSeries("Players", accentBrush, [.. server.Daily.Select(day => (double?)day.UniquePlayers)]),
             new DsmChartSeries("Peak players", (System.Windows.Media.Brush)FindResource("GoodBrush"), [.. server.Daily.Select(day => (double?)day.PeakOnlinePlayers)])
-        ], [.. server.Daily.Select(day => day.Day.ToString("MMM d"))]);
+        ], [.. server.Daily.Select(day => day.Date.ToString("MMM d"))]);
         ((StackPanel)((Decorator)trendCard).Child).Children.Add(trend);
         Grid.SetColumn(trendCard, 2);
         visuals.Children.Add(trendCard);
@@ -270,10 +270,10 @@ public partial class MainWindow
 
     private void UpdateRefreshCadenceForPackageInstallation()
     {
-        // Refresh runs at the SteamCmd cadence while any installation is in the SteamCmd runtime
-        // state, and at the normal cadence otherwise.
+        // Refresh runs at the SteamCmd cadence while any installation is installing, and at the
+        // normal cadence otherwise.
         _refreshTimer.Interval = _servers.InstallationStatuses.Values
-            .Any(status => status.State == GamePackageInstallationState.SteamCmdRuntime)
+            .Any(status => status.State == GamePackageInstallationState.Installing)
             ? SteamCmdInstallRefreshInterval
             : NormalRefreshInterval;
     }

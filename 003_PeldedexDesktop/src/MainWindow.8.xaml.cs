@@ -23,6 +23,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
     {
         Unavailable,
         WaitingForEngine,
-        Ready
+        Ready,
+        HealthDegraded
     }
 }

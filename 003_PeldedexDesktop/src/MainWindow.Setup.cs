@@ -168,9 +168,8 @@ public partial class MainWindow
             }
             else
             {
-                // Running, Starting and Degraded count as live and are stopped; any other state is
-                // started.
-                _ = card.State is ServerState.Running or ServerState.Starting or ServerState.Degraded
+                // Running and Starting count as live and are stopped; any other state is started.
+                _ = card.State is ServerState.Running or ServerState.Starting
                     ? _servers.StopAsync(card)
                     : _servers.StartAsync(card);
             }

@@ -342,7 +342,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         // One TailLog round trip refreshes this server's card and the visible Edit drawer.
         await _servers.RefreshTileLogBestEffortAsync(profileId);
         ServerEditor.ShowLog(NativePresentationRules.FormatRecentLogText(
-            _servers.Logs.GetValueOrDefault(profileId), _servers.IsGameDownloadActive(profileId)));
+            _servers.Logs.GetValueOrDefault(profileId)));
     }
 
     private void UpdateTileRecentLog(ServerCardViewModel tile, string text)

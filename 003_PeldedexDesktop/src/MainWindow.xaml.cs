@@ -296,6 +296,16 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
     }
 
+    private async Task ShowLicenceTransferDialogAsync()
+    {
+        var window = new LicenceTransferWindow(_client, (message, succeeded) => ShowTileFeedback(message, succeeded), ApplyEdition)
+        {
+            Owner = this
+        };
+        window.ShowDialog();
+        if (window.Moved) await RefreshEditionBestEffortAsync();
+    }
+
     private void ClearLicenceCodeProblem()
     {
         LicenceCodeBox.ClearValue(Control.BorderBrushProperty);
@@ -423,12 +433,12 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
                     await WebAccessSection.ViewModel.RefreshAsync();
                     StartupStep("Loading servers");
                     await LoadProfileAsync();
-                    await HostPowerCard.ViewModel.RefreshBestEffortAsync(showErrors: true);
+                    await HostPowerCard.ViewModel.RefreshBestEffortAsync(force: true);
                     // The page refresh needs a selected profile.
                     if (_page.ProfileId is not null) await RefreshAsync();
                     StartupStep("Loading players and connections");
-                    await RefreshEmbeddedPlayerActivityAsync(manual: true);
-                    await RemotePortalSection.RefreshStatusBestEffortAsync(manual: true);
+                    await RefreshEmbeddedPlayerActivityAsync(force: true);
+                    await RemotePortalSection.RefreshStatusBestEffortAsync(force: true);
                     await ManagedPortsSection.ViewModel.RefreshBestEffortAsync(false);
                     await DiscordSection.RefreshStatusAsync();
                 }
@@ -450,7 +460,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         if (_serviceOnline && !_shutdownRequested)
         {
             await RefreshEditionBestEffortAsync();
-            if (await ShowFirstRunSetupIfNeededAsync()) await RefreshUsageStatisticsAsync();
+            if (await ShowFirstRunSetupIfNeededAsync(force: false)) await RefreshUsageStatisticsAsync();
             else await AskUsageStatisticsIfUnansweredAsync();
         }
     }

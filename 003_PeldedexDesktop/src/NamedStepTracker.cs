@@ -33,6 +33,15 @@ internal abstract class NamedStepTracker
         _currentSinceUtc = _clock();
     }
 
+    /// <summary>
+    /// Puts the step that was running in front of the failure's message, so the report says where
+    /// it stopped; before any step began the failure comes back unchanged.
+    /// </summary>
+    internal Exception NameFailure(Exception exception) =>
+        _current < 0
+            ? exception
+            : new InvalidOperationException($"{_steps[_current]} failed: {exception.Message}", exception);
+
     internal OperationProgressView View()
     {
         var steps = _steps.Select((label, index) => new OperationStepView(
