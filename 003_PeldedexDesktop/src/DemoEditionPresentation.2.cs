@@ -153,7 +153,7 @@ internal static partial class DemoEditionPresentation
         var licence = edition.Licence;
         // Only a rejected or revoked licence yields a message; every other state, or no licence,
         // gives null.
-        if (licence is null || licence.State is not (PeldedexLicenceState.Rejected or PeldedexLicenceState.Revoked))
+        if (licence is null || licence.State is not PeldedexLicenceState.Refused)
         {
             return null;
         }

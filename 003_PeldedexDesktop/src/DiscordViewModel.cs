@@ -147,9 +147,9 @@ internal sealed class DiscordViewModel : ViewModelBase
         // Connected and Unavailable take precedence over the configured flag, so an unreachable
         // service reads as failed even when nothing is configured.
         BadgeTone = state == DiscordConnectionState.Connected ? DiscordBadgeTone.Connected
-            : state == DiscordConnectionState.Unavailable ? DiscordBadgeTone.Failed
-            : !configured ? DiscordBadgeTone.Idle
-            : DiscordBadgeTone.Working;
+            : state == DiscordConnectionState.Unavailable ? DiscordBadgeTone.Unavailable
+            : !configured ? DiscordBadgeTone.NotConfigured
+            : DiscordBadgeTone.Warning;
         // With configured left at its default, Unavailable falls through to its enum name.
         BadgeText = state is DiscordConnectionState.Connected ? "Connected"
             : !configured ? "Not configured"

@@ -66,7 +66,7 @@ internal static class DuplicateServerPresentation
 
     /// <summary>The numbered values a new server needs, in the order they are shown to the user.</summary>
     internal static IReadOnlyList<GamePackageSetupField> PortFields(GamePackageCatalogItem package)
-        => package.SetupFields.Where(field => field.Kind == GamePackageSetupFieldKind.Port).ToArray();
+        => package.SetupFields.Where(field => field.Kind == GamePackageSetupFieldKind.Integer).ToArray();
 
     /// <summary>
     /// What a server is called. It defaults to the game's name plus a number that no server is using,
@@ -107,8 +107,8 @@ internal static class DuplicateServerPresentation
     /// </summary>
     internal static string WorldNote(DuplicateWorldChoice world, string sourceName) => world switch
     {
-        DuplicateWorldChoice.Latest => $"{sourceName} keeps running while the backup is copied.",
-        DuplicateWorldChoice.Now => $"If {sourceName} is running it is stopped with its saving stop, backed up and started again, so players are off it for about a minute.",
+        DuplicateWorldChoice.LatestBackup => $"{sourceName} keeps running while the backup is copied.",
+        DuplicateWorldChoice.CurrentWorld => $"If {sourceName} is running it is stopped with its saving stop, backed up and started again, so players are off it for about a minute.",
         _ => "The new server starts with a fresh world. Nothing is copied from the old one's saves."
     };
 
@@ -161,7 +161,7 @@ internal static class DuplicateServerPresentation
     {
         // Only the most recently updated duplicate of this source counts. Older runs are ignored.
         var item = activities
-            .Where(item => item.Operation == PeldedexActivityOperation.DuplicateGameServer && item.ProfileId == sourceProfileId)
+            .Where(item => item.Operation == PeldedexActivityOperation.ServerDuplicate && item.ProfileId == sourceProfileId)
             .OrderByDescending(item => item.UpdatedAtUtc)
             .FirstOrDefault();
         // The percentage is clamped to 0–100, whatever the service reported.
@@ -239,7 +239,7 @@ internal static class DuplicateServerPresentation
 
     /// <summary>What to bring the new server: the saved world when there is one, otherwise a fresh start.</summary>
     internal static DuplicateWorldChoice CopyWorld(DateTimeOffset? latestBackupUtc)
-        => latestBackupUtc is not null ? DuplicateWorldChoice.Latest : DuplicateWorldChoice.Fresh;
+        => latestBackupUtc is not null ? DuplicateWorldChoice.LatestBackup : DuplicateWorldChoice.NewWorld;
 
     internal static string CopyStatus(string sourceName)
         => $"Settings and passwords are copied from {sourceName}; change them later on the new server's page. "

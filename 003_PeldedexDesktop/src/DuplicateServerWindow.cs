@@ -152,8 +152,8 @@ public partial class DuplicateServerWindow : Window
     /// Backup is the fallback when neither of the other two options is checked.
     /// </summary>
     private DuplicateWorldChoice World => WorldNowOption.IsChecked == true
-        ? DuplicateWorldChoice.Now
-        : WorldNewOption.IsChecked == true ? DuplicateWorldChoice.New : DuplicateWorldChoice.Backup;
+        ? DuplicateWorldChoice.CurrentWorld
+        : WorldNewOption.IsChecked == true ? DuplicateWorldChoice.NewWorld : DuplicateWorldChoice.LatestBackup;
 
     private void WorldOption_Checked(object sender, RoutedEventArgs e)
     {

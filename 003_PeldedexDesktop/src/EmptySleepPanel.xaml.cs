@@ -114,7 +114,7 @@ public partial class EmptySleepPanel : UserControl
 
         // A blocker only means something while the switch is on and the host
         // is actually waiting on it.
-        var blocker = enabled && status!.Phase == EmptySleepPhase.Blocked
+        var blocker = enabled && status!.Phase == EmptySleepPhase.Waiting
             ? EmptySleepPresentation.Blocker(status)
             : string.Empty;
         EmptySleepBlockerText.Text = blocker;

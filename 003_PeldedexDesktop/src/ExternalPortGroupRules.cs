@@ -20,7 +20,7 @@ internal static class ExternalPortGroupRules
         ExternalPortTestRoute route = ExternalPortTestRoute.RemotePortal)
     {
         // Any route other than Internet uses the Remote Portal wording.
-        var context = route == ExternalPortTestRoute.Internet
+        var context = route == ExternalPortTestRoute.PeldedexCa
             ? string.IsNullOrWhiteSpace(publicIpv4)
                 ? "Tested from outside your network."
                 : $"Tested from outside your network against {publicIpv4}."
@@ -38,7 +38,7 @@ internal static class ExternalPortGroupRules
         // in the muted tone.
         if (test.Endpoints.Count == 0)
         {
-            var notNeeded = test.Availability == ExternalPortTestAvailability.NotNeeded;
+            var notNeeded = test.Availability == ExternalPortTestAvailability.NoFixedExternalPorts;
             return new ExternalPortGame(
                 test.ProfileId,
                 title,
@@ -74,7 +74,7 @@ internal static class ExternalPortGroupRules
             return (total == 1 ? "Failed" : $"{failed} of {total} failed", ExternalPortTone.Bad);
         // Open needs every endpoint to have succeeded, so one stale port among open ones yields
         // "Stale".
-        if (test.Endpoints.All(endpoint => endpoint.Status == ExternalCheckStatus.Succeeded))
+        if (test.Endpoints.All(endpoint => endpoint.Status == ExternalCheckStatus.Open))
             return ("Open", ExternalPortTone.Good);
         if (test.Endpoints.Any(endpoint => endpoint.Status == ExternalCheckStatus.Stale))
             return ("Stale", ExternalPortTone.Warning);
@@ -120,7 +120,7 @@ internal static class ExternalPortGroupRules
             label,
             target,
             checkedAt,
-            endpoint.Status == ExternalCheckStatus.Succeeded ? null : PortStatus(endpoint.Status),
+            endpoint.Status == ExternalCheckStatus.Open ? null : PortStatus(endpoint.Status),
             PortTone(endpoint.Status),
             endpoint.Port);
     }
@@ -150,19 +150,19 @@ internal static class ExternalPortGroupRules
 
     internal static string PortStatus(ExternalCheckStatus status) => status switch
     {
-        ExternalCheckStatus.Succeeded => "Open",
+        ExternalCheckStatus.Open => "Open",
         ExternalCheckStatus.Failed => "Failed",
         ExternalCheckStatus.Stale => "Stale",
         ExternalCheckStatus.Unavailable => "Unavailable",
-        ExternalCheckStatus.NotNeeded => "Not needed",
+        ExternalCheckStatus.NotApplicable => "Not needed",
         _ => "Not tested",
     };
 
     internal static ExternalPortTone PortTone(ExternalCheckStatus status) => status switch
     {
-        ExternalCheckStatus.Succeeded => ExternalPortTone.Good,
+        ExternalCheckStatus.Open => ExternalPortTone.Good,
         ExternalCheckStatus.Failed => ExternalPortTone.Bad,
-        ExternalCheckStatus.NotNeeded or ExternalCheckStatus.Unavailable => ExternalPortTone.Muted,
+        ExternalCheckStatus.NotApplicable or ExternalCheckStatus.Unavailable => ExternalPortTone.Muted,
         _ => ExternalPortTone.Warning,
     };
 

@@ -39,7 +39,7 @@ public partial class FeedbackCard : UserControl
     {
         _status = status;
         DiagnosticsPanel.UpdateLinkStatus(status);
-        AccountText.Text = status.HasConfirmedLink ? (status.State == FeedbackLinkState.CachedOffline ? "Link unavailable (cached): " : "Linked: ") + status.DisplayName : status.State == FeedbackLinkState.AwaitingApproval ? "Awaiting browser approval" : "Not linked";
+        AccountText.Text = status.HasConfirmedLink ? (status.State == FeedbackLinkState.Unavailable ? "Link unavailable (cached): " : "Linked: ") + status.DisplayName : status.State == FeedbackLinkState.Pairing ? "Awaiting browser approval" : "Not linked";
         LinkedBadge.Visibility = status.HasConfirmedLink && status.State == FeedbackLinkState.Linked ? Visibility.Visible : Visibility.Collapsed;
         StatusText.Text = status.Detail;
         PairingPanel.Visibility = status.UserCode is null ? Visibility.Collapsed : Visibility.Visible;
@@ -55,7 +55,7 @@ public partial class FeedbackCard : UserControl
         UsageText.Text = $"Last-90-day server-observed usage: {TimeSpan.FromSeconds(status.ObservedUsageSeconds).TotalHours:0.##} hours ({status.ObservedUsageSeconds:N0} seconds)." + (status.PendingOptOut ? " Remote opt-out pending; no usage is queued." : "");
         // Linking is offered only with no confirmed link and no approval already under way; a
         // revoked state also blocks it.
-        LinkButton.IsEnabled = !_busy && !status.HasConfirmedLink && status.State is not FeedbackLinkState.AwaitingApproval and not FeedbackLinkState.Revoked;
+        LinkButton.IsEnabled = !_busy && !status.HasConfirmedLink && status.State is not FeedbackLinkState.Pairing and not FeedbackLinkState.ProtectedUnavailable;
         DisconnectButton.IsEnabled = !_busy && status.HasConfirmedLink;
         var recoveryAvailable = FeedbackPresentationRules.ShowLocalRecovery(status);
         LocalRecoveryExpander.Visibility = recoveryAvailable ? Visibility.Visible : Visibility.Collapsed;

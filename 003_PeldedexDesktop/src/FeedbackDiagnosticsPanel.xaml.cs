@@ -101,7 +101,7 @@ public partial class FeedbackDiagnosticsPanel
         ReportPicker.ItemsSource = _result.Reports;
         ReportPicker.SelectedItem = FeedbackDiagnosticPresentationRules.SelectReport(_result.Reports, selectedReportId, _result.ReportId);
         var selected = ReportPicker.SelectedItem as FeedbackDiagnosticReport;
-        var uncertain = _result.State == FeedbackDiagnosticsState.CompletionUncertain;
+        var uncertain = _result.State == FeedbackDiagnosticsState.Uncertain;
         var active = _result.State == FeedbackDiagnosticsState.Uploading;
         ReportsButton.IsEnabled = _linked && !_busy && !uncertain && !active;
         ReportPicker.IsEnabled = _linked && !_busy && !uncertain && !active && _result.Reports.Count > 0;
@@ -118,13 +118,13 @@ public partial class FeedbackDiagnosticsPanel
             UploadSteps.Report("Uploading the reviewed logs");
         }
         else if (!_progressRunning && _result.State == FeedbackDiagnosticsState.Preparing) UploadSteps.Report("Preparing the logs");
-        else if (_result.State == FeedbackDiagnosticsState.Uploaded) UploadSteps.Complete();
+        else if (_result.State == FeedbackDiagnosticsState.Attached) UploadSteps.Complete();
         else UploadSteps.Clear();
         CheckSubmissionButton.Visibility = _result.SubmissionId is not null ? Visibility.Visible : Visibility.Collapsed;
         CheckSubmissionButton.IsEnabled = _linked && !_busy && !active;
         AcknowledgeUncertaintyButton.Visibility = uncertain ? Visibility.Visible : Visibility.Collapsed;
         AcknowledgeUncertaintyButton.IsEnabled = _linked && !_busy;
-        ReportLimitText.Visibility = _result.Reports.Count > 0 || _result.State == FeedbackDiagnosticsState.Invalid ? Visibility.Visible : Visibility.Collapsed;
+        ReportLimitText.Visibility = _result.Reports.Count > 0 || _result.State == FeedbackDiagnosticsState.Unavailable ? Visibility.Visible : Visibility.Collapsed;
         ReportLimitText.Text = (_result.ReportsTruncated ? "Showing your newest 20 bug reports. Use the website for older reports. " : "") + FeedbackDiagnosticPresentationRules.ReportGuidance(selected);
         DiagnosticPreviewPanel.Visibility = _result.Preview is null ? Visibility.Collapsed : Visibility.Visible;
         var preview = _result.Preview;
@@ -239,7 +239,7 @@ public partial class FeedbackDiagnosticsPanel
             new UploadFeedbackDiagnosticPayload(preview.PreviewId, reportId, preview.Sha256, preview.Bytes, true),
             UploadProgressHost,
             "Uploading reviewed logs",
-            FeedbackDiagnosticsState.Uploaded);
+            FeedbackDiagnosticsState.Attached);
     }
     private Task RunProgressAsync<TPayload>(
         PipeOperation operation,
@@ -323,7 +323,7 @@ public partial class FeedbackDiagnosticsPanel
     private async void AcknowledgeUncertainty_Click(object sender, RoutedEventArgs e)
     {
         var owner = Window.GetWindow(this);
-        if (_result.State != FeedbackDiagnosticsState.CompletionUncertain || owner is null || !DsmDialogWindow.Confirm(owner, "Confirm website check", "Have you checked your bug report?", "An unknown upload may already be attached. Have you checked your bug report on the website? Continuing only dismisses this local uncertain result; it does not prove the upload failed or remove any attachment. A new upload will require a fresh preview and approval.", "Yes, I checked", DsmDialogKind.Warning, "No", true)) return;
+        if (_result.State != FeedbackDiagnosticsState.Uncertain || owner is null || !DsmDialogWindow.Confirm(owner, "Confirm website check", "Have you checked your bug report?", "An unknown upload may already be attached. Have you checked your bug report on the website? Continuing only dismisses this local uncertain result; it does not prove the upload failed or remove any attachment. A new upload will require a fresh preview and approval.", "Yes, I checked", DsmDialogKind.Warning, "No", true)) return;
         // Dismissing the uncertain result drops any earlier review, so a new upload needs a fresh
         // preview and consent.
         ClearReview();

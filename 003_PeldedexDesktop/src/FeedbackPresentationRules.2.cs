@@ -12,8 +12,8 @@ internal static class FeedbackPresentationRules
         status.HasConfirmedLink && status.State == FeedbackLinkState.Linked;
 
     internal static bool ShowLocalRecovery(FeedbackStatusResult status) =>
-        status.State is FeedbackLinkState.LinkedOffline or FeedbackLinkState.NeedsReconciliation ||
-        status.PendingOptOut || (status.State == FeedbackLinkState.SignedOut && status.KeyFingerprint is not null);
+        status.State is FeedbackLinkState.Unavailable or FeedbackLinkState.ProtectedUnavailable ||
+        status.PendingOptOut || (status.State == FeedbackLinkState.Unlinked && status.KeyFingerprint is not null);
 
     internal static bool IsRecentUsageHeartbeat(DateTimeOffset? heartbeat, DateTimeOffset now) =>
         heartbeat is { } value && value <= now && now - value <= TimeSpan.FromMinutes(30);

@@ -47,7 +47,7 @@ internal sealed partial class GamePackageSizeResolver
         }
         // Packages that are not installed, or not in the Normal state, are never measured or
         // cached. They get the reviewed estimate, or Unavailable.
-        if (!package.IsInstalled || package.InstallationState != GamePackageInstallationState.Normal)
+        if (!package.IsInstalled || package.InstallationState != GamePackageInstallationState.Installed)
         {
             GamePackageSizeResult result = GamePackageSizeResult.Unavailable;
             // The estimate counts only if it is above zero and at most MaximumReportedBytes.

@@ -1207,7 +1207,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
     public async Task ReorderAsync(Guid sourceId, Guid targetId)
     {
         // Dragging reorders only in Custom sort mode. Dropping a tile on itself does nothing.
-        if (shell.IsBusy || SortMode != ServerTileSortMode.Custom || sourceId == targetId)
+        if (shell.IsBusy || SortMode != ServerTileSortMode.Manual || sourceId == targetId)
         {
             return;
         }
@@ -1482,7 +1482,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
                 ? "\nNext: choose Resume Install when you want the download to continue."
                 : status.State == GamePackageInstallationState.Failed
                     ? "\nNext: review Diagnostics and the installation log, then choose Retry Install. Other servers remain available."
-                    : status.State == GamePackageInstallationState.Pending
+                    : status.State == GamePackageInstallationState.NotInstalled
                         ? "\nNext: choose Retry Install to recover the unfinished installation."
                         : status.State == GamePackageInstallationState.Installed
                             && status.StartedAtUtc is not null
@@ -1911,7 +1911,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
 
     internal static string FormatInstallationState(GamePackageInstallationState state) => state switch
     {
-        GamePackageInstallationState.Pending => "Not installed",
+        GamePackageInstallationState.NotInstalled => "Not installed",
         GamePackageInstallationState.Installing => "Installing / validating",
         GamePackageInstallationState.Installed => "Installed",
         GamePackageInstallationState.Failed => "Installation failed",
@@ -1971,7 +1971,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
                 ExternalPortBadgeKind.Warning,
                 $"Peldedex is testing {gameTitle}'s {ports} from the configured Remote Portal.");
         }
-        if (test?.Availability == ExternalPortTestAvailability.DirectionlessMode)
+        if (test?.Availability == ExternalPortTestAvailability.NoFixedExternalPorts)
         {
             return new ExternalPortBadgePresentation(
                 "External Ports Not Needed",
@@ -1989,7 +1989,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
                 ExternalPortBadgeKind.Bad,
                 $"The Remote Portal did not receive an exact response from {gameTitle} on {string.Join(", ", endpoints.Where(endpoint => endpoint.Status == ExternalCheckStatus.Failed).Select(endpoint => $"{endpoint.Protocol.ToString().ToUpperInvariant()} {endpoint.Port}"))}. Peldedex will retry automatically; this is router-path evidence and does not by itself prove a gameplay join will fail.");
         }
-        if (endpoints.Count > 0 && endpoints.All(endpoint => endpoint.Status == ExternalCheckStatus.Passed))
+        if (endpoints.Count > 0 && endpoints.All(endpoint => endpoint.Status == ExternalCheckStatus.Open))
         {
             if (serverRunning)
             {
@@ -2018,7 +2018,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
 
         // An empty endpoint list ends here as Pending.
         return new ExternalPortBadgePresentation(
-            endpoints.Any(endpoint => endpoint.Status is ExternalCheckStatus.Unavailable or ExternalCheckStatus.Invalid)
+            endpoints.Any(endpoint => endpoint.Status is ExternalCheckStatus.Unavailable or ExternalCheckStatus.Failed)
                 ? "External Ports Unavailable"
                 : "External Ports Pending",
             ExternalPortBadgeKind.Warning,

@@ -37,12 +37,12 @@ static class HostReservationPresentationRules
         {
             PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.Reserved => ("Reserved", "GoodBrush"),
             PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.NotReserved => ("Not reserved", "WarningBrush"),
-            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.ReservedForAnotherAddress => ("Reserved for another address", "WarningBrush"),
-            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.AddressConflict => ("Address conflict", "BadBrush"),
-            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.StaticNetwork => ("Set in Windows", "MutedBrush"),
-            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.ReservationIgnored => ("Another DHCP server", "WarningBrush"),
-            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.NoDhcp => ("Router doesn't run DHCP here", "MutedBrush"),
-            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.NotReadable => ("Set it on the router", "MutedBrush"),
+            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.ReservedDifferentAddress => ("Reserved for another address", "WarningBrush"),
+            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.AddressTaken => ("Address conflict", "BadBrush"),
+            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.FixedInWindows => ("Set in Windows", "MutedBrush"),
+            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.OtherDhcpServer => ("Another DHCP server", "WarningBrush"),
+            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.RouterNotServing => ("Router doesn't run DHCP here", "MutedBrush"),
+            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.Unavailable => ("Set it on the router", "MutedBrush"),
             _ => ("Unavailable", "WarningBrush"),
         };
 
@@ -54,7 +54,7 @@ static class HostReservationPresentationRules
         // hand.
         var showsAtRisk = hasAdapter && status.State is
             PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.Unavailable
-            or PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.NotReadable;
+            or PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.Unavailable;
 
         // ReserveButtonText reads Adapter without a check, so CanReserve must only be true when
         // Adapter is set.

@@ -41,7 +41,7 @@ internal static class ManagedPortGroupRules
             statusText,
             tone,
             string.Join(" ", details),
-            rules.Any(rule => rule.State == ManagedPortRuleState.Conflict),
+            rules.Any(rule => rule.State == ManagedPortRuleState.ManagedElsewhere),
             rules.Select(Line).ToList());
     }
 
@@ -58,9 +58,9 @@ internal static class ManagedPortGroupRules
                     ? "Forward missing"
                     : missingCount == 1 ? "1 forward missing" : $"{missingCount} forwards missing",
                 ExternalPortTone.Bad);
-        if (rules.Any(rule => rule.State == ManagedPortRuleState.DisabledDuplicate))
+        if (rules.Any(rule => rule.State == ManagedPortRuleState.DuplicateConflict))
             return ("Duplicate rule", ExternalPortTone.Warning);
-        if (rules.Any(rule => rule.State == ManagedPortRuleState.Conflict))
+        if (rules.Any(rule => rule.State == ManagedPortRuleState.ManagedElsewhere))
             return ("Another Peldedex host", ExternalPortTone.Warning);
         // Reached only when no rule is missing, duplicated or conflicting; an empty list also
         // passes and reads "All managed".
@@ -106,9 +106,9 @@ internal static class ManagedPortGroupRules
     internal static string StateLabel(ManagedPortRuleState state) => state switch
     {
         ManagedPortRuleState.Managed => "Managed by Peldedex",
-        ManagedPortRuleState.Conflict => "Managed elsewhere",
+        ManagedPortRuleState.ManagedElsewhere => "Managed elsewhere",
         ManagedPortRuleState.Missing => "Forward missing",
-        ManagedPortRuleState.DisabledDuplicate => "Duplicate rule",
+        ManagedPortRuleState.DuplicateConflict => "Duplicate rule",
         _ => "Needs attention"
     };
 

@@ -153,7 +153,7 @@ internal sealed class ModsWindow : Window
 		pendingBody.Children.Add(_pendingList);
 		pendingBody.Children.Add(Muted("Wait until empty › Stop › World backup and restore point › Put the mods in place › Start › Game Ready, or Peldedex puts everything back."));
 		pendingBody.Children.Add(Row(Muted("When"), _timing, _apply,
-			MakeButton("Discard", "SecondaryButtonStyle", async () => await StageAsync(ServerModStageAction.Revert, null, null, null, null, "Updating the staged change…"),
+			MakeButton("Discard", "SecondaryButtonStyle", async () => await StageAsync(ServerModStageAction.Discard, null, null, null, null, "Updating the staged change…"),
 				"Forgets the staged change. Nothing on disk changes.")));
 		_pending = new Border
 		{
@@ -411,10 +411,10 @@ internal sealed class ModsWindow : Window
 		// The choice then survives switching between the Workshop list and the Modrinth list.
 		var selected = _sort.SelectedItem is ComboBoxItem item && item.Tag is ModSearchSort sort
 			? sort
-			: workshop ? ModSearchSort.Subscribed : ModSearchSort.Downloads;
+			: workshop ? ModSearchSort.Trending : ModSearchSort.Popular;
 		_sort.Items.Clear();
-		if (workshop) _sort.Items.Add(new ComboBoxItem { Content = "Popular this week", Tag = ModSearchSort.Subscribed });
-		_sort.Items.Add(new ComboBoxItem { Content = "Most popular", Tag = ModSearchSort.Downloads });
+		if (workshop) _sort.Items.Add(new ComboBoxItem { Content = "Popular this week", Tag = ModSearchSort.Trending });
+		_sort.Items.Add(new ComboBoxItem { Content = "Most popular", Tag = ModSearchSort.Popular });
 		_sort.Items.Add(new ComboBoxItem { Content = "Recently updated", Tag = ModSearchSort.Updated });
 		// "Popular this week" exists only for Workshop and CurseForge. When it was chosen and the
 		// Modrinth list is built, nothing matches and the first item is selected.
@@ -422,7 +422,7 @@ internal sealed class ModsWindow : Window
 		return _sort;
 	}
 
-	private ModSearchSort SelectedSort => _sort.SelectedItem is ComboBoxItem { Tag: ModSearchSort selected } ? selected : ModSearchSort.Downloads;
+	private ModSearchSort SelectedSort => _sort.SelectedItem is ComboBoxItem { Tag: ModSearchSort selected } ? selected : ModSearchSort.Popular;
 
 	private void ListOnceForThisPicker()
 	{
@@ -631,7 +631,7 @@ internal sealed class ModsWindow : Window
 			_alerts.Children.Add(Alert($"{result.UnknownFiles.Count} file(s) Peldedex did not install: {string.Join(", ", result.UnknownFiles)}. The server will not start with unverified files.",
 				MakeButton("Look them up", "SecondaryButtonStyle", async () =>
 					await RunAsync(PipeOperation.ResolveServerModFiles,
-						new ResolveServerModFilesPayload(_profileId, ServerModFileAction.Recognise), "Looking the files up on Modrinth…"),
+						new ResolveServerModFilesPayload(_profileId, ServerModFileAction.LookUp), "Looking the files up on Modrinth…"),
 					"Checks each file's SHA-512 against Modrinth and keeps the ones it recognises for this game version."),
 				MakeButton("Move aside", "SecondaryButtonStyle", async () =>
 					await RunAsync(PipeOperation.ResolveServerModFiles,
@@ -654,8 +654,8 @@ internal sealed class ModsWindow : Window
 		_checkUpdates.IsEnabled = !busy;
 		_orderHint.Text = result.LoadOrder switch
 		{
-			GameAdapterModLoadOrder.BottomWins => "Load order: top to bottom. When two mods change the same thing, the lower one wins.",
-			GameAdapterModLoadOrder.TopWins => "Load order: top to bottom. When two mods change the same thing, the higher one wins.",
+			GameAdapterModLoadOrder.LastWins => "Load order: top to bottom. When two mods change the same thing, the lower one wins.",
+			GameAdapterModLoadOrder.FirstWins => "Load order: top to bottom. When two mods change the same thing, the higher one wins.",
 			_ => string.Empty
 		};
 		_orderHint.Visibility = _orderHint.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
@@ -690,7 +690,7 @@ internal sealed class ModsWindow : Window
 			title.Children.Add(pack.ProjectUrl == null ? new TextBlock { Text = pack.Title, FontWeight = FontWeights.Bold } : Link(pack.Title, pack.ProjectUrl));
 			title.Children.Add(Muted("  " + pack.VersionNumber + " · mod pack"));
 			card.Children.Add(title);
-			var origin = pack.Origin == ModPackOrigin.ServerUpload
+			var origin = pack.Origin == ModPackOrigin.UploadedServerPack
 				? "Uploaded server pack" : "Modrinth pack";
 			card.Children.Add(Muted($"{origin} · {contained.Length} mods · {pack.ConfigFileCount} config files"
 				+ (pack.IgnoredCount > 0 ? $" · {pack.IgnoredCount} other files left out" : string.Empty)));
@@ -814,22 +814,22 @@ internal sealed class ModsWindow : Window
 			card.Children.Add(new TextBlock { Text = config.RelativePath, FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap });
 			(string Text, string Brush) chip = config.Action switch
 			{
-				ModConfigMergeAction.ChoiceRequired => ("You and the pack both changed it: choose", "WarningBrush"),
-				ModConfigMergeAction.TakePackDefault => (config.Choice != null ? "Takes the pack's new default (your choice)" : "Takes the pack's new default", "AccentBrush"),
-				ModConfigMergeAction.RemoveUnedited => ("Removed: the pack no longer ships it and you never edited it", "MutedBrush"),
+				ModConfigMergeAction.Conflict => ("You and the pack both changed it: choose", "WarningBrush"),
+				ModConfigMergeAction.TakeNew => (config.Choice != null ? "Takes the pack's new default (your choice)" : "Takes the pack's new default", "AccentBrush"),
+				ModConfigMergeAction.Remove => ("Removed: the pack no longer ships it and you never edited it", "MutedBrush"),
 				_ => ("Keeps your edit", "GoodBrush")
 			};
 			card.Children.Add(Chips(new[] { chip }));
 			// Choice buttons appear when a choice is required or one was already made, so an
 			// earlier choice can still be changed.
-			var offersChoice = config.Action == ModConfigMergeAction.ChoiceRequired || config.Choice != null;
+			var offersChoice = config.Action == ModConfigMergeAction.Conflict || config.Choice != null;
 			if (!offersChoice) { _pendingList.Children.Add(Card(card)); continue; }
 			_pendingList.Children.Add(Card(card,
-				MakeButton("Keep mine", config.Choice == ModConfigChoice.KeepUserVersion ? "GoodButtonStyle" : "SecondaryButtonStyle", async () =>
-					await StageAsync(ServerModStageAction.ChooseConfig, null, config.Key, null, ModConfigChoice.KeepUserVersion, "Updating the staged change…"),
+				MakeButton("Keep mine", config.Choice == ModConfigChoice.KeepMine ? "GoodButtonStyle" : "SecondaryButtonStyle", async () =>
+					await StageAsync(ServerModStageAction.ChooseConfig, null, config.Key, null, ModConfigChoice.KeepMine, "Updating the staged change…"),
 					"Keeps your version of this file."),
-				MakeButton("Take new", config.Choice == ModConfigChoice.TakePackVersion ? "GoodButtonStyle" : "SecondaryButtonStyle", async () =>
-					await StageAsync(ServerModStageAction.ChooseConfig, null, config.Key, null, ModConfigChoice.TakePackVersion, "Updating the staged change…"),
+				MakeButton("Take new", config.Choice == ModConfigChoice.TakeNew ? "GoodButtonStyle" : "SecondaryButtonStyle", async () =>
+					await StageAsync(ServerModStageAction.ChooseConfig, null, config.Key, null, ModConfigChoice.TakeNew, "Updating the staged change…"),
 					"Replaces your version with the pack's new default. Your version stays in the restore point.")));
 		}
 		foreach (var problem in result.Problems) _pendingList.Children.Add(Alert(problem));
@@ -884,14 +884,14 @@ internal sealed class ModsWindow : Window
 		ModChangeOutcome.RolledBack => "Rolled back automatically",
 		ModChangeOutcome.Failed => "Failed",
 		ModChangeOutcome.Interrupted => "Interrupted",
-		ModChangeOutcome.VerificationUncertain => "Not checked",
+		ModChangeOutcome.NotChecked => "Not checked",
 		_ => "In progress"
 	};
 
 	/// <summary>
 	/// Every requirement other than ClientAndServer is shown as "Server only".
 	/// </summary>
-	private static (string Text, string Brush) Side(ModSideRequirement side) => side == ModSideRequirement.ClientAndServer
+	private static (string Text, string Brush) Side(ModSideRequirement side) => side == ModSideRequirement.Required
 		? ("Players need it too", "WarningBrush")
 		: ("Server only", "AccentBrush");
 

@@ -156,7 +156,7 @@ internal sealed class HostScheduleViewModel : ViewModelBase
             // This is read before saving so the message can report that this save switched empty
             // sleep off.
             var wasEnabled = allDay && Status?.EmptySleep is { Enabled: true };
-            var validatingWindows = !allDay && wakeMode == HostWakeMode.WindowsWake;
+            var validatingWindows = !allDay && wakeMode == HostWakeMode.WindowsWakeTimers;
             // This clears any earlier validation error before the new attempt.
             _view.ShowScheduleValidation(null, false);
             _shell.Feedback(
@@ -172,7 +172,7 @@ internal sealed class HostScheduleViewModel : ViewModelBase
                     new SetHostSchedulePayload(allDay, wakeMode, wake, sleep),
                     fromAllDayToggle
                         ? HostScheduleProgressSlot.AllDay
-                        : HostScheduleProgressSlot.Save);
+                        : HostScheduleProgressSlot.Schedule);
             }
             catch (Exception exception)
             {

@@ -60,7 +60,7 @@ internal static class NativePresentationRules
         status?.Schedule is { Enabled: true, AllDay: false } schedule &&
         schedule.LastEvaluatedSleepLocalDate is not null &&
         schedule.LastDecisionAtUtc is not null &&
-        schedule.LastDecision is HostSleepDecision.RequestFailed or HostSleepDecision.MissedWhileUnavailable &&
+        schedule.LastDecision is HostSleepDecision.SleepRequestFailed or HostSleepDecision.MissedWhilePeldedexWasUnavailable &&
         status.Override is { Enabled: false };
 
     /// <summary>
@@ -185,7 +185,7 @@ internal static class NativePresentationRules
     }
 
     internal static bool CanCreateOrRestoreBackup(ServerState state) =>
-        state is ServerState.Stopped or ServerState.Faulted;
+        state is ServerState.Stopped or ServerState.Error;
 
     internal static NativeServerReadinessPresentation PresentServerReadiness(
         ServerReadinessState readiness,
@@ -197,7 +197,7 @@ internal static class NativePresentationRules
                     ? "Reviewed current-run evidence says this server is ready for players."
                     : detail,
                 true),
-            ServerReadinessState.NotConfirmedReady => new(
+            ServerReadinessState.Unconfirmed => new(
                 "Readiness unconfirmed",
                 string.IsNullOrWhiteSpace(detail)
                     ? "Peldedex has not confirmed player readiness from reviewed current-run evidence."
@@ -243,7 +243,7 @@ internal static class NativePresentationRules
                         : installationState switch
                         {
                             null or GamePackageInstallationState.NotInstalled => "Windows Firewall · Not Installed",
-                            GamePackageInstallationState.Downloading =>
+                            GamePackageInstallationState.Installing =>
                                 "Windows Firewall · Installing",
                             GamePackageInstallationState.Failed => "Windows Firewall · Install Failed",
                             _ => "Windows Firewall Closed"
@@ -299,7 +299,7 @@ internal static class NativePresentationRules
         {
             return installationState switch
             {
-                GamePackageInstallationState.Downloading =>
+                GamePackageInstallationState.Installing =>
                     $"{packageName} is still downloading or installing. Windows Access stays disabled until the package is installed and its trusted executable is ready.",
                 GamePackageInstallationState.Failed =>
                     $"{packageName} did not finish installing. Retry the package installation; Windows Access becomes available only after the tile reports Installed.",
@@ -315,20 +315,20 @@ internal static class NativePresentationRules
         status.Phase == GamePackageInstallationPhase.Paused;
 
     internal static bool CanPauseInstallation(GamePackageInstallationStatus? status) =>
-        status?.State == GamePackageInstallationState.Downloading &&
-        status.Phase is not GamePackageInstallationPhase.Validating and not GamePackageInstallationPhase.Applying;
+        status?.State == GamePackageInstallationState.Installing &&
+        status.Phase is not GamePackageInstallationPhase.Validating and not GamePackageInstallationPhase.Finalizing;
 
     internal static bool CanRequestPackageInstallation(
         GamePackageInstallationState state,
         bool steamCmdInstallAvailable,
         bool profileCanModify) =>
         steamCmdInstallAvailable & profileCanModify &&
-        state != GamePackageInstallationState.Downloading;
+        state != GamePackageInstallationState.Installing;
 
     internal static bool DidPackageInstallationFinish(
         GamePackageInstallationState? previous,
         GamePackageInstallationState current) =>
-        previous == GamePackageInstallationState.Downloading &&
+        previous == GamePackageInstallationState.Installing &&
         current is GamePackageInstallationState.Installed or GamePackageInstallationState.Failed;
 
     internal static bool ShouldReconcilePackageInstallationActivity(
@@ -487,7 +487,7 @@ internal static class NativePresentationRules
     internal static string FormatBackupKind(ServerBackupKind kind) => kind switch
     {
         ServerBackupKind.Manual => "Manual",
-        ServerBackupKind.PreRestore => "Pre-restore safety",
+        ServerBackupKind.PreRestoreSafety => "Pre-restore safety",
         _ => kind.ToString()
     };
 
@@ -528,11 +528,11 @@ internal static class NativePresentationRules
     internal static string FormatHostSleepDecision(HostSleepDecision decision) => decision switch
     {
         HostSleepDecision.None => "Not evaluated",
-        HostSleepDecision.Triggered => "Sleep requested",
-        HostSleepDecision.RequestFailed => "Sleep request failed",
+        HostSleepDecision.SleepRequested => "Sleep requested",
+        HostSleepDecision.SleepRequestFailed => "Sleep request failed",
         HostSleepDecision.SkippedByOverride => "Skipped by Override",
-        HostSleepDecision.SkippedDisabled => "Skipped because disabled",
-        HostSleepDecision.MissedWhileUnavailable => "Missed while Peldedex was unavailable",
+        HostSleepDecision.SkippedBecauseDisabled => "Skipped because disabled",
+        HostSleepDecision.MissedWhilePeldedexWasUnavailable => "Missed while Peldedex was unavailable",
         _ => decision.ToString()
     };
 
@@ -578,9 +578,9 @@ internal static class NativePresentationRules
             candidate.State is ManagedPortsRouterCandidateState.Matched);
         var matched = chosen is not null;
         var anyProbed = candidates.Any(candidate =>
-            candidate.State is ManagedPortsRouterCandidateState.Checking or ManagedPortsRouterCandidateState.NoMatch);
+            candidate.State is ManagedPortsRouterCandidateState.Testing or ManagedPortsRouterCandidateState.Rejected);
         var alternatives = candidates.Where(candidate =>
-            candidate.State is ManagedPortsRouterCandidateState.UsedInstead).ToArray();
+            candidate.State is ManagedPortsRouterCandidateState.AlsoAnswered).ToArray();
         var label = progress.InProgress ? "Testing:" : matched | anyProbed ? "Router:" : "Supported:";
         var chips = candidates.Select(candidate =>
         {
@@ -593,13 +593,13 @@ internal static class NativePresentationRules
                     candidate.DriverId, name, "✓", RouterChipLook.Matched,
                     $"The router answered as {name}; Peldedex manages its forwards with this driver.{AlsoAnsweredNote(candidate, alternatives)}",
                     $"Router is {name}"),
-                ManagedPortsRouterCandidateState.UsedInstead => new RouterChip(
+                ManagedPortsRouterCandidateState.AlsoAnswered => new RouterChip(
                     candidate.DriverId, $"{name} · also answered", "✓", RouterChipLook.AlsoAnswered,
                     UseInsteadToolTip(candidate, name, chosen), $"{name} also answered"),
-                ManagedPortsRouterCandidateState.Checking => new RouterChip(
+                ManagedPortsRouterCandidateState.Testing => new RouterChip(
                     candidate.DriverId, name, "⟳", RouterChipLook.Testing,
                     $"Testing whether the router runs {name}.", $"Testing {name}"),
-                ManagedPortsRouterCandidateState.NoMatch => new RouterChip(
+                ManagedPortsRouterCandidateState.Rejected => new RouterChip(
                     candidate.DriverId, name, "●", matched ? RouterChipLook.Neutral : RouterChipLook.Dimmed,
                     $"The router did not answer as {name}.", $"{name} rejected"),
                 _ => new RouterChip(candidate.DriverId, name, "●", RouterChipLook.Neutral,
@@ -768,10 +768,10 @@ internal static class NativePresentationRules
     internal static string? FormatExternalChecksPortalNotice(RemotePortalConnectionState state) => state switch
     {
         RemotePortalConnectionState.Connected => null,
-        RemotePortalConnectionState.Idle or RemotePortalConnectionState.Disabled =>
+        RemotePortalConnectionState.NotConfigured or RemotePortalConnectionState.Disabled =>
             "External port checks run from your Remote Portal, and the Remote Portal bridge is turned off. " +
             "Set up and save the Remote Portal below; Peldedex then tests each installed game's ports from outside automatically.",
-        RemotePortalConnectionState.Connecting =>
+        RemotePortalConnectionState.NeverConnected =>
             "External port checks run from your Remote Portal, which has not connected yet. " +
             "Check the Remote Portal address, site ID and API key below.",
         _ => "External port checks run from your Remote Portal, which is not reachable right now. " +
@@ -859,12 +859,12 @@ internal static class NativePresentationRules
     }
 
     internal static string ExternalCheckBrushResourceKey(ExternalCheckStatus status, bool flagged) =>
-        flagged || status == ExternalCheckStatus.Closed
+        flagged || status == ExternalCheckStatus.Failed
             ? "BadBrush"
             : status switch
             {
                 ExternalCheckStatus.Open => "GoodBrush",
-                ExternalCheckStatus.Inconclusive or ExternalCheckStatus.Stale => "WarningBrush",
+                ExternalCheckStatus.Unavailable or ExternalCheckStatus.Stale => "WarningBrush",
                 _ => "MutedBrush"
             };
 
@@ -872,9 +872,9 @@ internal static class NativePresentationRules
         flagged ? "EXTERNAL FAILED" : status switch
         {
             ExternalCheckStatus.Open => "External OK",
-            ExternalCheckStatus.Closed => "External retry",
+            ExternalCheckStatus.Failed => "External retry",
             ExternalCheckStatus.Unavailable => "Unavailable",
-            ExternalCheckStatus.NotNecessary => "Not Necessary",
+            ExternalCheckStatus.NotApplicable => "Not Necessary",
             ExternalCheckStatus.Stale => "Stale",
             _ => "External checking"
         };
@@ -893,7 +893,7 @@ internal static class NativePresentationRules
     {
         ArgumentNullException.ThrowIfNull(endpoints);
         var reportedOpen = endpoints.Count(endpoint => endpoint.Status == ExternalCheckStatus.Open);
-        var reportedClosed = endpoints.Count(endpoint => endpoint.Status == ExternalCheckStatus.Closed);
+        var reportedClosed = endpoints.Count(endpoint => endpoint.Status == ExternalCheckStatus.Failed);
         var notTested = endpoints.Count - reportedOpen - reportedClosed;
         var outcome = endpoints.Count > 0 && reportedOpen == endpoints.Count
             ? NativeExternalPortTestOutcome.Succeeded

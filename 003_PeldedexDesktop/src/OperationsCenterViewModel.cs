@@ -416,7 +416,7 @@ internal sealed class OperationsCenterViewModel : ViewModelBase
             PeldedexActivityOrigin.Desktop => "Desktop",
             PeldedexActivityOrigin.LocalWeb => "Local Web",
             PeldedexActivityOrigin.RemotePortal => "Remote Portal",
-            PeldedexActivityOrigin.DiscordBot => "Discord",
+            PeldedexActivityOrigin.Discord => "Discord",
             PeldedexActivityOrigin.Scheduler => "Scheduler",
             PeldedexActivityOrigin.Recovery => "Recovery",
             _ => "Peldedex Service"

@@ -224,7 +224,7 @@ internal static class OperationsCenterPresentationRules
         if (status?.Configuration.Enabled != true
             || status.ConnectionState != RemotePortalConnectionState.Connected
             || status.PortalUpdate is not { } update
-            || update.Phase is RemotePortalUpdatePhase.Applying
+            || update.Phase is RemotePortalUpdatePhase.Installing
                 or RemotePortalUpdatePhase.Restarting)
         {
             return null;

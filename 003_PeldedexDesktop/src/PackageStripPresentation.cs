@@ -39,7 +39,7 @@ internal static class PackageStripPresentation
 
         switch (catalog.RepositoryCheckState)
         {
-            case GamePackageRepositoryCheckState.Verified when catalog.PackageRefusals.Count > 0:
+            case GamePackageRepositoryCheckState.UpToDate when catalog.PackageRefusals.Count > 0:
                 return new PackageStripState(
                     RefusedStatus(catalog),
                     count,
@@ -48,7 +48,7 @@ internal static class PackageStripPresentation
 
             // The "no game list" test is an ordinal substring match on the repository's text. A
             // message worded any other way falls back to "all up to date".
-            case GamePackageRepositoryCheckState.Verified:
+            case GamePackageRepositoryCheckState.UpToDate:
                 // Nothing left to download, yet the repository reports it has no
                 // game list for this PC: plain "all up to date" would read as if
                 // every game legitimately fit, so the reason is kept.
@@ -61,7 +61,7 @@ internal static class PackageStripPresentation
 
                 return new PackageStripState("all up to date", count, PackageStripTone.Good, null);
 
-            case GamePackageRepositoryCheckState.UpdatesAvailable:
+            case GamePackageRepositoryCheckState.UpdateAvailable:
                 return new PackageStripState(
                     $"{Changes(catalog.AvailableChangeCount)} ready to install",
                     count,
@@ -160,20 +160,20 @@ internal static class PackageStripPresentation
         // accompanies.
         switch (catalog.RepositoryCheckState)
         {
-            case GamePackageRepositoryCheckState.Verified when catalog.PackageRefusals.Count > 0:
+            case GamePackageRepositoryCheckState.UpToDate when catalog.PackageRefusals.Count > 0:
                 // The same reason the strip itself reports, so the toast and the strip
                 // never disagree about what happened.
                 return new PackageStripToast(RefusedDetail(catalog), PackageStripTone.Warning);
 
             // The installed flag only changes the wording when nothing was refused. A refusal
             // after an install still reports the refusal.
-            case GamePackageRepositoryCheckState.Verified when installed:
+            case GamePackageRepositoryCheckState.UpToDate when installed:
                 return new PackageStripToast("Signed package changes installed. All packages are up to date.", PackageStripTone.Good);
 
-            case GamePackageRepositoryCheckState.Verified:
+            case GamePackageRepositoryCheckState.UpToDate:
                 return new PackageStripToast("All signed packages are up to date.", PackageStripTone.Good);
 
-            case GamePackageRepositoryCheckState.UpdatesAvailable:
+            case GamePackageRepositoryCheckState.UpdateAvailable:
                 return new PackageStripToast($"{Capitalize(Changes(catalog.AvailableChangeCount))} ready. Select Update packages to install.", PackageStripTone.Warning);
 
             case GamePackageRepositoryCheckState.Failed:

@@ -119,7 +119,7 @@ internal sealed record ActivityEntry(
     public string StopLabel => DesktopLanguage.Translate(StopPresentation.Label);
     public string StopToolTip => DesktopLanguage.Translate(StopPresentation.ToolTip);
     public Visibility RunMissedScheduleVisibility =>
-        Operation == PeldedexActivityOperation.RunSchedule &&
+        Operation == PeldedexActivityOperation.HostPower &&
         OperationsCenterPresentationRules.NeedsAttention(Status)
             ? Visibility.Visible
             : Visibility.Collapsed;

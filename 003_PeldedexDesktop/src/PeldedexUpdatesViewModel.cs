@@ -237,7 +237,7 @@ internal sealed class PeldedexUpdatesViewModel : ViewModelBase
             // A running server whose desired state is not Online is about to stop. Rolling back
             // under it would interrupt that stop.
             ServerListItem[] stoppingSoon = runningServers
-                .Where(server => server.DesiredState != DesiredServerState.Online)
+                .Where(server => server.DesiredState != DesiredServerState.Running)
                 .ToArray();
             if (stoppingSoon.Length != 0)
             {
@@ -424,7 +424,7 @@ internal sealed class PeldedexUpdatesViewModel : ViewModelBase
             .Where(server => server.State == ServerState.Running)
             .ToArray();
         ServerListItem[] stoppingSoon = runningServers
-            .Where(server => server.DesiredState != DesiredServerState.Online)
+            .Where(server => server.DesiredState != DesiredServerState.Running)
             .ToArray();
         if (stoppingSoon.Length != 0)
         {

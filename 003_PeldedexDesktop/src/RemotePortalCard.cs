@@ -270,7 +270,7 @@ public partial class RemotePortalCard : UserControl
     {
         _portalSetupDragLeft = false;
 
-        if (_portalSetupDragKind == RemotePortalSetupPayloadKind.None)
+        if (_portalSetupDragKind == RemotePortalSetupPayloadKind.NotAPayload)
         {
             PortalSetupDropHighlight.Visibility = Visibility.Collapsed;
             return;
@@ -281,7 +281,7 @@ public partial class RemotePortalCard : UserControl
         e.Effects = DragDropEffects.Copy;
         e.Handled = true;
         PortalSetupDropHighlight.Visibility =
-            _portalSetupDragKind == RemotePortalSetupPayloadKind.InviteCode &&
+            _portalSetupDragKind == RemotePortalSetupPayloadKind.Valid &&
             CanFillPortalSetup
                 ? Visibility.Visible
                 : Visibility.Collapsed;
@@ -298,20 +298,20 @@ public partial class RemotePortalCard : UserControl
             if (!_portalSetupDragLeft)
                 return;
 
-            _portalSetupDragKind = RemotePortalSetupPayloadKind.None;
+            _portalSetupDragKind = RemotePortalSetupPayloadKind.NotAPayload;
             PortalSetupDropHighlight.Visibility = Visibility.Collapsed;
         });
     }
 
     private void PortalSetup_PreviewDrop(object sender, DragEventArgs e)
     {
-        _portalSetupDragKind = RemotePortalSetupPayloadKind.None;
+        _portalSetupDragKind = RemotePortalSetupPayloadKind.NotAPayload;
         PortalSetupDropHighlight.Visibility = Visibility.Collapsed;
 
         var kind = RemotePortalSetupDropRules.Read(
             e.Data,
             out var details);
-        if (kind == RemotePortalSetupPayloadKind.None)
+        if (kind == RemotePortalSetupPayloadKind.NotAPayload)
             return;
 
         e.Effects = DragDropEffects.Copy;
@@ -327,7 +327,7 @@ public partial class RemotePortalCard : UserControl
             e.SourceDataObject,
             out var details);
         // Ordinary text pastes normally.
-        if (kind == RemotePortalSetupPayloadKind.None)
+        if (kind == RemotePortalSetupPayloadKind.NotAPayload)
             return;
 
         // A setup payload fills all setup fields instead of being
@@ -562,7 +562,7 @@ public partial class RemotePortalCard : UserControl
                     PipeOperation.InstallRemotePortalUpdate);
                 RenderStatus(updated, populateInputs: false);
                 var succeeded =
-                    updated.PortalUpdate.Phase == RemotePortalUpdatePhase.UpdateSucceeded;
+                    updated.PortalUpdate.Phase == RemotePortalUpdatePhase.Succeeded;
                 Notify(updated.PortalUpdate.Detail, succeeded);
                 outcome = new PortalUpdateOutcome(
                     succeeded,
@@ -748,7 +748,7 @@ public partial class RemotePortalCard : UserControl
                     status,
                     DateTimeOffset.UtcNow),
                 status.ExternalTestRoute);
-            if (status.ExternalConnectivity.Status == ExternalConnectivityStatus.NotChecked &&
+            if (status.ExternalConnectivity.Status == ExternalConnectivityStatus.Unavailable &&
                 !string.IsNullOrWhiteSpace(status.ExternalConnectivity.Message))
             {
                 ExternalSummaryText.Text +=
@@ -845,7 +845,7 @@ public partial class RemotePortalCard : UserControl
             foreach (var port in test.Endpoints)
             {
                 // Closed ports are gathered across all games for the shared failure banner.
-                if (port.Status == ExternalCheckStatus.Closed)
+                if (port.Status == ExternalCheckStatus.Failed)
                     failedOpenPorts.Add((game.Title, port));
             }
 
@@ -991,7 +991,7 @@ public partial class RemotePortalCard : UserControl
             : (Brush)FindResource("TextBrush");
         PortalStatusBullet.Background = brush;
         PortalStatusBullet.Effect =
-            state is RemotePortalConnectionState.Connected or RemotePortalConnectionState.Error
+            state is RemotePortalConnectionState.Connected or RemotePortalConnectionState.Unavailable
                 ? new DropShadowEffect
                 {
                     Color = ((SolidColorBrush)brush).Color,
@@ -1005,8 +1005,8 @@ public partial class RemotePortalCard : UserControl
     private Brush GetConnectionBrush(RemotePortalConnectionState state) => state switch
     {
         RemotePortalConnectionState.Connected => (Brush)FindResource("GoodBrush"),
-        RemotePortalConnectionState.Error => (Brush)FindResource("BadBrush"),
-        RemotePortalConnectionState.Checking => (Brush)FindResource("WarningBrush"),
+        RemotePortalConnectionState.Unavailable => (Brush)FindResource("BadBrush"),
+        RemotePortalConnectionState.NeverConnected => (Brush)FindResource("WarningBrush"),
         _ => (Brush)FindResource("MutedBrush")
     };
 
@@ -1044,7 +1044,7 @@ public partial class RemotePortalCard : UserControl
                 DateTimeOffset.UtcNow));
         PortalStatusText.Text = "Unavailable";
         PortalConnectionDetailText.Text = message;
-        SetPortalStatusVisual(RemotePortalConnectionState.Error);
+        SetPortalStatusVisual(RemotePortalConnectionState.Unavailable);
         PortalOperationStatusText.Foreground = (Brush)FindResource("BadBrush");
         PortalOperationStatusText.Text = message;
         PortalBridgeSessionText.Text =
@@ -1075,13 +1075,13 @@ public partial class RemotePortalCard : UserControl
     private void RenderPortalUpdate(RemotePortalUpdateStatus update)
     {
         var recheck = CanRecheckPortalUpdateFailure(update);
-        InstallPortalUpdateButton.Content = update.Phase == RemotePortalUpdatePhase.RecheckRequired
+        InstallPortalUpdateButton.Content = update.Phase == RemotePortalUpdatePhase.Failed
             ? "Recheck / Retry"
             : "Update";
         // The button shows on RecheckRequired even when a recheck is not yet allowed; the line
         // below then disables it.
         InstallPortalUpdateButton.Visibility =
-            update.CanUpdate || update.Phase == RemotePortalUpdatePhase.RecheckRequired
+            update.CanUpdate || update.Phase == RemotePortalUpdatePhase.Failed
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         InstallPortalUpdateButton.IsEnabled =
@@ -1094,29 +1094,29 @@ public partial class RemotePortalCard : UserControl
         PortalVersionCard.ToolTip = update.Detail;
         PortalUpdateStatusText.Visibility =
             update.Phase is RemotePortalUpdatePhase.Current
-                or RemotePortalUpdatePhase.UpdateSucceeded
+                or RemotePortalUpdatePhase.Succeeded
                 ? Visibility.Collapsed
                 : Visibility.Visible;
         PortalVersionCurrentText.Visibility =
             update.Phase is RemotePortalUpdatePhase.Current
-                or RemotePortalUpdatePhase.UpdateSucceeded
+                or RemotePortalUpdatePhase.Succeeded
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         PortalUpdateStatusText.Foreground = update.Phase switch
         {
-            RemotePortalUpdatePhase.RecheckRequired => (Brush)FindResource("BadBrush"),
-            RemotePortalUpdatePhase.UpdateAvailable => (Brush)FindResource("WarningBrush"),
-            RemotePortalUpdatePhase.Current or RemotePortalUpdatePhase.UpdateSucceeded => (Brush)FindResource("GoodBrush"),
+            RemotePortalUpdatePhase.Failed => (Brush)FindResource("BadBrush"),
+            RemotePortalUpdatePhase.Available => (Brush)FindResource("WarningBrush"),
+            RemotePortalUpdatePhase.Current or RemotePortalUpdatePhase.Succeeded => (Brush)FindResource("GoodBrush"),
             _ => (Brush)FindResource("MutedBrush")
         };
         PortalUpdateProgressBar.Visibility = update.OperationInProgress ||
-            update.Phase is RemotePortalUpdatePhase.Checking or RemotePortalUpdatePhase.Updating
+            update.Phase is RemotePortalUpdatePhase.Checking or RemotePortalUpdatePhase.Installing
             ? Visibility.Visible
             : Visibility.Collapsed;
         PortalUpdateProgressBar.IsIndeterminate = update.ProgressPercent is null;
         PortalUpdateProgressBar.Value = update.ProgressPercent ?? 0;
         // Success completes the step trail; any other phase clears it once no progress is shown.
-        if (update.Phase == RemotePortalUpdatePhase.UpdateSucceeded)
+        if (update.Phase == RemotePortalUpdatePhase.Succeeded)
             PortalUpdateSteps.Complete();
         else if (PortalUpdateProgressBar.Visibility != Visibility.Visible)
             PortalUpdateSteps.Clear();
@@ -1171,17 +1171,17 @@ public partial class RemotePortalCard : UserControl
         // UpdateSucceeded, or UpdateAvailable that cannot be installed. An installable update is
         // never rechecked automatically.
         return update.CanCheck &&
-            (update.Phase is RemotePortalUpdatePhase.NotChecked
+            (update.Phase is RemotePortalUpdatePhase.Ready
                 or RemotePortalUpdatePhase.Current
-                or RemotePortalUpdatePhase.UpdateSucceeded ||
-            update.Phase == RemotePortalUpdatePhase.UpdateAvailable &&
+                or RemotePortalUpdatePhase.Succeeded ||
+            update.Phase == RemotePortalUpdatePhase.Available &&
                 !update.CanUpdate);
     }
 
     internal static bool CanRecheckPortalUpdateFailure(
         RemotePortalUpdateStatus update)
     {
-        return update.Phase == RemotePortalUpdatePhase.RecheckRequired &&
+        return update.Phase == RemotePortalUpdatePhase.Failed &&
             update.CanCheck &&
             !update.OperationInProgress;
     }
@@ -1215,7 +1215,7 @@ public partial class RemotePortalCard : UserControl
             // RenderStatus queues a check of its own, but the in-progress flag set above makes
             // that call return.
             RenderStatus(status, populateInputs: false);
-            if (status.PortalUpdate.Phase == RemotePortalUpdatePhase.RecheckRequired)
+            if (status.PortalUpdate.Phase == RemotePortalUpdatePhase.Failed)
             {
                 // A later refresh retries after this short window.
                 _automaticPortalUpdateCheckKey = null;

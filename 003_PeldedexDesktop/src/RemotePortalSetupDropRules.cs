@@ -69,7 +69,7 @@ internal static class RemotePortalSetupDropRules
             // The prefix is checked only at the head of the text, after leading whitespace, which
             // keeps this allocation-free and bounded for every large clipboard item.
             return text.AsSpan(0, 64).TrimStart().StartsWith(RemotePortalSetupPayload.CompactPrefix, StringComparison.Ordinal)
-                ? RemotePortalSetupPayloadKind.ExceedsLimit
+                ? RemotePortalSetupPayloadKind.Malformed
                 : RemotePortalSetupPayloadKind.NotAPayload;
         }
 
@@ -83,7 +83,7 @@ internal static class RemotePortalSetupDropRules
     /// </summary>
     internal static string? Refusal(RemotePortalSetupPayloadKind kind, bool canFill) => kind switch
     {
-        RemotePortalSetupPayloadKind.Compact => canFill ? null : BusyMessage,
+        RemotePortalSetupPayloadKind.Valid => canFill ? null : BusyMessage,
         RemotePortalSetupPayloadKind.UnsupportedVersion => UnsupportedVersionMessage,
         _ => MalformedMessage
     };

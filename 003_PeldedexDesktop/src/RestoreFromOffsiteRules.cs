@@ -46,9 +46,9 @@ internal static class RestoreFromOffsiteRules
     /// <summary>Which copies to read: the local copy, then OneDrive, then the first other target.</summary>
     internal static OffsiteTargetKind PreferredTarget(IReadOnlyList<OffsiteTargetKind> targets)
     {
-        if (targets.Contains(OffsiteTargetKind.LocalCopy))
+        if (targets.Contains(OffsiteTargetKind.LocalDrive))
         {
-            return OffsiteTargetKind.LocalCopy;
+            return OffsiteTargetKind.LocalDrive;
         }
 
         // An empty list falls back to S3Compatible rather than to the enum default.

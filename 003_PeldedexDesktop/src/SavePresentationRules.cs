@@ -50,7 +50,7 @@ internal static class SavePresentationRules
     internal static string RestoreDescription(SaveProviderPresentation? presentation)
     {
         // A null presentation gets the generic description.
-        return presentation?.RestoreKind == GameAdapterSaveRestoreKind.NativeDirectoryReplace
+        return presentation?.RestoreKind == GameAdapterSaveRestoreKind.AtomicDirectorySwap
             ? ServerInventoryText.RestoreDescriptionNative
             : ServerInventoryText.RestoreDescriptionGeneric;
     }
@@ -58,9 +58,9 @@ internal static class SavePresentationRules
     internal static SaveProviderPresentationKind ResolvePresentationKind(SaveProviderPresentation presentation)
     {
         // A generic presentation from the built-in native provider reads as native save data.
-        return presentation.PresentationKind == SaveProviderPresentationKind.Generic
+        return presentation.PresentationKind == SaveProviderPresentationKind.StandardWorlds
             && presentation.Provider == GameAdapterSaveProviderKind.Game1SavedGames
-                ? SaveProviderPresentationKind.NativeSaveData
+                ? SaveProviderPresentationKind.SignedPlanSaveData
                 : presentation.PresentationKind;
     }
 
@@ -79,7 +79,7 @@ internal static class SavePresentationRules
         {
             PipeContractValidator.Validate(presentation);
             var kind = ResolvePresentationKind(presentation);
-            return kind is SaveProviderPresentationKind.NativeSaveData or SaveProviderPresentationKind.SessionSaveSlots;
+            return kind is SaveProviderPresentationKind.SignedPlanSaveData or SaveProviderPresentationKind.SessionSlotWorldSet;
         }
         catch (InvalidDataException)
         {
@@ -92,8 +92,8 @@ internal static class SavePresentationRules
         // Any other kind, including Generic from other providers, reads as world data.
         return ResolvePresentationKind(presentation) switch
         {
-            SaveProviderPresentationKind.NativeSaveData => gameDisplayName + " save data",
-            SaveProviderPresentationKind.SessionSaveSlots => gameDisplayName + " session/save-slot world data",
+            SaveProviderPresentationKind.SignedPlanSaveData => gameDisplayName + " save data",
+            SaveProviderPresentationKind.SessionSlotWorldSet => gameDisplayName + " session/save-slot world data",
             _ => gameDisplayName + " world data"
         };
     }
@@ -101,7 +101,7 @@ internal static class SavePresentationRules
     internal static string CountLabel(SaveProviderPresentation presentation)
     {
         // Session save slots always read "Sessions", whatever WorldCountsKnown says.
-        return ResolvePresentationKind(presentation) == SaveProviderPresentationKind.SessionSaveSlots
+        return ResolvePresentationKind(presentation) == SaveProviderPresentationKind.SessionSlotWorldSet
             ? "Sessions"
             : presentation.WorldCountsKnown
                 ? "Worlds"
@@ -110,7 +110,7 @@ internal static class SavePresentationRules
 
     internal static string SelectionLabel(SaveProviderPresentation presentation)
     {
-        return ResolvePresentationKind(presentation) == SaveProviderPresentationKind.SessionSaveSlots
+        return ResolvePresentationKind(presentation) == SaveProviderPresentationKind.SessionSlotWorldSet
             ? "Selected session / save slot"
             : "Selected world";
     }
@@ -121,9 +121,9 @@ internal static class SavePresentationRules
         // For native data, directory-import support chooses the longer instruction.
         return ResolvePresentationKind(presentation) switch
         {
-            SaveProviderPresentationKind.NativeSaveData =>
+            SaveProviderPresentationKind.SignedPlanSaveData =>
                 presentation.SupportsDirectoryImport ? NativePortableInstruction : PortableInstruction,
-            SaveProviderPresentationKind.SessionSaveSlots =>
+            SaveProviderPresentationKind.SessionSlotWorldSet =>
                 "Use a Peldedex " + gameDisplayName + " export, or a normal stopped-source ZIP containing one SaveGames session with matched .sav/.met save slots and optional SaveData.dat. Peldedex validates the native index, shows the selected session/save slot before import, creates a safety backup, and publishes only the stopped world-save set. Local server settings and credentials remain unchanged.",
             _ => "Use a reviewed Peldedex world export ZIP."
         };
@@ -135,10 +135,10 @@ internal static class SavePresentationRules
         // Native restore help is the import instruction followed by the restore description.
         return ResolvePresentationKind(presentation) switch
         {
-            SaveProviderPresentationKind.NativeSaveData =>
+            SaveProviderPresentationKind.SignedPlanSaveData =>
                 (presentation.SupportsDirectoryImport ? NativePortableInstruction : PortableInstruction)
                 + " " + RestoreDescription(presentation),
-            SaveProviderPresentationKind.SessionSaveSlots =>
+            SaveProviderPresentationKind.SessionSlotWorldSet =>
                 "Peldedex validates the complete " + gameDisplayName + " session/save-slot set, creates a catalogued safety backup when current world data exists, and replaces only the stopped native save roots through recoverable publication. Local server settings and credentials are never restored.",
             _ => RestoreDescription(presentation)
         };
@@ -146,7 +146,7 @@ internal static class SavePresentationRules
 
     internal static string ArchiveLayout(SaveProviderPresentation presentation)
     {
-        if (ResolvePresentationKind(presentation) == SaveProviderPresentationKind.SessionSaveSlots)
+        if (ResolvePresentationKind(presentation) == SaveProviderPresentationKind.SessionSlotWorldSet)
         {
             return "Peldedex export:\nsave/worlds/<session>/<slot>.sav\nsave/metadata/<session>/<slot>.met\nsave/metadata/SaveData.dat (when present)\n\n"
                 + "Normal stopped-source ZIP:\nSaved/SaveGames/<session>/<slot>.sav\nSaved/SaveGames/<session>/<slot>.met\nSaved/SaveGames/SaveData.dat (when present)";

@@ -329,11 +329,11 @@ public partial class ServerPageEditor : UserControl, IServerPageView
         ServerSubtitleText.Text = (ViewModel.ActiveProfile?.Package.DisplayName ?? ViewModel.ActiveDisplayName) + " · " + stateText;
         InstallPackageButton.Content = status.State switch
         {
-            Peldedex.Core.Packages.GamePackageInstallationState.InProgress => "Installing…",
+            Peldedex.Core.Packages.GamePackageInstallationState.Installing => "Installing…",
             Peldedex.Core.Packages.GamePackageInstallationState.Failed => "Retry Install",
             _ => "Install Package",
         };
-        InstallPackageButton.ToolTip = status.State == Peldedex.Core.Packages.GamePackageInstallationState.InProgress
+        InstallPackageButton.ToolTip = status.State == Peldedex.Core.Packages.GamePackageInstallationState.Installing
             ? "Peldedex is using the verified package provider to install and validate " + ViewModel.ActiveDisplayName + " in the background. Status is polled automatically; Start Server remains disabled until installation completes. " + status.Message
             : "Starts or retries installation for " + ViewModel.ActiveDisplayName + " through its exact signed package's reviewed provider. " + status.Message;
     }
@@ -372,7 +372,7 @@ public partial class ServerPageEditor : UserControl, IServerPageView
         {
             ServerState.Running => (Color.FromRgb(93, 224, 146), true),
             ServerState.Starting or ServerState.Stopping or ServerState.Degraded => (Color.FromRgb(240, 200, 108), true),
-            ServerState.Faulted => (Color.FromRgb(236, 102, 113), true),
+            ServerState.Error => (Color.FromRgb(236, 102, 113), true),
             _ => (Color.FromRgb(170, 183, 201), false)
         };
 
@@ -509,7 +509,7 @@ public partial class ServerPageEditor : UserControl, IServerPageView
         // An unknown installation status counts as not installed. Install then stays visible but
         // disabled, because enabling it also requires a status.
         var installed = installation is not null && NativePresentationRules.CanStartInstalledPackage(installation.State);
-        var installationActive = installation?.State == Peldedex.Core.Packages.GamePackageInstallationState.InProgress;
+        var installationActive = installation?.State == Peldedex.Core.Packages.GamePackageInstallationState.Installing;
         var installPackageAvailable = viewModel.ActiveProfile is not null && NativePresentationRules.CanUseGameInstallation(viewModel.ActiveProfile, viewModel.ManagementDetails);
         var firewall = hasProfile ? Servers.FirewallStatuses.GetValueOrDefault(profileId) : null;
         // A null firewall status makes every term false, which leaves Open Ports disabled.
@@ -523,7 +523,7 @@ public partial class ServerPageEditor : UserControl, IServerPageView
         // or Stopping" and-ed with the flags before it.
         StopServerButton.IsEnabled = serviceActionsEnabled && !operationRunning && hasProfile && state is ServerState.Starting or ServerState.Running or ServerState.Stopping;
         // Restart is offered only from Stopped or Faulted.
-        RestartServerButton.IsEnabled = serviceActionsEnabled && !operationRunning && hasProfile && canModifyGame && installed && state is ServerState.Stopped or ServerState.Faulted;
+        RestartServerButton.IsEnabled = serviceActionsEnabled && !operationRunning && hasProfile && canModifyGame && installed && state is ServerState.Stopped or ServerState.Error;
         OpenPortsButton.IsEnabled = serviceActionsEnabled && hasProfile && canModifyGame && firewallApplicable && NativePresentationRules.CanUseFirewallAction(firewall?.AnyRulePresent == true, installation?.State);
         // An empty executable path gives a null directory, and Directory.Exists(null) is false, so
         // the button stays disabled.

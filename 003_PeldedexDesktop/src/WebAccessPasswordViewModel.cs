@@ -71,12 +71,12 @@ internal sealed class WebAccessPasswordViewModel(IDesktopShell shell) : ViewMode
     private void ShowState(WebAccessPasswordState state)
     {
         // Any state other than NotConfigured, including an unreadable one, can be turned off.
-        CanClear = state != WebAccessPasswordState.NotConfigured;
+        CanClear = state != WebAccessPasswordState.Off;
         Status = state switch
         {
-            WebAccessPasswordState.NotConfigured =>
+            WebAccessPasswordState.Off =>
                 "Web Control password is Off: any device on your network can use Web Control.",
-            WebAccessPasswordState.Configured =>
+            WebAccessPasswordState.On =>
                 "Web Control password is On: other devices must sign in.",
             _ =>
                 "Web Control password setting is unreadable, so other devices are blocked. "
@@ -187,7 +187,7 @@ internal sealed class WebAccessPasswordViewModel(IDesktopShell shell) : ViewMode
             ShowState(result.State);
             // The message repeats the new Status. If the Service still reports a password after
             // the clear, it is shown as an error.
-            shell.Feedback(Status, result.State == WebAccessPasswordState.NotConfigured ? FeedbackKind.Success : FeedbackKind.Error);
+            shell.Feedback(Status, result.State == WebAccessPasswordState.Off ? FeedbackKind.Success : FeedbackKind.Error);
         }
         catch (Exception exception) when (IsServiceRequestFailure(exception))
         {

@@ -100,11 +100,11 @@ public partial class WorldImportWindow
         var providerKind = SavePresentationRules.ResolveProvider(savePresentation, packageId);
         _saveSupported = providerKind is not null;
         _isPortableDirectory = providerKind == GameAdapterSaveProviderKind.PortableDirectory;
-        _isCoreKeeper = providerKind == GameAdapterSaveProviderKind.CoreKeeper;
-        _isWindRose = providerKind == GameAdapterSaveProviderKind.WindRose;
-        _isValheim = providerKind == GameAdapterSaveProviderKind.Valheim;
-        _isIcarus = providerKind == GameAdapterSaveProviderKind.Icarus;
-        _isConan = providerKind == GameAdapterSaveProviderKind.ConanExiles;
+        _isCoreKeeper = providerKind == GameAdapterSaveProviderKind.CoreKeeperCompressedWorld;
+        _isWindRose = providerKind == GameAdapterSaveProviderKind.WindRoseRocksDb;
+        _isValheim = providerKind == GameAdapterSaveProviderKind.ValheimWorldSet;
+        _isIcarus = providerKind == GameAdapterSaveProviderKind.IcarusProspects;
+        _isConan = providerKind == GameAdapterSaveProviderKind.ConanSqliteWorldSet;
         InitializeComponent();
         NativeWindowChrome.Attach(this);
         NativeDialogPlacement.Attach(this);
@@ -1107,7 +1107,7 @@ public partial class WorldImportWindow
         {
             WorldImportSettingsApplyStatus.Applied when !valheimAutomaticWorldName =>
                 $" Applied {result.SelectedSettingCount:N0} selected saved setting(s).",
-            WorldImportSettingsApplyStatus.Unchanged when !valheimAutomaticWorldName =>
+            WorldImportSettingsApplyStatus.NotRequested when !valheimAutomaticWorldName =>
                 " The world import completed, but the selected settings were unchanged because Peldedex could not apply them.",
             WorldImportSettingsApplyStatus.Failed =>
                 " The world import completed, but Peldedex could not confirm the selected settings outcome. Local recovery is required before WindRose is started.",

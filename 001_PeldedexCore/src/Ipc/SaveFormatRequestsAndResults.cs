@@ -23,4 +23,4 @@ public sealed record RestoreServerBackupResult(
     string SafetyBackupId,
     int FilesRestored,
     long BytesRestored,
-    string? SelectedWorldName = null);
+    string? SelectedWorldName = null, bool? SettingsRestored = null, string? SettingsProblem = null);

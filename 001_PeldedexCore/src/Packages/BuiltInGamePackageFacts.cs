@@ -3,7 +3,7 @@ namespace Peldedex.Core.Packages;
 /// <summary>
 /// The game packages that ship with Peldedex itself, by package id.
 /// </summary>
-public static class BuiltInGamePackageFacts
+public static partial class BuiltInGamePackageFacts
 {
     private static readonly IReadOnlyDictionary<string, string> DisplayNames = new Dictionary<string, string>(StringComparer.Ordinal)
     {

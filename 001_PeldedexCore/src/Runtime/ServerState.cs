@@ -10,5 +10,6 @@ public enum ServerState
     Running,
     Updating,
     Stopping,
-    Error
+    Error,
+    Restarting, Degraded, Blocked
 }

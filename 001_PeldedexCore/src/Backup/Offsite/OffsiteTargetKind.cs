@@ -8,4 +8,5 @@ public enum OffsiteTargetKind
     BackblazeB2 = 1,
     LocalDrive = 2,
     S3 = 3,
+    OneDriveSync = 4,
 }
