@@ -168,8 +168,9 @@ public partial class MainWindow
             }
             else
             {
-                // Running and Starting count as live and are stopped; any other state is started.
-                _ = card.State is ServerState.Running or ServerState.Starting
+                // Running, Starting and Degraded count as live and are stopped; any other state is
+                // started.
+                _ = card.State is ServerState.Running or ServerState.Starting or ServerState.Degraded
                     ? _servers.StopAsync(card)
                     : _servers.StartAsync(card);
             }
