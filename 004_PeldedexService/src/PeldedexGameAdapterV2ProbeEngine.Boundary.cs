@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using Peldedex.Core.Packages;
+using Peldedex.Service.GameAdapters;
 
 namespace Peldedex.Service;
 
