@@ -1,3 +1,5 @@
+using Peldedex.Service.ConsoleOwner;
+
 namespace Peldedex.Service;
 
 /// <summary>Minimal console owner status.</summary>
