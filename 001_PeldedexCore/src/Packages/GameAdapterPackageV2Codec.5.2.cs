@@ -258,8 +258,7 @@ public static partial class GameAdapterPackageV2Codec
             }
             else if (file.Path == "assets/starrupture-starter-world.zip")
             {
-                // Backup.StarRuptureStarterWorldAsset.Validate(content) needs the StarRupture save store, not in the build yet.
-                throw new InvalidDataException("The StarRupture starter world cannot be verified on this build.");
+                Backup.StarRuptureStarterWorldAsset.Validate(content);
             }
             else
             {
