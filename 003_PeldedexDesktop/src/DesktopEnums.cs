@@ -4,6 +4,7 @@ internal enum PeldedexCompanionKind
 {
     Service,
     Web,
+    Proxy,
 }
 
 internal enum LifecycleFirewallDecision

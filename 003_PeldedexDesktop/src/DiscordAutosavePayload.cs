@@ -17,11 +17,13 @@ internal static class DiscordAutosavePayload
         IReadOnlyList<string>? users)
     {
         // Copies the stored record so the caller's configuration is not changed.
-        var configuration = stored with { };
-        configuration.Enabled = outbound;
-        configuration.BotCommandsEnabled = commands;
-        configuration.RunningServerHeartbeatEnabled = heartbeat;
-        configuration.RunningServerHeartbeatIntervalMinutes = minutes;
+        var configuration = stored with
+        {
+            Enabled = outbound,
+            BotCommandsEnabled = commands,
+            RunningServerHeartbeatEnabled = heartbeat,
+            RunningServerHeartbeatIntervalMinutes = minutes
+        };
         // Blank input means "keep the stored secret", not "set it empty".
         var botToken = string.IsNullOrWhiteSpace(token) ? null : token;
         Dictionary<Guid, string>? webhooks = null;

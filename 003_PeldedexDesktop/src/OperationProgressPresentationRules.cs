@@ -4,7 +4,7 @@ namespace Peldedex.Desktop;
 
 internal static class OperationProgressPresentationRules
 {
-    public static OperationProgressView Starting(string text) => new(
+    public static OperationProgressView Starting(string text = "Starting…") => new(
         true, true, 0, 1, text, string.Empty, []);
 
     public static OperationProgressView Next(

@@ -224,8 +224,7 @@ internal static class OperationsCenterPresentationRules
         if (status?.Configuration.Enabled != true
             || status.ConnectionState != RemotePortalConnectionState.Connected
             || status.PortalUpdate is not { } update
-            || update.Phase is RemotePortalUpdatePhase.Installing
-                or RemotePortalUpdatePhase.Restarting)
+            || update.Phase is RemotePortalUpdatePhase.Installing)
         {
             return null;
         }
@@ -250,7 +249,7 @@ internal static class OperationsCenterPresentationRules
             !busy
                 && !update.OperationInProgress
                 && (update.CanUpdate
-                    || (update.Phase is RemotePortalUpdatePhase.Restarting
+                    || (update.Phase is RemotePortalUpdatePhase.Installing
                         && update.CanCheck)));
     }
 }

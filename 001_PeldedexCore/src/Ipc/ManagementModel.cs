@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace Peldedex.Core.Ipc;
 
-public sealed record ServerManagementDetailsResult(
+public sealed partial record ServerManagementDetailsResult(
     Guid ProfileId,
     string DisplayName,
     ServerStatus Status,

@@ -39,7 +39,7 @@ public sealed record GamePackageCapabilities
     public bool SupportsExternalAccessTest { get; init; }
 }
 
-public sealed record GamePackageCatalogItem
+public sealed partial record GamePackageCatalogItem
 {
     public required string PackageId { get; init; }
 

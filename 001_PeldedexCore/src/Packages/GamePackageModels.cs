@@ -8,7 +8,7 @@ namespace Peldedex.Core.Packages;
 /// Loaded catalog together with repository status. SetupPortReservations is left out of the JSON
 /// when null, so a reader can tell a missing field from an empty list of reservations.
 /// </summary>
-public sealed record GamePackageCatalogResult
+public sealed partial record GamePackageCatalogResult
 {
     /// <summary>
     /// Port ranges used by already accepted or concurrently staged setup plans. Packageless Steam
