@@ -42,7 +42,7 @@ static class HostReservationPresentationRules
             PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.FixedInWindows => ("Set in Windows", "MutedBrush"),
             PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.OtherDhcpServer => ("Another DHCP server", "WarningBrush"),
             PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.RouterNotServing => ("Router doesn't run DHCP here", "MutedBrush"),
-            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.Unavailable => ("Set it on the router", "MutedBrush"),
+            PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.Unsupported => ("Set it on the router", "MutedBrush"),
             _ => ("Unavailable", "WarningBrush"),
         };
 
@@ -54,7 +54,7 @@ static class HostReservationPresentationRules
         // hand.
         var showsAtRisk = hasAdapter && status.State is
             PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.Unavailable
-            or PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.Unavailable;
+            or PeldedexCore.ManagedPorts.ManagedPortsHostReservationState.Unsupported;
 
         // ReserveButtonText reads Adapter without a check, so CanReserve must only be true when
         // Adapter is set.
