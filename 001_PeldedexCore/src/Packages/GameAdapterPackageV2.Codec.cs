@@ -32,7 +32,6 @@ public static partial class GameAdapterPackageV2Codec
     internal const int MaximumLinkedFolders = 4;
     private const string ProfileDataRoot = "Data/Servers/{profile-id}/";
     internal const int MaximumLiveRollbackSettleSeconds = 300, MaximumLiveRollbackGlobs = 16;
-    public const string LineListDestination = "Lines";
     internal const int MaximumModConfigPaths = 8;
     private const string ProfileDataPrefix = "Data/Servers/{profile-id}/";
     /// <summary>

@@ -454,17 +454,6 @@ public static partial class GameAdapterPackageV2Codec
         }
     }
 
-    // The dependency key a Modrinth client pack declares for its loader, null for a loader it cannot carry.
-    public static string ModrinthClientPackDependencyKey(string loader)
-        => loader switch
-        {
-            "fabric" => "fabric-loader",
-            "quilt" => "quilt-loader",
-            "forge" => "forge",
-            "neoforge" => "neoforge",
-            _ => null
-        };
-
     /// <summary>
     /// Paths already under the profile's Data folder take the Data-folder rule even when the
     /// install folder is allowed.

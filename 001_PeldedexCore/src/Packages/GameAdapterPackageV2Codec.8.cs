@@ -5,14 +5,6 @@ namespace Peldedex.Core.Packages;
 public static partial class GameAdapterPackageV2Codec
 {
     /// <summary>
-    /// The value must be 1 to 1,024 characters, each printable ASCII from space to '~'. Null and
-    /// empty are rejected.
-    /// </summary>
-    public static bool IsSeedFileText(string? value) =>
-        value is { Length: > 0 and <= 1_024 }
-        && value.All(static character => character is >= ' ' and <= '~');
-
-    /// <summary>
     /// A package without shared files passes. Otherwise it is either a folder built from an HTTPS
     /// ZIP download or a shared SteamCMD install serving two or more servers.
     /// </summary>
@@ -237,14 +229,6 @@ public static partial class GameAdapterPackageV2Codec
                 + "characters, with a defined line ending and an exit timeout of 5 to 600 seconds.");
     }
 
-    /// <summary>
-    /// The value must be 1 to 64 printable ASCII characters without a leading or trailing space. A
-    /// single space is therefore rejected.
-    /// </summary>
-    public static bool IsStdinStopCommand(string? command) =>
-        command is { Length: >= 1 and <= 64 } && command[0] != ' ' && command[^1] != ' '
-        && command.All(static character => character is >= ' ' and <= '~');
-
     private static void ValidateStructFieldMappings(
         GameAdapterSettingsDocumentDefinition document,
         Version minimum)
@@ -275,15 +259,6 @@ public static partial class GameAdapterPackageV2Codec
             throw new InvalidDataException(
                 "An INI key cannot be both a whole-value mapping and a struct-field mapping.");
     }
-
-    /// <summary>
-    /// The name must start with an ASCII letter or '_' and contain only letters, digits or '_'.
-    /// "_max2" passes; "2max" and "max-2" fail.
-    /// </summary>
-    public static bool IsStructFieldName(string? name) =>
-        name is { Length: >= 1 and <= 64 }
-        && (char.IsAsciiLetter(name[0]) || name[0] == '_')
-        && name.All(static character => char.IsAsciiLetterOrDigit(character) || character == '_');
 
     private static void ValidateTcpConsoleCommandSaveExit(
         GameAdapterPackageV2Manifest manifest,

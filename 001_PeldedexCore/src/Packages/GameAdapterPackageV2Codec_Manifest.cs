@@ -9,15 +9,6 @@ namespace Peldedex.Core.Packages;
 public static partial class GameAdapterPackageV2Codec
 {
     /// <summary>
-    /// Whether a settings file is the fixed line list: a line-list file whose mappings each write one fixed line
-    /// rather than the list as a whole.
-    /// </summary>
-    public static bool IsFixedLineList(GameAdapterSettingsDocumentDefinition document)
-        => document.Kind == GameAdapterSettingsDocumentKind.LineList
-            && document.Mappings is { Count: > 0 } mappings
-            && mappings.All(mapping => mapping is not null && mapping.Destination != LineListDestination);
-
-    /// <summary>
     /// Only the upper bound of 16 mappings is checked here. IsFixedLineList is what requires at
     /// least one.
     /// </summary>
@@ -199,10 +190,6 @@ public static partial class GameAdapterPackageV2Codec
             }
         }
     }
-
-    /// <summary>The INI table a mapping writes its value into: its own table, else the document's default.</summary>
-    public static string? IniSectionOf(GameAdapterSettingsDocumentDefinition document, GameAdapterSettingsMapping mapping)
-        => mapping.Section ?? document.Container;
 
     /// <summary>
     /// The identity a mapping writes: the destination, or for an INI document its section and destination, since
