@@ -88,7 +88,7 @@ public sealed class RemotePortalStateStore
                 : checks.Any(row => row.IsStale
                     || row.Status == ExternalCheckStatus.Unavailable)
                     ? ExternalConnectivityStatus.Unavailable
-                    : ExternalConnectivityStatus.Ok;
+                    : ExternalConnectivityStatus.Available;
         var message = status switch
         {
             ExternalConnectivityStatus.NotConfigured =>
@@ -161,17 +161,21 @@ public sealed class RemotePortalStateStore
             };
         }
         // Only finished results can age into Stale; other statuses pass through unchanged.
-        var complete = row.Status is ExternalCheckStatus.Ok
+        var complete = row.Status is ExternalCheckStatus.Open
             or ExternalCheckStatus.Failed or ExternalCheckStatus.Stale;
+        // A managed result must be open, online and match the exact echo identity of its server, protocol and port.
+        var managedVerification = row.Status == ExternalCheckStatus.Open && row.Online
+            && IsExactManagedEchoIdentity(row);
         var peldedexCaRoute = string.Equals(
             row.EvidenceRoute, "peldedex.ca", StringComparison.Ordinal);
         var freshness = peldedexCaRoute
             ? PeldedexCaExternalResultFreshness
             : ExternalResultFreshness;
-        // A missing CheckedAtUtc counts as stale. Example: with now at 12:00 and a
+        // A managed verification never goes stale, because the port cannot be retested while the
+        // game holds it. A missing CheckedAtUtc counts as stale. Example: with now at 12:00 and a
         // non-"peldedex.ca" route, 11:44 is stale (16 minutes > 15) and 12:00:40 is stale (past
         // the 30-second skew).
-        var isStale = projectStale && complete && (row.CheckedAtUtc is not { } checkedAt
+        var isStale = projectStale && complete && !managedVerification && (row.CheckedAtUtc is not { } checkedAt
             || checkedAt > nowUtc + ExternalResultFutureClockSkew
             || nowUtc - checkedAt.ToUniversalTime() > freshness);
 
@@ -197,7 +201,9 @@ public sealed class RemotePortalStateStore
                 ? peldedexCaRoute
                     ? "The last external result is more than 12 hours old."
                     : "The last external result is more than 15 minutes old."
-                : boundMessage,
+                : managedVerification
+                    ? "Verified before this server started. The exact port test cannot run while the game owns this port, so Peldedex keeps that result; it tests again as soon as the server stops or crashes, and when Peldedex starts."
+                    : boundMessage,
             EvidenceRoute = peldedexCaRoute ? "peldedex.ca" : null,
             PublicAddress = Bound(row.PublicAddress, 64),
             CheckedAt = boundCheckedAt,
@@ -212,6 +218,26 @@ public sealed class RemotePortalStateStore
                     row.Status, row.Flagged, boundMessage, boundCheckedAt)
                 : null,
         };
+    }
+
+    // True only for a Guid server id, a valid port, a known echo protocol
+    // and the exact deterministic check id (`echo-guid-tcp|udp-port`).
+    static bool IsExactManagedEchoIdentity(ExternalCheckResult row)
+    {
+        if (!Guid.TryParse(row.ServerId, out var id) || row.Port is < 1 or > 65535)
+        {
+            return false;
+        }
+        var transport = row.Protocol switch
+        {
+            "peldedex-tcp-echo" => "tcp",
+            "peldedex-udp-echo" => "udp",
+            _ => null
+        };
+        // Example: server id 0f8fad5b-d9cb-469f-a165-70867728950e, udp echo, port 27015 must have
+        // check id echo-0f8fad5bd9cb469fa16570867728950e-udp-27015; the N format drops hyphens.
+        return transport is not null && string.Equals(
+            row.CheckId, $"echo-{id:N}-{transport}-{row.Port}", StringComparison.Ordinal);
     }
 
     /// <summary>

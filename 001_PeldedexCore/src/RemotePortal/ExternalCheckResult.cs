@@ -123,4 +123,18 @@ public sealed record ExternalCheckResult
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool IsStale { get; init; }
+
+    /// <summary>
+    /// "peldedex.ca" when the result came by that route, which keeps it fresh for longer; null otherwise.
+    /// </summary>
+    [JsonPropertyName("EvidenceRoute")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? EvidenceRoute { get; init; }
+
+    /// <summary>
+    /// The real status, flag and message of a row shown as stale, so a later read can bring them back.
+    /// </summary>
+    [JsonPropertyName("SavedEvidence")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public ExternalCheckSavedEvidence? SavedEvidence { get; init; }
 }
