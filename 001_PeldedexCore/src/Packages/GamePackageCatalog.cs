@@ -41,6 +41,11 @@ public sealed record GamePackageCapabilities
 
 public sealed record GamePackageCatalogItem
 {
+    /// <summary>
+    /// True for a package the Gallery lists that this PC has not downloaded yet.
+    /// </summary>
+    public bool PackageDownloadRequired { get; init; }
+
     public required string PackageId { get; init; }
 
     public required string DisplayName { get; init; }
