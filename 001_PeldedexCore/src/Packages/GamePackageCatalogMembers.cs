@@ -12,9 +12,6 @@ public sealed partial record GamePackageCatalogResult
 
 public sealed partial record GamePackageCatalogItem
 {
-    /// <summary>Listed in the Gallery but not yet downloaded to this PC.</summary>
-    public bool PackageDownloadRequired { get; init; }
-
     public bool HasArtwork { get; init; }
 
     public bool NextServerSharesGameFiles { get; init; }

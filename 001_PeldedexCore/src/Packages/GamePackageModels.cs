@@ -60,17 +60,7 @@ public sealed partial record GamePackageCatalogResult
     public string? ExpectedUpdateToken { get; init; }
 
     public required string RepositoryStatusMessage { get; init; }
-
-    /// <summary>
-    /// The packages this repository read refused to update, one notice each; empty when none were.
-    /// </summary>
-    public IReadOnlyList<GamePackageRefusalNotice> PackageRefusals { get; init; } = Array.Empty<GamePackageRefusalNotice>();
 }
-
-/// <summary>
-/// A package the repository read refused to update: its id, the name the owner knows it by, and why.
-/// </summary>
-public sealed record GamePackageRefusalNotice(string PackageId, string DisplayName, string Message);
 
 /// <summary>
 /// Per-profile installation progress. Most timestamps and figures are nullable, so an unknown value
