@@ -185,6 +185,7 @@ public enum GameAdapterOutputEncoding
 {
     Utf8,
     Utf16LittleEndian,
+    Utf16Le = Utf16LittleEndian,
 }
 
 public enum GameAdapterPatternPartKind
@@ -221,6 +222,7 @@ public enum GameAdapterPrerequisiteKind
     SteamCmdClientLibraries64,
     WindowsVisualCppX86,
     HttpsZip,
+    WindowsRegistrySubkey = WindowsXnaFramework40X86,
 }
 
 public enum GameAdapterProbeMatchKind

@@ -19,4 +19,7 @@ public enum GameAdapterStopKind
     TerrariaStdinSave,
     CommandThenProcessTree,
     GracefulClosePath,
+    ProcessTree = KillProcessTree,
+    StdinClose = TerrariaStdinSaveExit,
+    BoundedCleanClose,
 }

@@ -41,7 +41,7 @@ internal sealed record IcarusRegistrationPlan(
         GameAdapterProbeDefinition? queryProbe = plan.Manifest.Readiness.ReadyProbeIds
             .Select(id => plan.ProbesById[id])
             .FirstOrDefault(probe => probe.SourceKind
-                == GameAdapterProbeSourceKind.ConfiguredNetworkAddress
+                == GameAdapterProbeSourceKind.SteamA2s
                 && probe.PortId is not null);
         if (shippingPaths.Length == 0
             || logRelativePath is null

@@ -32,11 +32,11 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             return await GetConsoleOwnerStatusAsync(profile, cancellationToken).ConfigureAwait(false);
         }
 
-        var status = await _profiles.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
+        var status = await _runtimeStates.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
         if (status is null)
         {
             status = ServerStatus.Stopped(profile.Id);
-            await _profiles.SaveAsync(status, cancellationToken).ConfigureAwait(false);
+            await _runtimeStates.SaveAsync(status, cancellationToken).ConfigureAwait(false);
             return status;
         }
 
@@ -90,7 +90,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                         LastError =
                             "Peldedex recovered an interrupted signed server start after confirming no signed launcher or server process remains. The server can be started again."
                     };
-                    await _profiles.SaveAsync(recovered, cancellationToken).ConfigureAwait(false);
+                    await _runtimeStates.SaveAsync(recovered, cancellationToken).ConfigureAwait(false);
                     _logger.LogWarning(
                         "Recovered interrupted signed server start for profile {ProfileId}; no matching process remains",
                         profile.Id);
@@ -138,7 +138,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 // Service could inspect it. Clear the stale live identity without
                 // treating it as proof that a second server is running.
                 var reconciled = ReconcileUnavailableProcess(status, _time.GetUtcNow());
-                await _profiles
+                await _runtimeStates
                     .SaveAsync(reconciled, cancellationToken)
                     .ConfigureAwait(false);
                 return reconciled;
@@ -162,13 +162,13 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 PortableRootPath = _paths.RootDirectory,
                 ExecutablePath = executablePath
             };
-            await _profiles.SaveAsync(status, cancellationToken).ConfigureAwait(false);
+            await _runtimeStates.SaveAsync(status, cancellationToken).ConfigureAwait(false);
         }
 
         // Command stops need redirected standard input on a process this service already holds. An
         // adopted PID never has it. The PID stays recorded, but the state becomes Failed. When
         // CompiledPackageV2 is null, this check is false.
-        if (selected.CompiledPackageV2?.Manifest.Process.StopKind == GameAdapterStopKind.Command
+        if (selected.CompiledPackageV2?.Manifest.Process.StopKind == GameAdapterStopKind.TerrariaStdinSaveExit
             && (!_ownedProcesses.TryGetValue(profile.Id, out var ownedProcess)
                 || !ownedProcess.StartInfo.RedirectStandardInput))
         {
@@ -179,7 +179,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 LastError =
                     "Terraria is still running, but this Service does not retain its saving-stop input channel. Process identity and world files are preserved; PID adoption cannot recreate that channel."
             };
-            await _profiles.SaveAsync(pidOnly, cancellationToken).ConfigureAwait(false);
+            await _runtimeStates.SaveAsync(pidOnly, cancellationToken).ConfigureAwait(false);
             return pidOnly;
         }
 

@@ -32,7 +32,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 // wanted running. It uses no token, so observer shutdown cannot abandon it
                 // halfway.
                 if (IsLauncherHandoffPackage(profile)
-                    && await statusStore.GetAsync(profile.Id) is { DesiredState: DesiredServerState.Running })
+                    && await _runtimeStates.GetAsync(profile.Id) is { DesiredState: DesiredServerState.Running })
                     await StopWindRoseRemaindersAsync(profile, CancellationToken.None);
                 await _lifecycle.WaitAsync(_observerShutdown.Token);
                 try
@@ -42,7 +42,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                     // the live update baseline replacement would be mistaken for an ordinary game clean stop.
                     if (!_updateHandoffCommitted)
                     {
-                        var current = await statusStore.GetAsync(profile.Id);
+                        var current = await _runtimeStates.GetAsync(profile.Id);
                         // Match on process id, start time and executable path together, so a
                         // reused PID or a newer launch whose status already replaced this one is
                         // never overwritten by this exit.
@@ -66,7 +66,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                                     LastError = $"{profile.Package.DisplayName} exited unexpectedly with code {process.ExitCode}."
                                 }
                                 : ServerStatus.Stopped(profile.Id);
-                            await statusStore.SaveAsync(stopped);
+                            await _runtimeStates.SaveAsync(stopped);
                             if (current.DesiredState == DesiredServerState.Running)
                             {
                                 unexpectedExitCode = process.ExitCode;
@@ -75,7 +75,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                         else if (current is not null && IsStatusPollReconciledUnexpectedExit(identity, current))
                         {
                             unexpectedExitCode = process.ExitCode;
-                            logger.LogWarning(
+                            _logger.LogWarning(
                                 "Recovering {PackageId} profile {ProfileId} after a status poll reconciled its unexpected process exit before the exit observer",
                                 profile.Package.PackageId,
                                 profile.Id);
@@ -105,7 +105,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 if (unexpectedExitCode is { } exitCode)
                 {
                     EndCrashRecoveryPresentation(profile.Id);
-                    logger.LogWarning(
+                    _logger.LogWarning(
                         "{PackageId} profile {ProfileId} exited unexpectedly with code {ExitCode} (PID {ProcessId})",
                         profile.Package.PackageId,
                         profile.Id,
@@ -120,7 +120,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             }
             catch (Exception failure)
             {
-                logger.LogError(
+                _logger.LogError(
                     failure,
                     "Failed while observing {PackageId} profile {ProfileId}",
                     profile.Package.PackageId,
@@ -155,12 +155,12 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         CancellationToken cancellationToken)
     {
         // Null means the profile is not retired and the caller carries on as normal.
-        if (!await profileStore.IsRetiredAsync(profileId, cancellationToken).ConfigureAwait(false))
+        if (!await _profiles.IsRetiredAsync(profileId, cancellationToken).ConfigureAwait(false))
         {
             return null;
         }
 
-        var detail = SetAsideServerProfiles.Contains(dataPaths, profileId)
+        var detail = SetAsideServerProfiles.Contains(_paths, profileId)
             ? "This server's game package is not on this PC. Peldedex downloads it again from packages.example when it can; until then the server cannot run here. Back up saves still works."
             : "Peldedex can no longer run this server's older setup. Back up its saves, then add the game again from the gallery and copy the saves into the new server.";
         // The Crashed state carries the explanation in LastError. The message differs by whether
@@ -195,8 +195,8 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             // running while files are rewritten.
             settings.EnsureNoWindRoseProcessRunning();
             var binding = await NamedSaveProviderBinding.ResolveAsync(
-                                  dataPaths,
-                                  packageResolver,
+                                  _paths,
+                                  _runtimeProfileResolver,
                                   selected.Profile,
                                   _untrackedGameProcessQuery,
                                   cancellationToken).ConfigureAwait(false)
@@ -208,7 +208,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         await worlds.RecoverPendingRenameAsync(selected.Profile.Id, cancellationToken).ConfigureAwait(false);
         // Re-read the profile, because recovery may have changed it; the runtime is resolved again
         // from the stored copy, not from the passed-in one.
-        var profile = await profileStore.GetAsync(selected.Profile.Id, cancellationToken).ConfigureAwait(false)
+        var profile = await _profiles.GetAsync(selected.Profile.Id, cancellationToken).ConfigureAwait(false)
                       ?? throw new InvalidDataException("The signed profile disappeared during settings recovery.");
         return await ResolveSchemaV2RuntimeAsync(profile, cancellationToken).ConfigureAwait(false);
     }

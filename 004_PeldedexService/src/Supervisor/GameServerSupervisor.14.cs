@@ -24,9 +24,9 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 var profile = await ResolveRuntimeProfileAsync(storedProfile, token).ConfigureAwait(false);
                 var package = (await ResolveSchemaV2RuntimeAsync(profile, token)
                     .ConfigureAwait(false)).CompiledPackageV2;
-                // A null package skips this check. Only Executable stop kinds block the update,
+                // A null package skips this check. Only Terraria stdin stop kinds block the update,
                 // and only while the server is not confirmed stopped.
-                if (package?.Manifest.Process.StopKind == GameAdapterStopKind.Executable &&
+                if (package?.Manifest.Process.StopKind == GameAdapterStopKind.TerrariaStdinSaveExit &&
                     !IsAuthoritativelyStopped(await GetSchemaV2SafeInventoryStatusAsync(profile, token)
                         .ConfigureAwait(false)))
                 {
@@ -57,7 +57,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         _savePublicationRecovery?.EnsureAvailable(profile.Id);
         var portableSaveProviderBinding = await NamedSaveProviderBinding.ResolveAsync(
             _paths,
-            _gameAdapterCatalog,
+            _runtimeProfileResolver,
             profile,
             _untrackedGameProcessQuery,
             cancellationToken).ConfigureAwait(false);
@@ -88,7 +88,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 
         var portableSaveStore = new PortableSaveProvider(
             _paths,
-            _gameAdapterCatalog,
+            _runtimeProfileResolver,
             _untrackedGameProcessQuery);
         foreach (var operation in await portableSaveStore.ResolveRecoveryAsync(profile,
                      cancellationToken).ConfigureAwait(false))
@@ -103,7 +103,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 
         var starRuptureSaveStore = new StarRuptureSaveProvider(
             _paths,
-            _gameAdapterCatalog,
+            _runtimeProfileResolver,
             _untrackedGameProcessQuery);
         // A null recovery counts as nothing pending.
         if ((await starRuptureSaveStore.ResolveRecoveryAsync(profile, cancellationToken)

@@ -59,7 +59,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 			// follow the server to another Service process.
 			if (adapter.CompiledPackageV2
 				?.Manifest.Process.StopKind
-				== GameAdapterStopKind.StdinCommand)
+				== GameAdapterStopKind.TerrariaStdinSaveExit)
 			{
 				throw new InvalidOperationException(
 					"Stop Terraria normally before updating Peldedex. Its saving-stop input channel cannot be transferred to another Service process.");

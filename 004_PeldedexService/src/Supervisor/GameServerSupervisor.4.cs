@@ -36,7 +36,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         foreach (var profile in profiles)
         {
             // A missing durable record counts as Stopped.
-            var durable = await states.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false) ??
+            var durable = await _runtimeStates.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false) ??
                 ServerStatus.Stopped(profile.Id);
             if (durable.State == ServerState.Running &&
                 durable.DesiredState == DesiredServerState.Running)
@@ -154,8 +154,8 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 {
                     LastError = profile.Package.DisplayName + " exited while Peldedex was restarting for an update. The server can be started again."
                 };
-                await states.SaveAsync(reconciled, cancellationToken).ConfigureAwait(false);
-                logger.LogWarning("Reconciled {PackageId} profile {ProfileId} to Error because its exact update-handoff process exited before Service restart", profile.Package.PackageId, profile.Id);
+                await _runtimeStates.SaveAsync(reconciled, cancellationToken).ConfigureAwait(false);
+                _logger.LogWarning("Reconciled {PackageId} profile {ProfileId} to Error because its exact update-handoff process exited before Service restart", profile.Package.PackageId, profile.Id);
             }
 
             foreach (var item in opened)
@@ -163,7 +163,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 _ownedProcesses[item.Profile.Id] = item.Process;
 
                 TrackExitObserver(item.Profile, item.Process, item.Status, Task.CompletedTask);
-                logger.LogInformation(
+                _logger.LogInformation(
                     "Re-adopted {PackageId} profile {ProfileId} from a verified complete same-root Service update handoff as PID {ProcessId}",
                     item.Profile.Package.PackageId,
                     item.Profile.Id,
@@ -411,7 +411,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         await _lifecycle.WaitAsync(cancellationToken);
         try
         {
-            var current = await profiles.ListAsync(cancellationToken);
+            var current = await _profiles.ListAsync(cancellationToken);
             var currentIds = current.Select(profile => profile.Id).ToHashSet();
             // The payload must be a permutation of the current IDs. For three profiles, [a, a, b]
             // fails the distinct count and [a, b] fails the length.
@@ -477,7 +477,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     public async Task<ServerProfile> GetProfileAsync(Guid profileId, CancellationToken cancellationToken)
     {
         await EnsureInitializedAsync(cancellationToken);
-        var profile = await profiles.GetAsync(profileId, cancellationToken) ??
+        var profile = await _profiles.GetAsync(profileId, cancellationToken) ??
             throw new KeyNotFoundException("The requested server profile was not found.");
         return await ResolveRuntimeProfileAsync(profile, cancellationToken).ConfigureAwait(false);
     }
@@ -498,10 +498,10 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         await command.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var existing = await profiles.GetAsync(profileId, cancellationToken).ConfigureAwait(false) ??
+            var existing = await _profiles.GetAsync(profileId, cancellationToken).ConfigureAwait(false) ??
                 throw new KeyNotFoundException("The requested server profile was not found.");
 
-            var allProfiles = await profiles.ListAsync(cancellationToken).ConfigureAwait(false);
+            var allProfiles = await _profiles.ListAsync(cancellationToken).ConfigureAwait(false);
             var updated = rename(existing, allProfiles);
             // Package must be the same instance, not an equal copy.
             if (updated.Id != existing.Id || !ReferenceEquals(updated.Package, existing.Package))
@@ -523,7 +523,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             }
 
             // Saved only after validation, so any throw above leaves the stored profile unchanged.
-            await profiles.SaveAsync(updated, cancellationToken).ConfigureAwait(false);
+            await _profiles.SaveAsync(updated, cancellationToken).ConfigureAwait(false);
             return updated;
         }
         finally { command.Release(); }

@@ -360,7 +360,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         // The only other accepted plan shape is a reliable process owner with no output capture,
         // native file output, and exactly 9 arguments.
         bool nonNetworkLogMode =
-            plan.StopKind == GameAdapterStopKind.ReliableProcessOwner &&
+            plan.StopKind == GameAdapterStopKind.StdinCommandSaveExit &&
             plan.OutputCapture is null &&
             plan.NativeFileOutput is not null &&
             plan.ArgumentList.Count == 9;
@@ -368,7 +368,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         // comparison (null != id) is true, so the condition short-circuits before any later
         // Snapshot dereference. A non-zero launcher handoff timeout is rejected, which means the
         // retained process must be the one that was launched.
-        if ((plan.StopKind != GameAdapterStopKind.RconCommand && !nonNetworkLogMode) ||
+        if ((plan.StopKind != GameAdapterStopKind.TerrariaStdinSaveExit && !nonNetworkLogMode) ||
             plan.LauncherHandoffTimeout != TimeSpan.Zero ||
             retainedProcessId <= 0 ||
             retainedStartedAtUtc == default ||

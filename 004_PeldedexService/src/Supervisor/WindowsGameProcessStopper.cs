@@ -112,29 +112,29 @@ internal sealed class WindowsGameProcessStopper : IGameProcessStopper
             return;
         }
 
-        if (plan.StopKind == GameAdapterStopKind.V2ProcessTree)
+        if (plan.StopKind == GameAdapterStopKind.KillProcessTree)
         {
             await StopVerifiedV2TreeAsync(plan, process).ConfigureAwait(false);
             return;
         }
-        if (plan.StopKind == GameAdapterStopKind.StdinCommands)
+        if (plan.StopKind == GameAdapterStopKind.StdinCommandSaveExit)
         {
             await StopWithStdinCommandsAsync(plan, process).ConfigureAwait(false);
             return;
         }
-        if (plan.StopKind == GameAdapterStopKind.ValheimConsoleBreakSaveExit)
+        if (plan.StopKind == GameAdapterStopKind.ValheimBreakSaveExit)
         {
             await StopWithConsoleBreakAsync(plan, process, "Valheim", ValheimSaveExitTimeout)
                 .ConfigureAwait(false);
             return;
         }
-        if (plan.StopKind == GameAdapterStopKind.EnshroudedConsoleBreakSaveExit)
+        if (plan.StopKind == GameAdapterStopKind.EnshroudedBreakSaveExit)
         {
             await StopWithConsoleBreakAsync(plan, process, "Enshrouded", EnshroudedSaveExitTimeout)
                 .ConfigureAwait(false);
             return;
         }
-        if (plan.StopKind == GameAdapterStopKind.TcpConsoleExit)
+        if (plan.StopKind == GameAdapterStopKind.TcpConsoleCommandSaveExit)
         {
             var console = resolved.CompiledPackageV2?.Manifest.Process.TcpConsoleStop
                 ?? throw new InvalidDataException("The signed TCP console stop has no console declaration.");
@@ -176,7 +176,7 @@ internal sealed class WindowsGameProcessStopper : IGameProcessStopper
                 ForcedStopTimeout).ConfigureAwait(false);
             return;
         }
-        if (plan.StopKind == GameAdapterStopKind.HttpSaveExit)
+        if (plan.StopKind == GameAdapterStopKind.HttpPostSaveExit)
         {
             var httpStop = resolved.CompiledPackageV2?.Manifest.Process.HttpStop
                 ?? throw new InvalidDataException("The signed HTTP stop has no declaration.");
@@ -203,7 +203,7 @@ internal sealed class WindowsGameProcessStopper : IGameProcessStopper
             return;
         }
 
-        if (plan.StopKind == GameAdapterStopKind.ConsoleBreakExit)
+        if (plan.StopKind == GameAdapterStopKind.ConsoleBreakSaveExit)
         {
             var breakStop = plan.ConsoleBreakStop
                 ?? throw new InvalidDataException("The signed console break stop has no exit time.");
@@ -215,14 +215,14 @@ internal sealed class WindowsGameProcessStopper : IGameProcessStopper
             return;
         }
 
-        if (plan.StopKind == GameAdapterStopKind.SteamStorageSaveExit)
+        if (plan.StopKind == GameAdapterStopKind.CoreKeeperCloseSaveExit)
         {
             await StopCoreKeeperV2Async(process).ConfigureAwait(false);
             return;
         }
         // CloseMainWindow is the last accepted policy. Any other kind throws without signalling
         // the process.
-        if (plan.StopKind != GameAdapterStopKind.CloseMainWindow)
+        if (plan.StopKind != GameAdapterStopKind.CloseMainWindowThenKill)
         {
             throw new InvalidDataException(
                 "The signed adapter requested an unsupported process stop policy.");
@@ -472,9 +472,9 @@ internal sealed class WindowsGameProcessStopper : IGameProcessStopper
         // The target must have been started in a new process group by this path.
         // GenerateConsoleCtrlEvent addresses a group by its root process id, which is why the
         // process id is passed at 450.
-        return plan.StopKind is GameAdapterStopKind.ValheimConsoleBreakSaveExit
-                or GameAdapterStopKind.EnshroudedConsoleBreakSaveExit
-                or GameAdapterStopKind.ConsoleBreakExit
+        return plan.StopKind is GameAdapterStopKind.ValheimBreakSaveExit
+                or GameAdapterStopKind.EnshroudedBreakSaveExit
+                or GameAdapterStopKind.ConsoleBreakSaveExit
             && info.CreateNewProcessGroup
             && !info.UseShellExecute
             && !string.IsNullOrEmpty(info.FileName)
