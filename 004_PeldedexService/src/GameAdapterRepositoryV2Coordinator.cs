@@ -1,6 +1,7 @@
 using System.IO;
 using System.Security.Cryptography;
 using Peldedex.Core.Packages;
+using Peldedex.Service.Packages;
 
 namespace Peldedex.Service;
 
@@ -121,7 +122,7 @@ internal sealed class GameAdapterRepositoryV2Coordinator
                     packageTrust,
                     _currentPeldedexVersion,
                     priorPackage,
-                    requireExactFinalByte: true);
+                    enforceCompatibility: true);
                 // The manifest inside the archive must repeat the catalog's identity, version,
                 // sequence and hash, and the package must be compatible.
                 ValidatePackageCatalogBindingAndThrow(entry, package);

@@ -1,6 +1,7 @@
 using System.Linq;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Packages;
+using Peldedex.Service.Packages;
 
 namespace Peldedex.Service;
 /// <summary>
@@ -20,6 +21,10 @@ internal sealed class GameAdapterRepositoryV2Paths
         ActiveStatePath = Path.Combine(StateDirectory, "active-v1.json");
     }
 
+    internal GameAdapterRepositoryV2Paths(PeldedexPaths paths, PackageStoreProtection protection)
+        : this(paths) => Protection = protection;
+
+    internal PackageStoreProtection Protection { get; }
     internal string RootDirectory { get; }
     internal string StateDirectory { get; }
     internal string CacheDirectory { get; }
@@ -58,6 +63,18 @@ internal sealed class GameAdapterRepositoryV2Paths
             catalogFolder,
             entry.PackageId,
             entry.ArchiveSha256 + ".peldedex-game");
+    }
+
+    // The signed listing files of an activated catalog sit beside the state, one folder per catalog digest.
+    internal string GetListingCatalogPath(string catalogSha256) => GetListingPath(catalogSha256, "catalog-v2.json");
+    internal string GetListingGalleryPath(string catalogSha256) => GetListingPath(catalogSha256, "gallery-v1.json");
+    internal string GetListingRouterDefinitionsPath(string catalogSha256) => GetListingPath(catalogSha256, "router-definitions-v1.json");
+    internal string GetListingRouterPackagesPath(string catalogSha256) => GetListingPath(catalogSha256, "router-packages-v1.json");
+
+    private string GetListingPath(string catalogSha256, string fileName)
+    {
+        RequireLowerHex(catalogSha256, 64, "catalog digest");
+        return Path.Combine(StateDirectory, "listing", catalogSha256, fileName);
     }
 
     private static void RequireIdentifier(string value, string description)

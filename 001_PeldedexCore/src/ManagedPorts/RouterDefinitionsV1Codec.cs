@@ -76,6 +76,15 @@ public static class RouterDefinitionsV1Codec
     /// Binds the document to one catalog by its sequence and unsigned-envelope hash, then requires
     /// 1 to 32 valid definitions with distinct RouterIds, compared case-sensitively.
     /// </summary>
+    /// <summary>Reads the signed router definitions published beside a verified catalog.</summary>
+    public static VerifiedRouterDefinitionsV1 VerifyAndParse(ReadOnlySpan<byte> envelopeBytes, IGameAdapterCatalogV2Trust trust, VerifiedGameAdapterCatalogV2 catalog)
+    {
+        var (signingKeyId, signature, document) = SignedEnvelopeReader.Read<RouterDefinitionsV1>(envelopeBytes, 256 * 1024, RootProperties, DocumentType, SchemaVersion, SigningAlgorithm, trust, JsonOptions, "router definitions");
+        ValidateAgainstCatalogAndThrow(document, catalog);
+        SignedEnvelopeReader.VerifyAndThrow(trust, signingKeyId, CreateSignatureInput(WriteCanonicalUnsignedEnvelope(document, signingKeyId)), signature, "router definitions");
+        return new VerifiedRouterDefinitionsV1 { Document = document, SigningKeyId = signingKeyId };
+    }
+
     public static void ValidateAgainstCatalogAndThrow(
         RouterDefinitionsV1 document,
         VerifiedGameAdapterCatalogV2 catalog)

@@ -81,6 +81,15 @@ public static class RouterPackagesV1Codec
 	}
 
 	/// <summary>Requires exact belonging to the already-verified catalog.</summary>
+	/// <summary>Reads the signed router package audit published beside a verified catalog.</summary>
+	public static VerifiedRouterPackagesV1 VerifyAndParse(ReadOnlySpan<byte> envelopeBytes, IGameAdapterCatalogV2Trust trust, VerifiedGameAdapterCatalogV2 catalog)
+	{
+		var (signingKeyId, signature, document) = SignedEnvelopeReader.Read<RouterPackagesV1>(envelopeBytes, 1024 * 1024, RootProperties, DocumentType, SchemaVersion, SigningAlgorithm, trust, JsonOptions, "router packages");
+		ValidateAgainstCatalogAndThrow(document, catalog);
+		SignedEnvelopeReader.VerifyAndThrow(trust, signingKeyId, CreateSignatureInput(WriteCanonicalUnsignedEnvelope(document, signingKeyId)), signature, "router packages");
+		return new VerifiedRouterPackagesV1 { Document = document, SigningKeyId = signingKeyId };
+	}
+
 	public static void ValidateAgainstCatalogAndThrow(
 		RouterPackagesV1 document,
 		VerifiedGameAdapterCatalogV2 catalog)

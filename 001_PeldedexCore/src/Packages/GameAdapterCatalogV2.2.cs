@@ -119,6 +119,27 @@ public static class GameAdapterCatalogV2Codec
         domain.CopyTo(result, 0); canonicalUnsignedEnvelope.CopyTo(result.AsSpan(domain.Length)); return result;
     }
     /// <summary>
+    /// Reads a signed catalog envelope: exact fields, a trusted key, the catalog rules, a signature
+    /// over the rebuilt unsigned envelope, and replay against the prior acceptance. A repeat of the
+    /// accepted envelope passes only when allowed. Compatibility with this host is reported.
+    /// </summary>
+    public static VerifiedGameAdapterCatalogV2 VerifyAndParse(ReadOnlySpan<byte> envelopeBytes, IGameAdapterCatalogV2Trust trust, Uri configuredCatalogUri,
+        Version currentPeldedexVersion, GameAdapterCatalogV2Acceptance? priorAcceptance = null, bool allowExactReplay = false)
+    {
+        ArgumentNullException.ThrowIfNull(configuredCatalogUri); ArgumentNullException.ThrowIfNull(currentPeldedexVersion);
+        var (signingKeyId, signature, catalog) = SignedEnvelopeReader.Read<GameAdapterCatalogV2>(envelopeBytes, MaximumCatalogBytes, RootProperties, CatalogType, SchemaVersion, SigningAlgorithm, trust, JsonOptions, "adapter catalog");
+        ValidateCatalogAndThrow(catalog, configuredCatalogUri);
+        var unsigned = WriteCanonicalUnsignedEnvelope(catalog, signingKeyId);
+        SignedEnvelopeReader.VerifyAndThrow(trust, signingKeyId, CreateSignatureInput(unsigned), signature, "adapter catalog");
+        var unsignedSha256 = Convert.ToHexStringLower(SHA256.HashData(unsigned));
+        var exactReplay = ValidateAcceptance(catalog, configuredCatalogUri, trust, unsignedSha256, priorAcceptance);
+        if (exactReplay && !allowExactReplay) throw new InvalidDataException("The signed adapter catalog repeats an accepted sequence.");
+        var minimum = ParseVersion(catalog.MinimumPeldedexVersion, "minimum Peldedex version");
+        var maximum = catalog.MaximumPeldedexVersion is null ? null : ParseVersion(catalog.MaximumPeldedexVersion, "maximum Peldedex version");
+        return new VerifiedGameAdapterCatalogV2 { Catalog = catalog, SigningKeyId = signingKeyId, UnsignedEnvelopeSha256 = unsignedSha256,
+            IsCompatible = currentPeldedexVersion >= minimum && (maximum is null || currentPeldedexVersion <= maximum), IsExactReplay = exactReplay };
+    }
+    /// <summary>
     /// Records the high-water mark (endpoint, key, sequence, envelope hash) that ValidateAcceptance
     /// later compares against.
     /// </summary>

@@ -56,6 +56,15 @@ public static class GameGalleryIndexV1Codec
             UriKind.Absolute);
     }
 
+    /// <summary>Reads the signed game list published beside a verified catalog.</summary>
+    public static VerifiedGameGalleryIndexV1 VerifyAndParse(ReadOnlySpan<byte> envelopeBytes, IGameAdapterCatalogV2Trust trust, VerifiedGameAdapterCatalogV2 catalog)
+    {
+        var (signingKeyId, signature, index) = SignedEnvelopeReader.Read<GameGalleryIndexV1>(envelopeBytes, MaximumIndexBytes, RootProperties, IndexType, SchemaVersion, SigningAlgorithm, trust, JsonOptions, "game list");
+        ValidateAgainstCatalogAndThrow(index, catalog);
+        SignedEnvelopeReader.VerifyAndThrow(trust, signingKeyId, CreateSignatureInput(WriteCanonicalUnsignedEnvelope(index, signingKeyId)), signature, "game list");
+        return new VerifiedGameGalleryIndexV1 { Index = index, SigningKeyId = signingKeyId, EntriesByPackageId = index.Entries.ToDictionary(entry => entry.PackageId, StringComparer.Ordinal) };
+    }
+
     public static void ValidateAgainstCatalogAndThrow(
         GameGalleryIndexV1 index,
         VerifiedGameAdapterCatalogV2 catalog)

@@ -282,7 +282,7 @@ internal sealed class GameAdapterRepositoryV2ActivationCoordinator
         byte[] archive = await _storage.TryReadArchiveAsync(cachePath, cancellationToken).ConfigureAwait(false) ?? throw PackageArchiveUnavailable.Create();
         VerifyArchiveIdentityAndThrow(package, archive);
         var trust = ResolvePackageTrustAndThrow(package.PublisherId, package.SigningKeyId);
-        var verified = GameAdapterPackageV2Codec.VerifyArchive(archive, trust, _currentPeldedexVersion, CreateAcceptance(package), allowExactReplay: false);
+        var verified = GameAdapterPackageV2Codec.VerifyArchive(archive, trust, _currentPeldedexVersion, CreateAcceptance(package), enforceCompatibility: false);
         Version minimum = Version.Parse(verified.Manifest.MinimumPeldedexVersion);
         if (_currentPeldedexVersion < minimum) { throw new GameAdapterHostVersionCompatibilityException(_currentPeldedexVersion, minimum, verified.Manifest.MaximumPeldedexVersion is not null ? Version.Parse(verified.Manifest.MaximumPeldedexVersion) : null, verified.Manifest.PackageId); }
         ValidateVerifiedPackageAgainstActiveStateAndThrow(package, verified);
@@ -302,7 +302,7 @@ internal sealed class GameAdapterRepositoryV2ActivationCoordinator
         byte[] archive = await _storage.TryReadArchiveAsync(cachePath, cancellationToken).ConfigureAwait(false) ?? throw PackageArchiveUnavailable.Create();
         VerifyArchiveIdentityAndThrow(package, archive);
         var trust = ResolvePackageTrustAndThrow(package.PublisherId, package.SigningKeyId);
-        var verified = GameAdapterPackageV2Codec.VerifyArchive(archive, trust, _currentPeldedexVersion, CreateAcceptance(package), allowExactReplay: true);
+        var verified = GameAdapterPackageV2Codec.VerifyArchive(archive, trust, _currentPeldedexVersion, CreateAcceptance(package), enforceCompatibility: true);
         ValidateVerifiedPackageAgainstActiveStateAndThrow(package, verified);
         _activationValidator.ValidateForActivation(verified);
         return new ActiveGameAdapterPackageV2(package, verified, cachePath)
@@ -327,7 +327,7 @@ internal sealed class GameAdapterRepositoryV2ActivationCoordinator
         if (!stagedBytes.AsSpan().SequenceEqual(cacheBytes)) { throw new InvalidDataException("The staged and content-addressed adapter package archives differ."); }
         VerifyCatalogArchiveIdentityAndThrow(entry, stagedBytes);
         var trust = ResolvePackageTrustAndThrow(entry.PublisherId, accepted.SigningKeyId);
-        var verified = GameAdapterPackageV2Codec.VerifyArchive(stagedBytes, trust, _currentPeldedexVersion, accepted, allowExactReplay: true);
+        var verified = GameAdapterPackageV2Codec.VerifyArchive(stagedBytes, trust, _currentPeldedexVersion, accepted, enforceCompatibility: true);
         ValidateVerifiedPackageAgainstCatalogAndThrow(entry, verified, accepted);
         return verified;
     }
