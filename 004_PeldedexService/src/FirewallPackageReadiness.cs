@@ -1,3 +1,4 @@
+using Peldedex.Service.GameAdapters;
 namespace Peldedex.Service;
 
 internal static class FirewallPackageReadiness

@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using Peldedex.Core.CanonicalJson;
+using Peldedex.Service.GameAdapters;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Packages;
 

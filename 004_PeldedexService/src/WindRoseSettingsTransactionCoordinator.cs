@@ -6,6 +6,10 @@ using Peldedex.Core.Configuration;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Serialization;
+using Peldedex.Service.GameAdapters;
+using Peldedex.Service.Games;
+using Peldedex.Service.Supervisor;
+using Peldedex.Service.Firewall;
 
 namespace Peldedex.Service;
 

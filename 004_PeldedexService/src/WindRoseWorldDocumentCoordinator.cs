@@ -3,6 +3,10 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
+using Peldedex.Service.GameAdapters;
+using Peldedex.Service.Games;
+using Peldedex.Service.Supervisor;
+using Peldedex.Service.Firewall;
 
 namespace Peldedex.Service;
 

@@ -4,10 +4,13 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.DescriptorValues;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Serialization;
+using Peldedex.Service.GameAdapters;
+using Peldedex.Service.Games;
+using Peldedex.Service.Supervisor;
+using Peldedex.Service.Firewall;
 
 namespace Peldedex.Service;
 internal sealed class WindRoseSignedDocumentBinding

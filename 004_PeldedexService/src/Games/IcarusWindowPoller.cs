@@ -5,11 +5,6 @@ using Peldedex.Core.Ipc;
 
 namespace Peldedex.Service.Games;
 
-internal interface IIcarusWindowPoller
-{
-    IcarusWindowPollResult PollAndMinimize(IcarusProcessRunIdentity identity);
-}
-
 /// <summary>
 /// Minimizes a window only after confirming the process ID still belongs to the same run, by
 /// matching its start time and executable path. A reused ID therefore reports IdentityMismatch.

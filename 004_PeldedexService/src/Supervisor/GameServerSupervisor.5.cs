@@ -30,7 +30,6 @@ using Peldedex.Service.Backups;
 using Peldedex.Service.Firewall;
 using Peldedex.Service.Games;
 using Peldedex.Service.ConsoleOwnerGame;
-using PeldedexProtocol = Peldedex.Core.Ipc.LocalControlProtocol;
 using Peldedex.Service.Packages;
 using Peldedex.Service.RemotePortal;
 using Peldedex.Service.SteamCmd;

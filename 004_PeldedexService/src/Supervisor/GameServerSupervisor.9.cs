@@ -13,7 +13,6 @@ using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Runtime;
-using PeldedexNetworkEndpoint = Peldedex.Core.Diagnostics.NetworkEndpoint;
 using Peldedex.Service.Activity;
 using Peldedex.Service.GameAdapters;
 using Microsoft.Extensions.Logging;

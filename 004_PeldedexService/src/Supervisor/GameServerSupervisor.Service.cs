@@ -14,6 +14,7 @@ using Peldedex.Service.Games;
 using Peldedex.Service.Packages;
 using Peldedex.Service.RemotePortal;
 using Microsoft.Extensions.Logging;
+using Peldedex.Service.Updates;
 
 namespace Peldedex.Service.Supervisor;
 
