@@ -10,6 +10,12 @@ internal sealed record B2FileVersion(string FileId,string FileName,long ContentL
 /// <summary>Non-secret Backblaze diagnostics without request headers, credentials or response text.</summary>
 internal sealed class BackblazeB2Exception:IOException
 {
+    public BackblazeB2Exception(HttpStatusCode status,string? code):base($"Backblaze B2 answered {(int)status}{(code is null?"":" ("+code+")")}.")
+    {
+        Status=status;
+        Code=code;
+    }
+
     public HttpStatusCode Status{get;}
     public string? Code{get;}
     /// <summary>

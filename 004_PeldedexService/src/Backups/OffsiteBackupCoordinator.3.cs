@@ -221,8 +221,8 @@ internal sealed partial class OffsiteBackupCoordinator
             // already holds is never counted as newly copied.
             var enabledAt = kind switch
             {
-                OffsiteTargetKind.Backblaze => configuration.B2EnabledAtUtc,
-                OffsiteTargetKind.AmazonS3 => configuration.S3EnabledAtUtc,
+                OffsiteTargetKind.BackblazeB2 => configuration.B2EnabledAtUtc,
+                OffsiteTargetKind.S3 => configuration.S3EnabledAtUtc,
                 _ => configuration.DriveEnabledAtUtc
             };
             var removedServers = await GetRemovedAsync(cancellationToken).ConfigureAwait(false);

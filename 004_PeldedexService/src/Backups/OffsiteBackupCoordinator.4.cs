@@ -445,7 +445,7 @@ internal sealed partial class OffsiteBackupCoordinator
                 // checks against item.SizeBytes.
                 var item = new ServerBackupItem(
                     objectId,
-                    ServerBackupKind.Full,
+                    ServerBackupKind.Manual,
                     newest.Value.Content.CreatedUtc,
                     new FileInfo(zip).Length,
                     1,

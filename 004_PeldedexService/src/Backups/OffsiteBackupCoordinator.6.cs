@@ -145,7 +145,7 @@ internal sealed partial class OffsiteBackupCoordinator {
 
             // A local backup with the same name is reused only when its hash matches the decrypted
             // content. In that case nothing is moved.
-            if (catalog.Backups.SingleOrDefault(entry => entry.FileName == payload.BackupId) is not null) {
+            if (catalog.Backups.SingleOrDefault(entry => entry.BackupId == payload.BackupId) is not null) {
                 (string localHash, _) = await LocalDriveOffsiteTarget.HashFileAsync(localPath, cancellationToken).ConfigureAwait(false);
 
                 if (localHash != decrypted.PlainSha256) {
@@ -163,7 +163,7 @@ internal sealed partial class OffsiteBackupCoordinator {
                 // If the rescanned catalog does not list the moved file, it goes back into
                 // staging. That way the finally deletes it instead of leaving an unlisted file in
                 // the catalog folder.
-                if (refreshed is null || !refreshed.Backups.Any(entry => entry.FileName == payload.BackupId)) {
+                if (refreshed is null || !refreshed.Backups.Any(entry => entry.BackupId == payload.BackupId)) {
                     File.Move(localPath, archivePath);
                     throw new InvalidDataException("The offsite copy is not a valid backup for this server.");
                 }

@@ -1,3 +1,4 @@
+using Peldedex.Core.Activity;
 using Peldedex.Core.Backup.Offsite;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
@@ -18,8 +19,8 @@ internal sealed partial class OffsiteBackupCoordinator
     private static readonly OffsiteTargetKind[] Kinds =
     [
         OffsiteTargetKind.BackblazeB2,
-        OffsiteTargetKind.AmazonS3,
-        OffsiteTargetKind.DriveFolder
+        OffsiteTargetKind.S3,
+        OffsiteTargetKind.LocalDrive
     ];
 
     private readonly PeldedexPaths _paths;
@@ -50,7 +51,8 @@ internal sealed partial class OffsiteBackupCoordinator
             "Deleting its folders in the backup folder",
             "Deleting its files in Amazon S3",
             "Deleting its files in Backblaze B2"
-        ]);
+        ],
+        null, PeldedexActivityOperation.ServerRemove, "Delete offsite copies", "The offsite copies were deleted.");
 
     /// <summary>What restoring a server's settings from offsite copies steps through, in order.</summary>
     internal static readonly ProgressedChange FindServersChange = new(
@@ -61,7 +63,8 @@ internal sealed partial class OffsiteBackupCoordinator
             "Looking in the backup folder",
             "Looking in Amazon S3",
             "Looking in Backblaze B2"
-        ]);
+        ],
+        null, PeldedexActivityOperation.ServerRestore, "Restore server settings", "The servers in your backups were found.");
 
     /// <summary>What opening a backup from offsite copies takes, in the order that time is spent.</summary>
     internal static readonly IReadOnlyList<string> OffsiteRestoreSteps =
@@ -176,7 +179,7 @@ internal sealed partial class OffsiteBackupCoordinator
                         state.StoredBytes,
                         state.ServersCovered,
                         state.NewestCopyUtc,
-                        kind == OffsiteTargetKind.DriveFolder ? DriveFreeBytes(configuration.DriveFolder) : null);
+                        kind == OffsiteTargetKind.LocalDrive ? DriveFreeBytes(configuration.DriveFolder) : null);
                 }).ToArray(),
                 NextCheckUtc,
                 secrets.HasS3Credentials);
@@ -224,50 +227,6 @@ internal sealed partial class OffsiteBackupCoordinator
         {
             return null;
         }
-    }
-
-    public async Task<OffsiteBackupStatus> SaveAsync(OffsiteBackupSettingsPayload payload, CancellationToken cancellationToken)
-    {
-        // Validation runs before the lock is taken, so a bad payload never waits on or blocks
-        // another settings edit.
-        payload.Validate();
-        await _settings.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            // Reading under the lock throws on an unsupported schema, so a save never overwrites a
-            // settings file this code cannot read.
-            OffsiteBackupConfiguration current = await GetConfigurationAsync(cancellationToken).ConfigureAwait(false);
-            OffsiteBackupConfiguration configuration = new()
-            {
-                B2BucketName = payload.B2BucketName.Trim(),
-                B2PathPrefix = payload.B2PathPrefix?.Trim().Trim('/') ?? string.Empty,
-                S3Enabled = payload.S3Enabled,
-                S3BucketName = payload.S3BucketName.Trim(),
-                S3Region = payload.S3Region.Trim().ToLowerInvariant(),
-                S3PathPrefix = payload.S3PathPrefix?.Trim().Trim('/') ?? string.Empty,
-                DriveEnabled = payload.DriveEnabled,
-                DriveFolder = payload.DriveFolder.Trim(),
-                B2KeepCount = payload.B2KeepCount,
-                S3KeepCount = payload.S3KeepCount,
-                DriveKeepCount = payload.DriveKeepCount,
-                PeldedexSettingsKeepCount = payload.PeldedexSettingsKeepCount
-            };
-
-            // Both secret stores are written before the configuration file. A failure in either
-            // leaves the earlier settings file in place.
-            await _secrets.SaveB2Async(payload.B2KeyId, payload.B2ApplicationKey, cancellationToken).ConfigureAwait(false);
-            await _secrets.SaveS3Async(payload.S3AccessKeyId, payload.S3SecretAccessKey, cancellationToken).ConfigureAwait(false);
-            await _json.WriteAsync(_paths.OffsiteBackupConfigurationPath, configuration, cancellationToken).ConfigureAwait(false);
-        }
-        finally
-        {
-            _settings.Release();
-        }
-
-        // The pass is signalled only after the lock is released and the file is written, so a pass
-        // it starts reads the new settings.
-        _signal.Notify();
-        return await GetStatusAsync(cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Runs a pass over the places that are enabled, unless a pass is already running.</summary>
@@ -319,83 +278,6 @@ internal sealed partial class OffsiteBackupCoordinator
             _signal.PassRunning = false;
             _pass.Release();
         }
-    }
-
-    /// <summary>
-    /// The backups each place has, for one server.
-    /// </summary>
-    /// <remarks>
-    /// Reads only, so it does not wait for a pass.
-    /// </remarks>
-    public async Task<OffsiteBackupCatalogResult> ListAsync(Guid profileId, CancellationToken cancellationToken)
-    {
-        OffsiteBackupConfiguration configuration = await GetConfigurationAsync(cancellationToken).ConfigureAwait(false);
-        List<OffsiteBackupCatalogPlace> places = [];
-        bool anySet = false;
-        foreach (OffsiteTargetKind kind in Kinds)
-        {
-            if (!IsConfigured(configuration, kind))
-            {
-                // A place that is not set up has nothing to list.
-                continue;
-            }
-
-            anySet = true;
-            List<OffsiteBackupRecord> all;
-            try
-            {
-                all = await (OffsiteCatalog.ListAsync(
-                    await _targets.CreateAsync(kind, configuration, cancellationToken).ConfigureAwait(false),
-                    profileId,
-                    cancellationToken)).ConfigureAwait(false);
-            }
-            catch (Exception exception) when (IsTargetFailure(exception, cancellationToken))
-            {
-                // A place that cannot be read is left out of the result. It has still set anySet,
-                // so the status is Listed even when every set-up place failed.
-                continue;
-            }
-
-            Guid? sourceProfileId = await GetSourceAsync(profileId, cancellationToken).ConfigureAwait(false);
-            // The linked ID is tried only when the server's own ID has no copies at all. Once one
-            // copy exists under its own ID, the linked copies are no longer listed.
-            if (all.Count == 0 && sourceProfileId is not null)
-            {
-                // Nothing yet under its own ID, so the copies under the ID it is linked to are listed instead.
-                try
-                {
-                    all = await OffsiteCatalog.ListAsync(
-                        await _targets.CreateAsync(kind, configuration, cancellationToken).ConfigureAwait(false),
-                        sourceProfileId.Value,
-                        cancellationToken).ConfigureAwait(false);
-                }
-                catch (Exception exception) when (IsTargetFailure(exception, cancellationToken))
-                {
-                    continue;
-                }
-            }
-
-            List<OffsiteBackupRecord> backups = [];
-            int unreadable = 0;
-            foreach (OffsiteBackupRecord backup in all)
-            {
-                // A settings entry that cannot be read is counted rather than listed.
-                OffsiteObject? entry = backup.Entries.FirstOrDefault(e => e is { EntryName: PeldedexSettingsEntryName });
-                // Only a backup that has a settings entry is checked. A backup without that entry
-                // is listed as it is.
-                if (entry is not null && await LooksLikeSettingsBackupAsync(entry, cancellationToken).ConfigureAwait(false) is null)
-                {
-                    unreadable++;
-                    continue;
-                }
-
-                backups.Add(backup);
-            }
-
-            places.Add(new OffsiteBackupCatalogPlace(kind, backups, unreadable));
-        }
-
-        return new OffsiteBackupCatalogResult(anySet ? OffsiteCatalogStatus.Listed : OffsiteCatalogStatus.NothingSet, DisplayNameOf(configuration), places);
     }
 
     /// <summary>The file that records which earlier ID a server's offsite copies are kept under.</summary>
@@ -568,14 +450,14 @@ internal sealed partial class OffsiteBackupCoordinator
             steps?.Report(
                 kind switch
                 {
-                    OffsiteTargetKind.DriveFolder => 3,
-                    OffsiteTargetKind.AmazonS3 => 4,
+                    OffsiteTargetKind.LocalDrive => 3,
+                    OffsiteTargetKind.S3 => 4,
                     _ => 5
                 },
                 DeleteCopiesChange.Steps[kind switch
                 {
-                    OffsiteTargetKind.DriveFolder => 2,
-                    OffsiteTargetKind.AmazonS3 => 3,
+                    OffsiteTargetKind.LocalDrive => 2,
+                    OffsiteTargetKind.S3 => 3,
                     _ => 4
                 }]);
             // The count goes up after each delete, so a place that fails partway reports the
@@ -655,5 +537,5 @@ internal sealed partial class OffsiteBackupCoordinator
     }
 
     private static string CapitalizedTargetLabel(OffsiteTargetKind kind)
-        => kind == OffsiteTargetKind.DriveFolder ? "The backup folder" : TargetLabel(kind);
+        => kind == OffsiteTargetKind.LocalDrive ? "The backup folder" : TargetLabel(kind);
 }

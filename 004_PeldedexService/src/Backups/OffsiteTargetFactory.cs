@@ -57,7 +57,7 @@ internal sealed class OffsiteTargetFactory : IOffsiteTargetFactory
 
                 return new LocalDriveOffsiteTarget(configuration.DriveFolder, paths.RootDirectory);
             }
-            case OffsiteTargetKind.S3Compatible:
+            case OffsiteTargetKind.S3:
             {
                 OffsiteS3Credentials credentials = await secrets.GetS3CredentialsAsync(cancellationToken).ConfigureAwait(false)
                     ?? throw new OffsiteNotConfiguredException("Enter the S3 access key ID and secret access key first.");

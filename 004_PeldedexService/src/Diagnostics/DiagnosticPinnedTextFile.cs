@@ -90,3 +90,5 @@ internal static class DiagnosticPinnedTextFile
             throw new InvalidDataException("A diagnostic input changed its authenticated path.");
     }
 }
+
+internal sealed record DiagnosticPinnedRead(byte[] Bytes, bool StartsInsideFile);

@@ -407,5 +407,3 @@ sealed class FeedbackDiagnosticPreviewStore : IDisposable
         IReadOnlyList<FeedbackDiagnosticPreviewEntry> Entries,
         IReadOnlyList<string> Omissions);
 }
-
-internal sealed record DiagnosticPinnedRead(byte[] Bytes, bool StartsInsideFile);

@@ -34,7 +34,7 @@ internal sealed class OffsitePipeHandlers(PipeHandlerContext context)
     private async Task<PipeResponse> ListAsync(PipeCall call)
     {
         var payload = call.Payload<ServerIdPayload>();
-        var result = await Offsite.ListAsync(payload.ProfileId, call.CancellationToken).ConfigureAwait(false);
+        var result = await Offsite.GetSafeCatalogAsync(payload.ProfileId, call.CancellationToken).ConfigureAwait(false);
         return PipeResponse.Succeeded(call.RequestId, result);
     }
 
