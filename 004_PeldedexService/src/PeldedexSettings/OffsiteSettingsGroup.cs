@@ -94,7 +94,7 @@ internal sealed class OffsiteSettingsGroup(Func<OffsiteBackupCoordinator?> coord
         {
             var secrets = SettingsJson.Read<OffsiteSettingsSecrets>(secretsJson);
             OffsiteKeysFile.Read(secrets.KeysFile);
-            await offsite.RestoreKeysAsync(secrets.KeysFile, cancellationToken).ConfigureAwait(false);
+            await offsite.ImportKeysAsync(secrets.KeysFile, cancellationToken).ConfigureAwait(false);
         }
 
         if (older) return null;
@@ -110,22 +110,22 @@ internal sealed class OffsiteSettingsGroup(Func<OffsiteBackupCoordinator?> coord
         var driveOn = saved.DriveEnabled is true && folder is not null && offsite.IsReachableFolder(folder);
 
         // Through the coordinator, not straight to the file.
-        await offsite.SaveAsync(new OffsiteBackupSettingsPayload(
+        await offsite.SaveSettingsAsync(new OffsiteBackupSettingsPayload(
             B2Enabled: now.B2Enabled,
             B2BucketName: now.B2BucketName,
             B2RetentionCount: saved.B2RetentionCount,
             B2KeyId: null,
             B2ApplicationKey: null,
-            B2RemoveKey: false,
+            ClearB2Credentials: false,
             DriveEnabled: driveOn,
             DriveFolder: folder,
             DriveRetentionCount: saved.DriveRetentionCount,
             S3: new OffsiteS3SettingsPayload(
-                S3Enabled: now.S3Enabled,
-                S3Endpoint: now.S3Endpoint,
-                S3Region: now.S3Region,
-                S3BucketName: now.S3BucketName,
-                S3RetentionCount: saved.S3RetentionCount,
+                Enabled: now.S3Enabled,
+                Endpoint: now.S3Endpoint,
+                Region: now.S3Region,
+                BucketName: now.S3BucketName,
+                RetentionCount: saved.S3RetentionCount,
                 null,
                 null,
                 false)), cancellationToken).ConfigureAwait(false);
