@@ -27,6 +27,9 @@ public sealed record ServerPerformanceSnapshot(Guid ProfileId, string DisplayNam
 {
     /// <summary>Accent color for the server, neutral by default.</summary>
     public string AccentColor { get; init; } = "#8292ad";
+
+    /// <summary>Display name of the server's game package.</summary>
+    public string PackageDisplayName { get; init; } = string.Empty;
 }
 
 /// <summary>One process row from the local host process list.</summary>

@@ -56,4 +56,8 @@ public sealed record ServerPlayerActivitySummary(
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public bool? RosterIsReliable { get; init; }
+
+    /// <summary>When each player on the roster came online, keyed by name.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public IReadOnlyDictionary<string, DateTimeOffset>? OnlineSinceUtc { get; init; }
 }

@@ -33,14 +33,14 @@ internal static partial class WebApiPresentation
         bool peldedexActivityAvailable = true,
         bool playerActivityAvailable = true) =>
         new(
-            AppName: true,
+            Success: true,
             Version: version,
             ComputerName: computerName,
             WebPort: webPort,
-            ServiceConnected: true,
+            ServiceReady: true,
             Servers: servers,
             PlayerActivity: CreatePlayerActivity(playerActivity),
-            PeldedexActivities: peldedexActivity.Activities
+            PeldedexActivity: peldedexActivity.Activities
                 .Select(CreatePeldedexActivity)
                 .ToArray(),
             PeldedexActivityState: new(
@@ -176,7 +176,7 @@ internal static partial class WebApiPresentation
         ArgumentNullException.ThrowIfNull(performance);
 
         return new(
-            AppName: true,
+            Success: true,
             Version: version,
             Performance: new(
                 performance.GeneratedAtUtc,
@@ -258,11 +258,13 @@ internal static partial class WebApiPresentation
             server.State,
             server.DesiredState,
             now,
-            server.RetiredMessage);
+            server.RetiredMessage,
+            null);
         var telemetry = new WebServerTelemetry(
-            null, null, null, CreateCurrentPlayerActivity(null, Array.Empty<string>(), false));
+            null, null, null, CreateCurrentPlayerActivity(null, Array.Empty<string>(), false),
+            null, ServerReadinessState.NotRunning, null, null);
         var installation = new WebServerInstallation(
-            GamePackageInstallationState.Installed, string.Empty);
+            GamePackageInstallationState.Installed, string.Empty, null, null, null, null);
         var management = new WebServerManagement(
             Array.Empty<WebServerSetting>(),
             new WebServerManagementPackage(
@@ -290,7 +292,7 @@ internal static partial class WebApiPresentation
             null,
             false,
             null,
-            new WebPackageUpdate(null, null, "Unavailable"),
+            new WebPackageUpdate(null, null, "Unavailable", null, false),
             new GamePackageCapabilities(),
             null)
         {
@@ -597,7 +599,7 @@ internal static partial class WebApiPresentation
             : $"Imported {result.ActiveWorldCount} active world(s) and {result.FilesCopied} file(s).";
         // The selected slot is named only for session-slot providers and only when the world text
         // survives bounding.
-        if (savePresentation is { PresentationKind: SaveProviderPresentationKind.SessionSlots } &&
+        if (savePresentation is { PresentationKind: SaveProviderPresentationKind.SessionSlotWorldSet } &&
             BoundedWorldDisplay(result.SelectedWorldName) is { } selected)
         {
             message += $" Selected session / save slot: {selected}.";
@@ -608,7 +610,7 @@ internal static partial class WebApiPresentation
         {
             WorldImportSettingsApplyStatus.Applied =>
                 $"{message} Applied {result.SettingsUpdate.SelectedSettingCount} selected saved setting(s).",
-            WorldImportSettingsApplyStatus.RestoredUnconfirmed =>
+            WorldImportSettingsApplyStatus.Failed =>
                 $"{message} The selected settings were unchanged because Peldedex could not apply them.",
             WorldImportSettingsApplyStatus.RecoveryRequired =>
                 $"{message} Peldedex could not confirm the selected settings outcome; local recovery is required before WindRose is started.",
@@ -927,7 +929,7 @@ internal static partial class WebApiPresentation
         var description = availability.IsAvailable
             ? availability.Reliability switch
             {
-                PerformanceMetricReliability.FirmwareTable => "Windows firmware telemetry",
+                PerformanceMetricReliability.Firmware => "Windows firmware telemetry",
                 PerformanceMetricReliability.OperatingSystem => "Windows operating-system telemetry",
                 PerformanceMetricReliability.Estimated => "Peldedex estimated telemetry",
                 _ => "Peldedex Service telemetry"

@@ -21,7 +21,8 @@ internal sealed record WebServerSetting(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     bool ChoicesOnly = false,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    IReadOnlyList<GameAdapterSettingChoice>? Choices = null);
+    IReadOnlyList<GameAdapterSettingChoice>? Choices = null,
+    bool IsMapList = false);
 
 /// <summary>
 /// Per-package state for the management view; the Steam build and check-time fields after
@@ -41,7 +42,12 @@ internal sealed record WebServerManagementPackage(
     string MaintenanceState,
     string MaintenanceDetail,
     string? LatestSteamBuildId = null,
-    DateTimeOffset? SteamUpdateCheckedAtUtc = null);
+    DateTimeOffset? SteamUpdateCheckedAtUtc = null)
+{
+    public bool SteamUpdateAvailable { get; init; }
+
+    public string? SteamUpdateNotice { get; init; }
+}
 
 internal sealed record WebPackageUpdate(
     string InstalledPackageVersion,
