@@ -133,6 +133,96 @@ app.MapGet("/api/ui-language", async (PeldedexServiceClient service, Cancellatio
 });
 
 app.MapGet(
+    "/api/dashboard",
+    async (PeldedexServiceClient service, WebSnapshotCache<WebDashboardResponse> cache, CancellationToken token) =>
+    {
+        try
+        {
+            return Results.Ok(await cache.GetAsync(async cancellationToken =>
+            {
+                var servers = await service.SendAsync<IReadOnlyList<ServerListItem>>(
+                    PipeOperation.ListServers,
+                    cancellationToken);
+
+                // At most 6 per-server summary requests are in flight at once, however many
+                // servers are listed.
+                using var gate = new SemaphoreSlim(6);
+                // Cancelled by the first tile that fails, so the tiles still waiting on the gate
+                // or the pipe stop early instead of finishing work whose result is discarded.
+                using var failed = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                async Task<WebServerTile> ReadTileAsync(ServerListItem server)
+                {
+                    // Retired servers are built from the list item alone. They never take a gate
+                    // slot or make a pipe call.
+                    if (server.RetiredMessage is not null)
+                        return WebApiPresentation.CreateRetiredServerTile(server);
+
+                    await gate.WaitAsync(failed.Token);
+                    try
+                    {
+                        var id = new ServerIdPayload(server.ProfileId);
+                        var management = await service.SendAsync<ServerIdPayload, ServerManagementSummaryResult>(
+                            PipeOperation.GetServerManagementSummary,
+                            id,
+                            failed.Token);
+                        ServerFirewallStatusResult? firewall = null;
+                        string? firewallError = null;
+                        // Firewall status is fetched only for servers that report Windows Firewall
+                        // support.
+                        if (management.Capabilities.SupportsWindowsFirewall)
+                        {
+                            try
+                            {
+                                firewall = await service.SendAsync<ServerIdPayload, ServerFirewallStatusResult>(
+                                    PipeOperation.GetServerFirewallStatus,
+                                    id,
+                                    failed.Token);
+                            }
+                            catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
+                            {
+                                // A service-unavailable firewall read degrades to a message on
+                                // that one tile. It does not fail the whole dashboard.
+                                firewallError = "Windows Firewall status is temporarily unavailable.";
+                            }
+                        }
+                        return WebApiPresentation.CreateServerTile(management, firewall, true, firewallError);
+                    }
+                    catch
+                    {
+                        // Cancel before rethrowing so sibling tiles see the cancellation.
+                        // Task.WhenAll then faults with this exception, and nothing is cached.
+                        failed.Cancel();
+                        throw;
+                    }
+                    finally
+                    {
+                        gate.Release();
+                    }
+                }
+
+                // Tiles come back in the same order as the server list, regardless of which
+                // finishes first.
+                var tiles = await Task.WhenAll(servers.Select(ReadTileAsync));
+                return new WebDashboardResponse(
+                    true,
+                    WebCommandLine.ApiVersion,
+                    Environment.MachineName,
+                    webPort.Value,
+                    true,
+                    tiles,
+                    null,
+                    Array.Empty<WebPeldedexActivity>(),
+                    new(false, null),
+                    new(false, null));
+            }, token));
+        }
+        catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
+        {
+            return WebApiPresentation.Failure(exception);
+        }
+    });
+
+app.MapGet(
     "/api/servers/{profileId:guid}/log",
     async (
         Guid profileId,
@@ -318,6 +408,38 @@ app.MapPost("/api/support/developer-log", async (SendLogWebRequest request, Peld
 });
 
 
+app.MapPatch("/api/schedule", async (HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
+{
+    try
+    {
+        var body = await request.ReadFromJsonAsync<ScheduleOverrideRequest>(token);
+        var status = await service.SendAsync<SetScheduleOverridePayload, HostPowerStatus>(
+            PipeOperation.SetScheduleOverride,
+            new SetScheduleOverridePayload(body!.Enabled, DurationHours: body.DurationHours, AllNight: body.AllNight),
+            token);
+        // The Service answers with the host power status; the override's timed length and what
+        // is left of it come from when it was enabled and when it expires.
+        var scheduleOverride = status.Override;
+        return Results.Ok(new
+        {
+            Sent = true,
+            scheduleOverride.Enabled,
+            DurationHours = scheduleOverride is { Enabled: true, AllNight: false, EnabledAtUtc: { } enabledAt, ExpiresAtUtc: { } expiresAt }
+                ? (int?)Math.Round((expiresAt - enabledAt).TotalHours)
+                : null,
+            scheduleOverride.AllNight,
+            RemainingSeconds = scheduleOverride is { Enabled: true, ExpiresAtUtc: { } expires }
+                ? (long?)Math.Max(0, (long)(expires - DateTimeOffset.UtcNow).TotalSeconds)
+                : null,
+            Status = scheduleOverride.Reason
+        });
+    }
+    catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
+    {
+        return WebApiPresentation.Failure(exception);
+    }
+});
+
 app.MapPatch("/api/empty-sleep", async (HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
 {
     try
@@ -460,4 +582,5 @@ static void ConfigureServerMutationEndpoints(
     });
 }
 
+sealed record ScheduleOverrideRequest(bool Enabled, int? DurationHours = null, bool AllNight = false);
 sealed record EmptySleepRequest(bool Enabled, int DelayMinutes);

@@ -36,7 +36,7 @@ async function call(method, url, body) {
 }
 
 function show(data) {
-  output.textContent = JSON.stringify(data, null, 2);
+  output.textContent = typeof data === "string" ? data : JSON.stringify(data, null, 2);
 }
 
 async function run(action) {
@@ -77,7 +77,7 @@ function renderTile(tile) {
     button("Start", () => call("POST", base + "/start").then(refreshLater)),
     button("Stop", () => call("POST", base + "/stop").then(refreshLater)),
     button("Restart", () => call("POST", base + "/restart").then(refreshLater)),
-    button("Log", () => call("GET", base + "/log?maximum=200")),
+    button("Log", () => call("GET", base + "/log?maximum=200").then(log => log.lines.join("\n"))),
     button("Mods", () => call("GET", base + "/mods")));
 
   const stage = document.createElement("form");
@@ -109,10 +109,10 @@ async function refresh() {
     const dashboard = await call("GET", "/api/dashboard");
     const prefix = selectedPrefix();
     const servers = document.getElementById("servers");
-    servers.replaceChildren(...dashboard.tiles
+    servers.replaceChildren(...dashboard.servers
       .filter(tile => !prefix || tile.profile.id.replaceAll("-", "").startsWith(prefix))
       .map(renderTile));
-    if (dashboard.tiles.length === 0) {
+    if (dashboard.servers.length === 0) {
       servers.textContent = "No servers yet. Add one in Peldedex Desktop.";
     }
   } catch (error) {

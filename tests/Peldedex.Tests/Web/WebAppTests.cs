@@ -53,10 +53,11 @@ public sealed class WebAppTests
         };
     }
 
-    private static async Task<HttpResponseMessage> PostAsync(HttpClient client, string path, object? body = null)
+    private static async Task<HttpResponseMessage> PostAsync(HttpClient client, string path, object? body = null,
+        HttpMethod? method = null)
     {
         var token = (await client.GetFromJsonAsync<CsrfAnswer>("/api/security/csrf"))!.Token;
-        using var request = new HttpRequestMessage(HttpMethod.Post, path);
+        using var request = new HttpRequestMessage(method ?? HttpMethod.Post, path);
         request.Headers.Add("Origin", "http://localhost");
         request.Headers.Add(WebRequestSecurity.CsrfHeaderName, token);
         if (body is not null) request.Content = JsonContent.Create(body);
@@ -98,6 +99,18 @@ public sealed class WebAppTests
             Assert.Equal(HttpStatusCode.ServiceUnavailable, (await PostAsync(client, $"/api/servers/{id}/{action}")).StatusCode);
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.GetAsync($"/api/servers/{id}/mods")).StatusCode);
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await PostAsync(client, "/api/full-debug-logs", new { enabled = true })).StatusCode);
+    }
+
+    [Fact]
+    public async Task DashboardAndScheduleAnswer503WithAMessageWhileTheServiceIsDown()
+    {
+        using var factory = new WebFactory(IPAddress.Loopback);
+        var client = factory.CreateClient();
+        var dashboard = await client.GetAsync("/api/dashboard");
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, dashboard.StatusCode);
+        Assert.False(string.IsNullOrEmpty((await dashboard.Content.ReadFromJsonAsync<WebFailureResponse>())!.Message));
+        var schedule = await PostAsync(client, "/api/schedule", new { enabled = true, durationHours = 2 }, HttpMethod.Patch);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, schedule.StatusCode);
     }
 
     [Fact]
