@@ -39,7 +39,7 @@ internal static class WebPeldedexActivityReader
         {
             PeldedexActivityReportResult report = await service
                 .SendAsync<PeldedexActivityReportResult>(
-                    PipeOperation.PeldedexActivityReport,
+                    PipeOperation.GetPeldedexActivity,
                     cancellationToken)
                 .ConfigureAwait(false);
             return new WebPeldedexActivityReadResult(report, Available: true);

@@ -35,7 +35,7 @@ internal static class WebPlayerActivityReader
         {
             PlayerActivityReportResult report = await service
                 .SendAsync<PlayerActivityReportResult>(
-                    PipeOperation.PlayerActivityReport,
+                    PipeOperation.GetPlayerActivityReport,
                     cancellationToken)
                 .ConfigureAwait(false);
             return new WebPlayerActivityReadResult(report, Available: true);
