@@ -1,4 +1,3 @@
-using Peldedex.Service.GameAdapters;
 namespace Peldedex.Service;
 
 internal static class FirewallPackageReadiness
