@@ -37,10 +37,10 @@ internal static partial class DemoEditionPresentation
             var fraction = total <= TimeSpan.Zero ? 1d : Math.Clamp(1d - (remaining / total), 0d, 1d);
             return new DemoStripPresentation(
                 $"saves and stops in {FormatRemaining(remaining)}",
-                actionLine: null,
-                fraction: fraction,
-                urgent: remaining <= UrgentRemaining,
-                label: label);
+                Detail: null,
+                Progress: fraction,
+                Urgent: remaining <= UrgentRemaining,
+                Label: label);
         }
 
         var stop = edition.TimeLimitStops.FirstOrDefault(candidate => candidate.ProfileId == profileId);
@@ -55,9 +55,9 @@ internal static partial class DemoEditionPresentation
         return new DemoStripPresentation(
             $"stopped after {DemoEditionLimits.FormatDuration(stop.MinutesPerStart)}",
             $"World saved {when} · {backup}. Start Server works again at once.",
-            fraction: null,
-            urgent: true,
-            label: label);
+            Progress: null,
+            Urgent: true,
+            Label: label);
     }
 
     public static string FormatRemaining(TimeSpan remaining)

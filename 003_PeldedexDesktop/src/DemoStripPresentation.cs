@@ -7,7 +7,7 @@ namespace Peldedex.Desktop;
 /// </summary>
 internal sealed record DemoStripPresentation(
     string Text,
-    string Detail,
+    string? Detail,
     double? Progress,
     bool Urgent,
     string Label = "Demo:");

@@ -54,6 +54,6 @@ internal sealed class DesktopWindowPlacementStore
 
     private static bool HasReparsePoint(string root, string path)
     {
-        return PathSafety.CheckUnderRoot(root, path, ReparseWalk.SkipMissing, null) != PathSafetyStatus.Ok;
+        return PathSafety.CheckUnderRoot(root, path, ReparseWalk.SkipMissing, null) != PathCheck.Plain;
     }
 }

@@ -495,7 +495,7 @@ internal sealed class ModsWindow : Window
 					if (workshop)
 						await StageAsync(ServerModStageAction.AddWorkshop, null, hit.ProjectId, workingText: "Adding the item…");
 					else if (packs)
-						await StageAsync(ServerModStageAction.PreviewPack, hit.ProjectId, workingText: "Downloading the pack and checking every mod on Modrinth…");
+						await StageAsync(ServerModStageAction.InstallPack, hit.ProjectId, workingText: "Downloading the pack and checking every mod on Modrinth…");
 					else
 						await StageAsync(ServerModStageAction.Add, hit.ProjectId, workingText: "Adding the mod and what it requires…");
 				}, packs ? "Downloads the pack, checks every mod on Modrinth and stages it. Nothing changes until you apply." : "Stages this and anything it requires. Nothing changes until you apply.");
@@ -625,7 +625,7 @@ internal sealed class ModsWindow : Window
 			&& result.Pack.ProjectId is { } packProject)
 			_alerts.Children.Add(Alert(result.Pack.Title + " " + packUpdate + " is out.",
 				MakeButton("Review update", "GoodButtonStyle", async () =>
-					await StageAsync(ServerModStageAction.PreviewPack, packProject, workingText: "Downloading the pack and checking every mod on Modrinth…"),
+					await StageAsync(ServerModStageAction.InstallPack, packProject, workingText: "Downloading the pack and checking every mod on Modrinth…"),
 					"Stages the new pack release so you can see what changes. Nothing changes until you apply.")));
 		if (result.UnknownFiles.Count > 0)
 			_alerts.Children.Add(Alert($"{result.UnknownFiles.Count} file(s) Peldedex did not install: {string.Join(", ", result.UnknownFiles)}. The server will not start with unverified files.",

@@ -68,7 +68,7 @@ internal static class RemotePortalSetupDropRules
             // Oversized text is called out only when it plainly starts with the payload's prefix.
             // The prefix is checked only at the head of the text, after leading whitespace, which
             // keeps this allocation-free and bounded for every large clipboard item.
-            return text.AsSpan(0, 64).TrimStart().StartsWith(RemotePortalSetupPayload.CompactPrefix, StringComparison.Ordinal)
+            return text.AsSpan(0, 64).TrimStart().StartsWith(RemotePortalSetupPayload.Prefix, StringComparison.Ordinal)
                 ? RemotePortalSetupPayloadKind.Malformed
                 : RemotePortalSetupPayloadKind.NotAPayload;
         }

@@ -59,7 +59,7 @@ internal static class SavePresentationRules
     {
         // A generic presentation from the built-in native provider reads as native save data.
         return presentation.PresentationKind == SaveProviderPresentationKind.StandardWorlds
-            && presentation.Provider == GameAdapterSaveProviderKind.Game1SavedGames
+            && presentation.Provider == GameAdapterSaveProviderKind.SignedPlanSaveData
                 ? SaveProviderPresentationKind.SignedPlanSaveData
                 : presentation.PresentationKind;
     }
