@@ -101,7 +101,12 @@ internal interface IDesktopShell
 
     bool ShutdownRequested { get; }
 
-    void Feedback(string message, FeedbackKind kind, bool addToActivity = false);
+    /// <summary>
+    /// showDialog: false keeps the message on the status line without its pop-up toast;
+    /// announceAssertive: false lets screen readers announce it politely, after current speech.
+    /// </summary>
+    void Feedback(string message, FeedbackKind kind = FeedbackKind.Info, bool addToActivity = false,
+        bool showDialog = true, bool announceAssertive = true);
 
     Task RunUiOperationAsync(Func<Task> action);
 
@@ -116,7 +121,8 @@ internal interface IDesktopShell
         string primaryText = "Continue",
         string cancelText = "Cancel",
         DsmDialogKind kind = DsmDialogKind.Warning,
-        bool defaultToCancel = false);
+        bool defaultToCancel = false,
+        bool closeAfterConfirm = true);
 
     void ShowMessage(string title, string heading, string message, DsmDialogKind kind = DsmDialogKind.Info);
 

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 
 namespace Peldedex.Desktop;
 
@@ -70,8 +71,40 @@ public partial class DsmDialogWindow : Window
         string primaryText = "Continue",
         DsmDialogKind kind = DsmDialogKind.Warning,
         string cancelText = "Cancel",
-        bool defaultToCancel = false)
-        => new DsmDialogWindow(owner, title, heading, message, primaryText, true, kind, cancelText, null, defaultToCancel).ShowDialog() == true;
+        bool defaultToCancel = false,
+        bool isDestructive = false,
+        bool defaultIsPrimary = true,
+        bool closeAfterConfirm = true)
+    {
+        // A destructive question takes the Danger style, and it, like defaultIsPrimary: false,
+        // leaves Enter on Cancel.
+        var dialog = new DsmDialogWindow(owner, title, heading, message, primaryText, true,
+            isDestructive ? DsmDialogKind.Danger : kind, cancelText, null,
+            defaultToCancel || isDestructive || !defaultIsPrimary);
+        if (closeAfterConfirm)
+        {
+            return dialog.ShowDialog() == true;
+        }
+        // Kept open after confirming: the answer returns at once, and the dialog stays on screen,
+        // its buttons off, until the work the caller starts has reached the idle dispatcher.
+        var frame = new DispatcherFrame();
+        dialog._confirmFrame = frame;
+        dialog.Closed += (_, _) => frame.Continue = false;
+        var blockedOwner = dialog.Owner is { IsEnabled: true } shown ? shown : null;
+        if (blockedOwner is not null) blockedOwner.IsEnabled = false;
+        try
+        {
+            dialog.Show();
+            Dispatcher.PushFrame(frame);
+        }
+        finally
+        {
+            if (blockedOwner is not null) blockedOwner.IsEnabled = true;
+        }
+        return dialog.Choice == DsmDialogChoice.Primary;
+    }
+
+    private DispatcherFrame? _confirmFrame;
 
     internal static void ShowMessage(Window? owner, string title, string heading, string message, DsmDialogKind kind = DsmDialogKind.Info)
         => new DsmDialogWindow(owner, title, heading, message, "Close", false, kind).ShowDialog();
@@ -93,7 +126,25 @@ public partial class DsmDialogWindow : Window
     }
 
     private DsmDialogChoice Choice { get; set; }
-    private void PrimaryButton_Click(object sender, RoutedEventArgs e) { Choice = DsmDialogChoice.Primary; DialogResult = true; }
+    private void PrimaryButton_Click(object sender, RoutedEventArgs e)
+    {
+        Choice = DsmDialogChoice.Primary;
+        if (_confirmFrame is { } frame)
+        {
+            PrimaryButton.IsEnabled = CancelButton.IsEnabled = false;
+            PrimaryButton.Content = "Working…";
+            frame.Continue = false;
+            Dispatcher.BeginInvoke(Close, DispatcherPriority.ApplicationIdle);
+            return;
+        }
+        DialogResult = true;
+    }
     private void SecondaryButton_Click(object sender, RoutedEventArgs e) { Choice = DsmDialogChoice.Secondary; DialogResult = true; }
-    private void CancelButton_Click(object sender, RoutedEventArgs e) { Choice = DsmDialogChoice.Cancel; DialogResult = false; }
+    private void CancelButton_Click(object sender, RoutedEventArgs e)
+    {
+        Choice = DsmDialogChoice.Cancel;
+        // A dialog shown without ShowDialog has no DialogResult to set.
+        if (_confirmFrame is not null) Close();
+        else DialogResult = false;
+    }
 }

@@ -848,7 +848,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
     private async Task RemoveBlockedAsync(ServerCardViewModel card)
     {
         var confirmation = new RemoveGameWindow(
-            card.DisplayName, card.DisplayName, deleteOffsiteCopies: false, removalAllowed: true, removalMessage: null, removingUnavailable: true);
+            card.DisplayName, card.DisplayName, removesFirewallRules: false, supportsPermanentRemoval: true, unavailableReason: null, blockedServer: true);
         if (shell.ShowDialog(confirmation) != true)
         {
             Feedback(card.DisplayName + " was not removed.", FeedbackKind.Info);
@@ -1318,7 +1318,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
     /// second confirmation. Returns null on success, otherwise the reason the run stops with.</summary>
     private async Task<string?> RunUpdateAllItemAsync(UpdateAllItem item)
     {
-        if (item.Kind is UpdateAllKind.PortalUpdate)
+        if (item.Kind is UpdateAllKind.RemotePortal)
         {
             PortalUpdateOutcome outcome = await Host.InstallConfirmedPortalUpdateAsync();
             return outcome.Updated ? null : outcome.Detail;
@@ -1435,7 +1435,7 @@ internal sealed partial class GameServersViewModel(IDesktopShell shell, IGameSer
         // Removal is offered only if the service was online when the card was built.
         card.CanRemove = _serviceOnline;
         card.RemovalToolTip = BlockedRemovalToolTip;
-        card.UpdateRuntimeError(message, blocked: true, okay: false);
+        card.UpdateRuntimeError(message, isErrorState: true, lifecycleSucceeded: false);
         return card;
     }
 

@@ -27,14 +27,15 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
     bool IDesktopShell.ServiceOnline => _serviceOnline;
     bool IDesktopShell.IsBusy => _busy;
     bool IDesktopShell.ShutdownRequested => _shutdownRequested;
-    void IDesktopShell.Feedback(string message, FeedbackKind kind, bool addToActivity) =>
-        SetFeedback(message, kind, addToActivity: addToActivity);
+    void IDesktopShell.Feedback(string message, FeedbackKind kind, bool addToActivity, bool showDialog, bool announceAssertive) =>
+        SetFeedback(message, kind, addToActivity: addToActivity, showToast: showDialog, announceAssertive: announceAssertive);
 
     Task IDesktopShell.RunUiOperationAsync(Func<Task> action) => RunUiOperationAsync(action);
 
     bool IDesktopShell.Confirm(string title, string heading, string message, string primaryText,
-        string cancelText, DsmDialogKind kind, bool defaultToCancel)
-        => DsmDialogWindow.Confirm(this, title, heading, message, primaryText, kind, cancelText, defaultToCancel);
+        string cancelText, DsmDialogKind kind, bool defaultToCancel, bool closeAfterConfirm)
+        => DsmDialogWindow.Confirm(this, title, heading, message, primaryText, kind, cancelText, defaultToCancel,
+            closeAfterConfirm: closeAfterConfirm);
 
     void IDesktopShell.ShowMessage(string title, string heading, string message, DsmDialogKind kind)
         => DsmDialogWindow.ShowMessage(this, title, heading, message, kind);

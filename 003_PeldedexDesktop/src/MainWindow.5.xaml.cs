@@ -8,6 +8,8 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
@@ -393,9 +395,13 @@ public partial class MainWindow
     }
 
     private void SetFeedback(string message, FeedbackKind kind, string? activityTitleOverride = null,
-        string? terminalActivityStatus = null, bool addToActivity = false)
+        string? terminalActivityStatus = null, bool addToActivity = false, bool showToast = true,
+        bool announceAssertive = true)
     {
         FeedbackBorder.SetStatusLine(message);
+        AutomationProperties.SetLiveSetting(FeedbackBorder,
+            announceAssertive ? AutomationLiveSetting.Assertive : AutomationLiveSetting.Polite);
+        UIElementAutomationPeer.FromElement(FeedbackBorder)?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
         // Stop then Start restarts the countdown, so each new message gets the full display time.
         _feedbackClearTimer.Stop();
         _feedbackClearTimer.Start();
@@ -407,7 +413,7 @@ public partial class MainWindow
             _ => System.Windows.Media.Color.FromRgb(101, 168, 255)
         });
         FeedbackBorder.ShowToastAccent(brush);
-        ShowTransientFeedback(message, brush, kind == FeedbackKind.Error ? "\uE783" : kind == FeedbackKind.Warning ? "\uE7BA" : kind == FeedbackKind.Success ? "\uE73E" : "\uE946");
+        if (showToast) ShowTransientFeedback(message, brush, kind == FeedbackKind.Error ? "\uE783" : kind == FeedbackKind.Warning ? "\uE7BA" : kind == FeedbackKind.Success ? "\uE73E" : "\uE946");
         if (addToActivity)
         {
             // Falls back to a generic label when no page is set.

@@ -220,8 +220,55 @@ internal static class NativePresentationRules
         GamePackageInstallationState? installationState) =>
         anyOwnedRulePresent || CanApplyFirewallRules(installationState);
 
-    internal static string FormatRecentLogText(string? text) =>
-        !string.IsNullOrWhiteSpace(text) ? text! : EmptyRecentLogText;
+    internal static string FormatRecentLogText(string? text, bool gameDownloadActive = false) =>
+        !string.IsNullOrWhiteSpace(text) ? text!
+        : gameDownloadActive ? DownloadingRecentLogText : EmptyRecentLogText;
+
+    internal const string DownloadingRecentLogText =
+        "The game is downloading. Log lines appear once the server runs.";
+
+    /// <summary>A game download runs while its package installs or the server updates.</summary>
+    internal static bool IsGameDownloadActive(GamePackageInstallationState? installationState, ServerState tileState) =>
+        installationState == GamePackageInstallationState.Installing || tileState == ServerState.Updating;
+
+    /// <summary>A map list in one line: its first map (the one the game starts on) and how many follow.</summary>
+    internal static string MapListSummary(string? value)
+    {
+        if (!GameAdapterMapList.IsValid(value)) return "No maps chosen";
+        var items = GameAdapterMapList.Items(value!);
+        return items.Count == 1 ? items[0] : $"{items[0]} + {items.Count - 1} more";
+    }
+
+    internal static string BooleanSettingLabel(bool value, string? trueLabel, string? falseLabel) =>
+        value
+            ? string.IsNullOrWhiteSpace(trueLabel) ? "On" : trueLabel!
+            : string.IsNullOrWhiteSpace(falseLabel) ? "Off" : falseLabel!;
+
+    /// <summary>
+    /// The choice the duration list shows while a timed override runs: when it ends, in local time.
+    /// Null while no override is active, for all-night overrides (their own item) and for the
+    /// persistent override with no expiry.
+    /// </summary>
+    internal static string? FormatScheduleOverrideActiveChoice(ScheduleOverrideState state, TimeZoneInfo timeZone) =>
+        state is { Enabled: true, AllNight: false, ExpiresAtUtc: { } expiresAtUtc }
+            ? "Until " + TimeZoneInfo.ConvertTime(expiresAtUtc, timeZone).ToString("g", CultureInfo.CurrentCulture)
+            : null;
+
+    /// <summary>The router named in a sentence: its detected name, else its address, else "your router".</summary>
+    internal static string ManagedPortsRouterName(ManagedPortsStatus? status)
+    {
+        if (status is null) return "your router";
+        if (status.RouterIdentity is { IsDetected: true } identity && !string.IsNullOrWhiteSpace(identity.DisplayName))
+            return identity.DisplayName;
+        var address = status.EffectiveRouterAddress
+            ?? (status.Configuration.RouterAddress.Length != 0 ? status.Configuration.RouterAddress : status.DetectedGatewayAddress);
+        return string.IsNullOrWhiteSpace(address) ? "your router" : "the router at " + address;
+    }
+
+    internal static string ManagedPortsRouterAccessibleName(ManagedPortsRouterIdentity router) =>
+        string.IsNullOrWhiteSpace(router.Detail)
+            ? "Router: " + router.DisplayName
+            : "Router: " + router.DisplayName + ". " + router.Detail;
 
     internal static bool CanEditPackageSetting(
         bool serviceOnline,
@@ -856,6 +903,30 @@ internal static class NativePresentationRules
             " presence probes · " +
             Math.Max(0L, session.FullSyncCount).ToString("N0", CultureInfo.CurrentCulture) +
             " full/live syncs.";
+    }
+
+    /// <summary>The bridge session's JSON traffic in one short line; the tooltip gives the full session.</summary>
+    internal static string FormatPortalBridgeTransfer(RemotePortalBridgeSessionTelemetry session)
+    {
+        ArgumentNullException.ThrowIfNull(session);
+        return FormatPortalTransferBytes(session.RequestBytes) + " sent / " +
+            FormatPortalTransferBytes(session.ResponseBytes) + " received";
+    }
+
+    /// <summary>Set up means saved: a portal address, a site ID and a stored API key.</summary>
+    internal static bool IsRemotePortalSetUp(RemotePortalStatusResult status) =>
+        !string.IsNullOrWhiteSpace(status.Configuration.PortalUrl) &&
+        !string.IsNullOrWhiteSpace(status.Configuration.SiteId) &&
+        status.HasStoredApiKey;
+
+    /// <summary>The portal address without its scheme and trailing slash; a dash when none is saved.</summary>
+    internal static string FormatPortalSummaryUrl(string? portalUrl)
+    {
+        if (string.IsNullOrWhiteSpace(portalUrl)) return "—";
+        var text = portalUrl.Trim();
+        foreach (var scheme in new[] { "https://", "http://" })
+            if (text.StartsWith(scheme, StringComparison.OrdinalIgnoreCase)) text = text[scheme.Length..];
+        return text.TrimEnd('/');
     }
 
     internal static string ExternalCheckBrushResourceKey(ExternalCheckStatus status, bool flagged) =>
