@@ -23,6 +23,30 @@ internal sealed class DesktopWindowPlacementStore
         _path = Path.Combine(_directory, "main-window.json");
     }
 
+    /// <summary>
+    /// Reads the saved placement; a missing, oversized, linked, unreadable or invalid file gives
+    /// null, so the window keeps its default placement.
+    /// </summary>
+    internal DesktopWindowPlacement? LoadBestEffort()
+    {
+        try
+        {
+            var file = new FileInfo(_path);
+            if (!file.Exists || file.Length > MaximumFileBytes || HasReparsePoint(_rootDirectory, _path))
+            {
+                return null;
+            }
+
+            var placement = JsonSerializer.Deserialize<DesktopWindowPlacement>(File.ReadAllBytes(_path));
+            return DesktopWindowPlacementRules.IsValid(placement) ? placement : null;
+        }
+        catch (Exception exception) when (
+            exception is IOException or UnauthorizedAccessException or SecurityException or ArgumentException or NotSupportedException or JsonException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>Attempts an atomic validated save, ignoring file system failures.</summary>
     internal void SaveBestEffort(DesktopWindowPlacement placement)
     {

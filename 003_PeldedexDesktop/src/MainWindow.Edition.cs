@@ -85,7 +85,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
     private readonly ServerTileSortSettingsStore _serverTileSortSettings;
     private readonly FirstRunSetupSettingsStore _firstRunSetupSettingsStore;
     private readonly WindowsStartupRegistration _windowsStartupRegistration;
-    private readonly DesktopWindowPlacement _savedWindowPlacement;
+    private readonly DesktopWindowPlacement? _savedWindowPlacement;
     private readonly PeldedexServiceClient _client;
     private readonly bool _packagedStartupSmoke;
     private readonly bool _steamManagedDistribution;
