@@ -60,7 +60,7 @@ internal sealed class ManagedPortsViewModel : ViewModelBase
 			RouterAddress = this.view.RouterAddress,
 			RouterUserName = this.view.RouterUserName,
 			LastMatchedRouterDriverId = Status?.Configuration.LastMatchedRouterDriverId ?? string.Empty
-		}, this.view.RouterPassword, ClearStoredPassword: false));
+		}, this.view.RouterPassword, ClearRouterPassword: false));
 		var result = await WithCheckProgressAsync(operationId => shell.Client.SendAsync<SaveManagedPortsConfigurationPayload, ManagedPortsStatus>(PipeOperation.SaveManagedPortsConfiguration, payload, operationId));
 		// Renders after AcceptSaved, so IsDirty in the feedback below reflects edits made during
 		// the save.
@@ -76,7 +76,7 @@ internal sealed class ManagedPortsViewModel : ViewModelBase
 		if (!CheckSavedRules()) return;
 		await shell.RunUiOperationAsync(async () =>
 		{
-			var result = await shell.Client.SendAsync<ApplyManagedPortsPayload, ManagedPortsStatus>(PipeOperation.ApplyManagedPorts, new ApplyManagedPortsPayload(new ManagedPortsApplyPayload(ManuallyManaged: true)));
+			var result = await shell.Client.SendAsync<ApplyManagedPortsPayload, ManagedPortsStatus>(PipeOperation.ApplyManagedPorts, new ApplyManagedPortsPayload(new ManagedPortsApplyPayload(TakeOwnershipOfLegacyRules: true)));
 			Render(result);
 			shell.Feedback("Managed port forwards were applied through " + NativePresentationRules.ManagedPortsRouterName(result) + ". Review conflicts that require manual removal.", FeedbackKind.Success);
 		});
