@@ -64,7 +64,7 @@ namespace Peldedex.Desktop
 
         private async void SaveManagedPortsButton_Click(object sender, RoutedEventArgs e) => await ViewModel.SaveAsync();
 
-        private async void RefreshManagedPortsButton_Click(object sender, RoutedEventArgs e) => await ViewModel.RefreshBestEffortAsync(addressCheck: true);
+        private async void RefreshManagedPortsButton_Click(object sender, RoutedEventArgs e) => await ViewModel.RefreshBestEffortAsync(force: true);
 
         private async void ApplyManagedPortsButton_Click(object sender, RoutedEventArgs e) => await ViewModel.ApplyAsync();
 
@@ -124,13 +124,13 @@ namespace Peldedex.Desktop
             // Clears the manual opening first. After the refresh, by hand shows again only if
             // Managed Ports is off or the router still needs manual setup.
             _byHandOpen = false;
-            await ViewModel.RefreshBestEffortAsync(addressCheck: true);
+            await ViewModel.RefreshBestEffortAsync(force: true);
             ShowOnOrOff();
         }
 
         // Reports the router on the view as the wrong one.
         private async void ReportWrongRouterButton_Click(object sender, RoutedEventArgs e)
-            => await ViewModel.ReportRouterAsync(rejection: true);
+            => await ViewModel.ReportRouterAsync(wrongRouter: true);
 
         // The untested choice: tries the router package the button carries.
         private async void TryUntestedRouterPackageButton_Click(object sender, RoutedEventArgs e)
@@ -142,7 +142,7 @@ namespace Peldedex.Desktop
         }
 
         private async void ReportRouterButton_Click(object sender, RoutedEventArgs e)
-            => await ViewModel.ReportRouterAsync(rejection: false);
+            => await ViewModel.ReportRouterAsync(wrongRouter: false);
 
         private void OpenRouterPage(Uri page)
         {
@@ -624,7 +624,7 @@ namespace Peldedex.Desktop
                 var service = new TextBlock { Text = line.PointsAt, Foreground = (Brush)FindResource("MutedBrush"), FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(service, 1);
                 row.Children.Add(service);
-                var state = new TextBlock { Text = line.StateLabel, Foreground = (Brush)FindResource(ExternalPortGroupRules.BrushKey(line.StateTone)), FontSize = 12, FontWeight = line.StateTone == ExternalPortLineTone.Neutral ? FontWeights.Normal : FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center };
+                var state = new TextBlock { Text = line.StateLabel, Foreground = (Brush)FindResource(ExternalPortGroupRules.BrushKey(line.StateTone)), FontSize = 12, FontWeight = line.StateTone == ExternalPortTone.Muted ? FontWeights.Normal : FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(state, 2);
                 row.Children.Add(state);
                 lines.Children.Add(new Border { BorderBrush = new SolidColorBrush(Color.FromRgb(30, 54, 87)), BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(0, 4, 0, 4), Child = row });

@@ -258,7 +258,7 @@ public partial class OffsiteBackupsCard : UserControl
         var outcome = await OffsiteKeysPicker.PickAndRestoreAsync(owner, _client, _status);
         if (outcome is null) return;
         Render(outcome.Value.Status);
-        Notify(outcome.Value.Message, true, addToActivity: true);
+        Notify(outcome.Value.Feedback, true, addToActivity: true);
     }
 
     /// <summary>

@@ -561,10 +561,10 @@ internal sealed class OperationsCenterViewModel : ViewModelBase
             !UpdateAllRunning && updatePlan.Any(item => item.CanUpdate),
             PortalNotice,
             prerequisiteRequirements,
-            AttentionCount: attentionCount,
-            HasRecentToastAttention: attentionCount + packageUpdates.Length +
+            AttentionOperations: attentionCount,
+            CanClearAll: attentionCount + packageUpdates.Length +
                 (hasPortalNotice ? 1 : 0) > 0,
-            ServerErrorAttention: ServerErrorAttention.Find(_serversViewModel.Cards));
+            ServerErrors: ServerErrorAttention.Find(_serversViewModel.Cards));
     }
 
     /// <summary>

@@ -412,7 +412,7 @@ public partial class RemotePortalCard : UserControl
                 new SaveRemotePortalConfigurationPayload(
                     configuration,
                     apiKey,
-                    ClearStoredApiKey: false));
+                    ClearApiKey: false));
             // The key box is cleared only after the save succeeds; if the save throws, the entered
             // key stays for another attempt.
             ClearSecretEntry(PortalApiKeyPasswordBox);
@@ -465,7 +465,7 @@ public partial class RemotePortalCard : UserControl
                 new SaveRemotePortalConfigurationPayload(
                     _status.Configuration with { Enabled = false },
                     ApiKey: null,
-                    ClearStoredApiKey: true));
+                    ClearApiKey: true));
             ClearSecretEntry(PortalApiKeyPasswordBox);
             RenderStatus(cleared, populateInputs: false);
             Notify("The outbound bridge was disabled and its local API key was cleared. No stored value was displayed.", true);
@@ -728,9 +728,10 @@ public partial class RemotePortalCard : UserControl
                 : "No API key is stored.";
         ApplyCompactSetup(status);
 
-        var externalNotice = NativePresentationRules.FormatExternalChecksPortalNotice(
-            status.ConnectionState,
-            status.ExternalTestRoute);
+        // Checks routed through peldedex.ca need no Portal, so they carry no Portal notice.
+        var externalNotice = status.ExternalTestRoute == ExternalPortTestRoute.PeldedexCa
+            ? null
+            : NativePresentationRules.FormatExternalChecksPortalNotice(status.ConnectionState);
         ExternalPortalRequiredBanner.Visibility = externalNotice is null
             ? Visibility.Collapsed
             : Visibility.Visible;

@@ -199,6 +199,23 @@ internal static class RestoreFromOffsiteRules
     }
 
     /// <summary>
+    /// One row per backup location the configuration names. The folder needs no keys; the B2 and
+    /// S3 buckets are usable only with their keys on this PC.
+    /// </summary>
+    internal static IReadOnlyList<RestoreFromOffsiteWindow.SourceRow> Sources(OffsiteBackupStatus status, FrameworkElement resources)
+    {
+        var configuration = status.Configuration;
+        var rows = new List<RestoreFromOffsiteWindow.SourceRow>();
+        if (!string.IsNullOrWhiteSpace(configuration.DriveFolder))
+            rows.Add(KeySourceRow(OffsiteAutosaveRules.Name(OffsiteTargetKind.LocalDrive), configuration.DriveFolder, true, resources));
+        if (!string.IsNullOrWhiteSpace(configuration.B2BucketName))
+            rows.Add(KeySourceRow(OffsiteAutosaveRules.Name(OffsiteTargetKind.BackblazeB2), configuration.B2BucketName, status.HasB2Credentials, resources));
+        if (!string.IsNullOrWhiteSpace(configuration.S3BucketName))
+            rows.Add(KeySourceRow(OffsiteAutosaveRules.Name(OffsiteTargetKind.S3), configuration.S3BucketName, status.HasS3Credentials, resources));
+        return rows;
+    }
+
+    /// <summary>
     /// Rows without keys are not usable.
     /// </summary>
     private static RestoreFromOffsiteWindow.SourceRow KeySourceRow(string name, string bucket, bool keys, FrameworkElement resources)

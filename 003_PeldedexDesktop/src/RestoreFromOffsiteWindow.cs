@@ -1,5 +1,6 @@
 using Peldedex.Core.Backup.Offsite;
 using Peldedex.Core.Ipc;
+using Peldedex.Core.Packages;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -308,7 +309,7 @@ public partial class RestoreFromOffsiteWindow : Window
             {
                 // This PC already holds this server (an earlier restore, or one of its own): bring it back around
                 // its own world instead of creating a duplicate.
-                created = new CreateServerFromOffsiteResult(existing, server.Name, false);
+                created = new CreateServerFromOffsiteResult(existing, server.Name, false, null);
                 // An existing server is installed only when it is not already installed. An
                 // installed one goes straight to the world restore.
                 if ((await _client.SendAsync<ServerIdPayload, GamePackageInstallationResult>(
@@ -332,7 +333,7 @@ public partial class RestoreFromOffsiteWindow : Window
                     // below shows on the row.
                     await install;
                     // Marking the install as queued sends this server through the polling loop
-                    // below. That loop reports a Failed or Cancelled final state instead of going
+                    // below. That loop reports a Failed final state instead of going
                     // on to restore the world.
                     created = created with { InstallationQueued = true };
                 }
@@ -352,7 +353,7 @@ public partial class RestoreFromOffsiteWindow : Window
             profileId = created.ProfileId;
             if (created.InstallationQueued)
             {
-                // This loop has no time limit. It ends only on Installed, Failed or Cancelled; any
+                // This loop has no time limit. It ends only on Installed or Failed; any
                 // other state is polled again every five seconds.
                 while (true)
                 {
@@ -362,7 +363,7 @@ public partial class RestoreFromOffsiteWindow : Window
                     {
                         break;
                     }
-                    if (status.State is GamePackageInstallationState.Failed or GamePackageInstallationState.Cancelled)
+                    if (status.State is GamePackageInstallationState.Failed)
                     {
                         // Returning here leaves Succeeded false, so the summary counts this server
                         // as not fully restored.

@@ -311,7 +311,7 @@ public partial class ServerPageEditor : UserControl, IServerPageView
                 ? "Applies Core Keeper's exact Peldedex-managed Windows Firewall access, including its fixed game/query ports. Router forwarding remains separate."
                 : "Applies WindRose's exact executable application-access policy for invite/NAT mode. It does not claim that a fixed router-forwarded port is required.";
             OpenRuntimeButton.ToolTip = $"Opens the exact existing {profile.Package.DisplayName} installation directory in Windows File Explorer.";
-            RemoveGameButton.ToolTip = NativePresentationRules.PermanentRemoval(profile, ViewModel.ManagementDetails).Detail;
+            RemoveGameButton.ToolTip = NativePresentationRules.PermanentRemoval(profile, ViewModel.ManagementDetails).Reason;
             ResetInputAppearance();
             if (Servers.InstallationStatuses.TryGetValue(profile.Id, out var installation)) ViewModel.RenderInstallationStatus(installation);
         }
@@ -531,9 +531,9 @@ public partial class ServerPageEditor : UserControl, IServerPageView
         ImportWorldsButton.IsEnabled = serviceActionsEnabled && hasProfile && canModifyGame && !installationActive && viewModel.Capabilities.SupportsWorldImport;
         BackupRestoreButton.IsEnabled = serviceActionsEnabled && !operationRunning && hasProfile && !installationActive && viewModel.Capabilities.SupportsBackupRestore;
         // Without a profile, removal stays disabled and the tooltip explains why.
-        var removal = viewModel.ActiveProfile is { } profile ? NativePresentationRules.PermanentRemoval(profile, viewModel.ManagementDetails) : (Enabled: false, Detail: "Permanent removal is unavailable until Peldedex Service verifies this server's removal support.");
-        RemoveGameButton.IsEnabled = serviceActionsEnabled && hasProfile && canModifyGame && !installationActive && removal.Enabled;
-        RemoveGameButton.ToolTip = removal.Detail;
+        var removal = viewModel.ActiveProfile is { } profile ? NativePresentationRules.PermanentRemoval(profile, viewModel.ManagementDetails) : (Available: false, Reason: "Permanent removal is unavailable until Peldedex Service verifies this server's removal support.");
+        RemoveGameButton.IsEnabled = serviceActionsEnabled && hasProfile && canModifyGame && !installationActive && removal.Available;
+        RemoveGameButton.ToolTip = removal.Reason;
         // The Core Keeper boxes are read-only whenever the active profile is not Core Keeper,
         // regardless of server state.
         var editorLocked = !serviceActionsEnabled || !hasProfile || !canModifyGame || !viewModel.IsActiveCoreKeeper;

@@ -844,7 +844,7 @@ internal sealed class ServerPageViewModel(IDesktopShell shell, GameServersViewMo
             // Eligibility is checked again after the dialog, because ActiveProfile and
             // ManagementDetails can be replaced while it is open.
             var eligibility = NativePresentationRules.PermanentRemoval(ActiveProfile, ManagementDetails);
-            if (!eligibility.CanRemove)
+            if (!eligibility.Available)
             {
                 throw new NotSupportedException(eligibility.Reason);
             }
@@ -858,7 +858,7 @@ internal sealed class ServerPageViewModel(IDesktopShell shell, GameServersViewMo
                 firewallStatus?.Programs?.Count > 0;
             var confirmation = new RemoveGameWindow(
                 ActiveDisplayName, ActiveProfile?.Package.DisplayName ?? ActiveDisplayName,
-                includesFirewallCleanup, eligibility.CanRemove, eligibility.Reason);
+                includesFirewallCleanup, eligibility.Available, eligibility.Reason);
             if (owner.ShowDialog(confirmation) != true)
             {
                 host.Feedback("Remove Game cancelled; no files or firewall rules were changed.", FeedbackKind.Info);
@@ -872,7 +872,7 @@ internal sealed class ServerPageViewModel(IDesktopShell shell, GameServersViewMo
             try
             {
                 var latestEligibility = NativePresentationRules.PermanentRemoval(ActiveProfile, ManagementDetails);
-                if (!latestEligibility.CanRemove)
+                if (!latestEligibility.Available)
                 {
                     throw new NotSupportedException(latestEligibility.Reason);
                 }

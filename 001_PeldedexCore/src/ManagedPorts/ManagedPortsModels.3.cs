@@ -25,7 +25,7 @@ public sealed record ManagedPortsConfiguration
     public string? ManualRouterDriverId { get; init; }
 }
 
-public sealed record ManagedPortsRouterIdentity(
+public sealed partial record ManagedPortsRouterIdentity(
     string DriverId,
     string DisplayName,
     bool IsDetected,

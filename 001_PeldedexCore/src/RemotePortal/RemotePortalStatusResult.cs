@@ -1,6 +1,6 @@
 namespace Peldedex.Core.RemotePortal;
 
-public sealed record RemotePortalStatusResult(
+public sealed partial record RemotePortalStatusResult(
     RemotePortalConfiguration Configuration,
     bool HasStoredApiKey,
     bool HasApiKey,
