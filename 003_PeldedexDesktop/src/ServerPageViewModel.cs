@@ -214,7 +214,7 @@ internal sealed class ServerPageViewModel(IDesktopShell shell, GameServersViewMo
             {
                 view.MarkInvalidInput(requestedSettingName);
                 servers.Cards.FirstOrDefault(card => card.ProfileId == requestedProfileId)?
-                    .MarkDirty("Setting not saved — " + exception.Message, servers.Host.FindBrush("BadBrush"), invalid: true);
+                    .MarkDirty("Setting not saved — " + exception.Message, servers.Host.FindBrush("BadBrush"), isError: true);
                 host.Feedback("Setting not saved — " + exception.Message, FeedbackKind.Error);
             }
             else
