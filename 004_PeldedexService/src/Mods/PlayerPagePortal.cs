@@ -4,13 +4,6 @@ using Peldedex.Service.RemotePortal;
 namespace Peldedex.Service.Mods;
 
 /// <summary>
-/// Whether this service has somewhere to publish a players' page, and the Portal
-/// address it uses. Unavailable when the Remote Portal is off or too old to host
-/// a players' page; the reason explains which.
-/// </summary>
-internal sealed record PlayerPagePortalInfo(string? BaseUrl, string? UnavailableReason);
-
-/// <summary>
 /// Reports whether the Remote Portal can host a players' page.
 /// </summary>
 internal sealed class RemotePortalPlayerPagePortal : IPlayerPagePortal
@@ -60,6 +53,3 @@ internal sealed class RemotePortalPlayerPagePortal : IPlayerPagePortal
         return new PlayerPagePortalInfo(settings.PortalUrl, null);
     }
 }
-
-/// <summary>The players' page switch and its opaque token.</summary>
-internal sealed record ModPlayerPageDocument(bool Enabled, string Token);

@@ -1,6 +1,5 @@
 using Peldedex.Core;
 using Peldedex.Core.Activity;
-using Peldedex.Core.Logging;
 using Peldedex.Core.Mods;
 using Peldedex.Core.Runtime;
 using Peldedex.Service.Hosting;

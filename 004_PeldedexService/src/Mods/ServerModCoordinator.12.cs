@@ -1,15 +1,9 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using Peldedex.Core.Core;
-using Peldedex.Core.Domain;
 using Peldedex.Core.Ipc;
-using Peldedex.Core.Logging;
 using Peldedex.Core.Mods;
 using Peldedex.Core.Packages;
-using Peldedex.Core.PlayerAccess;
-using Peldedex.Core.Profiles;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.Scheduling;
 using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Hosting;
 using Microsoft.Extensions.Hosting;

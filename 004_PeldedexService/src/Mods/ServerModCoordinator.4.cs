@@ -5,11 +5,9 @@ using Peldedex.Core.Configuration;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Mods;
 using Peldedex.Core.Packages;
-using Peldedex.Core.Registry;
 using Peldedex.Core.Runtime;
 using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Hosting;
-using Peldedex.Service.Storage;
 using Microsoft.Extensions.Logging;
 
 namespace Peldedex.Service.Mods;

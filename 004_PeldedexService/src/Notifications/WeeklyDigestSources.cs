@@ -5,7 +5,6 @@ using Peldedex.Core.Backup.Offsite;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Notifications;
 using Peldedex.Core.Power;
-using Peldedex.Core.Time;
 using Peldedex.Core.Persistence;
 using Peldedex.Service.Backups;
 using Peldedex.Service.Diagnostics;
