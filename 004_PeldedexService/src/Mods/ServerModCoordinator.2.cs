@@ -482,7 +482,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                 context,
                 record,
                 set with { UncheckedChangeId = record.Id, PendingApply = null },
-                ModChangeOutcome.Unchecked,
+                ModChangeOutcome.NotChecked,
                 detail,
                 activity,
                 PeldedexActivityStatus.Deferred)

@@ -72,7 +72,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         // Only changes that bring code in are suspects; removed, turned-off and moved mods are
         // left out.
         var changed = changes
-            .Where(change => change.Kind is ModChangeKind.Added or ModChangeKind.Updated or ModChangeKind.Enabled)
+            .Where(change => change.Kind is ModChangeKind.Add or ModChangeKind.Update or ModChangeKind.Enable)
             .Select(change => change.Title)
             .Distinct(StringComparer.Ordinal)
             .ToArray();
@@ -233,11 +233,11 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                 // Any other kind, such as a reorder, is described as a move in the load order.
                 return change.Kind switch
                 {
-                    ModChangeKind.Added => "• Added " + title + (change.ToVersion == null ? string.Empty : $" ({to})"),
-                    ModChangeKind.Removed => "• Removed " + title,
-                    ModChangeKind.Updated => $"• Updated {title} from {from} to {to}",
-                    ModChangeKind.Enabled => "• Turned on " + title,
-                    ModChangeKind.Disabled => "• Turned off " + title,
+                    ModChangeKind.Add => "• Added " + title + (change.ToVersion == null ? string.Empty : $" ({to})"),
+                    ModChangeKind.Remove => "• Removed " + title,
+                    ModChangeKind.Update => $"• Updated {title} from {from} to {to}",
+                    ModChangeKind.Enable => "• Turned on " + title,
+                    ModChangeKind.Disable => "• Turned off " + title,
                     _ => "• Moved " + title + " in the load order"
                 };
             }));
@@ -293,7 +293,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                         await _content.AddAsync(stream, mod.Sha512, mod.Size, cancellationToken).ConfigureAwait(false);
                     }
                     break;
-                case ModSourceKind.Workshop:
+                case ModSourceKind.SteamWorkshop:
                     // A pinned bundle whose files are all in the store needs nothing.
                     if (ModSetRules.IsSha512(mod.Sha512)
                         && await WorkshopBundle.IsCompleteAsync(_content, mod.Sha512, cancellationToken).ConfigureAwait(false))

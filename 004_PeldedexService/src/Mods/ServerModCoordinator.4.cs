@@ -216,7 +216,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
     private static string DisplayVersion(ModSetEntry mod) => mod.Source switch
     {
         // The Workshop's version is its upload time, shown as a date.
-        ModSourceKind.Workshop when long.TryParse(mod.VersionId, out var updated) =>
+        ModSourceKind.SteamWorkshop when long.TryParse(mod.VersionId, out var updated) =>
             "Workshop " + DateTimeOffset.FromUnixTimeSeconds(updated).UtcDateTime
                 .ToString("d MMM yyyy", System.Globalization.CultureInfo.InvariantCulture),
         ModSourceKind.CurseForge => "newest at each start",
@@ -227,7 +227,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
     {
         var notes = new List<string>();
         // A Workshop entry with no hash yet has not been downloaded.
-        if (mod.Source == ModSourceKind.Workshop && mod.Sha512.Length == 0)
+        if (mod.Source == ModSourceKind.SteamWorkshop && mod.Sha512.Length == 0)
             notes.Add("Downloads when you apply");
         if (mod.Source == ModSourceKind.CurseForge)
             notes.Add("The server downloads it when it starts");
@@ -315,7 +315,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
 
     private static string ProjectUrl(ModSourceKind source, string slug) => source switch
     {
-        ModSourceKind.Workshop => $"https://steamcommunity.com/sharedfiles/filedetails/?id={slug}",
+        ModSourceKind.SteamWorkshop => $"https://steamcommunity.com/sharedfiles/filedetails/?id={slug}",
         ModSourceKind.CurseForge => $"https://www.curseforge.com/projects/{slug}",
         _ => $"https://modrinth.com/mod/{slug}"
     };

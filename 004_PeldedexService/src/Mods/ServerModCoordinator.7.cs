@@ -182,12 +182,12 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         IReadOnlyList<ModSetEntry> mods,
         CancellationToken cancellationToken)
     {
-        var ids = mods.Where(mod => mod.Source == ModSourceKind.Workshop)
+        var ids = mods.Where(mod => mod.Source == ModSourceKind.SteamWorkshop)
             .Select(mod => mod.ProjectId)
             .ToArray();
         var items = await GetWorkshopItemsAsync(ids, cancellationToken).ConfigureAwait(false);
         var updates = new List<ModUpdateAvailable>();
-        foreach (var mod in mods.Where(mod => mod.Source == ModSourceKind.Workshop))
+        foreach (var mod in mods.Where(mod => mod.Source == ModSourceKind.SteamWorkshop))
         {
             // A mod is skipped without error when Steam omits it or its VersionId is not a number,
             // such as "server".
