@@ -57,7 +57,7 @@ internal sealed partial class PeldedexSettingsBackupCoordinator
         var restore = await _phrase.GetStateAsync(cancellationToken).ConfigureAwait(false);
         return new PeldedexSettingsBackupStatus(
             restore,
-            state.Enabled && restore == RestorePhraseState.Confirmed,
+            state.Enabled && restore == RestorePhraseStatus.Confirmed,
             state.LastBackupUtc,
             state.LastProblem,
             30,
@@ -88,7 +88,7 @@ internal sealed partial class PeldedexSettingsBackupCoordinator
     public async Task<PeldedexSettingsBackupStatus> SetEnabledAsync(bool enabled, CancellationToken cancellationToken)
     {
         // Switching on needs a confirmed phrase. Switching off is always allowed.
-        if (enabled && await _phrase.GetStateAsync(cancellationToken).ConfigureAwait(false) != RestorePhraseState.Confirmed)
+        if (enabled && await _phrase.GetStateAsync(cancellationToken).ConfigureAwait(false) != RestorePhraseStatus.Confirmed)
         {
             throw new InvalidOperationException("Write down the restore phrase and type it back first.");
         }

@@ -27,7 +27,7 @@ internal sealed class PreferencesSettingsGroup(PeldedexPaths paths) : IPeldedexS
         var debug = await new FullDebugLogsSettingsStore(paths).GetAsync(cancellationToken).ConfigureAwait(false);
         var gadgets = await new DesktopGadgetsSettingsStore(paths).GetAsync(cancellationToken).ConfigureAwait(false);
         return new CapturedSettingsGroup(
-            SettingsJson.ToElement(new PreferencesSettings(language, debug.Enabled, gadgets)));
+            SettingsJson.ToElement(new PreferencesSettings(language, debug.Enabled, gadgets)), null);
     }
 
     public async Task<string?> ApplyAsync(

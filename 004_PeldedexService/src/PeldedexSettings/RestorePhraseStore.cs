@@ -43,11 +43,11 @@ internal sealed class RestorePhraseStore : IDiagnosticSecretProvider
 	/// <summary>
 	/// With no ciphertext the state is None, whatever ConfirmedUtc holds.
 	/// </summary>
-	public async Task<RestorePhraseState> GetStateAsync(CancellationToken cancellationToken)
+	public async Task<RestorePhraseStatus> GetStateAsync(CancellationToken cancellationToken)
 	{
 		RestorePhraseDocument document = await ReadAsync(cancellationToken).ConfigureAwait(false);
-		return document.PhraseCiphertext is null ? RestorePhraseState.None :
-			document.ConfirmedUtc is null ? RestorePhraseState.Unconfirmed : RestorePhraseState.Confirmed;
+		return document.PhraseCiphertext is null ? RestorePhraseStatus.None :
+			document.ConfirmedUtc is null ? RestorePhraseStatus.WaitingForConfirmation : RestorePhraseStatus.Confirmed;
 	}
 
 	/// <summary>
@@ -186,11 +186,11 @@ internal sealed class RestorePhraseStore : IDiagnosticSecretProvider
 			string? phrase = await RevealAsync(cancellationToken).ConfigureAwait(false);
 			return phrase is null
 				? DiagnosticSecretSnapshot.CompleteEmpty
-				: new DiagnosticSecretSnapshot(new[] { phrase }, SecretsAreComplete: true);
+				: new DiagnosticSecretSnapshot(new[] { phrase }, IsComplete: true);
 		}
 		catch (Exception exception) when (exception is not OperationCanceledException)
 		{
-			return new DiagnosticSecretSnapshot(Array.Empty<string>(), SecretsAreComplete: false,
+			return new DiagnosticSecretSnapshot(Array.Empty<string>(), IsComplete: false,
 				DiagnosticPreparationFailure.From(Source, exception));
 		}
 	}
