@@ -1,3 +1,5 @@
+using Peldedex.Service.Diagnostics;
+
 namespace Peldedex.Service;
 
 internal static class DiagnosticSecretSnapshotReader

@@ -9,12 +9,12 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Durability;
 using Peldedex.Core.Feedback;
-using Peldedex.Core.Identity;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Serialization;
+using Peldedex.Service.Diagnostics;
+using Peldedex.Service.GameAdapters;
 using Microsoft.Extensions.Logging;
 #pragma warning disable IDE0005
 #pragma warning disable CA1031

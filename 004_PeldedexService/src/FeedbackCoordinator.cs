@@ -118,7 +118,7 @@ sealed class FeedbackCoordinator
             _desiredUsage = false;
             _status = new FeedbackStatusResult
             {
-                State = FeedbackLinkState.Error,
+                State = FeedbackLinkState.ProtectedUnavailable,
                 Detail = "Protected Feedback credentials cannot be read by this Windows identity. No usage is sent. Revoke the old link on portal.example before forgetting and relinking."
             };
         }
@@ -135,7 +135,7 @@ sealed class FeedbackCoordinator
             await LoadAsync(token).ConfigureAwait(false);
             // Refuses while storage is unreadable or any device secret exists, so an existing link
             // or pairing is never overwritten by a new key.
-            if (_status.State == FeedbackLinkState.Error || _enrollment is not null && (_enrollment.Linked || _enrollment.DeviceSecret is not null))
+            if (_status.State == FeedbackLinkState.ProtectedUnavailable || _enrollment is not null && (_enrollment.Linked || _enrollment.DeviceSecret is not null))
                 throw new InvalidOperationException("Disconnect or finish the existing Feedback link before starting another.");
             // Fail closed before the unauthenticated pairing request.
             _diagnosticAccessSuspended = true;
@@ -381,8 +381,8 @@ sealed class FeedbackCoordinator
         var current = _enrollment is null ? null : new FeedbackStatusResult
         {
             State = _enrollment.Linked
-                ? (_authorizationDenied ? FeedbackLinkState.AuthorizationUnavailable : FeedbackLinkState.Linked)
-                : (_enrollment.UserCode is null ? FeedbackLinkState.Unlinked : FeedbackLinkState.Pending),
+                ? (_authorizationDenied ? FeedbackLinkState.Unavailable : FeedbackLinkState.Linked)
+                : (_enrollment.UserCode is null ? FeedbackLinkState.Unlinked : FeedbackLinkState.Pairing),
             DisplayName = _enrollment.DisplayName,
             UserCode = _enrollment.UserCode,
             KeyFingerprint = _enrollment.KeyFingerprint[..12],

@@ -377,12 +377,11 @@ internal sealed class FeedbackSecretStore
                     _paths.RootDirectory,
                     FilePath,
                     maximumBytes: 64 * 1024,
-                    allowMissing: false,
+                    tail: false,
                     cancellationToken)
                 .ConfigureAwait(false);
 
-            // Reached only if the reader returns null even though allowMissing is false; this is
-            // reported as complete with nothing to hide.
+            // A missing file is reported as complete with nothing to hide.
             if (file is null)
             {
                 return DiagnosticSecretSnapshot.CompleteEmpty;

@@ -3,9 +3,7 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Peldedex.Core.Compliance;
 using Peldedex.Core.Diagnostics;
-using Peldedex.Core.Security;
 using Microsoft.Win32.SafeHandles;
 
 namespace Peldedex.Service;

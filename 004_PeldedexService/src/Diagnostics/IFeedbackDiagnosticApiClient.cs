@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Peldedex.Core.Feedback;
 using Peldedex.Core.Ipc;
-using Peldedex.Core.Version;
 using Peldedex.Service.Hosting;
 using Peldedex.Service.RemotePortal;
 
