@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-namespace Peldedex.Service;
+namespace Peldedex.Service.ConsoleOwner;
 internal static class ConsoleOwnerJson
 {
     internal const int MaximumReceiptBytes = 64*1024;

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace Peldedex.Service;
+namespace Peldedex.Service.ConsoleOwner;
 
 /// <summary>Model-level sealed continuation binding.</summary>
 /// <remarks>
@@ -9,13 +9,21 @@ namespace Peldedex.Service;
 /// </remarks>
 [SerializationContract]
 internal sealed record ConsoleOwnerBinding(
+	string Root,
 	Guid ProfileId,
 	Guid SessionId,
-	ulong SchedulerId,
-	ulong SchedulerTimeMilliseconds,
-	ulong SchedulerAskeroneMilliseconds,
-	ConsoleOwnerEvidenceRequirement EvidenceRequirement,
-	int MaximumMembers);
+	long ProfileRevision,
+	string PackageId,
+	string PublisherId,
+	string PackageVersion,
+	long PackageSequence,
+	string SigningKeyId,
+	string UnsignedEnvelopeSha256,
+	string AdapterArchiveSha256,
+	string InstalledPayloadSha256,
+	string NativeGenerationSha256,
+	string UserSid,
+	int WindowsSession);
 
 /// <summary>A pending stop request bound to one owner epoch.</summary>
 internal sealed record ConsoleOwnerStopReservation(

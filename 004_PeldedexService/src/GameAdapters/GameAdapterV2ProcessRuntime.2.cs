@@ -179,7 +179,7 @@ internal sealed class GameAdapterV2ProcessRuntime
         GameAdapterConsoleOwnerDefinition? definition =
             package.Manifest.Process.ConsoleOwner;
         if (definition is not { Provider: GameAdapterConsoleOwnerProvider.DedicatedConsoleOwner }
-            || package.Manifest.Process.StopKind != GameAdapterStopKind.ConsoleBreak)
+            || package.Manifest.Process.StopKind != GameAdapterStopKind.ConsoleBreakSaveExit)
         {
             throw new InvalidDataException("Exact reviewed console provider required.");
         }
@@ -333,15 +333,13 @@ internal sealed class GameAdapterV2ProcessRuntime
     }
 
     /// <summary>
-    /// Ordinary kinds are two contiguous enum ranges, so a member added inside or between them
-    /// changes this classification.
+    /// Ordinary kinds are one contiguous enum range, so a member added inside it changes this
+    /// classification.
     /// </summary>
     internal static void RequireOrdinaryStopKind(GameAdapterStopKind kind)
     {
         bool ordinary = kind
-            is >= GameAdapterStopKind.Graceful and <= GameAdapterStopKind.Kill
-                or >= GameAdapterStopKind.CleanPeldedexCommandPipe
-                    and <= GameAdapterStopKind.ShellExit;
+            is >= GameAdapterStopKind.KillProcessTree and <= GameAdapterStopKind.HttpPostSaveExit;
         if (!ordinary)
         {
             throw new InvalidDataException(

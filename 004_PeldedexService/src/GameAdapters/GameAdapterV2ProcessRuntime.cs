@@ -5,37 +5,6 @@ using Peldedex.Core.Packages;
 
 namespace Peldedex.Service.GameAdapters;
 
-internal enum ProbeSourceBoundaryState
-{
-    Missing = 0,
-    Existing = 1,
-}
-
-internal sealed record ProbeSourceBoundary(
-    ProbeSourceBoundaryState State,
-    NativeProbeFileIdentity? Identity,
-    long Length,
-    System.Collections.Immutable.ImmutableArray<byte> BoundarySha256,
-    System.Collections.Immutable.ImmutableArray<byte> ContentSha256,
-    bool EndedAtLineBoundary,
-    DateTimeOffset? LastWriteAtUtc = null);
-
-/// <summary>
-/// Value equality covers all five fields, so files that differ only in creation time compare
-/// unequal.
-/// </summary>
-internal readonly record struct NativeProbeFileIdentity(
-    uint VolumeSerialNumber,
-    uint FileIndexHigh,
-    uint FileIndexLow,
-    uint CreationTimeHigh,
-    uint CreationTimeLow);
-
-internal sealed record LogReadFingerprint(
-    long Length,
-    System.Collections.Immutable.ImmutableArray<byte> HeadSha256,
-    System.Collections.Immutable.ImmutableArray<byte> EndSha256);
-
 internal sealed record GameAdapterV2ProcessCandidate(
     int ProcessId,
     DateTimeOffset StartedAtUtc,
@@ -83,26 +52,26 @@ internal sealed class GameAdapterV2ProcessLaunchPlan
         // pipe capture and no handoff.
         if (NativeFileOutput is not null && (
             OutputCapture is not null || LauncherHandoffTimeout != TimeSpan.Zero ||
-            StopKind is not (GameAdapterStopKind.ProcessTree or GameAdapterStopKind.StdinCommand)))
+            StopKind is not (GameAdapterStopKind.ProcessTree or GameAdapterStopKind.StdinCommandSaveExit)))
         {
             throw new InvalidDataException(
                 "Direct native file output requires its ordinary process-tree or stdin-command stop policy and no pipe capture.");
         }
         // StdinCommand is the one stop kind that needs native file output, and it also needs its
         // command definition.
-        if (StopKind == GameAdapterStopKind.StdinCommand &&
+        if (StopKind == GameAdapterStopKind.StdinCommandSaveExit &&
             (NativeFileOutput is null || StdinCommandStop is null))
         {
             throw new InvalidDataException("A stdin-command stop requires native file output and its signed commands.");
         }
         // A console break stop needs its definition and rules out both kinds of output capture.
-        if (StopKind == GameAdapterStopKind.ConsoleBreak &&
+        if (StopKind == GameAdapterStopKind.ConsoleBreakSaveExit &&
             (ConsoleBreakStop is null || NativeFileOutput is not null || OutputCapture is not null))
         {
             throw new InvalidDataException("A console break stop requires its signed exit time and a direct launch.");
         }
-        // A new process group is created only for BoundedCleanClose, GroupedProcessTree and
-        // ConsoleBreak stops. Stdin is redirected only for StdinClose.
+        // A new process group is created only for the Valheim, Enshrouded and console break
+        // stops. Stdin is redirected only for StdinClose.
         var startInfo = new ProcessStartInfo
         {
             FileName = ExecutablePath,
@@ -111,8 +80,8 @@ internal sealed class GameAdapterV2ProcessLaunchPlan
             CreateNoWindow = false,
             WindowStyle = WindowStyle,
             RedirectStandardInput = StopKind == GameAdapterStopKind.StdinClose,
-            CreateNewProcessGroup = StopKind == GameAdapterStopKind.BoundedCleanClose ||
-                StopKind == GameAdapterStopKind.GroupedProcessTree || StopKind == GameAdapterStopKind.ConsoleBreak,
+            CreateNewProcessGroup = StopKind == GameAdapterStopKind.ValheimBreakSaveExit ||
+                StopKind == GameAdapterStopKind.EnshroudedBreakSaveExit || StopKind == GameAdapterStopKind.ConsoleBreakSaveExit,
             RedirectStandardOutput = OutputCapture is not null,
             RedirectStandardError = OutputCapture is not null,
         };
