@@ -9,7 +9,7 @@ namespace Peldedex.Service;
 /// Reads the signed adapter's probe sources for one run. The per-run boundary lives in
 /// PeldedexGameAdapterV2ProbeEngine.Boundary.cs.
 /// </summary>
-internal sealed class GameAdapterV2ProbeEngine
+internal sealed partial class GameAdapterV2ProbeEngine
 {
     /// <summary>
     /// Read position of one native event log within a run boundary.
