@@ -2,6 +2,7 @@ using System.IO;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
+using Peldedex.Service.GameAdapters;
 
 namespace Peldedex.Service;
 
