@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 
 // Wire messages are strict immutable records.
-namespace Peldedex.Service;
+namespace Peldedex.Service.ConsoleOwner;
 /// <summary>
 /// Opening message of the handshake; it carries the session, binding hash and request id that the
 /// owner echoes back in its challenge.

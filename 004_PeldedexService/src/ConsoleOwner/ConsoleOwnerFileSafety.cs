@@ -56,5 +56,5 @@ internal static class ConsoleOwnerFileSafety
         catch { foreach (var handle in handles) handle.Dispose(); throw; }
     }
     private sealed class DirectoryPins(IReadOnlyList<SafeFileHandle> handles) : IDisposable { public void Dispose() { foreach (var handle in handles) handle.Dispose(); } }
-    internal static void NoLinks(string path) { if (PathSafety.CheckAncestry(path, MissingPathComponent.MustExist, true, FileAttributes.ReparsePoint) != PathCheck.Safe) throw new InvalidDataException("Console-owner path contains a reparse point."); }
+    internal static void NoLinks(string path) { if (PathSafety.CheckAncestry(path, MissingPathComponent.Refuse, true, FileAttributes.ReparsePoint) != PathCheck.Plain) throw new InvalidDataException("Console-owner path contains a reparse point."); }
 }

@@ -3,7 +3,7 @@ using Microsoft.Win32.SafeHandles;
 
 namespace Peldedex.Service;
 
-/// <summary>The Windows calls the console owner uses to read a retained process's times.</summary>
+/// <summary>The Windows calls the console owner uses to read a retained process's times and to pin its files.</summary>
 internal static partial class NativeMethods
 {
     [StructLayout(LayoutKind.Sequential)]
@@ -21,4 +21,32 @@ internal static partial class NativeMethods
         out KernelFileTime exitTime,
         out KernelFileTime kernelTime,
         out KernelFileTime userTime);
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct ConsoleOwnerFileInformation
+    {
+        public uint Attributes;
+        public KernelFileTime CreationTime;
+        public KernelFileTime LastAccessTime;
+        public KernelFileTime LastWriteTime;
+        public uint VolumeSerial;
+        public uint SizeHigh;
+        public uint SizeLow;
+        public uint Links;
+        public uint IndexHigh;
+        public uint IndexLow;
+    }
+
+    [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, SetLastError = true)]
+    internal static extern SafeFileHandle CreateFileWSafe(
+        string fileName,
+        uint desiredAccess,
+        uint shareMode,
+        nint securityAttributes,
+        uint creationDisposition,
+        uint flagsAndAttributes,
+        nint templateFile);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    internal static extern bool GetFileInformationByHandle(SafeFileHandle file, out ConsoleOwnerFileInformation information);
 }
