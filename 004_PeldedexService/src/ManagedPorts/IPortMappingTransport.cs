@@ -10,6 +10,6 @@ internal interface IPortMappingTransport
     /// Returns the local address used toward the gateway, since PCP requests carry the client
     /// address.
     /// </summary>
-    IPAddress LocalAddressToward(IPAddress gateway);
-    Task<byte[]> ExchangeAsync(IPAddress gateway, byte[] request, Func<byte[], bool> accept, CancellationToken cancellationToken);
+    IPAddress? LocalAddressToward(IPAddress gateway);
+    Task<byte[]?> ExchangeAsync(IPAddress gateway, byte[] request, Func<byte[], bool> accept, CancellationToken cancellationToken);
 }
