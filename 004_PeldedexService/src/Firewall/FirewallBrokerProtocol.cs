@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using System.Text.Json;
 
 namespace Peldedex.Service.Firewall;
 
@@ -36,6 +37,24 @@ internal static class FirewallBrokerProtocol
         RemoveProfile => FirewallMode.RemoveGame,
         _ => throw new InvalidDataException("The firewall broker command is invalid.")
     };
+
+    /// <summary>
+    /// 'T', then the manifest as a big-endian Int32 length and that many UTF-8 JSON bytes, which
+    /// <see cref="TemporaryEndpointHelperCommand.ReadManifestAsync"/> reads back.
+    /// </summary>
+    public static byte[] BuildTemporaryEndpointOpenRequest(TemporaryEndpointLeaseManifest manifest)
+    {
+        var json = JsonSerializer.SerializeToUtf8Bytes(manifest);
+        var request = new byte[1 + sizeof(int) + json.Length];
+        request[0] = OpenTemporaryEndpoints;
+        BinaryPrimitives.WriteInt32BigEndian(request.AsSpan(1), json.Length);
+        json.CopyTo(request.AsSpan(1 + sizeof(int)));
+        return request;
+    }
+
+    /// <summary>The close marker alone: the broker holds one lease at a time.</summary>
+    public static byte[] BuildTemporaryEndpointCloseRequest(TemporaryEndpointLeaseManifest manifest) =>
+        [CloseTemporaryEndpoints];
 
     public static async Task WriteResponseAsync(Stream stream, bool success, string message, CancellationToken cancellationToken)
     {
