@@ -1,3 +1,5 @@
+using Peldedex.Service.GameAdapters;
+
 namespace Peldedex.Service;
 
 internal static class FirewallPackageReadiness

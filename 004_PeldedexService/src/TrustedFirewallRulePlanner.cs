@@ -3,6 +3,8 @@ using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 
+using Peldedex.Service.GameAdapters;
+
 namespace Peldedex.Service;
 
 internal static class TrustedFirewallRulePlanner

@@ -209,9 +209,9 @@ internal sealed class FirewallCommand
         // Any result other than these two returns without throwing.
         switch (Core.IO.PathSafety.CheckUnderRoot(rootDirectory, targetPath, Core.IO.ReparseWalk.SkipMissing, attributeReader))
         {
-            case Core.IO.PathCheck.NotUnderRoot:
+            case Core.IO.PathCheck.OutsideRoot:
                 throw new InvalidDataException("The firewall executable must remain inside the portable Peldedex root.");
-            case Core.IO.PathCheck.Reparse:
+            case Core.IO.PathCheck.ReparsePoint:
                 throw new InvalidDataException("Peldedex refused a firewall executable path that traverses a reparse point.");
         }
     }
