@@ -231,7 +231,7 @@ internal sealed class RemotePortalSecretStore(
                 paths.RootDirectory,
                 paths.RemotePortalSecretsPath,
                 MaximumSecretFileBytes,
-                allowVolumeVariation: false,
+                tail: false,
                 cancellationToken).ConfigureAwait(false);
             if (file is null)
                 return DiagnosticSecretSnapshot.CompleteEmpty;
@@ -314,7 +314,7 @@ internal sealed class RemotePortalSecretStore(
         {
             return new DiagnosticSecretSnapshot(
                 [],
-                completelyReadable: false,
+                IsComplete: false,
                 DiagnosticPreparationFailure.From(
                     DiagnosticSource.RemotePortal,
                     exception));

@@ -10,7 +10,7 @@ namespace Peldedex.Service.Activity;
 /// a newer copy, and a completion closes it. Every write goes to the activity store; the item each
 /// call returns is the one the next call must be given.
 /// </summary>
-internal sealed class PeldedexActivityRecorder
+internal sealed partial class PeldedexActivityRecorder
 {
     private readonly PeldedexActivityStore _store;
     private readonly TimeProvider _time;

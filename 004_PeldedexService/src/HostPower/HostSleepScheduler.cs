@@ -114,7 +114,7 @@ internal sealed class HostSleepScheduler(
                 || _state!.LastEvaluatedSleepLocalDate != payload.ExpectedLocalDate
                 || _state.LastDecisionAtUtc != payload.ExpectedDecisionAtUtc
                 || payload.ExpectedLocalDate > today
-                || _state.LastDecision is not (HostSleepDecision.FailedSleepRequest or HostSleepDecision.SkippedMissedAfterRestart))
+                || _state.LastDecision is not (HostSleepDecision.SleepRequestFailed or HostSleepDecision.MissedWhilePeldedexWasUnavailable))
             {
                 throw new InvalidOperationException("The missed schedule changed or is no longer eligible. Refresh Availability before trying again.");
             }
@@ -465,7 +465,7 @@ internal sealed class HostSleepScheduler(
                 await DisableOverrideUnderLockAsync(scheduleOverride, deferredSleepAtUtc, cancellationToken);
                 if (NightlySleepReplacedByEmptySleep(_configuration!))
                 {
-                    await RecordDecisionUnderLockAsync(deferredDate, HostSleepDecision.SkippedDisabled, EmptySleepReplacesNightlyDetail, cancellationToken);
+                    await RecordDecisionUnderLockAsync(deferredDate, HostSleepDecision.SkippedBecauseDisabled, EmptySleepReplacesNightlyDetail, cancellationToken);
                     return;
                 }
 
@@ -473,7 +473,7 @@ internal sealed class HostSleepScheduler(
                 {
                     await RecordDecisionUnderLockAsync(
                         deferredDate,
-                        HostSleepDecision.SkippedDisabled,
+                        HostSleepDecision.SkippedBecauseDisabled,
                         _configuration.AllDay
                             ? "All Day is enabled, so Peldedex did not request the delayed host sleep."
                             : "Scheduled host sleep was disabled before the delayed Schedule Override sleep time.",
@@ -483,7 +483,7 @@ internal sealed class HostSleepScheduler(
 
                 if (nowLocal > deferredLocal + OnTimeGracePeriod)
                 {
-                    await RecordDecisionUnderLockAsync(deferredDate, HostSleepDecision.SkippedMissedAfterRestart, "The delayed Schedule Override sleep time was missed; Peldedex will not request sleep retroactively.", cancellationToken);
+                    await RecordDecisionUnderLockAsync(deferredDate, HostSleepDecision.MissedWhilePeldedexWasUnavailable, "The delayed Schedule Override sleep time was missed; Peldedex will not request sleep retroactively.", cancellationToken);
                     return;
                 }
 
@@ -514,7 +514,7 @@ internal sealed class HostSleepScheduler(
                 {
                     await RecordDecisionUnderLockAsync(
                         today,
-                        HostSleepDecision.SkippedDisabled,
+                        HostSleepDecision.SkippedBecauseDisabled,
                         EmptySleepReplacesNightlyDetail,
                         cancellationToken);
                 }
@@ -560,7 +560,7 @@ internal sealed class HostSleepScheduler(
             // state is recorded but never converted into physical Windows sleep.
             if (previousCheck >= due || nowLocal > due + OnTimeGracePeriod)
             {
-                await RecordDecisionUnderLockAsync(today, HostSleepDecision.SkippedMissedAfterRestart, "Peldedex did not observe the scheduled time closely enough; no retroactive sleep was requested.", cancellationToken);
+                await RecordDecisionUnderLockAsync(today, HostSleepDecision.MissedWhilePeldedexWasUnavailable, "Peldedex did not observe the scheduled time closely enough; no retroactive sleep was requested.", cancellationToken);
                 return;
             }
 
@@ -568,7 +568,7 @@ internal sealed class HostSleepScheduler(
             {
                 await RecordDecisionUnderLockAsync(
                     today,
-                    HostSleepDecision.SkippedDisabled,
+                    HostSleepDecision.SkippedBecauseDisabled,
                     _configuration.AllDay
                         ? "All Day is enabled, so Peldedex did not request scheduled host sleep."
                         : "Scheduled host sleep was disabled at the scheduled time.",
@@ -578,7 +578,7 @@ internal sealed class HostSleepScheduler(
 
             if (_state.Override.Enabled)
             {
-                await RecordDecisionUnderLockAsync(today, HostSleepDecision.SkippedOverrideActive, "The durable schedule override skipped today's host sleep.", cancellationToken);
+                await RecordDecisionUnderLockAsync(today, HostSleepDecision.SkippedByOverride, "The durable schedule override skipped today's host sleep.", cancellationToken);
                 return;
             }
 
@@ -646,7 +646,7 @@ internal sealed class HostSleepScheduler(
             if (activityRecorder is not null)
             {
                 scheduledActivity = await activityRecorder.BeginSystemAsync(
-                    PeldedexActivityOperation.ScheduledHostSleep,
+                    PeldedexActivityOperation.HostPower,
                     empty is null ? "Scheduled host maintenance" : "Sleeping: nobody is playing",
                     activityDetail,
                     cancellationToken,
@@ -745,7 +745,7 @@ internal sealed class HostSleepScheduler(
             {
                 await RecordDecisionUnderLockAsync(
                     localDate,
-                    HostSleepDecision.RequestedSleep,
+                    HostSleepDecision.SleepRequested,
                     preparationWarning
                         ? preparationWarningDetail + " Windows sleep requested anyway. Post-wake recovery is retained; inspect Operations Center and the Service log."
                         : "Peldedex backed up and stopped desired-running servers, then requested Windows host sleep.",
@@ -776,7 +776,7 @@ internal sealed class HostSleepScheduler(
                     scheduledActivity = await FlushScheduledStepsAsync(activitySteps, scheduledActivity);
                 }
 
-                var reason = empty is null ? HostSleepReason.GracefulTimer : HostSleepReason.EmptyServers;
+                var reason = empty is null ? HostSleepReason.Schedule : HostSleepReason.NobodyPlaying;
                 // A wake time is passed to the hook only while the nightly schedule is active. It
                 // is the next external wake target as of now.
                 DateTimeOffset? nextWakeUtc = configuration.Enabled && !configuration.AllDay
@@ -810,7 +810,7 @@ internal sealed class HostSleepScheduler(
                     ServerHistoryRecorder.HostProfileId,
                     "Host",
                     "peldedex",
-                    ServerHistoryEventKind.HostSlept,
+                    ServerHistoryEventKind.HostSleep,
                     sleptAtUtc,
                     (int)Math.Max(0, (clock.UtcNow - sleptAtUtc).TotalSeconds),
                     CancellationToken.None);
@@ -916,8 +916,8 @@ internal sealed class HostSleepScheduler(
             {
                 LastEvaluatedSleepLocalDate = localDate,
                 LastDecision = powerRequestCompleted
-                    ? HostSleepDecision.RequestedSleep
-                    : HostSleepDecision.FailedSleepRequest,
+                    ? HostSleepDecision.SleepRequested
+                    : HostSleepDecision.SleepRequestFailed,
                 LastDecisionAtUtc = clock.UtcNow,
                 LastDecisionDetail = PeldedexActivityRecorder.DescribeScheduledFailure(phase)
                     + (phase == HostMaintenancePhase.WakeTimer && _wakeTimerError is not null ? " " + _wakeTimerError : "")
@@ -1013,7 +1013,7 @@ internal sealed class HostSleepScheduler(
         }
 
         var activity = await activityRecorder.BeginSystemAsync(
-            PeldedexActivityOperation.ScheduledHostSleep,
+            PeldedexActivityOperation.HostPower,
             title,
             message,
             cancellationToken,
@@ -1153,8 +1153,8 @@ internal sealed class HostSleepScheduler(
                 {
                     LastEvaluatedSleepLocalDate = today,
                     LastDecision = overrideActive && observedOnTime
-                        ? HostSleepDecision.SkippedOverrideActive
-                        : HostSleepDecision.SkippedMissedAfterRestart,
+                        ? HostSleepDecision.SkippedByOverride
+                        : HostSleepDecision.MissedWhilePeldedexWasUnavailable,
                     LastDecisionAtUtc = clock.UtcNow,
                     LastDecisionDetail = overrideActive && observedOnTime
                         ? "Schedule Override was active at today's scheduled time, so host sleep was skipped."
@@ -1337,7 +1337,7 @@ internal sealed class HostSleepScheduler(
         DateTimeOffset? target = null;
         if (configuration.Enabled
             && !configuration.AllDay
-            && configuration.WakeMode == HostWakeMode.Windows)
+            && configuration.WakeMode == HostWakeMode.WindowsWakeTimers)
         {
             var todayLocal = DateOnly.FromDateTime(clock.LocalNow.DateTime);
             // The next wake-time occurrence strictly after now: today's if it is still ahead,
@@ -1451,7 +1451,7 @@ internal sealed class HostSleepScheduler(
             // cannot put the machine to sleep retroactively.
             if (nowLocal >= todaySleep)
             {
-                await RecordDecisionUnderLockAsync(today, HostSleepDecision.SkippedMissedAfterRestart, "Peldedex started after today's scheduled time; no retroactive sleep was requested.", cancellationToken);
+                await RecordDecisionUnderLockAsync(today, HostSleepDecision.MissedWhilePeldedexWasUnavailable, "Peldedex started after today's scheduled time; no retroactive sleep was requested.", cancellationToken);
             }
         }
     }
@@ -1475,7 +1475,7 @@ internal sealed class HostSleepScheduler(
         // written there.
         if (serverHistory is not null
             && decision != default(HostSleepDecision)
-            && decision != HostSleepDecision.RequestedSleep)
+            && decision != HostSleepDecision.SleepRequested)
         {
             await serverHistory.RecordEventAsync(
                 ServerHistoryRecorder.HostProfileId,
@@ -1544,7 +1544,7 @@ internal sealed class HostSleepScheduler(
                 ? nowLocalDate
                 : state.LastEvaluatedSleepLocalDate,
             LastDecision = skipped
-                ? HostSleepDecision.SkippedOverrideActive
+                ? HostSleepDecision.SkippedByOverride
                 : state.LastDecision,
             LastDecisionAtUtc = skipped
                 ? clock.UtcNow
@@ -1649,7 +1649,7 @@ internal sealed class HostSleepScheduler(
             : GetLocalOccurrence(today.AddDays(1), configuration.ExternalWakeTargetLocalTime, clock.LocalTimeZone);
         // Order of precedence: external wake mode, then a stored arming error, then the armed
         // target, then the unarmed states.
-        var automaticWakeDetail = configuration.WakeMode != HostWakeMode.Windows
+        var automaticWakeDetail = configuration.WakeMode != HostWakeMode.WindowsWakeTimers
             ? ExternalWakeDetail
             : _wakeTimerError is not null
             ? _wakeTimerError
@@ -1664,7 +1664,7 @@ internal sealed class HostSleepScheduler(
             configuration.ExternalWakeTargetLocalTime,
             nextSleep,
             externalWakeTargetLocalTime,
-            configuration.WakeMode == HostWakeMode.External,
+            configuration.WakeMode == HostWakeMode.ExternalWakeOnLan,
             automaticWakeDetail,
             state.LastEvaluatedSleepLocalDate,
             state.LastDecision,

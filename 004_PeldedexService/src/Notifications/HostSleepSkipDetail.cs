@@ -40,10 +40,10 @@ internal static class HostSleepSkipDetail
     /// <summary>The digests contract's reason for a host-sleep pass skip.</summary>
     public static DigestSkipReason Reason(HostSleepDecision decision) => decision switch
     {
-        HostSleepDecision.WakeBackdated => DigestSkipReason.WakeBackdated,
-        HostSleepDecision.Ambiguous => DigestSkipReason.HostSleepAmbiguous,
-        HostSleepDecision.SleptThrough => DigestSkipReason.SleptThrough,
-        HostSleepDecision.Asleep => DigestSkipReason.HostAsleep,
-        _ => DigestSkipReason.HostSleep,
+        HostSleepDecision.SkippedByOverride => DigestSkipReason.Override,
+        HostSleepDecision.SkippedBecauseDisabled => DigestSkipReason.ScheduleOff,
+        HostSleepDecision.MissedWhilePeldedexWasUnavailable => DigestSkipReason.PeldedexUnavailable,
+        HostSleepDecision.SleepRequestFailed => DigestSkipReason.SleepRequestFailed,
+        _ => DigestSkipReason.Unknown,
     };
 }

@@ -9,7 +9,6 @@ internal enum PlayerWarningOutcome { NotNeeded, NoPlayers, SendFailed, Completed
 [ExcludeFromCodeCoverage(Justification = "Seam descriptor. Nonblocking capability, action, missing-selection, and drain/quarantine recovery gates are covered by their concrete adapter and countdown tests.")]
 internal sealed record PlayerWarningServerState(bool Exists, bool CanWarn, bool Running, int PlayerCount, bool PlayerCountKnown, PlayerWarningConsequence Consequence = PlayerWarningConsequence.DelayUpdate);
 
-[ExcludeFromCodeCoverage(Justification = "Platform I/O adapter seam; contract is encoded as fakes rather than live galaxy traffic")]
 internal interface IPlayerWarningServers
 {
     Task<IReadOnlyList<PlayerWarningServer>> ListAsync(CancellationToken cancellationToken);

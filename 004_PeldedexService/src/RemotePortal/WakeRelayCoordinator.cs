@@ -17,7 +17,7 @@ namespace Peldedex.Service.RemotePortal;
 /// The host side of wake-through-the-Portal for Peldedex Waker: the pairing this PC holds, its status at the
 /// Remote Portal, and the notice the PC gives the Portal when it goes to sleep.
 /// </summary>
-internal sealed class WakeRelayCoordinator
+internal sealed partial class WakeRelayCoordinator
 {
     /// <summary>
     /// The shape at Peldedex.Service(.exe)'s side: only the random identifier and the key's hash live
@@ -69,7 +69,7 @@ internal sealed class WakeRelayCoordinator
         ["Check the Remote Portal", "Read this PC's network adapter", "Make the wake key",
             "Tell the Remote Portal", "Save"],
         "wake-relay",
-        PeldedexActivityOperation.PasswordSet,
+        PeldedexActivityOperation.RemotePortal,
         "Wake through Peldedex Waker",
         "A new pairing string was made for Peldedex Waker.");
 
@@ -80,7 +80,7 @@ internal sealed class WakeRelayCoordinator
         "Turning off wake through Peldedex Waker",
         ["Tell the Remote Portal", "Save"],
         "wake-relay",
-        PeldedexActivityOperation.PasswordSet,
+        PeldedexActivityOperation.RemotePortal,
         "Wake through Peldedex Waker",
         "Wake through Peldedex Waker was turned off.");
 
@@ -492,20 +492,20 @@ internal sealed class WakeRelayCoordinator
 
         return new WakeRelayStatus(
             Paired: document is not null,
-            PairedAt: document?.PairedAtUtc,
+            PairedAtUtc: document?.PairedAtUtc,
             PortalConnected: portal?.Connected ?? false,
             PortalSupportsWake: portal?.SupportsWake ?? false,
             PortalVersion: portal?.Version,
-            PairedWithThisPeldedex: pairedWithThisPeldedex,
+            PortalHasPairing: pairedWithThisPeldedex,
             WakerName: string.IsNullOrWhiteSpace(notice?.WakerName) ? null : notice!.WakerName,
-            WakerAge: notice?.WakerAgeSeconds,
-            AdapterName: adapter?.AdapterName,
-            MacAddress: adapter?.MacAddress,
-            AdapterUp: adapter?.Up ?? false,
+            WakerLastHeardSeconds: notice?.WakerAgeSeconds,
+            AdapterName: adapter?.Name,
+            HardwareAddress: adapter?.HardwareAddress,
+            AdapterIsWireless: adapter?.IsWireless ?? false,
             NetworkWake: networkWake,
             DiscordWakeIncluded: document?.DiscordWakeIncluded ?? false,
-            DiscordWakeConfigured: discordWakeConfigured,
-            Attention: portalAttention);
+            DiscordWakeAvailable: discordWakeConfigured,
+            Problem: portalAttention);
     }
 
     internal static string? Bounded(string? value, int maximum)
