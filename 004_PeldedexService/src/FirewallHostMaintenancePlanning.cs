@@ -31,6 +31,7 @@ internal interface IServerFirewallRemovalPrerequisite
 [Flags]
 internal enum FirewallNetworkProfileMask
 {
+    None = 0,
     Domain = 1,
     Private = 2,
     Public = 4,

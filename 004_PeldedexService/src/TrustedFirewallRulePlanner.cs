@@ -1,4 +1,5 @@
 using System.IO;
+using Peldedex.Service.Firewall;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;

@@ -257,13 +257,13 @@ internal static class GameAdapterV2FirewallRulePlanner
     private static void ValidateExternalProbe(
         GameAdapterExternalProbeKind probe,NetworkProtocol protocol)
     {
-        // UDP rules may use no probe or a Source2 query. TCP rules must use TcpOpen.
+        // UDP rules may use no probe, a datagram or a Steam A2S query. TCP rules must use TcpConnect.
         var valid=probe switch
         {
             GameAdapterExternalProbeKind.None=>protocol==NetworkProtocol.Udp,
-            GameAdapterExternalProbeKind.UdpSource2Query=>
+            GameAdapterExternalProbeKind.SteamA2s or GameAdapterExternalProbeKind.UdpDatagram=>
                 protocol==NetworkProtocol.Udp,
-            GameAdapterExternalProbeKind.TcpOpen=>protocol==NetworkProtocol.Tcp,
+            GameAdapterExternalProbeKind.TcpConnect=>protocol==NetworkProtocol.Tcp,
             _=>false
         };
         if(!valid)throw new InvalidDataException(

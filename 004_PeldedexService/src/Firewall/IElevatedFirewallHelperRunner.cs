@@ -11,18 +11,6 @@ internal enum FirewallMode
     RemoveGame
 }
 
-/// <summary>
-/// Bits combine: Private | Public is 6, and all three together is 7. There is no 0 member, so an
-/// empty mask names no profile.
-/// </summary>
-[Flags]
-internal enum FirewallNetworkProfileMask
-{
-    Domain = 1,
-    Private = 2,
-    Public = 4
-}
-
 internal interface IElevatedFirewallHelperRunner
 {
     Task RunAsync(FirewallMode mode, Guid profileId, CancellationToken cancellationToken);

@@ -31,6 +31,10 @@ internal sealed class ResolvedGameAdapterRuntimeProfile
     /// </summary>
     internal string? ArtworkPngBase64 { get; }
     /// <summary>
+    /// Every instance comes from the PackageV2 factory, so none is a built-in adapter.
+    /// </summary>
+    internal bool IsBuiltIn => false;
+    /// <summary>
     /// Recomputed on every read from the manifest tile colour, so it always follows the compiled
     /// package.
     /// </summary>
