@@ -3,6 +3,7 @@ using Peldedex.Service.Firewall;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
+using Peldedex.Service.GameAdapters;
 
 using Peldedex.Service.GameAdapters;
 
