@@ -1,7 +1,10 @@
 using System.IO;
+using Peldedex.Service.Firewall;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
+using Peldedex.Service.GameAdapters;
+
 using Peldedex.Service.GameAdapters;
 
 namespace Peldedex.Service;
