@@ -9,6 +9,7 @@ public enum GamePackageInstallationState
     Installing,
     Installed,
     Failed,
+    NeedsAttention,
     PackageUnavailable = NotInstalled,
     InstallOrUpdate = Installing,
 }

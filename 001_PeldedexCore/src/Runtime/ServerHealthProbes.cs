@@ -12,7 +12,8 @@ public enum ServerProvisioningKind
     /// not already own a child process. This never implies first-run setup or
     /// update permission.
     /// </summary>
-    ManagedServerStart
+    ManagedServerStart,
+    NotInstalled
 }
 
 public enum ServerReadinessState

@@ -11,5 +11,6 @@ public enum ServerState
     Updating,
     Stopping,
     Error,
-    Restarting, Degraded, Blocked
+    Restarting, Degraded, Blocked,
+    NotInstalled
 }

@@ -24,6 +24,17 @@ public sealed record ServerStatus
     public DateTimeOffset? CrashRecoveryDetectedAtUtc { get; init; }
 
     /// <summary>
+    /// A stopped server with nothing running and nothing wanted, as shown when no record is stored.
+    /// </summary>
+    public static ServerStatus Stopped(Guid profileId, DateTimeOffset? updatedAtUtc = null) => new()
+    {
+        ProfileId = profileId,
+        State = ServerState.Stopped,
+        DesiredState = DesiredServerState.Stopped,
+        UpdatedAtUtc = updatedAtUtc ?? DateTimeOffset.UtcNow,
+    };
+
+    /// <summary>
     /// How long the owned process has run at <paramref name="nowUtc"/>; null when no running
     /// process start is known.
     /// </summary>
@@ -49,24 +60,29 @@ public static class ServerStatusValidator
         ArgumentNullException.ThrowIfNull(status);
         if (status.SchemaVersion != SchemaVersions.ServerStatus)
         {
-            throw new InvalidDataException($"Unsupported server status schema version {status.SchemaVersion}.");
+            throw new ServerStatusValidationException($"Unsupported server status schema version {status.SchemaVersion}.");
         }
 
         if (status.ProfileId == Guid.Empty)
         {
-            throw new InvalidDataException("The server status has no profile id.");
+            throw new ServerStatusValidationException("The server status has no profile id.");
         }
 
         if (!Enum.IsDefined(status.State) ||
             !Enum.IsDefined(status.DesiredState) ||
             !Enum.IsDefined(status.ProvisioningKind))
         {
-            throw new InvalidDataException("The server status holds an unknown state.");
+            throw new ServerStatusValidationException("The server status holds an unknown state.");
         }
 
         if (status.ProcessId is <= 0)
         {
-            throw new InvalidDataException("The server status holds an invalid process id.");
+            throw new ServerStatusValidationException("The server status holds an invalid process id.");
         }
     }
 }
+
+/// <summary>
+/// A stored status that fails <see cref="ServerStatusValidator"/>.
+/// </summary>
+public sealed class ServerStatusValidationException(string message) : Exception(message);

@@ -160,14 +160,14 @@ internal sealed class HttpsZipArchiveStager(
                 {
                     string relative = entry.FullName[tree.SourceDirectory.Length..];
                     destination = owner.File("payload/" + relative);
-                    string digest = await ValidateAndCopyEntry(entry, null, destination, owner, token)
+                    string entryDigest = await ValidateAndCopyEntry(entry, null, destination, owner, token)
                         .ConfigureAwait(false);
                     mapped = new GameAdapterHttpsZipFileDefinition
                     {
                         SourceRelativePath = entry.FullName,
                         DestinationRelativePath = relative,
                         Length = entry.Length,
-                        Sha256 = digest,
+                        Sha256 = entryDigest,
                     };
                     installed.Add(mapped);
                 }
