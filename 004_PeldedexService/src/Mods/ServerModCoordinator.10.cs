@@ -9,6 +9,8 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
 {
     private sealed partial class HistoryView
     {
+        public bool running;
+
         internal ServerModHistoryItem ToItem(ModChangeRecord entry)
         {
             // A pending change is shown as Interrupted once the server is no longer running; the
@@ -20,7 +22,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                 entry.RequestedBy,
                 entry.IsRollback,
                 entry.Changes.Select(ModSetRules.Describe).ToArray(),
-                entry.Outcome == ModChangeOutcome.Pending && !running ? ModChangeOutcome.Interrupted : entry.Outcome,
+                entry.Outcome == ModChangeOutcome.InProgress && !running ? ModChangeOutcome.Interrupted : entry.Outcome,
                 entry.Detail,
                 entry.RestorePointId);
         }
@@ -78,7 +80,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
             var pack = new ModPackRecord
             {
                 Id = "upload-" + sha512.Substring(0, 16),
-                Origin = scan.IsModrinthPack ? ModPackOrigin.Modrinth : ModPackOrigin.Uploaded,
+                Origin = scan.IsModrinthPack ? ModPackOrigin.ModrinthPack : ModPackOrigin.UploadedServerPack,
                 Title = scan.Name ?? (baseName.Length is > 0 and <= 100 ? baseName : "Server pack"),
                 VersionNumber = scan.VersionText ?? archive.LastWriteTimeUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 FileName = fileName.Length <= 200 ? fileName : null,

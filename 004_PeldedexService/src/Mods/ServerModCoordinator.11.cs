@@ -60,7 +60,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
             // A copy that was renamed locally is not adopted, even though its hash matches.
             if (modrinthFile is null || !string.Equals(modrinthFile.FileName, file, StringComparison.OrdinalIgnoreCase))
                 continue;
-            var entry = planner.CreateEntry(project, version) with
+            var entry = planner.CreateEntry(project, version, asDependency: false) with
             {
                 FileName = file,
                 Sha512 = modrinthFile.Sha512,

@@ -154,5 +154,5 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         }
     }
 
-    private enum StartVerdict { Ready, Failed, StoppedOnPurpose, ServiceShutdown }
+    private enum StartVerdict { Ready, Failed, StoppedOnPurpose, ServiceShutdown, NotInstalled, NothingToCheck }
 }

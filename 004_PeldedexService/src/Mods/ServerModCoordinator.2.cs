@@ -13,7 +13,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
     public async Task<ServerModsResult> CheckUpdatesAsync(Guid profileId, CancellationToken cancellationToken)
     {
         var context = await ResolveAsync(profileId, cancellationToken).ConfigureAwait(false);
-        if (context.Provider == GameAdapterModSourceProviderKind.FileSystemPublication)
+        if (context.Provider == GameAdapterModSourceProviderKind.CurseForge)
         {
             throw new InvalidOperationException("ARK: Survival Ascended downloads the newest version of every mod each time it starts, so there is nothing to check.");
         }
@@ -26,7 +26,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         // Only the first pack is checked, and only when it came from the catalog with a project
         // id.
         if (context.IsModrinth
-            && set.Packs.FirstOrDefault() is { Origin: ModPackOrigin.Catalog } pack
+            && set.Packs.FirstOrDefault() is { Origin: ModPackOrigin.ModrinthPack } pack
             && pack.ProjectId is { } packProject)
         {
             var newest = await FromSourceAsync(
@@ -72,14 +72,14 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                     _lastMessage[payload.ProfileId] = $"Moved {moved.Count} file(s) to {context.Store.QuarantineDirectory}. Nothing was deleted.";
                     break;
 
-                case ServerModFileAction.Adopt:
+                case ServerModFileAction.LookUp:
                     if (!context.IsModrinth || context.Deployment.Folder is null)
                     {
                         throw new InvalidOperationException("Only Modrinth files can be looked up by hash.");
                     }
 
                     _lastMessage[payload.ProfileId] = await FromSourceAsync(
-                        () => AdoptKnownFilesAsync(context, set, inspection, cancellationToken),
+                        () => AdoptFilesAsync(context, inspection, set, cancellationToken),
                         cancellationToken).ConfigureAwait(false);
                     break;
 
@@ -94,7 +94,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                     await RequireStoppedAsync(context.Profile, "repair the mods folder", cancellationToken).ConfigureAwait(false);
                     // DownloadMissingAsync returns the same list instance when nothing changed,
                     // which the ReferenceEquals check below relies on.
-                    var mods = await DownloadMissingAsync(context, set.Mods, updateModId: null, cancellationToken).ConfigureAwait(false);
+                    var mods = await DownloadMissingAsync(context, set.Mods, progress: null, cancellationToken).ConfigureAwait(false);
                     // Deploying inside ExecuteWhileStoppedAsync keeps the server from starting
                     // while files are replaced.
                     await _lifecycle.ExecuteWhileStoppedAsync<bool>(context.Profile.Id, async token =>
@@ -159,7 +159,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                 }
             }
 
-            if (PlanConfig(context, set).Any(item => item.Action == ModConfigMergeAction.UserJson))
+            if (PlanConfig(context, set).Any(item => item.Action == ModConfigMergeAction.Conflict))
             {
                 throw new InvalidOperationException("Choose Keep mine or Take new for every config file the pack and you both changed.");
             }
@@ -375,7 +375,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
             return null;
         }
 
-        if (status.State != ServerState.Ready)
+        if (status.State != ServerState.Running)
         {
             return "Waiting for the server to finish starting or stopping.";
         }
@@ -432,20 +432,20 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
             // A stop on purpose is not reported as a crashed start.
             if (StoppedOnPurpose(status))
             {
-                return new(_lifecycle.ShutdownRequested ? StartVerdict.Canceled : StartVerdict.ShutdownStop, null, since);
+                return new(_lifecycle.ShutdownRequested ? StartVerdict.ServiceShutdown : StartVerdict.StoppedOnPurpose, null, since);
             }
 
             // A start time that differs from the one StartAsync reported means the process was
             // replaced mid-start. While crash recovery is restarting, a stopped state is not yet a
             // failure.
-            if (status is { CrashRecoveryRestarting: false, State: ServerState.Stopped or ServerState.Failed }
+            if (status is { CrashRecoveryDetectedAtUtc: null, State: ServerState.Stopped or ServerState.Error }
                 || (startedAt is not null && status.ProcessStartedAtUtc is { } processStartedAt && processStartedAt != startedAt))
             {
                 return new(StartVerdict.Failed, "The server stopped while starting with the new mods.", since);
             }
 
             var telemetry = await _lifecycle.GetTelemetryAsync(profileId, cancellationToken).ConfigureAwait(false);
-            if (telemetry.Readiness == ServerReadinessState.GameReady)
+            if (telemetry.Readiness == ServerReadinessState.Ready)
             {
                 return new(StartVerdict.Ready, null, since);
             }
@@ -456,7 +456,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
     }
 
     private bool StoppedOnPurpose(ServerStatus status) =>
-        (status is { CrashRecoveryRestarting: false, State: ServerState.Stopped or ServerState.Stopping } && status.DesiredState == DesiredServerState.Stopped && string.IsNullOrEmpty(status.LastError))
+        (status is { CrashRecoveryDetectedAtUtc: null, State: ServerState.Stopped or ServerState.Stopping } && status.DesiredState == DesiredServerState.Stopped && string.IsNullOrEmpty(status.LastError))
         || (_lifecycle.ShutdownRequested && status.State is ServerState.Stopped or ServerState.Stopping);
 
     private async Task KeepUncheckedAsync(

@@ -23,18 +23,18 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         // A crash-recovery restart is excluded because Running between crash restarts does not
         // mean the mods worked.
         if (status.State == ServerState.Running && status.ProcessId != null
-            && !status.CrashRecoveryRestarting)
+            && status.CrashRecoveryDetectedAtUtc is null)
         {
             // Running after the change: it counts once the server reports Game Ready.
             var telemetry = await _lifecycle.GetTelemetryAsync(profileId, cancellationToken).ConfigureAwait(false);
             // Returning here leaves UncheckedChangeId set, so a later pass can still settle the
             // change.
-            if (telemetry.Readiness != ServerReadinessState.GameReady) return; // not ready yet
+            if (telemetry.Readiness != ServerReadinessState.Ready) return; // not ready yet
             outcome = ModChangeOutcome.Applied;
             detail = "Checked on a later start: the server reached Game Ready with these mods.";
         }
-        else if (status.CrashRecoveryRestarting || status.State == ServerState.CrashLooping
-                 && status.DesiredState == DesiredServerState.Run)
+        else if (status.CrashRecoveryDetectedAtUtc is not null || status.State == ServerState.Error
+                 && status.DesiredState == DesiredServerState.Running)
         {
             // && binds tighter than ||, so a crash-recovery restart fails the change whatever the
             // desired state, while crash looping only counts when the server is meant to run.
@@ -246,19 +246,19 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         {
             ModChangeOutcome.Applied => "applied; the server came up with the new mods",
             ModChangeOutcome.RolledBack => "the server did not come up with the new mods, so Peldedex put the previous mods and world back",
-            ModChangeOutcome.CheckLater => "applied, but the server was stopped before Peldedex could confirm it came up with them",
+            ModChangeOutcome.NotChecked => "applied, but the server was stopped before Peldedex could confirm it came up with them",
             ModChangeOutcome.Interrupted => "interrupted before it finished",
             _ => "not applied; the server keeps its previous mods"
         });
         // A reason is shown only for outcomes that did not finish as applied.
-        if (!string.IsNullOrWhiteSpace(why) && outcome is not ModChangeOutcome.Applied and not ModChangeOutcome.CheckLater)
+        if (!string.IsNullOrWhiteSpace(why) && outcome is not ModChangeOutcome.Applied and not ModChangeOutcome.NotChecked)
             lines.Add("Why it did not finish: " + ActivityMessage(why));
         lines.Add("Took: " + ActivityDetailText.Duration(took));
         lines.Add(outcome switch
         {
             ModChangeOutcome.Applied => "Every earlier mod set is kept as a restore point; roll back from the server's Mods section if players run into problems.",
             ModChangeOutcome.RolledBack => "What to do next: add the changed mods one at a time from the server's Mods section to find the one that fails.",
-            ModChangeOutcome.CheckLater => "What to do next: start the server and watch it come up; roll back from its Mods section if it does not.",
+            ModChangeOutcome.NotChecked => "What to do next: start the server and watch it come up; roll back from its Mods section if it does not.",
             _ => "What to do next: open the server's Mods section, fix what the summary names, then apply again."
         });
         return ActivityDetailText.Lines(lines);
@@ -288,7 +288,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                         if (progress != null)
                             await progress.Invoke("Downloading " + mod.Title + ".").ConfigureAwait(false);
                         var file = new ModrinthFile(mod.DownloadUrl, mod.FileName, mod.Sha512, mod.Size,
-                            FromModrinthCatalogue: true);
+                            Primary: true);
                         await using var stream = await _api.OpenDownloadAsync(file, cancellationToken).ConfigureAwait(false);
                         await _content.AddAsync(stream, mod.Sha512, mod.Size, cancellationToken).ConfigureAwait(false);
                     }

@@ -57,7 +57,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         // Without a snapshot the default has a null list, which counts as no updates.
         var updates = _updates.TryGetValue(profileId, out var snapshot) ? snapshot : default;
         var updatesById = (updates.Updates ?? Array.Empty<ModUpdateAvailable>())
-            .ToDictionary(update => update.ModId, StringComparer.Ordinal);
+            .ToDictionary(update => update.ProjectId, StringComparer.Ordinal);
 
         ServerModPendingApplyItem? pending = null;
         if (document.PendingApply != null)
@@ -67,7 +67,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
             // used, falling back to "Starting shortly." when there is none.
             var due = running
                 ? progress!
-                : apply.Timing == ModApplyTiming.WhenPlayersLeave
+                : apply.Timing == ModApplyTiming.WhenEmpty
                     ? await WaitingForAsync(profileId, cancellationToken).ConfigureAwait(false) ?? "Starting shortly."
                     : "Starting shortly.";
             pending = new ServerModPendingApplyItem(
@@ -146,7 +146,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                 .Select(mod => Item(context, mod, updatesById, document)).ToArray(),
             history.Records.Select(HistoryItem).ToArray(),
             restorePoints.Select(RestorePointItem).ToArray(),
-            updates.Updates != null ? updates.CheckedAtUtc : null,
+            updates.Updates != null ? updates.CheckedAt : null,
             _lastMessage.TryGetValue(profileId, out var message) ? message : null,
             context.Provider,
             context.Declaration.LoadOrder,
@@ -239,7 +239,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
     /// </summary>
     private static string SourceName(GameAdapterModSourceProviderKind provider) => provider switch
     {
-        GameAdapterModSourceProviderKind.Workshop => "Steam Workshop",
+        GameAdapterModSourceProviderKind.SteamWorkshop => "Steam Workshop",
         GameAdapterModSourceProviderKind.CurseForge => "CurseForge",
         _ => "Modrinth"
     };

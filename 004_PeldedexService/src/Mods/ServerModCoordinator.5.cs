@@ -77,7 +77,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         var record = new ModPackRecord
         {
             Id = id,
-            Origin = ModPackOrigin.Modrinth,
+            Origin = ModPackOrigin.ModrinthPack,
             Title = project.Title,
             VersionNumber = version.VersionNumber,
             ProjectId = project.Id,
@@ -240,7 +240,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                     await _content.AddAsync(source, candidate.Sha512, candidate.Size, cancellationToken,
                         128L * 1024 * 1024).ConfigureAwait(false);
                 }
-                packMods.Add(planner.CreateEntry(project, version, userRequested: false) with
+                packMods.Add(planner.CreateEntry(project, version, asDependency: false) with
                 {
                     FileName = candidate.FileName,
                     Sha512 = candidate.Sha512,
@@ -356,7 +356,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
             // deleted by then.
             switch (item.Action)
             {
-                case ModConfigMergeAction.TakeDefault:
+                case ModConfigMergeAction.TakeNew:
                     var file = item.NewDefault!;
                     // A zero-byte default has no stored content, so an empty file is created
                     // directly.
@@ -371,13 +371,13 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                             file.Size, file.Sha512), path, cancellationToken).ConfigureAwait(false);
                     }
                     break;
-                case ModConfigMergeAction.DeleteCurrent:
+                case ModConfigMergeAction.Remove:
                     if (File.Exists(path))
                     {
                         File.Delete(path);
                     }
                     break;
-                case ModConfigMergeAction.Undecided:
+                case ModConfigMergeAction.Conflict:
                     throw new InvalidOperationException(item.RelativePath + " needs your choice before the pack can be applied.");
             }
         }

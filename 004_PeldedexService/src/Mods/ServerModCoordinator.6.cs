@@ -62,7 +62,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         ModContext context = await ResolveAsync(profileId, cancellationToken).ConfigureAwait(false);
         // Besides the checks, the pattern binds the loader version and key that the pack build
         // below needs.
-        if (context.Declaration.PlayerDownloads != GameAdapterModPlayerDownloads.WhenHostDownloads
+        if (context.Declaration.PlayerDownloads != GameAdapterModPlayerDownloads.ClientPack
             || context.Declaration.Source.LoaderVersion is not { } loaderVersion
             || GameAdapterPackageV2Codec.ModrinthClientPackDependencyKey(context.Declaration.Source.Loader) is not { } loaderKey)
         {

@@ -9,12 +9,20 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
 {
   private sealed partial class StageEdit
   {
+    public ServerModCoordinator coordinator;
+
+    public ModContext context;
+
+    public StageServerModChangePayload payload;
+
+    public CancellationToken cancellationToken;
+
     /// <summary>Applies one staged edit to the working copy: config choices and clearing write the document directly, every
     /// other edit rewrites the staged mod list and its packs after validating it.</summary>
     internal async Task StageAsync()
     {
       ModSetDocument document = await context.Store.ReadSetAsync(cancellationToken).ConfigureAwait(false);
-      // Runs before every action, including ClearStaged and SetConfig, so no branch writes the
+      // Runs before every action, including Discard and ChooseConfig, so no branch writes the
       // document unless this check passes.
       coordinator.RequireIdle(payload.ProfileId, document);
       // With nothing staged yet, the edit starts from the live lists. This makes the first edit
@@ -25,7 +33,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
       IReadOnlyList<ModSetEntry> updated;
       switch (payload.Action)
       {
-        case ServerModStageAction.ClearStaged:
+        case ServerModStageAction.Discard:
           await context.Store.WriteSetAsync(document with
           {
             Staged = null,
@@ -33,7 +41,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
             ConfigChoices = null
           }, cancellationToken).ConfigureAwait(false);
           return;
-        case ServerModStageAction.SetConfig:
+        case ServerModStageAction.ChooseConfig:
           {
             // Copied with an ordinal comparer, so reference keys are case-sensitive. Re-choosing
             // an existing reference overwrites it and does not raise the count.
@@ -94,11 +102,11 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         case ServerModStageAction.AddCurseForge:
           updated = await coordinator.AddCurseForgeAsync(context, mods, payload.Reference, cancellationToken).ConfigureAwait(false);
           break;
-        case ServerModStageAction.Reorder:
+        case ServerModStageAction.Move:
           // Index.Value throws InvalidOperationException when no index was sent.
           updated = ServerModCoordinator.Move(context, mods, payload.ProjectId, payload.Index.Value);
           break;
-        case ServerModStageAction.AddModrinthPack:
+        case ServerModStageAction.InstallPack:
           {
             (IReadOnlyList<ModSetEntry> Mods, IReadOnlyList<ModPackRecord> Packs) staged = await coordinator
                 .StageModrinthPackAsync(context, mods, packs, payload.ProjectId, cancellationToken).ConfigureAwait(false);
@@ -122,7 +130,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
           throw new InvalidDataException("Unknown mod change.");
       }
 
-      // Only list edits reach this validation. ClearStaged and SetConfig return earlier and skip
+      // Only list edits reach this validation. Discard and ChooseConfig return earlier and skip
       // it.
       ModSetRules.Validate(updated, context.Declaration.FileExtension);
       await ServerModCoordinator.WriteStagedAsync(context, document, updated, packs, cancellationToken).ConfigureAwait(false);
