@@ -146,7 +146,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
     /// The loader name is compared case-sensitively, so only "fabric" matches.
     /// </summary>
     private static bool IsFabric(ModContext context) => context.IsModrinth
-        && context.Declaration.Deployment == GameAdapterModDeploymentKind.PortableFolder
+        && context.Declaration.Deployment == GameAdapterModDeploymentKind.Folder
         && string.Equals(context.Declaration.Source.Loader, "fabric", StringComparison.Ordinal);
 
     private string Shown(string path)

@@ -151,7 +151,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
             context.Provider,
             context.Declaration.LoadOrder,
             CanApplyOrder: context.IsModrinth
-                && context.Declaration.Deployment == GameAdapterModDeploymentKind.FlatBaseInstance,
+                && context.Declaration.Deployment == GameAdapterModDeploymentKind.Folder,
             CanManageMods: context.Provider != GameAdapterModSourceProviderKind.CurseForge,
             CurrentPack: PackItem(context.Deployment.PackTitle,
                 document.Packs.FirstOrDefault(), document.Mods),

@@ -96,7 +96,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
     {
         var context = await ResolveAsync(payload.ProfileId, cancellationToken).ConfigureAwait(false);
         // Only Modrinth-sourced servers configured through server properties take packs.
-        if (!context.IsModrinth || context.Declaration.Deployment != GameAdapterModDeploymentKind.ServerProperties)
+        if (!context.IsModrinth || context.Declaration.Deployment != GameAdapterModDeploymentKind.Folder)
         {
             throw new InvalidOperationException("Server packs are for Minecraft servers.");
         }

@@ -277,7 +277,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                 item is null ? null : ["Check the Workshop page for items this one requires."]);
         })];
 
-        return new ServerModSearchResult(context.Profile.Id, query, shown, ServerModSearchKind.Reference, collectionId);
+        return new ServerModSearchResult(context.Profile.Id, query, shown, ServerModSearchKind.Mods, collectionId);
     }
 
     /// <summary>
