@@ -1,3 +1,6 @@
+using Peldedex.Service.Firewall;
+using Peldedex.Service.GameAdapters;
+
 namespace Peldedex.Service;
 
 internal static class FirewallPackageReadiness

@@ -1,4 +1,7 @@
 namespace Peldedex.Service.Notifications;
 
-/// <summary>What a player warning holds back for a server; a warning delays the update by default.</summary>
-internal enum PlayerWarningConsequence { DelayUpdate }
+/// <summary>What a warned server's planned stop does to it; an update delay is the default.</summary>
+internal enum PlayerWarningConsequence
+{
+    DelayUpdate,
+}
