@@ -8,9 +8,9 @@ namespace Peldedex.Tests.Core;
 
 public sealed class RouterGrantTests
 {
-    /// <summary>A grant signed by any key but peldedex.ca's pinned one is no grant.</summary>
+    /// <summary>A grant reads only under a pinned key and for its own family; peldedex.ca's keys are pinned by default.</summary>
     [Fact]
-    public void GrantSignedByAnUnpinnedKeyIsRefused()
+    public void GrantReadsOnlyUnderAPinnedKeyForItsFamily()
     {
         const string document = """{"kind":"router-grant","installation":"i","family":"mikrotik-rest","licensed":true,"issuedAtUtc":"2026-12-01T00:00:00Z"}""";
         using var forger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -22,5 +22,9 @@ public sealed class RouterGrantTests
 
         Assert.Null(RouterGrant.ReadHeader(header, "mikrotik-rest"));
         Assert.Null(RouterGrant.Read(signed with { KeyId = "unknown" }, "mikrotik-rest"));
+
+        var pinned = new Dictionary<string, string> { ["test-key"] = forger.ExportSubjectPublicKeyInfoPem() };
+        Assert.Equal("i", RouterGrant.Read(signed with { KeyId = "test-key" }, "mikrotik-rest", pinned)?.Installation);
+        Assert.Null(RouterGrant.Read(signed with { KeyId = "test-key" }, "upnp-igd", pinned));
     }
 }
