@@ -1,14 +1,6 @@
 using System.Threading.Tasks;
 
-namespace Peldedex.Service;
-
-/// <summary>
-/// Process counts for one job; only the three counters are held, nothing else about the job.
-/// </summary>
-internal sealed record ConsoleOwnerOfficialJobAccounting(
-    uint TotalProcesses,
-    uint ActiveProcesses,
-    uint TotalTerminatedProcesses);
+namespace Peldedex.Service.ConsoleOwner;
 
 /// <summary>
 /// Task exposes change notification; Revision orders successive hints.

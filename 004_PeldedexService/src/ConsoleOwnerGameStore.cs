@@ -1,4 +1,6 @@
-namespace Peldedex.Service;
+using Peldedex.Service.ConsoleOwner;
+
+namespace Peldedex.Service.ConsoleOwnerGame;
 
 /// <summary>
 /// File identity is checked by volume serial, file id, length and SHA-256 together.
