@@ -2,6 +2,8 @@ using System.Security.Cryptography;
 using System.Text;
 using Peldedex.Core.Paths;
 
+using Peldedex.Service.ConsoleOwner;
+
 namespace Peldedex.Service;
 
 internal sealed record ConsoleOwnerStatusBudgets(

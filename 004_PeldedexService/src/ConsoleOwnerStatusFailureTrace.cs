@@ -1,6 +1,8 @@
 using System.ComponentModel;
 using System.Security.Cryptography;
 
+using Peldedex.Service.ConsoleOwner;
+
 namespace Peldedex.Service;
 
 internal sealed class ConsoleOwnerStatusFailureTrace
