@@ -82,7 +82,7 @@ internal static class SignedSaveWriterGuard
             }
             // Any state other than Stopped, including one that cannot be decided, blocks the
             // mutation.
-            if (processQuery.GetState(names, candidate => executables.Contains(Path.GetFullPath(candidate))) != UntrackedGameProcessState.Stopped)
+            if (processQuery.GetState(names, candidate => executables.Contains(Path.GetFullPath(candidate))) != UntrackedGameProcessState.NoTrustedProcess)
             {
                 throw new InvalidOperationException(
                     "Stop the signed server processes before changing save data. Peldedex could not prove that every applicable save writer is stopped.");
