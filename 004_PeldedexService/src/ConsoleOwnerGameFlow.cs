@@ -1,6 +1,9 @@
 using System.Security.Cryptography;
 
-namespace Peldedex.Service;
+using Peldedex.Service.ConsoleOwner;
+
+
+namespace Peldedex.Service.ConsoleOwnerGame;
 
 internal sealed record ConsoleOwnerGameFlowAdmission(ConsoleOwnerGameFlowDecision Decision, ConsoleOwnerGameReservation? Original);
 

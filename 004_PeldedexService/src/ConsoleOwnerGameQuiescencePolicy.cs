@@ -1,6 +1,9 @@
 using System.IO;
 
-namespace Peldedex.Service;
+using Peldedex.Service.ConsoleOwner;
+
+
+namespace Peldedex.Service.ConsoleOwnerGame;
 
 /// <summary>
 /// Pure retained-resource quiescence and exact concrete acknowledgment

@@ -1,6 +1,9 @@
 using System.Text.Json.Serialization;
 
-namespace Peldedex.Service;
+using Peldedex.Service.ConsoleOwner;
+
+
+namespace Peldedex.Service.ConsoleOwnerGame;
 
 /// <summary>
 /// A null RetiredAtMilliseconds means retirement was prepared but not completed. It is left out of

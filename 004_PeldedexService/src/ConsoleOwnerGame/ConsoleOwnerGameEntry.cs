@@ -190,7 +190,7 @@ internal static class ConsoleOwnerGameEntry
 
             var privateFiles = new Service.ConsoleOwner.ConsoleOwnerPrivateFiles(paths);
             string root = Path.Combine(paths.LogsDirectory, "ConsoleOwnerGame");
-            privateFiles.EnsureDirectory(root, canonicalContainer: false);
+            privateFiles.EnsureDirectory(root, exclusive: false);
             using IDisposable logsRoot = Service.ConsoleOwner.ConsoleOwnerFileSafety.PinDirectoryTree(paths.RootDirectory, root);
             // Exact bounded high-watermark before admitting another sibling.
             string[] siblings = Directory.EnumerateFileSystemEntries(root).Take(33).ToArray();
@@ -215,7 +215,7 @@ internal static class ConsoleOwnerGameEntry
 
             // "N" gives 32 hex digits without hyphens, matching the sibling parse above.
             string directory = Path.Combine(root, admissionId.Value.ToString("N"));
-            privateFiles.EnsureDirectory(directory, canonicalContainer: true);
+            privateFiles.EnsureDirectory(directory, exclusive: true);
             using IDisposable nameBoundDirectory = Service.ConsoleOwner.ConsoleOwnerFileSafety.PinDirectoryTree(paths.RootDirectory, directory);
             privateFiles.RequireDirectory(directory);
             // A non-empty folder means this admission already has content, so a second file is

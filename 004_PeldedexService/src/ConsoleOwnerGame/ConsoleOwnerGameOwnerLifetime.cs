@@ -1801,13 +1801,13 @@ internal sealed class ConsoleOwnerGameOwnerLifetime
                        paths.RootDirectory,
                        Path.GetDirectoryName(parent)))
             {
-                files.EnsureDirectory(parent, includeBackupSemantics: false);
+                files.EnsureDirectory(parent, exclusive: false);
                 var profile = Path.Combine(parent, lifetime.binding.ProfileId.ToString("N"));
-                files.EnsureDirectory(profile, includeBackupSemantics: false);
+                files.EnsureDirectory(profile, exclusive: false);
                 backupDirectory = Path.Combine(
                     profile,
                     lifetime.binding.SessionId.ToString("N"));
-                files.EnsureDirectory(backupDirectory, includeBackupSemantics: true);
+                files.EnsureDirectory(backupDirectory, exclusive: true);
                 backupParents = ConsoleOwnerFileSafety.PinDirectoryTree(
                     paths.RootDirectory,
                     backupDirectory);
@@ -1843,7 +1843,7 @@ internal sealed class ConsoleOwnerGameOwnerLifetime
                     current = next;
                 }
             }
-            files.EnsureDirectory(directory, includeBackupSemantics: false);
+            files.EnsureDirectory(directory, exclusive: false);
         }
 
         private void RequireInventory()

@@ -482,4 +482,3 @@ internal sealed partial class ConsoleOwnerGameSessionStore : IConsoleOwnerGameJo
         ConsoleOwnerGameResourceContract.Complete(old, requestId, ownerEpoch,
             ticketId, ownerMilliseconds));
 }
-internal sealed record ConsoleOwnerGameExit(uint Code, long ExitedAtFileTimeUtc);

@@ -37,3 +37,4 @@ internal static class ConsoleOwnerGameContract
  }
 }
 internal sealed record ConsoleOwnerGameReceipt(int SchemaVersion,long Revision,ConsoleOwnerBinding Binding,ConsoleOwnerProcessIdentity Owner,Guid RunId,Guid PlanId,ConsoleOwnerGamePhase Phase,ConsoleOwnerGameChild? Child,ConsoleOwnerGameHold Hold,string ProtectedLaunchPlan,string ProtectedSessionKey,string Mac,[property:JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)]ConsoleOwnerGameStop? Stop=null,[property:JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)]ConsoleOwnerProcessIdentity? ControlPeer=null,[property:JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)]ConsoleOwnerGameResourceRetirement? Resources=null);
+internal sealed record ConsoleOwnerGameExit(uint Code, long ExitedAtFileTimeUtc);
