@@ -37,6 +37,7 @@ public enum PeldedexActivityOperation
     ServerDuplicate,
     ServerUpdateRetry,
     UpdateAll,
+    BuildClientPack,
     // Names the Service's callers use for the members above.
     Backup = ServerBackup,
     Restore = ServerRestore,
@@ -82,6 +83,7 @@ public enum PeldedexActivityStatus
     Unavailable,
     Stopped,
     Warning,
+    Deferred,
     // Names the Service's callers use for the members above.
     Succeeded = Completed,
     Success = Completed,

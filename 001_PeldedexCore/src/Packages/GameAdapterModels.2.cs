@@ -48,6 +48,13 @@ public sealed record GameAdapterSettingDefinition
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<GameAdapterSettingChoice>? Choices { get; init; }
 
+    /// <summary>The Steam app whose Workshop maps a map-list setting takes, with the tags its modes carry.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public uint? WorkshopMapsAppId { get; init; }
+
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public IReadOnlyList<string>? WorkshopMapTags { get; init; }
+
     /// <summary>
     /// A new property must also be copied here. Otherwise a `with` copy quietly resets it to its
     /// default.
@@ -71,6 +78,8 @@ public sealed record GameAdapterSettingDefinition
         // its copies.
         Constraints = original.Constraints;
         Choices = original.Choices;
+        WorkshopMapsAppId = original.WorkshopMapsAppId;
+        WorkshopMapTags = original.WorkshopMapTags;
     }
 
     public override string ToString()

@@ -77,6 +77,10 @@ internal sealed class ModServerStore
 
     public void DeleteIntent() => File.Delete(Path.Combine(Directory, IntentFileName));
 
+    /// <summary>Writes the sentinel before the server's files change; it stays until the change resolves.</summary>
+    public Task WriteIntentAsync(ModApplyIntent intent, CancellationToken cancellationToken) =>
+        WriteAsync(Path.Combine(Directory, IntentFileName), intent, cancellationToken);
+
     /// <summary>Every restore point whose manifest can be read, newest first.</summary>
     public async Task<IReadOnlyList<ModRestorePointManifest>> ListRestorePointsAsync(CancellationToken cancellationToken)
     {
@@ -104,6 +108,31 @@ internal sealed class ModServerStore
         return await ReadAsync<ModRestorePointManifest>(
                    Path.Combine(RestorePointsDirectory, id, ManifestFileName), cancellationToken).ConfigureAwait(false)
                ?? throw new InvalidOperationException("That restore point does not exist.");
+    }
+
+    /// <summary>
+    /// Takes a restore point: each declared config file that exists is copied under the point's
+    /// <c>config/</c> folder, then the manifest is written naming the files it holds.
+    /// </summary>
+    public async Task<ModRestorePointManifest> CreateRestorePointAsync(
+        ModRestorePointManifest point,
+        IReadOnlyList<ModConfigPath> configPaths,
+        CancellationToken cancellationToken)
+    {
+        var folder = Path.Combine(RestorePointsDirectory, point.Id);
+        var captured = new List<string>();
+        foreach (var config in configPaths.Where(config => File.Exists(config.Resolved)))
+        {
+            var saved = Path.Combine(folder, "config", config.RelativePath);
+            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(saved)!);
+            File.Copy(config.Resolved, saved, overwrite: true);
+            captured.Add(config.RelativePath);
+        }
+
+        point = point with { CapturedConfigPaths = captured, ConfigFileCount = captured.Count };
+        System.IO.Directory.CreateDirectory(folder);
+        await WriteAsync(Path.Combine(folder, ManifestFileName), point, cancellationToken).ConfigureAwait(false);
+        return point;
     }
 
     /// <summary>

@@ -16,7 +16,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
     {
         var runtime = await _resolveProfile(payload.ProfileId, cancellationToken).ConfigureAwait(false);
         var setting = runtime.CompiledPackageV2?.Manifest.Settings.FirstOrDefault(setting =>
-                setting.CharacterPolicy == GameAdapterCharacterPolicy.WorkshopMap
+                setting.CharacterPolicy == GameAdapterCharacterPolicy.MapList
                 && setting.WorkshopMapsAppId.HasValue
                 && setting.WorkshopMapTags != null)
             ?? throw new NotSupportedException("This server's game package does not take Workshop maps.");

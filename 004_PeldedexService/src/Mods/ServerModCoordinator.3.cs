@@ -353,11 +353,12 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
             ?? throw new NotSupportedException("This server's game package does not support mods.");
         // "D" gives the hyphenated 36-character form of the id, for example
         // Data/Servers/<id>/Peldedex-Mods.
-        string Replace(string value) => value.Replace("{profile-id}", resolved.Profile.Id.ToString("D"), StringComparison.Ordinal);
-        var root = Replace("Data/Servers/{profile-id}/Peldedex-Mods");
-        var deployment = ModDeployments.Create(mods, Replace, root);
+        // The templates are resolved under the Peldedex root, where the cache prune looks for them.
+        var resolver = new ConfigPathResolver { coordinator = this, id = resolved.Profile.Id.ToString("D") };
+        var root = resolver.Resolve("Data/Servers/{profile-id}/Peldedex-Mods");
+        var deployment = ModDeployments.Create(mods, resolver.Resolve, root);
         var configPaths = mods.ConfigRelativePaths
-            .Select(path => new ModConfigPath(path))
+            .Select(resolver.ToConfigPath)
             .ToArray();
         var store = new ModServerStore(root);
         // Only Modrinth sources get a planner; other providers get null.

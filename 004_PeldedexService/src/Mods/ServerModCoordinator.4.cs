@@ -56,15 +56,20 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
 
         // Without a snapshot the default has a null list, which counts as no updates.
         var updates = _updates.TryGetValue(profileId, out var snapshot) ? snapshot : default;
-        var updatesById = (updates.Updates ?? Array.Empty<ModUpdateAvailable>())
-            .ToDictionary(update => update.ProjectId, StringComparer.Ordinal);
+        var mapper = new ItemMapper
+        {
+            updateById = (updates.Updates ?? Array.Empty<ModUpdateAvailable>())
+                .ToDictionary(update => update.ProjectId, StringComparer.Ordinal),
+            context = context,
+            running = running
+        };
 
         ServerModPendingApplyItem? pending = null;
         if (document.PendingApply != null)
         {
             var apply = document.PendingApply;
-            // While running, the progress text is shown. For WhenPlayersLeave the waiting text is
-            // used, falling back to "Starting shortly." when there is none.
+            // While running, the progress text is shown. For WhenEmpty the waiting text is used,
+            // falling back to "Starting shortly." when there is none.
             var due = running
                 ? progress!
                 : apply.Timing == ModApplyTiming.WhenEmpty
@@ -75,20 +80,17 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                 apply.RollbackRestorePointId != null, apply.RestoreWorld, due);
         }
 
-        // Config merges are computed once: the rows to decide on, and the summary line of
-        // the same comparison, which the what-will-change list needs anyway.
+        // Config merges are computed once: the rows to decide on, and the summary line of the same
+        // comparison.
         IReadOnlyList<ServerModConfigItem>? configChanges = null;
         var changes = document.Staged == null
             ? new List<string>()
             : ModSetRules.Diff(document.Mods, document.Staged).Select(ModSetRules.Describe).ToList();
         if (document.Staged != null && document.StagedPacks != null)
         {
-            // The one sentence about the pack (spec 31.2).
             var to = document.StagedPacks.FirstOrDefault();
             var from = document.Packs.FirstOrDefault();
-            // The pack sentence always goes first. For example, a current X 1.0 and a prepared X
-            // 1.1 give "Update X 1.0 → 1.1". An empty prepared list with no current pack gives the
-            // generic sentence.
+            // The pack sentence always goes first.
             changes.Insert(0, from == null && to == null
                 ? "Change the mod pack"
                 : from == null
@@ -98,16 +100,13 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                         : from.Title == to.Title
                             ? $"Update {to.Title} {from.VersionNumber} → {to.VersionNumber}"
                             : $"Replace {from.Title} with {to.Title} {to.VersionNumber}");
-            // A failed config comparison is reported as a change line rather than failing the
-            // projection. configChanges then stays null, so no choice problem is added.
             try
             {
                 var merges = PlanConfig(context, document);
-                // Only KeepYours merges become rows the user decides on. The summary line still
-                // counts every merge.
+                // The rows the user decides on: files both sides changed, answered or not.
                 configChanges = merges
-                    .Where(item => item.Kind == ModConfigMergeKind.KeepYours)
-                    .Select(item => new ServerModConfigItem(item.Path, item.ModTitle, item.ModVersionNumber))
+                    .Where(item => item.Action == ModConfigMergeAction.Conflict || item.Choice != null)
+                    .Select(item => new ServerModConfigItem(item.Key, item.RelativePath, item.Action, item.Choice))
                     .ToArray();
                 if (merges.Count > 0) changes.Add(ModPackConfigMerge.Describe(merges));
             }
@@ -122,8 +121,11 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
             ? new List<string>()
             : ModSetRules.FindBlockingProblems(document.Staged).ToList();
         // An undecided config row blocks the change just like a problem in the prepared set.
-        if (configChanges != null && configChanges.Any(item => item.NeedsChoice))
+        if (configChanges != null && configChanges.Any(item => item.Action == ModConfigMergeAction.Conflict))
             problems.Add("Choose Keep mine or Take new for every config file marked as needing your choice.");
+        var items = document.Mods.Select(mapper.ToItem).ToArray();
+        var players = await BuildPlayerModsAsync(context, document, items, cancellationToken).ConfigureAwait(false);
+        var historyView = new HistoryView { running = running };
         // Unknown files are listed only when they block a start. The intent's restore point is
         // hidden while a change runs. The check time shows only when the snapshot holds an update
         // list.
@@ -133,37 +135,36 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
             context.Declaration.Source.GameVersion ?? string.Empty,
             SourceName(context.Provider),
             document.Generation,
-            document.Mods.Select(mod => Item(context, mod, updatesById, document)).ToArray(),
-            document.Staged?.Select(mod => Item(context, mod, updatesById, document)).ToArray(),
+            items,
+            document.Staged?.Select(mapper.ToItem).ToArray(),
             changes, problems,
             (context.Deployment.UnknownFilesBlockStart ? inspection.UnknownFiles : Array.Empty<string>()),
             inspection.ChangedFiles, inspection.MissingFiles,
             pending,
             running ? progress : null,
             !running && intent != null ? intent.RestorePointId : null,
-            document.Mods
-                .Where(mod => mod.PackId == null)
-                .Select(mod => Item(context, mod, updatesById, document)).ToArray(),
-            history.Records.Select(HistoryItem).ToArray(),
+            players.Required,
+            history.Records.Select(historyView.ToItem).ToArray(),
             restorePoints.Select(RestorePointItem).ToArray(),
             updates.Updates != null ? updates.CheckedAt : null,
             _lastMessage.TryGetValue(profileId, out var message) ? message : null,
             context.Provider,
             context.Declaration.LoadOrder,
-            CanApplyOrder: context.IsModrinth
+            SupportsPacks: context.IsModrinth
                 && context.Declaration.Deployment == GameAdapterModDeploymentKind.Folder,
-            CanManageMods: context.Provider != GameAdapterModSourceProviderKind.CurseForge,
-            CurrentPack: PackItem(context.Deployment.PackTitle,
-                document.Packs.FirstOrDefault(), document.Mods),
-            PreparedPack: document.StagedPacks == null ? null
-                : PackItem(context.Deployment.PackTitle,
-                    document.StagedPacks.FirstOrDefault(), document.Staged ?? document.Mods),
+            CanPinVersions: context.Provider != GameAdapterModSourceProviderKind.CurseForge,
+            Pack: mapper.ToPackItem(document.Packs.FirstOrDefault(), document.Mods),
+            StagedPack: document.StagedPacks == null ? null
+                : mapper.ToPackItem(document.StagedPacks.FirstOrDefault(), document.Staged ?? document.Mods),
             ConfigChanges: configChanges,
-            SiblingProfiles: await ListSiblingsAsync(context, cancellationToken).ConfigureAwait(false),
-            PlayerMods: await PlayersAsync(
-                context, document, document.Mods.Select(mod => Item(context, mod, updatesById, document)).ToArray(),
-                cancellationToken).ConfigureAwait(false));
+            Siblings: await ListSiblingsAsync(context, cancellationToken).ConfigureAwait(false),
+            Players: players);
     }
+
+    private static ServerModRestorePointItem RestorePointItem(ModRestorePointManifest point) => new(
+        point.Id, point.CreatedAtUtc, point.Label, point.Mods.Count,
+        point.Mods.Select(mod => mod.Title).ToArray(), point.ConfigFileCount,
+        point.WorldBackupId != null, point.Packs.FirstOrDefault()?.Title);
 
     /// <summary>
     /// The servers of the same game on this Peldedex, for the mod strip. Best effort and at

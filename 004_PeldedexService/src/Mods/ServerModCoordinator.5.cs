@@ -100,11 +100,10 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         {
             throw new InvalidOperationException("Server packs are for Minecraft servers.");
         }
-        // The server is stopped before the mod set is projected.
+        // The pack is read and staged before the mod set is projected.
         await FromSourceAsync<bool>(async () =>
         {
-            await PackagePortal.StopForModChangeAsync(context.Profile, cancellationToken).ConfigureAwait(false);
-            return true;
+            return await new PackImport { owner = this, payload = payload, context = context, cancellationToken = cancellationToken }.RunAsync().ConfigureAwait(false);
         }, cancellationToken).ConfigureAwait(false);
         return await ProjectAsync(context, cancellationToken).ConfigureAwait(false);
     }

@@ -1,7 +1,8 @@
 // Another version of ServerModCoordinator's staging and cache-pruning code: StageCoreAsync reads
 // StageServerModChangePayload.Change (ServerModChangeKind, a recovery subsystem) where Core's payload and
 // PipeContractValidator carry an Action (ServerModStageAction), which StageEdit (.9) fits; the pruning block
-// reads pack records' IncludedArchives and client-pack definition files under paths PeldedexPaths lacks.
+// reads pack records' IncludedArchives and client-pack definition files under paths PeldedexPaths lacks;
+// ProjectAsync builds another shape of ServerModsResult (CanApplyOrder, Item, PackItem, ModConfigMergeKind).
 // Kept word for word, out of the build.
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -351,5 +352,151 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         // Projected after the gate is released, so the result can already include a change that
         // was queued behind this one.
         return await ProjectAsync(context, cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task<ServerModsResult> ProjectAsync(
+        ModContext context, CancellationToken cancellationToken)
+    {
+        var profileId = context.Profile.Id;
+        var document = await context.Store.ReadSetAsync(cancellationToken).ConfigureAwait(false);
+        var history = await context.Store.ReadHistoryAsync(cancellationToken).ConfigureAwait(false);
+        var restorePoints = await context.Store.ListRestorePointsAsync(cancellationToken).ConfigureAwait(false);
+        var intent = await context.Store.ReadIntentAsync(cancellationToken).ConfigureAwait(false);
+        // When a change is running, its progress text stands in for the due line and the progress
+        // field, and folder inspection is skipped.
+        var running = _running.TryGetValue(profileId, out var progress);
+        ModFolderInspection inspection;
+        if (running)
+        {
+            // The deployment is caring for the folders; Inspect would report its own half-done
+            // work as changed files, which is not true and would offer to fix it.
+            inspection = new ModFolderInspection(
+                Array.Empty<string>(), Array.Empty<string>(), Array.Empty<string>());
+        }
+        else
+        {
+            // An unreadable folder state becomes one reported entry carrying the error message, so
+            // the rest of the screen still loads.
+            try
+            {
+                inspection = await context.Deployment.InspectAsync(
+                    document.Mods, cancellationToken).ConfigureAwait(false);
+            }
+            catch (InvalidDataException error)
+            {
+                inspection = new ModFolderInspection(
+                    new[] { error.Message }, Array.Empty<string>(), Array.Empty<string>());
+            }
+        }
+
+        // Without a snapshot the default has a null list, which counts as no updates.
+        var updates = _updates.TryGetValue(profileId, out var snapshot) ? snapshot : default;
+        var updatesById = (updates.Updates ?? Array.Empty<ModUpdateAvailable>())
+            .ToDictionary(update => update.ProjectId, StringComparer.Ordinal);
+
+        ServerModPendingApplyItem? pending = null;
+        if (document.PendingApply != null)
+        {
+            var apply = document.PendingApply;
+            // While running, the progress text is shown. For WhenPlayersLeave the waiting text is
+            // used, falling back to "Starting shortly." when there is none.
+            var due = running
+                ? progress!
+                : apply.Timing == ModApplyTiming.WhenEmpty
+                    ? await WaitingForAsync(profileId, cancellationToken).ConfigureAwait(false) ?? "Starting shortly."
+                    : "Starting shortly.";
+            pending = new ServerModPendingApplyItem(
+                apply.Timing, apply.RequestedAtUtc, apply.RequestedBy,
+                apply.RollbackRestorePointId != null, apply.RestoreWorld, due);
+        }
+
+        // Config merges are computed once: the rows to decide on, and the summary line of
+        // the same comparison, which the what-will-change list needs anyway.
+        IReadOnlyList<ServerModConfigItem>? configChanges = null;
+        var changes = document.Staged == null
+            ? new List<string>()
+            : ModSetRules.Diff(document.Mods, document.Staged).Select(ModSetRules.Describe).ToList();
+        if (document.Staged != null && document.StagedPacks != null)
+        {
+            // The one sentence about the pack (spec 31.2).
+            var to = document.StagedPacks.FirstOrDefault();
+            var from = document.Packs.FirstOrDefault();
+            // The pack sentence always goes first. For example, a current X 1.0 and a prepared X
+            // 1.1 give "Update X 1.0 → 1.1". An empty prepared list with no current pack gives the
+            // generic sentence.
+            changes.Insert(0, from == null && to == null
+                ? "Change the mod pack"
+                : from == null
+                    ? $"Install the mod pack {to!.Title} {to.VersionNumber}"
+                    : to == null
+                        ? $"Remove the mod pack {from.Title}"
+                        : from.Title == to.Title
+                            ? $"Update {to.Title} {from.VersionNumber} → {to.VersionNumber}"
+                            : $"Replace {from.Title} with {to.Title} {to.VersionNumber}");
+            // A failed config comparison is reported as a change line rather than failing the
+            // projection. configChanges then stays null, so no choice problem is added.
+            try
+            {
+                var merges = PlanConfig(context, document);
+                // Only KeepYours merges become rows the user decides on. The summary line still
+                // counts every merge.
+                configChanges = merges
+                    .Where(item => item.Kind == ModConfigMergeKind.KeepYours)
+                    .Select(item => new ServerModConfigItem(item.Path, item.ModTitle, item.ModVersionNumber))
+                    .ToArray();
+                if (merges.Count > 0) changes.Add(ModPackConfigMerge.Describe(merges));
+            }
+            catch (Exception error) when (error is IOException or InvalidDataException)
+            {
+                changes.Add("Peldedex could not compare the pack's config files: " + error.Message);
+            }
+        }
+        else if (document.Staged != null && changes.Count == 0)
+            changes.Add("Download the newest copies from the Workshop");
+        var problems = document.Staged == null
+            ? new List<string>()
+            : ModSetRules.FindBlockingProblems(document.Staged).ToList();
+        // An undecided config row blocks the change just like a problem in the prepared set.
+        if (configChanges != null && configChanges.Any(item => item.NeedsChoice))
+            problems.Add("Choose Keep mine or Take new for every config file marked as needing your choice.");
+        // Unknown files are listed only when they block a start. The intent's restore point is
+        // hidden while a change runs. The check time shows only when the snapshot holds an update
+        // list.
+        return new ServerModsResult(
+            profileId, true, null,
+            context.Declaration.LoaderDisplayName,
+            context.Declaration.Source.GameVersion ?? string.Empty,
+            SourceName(context.Provider),
+            document.Generation,
+            document.Mods.Select(mod => Item(context, mod, updatesById, document)).ToArray(),
+            document.Staged?.Select(mod => Item(context, mod, updatesById, document)).ToArray(),
+            changes, problems,
+            (context.Deployment.UnknownFilesBlockStart ? inspection.UnknownFiles : Array.Empty<string>()),
+            inspection.ChangedFiles, inspection.MissingFiles,
+            pending,
+            running ? progress : null,
+            !running && intent != null ? intent.RestorePointId : null,
+            document.Mods
+                .Where(mod => mod.PackId == null)
+                .Select(mod => Item(context, mod, updatesById, document)).ToArray(),
+            history.Records.Select(HistoryItem).ToArray(),
+            restorePoints.Select(RestorePointItem).ToArray(),
+            updates.Updates != null ? updates.CheckedAt : null,
+            _lastMessage.TryGetValue(profileId, out var message) ? message : null,
+            context.Provider,
+            context.Declaration.LoadOrder,
+            CanApplyOrder: context.IsModrinth
+                && context.Declaration.Deployment == GameAdapterModDeploymentKind.Folder,
+            CanManageMods: context.Provider != GameAdapterModSourceProviderKind.CurseForge,
+            CurrentPack: PackItem(context.Deployment.PackTitle,
+                document.Packs.FirstOrDefault(), document.Mods),
+            PreparedPack: document.StagedPacks == null ? null
+                : PackItem(context.Deployment.PackTitle,
+                    document.StagedPacks.FirstOrDefault(), document.Staged ?? document.Mods),
+            ConfigChanges: configChanges,
+            SiblingProfiles: await ListSiblingsAsync(context, cancellationToken).ConfigureAwait(false),
+            PlayerMods: await PlayersAsync(
+                context, document, document.Mods.Select(mod => Item(context, mod, updatesById, document)).ToArray(),
+                cancellationToken).ConfigureAwait(false));
     }
 }
