@@ -2,7 +2,18 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Microsoft.Extensions.Logging.Abstractions;
+using Peldedex.Core.Ipc;
 using Peldedex.Core.Mods;
+using Peldedex.Core.Packages;
+using Peldedex.Core.Paths;
+using Peldedex.Core.Persistence;
+using Peldedex.Core.Runtime;
+using Peldedex.Service.Activity;
+using Peldedex.Service.GameAdapters;
+using Peldedex.Tests.Core;
 using Peldedex.Service.Mods;
 using Xunit;
 
@@ -27,30 +38,116 @@ public sealed class ServerModsTests : IDisposable
     {
         var jar = Encoding.UTF8.GetBytes("sodium mod bytes");
         _modrinth.Add("AANobbMI", "sodium", ModSideRequirement.Optional, jar);
-        var api = new ModrinthApiClient(new HttpClient { BaseAddress = _modrinth.BaseAddress }, "Peldedex/test");
-        var planner = new ModSetPlanner(api, "1.21.1", "fabric", ".jar");
-        var store = new ModServerStore(Path.Combine(_root, "Peldedex-Mods"));
-        var content = new ModContentStore(Path.Combine(_root, "content"));
-        var serverMods = Path.Combine(_root, "server", "mods");
+        var paths = PeldedexPaths.Discover(_root, _root);
+        var resolved = Minecraft();
+        var lifecycle = new StoppedServer();
+        await using var activityStore = new PeldedexActivityStore(paths);
+        var coordinator = new ServerModCoordinator(
+            (_, _) => Task.FromResult(resolved),
+            _ => Task.FromResult<IReadOnlyList<Guid>>([resolved.Profile.Id]),
+            lifecycle,
+            new PeldedexActivityRecorder(activityStore),
+            paths,
+            new ModrinthApiClient(new HttpClient { BaseAddress = _modrinth.BaseAddress }, "Peldedex/test"),
+            NullLogger<ServerModCoordinator>.Instance);
+        var profileId = resolved.Profile.Id;
 
-        var set = await store.ReadSetAsync(CancellationToken.None);
-        var staged = await planner.AddAsync(set.Mods, "AANobbMI", CancellationToken.None);
-        var version = await api.GetVersionAsync(staged[0].VersionId, CancellationToken.None);
-        await using (var download = await api.OpenDownloadAsync(version.Files[0], CancellationToken.None))
-        {
-            await content.AddAsync(download, staged[0].Sha512, staged[0].Size, CancellationToken.None);
-        }
-        await store.WriteSetAsync(set with { Staged = staged }, CancellationToken.None);
+        var staged = await coordinator.StageAsync(
+            new StageServerModChangePayload(profileId, ServerModStageAction.Add, "AANobbMI"), CancellationToken.None);
+        Assert.Empty(staged.Mods);
+        Assert.Equal("sodium.jar", Assert.Single(staged.Staged).FileName);
+        await coordinator.ApplyAsync(
+            new ApplyServerModsPayload(profileId, ModApplyTiming.Now, staged.Generation), "Desktop", CancellationToken.None);
+        await coordinator.WaitForIdleAsync(profileId);
 
-        set = await store.ReadSetAsync(CancellationToken.None);
-        Assert.Empty(set.Mods);
-        await ModFolder.DeployAsync(serverMods, ".jar", [], set.Staged!, content, CancellationToken.None);
-        await store.WriteSetAsync(set with { Mods = set.Staged!, Staged = null }, CancellationToken.None);
-
+        var serverMods = paths.ResolveRootRelative($"Data/Servers/{profileId:D}/server/mods");
         Assert.Equal(jar, await File.ReadAllBytesAsync(Path.Combine(serverMods, "sodium.jar")));
-        var applied = await store.ReadSetAsync(CancellationToken.None);
+        var applied = await coordinator.GetAsync(profileId, CancellationToken.None);
         Assert.Equal("sodium.jar", Assert.Single(applied.Mods).FileName);
-        Assert.True((await ModFolder.InspectAsync(serverMods, ".jar", applied.Mods, CancellationToken.None)).IsClean);
+        Assert.Null(applied.Staged);
+        Assert.Empty(applied.ChangedFiles);
+        var record = Assert.Single(applied.History);
+        Assert.Equal(ModChangeOutcome.NotChecked, record.Outcome);
+        Assert.True(Assert.Single(applied.RestorePoints).HasWorldBackup);
+        // A stopped server is neither stopped again nor started: the world is backed up, then the files placed.
+        Assert.Equal(["Back up world", "Deploy"], lifecycle.Calls);
+    }
+
+    private static ResolvedGameAdapterRuntimeProfile Minecraft()
+    {
+        var manifest = GameAdapterPackageCodecTests.Manifest().Deserialize<GameAdapterPackageV2Manifest>(
+            new JsonSerializerOptions { Converters = { new JsonStringEnumConverter(null, false) } })! with
+        {
+            Mods = new GameAdapterModsDefinition
+            {
+                ContentRelativePath = "Data/Servers/{profile-id}/server/mods",
+                FileExtension = ".jar",
+                ConfigRelativePaths = [],
+                LoaderDisplayName = "Fabric",
+                Deployment = GameAdapterModDeploymentKind.Folder,
+                StartupTimeoutSeconds = 60,
+                Source = new GameAdapterModSourceDefinition
+                {
+                    Provider = GameAdapterModSourceProviderKind.Modrinth, GameVersion = "1.21.1", Loader = "fabric"
+                }
+            }
+        };
+        var keyId = new string('a', 64);
+        var envelope = GameAdapterPackageV2Codec.WriteCanonicalUnsignedEnvelope(manifest, keyId);
+        var package = GameAdapterPackageV2Compiler.Compile(new VerifiedGameAdapterPackageV2
+        {
+            Manifest = manifest,
+            SigningKeyId = keyId,
+            UnsignedEnvelopeSha256 = Convert.ToHexStringLower(SHA256.HashData(envelope)),
+            SignedUnsignedEnvelope = envelope,
+            ArchiveSha256 = new string('b', 64),
+            IsCompatible = true
+        });
+        return ResolvedGameAdapterRuntimeProfile.PackageV2(
+            GameAdapterProfileV2Materializer.Materialize(package, new GameAdapterProfileSetupV2()), package);
+    }
+
+    /// <summary>A server that is stopped: changes run at once, and world backups are numbered.</summary>
+    private sealed class StoppedServer : IServerModLifecycle
+    {
+        public List<string> Calls { get; } = [];
+
+        public bool ShutdownRequested => false;
+
+        public void SetStartAdmission(Func<ResolvedGameAdapterRuntimeProfile, CancellationToken, Task>? admission)
+        {
+        }
+
+        public Task<ServerStatus> GetStatusAsync(Guid profileId, CancellationToken cancellationToken) =>
+            Task.FromResult(new ServerStatus { ProfileId = profileId, State = ServerState.Stopped });
+
+        public Task<ServerTelemetryResult> GetTelemetryAsync(Guid profileId, CancellationToken cancellationToken) =>
+            throw new InvalidOperationException("A stopped server has no telemetry.");
+
+        public Task<ServerStatus> StartAsync(Guid profileId, CancellationToken cancellationToken) =>
+            throw new InvalidOperationException("The test never starts the server.");
+
+        public Task StopAsync(Guid profileId, CancellationToken cancellationToken)
+        {
+            Calls.Add("Stop");
+            return Task.CompletedTask;
+        }
+
+        public Task<string> CreateWorldBackupAsync(Guid profileId, CancellationToken cancellationToken)
+        {
+            Calls.Add("Back up world");
+            return Task.FromResult("world-" + Calls.Count);
+        }
+
+        public Task RestoreWorldBackupAsync(Guid profileId, string backupId, CancellationToken cancellationToken) =>
+            Task.CompletedTask;
+
+        public async Task<T> ExecuteWhileStoppedAsync<T>(
+            Guid profileId, Func<CancellationToken, Task<T>> operation, CancellationToken cancellationToken)
+        {
+            Calls.Add("Deploy");
+            return await operation(cancellationToken);
+        }
     }
 
     [Fact]
