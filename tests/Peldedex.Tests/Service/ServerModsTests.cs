@@ -38,19 +38,8 @@ public sealed class ServerModsTests : IDisposable
     {
         var jar = Encoding.UTF8.GetBytes("sodium mod bytes");
         _modrinth.Add("AANobbMI", "sodium", ModSideRequirement.Optional, jar);
-        var paths = PeldedexPaths.Discover(_root, _root);
-        var resolved = Minecraft();
-        var lifecycle = new StoppedServer();
-        await using var activityStore = new PeldedexActivityStore(paths);
-        var coordinator = new ServerModCoordinator(
-            (_, _) => Task.FromResult(resolved),
-            _ => Task.FromResult<IReadOnlyList<Guid>>([resolved.Profile.Id]),
-            lifecycle,
-            new PeldedexActivityRecorder(activityStore),
-            paths,
-            new ModrinthApiClient(new HttpClient { BaseAddress = _modrinth.BaseAddress }, "Peldedex/test"),
-            NullLogger<ServerModCoordinator>.Instance);
-        var profileId = resolved.Profile.Id;
+        var (coordinator, profileId, lifecycle, paths, activityStore) = Coordinator();
+        await using var _ = activityStore;
 
         var staged = await coordinator.StageAsync(
             new StageServerModChangePayload(profileId, ServerModStageAction.Add, "AANobbMI"), CancellationToken.None);
@@ -73,6 +62,79 @@ public sealed class ServerModsTests : IDisposable
         Assert.Equal(["Back up world", "Deploy"], lifecycle.Calls);
     }
 
+    [Fact]
+    public async Task A_rollback_puts_back_the_mods_of_the_restore_point_and_its_world()
+    {
+        _modrinth.Add("AANobbMI", "sodium", ModSideRequirement.Optional, [1, 2, 3]);
+        var (coordinator, profileId, lifecycle, paths, activityStore) = Coordinator();
+        await using var _ = activityStore;
+        var staged = await coordinator.StageAsync(
+            new StageServerModChangePayload(profileId, ServerModStageAction.Add, "AANobbMI"), CancellationToken.None);
+        await coordinator.ApplyAsync(
+            new ApplyServerModsPayload(profileId, ModApplyTiming.Now, staged.Generation), "Desktop", CancellationToken.None);
+        await coordinator.WaitForIdleAsync(profileId);
+        var point = Assert.Single((await coordinator.GetAsync(profileId, CancellationToken.None)).RestorePoints);
+
+        await coordinator.RollbackAsync(
+            new RollbackServerModsPayload(profileId, point.Id, RestoreWorld: true, ModApplyTiming.Now), "Desktop", CancellationToken.None);
+        await coordinator.WaitForIdleAsync(profileId);
+
+        var rolledBack = await coordinator.GetAsync(profileId, CancellationToken.None);
+        Assert.Empty(rolledBack.Mods);
+        Assert.False(File.Exists(Path.Combine(paths.ResolveRootRelative($"Data/Servers/{profileId:D}/server/mods"), "sodium.jar")));
+        Assert.Null(rolledBack.PendingApply);
+        Assert.True(rolledBack.History[0].IsRollback);
+        Assert.Equal(ModChangeOutcome.Applied, rolledBack.History[0].Outcome);
+        Assert.Equal(["Back up world", "Deploy", "Restore world-1", "Deploy"], lifecycle.Calls);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => coordinator.RollbackAsync(
+            new RollbackServerModsPayload(profileId, "no-such-point", false, ModApplyTiming.Now), "Desktop", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task The_client_pack_lists_the_players_mods_with_their_downloads_and_loader()
+    {
+        var jar = Encoding.UTF8.GetBytes("sodium mod bytes");
+        _modrinth.Add("AANobbMI", "sodium", ModSideRequirement.Optional, jar);
+        var (coordinator, profileId, _, paths, activityStore) = Coordinator();
+        await using var _ = activityStore;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => coordinator.BuildClientPackAsync(profileId, CancellationToken.None));
+        var store = new ModServerStore(paths.ResolveRootRelative($"Data/Servers/{profileId:D}/Peldedex-Mods"));
+        var api = new ModrinthApiClient(new HttpClient { BaseAddress = _modrinth.BaseAddress }, "Peldedex/test");
+        var mods = await new ModSetPlanner(api, "1.21.1", "fabric", ".jar").AddAsync([], "AANobbMI", CancellationToken.None);
+        await store.WriteSetAsync(new ModSetDocument { Mods = mods, Generation = 3 }, CancellationToken.None);
+
+        var pack = await coordinator.BuildClientPackAsync(profileId, CancellationToken.None);
+
+        Assert.EndsWith(" (players).mrpack", pack.FileName);
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(pack.Content));
+        using var index = JsonDocument.Parse(zip.GetEntry("modrinth.index.json")!.Open());
+        var root = index.RootElement;
+        Assert.Equal("3", root.GetProperty("versionId").GetString());
+        Assert.Equal("1.21.1", root.GetProperty("dependencies").GetProperty("minecraft").GetString());
+        Assert.Equal("0.16.5", root.GetProperty("dependencies").GetProperty("fabric-loader").GetString());
+        var file = Assert.Single(root.GetProperty("files").EnumerateArray());
+        Assert.Equal("mods/sodium.jar", file.GetProperty("path").GetString());
+        Assert.Equal(Convert.ToHexStringLower(SHA1.HashData(jar)), file.GetProperty("hashes").GetProperty("sha1").GetString());
+        Assert.Equal(_modrinth.BaseAddress + "files/AANobbMI", file.GetProperty("downloads")[0].GetString());
+    }
+
+    private (ServerModCoordinator Coordinator, Guid ProfileId, StoppedServer Lifecycle, PeldedexPaths Paths, PeldedexActivityStore Activity) Coordinator()
+    {
+        var paths = PeldedexPaths.Discover(_root, _root);
+        var resolved = Minecraft();
+        var lifecycle = new StoppedServer();
+        var activityStore = new PeldedexActivityStore(paths);
+        var coordinator = new ServerModCoordinator(
+            (_, _) => Task.FromResult(resolved),
+            _ => Task.FromResult<IReadOnlyList<Guid>>([resolved.Profile.Id]),
+            lifecycle,
+            new PeldedexActivityRecorder(activityStore),
+            paths,
+            new ModrinthApiClient(new HttpClient { BaseAddress = _modrinth.BaseAddress }, "Peldedex/test"),
+            NullLogger<ServerModCoordinator>.Instance);
+        return (coordinator, resolved.Profile.Id, lifecycle, paths, activityStore);
+    }
+
     private static ResolvedGameAdapterRuntimeProfile Minecraft()
     {
         var manifest = GameAdapterPackageCodecTests.Manifest().Deserialize<GameAdapterPackageV2Manifest>(
@@ -86,9 +148,11 @@ public sealed class ServerModsTests : IDisposable
                 LoaderDisplayName = "Fabric",
                 Deployment = GameAdapterModDeploymentKind.Folder,
                 StartupTimeoutSeconds = 60,
+                PlayerDownloads = GameAdapterModPlayerDownloads.ClientPack,
                 Source = new GameAdapterModSourceDefinition
                 {
-                    Provider = GameAdapterModSourceProviderKind.Modrinth, GameVersion = "1.21.1", Loader = "fabric"
+                    Provider = GameAdapterModSourceProviderKind.Modrinth, GameVersion = "1.21.1", Loader = "fabric",
+                    LoaderVersion = "0.16.5"
                 }
             }
         };
@@ -139,8 +203,11 @@ public sealed class ServerModsTests : IDisposable
             return Task.FromResult("world-" + Calls.Count);
         }
 
-        public Task RestoreWorldBackupAsync(Guid profileId, string backupId, CancellationToken cancellationToken) =>
-            Task.CompletedTask;
+        public Task RestoreWorldBackupAsync(Guid profileId, string backupId, CancellationToken cancellationToken)
+        {
+            Calls.Add("Restore " + backupId);
+            return Task.CompletedTask;
+        }
 
         public async Task<T> ExecuteWhileStoppedAsync<T>(
             Guid profileId, Func<CancellationToken, Task<T>> operation, CancellationToken cancellationToken)
@@ -230,6 +297,7 @@ public sealed class ServerModsTests : IDisposable
                         .Where(_projects.ContainsKey).Select(Project)) + "]"),
                     ["v2", "project", var id, "version"] => Json("[" + Version(id) + "]"),
                     ["v2", "version", var version] => Json(Version(Reverse(version))),
+                    ["v2", "version_files"] => Json(VersionFiles(context.Request.InputStream)),
                     ["files", var id] => _projects[id].File,
                     _ => [],
                 };
@@ -237,6 +305,17 @@ public sealed class ServerModsTests : IDisposable
                 await context.Response.OutputStream.WriteAsync(body);
                 context.Response.Close();
             }
+        }
+
+        // The hash lookup: each asked SHA-512 that a project's file has, keyed to that file's version.
+        private string VersionFiles(Stream request)
+        {
+            var hashes = System.Text.Json.JsonDocument.Parse(request).RootElement.GetProperty("hashes")
+                .EnumerateArray().Select(hash => hash.GetString()!).ToHashSet();
+            return "{" + string.Join(",", _projects.Keys
+                .Select(id => (id, Hash: Convert.ToHexStringLower(SHA512.HashData(_projects[id].File))))
+                .Where(pair => hashes.Contains(pair.Hash))
+                .Select(pair => $"\"{pair.Hash}\":{Version(pair.id)}")) + "}";
         }
 
         private static IEnumerable<string> Ids(string json) => System.Text.Json.JsonSerializer.Deserialize<string[]>(json)!;
@@ -256,7 +335,7 @@ public sealed class ServerModsTests : IDisposable
             return $$"""
                 {"id":"{{Reverse(id)}}","project_id":"{{id}}","version_number":"1.0.0","version_type":"release","date_published":"2025-01-01T00:00:00Z",
                  "game_versions":["1.21.1"],"loaders":["fabric"],
-                 "files":[{"url":"{{BaseAddress}}files/{{id}}","filename":"{{project.Slug}}.jar","hashes":{"sha512":"{{Convert.ToHexStringLower(SHA512.HashData(project.File))}}"},"size":{{project.File.Length}},"primary":true}],
+                 "files":[{"url":"{{BaseAddress}}files/{{id}}","filename":"{{project.Slug}}.jar","hashes":{"sha512":"{{Convert.ToHexStringLower(SHA512.HashData(project.File))}}","sha1":"{{Convert.ToHexStringLower(SHA1.HashData(project.File))}}"},"size":{{project.File.Length}},"primary":true}],
                  "dependencies":[{{dependencies}}]}
                 """;
         }
