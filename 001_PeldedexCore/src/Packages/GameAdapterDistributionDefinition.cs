@@ -26,6 +26,11 @@ public sealed record GameAdapterSharedFilesDefinition
 {
     public required IReadOnlyList<string> Folders { get; init; }
     public required IReadOnlyList<string> PerServerPaths { get; init; }
+    /// <summary>
+    /// The server folder is built from an HTTPS ZIP download kept beside it, not shared.
+    /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public bool BuiltFromDownload { get; init; }
 }
 
 public sealed record GameAdapterHttpsZipDistributionDefinition

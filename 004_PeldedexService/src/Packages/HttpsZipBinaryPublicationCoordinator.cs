@@ -173,7 +173,7 @@ private Task Point(string phase)=>Checkpoint?.Invoke(phase)??Task.CompletedTask;
 /// authoritatively stopped, the state resets to Stopped. Otherwise a message remains, because the
 /// process identity is unverified.
 /// </summary>
-private async Task ReleaseAsync(Guid id,CancellationToken token){_recovery.ReleaseBinary(id);var state=await _runtimeStates.GetAsync(id,token).ConfigureAwait(false);if(state?.LastError==AdapterRuntimeConflictMessages.BinaryRecoveryBlocked)await _runtimeStates.SaveAsync(_recovery.IsHeld(id)?_recovery.Present(state):GameServerSupervisor.IsAuthoritativelyStopped(state)?state with{State=ServerState.Stopped,LastError=null}:state with{LastError="Binary recovery completed; the retained process identity still requires verification."},token).ConfigureAwait(false);}
+private async Task ReleaseAsync(Guid id,CancellationToken token){_recovery.ReleaseBinary(id);var state=await _runtimeStates.GetAsync(id,token).ConfigureAwait(false);if(state?.LastError==SavePublicationRecoveryState.BinaryErrorMessage)await _runtimeStates.SaveAsync(_recovery.IsHeld(id)?_recovery.Present(state):GameServerSupervisor.IsAuthoritativelyStopped(state)?state with{State=ServerState.Stopped,LastError=null}:state with{LastError="Binary recovery completed; the retained process identity still requires verification."},token).ConfigureAwait(false);}
 /// <summary>
 /// Compares serialized JSON, so two nulls are equal and a null never equals a non-null value.
 /// </summary>
