@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Peldedex.Core.Paths;
+using Peldedex.Service.Firewall;
 
 namespace Peldedex.Service;
 

@@ -60,10 +60,10 @@ internal sealed class WindRoseSignedDocumentBinding
         // different separator or casing in the manifest is rejected.
         if (resolved.IsBuiltIn
             || manifest.PackageId != "windrose"
-            || manifest.Distribution.Kind != GameAdapterDistributionKind.SteamApp
+            || manifest.Distribution.Kind != GameAdapterDistributionKind.SteamCmd
             || manifest.Distribution.SteamAppId != 4129620
             || manifest.SaveData.Roots.Count != 1
-            || manifest.SaveData.Roots[0].Provider != GameAdapterSaveProviderKind.WindRoseLocalAppData
+            || manifest.SaveData.Roots[0].Provider != GameAdapterSaveProviderKind.WindRoseRocksDb
             || manifest.SaveData.Roots[0].RelativePath != install + "/R5/Saved"
             || manifest.Launch.ExecutableRelativePath != install + "/WindroseServer.exe"
             || manifest.Launch.WorkingDirectoryRelativePath != install
@@ -86,7 +86,7 @@ internal sealed class WindRoseSignedDocumentBinding
         if (documents.Length != 1
             || documents[0].Kind != GameAdapterSettingsDocumentKind.Json
             || documents[0].Container != "/ServerDescription_Persistent"
-            || documents[0].WriteMode != GameAdapterSettingsWriteMode.MergePreservingUnknown)
+            || documents[0].WriteMode != GameAdapterSettingsWriteMode.CreateOrPreserveUnknown)
         {
             throw new InvalidDataException("The signed WindRose native document contract is unsupported.");
         }
@@ -98,7 +98,7 @@ internal sealed class WindRoseSignedDocumentBinding
             ("password", "/Password",
                 GameAdapterDocumentValueSourceKind.Setting, GameAdapterDocumentValueKind.String),
             ("password", "/IsPasswordProtected",
-                GameAdapterDocumentValueSourceKind.DerivedBoolean,
+                GameAdapterDocumentValueSourceKind.SettingIsNonEmpty,
                 GameAdapterDocumentValueKind.Boolean),
             ("max-players", "/MaxPlayerCount",
                 GameAdapterDocumentValueSourceKind.Setting, GameAdapterDocumentValueKind.Integer),

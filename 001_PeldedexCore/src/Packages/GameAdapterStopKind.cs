@@ -22,4 +22,5 @@ public enum GameAdapterStopKind
     ProcessTree = KillProcessTree,
     StdinClose = TerrariaStdinSaveExit,
     BoundedCleanClose,
+    CtrlCGracefulThenForceTree,
 }

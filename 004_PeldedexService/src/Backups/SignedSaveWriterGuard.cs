@@ -3,6 +3,7 @@ using Peldedex.Core.Paths;
 using Peldedex.Service.ConsoleOwnerGame;
 using Peldedex.Service.Firewall;
 using Peldedex.Service.GameAdapters;
+using Peldedex.Service.SelfUpdate;
 using Peldedex.Service.Supervisor;
 using System.IO;
 
