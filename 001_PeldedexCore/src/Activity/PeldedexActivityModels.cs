@@ -38,6 +38,9 @@ public enum PeldedexActivityOperation
     ServerUpdateRetry,
     UpdateAll,
     BuildClientPack,
+    PackageUpdateCheck,
+    CheckLibraryUpdates,
+    SyncLibraryUpdates,
     // Names the Service's callers use for the members above.
     Backup = ServerBackup,
     Restore = ServerRestore,
@@ -70,6 +73,7 @@ public enum PeldedexActivityOrigin
     System = Service,
     Server = Service,
     RemoteControl = RemotePortal,
+    BackgroundAutomation = Service,
 }
 
 /// <summary>
@@ -84,8 +88,10 @@ public enum PeldedexActivityStatus
     Stopped,
     Warning,
     Deferred,
+    Interrupted,
     // Names the Service's callers use for the members above.
     Succeeded = Completed,
     Success = Completed,
     Failure = Failed,
+    StopRequested = Stopped,
 }

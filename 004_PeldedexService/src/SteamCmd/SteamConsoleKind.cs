@@ -3,4 +3,4 @@ namespace Peldedex.Service.SteamCmd;
 /// <summary>
 /// Separates full game installs from update-only checks.
 /// </summary>
-internal enum SteamConsoleKind { GameInstall, UpdateCheck }
+internal enum SteamConsoleKind { GameInstall, UpdateCheck, SteamCommand }
