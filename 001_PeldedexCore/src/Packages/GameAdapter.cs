@@ -55,6 +55,8 @@ public enum GameAdapterConnectionIdentifierKind
 public enum GameAdapterConsoleOwnerProviderKind
 {
     TerrariaOfficial1458,
+    PeldedexKit,
+    Unsupported,
 }
 
 /// <summary>

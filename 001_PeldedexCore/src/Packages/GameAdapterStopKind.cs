@@ -23,4 +23,9 @@ public enum GameAdapterStopKind
     StdinClose = TerrariaStdinSaveExit,
     BoundedCleanClose,
     CtrlCGracefulThenForceTree,
+    ConsoleCommand = ConsoleSaveExit,
+    DeclaredCommand = StdinCommandSaveExit,
+    ConsoleCancellation = ConsoleBreakSaveExit,
+    ConsoleOwner,
+    Unsupported,
 }

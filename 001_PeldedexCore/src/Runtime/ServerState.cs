@@ -12,5 +12,6 @@ public enum ServerState
     Stopping,
     Error,
     Restarting, Degraded, Blocked,
-    NotInstalled
+    NotInstalled,
+    Failed = Error
 }

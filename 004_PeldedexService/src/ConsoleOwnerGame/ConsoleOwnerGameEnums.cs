@@ -27,7 +27,13 @@ internal enum ConsoleOwnerGameHold
 	AdmissionCanceled,
 	SaveExitUncertain,
 	StopDeadlineExceeded,
-	StopClockRegressed
+	StopClockRegressed,
+	JournalIndeterminate = JournalUncertain,
+	DrainDeadline,
+	SizingDeadline,
+	StopJobConflict,
+	StopJobUnavailable,
+	ExitNotificationFailed
 }
 
 /// <summary>
@@ -76,7 +82,8 @@ internal enum ConsoleOwnerGameOperation
 {
 	GetStatus,
 	RequestSaveAndExit,
-	FinalizeStop
+	FinalizeStop,
+	Observe = GetStatus
 }
 
 internal enum ConsoleOwnerGamePhase
@@ -85,7 +92,13 @@ internal enum ConsoleOwnerGamePhase
 	ChildRecorded,
 	ResumeIntent,
 	Running,
-	Held
+	Held,
+	Suspended,
+	StopComplete,
+	Exiting,
+	Terminating,
+	AwaitingCatalogContinuation,
+	VanillaCopyUnavailable
 }
 
 internal enum ConsoleOwnerGameResourceAttemptStage

@@ -145,7 +145,7 @@ internal static class ConsoleOwnerGameExitTransaction
                 current.Binding,
                 current.Revision,
                 ConsoleOwnerGamePhase.Held,
-                childAssociation: null,
+                child: null,
                 hold);
         }
         catch

@@ -13,18 +13,6 @@ using Peldedex.Service.GameAdapters;
 
 namespace Peldedex.Service.ConsoleOwnerGame;
 
-internal sealed record ConsoleOwnerGameTarget(
-    Guid SessionId,
-    string BindingSha256,
-    Guid RunId,
-    Guid PlanId);
-
-internal sealed record ConsoleOwnerGameHello(
-    int Revision,
-    ConsoleOwnerGameTarget Target,
-    Guid RequestId,
-    ConsoleOwnerProcessIdentity Peer);
-
 /// <summary>
 /// Decides whether outside changes to a profile may go ahead. Every refusal is the same Held()
 /// exception, so callers cannot tell which check failed. Opened handles go into the caller's pins

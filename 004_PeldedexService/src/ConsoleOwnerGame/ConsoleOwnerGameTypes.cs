@@ -38,3 +38,15 @@ internal static class ConsoleOwnerGameContract
 }
 internal sealed record ConsoleOwnerGameReceipt(int SchemaVersion,long Revision,ConsoleOwnerBinding Binding,ConsoleOwnerProcessIdentity Owner,Guid RunId,Guid PlanId,ConsoleOwnerGamePhase Phase,ConsoleOwnerGameChild? Child,ConsoleOwnerGameHold Hold,string ProtectedLaunchPlan,string ProtectedSessionKey,string Mac,[property:JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)]ConsoleOwnerGameStop? Stop=null,[property:JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)]ConsoleOwnerProcessIdentity? ControlPeer=null,[property:JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)]ConsoleOwnerGameResourceRetirement? Resources=null);
 internal sealed record ConsoleOwnerGameExit(uint Code, long ExitedAtFileTimeUtc);
+
+internal sealed record ConsoleOwnerGameTarget(
+    Guid SessionId,
+    string BindingSha256,
+    Guid RunId,
+    Guid PlanId);
+
+internal sealed record ConsoleOwnerGameHello(
+    int Revision,
+    ConsoleOwnerGameTarget Target,
+    Guid RequestId,
+    ConsoleOwnerProcessIdentity Peer);

@@ -4,7 +4,8 @@ namespace Peldedex.Service.ConsoleOwnerGame;
 
 /// <summary>
 /// Values are explicit, so reordering members keeps their numbers. Uncertain is 7, the highest, so
-/// an ordered test such as stage &gt;= Closing also matches it.
+/// an ordered test such as stage &gt;= Closing also matches it. Inactive is -1, below every stage:
+/// an attempt that never began.
 /// </summary>
 internal enum ConsoleOwnerGameResourceCloseStage
 {
@@ -15,7 +16,8 @@ internal enum ConsoleOwnerGameResourceCloseStage
     ManagedDisposed = 4,
     CompletionAttempted = 5,
     CompletedAcknowledged = 6,
-    Uncertain = 7
+    Uncertain = 7,
+    Inactive = -1
 }
 
 /// <summary>
