@@ -27,7 +27,7 @@ internal static partial class ArcadyanNh20aFingerprint
     /// </summary>
     private static readonly string[] ForeignFirmwareMarkers = ["DD-WRT", "dd-wrt", "Management.asp", "ForwardSpec.asp", "applyuser.cgi"];
 
-    internal static RouterFingerprintResult Evaluate(ArcadyanNh20aEvidence evidence)
+    internal static RouterFingerprintResult Evaluate(ArcadyanNh20aEvidence evidence, IReadOnlyList<string>? acceptedModels = null)
     {
         // The sign-in redirect is checked before the page checks, so an unauthenticated session is
         // reported as that rather than as a missing page.
@@ -57,10 +57,10 @@ internal static partial class ArcadyanNh20aFingerprint
             return new RouterFingerprintResult(RouterFingerprintOutcome.NoMatch, "The router status data did not declare a model and firmware.");
         // A recognised page family with another model returns Unsupported, not NoMatch, and only
         // Match enables writes.
-        if (modelMatch.Groups["v"].Value != SupportedModel)
+        if (!(acceptedModels ?? [SupportedModel]).Contains(modelMatch.Groups["v"].Value))
             return new RouterFingerprintResult(RouterFingerprintOutcome.Unsupported,
                 "Arcadyan port-mapping family detected, but this model/firmware has not been verified. Writes stay disabled.");
         return new RouterFingerprintResult(RouterFingerprintOutcome.Match,
-            $"Arcadyan {SupportedModel} firmware {firmwareMatch.Groups["v"].Value} port-mapping table identified.");
+            $"Arcadyan {modelMatch.Groups["v"].Value} firmware {firmwareMatch.Groups["v"].Value} port-mapping table identified.");
     }
 }

@@ -49,7 +49,7 @@ internal sealed partial class ArcadyanNh20aHttpTransport : IArcadyanNh20aEvidenc
         // Port ranges are inclusive, so 8000-8010 and 8010-8020 overlap at 8010. A row using both
         // protocols conflicts with either protocol. exceptSlot skips the row being updated, and
         // null skips nothing.
-        if (table.Rows.Any(row=>row.Slot!=exceptSlot && row.PublicStartPort<=spec.PublicEndPort && spec.PublicStartPort<=row.PublicEndPort && (row.Protocol==spec.Protocol || row.Protocol==ArcadyanPortMapProtocol.Both || spec.Protocol==ArcadyanPortMapProtocol.Both))) throw new InvalidOperationException("The requested external ports overlap an existing row. No router rule was changed.");
+        if (table.Rows.Any(row=>row.Slot!=exceptSlot && row.PublicStartPort<=spec.PublicEndPort && spec.PublicStartPort<=row.PublicEndPort && (row.Protocol==spec.Protocol || row.Protocol==Peldedex.Service.ArcadyanPortMapProtocol.Both || spec.Protocol==Peldedex.Service.ArcadyanPortMapProtocol.Both))) throw new InvalidOperationException("The requested external ports overlap an existing row. No router rule was changed.");
     }
     private async Task<ArcadyanPortMapTable> MutateAsync(ManagedPortsConfiguration configuration,string password,string expectedDigest,Func<ArcadyanPortMapTable,ArcadyanPortMapChange> plan,CancellationToken token) {
         await gate.WaitAsync(token).ConfigureAwait(false);
@@ -114,7 +114,7 @@ internal sealed partial class ArcadyanNh20aHttpTransport : IArcadyanNh20aEvidenc
         var evidence=new ArcadyanNh20aEvidence("/nat_port_map.htm",portable,script,status);
         // Only a Supported fingerprint lets a table be parsed. The failure is an
         // InvalidDataException so callers map it to the "nothing changed" message.
-        if(ArcadyanNh20aFingerprint.Evaluate(evidence,AcceptedModels).Outcome!=ManagedPortsCapabilityOutcome.Supported) throw new InvalidDataException("The router did not match the supported NH20A model, firmware and complete table.");
+        if(ArcadyanNh20aFingerprint.Evaluate(evidence,AcceptedModels).Outcome!=RouterFingerprintOutcome.Match) throw new InvalidDataException("The router did not match the supported NH20A model, firmware and complete table.");
         return (evidence,ArcadyanPortMapTable.Parse(script),page);
     }
     private async Task LoginAsync(string user,string password,CancellationToken token)
@@ -134,6 +134,30 @@ internal sealed partial class ArcadyanNh20aHttpTransport : IArcadyanNh20aEvidenc
         using var request=new HttpRequestMessage(HttpMethod.Get,new Uri(origin,relativePath)); request.Headers.TryAddWithoutValidation("Cache-Control","no-cache");
         if(relativePath.StartsWith("cgi/",StringComparison.Ordinal)) { request.Headers.TryAddWithoutValidation("X-Requested-With","XMLHttpRequest"); request.Headers.Referrer=new(origin,"nat_port_map.htm"); request.Headers.TryAddWithoutValidation("Accept","text/javascript, application/javascript, */*; q=0.01"); }
         return await SendAsync(request,false,token).ConfigureAwait(false);
+    }
+    /// <summary>
+    /// One exchange with the router. Sign-in and sign-out answer with a redirect, which
+    /// <paramref name="redirectExpected"/> accepts; anywhere else a redirect, or the sign-in form
+    /// served in place of the page asked for, means the session ended, and it is marked signed out.
+    /// </summary>
+    private async Task<string> SendAsync(HttpRequestMessage request,bool redirectExpected,CancellationToken token)
+    {
+        using var response=await http.SendAsync(request,HttpCompletionOption.ResponseContentRead,token).ConfigureAwait(false);
+        var status=(int)response.StatusCode;
+        if(status is >= 300 and < 400)
+        {
+            if(redirectExpected) return string.Empty;
+            authenticated=false; authenticatedUser=null;
+            throw new InvalidDataException("The router sent the request back to its sign-in page.");
+        }
+        if(!response.IsSuccessStatusCode) throw new InvalidDataException($"The router answered HTTP {status}.");
+        var body=await response.Content.ReadAsStringAsync(token).ConfigureAwait(false);
+        if(!redirectExpected && request.RequestUri?.AbsolutePath!="/login.htm" && body.Contains("document.tF2.action=\"login.cgi\"",StringComparison.Ordinal))
+        {
+            authenticated=false; authenticatedUser=null;
+            throw new InvalidDataException("The router showed its sign-in page; the session ended.");
+        }
+        return body;
     }
     public void Dispose() { http.Dispose(); gate.Dispose(); }
     internal async Task LogoutAsync(CancellationToken token) {

@@ -240,10 +240,10 @@ internal sealed class ArcadyanNh20aManagedPortsRouterDriver(
                     }
 
                     var protocol = protocols.Length == 2
-                        ? ArcadyanPortMapProtocol.Both
+                        ? Peldedex.Service.ArcadyanPortMapProtocol.Both
                         : protocols[0] == NetworkProtocol.Tcp
-                            ? ArcadyanPortMapProtocol.Tcp
-                            : ArcadyanPortMapProtocol.Udp;
+                            ? Peldedex.Service.ArcadyanPortMapProtocol.Tcp
+                            : Peldedex.Service.ArcadyanPortMapProtocol.Udp;
                     // External and internal ports are always set to the same range.
                     specs.Add(new ArcadyanPortMapRuleSpec(
                         protocol, group.Key.TargetIpv4, group.Key.StartPort, group.Key.EndPort,

@@ -38,9 +38,9 @@ internal sealed class PowerCfgNetworkWakeReader : INetworkWakeReader
         // not count.
         var armed = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Any(line => line.Equals(adapterDescription.Trim(), StringComparison.OrdinalIgnoreCase));
-        // A successful run that does not list the adapter yields NotDiscoverable, distinct from
+        // A successful run that does not list the adapter yields NotAllowed, distinct from
         // Unknown, which covers blank input, nonzero exits and errors.
-        return armed ? NetworkWakeState.Armed : NetworkWakeState.NotDiscoverable;
+        return armed ? NetworkWakeState.Allowed : NetworkWakeState.NotAllowed;
     }
 }
 
