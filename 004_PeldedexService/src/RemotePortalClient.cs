@@ -10,6 +10,8 @@ using Peldedex.Core.Ipc;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Serialization;
 
+using Peldedex.Service.RemotePortal;
+
 namespace Peldedex.Service;
 
 internal sealed class RemotePortalClient : IRemotePortalClient, IDisposable
@@ -522,7 +524,7 @@ internal sealed class RemotePortalClient : IRemotePortalClient, IDisposable
             setting.Value,
             Minimum: null,
             Maximum: null,
-            IsRequired: false,
+            CanEdit: true,
             DisabledReason: setting.DisabledReason)
         {
             ChoicesOnly = true,
