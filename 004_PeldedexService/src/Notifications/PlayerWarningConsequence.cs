@@ -1,7 +1,4 @@
 namespace Peldedex.Service.Notifications;
 
-/// <summary>What a warned server's planned stop does to it; an update delay is the default.</summary>
-internal enum PlayerWarningConsequence
-{
-    DelayUpdate,
-}
+/// <summary>What a player warning holds back for a server; a warning delays the update by default.</summary>
+internal enum PlayerWarningConsequence { DelayUpdate }
