@@ -25,12 +25,12 @@ internal static class ManagedPortsHostReservationPlanner
     {
         if (adapter is null)
         {
-            return new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.GatewayUnavailable, "Peldedex couldn't find the network adapter this PC uses to reach the router.");
+            return new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.Unavailable, "Peldedex couldn't find the network adapter this PC uses to reach the router.");
         }
 
         if (!adapter.IsDhcp)
         {
-            return new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.StaticAddress, $"This PC's address {adapter.Ipv4} is set in Windows, so the router doesn't hand it out and there's nothing to reserve. Keep it outside the router's DHCP pool.") { Adapter = adapter };
+            return new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.FixedInWindows, $"This PC's address {adapter.Ipv4} is set in Windows, so the router doesn't hand it out and there's nothing to reserve. Keep it outside the router's DHCP pool.") { Adapter = adapter };
         }
 
         string? leaseServer = adapter.DhcpServerIpv4;
@@ -38,7 +38,7 @@ internal static class ManagedPortsHostReservationPlanner
         // comparison of the two addresses.
         return leaseServer is null || leaseServer == routerAddress
             ? null
-            : new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.BlockedDhcpBypass, $"This PC gets its address from {leaseServer}, not from the managed router at {routerAddress}, so a reservation there would have no effect.") { Adapter = adapter };
+            : new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.OtherDhcpServer, $"This PC gets its address from {leaseServer}, not from the managed router at {routerAddress}, so a reservation there would have no effect.") { Adapter = adapter };
     }
 
     /// <summary>Classifies one adapter whose configured server is the managed router.</summary>
@@ -58,7 +58,7 @@ internal static class ManagedPortsHostReservationPlanner
 
         if (!inventory.ServesHostNetwork)
         {
-            return new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.NotServedByRouter, $"{routerName} doesn't hand out addresses on this PC's network, so there's nothing to reserve there.") { Adapter = adapter };
+            return new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.RouterNotServing, $"{routerName} doesn't hand out addresses on this PC's network, so there's nothing to reserve there.") { Adapter = adapter };
         }
 
         // One hardware address may hold several reservations, so all of them are collected before
@@ -78,7 +78,7 @@ internal static class ManagedPortsHostReservationPlanner
         // With several reservations elsewhere, the first in inventory order is reported.
         if (otherReservation is not null)
         {
-            return new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.ReservedElsewhere, $"{routerName} reserves {otherReservation.Ipv4} for this adapter, not {adapter.Ipv4}. This PC moves there when it renews its lease; review that reservation on the router.") { Adapter = adapter, Reservation = otherReservation.ToPublic() };
+            return new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.ReservedDifferentAddress, $"{routerName} reserves {otherReservation.Ipv4} for this adapter, not {adapter.Ipv4}. This PC moves there when it renews its lease; review that reservation on the router.") { Adapter = adapter, Reservation = otherReservation.ToPublic() };
         }
 
         // No reservation for this hardware address. Before placing one, check what would conflict.
@@ -87,7 +87,7 @@ internal static class ManagedPortsHostReservationPlanner
         // match here belongs to another device.
         if (conflict is not null)
         {
-            return new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.ConflictingReservation, $"{adapter.Ipv4} is reserved for another device ({conflict.HardwareAddress}). Peldedex won't change another device's reservation.") { Adapter = adapter, Reservation = conflict.ToPublic() };
+            return new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.AddressTaken, $"{adapter.Ipv4} is reserved for another device ({conflict.HardwareAddress}). Peldedex won't change another device's reservation.") { Adapter = adapter, Reservation = conflict.ToPublic() };
         }
 
         // This PC's own lease on its address is excluded. Only another device's lease counts as a
@@ -97,7 +97,7 @@ internal static class ManagedPortsHostReservationPlanner
         {
             // No Reservation is attached because a lease is not a reservation, though the state is
             // the same as for a reserved conflict.
-            return new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.ConflictingReservation, $"{routerName} has also leased {adapter.Ipv4} to another device ({leased.HardwareAddress}). Resolve that address conflict first.") { Adapter = adapter };
+            return new ManagedPortsHostReservationStatus(ManagedPortsHostReservationState.AddressTaken, $"{routerName} has also leased {adapter.Ipv4} to another device ({leased.HardwareAddress}). Resolve that address conflict first.") { Adapter = adapter };
         }
 
         // The pool check comes after both conflict checks, so a conflict is reported before the
