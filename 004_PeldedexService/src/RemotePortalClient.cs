@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Peldedex.Core.Power;
 using Peldedex.Core.RemotePortal;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Packages;
@@ -228,6 +229,38 @@ internal sealed class RemotePortalClient : IRemotePortalClient, IDisposable
     /// give 14 s, since 9,000 + 5,000 = 14,000 ms. That is above the default 8 s, so 14 s is used.
     /// Twenty seconds of checks would cap at 25 s.
     /// </summary>
+    /// <summary>Where the Portal keeps a PC's presence and its wake pairing.</summary>
+    internal const string HostNoticePath = "api/presence.php";
+
+    /// <summary>
+    /// One host notice (going to sleep, wake pairing on or off, wake status), signed with the API
+    /// key exactly as a bridge request is and sent to the Portal's presence endpoint.
+    /// </summary>
+    public async Task<RemotePortalHostNoticeResponse> PostHostNoticeAsync(
+        RemotePortalConfiguration configuration,
+        string apiKey,
+        RemotePortalHostNotice notice,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(notice);
+        var normalized = RemotePortalConfigurationValidator.NormalizeAndValidate(configuration);
+        ValidateApiKey(apiKey);
+        var raw = JsonSerializer.SerializeToUtf8Bytes(notice, PeldedexJson.Options);
+        var timestamp = _timeProvider.GetUtcNow().ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
+        var nonce = Convert.ToHexString(_randomBytes(16)).ToLowerInvariant();
+        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(normalized.PortalUrl + "/", UriKind.Absolute), HostNoticePath));
+        request.Headers.TryAddWithoutValidation("X-DSM-Site", normalized.SiteId);
+        request.Headers.TryAddWithoutValidation("X-DSM-Timestamp", timestamp);
+        request.Headers.TryAddWithoutValidation("X-DSM-Nonce", nonce);
+        request.Headers.TryAddWithoutValidation("X-DSM-Signature", ComputeSignature(timestamp, nonce, raw, apiKey));
+        request.Content = new ByteArrayContent(raw);
+        request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json") { CharSet = "utf-8" };
+        var response = await SendJsonAsync<RemotePortalHostNoticeResponse>(_postClient, request, _requestTimeout, cancellationToken).ConfigureAwait(false);
+        if (!response.Success || !response.Value.Success)
+            throw new InvalidOperationException(Bound(response.Value.Message, "The Remote Portal refused the host notice."));
+        return response.Value;
+    }
+
     internal TimeSpan GetRequestTimeout(RemotePortalBridgeRequest payload)
     {
         if (!string.Equals(payload.Type, "probe", StringComparison.Ordinal)

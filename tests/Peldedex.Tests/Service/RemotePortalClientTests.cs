@@ -4,8 +4,14 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
+using Peldedex.Core.Paths;
+using Peldedex.Core.Persistence;
+using Peldedex.Core.Power;
 using Peldedex.Core.RemotePortal;
 using Peldedex.Service;
+using Peldedex.Service.RemotePortal;
 
 namespace Peldedex.Tests.Service;
 
@@ -20,6 +26,7 @@ public sealed class RemotePortalClientTests : IDisposable
         private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
         internal readonly X509Certificate2 Certificate;
         internal readonly List<string> Sites = [];
+        internal readonly List<JsonElement> Notices = [];
 
         public PortalStandIn()
         {
@@ -53,9 +60,14 @@ public sealed class RemotePortalClientTests : IDisposable
                     await tls.ReadExactlyAsync(body);
                     Sites.Add(headers["X-DSM-Site"]);
                     var signed = RemotePortalClient.ComputeSignature(headers["X-DSM-Timestamp"], headers["X-DSM-Nonce"], body, ApiKey);
-                    var (status, json) = signed == headers["X-DSM-Signature"]
-                        ? ("200 OK", """{"success":true,"message":"ok","portalVersion":"1.0.60","commands":[]}""")
-                        : ("401 Unauthorized", """{"success":false,"message":"The bridge signature did not match."}""");
+                    var presence = head.ToString().StartsWith("POST /api/presence.php ", StringComparison.Ordinal);
+                    if (presence)
+                        Notices.Add(JsonDocument.Parse(body).RootElement.Clone());
+                    var (status, json) = signed != headers["X-DSM-Signature"]
+                        ? ("401 Unauthorized", """{"success":false,"message":"The bridge signature did not match."}""")
+                        : presence
+                        ? ("200 OK", $$"""{"success":true,"message":"ok","portalVersion":"1.0.60","paired":true,"wakeId":"{{PairedWakeId()}}"}""")
+                        : ("200 OK", """{"success":true,"message":"ok","portalVersion":"1.0.60","commands":[]}""");
                     var reply = Encoding.UTF8.GetBytes(json);
                     await tls.WriteAsync(Encoding.ASCII.GetBytes(
                         $"HTTP/1.1 {status}\r\nContent-Type: application/json\r\nContent-Length: {reply.Length}\r\nConnection: close\r\n\r\n"));
@@ -64,7 +76,31 @@ public sealed class RemotePortalClientTests : IDisposable
             }
         }
 
+        /// <summary>The wake id of the last pairing the Portal was told of.</summary>
+        private string? PairedWakeId() => Notices.LastOrDefault(notice =>
+            notice.TryGetProperty("type", out var type) && type.GetString() == "wake-pairing") is { ValueKind: JsonValueKind.Object } pairing
+            ? pairing.GetProperty("wakeId").GetString()
+            : null;
+
         public void Dispose() => _listener.Stop();
+    }
+
+    private sealed class PlainProtector : IRemotePortalSecretProtector
+    {
+        public string Protect(string plaintext, string purpose) => purpose + ":" + plaintext;
+        public string Unprotect(string ciphertext, string purpose) => ciphertext[(purpose.Length + 1)..];
+    }
+
+    private sealed class Adapter : IWakeAdapterReader
+    {
+        public (string Name, string Description, string HardwareAddress, bool IsWireless)? Read() =>
+            ("Ethernet", "Wired adapter", "00:11:22:33:44:55", false);
+    }
+
+    private sealed class WakeArmed : INetworkWakeReader
+    {
+        public Task<NetworkWakeState> ReadAsync(string adapterDescription, CancellationToken cancellationToken) =>
+            Task.FromResult(NetworkWakeState.Allowed);
     }
 
     private const string ApiKey = "portal-api-key-for-the-stand-in-0123456789abcdef";
@@ -95,6 +131,35 @@ public sealed class RemotePortalClientTests : IDisposable
     {
         _client.Dispose();
         _portal.Dispose();
+        if (Directory.Exists(_home)) Directory.Delete(_home, recursive: true);
+    }
+
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "peldedex-wake-" + Guid.NewGuid().ToString("N"));
+
+    [Fact]
+    public async Task AWakePairingIsToldToThePortalAndItsStringCarriesTheKeyThePortalHolds()
+    {
+        PeldedexPaths paths = PeldedexPaths.Discover(AppContext.BaseDirectory, _home);
+        paths.EnsureDirectories();
+        var configuration = new RemotePortalConfigurationStore(paths);
+        await configuration.SaveAsync(Configuration);
+        var state = new RemotePortalStateStore(paths);
+        await state.SaveAsync(new RemotePortalPersistentState { PortalVersion = "1.0.60", ConnectionState = RemotePortalConnectionState.Connected }, DateTimeOffset.UtcNow);
+        var secrets = new RemotePortalSecretStore(paths, new PlainProtector());
+        await secrets.SetApiKeyAsync(ApiKey);
+        var relay = new WakeRelayCoordinator(paths, configuration, state, secrets, _client, new Adapter(), new WakeArmed(),
+            TimeProvider.System, NullLogger<WakeRelayCoordinator>.Instance);
+
+        WakePairingResult result = await relay.CreatePairingAsync(false, CancellationToken.None);
+
+        WakePairingString.Content content = WakePairingString.TryDecode(result.PairingString)!;
+        JsonElement notice = Assert.Single(_portal.Notices, notice => notice.GetProperty("type").GetString() == "wake-pairing");
+        Assert.Equal(WakePairingString.WakeUrl("https://portal.test", notice.GetProperty("wakeId").GetString()!), content.Url);
+        Assert.Equal(Convert.ToHexString(SHA256.HashData(Encoding.ASCII.GetBytes(content.Key))).ToLowerInvariant(),
+            notice.GetProperty("keyHash").GetString());
+        Assert.Equal("00:11:22:33:44:55", content.HardwareAddress);
+        Assert.True(result.Status.Paired);
+        Assert.True(result.Status.PortalHasPairing);
     }
 
     [Fact]
