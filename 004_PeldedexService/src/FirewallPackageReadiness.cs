@@ -1,3 +1,4 @@
+using Peldedex.Service.Firewall;
 using Peldedex.Service.GameAdapters;
 
 namespace Peldedex.Service;

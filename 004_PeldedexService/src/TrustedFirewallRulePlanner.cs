@@ -3,6 +3,7 @@ using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 
+using Peldedex.Service.Firewall;
 using Peldedex.Service.GameAdapters;
 
 namespace Peldedex.Service;
@@ -24,7 +25,7 @@ internal static class TrustedFirewallRulePlanner
         // Schema-v2 package data has already been integrity-checked and version-bound before
         // it becomes a resolved profile. The built-in branch is intentionally retained during
         // a release-to-release migration; it is not a package trust exception.
-        if (!resolved.IsBuiltIn)
+        if (resolved.CompiledPackageV2 is not null)
         {
             return GameAdapterV2FirewallRulePlanner.GetActiveRules(resolved, paths);
         }
@@ -40,7 +41,7 @@ internal static class TrustedFirewallRulePlanner
         // Schema-v2 declarations identify the Peldedex-owned firewall object family. Executable
         // shape and detail are checked again during rule reconciliation immediately before any
         // replacement can be made.
-        if (!resolved.IsBuiltIn)
+        if (resolved.CompiledPackageV2 is not null)
         {
             return GameAdapterV2FirewallRulePlanner.GetOwnedRuleIds(resolved);
         }
@@ -297,7 +298,7 @@ internal static class TrustedFirewallRulePlanner
             }
 
             // Signed profiles may only name Domain and Private; Public is added from host consent.
-            if (signedProfiles == FirewallNetworkProfileMask.None ||
+            if (signedProfiles == default(FirewallNetworkProfileMask) ||
                 (signedProfiles & ~(FirewallNetworkProfileMask.Domain | FirewallNetworkProfileMask.Private)) != 0)
             {
                 throw new InvalidDataException(
@@ -309,7 +310,7 @@ internal static class TrustedFirewallRulePlanner
             return plan with
             {
                 ExactNetworkProfiles = signedProfiles |
-                    (includePublicProfile ? FirewallNetworkProfileMask.Public : FirewallNetworkProfileMask.None)
+                    (includePublicProfile ? FirewallNetworkProfileMask.Public : default(FirewallNetworkProfileMask))
             };
         }
     }

@@ -1,6 +1,4 @@
-using Peldedex.Core.GameServers;
 using Peldedex.Core.Ipc;
-using Peldedex.Core.Resolver;
 
 namespace Peldedex.Service;
 

@@ -8,7 +8,7 @@ namespace Peldedex.Service.Firewall;
 
 internal static class GameAdapterV2FirewallRulePlanner
 {
-    private sealed record ResolvedRange(NetworkProtocol Protocol,int StartPort,int EndPort,string ExecutableRelativePath,FirewallNetworkProfileMask NetworkProfiles);
+    private sealed record ResolvedRange(NetworkProtocol Protocol,int StartPort,int EndPort,string ExecutableRelativePath,Peldedex.Service.FirewallNetworkProfileMask NetworkProfiles);
 
     /// <summary>
     /// With no attribute reader, the reparse-point check uses its default overload.
@@ -58,7 +58,7 @@ internal static class GameAdapterV2FirewallRulePlanner
             // executable property of the adapter package.
             var requestedProfiles=signedProfiles|
                 (profile.AllowPublicFirewallProfile
-                    ?FirewallNetworkProfileMask.Public
+                    ?Peldedex.Service.FirewallNetworkProfileMask.Public
                     :0);
             // An exact ordinal match against the managed or auxiliary process lists is required.
             if(!signedExecutables.Contains(rule.ExecutableRelativePath))
@@ -226,7 +226,7 @@ internal static class GameAdapterV2FirewallRulePlanner
             "A signed firewall rule requested an unsupported network protocol.")
     };
 
-    private static FirewallNetworkProfileMask ResolveNetworkProfiles(
+    private static Peldedex.Service.FirewallNetworkProfileMask ResolveNetworkProfiles(
         IReadOnlyList<GameAdapterFirewallProfile> profiles)
     {
         // Public is not representable here, so an otherwise valid package can
@@ -235,11 +235,11 @@ internal static class GameAdapterV2FirewallRulePlanner
             profiles.Distinct().Count()!=profiles.Count)
             throw new InvalidDataException(
                 "A signed firewall rule has an invalid Windows network-profile selection.");
-        var result=FirewallNetworkProfileMask.None;
+        var result=default(Peldedex.Service.FirewallNetworkProfileMask);
         foreach(var profile in profiles)result|=profile switch
         {
-            GameAdapterFirewallProfile.Domain=>FirewallNetworkProfileMask.Domain,
-            GameAdapterFirewallProfile.Private=>FirewallNetworkProfileMask.Private,
+            GameAdapterFirewallProfile.Domain=>Peldedex.Service.FirewallNetworkProfileMask.Domain,
+            GameAdapterFirewallProfile.Private=>Peldedex.Service.FirewallNetworkProfileMask.Private,
             _=>throw new InvalidDataException(
                 "A package cannot add Public or another Windows firewall profile.")
         };
@@ -257,13 +257,13 @@ internal static class GameAdapterV2FirewallRulePlanner
     private static void ValidateExternalProbe(
         GameAdapterExternalProbeKind probe,NetworkProtocol protocol)
     {
-        // UDP rules may use no probe or a Source2 query. TCP rules must use TcpOpen.
+        // UDP rules may use no probe or a Steam A2S query. TCP rules must use TcpConnect.
         var valid=probe switch
         {
             GameAdapterExternalProbeKind.None=>protocol==NetworkProtocol.Udp,
-            GameAdapterExternalProbeKind.UdpSource2Query=>
+            GameAdapterExternalProbeKind.SteamA2s=>
                 protocol==NetworkProtocol.Udp,
-            GameAdapterExternalProbeKind.TcpOpen=>protocol==NetworkProtocol.Tcp,
+            GameAdapterExternalProbeKind.TcpConnect=>protocol==NetworkProtocol.Tcp,
             _=>false
         };
         if(!valid)throw new InvalidDataException(
