@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using Peldedex.Core.Paths;
 using Peldedex.Core.WindowsIntegration;
+using Peldedex.Service.Firewall;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Extensions.Logging;
 
@@ -62,8 +63,8 @@ internal sealed class WindowsElevatedBrokerTaskScheduler : IElevatedBrokerTaskSc
             if (task is null)
             {
                 return new ElevatedBrokerTaskStatus(
-                    IsRegistered: false,
-                    CanUse: false,
+                    Registered: false,
+                    Usable: false,
                     TaskPath: definition.TaskPath,
                     Detail: NotRegisteredDetail);
             }
@@ -73,15 +74,15 @@ internal sealed class WindowsElevatedBrokerTaskScheduler : IElevatedBrokerTaskSc
             if (mismatch is null)
             {
                 return new ElevatedBrokerTaskStatus(
-                    IsRegistered: true,
-                    CanUse: true,
+                    Registered: true,
+                    Usable: true,
                     TaskPath: definition.TaskPath,
                     Detail: "Registered: Peldedex starts its firewall helper through the Windows task, without a prompt.");
             }
 
             return new ElevatedBrokerTaskStatus(
-                IsRegistered: true,
-                CanUse: false,
+                Registered: true,
+                Usable: false,
                 TaskPath: definition.TaskPath,
                 Detail: $"Registered but not used because {mismatch}. Remove the task and register it again.");
         }
@@ -90,8 +91,8 @@ internal sealed class WindowsElevatedBrokerTaskScheduler : IElevatedBrokerTaskSc
             // Only the exception type is logged, not its message.
             _logger.LogWarning("Task Scheduler could not describe the Peldedex firewall broker task ({ExceptionType})", ex.GetType().Name);
             return new ElevatedBrokerTaskStatus(
-                IsRegistered: false,
-                CanUse: false,
+                Registered: false,
+                Usable: false,
                 TaskPath: definition.TaskPath,
                 Detail: $"Not available: Task Scheduler could not be read ({ex.GetType().Name}).");
         }
@@ -451,6 +452,17 @@ internal sealed class WindowsElevatedBrokerTaskScheduler : IElevatedBrokerTaskSc
             catch (Exception ex) when (IsSchedulerFailure(ex))
             {
                 // Stopping a task that already finished is not a failure the caller can act on.
+            }
+        }
+
+        /// <summary>Lets go of the task's COM object; the task itself keeps running.</summary>
+        public void Dispose()
+        {
+            object? task = _task;
+            _task = null;
+            if (task is not null && Marshal.IsComObject(task))
+            {
+                Marshal.FinalReleaseComObject(task);
             }
         }
     }
