@@ -4,7 +4,10 @@ using Peldedex.Core.Persistence;
 
 namespace Peldedex.Service;
 
-/// <summary>Whether a server's game package is installed: its install finished, for this same package.</summary>
+/// <summary>
+/// Decides whether a profile's game package counts as installed from its durable installation
+/// status. A profile without a status document is not installed.
+/// </summary>
 internal static class InstalledGamePackageEligibility
 {
     internal static async Task<bool> IsInstalledAsync(
@@ -12,8 +15,11 @@ internal static class InstalledGamePackageEligibility
         ServerProfile profile,
         CancellationToken cancellationToken)
     {
-        var status = await installationStore.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
-        return status is { State: GamePackageInstallationState.Installed }
-            && string.Equals(status.PackageId, profile.Package.PackageId, StringComparison.OrdinalIgnoreCase);
+        ArgumentNullException.ThrowIfNull(installationStore);
+        ArgumentNullException.ThrowIfNull(profile);
+        GamePackageInstallationStatus? status = await installationStore
+            .GetAsync(profile.Id, cancellationToken)
+            .ConfigureAwait(false);
+        return status?.State == GamePackageInstallationState.Installed;
     }
 }

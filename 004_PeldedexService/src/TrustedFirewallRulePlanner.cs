@@ -1,7 +1,9 @@
 using System.IO;
+using Peldedex.Service.Firewall;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
+using Peldedex.Service.GameAdapters;
 
 using Peldedex.Service.Firewall;
 using Peldedex.Service.GameAdapters;

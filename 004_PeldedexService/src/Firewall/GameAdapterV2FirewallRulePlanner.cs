@@ -8,7 +8,7 @@ namespace Peldedex.Service.Firewall;
 
 internal static class GameAdapterV2FirewallRulePlanner
 {
-    private sealed record ResolvedRange(NetworkProtocol Protocol,int StartPort,int EndPort,string ExecutableRelativePath,Peldedex.Service.FirewallNetworkProfileMask NetworkProfiles);
+    private sealed record ResolvedRange(NetworkProtocol Protocol,int StartPort,int EndPort,string ExecutableRelativePath,FirewallNetworkProfileMask NetworkProfiles);
 
     /// <summary>
     /// With no attribute reader, the reparse-point check uses its default overload.
@@ -58,7 +58,7 @@ internal static class GameAdapterV2FirewallRulePlanner
             // executable property of the adapter package.
             var requestedProfiles=signedProfiles|
                 (profile.AllowPublicFirewallProfile
-                    ?Peldedex.Service.FirewallNetworkProfileMask.Public
+                    ?FirewallNetworkProfileMask.Public
                     :0);
             // An exact ordinal match against the managed or auxiliary process lists is required.
             if(!signedExecutables.Contains(rule.ExecutableRelativePath))
@@ -226,7 +226,7 @@ internal static class GameAdapterV2FirewallRulePlanner
             "A signed firewall rule requested an unsupported network protocol.")
     };
 
-    private static Peldedex.Service.FirewallNetworkProfileMask ResolveNetworkProfiles(
+    private static FirewallNetworkProfileMask ResolveNetworkProfiles(
         IReadOnlyList<GameAdapterFirewallProfile> profiles)
     {
         // Public is not representable here, so an otherwise valid package can
@@ -235,11 +235,11 @@ internal static class GameAdapterV2FirewallRulePlanner
             profiles.Distinct().Count()!=profiles.Count)
             throw new InvalidDataException(
                 "A signed firewall rule has an invalid Windows network-profile selection.");
-        var result=default(Peldedex.Service.FirewallNetworkProfileMask);
+        var result=FirewallNetworkProfileMask.None;
         foreach(var profile in profiles)result|=profile switch
         {
-            GameAdapterFirewallProfile.Domain=>Peldedex.Service.FirewallNetworkProfileMask.Domain,
-            GameAdapterFirewallProfile.Private=>Peldedex.Service.FirewallNetworkProfileMask.Private,
+            GameAdapterFirewallProfile.Domain=>FirewallNetworkProfileMask.Domain,
+            GameAdapterFirewallProfile.Private=>FirewallNetworkProfileMask.Private,
             _=>throw new InvalidDataException(
                 "A package cannot add Public or another Windows firewall profile.")
         };
@@ -257,11 +257,11 @@ internal static class GameAdapterV2FirewallRulePlanner
     private static void ValidateExternalProbe(
         GameAdapterExternalProbeKind probe,NetworkProtocol protocol)
     {
-        // UDP rules may use no probe or a Steam A2S query. TCP rules must use TcpConnect.
+        // UDP rules may use no probe, a datagram or a Steam A2S query. TCP rules must use TcpConnect.
         var valid=probe switch
         {
             GameAdapterExternalProbeKind.None=>protocol==NetworkProtocol.Udp,
-            GameAdapterExternalProbeKind.SteamA2s=>
+            GameAdapterExternalProbeKind.SteamA2s or GameAdapterExternalProbeKind.UdpDatagram=>
                 protocol==NetworkProtocol.Udp,
             GameAdapterExternalProbeKind.TcpConnect=>protocol==NetworkProtocol.Tcp,
             _=>false
