@@ -12,13 +12,31 @@ internal sealed class PeerProcessExitWatch : IDisposable
 {
     private readonly Process? process;
     private readonly bool exitedAtStart;
+    private readonly CancellationTokenSource exited = new();
 
     private PeerProcessExitWatch(Process? process, bool exitedAtStart, bool observable)
     {
         this.process = process;
         this.exitedAtStart = exitedAtStart;
         IsObservable = observable;
+        if (exitedAtStart)
+        {
+            exited.Cancel();
+        }
+        else if (process is not null)
+        {
+            process.EnableRaisingEvents = true;
+            process.Exited += (_, _) => exited.Cancel();
+            // An exit between the check above and the subscription still cancels the token.
+            if (process.HasExited)
+            {
+                exited.Cancel();
+            }
+        }
     }
+
+    /// <summary>Cancelled once the peer has exited; never, when the watch is not observable.</summary>
+    public CancellationToken Exited => exited.Token;
 
     public bool IsObservable { get; }
 
@@ -59,5 +77,9 @@ internal sealed class PeerProcessExitWatch : IDisposable
     public Task WaitAsync(CancellationToken cancellationToken) =>
         exitedAtStart || process is null ? Task.CompletedTask : process.WaitForExitAsync(cancellationToken);
 
-    public void Dispose() => process?.Dispose();
+    public void Dispose()
+    {
+        process?.Dispose();
+        exited.Dispose();
+    }
 }

@@ -82,7 +82,7 @@ internal static class FirewallBrokerProtocol
         await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
     }
 
-    public static async Task<(bool Succeeded, string Message)> ReadResponseAsync(Stream stream, CancellationToken cancellationToken)
+    public static async Task<(bool Success, string Message)> ReadResponseAsync(Stream stream, CancellationToken cancellationToken)
     {
         var header = new byte[1 + sizeof(int)];
         await ReadExactlyAsync(stream, header, cancellationToken).ConfigureAwait(false);
