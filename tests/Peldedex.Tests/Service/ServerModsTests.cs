@@ -2,7 +2,18 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Microsoft.Extensions.Logging.Abstractions;
+using Peldedex.Core.Ipc;
 using Peldedex.Core.Mods;
+using Peldedex.Core.Packages;
+using Peldedex.Core.Paths;
+using Peldedex.Core.Persistence;
+using Peldedex.Core.Runtime;
+using Peldedex.Service.Activity;
+using Peldedex.Service.GameAdapters;
+using Peldedex.Tests.Core;
 using Peldedex.Service.Mods;
 using Xunit;
 
@@ -27,30 +38,183 @@ public sealed class ServerModsTests : IDisposable
     {
         var jar = Encoding.UTF8.GetBytes("sodium mod bytes");
         _modrinth.Add("AANobbMI", "sodium", ModSideRequirement.Optional, jar);
-        var api = new ModrinthApiClient(new HttpClient { BaseAddress = _modrinth.BaseAddress }, "Peldedex/test");
-        var planner = new ModSetPlanner(api, "1.21.1", "fabric", ".jar");
-        var store = new ModServerStore(Path.Combine(_root, "Peldedex-Mods"));
-        var content = new ModContentStore(Path.Combine(_root, "content"));
-        var serverMods = Path.Combine(_root, "server", "mods");
+        var (coordinator, profileId, lifecycle, paths, activityStore) = Coordinator();
+        await using var _ = activityStore;
 
-        var set = await store.ReadSetAsync(CancellationToken.None);
-        var staged = await planner.AddAsync(set.Mods, "AANobbMI", CancellationToken.None);
-        var version = await api.GetVersionAsync(staged[0].VersionId, CancellationToken.None);
-        await using (var download = await api.OpenDownloadAsync(version.Files[0], CancellationToken.None))
-        {
-            await content.AddAsync(download, staged[0].Sha512, staged[0].Size, CancellationToken.None);
-        }
-        await store.WriteSetAsync(set with { Staged = staged }, CancellationToken.None);
+        var staged = await coordinator.StageAsync(
+            new StageServerModChangePayload(profileId, ServerModStageAction.Add, "AANobbMI"), CancellationToken.None);
+        Assert.Empty(staged.Mods);
+        Assert.Equal("sodium.jar", Assert.Single(staged.Staged).FileName);
+        await coordinator.ApplyAsync(
+            new ApplyServerModsPayload(profileId, ModApplyTiming.Now, staged.Generation), "Desktop", CancellationToken.None);
+        await coordinator.WaitForIdleAsync(profileId);
 
-        set = await store.ReadSetAsync(CancellationToken.None);
-        Assert.Empty(set.Mods);
-        await ModFolder.DeployAsync(serverMods, ".jar", [], set.Staged!, content, CancellationToken.None);
-        await store.WriteSetAsync(set with { Mods = set.Staged!, Staged = null }, CancellationToken.None);
-
+        var serverMods = paths.ResolveRootRelative($"Data/Servers/{profileId:D}/server/mods");
         Assert.Equal(jar, await File.ReadAllBytesAsync(Path.Combine(serverMods, "sodium.jar")));
-        var applied = await store.ReadSetAsync(CancellationToken.None);
+        var applied = await coordinator.GetAsync(profileId, CancellationToken.None);
         Assert.Equal("sodium.jar", Assert.Single(applied.Mods).FileName);
-        Assert.True((await ModFolder.InspectAsync(serverMods, ".jar", applied.Mods, CancellationToken.None)).IsClean);
+        Assert.Null(applied.Staged);
+        Assert.Empty(applied.ChangedFiles);
+        var record = Assert.Single(applied.History);
+        Assert.Equal(ModChangeOutcome.NotChecked, record.Outcome);
+        Assert.True(Assert.Single(applied.RestorePoints).HasWorldBackup);
+        // A stopped server is neither stopped again nor started: the world is backed up, then the files placed.
+        Assert.Equal(["Back up world", "Deploy"], lifecycle.Calls);
+    }
+
+    [Fact]
+    public async Task A_rollback_puts_back_the_mods_of_the_restore_point_and_its_world()
+    {
+        _modrinth.Add("AANobbMI", "sodium", ModSideRequirement.Optional, [1, 2, 3]);
+        var (coordinator, profileId, lifecycle, paths, activityStore) = Coordinator();
+        await using var _ = activityStore;
+        var staged = await coordinator.StageAsync(
+            new StageServerModChangePayload(profileId, ServerModStageAction.Add, "AANobbMI"), CancellationToken.None);
+        await coordinator.ApplyAsync(
+            new ApplyServerModsPayload(profileId, ModApplyTiming.Now, staged.Generation), "Desktop", CancellationToken.None);
+        await coordinator.WaitForIdleAsync(profileId);
+        var point = Assert.Single((await coordinator.GetAsync(profileId, CancellationToken.None)).RestorePoints);
+
+        await coordinator.RollbackAsync(
+            new RollbackServerModsPayload(profileId, point.Id, RestoreWorld: true, ModApplyTiming.Now), "Desktop", CancellationToken.None);
+        await coordinator.WaitForIdleAsync(profileId);
+
+        var rolledBack = await coordinator.GetAsync(profileId, CancellationToken.None);
+        Assert.Empty(rolledBack.Mods);
+        Assert.False(File.Exists(Path.Combine(paths.ResolveRootRelative($"Data/Servers/{profileId:D}/server/mods"), "sodium.jar")));
+        Assert.Null(rolledBack.PendingApply);
+        Assert.True(rolledBack.History[0].IsRollback);
+        Assert.Equal(ModChangeOutcome.Applied, rolledBack.History[0].Outcome);
+        Assert.Equal(["Back up world", "Deploy", "Restore world-1", "Deploy"], lifecycle.Calls);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => coordinator.RollbackAsync(
+            new RollbackServerModsPayload(profileId, "no-such-point", false, ModApplyTiming.Now), "Desktop", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task The_client_pack_lists_the_players_mods_with_their_downloads_and_loader()
+    {
+        var jar = Encoding.UTF8.GetBytes("sodium mod bytes");
+        _modrinth.Add("AANobbMI", "sodium", ModSideRequirement.Optional, jar);
+        var (coordinator, profileId, _, paths, activityStore) = Coordinator();
+        await using var _ = activityStore;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => coordinator.BuildClientPackAsync(profileId, CancellationToken.None));
+        var store = new ModServerStore(paths.ResolveRootRelative($"Data/Servers/{profileId:D}/Peldedex-Mods"));
+        var api = new ModrinthApiClient(new HttpClient { BaseAddress = _modrinth.BaseAddress }, "Peldedex/test");
+        var mods = await new ModSetPlanner(api, "1.21.1", "fabric", ".jar").AddAsync([], "AANobbMI", CancellationToken.None);
+        await store.WriteSetAsync(new ModSetDocument { Mods = mods, Generation = 3 }, CancellationToken.None);
+
+        var pack = await coordinator.BuildClientPackAsync(profileId, CancellationToken.None);
+
+        Assert.EndsWith(" (players).mrpack", pack.FileName);
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(pack.Content));
+        using var index = JsonDocument.Parse(zip.GetEntry("modrinth.index.json")!.Open());
+        var root = index.RootElement;
+        Assert.Equal("3", root.GetProperty("versionId").GetString());
+        Assert.Equal("1.21.1", root.GetProperty("dependencies").GetProperty("minecraft").GetString());
+        Assert.Equal("0.16.5", root.GetProperty("dependencies").GetProperty("fabric-loader").GetString());
+        var file = Assert.Single(root.GetProperty("files").EnumerateArray());
+        Assert.Equal("mods/sodium.jar", file.GetProperty("path").GetString());
+        Assert.Equal(Convert.ToHexStringLower(SHA1.HashData(jar)), file.GetProperty("hashes").GetProperty("sha1").GetString());
+        Assert.Equal(_modrinth.BaseAddress + "files/AANobbMI", file.GetProperty("downloads")[0].GetString());
+    }
+
+    private (ServerModCoordinator Coordinator, Guid ProfileId, StoppedServer Lifecycle, PeldedexPaths Paths, PeldedexActivityStore Activity) Coordinator()
+    {
+        var paths = PeldedexPaths.Discover(_root, _root);
+        var resolved = Minecraft();
+        var lifecycle = new StoppedServer();
+        var activityStore = new PeldedexActivityStore(paths);
+        var coordinator = new ServerModCoordinator(
+            (_, _) => Task.FromResult(resolved),
+            _ => Task.FromResult<IReadOnlyList<Guid>>([resolved.Profile.Id]),
+            lifecycle,
+            new PeldedexActivityRecorder(activityStore),
+            paths,
+            new ModrinthApiClient(new HttpClient { BaseAddress = _modrinth.BaseAddress }, "Peldedex/test"),
+            NullLogger<ServerModCoordinator>.Instance);
+        return (coordinator, resolved.Profile.Id, lifecycle, paths, activityStore);
+    }
+
+    private static ResolvedGameAdapterRuntimeProfile Minecraft()
+    {
+        var manifest = GameAdapterPackageCodecTests.Manifest().Deserialize<GameAdapterPackageV2Manifest>(
+            new JsonSerializerOptions { Converters = { new JsonStringEnumConverter(null, false) } })! with
+        {
+            Mods = new GameAdapterModsDefinition
+            {
+                ContentRelativePath = "Data/Servers/{profile-id}/server/mods",
+                FileExtension = ".jar",
+                ConfigRelativePaths = [],
+                LoaderDisplayName = "Fabric",
+                Deployment = GameAdapterModDeploymentKind.Folder,
+                StartupTimeoutSeconds = 60,
+                PlayerDownloads = GameAdapterModPlayerDownloads.ClientPack,
+                Source = new GameAdapterModSourceDefinition
+                {
+                    Provider = GameAdapterModSourceProviderKind.Modrinth, GameVersion = "1.21.1", Loader = "fabric",
+                    LoaderVersion = "0.16.5"
+                }
+            }
+        };
+        var keyId = new string('a', 64);
+        var envelope = GameAdapterPackageV2Codec.WriteCanonicalUnsignedEnvelope(manifest, keyId);
+        var package = GameAdapterPackageV2Compiler.Compile(new VerifiedGameAdapterPackageV2
+        {
+            Manifest = manifest,
+            SigningKeyId = keyId,
+            UnsignedEnvelopeSha256 = Convert.ToHexStringLower(SHA256.HashData(envelope)),
+            SignedUnsignedEnvelope = envelope,
+            ArchiveSha256 = new string('b', 64),
+            IsCompatible = true
+        });
+        return ResolvedGameAdapterRuntimeProfile.PackageV2(
+            GameAdapterProfileV2Materializer.Materialize(package, new GameAdapterProfileSetupV2()), package);
+    }
+
+    /// <summary>A server that is stopped: changes run at once, and world backups are numbered.</summary>
+    private sealed class StoppedServer : IServerModLifecycle
+    {
+        public List<string> Calls { get; } = [];
+
+        public bool ShutdownRequested => false;
+
+        public void SetStartAdmission(Func<ResolvedGameAdapterRuntimeProfile, CancellationToken, Task>? admission)
+        {
+        }
+
+        public Task<ServerStatus> GetStatusAsync(Guid profileId, CancellationToken cancellationToken) =>
+            Task.FromResult(new ServerStatus { ProfileId = profileId, State = ServerState.Stopped });
+
+        public Task<ServerTelemetryResult> GetTelemetryAsync(Guid profileId, CancellationToken cancellationToken) =>
+            throw new InvalidOperationException("A stopped server has no telemetry.");
+
+        public Task<ServerStatus> StartAsync(Guid profileId, CancellationToken cancellationToken) =>
+            throw new InvalidOperationException("The test never starts the server.");
+
+        public Task StopAsync(Guid profileId, CancellationToken cancellationToken)
+        {
+            Calls.Add("Stop");
+            return Task.CompletedTask;
+        }
+
+        public Task<string> CreateWorldBackupAsync(Guid profileId, CancellationToken cancellationToken)
+        {
+            Calls.Add("Back up world");
+            return Task.FromResult("world-" + Calls.Count);
+        }
+
+        public Task RestoreWorldBackupAsync(Guid profileId, string backupId, CancellationToken cancellationToken)
+        {
+            Calls.Add("Restore " + backupId);
+            return Task.CompletedTask;
+        }
+
+        public async Task<T> ExecuteWhileStoppedAsync<T>(
+            Guid profileId, Func<CancellationToken, Task<T>> operation, CancellationToken cancellationToken)
+        {
+            Calls.Add("Deploy");
+            return await operation(cancellationToken);
+        }
     }
 
     [Fact]
@@ -133,6 +297,7 @@ public sealed class ServerModsTests : IDisposable
                         .Where(_projects.ContainsKey).Select(Project)) + "]"),
                     ["v2", "project", var id, "version"] => Json("[" + Version(id) + "]"),
                     ["v2", "version", var version] => Json(Version(Reverse(version))),
+                    ["v2", "version_files"] => Json(VersionFiles(context.Request.InputStream)),
                     ["files", var id] => _projects[id].File,
                     _ => [],
                 };
@@ -140,6 +305,17 @@ public sealed class ServerModsTests : IDisposable
                 await context.Response.OutputStream.WriteAsync(body);
                 context.Response.Close();
             }
+        }
+
+        // The hash lookup: each asked SHA-512 that a project's file has, keyed to that file's version.
+        private string VersionFiles(Stream request)
+        {
+            var hashes = System.Text.Json.JsonDocument.Parse(request).RootElement.GetProperty("hashes")
+                .EnumerateArray().Select(hash => hash.GetString()!).ToHashSet();
+            return "{" + string.Join(",", _projects.Keys
+                .Select(id => (id, Hash: Convert.ToHexStringLower(SHA512.HashData(_projects[id].File))))
+                .Where(pair => hashes.Contains(pair.Hash))
+                .Select(pair => $"\"{pair.Hash}\":{Version(pair.id)}")) + "}";
         }
 
         private static IEnumerable<string> Ids(string json) => System.Text.Json.JsonSerializer.Deserialize<string[]>(json)!;
@@ -159,7 +335,7 @@ public sealed class ServerModsTests : IDisposable
             return $$"""
                 {"id":"{{Reverse(id)}}","project_id":"{{id}}","version_number":"1.0.0","version_type":"release","date_published":"2025-01-01T00:00:00Z",
                  "game_versions":["1.21.1"],"loaders":["fabric"],
-                 "files":[{"url":"{{BaseAddress}}files/{{id}}","filename":"{{project.Slug}}.jar","hashes":{"sha512":"{{Convert.ToHexStringLower(SHA512.HashData(project.File))}}"},"size":{{project.File.Length}},"primary":true}],
+                 "files":[{"url":"{{BaseAddress}}files/{{id}}","filename":"{{project.Slug}}.jar","hashes":{"sha512":"{{Convert.ToHexStringLower(SHA512.HashData(project.File))}}","sha1":"{{Convert.ToHexStringLower(SHA1.HashData(project.File))}}"},"size":{{project.File.Length}},"primary":true}],
                  "dependencies":[{{dependencies}}]}
                 """;
         }
