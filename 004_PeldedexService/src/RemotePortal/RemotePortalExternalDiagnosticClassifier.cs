@@ -48,24 +48,24 @@ internal static class RemotePortalExternalDiagnosticClassifier
         string transport = result.Protocol == "peldedex-udp-echo" ? "UDP" : "TCP";
         // Statuses the Portal is not expected to send collapse to Unavailable rather than passing
         // through.
-        ExternalCheckStatus status = result.Status is ExternalCheckStatus.Reachable
-            or ExternalCheckStatus.Silent
+        ExternalCheckStatus status = result.Status is ExternalCheckStatus.Open
+            or ExternalCheckStatus.Failed
             or ExternalCheckStatus.Unavailable
             ? result.Status
             : ExternalCheckStatus.Unavailable;
-        // Reachable and Silent get fixed wording even when the Portal also sent a message.
+        // Open and Failed get fixed wording even when the Portal also sent a message.
         string message = status switch
         {
-            ExternalCheckStatus.Reachable => "Reachable from the internet.",
-            ExternalCheckStatus.Silent => "No reply from the internet.",
+            ExternalCheckStatus.Open => "Reachable from the internet.",
+            ExternalCheckStatus.Failed => "No reply from the internet.",
             _ => ProjectUnavailableMessage(result.Message, transport),
         };
-        // Flagged survives only for Silent; Reachable and Unavailable results are always
+        // Flagged survives only for Failed; Open and Unavailable results are always
         // unflagged.
         return result with
         {
             Status = status,
-            Flagged = status == ExternalCheckStatus.Silent && result.Flagged,
+            Flagged = status == ExternalCheckStatus.Failed && result.Flagged,
             Message = message,
         };
     }
