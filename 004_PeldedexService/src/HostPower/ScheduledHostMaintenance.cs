@@ -88,7 +88,7 @@ internal sealed class ScheduledHostMaintenance(
             var status = await runtimeStore.GetAsync(server.ProfileId, cancellationToken).ConfigureAwait(false);
             // A server is recovered only if it is still stopped and not already set to start. One
             // that is running, set to start, or has no runtime state is left alone.
-            if (status is not null && status.State == Core.Runtime.ServerState.Stopped && status.DesiredState != Core.Runtime.DesiredServerState.Start)
+            if (status is not null && status.State == Core.Runtime.ServerState.Stopped && status.DesiredState != Core.Runtime.DesiredServerState.Running)
             {
                 reservations.Add(new GameMaintenanceReservation(server.ProfileId, server.DisplayName, true, 0, null, null, true, false));
             }
@@ -202,7 +202,7 @@ internal sealed class ScheduledHostMaintenance(
         {
             var status = await runtimeStore.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
             // A server with no runtime state is never captured.
-            var restartAfterUpdate = status?.DesiredState == Core.Runtime.DesiredServerState.Start;
+            var restartAfterUpdate = status?.DesiredState == Core.Runtime.DesiredServerState.Running;
             var capture = restartAfterUpdate || status?.State == Core.Runtime.ServerState.Running;
             if (!capture && status is not null)
             {
