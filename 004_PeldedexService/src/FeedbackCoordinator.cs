@@ -3,7 +3,7 @@ using Peldedex.Core.Feedback;
 
 namespace Peldedex.Service.Diagnostics;
 
-sealed class FeedbackCoordinator
+sealed partial class FeedbackCoordinator
 {
     private readonly FeedbackSecretStore _store;
     private readonly FeedbackApiClient _api;
