@@ -26,14 +26,14 @@ internal sealed class FeedbackDiagnosticsCoordinator
         new[] { "Check account link", "Collect redaction secrets",
             "Read Service log", "Redact log text", "Build preview ZIP" },
         null,
-        PeldedexActivityOperation.FeedbackDiagnostics,
+        PeldedexActivityOperation.Diagnostics,
         "Feedback diagnostic preview",
         "The local diagnostic preview is ready for review.");
     internal static readonly ProgressedChange UploadChange = new(
         "Uploading reviewed logs",
         new[] { "Check approved preview", "Upload approved logs",
             "Check upload receipt" }, null,
-        PeldedexActivityOperation.FeedbackDiagnostics,
+        PeldedexActivityOperation.Diagnostics,
         "Feedback diagnostic upload",
         "The website confirmed the diagnostic upload.");
 
@@ -41,7 +41,7 @@ internal sealed class FeedbackDiagnosticsCoordinator
         Peldedex.Core.Feedback.FeedbackDiagnosticsResult result)
     {
         return result.State
-            == Peldedex.Core.Feedback.FeedbackDiagnosticsState.Prepared
+            == Peldedex.Core.Feedback.FeedbackDiagnosticsState.PreviewReady
             ? PreviewChange.CompletedMessage
             : "The local diagnostic preview was not prepared. Review the " +
               "diagnostic status before trying again.";
@@ -116,7 +116,7 @@ internal sealed class FeedbackDiagnosticsCoordinator
                 _previews.Invalidate();
                 _status = _status with
                 {
-                    State = FeedbackDiagnosticsState.Failed,
+                    State = FeedbackDiagnosticsState.Unavailable,
                     Preview = null,
                     Detail = "The local diagnostic preview expired. Prepare and "
                         + "review a new preview before uploading."
@@ -256,7 +256,7 @@ internal sealed class FeedbackDiagnosticsCoordinator
                 _preview = new PreviewContext(credentials, reportId, binding, result);
                 return _status = _status with
                 {
-                    State = FeedbackDiagnosticsState.Prepared,
+                    State = FeedbackDiagnosticsState.PreviewReady,
                     Preview = result,
                     Detail = "Review every included text page. Redaction is not " +
                         "proof all personal details were removed. Upload requires " +
@@ -363,7 +363,7 @@ internal sealed class FeedbackDiagnosticsCoordinator
                         "did not match its approved descriptor.");
                 }
                 // A cancel before this point leaves no submission, so the failure is reported as
-                // Failed or Cancelled. After the next lines, any failure becomes Uncertain.
+                // Unavailable or Cancelled. After the next lines, any failure becomes Uncertain.
                 operation.Token.ThrowIfCancellationRequested();
                 // A new submission id is created for each upload and pinned before the network
                 // call. This lets CheckStatusAsync ask about this attempt even if the response is
@@ -652,7 +652,7 @@ internal sealed class FeedbackDiagnosticsCoordinator
             return _status = _status with
             {
                 State = _submission is null
-                    ? FeedbackDiagnosticsState.Failed
+                    ? FeedbackDiagnosticsState.Unavailable
                     : FeedbackDiagnosticsState.Uncertain,
                 Detail = detail
             };
@@ -669,7 +669,7 @@ internal sealed class FeedbackDiagnosticsCoordinator
             _previews.Invalidate();
             _status = new FeedbackDiagnosticsResult
             {
-                State = FeedbackDiagnosticsState.Failed,
+                State = FeedbackDiagnosticsState.Unavailable,
                 Detail = "The installation link changed or authorization became " +
                     "unavailable. Previous diagnostic previews and submissions " +
                     "cannot be reused with another link."
@@ -682,9 +682,7 @@ internal sealed class FeedbackDiagnosticsCoordinator
     {
         // Uses invariant formatting so numbers do not depend on culture. Account 7, epoch 3 and
         // report 42 give "7|<installation>|<fingerprint>|3|42".
-        return FormattableString.Invariant($"{credentials.Enrollment.AccountId}|" +
-            $"{credentials.Enrollment.InstallationId}|" +
-            $"{credentials.Enrollment.KeyFingerprint}|{credentials.Epoch}|{reportId}");
+        return FormattableString.Invariant($"{credentials.Enrollment.AccountId}|{credentials.Enrollment.InstallationId}|{credentials.Enrollment.KeyFingerprint}|{credentials.Epoch}|{reportId}");
     }
     private sealed record ReportsContext(FeedbackDiagnosticCredentialSnapshot Credentials,
         IReadOnlyList<FeedbackDiagnosticReport> Reports);
