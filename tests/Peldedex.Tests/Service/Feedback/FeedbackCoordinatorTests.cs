@@ -9,7 +9,7 @@ namespace Peldedex.Tests.Service.Feedback;
 
 public sealed class FeedbackCoordinatorTests : IDisposable
 {
-    private sealed class PlainProtector : Peldedex.Service.IFeedbackSecretProtector
+    private sealed class PlainProtector : IFeedbackSecretProtector
     {
         public byte[] Protect(byte[] clear) => clear.ToArray();
         public byte[] Unprotect(byte[] cipher) => cipher.ToArray();
