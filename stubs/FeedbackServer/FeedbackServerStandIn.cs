@@ -1,6 +1,7 @@
 // Stand-in for the Feedback website, which cannot be had here: an HTTP server on 127.0.0.1 that
-// starts a pairing for the posted key, approves it on the first poll, and confirms a claim only
-// when its signature verifies with that key. Every other path answers 404.
+// starts a pairing for the posted key, approves it on the first poll, hands out purpose-bound
+// challenges, and confirms a claim, heartbeat or status only when its signature verifies with that
+// key. Every other path answers 404.
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -14,7 +15,9 @@ public sealed class FeedbackServerStandIn : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly Dictionary<string, (string PublicKey, string Secret, string PairingId)> _installations = [];
-    private readonly Dictionary<string, (string InstallationId, string Nonce, long ExpiresAt)> _challenges = [];
+    private readonly Dictionary<string, (string InstallationId, string Purpose, string Nonce, long ExpiresAt)> _challenges = [];
+    /// <summary>The usage consent of each heartbeat taken, in order.</summary>
+    public readonly List<bool> Heartbeats = [];
     public const long AccountId = 42;
 
     public FeedbackServerStandIn()
@@ -73,34 +76,41 @@ public sealed class FeedbackServerStandIn : IDisposable
             return (200, new
             {
                 state = "approved", accountId = AccountId, installationId = known.Key,
-                keyFingerprint = Fingerprint(known.Value.PublicKey)[..12], challenge = NewChallenge(known.Key, now)
+                keyFingerprint = Fingerprint(known.Value.PublicKey)[..12], challenge = NewChallenge(known.Key, now, "claim")
             });
         }
-        if (parts is ["installations", var id, "claim"] && id == known.Key)
+        if (parts is ["installations", var asked, "challenge"] && asked == known.Key)
+        {
+            var purpose = body.GetProperty("purpose").GetString();
+            return (200, new { protocolVersion = 1, accountId = AccountId, installationId = asked, purpose, challenge = NewChallenge(asked, now, purpose!), serverTime = now });
+        }
+        if (parts is ["installations", var id, var signedPurpose and ("claim" or "heartbeat" or "status")] && id == known.Key)
         {
             var challengeId = body.GetProperty("challengeId").GetString()!;
-            if (!_challenges.Remove(challengeId, out var challenge) || challenge.InstallationId != id || challenge.ExpiresAt < now)
+            var usageOptIn = body.GetProperty("usageOptIn").GetBoolean();
+            if (!_challenges.Remove(challengeId, out var challenge) || challenge.InstallationId != id || challenge.Purpose != signedPurpose || challenge.ExpiresAt < now)
                 return (409, new { error = "challenge" });
             using var key = ECDsa.Create();
             key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(known.Value.PublicKey), out _);
-            var signed = FeedbackProtocol.SigningBytes("claim", AccountId, id, challengeId, challenge.Nonce, challenge.ExpiresAt,
-                body.GetProperty("clientVersion").GetString()!, false);
+            var signed = FeedbackProtocol.SigningBytes(signedPurpose, AccountId, id, challengeId, challenge.Nonce, challenge.ExpiresAt,
+                body.GetProperty("clientVersion").GetString()!, usageOptIn);
             if (!key.VerifyData(signed, Convert.FromBase64String(body.GetProperty("signature").GetString()!), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
                 return (403, new { error = "signature" });
+            if (signedPurpose == "heartbeat") Heartbeats.Add(usageOptIn);
             return (200, new
             {
-                state = "linked", installationId = id, accountId = AccountId, displayName = "Tester", usageOptIn = false,
-                lastHeartbeatAt = (long?)null, observedUsageSeconds = 0, heartbeatIntervalSeconds = 900, serverTime = now
+                state = "linked", installationId = id, accountId = AccountId, displayName = "Tester", usageOptIn,
+                lastHeartbeatAt = signedPurpose == "heartbeat" ? now : (long?)null, observedUsageSeconds = 0, heartbeatIntervalSeconds = 900, serverTime = now
             });
         }
         return (404, new { error = "not found" });
     }
 
-    private object NewChallenge(string installationId, long now)
+    private object NewChallenge(string installationId, long now, string purpose)
     {
         var id = Guid.NewGuid().ToString("D");
         var nonce = NewSecret();
-        _challenges[id] = (installationId, nonce, now + 120);
+        _challenges[id] = (installationId, purpose, nonce, now + 120);
         return new { id, nonce, expiresAt = now + 120 };
     }
 

@@ -30,13 +30,26 @@ public sealed class FeedbackCoordinatorTests : IDisposable
         Directory.Delete(_root, true);
     }
 
+    private readonly SteppedClock _clock = new();
+
+    private (FeedbackCoordinator Coordinator, FeedbackSecretStore Store) Create()
+    {
+        var store = new FeedbackSecretStore(PeldedexPaths.Discover(_root, _root), new PlainProtector());
+        var api = new FeedbackApiClient(new OfficialEndpointOptions { FeedbackServiceBaseUri = _server.BaseUri });
+        return (new FeedbackCoordinator(store, api, _clock, "1.2.3"), store);
+    }
+
+    private async Task LinkAsync(FeedbackCoordinator coordinator)
+    {
+        await coordinator.BeginPairingAsync(CancellationToken.None);
+        _clock.Now = _clock.Now.AddSeconds(5);
+        await coordinator.RunCycleAsync(CancellationToken.None);
+    }
+
     [Fact]
     public async Task Pairing_is_polled_when_due_and_claimed_into_a_confirmed_link()
     {
-        var clock = new SteppedClock();
-        var store = new FeedbackSecretStore(PeldedexPaths.Discover(_root, _root), new PlainProtector());
-        var api = new FeedbackApiClient(new OfficialEndpointOptions { FeedbackServiceBaseUri = _server.BaseUri });
-        var coordinator = new FeedbackCoordinator(store, api, clock, "1.2.3");
+        var (coordinator, store) = Create();
 
         var pairing = await coordinator.BeginPairingAsync(CancellationToken.None);
         Assert.Equal(FeedbackLinkState.Pairing, pairing.State);
@@ -46,7 +59,7 @@ public sealed class FeedbackCoordinatorTests : IDisposable
         await coordinator.RunCycleAsync(CancellationToken.None);
         Assert.Equal(FeedbackLinkState.Pairing, (await coordinator.GetStatusAsync(CancellationToken.None)).State);
 
-        clock.Now = clock.Now.AddSeconds(5);
+        _clock.Now = _clock.Now.AddSeconds(5);
         await coordinator.RunCycleAsync(CancellationToken.None);
         var linked = await coordinator.GetStatusAsync(CancellationToken.None);
         Assert.Equal(FeedbackLinkState.Linked, linked.State);
@@ -55,5 +68,32 @@ public sealed class FeedbackCoordinatorTests : IDisposable
         Assert.False(linked.UsageOptIn);
         Assert.True((await store.ReadAsync(CancellationToken.None))!.Linked);
         Assert.True(coordinator.IsDiagnosticCredentialCurrent(await coordinator.GetDiagnosticCredentialsAsync(CancellationToken.None)));
+    }
+
+    [Fact]
+    public async Task Heartbeats_carry_consent_every_900_seconds_and_an_opt_out_is_sent_once()
+    {
+        var (coordinator, store) = Create();
+        await LinkAsync(coordinator);
+
+        // Opting in schedules a cycle at once; the next heartbeat then waits 900 seconds.
+        await coordinator.SetUsageAsync(true, CancellationToken.None);
+        await coordinator.RunCycleAsync(CancellationToken.None);
+        _clock.Now = _clock.Now.AddSeconds(899);
+        await coordinator.RunCycleAsync(CancellationToken.None);
+        Assert.Equal([true], _server.Heartbeats);
+        Assert.NotNull((await coordinator.GetStatusAsync(CancellationToken.None)).LastHeartbeatAt);
+
+        await coordinator.SetUsageAsync(false, CancellationToken.None);
+        Assert.True((await store.ReadAsync(CancellationToken.None))!.PendingOptOut);
+        await coordinator.RunCycleAsync(CancellationToken.None);
+        Assert.Equal([true, false], _server.Heartbeats);
+        Assert.False((await store.ReadAsync(CancellationToken.None))!.PendingOptOut);
+
+        // With usage off, the next cycle only refreshes the status.
+        _clock.Now = _clock.Now.AddSeconds(900);
+        await coordinator.RunCycleAsync(CancellationToken.None);
+        Assert.Equal([true, false], _server.Heartbeats);
+        Assert.Equal(FeedbackLinkState.Linked, (await coordinator.GetStatusAsync(CancellationToken.None)).State);
     }
 }
