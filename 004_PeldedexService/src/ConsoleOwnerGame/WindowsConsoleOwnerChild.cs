@@ -6,7 +6,7 @@ namespace Peldedex.Service.ConsoleOwnerGame;
 /// The Windows console child a console owner hosts. Holds the exit-tuple rule its retirement
 /// policy calls.
 /// </summary>
-internal sealed class WindowsConsoleOwnerChild
+internal sealed partial class WindowsConsoleOwnerChild
 {
     /// <summary>
     /// Both reads must show the expected process exited, with the same exit time: positive, no
