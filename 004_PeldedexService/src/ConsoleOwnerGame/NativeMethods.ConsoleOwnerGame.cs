@@ -104,4 +104,9 @@ internal static partial class NativeMethods
     [DllImport("kernel32.dll", EntryPoint = "GetExitCodeProcess", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     internal static extern bool ConsoleOwnerGameGetExitCode(SafeProcessHandle process, out uint code);
+
+    [DllImport("kernel32.dll", EntryPoint = "GetFileInformationByHandleEx", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    internal static extern bool ConsoleOwnerGameReadStreams(SafeFileHandle file, int informationClass,
+        byte[] buffer, uint size);
 }
