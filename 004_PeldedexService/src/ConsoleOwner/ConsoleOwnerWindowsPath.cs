@@ -6,7 +6,7 @@ namespace Peldedex.Service.ConsoleOwner;
 /// </summary>
 internal static class ConsoleOwnerWindowsPath
 {
-    internal static string ToExtended(string path)
+    internal static string ToExtended(this string path)
     {
         if (path.StartsWith("\\\\?\\", StringComparison.Ordinal)) return path;
         var full = Path.GetFullPath(path);

@@ -267,7 +267,7 @@ internal sealed partial class ConsoleOwnerGameSessionStore : IConsoleOwnerGameJo
             throw new InvalidDataException("Private launch plan bound exceeded.");
         // The inputs are validated with fixed 64-character values in the protected and MAC fields
         // before anything is created on disk.
-        ConsoleOwnerGameContract.Validate(new(2, 1, binding, owner, runId,
+        ConsoleOwnerGameContract.Validate(new ConsoleOwnerGameReceipt(2, 1, binding, owner, runId,
             planId, ConsoleOwnerGamePhase.Prepared, null, ConsoleOwnerGameHold.None,
             new string('p', 64), new string('k', 64), new string('0', 64), null,
             null, null));
