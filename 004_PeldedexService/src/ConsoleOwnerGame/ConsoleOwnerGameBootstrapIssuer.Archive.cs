@@ -5,6 +5,12 @@ namespace Peldedex.Service.ConsoleOwnerGame;
 
 internal sealed partial class ConsoleOwnerGameBootstrapIssuer
 {
+    /// <summary>
+    /// Coordinates of a retained first-start fault: the issuer phase (0 to 12) and whether the
+    /// supplied token and the owned deadline were cancelled (1 yes, 0 no, -1 unknown).
+    /// </summary>
+    internal sealed record RetainedStartupFailure(int Phase, int SuppliedTokenCancelled, int OwnedDeadlineCancelled);
+
     /// <summary>The archive steps of one session, begun and completed strictly in this order.</summary>
     internal enum ArchiveStep
     {
