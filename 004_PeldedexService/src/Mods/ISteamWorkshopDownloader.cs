@@ -10,7 +10,7 @@ internal interface ISteamWorkshopDownloader
     /// The item id is a string while the app id is numeric; the returned directory stays staged
     /// until a caller commits it.
     /// </summary>
-    Task<(string StagedDirectory, long SizeBytes)> DownloadAsync(
+    Task<(string BundleHash, long Bytes)> DownloadAsync(
         long workshopAppId, string itemId,
         ModContentStore store,
         Func<string, Task> progress,

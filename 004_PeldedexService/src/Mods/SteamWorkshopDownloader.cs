@@ -60,9 +60,9 @@ internal sealed class SteamWorkshopDownloader : ISteamWorkshopDownloader
             string steamCmd = (await bootstrapper.EnsureInstalledAsync(null, cancellationToken).ConfigureAwait(false))
                 .ExecutablePath;
 
-            // Refused unless the portable SteamCMD executable reports Available, so a download
+            // Refused unless the portable SteamCMD executable reports NotRunning, so a download
             // never runs alongside an install or update.
-            if (_processQuery.GetState(Path.GetFullPath(steamCmd)) != PortableSteamCmdExecutableState.Available)
+            if (_processQuery.GetState(Path.GetFullPath(steamCmd)) != PortableSteamCmdProcessState.NotRunning)
             {
                 throw new InvalidOperationException("SteamCMD is busy installing or updating a game. Try again when it finishes.");
             }
