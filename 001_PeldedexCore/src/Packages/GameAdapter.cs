@@ -280,6 +280,7 @@ public enum GameAdapterProbeSourceKind
     HttpJsonQuery,
     SampQuery,
     TextPrefix,
+    PackageRootFile,
 }
 
 public enum GameAdapterProbeValuePredicate
