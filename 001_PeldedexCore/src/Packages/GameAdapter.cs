@@ -282,6 +282,7 @@ public enum GameAdapterProbeSourceKind
     HttpJsonQuery,
     SampQuery,
     TextPrefix,
+    PackageRootFile,
 }
 
 public enum GameAdapterProbeValuePredicate
