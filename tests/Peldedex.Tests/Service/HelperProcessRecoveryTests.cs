@@ -5,6 +5,9 @@ using Peldedex.Service.Hosting;
 
 namespace Peldedex.Tests.Service;
 
+// PeldedexHelperProcesses records every adopted helper process-wide, and the recovery ends them, so the
+// tests that adopt helpers run one at a time.
+[Collection("Helper processes")]
 public class HelperProcessRecoveryTests : IDisposable
 {
     private readonly string _home = Path.Combine(Path.GetTempPath(), "peldedex-helpers-" + Guid.NewGuid().ToString("N"));

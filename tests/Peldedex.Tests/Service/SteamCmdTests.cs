@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Peldedex.Tests.Service;
 
+[Collection("Helper processes")]
 public sealed class SteamCmdTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "peldedex-steamcmd-" + Guid.NewGuid().ToString("N"));
