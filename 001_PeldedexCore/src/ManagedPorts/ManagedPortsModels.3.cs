@@ -23,6 +23,9 @@ public sealed record ManagedPortsConfiguration
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? ManualRouterDriverId { get; init; }
+
+    public string ReportedWrongRouterDriverId { get; init; } = string.Empty;
+    public string AllowedUntestedRouterPackageId { get; init; } = string.Empty;
 }
 
 public sealed partial record ManagedPortsRouterIdentity(

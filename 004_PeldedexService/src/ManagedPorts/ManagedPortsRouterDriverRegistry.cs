@@ -15,12 +15,6 @@ internal sealed class ManagedPortsRouterDriverRegistry
     private readonly RouterEntitlements? entitlements;
 
     private readonly IReadOnlyDictionary<string, IManagedPortsRouterDriver> compiledIn;
-    /// <summary>
-    /// Keyed by listing instance, compared by reference. A listing object keeps its driver while it
-    /// is alive, and a provider that hands out new listing objects gets new drivers built for them.
-    /// The table itself does not keep a listing alive.
-    /// </summary>
-    private readonly ConditionalWeakTable<RouterPackageListing, IManagedPortsRouterDriver> packageDrivers = new();
 
     internal const string PasswordRejectedDetail = "Password rejected: the router did not accept the user name or password. Enter them again and save.";
 
@@ -43,55 +37,14 @@ internal sealed class ManagedPortsRouterDriverRegistry
         FrontPageFetcher = RouterFrontPages.FetchAsync;
     }
 
-    // How a delivered package is turned into its package driver. Unset, one is built over the entitlements.
-    internal Func<RouterPackageListing, PackageManagedPortsRouterDriver?>? CreatePackageDriver { get; init; }
-
-    // The set the Service runs right now. A delivered package becomes a package driver; without a package
-    // provider it is the compiled-in set.
-    // The package drivers themselves are kept per listing, not rebuilt for every request.
-    private IReadOnlyDictionary<string, IManagedPortsRouterDriver> byId
-    {
-        get
-        {
-            // Without a package provider, this returns the compiled-in dictionary itself. With
-            // one, a fresh dictionary is built on every read from the provider's current listings,
-            // so each call site sees the listings as they stand at that moment.
-            if (packages is null)
-                return compiledIn;
-
-            // A compiled-in entry is never displaced: a delivered listing keeps its own id and would
-            // otherwise shadow a driver that works here.
-            var delivered = new Dictionary<string, IManagedPortsRouterDriver>(compiledIn, StringComparer.OrdinalIgnoreCase);
-            foreach (var listing in packages.Current.All)
-                if (!delivered.ContainsKey(listing.PackageId))
-                    delivered[listing.PackageId] = packageDrivers.GetValue(listing, CreateDriver);
-
-            return delivered;
-        }
-    }
-
-    // A delivered package becomes a package driver, wrapped as a guidance driver when its listing carries
-    // guidance.
-    private IManagedPortsRouterDriver CreateDriver(RouterPackageListing package)
-    {
-        // A factory that returns null falls back to the default construction. Without
-        // entitlements, the package driver is given NoRouterPackages.Instance.
-        var driver = CreatePackageDriver?.Invoke(package)
-            ?? new PackageManagedPortsRouterDriver(package, (IRouterPackageSource?)entitlements ?? NoRouterPackages.Instance);
-        // The wrapper is what gets cached and looked up, so type checks elsewhere see
-        // GuidancePackageRouterDriver. FamilyOf returns null for it, so a guidance driver is never
-        // licensed.
-        return package.Guidance is not null
-            ? new GuidancePackageRouterDriver(driver)
-            : driver;
-    }
+    // The set the Service runs right now: the compiled-in set.
+    private IReadOnlyDictionary<string, IManagedPortsRouterDriver> byId => compiledIn;
 
     // The licensed family a driver belongs to, or null where none is needed: the fallbacks, guidance
     // packages and the free compiled-in families.
     internal static string? FamilyOf(IManagedPortsRouterDriver driver) => driver switch
     {
-        IManagedPortsFallbackRouterDriver or GuidancePackageRouterDriver => null,
-        PackageManagedPortsRouterDriver package => package.Listing.Family,
+        IManagedPortsFallbackRouterDriver => null,
         _ => RouterFamilies.Free.Contains(driver.Descriptor.Id) ? null : driver.Descriptor.Id
     };
 
@@ -101,11 +54,9 @@ internal sealed class ManagedPortsRouterDriverRegistry
         ? held.Descriptor.Label
         : packages?.Current.All.FirstOrDefault(listing => listing.Family == family)?.ShortName ?? family;
 
-    // The entitlement for a driver's family: a package driver is judged by its listing, any other driver
-    // by its family.
-    private async Task<RouterEntitlement> EntitleAsync(IManagedPortsRouterDriver driver, string family, CancellationToken cancellationToken) => driver is PackageManagedPortsRouterDriver package
-        ? await entitlements!.EnsurePackageAsync(package.Listing, cancellationToken).ConfigureAwait(false)
-        : await entitlements!.EnsureCompiledInAsync(family, cancellationToken).ConfigureAwait(false);
+    // The entitlement for a driver's family.
+    private async Task<RouterEntitlement> EntitleAsync(IManagedPortsRouterDriver driver, string family, CancellationToken cancellationToken) =>
+        await entitlements!.EnsureCompiledInAsync(family, cancellationToken).ConfigureAwait(false);
 
     // The drivers that have code here, by display name, for the client to say what it can do on this PC.
     internal IReadOnlyList<ManagedPortsRouterDriverDescriptor> ImplementedDrivers =>
@@ -119,20 +70,15 @@ internal sealed class ManagedPortsRouterDriverRegistry
         return operations is not null;
     }
 
-    // The delivered package behind a package driver whose listing is untested.
+    // The delivered package behind a package driver whose listing is untested: no package driver runs here.
     internal bool TryGetUntestedPackage(string packageId, out RouterPackageListing? package)
     {
-        // Only a package driver counts here. A guidance wrapper around an untested listing does
-        // not.
-        var driver = byId.TryGetValue(packageId ?? string.Empty, out var found) ? found as PackageManagedPortsRouterDriver : null;
-        package = driver?.Listing is { Level: RouterPackageLevel.Untested } listing ? listing : null;
-        return package is not null;
+        package = null;
+        return false;
     }
 
-    // Whether a driver is a package that gives guidance rather than runs one: the client shows the text
-    // instead of a diagnosis and an action.
-    internal bool GivesGuidance(string driverId) =>
-        byId.TryGetValue(driverId ?? string.Empty, out var driver) && driver is GuidancePackageRouterDriver;
+    // Whether a driver is a package that gives guidance rather than runs one: no package driver runs here.
+    internal bool GivesGuidance(string driverId) => false;
 
     internal bool TryGetDescriptor(string driverId, out ManagedPortsRouterDriverDescriptor? descriptor)
     {
@@ -154,15 +100,6 @@ internal sealed class ManagedPortsRouterDriverRegistry
     // definition. Null for any other driver, in which case the overview keeps the card it is given.
     internal string? TestedHoverText(ManagedPortsRouterDriverDescriptor descriptor)
     {
-        if (byId.TryGetValue(descriptor.Id, out var driver))
-        {
-            if (driver is PackageManagedPortsRouterDriver package)
-                return RouterPackageText.HoverText(package.Listing);
-
-            if (driver is GuidancePackageRouterDriver guidance)
-                return RouterPackageText.HoverText(guidance.Listing);
-        }
-
         // Without a definition provider, the built-in set is used. The id must still be in
         // KnownRouters, whatever the set holds.
         var set = (definitions ?? RouterDefinitionProvider.BuiltInOnly).Current;
@@ -274,7 +211,7 @@ internal sealed class ManagedPortsRouterDriverRegistry
     }
 
     // The remembered pick wins where it answered. Otherwise a single specific driver stands; where fallbacks
-    // answered too, a guidance package or a package that may not change this setup does not count as one.
+    // answered too, it still stands.
     // With no specific driver, the most capable fallback wins unless two share its rank; failing that, a
     // single answer of any kind stands, and otherwise nothing is chosen.
     private static (IManagedPortsRouterDriver Driver, ManagedPortsRouterDetection Detection)? Choose(
@@ -289,10 +226,8 @@ internal sealed class ManagedPortsRouterDriverRegistry
         }
 
         var fallback = answered.Where(match => match.Driver is IManagedPortsFallbackRouterDriver).ToArray();
-        // With no fallback answering, every specific match counts. With fallbacks present, a
-        // guidance driver does not count, and a package counts unless MayChange returns false. A
-        // compiled-in driver gives null from the cast and so counts.
-        var mayChange = answered.Where(match => match.Driver is not IManagedPortsFallbackRouterDriver && (fallback.Length == 0 || (match.Driver is not GuidancePackageRouterDriver && (match.Driver as PackageManagedPortsRouterDriver)?.MayChange(configuration) != false))).ToArray();
+        // Every specific match counts.
+        var mayChange = answered.Where(match => match.Driver is not IManagedPortsFallbackRouterDriver).ToArray();
         if (mayChange.Length == 1)
             return mayChange[0];
 
@@ -383,11 +318,6 @@ internal sealed class ManagedPortsRouterDriverRegistry
                 bool recognised;
                 try
                 {
-                    if (candidate is PackageManagedPortsRouterDriver package)
-                        recognised = await package.IdentifyAsync(configuration, cancellationToken).ConfigureAwait(false);
-                    else if (candidate is GuidancePackageRouterDriver guidance)
-                        recognised = await guidance.IdentifyAsync(configuration, cancellationToken).ConfigureAwait(false);
-                    else
                     {
                         // A compiled-in driver with no fingerprint is never recognised here. A
                         // page beyond the root pages is fetched only when a fingerprint names it.
@@ -452,8 +382,6 @@ internal sealed class ManagedPortsRouterDriverRegistry
         return new ManagedPortsRouterIdentification(driver?.Descriptor, ownership?.Descriptor, fetched || fetchedSecure, fromResolve)
         {
             HoverText = driver is null ? null : TestedHoverText(driver.Descriptor),
-            IsGuidance = driver is GuidancePackageRouterDriver,
-            Untested = driver is PackageManagedPortsRouterDriver { Listing.Level: RouterPackageLevel.Untested } untested ? untested.Listing : null,
         };
     }
 
@@ -469,10 +397,7 @@ internal sealed class ManagedPortsRouterDriverRegistry
     }
 
     // The text a guidance package gives for its router, or a plain refusal for any other driver.
-    internal string GuidanceText(string driverId) =>
-        byId.TryGetValue(driverId, out var driver) && driver is GuidancePackageRouterDriver guidance
-            ? RouterPackageText.GuidanceDetail(guidance.Listing)
-            : "Peldedex can't manage this router.";
+    internal string GuidanceText(string driverId) => "Peldedex can't manage this router.";
 
     // The licensing message for a driver this PC may not run, naming the family the licence does hold.
     internal string NotEntitledText(RouterEntitlement entitlement, string driverId)

@@ -8,4 +8,7 @@ internal sealed record RouterEntitlement(
     RouterEntitlementState State,
     string Family,
     string? HeldFamily,
-    DateTimeOffset? RetryAfterUtc);
+    DateTimeOffset? RetryAfterUtc)
+{
+    internal bool IsAllowed => State == RouterEntitlementState.Allowed;
+}
