@@ -52,6 +52,7 @@ public enum ManagedPortsHostReservationState
     Reserved,
     ReservedDifferentAddress,
     AddressTaken,
+    Unknown,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<RouterPackageGuidanceKind>))]

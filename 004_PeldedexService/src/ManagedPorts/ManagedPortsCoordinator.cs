@@ -134,7 +134,7 @@ internal sealed class ManagedPortsCoordinator(
                     gateway,
                     false,
                     IsReachable: false,
-                    Message: "Sign in to let Peldedex manage it.",
+                    Detail: "Sign in to let Peldedex manage it.",
                     [])
                 {
                     RouterIdentity = routerIdentity(identification.Router, isWritable: true),
@@ -188,7 +188,7 @@ internal sealed class ManagedPortsCoordinator(
                 : new ManagedPortsRouterIdentity(
                     driver.Id,
                     driver.DisplayName,
-                    Confident: true,
+                    IsDetected: true,
                     isWritable,
                     $"Peldedex identified {driver.DisplayName} on {address}.")
                 {
@@ -210,7 +210,7 @@ internal sealed class ManagedPortsCoordinator(
                 gateway,
                 hasPassword,
                 IsReachable: false,
-                Message: reason,
+                Detail: reason,
                 [])
             {
                 RouterIdentity = identity ?? new ManagedPortsRouterIdentity(
@@ -375,7 +375,7 @@ internal sealed class ManagedPortsCoordinator(
                             gateway,
                             true,
                             IsReachable: false,
-                            Message: rejected,
+                            Detail: rejected,
                             [])
                         {
                             RouterSignInRejected = detection.SignInRejected,
@@ -414,7 +414,7 @@ internal sealed class ManagedPortsCoordinator(
                 gateway,
                 hasPassword,
                 IsReachable: true,
-                Message: driver.DisplayName + " was read on " + configuration.RouterAddress + "."
+                Detail: driver.DisplayName + " was read on " + configuration.RouterAddress + "."
                     + (gateway is not null && gateway != configuration.RouterAddress
                         ? " This differs from the detected gateway " + gateway + "; rules on that gateway have not been inspected."
                         : string.Empty)
@@ -429,7 +429,7 @@ internal sealed class ManagedPortsCoordinator(
                 RouterIdentity = new ManagedPortsRouterIdentity(
                     driver.Id,
                     driver.DisplayName,
-                    Confident: true,
+                    IsDetected: true,
                     IsWritable: UntestedFor(driver.Id, configuration) is null,
                     $"Peldedex identified {driver.DisplayName} on {configuration.RouterAddress}.")
                 {
@@ -457,7 +457,7 @@ internal sealed class ManagedPortsCoordinator(
                 gateway,
                 hasPassword,
                 IsReachable: false,
-                Message: reason,
+                Detail: reason,
                 [])
             {
                 RouterSignInRejected = signInRejected,
@@ -645,11 +645,11 @@ internal sealed class ManagedPortsCoordinator(
     {
         var required = projected.Count;
         if (required == 0)
-            return new ManagedPortsVerification(0, 0, Verified: true, "No installed game server requires a router forward yet; nothing to verify.");
+            return new ManagedPortsVerification(0, 0, AllPresent: true, "No installed game server requires a router forward yet; nothing to verify.");
 
-        var verified = projected.Count(rule => rule.State == ManagedPortRuleState.Present);
+        var verified = projected.Count(rule => rule.State == ManagedPortRuleState.Managed);
         if (verified == required)
-            return new ManagedPortsVerification(required, verified, Verified: true, $"All {required} required forward{(required == 1 ? " is" : "s are")} present on the router, enabled and pointing at this host.");
+            return new ManagedPortsVerification(required, verified, AllPresent: true, $"All {required} required forward{(required == 1 ? " is" : "s are")} present on the router, enabled and pointing at this host.");
 
         var missing = projected.Count(rule => rule.State == ManagedPortRuleState.Missing);
         var wrong = required - verified - missing;
@@ -661,7 +661,7 @@ internal sealed class ManagedPortsCoordinator(
         return new ManagedPortsVerification(
             required,
             verified,
-            Verified: false,
+            AllPresent: false,
             $"{verified} of {required} required forwards are present and pointing at this host; {string.Join(", ", problems)}. See the cards above; Apply sets the missing ones.");
     }
 
@@ -789,13 +789,13 @@ internal sealed class ManagedPortsCoordinator(
             {
                 return new ManagedPortRuleStatus(
                     requirement,
-                    ManagedPortRuleState.Present,
+                    ManagedPortRuleState.Managed,
                     exact,
                     "Managed by Peldedex.");
             }
             return new ManagedPortRuleStatus(
                 requirement,
-                exact.Application.StartsWith('*') ? ManagedPortRuleState.WrongTarget : ManagedPortRuleState.LegacyConflict,
+                exact.Application.StartsWith('*') ? ManagedPortRuleState.ManagedElsewhere : ManagedPortRuleState.LegacyConflict,
                 exact,
                 exact.Application.StartsWith('*')
                     ? $"Peldedex-managed on {exact.TargetIpv4}; take over to retarget it to this Host."
@@ -811,7 +811,7 @@ internal sealed class ManagedPortsCoordinator(
         {
             return new ManagedPortRuleStatus(
                 requirement,
-                coveringTarget.Application.StartsWith('*') ? ManagedPortRuleState.Present : ManagedPortRuleState.LegacyConflict,
+                coveringTarget.Application.StartsWith('*') ? ManagedPortRuleState.Managed : ManagedPortRuleState.LegacyConflict,
                 coveringTarget,
                 coveringTarget.Application.StartsWith('*')
                     ? "A Peldedex-managed router range covers this port."
@@ -820,7 +820,7 @@ internal sealed class ManagedPortsCoordinator(
         var first = overlapping.FirstOrDefault();
         return new ManagedPortRuleStatus(
             requirement,
-            first is null ? ManagedPortRuleState.Missing : ManagedPortRuleState.Conflict,
+            first is null ? ManagedPortRuleState.Missing : ManagedPortRuleState.ForeignConflict,
             first,
             first is null
                 ? "No matching router rule exists."
@@ -993,10 +993,10 @@ internal sealed class ManagedPortsCoordinator(
         foreach (var requirement in requirements)
         {
             var current = Classify(requirement, existing, localLanIpv4);
-            if (current.State is ManagedPortRuleState.Present or
+            if (current.State is ManagedPortRuleState.Managed or
                 ManagedPortRuleState.DuplicateConflict or
-                ManagedPortRuleState.Conflict or
-                ManagedPortRuleState.WrongTarget ||
+                ManagedPortRuleState.ForeignConflict or
+                ManagedPortRuleState.ManagedElsewhere ||
                 current.State == ManagedPortRuleState.LegacyConflict && !payload.TakeOwnershipOfLegacyRules)
             {
                 continue;

@@ -124,4 +124,17 @@ internal static class ManagedPortsHostReservationPlanner
         return !after.Any(item => item.Id == removed.Id)
             && before.Where(item => item.Id != removed.Id).ToHashSet().SetEquals(after);
     }
+
+    /// <summary>
+    /// Whether an addition's re-read shows exactly the reviewed table plus one reservation of this
+    /// MAC address at this address. An addition that leaves a different table is not a success.
+    /// </summary>
+    internal static bool IsExactlyAdded(IReadOnlyList<ManagedPortsDhcpReservation> before, IReadOnlyList<ManagedPortsDhcpReservation> after, string mac, string address)
+    {
+        var added = after.Where(item => !before.Contains(item)).ToArray();
+        return added.Length == 1
+            && added[0].HardwareAddress == mac
+            && added[0].Ipv4 == address
+            && before.Append(added[0]).ToHashSet().SetEquals(after);
+    }
 }
