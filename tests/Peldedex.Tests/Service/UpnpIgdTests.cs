@@ -14,7 +14,7 @@ public sealed class UpnpIgdTests : IDisposable
     /// A UPnP gateway on 127.0.0.1: answers an SSDP search with its description's address, serves
     /// a WANIPConnection:1 description, and keeps a port-mapping table its SOAP actions change.
     /// </summary>
-    private sealed class GatewayStandIn : IDisposable
+    internal sealed class GatewayStandIn : IDisposable
     {
         private readonly UdpClient _ssdp = new(new IPEndPoint(IPAddress.Loopback, 0));
         private readonly HttpListener _http = new();
