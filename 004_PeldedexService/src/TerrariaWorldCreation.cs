@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
+using Peldedex.Core.IO;
 using Peldedex.Core.Paths;
+using Peldedex.Service.Games;
 
 namespace Peldedex.Service;
 internal sealed record TerrariaWorldCreationTarget(
@@ -56,7 +58,7 @@ internal static class TerrariaWorldCreationPolicy
     if (observation == TerrariaWorldTargetObservation.ExistingRegularWorld) return TerrariaWorldCreationDecision.RecordExisting;
     // Creation is reserved only when the file is missing and the profile has no earlier evidence,
     // so a lost world is never silently recreated.
-    return observation == TerrariaWorldTargetObservation.Missing && !priorProfileEvidence
+    return observation == TerrariaWorldTargetObservation.AbsentEmptyRoot && !priorProfileEvidence
       ? TerrariaWorldCreationDecision.ReserveCreation : TerrariaWorldCreationDecision.Held;
   }
 
