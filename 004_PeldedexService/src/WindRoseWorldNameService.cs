@@ -7,6 +7,7 @@ using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Serialization;
+using Peldedex.Service.Backups;
 using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Games;
 using Peldedex.Service.Supervisor;

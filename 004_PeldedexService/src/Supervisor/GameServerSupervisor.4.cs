@@ -510,9 +510,9 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             // Resolution runs only with a resolver and a schema-v2 package. Only
             // InvalidDataException and ArgumentException are rewrapped, and other exceptions
             // propagate unchanged.
-            if (gameProfileResolver is not null && updated.AdapterPackageV2 is not null)
+            if (_runtimeProfileResolver is not null && updated.AdapterPackageV2 is not null)
             {
-                try { await gameProfileResolver.ResolveAsync(updated, cancellationToken).ConfigureAwait(false); }
+                try { await _runtimeProfileResolver.ResolveAsync(updated, cancellationToken).ConfigureAwait(false); }
                 catch (Exception exception) when (
                     exception is InvalidDataException or ArgumentException)
                 {

@@ -664,7 +664,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         if (processId <= 0
             || started == default
             || started.Offset != TimeSpan.Zero
-            || measured.Outcome != RunningGameProcessQueryOutcome.ProcessFound
+            || measured.Outcome != RunningGameProcessQueryOutcome.Found
             || measured.Snapshot is not { } snapshot
             || snapshot.ProcessId != processId
             || snapshot.StartedAtUtc != started

@@ -101,14 +101,14 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         // A probe Failure maps to Starting, the same as an unknown state. Only Ready evidence
         // yields Ready, and no evaluation (not running) yields Starting.
         var readiness = stopped
-            ? (ServerReadinessState.Stopped, "The server is not running.")
+            ? (ServerReadinessState.NotRunning, "The server is not running.")
             : evaluation is null
-                ? (ServerReadinessState.Starting, "The signed adapter has not yet captured current-run readiness evidence.")
+                ? (ServerReadinessState.Unconfirmed, "The signed adapter has not yet captured current-run readiness evidence.")
                 : evaluation.Readiness switch
                 {
                     GameAdapterV2ProbeReadinessState.Ready => (ServerReadinessState.Ready, evaluation.ReadinessMessage),
-                    GameAdapterV2ProbeReadinessState.Failure => (ServerReadinessState.Starting, evaluation.ReadinessMessage),
-                    _ => (ServerReadinessState.Starting, evaluation.ReadinessMessage)
+                    GameAdapterV2ProbeReadinessState.Failure => (ServerReadinessState.Unconfirmed, evaluation.ReadinessMessage),
+                    _ => (ServerReadinessState.Unconfirmed, evaluation.ReadinessMessage)
                 };
         var package = resolved.CompiledPackageV2.Manifest.Players;
         // A declared world-name setting always wins. Without one, the probe's world name is used,
@@ -260,7 +260,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             null,
             null,
             null,
-            stopped ? ServerReadinessState.Stopped : ServerReadinessState.Starting,
+            stopped ? ServerReadinessState.NotRunning : ServerReadinessState.Unconfirmed,
             stopped
                 ? "The server is not running."
                 : "The server operation is still in progress; player readiness is unconfirmed.",
@@ -323,7 +323,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 (ServerReadinessState Readiness, string ReadinessMessage) current,
                 ServerTelemetryResult priorTelemetry)
     {
-        if (current.Readiness != ServerReadinessState.Starting
+        if (current.Readiness != ServerReadinessState.Unconfirmed
             || priorTelemetry.Readiness != ServerReadinessState.Ready)
         {
             return current;
@@ -375,7 +375,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             || !currentIdentity.Matches(registration.GetCurrentIdentity()))
         {
             return (
-                ServerReadinessState.Starting,
+                ServerReadinessState.Unconfirmed,
                 "Steam registration unconfirmed. Peldedex has not observed an exact successful Steam-registration marker correlated to this managed Icarus process run; a localhost A2S response alone is not registration proof.");
         }
 
@@ -394,7 +394,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                     ServerReadinessState.Ready,
                     "Icarus initialized Steam's game-server API and its managed game listener. The server is ready for direct player connections; public Steam server-list registration remains unconfirmed.")
             : (
-                ServerReadinessState.Starting,
+                ServerReadinessState.Unconfirmed,
                 string.IsNullOrWhiteSpace(registration.Detail)
                     ? "Steam registration unconfirmed. Peldedex has not observed an exact successful Steam-registration marker correlated to this managed Icarus process run; a localhost A2S response alone is not registration proof."
                     : registration.Detail);
@@ -589,9 +589,9 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         ExecuteWhileStoppedCoreAsync(
             profileId,
             operation,
-            withImportHold: false,
+            allowValidatedProfileUpdate: false,
             cancellationToken,
-            serverOnly: false);
+            releaseSharedLock: false);
 
     internal Task<T> ExecuteServerOnlyWhileStoppedAsync<T>(
         Guid profileId,
@@ -600,9 +600,9 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         ExecuteWhileStoppedCoreAsync(
             profileId,
             operation,
-            withImportHold: false,
+            allowValidatedProfileUpdate: false,
             cancellationToken,
-            serverOnly: true);
+            releaseSharedLock: true);
 
     internal Task<T> ExecuteServerOnlyImportWhileStoppedAsync<T>(
         Guid profileId,
@@ -611,12 +611,12 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         ExecuteWhileStoppedCoreAsync(
             profileId,
             operation,
-            withImportHold: true,
+            allowValidatedProfileUpdate: true,
             cancellationToken,
-            serverOnly: true);
+            releaseSharedLock: true);
 
     /// <summary>
-    /// serverOnly is omitted here, so the core method's default applies.
+    /// releaseSharedLock is omitted here, so the core method's default applies.
     /// </summary>
     internal Task<T> ExecuteImportWhileStoppedAsync<T>(
         Guid profileId,
@@ -625,6 +625,6 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         ExecuteWhileStoppedCoreAsync(
             profileId,
             operation,
-            withImportHold: true,
+            allowValidatedProfileUpdate: true,
             cancellationToken);
 }

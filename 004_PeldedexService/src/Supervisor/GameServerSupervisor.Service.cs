@@ -179,7 +179,7 @@ internal sealed partial class GameServerSupervisor
         var status = await GetPersistedStatusAsync(profileId, cancellationToken).ConfigureAwait(false);
         var telemetry = await GetSchemaV2TelemetryAsync(resolved, status, cancellationToken).ConfigureAwait(false);
         // Readiness ends the crash-recovery presentation.
-        if (telemetry.ReadinessState == ServerReadinessState.Ready) EndCrashRecoveryPresentation(profileId);
+        if (telemetry.Readiness == ServerReadinessState.Ready) EndCrashRecoveryPresentation(profileId);
         return telemetry;
     }
 
