@@ -52,6 +52,85 @@ internal sealed class ConsoleOwnerGameProfileHoldGuard
             throw Held();
     }
 
+    /// <summary>
+    /// Throws Held() while this console-owner profile has pending or historical owner evidence: a
+    /// game admission naming it, a session or archive directory of its id, or any stopped seal.
+    /// Profiles whose manifest needs no console inspection return without reading the disk.
+    /// </summary>
+    internal void RequireExternalMutation(
+        ResolvedGameAdapterRuntimeProfile selected,
+        CancellationToken token)
+    {
+        if (!RequireSelectedDeclaration(selected))
+            return;
+        var profileId = selected.Profile.Id;
+        var files = new ConsoleOwnerPrivateFiles(paths);
+        var pins = new List<IDisposable>();
+        try
+        {
+            string owners = Path.Combine(paths.RuntimeDirectory, "ConsoleOwners");
+            pins.Add(ConsoleOwnerStartupEvidenceReader.PinExistingParents(paths,
+                owners));
+            AuditExistingAncestors(owners, pins, token);
+            string[] children = [];
+            if (Attributes(owners).HasValue)
+            {
+                AuditPrivateDirectory(owners, files, pins, token);
+                // The two lease files and the seven named directories are the only entries.
+                children = Entries(owners, MaximumOwnerRootEntries, token);
+                foreach (var child in children)
+                {
+                    var name = Path.GetFileName(child);
+                    if (name is ".generation-stage.lease" or
+                        ".generation-acquisition.lease")
+                        AuditZeroLease(child, files, pins, token);
+                    else if (name is "Admissions" or "GameAdmissions" or
+                        "Sessions" or "Archives" or "Payloads" or "Staging" or
+                        "Acquisitions")
+                        AuditPrivateDirectory(child, files, pins, token);
+                    else
+                        throw Held();
+                }
+            }
+            string profile = profileId.ToString("N");
+            // A session or archive directory of this profile is owner evidence.
+            foreach (var kept in new[] { "Sessions", "Archives" })
+            {
+                var root = Path.Combine(owners, kept);
+                var entries = ReadDirectories(root, files, pins, token);
+                if (entries.Any(entry => Path.GetFileName(entry) == profile))
+                    throw Held();
+                RequireSameEntries(root, entries, MaximumEntries, token);
+            }
+            // A game admission whose selection names this profile is a pending owner.
+            var gameAdmissions = Path.Combine(owners, "GameAdmissions");
+            var admissions = ReadDirectories(gameAdmissions, files, pins, token);
+            foreach (var admission in admissions)
+            {
+                var names = Entries(admission, 3, token)
+                    .Select(entry => Path.GetFileName(entry)).ToArray();
+                RequireAdmissionNames(names);
+                var lease = Path.Combine(admission, "owner-admission.lock");
+                if (names.Contains("owner-admission.lock", StringComparer.Ordinal))
+                    AuditZeroLease(lease, files, pins, token);
+                var binding = ConsoleOwnerJson.Read<ConsoleOwnerBinding>(
+                    files.ReadPrivate(Path.Combine(admission, "selection.json"),
+                        16 * 1024), 16 * 1024);
+                if (binding.ProfileId == profileId)
+                    throw Held();
+            }
+            RequireSameEntries(gameAdmissions, admissions, MaximumEntries, token);
+            if (Attributes(owners).HasValue)
+                RequireSameEntries(owners, children, MaximumOwnerRootEntries, token);
+            RequireNoStoppedSealEvidence(profileId, files, pins, token);
+        }
+        finally
+        {
+            for (var index = pins.Count - 1; index >= 0; --index)
+                pins[index].Dispose();
+        }
+    }
+
     internal static bool RequireSelectedDeclaration(
         ResolvedGameAdapterRuntimeProfile? selected)
     {
