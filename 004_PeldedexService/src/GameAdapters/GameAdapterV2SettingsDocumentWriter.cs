@@ -460,7 +460,7 @@ internal sealed class GameAdapterV2SettingsDocumentWriter
         // Only documents the game must create are checked. Documents the writer may create itself
         // do not depend on a first run.
         foreach (var definition in package.Manifest.SettingsDocuments
-                     .Where(document => document.WriteMode == GameAdapterSettingsWriteMode.ExistingRequired))
+                     .Where(document => document.WriteMode == GameAdapterSettingsWriteMode.ExistingOnly))
         {
             cancellationToken.ThrowIfCancellationRequested();
             // Build failures that mean missing, malformed or unreadable content become false.
@@ -527,7 +527,7 @@ internal sealed class GameAdapterV2SettingsDocumentWriter
         // reach an external service first.
         if (package.Manifest.SettingsDocuments.Any(
                 document => document.Mappings.Any(
-                    mapping => mapping.SourceKind == GameAdapterDocumentValueSourceKind.ServiceLocalPublicIpv4)))
+                    mapping => mapping.SourceKind == GameAdapterDocumentValueSourceKind.PublicIpv4)))
         {
             // Ensuring the address before any build lets ResolveMappingValue read it
             // synchronously. If it still cannot be learned, that mapping fails there with an
@@ -633,7 +633,7 @@ internal sealed class GameAdapterV2SettingsDocumentWriter
         definition = definition with
         {
             Mappings = [.. definition.Mappings.Where(mapping =>
-                mapping.SourceKind != GameAdapterDocumentValueSourceKind.GameSetting
+                mapping.SourceKind != GameAdapterDocumentValueSourceKind.Setting
                 || !package.Manifest.Ports.Any(port =>
                     port.ValueSettingId == mapping.SourceValue
                     && port.When is { } when
@@ -648,7 +648,7 @@ internal sealed class GameAdapterV2SettingsDocumentWriter
         // it is written.
         FirewallCommand.EnsureNoReparsePointTraversal(_paths.RootDirectory, path);
         var (exists, original) = await ReadOriginalAsync(path, cancellationToken).ConfigureAwait(false);
-        if (!exists && definition.WriteMode == GameAdapterSettingsWriteMode.ExistingRequired)
+        if (!exists && definition.WriteMode == GameAdapterSettingsWriteMode.ExistingOnly)
         {
             throw new InvalidDataException(
                 $"Native settings document '{definition.Id}' has not been created by the game.");
@@ -705,9 +705,9 @@ internal sealed class GameAdapterV2SettingsDocumentWriter
             : definition.InitialJson is null
                 ? new JsonObject()
                 : ParseJsonObject(StrictUtf8.GetBytes(definition.InitialJson), definition.Id);
-        // Only ExistingRequired documents refuse to create missing properties and intermediate
+        // Only ExistingOnly documents refuse to create missing properties and intermediate
         // objects.
-        var createMissing = definition.WriteMode != GameAdapterSettingsWriteMode.ExistingRequired;
+        var createMissing = definition.WriteMode != GameAdapterSettingsWriteMode.ExistingOnly;
         // The container of a selected existing object is never synthesized.
         var container = definition.Container is null
             ? root
@@ -1048,7 +1048,7 @@ internal sealed class GameAdapterV2SettingsDocumentWriter
         // created it; appending one would ask the native reader to turn the
         // malformed document into live defaults. Existing keys outside the
         // profile remain untouched for a true create-if-missing managed file.
-        var requireNative = definition.WriteMode == GameAdapterSettingsWriteMode.ExistingRequired;
+        var requireNative = definition.WriteMode == GameAdapterSettingsWriteMode.ExistingOnly;
         int sectionStart;
         if (sections.Length == 0)
         {
@@ -1323,7 +1323,7 @@ internal sealed class GameAdapterV2SettingsDocumentWriter
     {
         var source = mapping.SourceKind switch
         {
-            GameAdapterDocumentValueSourceKind.GameSetting =>
+            GameAdapterDocumentValueSourceKind.Setting =>
                 profile.GameSettings.TryGetValue(mapping.SourceValue, out var setting)
                     ? setting
                     : throw new InvalidDataException(
@@ -1332,21 +1332,21 @@ internal sealed class GameAdapterV2SettingsDocumentWriter
             GameAdapterDocumentValueSourceKind.ModIdList =>
                 // The profile's mod selection file, not a game setting.
                 ModIdList.Format(ModIdList.Read(_paths, profile.Id)),
-            GameAdapterDocumentValueSourceKind.ProfileRootRelativePath =>
+            GameAdapterDocumentValueSourceKind.RootRelativePath =>
                 ResolveDocumentPath(mapping.SourceValue, profile.Id),
-            GameAdapterDocumentValueSourceKind.PackagePort =>
+            GameAdapterDocumentValueSourceKind.Port =>
                 ResolveDocumentPort(mapping.SourceValue, profile, package),
-            GameAdapterDocumentValueSourceKind.ServiceLocalPublicIpv4 =>
+            GameAdapterDocumentValueSourceKind.PublicIpv4 =>
                 KnownPublicIpv4.Resolve(_paths, DateTimeOffset.UtcNow) is { } ipv4
                     ? ipv4
                     : throw new InvalidOperationException(
                         "This game's settings must name this PC's public internet address, and Peldedex could not learn it from ipcheck.example or the Remote Portal. Check this PC's internet connection, then start the server again."),
-            GameAdapterDocumentValueSourceKind.BooleanEmptyIsFalse =>
+            GameAdapterDocumentValueSourceKind.SettingIsNonEmpty =>
                 profile.GameSettings.TryGetValue(mapping.SourceValue, out var raw)
                     ? raw.Length == 0 ? "false" : "true"
                     : throw new InvalidDataException(
                         $"The rematerialized profile lacks setting '{mapping.SourceValue}'."),
-            GameAdapterDocumentValueSourceKind.BooleanChoice =>
+            GameAdapterDocumentValueSourceKind.BooleanSettingChoice =>
                 profile.GameSettings.TryGetValue(mapping.SourceValue, out var choice)
                 && bool.TryParse(choice, out var selected)
                     ? selected
@@ -1398,7 +1398,7 @@ internal sealed class GameAdapterV2SettingsDocumentWriter
     {
         ArgumentNullException.ThrowIfNull(package);
         if (package.Manifest.SettingsDocuments.Any(
-                document => document.Kind == GameAdapterSettingsDocumentKind.CredentialDocument))
+                document => document.Kind == GameAdapterSettingsDocumentKind.RoleCredentials))
         {
             throw new NotSupportedException(
                 "Existing-role credential document publication is not registered in this Peldedex release.");
@@ -1870,7 +1870,7 @@ internal sealed class GameAdapterV2SettingsDocumentWriter
             definition.Id);
 
         var replace = definition.WriteMode ==
-                      GameAdapterSettingsWriteMode.ExistingRequired;
+                      GameAdapterSettingsWriteMode.ExistingOnly;
 
         var touched = new HashSet<string>(
             StringComparer.OrdinalIgnoreCase);
@@ -1984,7 +1984,7 @@ internal sealed class GameAdapterV2SettingsDocumentWriter
             // Only literal and profile-path sources are accepted, so these lines never carry a
             // profile game setting.
             if (mapping.SourceKind is not (GameAdapterDocumentValueSourceKind.Literal
-                                           or GameAdapterDocumentValueSourceKind.ProfileRootRelativePath)
+                                           or GameAdapterDocumentValueSourceKind.RootRelativePath)
                 || !GameAdapterCommandLinesSyntax.IsCommand(mapping.Destination))
             {
                 throw new InvalidDataException(
@@ -2026,7 +2026,7 @@ internal sealed class GameAdapterV2SettingsDocumentWriter
         // Only mappings whose source path is exactly one of the package's declared save roots are
         // checked.
         foreach (var mapping in definition.Mappings.Where(mapping =>
-                     mapping.SourceKind == GameAdapterDocumentValueSourceKind.ProfileRootRelativePath
+                     mapping.SourceKind == GameAdapterDocumentValueSourceKind.RootRelativePath
                      && package.Manifest.SaveData.Roots.Any(
                          root => root.RelativePath == mapping.SourceValue)))
         {
