@@ -2132,7 +2132,7 @@ internal sealed class ConsoleOwnerGameOwnerLifetime
                 // incomplete transactions for the profile.
                 foreach (var root in package.Manifest.SaveData.Roots)
                 {
-                    if (root.Provider != GameAdapterSaveProviderKind.LocalFiles)
+                    if (root.Provider != GameAdapterSaveProviderKind.PortableDirectory)
                     {
                         throw Invalid();
                     }

@@ -48,7 +48,7 @@ internal sealed partial class StarRuptureNativeSettingsMaterializer(PeldedexPath
     /// than replacing it.
     /// </summary>
     private const int MaximumNativeBytes = 65_536; private static readonly System.Text.UTF8Encoding StrictUtf8 = new(false, true); private readonly IStarRuptureSettingsStateProtector _protector = stateProtector ?? new WindowsStarRuptureSettingsStateProtector();
-    internal static bool IsSelected(CompiledGameAdapterPackageV2 package) => package.Manifest.SaveData.Roots.Any(root => root.Provider == GameAdapterSaveProviderKind.StarRuptureNativeSettings);
+    internal static bool IsSelected(CompiledGameAdapterPackageV2 package) => package.Manifest.SaveData.Roots.Any(root => root.Provider == GameAdapterSaveProviderKind.StarRuptureWorldSet);
     /// <summary>
     /// A test hook overrides the check. A package that allows several servers is checked only
     /// against this profile's save roots. Any other case refuses to run while any StarRupture

@@ -180,7 +180,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         // Only packages with a Named save root have settings or rename transactions to finish;
         // everything else is returned unchanged.
         if (compiled is null
-            || !compiled.Manifest.SaveData.Roots.Any(root => root.Provider == GameAdapterSaveProviderKind.Named))
+            || !compiled.Manifest.SaveData.Roots.Any(root => NamedSaveProviderBinding.IsNamed(root.Provider)))
         {
             return selected;
         }

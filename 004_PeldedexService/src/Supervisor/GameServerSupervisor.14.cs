@@ -71,7 +71,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 
         // The profile is pending if the settings coordinator lists it, or if the world
         // coordinator's pending rename names this profile.
-        if (portableSaveProviderBinding?.Provider == GameAdapterSaveProviderKind.WindRoseSaveDocuments &&
+        if (portableSaveProviderBinding?.Provider == GameAdapterSaveProviderKind.WindRoseRocksDb &&
             (GetWindRoseSettingsTransactionCoordinator()
                  .BindToSignedProfile(portableSaveProviderBinding.ResolvedProfile)
                  .DiscoverPendingProfileIds()
@@ -116,7 +116,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
 
         var saveData = (await ResolveSchemaV2RuntimeAsync(profile, cancellationToken)
             .ConfigureAwait(false)).CompiledPackageV2.Manifest.SaveData;
-        if (saveData.Roots.Any(root => root.Provider == GameAdapterSaveProviderKind.GamePluginAtomic))
+        if (saveData.Roots.Any(root => root.Provider == GameAdapterSaveProviderKind.ConanSqliteWorldSet))
         {
             // Single throws unless the plugin-atomic root is the only root.
             var root = saveData.Roots.Single();

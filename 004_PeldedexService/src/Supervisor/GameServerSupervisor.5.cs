@@ -325,7 +325,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             throw new InvalidOperationException("Complete the existing save/settings/binary recovery in the previous compatible app before changing this adapter. All journals and game data were retained.");
         }
         var saveData = selected.CompiledPackageV2.Manifest.SaveData;
-        if (saveData.Roots.Any(static root => root.Provider == GameAdapterSaveProviderKind.ConanExilesWindowsBackup))
+        if (saveData.Roots.Any(static root => root.Provider == GameAdapterSaveProviderKind.ConanSqliteWorldSet))
         {
             // Single() assumes the Conan backup root is the only save root. With more roots it
             // throws InvalidOperationException.

@@ -600,7 +600,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         // Returns early unless some save root uses the StarRupture world provider.
         if (package is null
             || !package.Manifest.SaveData.Roots.Any(
-                root => root.Provider == PeldedexPackageSaveProviderKind.StarRuptureWorld))
+                root => root.Provider == PeldedexPackageSaveProviderKind.StarRuptureWorldSet))
         {
             return;
         }
