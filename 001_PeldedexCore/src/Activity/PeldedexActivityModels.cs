@@ -41,6 +41,7 @@ public enum PeldedexActivityOperation
     PackageUpdateCheck,
     CheckLibraryUpdates,
     SyncLibraryUpdates,
+    CrashRecovery,
     // Names the Service's callers use for the members above.
     Backup = ServerBackup,
     Restore = ServerRestore,

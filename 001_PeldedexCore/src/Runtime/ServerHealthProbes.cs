@@ -13,7 +13,8 @@ public enum ServerProvisioningKind
     /// update permission.
     /// </summary>
     ManagedServerStart,
-    NotInstalled
+    NotInstalled,
+    SchemaV2Package
 }
 
 public enum ServerReadinessState

@@ -13,5 +13,7 @@ public enum ServerState
     Error,
     Restarting, Degraded, Blocked,
     NotInstalled,
-    Failed = Error
+    Failed = Error,
+    Faulted = Error,
+    Crashed = Error
 }
