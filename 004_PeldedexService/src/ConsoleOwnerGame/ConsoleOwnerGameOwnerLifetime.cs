@@ -1411,11 +1411,11 @@ internal sealed class ConsoleOwnerGameOwnerLifetime
                 await installation.VerifyInstalledForLaunchAsync(resolved.Profile, token)
                     .ConfigureAwait(false);
                 RequireOriginalContext(resolved.Profile);
-                // Exactly one OfficialCompanion prerequisite must be declared, and the evaluator
+                // Exactly one XNA 4.0 x86 prerequisite must be declared, and the evaluator
                 // must report it satisfied.
                 if (package.Manifest.Prerequisites.Count(
                         prerequisite => prerequisite.Kind ==
-                            GameAdapterPrerequisiteKind.OfficialCompanion) != 1 ||
+                            GameAdapterPrerequisiteKind.WindowsXnaFramework40X86) != 1 ||
                     !new GameAdapterV2PrerequisiteEvaluator(paths)
                         .Evaluate(resolved, token).IsSatisfied)
                 {

@@ -560,7 +560,7 @@ internal sealed class TemporaryExternalEndpointManager
             FailureConfirmationSeconds = LeaseSeconds,
             FailureThreshold = 1,
             TimeoutMilliseconds = 1500,
-            Status = ExternalCheckStatus.Unchecked,
+            Status = ExternalCheckStatus.Pending,
             Flagged = false,
             Message = message
         };
@@ -590,7 +590,7 @@ internal sealed class TemporaryExternalEndpointManager
             FailureConfirmationSeconds = LeaseSeconds,
             FailureThreshold = 1,
             TimeoutMilliseconds = 1500,
-            Status = ExternalCheckStatus.Unchecked,
+            Status = ExternalCheckStatus.Pending,
             Flagged = false,
             Message = message
         };

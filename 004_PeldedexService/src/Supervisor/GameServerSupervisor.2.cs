@@ -92,7 +92,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         var package = runtime.CompiledPackageV2
             ?? throw new InvalidDataException("The resolved schema-v2 game package is unavailable.");
         var probe = package.Manifest.Probes.FirstOrDefault(probe =>
-            probe.SourceKind == GameAdapterProbeSourceKind.PrimaryLog
+            probe.SourceKind == GameAdapterProbeSourceKind.LogFile
             && !string.IsNullOrWhiteSpace(probe.SourceRelativePath));
         // The presentation path wins over the first primary-log probe with a non-blank path. With
         // neither, the launcher log under Logs/Servers/<profile id> is used.

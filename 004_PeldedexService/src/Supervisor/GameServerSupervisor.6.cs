@@ -504,10 +504,10 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     }
 
     internal static bool IsSafeStateForShutdown(ServerState state) =>
-        state is ServerState.Stopped or ServerState.Installing;
+        state is ServerState.Stopped or ServerState.Updating;
 
     /// <summary>
-    /// Installing counts as safe only when no process, executable, portable root or provisioning
+    /// Updating counts as safe only when no process, executable, portable root or provisioning
     /// evidence remains. A Stopped state with a stale pid fails this test.
     /// </summary>
     internal static bool IsAuthoritativelyStopped(ServerStatus status)

@@ -129,7 +129,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         else if (package.WorldNameSettingId is null &&
             resolved.CompiledPackageV2.Manifest.Probes.Any(probe =>
                 probe.Id == resolved.CompiledPackageV2.Manifest.Players.WorldNameProbeId &&
-                probe.MatchKind == GameAdapterProbeMatchKind.Regex) &&
+                probe.MatchKind == GameAdapterProbeMatchKind.TextPattern) &&
             status.State == ServerState.Running)
         {
             _ = _stableWorldNames.TryRemove(profile.Id, out _);

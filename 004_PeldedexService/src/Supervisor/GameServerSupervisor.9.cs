@@ -409,7 +409,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         if (starting is not
             {
                 State: ServerState.Starting,
-                ProvisioningKind: ServerProvisioningKind.ManagedStart
+                ProvisioningKind: ServerProvisioningKind.ManagedServerStart
             })
         {
             throw new InvalidDataException(
@@ -535,7 +535,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     internal static readonly TimeSpan UnexpectedExitRecoveryWindow = System.TimeSpan.FromMinutes(30);
     internal static readonly ProgressedChange DiagnosticChange =
         new("Preparing diagnostics", DownloadOperationProgress.DiagnosticSteps,
-            "diagnostic-bundle", PeldedexActivityOperation.DiagnosticBundle,
+            "diagnostic-bundle", PeldedexActivityOperation.Diagnostics,
             "Peldedex diagnostic bundle", "The Peldedex diagnostic bundle was created.");
     internal static readonly TimeSpan InventoryLifecycleWait = TimeSpan.FromSeconds(1);
     internal static readonly TimeSpan AdvertisedMaximumPlayersRetry = TimeSpan.FromSeconds(30);

@@ -50,7 +50,7 @@ profile = adapterRuntime.Profile;
 EnsureNoSignedInstallationProcess(adapterRuntime);
 // For official lockfile sources, a missing verifier throws instead of skipping the ownership
 // check.
-if (adapterRuntime.CompiledPackageV2?.Manifest.Distribution.Kind == GameAdapterDistributionKind.OfficialLockfileSource)
+if (adapterRuntime.CompiledPackageV2?.Manifest.Distribution.Kind == GameAdapterDistributionKind.HttpsZip)
 {
 if (_officialDistribution == null) throw new InvalidOperationException("The official distribution ownership service is unavailable.");
 await _officialDistribution.VerifyForRemovalAsync(profile, cancellationToken).ConfigureAwait(false);
