@@ -28,12 +28,12 @@ internal enum ConsoleOwnerGameHold
 	SaveExitUncertain,
 	StopDeadlineExceeded,
 	StopClockRegressed,
-	JournalIndeterminate = JournalUncertain,
 	DrainDeadline,
 	SizingDeadline,
 	StopJobConflict,
 	StopJobUnavailable,
-	ExitNotificationFailed
+	ExitNotificationFailed,
+	JournalIndeterminate = JournalUncertain
 }
 
 /// <summary>
