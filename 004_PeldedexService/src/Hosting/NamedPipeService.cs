@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Peldedex.Core.Ipc;
+using Peldedex.Core.Persistence;
 using Peldedex.Core.Paths;
 using Peldedex.Service.Activity;
 using Peldedex.Service.Backups;

@@ -5,6 +5,7 @@ using Peldedex.Service.Diagnostics;
 using Peldedex.Service.Hosting;
 using Peldedex.Service.SteamCmd;
 using Peldedex.Service.Supervisor;
+using Microsoft.Extensions.Logging;
 
 namespace Peldedex.Service.Pipe;
 

@@ -133,7 +133,7 @@ internal sealed class FeedbackPipeHandlers
                     call.CancellationToken,
                     steps),
                 Service.Diagnostics.FeedbackDiagnosticsCoordinator.UploadCompletedMessage,
-                result => result.State == Core.Feedback.FeedbackDiagnosticsState.Submitted
+                result => result.State == Core.Feedback.FeedbackDiagnosticsState.Attached
                     ? Core.Activity.PeldedexActivityStatus.Completed
                     : Core.Activity.PeldedexActivityStatus.Failed));
     }

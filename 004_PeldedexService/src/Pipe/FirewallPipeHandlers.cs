@@ -59,7 +59,7 @@ internal sealed class FirewallPipeHandlers
         return await _context.RecordProfileActivityAsync(
             request,
             profileId,
-            Core.Activity.PeldedexActivityOperation.WindowsPermissionSetup,
+            Core.Activity.PeldedexActivityOperation.WindowsFirewall,
             PipeHandlerContext.OriginFor(clientKind),
             () => apply
                 ? _context.RequireServerFirewall().ApplyAsync(

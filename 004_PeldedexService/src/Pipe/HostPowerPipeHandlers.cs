@@ -165,11 +165,11 @@ internal sealed class HostPowerPipeHandlers(PipeHandlerContext context)
     {
         var (request, clientKind, cancellationToken, _) = call;
         var payload = request.GetRequiredPayload<SetHostSchedulePayload>();
-        // AllDay takes precedence over WakeMode. Any WakeMode other than WindowsWakeTimer is
+        // AllDay takes precedence over WakeMode. Any WakeMode other than WindowsWakeTimers is
         // labelled External Wake-on-LAN.
         var mode = payload.AllDay
             ? "All Day"
-            : payload.WakeMode == HostWakeMode.WindowsWakeTimer
+            : payload.WakeMode == HostWakeMode.WindowsWakeTimers
                 ? "Windows Wake Timers"
                 : "External Wake-on-LAN";
         var requestId = request.RequestId;

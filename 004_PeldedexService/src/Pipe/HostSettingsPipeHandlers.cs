@@ -164,7 +164,7 @@ internal sealed class HostSettingsPipeHandlers(PipeHandlerContext context)
         // Reported as set without re-reading, because reaching this line means SetAsync returned
         // without throwing.
         return PipeResponse.Succeeded(call.RequestId,
-            new WebAccessPasswordStatusResult(WebAccessPasswordState.PasswordSet));
+            new WebAccessPasswordStatusResult(WebAccessPasswordState.On));
     }
 
     private async Task<PipeResponse> ClearWebAccessPasswordAsync(PipeCall call)
@@ -183,8 +183,8 @@ internal sealed class HostSettingsPipeHandlers(PipeHandlerContext context)
     }
 
     /// <summary>
-    /// Maps the store's answer to the three published states. A stored verifier gives PasswordSet,
-    /// null gives NoPassword, and a file, access or format error gives Unavailable. Other
+    /// Maps the store's answer to the three published states. A stored verifier gives On,
+    /// null gives Off, and a file, access or format error gives Unreadable. Other
     /// exceptions, including cancellation, still propagate to the caller.
     /// </summary>
     private async Task<WebAccessPasswordState> ReadWebAccessPasswordStateAsync(CancellationToken cancellationToken)
@@ -192,13 +192,13 @@ internal sealed class HostSettingsPipeHandlers(PipeHandlerContext context)
         try
         {
             return await new WebAccessPasswordStore(context.Paths).GetAsync(cancellationToken).ConfigureAwait(false) is not null
-                ? WebAccessPasswordState.PasswordSet
-                : WebAccessPasswordState.NoPassword;
+                ? WebAccessPasswordState.On
+                : WebAccessPasswordState.Off;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or InvalidDataException or System.Text.Json.JsonException)
         {
-            return WebAccessPasswordState.Unavailable;
+            return WebAccessPasswordState.Unreadable;
         }
     }
 }

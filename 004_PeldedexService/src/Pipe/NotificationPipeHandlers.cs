@@ -62,7 +62,7 @@ internal sealed class NotificationPipeHandlers
     /// </summary>
     private async Task<PipeResponse> SaveEmailSettingsAsync(PipeCall call) =>
         await context.RecordSystemActivityAsync(
-            call.Request, PeldedexActivityOperation.SaveEmailSettings,
+            call.Request, PeldedexActivityOperation.Notifications,
             "Email settings", "Saving Peldedex's protected email settings.",
             PipeHandlerContext.OriginFor(call.ClientKind),
             () => context.RequireEmail().SaveAsync(

@@ -411,7 +411,7 @@ internal sealed class PipeHandlerContext
         var activity = await ActivityRecorder.BeginAsync(profile, operationKind, cancellationToken, origin).ConfigureAwait(false);
         // Starting a migration or the current world may link save folders;
         // those steps are recorded on this same Activity row.
-        var linkSteps = operationKind is PeldedexActivityOperation.StartMigration or PeldedexActivityOperation.StartCurrentWorld
+        var linkSteps = operationKind is PeldedexActivityOperation.ServerStart
             ? new ActivityOperationSteps(ActivityRecorder, activity, 4) : null;
         // The scope collects save-folder link lines while operation runs; they are read back when
         // the row is completed.

@@ -67,7 +67,7 @@ internal sealed class RemotePortalPipeHandlers
         // test and the update install.
         return await context.RecordSystemActivityAsync(
             request,
-            PeldedexActivityOperation.UpdateServerSetting,
+            PeldedexActivityOperation.RemotePortal,
             "Remote Portal configuration",
             "Saving and validating the Remote Portal bridge configuration.",
             OriginFor(clientKind),
@@ -92,7 +92,7 @@ internal sealed class RemotePortalPipeHandlers
                     : " to Remote Portal " + ActivityDetailText.Label(result.PortalVersion, "unknown")),
             RemotePortalConnectionState.Disabled => "turned off",
             RemotePortalConnectionState.NotConfigured => "not set up yet",
-            RemotePortalConnectionState.Pending => "saved, not connected yet",
+            RemotePortalConnectionState.NeverConnected => "saved, not connected yet",
             _ => "not reachable right now"
         };
 
@@ -110,7 +110,7 @@ internal sealed class RemotePortalPipeHandlers
         var (request, clientKind, cancellationToken, _) = call;
         return await context.RecordSystemActivityAsync(
             request,
-            PeldedexActivityOperation.UpdateServerSetting,
+            PeldedexActivityOperation.RemotePortal,
             "Remote Portal connection test",
             "Testing the supplied Remote Portal bridge configuration.",
             OriginFor(clientKind),
@@ -156,7 +156,7 @@ internal sealed class RemotePortalPipeHandlers
         // summary is the update's own Detail text.
         return await context.RecordSystemActivityAsync(
             request,
-            PeldedexActivityOperation.UpdateServerSetting,
+            PeldedexActivityOperation.RemotePortal,
             "Remote Portal update",
             "Installing the verified Remote Portal update.",
             OriginFor(clientKind),
@@ -186,7 +186,7 @@ internal sealed class RemotePortalPipeHandlers
         return await context.RecordProfileActivityAsync(
             request,
             payload.ProfileId,
-            PeldedexActivityOperation.TestServerExternalPort,
+            PeldedexActivityOperation.ExternalPortTest,
             OriginFor(clientKind),
             () => RequireRemotePortal().TestExternalAccessAsync(payload, cancellationToken),
             result => $"External port testing completed: {result.Test.Endpoints.Count(endpoint => endpoint.Status == Core.RemotePortal.ExternalCheckStatus.Open)} of {result.Test.Endpoints.Count} declared endpoint(s) reported open.",
@@ -196,12 +196,12 @@ internal sealed class RemotePortalPipeHandlers
     }
 
     /// <summary>
-    /// Only ToolingMissing is logged as a warning. Every other phase, whatever its outcome, is
+    /// Only Unsupported is logged as a warning. Every other phase, whatever its outcome, is
     /// recorded as succeeded.
     /// </summary>
     internal static PeldedexActivityStatus SelectPortalUpdateActivityStatus(
         RemotePortalStatusResult result)
-        => result.PortalUpdate.Phase == RemotePortalUpdatePhase.ToolingMissing
+        => result.PortalUpdate.Phase == RemotePortalUpdatePhase.Unsupported
             ? PeldedexActivityStatus.Warning
             : PeldedexActivityStatus.Succeeded;
 }

@@ -80,7 +80,7 @@ internal sealed class ServerPipeHandlers
         return await Context.RecordProfileActivityAsync(
             request,
             payload.ProfileId,
-            PeldedexActivityOperation.SaveSettings,
+            PeldedexActivityOperation.ServerSettings,
             OriginFor(clientKind),
             () => Context.ServerManagement.SaveAsync(payload, cancellationToken),
             result => $"Saved {result.Settings.Count} managed server setting(s).",
@@ -210,7 +210,7 @@ internal sealed class ServerPipeHandlers
         var (request, clientKind, cancellationToken, _) = call;
         return await Context.RecordSystemActivityAsync(
             request,
-            PeldedexActivityOperation.ReorderServers,
+            PeldedexActivityOperation.ServerOrder,
             "Server tile order",
             "Saving the managed server tile order.",
             OriginFor(clientKind),
@@ -498,7 +498,7 @@ internal sealed class ServerPipeHandlers
         if (mods is null) return;
         try
         {
-            await mods.PruneUnusedCacheAsync().ConfigureAwait(false);
+            await mods.PruneUnusedCacheAsync(CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException)
         {

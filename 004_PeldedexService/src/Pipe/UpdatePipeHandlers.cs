@@ -25,7 +25,7 @@ internal sealed class UpdatePipeHandlers
     /// </summary>
     internal static readonly ProgressedChange PrepareGamePackageChange = new(
         "Getting game package", GameAdapterGalleryRepositoryV2Orchestrator.PrepareSteps,
-        null, PeldedexActivityOperation.PrepareGamePackage,
+        null, PeldedexActivityOperation.PackageInstall,
         "Get a game package", "The game package was downloaded and checked.");
 
     private readonly PipeHandlerContext context;
@@ -56,7 +56,7 @@ internal sealed class UpdatePipeHandlers
         // read only when the work delegate runs, and the summary shows the running version next to
         // the prepared one.
         return await context.RecordSystemActivityAsync(request,
-            PeldedexActivityOperation.OpenPeldedexUpdate,
+            PeldedexActivityOperation.PeldedexUpdate,
             "Peldedex application update",
             "Downloading and verifying the selected signed Peldedex update.",
             PipeHandlerContext.OriginFor(clientKind),
