@@ -1,0 +1,54 @@
+using Peldedex.Core.Ipc;
+
+namespace Peldedex.Tests.Service.Pipe;
+
+/// <summary>
+/// The test assembly's entry point, run as its own process by <see cref="ServiceStartTests"/>: a
+/// pipe client through Core's PeldedexServiceClient, started from inside the Service's root as the
+/// Desktop and the Web are. It prints one line per answer.
+/// </summary>
+internal static class PipeClientProgram
+{
+    public static async Task<int> Main(string[] args)
+    {
+        if (args is not ["pipe-client", var root])
+        {
+            return 2;
+        }
+
+        var client = new PeldedexServiceClient(root);
+        PingResult ping = null;
+        // The Service is starting next to this client; its pipe opens after its hosted services.
+        for (var attempt = 0; ping is null; attempt++)
+        {
+            try
+            {
+                ping = await client.PingAsync();
+            }
+            catch (Exception) when (attempt < 240)
+            {
+                await Task.Delay(250);
+            }
+        }
+
+        Console.WriteLine("ping " + ping.ServiceVersion);
+        var compatibility = await client.SendAsync<PipeCompatibilityResult>(PipeOperation.GetProtocolCompatibility);
+        Console.WriteLine("root " + compatibility.ServicePortableRootPath);
+        var servers = await client.SendAsync<IReadOnlyList<ServerListItem>>(PipeOperation.ListServers);
+        Console.WriteLine("servers " + servers.Count);
+        try
+        {
+            await client.SendAsync<DuplicateGameServerPayload, DuplicateGameServerResult>(
+                PipeOperation.DuplicateGameServer, new DuplicateGameServerPayload(Guid.NewGuid(), "Copy"));
+            Console.WriteLine("duplicate admitted");
+        }
+        catch (InvalidOperationException exception)
+        {
+            Console.WriteLine("refused " + exception.Message);
+        }
+
+        await client.SendAsync(PipeOperation.ShutdownServiceAndGames);
+        Console.WriteLine("shutdown");
+        return 0;
+    }
+}

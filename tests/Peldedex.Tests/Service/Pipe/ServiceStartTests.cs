@@ -1,0 +1,75 @@
+using System.Diagnostics;
+
+namespace Peldedex.Tests.Service.Pipe;
+
+/// <summary>
+/// Starts Peldedex.Service as its program does (`--home` a new directory) and talks to it through
+/// its pipe from a client process whose executable stands inside that root, the only clients the
+/// Service identifies.
+/// </summary>
+public sealed class ServiceStartTests : IDisposable
+{
+    private readonly string _home = Directory.CreateTempSubdirectory("peldedex-service-").FullName;
+
+    public void Dispose() => Directory.Delete(_home, recursive: true);
+
+    [Fact]
+    public async Task AClientInTheRootGetsAnswersAndARefusalAndShutdownEndsTheService()
+    {
+        var output = AppContext.BaseDirectory;
+        var dotnet = DotnetHost();
+        using var service = Process.Start(Start(dotnet, false, "exec", Path.Combine(output, "Peldedex.Service.dll"), "--home", _home))!;
+        try
+        {
+            // A copy of the dotnet host inside the root runs the client; the runtime it loads stays
+            // where it is installed.
+            var clientDirectory = Directory.CreateDirectory(Path.Combine(_home, "App", "Client")).FullName;
+            var clientHost = Path.Combine(clientDirectory, "dotnet");
+            File.Copy(dotnet, clientHost);
+            var dotnetRoot = Path.GetDirectoryName(dotnet)!;
+            Directory.CreateSymbolicLink(Path.Combine(clientDirectory, "host"), Path.Combine(dotnetRoot, "host"));
+            Directory.CreateSymbolicLink(Path.Combine(clientDirectory, "shared"), Path.Combine(dotnetRoot, "shared"));
+            using var client = Process.Start(Start(clientHost, true, "exec",
+                "--runtimeconfig", Path.Combine(output, "Peldedex.Tests.runtimeconfig.json"),
+                "--depsfile", Path.Combine(output, "Peldedex.Tests.deps.json"),
+                Path.Combine(output, "Peldedex.Tests.dll"), "pipe-client", _home))!;
+            using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            var lines = (await client.StandardOutput.ReadToEndAsync(timeout.Token)).Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            await client.WaitForExitAsync(timeout.Token);
+
+            Assert.Equal(0, client.ExitCode);
+            Assert.StartsWith("ping ", lines[0]);
+            Assert.Equal("root " + _home, lines[1]);
+            Assert.Equal("servers 0", lines[2]);
+            Assert.Equal("refused Duplicating a server is available only in verified Peldedex Desktop on this PC.", lines[3]);
+            Assert.Equal("shutdown", lines[4]);
+            await service.WaitForExitAsync(timeout.Token);
+            Assert.Equal(0, service.ExitCode);
+        }
+        finally
+        {
+            if (!service.HasExited)
+            {
+                service.Kill(entireProcessTree: true);
+            }
+        }
+    }
+
+    private static ProcessStartInfo Start(string fileName, bool readOutput, params string[] arguments)
+    {
+        var start = new ProcessStartInfo(fileName) { RedirectStandardOutput = readOutput, UseShellExecute = false };
+        foreach (var argument in arguments)
+        {
+            start.ArgumentList.Add(argument);
+        }
+
+        return start;
+    }
+
+    /// <summary>The dotnet host that runs these tests, with any link resolved.</summary>
+    private static string DotnetHost()
+    {
+        var path = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? Environment.ProcessPath!;
+        return File.ResolveLinkTarget(path, returnFinalTarget: true)?.FullName ?? path;
+    }
+}
