@@ -128,6 +128,38 @@ internal sealed partial class PeldedexActivityRecorder
             !string.IsNullOrEmpty(result.SafetyBackupId));
     }
 
+    /// <summary>Closes a world import, from a folder or an archive, with what it copied and the settings it applied.</summary>
+    public Task<PeldedexActivityItem> CompleteImportAsync(
+        PeldedexActivityItem activity,
+        int activeWorldCount,
+        int filesCopied,
+        long bytesCopied,
+        bool safetyBackupCreated,
+        string? selectedWorldName,
+        WorldImportSettingsApplyResult? settingsUpdate)
+    {
+        var message = $"Imported {activeWorldCount} world(s) into {activity.DisplayName} ({filesCopied} files)."
+            + (string.IsNullOrWhiteSpace(selectedWorldName) ? string.Empty : $" The active world is {selectedWorldName}.")
+            + settingsUpdate?.Status switch
+            {
+                WorldImportSettingsApplyStatus.Applied => $" {settingsUpdate.SelectedSettingCount} world setting(s) were applied.",
+                WorldImportSettingsApplyStatus.Failed or WorldImportSettingsApplyStatus.RecoveryRequired => " The world settings were not applied.",
+                _ => string.Empty,
+            };
+        return SaveCountsAsync(activity, message, filesCopied, bytesCopied, safetyBackupCreated);
+    }
+
+    public Task<PeldedexActivityItem> CompleteExportAsync(PeldedexActivityItem activity, ExportWorldsResult result)
+    {
+        ArgumentNullException.ThrowIfNull(result);
+        return SaveCountsAsync(
+            activity,
+            $"Exported the worlds of {activity.DisplayName} ({result.Export.FileCount} files).",
+            result.Export.FileCount,
+            result.Export.SizeBytes,
+            null);
+    }
+
     /// <summary>The public text of a failure: a cancellation reads as stopped, anything else names the operation.</summary>
     public static string ExceptionMessage(PeldedexActivityItem? activity, Exception exception)
     {

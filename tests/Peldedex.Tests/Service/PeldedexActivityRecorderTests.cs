@@ -26,6 +26,22 @@ public sealed class PeldedexActivityRecorderTests : IDisposable
         Assert.Equal(PeldedexActivityStatus.Stopped, stored.Status);
         Assert.Equal("Diagnostics was stopped.", stored.Message);
     }
+
+    [Fact]
+    public async Task AnImportClosesItsRowWithWhatItCopiedAndTheSettingsItApplied()
+    {
+        await using var store = new PeldedexActivityStore(PeldedexPaths.Discover(_home, _home));
+        var recorder = new PeldedexActivityRecorder(store);
+        var row = await recorder.BeginSystemAsync(
+            PeldedexActivityOperation.WorldImport, "Importing worlds", "Importing.", CancellationToken.None);
+
+        await recorder.CompleteImportAsync(row, 2, 14, 4096, true, "Valley",
+            new Peldedex.Core.Ipc.WorldImportSettingsApplyResult(Peldedex.Core.Ipc.WorldImportSettingsApplyStatus.Applied, 3));
+
+        var stored = Assert.Single((await store.GetRecentAsync()).Activities);
+        Assert.Equal("Imported 2 world(s) into Peldedex (14 files). The active world is Valley. 3 world setting(s) were applied.", stored.Message);
+        Assert.Equal((14, 4096L, true), (stored.FileCount, stored.ByteCount, stored.SafetyBackupCreated));
+    }
 }
 
 public sealed class ActivityStopRegistryTests
