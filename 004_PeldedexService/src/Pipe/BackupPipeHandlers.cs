@@ -132,10 +132,7 @@ internal sealed class BackupPipeHandlers(PipeHandlerContext context)
                 CoreKeeperBackupCoordinator.CreateSteps, "server-backup",
                 (activity, steps, _) => context.RecordActivityAsync(
                     request, profileId, PeldedexActivityOperation.ServerBackup,
-                    () => BackupCoordinator.CreateAsync(
-                        new CreateServerBackupPayload(
-                            profileId, request.GetRequiredPayload<ServerIdPayload>().DisplayName),
-                        cancellationToken, steps),
+                    () => BackupCoordinator.CreateAsync(profileId, cancellationToken, steps),
                     ActivityRecorder.CompleteBackupAsync,
                     cancellationToken),
                 cancellationToken).ConfigureAwait(false);
