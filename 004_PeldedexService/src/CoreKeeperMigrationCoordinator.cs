@@ -6,6 +6,7 @@ using Peldedex.Core.Migration;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Packages;
+using Peldedex.Service.Games;
 
 namespace Peldedex.Service;
 

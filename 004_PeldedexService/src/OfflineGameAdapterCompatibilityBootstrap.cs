@@ -3,6 +3,9 @@ using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Microsoft.Extensions.DependencyInjection;
+using Peldedex.Service.GameAdapters;
+using Peldedex.Service.Packages;
+using Peldedex.Service.Supervisor;
 namespace Peldedex.Service;
 
 internal sealed class OfflineGameAdapterCompatibilityBootstrap
@@ -12,7 +15,7 @@ internal sealed class OfflineGameAdapterCompatibilityBootstrap
     private readonly GameAdapterRuntimeProfileResolver resolver;
     private readonly GameAdapterRepositoryV2ActivationCoordinator activation;
     private readonly GameAdapterProfileV2Updater updater;
-    private readonly CoreKeeperSupervisor lifecycle;
+    private readonly GameServerSupervisor lifecycle;
     private readonly IGameAdapterRepositoryV2Endpoint endpoint;
     private readonly IGameAdapterCatalogV2Trust catalogTrust;
     private readonly IGameAdapterPackageV2TrustResolver packageTrust;
@@ -27,7 +30,7 @@ internal sealed class OfflineGameAdapterCompatibilityBootstrap
         GameAdapterRuntimeProfileResolver resolver,
         GameAdapterRepositoryV2ActivationCoordinator activation,
         GameAdapterProfileV2Updater updater,
-        CoreKeeperSupervisor lifecycle,
+        GameServerSupervisor lifecycle,
         IGameAdapterRepositoryV2Endpoint endpoint,
         IGameAdapterCatalogV2Trust catalogTrust,
         IGameAdapterPackageV2TrustResolver packageTrust,
@@ -63,7 +66,7 @@ internal sealed class OfflineGameAdapterCompatibilityBootstrap
             services.GetRequiredService<GameAdapterRuntimeProfileResolver>(),
             services.GetRequiredService<GameAdapterRepositoryV2ActivationCoordinator>(),
             services.GetRequiredService<GameAdapterProfileV2Updater>(),
-            services.GetRequiredService<CoreKeeperSupervisor>(),
+            services.GetRequiredService<GameServerSupervisor>(),
             services.GetRequiredService<IGameAdapterRepositoryV2Endpoint>(),
             services.GetRequiredService<IGameAdapterCatalogV2Trust>(),
             services.GetRequiredService<IGameAdapterPackageV2TrustResolver>(),

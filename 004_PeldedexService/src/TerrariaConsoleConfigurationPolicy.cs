@@ -1,4 +1,5 @@
 using Peldedex.Core.Packages;
+using Peldedex.Service.GameAdapters;
 using System.Security.Cryptography;
 
 namespace Peldedex.Service;

@@ -1,5 +1,3 @@
-using Peldedex.Core.Resolver;
-
 namespace Peldedex.Service;
 
 internal enum TerrariaWorldCreationDecision

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using Peldedex.Service.Games;
 
 namespace Peldedex.Service;
 

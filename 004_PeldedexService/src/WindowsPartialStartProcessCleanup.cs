@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using Peldedex.Service.Supervisor;
 
 namespace Peldedex.Service;
 

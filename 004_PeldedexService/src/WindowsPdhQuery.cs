@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using Peldedex.Core.Ipc;
+using Peldedex.Service.Diagnostics;
 
 namespace Peldedex.Service;
 

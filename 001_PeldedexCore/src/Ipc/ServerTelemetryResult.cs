@@ -19,4 +19,5 @@ public sealed record ServerTelemetryResult(
     int? MaximumPlayers = null,
     ServerReadinessState Readiness = ServerReadinessState.NotRunning,
     string? ReadinessDetail = null,
-    string? WorldDisplayLabel = null);
+    string? WorldDisplayLabel = null,
+    GameStallWarning? StallWarning = null);

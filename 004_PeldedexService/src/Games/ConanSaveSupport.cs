@@ -28,7 +28,7 @@ internal static class ConanSaveSupport
         // All four capabilities and exactly one file-provider root are required. Anything else is
         // NotSupportedException.
         if (!save.SupportsBackup || !save.SupportsRestore || !save.SupportsImport || !save.RequiresStoppedServer
-            || save.Roots.Count != 1 || save.Roots[0].Provider != Core.Packages.GameAdapterSaveProviderKind.File)
+            || save.Roots.Count != 1 || save.Roots[0].Provider != Core.Packages.GameAdapterSaveProviderKind.ConanSqliteWorldSet)
             throw new NotSupportedException("Update the signed Conan package to enable its reviewed world transfer capabilities.");
         // For example, "Saves/{profile-id}" becomes "Saves/3f2504e0-4f89-11d3-9a0c-0305e82c3301",
         // since "D" is the hyphenated lowercase form.

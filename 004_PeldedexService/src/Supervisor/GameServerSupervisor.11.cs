@@ -76,7 +76,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                     candidate => executables.Contains(Path.GetFullPath(candidate)));
                 // Only a confirmed absence clears the record. A match, or a process that cannot be
                 // inspected, keeps it.
-                if (untracked is UntrackedGameProcessQueryState.NoMatchingProcess)
+                if (untracked is UntrackedGameProcessState.NoTrustedProcess)
                 {
                     // Built fresh, so the PID, paths and provisioning fields all fall back to
                     // their defaults. Failed with a desired state of Stopped lets the server be

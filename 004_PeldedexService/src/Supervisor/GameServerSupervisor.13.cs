@@ -41,7 +41,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             }
             RequireNoServerOnlyOperation(profileId);
             var retired = (await _profiles.ListRetiredAsync(cancellationToken).ConfigureAwait(false))
-                .FirstOrDefault(item => item.ProfileId == profileId);
+                .FirstOrDefault(item => item.Id == profileId);
             // A retired entry's recorded folders take precedence over the folders the profile
             // lists.
             var recordedFolders = (retired?.GameFolders) ?? ServerProfileStore.GameFoldersOf(profile);

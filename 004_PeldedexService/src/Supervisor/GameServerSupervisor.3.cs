@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Runtime;
 using Peldedex.Service.GameAdapters;
+using Peldedex.Service.SelfUpdate;
 using Peldedex.Service.Updates;
 
 namespace Peldedex.Service.Supervisor;

@@ -94,7 +94,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
                 0,
                 Array.Empty<string>(),
                 Array.Empty<PlayerActivityEvent>(),
-                StoppedNoPlayers: true,
+                IsReliable: true,
                 "The server is stopped; no players are online.")
             : processActivity;
         playerActivity = _onlineSince.Attach(profile.Id, playerActivity, sampledAt);
@@ -456,14 +456,14 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         DateTimeOffset? latestProcessStartUtc = null)
     {
         // The working directory is normalized so the containment check compares full paths.
-        var workingDirectory = Path.GetFullPath(profile.ResolveWorkingDirectory(_paths));
+        var workingDirectory = Path.GetFullPath(ProfileResolution.ResolveWorkingDirectory(profile, _paths));
         var candidates = new List<Process>();
         try
         {
             foreach (
                 var processName in GetTrustedProcessNames(
                     profile,
-                    includeSteamFamilyCandidates: true))
+                    includeHelpers: true))
             {
                 foreach (var process in Process.GetProcessesByName(processName))
                 {

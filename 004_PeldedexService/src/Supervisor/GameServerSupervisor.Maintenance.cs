@@ -58,7 +58,7 @@ await _officialDistribution.VerifyForRemovalAsync(profile, cancellationToken).Co
 var packageStatus = await _installationStore.GetAsync(profile.Id, cancellationToken); if (packageStatus?.State == GamePackageInstallationState.Installing) throw new InvalidOperationException("Wait for the SteamCMD package installation to finish before removing this game."); EnsurePortableSteamCmdIsStoppedForRemoval();
 await using var firewallMutation = await _firewallMutationGate.AcquireAsync(profile.Id, cancellationToken).ConfigureAwait(false);
 await using var playerMutation = await _playerActivityMutationGate.AcquireAsync(profile.Id, cancellationToken).ConfigureAwait(false);
-var planner = new GameServerRemovalPlanner(_portableServerPaths, _icarusRegistrationStateStore, _officialDistribution);
+var planner = new GameServerRemovalPlanner(_paths, _icarusRegistrationStateStore, _officialDistribution);
 var removalPlan = planner.BuildPermanentRemovalPlan(profile, adapterRuntime);
 var keepRetainedSetupFolder = await KeepFolderOfRetiredSetupAsync(profile, removalPlan, cancellationToken).ConfigureAwait(false);
 // Must pass before any link or folder is touched; a failure here leaves the game fully installed.
@@ -69,13 +69,13 @@ RemoveSharedGameFileLinks(profile, adapterRuntime.CompiledPackageV2, removalPlan
 planner.EnsureNoReparsePoints(removalPlan);
 // A missing catalog is replaced with an empty one marked as already provisioned.
 var catalog = await _catalogStore.GetAsync(cancellationToken) ?? new ServerCatalog { InitialProvisioningCompleted = true };
-if (_savedFolderService != null) await _savedFolderService.EnsureRemovedAsync(profile, cancellationToken).ConfigureAwait(false);
+if (_firewallRemovalPrerequisite != null) await _firewallRemovalPrerequisite.EnsureRemovedAsync(profile, cancellationToken).ConfigureAwait(false);
 RemoveSaveFolderLinks(profile, adapterRuntime.CompiledPackageV2);
 var deletedPathCount = await _removalTransaction.ExecuteAsync(profile, removalPlan, catalog, cancellationToken).ConfigureAwait(false);
 _cpuSampler.Forget(profile.Id); _icarusRegistrationSnapshotCache.Remove(profile.Id); _logger.LogWarning("Permanently removed {PackageId} profile {ProfileId}; deleted {DeletedPathCount} exact portable paths", profile.Package.PackageId, profile.Id, deletedPathCount);
 // Nothing is quarantined, so the result carries the warning that only an independent backup can
 // restore the files.
-return new RemoveGameResult(profile.Id, profile.DisplayName, true, deletedPathCount, _savedFolderService == null
+return new RemoveGameResult(profile.Id, profile.DisplayName, true, deletedPathCount, _firewallRemovalPrerequisite == null
 && TrustedFirewallRulePlanner.GetOwnedRuleIds(adapterRuntime).Count > 0, "",
 "Permanent deletion has no Peldedex recovery quarantine; restore only from an independent backup.",
 false, keepRetainedSetupFolder);

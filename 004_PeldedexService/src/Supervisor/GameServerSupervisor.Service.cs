@@ -161,6 +161,66 @@ internal sealed partial class GameServerSupervisor
     }
 
     /// <summary>
+    /// The server tiles in tile order with each live inventory status, read under the lifecycle
+    /// gate; a save-recovery hold shows its held state.
+    /// </summary>
+    public async Task<IReadOnlyList<ServerListItem>> ListAsync(CancellationToken cancellationToken)
+    {
+        await EnsureInitializedAsync(cancellationToken).ConfigureAwait(false);
+        var ordered = await ListProfilesInTileOrderAsync(cancellationToken).ConfigureAwait(false);
+        await _lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var result = new List<ServerListItem>(ordered.Count);
+            foreach (var profile in ordered)
+            {
+                if (_savePublicationRecovery?.IsHeld(profile.Id) == true)
+                {
+                    var held = await _savePublicationRecovery.PresentAsync(_runtimeStates, profile.Id, cancellationToken).ConfigureAwait(false);
+                    result.Add(new ServerListItem(profile.Id, profile.DisplayName, held.State, held.DesiredState));
+                    continue;
+                }
+                var status = await GetSchemaV2InventoryUnderLifecycleAsync(profile, cancellationToken).ConfigureAwait(false);
+                result.Add(new ServerListItem(profile.Id, profile.DisplayName, status.State, status.DesiredState,
+                    PresentCrashRecovery(status).CrashRecoveryDetectedAtUtc));
+            }
+            return result;
+        }
+        finally
+        {
+            _lifecycle.Release();
+        }
+    }
+
+    public async Task<ServerStatus> GetStatusForPresentationAsync(Guid profileId, CancellationToken cancellationToken)
+        => PresentCrashRecovery(await GetStatusAsync(profileId, cancellationToken).ConfigureAwait(false));
+
+    /// <summary>
+    /// Live telemetry: the inventory is read under the lifecycle gate before sampling. Readiness
+    /// ends the crash-recovery presentation.
+    /// </summary>
+    public async Task<ServerTelemetryResult> GetTelemetryAsync(Guid profileId, CancellationToken cancellationToken)
+    {
+        await EnsureInitializedAsync(cancellationToken).ConfigureAwait(false);
+        ServerTelemetryResult telemetry;
+        await _lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var profile = await _profiles.GetAsync(profileId, cancellationToken).ConfigureAwait(false)
+                ?? throw new KeyNotFoundException("The requested server profile was not found.");
+            var resolved = await ResolveSchemaV2RuntimeAsync(profile, cancellationToken).ConfigureAwait(false);
+            var status = await GetSchemaV2InventoryUnderLifecycleAsync(resolved, cancellationToken).ConfigureAwait(false);
+            telemetry = await GetSchemaV2TelemetryAsync(resolved, status, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _lifecycle.Release();
+        }
+        if (telemetry.Readiness == ServerReadinessState.Ready) EndCrashRecoveryPresentation(profileId);
+        return telemetry;
+    }
+
+    /// <summary>
     /// While an automatic crash restart is within its presentation window, the status carries the
     /// time the crash was detected.
     /// </summary>
