@@ -60,4 +60,8 @@ internal sealed class GameAdapterV2ProbeEvaluation
     internal ImmutableArray<string> PlayerLeaves{get;}
     internal PlayerActivitySnapshot PackagePlayerActivity{get;}
     internal ImmutableDictionary<string,GameAdapterV2ProbeObservation> Observations{get;}
+    /// <summary>
+    /// Cumulative match counts keyed by stall rule id; null when no stall rule was counted.
+    /// </summary>
+    internal IReadOnlyDictionary<string,long>? StallCounts{get;init;}
 }

@@ -50,6 +50,11 @@ internal sealed class GameAdapterV2RunProbeBoundary
     /// Guards WorldLogScans and the process start binding.
     /// </summary>
     internal object WorldLogScanGate { get; } = new();
+    /// <summary>
+    /// Guards StallDetector: one detector per boundary lifetime, created on the first sample.
+    /// </summary>
+    internal object StallGate { get; } = new();
+    internal Peldedex.Core.Runtime.GameStallDetector? StallDetector { get; set; }
     internal Dictionary<string, WorldLogScanState> WorldLogScans { get; } = [];
     internal Dictionary<ProbeSourceKey, UnrealReadyLogSourceState> UnrealReadyLogs { get; } = [];
     /// <summary>

@@ -75,7 +75,7 @@ internal sealed class WindowsAcpiTemperatureSource : IWindowsTemperatureSource
             return new(readings.Max(), new(
                 true,
                 "Windows WMI MSAcpi_ThermalZoneTemperature",
-                PerformanceMetricReliability.Limited,
+                PerformanceMetricReliability.Firmware,
                 "Hottest firmware-exposed ACPI thermal zone. This is not guaranteed to be a CPU-core sensor and may update slowly."));
         }
         catch (Exception ex) when (ex is COMException or InvalidCastException or InvalidOperationException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or UnauthorizedAccessException)

@@ -71,4 +71,7 @@ public sealed record EditableServerSetting(
 
     /// <summary>True when the value is a package-declared map list.</summary>
     public bool IsMapList { get; init; }
+
+    /// <summary>The Steam app whose Workshop maps a map-list setting takes; null for other settings.</summary>
+    public uint? WorkshopMapsAppId { get; init; }
 }

@@ -224,6 +224,7 @@ public enum GameAdapterPrerequisiteKind
     SteamCmdClientLibraries64,
     WindowsVisualCppX86,
     HttpsZip,
+    WindowsDirectXRuntime,
     WindowsRegistrySubkey = WindowsXnaFramework40X86,
 }
 

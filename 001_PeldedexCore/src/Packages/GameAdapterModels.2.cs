@@ -55,6 +55,13 @@ public sealed record GameAdapterSettingDefinition
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<string>? WorkshopMapTags { get; init; }
 
+    /// <summary>The labels a Boolean setting shows for its true and false values.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? TrueLabel { get; init; }
+
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? FalseLabel { get; init; }
+
     /// <summary>
     /// A new property must also be copied here. Otherwise a `with` copy quietly resets it to its
     /// default.
@@ -80,6 +87,8 @@ public sealed record GameAdapterSettingDefinition
         Choices = original.Choices;
         WorkshopMapsAppId = original.WorkshopMapsAppId;
         WorkshopMapTags = original.WorkshopMapTags;
+        TrueLabel = original.TrueLabel;
+        FalseLabel = original.FalseLabel;
     }
 
     public override string ToString()

@@ -7,4 +7,6 @@ public enum GameAdapterWindowState
 {
     Normal,
     Minimized,
+    /// <summary>Started normally; its window is minimized once it appears.</summary>
+    MinimizeLate,
 }

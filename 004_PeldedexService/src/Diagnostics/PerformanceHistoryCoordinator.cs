@@ -525,7 +525,7 @@ internal sealed class PerformanceHistoryCoordinator(
     {
         if (sample is null)
         {
-            return [new PerformanceNotice("sampling", PerformanceNoticeSeverity.Info, "Waiting for the first Service-owned performance sample.")];
+            return [new PerformanceNotice("sampling", PerformanceNoticeSeverity.Information, "Waiting for the first Service-owned performance sample.")];
         }
 
         var notices = new List<PerformanceNotice>();

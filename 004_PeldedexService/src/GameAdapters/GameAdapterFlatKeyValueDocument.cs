@@ -195,7 +195,7 @@ internal sealed class GameAdapterFlatKeyValueDocument
     private static bool IsCanonical(string literal, GameAdapterDocumentValueKind kind) => kind switch
     {
         GameAdapterDocumentValueKind.String => true,
-        GameAdapterDocumentValueKind.Int32 =>
+        GameAdapterDocumentValueKind.Integer =>
             int.TryParse(literal, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var value)
             && value.ToString(CultureInfo.InvariantCulture) == literal,
         GameAdapterDocumentValueKind.Boolean => literal is "true" or "false",
@@ -205,7 +205,7 @@ internal sealed class GameAdapterFlatKeyValueDocument
     private static bool IsNativeType(string literal, GameAdapterDocumentValueKind kind) => kind switch
     {
         GameAdapterDocumentValueKind.String => true,
-        GameAdapterDocumentValueKind.Int32 =>
+        GameAdapterDocumentValueKind.Integer =>
             int.TryParse(literal, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _),
         GameAdapterDocumentValueKind.Boolean =>
             literal is "true" or "false" or "True" or "False",

@@ -80,19 +80,19 @@ internal sealed class GameAdapterV2PrerequisiteInstaller
             false);
         return kind switch
         {
-            GameAdapterPrerequisiteKind.VisualCppRuntimeX64 => visualCppX64,
-            GameAdapterPrerequisiteKind.VisualCppRuntimeX86 =>
+            GameAdapterPrerequisiteKind.WindowsVisualCppX64 => visualCppX64,
+            GameAdapterPrerequisiteKind.WindowsVisualCppX86 =>
                 new ReviewedGameLibraryInstaller("Microsoft Visual C++ v14 Redistributable (x86)",
                     new Uri("https://aka.ms/vc14/vc_redist.x86.exe"),
                     VisualCppInformation, "vc_redist.x86.exe", false),
-            GameAdapterPrerequisiteKind.XnaFramework =>
+            GameAdapterPrerequisiteKind.WindowsXnaFramework40X86 =>
                 new ReviewedGameLibraryInstaller(
                     "Microsoft XNA Framework Redistributable 4.0 Refresh",
                     new Uri("https://download.microsoft.com/download/5/3/a/53a804c8-ec78-43cd-a0f0-2fb4d45603d3/xnafx40_redist.msi"),
                     new Uri("https://www.microsoft.com/en-us/download/details.aspx?id=27598"),
                     "xnafx40_redist.msi",
                     true),
-            GameAdapterPrerequisiteKind.DirectXRuntime =>
+            GameAdapterPrerequisiteKind.WindowsDirectXRuntime =>
                 new ReviewedGameLibraryInstaller(
                     "Microsoft DirectX End-User Runtime (XInput 1.3)",
                     new Uri("https://download.microsoft.com/download/1/7/1/1718ccc4-6315-4d8e-9543-8e28a4e18c4c/dxwebsetup.exe"),
@@ -130,8 +130,8 @@ internal sealed class GameAdapterV2PrerequisiteInstaller
                 // Steam client libraries are reported as installable with no information link,
                 // because the message sends the user to Install, update and Start instead of a
                 // Microsoft installer.
-                if (definition?.Kind is GameAdapterPrerequisiteKind.SteamClientX64
-                    or GameAdapterPrerequisiteKind.SteamClientX86)
+                if (definition?.Kind is GameAdapterPrerequisiteKind.SteamCmdClientLibraries64
+                    or GameAdapterPrerequisiteKind.SteamCmdClientLibraries32)
                 {
                     return new GameLibraryRequirement(
                         item.Id,

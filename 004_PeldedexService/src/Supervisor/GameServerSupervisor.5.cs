@@ -128,7 +128,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         CompiledGameAdapterPackageV2 package,
         CancellationToken cancellationToken)
     {
-        return await ExecuteAdapterPackageMutationAsync(profileId, async (current, status, token) =>
+        return await ExecuteAdapterPackageMutationAsync<ServerAdapterPackageUpdateResult>(profileId, async (current, status, token) =>
         {
             await RequireConsoleOwnerExternalMutationAsync(current, token).ConfigureAwait(false);
             var previous = current.Package.PackageVersion;

@@ -84,7 +84,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         CancellationToken cancellationToken)
     {
         var store = SharedGameFiles;
-        // Built packages are handled by EnsureBuiltServerFolderReadyForStartAsync, so they are
+        // Built packages are handled by EnsureBuiltServerCurrentAsync, so they are
         // skipped here.
         if (Peldedex.Core.Packages.GameAdapterBuiltServerFolder.IsBuilt(package?.Manifest))
         {
@@ -134,49 +134,6 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         _logger.LogWarning(
             "Shared game files of profile {ProfileId} were brought up to date before its start: {LinksMade} links made, {LinksRemoved} removed, {FilesCopied} files copied, {FilesRemoved} removed, {FilesKept} kept",
             profile.Id, force.LinksMade, force.LinksRemoved, force.FilesCopied, force.FilesRemoved, force.FilesKept);
-    }
-
-    private Task EnsureBuiltServerFolderReadyForStartAsync(
-        ServerProfile profile,
-        Peldedex.Core.Packages.CompiledGameAdapterPackageV2 package,
-        Peldedex.Service.Packages.SharedGameFilesStore store,
-        CancellationToken cancellationToken)
-    {
-        // Only built packages with a share record get checked. Everything else returns at once.
-        if (!Peldedex.Core.Packages.GameAdapterBuiltServerFolder.IsBuilt(package?.Manifest))
-        {
-            return Task.CompletedTask;
-        }
-
-        if (store.Read(profile.Id) is not { } record)
-        {
-            return Task.CompletedTask;
-        }
-
-        var path = Backups.BuiltSaveLocationResolver.ServerFolderFor(_paths, profile);
-        var check = new Peldedex.Service.Games.DirectoryFingerprint(
-            Backups.BuiltSaveLocationResolver.DownloadsDirectoryFor(_paths, profile), cancellationToken);
-        return Task.Run(() =>
-        {
-            string current;
-            // A read, permission or hashing failure while fingerprinting counts as a changed
-            // download. The start is refused instead of guessed at.
-            try
-            {
-                current = check.Compute();
-            }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
-            {
-                throw BuiltDownloadChanged(profile, package!, Path.Combine(path, "."), exception);
-            }
-
-            // Any fingerprint difference refuses the start. Touch runs only after a match.
-            if (current != record.DownloadFingerprint) throw BuiltDownloadChanged(profile, package!, path, inner: null);
-            store.Touch(profile.Id, Path.Combine(path, Service.LinuxGsm.LinuxGsmInstallationCoordinator.ExecutableFileName), current);
-            _logger.LogWarning(
-                "Built game files of profile {ProfileId} were brought up to date from their downloads before its start (there was no install to sync)",
-                profile.Id);
-        }, cancellationToken);
     }
 
     private static InvalidOperationException BuiltDownloadChanged(
@@ -397,62 +354,32 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     }
 
     /// <summary>
-    /// Only long-running games that are Running and have a full identity (pid, start time,
-    /// executable) qualify. A candidate must also re-wrap as a process and match a fresh probe.
-    /// Anything that fails a step is skipped, so an empty list is a valid result.
+    /// Running games whose persisted identity (pid, start time, executable, this portable root) is
+    /// complete and still verified against the live process qualify. Anything that fails a step is
+    /// skipped, so an empty list is a valid result.
     /// </summary>
     private async Task<IReadOnlyList<ServerStatus>> VerifyUpdateHandoffCandidatesCoreAsync()
     {
         var profiles = await _profiles.ListAsync(CancellationToken.None).ConfigureAwait(false);
         var candidates = new List<ServerStatus>();
-        foreach (var profile in profiles
-            .Where(profile => profile.LongRunningProcessConfiguration().ProcessModel == Peldedex.Core.Packages.GameAdapterProcessModel.LongRunning))
+        foreach (var profile in profiles)
         {
-            var fresh = await ResolveRuntimeProfileAsync(profile, CancellationToken.None).ConfigureAwait(false);
             var status = await _runtimeStates.GetAsync(profile.Id, CancellationToken.None).ConfigureAwait(false)
                 ?? ServerStatus.Stopped(profile.Id);
             if (status.State is not ServerState.Running
+                || status.DesiredState is not DesiredServerState.Running
                 || !status.ProcessId.HasValue || !status.ProcessStartedAtUtc.HasValue
-                || status.ExecutablePath is null)
+                || status.ExecutablePath is null
+                || !string.Equals(status.PortableRootPath, _paths.RootDirectory, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
 
-            var process = _harness.TryWrap(
-                fresh,
-                status.ProcessId,
-                status.ProcessStartedAtUtc,
-                status.ExecutablePath,
-                status.PortableRootPath);
-            if (process is null)
+            var identity = await _runningProcessVerifier.VerifyAsync(profile, status, CancellationToken.None).ConfigureAwait(false);
+            if (identity.IsVerified)
             {
-                continue;
+                candidates.Add(status);
             }
-
-            var boundary = new GameAdapterV2RunProbeBoundary();
-            foreach (var check in await GameAdapterV2MetadataProbeEngine.CaptureAsync(
-                fresh,
-                CancellationToken.None,
-                new GameAdapterV2ExactProgramSource(process.ProcessId, process.ExecutablePath, process.ProcessStartedAtUtc)).ConfigureAwait(false))
-            {
-                boundary.Record(check.Evaluation);
-            }
-
-            if ((await boundary.MatchOnceAsync(CancellationToken.None).ConfigureAwait(false)) is not { } match)
-            {
-                continue;
-            }
-
-            // The probe lease is acquired here and the matched executable identity is moved into
-            // it.
-            var lease = _runtimeProbeLeases.Acquire(ServerProfileIdentity.From(fresh),
-                new Core.Packages.PackageIdentity(fresh.PackageId, fresh.PackageSchemaVersion, fresh.PackageVersion, fresh.PackageSourceSha256));
-            match.ExecutableIdentity.Transfer(lease, _runtimeProbeLeases);
-            candidates.Add(status with
-            {
-                State = ServerState.Running,
-                MatchedStartToken = status.MatchedStartToken ?? ServerMatchedStartToken.Create(match.ConfiguredStartCommand),
-            });
         }
 
         return candidates;
@@ -642,6 +569,6 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             : $"{serverName}'s log is back to normal. The stall warning has cleared.";
 
     public async Task<ServerStatus> StartAsync(Guid profileId, string? transientPassword, CancellationToken cancellationToken)
-        => await StartAsync(profileId, transientPassword, evidenceOnlyRevival: false, cancellationToken)
+        => await StartAsync(profileId, transientPassword, allowDesktopFirewallMutation: false, cancellationToken)
             .ConfigureAwait(false);
 }

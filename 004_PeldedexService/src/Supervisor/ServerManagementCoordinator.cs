@@ -478,7 +478,7 @@ internal sealed class ServerManagementCoordinator : IImportedWorldSettingsApplie
         }
         // WindRose saves always run with the server held stopped. When the caller already holds
         // the lifecycle, neither lock is taken here.
-        if (compiledPackage.Manifest.SaveData.Roots.Any(static root => root.Provider == GameAdapterSaveProviderKind.WindRoseServerDescription))
+        if (compiledPackage.Manifest.SaveData.Roots.Any(static root => root.Provider == GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             if (lifecycleAlreadyHeld)
             {
@@ -952,19 +952,19 @@ internal sealed class ServerManagementCoordinator : IImportedWorldSettingsApplie
             result.Add(Setting(definition.Id, definition.DisplayName, definition.HelpText,
                 definition.Kind switch
                 {
-                    GameAdapterSettingKind.Number => GamePackageSetupFieldKind.Number,
+                    GameAdapterSettingKind.Integer => GamePackageSetupFieldKind.Integer,
                     GameAdapterSettingKind.Boolean => GamePackageSetupFieldKind.Boolean,
                     _ => GamePackageSetupFieldKind.Text
                 },
                 profile.GameSettings.GetValueOrDefault(definition.Id, string.Empty),
-                definition.Kind == GameAdapterSettingKind.Number ? definition.Minimum : definition.Required ? 1 : 0,
-                definition.Kind == GameAdapterSettingKind.Number ? definition.Maximum : definition.Kind is GameAdapterSettingKind.Text or GameAdapterSettingKind.Password ? definition.MaximumLength : null,
+                definition.Kind == GameAdapterSettingKind.Integer ? definition.Minimum : definition.Required ? 1 : 0,
+                definition.Kind == GameAdapterSettingKind.Integer ? definition.Maximum : definition.Kind is GameAdapterSettingKind.Text or GameAdapterSettingKind.Password ? definition.MaximumLength : null,
                 stopped, reason, definition.Kind == GameAdapterSettingKind.Password) with
             {
                 Choices = definition.Choices,
                 IsPackageDeclared = true,
                 IsNetworkPort = port is not null,
-                IsMapList = definition.CharacterPolicy == GameAdapterCharacterPolicy.MapToken,
+                IsMapList = definition.CharacterPolicy == GameAdapterCharacterPolicy.MapList,
                 WorkshopMapsAppId = definition.WorkshopMapsAppId,
                 TrueLabel = definition.TrueLabel,
                 FalseLabel = definition.FalseLabel
@@ -985,7 +985,7 @@ internal sealed class ServerManagementCoordinator : IImportedWorldSettingsApplie
                     port.Id,
                     port.DisplayName,
                     $"{port.DisplayName} used by this game server.",
-                    GamePackageSetupFieldKind.Number,
+                    GamePackageSetupFieldKind.Integer,
                     value.ToString(CultureInfo.InvariantCulture),
                     port.MinimumPort,
                     port.MaximumPort,
@@ -1049,7 +1049,7 @@ internal sealed class ServerManagementCoordinator : IImportedWorldSettingsApplie
             : status.State.ToString();
         var maintenanceDetail = installation.State == GamePackageInstallationState.Installing
             ? installation.Message
-            : installation.State == GamePackageInstallationState.Ready
+            : installation.State == GamePackageInstallationState.Installed
                 ? string.Empty
                 : installation.Message;
         return new GamePackageManagementFacts(
@@ -1110,7 +1110,7 @@ internal sealed class ServerManagementCoordinator : IImportedWorldSettingsApplie
     private static string ProjectBrowserMaintenanceDetail(GamePackageInstallationState installationState, string? activityMessage)
         => installationState switch
         {
-            GamePackageInstallationState.Missing => "The dedicated-server package is not installed.",
+            GamePackageInstallationState.NotInstalled => "The dedicated-server package is not installed.",
             GamePackageInstallationState.Installing => activityMessage ?? "The package installation or update is in progress.",
             GamePackageInstallationState.Failed => activityMessage ?? "The package operation failed. Review local diagnostics before retrying.",
             _ => string.Empty
@@ -1128,7 +1128,7 @@ internal sealed class ServerManagementCoordinator : IImportedWorldSettingsApplie
         {
             ProfileId = profile.Id,
             PackageId = profile.Package.PackageId,
-            State = executableExists ? GamePackageInstallationState.Ready : GamePackageInstallationState.Missing,
+            State = executableExists ? GamePackageInstallationState.Installed : GamePackageInstallationState.NotInstalled,
             InstallationRelativePath = profile.Package.Distribution.InstallDirectoryRelativePath,
             UpdatedAtUtc = nowUtc,
             CompletedAtUtc = executableExists ? nowUtc : null,

@@ -390,7 +390,7 @@ internal sealed class WindowsGameProcessStopper : IGameProcessStopper
         var newline = stop.LineEnding switch
         {
             GameAdapterLineEnding.Lf => "\n",
-            GameAdapterLineEnding.Crlf => "\r\n",
+            GameAdapterLineEnding.CrLf => "\r\n",
             _ => throw new InvalidDataException("The signed stdin line ending is unsupported."),
         };
         // One to four commands, each re-validated even though the manifest is signed. Any failure
