@@ -1,8 +1,10 @@
 using System.IO;
 using Peldedex.Core;
-using Peldedex.Core.Accounts;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Updates;
+using Peldedex.Service.ConsoleOwner;
+using Peldedex.Service.Hosting;
+using Peldedex.Service.Updates;
 
 namespace Peldedex.Service;
 

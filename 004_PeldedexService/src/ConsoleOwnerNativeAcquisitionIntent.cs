@@ -1,8 +1,7 @@
-using Peldedex.Core.Accounts;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Updates;
 
-namespace Peldedex.Service;
+namespace Peldedex.Service.ConsoleOwner;
 
 /// <summary>One exact-owner private Native acquisition intent; never a bearer Mode, Automatic, or update policy.</summary>
 internal sealed record ConsoleOwnerNativeAcquisitionIntent(
