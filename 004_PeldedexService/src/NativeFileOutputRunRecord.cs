@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
-using Peldedex.Core.Security;
 
 namespace Peldedex.Service;
 

@@ -11,6 +11,8 @@ using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Runtime;
 using Peldedex.Core.Serialization;
+using Peldedex.Service.Firewall;
+using Peldedex.Service.GameAdapters;
 
 namespace Peldedex.Service;
 

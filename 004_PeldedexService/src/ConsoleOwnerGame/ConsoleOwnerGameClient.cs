@@ -379,8 +379,8 @@ internal sealed class ConsoleOwnerGameClientState
   internal ConsoleOwnerGameClientState(ConsoleOwnerGameReceipt receipt)
   {
     ConsoleOwnerGameContract.Validate(receipt);
-    // Requires a Held or Stopped receipt that has a child.
-    if (receipt.Phase is not (ConsoleOwnerGamePhase.Held or ConsoleOwnerGamePhase.Stopped)
+    // Requires a Running or Held receipt that has a child.
+    if (receipt.Phase is not (ConsoleOwnerGamePhase.Running or ConsoleOwnerGamePhase.Held)
       || receipt.Child is null)
     {
       throw new InvalidDataException("Completed game session is required for the concrete client.");

@@ -95,7 +95,7 @@ sealed class ConsoleOwnerGameCommand
     {
         // Connections and observer store steps share this gate, so receipt reads and conditional
         // writes never interleave.
-        using var _ = await connections.EnterAsync(token).ConfigureAwait(false);
+        using var connectionLease = await connections.EnterAsync(token).ConfigureAwait(false);
         // Once a D ticket exists or a final acknowledgment was accepted, no new connection is
         // served.
         RequireConnectionAdmissionOpen();
@@ -457,7 +457,7 @@ sealed class ConsoleOwnerGameCommand
         return retained;
     }
     /// <summary>
-    /// Only Running or Stopping receipts for this exact plan, run and child are accepted, and the
+    /// Only Running or StopComplete receipts for this exact plan, run and child are accepted, and the
     /// job must still match the plan.
     /// </summary>
     private void RequireOwned(ConsoleOwnerGameReceipt receipt)
@@ -467,7 +467,7 @@ sealed class ConsoleOwnerGameCommand
             || receipt.RunId != plan.RunId || receipt.PlanId != plan.PlanId
             || receipt.Child != actualChild
             || receipt.Phase is not (ConsoleOwnerGamePhase.Running
-                or ConsoleOwnerGamePhase.Stopping))
+                or ConsoleOwnerGamePhase.StopComplete))
             throw new InvalidDataException("Concrete game command run differs.");
         child.RequireOfficialGameRun(plan, requireActiveJob: false);
     }
@@ -549,13 +549,13 @@ sealed class ConsoleOwnerGameCommand
                     var accounting = child.ReadOfficialJobAccounting(plan);
                     var facts = child.ReadOfficialDrainFacts(plan);
                     var outputStage = facts.Output.Stage;
-                    // A stream still Waiting or Failed means the retained drain was never admitted
+                    // A stream still NotStarted or Failed means the retained drain was never admitted
                     // or broke, which ends observation with a hold.
                     if (outputStage
-                            is ConsoleOwnerOfficialDrainStage.Waiting
+                            is ConsoleOwnerOfficialDrainStage.NotStarted
                             or ConsoleOwnerOfficialDrainStage.Failed
                         || facts.Error.Stage
-                            is ConsoleOwnerOfficialDrainStage.Waiting
+                            is ConsoleOwnerOfficialDrainStage.NotStarted
                             or ConsoleOwnerOfficialDrainStage.Failed)
                         throw new InvalidDataException(
                             "Actual retained output drain failed or was never admitted.");

@@ -53,7 +53,7 @@ internal static class ConsoleOwnerGameEntry
                 new Service.Packages.CompilingGameAdapterPackageV2ActivationValidator(),
                 new Service.Updates.CurrentPeldedexVersion().Version,
                 TimeProvider.System,
-                new Service.Packages.GameAdapterRepositoryV2Paths(paths, Service.Packages.PackageStoreProtection.None));
+                new Service.GameAdapterRepositoryV2Paths(paths, Service.Packages.PackageStoreProtection.None));
             var runtimeProfileResolver = new Service.GameAdapters.GameAdapterRuntimeProfileResolver(
                 activationCoordinator);
             var installationCoordinator = new Service.Packages.HttpsZipBinaryPublicationCoordinator(
@@ -89,7 +89,7 @@ internal static class ConsoleOwnerGameEntry
             phase = StartupPhase.Launch;
             lifetime.LaunchRetainedOnce(initial, startupToken);
             phase = StartupPhase.Serving;
-            ConsoleOwnerGameServeOutcome outcome = await lifetime
+            ConsoleOwnerGameOwnerLifetime.NormalOwnerExitPermit outcome = await lifetime
                 .ServeRetainedUntilNormalExitAsync()
                 .ConfigureAwait(false);
             // Exit code 0 is returned only after the outcome has been consumed against this
