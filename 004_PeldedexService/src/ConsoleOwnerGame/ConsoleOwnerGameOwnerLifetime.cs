@@ -1381,7 +1381,7 @@ internal sealed class ConsoleOwnerGameOwnerLifetime
                 // Only packages with a PeldedexReviewed console owner that stop by console
                 // cancellation are accepted.
                 if (owner is null ||
-                    owner.Provider != GameAdapterConsoleOwnerProvider.PeldedexReviewed ||
+                    owner.Provider != GameAdapterConsoleOwnerProviderKind.PeldedexKit ||
                     package.Manifest.Process.StopKind !=
                         GameAdapterStopKind.ConsoleCancellation)
                 {
@@ -1479,8 +1479,8 @@ internal sealed class ConsoleOwnerGameOwnerLifetime
                 var prepared = TerrariaConsoleConfigurationPolicy.Prepare(
                     baseBytes,
                     flatValues);
-                existingCandidate = prepared.ExistingCandidate;
-                freshCandidate = prepared.FreshCandidate;
+                existingCandidate = prepared.WorldPath;
+                freshCandidate = prepared.Creation;
                 // The existing target is captured before the decision, because a Fresh decision is
                 // refused when a derived file already exists.
                 ReadOriginalTarget();
@@ -1498,19 +1498,19 @@ internal sealed class ConsoleOwnerGameOwnerLifetime
                     throw Invalid();
                 worldDecision = creationStore.TakeConfigurationDecisionOnce(proof);
                 var mode = worldDecision.ChooseOnce(proof);
-                if (mode == TerrariaWorldCreationAdmissionStore.ConfigurationMode.Fresh &&
+                if (mode == TerrariaWorldCreationAdmissionStore.ConfigurationMode.OriginalFreshSmall &&
                     originalExisted)
                 {
                     throw Invalid();
                 }
-                expectedDerived = mode == TerrariaWorldCreationAdmissionStore.ConfigurationMode.Fresh
+                expectedDerived = mode == TerrariaWorldCreationAdmissionStore.ConfigurationMode.OriginalFreshSmall
                     ? freshCandidate
                     : existingCandidate;
                 if (expectedDerived is null)
                 {
                     throw Invalid();
                 }
-                if (mode == TerrariaWorldCreationAdmissionStore.ConfigurationMode.Fresh)
+                if (mode == TerrariaWorldCreationAdmissionStore.ConfigurationMode.OriginalFreshSmall)
                 {
                     CryptographicOperations.ZeroMemory(existingCandidate);
                     existingCandidate = null;
@@ -1936,7 +1936,7 @@ internal sealed class ConsoleOwnerGameOwnerLifetime
                 var owner = package.Manifest.Process.ConsoleOwner;
                 // The derived path must equal the manifest's launch path with the profile id in
                 // hyphenated "D" form.
-                if (owner?.Provider != GameAdapterConsoleOwnerProvider.PeldedexReviewed ||
+                if (owner?.Provider != GameAdapterConsoleOwnerProviderKind.PeldedexKit ||
                     package.Manifest.Process.StopKind !=
                         GameAdapterStopKind.ConsoleCancellation ||
                     !string.Equals(
@@ -2075,7 +2075,7 @@ internal sealed class ConsoleOwnerGameOwnerLifetime
                 if (package.Manifest.Process.StopKind !=
                         GameAdapterStopKind.ConsoleCancellation ||
                     package.Manifest.Process.ConsoleOwner?.Provider !=
-                        GameAdapterConsoleOwnerProvider.PeldedexReviewed)
+                        GameAdapterConsoleOwnerProviderKind.PeldedexKit)
                 {
                     throw Invalid();
                 }
@@ -2155,7 +2155,7 @@ internal sealed class ConsoleOwnerGameOwnerLifetime
                         4096);
                     var backupStore =
                         Peldedex.Core.Backup.PortableDirectorySaveBackupStore
-                            .CreateRecoveryStore(paths, package, root.Id);
+                            .CreateRecoveryStore(paths, package, root.Id, null);
                     if (backupStore.HasIncompleteTransactions(profileId))
                     {
                         throw Invalid();
@@ -3162,7 +3162,7 @@ internal sealed class ConsoleOwnerGameOwnerLifetime
                         CancellationToken.None)
                     .ConfigureAwait(false);
                 if (disposition is not (
-                    ConsoleOwnerGameCommand.ConnectionDisposition.Completed or
+                    ConsoleOwnerGameCommand.ConnectionDisposition.Handled or
                     ConsoleOwnerGameCommand.ConnectionDisposition.HelloEof))
                 {
                     throw new InvalidDataException(

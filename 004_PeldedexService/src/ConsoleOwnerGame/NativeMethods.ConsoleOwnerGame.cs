@@ -109,4 +109,18 @@ internal static partial class NativeMethods
     [return: MarshalAs(UnmanagedType.Bool)]
     internal static extern bool ConsoleOwnerGameReadStreams(SafeFileHandle file, int informationClass,
         byte[] buffer, uint size);
+
+    /// <summary>FILE_ID_INFO: the volume serial number and the 128-bit file id, low half first.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct ConsoleOwnerFileIdInfo
+    {
+        public ulong Volume;
+        public ulong Low;
+        public ulong High;
+    }
+
+    [DllImport("kernel32.dll", EntryPoint = "GetFileInformationByHandleEx", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    internal static extern bool GetFileInformationByHandleEx(SafeFileHandle file, int informationClass,
+        out ConsoleOwnerFileIdInfo info, uint size);
 }

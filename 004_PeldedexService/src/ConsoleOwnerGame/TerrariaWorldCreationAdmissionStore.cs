@@ -96,8 +96,8 @@ internal sealed class TerrariaWorldCreationAdmissionStore
         // The guard is built and invoked at once. It throws if an untracked writer of this world
         // is running.
         SignedSaveWriterGuard.Create(paths, selectedPackage,
-            new WindowsUntrackedGameProcessQuery(), new PathBackupWriterExclusion(
-                paths.ResolveRootRelative(target.WorldRootRelativePath)))();
+            new WindowsUntrackedGameProcessQuery(), new[] {
+                paths.ResolveRootRelative(target.WorldRootRelativePath) })();
         TerrariaWorldTargetObservation current = ObserveTarget();
         // A reserved creation must still see an absent world with an empty root, a Reserved record
         // and no prior save, session or backup evidence. Any other decision must still see a
@@ -106,7 +106,7 @@ internal sealed class TerrariaWorldCreationAdmissionStore
             ? TerrariaWorldTargetObservation.AbsentEmptyRoot
             : TerrariaWorldTargetObservation.ExistingRegularWorld)
             || (originalDecision == TerrariaWorldCreationDecision.ReserveCreation
-                && (record.Phase != TerrariaWorldCreationPhase.Reserved
+                && (record.Phase != TerrariaWorldCreationPhase.CreationReserved
                     || HasPriorProfileEvidence(selectedPackage))))
             throw new InvalidDataException("Original world configuration target changed.");
     }
@@ -150,7 +150,7 @@ internal sealed class TerrariaWorldCreationAdmissionStore
             // The null-forgiving operator only silences the compiler. The null check on the next
             // line still applies.
             GameAdapterConsoleOwnerDefinition owner = compiled.Manifest.Process.ConsoleOwner!;
-            if (owner is null || owner.Provider != GameAdapterConsoleOwnerProvider.TerrariaServer ||
+            if (owner is null || owner.Provider != GameAdapterConsoleOwnerProviderKind.TerrariaOfficial1458 ||
                 compiled.Manifest.Process.StopKind != GameAdapterStopKind.ConsoleCommand)
                 throw new InvalidDataException("Fixed world provider selection unavailable.");
             GameAdapterHttpsZipDistributionDefinition distribution = compiled.Manifest.Distribution.HttpsZip!;
@@ -176,7 +176,7 @@ internal sealed class TerrariaWorldCreationAdmissionStore
             TerrariaWorldCreationPolicy.ValidateTarget(target);
             string worldPath = paths.ResolveRootRelative(target.WorldRootRelativePath);
             Action safety = SignedSaveWriterGuard.Create(paths, compiled,
-                new WindowsUntrackedGameProcessQuery(), new PathBackupWriterExclusion(worldPath));
+                new WindowsUntrackedGameProcessQuery(), new[] { worldPath });
             safety();
             token.ThrowIfCancellationRequested();
             files = new(paths);
@@ -209,9 +209,9 @@ internal sealed class TerrariaWorldCreationAdmissionStore
             bool hasProfileEvidence = HasPriorProfileEvidence(compiled);
             TerrariaWorldCreationDecision decision = TerrariaWorldCreationPolicy.Evaluate(target,
                 recordState, record, before, hasProfileEvidence);
-            // No record is written for Fail, so the same state is evaluated again on the next
+            // No record is written for Held, so the same state is evaluated again on the next
             // start.
-            if (decision == TerrariaWorldCreationDecision.Fail)
+            if (decision == TerrariaWorldCreationDecision.Held)
                 throw new InvalidDataException("World state requires explicit recovery; nothing was recreated.");
             originalDecision = decision;
             admission.RequireRetainedWorldStore(this, resolved.Profile);
@@ -224,12 +224,12 @@ internal sealed class TerrariaWorldCreationAdmissionStore
             if (recordState == TerrariaWorldRecordState.Absent && before == TerrariaWorldTargetObservation.AbsentEmptyRoot
                 && HasPriorProfileEvidence(compiled)) throw new InvalidDataException("Prior profile evidence appeared before first-world intent.");
             // An existing record is never rewritten. Only a missing record is created, with phase
-            // Reserved for a new world and Configured for an existing one.
+            // CreationReserved for a new world and ExistingObserved for an existing one.
             if (recordState == TerrariaWorldRecordState.Absent)
             {
                 record = TerrariaWorldCreationPolicy.CreateRecord(target, Guid.NewGuid(),
                     decision == TerrariaWorldCreationDecision.ReserveCreation
-                        ? TerrariaWorldCreationPhase.Reserved : TerrariaWorldCreationPhase.Configured);
+                        ? TerrariaWorldCreationPhase.CreationReserved : TerrariaWorldCreationPhase.ExistingObserved);
                 WriteRecordNew(record);
             }
             // Read sharing stops other handles from opening the record for writing while this pin
@@ -330,8 +330,8 @@ internal sealed class TerrariaWorldCreationAdmissionStore
                 // its state holds on both sides of them.
                 exactProof.RequirePreparedLaunchJournal(exactJournal, exactPlan);
                 SignedSaveWriterGuard.Create(store.paths, store.selectedPackage,
-                    new WindowsUntrackedGameProcessQuery(), new PathBackupWriterExclusion(
-                        store.paths.ResolveRootRelative(store.target.WorldRootRelativePath)))();
+                    new WindowsUntrackedGameProcessQuery(), new[] {
+                        store.paths.ResolveRootRelative(store.target.WorldRootRelativePath) })();
                 store.RequireExecutionWorld(exactProof);
                 exactProof.RequirePreparedLaunchJournal(exactJournal, exactPlan);
             }
@@ -379,9 +379,9 @@ internal sealed class TerrariaWorldCreationAdmissionStore
 
     internal void RequireRecordUnchanged()
     {
-        // Every retained handle must exist, and the decision must not be Fail. A store that never
+        // Every retained handle must exist, and the decision must not be Held. A store that never
         // finished population, or that failed, cannot pass here.
-        if (failed || files is null || record is null || recordPath is null || lease is null || worldParents is null || recordPin is null || originalDecision is null or TerrariaWorldCreationDecision.Fail) throw new InvalidDataException("Retained world record unavailable.");
+        if (failed || files is null || record is null || recordPath is null || lease is null || worldParents is null || recordPin is null || originalDecision is null or TerrariaWorldCreationDecision.Held) throw new InvalidDataException("Retained world record unavailable.");
         RequireInventory(); files.Verify(recordPin, recordPath); if (ReadRecord() != record) throw new InvalidDataException("Retained world intent changed.");
     }
 

@@ -5,8 +5,8 @@ namespace Peldedex.Service.ConsoleOwnerGame;
 internal static class TerrariaWorldExecutionPolicy
 {
     /// <summary>
-    /// A default decision counts as unavailable. ReserveCreation needs the expected plan phase, a
-    /// deterministic target and no prior non-session evidence. Any other decision needs only an
+    /// A default decision counts as unavailable. ReserveCreation needs the CreationReserved phase, an
+    /// absent world in an empty root and no prior non-session evidence. Any other decision needs only an
     /// existing regular world, and the phase and evidence are not checked.
     /// </summary>
     internal static void RequireOriginalTarget(
@@ -24,8 +24,8 @@ internal static class TerrariaWorldExecutionPolicy
 
         if (originalDecision == TerrariaWorldCreationDecision.ReserveCreation)
         {
-            if (recordPhase != TerrariaWorldCreationPhase.ExpectedPlan
-                || observation != TerrariaWorldTargetObservation.ExpectedDeterministicTarget
+            if (recordPhase != TerrariaWorldCreationPhase.CreationReserved
+                || observation != TerrariaWorldTargetObservation.AbsentEmptyRoot
                 || priorNonSessionEvidence)
             {
                 throw new InvalidDataException("Original fresh-world execution target changed.");
