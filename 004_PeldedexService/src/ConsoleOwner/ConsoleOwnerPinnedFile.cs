@@ -28,5 +28,21 @@ internal static class ConsoleOwnerPinnedFile
         ConsoleOwnerFileSafety.NoLinks(path);
     }
 
+    /// <summary>
+    /// A FILE_STREAM_INFO buffer must hold exactly one entry, the unnamed data stream "::$DATA",
+    /// whose size equals the file length.
+    /// </summary>
+    internal static void RequireSoleDefaultStream(byte[] streams, long length)
+    {
+        const string DefaultStream = "::$DATA";
+        // NextEntryOffset (4), StreamNameLength (4), StreamSize (8), StreamAllocationSize (8), name.
+        if (streams is null || streams.Length < 24 + DefaultStream.Length * 2
+            || System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(streams) != 0
+            || System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(streams.AsSpan(4)) != DefaultStream.Length * 2
+            || System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(streams.AsSpan(8)) != length
+            || Encoding.Unicode.GetString(streams, 24, DefaultStream.Length * 2) != DefaultStream)
+            throw Invalid();
+    }
+
     private static InvalidDataException Invalid() => new("Console-owner file changed, is linked or is not a plain file.");
 }
