@@ -6,6 +6,13 @@ using Peldedex.Core.Migration;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Packages;
+using Peldedex.Service.Activity;
+using Peldedex.Service.Backups;
+using Peldedex.Service.GameAdapters;
+using Peldedex.Service.Games;
+using Peldedex.Service.Supervisor;
+using WindRoseSaveImportResult = Peldedex.Core.Backup.WindRoseSaveImportResult;
+using WindRoseSavePreview = Peldedex.Core.Backup.WindRoseSavePreview;
 
 namespace Peldedex.Service;
 
@@ -16,7 +23,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
 {
     private readonly PeldedexPaths _paths;
     private readonly ServerProfileStore _profileStore;
-    private readonly CoreKeeperSupervisor _supervisor;
+    private readonly GameServerSupervisor _supervisor;
     private readonly CoreKeeperWorldMigration _migration;
     private readonly ICoreKeeperProcessQuery _processQuery;
     private readonly ILogger<CoreKeeperMigrationCoordinator> _logger;
@@ -38,10 +45,21 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
     private readonly StarRuptureSaveProvider _starRupture;
     private readonly PortableSaveProvider _portable;
 
+    /// <summary>
+    /// Steps are reported 1-based: ImportSteps[i] is reported as step i + 1.
+    /// </summary>
+    internal static readonly IReadOnlyList<string> ImportSteps =
+    [
+        "Wait for import access",
+        "Check server stopped",
+        "Check and import worlds",
+        "Update backup catalog"
+    ];
+
     public CoreKeeperMigrationCoordinator(
         PeldedexPaths paths,
         ServerProfileStore profileStore,
-        CoreKeeperSupervisor supervisor,
+        GameServerSupervisor supervisor,
         CoreKeeperWorldMigration migration,
         ICoreKeeperProcessQuery processQuery,
         ILogger<CoreKeeperMigrationCoordinator> logger,
@@ -116,19 +134,23 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
     /// </summary>
     public async Task<WorldMigrationImportResult> ImportAsync(
         ImportWorldsPayload payload,
-        CancellationToken cancellationToken
+        CancellationToken cancellationToken,
+        IOperationSteps? steps = null
     )
     {
+        steps?.Report(1, ImportSteps[0]);
         await _operations.WaitAsync(cancellationToken);
         try
         {
             await LoadTrustedProfileAsync(payload.ProfileId, cancellationToken);
             // The import variant of the supervisor call is used; per the class summary, the import
             // path is the one paired with a safety backup.
+            steps?.Report(2, ImportSteps[1]);
             return await _supervisor.ExecuteImportWhileStoppedAsync(
                 payload.ProfileId,
                 async (profile, token) =>
                 {
+                    steps?.Report(3, ImportSteps[2]);
                     var result = await ImportSupportedAsync(
                         profile,
                         payload.SourceDataDirectory,
@@ -136,6 +158,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                         payload.ApplySettingIds,
                         token
                     ).ConfigureAwait(false);
+                    steps?.Report(4, ImportSteps[3]);
                     // Pruning runs only after the import callback returned without throwing, so a
                     // failed import never costs older backups. The coordinator is optional and
                     // pruning is skipped on hosts without one.
@@ -182,17 +205,21 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
     /// <summary>Imports one supported ZIP after a stopped-server profile operation and safety backup.</summary>
     public async Task<WorldArchiveImportResult> ImportArchiveAsync(
         ImportWorldArchivePayload payload,
-        CancellationToken cancellationToken
+        CancellationToken cancellationToken,
+        IOperationSteps? steps = null
     )
     {
+        steps?.Report(1, ImportSteps[0]);
         await _operations.WaitAsync(cancellationToken);
         try
         {
             await LoadTrustedProfileAsync(payload.ProfileId, cancellationToken);
+            steps?.Report(2, ImportSteps[1]);
             return await _supervisor.ExecuteImportWhileStoppedAsync(
                 payload.ProfileId,
                 async (profile, token) =>
                 {
+                    steps?.Report(3, ImportSteps[2]);
                     var result = await ImportArchiveSupportedAsync(
                         profile,
                         payload.ArchivePath,
@@ -200,6 +227,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                         payload.ApplySettingIds,
                         token
                     ).ConfigureAwait(false);
+                    steps?.Report(4, ImportSteps[3]);
                     if (_backupCoordinator is not null)
                     {
                         await _backupCoordinator.PruneAfterSuccessAsync(

@@ -1,4 +1,3 @@
-using Peldedex.Core.GameServers;
 using Peldedex.Core.Ipc;
 
 namespace Peldedex.Service;

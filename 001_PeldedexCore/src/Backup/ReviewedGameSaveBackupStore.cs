@@ -258,12 +258,16 @@ public abstract class ReviewedGameSaveBackupStore
     private bool IsSaveFile(string name) => _kind switch
     {
         ReviewedGameSaveKind.Conan => ConanSaveBackupStore.IsSaveFile(name),
+        ReviewedGameSaveKind.Valheim => ValheimSaveBackupStore.IsSaveFile(name),
+        ReviewedGameSaveKind.Icarus => IcarusSaveBackupStore.IsSaveFile(name),
         _ => throw new NotSupportedException("This build holds no save rules for the game."),
     };
 
     private bool IsActiveWorld(string name) => _kind switch
     {
         ReviewedGameSaveKind.Conan => ConanSaveBackupStore.IsActiveDatabase(name),
+        ReviewedGameSaveKind.Valheim => ValheimSaveBackupStore.IsActiveWorld(name),
+        ReviewedGameSaveKind.Icarus => IcarusSaveBackupStore.IsSaveFile(name),
         _ => throw new NotSupportedException("This build holds no save rules for the game."),
     };
 

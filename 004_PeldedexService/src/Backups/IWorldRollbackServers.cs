@@ -1,5 +1,3 @@
-using Peldedex.Core.Servers;
-
 namespace Peldedex.Service.Backups;
 
 // Process-affecting rollback delegates to the existing game-specific

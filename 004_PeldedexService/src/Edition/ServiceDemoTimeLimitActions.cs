@@ -1,6 +1,8 @@
 using Peldedex.Core.Edition;
 using Peldedex.Core.Notifications;
 using Peldedex.Core.Persistence;
+using Peldedex.Service.Games;
+using Peldedex.Service.Notifications;
 using Peldedex.Service.Supervisor;
 
 namespace Peldedex.Service.Edition;
