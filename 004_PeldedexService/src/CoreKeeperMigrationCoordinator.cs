@@ -319,26 +319,26 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 searchDirectory,
                 new ConanSaveBackupStore(_paths),
                 await ConanSaveSupport.ResolveAsync(_paths, _runtimeProfileResolver, profile, cancellationToken).ConfigureAwait(false),
-                CoreKeeperMigrationSourceLayout.ReviewedConanSavedDirectory,
+                CoreKeeperMigrationSourceLayout.ConanSaved,
                 ConanSaveSupport.EnsureStopped,
                 cancellationToken).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeper))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperCompressedWorld))
         {
             return await DiscoverCoreAsync(profile, searchDirectory, cancellationToken, named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRose))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             return await DiscoverWindRoseAsync(profile, searchDirectory, cancellationToken, named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Valheim))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
         {
             return await DiscoverReviewedAsync(
                 profile,
                 searchDirectory,
                 RequireValheimStore(),
                 named?.Destination ?? ResolveValheimWorldsPath(profile),
-                CoreKeeperMigrationSourceLayout.ValheimWorldsLocalDirectory,
+                CoreKeeperMigrationSourceLayout.ValheimWorldsLocal,
                 () =>
                 {
                     // The Valheim process check runs before the binding's own stopped check, so
@@ -349,14 +349,14 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Icarus))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.IcarusProspects))
         {
             return await DiscoverReviewedAsync(
                 profile,
                 searchDirectory,
                 RequireIcarusStore(),
                 named?.Destination ?? ResolveIcarusProspectsPath(),
-                CoreKeeperMigrationSourceLayout.IcarusProspectsDirectory,
+                CoreKeeperMigrationSourceLayout.IcarusDedicatedServerProspects,
                 () =>
                 {
                     EnsureNoIcarusProcessRunning();
@@ -454,15 +454,15 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
         }
         // Every non-WindRose route below rejects a settings selection here, once, before the route
         // is chosen.
-        if (!NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRose))
+        if (!NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             RejectUnsupportedSettingsSelection(settingsSuggestionToken, applySettingIds);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeper))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperCompressedWorld))
         {
             return await ImportCoreAsync(profile, sourceDataDirectory, cancellationToken, named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRose))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             return await ImportWindRoseAsync(
                 profile,
@@ -472,7 +472,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Valheim))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
         {
             return await ImportReviewedAsync(
                 profile,
@@ -487,7 +487,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Icarus))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.IcarusProspects))
         {
             return await ImportReviewedAsync(
                 profile,
@@ -563,7 +563,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 ConanSaveSupport.EnsureStopped,
                 cancellationToken).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeper))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperCompressedWorld))
         {
             return await PreviewArchiveCoreAsync(
                 profile,
@@ -571,12 +571,12 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRose))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             return await PreviewArchiveWindRoseAsync(
                 profile, archivePath, cancellationToken, named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Valheim))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
         {
             return await PreviewArchiveReviewedAsync(
                 profile,
@@ -591,7 +591,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Icarus))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.IcarusProspects))
         {
             return await PreviewArchiveReviewedAsync(
                 profile,
@@ -714,15 +714,15 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 ConanSaveSupport.EnsureStopped,
                 cancellationToken).ConfigureAwait(false);
         }
-        if (!NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRose))
+        if (!NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             RejectUnsupportedSettingsSelection(settingsSuggestionToken, applySettingIds);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeper))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperCompressedWorld))
         {
             return await ImportArchiveCoreAsync(profile, archivePath, cancellationToken, named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRose))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             return await ImportArchiveWindRoseAsync(
                 profile,
@@ -732,7 +732,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Valheim))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
         {
             return await ImportArchiveReviewedAsync(
                 profile,
@@ -747,7 +747,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Icarus))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.IcarusProspects))
         {
             return await ImportArchiveReviewedAsync(
                 profile,
@@ -876,9 +876,9 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
             var summaries = new List<WorldMigrationSourceSummary>(previews.Count);
             foreach (var preview in previews)
             {
-                var inspection = await ReviewedWorldImportSettingsInspector.InspectAsync(
+                var inspection = await WorldImportSettingsInspector.InspectAsync(
                     profile,
-                    ReviewedWorldImportSourceFormat.WindRose,
+                    WorldImportSourceFormat.Directory,
                     preview.SourcePath,
                     preview.SelectedWorldId,
                     preview.SelectedWorldName,
@@ -1019,9 +1019,9 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken);
             var selectedWorld = await worldCoordinator.TryReadSelectedAsync(
                 cancellationToken).ConfigureAwait(false);
-            var inspection = await ReviewedWorldImportSettingsInspector.InspectAsync(
+            var inspection = await WorldImportSettingsInspector.InspectAsync(
                 profile,
-                ReviewedWorldImportSourceFormat.WindRose,
+                WorldImportSourceFormat.Directory,
                 preview.SourcePath,
                 preview.SelectedWorldId,
                 preview.SelectedWorldName,
@@ -1173,9 +1173,9 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
             }
             var selectedWorld = await worldCoordinator.TryReadSelectedAsync(
                 cancellationToken).ConfigureAwait(false);
-            var inspection = await ReviewedWorldImportSettingsInspector.InspectAsync(
+            var inspection = await WorldImportSettingsInspector.InspectAsync(
                 profile,
-                ReviewedWorldImportSourceFormat.WindRose,
+                WorldImportSourceFormat.Archive,
                 preview.SourcePath,
                 preview.SelectedWorldId,
                 preview.SelectedWorldName,
@@ -1278,9 +1278,9 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken);
             var selectedWorld = await worldCoordinator.TryReadSelectedAsync(
                 cancellationToken).ConfigureAwait(false);
-            var inspection = await ReviewedWorldImportSettingsInspector.InspectAsync(
+            var inspection = await WorldImportSettingsInspector.InspectAsync(
                 profile,
-                ReviewedWorldImportSourceFormat.WindRose,
+                WorldImportSourceFormat.Archive,
                 preview.SourcePath,
                 preview.SelectedWorldId,
                 preview.SelectedWorldName,
@@ -1408,9 +1408,9 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
             // Reinspects with the committed world id and name and the copied counts, so the
             // settings token is checked against what was written, not what was first previewed.
             var currentInspection =
-                await ReviewedWorldImportSettingsInspector.InspectAsync(
+                await WorldImportSettingsInspector.InspectAsync(
                     profile,
-                    ReviewedWorldImportSourceFormat.WindRose,
+                    WorldImportSourceFormat.Archive,
                     frozenPreview.SourcePath,
                     imported.SelectedWorldId,
                     selectedWorld.WorldName,
@@ -1604,7 +1604,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
             WorldImportSettingsApplyResult? settingsApplyResult = null;
             // Valheim names its world from the imported file, so the profile's world-name setting
             // is synced after the copy.
-            if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Valheim))
+            if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
             {
                 // The physical filename is the authoritative source for Valheim's server world
                 // name. Do not leave a reviewed world-name setting pointing at the old world.
@@ -1663,7 +1663,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 imported.FilesCopied,
                 profile.Id);
             WorldImportSettingsApplyResult? settingsApplyResult = null;
-            if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Valheim))
+            if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
             {
                 settingsApplyResult = await ApplyImportedValheimWorldNameAsync(
                     profile,
@@ -1702,7 +1702,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
         if (!NamedSaveProviderBinding.Selects(
                 profile,
                 named,
-                GameAdapterSaveProviderKind.Valheim)
+                GameAdapterSaveProviderKind.ValheimWorldSet)
             || string.IsNullOrWhiteSpace(selectedWorldName)
             || _importedWorldSettingsApplier is null
             || (named is not null
@@ -1733,7 +1733,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 + "not be synchronized to profile {ProfileId} ({FailureType}).",
                 profile.Id,
                 exception.GetType().Name);
-            return new(WorldImportSettingsApplyStatus.RolledBack, 1);
+            return new(WorldImportSettingsApplyStatus.Failed, 1);
         }
     }
 
@@ -1842,7 +1842,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 "WindRose world import completed, but the selected settings transaction was rolled back for profile {ProfileId} ({ExceptionType})",
                 profile.Id,
                 exception.GetType().Name);
-            return new(WorldImportSettingsApplyStatus.RolledBack, selectedSettings.Count);
+            return new(WorldImportSettingsApplyStatus.Failed, selectedSettings.Count);
         }
     }
 
@@ -1889,9 +1889,9 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                     initiallySelectedSettings.Count);
             }
             var currentInspection =
-                await ReviewedWorldImportSettingsInspector.InspectAsync(
+                await WorldImportSettingsInspector.InspectAsync(
                     profile,
-                    ReviewedWorldImportSourceFormat.WindRose,
+                    WorldImportSourceFormat.Directory,
                     frozenPreview.SourcePath,
                     imported.SelectedWorldId,
                     frozenPreview.SelectedWorldName,
@@ -1934,7 +1934,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 profile.Id,
                 exception.GetType().Name);
             return new(
-                WorldImportSettingsApplyStatus.RolledBack,
+                WorldImportSettingsApplyStatus.Failed,
                 initiallySelectedSettings.Count);
         }
     }
@@ -1947,7 +1947,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
         _logger.LogWarning(
             "WindRose world import completed, but its reviewed settings source no longer matched the frozen imported selection for profile {ProfileId}; selected settings were not applied",
             profileId);
-        return new(WorldImportSettingsApplyStatus.RolledBack, selectedSettingCount);
+        return new(WorldImportSettingsApplyStatus.Failed, selectedSettingCount);
     }
 
     /// <summary>
@@ -2110,7 +2110,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
             // portable root.
             if (key.Kind == LaunchArgumentKind.Literal
                 && string.Equals(key.Value, "-datapath", StringComparison.Ordinal)
-                && value.Kind == LaunchArgumentKind.RootRelative)
+                && value.Kind == LaunchArgumentKind.PeldedexRootRelativePath)
             {
                 return _paths.ResolveRootRelative(value.Value);
             }
@@ -2169,7 +2169,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
             // scan does not.
             if (key?.Kind == LaunchArgumentKind.Literal
                 && key.Value == "-savedir"
-                && value?.Kind == LaunchArgumentKind.RootRelative)
+                && value?.Kind == LaunchArgumentKind.PeldedexRootRelativePath)
             {
                 return Path.Combine(
                     _paths.ResolveRootRelative(value.Value),

@@ -2,9 +2,11 @@ using System.Buffers;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Text.Json;
+using Peldedex.Core.Compliance;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Diagnostics;
 using Peldedex.Core.Feedback;
+using Peldedex.Core.Security;
 
 namespace Peldedex.Service;
 

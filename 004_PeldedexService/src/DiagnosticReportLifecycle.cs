@@ -3,6 +3,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Peldedex.Core.Diagnostics;
 using Peldedex.Core.Feedback;
+using Peldedex.Service.Infrastructure;
+using Peldedex.Core.Security;
 using Microsoft.Win32.SafeHandles;
 
 namespace Peldedex.Service;

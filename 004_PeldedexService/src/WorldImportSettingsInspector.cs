@@ -6,6 +6,8 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Peldedex.Core.Configuration;
+using Peldedex.Service.Backups;
+using Peldedex.Service.GameAdapters;
 
 namespace Peldedex.Service;
 

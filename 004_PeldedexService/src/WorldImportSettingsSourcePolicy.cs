@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Peldedex.Service.Backups;
 
 namespace Peldedex.Service;
 

@@ -15,7 +15,8 @@ public static class BackupCatalogRetention
     public static int Prune(
         PeldedexPaths paths,
         ServerBackupCatalogResult catalog,
-        string? newestBackupId = null)
+        string? newestBackupId = null,
+        string? restoredBackupId = null)
     {
         // Both paths are resolved under the Peldedex root, so the catalog directory must be a
         // strict subdirectory of this server's folder, not the folder itself.
@@ -40,10 +41,10 @@ public static class BackupCatalogRetention
                     StringComparison.OrdinalIgnoreCase)) break;
         }
 
-        // The newest backup is kept even if a legacy or malformed timestamp would
-        // otherwise place it in the deletion tail.
+        // The newest backup, and the one just restored, are kept even if a legacy or malformed
+        // timestamp would otherwise place them in the deletion tail.
         var deletionSet = catalog.Backups
-            .OrderByDescending(item => item.BackupId == newestBackupId)
+            .OrderByDescending(item => item.BackupId == newestBackupId || item.BackupId == restoredBackupId)
             .ThenByDescending(item => item.CreatedAtUtc)
             .ThenBy(item => item.BackupId, StringComparer.Ordinal)
             .ToArray();

@@ -77,7 +77,7 @@ public abstract class ReviewedGameSaveBackupStore
     {
         string[] files = SaveFiles(destination);
         if (CountActiveWorlds(files) == 0)
-            throw new InvalidDataException("There is no world to back up.");
+            throw new InvalidDataException(EmptySaveData.Message);
         string directory = _paths.ResolveRootRelative($"Data/Backups/Servers/{profileId:D}/Reviewed/{_packageId}");
         Directory.CreateDirectory(directory);
         string marker = kind == ServerBackupKind.PreRestoreSafety ? "prerestore" : "manual";

@@ -76,7 +76,7 @@ public sealed class WindRoseSaveBackupStore
     {
         string[] files = SaveFiles(destination);
         if (Worlds(destination, files).Count == 0)
-            throw new InvalidDataException("There is no world to back up.");
+            throw new InvalidDataException(EmptySaveData.Message);
         string directory = _paths.ResolveRootRelative($"Data/Backups/Servers/{profileId:D}/WindRose");
         Directory.CreateDirectory(directory);
         string marker = kind == ServerBackupKind.PreRestoreSafety ? "prerestore" : "manual";

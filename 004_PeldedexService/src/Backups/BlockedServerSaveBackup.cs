@@ -6,6 +6,7 @@ using Peldedex.Core.IO;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Paths;
 using Peldedex.Service.Activity;
+using Peldedex.Service.SelfUpdate;
 using Peldedex.Service.Supervisor;
 
 namespace Peldedex.Service.Backups;
@@ -107,7 +108,7 @@ internal sealed class BlockedServerSaveBackup(
         // The output directory itself is created below: in a fresh data root
         // it is not there yet.
         if (PathSafety.CheckUnderRoot(paths.RootDirectory, directory, ReparseWalk.SkipMissing)
-            != PathCheck.Confined)
+            != PathCheck.Plain)
         {
             throw new InvalidOperationException(
                 "The backups folder is a link to another place, so Peldedex did not write the zip.");
@@ -174,7 +175,7 @@ internal sealed class BlockedServerSaveBackup(
         // runs.
         if (executables.Length > 0 &&
             _processes.GetState(executables,
-                candidate => trusted.Contains(Path.GetFullPath(candidate))) == RuntimeProcessState.Running)
+                candidate => trusted.Contains(Path.GetFullPath(candidate))) == UntrackedGameProcessState.TrustedProcessFound)
         {
             throw new InvalidOperationException(
                 $"{record.DisplayName} is still running, so Peldedex did not back up its saves. Stop it (end it in Task Manager), then try again. Nothing was written.");
@@ -199,7 +200,7 @@ internal sealed class BlockedServerSaveBackup(
     private void RefuseLinks(string path)
     {
         if (PathSafety.CheckUnderRoot(paths.RootDirectory, path, ReparseWalk.SkipMissing)
-            is PathCheck.EscapesRoot or PathCheck.CrossesLink)
+            is PathCheck.OutsideRoot or PathCheck.ReparsePoint)
         {
             throw new InvalidOperationException(
                 $"{path} is a link to another place, so Peldedex did not back it up. Nothing was written.");

@@ -24,7 +24,7 @@ internal sealed class NamedSaveProviderBinding
         if (!Package.IsExactReplay ||
             Definition.Roots.Count != 1 || Definition.Roots[0].IncludeGlobs.Count != 0 ||
             Definition.Roots[0].ExcludeGlobs.Count != 0 ||
-            Definition.RestoreKind != GameAdapterSaveRestoreKind.AtomicRoot ||
+            Definition.RestoreKind != GameAdapterSaveRestoreKind.AtomicDirectorySwap ||
             (Definition.SupportsBackup || Definition.SupportsRestore || Definition.SupportsImport) &&
             !Definition.RequiresStoppedServer)
         {
@@ -35,7 +35,7 @@ internal sealed class NamedSaveProviderBinding
         // braces.
         Destination = paths.ResolveRootRelative(Root.RelativePath.Replace(
             "{profile-id}", resolved.Profile.Id.ToString("D"), StringComparison.Ordinal));
-        if (Provider == GameAdapterSaveProviderKind.WindRoseProfileJson)
+        if (Provider == GameAdapterSaveProviderKind.WindRoseRocksDb)
         {
             // The result is not kept. Only its checks on the resolved profile matter, and the
             // WindRose data sits one level down in SaveProfiles.
@@ -44,9 +44,9 @@ internal sealed class NamedSaveProviderBinding
         }
         // Each provider is held only to its own folder name. Other named providers skip this
         // check.
-        if (Provider == GameAdapterSaveProviderKind.SousaSimpleWorlds &&
+        if (Provider == GameAdapterSaveProviderKind.ValheimWorldSet &&
                 !Path.GetFileName(Destination).Equals("worlds_local", StringComparison.OrdinalIgnoreCase) ||
-            Provider == GameAdapterSaveProviderKind.IcarusUnrealPlayerProspects &&
+            Provider == GameAdapterSaveProviderKind.IcarusProspects &&
                 !Path.GetFileName(Destination).Equals("Prospects", StringComparison.OrdinalIgnoreCase))
         {
             throw new NotSupportedException("The signed save root does not preserve the reviewed dataset directory name.");
@@ -92,8 +92,8 @@ internal sealed class NamedSaveProviderBinding
     }
 
     internal static bool IsNamed(GameAdapterSaveProviderKind provider) => provider is
-        GameAdapterSaveProviderKind.WindRoseProfileJson or GameAdapterSaveProviderKind.CoreKeeperDataset or
-        GameAdapterSaveProviderKind.SousaSimpleWorlds or GameAdapterSaveProviderKind.IcarusUnrealPlayerProspects;
+        GameAdapterSaveProviderKind.WindRoseRocksDb or GameAdapterSaveProviderKind.CoreKeeperCompressedWorld or
+        GameAdapterSaveProviderKind.ValheimWorldSet or GameAdapterSaveProviderKind.IcarusProspects;
 
     internal static async Task<bool> HasPendingForVerifiedCandidateAsync(
         PeldedexPaths paths,
@@ -113,7 +113,7 @@ internal sealed class NamedSaveProviderBinding
         }
         // For WindRose, a pending settings transaction or world rename for this profile also
         // counts as pending.
-        return binding.Provider == GameAdapterSaveProviderKind.WindRoseProfileJson &&
+        return binding.Provider == GameAdapterSaveProviderKind.WindRoseRocksDb &&
             (settings.BindToSignedProfile(selected).DiscoverPendingProfileIds().Contains(selected.Profile.Id) ||
              (await worlds.BindToSignedProfile(selected).ReadPendingRenameProfileIdAsync(token).ConfigureAwait(false)) == selected.Profile.Id);
     }
@@ -146,7 +146,7 @@ internal sealed class NamedSaveProviderBinding
     {
         // Core Keeper's staging entries sit inside the destination. The others sit beside it in
         // the parent folder.
-        var parent = Provider == GameAdapterSaveProviderKind.CoreKeeperDataset
+        var parent = Provider == GameAdapterSaveProviderKind.CoreKeeperCompressedWorld
             ? Destination
             : Path.GetDirectoryName(Destination);
         // A destination at a drive root has no parent, and Directory.Exists(null) is false, so it
@@ -157,10 +157,10 @@ internal sealed class NamedSaveProviderBinding
         }
         var prefix = Provider switch
         {
-            GameAdapterSaveProviderKind.CoreKeeperDataset => ".peldedex-corekeeper-migration-",
-            GameAdapterSaveProviderKind.WindRoseProfileJson => ".peldedex-windrose-restore-",
-            GameAdapterSaveProviderKind.SousaSimpleWorlds => ".peldedex-valheim-save-",
-            GameAdapterSaveProviderKind.IcarusUnrealPlayerProspects => ".peldedex-icarus-save-",
+            GameAdapterSaveProviderKind.CoreKeeperCompressedWorld => ".peldedex-corekeeper-migration-",
+            GameAdapterSaveProviderKind.WindRoseRocksDb => ".peldedex-windrose-restore-",
+            GameAdapterSaveProviderKind.ValheimWorldSet => ".peldedex-valheim-save-",
+            GameAdapterSaveProviderKind.IcarusProspects => ".peldedex-icarus-save-",
             _ => throw new InvalidDataException("Unsupported named save format."),
         };
         // Any file or folder starting with the prefix counts, whatever state it was left in.

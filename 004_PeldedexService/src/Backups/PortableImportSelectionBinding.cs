@@ -30,7 +30,7 @@ internal static class PortableImportSelectionBinding
             ensureStopped();
             var stored = profiles.GetAsync(selected.Profile.Id).GetAwaiter().GetResult()
                 ?? throw new InvalidDataException("The imported-world profile is missing.");
-            var current = resolver.ResolveAsync(stored).GetAwaiter().GetResult();
+            var current = resolver.ResolveAsync(stored, CancellationToken.None).GetAwaiter().GetResult();
             var package = current.CompiledPackageV2;
             // The package must be an exact replay with the same archive and envelope hashes as
             // when created. This stops a swapped package from receiving the setting.

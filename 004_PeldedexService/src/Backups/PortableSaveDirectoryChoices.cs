@@ -126,14 +126,14 @@ internal static class PortableSaveDirectoryChoices
             var setting = selected.CompiledPackageV2.SettingsById[settingId];
             var recognizedHistoricalPlaceholder =
                 choices.Count == 0
-                    && setting.DefaultKind == GameAdapterDefaultValueKind.Constant
+                    && setting.DefaultKind == GameAdapterDefaultValueKind.Literal
                     && configured == setting.DefaultValue;
             // Version.Parse throws on a malformed minimum version rather than skipping this check.
             var recognizedGeneratedName =
                 choices.Count == 0
                     && Version.Parse(selected.CompiledPackageV2.Manifest.MinimumPeldedexVersion)
                         >= new Version(0, 9, 123)
-                    && setting.DefaultKind == GameAdapterDefaultValueKind.Template
+                    && setting.DefaultKind == GameAdapterDefaultValueKind.RandomName
                     && DefaultGameName.HasGeneratedShape(configured);
             if (!recognizedHistoricalPlaceholder && !recognizedGeneratedName)
             {

@@ -200,7 +200,7 @@ internal sealed class PortableSaveProvider
             || installed.Sequence != compiled.Manifest.Sequence
             || installed.ArchiveSha256 != compiled.ArchiveSha256
             || installed.UnsignedEnvelopeSha256 != compiled.UnsignedEnvelopeSha256
-            || compiled.Manifest.Process.ConsoleOwner?.Provider != ConsoleOwnerProvider.TerrariaRemoteClient)
+            || compiled.Manifest.Process.ConsoleOwner?.Provider != GameAdapterConsoleOwnerProviderKind.TerrariaOfficial1458)
         {
             throw new InvalidDataException(
                 "Terraria save validation requires its exact installed lifecycle declaration.");

@@ -15,7 +15,7 @@ internal static class SaveProviderPresentationFactory
         // offered at all.
         if(definition.Roots.Any(root=>root.Provider!=provider))return null;
         // StarRupture may declare several roots, so it is handled before the single-root rule.
-        if(provider==GameAdapterSaveProviderKind.StarRuptureGlobalSaveGames)
+        if(provider==GameAdapterSaveProviderKind.StarRuptureWorldSet)
         {
             return new(
                 provider,
@@ -23,19 +23,19 @@ internal static class SaveProviderPresentationFactory
                 false,
                 "Zip",
                 definition.RestoreKind,
-                SaveProviderPresentationKind.StarRuptureSlots);
+                SaveProviderPresentationKind.SessionSlotWorldSet);
         }
         if(definition.Roots.Count!=1)return null;
         return new SaveProviderPresentation(
             provider,
-            provider!=GameAdapterSaveProviderKind.ManifestWorldDirectory,
-            provider!=GameAdapterSaveProviderKind.ManifestWorldDirectory||
+            provider!=GameAdapterSaveProviderKind.SignedPlanSaveData,
+            provider!=GameAdapterSaveProviderKind.SignedPlanSaveData||
                 (definition.SupportsImport&&
                     Version.Parse(compiled.Manifest.MinimumPeldedexVersion)>=new Version(0,9,120)),
             "Zip",
             definition.RestoreKind,
-            provider==GameAdapterSaveProviderKind.ManifestWorldDirectory
-                ? SaveProviderPresentationKind.CoreKeeperWorld
-                : SaveProviderPresentationKind.PortableTransaction);
+            provider==GameAdapterSaveProviderKind.SignedPlanSaveData
+                ? SaveProviderPresentationKind.SignedPlanSaveData
+                : SaveProviderPresentationKind.StandardWorlds);
     }
 }

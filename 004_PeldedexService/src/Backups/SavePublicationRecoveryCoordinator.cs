@@ -136,21 +136,21 @@ internal sealed class SavePublicationRecoveryCoordinator
                         EnsureNamedStopped(named);
                         switch(named.Provider)
                         {
-                            case GameAdapterSaveProviderKind.CoreKeeperWorld:
+                            case GameAdapterSaveProviderKind.CoreKeeperCompressedWorld:
                                 coreKeeperMigration.RecoverIncompleteTransactions(
                                     named.Destination);
                                 break;
-                            case GameAdapterSaveProviderKind.ValheimWorldFiles:
+                            case GameAdapterSaveProviderKind.ValheimWorldSet:
                                 (valheimSaveStore ?? throw new InvalidOperationException(
                                     "Valheim save recovery is unavailable."))
                                     .RecoverIncompleteTransactions(named.Destination);
                                 break;
-                            case GameAdapterSaveProviderKind.IcarusSaveGamesWorldEnd:
+                            case GameAdapterSaveProviderKind.IcarusProspects:
                                 (icarusSaveStore ?? throw new InvalidOperationException(
                                     "Icarus save recovery is unavailable."))
                                     .RecoverIncompleteTransactions(named.Destination);
                                 break;
-                            case GameAdapterSaveProviderKind.WindRoseSaveAccountsRandomActiveDatabase:
+                            case GameAdapterSaveProviderKind.WindRoseRocksDb:
                                 var boundWorld=worldCoordinator.BindToSignedProfile(
                                     named.ResolvedProfile);
                                 windRoseSaveStore.RecoverIncompleteTransactions(
@@ -165,7 +165,7 @@ internal sealed class SavePublicationRecoveryCoordinator
                             throw new InvalidDataException(
                                 "The selected save publication namespace did not settle; retain and hold.");
                     }
-                    if(named.Provider==GameAdapterSaveProviderKind.WindRoseSaveAccountsRandomActiveDatabase)
+                    if(named.Provider==GameAdapterSaveProviderKind.WindRoseRocksDb)
                     {
                         var boundSettings=settingsTransaction.BindToSignedProfile(named.ResolvedProfile);
                         var boundWorld=worldCoordinator.BindToSignedProfile(named.ResolvedProfile);
@@ -220,13 +220,13 @@ internal sealed class SavePublicationRecoveryCoordinator
         // Any provider kind not listed here throws, and that holds the profile.
         var running=binding.Provider switch
         {
-            GameAdapterSaveProviderKind.CoreKeeperWorld=>new SystemCoreKeeperProcessQuery()
+            GameAdapterSaveProviderKind.CoreKeeperCompressedWorld=>new SystemCoreKeeperProcessQuery()
                 .IsAnyServerRunning(),
-            GameAdapterSaveProviderKind.WindRoseSaveAccountsRandomActiveDatabase=>
+            GameAdapterSaveProviderKind.WindRoseRocksDb=>
                 new SystemWindRoseProcessQuery().IsAnyServerRunning(),
-            GameAdapterSaveProviderKind.ValheimWorldFiles=>
+            GameAdapterSaveProviderKind.ValheimWorldSet=>
                 new SystemValheimProcessQuery().IsAnyServerRunning(),
-            GameAdapterSaveProviderKind.IcarusSaveGamesWorldEnd=>
+            GameAdapterSaveProviderKind.IcarusProspects=>
                 new SystemIcarusProcessQuery().IsAnyServerRunning(),
             _=>throw new InvalidDataException(
                 "Unsupported named save recovery format.")

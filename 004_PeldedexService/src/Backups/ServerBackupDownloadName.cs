@@ -54,7 +54,7 @@ static class ServerBackupDownloadName
     {
         ArgumentNullException.ThrowIfNull(backup);
         ArgumentNullException.ThrowIfNull(catalog);
-        string noun = backup.Kind == ServerBackupKind.PreRestore
+        string noun = backup.Kind == ServerBackupKind.PreRestoreSafety
             ? "Pre-restore world backup"
             : "World backup";
         string timestamp = FormatTimestamp(backup.CreatedAtUtc);

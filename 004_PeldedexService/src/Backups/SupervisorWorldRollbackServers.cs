@@ -7,6 +7,7 @@ using Peldedex.Core.Persistence;
 using Peldedex.Core.Runtime;
 using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Games;
+using Peldedex.Service.SelfUpdate;
 using Peldedex.Service.Supervisor;
 using System.Text;
 
@@ -110,7 +111,7 @@ internal sealed class SupervisorWorldRollbackServers : IWorldRollbackServers
             {
                 switch (process.StopKind)
                 {
-                    case GameAdapterStopKind.StdinCommand:
+                    case GameAdapterStopKind.StdinCommandSaveExit:
                         {
                             if (process.StdinCommandStop is { } stop)
                             {
@@ -132,7 +133,7 @@ internal sealed class SupervisorWorldRollbackServers : IWorldRollbackServers
                         }
 
                         break;
-                    case GameAdapterStopKind.TcpConsoleCommand:
+                    case GameAdapterStopKind.TcpConsoleCommandSaveExit:
                         {
                             // If the console port id is missing from the profile's ports, control
                             // falls through and the method returns false.

@@ -127,8 +127,7 @@ internal sealed class WorldRollbackCoordinator
 
         // A join probe alone is not enough: both join and leave probes are needed.
         return players.CurrentPlayersProbeId is not null
-            || (players.JoinProbeIds.Count > 0 && players.LeaveProbeIds.Count > 0)
-            || players.Provider is GameAdapterPlayerProviderKind.ValidatedStatusCommand or GameAdapterPlayerProviderKind.ValidatedAdminCommand;
+            || (players.JoinProbeIds.Count > 0 && players.LeaveProbeIds.Count > 0);
     }
 
     public async Task<WorldRollbackStatusResult> GetStatusAsync(Guid profileId, CancellationToken cancellationToken)
@@ -159,7 +158,7 @@ internal sealed class WorldRollbackCoordinator
             KeepMinutes: (int)Keep.TotalMinutes,
             Detail: detail,
             LastAttemptUtc: attempt.At == default ? null : attempt.At,
-            LastAttemptProblem: attempt.Problem);
+            LastProblem: attempt.Problem);
     }
 
     public async Task<WorldRollbackStatusResult> SaveSettingsAsync(WorldRollbackSettingsPayload? payload, CancellationToken cancellationToken)
@@ -320,7 +319,7 @@ internal sealed class WorldRollbackCoordinator
         var outcome = await _servers.TryRunExclusiveAsync(async token =>
         {
             // The save is asked for before the quiet wait, so the wait covers the game writing it.
-            if (target.Live.Method == GameAdapterLiveRollbackMethod.SaveCommand
+            if (target.Live.Method == GameAdapterLiveRollbackMethod.SaveCommandThenCopy
                 && !await _servers.TrySendSaveCommandsAsync(target.ProfileId, target.Live.SaveCommands ?? [], token).ConfigureAwait(false))
             {
                 throw new InvalidOperationException("Peldedex could not ask the game to save over its console.");
@@ -340,7 +339,7 @@ internal sealed class WorldRollbackCoordinator
                 }
 
                 var result = _store.Capture(target.ProfileId, target.SaveRoot, target.Selection, token);
-                if (result.Outcome != WorldRollbackCaptureOutcome.Busy || attempt >= CaptureAttempts)
+                if (result.Outcome != WorldRollbackCaptureOutcome.Changing || attempt >= CaptureAttempts)
                 {
                     return result.Outcome;
                 }
@@ -354,8 +353,8 @@ internal sealed class WorldRollbackCoordinator
         {
             _lastAttempt[target.ProfileId] = (_time.GetUtcNow(), outcome switch
             {
-                WorldRollbackCaptureOutcome.Busy => "The game kept writing its save during the copy, so no point was kept this time.",
-                WorldRollbackCaptureOutcome.NotReady => "The game has not saved its world yet.",
+                WorldRollbackCaptureOutcome.Changing => "The game kept writing its save during the copy, so no point was kept this time.",
+                WorldRollbackCaptureOutcome.NoFiles => "The game has not saved its world yet.",
                 _ => null,
             });
         }
@@ -379,7 +378,7 @@ internal sealed class WorldRollbackCoordinator
         var deadline = start + TimeSpan.FromSeconds(target.Live.SettleSeconds);
         // After a save command, quiet only counts once 5 seconds have passed, so files the game
         // has not started writing yet are not taken as settled.
-        var minimum = target.Live.Method == GameAdapterLiveRollbackMethod.SaveCommand
+        var minimum = target.Live.Method == GameAdapterLiveRollbackMethod.SaveCommandThenCopy
             ? TimeSpan.FromSeconds(5)
             : TimeSpan.Zero;
         var previous = WorldRollbackPointStore.Fingerprint(target.SaveRoot, target.Selection);

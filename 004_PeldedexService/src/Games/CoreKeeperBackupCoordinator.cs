@@ -137,13 +137,13 @@ internal sealed class CoreKeeperBackupCoordinator(
         if (ConanSaveSupport.Applies(profile))
             return new ConanSaveBackupStore(paths).GetCatalog(profileId);
 
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperWorldStorage))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperCompressedWorld))
             return backupStore.GetCatalog(profileId);
 
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseSaveProfiles))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
             return RequireWindRoseStore().GetCatalog(profileId, RequireNamed(named).Destination);
 
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldsLocal))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
             return RequireValheimStore().GetCatalog(profileId);
 
         if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.IcarusProspects))
@@ -192,12 +192,12 @@ internal sealed class CoreKeeperBackupCoordinator(
                 cancellationToken);
             // History is recorded after the supervisor returns, outside the stopped-server
             // section.
-            await RecordBackupHistoryAsync(attempted, ServerHistoryEventKind.BackupCreated).ConfigureAwait(false);
+            await RecordBackupHistoryAsync(attempted, ServerHistoryEventKind.Backup).ConfigureAwait(false);
             return created;
         }
         catch (Exception exception) when (attempted is not null && exception is not OperationCanceledException)
         {
-            await RecordBackupHistoryAsync(attempted, ServerHistoryEventKind.BackupCreationFailed).ConfigureAwait(false);
+            await RecordBackupHistoryAsync(attempted, ServerHistoryEventKind.BackupFailed).ConfigureAwait(false);
             throw;
         }
         finally
@@ -271,7 +271,7 @@ internal sealed class CoreKeeperBackupCoordinator(
         profile is null || serverHistory is null
             ? Task.CompletedTask
             : serverHistory.RecordEventAsync(
-                profile.Id, profile.DisplayName, profile.Package.PackageId, kind, time.GetUtcNow());
+                profile.Id, profile.DisplayName, profile.Package.PackageId, kind, time.GetUtcNow(), null);
 
     public async Task<RestoreServerBackupResult> RestoreAsync(
         RestoreServerBackupPayload payload,
@@ -540,13 +540,13 @@ internal sealed class CoreKeeperBackupCoordinator(
                 profile.Id, destination, ServerBackupKind.Manual, cancellationToken);
         }
 
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperWorldStorage))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperCompressedWorld))
             return await CreateCoreAsync(profile, cancellationToken, named).ConfigureAwait(false);
 
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseSaveProfiles))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
             return await CreateWindRoseAsync(profile, cancellationToken, named).ConfigureAwait(false);
 
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldsLocal))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
             return await CreateValheimAsync(profile, cancellationToken, named).ConfigureAwait(false);
 
         if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.IcarusProspects))
@@ -581,13 +581,13 @@ internal sealed class CoreKeeperBackupCoordinator(
         if (ConanSaveSupport.Applies(profile))
             return new ConanSaveBackupStore(paths).ResolveBackupPath(profile.Id, backupId);
 
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperWorldStorage))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperCompressedWorld))
             return backupStore.ResolveBackupPath(profile.Id, backupId);
 
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseSaveProfiles))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
             return RequireWindRoseStore().ResolveBackupPath(profile.Id, backupId);
 
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldsLocal))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
             return RequireValheimStore().ResolveBackupPath(profile.Id, backupId);
 
         if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.IcarusProspects))
@@ -644,19 +644,19 @@ internal sealed class CoreKeeperBackupCoordinator(
                 profile.Id, backupId, destination, conan.EnsureStopped, cancellationToken);
         }
 
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperWorldStorage))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperCompressedWorld))
         {
             RejectUnexpectedWorldSelection(selectedWorldId);
             return await RestoreCoreAsync(profile, backupId, cancellationToken, named).ConfigureAwait(false);
         }
 
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseSaveProfiles))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             return await RestoreWindRoseAsync(
                 profile, backupId, selectedWorldId, cancellationToken, named).ConfigureAwait(false);
         }
 
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldsLocal))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
         {
             RejectUnexpectedWorldSelection(selectedWorldId);
             return await RestoreValheimAsync(profile, backupId, cancellationToken, named).ConfigureAwait(false);

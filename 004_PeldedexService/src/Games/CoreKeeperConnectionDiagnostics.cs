@@ -192,7 +192,7 @@ internal sealed class CoreKeeperConnectionDiagnostics
             {
                 Port = checked(profile.Network.GetRequiredPort(probe.PortId!)
                                + probe.PortOffset),
-                IsInfo = probe.MatchKind == GameAdapterProbeMatchKind.SteamA2sInfoMinimumPlayers
+                IsInfo = probe.MatchKind == GameAdapterProbeMatchKind.SteamA2sInfoResponding
             })
             .Distinct()
             .Where(endpoint =>

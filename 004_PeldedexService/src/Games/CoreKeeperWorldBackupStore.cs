@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Migration;
 using Peldedex.Core.Paths;
+using Peldedex.Service.Backups;
 
 namespace Peldedex.Service.Games;
 
@@ -263,12 +264,12 @@ internal sealed partial class CoreKeeperWorldBackupStore
             return false;
         }
 
-        // Only the "prerestore" prefix yields PreRestore. Names with "manual-" or with no kind
+        // Only the "prerestore" prefix yields PreRestoreSafety. Names with "manual-" or with no kind
         // segment both read as Manual.
         kind = backupId.StartsWith(
             "corekeeper-prerestore-",
             StringComparison.OrdinalIgnoreCase)
-                ? ServerBackupKind.PreRestore
+                ? ServerBackupKind.PreRestoreSafety
                 : ServerBackupKind.Manual;
         return true;
     }
@@ -327,10 +328,10 @@ internal sealed partial class CoreKeeperWorldBackupStore
             case Peldedex.Core.IO.PathCheck.OutsideRoot:
                 throw new CoreKeeperMigrationException(
                     "The Core Keeper backup path escaped the portable Peldedex root.");
-            case Peldedex.Core.IO.PathCheck.ReparseTraversal:
+            case Peldedex.Core.IO.PathCheck.ReparsePoint:
                 throw new CoreKeeperMigrationException(
                     "Core Keeper backup paths cannot traverse reparse points.");
-            case Peldedex.Core.IO.PathCheck.Missing:
+            case Peldedex.Core.IO.PathCheck.MissingLeaf:
                 throw new FileNotFoundException("A required Core Keeper backup path was not found.");
         }
     }
