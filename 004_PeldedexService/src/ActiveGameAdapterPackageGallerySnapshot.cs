@@ -24,4 +24,14 @@ internal sealed record ActiveGameAdapterPackageGallerySnapshot(
     IReadOnlyDictionary<string, CompiledGameAdapterPackageV2> GalleryPlansByPackageId,
     IReadOnlyDictionary<ActiveGameAdapterPackagePlanIdentity, CompiledGameAdapterPackageV2> ResolverPlansByIdentity,
     long? CatalogSequence = null,
-    DateTimeOffset? ActivatedAtUtc = null);
+    DateTimeOffset? ActivatedAtUtc = null)
+{
+    /// <summary>Gallery artwork (PNG, base64) of the packages that have any, by package id.</summary>
+    internal IReadOnlyDictionary<string, string> GalleryArtworkByPackageId { get; init; } = new Dictionary<string, string>(StringComparer.Ordinal);
+
+    /// <summary>The name each package shows in the Gallery, by package id.</summary>
+    internal IReadOnlyDictionary<string, string> DisplayNamesByPackageId { get; init; } = new Dictionary<string, string>(StringComparer.Ordinal);
+
+    /// <summary>Whether the signed game list was read, so games not yet on this PC can be listed.</summary>
+    internal bool HasGameList { get; init; }
+}

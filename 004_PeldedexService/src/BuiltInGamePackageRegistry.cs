@@ -97,8 +97,8 @@ internal sealed partial class BuiltInGamePackageRegistry
             // never leaves an open activity record.
             var activity = bsp is null ? null : await bsp.BeginAsync(profile,
                 PeldedexActivityOperation.Update, cancellationToken,
-                description: profile.DisplayName + " game package update",
-                details: $"Updating {profile.DisplayName}'s signed game package from {profile.Package.PackageVersion} to {package.Manifest.PackageVersion}.")
+                title: profile.DisplayName + " game package update",
+                message: $"Updating {profile.DisplayName}'s signed game package from {profile.Package.PackageVersion} to {package.Manifest.PackageVersion}.")
                 .ConfigureAwait(false);
             try
             {
@@ -156,6 +156,36 @@ internal sealed partial class BuiltInGamePackageRegistry
         var snapshot = await bsi.ApplyPendingAsync(expectedUpdateToken, cancellationToken).ConfigureAwait(false);
         var catalog = await BuildCatalogAsync(snapshot, cancellationToken).ConfigureAwait(false);
         return await PrepareSetupPortsAsync(catalog, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Artwork of the asked-for Gallery packages, in the order asked, cut to the reply budget.
+    /// Packages with no artwork, or a host without the signed Gallery, answer with no image.
+    /// </summary>
+    public async Task<GamePackageArtworkResult> GetGalleryArtworkAsync(IReadOnlyList<string> packageIds,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(packageIds);
+        IReadOnlyDictionary<string, string?> artwork = new Dictionary<string, string?>(StringComparer.Ordinal);
+        if (bsm is not null)
+        {
+            var state = await bsm.LoadAsync(cancellationToken).ConfigureAwait(false);
+            artwork = state.Gallery.GalleryArtworkByPackageId.ToDictionary(
+                static pair => pair.Key, static pair => (string?)pair.Value, StringComparer.Ordinal);
+        }
+        return GameAdapterArtworkProjection.SelectReply(packageIds, artwork);
+    }
+
+    /// <summary>
+    /// Downloads and checks one signed game package so the Gallery can add it, and answers with
+    /// the catalog that now holds it.
+    /// </summary>
+    public async Task<GamePackageCatalogResult> PrepareGamePackageAsync(string packageId,
+        CancellationToken cancellationToken, IOperationSteps? steps = null)
+    {
+        var repository = bsm ?? throw new InvalidOperationException("Signed game packages are unavailable.");
+        var result = await repository.PrepareAsync(packageId, cancellationToken, steps).ConfigureAwait(false);
+        return await PrepareSetupPortsAsync(CreateV2CatalogResult(result, true), cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<GamePackageCatalogResult> BuildCatalogAsync(OnlineGamePackageCatalogSnapshot snapshot,
@@ -310,7 +340,8 @@ internal sealed partial class BuiltInGamePackageRegistry
 
     public async Task<AddGameServerResult> AddAsync(
         AddGameServerPayload payload,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        InstallationActivityContext? activity = null)
     {
         ArgumentNullException.ThrowIfNull(payload);
         // Every mutating entry point takes this one-slot gate, so an add and an adapter update
@@ -430,7 +461,7 @@ internal sealed partial class BuiltInGamePackageRegistry
                         // cancel an otherwise valid download.
                         try
                         {
-                            var start = await bsj.StartWhileLifecycleHeldAsync(profile, token).ConfigureAwait(false);
+                            var start = await bsj.StartWhileLifecycleHeldAsync(profile, token, activity).ConfigureAwait(false);
                             queuedStatus = start.Status;
                             queued = start.Status.State == GamePackageInstallationState.Downloading;
                         }
@@ -967,6 +998,39 @@ internal sealed partial class BuiltInGamePackageRegistry
     /// be resolved, adding is blocked for every package rather than suggesting ports that might
     /// clash.
     /// </summary>
+    /// <summary>
+    /// The catalog answer for the signed Gallery: its packages as the active snapshot lists them,
+    /// and the repository state of the last check. refreshed marks an answer from a check made
+    /// now rather than from the held state.
+    /// </summary>
+    private static GamePackageCatalogResult CreateV2CatalogResult(GameAdapterGalleryRepositoryV2Result result,
+        bool refreshed)
+    {
+        var gallery = result.Gallery;
+        var verified = gallery.CatalogSequence is not null;
+        return new GamePackageCatalogResult
+        {
+            Packages = gallery.GalleryPackages,
+            SourceKind = !verified ? GamePackageCatalogSourceKind.Unavailable
+                : refreshed && result.RepositoryCheckState != GamePackageRepositoryCheckState.Unavailable
+                    ? GamePackageCatalogSourceKind.Online
+                    : GamePackageCatalogSourceKind.VerifiedCache,
+            IsVerified = verified,
+            Sequence = gallery.CatalogSequence,
+            VerifiedAtUtc = gallery.ActivatedAtUtc,
+            IsStaleCache = verified && result.RepositoryCheckState == GamePackageRepositoryCheckState.Unavailable,
+            StatusMessage = verified
+                ? "The signed game package Gallery is active."
+                : "No signed game package Gallery is active yet.",
+            RepositoryCheckState = result.RepositoryCheckState,
+            AvailableChangeCount = result.AvailableChangeCount,
+            AvailablePackageVersions = result.AvailablePackageVersions,
+            ExpectedUpdateToken = result.ExpectedUpdateToken,
+            RepositoryStatusMessage = result.RepositoryStatusMessage ?? "The signed game package repository has not been checked.",
+            PackageRefusals = result.Refusals
+        };
+    }
+
     private async Task<GamePackageCatalogResult> PrepareSetupPortsAsync(
         GamePackageCatalogResult catalog,
         CancellationToken token)
@@ -978,6 +1042,7 @@ internal sealed partial class BuiltInGamePackageRegistry
             return catalog with
             {
                 SetupPortReservations = reservations,
+                ServerNamesInUse = profiles.Select(static profile => profile.DisplayName).ToArray(),
                 Packages = catalog.Packages.Select(package => package with
                 {
                     SetupFields = GameSetupPortPolicy.SuggestDefaults(package.SetupFields, reservations)

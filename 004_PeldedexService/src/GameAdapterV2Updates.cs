@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Persistence;
+using Peldedex.Service.Packages;
 
 namespace Peldedex.Service;
 

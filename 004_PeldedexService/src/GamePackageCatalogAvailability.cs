@@ -5,19 +5,6 @@ using Peldedex.Core.Packages;
 namespace Peldedex.Service;
 
 /// <summary>
-/// Downloading, verifying and running are separate calls, so verification can come before the run.
-/// </summary>
-internal interface IGameLibraryInstallerTransport
-{
-    Task DownloadAsync(ReviewedGameLibraryInstaller recipe, string destination, CancellationToken token);
-    void Verify(string path, GameAdapterPrerequisiteKind kind);
-    /// <summary>
-    /// Returns the installer process exit code.
-    /// </summary>
-    Task<int> RunAsync(ReviewedGameLibraryInstaller recipe, string path, CancellationToken token);
-}
-
-/// <summary>
 /// ValidationFailure is non-null when the endpoint is not usable.
 /// </summary>
 internal interface IGamePackageCatalogEndpoint

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Orchestration;
 using Peldedex.Core.Packages;
 using Peldedex.Service;
 

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Security;
 
 namespace Peldedex.Service;
 

@@ -2,6 +2,7 @@ using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
+using Peldedex.Service.Packages;
 using Microsoft.Extensions.DependencyInjection;
 namespace Peldedex.Service;
 

@@ -1,4 +1,3 @@
-using Peldedex.Core.Resolver;
 
 namespace Peldedex.Service;
 

@@ -2,6 +2,10 @@ using Peldedex.Core.Activity;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Persistence;
+using Peldedex.Service.Activity;
+using Peldedex.Service.SteamCmd;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace Peldedex.Service;
 

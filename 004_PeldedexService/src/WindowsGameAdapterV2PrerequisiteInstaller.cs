@@ -1,5 +1,6 @@
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
+using Peldedex.Service.GameAdapters;
 
 namespace Peldedex.Service;
 

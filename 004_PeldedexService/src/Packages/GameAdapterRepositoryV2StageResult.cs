@@ -22,4 +22,7 @@ internal sealed record GameAdapterRepositoryV2StageResult(
 {
     /// <summary>The signed gallery index fetched with the catalog, when there was one.</summary>
     public VerifiedGameGalleryIndexV1? GalleryIndex { get; init; }
+
+    /// <summary>Packages of the catalog the package server refused to let this PC download.</summary>
+    public IReadOnlyList<Peldedex.Service.Packages.GamePackageDownloadRefusal> Refusals { get; init; } = [];
 }
