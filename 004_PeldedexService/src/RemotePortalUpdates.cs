@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
+using Peldedex.Service.Updates;
 
 namespace Peldedex.Service;
 
