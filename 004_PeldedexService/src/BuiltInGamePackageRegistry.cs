@@ -6,9 +6,12 @@ using Peldedex.Core.Packages;
 using Peldedex.Core.ManagedPorts;
 using Peldedex.Core.Runtime;
 using Peldedex.Service.Activity;
+using Peldedex.Service.Backups;
+using Peldedex.Service.ConsoleOwnerGame;
 using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Packages;
 using Peldedex.Service.SteamCmd;
+using Peldedex.Service.Supervisor;
 
 namespace Peldedex.Service;
 
@@ -84,7 +87,7 @@ internal sealed partial class BuiltInGamePackageRegistry
             if (profile.SchemaVersion is not (1 or 2))
                 throw new InvalidOperationException("This server profile format is not supported by the signed adapter updater.");
             var repository = await bsm.CheckAsync(cancellationToken).ConfigureAwait(false);
-            if (repository.RepositoryCheckState == GamePackageRepositoryCheckState.Unavailable)
+            if (repository.RepositoryCheckState == GamePackageRepositoryCheckState.Failed)
                 throw new InvalidOperationException(repository.RepositoryStatusMessage);
             // When the repository reports a pending update token, that update is applied first, so
             // the package is looked up in the newest verified gallery rather than the stale one.
@@ -273,8 +276,8 @@ internal sealed partial class BuiltInGamePackageRegistry
         // changing that message prefix elsewhere changes the reported state.
         var state = !snapshot.RepositoryCheckSucceeded
             ? snapshot.RepositoryStatusMessage.StartsWith("The signed package repository has not been checked", StringComparison.Ordinal)
-                ? GamePackageRepositoryCheckState.NeverChecked
-                : GamePackageRepositoryCheckState.Unavailable
+                ? GamePackageRepositoryCheckState.NotChecked
+                : GamePackageRepositoryCheckState.Failed
             : candidateChangeCount > 0 && snapshot.ExpectedUpdateToken is not null
                 ? GamePackageRepositoryCheckState.UpdateAvailable
                 : GamePackageRepositoryCheckState.UpToDate;
@@ -463,7 +466,7 @@ internal sealed partial class BuiltInGamePackageRegistry
                         {
                             var start = await bsj.StartWhileLifecycleHeldAsync(profile, token, activity).ConfigureAwait(false);
                             queuedStatus = start.Status;
-                            queued = start.Status.State == GamePackageInstallationState.Downloading;
+                            queued = start.Status.State == GamePackageInstallationState.Installing;
                         }
                         catch (Exception exception) when (exception is not OperationCanceledException)
                         {
@@ -531,7 +534,7 @@ internal sealed partial class BuiltInGamePackageRegistry
         var status = await bsg.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
         // An in-progress download is reported as it is, without looking for the executable, since
         // a partial install may already contain it.
-        if (status is not null && status.State == GamePackageInstallationState.Downloading)
+        if (status is not null && status.State == GamePackageInstallationState.Installing)
         {
             return status;
         }
@@ -625,7 +628,8 @@ internal sealed partial class BuiltInGamePackageRegistry
             maxPlayers: maxPlayers,
             gamePort: gamePort,
             password: GetPasswordSetting(settings, "password"),
-            allowPublicFirewall: allowPublicFirewall);
+            profileId: Guid.NewGuid(),
+            allowPublicFirewallProfile: allowPublicFirewall);
     }
 
     private ServerProfile CreateWindRoseProfile(
@@ -648,9 +652,9 @@ internal sealed partial class BuiltInGamePackageRegistry
             useDirectConnection: useDirectConnection,
             directConnectionPort: directPort,
             serverName: GetSetting(settings, "server-name", DefaultGameName.Create()),
-            gamePassword: GetPasswordSetting(settings, "password"),
-            maxPlayerCount: ParseIntegerSetting(settings, "max-players", 10, 1, 100),
-            allowPublicFirewall: ParseBooleanSetting(settings, "allow-public-firewall", false));
+            password: GetPasswordSetting(settings, "password"),
+            maximumPlayers: ParseIntegerSetting(settings, "max-players", 10, 1, 100),
+            allowPublicFirewallProfile: ParseBooleanSetting(settings, "allow-public-firewall", false));
     }
 
     private ServerProfile CreateValheimProfile(
@@ -668,12 +672,12 @@ internal sealed partial class BuiltInGamePackageRegistry
         var password = GetPasswordSetting(settings, "password");
         ValidateGamePassword(password, "Valheim", minimumLength: 5, maximumLength: 64, allowEmpty: false);
         return ValheimProfileFactory.Create(
-            displayName: GetSetting(settings, "server-name", DefaultGameName.Create()),
+            serverName: GetSetting(settings, "server-name", DefaultGameName.Create()),
             worldName: GetSetting(settings, "world-name", DefaultGameName.Create()),
             password: password,
             gamePort: ParseIntegerSetting(settings, "game-port", 2456, 1, 65534),
-            allowCrossplay: ParseBooleanSetting(settings, "crossplay", false),
-            allowPublicFirewall: ParseBooleanSetting(settings, "allow-public-firewall", false));
+            crossplay: ParseBooleanSetting(settings, "crossplay", false),
+            allowPublicFirewallProfile: ParseBooleanSetting(settings, "allow-public-firewall", false));
     }
 
     private ServerProfile CreateIcarusProfile(
@@ -696,13 +700,13 @@ internal sealed partial class BuiltInGamePackageRegistry
         ValidateGamePassword(adminPassword, "Icarus admin", minimumLength: 0, maximumLength: 64, allowEmpty: true);
         var maxPlayers = ParseIntegerSetting(settings, "max-players", 8, 1, 8);
         return IcarusProfileFactory.Create(
-            displayName: GetSetting(settings, "server-name", DefaultGameName.Create()),
+            serverName: GetSetting(settings, "server-name", DefaultGameName.Create()),
             gamePort: ParseIntegerSetting(settings, "game-port", 17777, 1, 65535),
             queryPort: ParseIntegerSetting(settings, "query-port", 27015, 1, 65535),
-            password: password,
+            joinPassword: password,
             adminPassword: adminPassword,
-            maxPlayers: maxPlayers,
-            allowPublicFirewall: ParseBooleanSetting(settings, "allow-public-firewall", false),
+            maximumPlayers: maxPlayers,
+            allowPublicFirewallProfile: ParseBooleanSetting(settings, "allow-public-firewall", false),
             stayOnLoadedMap: ParseBooleanSetting(settings, "stay-on-loaded-map", false));
     }
 
@@ -1012,13 +1016,13 @@ internal sealed partial class BuiltInGamePackageRegistry
         {
             Packages = gallery.GalleryPackages,
             SourceKind = !verified ? GamePackageCatalogSourceKind.Unavailable
-                : refreshed && result.RepositoryCheckState != GamePackageRepositoryCheckState.Unavailable
+                : refreshed && result.RepositoryCheckState != GamePackageRepositoryCheckState.Failed
                     ? GamePackageCatalogSourceKind.Online
                     : GamePackageCatalogSourceKind.VerifiedCache,
             IsVerified = verified,
             Sequence = gallery.CatalogSequence,
             VerifiedAtUtc = gallery.ActivatedAtUtc,
-            IsStaleCache = verified && result.RepositoryCheckState == GamePackageRepositoryCheckState.Unavailable,
+            IsStaleCache = verified && result.RepositoryCheckState == GamePackageRepositoryCheckState.Failed,
             StatusMessage = verified
                 ? "The signed game package Gallery is active."
                 : "No signed game package Gallery is active yet.",

@@ -37,6 +37,80 @@ internal static class SignedGamePackageCatalogCodec
     private static readonly string[] PackageProperties = ["PackageId", "Visible", "Order", "DisplayName", "Description"];
 
     /// <summary>
+    /// Reads a signed catalog: the document must be strict UTF-8 JSON in the canonical property
+    /// order, name this catalog format and the trusted key, and carry a signature over the
+    /// canonical unsigned form that the trust accepts. The payload is then checked field by field.
+    /// </summary>
+    internal static SignedGamePackageCatalog Read(byte[] content, IGamePackageCatalogTrust trust)
+    {
+        ArgumentNullException.ThrowIfNull(content);
+        ArgumentNullException.ThrowIfNull(trust);
+        try { StrictUtf8.GetString(content); }
+        catch (DecoderFallbackException exception) { throw new InvalidDataException("The signed catalog is not valid UTF-8.", exception); }
+        System.Text.Json.JsonDocument document;
+        try { document = System.Text.Json.JsonDocument.Parse(content, new System.Text.Json.JsonDocumentOptions { MaxDepth = 8 }); }
+        catch (System.Text.Json.JsonException exception) { throw new InvalidDataException("The signed catalog is not valid JSON.", exception); }
+        using (document)
+        {
+            var root = document.RootElement;
+            RequireObjectProperties(root, RootProperties, "catalog");
+            if (root.GetProperty("SchemaVersion").ValueKind != System.Text.Json.JsonValueKind.Number
+                || !root.GetProperty("SchemaVersion").TryGetInt32(out var schema) || schema != SchemaVersion
+                || root.GetProperty("CatalogType").GetString() != CatalogType
+                || root.GetProperty("SigningAlgorithm").GetString() != SigningAlgorithm)
+                throw new InvalidDataException("The signed catalog format is not supported.");
+            var keyId = root.GetProperty("SigningKeyId").GetString();
+            if (!string.Equals(keyId, trust.SigningKeyId, StringComparison.Ordinal))
+                throw new InvalidDataException("The signed catalog names an untrusted signing key.");
+            var signature = ParseSignature(Encoding.ASCII.GetBytes(root.GetProperty("Signature").GetString() ?? string.Empty));
+            var payload = root.GetProperty("Payload");
+            if (!trust.Verify(CreateSignatureInput(WriteUnsigned(payload, keyId)), signature))
+                throw new InvalidDataException("The signed catalog signature is not valid.");
+
+            RequireObjectProperties(payload, PayloadProperties, "catalog payload");
+            if (!payload.GetProperty("Sequence").TryGetInt64(out var sequence) || sequence < 1)
+                throw new InvalidDataException("The signed catalog sequence is invalid.");
+            if (!DateTimeOffset.TryParseExact(payload.GetProperty("PublishedAtUtc").GetString(), "yyyy-MM-dd'T'HH:mm:ss'Z'",
+                    System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var published))
+                throw new InvalidDataException("The signed catalog publication time is not canonical.");
+            var minimum = RequireVersion(payload.GetProperty("MinimumPeldedexVersion").GetString() ?? string.Empty, "minimum Peldedex version");
+            if (Version.Parse(minimum) < EarliestCatalogAwarePeldedexVersion)
+                throw new InvalidDataException("The catalog minimum Peldedex version predates signed catalogs.");
+            var maximumElement = payload.GetProperty("MaximumPeldedexVersion");
+            var maximum = maximumElement.ValueKind == System.Text.Json.JsonValueKind.Null ? null
+                : RequireVersion(maximumElement.GetString() ?? string.Empty, "maximum Peldedex version");
+            if (maximum is not null && Version.Parse(maximum) < Version.Parse(minimum))
+                throw new InvalidDataException("The catalog supported-version window is empty.");
+
+            var packagesElement = payload.GetProperty("Packages");
+            if (packagesElement.ValueKind != System.Text.Json.JsonValueKind.Array || packagesElement.GetArrayLength() > MaximumPackages)
+                throw new InvalidDataException("The signed catalog package list is invalid.");
+            var packages = new List<OnlineGamePackageDescription>();
+            var ids = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var element in packagesElement.EnumerateArray())
+            {
+                RequireObjectProperties(element, PackageProperties, "catalog package");
+                var id = RequirePackageId(element.GetProperty("PackageId").GetString() ?? string.Empty);
+                if (!ids.Add(id))
+                    throw new InvalidDataException("The signed catalog lists a package twice.");
+                var visible = element.GetProperty("Visible");
+                if (visible.ValueKind is not (System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False)
+                    || !element.GetProperty("Order").TryGetInt32(out var order) || order < 0)
+                    throw new InvalidDataException("A signed catalog package is invalid.");
+                packages.Add(new OnlineGamePackageDescription(
+                    id,
+                    visible.GetBoolean(),
+                    order,
+                    RequireText(element.GetProperty("DisplayName").GetString() ?? string.Empty, 64, "display name"),
+                    RequireText(element.GetProperty("Description").GetString() ?? string.Empty, 512, "description")));
+            }
+
+            return new SignedGamePackageCatalog(sequence, published, minimum, maximum, packages);
+        }
+    }
+
+    /// <summary>
     /// Decides whether the running Peldedex can safely display this catalog.
     /// </summary>
     internal static bool IsCompatible(SignedGamePackageCatalog catalog, Version currentVersion)

@@ -57,7 +57,7 @@ internal sealed class SteamUpdateCheckService : BackgroundService
         _timeProvider = timeProvider;
         _logger = logger;
         // Tests can pass their own reader; otherwise the system reader is used.
-        _reader = appInfoReader ?? new SystemSteamAppInfoReader();
+        _reader = appInfoReader ?? new SystemSteamAppInfoReader(new SystemSteamCmdProcessRunner());
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -141,11 +141,11 @@ internal sealed class SteamUpdateCheckService : BackgroundService
             // UTC times.
             DateTimeOffset localNow = _timeProvider.GetLocalNow();
             return await _activityRecorder.BeginSystemAsync(
-                PeldedexActivityOperation.UpdateCheck,
+                PeldedexActivityOperation.PackageUpdateCheck,
                 "Game server update check",
                 $"Waiting until {localNow + StartupDelay:h:mm tt}, one minute after Service start; then Peldedex asks Steam for the latest public build of every installed game server. A check downloads nothing.",
                 cancellationToken,
-                PeldedexActivityOrigin.BackgroundCheck).ConfigureAwait(false);
+                PeldedexActivityOrigin.BackgroundAutomation).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {

@@ -30,6 +30,13 @@ public sealed record GamePackageSetupField
 
     public bool ChoicesOnly { get; init; }
 
+    /// <summary>The field holds a map list: its choices are maps, several of which may be picked.</summary>
+    public bool IsMapList { get; init; }
+
+    /// <summary>The Steam app whose Workshop maps a map-list field may also offer.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public uint? WorkshopMapsAppId { get; init; }
+
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<GameAdapterSettingChoice>? Choices { get; init; }
 

@@ -38,22 +38,18 @@ internal sealed class EmptySleepFactsSource : IEmptySleepFactsSource
     internal static bool KeepsAwake(PeldedexActivityOperation operation) => operation switch
     {
         // Server maintenance and file operations.
-        PeldedexActivityOperation.ServerCreate or
-        PeldedexActivityOperation.ServerDelete or
+        PeldedexActivityOperation.ServerInstall or
+        PeldedexActivityOperation.ServerRemove or
         PeldedexActivityOperation.ServerStart or
         PeldedexActivityOperation.ServerStop or
         PeldedexActivityOperation.ServerRestart or
-        PeldedexActivityOperation.ServerKill or
-        PeldedexActivityOperation.PluginInstall or
-        PeldedexActivityOperation.PluginUninstall or
-        PeldedexActivityOperation.PluginUpdate or
-        PeldedexActivityOperation.FileUpload or
+        PeldedexActivityOperation.ServerSettings or
+        PeldedexActivityOperation.WorldImport or
         PeldedexActivityOperation.Backup or
         PeldedexActivityOperation.Restore or
-        PeldedexActivityOperation.SteamCmdInstall or
-        PeldedexActivityOperation.SteamCmdUpdate => true,
+        PeldedexActivityOperation.ServerUpdate => true,
         // Reading information changes nothing.
-        PeldedexActivityOperation.GameUpdateCheck => false,
+        PeldedexActivityOperation.PackageUpdateCheck => false,
         _ => false,
     };
 

@@ -192,6 +192,11 @@ internal static class PeldedexServiceHostComposition
         services.AddSingleton<IDedicatedServerWindowPoller, WindowsDedicatedServerWindowPoller>();
         services.AddSingleton<GameAdapterProfileV2Updater>();
         services.AddSingleton<BuiltInGamePackageRegistry>();
+        services.AddSingleton<IGamePackageCatalogTrust, EmbeddedGamePackageCatalogTrust>();
+        services.AddSingleton<IGamePackageCatalogEndpoint>(provider =>
+            new ConfiguredGamePackageCatalogEndpoint(provider.GetRequiredService<OfficialEndpointOptions>()));
+        services.AddSingleton<IGamePackageCatalogDownloader, HttpGamePackageCatalogDownloader>();
+        services.AddSingleton<IOnlineGamePackageCatalog, OnlineGamePackageCatalog>();
         services.AddSingleton<ISteamCmdArchiveDownloader, SystemSteamCmdArchiveDownloader>();
         services.AddSingleton<ISteamCmdExecutableVerifier, WindowsSteamCmdExecutableVerifier>();
         services.AddSingleton<SteamCmdBootstrapper>();

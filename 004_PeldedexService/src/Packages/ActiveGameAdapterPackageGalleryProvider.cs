@@ -257,7 +257,7 @@ internal sealed class ActiveGameAdapterPackageGalleryProvider
             SteamAppId = listed.SteamAppId,
             InstallationRelativePath = string.Empty,
             IsInstalled = false,
-            InstallationState = GamePackageInstallationState.Missing,
+            InstallationState = GamePackageInstallationState.NotInstalled,
             InstallationRequired = true,
             SteamCmdInstallAvailable = steam,
             EstimatedRequiredDiskBytes = listed.EstimatedRequiredDiskBytes,
@@ -308,12 +308,12 @@ internal sealed class ActiveGameAdapterPackageGalleryProvider
         // when the launch executable exists under the root.
         var publishedState = manifest.Distribution.Kind == GameAdapterDistributionKind.HttpsZip
             ? _httpsZipPublication is null
-                ? new HttpsZipGalleryInventory(GamePackageInstallationState.Invalid, null)
+                ? new HttpsZipGalleryInventory(GamePackageInstallationState.NeedsAttention, null)
                 : await _httpsZipPublication.GetGalleryInventoryAsync(
                     manifest.PackageId, cancellationToken).ConfigureAwait(false)
             : null;
         var installed = publishedState is not null
-            ? publishedState.State == GamePackageInstallationState.Available
+            ? publishedState.State == GamePackageInstallationState.Installed
             : File.Exists(executable);
         // This is true only for fields produced by the inspection-failure branch of
         // CreateObservedSetupFields. That is why the matching CannotAddReason talks about world
@@ -352,7 +352,7 @@ internal sealed class ActiveGameAdapterPackageGalleryProvider
             InstallationRelativePath = metadata.Distribution.InstallDirectoryRelativePath,
             IsInstalled = installed,
             InstallationState = publishedState?.State
-                ?? (installed ? GamePackageInstallationState.Available : GamePackageInstallationState.Missing),
+                ?? (installed ? GamePackageInstallationState.Installed : GamePackageInstallationState.NotInstalled),
             InstallationRequired = !installed,
             SteamCmdInstallAvailable = metadata.Distribution.Provider == DistributionProvider.SteamCmd,
             EstimatedRequiredDiskBytes = manifest.Presentation.EstimatedRequiredDiskBytes,
@@ -363,11 +363,10 @@ internal sealed class ActiveGameAdapterPackageGalleryProvider
                 : manifest.Prerequisites.Select(static requirement => new GameLibraryRequirement(
                     requirement.Id,
                     requirement.DisplayName,
-                    AlreadySatisfied: false,
-                    CanInstall: false,
-                    WillInstall: null,
-                    RuntimeInstallStatus:
-                        "Not checked before explicit setup acceptance. Add performs the required library checks."))
+                    false,
+                    false,
+                    null,
+                    "Not checked before explicit setup acceptance. Add performs the required library checks."))
                 .ToArray(),
             AvailableDiskBytes = availableDiskBytes,
             MaximumInstances = manifest.Presentation.MaximumInstances,
@@ -490,7 +489,7 @@ internal sealed class ActiveGameAdapterPackageGalleryProvider
                 {
                     GameAdapterSettingKind.Integer => GamePackageSetupFieldKind.Integer,
                     GameAdapterSettingKind.Boolean => GamePackageSetupFieldKind.Boolean,
-                    GameAdapterSettingKind.String or GameAdapterSettingKind.Secret =>
+                    GameAdapterSettingKind.Text or GameAdapterSettingKind.Password =>
                         GamePackageSetupFieldKind.Text,
                     _ => throw new InvalidDataException(
                         "The compiled adapter has an unsupported Gallery setting kind.")
@@ -498,25 +497,25 @@ internal sealed class ActiveGameAdapterPackageGalleryProvider
                 DefaultValue = defaultValue,
                 Minimum = setting.Kind == GameAdapterSettingKind.Integer
                     ? setting.Minimum
-                    : setting.Kind is GameAdapterSettingKind.String or GameAdapterSettingKind.Secret
+                    : setting.Kind is GameAdapterSettingKind.Text or GameAdapterSettingKind.Password
                         ? (setting.Required ? 1 : 0)
                         : null,
                 Maximum = setting.Kind == GameAdapterSettingKind.Integer
                     ? setting.Maximum
-                    : setting.Kind is GameAdapterSettingKind.String or GameAdapterSettingKind.Secret
+                    : setting.Kind is GameAdapterSettingKind.Text or GameAdapterSettingKind.Password
                         ? setting.MaximumLength
                         : null,
-                IsPassword = setting.Kind == GameAdapterSettingKind.Secret,
+                IsPassword = setting.Kind == GameAdapterSettingKind.Password,
                 RequiresExplicitAcceptance = setting.RequiresExplicitAcceptance,
                 IsReadOnly = package.Manifest.SaveData.Roots.Any(root =>
                     root.SelectImportedSubdirectory &&
                     root.ImportSubdirectorySettingId == setting.Id),
-                ChoicesOnly = setting.Kind == GameAdapterSettingKind.String &&
+                ChoicesOnly = setting.Kind == GameAdapterSettingKind.Text &&
                               setting.Choices is { Count: > 0 } &&
                               setting.CharacterPolicy != GameAdapterCharacterPolicy.MapList,
                 IsMapList = setting.CharacterPolicy == GameAdapterCharacterPolicy.MapList,
                 WorkshopMapsAppId = setting.WorkshopMapsAppId,
-                Choices = setting.Kind == GameAdapterSettingKind.String && setting.Choices is { Count: > 0 } choices
+                Choices = setting.Kind == GameAdapterSettingKind.Text && setting.Choices is { Count: > 0 } choices
                     ? choices.ToArray()
                     : null,
                 PortSpan = package.Manifest.Ports.SingleOrDefault(port =>

@@ -74,9 +74,9 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
                 ? "SteamCMD is starting. Stop becomes available in a moment."
                 : jobCanPause == false
                     ? "The official ZIP download can't be stopped partway; it finishes or fails on its own."
-                    : status?.Phase is GamePackageInstallationPhase.BootstrappingSteamCmd
+                    : status?.Phase is GamePackageInstallationPhase.Bootstrap
                         ? "SteamCMD is updating itself. Stop becomes available once it starts downloading the game."
-                        : status?.Phase is GamePackageInstallationPhase.Verifying or GamePackageInstallationPhase.Transferring or GamePackageInstallationPhase.ApplyingUpdate
+                        : status?.Phase is GamePackageInstallationPhase.Validating or GamePackageInstallationPhase.Installing or GamePackageInstallationPhase.Finalizing
                             ? "SteamCMD is applying the update to the game files. Stopping now could leave a broken install, so it finishes."
                             : null,
         };
@@ -278,7 +278,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
                 var firstBefore = (await installations.GetAsync(firstServer.Id, cancellationToken).ConfigureAwait(false)).Status;
                 // The first server to update pulls the shared game files.
                 var firstStatus = await RunInstallJobAsync(firstServer.Id, activityId, reportInstallationStatus, cancellationToken).ConfigureAwait(false);
-                if (firstStatus.State != GamePackageInstallationState.Succeeded)
+                if (firstStatus.State != GamePackageInstallationState.Installed)
                 {
                     // Only a stop the user asked for that ended in the Canceled phase is reported
                     // as a stop. Every other outcome falls through to the checks below.
@@ -298,7 +298,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
                     throw GameUpdateNotAppliedException.ForSharedFiles(reservation.DisplayName, firstServer.DisplayName, notApplied);
                 }
 
-                if (firstStatus.State != GamePackageInstallationState.Succeeded)
+                if (firstStatus.State != GamePackageInstallationState.Installed)
                 {
                     throw new InvalidOperationException(
                         $"The update of {firstServer.DisplayName}, whose game files {reservation.DisplayName} shares, failed. Review its SteamCMD installation log.");
@@ -318,7 +318,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
                 throw GameUpdateNotAppliedException.For(reservation.DisplayName, ownUpdateNotApplied);
             }
 
-            if (status.State != GamePackageInstallationState.Succeeded)
+            if (status.State != GamePackageInstallationState.Installed)
             {
                 // A stop the user asked for is reported as such; anything else stays a failure.
                 if ((stopRequested?.Invoke() ?? false) && before is not null
@@ -330,7 +330,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
                 }
             }
 
-            if (status.State != GamePackageInstallationState.Succeeded)
+            if (status.State != GamePackageInstallationState.Installed)
             {
                 throw new InvalidOperationException(
                     $"The {reservation.DisplayName} package update failed. Review its SteamCMD installation log.");
@@ -535,7 +535,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
         {
             var status = await RunInstallJobAsync(other.Id, null, reportInstallationStatus, cancellationToken).ConfigureAwait(false);
             // The update itself has already succeeded, so a failure here is only logged.
-            if (status.State != GamePackageInstallationState.Succeeded)
+            if (status.State != GamePackageInstallationState.Installed)
             {
                 logger.LogError("The shared game files of profile {ProfileId} could not be brought up to date after the update: {Message}", other.Id, status.Message);
             }
@@ -604,7 +604,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
             }
 
             // Any state other than Running ends the wait, including a canceled or failed job.
-            if (result.Status.State == GamePackageInstallationState.Running)
+            if (result.Status.State == GamePackageInstallationState.Installing)
             {
                 continue;
             }

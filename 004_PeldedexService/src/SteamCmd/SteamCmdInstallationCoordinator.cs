@@ -870,7 +870,7 @@ internal sealed partial class SteamCmdInstallationCoordinator : IAsyncDisposable
             }
         }
         else if (profile.Package.Distribution is not
-                 { Provider: DistributionProvider.Steam, SteamAppId: not null and not 0 })
+                 { Provider: DistributionProvider.SteamCmd, SteamAppId: not null and not 0 })
         {
             throw new InvalidOperationException(
                 "The selected signed adapter package is not installable through SteamCMD.");
@@ -1276,8 +1276,8 @@ internal sealed partial class SteamCmdInstallationCoordinator : IAsyncDisposable
                 var phase = progress.Phase switch
                 {
                     Peldedex.Service.Packages.HttpsZipStagingPhase.Downloading => GamePackageInstallationPhase.Downloading,
-                    Peldedex.Service.Packages.HttpsZipStagingPhase.VerifyingArchive => GamePackageInstallationPhase.Verifying,
-                    Peldedex.Service.Packages.HttpsZipStagingPhase.Extracting => GamePackageInstallationPhase.Committing,
+                    Peldedex.Service.Packages.HttpsZipStagingPhase.VerifyingArchive => GamePackageInstallationPhase.Validating,
+                    Peldedex.Service.Packages.HttpsZipStagingPhase.Extracting => GamePackageInstallationPhase.Finalizing,
                     _ => GamePackageInstallationPhase.Finalizing
                 };
                 var now = DateTimeOffset.UtcNow;
@@ -1296,9 +1296,9 @@ internal sealed partial class SteamCmdInstallationCoordinator : IAsyncDisposable
                     {
                         GamePackageInstallationPhase.Downloading =>
                             "Downloading the exact signed official game distribution.",
-                        GamePackageInstallationPhase.Verifying =>
+                        GamePackageInstallationPhase.Validating =>
                             "Verifying the official archive identity and bounded ZIP structure.",
-                        GamePackageInstallationPhase.Committing =>
+                        GamePackageInstallationPhase.Finalizing =>
                             "Checking every archive entry and staging only the exact signed binary inventory.",
                         _ => "Verified staging is complete; waiting for stopped binary publication."
                     }
@@ -1473,7 +1473,7 @@ internal sealed partial class SteamCmdInstallationCoordinator : IAsyncDisposable
                     installing = installing with
                     {
                         UpdatedAtUtc = now,
-                        Phase = GamePackageInstallationPhase.Committing,
+                        Phase = GamePackageInstallationPhase.Finalizing,
                         PhaseStartedAtUtc = now,
                         ProgressPercent = 0,
                         Message = "Linking the shared game files and copying this server's own files."

@@ -186,10 +186,10 @@ internal sealed partial class SteamConsoleStore
         if (sessions.Count == 0) return SteamConsoleResult.Unavailable;
         // A single session keeps its own id and cursor.
         if (sessions.Count == 1)
-            return sessions[0].Read(payload.SessionId == sessions[0].SessionId ? payload.AfterSequence : 0, allowNewerThanBuffer: true);
+            return sessions[0].Read(payload.SessionId == sessions[0].SessionId ? payload.AfterSequence : 0, wholeOperation: true);
 
         var snapshots = sessions.Select(static session => session.Snapshot()).ToArray();
-        var version = snapshots.Sum(static snapshot => snapshot.Version);
+        var version = snapshots.Sum(static snapshot => snapshot.LastSequence);
         var lines = snapshots.SelectMany(static snapshot => snapshot.Lines).ToArray();
         // The id changes whenever the number of runs or their summed versions change. A client
         // that already holds the current id gets no lines, and a stale one gets a fresh tail.
