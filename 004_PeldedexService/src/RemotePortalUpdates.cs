@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
+using Peldedex.Service.Updates;
 
 namespace Peldedex.Service;
 
@@ -27,7 +28,7 @@ internal sealed record OnlineGamePackageCatalogSnapshot(
     internal static OnlineGamePackageCatalogSnapshot Unavailable(string status) =>
         new(
             Array.Empty<OnlineGamePackageDescription>(),
-            GamePackageCatalogSourceKind.None,
+            GamePackageCatalogSourceKind.Unavailable,
             IsVerified: false,
             Sequence: null,
             PublishedAtUtc: null,
