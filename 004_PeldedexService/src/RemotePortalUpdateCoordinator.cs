@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.RemotePortal;
+using Peldedex.Service.RemotePortal;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 

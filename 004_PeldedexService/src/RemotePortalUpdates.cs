@@ -97,18 +97,6 @@ internal sealed class EmbeddedGamePackageCatalogTrust : IGamePackageCatalogTrust
         updateTrust.IsConfigured && updateTrust.Verify(content, signature);
 }
 
-internal sealed class CurrentPeldedexVersion : ICurrentPeldedexVersion
-{
-    public Version Version { get; } = Parse();
-
-    /// <summary>
-    /// Only major.minor.build are kept; a missing assembly version becomes 0.0.0.
-    /// </summary>
-    private static Version Parse() => Version.Parse(
-        typeof(CurrentPeldedexVersion).Assembly.GetName().Version?.ToString(3)
-        ?? "0.0.0");
-}
-
 internal sealed class HttpGamePackageCatalogDownloader : IGamePackageCatalogDownloader, IDisposable
 {
     private readonly HttpClient _client;
