@@ -98,7 +98,7 @@ internal sealed class RemotePortalUpdateCoordinator : IRemotePortalUpdateCoordin
             ClearApprovedPackage();
             next = new RemotePortalUpdatePersistentState
             {
-                Phase = RemotePortalUpdatePhase.Unavailable,
+                Phase = RemotePortalUpdatePhase.Unsupported,
                 CurrentVersion = portalVersion,
                 ObservedPortalUrl = configuration.PortalUrl,
                 ObservedSiteId = configuration.SiteId,
@@ -112,7 +112,7 @@ internal sealed class RemotePortalUpdateCoordinator : IRemotePortalUpdateCoordin
             ClearApprovedPackage();
             next = new RemotePortalUpdatePersistentState
             {
-                Phase = RemotePortalUpdatePhase.Unavailable,
+                Phase = RemotePortalUpdatePhase.Unsupported,
                 CurrentVersion = portalVersion,
                 AdvertisedProtocol = "peldedex-portal-update-v1",
                 AdvertisedEndpoint = response.PortalUpdateEndpoint,
@@ -133,15 +133,15 @@ internal sealed class RemotePortalUpdateCoordinator : IRemotePortalUpdateCoordin
                 && string.Equals(current.AdvertisedSigningKeyId, response.PortalUpdateSigningKeyId, StringComparison.Ordinal)
                 && string.Equals(current.ObservedPortalUrl, configuration.PortalUrl, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(current.ObservedSiteId, configuration.SiteId, StringComparison.Ordinal)
-                && current.Phase is RemotePortalUpdatePhase.UpToDate
-                    or RemotePortalUpdatePhase.UpdateAvailable
-                    or RemotePortalUpdatePhase.Completed
+                && current.Phase is RemotePortalUpdatePhase.Current
+                    or RemotePortalUpdatePhase.Available
+                    or RemotePortalUpdatePhase.Succeeded
                     or RemotePortalUpdatePhase.Failed;
             if (!preserveOutcome)
                 ClearApprovedPackage();
             next = current with
             {
-                Phase = preserveOutcome ? current.Phase : RemotePortalUpdatePhase.Idle,
+                Phase = preserveOutcome ? current.Phase : RemotePortalUpdatePhase.Ready,
                 CurrentVersion = portalVersion,
                 AvailableVersion = preserveOutcome ? current.AvailableVersion : null,
                 AdvertisedProtocol = "peldedex-portal-update-v1",
@@ -212,7 +212,7 @@ internal sealed class RemotePortalUpdateCoordinator : IRemotePortalUpdateCoordin
                 {
                     Phase = !compatible
                         ? RemotePortalUpdatePhase.Failed
-                        : available ? RemotePortalUpdatePhase.UpdateAvailable : RemotePortalUpdatePhase.UpToDate,
+                        : available ? RemotePortalUpdatePhase.Available : RemotePortalUpdatePhase.Current,
                     AvailableVersion = available && compatible
                         ? targetVersion.ToString(3) : null,
                     ProgressPercent = 100,
@@ -416,7 +416,7 @@ internal sealed class RemotePortalUpdateCoordinator : IRemotePortalUpdateCoordin
 
                 completed = latest with
                 {
-                    Phase = RemotePortalUpdatePhase.Completed,
+                    Phase = RemotePortalUpdatePhase.Succeeded,
                     CurrentVersion = manifest.Version,
                     AvailableVersion = null,
                     ProgressPercent = 100,
@@ -571,7 +571,7 @@ internal sealed class RemotePortalUpdateCoordinator : IRemotePortalUpdateCoordin
         // Update is offered only while this instance still holds an approval from its own check.
         // The approval lives in fields, not in the store, so a saved UpdateAvailable state with no
         // approval leaves CanUpdate false.
-        var approvedAvailableVersion = state.Phase == RemotePortalUpdatePhase.UpdateAvailable
+        var approvedAvailableVersion = state.Phase == RemotePortalUpdatePhase.Available
                                        && string.Equals(
                                            _approvedPackageVersion,
                                            state.AvailableVersion,
@@ -592,7 +592,7 @@ internal sealed class RemotePortalUpdateCoordinator : IRemotePortalUpdateCoordin
             ProgressPercent = state.ProgressPercent,
             Detail = !operation
                      && configuration.Enabled
-                     && state.Phase == RemotePortalUpdatePhase.UpdateAvailable
+                     && state.Phase == RemotePortalUpdatePhase.Available
                      && connectionState != RemotePortalConnectionState.Connected
                 ? DisconnectedUpdateDetail
                 : state.Detail,

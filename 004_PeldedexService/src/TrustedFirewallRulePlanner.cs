@@ -274,6 +274,11 @@ internal static class TrustedFirewallRulePlanner
 
         internal bool? HostPublicProfileConsent { get; init; }
 
+        /// <summary>
+        /// A rule with both ports is a fixed port endpoint; one without is a program rule.
+        /// </summary>
+        internal bool HasFixedPorts => StartPort is not null && EndPort is not null;
+
         public FirewallRulePlan ToFirewallPlan(Guid profileId, PeldedexPaths paths, bool includePublicProfile)
         {
             string ruleName = FirewallCommand.GetRuleName(profileId, RuleId);

@@ -58,6 +58,12 @@ public sealed record ExternalCheckDefinition
     [JsonPropertyName("ChallengeNonce")]
     public string? ChallengeNonce { get; init; }
 
+    /// <summary>
+    /// The reply a temporary endpoint echoes when it answers with a value other than the challenge.
+    /// </summary>
+    [JsonPropertyName("ExpectedReplyNonce")]
+    public string? ExpectedReplyNonce { get; init; }
+
     [JsonPropertyName("TemporaryEndpointReady")]
     public bool TemporaryEndpointReady { get; init; }
 

@@ -176,7 +176,7 @@ internal sealed class ServerFirewallCoordinator
                     endpoint.Protocol == NetworkProtocol.Udp ? "peldedex-udp-echo" : "peldedex-tcp-echo",
                     endpoint.Protocol,
                     port,
-                    RouterPathProbeAvailability.UnavailableForModeOrProtocol,
+                    RouterPathProbeAvailability.UnavailableUntilCompatiblePortal,
                     true,
                     true,
                     true,

@@ -223,6 +223,11 @@ internal sealed class ExternalVerificationStore
         /// When the result was recorded, or when the check ran if that is not known.
         /// </summary>
         internal DateTimeOffset TestedAtUtc => RecordedAtUtc ?? CheckedAtUtc;
+
+        /// <summary>
+        /// True once the record names the game process it was confirmed for.
+        /// </summary>
+        internal bool IsBound => ProcessId is not null && ProcessStartedAtUtc is not null;
     }
 
     private sealed record Document(int SchemaVersion, Dictionary<Guid, Verification> Servers);

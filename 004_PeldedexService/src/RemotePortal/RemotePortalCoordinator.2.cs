@@ -160,7 +160,7 @@ internal sealed partial class RemotePortalCoordinator
                     FailureConfirmationSeconds = definition.FailureConfirmationSeconds,
                     FailureThreshold = definition.FailureThreshold,
                     TimeoutMilliseconds = definition.TimeoutMilliseconds,
-                    Status = ExternalCheckStatus.Unknown,
+                    Status = ExternalCheckStatus.Pending,
                     PublicAddress = publicIpv4,
                 }));
         }
@@ -385,7 +385,7 @@ internal sealed partial class RemotePortalCoordinator
         // key, the persisted state is reported as is.
         if (storedApiKey && !usableApiKey)
         {
-            connectionState = RemotePortalConnectionState.Error;
+            connectionState = RemotePortalConnectionState.Unavailable;
             connectionDetail = "A protected Remote Portal API key is stored but unavailable or invalid; replace it in Peldedex Desktop.";
         }
 

@@ -53,28 +53,28 @@ internal sealed partial class RemotePortalCoordinator
                 // disabled route, then running, then manual completion. Only the last fallback
                 // allows a start.
                 var availability = !installed
-                    ? ExternalPortTestAvailability.RequiresInstallation
+                    ? ExternalPortTestAvailability.PackageNotInstalled
                     : endpointRows.Length == 0
-                        ? ExternalPortTestAvailability.NoFixedExternalEndpoint
-                        : route == ExternalPortTestRoute.Disabled
-                            ? ExternalPortTestAvailability.RequiresRemotePortal
+                        ? ExternalPortTestAvailability.NoFixedExternalPorts
+                        : route == ExternalPortTestRoute.None
+                            ? ExternalPortTestAvailability.PortalUnavailable
                             : !stopped
-                                ? ExternalPortTestAvailability.StopServerToAllowMultiplePorts
+                                ? ExternalPortTestAvailability.ServerMustBeStopped
                                 : manualExternallyVerified
-                                    ? ExternalPortTestAvailability.AlreadyCompleteManually
-                                    : ExternalPortTestAvailability.CanStart;
+                                    ? ExternalPortTestAvailability.OperationInProgress
+                                    : ExternalPortTestAvailability.Ready;
                 // A running server whose live checks exist gets this explanation instead of the
                 // availability text, except on the Hosted route.
-                var message = !stopped && liveChecks.Count > 0 && route != ExternalPortTestRoute.Hosted
+                var message = !stopped && liveChecks.Count > 0 && route != ExternalPortTestRoute.PeldedexCa
                     ? "While this server is running, the Remote Portal uses only its reviewed live protocol checks without taking over game-owned sockets. Testing every exact port by nonce still requires the server to be stopped."
                     : availability switch
                     {
-                        ExternalPortTestAvailability.CanStart => string.Empty,
-                        ExternalPortTestAvailability.RequiresInstallation => "Install and validate this game package before testing its external ports.",
-                        ExternalPortTestAvailability.NoFixedExternalEndpoint => "This server mode uses relay or invite/NAT traversal and has no fixed external port to test.",
-                        ExternalPortTestAvailability.RequiresRemotePortal => "The Remote Portal is required for this test. Upload the bundled Remote Portal ZIP to an external HTTPS server, configure it, then choose Save & Test in Peldedex Desktop.",
-                        ExternalPortTestAvailability.StopServerToAllowMultiplePorts => "Stop this server before testing all exact ports; Peldedex never steals a running game's sockets.",
-                        ExternalPortTestAvailability.AlreadyCompleteManually => "This server's external-port test is already running.",
+                        ExternalPortTestAvailability.Ready => string.Empty,
+                        ExternalPortTestAvailability.PackageNotInstalled => "Install and validate this game package before testing its external ports.",
+                        ExternalPortTestAvailability.NoFixedExternalPorts => "This server mode uses relay or invite/NAT traversal and has no fixed external port to test.",
+                        ExternalPortTestAvailability.PortalUnavailable => "The Remote Portal is required for this test. Upload the bundled Remote Portal ZIP to an external HTTPS server, configure it, then choose Save & Test in Peldedex Desktop.",
+                        ExternalPortTestAvailability.ServerMustBeStopped => "Stop this server before testing all exact ports; Peldedex never steals a running game's sockets.",
+                        ExternalPortTestAvailability.OperationInProgress => "This server's external-port test is already running.",
                         _ => "External-port testing is unavailable."
                     };
 
@@ -82,7 +82,7 @@ internal sealed partial class RemotePortalCoordinator
                     profile.Id,
                     profile.DisplayName,
                     availability,
-                    availability == ExternalPortTestAvailability.CanStart,
+                    availability == ExternalPortTestAvailability.Ready,
                     message,
                     manualExternallyVerified,
                     endpointRows));
@@ -146,15 +146,15 @@ internal sealed partial class RemotePortalCoordinator
             // Every endpoint healthy with a timestamp stores a record. Its TestedAtUtc is the
             // earliest check time, so every port had passed by then.
             if (checks.All(row => row is
-                { Status: ExternalCheckStatus.Healthy, CheckedAtUtc: not null }))
+                { Status: ExternalCheckStatus.Open, CheckedAtUtc: not null }))
             {
                 await verificationStore.SetAsync(profile.Id, new ExternalVerificationStore.Verification(
                     checks.Min(row => row!.CheckedAtUtc!.Value), VerificationKeys(endpoints),
-                    CompletedAtUtc: completedAtUtc), completedAtUtc).ConfigureAwait(false);
+                    RecordedAtUtc: completedAtUtc), completedAtUtc, CancellationToken.None).ConfigureAwait(false);
             }
-            else if (checks.Any(row => row?.Status != ExternalCheckStatus.Healthy))
+            else if (checks.Any(row => row?.Status != ExternalCheckStatus.Open))
             {
-                await verificationStore.SetAsync(profile.Id, null, completedAtUtc).ConfigureAwait(false);
+                await verificationStore.SetAsync(profile.Id, null, completedAtUtc, CancellationToken.None).ConfigureAwait(false);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -279,7 +279,7 @@ internal sealed partial class RemotePortalCoordinator
             protocol,
             port,
             GetExternalEndpointDisplayName(profile, protocol, port),
-            check?.Status ?? ExternalCheckStatus.NotTested,
+            check?.Status ?? ExternalCheckStatus.Pending,
             check?.Message ?? "Not tested yet.",
             check?.CheckedAtUtc)
         {
@@ -287,9 +287,9 @@ internal sealed partial class RemotePortalCoordinator
                 ? ExternalPortEvidenceSource.None
                 : string.Equals(check.CheckId, preferredId, StringComparison.Ordinal)
                     ? string.Equals(check.EvidenceRoute, "peldedex.ca", StringComparison.Ordinal)
-                        ? ExternalPortEvidenceSource.HostedNonceEcho
-                        : ExternalPortEvidenceSource.OwnedListener
-                    : ExternalPortEvidenceSource.DirectProtocolProbe
+                        ? ExternalPortEvidenceSource.PeldedexCaNonce
+                        : ExternalPortEvidenceSource.RemotePortalNonce
+                    : ExternalPortEvidenceSource.SteamA2s
         };
     }
 

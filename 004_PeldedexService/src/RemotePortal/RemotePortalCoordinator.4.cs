@@ -209,7 +209,7 @@ internal sealed partial class RemotePortalCoordinator
                        Encoding.ASCII.GetBytes(expectedReply));
         return CreatePeldedexCaRow(
             definition,
-            open ? ExternalCheckStatus.Reachable : ExternalCheckStatus.Unreachable,
+            open ? ExternalCheckStatus.Open : ExternalCheckStatus.Failed,
             string.Format(
                 CultureInfo.InvariantCulture,
                 open ? PeldedexCaOpenMessageFormat : PeldedexCaFailedMessageFormat,
@@ -246,13 +246,13 @@ internal sealed partial class RemotePortalCoordinator
             FailureThreshold = definition.FailureThreshold,
             TimeoutMilliseconds = definition.TimeoutMilliseconds,
             Status = status,
-            Flagged = status == ExternalCheckStatus.Unreachable,
+            Flagged = status == ExternalCheckStatus.Failed,
             Message = message,
             PublicAddress = publicIpv4 ?? string.Empty,
             CheckedAt = checkedAtUtc.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture),
             CheckedUnix = checkedAtUtc.ToUnixTimeSeconds(),
             LatencyMs = latencyMs,
-            ConsecutiveFailures = status == ExternalCheckStatus.Unreachable ? 1 : 0,
+            ConsecutiveFailures = status == ExternalCheckStatus.Failed ? 1 : 0,
             EvidenceRoute = "peldedex.ca"
         };
     }
@@ -372,13 +372,13 @@ internal sealed partial class RemotePortalCoordinator
             // port name and offset. Any other pairing throws.
             var protocol = entry.ExternalProbe switch
             {
-                GameAdapterExternalProbeKind.TcpAccept when requirement.Protocol == NetworkProtocol.Tcp =>
+                GameAdapterExternalProbeKind.TcpConnect when requirement.Protocol == NetworkProtocol.Tcp =>
                     "tcp-connect",
-                GameAdapterExternalProbeKind.SteamA2sQuery when requirement.Protocol == NetworkProtocol.Udp &&
+                GameAdapterExternalProbeKind.SteamA2s when requirement.Protocol == NetworkProtocol.Udp &&
                 package.ProbesById.Values.Any(probe =>
-                    probe.SourceKind == GameAdapterProbeSourceKind.Established &&
-                    probe.MatchKind is GameAdapterProbeMatchKind.SteamQueryResponse
-                        or GameAdapterProbeMatchKind.SteamBootstrapReplyTransform &&
+                    probe.SourceKind == GameAdapterProbeSourceKind.SteamA2s &&
+                    probe.MatchKind is GameAdapterProbeMatchKind.SteamA2sResponding
+                        or GameAdapterProbeMatchKind.SteamA2sInfoResponding &&
                     probe.PortId == requirement.PortName &&
                     probe.PortOffset == requirement.StartOffset) =>
                     "steam-a2s-udp",

@@ -38,7 +38,7 @@ internal sealed partial class RemotePortalCoordinator
     private readonly TemporaryExternalEndpointManager temporaryEndpointManager;
     private readonly IRemotePortalUpdateCoordinator portalUpdater;
     private readonly ConcurrentDictionary<Guid, DateTimeOffset> _lastObservedRunningAtUtc = [];
-    private readonly ConcurrentDictionary<Guid, (int ProcessId, DateTimeOffset StartedAtUtc, DateTimeOffset ValidatedAtUtc)> _lastObservedProcess = [];
+    private readonly ConcurrentDictionary<Guid, (int Pid, DateTimeOffset Started, DateTimeOffset ObservedAt)> _lastObservedProcess = [];
     internal const string SecurityNotice =
         "Public IPv4 discovery is evidence only because the Portal's wire-compatible bridge " +
         "trusts CF-Connecting-IP; keep the PHP origin restricted to Cloudflare. Package checks " +
@@ -102,7 +102,7 @@ internal sealed partial class RemotePortalCoordinator
         "so this port was not tested. This says nothing about your router or the game.";
 
     private IPeldedexCaPortTestClient? peldedexCaClient;
-    private (string PublicIpv4, DateTimeOffset VerifiedAtUtc)? _peldedexCaIpv4;
+    private (string Address, DateTimeOffset ObservedAtUtc)? _peldedexCaIpv4;
     private long _peldedexCaNotBeforeUtcTicks;
 
     internal const string PeldedexCaNotTestedMessage =
@@ -227,7 +227,7 @@ internal sealed partial class RemotePortalCoordinator
             {
                 await stateStore.SaveAsync(state with
                 {
-                    ConnectionState = RemotePortalConnectionState.AttentionRequired,
+                    ConnectionState = RemotePortalConnectionState.Unavailable,
                     ConnectionDetail = exception is CryptographicException
                         ? "The protected Remote Portal API key is unavailable to this Windows account. Replace it in Peldedex Desktop."
                         : "A Remote Portal API key is required before the bridge can connect.",
@@ -250,7 +250,7 @@ internal sealed partial class RemotePortalCoordinator
                     state.ExternalConnectivity.Checks.Any(check =>
                         check.Protocol is "peldedex-tcp-echo" or "peldedex-udp-echo" &&
                         !ConventionalSteamUdpReadiness.IsReservedIdentity(check.ServerId, check.CheckId) &&
-                        check.Status is ExternalCheckStatus.Running or ExternalCheckStatus.Waiting &&
+                        check.Status is ExternalCheckStatus.Pending &&
                         !check.IsStale))
                     externalChecks = null;
                 else
@@ -350,7 +350,7 @@ internal sealed partial class RemotePortalCoordinator
                 // detail. Viewers are zeroed and any pending sync request is cleared.
                 var failed = state with
                 {
-                    ConnectionState = RemotePortalConnectionState.Authenticating,
+                    ConnectionState = RemotePortalConnectionState.Unavailable,
                     ConnectionDetail = SanitizeFailure(exception),
                     LastAttemptAtUtc = nowUtc,
                     ActiveViewers = 0,
@@ -524,7 +524,7 @@ internal sealed partial class RemotePortalCoordinator
             // status, so testing cannot change what the bridge cycle sees.
             var testing = state with
             {
-                ConnectionState = RemotePortalConnectionState.Authenticating,
+                ConnectionState = RemotePortalConnectionState.Unavailable,
                 ConnectionDetail = "Testing the authenticated Remote Portal bridge.",
                 LastAttemptAtUtc = nowUtc
             };
@@ -564,7 +564,7 @@ internal sealed partial class RemotePortalCoordinator
                 // detail. Earlier viewers and connectivity stay in the returned status.
                 testing = testing with
                 {
-                    ConnectionState = RemotePortalConnectionState.Authenticating,
+                    ConnectionState = RemotePortalConnectionState.Unavailable,
                     ConnectionDetail = SanitizeFailure(exception)
                 };
             }

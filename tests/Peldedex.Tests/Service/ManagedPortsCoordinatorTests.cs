@@ -1,6 +1,7 @@
 using Peldedex.Core.ManagedPorts;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
+using Peldedex.Service;
 using Peldedex.Service.ManagedPorts;
 using Peldedex.Service.RemotePortal;
 
