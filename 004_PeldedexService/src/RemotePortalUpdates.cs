@@ -27,7 +27,7 @@ internal sealed record OnlineGamePackageCatalogSnapshot(
     internal static OnlineGamePackageCatalogSnapshot Unavailable(string status) =>
         new(
             Array.Empty<OnlineGamePackageDescription>(),
-            GamePackageCatalogSourceKind.None,
+            GamePackageCatalogSourceKind.Unavailable,
             IsVerified: false,
             Sequence: null,
             PublishedAtUtc: null,

@@ -57,6 +57,13 @@ public sealed record RemotePortalBackupCatalogSnapshot
     public bool SupportsRestore { get; init; }
 
     /// <summary>
+    /// What must happen before a restore can run (the server stopped first); null when nothing
+    /// blocks it. Left out of the JSON when null.
+    /// </summary>
+    [JsonPropertyName("RestoreBlockedReason"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? RestoreBlockedReason { get; init; }
+
+    /// <summary>
     /// Defaults to an empty array so a catalog built without backups serializes as an empty list
     /// rather than null.
     /// </summary>

@@ -52,7 +52,7 @@ internal sealed partial class RemotePortalCoordinator
             // Keep all profile-derived declarations for offline topology that
             // already published them. This never starts, publishes, or refreshes
             // a server merely because it appears in the catalogue.
-            var reportedIsRunning = server.State is ServerState.Running or ServerState.PartiallyDegraded;
+            var reportedIsRunning = server.State is ServerState.Running or ServerState.Degraded;
             output.AddRange(await ResolveLiveExternalChecksAsync(profile, reportedIsRunning, cancellationToken).ConfigureAwait(false));
         }
 

@@ -20,29 +20,21 @@ internal sealed partial class RemotePortalCoordinator
         TimeSpan probeBudget,
         CancellationToken cancellationToken)
     {
-        // The caller's profile is used only when its Id matches; otherwise the managed list is
-        // searched, and a missing profile throws before any network work.
+        // The caller's profile is used only when its Id matches; otherwise the supervisor's profile
+        // is read, and a missing profile throws before any network work.
         var targetProfile = candidateProfile?.Id == profileId
             ? candidateProfile
-            : _configurationProfileResolver.GetManagedServers().FirstOrDefault(item => item.Id == profileId)
-              ?? throw new InvalidOperationException($"The requested Server profile does not exist: {profileId}");
-        var supportsTemporaryEcho = TemporaryExternalEndpointManager.SupportsTemporaryEcho(targetProfile.Game);
-        var capabilities = await GetCapabilitiesAsync(cancellationToken);
-        if (capabilities.ManualProbeStartRequiresBlockedLocalTemporaryProbe)
+            : await supervisor.GetProfileAsync(profileId, cancellationToken).ConfigureAwait(false);
+        var supportsTemporaryEcho = TemporaryEndpointHelperCommand.GetCodeOwnedEndpoints(targetProfile).Count > 0;
+        var configuration = await configurationStore.GetAsync(cancellationToken).ConfigureAwait(false);
+        if (!configuration.Enabled)
         {
-            throw new InvalidOperationException(
-                "The certified Portal backend is paired with a running test listener that cannot prove remote reachability while blocked. Update and restart the Portal backend before starting an External Port Test.");
+            throw new InvalidOperationException("The Remote Portal is off, so it cannot test this server's external ports.");
         }
 
-        // The public IPv4 is looked up only when the capabilities omit it.
-        var publicIpv4 = string.IsNullOrWhiteSpace(capabilities.PublicIpv4)
-            ? await NetworkIdentityService.GetPublicIpv4Async(cancellationToken: cancellationToken)
-            : capabilities.PublicIpv4;
-        var configuration = RemotePortalConfiguration.Load(_configurationProvider.RemotePortalPath);
-        var apiKey = RemotePortalBridgeRequestProtector.Protect(
-            configuration,
-            _apiCredentialStore.ReadApiKey(),
-            _logger);
+        var apiKey = await secretStore.GetApiKeyAsync(cancellationToken).ConfigureAwait(false);
+        ValidateApiKey(apiKey);
+        var publicIpv4 = await GetPublicIpv4Async(configuration, cancellationToken).ConfigureAwait(false);
 
         Func<IReadOnlyList<ExternalCheckDefinition>, IReadOnlyList<ExternalCheckResult>, CancellationToken, Task<RemotePortalBridgeResponse>> postProbeAsync =
             async (temporaryChecks, unavailableChecks, callbackCancellationToken) =>
@@ -64,9 +56,9 @@ internal sealed partial class RemotePortalCoordinator
 
                 // With no checks, no request is sent and the result reports NotConfigured.
                 var response = checks.Length == 0
-                    ? capabilities with { ExternalConnectivity = ExternalConnectivityState.NotConfigured(publicIpv4) }
+                    ? new RemotePortalBridgeResponse { Success = true, Message = string.Empty, ExternalConnectivity = ExternalConnectivityState.NotConfigured(publicIpv4) }
                     : NormalizeManualProbeResponse(
-                        await client.PostAsync(configuration, apiKey, new RemotePortalBridgeRequest
+                        await client.PostAsync(configuration, apiKey!, new RemotePortalBridgeRequest
                         {
                             Type = "probe",
                             ManagerVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "unknown",
@@ -80,78 +72,76 @@ internal sealed partial class RemotePortalCoordinator
                 return MergeUnavailableManualChecks(response, unavailableChecks, publicIpv4);
             };
 
-        // The probe budget bounds only the Portal request; starting the temporary listeners above
-        // uses the caller's token alone.
+        // The probe budget bounds the listener lease and the Portal request together.
         using var callbackTimeoutCts = new CancellationTokenSource(probeBudget);
         using var callbackLinkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, callbackTimeoutCts.Token);
-        // Disposal of this `using` runs after the finally block below, so temporary listeners stay
-        // up while the detached final merge is sent.
-        using var temporaryProbe = new TemporaryExternalEndpointManager(_logger);
-        var sendFinalMergeRequest = false;
+        // One manual test runs at a time; while it runs, the heartbeat leaves the echo evidence
+        // alone and the server's row reports the test as in progress.
+        RemotePortalBridgeResponse response;
+        await _manualExternalGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        Interlocked.Exchange(ref _manualExternalInProgress, 1);
+        _manualExternalProfiles[profileId] = 0;
         try
         {
-            var temporaryChecks = supportsTemporaryEcho
-                ? await temporaryProbe.StartProfileProbeAsync(targetProfile, configuration, publicIpv4, cancellationToken)
-                : [];
-            var reason = supportsTemporaryEcho
-                ? null
-                : $"Temporary External Port Testing is not available for this Game type: {targetProfile.Game.DisplayName}.";
-            // Without echo support, TCP and UDP on the game port are marked unavailable with the
-            // reason.
-            var unavailableChecks = supportsTemporaryEcho
-                ? temporaryProbe.CreateAllUnavailableResultsFor(targetProfile)
-                : new[] { (NetworkProtocol.Tcp, targetProfile.GamePort), (NetworkProtocol.Udp, targetProfile.GamePort) }
-                    .Select(endpoint => TemporaryExternalEndpointManager.CreateProfileUnavailableResult(
-                        targetProfile,
-                        endpoint.Item1,
-                        endpoint.Item2,
-                        reason!))
-                    .ToArray();
-            // A final merge is only needed when temporary listeners were actually started.
-            sendFinalMergeRequest = temporaryChecks.Count > 0;
-
-            _ipcHost.PublishServerExternalPortCheckpoint(supportsTemporaryEcho
-                ? "The local Game port is blocked and temporary listeners are active; preparing the Portal verification request."
-                : reason!);
-
-            // Blocked-port verification can take longer than ordinary managed reads.
-            // Pass a callback-scoped cancellation token into the bridge transport
-            // rather than relying on its default request timeout.
-            return await postProbeAsync(temporaryChecks, unavailableChecks, callbackLinkedCts.Token);
+            var reason = temporaryEndpointManager is null
+                ? "Peldedex's local temporary endpoint manager is unavailable, so this exact router path was not tested. No router or game failure is inferred."
+                : supportsTemporaryEcho
+                    ? null
+                    : "This server has no fixed external port for Temporary External Port Testing.";
+            // Without the endpoint manager, the server's endpoints are marked unavailable with the
+            // reason and only its live checks are sent.
+            response = reason is null
+                ? await temporaryEndpointManager!.RunForProfileAsync(profileId, postProbeAsync, callbackLinkedCts.Token).ConfigureAwait(false)
+                : await postProbeAsync(
+                    [],
+                    TemporaryEndpointHelperCommand.GetCodeOwnedEndpoints(targetProfile)
+                        .Select(endpoint => TemporaryExternalEndpointManager.CreateProfileUnavailableResult(
+                            targetProfile,
+                            endpoint.Protocol,
+                            endpoint.Port,
+                            reason))
+                        .ToArray(),
+                    callbackLinkedCts.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
-            _logger.LogWarning("The bounded server external connectivity probe for {ProfileId} stopped before the Portal acknowledged it.", profileId);
-            // After cancellation the final merge is skipped, even though listeners may have
-            // started.
-            sendFinalMergeRequest = false;
+            logger.LogWarning("The bounded server external connectivity probe for {ProfileId} stopped before the Portal acknowledged it.", profileId);
             throw;
         }
         finally
         {
-            // This runs after success or a non-cancellation failure, and uses its own 10-second
-            // token so the caller's cancellation cannot stop it.
-            if (sendFinalMergeRequest)
-            {
-                using var finalMergeCts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                try
-                {
-                    await temporaryProbe.SendDetachedFinalMergeAsync(
-                        client,
-                        configuration,
-                        apiKey,
-                        targetProfile,
-                        capabilities,
-                        publicIpv4,
-                        finalMergeCts.Token);
-                }
-                catch (Exception exception) when (exception is HttpRequestException
-                    or TimeoutException
-                    or OperationCanceledException)
-                {
-                    _logger.LogWarning(exception, "The bounded final exact-result merge for profile {ProfileId} failed; the Portal retained service-state data plus honest inconclusive rows.", profileId);
-                }
-            }
+            _manualExternalProfiles.TryRemove(profileId, out _);
+            Interlocked.Exchange(ref _manualExternalInProgress, 0);
+            _manualExternalGate.Release();
         }
+
+        // This server's rows replace its earlier ones in the stored state; other servers' rows
+        // stay. Results that already came back are saved even if the caller has gone.
+        var completedAtUtc = timeProvider.GetUtcNow();
+        var connectivity = response.ExternalConnectivity ?? ExternalConnectivityState.NotConfigured(publicIpv4);
+        await _gate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+        try
+        {
+            var state = await stateStore.GetAsync(completedAtUtc, CancellationToken.None).ConfigureAwait(false);
+            await stateStore.SaveAsync(
+                state with
+                {
+                    ExternalConnectivity = MergeProfileExternalConnectivity(state.ExternalConnectivity, connectivity, profileId, publicIpv4 ?? string.Empty),
+                    LastManualExternalTestAtUtc = completedAtUtc
+                },
+                completedAtUtc,
+                CancellationToken.None).ConfigureAwait(false);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+
+        await RecordVerificationAtTestTimeAsync(
+            targetProfile,
+            TemporaryEndpointHelperCommand.GetCodeOwnedEndpoints(targetProfile).ToArray(),
+            connectivity,
+            completedAtUtc).ConfigureAwait(false);
+        return response;
     }
 }

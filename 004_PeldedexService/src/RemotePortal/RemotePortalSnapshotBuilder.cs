@@ -149,11 +149,11 @@ internal sealed class RemotePortalSnapshotBuilder
         ServerState state,
         ServerTelemetryResult? telemetry) =>
         state != ServerState.Running
-            ? (ServerReadinessState.Unknown.ToString(), telemetry?.ReadinessDetail)
+            ? (ServerReadinessState.NotRunning.ToString(), telemetry?.ReadinessDetail)
             : telemetry?.StallWarning is { } stall
-                ? (ServerReadinessState.Available.ToString(),
+                ? (ServerReadinessState.Ready.ToString(),
                    $"Players may be affected: the game log shows {stall.Summary}.")
-                : ((telemetry?.Readiness ?? ServerReadinessState.Available).ToString(),
+                : ((telemetry?.Readiness ?? ServerReadinessState.Ready).ToString(),
                    telemetry?.ReadinessDetail);
 
     /// <summary>
@@ -290,7 +290,7 @@ internal sealed class RemotePortalSnapshotBuilder
                 {
                     try
                     {
-                        telemetry = await _supervisor.GetTelemetrySnapshotAsync(server.ProfileId, cancellationToken).ConfigureAwait(false);
+                        telemetry = await _supervisor.GetTelemetryAsync(server.ProfileId, cancellationToken).ConfigureAwait(false);
                     }
                     catch (Exception exception) when (exception is not OperationCanceledException)
                     {
@@ -300,7 +300,7 @@ internal sealed class RemotePortalSnapshotBuilder
 
                 var state = management?.Status.State ?? server.State;
                 var package = management?.Package;
-                var crashRecoveryRestarting = management?.Status.CrashRecoveryRestarting == true;
+                var crashRecoveryRestarting = management?.Status.CrashRecoveryDetectedAtUtc is not null;
                 // A server counts as runtime-ready while crash recovery restarts it, and its
                 // status then shows "Restarting" instead of the state name.
                 var runtimeReady = state == ServerState.Running || crashRecoveryRestarting;
@@ -424,11 +424,11 @@ internal sealed class RemotePortalSnapshotBuilder
                     false,
                     RemoteSettingsReadOnlyReason,
                     AccentColor: TrustedPackageColors.GetProjectedOrNeutral(package?.AccentColor).CssHex,
-                    ReadinessState: ToPortalReadiness(state, telemetry).Readiness,
+                    Readiness: ToPortalReadiness(state, telemetry).Readiness,
                     ReadinessDetail: BoundedWithoutSecretsOrNull(ToPortalReadiness(state, telemetry).Detail, 256, projectionSecrets),
                     InstalledSizeBytes: package?.InstalledSizeBytes,
                     WorldDisplayLabel: BoundedWithoutSecretsOrNull(telemetry?.WorldDisplayLabel, 32, projectionSecrets),
-                    FirewallOpen: firewallOpen,
+                    WindowsFirewallOpen: firewallOpen,
                     Mods: mods,
                     PlayerPage: playerPage,
                     WorldRollback: worldRollbackSnapshot));
@@ -584,7 +584,7 @@ internal sealed class RemotePortalSnapshotBuilder
             DailyStart = FormatLocalTime(powerStatus?.Schedule.ExternalWakeTargetLocalTime ?? new TimeOnly(13, 0)),
             DailyEnd = FormatLocalTime(powerStatus?.Schedule.SleepLocalTime ?? new TimeOnly(1, 0)),
             AllDay = powerStatus?.Schedule.AllDay ?? true,
-            WakeMode = (powerStatus?.Schedule.WakeMode ?? HostWakeMode.InternalWakeAndKeepAwake).ToString(),
+            WakeMode = (powerStatus?.Schedule.WakeMode ?? HostWakeMode.WindowsWakeTimers).ToString(),
             ScheduleOverride = new RemotePortalScheduleOverrideSnapshot(
                 powerStatus?.Override.Enabled ?? false,
                 powerStatus?.Override.EnabledAtUtc,
@@ -774,11 +774,11 @@ internal sealed class RemotePortalSnapshotBuilder
             {
                 RosterIsReliable = server.Current.RosterIsReliable
             },
-            uniquePlayersToday: Math.Max(0, server.TodayUniquePlayers),
-            connectionsToday: Math.Max(0, server.TodayConnections),
+            TodayUniquePlayers: Math.Max(0, server.TodayUniquePlayers),
+            TodayConnections: Math.Max(0, server.TodayConnections),
             ProjectPlayerNames(server.TodayPlayerNames, secrets),
-            uniquePlayersWeek: Math.Max(0, server.WeekUniquePlayers),
-            connectionsWeek: Math.Max(0, server.WeekConnections),
+            WeekUniquePlayers: Math.Max(0, server.WeekUniquePlayers),
+            WeekConnections: Math.Max(0, server.WeekConnections),
             ProjectPlayerNames(server.WeekPlayerNames, secrets),
             server.Daily.Take(7).Select(day => new RemotePortalPlayerActivityDailySnapshot(
                 day.Date,
@@ -821,7 +821,7 @@ internal sealed class RemotePortalSnapshotBuilder
                 .Take(MaximumBackupsPerServer)
                 .Select((backup, index) => new RemotePortalBackupSnapshot(
                     index + 1,
-                    backup.Kind == ServerBackupKind.PreRestore ? "Pre-restore safety" : string.Empty,
+                    backup.Kind == ServerBackupKind.PreRestoreSafety ? "Pre-restore safety" : string.Empty,
                     backup.CreatedAtUtc,
                     Math.Round(Math.Max(0L, backup.SizeBytes) / 1024d / 1024d, 2),
                     true,
@@ -836,7 +836,7 @@ internal sealed class RemotePortalSnapshotBuilder
         IReadOnlyCollection<string> secrets)
     {
         var isFailed = installation.State == GamePackageInstallationState.Failed;
-        var isCompleted = installation.State == GamePackageInstallationState.Completed;
+        var isCompleted = installation.State == GamePackageInstallationState.Installed;
         var updatedAt = installation.UpdatedAtUtc;
         var fallbackMessage = isFailed
             ? "The package operation failed; review it locally."
@@ -847,19 +847,19 @@ internal sealed class RemotePortalSnapshotBuilder
         return new RemotePortalJobSnapshot(
             JobId: $"package-{serverId}",
             Type: "PackageInstall",
-            ServerName: Bounded(displayName + " package", 160),
+            Title: Bounded(displayName + " package", 160),
             Status: isFailed ? "Failed" : isCompleted ? "Completed" : "Running",
-            PortalStatus: isFailed ? "Failed" : isCompleted ? "Completed" : "Installing",
+            Phase: isFailed ? "Failed" : isCompleted ? "Completed" : "Installing",
             Message: message,
-            ProgressPercent: isCompleted || isFailed
+            Progress: isCompleted || isFailed
                 ? 100
                 : installation.ProgressPercent is { } progress
                     ? (int)Math.Round(Math.Clamp(progress, 0, 100), MidpointRounding.AwayFromZero)
                     : null,
             ServerId: serverId,
-            Started: installation.StartedAtUtc ?? updatedAt,
-            LastUpdate: updatedAt,
-            EndTime: !isCompleted && !isFailed ? null : installation.CompletedAtUtc ?? updatedAt);
+            CreatedAt: installation.StartedAtUtc ?? updatedAt,
+            UpdatedAt: updatedAt,
+            CompletedAt: !isCompleted && !isFailed ? null : installation.CompletedAtUtc ?? updatedAt);
     }
 
     private async Task<string[]?> TryReadProfilePasswordsAsync(
@@ -918,19 +918,19 @@ internal sealed class RemotePortalSnapshotBuilder
         return new RemotePortalJobSnapshot(
             JobId: $"activity-{activity.ActivityId:N}",
             Type: activity.Operation.ToString(),
-            ServerName: title,
+            Title: title,
             Status: status,
-            PortalStatus: status,
+            Phase: status,
             Message: message,
-            ProgressPercent: activity.Status == PeldedexActivityStatus.Running
+            Progress: activity.Status == PeldedexActivityStatus.Running
                 ? Math.Clamp(activity.ProgressPercent, 0, 99)
                 : 100,
             ServerId: activity.ProfileId == PeldedexActivityItem.SystemProfileId
                 ? null
                 : activity.ProfileId.ToString("D", CultureInfo.InvariantCulture),
-            Started: activity.StartedAtUtc,
-            LastUpdate: activity.UpdatedAtUtc,
-            EndTime: activity.CompletedAtUtc)
+            CreatedAt: activity.StartedAtUtc,
+            UpdatedAt: activity.UpdatedAtUtc,
+            CompletedAt: activity.CompletedAtUtc)
         {
             Origin = separateOrigin ? FormatActivityOrigin(activity.Origin) : null
         };
@@ -958,7 +958,7 @@ internal sealed class RemotePortalSnapshotBuilder
         DateTimeOffset nowUtc)
     {
         if (installation.State == GamePackageInstallationState.Installing) return true;
-        if (installation.State is not (GamePackageInstallationState.Completed or GamePackageInstallationState.Failed))
+        if (installation.State is not (GamePackageInstallationState.Installed or GamePackageInstallationState.Failed))
             return false;
         var updatedAt = installation.CompletedAtUtc ?? installation.UpdatedAtUtc;
         return updatedAt != default &&
@@ -1026,7 +1026,7 @@ internal sealed class RemotePortalSnapshotBuilder
             Project(mod.Title, 100),
             Project(mod.VersionNumber, 64),
             mod.Enabled,
-            mod.ClientSide == ModSideRequirement.RequiredOnClient,
+            mod.ClientSide == ModSideRequirement.Required,
             BoundedWithoutSecretsOrNull(mod.UpdateVersionNumber, 64, secrets),
             mod.ProjectUrl.StartsWith("https://modrinth.com/mod/", StringComparison.Ordinal)
                 ? Bounded(mod.ProjectUrl, 120)
