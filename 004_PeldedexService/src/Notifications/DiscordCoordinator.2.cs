@@ -34,7 +34,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         IReadOnlyDictionary<string, string> authorizedChannels,
         CancellationToken token)
     {
-        IReadOnlyList<DiscordMessageReceipt> pending = await etq.GetPendingAsync(token).ConfigureAwait(false);
+        IReadOnlyList<DiscordMessageReceipt> pending = await _messageReceipts.GetPendingAsync(token).ConfigureAwait(false);
         foreach (DiscordMessageReceipt receipt in pending)
         {
             token.ThrowIfCancellationRequested();
@@ -52,7 +52,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
                 // then is it sent.
                 DiscordMessageReceipt resumable = receipt.Status == DiscordMessageReceiptStatus.ResponsePrepared
                     ? receipt
-                    : await etq.PrepareReplyAsync(
+                    : await _messageReceipts.PrepareReplyAsync(
                         receipt.MessageId,
                         DiscordPresentation.Manager(
                             "The prior Peldedex command was interrupted and may have taken effect. Review local state before issuing another command.",
@@ -70,7 +70,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
                         resumable.ResponseContent,
                         token).ConfigureAwait(false))
                 {
-                    await etq.MarkRespondedAsync(resumable.MessageId, Time.GetUtcNow(), token).ConfigureAwait(false);
+                    await _messageReceipts.MarkRespondedAsync(resumable.MessageId, Time.GetUtcNow(), token).ConfigureAwait(false);
                 }
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
@@ -80,7 +80,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
             catch (Exception exception)
             {
                 // Only the exception type name is logged, not its message.
-                eua.LogWarning(
+                _logger.LogWarning(
                     "Discord pending command response did not complete ({FailureType}).",
                     exception.GetType().Name);
             }
@@ -170,12 +170,12 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         try
         {
             IReadOnlyList<ServerProfile> currentProfiles =
-                await etr.ListAsync(token).ConfigureAwait(false);
+                await _profileStore.ListAsync(token).ConfigureAwait(false);
             return await BuildCommandRegistrationsAsync(
                 currentProfiles,
-                eub,
+                _runtimeProfileResolver,
                 token,
-                (id, failure) => eua.LogWarning(
+                (id, failure) => _logger.LogWarning(
                     "Discord commands omitted an unverifiable profile {ProfileId} ({FailureType})",
                     id,
                     failure)).ConfigureAwait(false);
@@ -184,7 +184,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
             exception is IOException or InvalidDataException or ArgumentException or
             InvalidOperationException or NotSupportedException)
         {
-            eua.LogWarning(
+            _logger.LogWarning(
                 "Discord game command inventory is unavailable ({FailureType})",
                 exception.GetType().Name);
             return [];
@@ -253,13 +253,13 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         bool resolveChannel,
         CancellationToken token)
     {
-        DiscordConfiguration configuration = await eto.GetAsync(token).ConfigureAwait(false);
+        DiscordConfiguration configuration = await _configurationStore.GetAsync(token).ConfigureAwait(false);
         if (!configuration.Enabled || !configuration.BotCommandsEnabled)
         {
             return null;
         }
 
-        DiscordSecrets secrets = await etp.GetAsync(token).ConfigureAwait(false);
+        DiscordSecrets secrets = await _secretStore.GetAsync(token).ConfigureAwait(false);
         if (string.IsNullOrWhiteSpace(secrets.BotToken) || !TryGetSharedWebhook(secrets, out _))
         {
             return null;
@@ -301,7 +301,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         Func<Task<ServerStatus>> execute,
         CancellationToken token)
     {
-        PeldedexActivityItem activity = await etz.BeginAsync(
+        PeldedexActivityItem activity = await _activityRecorder.BeginAsync(
             profile,
             operation,
             token,
@@ -310,7 +310,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         {
             ServerStatus status = await execute().ConfigureAwait(false);
             string message = profile.DisplayName + ": " + Describe(status.State) + ".";
-            await etz.CompleteOperationAsync(
+            await _activityRecorder.CompleteOperationAsync(
                 activity,
                 message,
                 PeldedexActivityStatus.Succeeded,
@@ -323,7 +323,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         }
         catch (Exception exception)
         {
-            await etz.CompleteExceptionAsync(activity, exception)
+            await _activityRecorder.CompleteExceptionAsync(activity, exception)
                 .ConfigureAwait(false);
             throw;
         }
@@ -333,16 +333,16 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         ServerProfile profile,
         CancellationToken token)
     {
-        PeldedexActivityItem activity = await etz.BeginAsync(
+        PeldedexActivityItem activity = await _activityRecorder.BeginAsync(
             profile,
             PeldedexActivityOperation.BackupServer,
             token,
             PeldedexActivityOrigin.DiscordCommand).ConfigureAwait(false);
         try
         {
-            CreateServerBackupResult result = await ett.CreateAsync(profile.Id, token)
+            CreateServerBackupResult result = await _backups.CreateAsync(profile.Id, token)
                 .ConfigureAwait(false);
-            await etz.CompleteBackupAsync(activity, result)
+            await _activityRecorder.CompleteBackupAsync(activity, result)
                 .ConfigureAwait(false);
             return (
                 profile.Id,
@@ -351,7 +351,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         }
         catch (Exception exception)
         {
-            await etz.CompleteExceptionAsync(activity, exception)
+            await _activityRecorder.CompleteExceptionAsync(activity, exception)
                 .ConfigureAwait(false);
             throw;
         }
@@ -422,16 +422,16 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 
     private async Task<string> StatusTextAsync(Guid id, CancellationToken token)
     {
-        ServerProfile profile = await etr.GetAsync(id, token).ConfigureAwait(false);
-        ServerStatus status = await ets.GetPersistedStatusAsync(id, token).ConfigureAwait(false);
-        ServerTelemetryResult telemetry = await ets.GetTelemetrySnapshotAsync(id, token).ConfigureAwait(false);
+        ServerProfile profile = await _profileStore.GetAsync(id, token).ConfigureAwait(false);
+        ServerStatus status = await _supervisor.GetPersistedStatusAsync(id, token).ConfigureAwait(false);
+        ServerTelemetryResult telemetry = await _supervisor.GetTelemetrySnapshotAsync(id, token).ConfigureAwait(false);
         return CreateStatusText(profile, status, telemetry);
     }
 
     private async Task<string> PlayerTextAsync(Guid id, CancellationToken token)
     {
-        ServerProfile profile = await etr.GetAsync(id, token).ConfigureAwait(false);
-        ServerTelemetryResult telemetry = await ets.GetTelemetrySnapshotAsync(id, token).ConfigureAwait(false);
+        ServerProfile profile = await _profileStore.GetAsync(id, token).ConfigureAwait(false);
+        ServerTelemetryResult telemetry = await _supervisor.GetTelemetrySnapshotAsync(id, token).ConfigureAwait(false);
         return CreatePlayerText(profile, telemetry);
     }
 

@@ -139,8 +139,8 @@ internal sealed partial class DiscordCoordinator: PeriodicWorker, IDigestDiscord
 
     private async Task<DiscordFormattedMessage> CreateServerPresentationAsync(Guid profileId, string message, CancellationToken token, DiscordAlert alert=DiscordAlert.None)
     {
-        ServerProfile? profile=await etr.GetAsync(profileId, token).ConfigureAwait(false);
-        return await CreateServerPresentationAsync(profile, eub, message, ProductVersion, token, alert, PcName).ConfigureAwait(false);
+        ServerProfile? profile=await _profileStore.GetAsync(profileId, token).ConfigureAwait(false);
+        return await CreateServerPresentationAsync(profile, _runtimeProfileResolver, message, ProductVersion, token, alert, PcName).ConfigureAwait(false);
     }
 
     internal static async Task<DiscordFormattedMessage> CreateServerPresentationAsync(ServerProfile? profile, GameAdapterRuntimeProfileResolver resolver, string message, string version, CancellationToken token, DiscordAlert alert=DiscordAlert.None, string? pcName=null)
@@ -506,11 +506,11 @@ internal sealed partial class DiscordCoordinator: PeriodicWorker, IDigestDiscord
             using CancellationTokenSource timeout=new(ModsPostTimeout);
             CancellationToken token=timeout.Token;
             // A disabled configuration returns before the secrets are read.
-            if(!(await eto.GetAsync(token).ConfigureAwait(false)).Enabled)
+            if(!(await _configurationStore.GetAsync(token).ConfigureAwait(false)).Enabled)
             {
                 return;
             }
-            DiscordSecrets secrets=await etp.GetAsync(token).ConfigureAwait(false);
+            DiscordSecrets secrets=await _secretStore.GetAsync(token).ConfigureAwait(false);
             string? webhook=ServerWebhook(profile.Id, secrets);
             if(webhook is null)
             {
@@ -522,7 +522,7 @@ internal sealed partial class DiscordCoordinator: PeriodicWorker, IDigestDiscord
         catch(Exception exception)when(exception is HttpRequestException or CryptographicException or IOException or InvalidDataException or InvalidOperationException or OperationCanceledException or JsonException or NotSupportedException or UnauthorizedAccessException)
         {
             // Only the exception type name is logged, not its message.
-            LoggerExtensions.LogWarning(eua, "The Discord mods post was not delivered ({FailureType}).", [exception.GetType().Name]);
+            LoggerExtensions.LogWarning(_logger, "The Discord mods post was not delivered ({FailureType}).", [exception.GetType().Name]);
         }
     }
 

@@ -41,7 +41,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 				{
 					// Every listed failure is logged by type, but only an
 					// InvalidOperationException's message reaches the post.
-					eua.LogInformation("The client pack for the Discord mods post could not be made ({FailureType}).", exception.GetType().Name);
+					_logger.LogInformation("The client pack for the Discord mods post could not be made ({FailureType}).", exception.GetType().Name);
 					// Only the refusal the panel carries verbatim gets a line (D183).
 					if (exception is InvalidOperationException)
 						packLine = "Peldedex could not make the client pack: " + exception.Message;
@@ -251,7 +251,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 					// abandons this part and every part after it.
 					if (response.StatusCode != HttpStatusCode.TooManyRequests || attempt > 0)
 					{
-						eua.LogWarning("Discord did not accept the mod links after a command reply ({StatusCode}).", (int)response.StatusCode);
+						_logger.LogWarning("Discord did not accept the mod links after a command reply ({StatusCode}).", (int)response.StatusCode);
 						return;
 					}
 					await DelayForRateLimitAsync(response, token).ConfigureAwait(false);
@@ -262,7 +262,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 		catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
 		catch (Exception exception) when (exception is HttpRequestException or IOException or OperationCanceledException)
 		{
-			eua.LogWarning("The mod links after a command reply were not delivered ({FailureType}).", exception.GetType().Name);
+			_logger.LogWarning("The mod links after a command reply were not delivered ({FailureType}).", exception.GetType().Name);
 		}
 	}
 
@@ -325,7 +325,11 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 		}
 	}
 
-	sealed partial record ObservedDiscordServer(
+	/// <summary>
+	/// Pairs the state observed on the server with what was last announced to the channel, so both
+	/// travel together.
+	/// </summary>
+	sealed record ObservedDiscordServer(
 		ServerState State,
 		IReadOnlySet<string> OnlinePlayerNames,
 		bool PlayerEvidenceReliable,

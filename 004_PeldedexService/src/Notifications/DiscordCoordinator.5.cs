@@ -15,19 +15,6 @@ namespace Peldedex.Service.Notifications;
 internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscordPoster
 {
     /// <summary>
-    /// Pairs the state observed on the server with what was last announced to the channel, so both
-    /// travel together.
-    /// </summary>
-    private sealed record ObservedDiscordServer(
-        ServerState State,
-        IReadOnlySet<string> OnlinePlayerNames,
-        bool PlayerEvidenceReliable,
-        DateTimeOffset? LastHeartbeatAtUtc,
-        IReadOnlySet<string> AnnouncedOnlinePlayerNames,
-        IReadOnlyDictionary<string, DateTimeOffset> PendingDisconnects,
-        string LastAnnouncedConnectionIdentifier);
-
-    /// <summary>
     /// Returns the messages alongside the updated announced names and pending disconnects.
     /// </summary>
     internal sealed record IcarusPlayerMessageResult(

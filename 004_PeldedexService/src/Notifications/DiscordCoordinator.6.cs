@@ -1,8 +1,6 @@
 using System.Globalization;
 using Peldedex.Core.Configuration;
-using Peldedex.Core.Health;
 using Peldedex.Core.Packages;
-using Peldedex.Core.Security;
 using Peldedex.Core.Updates;
 using Peldedex.Core.Runtime;
 using Microsoft.Extensions.Logging;
@@ -10,38 +8,16 @@ using Peldedex.Discord;
 using Peldedex.Service.Hosting;
 using Peldedex.Service.Mods;
 using Peldedex.Service.Backups;
-using Peldedex.Service.Installation;
 using Peldedex.Service.Packages;
-using Peldedex.Service.Console.Players;
 using Peldedex.Service.Diagnostics;
-using Peldedex.Service.Configuration;
-using Peldedex.Service.Runtime;
-using Peldedex.Service.Watchdog;
-using Peldedex.Service.Tunneling;
 using Peldedex.Service.Updates;
 using Peldedex.Core.Activity;
 using Peldedex.Service.Activity;
 using Peldedex.Core.Power;
-using Peldedex.Service.Power;
 namespace Peldedex.Service.Notifications;
 
-internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSupervisor supervisor, IIntegratedInstallManager installer, IGameMaintenanceManager maintenance, ILogger<DiscordCoordinator> logger, SharedBotDiscordMessenger messenger, IGamePackageCatalog packages, IHostPowerManager power, LazyModsManager? mods = null, Peldedex.Service.Activity.PeldedexActivityRecorder? activity = null)
-    : PeriodicWorker (interval: TimeSpan.FromSeconds (10), delay: TimeSpan.Zero), IDigestDiscordPoster
+internal sealed partial class DiscordCoordinator
 {
-    private readonly IProfileStore _profileStore = store;
-    private readonly IProfileStore _store = store;
-    private readonly IServerSupervisor _supervisor = supervisor;
-    private readonly IGameMaintenanceManager _maintenance = maintenance;
-    private readonly ILogger<DiscordCoordinator> _logger = logger;
-    private readonly SharedBotDiscordMessenger _messenger = messenger;
-    private readonly IGamePackageCatalog _packages = packages;
-    private readonly IIntegratedInstallManager _installer = installer;
-    private readonly LazyModsManager? _mods = mods;
-    private readonly Peldedex.Service.Activity.PeldedexActivityRecorder? _activity = activity;
-    private readonly SemaphoreSlim _gate = new (1);
-
-    private readonly IHostPowerManager _power = power;
-
     /// <summary>
     /// Returns the profile the reply concerns, or null for manager-level commands. Those commands
     /// are handled first, before any package profile is resolved.
@@ -61,7 +37,7 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
         // reply as ManagerStatus.
         if (command.Kind == DiscordCommandKind.ManagerStatus || (command.Kind == DiscordCommandKind.ScheduleOverride && !command.OverrideEnabled.HasValue))
         {
-            var status = await _power.GetStatusAsync (token).ConfigureAwait (false);
+            var status = await _hostPower.GetStatusAsync (token).ConfigureAwait (false);
             var overrideText = !status.Override.Enabled
                 ? "disabled"
                 : status.Override.ExpiresAtUtc is { } expiresAt
@@ -75,7 +51,7 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
             // OverrideEnabled always has a value here, because the status branch above has already
             // taken every Override command without one.
             var enable = command.OverrideEnabled!.Value;
-            var item = await _activity!.BeginSystemAsync (
+            var item = await _activityRecorder.BeginSystemAsync (
                 PeldedexActivityOperation.ScheduleOverride,
                 "Schedule Override",
                 enable ? "Enabling the Peldedex host-sleep schedule override from Discord." : "Disabling the Peldedex host-sleep schedule override from Discord.",
@@ -91,14 +67,14 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
                     : "Schedule Override enabled with no automatic expiry.";
             try
             {
-                await _power.SetOverrideAsync (enable, "Authorized Discord command", command.OverrideDurationHours, token).ConfigureAwait (false);
+                await _hostPower.SetOverrideAsync (enable, "Authorized Discord command", command.OverrideDurationHours, token).ConfigureAwait (false);
                 var meaning = !enable
                     ? "What it means: the normal sleep schedule in Availability applies again from now on."
                     : "What it means: the PC stays awake and its servers keep running through the scheduled sleep"
                         + (command.OverrideDurationHours is { } duration
                             ? " for the next " + ActivityDetailText.Count (duration, "hour", "hours") + ", then the normal schedule returns."
                             : " until the override is turned off.");
-                await _activity.CompleteOperationAsync (
+                await _activityRecorder.CompleteOperationAsync (
                     item,
                     reply,
                     PeldedexActivityStatus.Succeeded,
@@ -112,19 +88,19 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
             }
             catch (InvalidOperationException exception)
             {
-                await _activity.CompleteExceptionAsync (item, exception, null).ConfigureAwait (false);
+                await _activityRecorder.CompleteExceptionAsync (item, exception, null).ConfigureAwait (false);
                 return (null, "Schedule Override was not changed: " + DiscordSafety.Present (exception.Message, "The request could not be completed."));
             }
             catch (Exception exception)
             {
-                await _activity.CompleteExceptionAsync (item, exception, null).ConfigureAwait (false);
+                await _activityRecorder.CompleteExceptionAsync (item, exception, null).ConfigureAwait (false);
                 throw;
             }
         }
 
         if (command.Kind == DiscordCommandKind.SleepStatus)
         {
-            var status = await _power.GetStatusAsync (token).ConfigureAwait (false);
+            var status = await _hostPower.GetStatusAsync (token).ConfigureAwait (false);
             // Invariant culture keeps the "h:mm tt" output the same on any host locale, for
             // example "11:30 PM".
             return (null, $"Sleep status: {(status.Schedule.Enabled ? "enabled" : "disabled")}; scheduled for {status.Schedule.SleepLocalTime.ToString ("h:mm tt", CultureInfo.InvariantCulture)}; last decision: {status.Schedule.LastDecision}. {DiscordSafety.Present (status.Schedule.LastDecisionDetail, "No sleep decision has been recorded.")}");
@@ -147,7 +123,7 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
             {
                 // The state comes from the persisted store rather than the supervisor, and
                 // profiles are read one at a time.
-                var status = await _store.GetPersistedStatusAsync (serverProfile.Id, token).ConfigureAwait (false);
+                var status = await _supervisor.GetPersistedStatusAsync (serverProfile.Id, token).ConfigureAwait (false);
                 lines.Add ($"{serverProfile.DisplayName}: {Describe (status.State)}; desired {status.DesiredState}.");
             }
             return (null, lines.Count == 0 ? "No managed servers are configured." : string.Join ("\n", lines));
@@ -157,13 +133,13 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
         // supply its own reply, and NoModdedServerReply is used only when it does not.
         if (command.Kind == DiscordCommandKind.Mods && command.PackageId == null)
         {
-            var ordered = await _store.ListProfilesInTileOrderAsync (token).ConfigureAwait (false);
+            var ordered = await _supervisor.ListProfilesInTileOrderAsync (token).ConfigureAwait (false);
             var modsServer = PickModsServer (ordered, registrations, out var pickReply);
             if (modsServer is null)
                 return (null, pickReply ?? NoModdedServerReply);
 
-            var modsReply = _mods is not null
-                ? await ModsReplyAsync (command, modsServer, _mods, token).ConfigureAwait (false)
+            var modsReply = _serverMods is not null
+                ? await ModsReplyAsync (command, modsServer, _serverMods, token).ConfigureAwait (false)
                 : "The installed game package does not support mods.";
             // The chosen server's id is returned so the reply is tied to that profile.
             return (modsServer.Id, modsReply);
@@ -191,8 +167,8 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
         {
             // Mods need both package support and a mods manager. Either one missing gives the same
             // refusal.
-            var modsReply = registration.SupportsMods && _mods is not null
-                ? await ModsReplyAsync (command, profile, _mods, token).ConfigureAwait (false)
+            var modsReply = registration.SupportsMods && _serverMods is not null
+                ? await ModsReplyAsync (command, profile, _serverMods, token).ConfigureAwait (false)
                 : "The installed game package does not support mods.";
             return (profile.Id, modsReply);
         }
@@ -214,7 +190,7 @@ internal sealed partial class DiscordCoordinator (IProfileStore store, IServerSu
                 case DiscordCommandKind.Backup:
                     return await ExecuteDiscordBackupAsync (profile, token).ConfigureAwait (false);
                 case DiscordCommandKind.Update:
-                    var result = await _maintenance.UpdateAsync (profile.Id, token, PeldedexActivityOrigin.Discord).ConfigureAwait (false);
+                    var result = await _gameMaintenance.UpdateAsync (profile.Id, token, PeldedexActivityOrigin.Discord).ConfigureAwait (false);
                     return (profile.Id, DescribeMaintenanceResult (result));
                 // Any other command kind that resolves to a profile is answered with help.
                 default:

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Discord;
-using Peldedex.Core.Packaging;
 using Peldedex.Core.Persistence;
 using Peldedex.Discord;
 using Peldedex.Service.Activity;

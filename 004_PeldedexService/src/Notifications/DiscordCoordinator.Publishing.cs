@@ -40,7 +40,7 @@ internal sealed partial class DiscordCoordinator
             token.ThrowIfCancellationRequested();
             try
             {
-                var telemetry = await this._telemetryService
+                var telemetry = await this._supervisor
                     .GetTelemetrySnapshotAsync(profile.Id, token)
                     .ConfigureAwait(false);
                 // The entry is added before any later step can fail, so the live status still
@@ -51,7 +51,7 @@ internal sealed partial class DiscordCoordinator
                 // A roster counts only when it is reliable and the server is online. Otherwise the
                 // set is empty, so stopped servers never carry stale player names.
                 var currentOnlinePlayerNames = telemetry.PlayerActivity.HasReliableRoster
-                    && telemetry.State == ServerState.Online
+                    && telemetry.State == ServerState.Running
                     ? telemetry.PlayerActivity.OnlinePlayerNames
                         .ToHashSet(StringComparer.OrdinalIgnoreCase)
                     : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -70,7 +70,7 @@ internal sealed partial class DiscordCoordinator
                 {
                     this._observedServers[profile.Id] = currentObservation with
                     {
-                        LastHeartbeatAtUtc = telemetry.State == ServerState.Online
+                        LastHeartbeatAtUtc = telemetry.State == ServerState.Running
                             ? this.Time.GetUtcNow()
                             : null,
                     };
@@ -96,8 +96,8 @@ internal sealed partial class DiscordCoordinator
                 // rosters. The result replaces the generic player messages and carries pending
                 // disconnects into the next cycle.
                 if (string.Equals(profile.Package.PackageId, "icarus", StringComparison.Ordinal)
-                    && telemetry.State == ServerState.Online
-                    && previousObservation.State == ServerState.Online
+                    && telemetry.State == ServerState.Running
+                    && previousObservation.State == ServerState.Running
                     && telemetry.PlayerActivity.HasReliableRoster
                     && previousObservation.PlayerEvidenceReliable)
                 {
@@ -118,12 +118,12 @@ internal sealed partial class DiscordCoordinator
                 // Coming online replaces every other message with a single start message. It also
                 // records the current connection identifier, so no separate connection message
                 // follows.
-                if (telemetry.State == ServerState.Online && previousObservation.State != ServerState.Online)
+                if (telemetry.State == ServerState.Running && previousObservation.State != ServerState.Running)
                 {
-                    var packageReadiness = await this._packageManagementService
+                    var packageReadiness = await this._management
                         .GetAsync(profile.Id, token)
                         .ConfigureAwait(false);
-                    var hardware = await this._hardwareDiagnosticsService.GetStatusAsync(token).ConfigureAwait(false);
+                    var hardware = await this._hostPower.GetStatusAsync(token).ConfigureAwait(false);
                     messages = [
                         CreateServerStartedText(
                             profile,
@@ -134,7 +134,7 @@ internal sealed partial class DiscordCoordinator
                     heartbeatAtUtc = now;
                     announcedConnectionIdentifier = currentConnectionIdentifier?.Value;
                 }
-                else if (telemetry.State == ServerState.Online
+                else if (telemetry.State == ServerState.Running
                     && currentConnectionIdentifier is not null
                     && !string.Equals(
                         announcedConnectionIdentifier,
@@ -156,10 +156,10 @@ internal sealed partial class DiscordCoordinator
                     heartbeatAtUtc,
                     now))
                 {
-                    var packageReadiness = await this._packageManagementService
+                    var packageReadiness = await this._management
                         .GetAsync(profile.Id, token)
                         .ConfigureAwait(false);
-                    var hardware = await this._hardwareDiagnosticsService.GetStatusAsync(token).ConfigureAwait(false);
+                    var hardware = await this._hostPower.GetStatusAsync(token).ConfigureAwait(false);
                     messages = [
                         .. messages,
                         CreateHeartbeatText(
@@ -176,12 +176,12 @@ internal sealed partial class DiscordCoordinator
                 // the heartbeat time and the announced identifier.
                 this._observedServers[profile.Id] = currentObservation with
                 {
-                    LastHeartbeatAtUtc = telemetry.State == ServerState.Online
+                    LastHeartbeatAtUtc = telemetry.State == ServerState.Running
                         ? heartbeatAtUtc ?? now
                         : null,
                     AnnouncedOnlinePlayerNames = announcedOnlinePlayerNames,
                     PendingDisconnects = pendingDisconnects,
-                    LastAnnouncedConnectionIdentifier = telemetry.State == ServerState.Online
+                    LastAnnouncedConnectionIdentifier = telemetry.State == ServerState.Running
                         ? announcedConnectionIdentifier
                         : null,
                 };

@@ -8,12 +8,9 @@ using Microsoft.Extensions.Logging;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Discord;
 using Peldedex.Core.Ipc;
-using Peldedex.Core.Isolation;
-using Peldedex.Core.Logging;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Power;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.Startup;
 using Peldedex.Discord;
 using Peldedex.Service.Games;
 using Peldedex.Service.HostPower;
@@ -463,7 +460,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         // exists.
         if (configuration.Enabled && secrets.Webhooks.Count > 0)
         {
-            await ObserveServerActivityAsync(configuration, secrets, stoppingToken).ConfigureAwait(false);
+            await ObserveManagedServersAsync(configuration, secrets, stoppingToken).ConfigureAwait(false);
         }
         if (!configuration.BotCommandsEnabled)
         {
