@@ -46,11 +46,11 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 
             try
             {
-                // A receipt already in ResponsePrepared is resent with its stored content and
+                // A receipt already in Responding is resent with its stored content and
                 // nonce, so the retried message is the same one. Any other receipt first has an
                 // "interrupted" notice stored, with a nonce derived from its message id, and only
                 // then is it sent.
-                DiscordMessageReceipt resumable = receipt.Status == DiscordMessageReceiptStatus.ResponsePrepared
+                DiscordMessageReceipt resumable = receipt.Status == DiscordMessageReceiptStatus.Responding
                     ? receipt
                     : await _messageReceipts.PrepareReplyAsync(
                         receipt.MessageId,
@@ -335,7 +335,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
     {
         PeldedexActivityItem activity = await _activityRecorder.BeginAsync(
             profile,
-            PeldedexActivityOperation.BackupServer,
+            PeldedexActivityOperation.ServerBackup,
             token,
             PeldedexActivityOrigin.DiscordCommand).ConfigureAwait(false);
         try

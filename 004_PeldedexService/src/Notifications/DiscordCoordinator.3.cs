@@ -516,7 +516,7 @@ internal sealed partial class DiscordCoordinator: PeriodicWorker, IDigestDiscord
             {
                 return;
             }
-            ModsMessage message=await ComposeModsAsync(mods, profile.Id, profile.DisplayName, changes, includeCards: true, token).ConfigureAwait(false);
+            ModsMessage message=await ComposeModsAsync(mods, profile.Id, profile.DisplayName, changes, waitForPack: false, token).ConfigureAwait(false);
             await SendWebhookModsAsync(webhook, profile.Id, message, token).ConfigureAwait(false);
         }
         catch(Exception exception)when(exception is HttpRequestException or CryptographicException or IOException or InvalidDataException or InvalidOperationException or OperationCanceledException or JsonException or NotSupportedException or UnauthorizedAccessException)
@@ -528,7 +528,7 @@ internal sealed partial class DiscordCoordinator: PeriodicWorker, IDigestDiscord
 
     private async Task<string> ModsReplyAsync(DiscordCommand command, ServerProfile profile, ServerModCoordinator mods, CancellationToken token)
     {
-        ModsMessage message=await ComposeModsAsync(mods, profile.Id, profile.DisplayName, null, includeCards: false, token).ConfigureAwait(false);
+        ModsMessage message=await ComposeModsAsync(mods, profile.Id, profile.DisplayName, null, waitForPack: true, token).ConfigureAwait(false);
         // Extras are held only when there is a pack or follow-ups to send with the reply. The card
         // text alone is returned.
         if(message.Pack is not null||message.FollowUps.Count>0)

@@ -51,7 +51,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 			{
 				// A scheduled post never waits: the pack rides along when one is ready, one being built is
 				// joined (D181), or a build is due and started — the next post carries it.
-				pack = mods.CachedClientPackOrStartBuild(profileId, result.Generation, adoptOnly: true);
+				pack = mods.CachedClientPackOrStartBuild(profileId, result.Generation);
 				if (pack is null)
 				{
 					var refusal = mods.ClientPackRefusal(profileId, result.Generation);
@@ -96,7 +96,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 		}
 		// Mods without a valid HTTPS link are left out of the messages. Workshop titles also carry
 		// their version number.
-		lines.AddRange(players.Required.Where(mod => IsPublicLink(mod.ProjectUrl)).Select(mod => $"`{LinkTitle(mod.Source == Peldedex.Core.Mods.ModSourceKind.Workshop ? mod.Title + " " + mod.VersionNumber : mod.Title)}` <{mod.ProjectUrl}>"));
+		lines.AddRange(players.Required.Where(mod => IsPublicLink(mod.ProjectUrl)).Select(mod => $"`{LinkTitle(mod.Source == Peldedex.Core.Mods.ModSourceKind.SteamWorkshop ? mod.Title + " " + mod.VersionNumber : mod.Title)}` <{mod.ProjectUrl}>"));
 		// The ceiling sits under the API length limit: every mod a join needs is linked, and none is dropped to fit (D172).
 		return DiscordPresentation.SplitLines(lines, 1955);
 	}
@@ -193,7 +193,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 			if (linksFollow)
 				players2 = players2 with { Required = Array.Empty<ServerModItem>(), CollectionUrl = null };
 			// The first line of the share text is dropped; only its tail joins the card.
-			var shareTail = PlayerModsPresentation.ShareText(serverName, players2, maximumDeliveredMods: 15).Split('\n').Skip(1);
+			var shareTail = PlayerModsPresentation.ShareText(serverName, players2, maximumLines: 15).Split('\n').Skip(1);
 			var shareStart = lines.Count;
 			lines.AddRange(shareTail);
 			if (attachedPackName is not null)
@@ -270,7 +270,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 		"Testing Discord",
 		["Read Discord settings", "Test webhook if enabled", "Find channel if enabled", "Test bot if enabled"],
 		null,
-		PeldedexActivityOperation.DiscordTest,
+		PeldedexActivityOperation.Discord,
 		"Discord end-to-end test",
 		"The Discord end-to-end test completed successfully.");
 	internal static readonly TimeSpan IcarusPlayerHandoffGracePeriod = TimeSpan.FromSeconds(60);

@@ -108,7 +108,7 @@ internal sealed partial class DiscordCoordinator
 
         if (command.Kind == DiscordCommandKind.UpdateStatus)
         {
-            var profiles = await _supervisor.ListAsync (token).ConfigureAwait (false);
+            var profiles = await _profileStore.ListAsync (token).ConfigureAwait (false);
             // The lookups run concurrently. Task.WhenAll returns results in input order, so the
             // lines follow the order of the profile list.
             var lines = await Task.WhenAll (profiles.Select (profile => GamePackageLineAsync (profile, token))).ConfigureAwait (false);
@@ -117,7 +117,7 @@ internal sealed partial class DiscordCoordinator
 
         if (command.Kind == DiscordCommandKind.ServerReport)
         {
-            var profiles = await _supervisor.ListAsync (token).ConfigureAwait (false);
+            var profiles = await _profileStore.ListAsync (token).ConfigureAwait (false);
             var lines = new List<string> (profiles.Count);
             foreach (var serverProfile in profiles)
             {
@@ -182,11 +182,11 @@ internal sealed partial class DiscordCoordinator
                 case DiscordCommandKind.Players:
                     return (profile.Id, await PlayerTextAsync (profile.Id, token).ConfigureAwait (false));
                 case DiscordCommandKind.Start:
-                    return await ExecuteDiscordProfileActivityAsync (profile, PeldedexActivityOperation.StartServer, () => _supervisor.StartAsync (profile.Id, token), token).ConfigureAwait (false);
+                    return await ExecuteDiscordProfileActivityAsync (profile, PeldedexActivityOperation.ServerStart, () => _supervisor.StartAsync (profile.Id, null, token), token).ConfigureAwait (false);
                 case DiscordCommandKind.Stop:
-                    return await ExecuteDiscordProfileActivityAsync (profile, PeldedexActivityOperation.StopServer, () => _supervisor.StopAsync (profile.Id, token), token).ConfigureAwait (false);
+                    return await ExecuteDiscordProfileActivityAsync (profile, PeldedexActivityOperation.ServerStop, () => _supervisor.StopAsync (profile.Id, token), token).ConfigureAwait (false);
                 case DiscordCommandKind.Restart:
-                    return await ExecuteDiscordProfileActivityAsync (profile, PeldedexActivityOperation.RestartServer, () => _supervisor.RestartAsync (profile.Id, token), token).ConfigureAwait (false);
+                    return await ExecuteDiscordProfileActivityAsync (profile, PeldedexActivityOperation.ServerRestart, () => _supervisor.RestartAsync (profile.Id, null, token), token).ConfigureAwait (false);
                 case DiscordCommandKind.Backup:
                     return await ExecuteDiscordBackupAsync (profile, token).ConfigureAwait (false);
                 case DiscordCommandKind.Update:

@@ -50,14 +50,14 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         var registrations = await BuildCommandRegistrationsAsync(token).ConfigureAwait(false);
         DiscordCommand? command = null;
         if (!DiscordCommandParser.TryClassifyForReply(
-                content, configuration.CommandPrefix, registrations, ref command, PcName))
+                content, configuration.CommandPrefix, registrations, out command, PcName))
         {
             return;
         }
 
         // The content hash is stored alongside the message id, and this claim is taken before
         // anything runs, so one message is carried out at most once.
-        var (begin, existing) = await _commandReceipts.TryBeginAsync(
+        var (begin, existing) = await _messageReceipts.TryBeginAsync(
             messageId,
             channelId,
             Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(content))),
@@ -65,7 +65,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
             Time.GetUtcNow(),
             token).ConfigureAwait(false);
         // A message that was already answered, or is held by another instance, is left alone here.
-        if (begin is DiscordMessageBeginResult.Completed or DiscordMessageBeginResult.ClaimedElsewhere)
+        if (begin is DiscordMessageBeginResult.AlreadyResponded or DiscordMessageBeginResult.InProgress)
         {
             return;
         }
@@ -78,11 +78,11 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         DiscordMessageReceipt receipt;
         // On resume the command is not run again. A reply that was already prepared is resent as
         // it is; otherwise the interruption warning becomes the reply.
-        if (begin == DiscordMessageBeginResult.Resumed)
+        if (begin == DiscordMessageBeginResult.ResumeReply)
         {
-            receipt = existing.Status == DiscordMessageReceiptStatus.ReplyPrepared
+            receipt = existing.Status == DiscordMessageReceiptStatus.Responding
                 ? existing
-                : await _commandReceipts.PrepareReplyAsync(
+                : await _messageReceipts.PrepareReplyAsync(
                     messageId,
                     DiscordPresentation.Manager(
                         "The prior Peldedex command was interrupted and may have taken effect. Review local state before issuing another command.",
@@ -110,7 +110,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         }
 
         // The receipt is marked responded only after the reply was delivered.
-        await _commandReceipts.MarkRespondedAsync(messageId, Time.GetUtcNow(), token).ConfigureAwait(false);
+        await _messageReceipts.MarkRespondedAsync(messageId, Time.GetUtcNow(), token).ConfigureAwait(false);
         _logger.LogInformation(
             "Delivered the durable reply for Discord command {CommandKind} in namespace {CommandNamespace}",
             command.Kind,

@@ -383,7 +383,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 
     internal static string CreateStartupCommandText(int configuredServers, string managerPrefix, IReadOnlyList<DiscordGameCommandRegistration> registrations)
         => $"Peldedex Dedicated Server Manager started. Installed servers: {configuredServers}.\n"
-            + DiscordGameCommandRegistry.Help(new DiscordCommand(DiscordCommandKind.Help, DiscordCommandNamespace.Manager), managerPrefix, registrations);
+            + DiscordGameCommandRegistry.Help(new DiscordCommand(DiscordCommandKind.Help, DiscordCommandNamespace.Manager, null, null, null), managerPrefix, registrations);
 
     private async Task NotifyLifecycleAsync(string message, CancellationToken hostToken)
     {
@@ -522,10 +522,10 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         foreach (var element in document.RootElement.EnumerateArray().Reverse())
         {
             await ProcessMessageAsync(
-                configuration,
-                secrets,
-                target.ChannelId,
                 element,
+                configuration,
+                target.ChannelId,
+                secrets,
                 token).ConfigureAwait(false);
         }
         // The failure counter resets only after every message on the page has been processed.

@@ -266,7 +266,7 @@ internal sealed class WeeklyDigestSources : IWeeklyDigestSources
                 outcome = After(item.Message, "Version result: ");
             }
             else if (item.ProfileId == PeldedexActivityItem.SystemProfileId &&
-                     item.Operation == PeldedexActivityOperation.BulkUpdate)
+                     item.Operation == PeldedexActivityOperation.UpdateAll)
             {
                 // A bulk update logs one message for every server. The text after this server's
                 // "name: " runs on into the other servers' results, and FirstSegment below cuts it
@@ -341,7 +341,7 @@ internal sealed class WeeklyDigestSources : IWeeklyDigestSources
             .ToList();
         foreach (var item in ledger.Where(item =>
                      item.ProfileId == profileId &&
-                     item.Operation == PeldedexActivityOperation.BackupCreate &&
+                     item.Operation == PeldedexActivityOperation.ServerBackup &&
                      item.Status == PeldedexActivityStatus.Failed &&
                      item.StartedAtUtc >= startUtc && item.StartedAtUtc < endUtc))
         {
@@ -374,7 +374,7 @@ internal sealed class WeeklyDigestSources : IWeeklyDigestSources
     {
         var requested = ledger.Where(item =>
                 item.ProfileId == PeldedexActivityItem.SystemProfileId &&
-                item.Operation == PeldedexActivityOperation.BulkUpdate &&
+                item.Operation == PeldedexActivityOperation.UpdateAll &&
                 item.Origin == PeldedexActivityOrigin.Automatic &&
                 string.Equals(item.Title, ScheduledSleepTitle, StringComparison.Ordinal) &&
                 item.StartedAtUtc >= startUtc && item.StartedAtUtc < endUtc)
