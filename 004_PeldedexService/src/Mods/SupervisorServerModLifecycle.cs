@@ -32,10 +32,10 @@ internal sealed class SupervisorServerModLifecycle : IServerModLifecycle
         supervisor.GetStatusAsync(profileId, cancellationToken);
 
     public Task<ServerTelemetryResult> GetTelemetryAsync(Guid profileId, CancellationToken cancellationToken) =>
-        supervisor.GetTelemetryAsync(profileId, cancellationToken);
+        supervisor.GetTelemetrySnapshotAsync(profileId, cancellationToken);
 
     public Task<ServerStatus> StartAsync(Guid profileId, CancellationToken cancellationToken) =>
-        supervisor.StartAsync(profileId, warmStartTiming: null, cancellationToken);
+        supervisor.StartAsync(profileId, transientPassword: null, cancellationToken);
 
     /// <summary>
     /// Stop only counts as done when the supervisor reports Stopped and no process id; any other
@@ -54,7 +54,7 @@ internal sealed class SupervisorServerModLifecycle : IServerModLifecycle
 
     public async Task<string> CreateWorldBackupAsync(Guid profileId, CancellationToken cancellationToken)
     {
-        CoreKeeperBackupCreationResult result = await backups
+        CreateServerBackupResult result = await backups
             .CreateAsync(profileId, cancellationToken)
             .ConfigureAwait(false);
 
@@ -62,12 +62,11 @@ internal sealed class SupervisorServerModLifecycle : IServerModLifecycle
     }
 
     /// <summary>
-    /// A null target restores into the same profile, and ValidateOnly false makes it apply the
-    /// restore rather than only check it.
+    /// The backup is restored into the same profile.
     /// </summary>
     public Task RestoreWorldBackupAsync(Guid profileId, string backupId, CancellationToken cancellationToken) =>
         backups.RestoreAsync(
-            new RestoreServerBackupPayload(profileId, backupId, TargetProfileId: null, ValidateOnly: false),
+            new RestoreServerBackupPayload(profileId, backupId),
             cancellationToken);
 
     /// <summary>

@@ -66,7 +66,7 @@ internal sealed class WeeklyDigestSources : IWeeklyDigestSources
     {
         // Flush first so that history and player activity still held in memory are included in the
         // read below.
-        await history.FlushAsync(cancellationToken, flushPlayerActivity: true).ConfigureAwait(false);
+        await history.FlushAsync(cancellationToken, force: true).ConfigureAwait(false);
         var (documents, hostHistory) = await history.GetAllAsync(cancellationToken).ConfigureAwait(false);
         var byProfile = documents.ToDictionary(document => document.ProfileId);
         // The digest's tracking start is the earliest one across every server document and the
@@ -217,10 +217,10 @@ internal sealed class WeeklyDigestSources : IWeeklyDigestSources
         var events = (document?.Events ?? Array.Empty<ServerHistoryEvent>())
             .Where(item => item.AtUtc >= startUtc && item.AtUtc < endUtc)
             .ToArray();
-        // A crash counts as recovered when a Started event follows it within MatchWindow.
+        // A crash counts as recovered when an AutomaticRestart event follows it within MatchWindow.
         var crashes = events.Where(item => item.Kind == ServerHistoryEventKind.Crash)
             .Select(crash => new DigestCrash(crash.AtUtc, events.Any(item =>
-                item.Kind == ServerHistoryEventKind.Started &&
+                item.Kind == ServerHistoryEventKind.AutomaticRestart &&
                 item.AtUtc >= crash.AtUtc &&
                 item.AtUtc - crash.AtUtc <= MatchWindow)))
             .ToList();
@@ -238,7 +238,7 @@ internal sealed class WeeklyDigestSources : IWeeklyDigestSources
                 crashes.Add(new DigestCrash(recovery.StartedAtUtc, recovery.Status == PeldedexActivityStatus.Succeeded));
             }
         }
-        var stalls = events.Where(item => item.Kind == ServerHistoryEventKind.Stalled)
+        var stalls = events.Where(item => item.Kind == ServerHistoryEventKind.StallWarning)
             .Select(stall => new DigestStall(stall.AtUtc, stall.DurationSeconds is { } seconds ? TimeSpan.FromSeconds(seconds) : null, stall.Detail))
             .ToArray();
         return game with
@@ -297,7 +297,7 @@ internal sealed class WeeklyDigestSources : IWeeklyDigestSources
             }
         }
         foreach (var change in (document?.Events ?? Array.Empty<ServerHistoryEvent>()).Where(item =>
-                     item.Kind == ServerHistoryEventKind.UpdateFinished &&
+                     item.Kind == ServerHistoryEventKind.Update &&
                      item.AtUtc >= startUtc && item.AtUtc < endUtc))
         {
             // A history update is added only if no ledger update lies within MatchWindow. It
@@ -384,7 +384,7 @@ internal sealed class WeeklyDigestSources : IWeeklyDigestSources
         // date, and one at 00:15 counts on the next date.
         DateOnly NightOf(DateTimeOffset utc) => DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(utc, zone).DateTime);
         var sleeps = (hostHistory?.Events ?? Array.Empty<ServerHistoryEvent>())
-            .Where(item => item.Kind == ServerHistoryEventKind.HostSlept && item.AtUtc >= startUtc && item.AtUtc < endUtc)
+            .Where(item => item.Kind == ServerHistoryEventKind.HostSleep && item.AtUtc >= startUtc && item.AtUtc < endUtc)
             .ToArray();
         foreach (var sleep in sleeps)
         {
@@ -427,14 +427,14 @@ internal sealed class WeeklyDigestSources : IWeeklyDigestSources
         // covers. It is never used for decisions that led to sleep.
         if (schedule?.LastEvaluatedSleepLocalDate is { } last &&
             !reasons.ContainsKey(last) &&
-            schedule.LastDecision is not (HostSleepDecision.Scheduled or HostSleepDecision.Requested))
+            schedule.LastDecision is not HostSleepDecision.SleepRequested)
         {
             reasons[last] = HostSleepSkipDetail.Reason(schedule.LastDecision);
         }
-        // A skipped night is a scheduled night with no observed sleep. Its reason is None when
+        // A skipped night is a scheduled night with no observed sleep. Its reason is Unknown when
         // nothing explains it.
         var skipped = scheduled.Where(night => !nights.Contains(night))
-            .Select(night => new DigestSkippedNight(night, reasons.GetValueOrDefault(night, DigestSkipReason.None)))
+            .Select(night => new DigestSkippedNight(night, reasons.GetValueOrDefault(night, DigestSkipReason.Unknown)))
             .ToArray();
         TimeOnly? wake = null;
         if (sleeps.Length > 0)
@@ -470,16 +470,16 @@ internal sealed class WeeklyDigestSources : IWeeklyDigestSources
 
     internal static IReadOnlyList<DigestOffsiteTarget> OffsiteFrom(OffsiteBackupStatus status)
     {
-        // Only enabled targets are reported. Unlisted target kinds map to Service.
+        // Only enabled targets are reported. Folder targets map to SecondDrive, other unlisted kinds to S3.
         return status.Targets
             .Where(target => target.Enabled)
             .Select(target =>
             {
                 var kind = target.Target switch
                 {
-                    OffsiteTargetKind.NetworkFolder => DigestOffsiteKind.Folder,
-                    OffsiteTargetKind.CloudDrive => DigestOffsiteKind.CloudDrive,
-                    _ => DigestOffsiteKind.Service
+                    OffsiteTargetKind.LocalDrive or OffsiteTargetKind.OneDriveSync => DigestOffsiteKind.SecondDrive,
+                    OffsiteTargetKind.BackblazeB2 => DigestOffsiteKind.BackblazeB2,
+                    _ => DigestOffsiteKind.S3
                 };
                 var covered = target.ServersCovered;
                 // The last copy time takes precedence over the last success time.
