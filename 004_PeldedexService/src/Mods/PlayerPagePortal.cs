@@ -36,16 +36,16 @@ internal sealed class RemotePortalPlayerPagePortal : IPlayerPagePortal
                 "Turn on the Remote Portal first: the players' page lives there.");
         }
 
-        RemoteGameServerState remote = await state.GetAsync(time.GetUtcNow(), cancellationToken)
+        Core.RemotePortal.RemotePortalPersistentState remote = await state.GetAsync(time.GetUtcNow(), cancellationToken)
             .ConfigureAwait(false);
 
         // An outdated portal still returns its URL, so callers must test UnavailableReason rather
         // than BaseUrl to decide whether sharing works.
-        if (!RemotePortalSnapshotBuilder.SupportsPlayerPages(remote.PortalVersion))
+        if (!RemotePortal.RemotePortalSnapshotBuilder.SupportsPlayerPages(remote.PortalVersion))
         {
             return new PlayerPagePortalInfo(
                 settings.PortalUrl,
-                $"Update the Remote Portal to {RemotePortalSnapshotBuilder.PlayerPagesMinimumPortalVersion} " +
+                $"Update the Remote Portal to {RemotePortal.RemotePortalSnapshotBuilder.PlayerPagesMinimumPortalVersion} " +
                 "or newer to share a players' page.");
         }
 

@@ -53,9 +53,9 @@ internal sealed class RemotePortalSettingsGroup(
             }
         }
 
-        // The public IPv4 override is never carried, so a restore always saves the portal with no
-        // override on the receiving host.
-        JsonElement plain = SettingsJson.ToElement(configuration with { PublicIpv4Override = null });
+        // The configuration holds no public IPv4 override, so a restore always saves the portal with
+        // no override on the receiving host.
+        JsonElement plain = SettingsJson.ToElement(configuration);
         string? apiKey = await secrets.GetApiKeyAsync(cancellationToken).ConfigureAwait(false);
         return new CapturedSettingsGroup(
             plain,
