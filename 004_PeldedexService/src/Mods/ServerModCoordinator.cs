@@ -34,7 +34,7 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
     internal const string ClientPackTitle = "Building the client pack";
     private const string PlayerPageFileName = "players-page.json";
 
-    public async Task<int> PruneUnusedCacheAsync(CancellationToken cancellationToken)
+    public async Task<int> PruneUnusedCacheAsync(CancellationToken cancellationToken = default)
     {
         // Taken once, before the scan: any running operation, or any per-profile gate currently
         // held (count 0), selects the busy minimum age. Work that starts during the scan does not
