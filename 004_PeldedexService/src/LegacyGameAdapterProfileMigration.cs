@@ -2,6 +2,7 @@ using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Serialization;
+using Peldedex.Service.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 namespace Peldedex.Service;
@@ -13,11 +14,11 @@ internal static class LegacyGameAdapterProfileMigration
     /// </summary>
     internal static ServerProfile Materialize(ServerProfile existing, CompiledGameAdapterPackageV2 package)
     { if (existing.SchemaVersion != 1 || existing.AdapterPackageV2 is not null || !package.IsExactReplay || package.Manifest.PackageId != existing.Package.PackageId || package.Manifest.PublisherId != "peldedex-official" || !Version.TryParse(package.Manifest.PackageVersion,out _) || !Version.TryParse(existing.Package.PackageVersion,out _)) throw new InvalidDataException("The legacy profile requires the verified current official adapter of the same game."); TrustedServerProfile.Validate(existing); var settings=new Dictionary<string,string>(existing.GameSettings,StringComparer.Ordinal); string save; GameAdapterSaveProviderKind provider;
-        switch(existing.Package.PackageId){case "core-keeper":{var k=TrustedCoreKeeperProfile.ValidateAndRead(existing);settings["server-name"]="Core Keeper";settings["world-name"]=k.WorldName;settings["max-players"]=k.MaxPlayers.ToString(System.Globalization.CultureInfo.InvariantCulture);save=$"Data/Servers/{existing.Id:D}/GameData";provider=GameAdapterSaveProviderKind.CoreKeeper;break;}case "windrose":TrustedWindRoseProfile.Validate(existing);save="Runtime/SteamCMD/steamapps/common/Windrose Dedicated Server/R5/Saved";provider=GameAdapterSaveProviderKind.WindRose;break;
+        switch(existing.Package.PackageId){case "core-keeper":{var k=TrustedCoreKeeperProfile.ValidateAndRead(existing);settings["server-name"]="Core Keeper";settings["world-name"]=k.WorldName;settings["max-players"]=k.MaxPlayers.ToString(System.Globalization.CultureInfo.InvariantCulture);save=$"Data/Servers/{existing.Id:D}/GameData";provider=GameAdapterSaveProviderKind.CoreKeeperCompressedWorld;break;}case "windrose":TrustedWindRoseProfile.Validate(existing);save="Runtime/SteamCMD/steamapps/common/Windrose Dedicated Server/R5/Saved";provider=GameAdapterSaveProviderKind.WindRoseRocksDb;break;
         // The game port is removed from Valheim settings, presumably because ports are carried
         // separately in the port map.
-        case "valheim":{var v=TrustedValheimProfile.ValidateAndRead(existing);settings["server-name"]=v.ServerName;settings["world-name"]=v.WorldName;settings["password"]=v.Password;settings["crossplay"]=v.Crossplay?"true":"false";settings.Remove("game-port");save=$"Data/Servers/{existing.Id:D}/Valheim/worlds_local";provider=GameAdapterSaveProviderKind.Valheim;break;}
-        case "icarus":{var i=TrustedIcarusProfile.ValidateAndRead(existing);settings["server-name"]=i.ServerName;settings.Remove("game-port");settings.Remove("query-port");save="Runtime/SteamCMD/steamapps/common/Icarus Dedicated Server/Icarus/Saved/PlayerData/DedicatedServer/Prospects";provider=GameAdapterSaveProviderKind.Icarus;break;}default:throw new InvalidDataException("This legacy game's profile has no reviewed signed-adapter conversion.");}
+        case "valheim":{var v=TrustedValheimProfile.ValidateAndRead(existing);settings["server-name"]=v.ServerName;settings["world-name"]=v.WorldName;settings["password"]=v.Password;settings["crossplay"]=v.Crossplay?"true":"false";settings.Remove("game-port");save=$"Data/Servers/{existing.Id:D}/Valheim/worlds_local";provider=GameAdapterSaveProviderKind.ValheimWorldSet;break;}
+        case "icarus":{var i=TrustedIcarusProfile.ValidateAndRead(existing);settings["server-name"]=i.ServerName;settings.Remove("game-port");settings.Remove("query-port");save="Runtime/SteamCMD/steamapps/common/Icarus Dedicated Server/Icarus/Saved/PlayerData/DedicatedServer/Prospects";provider=GameAdapterSaveProviderKind.IcarusProspects;break;}default:throw new InvalidDataException("This legacy game's profile has no reviewed signed-adapter conversion.");}
         // The signed manifest must declare exactly one save root with the same provider and the
         // same resolved path as the legacy layout. Its Steam app id, install directory, executable
         // and working directory must also match. Otherwise the server's files would move.

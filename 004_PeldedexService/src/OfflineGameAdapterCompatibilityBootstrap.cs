@@ -4,8 +4,10 @@ using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Microsoft.Extensions.DependencyInjection;
 using Peldedex.Service.GameAdapters;
+using Peldedex.Service.Firewall;
 using Peldedex.Service.Packages;
 using Peldedex.Service.Supervisor;
+using Peldedex.Service.Updates;
 namespace Peldedex.Service;
 
 internal sealed class OfflineGameAdapterCompatibilityBootstrap
@@ -109,7 +111,7 @@ internal sealed class OfflineGameAdapterCompatibilityBootstrap
         if (!Path.IsPathFullyQualified(selectedApplicationRoot))
             throw new InvalidDataException("The compatibility application root must be absolute.");
         var root = Path.Combine(selectedApplicationRoot, "App", "Service", "Compatibility");
-        using var downloader = await OfflineCompatibilityBundle
+        var downloader = await OfflineCompatibilityBundle
             .OpenAsync(selectedApplicationRoot, root, catalogUri, catalogTrust, hostVersion, token)
             .ConfigureAwait(false);
         var repositoryPaths = new GameAdapterRepositoryV2Paths(paths);
@@ -117,7 +119,7 @@ internal sealed class OfflineGameAdapterCompatibilityBootstrap
             endpoint, downloader, catalogTrust, packageTrust, hostVersion, clock, repositoryPaths);
         var staged = await staging.FetchAndStageAsync(token).ConfigureAwait(false);
         var highWater = await new GameAdapterRepositoryV2Storage(repositoryPaths)
-            .ReadHighWaterAsync(catalogUri, catalogTrust.SigningKeyId, token).ConfigureAwait(false)
+            .ReadHighWaterAsync(catalogUri, GameAdapterTrustKeys.SigningKeyIds(catalogTrust), token).ConfigureAwait(false)
             ?? throw new InvalidDataException("The staged compatibility acceptance is absent.");
         var candidates = new Dictionary<string, CompiledGameAdapterPackageV2>(StringComparer.Ordinal);
         foreach (var package in staged.Packages)

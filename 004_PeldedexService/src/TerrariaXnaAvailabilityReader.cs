@@ -10,6 +10,8 @@ using System.Security.Cryptography;
 using System.Text;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Presentation;
+using Peldedex.Service.Games;
+using Peldedex.Service.Packages;
 
 namespace Peldedex.Service;
 

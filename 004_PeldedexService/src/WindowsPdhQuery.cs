@@ -93,12 +93,12 @@ internal sealed class WindowsPdhQuery : IDisposable
             NonNegative(ReadCounter(_diskWrite)),
             NonNegative(ReadCounter(_diskLatency)) is { } latency ? latency * 1000.0 : null,
             NonNegative(ReadCounter(_diskQueue)),
-            HasCpuTotal: _cpu != 0,
-            HasCpuCore: _logicalCpu.Any(counter => counter != 0),
-            HasDiskBusy: _diskBusy != 0,
-            HasDiskThroughput: _diskRead != 0 && _diskWrite != 0,
-            HasDiskLatency: _diskLatency != 0,
-            HasDiskQueue: _diskQueue != 0);
+            CpuCounterAvailable: _cpu != 0,
+            LogicalCpuCounterAvailable: _logicalCpu.Any(counter => counter != 0),
+            DiskBusyCounterAvailable: _diskBusy != 0,
+            DiskThroughputCounterAvailable: _diskRead != 0 && _diskWrite != 0,
+            DiskLatencyCounterAvailable: _diskLatency != 0,
+            DiskQueueCounterAvailable: _diskQueue != 0);
     }
 
     public void Dispose()

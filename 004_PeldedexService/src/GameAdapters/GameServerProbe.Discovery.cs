@@ -12,6 +12,13 @@ namespace Peldedex.Service.GameAdapters;
 internal sealed class GameConsoleQueryClient : IGameConsoleQueryClient
 {
     internal static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
+
+    /// <summary>Connects the client to the given port on this PC's loopback address.</summary>
+    internal static async Task OpenLoopbackAsync(TcpClient client, int port, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(client);
+        await client.ConnectAsync(IPAddress.Loopback, port, cancellationToken).ConfigureAwait(false);
+    }
     internal const int MaximumReplyBytes = 64 * 1024;
 
     public async Task<string?> QueryLineAsync(

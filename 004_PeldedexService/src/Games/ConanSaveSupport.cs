@@ -55,7 +55,7 @@ internal static class ConanSaveSupport
         // Falls back to the Windows query when none is injected.
         Supervisor.IUntrackedGameProcessQuery query = processQuery ?? new Supervisor.WindowsUntrackedGameProcessQuery();
         return new(destination, Backups.SignedSaveWriterGuard
-            .CreateExternal(paths, resolved, query, () => destination));
+            .CreateExternal(paths, resolved, query, [destination]));
     }
 
     internal static void EnsureStopped()

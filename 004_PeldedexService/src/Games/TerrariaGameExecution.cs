@@ -16,7 +16,7 @@ namespace Peldedex.Service.Games;
 /// <summary>Checks the fixed base console configuration against its signed owned values and encodes the world-path and world-creation variants.</summary>
 internal static class TerrariaConsoleConfigurationPolicy
 {
-    internal static (byte[] WorldPath, byte[] Creation) Prepare(
+    internal static (byte[] ExistingCandidate, byte[] FreshCandidate) Prepare(
         byte[] baseBytes, IReadOnlyList<GameAdapterFlatOwnedValue> owned)
     {
         // Between 1 and 32 owned values are accepted.
@@ -33,14 +33,14 @@ internal static class TerrariaConsoleConfigurationPolicy
             if (value.Key is null || value.Literal is null || !keys.Add(value.Key)
                 || value.Key.Equals("autocreate", StringComparison.OrdinalIgnoreCase)
                 || template.GetExactLiteral(value.Key) != value.Literal) throw Invalid();
-            startup.SetTypedLiteral(value.Key, value.Literal, value.Kind, addMissing: true);
+            startup.SetTypedLiteral(value.Key, value.Literal, value.Kind, requireExisting: true);
         }
         byte[]? worldPath = null, creation = null;
         try
         {
             worldPath = template.Encode();
             var fresh = template.Clone();
-            fresh.SetTypedLiteral("autocreate", "1", GameAdapterDocumentValueKind.Integer, addMissing: false);
+            fresh.SetTypedLiteral("autocreate", "1", GameAdapterDocumentValueKind.Integer, requireExisting: false);
             creation = fresh.Encode();
             return (worldPath, creation);
         }

@@ -861,7 +861,7 @@ internal sealed class WindowsGameProcessStopper : IGameProcessStopper
         CancellationToken cancellationToken = default)
     {
         var uri = new Uri($"http://127.0.0.1:{port}{stop.Path}");
-        using var request = new HttpRequestMessage(new HttpMethod(stop.Method), uri);
+        using var request = new HttpRequestMessage(HttpMethod.Post, uri);
         try
         {
             using var response = await HttpStopClient.SendAsync(request, cancellationToken)
@@ -945,13 +945,13 @@ internal sealed class WindowsGameProcessStopper : IGameProcessStopper
             await GameConsoleQueryClient.OpenLoopbackAsync(
                 client, port, linked.Token).ConfigureAwait(false);
             using var stream = client.GetStream();
-            // Every protocol other than McbeHqV1 is treated as Source RCON.
-            if (console.Protocol != GameAdapterTcpConsoleProtocol.McbeHqV1)
+            // Every protocol other than Lines is treated as Source RCON.
+            if (console.Protocol != GameAdapterConsoleProtocol.Lines)
             {
                 return await SendSourceRconAsync(
                     stream, password, commands, linked.Token).ConfigureAwait(false);
             }
-            // The McbeHqV1 protocol is plain newline-terminated ASCII with no login, so the
+            // The Lines protocol is plain newline-terminated ASCII with no login, so the
             // password is not used on this branch.
             var newline = "\n";
             foreach (var payload in commands.Select(line => Encoding.ASCII.GetBytes(line + newline)))
