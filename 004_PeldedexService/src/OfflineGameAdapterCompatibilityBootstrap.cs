@@ -132,7 +132,7 @@ internal sealed class OfflineGameAdapterCompatibilityBootstrap
             // The 1048576-byte request cap is tighter than the 4194304-byte archive cap used when
             // the bundle was read. A larger bundled archive fails here.
             var bytes = await downloader.DownloadAsync(new Uri(package.CatalogEntry.PackageUri), 1048576, token).ConfigureAwait(false);
-            var verified = GameAdapterPackageV2Codec.VerifyArchive(bytes, trust, hostVersion, acceptance, admitAsCurrent: true);
+            var verified = GameAdapterPackageV2Codec.VerifyArchive(bytes, trust, hostVersion, acceptance, enforceCompatibility: true);
             // Add throws on a duplicate package id, so two staged packages can never both claim
             // one id.
             candidates.Add(verified.Manifest.PackageId, GameAdapterPackageV2Compiler.Compile(verified));

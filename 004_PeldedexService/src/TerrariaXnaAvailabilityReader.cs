@@ -190,11 +190,11 @@ internal static class TerrariaXnaAvailabilityReader
             // prints in the form used by GAC folder names.
             byte[] token = SHA1.HashData(publicKey)[^8..];
             Array.Reverse(token);
-            // x86 images that need 32-bit or hold native code count as I386; pure-IL x86 images
-            // without that flag count as AnyCpuPreferred32.
+            // x86 images that need 32-bit or hold native code count as X86; pure-IL x86 images
+            // without that flag count as AnyCpu.
             TerrariaXnaArchitecture architecture = pe.PEHeaders.CoffHeader.Machine == Machine.I386 && (header.Flags.HasFlag(CorFlags.Requires32Bit) || !header.Flags.HasFlag(CorFlags.ILOnly))
-                ? TerrariaXnaArchitecture.I386
-                : pe.PEHeaders.CoffHeader.Machine == Machine.I386 ? TerrariaXnaArchitecture.AnyCpuPreferred32 : TerrariaXnaArchitecture.Other;
+                ? TerrariaXnaArchitecture.X86
+                : pe.PEHeaders.CoffHeader.Machine == Machine.I386 ? TerrariaXnaArchitecture.AnyCpu : TerrariaXnaArchitecture.Other;
             // Reports the name from metadata, not the expected one, so a mismatch remains visible
             // to the evaluator.
             return new(reader.GetString(assembly.Name), TerrariaXnaReadState.Present, assembly.Version.ToString(), Convert.ToHexStringLower(token), reader.MetadataVersion, architecture, false, hash, numericFileVersion);

@@ -224,7 +224,6 @@ public enum GameAdapterPrerequisiteKind
     SteamCmdClientLibraries64,
     WindowsVisualCppX86,
     HttpsZip,
-    WindowsDirectXRuntime,
     WindowsRegistrySubkey = WindowsXnaFramework40X86,
 }
 

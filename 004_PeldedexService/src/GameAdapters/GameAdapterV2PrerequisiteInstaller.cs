@@ -92,7 +92,7 @@ internal sealed class GameAdapterV2PrerequisiteInstaller
                     new Uri("https://www.microsoft.com/en-us/download/details.aspx?id=27598"),
                     "xnafx40_redist.msi",
                     true),
-            GameAdapterPrerequisiteKind.WindowsDirectXRuntime =>
+            GameAdapterPrerequisiteKind.WindowsSystemFile =>
                 new ReviewedGameLibraryInstaller(
                     "Microsoft DirectX End-User Runtime (XInput 1.3)",
                     new Uri("https://download.microsoft.com/download/1/7/1/1718ccc4-6315-4d8e-9543-8e28a4e18c4c/dxwebsetup.exe"),

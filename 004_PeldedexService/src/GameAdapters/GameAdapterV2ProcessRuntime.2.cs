@@ -178,7 +178,7 @@ internal sealed class GameAdapterV2ProcessRuntime
         GameAdapterPackageV2Codec.ValidateManifestAndThrow(package.Manifest);
         GameAdapterConsoleOwnerDefinition? definition =
             package.Manifest.Process.ConsoleOwner;
-        if (definition is not { Provider: GameAdapterConsoleOwnerProvider.DedicatedConsoleOwner }
+        if (definition is not { Provider: GameAdapterConsoleOwnerProviderKind.TerrariaOfficial1458 }
             || package.Manifest.Process.StopKind != GameAdapterStopKind.ConsoleBreakSaveExit)
         {
             throw new InvalidDataException("Exact reviewed console provider required.");

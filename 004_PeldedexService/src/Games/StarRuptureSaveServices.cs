@@ -100,7 +100,7 @@ internal sealed class StarRuptureStarterWorldInitializer(
             var verified = exact.Package;
             var seed = exact.Seed;
             store = storeFactory?.Invoke(verified) ?? new StarRuptureSaveBackupStore(paths, verified);
-            var stopped = SignedSaveWriterGuard.Create(paths, verified, processQuery ?? new WindowsUntrackedGameProcessQuery(), new SignedSaveWriterGuard.SealedNativeRoot(nativeRoot));
+            var stopped = SignedSaveWriterGuard.Create(paths, verified, processQuery ?? new WindowsUntrackedGameProcessQuery(), [nativeRoot]);
             // The writer guard is called again before each mutating step, because a game process
             // may start between steps.
             stopped();
@@ -195,7 +195,7 @@ internal sealed class StarRuptureStarterWorldInitializer(
             Sequence = identity.Sequence,
             UnsignedEnvelopeSha256 = identity.UnsignedEnvelopeSha256
         };
-        var verified = GameAdapterPackageV2Codec.VerifyArchive(bytes, pinnedTrust, currentVersion ?? new CurrentPeldedexVersion().Version, accepted, exactReplay: true);
+        var verified = GameAdapterPackageV2Codec.VerifyArchive(bytes, pinnedTrust, currentVersion ?? new CurrentPeldedexVersion().Version, accepted, enforceCompatibility: false);
         // The verified archive must match both the profile's pinned identity and the package
         // passed in by the caller.
         if (!verified.IsExactReplay
