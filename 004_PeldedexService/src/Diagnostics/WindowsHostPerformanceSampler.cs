@@ -82,7 +82,7 @@ internal sealed class WindowsHostPerformanceSampler(IWindowsTemperatureSource te
 
 
     private static PerformanceMetricAvailability Availability(bool available, string source, string detail) =>
-        new(available, source, available ? PerformanceMetricReliability.Measured : PerformanceMetricReliability.Unavailable, detail);
+        new(available, source, available ? PerformanceMetricReliability.OperatingSystem : PerformanceMetricReliability.Unavailable, detail);
 
     private static MemoryCapture ReadMemory()
     {
