@@ -9,6 +9,9 @@ namespace Peldedex.Service.RemotePortal;
 
 internal sealed partial class RemotePortalCoordinator
 {
+    /// <summary>1 while an automatic external test cycle runs; changed only through Interlocked.</summary>
+    private int _automaticExternalCycleRunning;
+
     /// <summary>
     /// The same rule the portal client applies before signing: a key that is blank, longer than
     /// 512 characters or holds control characters is refused.
@@ -207,6 +210,24 @@ internal sealed partial class RemotePortalCoordinator
     /// cycle and keeps its minimum gap and holdoff; the Remote Portal runs only while it is on.
     /// </summary>
     internal async Task RunAutomaticExternalTestCycleAsync(CancellationToken cancellationToken)
+    {
+        // The Remote Portal loop and the outside tester's loop both drive this cycle; one runs at a
+        // time and the other skips its turn.
+        if (Interlocked.Exchange(ref _automaticExternalCycleRunning, 1) != 0)
+        {
+            return;
+        }
+        try
+        {
+            await RunAutomaticExternalTestCycleCoreAsync(cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _automaticExternalCycleRunning, 0);
+        }
+    }
+
+    private async Task RunAutomaticExternalTestCycleCoreAsync(CancellationToken cancellationToken)
     {
         var usesPeldedexCa = await UsesPeldedexCaAsync(cancellationToken).ConfigureAwait(false);
         if (!usesPeldedexCa && !(await configurationStore.GetAsync(cancellationToken).ConfigureAwait(false)).Enabled)
