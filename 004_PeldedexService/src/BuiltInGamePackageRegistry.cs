@@ -6,9 +6,12 @@ using Peldedex.Core.Packages;
 using Peldedex.Core.ManagedPorts;
 using Peldedex.Core.Runtime;
 using Peldedex.Service.Activity;
+using Peldedex.Service.Backups;
+using Peldedex.Service.ConsoleOwnerGame;
 using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Packages;
 using Peldedex.Service.SteamCmd;
+using Peldedex.Service.Supervisor;
 
 namespace Peldedex.Service;
 
@@ -84,7 +87,7 @@ internal sealed partial class BuiltInGamePackageRegistry
             if (profile.SchemaVersion is not (1 or 2))
                 throw new InvalidOperationException("This server profile format is not supported by the signed adapter updater.");
             var repository = await bsm.CheckAsync(cancellationToken).ConfigureAwait(false);
-            if (repository.RepositoryCheckState == GamePackageRepositoryCheckState.Unavailable)
+            if (repository.RepositoryCheckState == GamePackageRepositoryCheckState.Failed)
                 throw new InvalidOperationException(repository.RepositoryStatusMessage);
             // When the repository reports a pending update token, that update is applied first, so
             // the package is looked up in the newest verified gallery rather than the stale one.
@@ -97,8 +100,8 @@ internal sealed partial class BuiltInGamePackageRegistry
             // never leaves an open activity record.
             var activity = bsp is null ? null : await bsp.BeginAsync(profile,
                 PeldedexActivityOperation.Update, cancellationToken,
-                description: profile.DisplayName + " game package update",
-                details: $"Updating {profile.DisplayName}'s signed game package from {profile.Package.PackageVersion} to {package.Manifest.PackageVersion}.")
+                title: profile.DisplayName + " game package update",
+                message: $"Updating {profile.DisplayName}'s signed game package from {profile.Package.PackageVersion} to {package.Manifest.PackageVersion}.")
                 .ConfigureAwait(false);
             try
             {
@@ -156,6 +159,36 @@ internal sealed partial class BuiltInGamePackageRegistry
         var snapshot = await bsi.ApplyPendingAsync(expectedUpdateToken, cancellationToken).ConfigureAwait(false);
         var catalog = await BuildCatalogAsync(snapshot, cancellationToken).ConfigureAwait(false);
         return await PrepareSetupPortsAsync(catalog, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Artwork of the asked-for Gallery packages, in the order asked, cut to the reply budget.
+    /// Packages with no artwork, or a host without the signed Gallery, answer with no image.
+    /// </summary>
+    public async Task<GamePackageArtworkResult> GetGalleryArtworkAsync(IReadOnlyList<string> packageIds,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(packageIds);
+        IReadOnlyDictionary<string, string?> artwork = new Dictionary<string, string?>(StringComparer.Ordinal);
+        if (bsm is not null)
+        {
+            var state = await bsm.LoadAsync(cancellationToken).ConfigureAwait(false);
+            artwork = state.Gallery.GalleryArtworkByPackageId.ToDictionary(
+                static pair => pair.Key, static pair => (string?)pair.Value, StringComparer.Ordinal);
+        }
+        return GameAdapterArtworkProjection.SelectReply(packageIds, artwork);
+    }
+
+    /// <summary>
+    /// Downloads and checks one signed game package so the Gallery can add it, and answers with
+    /// the catalog that now holds it.
+    /// </summary>
+    public async Task<GamePackageCatalogResult> PrepareGamePackageAsync(string packageId,
+        CancellationToken cancellationToken, IOperationSteps? steps = null)
+    {
+        var repository = bsm ?? throw new InvalidOperationException("Signed game packages are unavailable.");
+        var result = await repository.PrepareAsync(packageId, cancellationToken, steps).ConfigureAwait(false);
+        return await PrepareSetupPortsAsync(CreateV2CatalogResult(result, true), cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<GamePackageCatalogResult> BuildCatalogAsync(OnlineGamePackageCatalogSnapshot snapshot,
@@ -243,8 +276,8 @@ internal sealed partial class BuiltInGamePackageRegistry
         // changing that message prefix elsewhere changes the reported state.
         var state = !snapshot.RepositoryCheckSucceeded
             ? snapshot.RepositoryStatusMessage.StartsWith("The signed package repository has not been checked", StringComparison.Ordinal)
-                ? GamePackageRepositoryCheckState.NeverChecked
-                : GamePackageRepositoryCheckState.Unavailable
+                ? GamePackageRepositoryCheckState.NotChecked
+                : GamePackageRepositoryCheckState.Failed
             : candidateChangeCount > 0 && snapshot.ExpectedUpdateToken is not null
                 ? GamePackageRepositoryCheckState.UpdateAvailable
                 : GamePackageRepositoryCheckState.UpToDate;
@@ -310,7 +343,8 @@ internal sealed partial class BuiltInGamePackageRegistry
 
     public async Task<AddGameServerResult> AddAsync(
         AddGameServerPayload payload,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        InstallationActivityContext? activity = null)
     {
         ArgumentNullException.ThrowIfNull(payload);
         // Every mutating entry point takes this one-slot gate, so an add and an adapter update
@@ -430,9 +464,9 @@ internal sealed partial class BuiltInGamePackageRegistry
                         // cancel an otherwise valid download.
                         try
                         {
-                            var start = await bsj.StartWhileLifecycleHeldAsync(profile, token).ConfigureAwait(false);
+                            var start = await bsj.StartWhileLifecycleHeldAsync(profile, token, activity).ConfigureAwait(false);
                             queuedStatus = start.Status;
-                            queued = start.Status.State == GamePackageInstallationState.Downloading;
+                            queued = start.Status.State == GamePackageInstallationState.Installing;
                         }
                         catch (Exception exception) when (exception is not OperationCanceledException)
                         {
@@ -500,7 +534,7 @@ internal sealed partial class BuiltInGamePackageRegistry
         var status = await bsg.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
         // An in-progress download is reported as it is, without looking for the executable, since
         // a partial install may already contain it.
-        if (status is not null && status.State == GamePackageInstallationState.Downloading)
+        if (status is not null && status.State == GamePackageInstallationState.Installing)
         {
             return status;
         }
@@ -594,7 +628,8 @@ internal sealed partial class BuiltInGamePackageRegistry
             maxPlayers: maxPlayers,
             gamePort: gamePort,
             password: GetPasswordSetting(settings, "password"),
-            allowPublicFirewall: allowPublicFirewall);
+            profileId: Guid.NewGuid(),
+            allowPublicFirewallProfile: allowPublicFirewall);
     }
 
     private ServerProfile CreateWindRoseProfile(
@@ -617,9 +652,9 @@ internal sealed partial class BuiltInGamePackageRegistry
             useDirectConnection: useDirectConnection,
             directConnectionPort: directPort,
             serverName: GetSetting(settings, "server-name", DefaultGameName.Create()),
-            gamePassword: GetPasswordSetting(settings, "password"),
-            maxPlayerCount: ParseIntegerSetting(settings, "max-players", 10, 1, 100),
-            allowPublicFirewall: ParseBooleanSetting(settings, "allow-public-firewall", false));
+            password: GetPasswordSetting(settings, "password"),
+            maximumPlayers: ParseIntegerSetting(settings, "max-players", 10, 1, 100),
+            allowPublicFirewallProfile: ParseBooleanSetting(settings, "allow-public-firewall", false));
     }
 
     private ServerProfile CreateValheimProfile(
@@ -637,12 +672,12 @@ internal sealed partial class BuiltInGamePackageRegistry
         var password = GetPasswordSetting(settings, "password");
         ValidateGamePassword(password, "Valheim", minimumLength: 5, maximumLength: 64, allowEmpty: false);
         return ValheimProfileFactory.Create(
-            displayName: GetSetting(settings, "server-name", DefaultGameName.Create()),
+            serverName: GetSetting(settings, "server-name", DefaultGameName.Create()),
             worldName: GetSetting(settings, "world-name", DefaultGameName.Create()),
             password: password,
             gamePort: ParseIntegerSetting(settings, "game-port", 2456, 1, 65534),
-            allowCrossplay: ParseBooleanSetting(settings, "crossplay", false),
-            allowPublicFirewall: ParseBooleanSetting(settings, "allow-public-firewall", false));
+            crossplay: ParseBooleanSetting(settings, "crossplay", false),
+            allowPublicFirewallProfile: ParseBooleanSetting(settings, "allow-public-firewall", false));
     }
 
     private ServerProfile CreateIcarusProfile(
@@ -665,13 +700,13 @@ internal sealed partial class BuiltInGamePackageRegistry
         ValidateGamePassword(adminPassword, "Icarus admin", minimumLength: 0, maximumLength: 64, allowEmpty: true);
         var maxPlayers = ParseIntegerSetting(settings, "max-players", 8, 1, 8);
         return IcarusProfileFactory.Create(
-            displayName: GetSetting(settings, "server-name", DefaultGameName.Create()),
+            serverName: GetSetting(settings, "server-name", DefaultGameName.Create()),
             gamePort: ParseIntegerSetting(settings, "game-port", 17777, 1, 65535),
             queryPort: ParseIntegerSetting(settings, "query-port", 27015, 1, 65535),
-            password: password,
+            joinPassword: password,
             adminPassword: adminPassword,
-            maxPlayers: maxPlayers,
-            allowPublicFirewall: ParseBooleanSetting(settings, "allow-public-firewall", false),
+            maximumPlayers: maxPlayers,
+            allowPublicFirewallProfile: ParseBooleanSetting(settings, "allow-public-firewall", false),
             stayOnLoadedMap: ParseBooleanSetting(settings, "stay-on-loaded-map", false));
     }
 
@@ -967,6 +1002,39 @@ internal sealed partial class BuiltInGamePackageRegistry
     /// be resolved, adding is blocked for every package rather than suggesting ports that might
     /// clash.
     /// </summary>
+    /// <summary>
+    /// The catalog answer for the signed Gallery: its packages as the active snapshot lists them,
+    /// and the repository state of the last check. refreshed marks an answer from a check made
+    /// now rather than from the held state.
+    /// </summary>
+    private static GamePackageCatalogResult CreateV2CatalogResult(GameAdapterGalleryRepositoryV2Result result,
+        bool refreshed)
+    {
+        var gallery = result.Gallery;
+        var verified = gallery.CatalogSequence is not null;
+        return new GamePackageCatalogResult
+        {
+            Packages = gallery.GalleryPackages,
+            SourceKind = !verified ? GamePackageCatalogSourceKind.Unavailable
+                : refreshed && result.RepositoryCheckState != GamePackageRepositoryCheckState.Failed
+                    ? GamePackageCatalogSourceKind.Online
+                    : GamePackageCatalogSourceKind.VerifiedCache,
+            IsVerified = verified,
+            Sequence = gallery.CatalogSequence,
+            VerifiedAtUtc = gallery.ActivatedAtUtc,
+            IsStaleCache = verified && result.RepositoryCheckState == GamePackageRepositoryCheckState.Failed,
+            StatusMessage = verified
+                ? "The signed game package Gallery is active."
+                : "No signed game package Gallery is active yet.",
+            RepositoryCheckState = result.RepositoryCheckState,
+            AvailableChangeCount = result.AvailableChangeCount,
+            AvailablePackageVersions = result.AvailablePackageVersions,
+            ExpectedUpdateToken = result.ExpectedUpdateToken,
+            RepositoryStatusMessage = result.RepositoryStatusMessage ?? "The signed game package repository has not been checked.",
+            PackageRefusals = result.Refusals
+        };
+    }
+
     private async Task<GamePackageCatalogResult> PrepareSetupPortsAsync(
         GamePackageCatalogResult catalog,
         CancellationToken token)
@@ -978,6 +1046,7 @@ internal sealed partial class BuiltInGamePackageRegistry
             return catalog with
             {
                 SetupPortReservations = reservations,
+                ServerNamesInUse = profiles.Select(static profile => profile.DisplayName).ToArray(),
                 Packages = catalog.Packages.Select(package => package with
                 {
                     SetupFields = GameSetupPortPolicy.SuggestDefaults(package.SetupFields, reservations)

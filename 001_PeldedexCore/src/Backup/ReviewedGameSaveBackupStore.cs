@@ -77,7 +77,7 @@ public abstract class ReviewedGameSaveBackupStore
     {
         string[] files = SaveFiles(destination);
         if (CountActiveWorlds(files) == 0)
-            throw new InvalidDataException("There is no world to back up.");
+            throw new InvalidDataException(EmptySaveData.Message);
         string directory = _paths.ResolveRootRelative($"Data/Backups/Servers/{profileId:D}/Reviewed/{_packageId}");
         Directory.CreateDirectory(directory);
         string marker = kind == ServerBackupKind.PreRestoreSafety ? "prerestore" : "manual";
@@ -258,12 +258,16 @@ public abstract class ReviewedGameSaveBackupStore
     private bool IsSaveFile(string name) => _kind switch
     {
         ReviewedGameSaveKind.Conan => ConanSaveBackupStore.IsSaveFile(name),
+        ReviewedGameSaveKind.Valheim => ValheimSaveBackupStore.IsSaveFile(name),
+        ReviewedGameSaveKind.Icarus => IcarusSaveBackupStore.IsSaveFile(name),
         _ => throw new NotSupportedException("This build holds no save rules for the game."),
     };
 
     private bool IsActiveWorld(string name) => _kind switch
     {
         ReviewedGameSaveKind.Conan => ConanSaveBackupStore.IsActiveDatabase(name),
+        ReviewedGameSaveKind.Valheim => ValheimSaveBackupStore.IsActiveWorld(name),
+        ReviewedGameSaveKind.Icarus => IcarusSaveBackupStore.IsSaveFile(name),
         _ => throw new NotSupportedException("This build holds no save rules for the game."),
     };
 

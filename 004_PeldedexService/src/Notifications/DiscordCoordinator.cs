@@ -8,12 +8,9 @@ using Microsoft.Extensions.Logging;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Discord;
 using Peldedex.Core.Ipc;
-using Peldedex.Core.Isolation;
-using Peldedex.Core.Logging;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Power;
 using Peldedex.Core.Runtime;
-using Peldedex.Core.Startup;
 using Peldedex.Discord;
 using Peldedex.Service.Games;
 using Peldedex.Service.HostPower;
@@ -386,7 +383,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 
     internal static string CreateStartupCommandText(int configuredServers, string managerPrefix, IReadOnlyList<DiscordGameCommandRegistration> registrations)
         => $"Peldedex Dedicated Server Manager started. Installed servers: {configuredServers}.\n"
-            + DiscordGameCommandRegistry.Help(new DiscordCommand(DiscordCommandKind.Help, DiscordCommandNamespace.Manager), managerPrefix, registrations);
+            + DiscordGameCommandRegistry.Help(new DiscordCommand(DiscordCommandKind.Help, DiscordCommandNamespace.Manager, null, null, null), managerPrefix, registrations);
 
     private async Task NotifyLifecycleAsync(string message, CancellationToken hostToken)
     {
@@ -463,7 +460,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         // exists.
         if (configuration.Enabled && secrets.Webhooks.Count > 0)
         {
-            await ObserveServerActivityAsync(configuration, secrets, stoppingToken).ConfigureAwait(false);
+            await ObserveManagedServersAsync(configuration, secrets, stoppingToken).ConfigureAwait(false);
         }
         if (!configuration.BotCommandsEnabled)
         {
@@ -525,10 +522,10 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
         foreach (var element in document.RootElement.EnumerateArray().Reverse())
         {
             await ProcessMessageAsync(
-                configuration,
-                secrets,
-                target.ChannelId,
                 element,
+                configuration,
+                target.ChannelId,
+                secrets,
                 token).ConfigureAwait(false);
         }
         // The failure counter resets only after every message on the page has been processed.
