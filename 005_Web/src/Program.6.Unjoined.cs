@@ -1,6 +1,9 @@
-// Routes of Program.6.cs that no Service operation serves (staged mod change clearing, mod revert and
-// upload, whitelist, server console, Peldedex update, managed ports retry): neither the Service's
-// handler table nor Core holds their operations, payloads or results. Kept here, out of the build.
+// Routes of Program.6.cs that no Service operation serves, checked against the Service's handler table
+// (Pipe/PipeOperationTable.cs and the *PipeHandlers.cs families): clearing one staged mod change by its
+// id or every staged change of every server (the Service discards only one server's staged set), reverting
+// one staged mod file, uploading a mod file's bytes (the Service imports a pack from a path), the server
+// whitelist, the server console session and command, and starting an update uninstall (the Service only
+// checks for and prepares an update, Desktop only). Kept here, out of the build.
 
 // Upload cap for mod files: 20 * 1024 * 1024 = 20,971,520 bytes, checked against Content-Length
 // before any body bytes are read.
@@ -156,19 +159,6 @@ app.MapPost(
             return WebApiPresentation.Failure(exception);
         }
     });
-app.MapGet("/api/update", async (PeldedexServiceClient service, CancellationToken token) =>
-{
-    try
-    {
-        var status = await service.SendAsync<UpdateStatusResult>(PipeOperation.GetUpdateStatus, token);
-        return Results.Ok(new { Sent = true, Status = status });
-    }
-    catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-    {
-        return WebApiPresentation.Failure(exception);
-    }
-});
-
 app.MapPost("/api/update", async (PeldedexServiceClient service, CancellationToken token) =>
 {
     try
@@ -190,23 +180,6 @@ app.MapPost("/api/update", async (PeldedexServiceClient service, CancellationTok
     }
 });
 
-app.MapPost("/api/ports/retry", async (PeldedexServiceClient service, CancellationToken token) =>
-{
-    try
-    {
-        var status = await service.SendAsync<ManagedPortsStatus>(PipeOperation.RetryManagedPorts, token);
-        return Results.Ok(new
-        {
-            Sent = true,
-            status.LastError,
-            Status = status
-        });
-    }
-    catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
-    {
-        return WebApiPresentation.Failure(exception);
-    }
-});
 static async Task<AuxiliaryFileUploadPayload> ReadAuxiliaryUploadAsync(Guid profileId, HttpRequest request, CancellationToken token)
 {
     // Rejects a missing, zero or chunked length as well as anything over 20 MiB. The length must

@@ -16,6 +16,7 @@ using Peldedex.Core.Networking;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Power;
 using Peldedex.Core.Runtime;
+using Peldedex.Core.Updates;
 using Peldedex.Web;
 using Microsoft.AspNetCore.Http.Json;
 using Microsoft.Net.Http.Headers;
@@ -407,6 +408,41 @@ app.MapPost("/api/support/developer-log", async (SendLogWebRequest request, Peld
     }
 });
 
+// The update status is the Service's update check.
+app.MapGet("/api/update", async (PeldedexServiceClient service, CancellationToken token) =>
+{
+    try
+    {
+        var status = await service.SendAsync<PeldedexUpdateCheckResult>(PipeOperation.CheckForPeldedexUpdate, token);
+        return Results.Ok(new { Sent = true, Status = status });
+    }
+    catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
+    {
+        return WebApiPresentation.Failure(exception);
+    }
+});
+
+// A retry applies the saved managed port rules again, as the Desktop's apply does.
+app.MapPost("/api/ports/retry", async (PeldedexServiceClient service, CancellationToken token) =>
+{
+    try
+    {
+        var status = await service.SendAsync<ApplyManagedPortsPayload, ManagedPortsStatus>(
+            PipeOperation.ApplyManagedPorts,
+            new ApplyManagedPortsPayload(new ManagedPortsApplyPayload(TakeOwnershipOfLegacyRules: true)),
+            token);
+        return Results.Ok(new
+        {
+            Sent = true,
+            LastError = status.Detail,
+            Status = status
+        });
+    }
+    catch (Exception exception) when (WebApiPresentation.IsServiceUnavailable(exception))
+    {
+        return WebApiPresentation.Failure(exception);
+    }
+});
 
 app.MapPatch("/api/schedule", async (HttpRequest request, PeldedexServiceClient service, CancellationToken token) =>
 {

@@ -168,6 +168,12 @@ document.getElementById("developer-log").addEventListener("submit", event => {
 document.getElementById("wrong-router").addEventListener("click", () =>
   run(() => call("POST", "/api/ports/report-wrong-router", { wrongRouter: true })));
 
+document.getElementById("ports-retry").addEventListener("click", () =>
+  run(() => call("POST", "/api/ports/retry")));
+
+document.getElementById("update").addEventListener("click", () =>
+  run(() => call("GET", "/api/update")));
+
 loadHost();
 refresh();
 setInterval(refresh, 10000);

@@ -99,6 +99,8 @@ public sealed class WebAppTests
             Assert.Equal(HttpStatusCode.ServiceUnavailable, (await PostAsync(client, $"/api/servers/{id}/{action}")).StatusCode);
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.GetAsync($"/api/servers/{id}/mods")).StatusCode);
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await PostAsync(client, "/api/full-debug-logs", new { enabled = true })).StatusCode);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.GetAsync("/api/update")).StatusCode);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await PostAsync(client, "/api/ports/retry")).StatusCode);
     }
 
     [Fact]
