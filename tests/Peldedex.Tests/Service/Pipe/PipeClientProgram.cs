@@ -11,6 +11,11 @@ internal static class PipeClientProgram
 {
     public static async Task<int> Main(string[] args)
     {
+        if (args is ["web-client", var home])
+        {
+            return await Peldedex.Tests.Web.WebClientProgram.RunAsync(home);
+        }
+
         if (args is not ["pipe-client", var root])
         {
             return 2;

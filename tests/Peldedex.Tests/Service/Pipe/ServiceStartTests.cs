@@ -7,8 +7,12 @@ namespace Peldedex.Tests.Service.Pipe;
 /// its pipe from a client process whose executable stands inside that root, the only clients the
 /// Service identifies.
 /// </summary>
+[Collection(Collection)]
 public sealed class ServiceStartTests : IDisposable
 {
+    /// <summary>The Service's pipe name is fixed, so the tests that start a Service run one at a time.</summary>
+    internal const string Collection = "Service process";
+
     private readonly string _home = Directory.CreateTempSubdirectory("peldedex-service-").FullName;
 
     public void Dispose() => Directory.Delete(_home, recursive: true);
@@ -21,14 +25,7 @@ public sealed class ServiceStartTests : IDisposable
         using var service = Process.Start(Start(dotnet, false, "exec", Path.Combine(output, "Peldedex.Service.dll"), "--home", _home))!;
         try
         {
-            // A copy of the dotnet host inside the root runs the client; the runtime it loads stays
-            // where it is installed.
-            var clientDirectory = Directory.CreateDirectory(Path.Combine(_home, "App", "Client")).FullName;
-            var clientHost = Path.Combine(clientDirectory, "dotnet");
-            File.Copy(dotnet, clientHost);
-            var dotnetRoot = Path.GetDirectoryName(dotnet)!;
-            Directory.CreateSymbolicLink(Path.Combine(clientDirectory, "host"), Path.Combine(dotnetRoot, "host"));
-            Directory.CreateSymbolicLink(Path.Combine(clientDirectory, "shared"), Path.Combine(dotnetRoot, "shared"));
+            var clientHost = ClientHost(Path.Combine(_home, "App", "Client"));
             using var client = Process.Start(Start(clientHost, true, "exec",
                 "--runtimeconfig", Path.Combine(output, "Peldedex.Tests.runtimeconfig.json"),
                 "--depsfile", Path.Combine(output, "Peldedex.Tests.deps.json"),
@@ -55,7 +52,23 @@ public sealed class ServiceStartTests : IDisposable
         }
     }
 
-    private static ProcessStartInfo Start(string fileName, bool readOutput, params string[] arguments)
+    /// <summary>
+    /// A copy of the dotnet host inside the root runs the client; the runtime it loads stays where
+    /// it is installed.
+    /// </summary>
+    internal static string ClientHost(string clientDirectory)
+    {
+        var dotnet = DotnetHost();
+        Directory.CreateDirectory(clientDirectory);
+        var clientHost = Path.Combine(clientDirectory, "dotnet");
+        File.Copy(dotnet, clientHost);
+        var dotnetRoot = Path.GetDirectoryName(dotnet)!;
+        Directory.CreateSymbolicLink(Path.Combine(clientDirectory, "host"), Path.Combine(dotnetRoot, "host"));
+        Directory.CreateSymbolicLink(Path.Combine(clientDirectory, "shared"), Path.Combine(dotnetRoot, "shared"));
+        return clientHost;
+    }
+
+    internal static ProcessStartInfo Start(string fileName, bool readOutput, params string[] arguments)
     {
         var start = new ProcessStartInfo(fileName) { RedirectStandardOutput = readOutput, UseShellExecute = false };
         foreach (var argument in arguments)
@@ -67,7 +80,7 @@ public sealed class ServiceStartTests : IDisposable
     }
 
     /// <summary>The dotnet host that runs these tests, with any link resolved.</summary>
-    private static string DotnetHost()
+    internal static string DotnetHost()
     {
         var path = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? Environment.ProcessPath!;
         return File.ResolveLinkTarget(path, returnFinalTarget: true)?.FullName ?? path;
