@@ -1479,8 +1479,8 @@ internal sealed class ConsoleOwnerGameOwnerLifetime
                 var prepared = TerrariaConsoleConfigurationPolicy.Prepare(
                     baseBytes,
                     flatValues);
-                existingCandidate = prepared.WorldPath;
-                freshCandidate = prepared.Creation;
+                existingCandidate = prepared.ExistingCandidate;
+                freshCandidate = prepared.FreshCandidate;
                 // The existing target is captured before the decision, because a Fresh decision is
                 // refused when a derived file already exists.
                 ReadOriginalTarget();
