@@ -204,6 +204,51 @@ internal sealed partial class RemotePortalCoordinator
     }
 
     /// <summary>
+    /// Before the supervisor restarts a crashed server, tests its fixed ports from outside while
+    /// they are free, within <paramref name="budget"/>. Returns a one-line summary, or null when no
+    /// route or port can be tested or the test did not finish in time.
+    /// </summary>
+    internal async Task<string?> TryRunCrashRecoveryExternalCheckAsync(Guid profileId, TimeSpan budget, CancellationToken cancellationToken)
+    {
+        using var bounded = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        bounded.CancelAfter(budget);
+        try
+        {
+            var usesPeldedexCa = await UsesPeldedexCaAsync(bounded.Token).ConfigureAwait(false);
+            if (!usesPeldedexCa && !(await configurationStore.GetAsync(bounded.Token).ConfigureAwait(false)).Enabled)
+            {
+                return null;
+            }
+
+            var profile = await supervisor.GetProfileAsync(profileId, bounded.Token).ConfigureAwait(false);
+            var endpoints = TemporaryEndpointHelperCommand.GetCodeOwnedEndpoints(profile)
+                .OrderBy(endpoint => endpoint.Protocol)
+                .ThenBy(endpoint => endpoint.Port)
+                .ToArray();
+            if (endpoints.Length == 0)
+            {
+                return null;
+            }
+
+            var connectivity = usesPeldedexCa
+                ? (await TestExternalAccessViaPeldedexCaAsync(profile, endpoints, recordManualAttempt: false, bounded.Token).ConfigureAwait(false)).ExternalConnectivity
+                : (await ProbeServerExternalPortAsync(profileId, profile, budget, bounded.Token).ConfigureAwait(false)).ExternalConnectivity;
+            var open = endpoints.Count(endpoint => connectivity?.Checks.Any(check =>
+                string.Equals(check.CheckId, EchoCheckId(profile, endpoint.Protocol, endpoint.Port), StringComparison.Ordinal) &&
+                check.Status == ExternalCheckStatus.Open) == true);
+            return $"{open} of {endpoints.Length} fixed port(s) answered from outside";
+        }
+        catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            logger.LogWarning(
+                "The external port check before restarting {ProfileId} did not complete ({ExceptionType})",
+                profileId,
+                exception.GetType().Name);
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Retests, in the background, the fixed ports of each stopped, installed server that is due:
     /// a passed server again after the refresh interval, a failed one after a retry interval that
     /// doubles with each failure up to its maximum. The outside port tester takes one server a
