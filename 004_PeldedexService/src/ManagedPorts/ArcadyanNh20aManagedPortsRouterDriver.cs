@@ -12,7 +12,7 @@ namespace Peldedex.Service.ManagedPorts;
 internal sealed class ArcadyanNh20aManagedPortsRouterDriver(
     IArcadyanNh20aEvidenceSource? evidenceSource = null,
     Func<ManagedPortsConfiguration, ArcadyanNh20aHttpTransport>? transportFactory = null,
-    RouterDefinitionProvider? definitions = null) : IManagedPortsRouterDriver, IManagedPortsRouterOperations, IManagedPortsRouterReservations
+    RouterDefinitionProvider? verifiedDefinition = null) : IManagedPortsRouterDriver, IManagedPortsRouterOperations, IManagedPortsRouterReservations
 {
     internal static readonly ManagedPortsRouterDriverDescriptor DescriptorValue = new(
         "arcadyan-nh20a", "Arcadyan NH20A Port Forwarding",
@@ -80,7 +80,7 @@ internal sealed class ArcadyanNh20aManagedPortsRouterDriver(
     }
 
     private async Task<IReadOnlyList<string>> AcceptedModelsAsync(CancellationToken cancellationToken) =>
-        (await (definitions ?? RouterDefinitionProvider.BuiltInOnly).GetAsync(cancellationToken).ConfigureAwait(false))
+        (await (verifiedDefinition ?? RouterDefinitionProvider.BuiltInOnly).GetAsync(cancellationToken).ConfigureAwait(false))
             .For(DescriptorValue.Id).Models;
 
     private async Task<T> WithTransportAsync<T>(

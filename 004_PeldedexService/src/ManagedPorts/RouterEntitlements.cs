@@ -56,9 +56,9 @@ internal sealed partial class RouterEntitlements : IRouterPackageSource
         Uri? route = null,
         IReadOnlyDictionary<string, string>? keys = null,
         ILogger? logger = null,
-        TimeProvider? time = null)
+        TimeProvider? timeProvider = null)
     {
-        this.time = time ?? TimeProvider.System;
+        this.time = timeProvider ?? TimeProvider.System;
         this.paths = paths ?? throw new ArgumentNullException(nameof(paths));
         this.signer = signer ?? throw new ArgumentNullException(nameof(signer));
         this.http = http ?? throw new ArgumentNullException(nameof(http));
