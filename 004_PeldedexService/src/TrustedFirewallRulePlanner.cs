@@ -274,6 +274,8 @@ internal static class TrustedFirewallRulePlanner
 
         internal bool? HostPublicProfileConsent { get; init; }
 
+        internal bool HasFixedPorts => StartPort is not null && EndPort is not null;
+
         public FirewallRulePlan ToFirewallPlan(Guid profileId, PeldedexPaths paths, bool includePublicProfile)
         {
             string ruleName = FirewallCommand.GetRuleName(profileId, RuleId);
