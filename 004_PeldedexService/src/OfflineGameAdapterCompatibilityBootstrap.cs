@@ -2,10 +2,13 @@ using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
+using Peldedex.Service.Packages;
 using Microsoft.Extensions.DependencyInjection;
 using Peldedex.Service.GameAdapters;
+using Peldedex.Service.Firewall;
 using Peldedex.Service.Packages;
 using Peldedex.Service.Supervisor;
+using Peldedex.Service.Updates;
 namespace Peldedex.Service;
 
 internal sealed class OfflineGameAdapterCompatibilityBootstrap
@@ -109,7 +112,7 @@ internal sealed class OfflineGameAdapterCompatibilityBootstrap
         if (!Path.IsPathFullyQualified(selectedApplicationRoot))
             throw new InvalidDataException("The compatibility application root must be absolute.");
         var root = Path.Combine(selectedApplicationRoot, "App", "Service", "Compatibility");
-        using var downloader = await OfflineCompatibilityBundle
+        var downloader = await OfflineCompatibilityBundle
             .OpenAsync(selectedApplicationRoot, root, catalogUri, catalogTrust, hostVersion, token)
             .ConfigureAwait(false);
         var repositoryPaths = new GameAdapterRepositoryV2Paths(paths);
@@ -117,7 +120,7 @@ internal sealed class OfflineGameAdapterCompatibilityBootstrap
             endpoint, downloader, catalogTrust, packageTrust, hostVersion, clock, repositoryPaths);
         var staged = await staging.FetchAndStageAsync(token).ConfigureAwait(false);
         var highWater = await new GameAdapterRepositoryV2Storage(repositoryPaths)
-            .ReadHighWaterAsync(catalogUri, catalogTrust.SigningKeyId, token).ConfigureAwait(false)
+            .ReadHighWaterAsync(catalogUri, GameAdapterTrustKeys.SigningKeyIds(catalogTrust), token).ConfigureAwait(false)
             ?? throw new InvalidDataException("The staged compatibility acceptance is absent.");
         var candidates = new Dictionary<string, CompiledGameAdapterPackageV2>(StringComparer.Ordinal);
         foreach (var package in staged.Packages)
@@ -130,7 +133,7 @@ internal sealed class OfflineGameAdapterCompatibilityBootstrap
             // The 1048576-byte request cap is tighter than the 4194304-byte archive cap used when
             // the bundle was read. A larger bundled archive fails here.
             var bytes = await downloader.DownloadAsync(new Uri(package.CatalogEntry.PackageUri), 1048576, token).ConfigureAwait(false);
-            var verified = GameAdapterPackageV2Codec.VerifyArchive(bytes, trust, hostVersion, acceptance, admitAsCurrent: true);
+            var verified = GameAdapterPackageV2Codec.VerifyArchive(bytes, trust, hostVersion, acceptance, enforceCompatibility: true);
             // Add throws on a duplicate package id, so two staged packages can never both claim
             // one id.
             candidates.Add(verified.Manifest.PackageId, GameAdapterPackageV2Compiler.Compile(verified));

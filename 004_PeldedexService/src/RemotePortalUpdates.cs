@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
+using Peldedex.Service.Updates;
 
 namespace Peldedex.Service;
 
@@ -27,7 +28,7 @@ internal sealed record OnlineGamePackageCatalogSnapshot(
     internal static OnlineGamePackageCatalogSnapshot Unavailable(string status) =>
         new(
             Array.Empty<OnlineGamePackageDescription>(),
-            GamePackageCatalogSourceKind.None,
+            GamePackageCatalogSourceKind.Unavailable,
             IsVerified: false,
             Sequence: null,
             PublishedAtUtc: null,
@@ -95,18 +96,6 @@ internal sealed class EmbeddedGamePackageCatalogTrust : IGamePackageCatalogTrust
     /// </summary>
     public bool Verify(ReadOnlySpan<byte> content, ReadOnlySpan<byte> signature) =>
         updateTrust.IsConfigured && updateTrust.Verify(content, signature);
-}
-
-internal sealed class CurrentPeldedexVersion : ICurrentPeldedexVersion
-{
-    public Version Version { get; } = Parse();
-
-    /// <summary>
-    /// Only major.minor.build are kept; a missing assembly version becomes 0.0.0.
-    /// </summary>
-    private static Version Parse() => Version.Parse(
-        typeof(CurrentPeldedexVersion).Assembly.GetName().Version?.ToString(3)
-        ?? "0.0.0");
 }
 
 internal sealed class HttpGamePackageCatalogDownloader : IGamePackageCatalogDownloader, IDisposable

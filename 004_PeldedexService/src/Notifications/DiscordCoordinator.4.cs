@@ -41,7 +41,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 				{
 					// Every listed failure is logged by type, but only an
 					// InvalidOperationException's message reaches the post.
-					eua.LogInformation("The client pack for the Discord mods post could not be made ({FailureType}).", exception.GetType().Name);
+					_logger.LogInformation("The client pack for the Discord mods post could not be made ({FailureType}).", exception.GetType().Name);
 					// Only the refusal the panel carries verbatim gets a line (D183).
 					if (exception is InvalidOperationException)
 						packLine = "Peldedex could not make the client pack: " + exception.Message;
@@ -51,7 +51,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 			{
 				// A scheduled post never waits: the pack rides along when one is ready, one being built is
 				// joined (D181), or a build is due and started — the next post carries it.
-				pack = mods.CachedClientPackOrStartBuild(profileId, result.Generation, adoptOnly: true);
+				pack = mods.CachedClientPackOrStartBuild(profileId, result.Generation);
 				if (pack is null)
 				{
 					var refusal = mods.ClientPackRefusal(profileId, result.Generation);
@@ -96,7 +96,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 		}
 		// Mods without a valid HTTPS link are left out of the messages. Workshop titles also carry
 		// their version number.
-		lines.AddRange(players.Required.Where(mod => IsPublicLink(mod.ProjectUrl)).Select(mod => $"`{LinkTitle(mod.Source == Peldedex.Core.Mods.ModSourceKind.Workshop ? mod.Title + " " + mod.VersionNumber : mod.Title)}` <{mod.ProjectUrl}>"));
+		lines.AddRange(players.Required.Where(mod => IsPublicLink(mod.ProjectUrl)).Select(mod => $"`{LinkTitle(mod.Source == Peldedex.Core.Mods.ModSourceKind.SteamWorkshop ? mod.Title + " " + mod.VersionNumber : mod.Title)}` <{mod.ProjectUrl}>"));
 		// The ceiling sits under the API length limit: every mod a join needs is linked, and none is dropped to fit (D172).
 		return DiscordPresentation.SplitLines(lines, 1955);
 	}
@@ -193,7 +193,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 			if (linksFollow)
 				players2 = players2 with { Required = Array.Empty<ServerModItem>(), CollectionUrl = null };
 			// The first line of the share text is dropped; only its tail joins the card.
-			var shareTail = PlayerModsPresentation.ShareText(serverName, players2, maximumDeliveredMods: 15).Split('\n').Skip(1);
+			var shareTail = PlayerModsPresentation.ShareText(serverName, players2, maximumLines: 15).Split('\n').Skip(1);
 			var shareStart = lines.Count;
 			lines.AddRange(shareTail);
 			if (attachedPackName is not null)
@@ -251,7 +251,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 					// abandons this part and every part after it.
 					if (response.StatusCode != HttpStatusCode.TooManyRequests || attempt > 0)
 					{
-						eua.LogWarning("Discord did not accept the mod links after a command reply ({StatusCode}).", (int)response.StatusCode);
+						_logger.LogWarning("Discord did not accept the mod links after a command reply ({StatusCode}).", (int)response.StatusCode);
 						return;
 					}
 					await DelayForRateLimitAsync(response, token).ConfigureAwait(false);
@@ -262,7 +262,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 		catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
 		catch (Exception exception) when (exception is HttpRequestException or IOException or OperationCanceledException)
 		{
-			eua.LogWarning("The mod links after a command reply were not delivered ({FailureType}).", exception.GetType().Name);
+			_logger.LogWarning("The mod links after a command reply were not delivered ({FailureType}).", exception.GetType().Name);
 		}
 	}
 
@@ -270,7 +270,7 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 		"Testing Discord",
 		["Read Discord settings", "Test webhook if enabled", "Find channel if enabled", "Test bot if enabled"],
 		null,
-		PeldedexActivityOperation.DiscordTest,
+		PeldedexActivityOperation.Discord,
 		"Discord end-to-end test",
 		"The Discord end-to-end test completed successfully.");
 	internal static readonly TimeSpan IcarusPlayerHandoffGracePeriod = TimeSpan.FromSeconds(60);
@@ -325,7 +325,11 @@ internal sealed partial class DiscordCoordinator : PeriodicWorker, IDigestDiscor
 		}
 	}
 
-	sealed partial record ObservedDiscordServer(
+	/// <summary>
+	/// Pairs the state observed on the server with what was last announced to the channel, so both
+	/// travel together.
+	/// </summary>
+	sealed record ObservedDiscordServer(
 		ServerState State,
 		IReadOnlySet<string> OnlinePlayerNames,
 		bool PlayerEvidenceReliable,

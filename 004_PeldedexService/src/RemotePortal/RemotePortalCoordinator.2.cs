@@ -52,7 +52,7 @@ internal sealed partial class RemotePortalCoordinator
             // Keep all profile-derived declarations for offline topology that
             // already published them. This never starts, publishes, or refreshes
             // a server merely because it appears in the catalogue.
-            var reportedIsRunning = server.State is ServerState.Running or ServerState.PartiallyDegraded;
+            var reportedIsRunning = server.State is ServerState.Running or ServerState.Degraded;
             output.AddRange(await ResolveLiveExternalChecksAsync(profile, reportedIsRunning, cancellationToken).ConfigureAwait(false));
         }
 
@@ -160,7 +160,7 @@ internal sealed partial class RemotePortalCoordinator
                     FailureConfirmationSeconds = definition.FailureConfirmationSeconds,
                     FailureThreshold = definition.FailureThreshold,
                     TimeoutMilliseconds = definition.TimeoutMilliseconds,
-                    Status = ExternalCheckStatus.Unknown,
+                    Status = ExternalCheckStatus.Pending,
                     PublicAddress = publicIpv4,
                 }));
         }
@@ -385,7 +385,7 @@ internal sealed partial class RemotePortalCoordinator
         // key, the persisted state is reported as is.
         if (storedApiKey && !usableApiKey)
         {
-            connectionState = RemotePortalConnectionState.Error;
+            connectionState = RemotePortalConnectionState.Unavailable;
             connectionDetail = "A protected Remote Portal API key is stored but unavailable or invalid; replace it in Peldedex Desktop.";
         }
 
