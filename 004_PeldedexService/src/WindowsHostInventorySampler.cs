@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Linq;
 using Peldedex.Core.Ipc;
+using Peldedex.Service.Diagnostics;
 using Microsoft.Win32;
 
 namespace Peldedex.Service;

@@ -6,6 +6,7 @@ using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Peldedex.Service.Activity;
 using Peldedex.Service.GameAdapters;
+using Peldedex.Service.Games;
 
 namespace Peldedex.Service.Packages;
 
