@@ -67,4 +67,30 @@ public sealed class WebRequestSecurityTests
             Assert.Equal(HttpStatusCode.OK, (await PostAsync("http://localhost", token)).StatusCode);
         }
     }
+
+    [Fact]
+    public async Task HostMustNameThisPortAndOriginMustBeThisPagesSchemeHostAndPort()
+    {
+        var (host, client, security) = await StartAsync();
+        using (host)
+        {
+            async Task<HttpResponseMessage> SendAsync(HttpMethod method, string? hostHeader, string? origin, string? fetchSite = null)
+            {
+                using var request = new HttpRequestMessage(method, "/api/servers/start");
+                if (hostHeader is not null) request.Headers.Host = hostHeader;
+                if (origin is not null) request.Headers.Add("Origin", origin);
+                if (fetchSite is not null) request.Headers.Add("Sec-Fetch-Site", fetchSite);
+                request.Headers.Add(WebRequestSecurity.CsrfHeaderName, security.IssueCsrfToken());
+                return await client.SendAsync(request);
+            }
+
+            Assert.Equal(HttpStatusCode.OK, (await SendAsync(HttpMethod.Get, "127.0.0.1:80", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await SendAsync(HttpMethod.Get, "localhost:8081", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Post, null, null)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Post, null, "http://localhost:8081")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Post, null, "https://localhost")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Post, null, "http://localhost", "cross-site")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await SendAsync(HttpMethod.Post, null, "http://localhost", "same-origin")).StatusCode);
+        }
+    }
 }
