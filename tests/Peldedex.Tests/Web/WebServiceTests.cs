@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Peldedex.Core.Configuration;
 using Peldedex.Core.Paths;
 using Peldedex.Tests.Service.Pipe;
 
@@ -23,7 +24,8 @@ public sealed class WebServiceTests : IDisposable
             "exec", Path.Combine(output, "Peldedex.Service.dll"), "--home", _home))!;
         try
         {
-            File.WriteAllText(Path.Combine(_home, PeldedexPaths.RootMarkerFileName), string.Empty);
+            // The Web stands in <home>/App/Web as installed, under the root's marker.
+            File.WriteAllText(Path.Combine(_home, PeldedexPaths.RootMarkerFileName), OfficialEndpointOptionsLoader.PortableRootMarkerContents);
             var web = Path.Combine(_home, "App", "Web");
             CopyDirectory(output, web);
             var host = ServiceStartTests.ClientHost(web);
