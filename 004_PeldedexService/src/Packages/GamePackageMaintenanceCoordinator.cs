@@ -119,7 +119,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
                 maintenanceProfile.Profile,
                 PeldedexActivityOperation.Update,
                 cancellationToken,
-                PeldedexActivityOrigin.HostSleep,
+                PeldedexActivityOrigin.Scheduler,
                 $"{reservation.DisplayName} nightly update",
                 reservation.BackupSkipped
                     ? $"There is no saved world to back up. Checking Steam for a {reservation.DisplayName} server update."
@@ -128,7 +128,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
             // From here on the core update owns the restart of the server.
             coreStarted = true;
             var result = await UpdateAndRestoreCoreAsync(reservation, cancellationToken, activity.ActivityId).ConfigureAwait(false);
-            await activityRecorder.CompleteUpdateAsync(activity, result).ConfigureAwait(false);
+            await CompleteUpdateAsync(activity, result).ConfigureAwait(false);
             return result;
         }
         catch (OperationCanceledException cancelled) when (activity is not null)
@@ -153,7 +153,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
                 {
                     // CancellationToken.None, so the server is restored even if the caller's token
                     // is already cancelled.
-                    _ = await supervisor.StartAsync(reservation.ProfileId, cancellationToken: CancellationToken.None)
+                    _ = await supervisor.StartAsync(reservation.ProfileId, null, CancellationToken.None)
                         .ConfigureAwait(false);
                 }
                 catch (Exception restartException)
@@ -184,7 +184,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
             return;
         }
 
-        _ = await supervisor.StartAsync(reservation.ProfileId, cancellationToken: cancellationToken).ConfigureAwait(false);
+        _ = await supervisor.StartAsync(reservation.ProfileId, null, cancellationToken).ConfigureAwait(false);
         logger.LogInformation("Restarted profile {ProfileId} after canceled host-sleep preparation", reservation.ProfileId);
     }
 
@@ -283,7 +283,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
                     // Only a stop the user asked for that ended in the Canceled phase is reported
                     // as a stop. Every other outcome falls through to the checks below.
                     if ((stopRequested?.Invoke() ?? false)
-                        && firstStatus.Phase is GamePackageInstallationPhase.Canceled)
+                        && firstStatus.Phase is GamePackageInstallationPhase.Paused)
                     {
                         await installations.RestoreStatusAfterStoppedUpdateAsync(firstBefore, CancellationToken.None).ConfigureAwait(false);
                         throw new OperationStoppedException(
@@ -322,7 +322,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
             {
                 // A stop the user asked for is reported as such; anything else stays a failure.
                 if ((stopRequested?.Invoke() ?? false) && before is not null
-                    && status.Phase is GamePackageInstallationPhase.Canceled)
+                    && status.Phase is GamePackageInstallationPhase.Paused)
                 {
                     await installations.RestoreStatusAfterStoppedUpdateAsync(before, CancellationToken.None).ConfigureAwait(false);
                     throw new OperationStoppedException(
@@ -350,7 +350,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
             if (reservation.RestartAfterUpdate)
             {
                 startAttempted = true;
-                var started = await supervisor.StartAsync(reservation.ProfileId, cancellationToken: cancellationToken).ConfigureAwait(false);
+                var started = await supervisor.StartAsync(reservation.ProfileId, null, cancellationToken).ConfigureAwait(false);
                 // Counts as restarted only if the server is meant to run and is already Starting
                 // or Running.
                 restarted = started.DesiredState == DesiredServerState.Running
@@ -407,7 +407,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
                 {
                     // CancellationToken.None, so the restore is not skipped when the caller's
                     // token caused the failure.
-                    _ = await supervisor.StartAsync(reservation.ProfileId, cancellationToken: CancellationToken.None)
+                    _ = await supervisor.StartAsync(reservation.ProfileId, null, CancellationToken.None)
                         .ConfigureAwait(false);
                     logger.LogWarning(
                         "Restored profile {ProfileId} to its desired running state after its update failed",
@@ -549,7 +549,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
         {
             try
             {
-                _ = await supervisor.StartAsync(stopped.ProfileId, cancellationToken: CancellationToken.None).ConfigureAwait(false);
+                _ = await supervisor.StartAsync(stopped.ProfileId, null, CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception exception) when (exception is not OutOfMemoryException)
             {

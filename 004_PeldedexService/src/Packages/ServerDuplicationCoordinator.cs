@@ -6,6 +6,7 @@ using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Peldedex.Service.Activity;
 using Peldedex.Service.GameAdapters;
+using Peldedex.Service.Games;
 
 namespace Peldedex.Service.Packages;
 
@@ -90,7 +91,7 @@ internal sealed class ServerDuplicationCoordinator
 
             var message = $"{profile.DisplayName} was made from {source.DisplayName}"
                 + (worldCopied ? " with its world." : " with a new world.")
-                + (shared ? " It shares the first server's game files." : added.Queued ? " Its game files are being installed." : string.Empty);
+                + (shared ? " It shares the first server's game files." : added.InstallationQueued ? " Its game files are being installed." : string.Empty);
             var result = new DuplicateGameServerResult(profile, false, worldCopied, false, message, shared);
             await _activity.CompleteOperationAsync(activity, message).ConfigureAwait(false);
             return result;
@@ -122,9 +123,7 @@ internal sealed class ServerDuplicationCoordinator
         }
         if (backup is null) return false;
 
-        var download = await _backups.PrepareDownloadAsync(
-            new PrepareBackupDownloadPayload(source.Id, backup.BackupId), cancellationToken).ConfigureAwait(false);
-        var archive = _paths.ResolveRootRelative(download.Download.PortableRelativePath);
+        var archive = await _backups.ResolveCatalogBackupPathAsync(source.Id, backup.BackupId, cancellationToken).ConfigureAwait(false);
         await _migration.ImportArchiveAsync(new ImportWorldArchivePayload(target.Id, archive), cancellationToken).ConfigureAwait(false);
         return true;
     }
