@@ -8,7 +8,7 @@ namespace Peldedex.Service.Packages;
 /// finish slowly without holding a second apply, and every apply still compares
 /// the exact reviewed catalog token before it can request activation.
 /// </summary>
-internal sealed class GameAdapterGalleryRepositoryV2Orchestrator
+internal sealed partial class GameAdapterGalleryRepositoryV2Orchestrator
 {
     private const string NotCheckedMessage = "The signed game package repository has not been checked.";
     private const string FailedMessage = "The signed game package repository check failed. The active Gallery was not changed.";
