@@ -6,7 +6,13 @@ using Peldedex.Core.Migration;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
 using Peldedex.Core.Packages;
+using Peldedex.Service.Activity;
+using Peldedex.Service.Backups;
+using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Games;
+using Peldedex.Service.Supervisor;
+using WindRoseSaveImportResult = Peldedex.Core.Backup.WindRoseSaveImportResult;
+using WindRoseSavePreview = Peldedex.Core.Backup.WindRoseSavePreview;
 
 namespace Peldedex.Service;
 
@@ -17,7 +23,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
 {
     private readonly PeldedexPaths _paths;
     private readonly ServerProfileStore _profileStore;
-    private readonly CoreKeeperSupervisor _supervisor;
+    private readonly GameServerSupervisor _supervisor;
     private readonly CoreKeeperWorldMigration _migration;
     private readonly ICoreKeeperProcessQuery _processQuery;
     private readonly ILogger<CoreKeeperMigrationCoordinator> _logger;
@@ -39,10 +45,21 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
     private readonly StarRuptureSaveProvider _starRupture;
     private readonly PortableSaveProvider _portable;
 
+    /// <summary>
+    /// Steps are reported 1-based: ImportSteps[i] is reported as step i + 1.
+    /// </summary>
+    internal static readonly IReadOnlyList<string> ImportSteps =
+    [
+        "Wait for import access",
+        "Check server stopped",
+        "Check and import worlds",
+        "Update backup catalog"
+    ];
+
     public CoreKeeperMigrationCoordinator(
         PeldedexPaths paths,
         ServerProfileStore profileStore,
-        CoreKeeperSupervisor supervisor,
+        GameServerSupervisor supervisor,
         CoreKeeperWorldMigration migration,
         ICoreKeeperProcessQuery processQuery,
         ILogger<CoreKeeperMigrationCoordinator> logger,
@@ -117,19 +134,23 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
     /// </summary>
     public async Task<WorldMigrationImportResult> ImportAsync(
         ImportWorldsPayload payload,
-        CancellationToken cancellationToken
+        CancellationToken cancellationToken,
+        IOperationSteps? steps = null
     )
     {
+        steps?.Report(1, ImportSteps[0]);
         await _operations.WaitAsync(cancellationToken);
         try
         {
             await LoadTrustedProfileAsync(payload.ProfileId, cancellationToken);
             // The import variant of the supervisor call is used; per the class summary, the import
             // path is the one paired with a safety backup.
+            steps?.Report(2, ImportSteps[1]);
             return await _supervisor.ExecuteImportWhileStoppedAsync(
                 payload.ProfileId,
                 async (profile, token) =>
                 {
+                    steps?.Report(3, ImportSteps[2]);
                     var result = await ImportSupportedAsync(
                         profile,
                         payload.SourceDataDirectory,
@@ -137,6 +158,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                         payload.ApplySettingIds,
                         token
                     ).ConfigureAwait(false);
+                    steps?.Report(4, ImportSteps[3]);
                     // Pruning runs only after the import callback returned without throwing, so a
                     // failed import never costs older backups. The coordinator is optional and
                     // pruning is skipped on hosts without one.
@@ -183,17 +205,21 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
     /// <summary>Imports one supported ZIP after a stopped-server profile operation and safety backup.</summary>
     public async Task<WorldArchiveImportResult> ImportArchiveAsync(
         ImportWorldArchivePayload payload,
-        CancellationToken cancellationToken
+        CancellationToken cancellationToken,
+        IOperationSteps? steps = null
     )
     {
+        steps?.Report(1, ImportSteps[0]);
         await _operations.WaitAsync(cancellationToken);
         try
         {
             await LoadTrustedProfileAsync(payload.ProfileId, cancellationToken);
+            steps?.Report(2, ImportSteps[1]);
             return await _supervisor.ExecuteImportWhileStoppedAsync(
                 payload.ProfileId,
                 async (profile, token) =>
                 {
+                    steps?.Report(3, ImportSteps[2]);
                     var result = await ImportArchiveSupportedAsync(
                         profile,
                         payload.ArchivePath,
@@ -201,6 +227,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                         payload.ApplySettingIds,
                         token
                     ).ConfigureAwait(false);
+                    steps?.Report(4, ImportSteps[3]);
                     if (_backupCoordinator is not null)
                     {
                         await _backupCoordinator.PruneAfterSuccessAsync(
@@ -292,26 +319,26 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 searchDirectory,
                 new ConanSaveBackupStore(_paths),
                 await ConanSaveSupport.ResolveAsync(_paths, _runtimeProfileResolver, profile, cancellationToken).ConfigureAwait(false),
-                CoreKeeperMigrationSourceLayout.ReviewedConanSavedDirectory,
+                CoreKeeperMigrationSourceLayout.ConanSaved,
                 ConanSaveSupport.EnsureStopped,
                 cancellationToken).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeper))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperCompressedWorld))
         {
             return await DiscoverCoreAsync(profile, searchDirectory, cancellationToken, named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRose))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             return await DiscoverWindRoseAsync(profile, searchDirectory, cancellationToken, named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Valheim))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
         {
             return await DiscoverReviewedAsync(
                 profile,
                 searchDirectory,
                 RequireValheimStore(),
                 named?.Destination ?? ResolveValheimWorldsPath(profile),
-                CoreKeeperMigrationSourceLayout.ValheimWorldsLocalDirectory,
+                CoreKeeperMigrationSourceLayout.ValheimWorldsLocal,
                 () =>
                 {
                     // The Valheim process check runs before the binding's own stopped check, so
@@ -322,14 +349,14 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Icarus))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.IcarusProspects))
         {
             return await DiscoverReviewedAsync(
                 profile,
                 searchDirectory,
                 RequireIcarusStore(),
                 named?.Destination ?? ResolveIcarusProspectsPath(),
-                CoreKeeperMigrationSourceLayout.IcarusProspectsDirectory,
+                CoreKeeperMigrationSourceLayout.IcarusDedicatedServerProspects,
                 () =>
                 {
                     EnsureNoIcarusProcessRunning();
@@ -427,15 +454,15 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
         }
         // Every non-WindRose route below rejects a settings selection here, once, before the route
         // is chosen.
-        if (!NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRose))
+        if (!NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             RejectUnsupportedSettingsSelection(settingsSuggestionToken, applySettingIds);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeper))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperCompressedWorld))
         {
             return await ImportCoreAsync(profile, sourceDataDirectory, cancellationToken, named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRose))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             return await ImportWindRoseAsync(
                 profile,
@@ -445,7 +472,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Valheim))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
         {
             return await ImportReviewedAsync(
                 profile,
@@ -460,7 +487,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Icarus))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.IcarusProspects))
         {
             return await ImportReviewedAsync(
                 profile,
@@ -536,7 +563,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 ConanSaveSupport.EnsureStopped,
                 cancellationToken).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeper))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperCompressedWorld))
         {
             return await PreviewArchiveCoreAsync(
                 profile,
@@ -544,12 +571,12 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRose))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             return await PreviewArchiveWindRoseAsync(
                 profile, archivePath, cancellationToken, named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Valheim))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
         {
             return await PreviewArchiveReviewedAsync(
                 profile,
@@ -564,7 +591,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Icarus))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.IcarusProspects))
         {
             return await PreviewArchiveReviewedAsync(
                 profile,
@@ -687,15 +714,15 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 ConanSaveSupport.EnsureStopped,
                 cancellationToken).ConfigureAwait(false);
         }
-        if (!NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRose))
+        if (!NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             RejectUnsupportedSettingsSelection(settingsSuggestionToken, applySettingIds);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeper))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.CoreKeeperCompressedWorld))
         {
             return await ImportArchiveCoreAsync(profile, archivePath, cancellationToken, named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRose))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.WindRoseRocksDb))
         {
             return await ImportArchiveWindRoseAsync(
                 profile,
@@ -705,7 +732,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Valheim))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
         {
             return await ImportArchiveReviewedAsync(
                 profile,
@@ -720,7 +747,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken,
                 named).ConfigureAwait(false);
         }
-        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Icarus))
+        if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.IcarusProspects))
         {
             return await ImportArchiveReviewedAsync(
                 profile,
@@ -849,9 +876,9 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
             var summaries = new List<WorldMigrationSourceSummary>(previews.Count);
             foreach (var preview in previews)
             {
-                var inspection = await ReviewedWorldImportSettingsInspector.InspectAsync(
+                var inspection = await WorldImportSettingsInspector.InspectAsync(
                     profile,
-                    ReviewedWorldImportSourceFormat.WindRose,
+                    WorldImportSourceFormat.Directory,
                     preview.SourcePath,
                     preview.SelectedWorldId,
                     preview.SelectedWorldName,
@@ -992,9 +1019,9 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken);
             var selectedWorld = await worldCoordinator.TryReadSelectedAsync(
                 cancellationToken).ConfigureAwait(false);
-            var inspection = await ReviewedWorldImportSettingsInspector.InspectAsync(
+            var inspection = await WorldImportSettingsInspector.InspectAsync(
                 profile,
-                ReviewedWorldImportSourceFormat.WindRose,
+                WorldImportSourceFormat.Directory,
                 preview.SourcePath,
                 preview.SelectedWorldId,
                 preview.SelectedWorldName,
@@ -1146,9 +1173,9 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
             }
             var selectedWorld = await worldCoordinator.TryReadSelectedAsync(
                 cancellationToken).ConfigureAwait(false);
-            var inspection = await ReviewedWorldImportSettingsInspector.InspectAsync(
+            var inspection = await WorldImportSettingsInspector.InspectAsync(
                 profile,
-                ReviewedWorldImportSourceFormat.WindRose,
+                WorldImportSourceFormat.Archive,
                 preview.SourcePath,
                 preview.SelectedWorldId,
                 preview.SelectedWorldName,
@@ -1251,9 +1278,9 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 cancellationToken);
             var selectedWorld = await worldCoordinator.TryReadSelectedAsync(
                 cancellationToken).ConfigureAwait(false);
-            var inspection = await ReviewedWorldImportSettingsInspector.InspectAsync(
+            var inspection = await WorldImportSettingsInspector.InspectAsync(
                 profile,
-                ReviewedWorldImportSourceFormat.WindRose,
+                WorldImportSourceFormat.Archive,
                 preview.SourcePath,
                 preview.SelectedWorldId,
                 preview.SelectedWorldName,
@@ -1381,9 +1408,9 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
             // Reinspects with the committed world id and name and the copied counts, so the
             // settings token is checked against what was written, not what was first previewed.
             var currentInspection =
-                await ReviewedWorldImportSettingsInspector.InspectAsync(
+                await WorldImportSettingsInspector.InspectAsync(
                     profile,
-                    ReviewedWorldImportSourceFormat.WindRose,
+                    WorldImportSourceFormat.Archive,
                     frozenPreview.SourcePath,
                     imported.SelectedWorldId,
                     selectedWorld.WorldName,
@@ -1577,7 +1604,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
             WorldImportSettingsApplyResult? settingsApplyResult = null;
             // Valheim names its world from the imported file, so the profile's world-name setting
             // is synced after the copy.
-            if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Valheim))
+            if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
             {
                 // The physical filename is the authoritative source for Valheim's server world
                 // name. Do not leave a reviewed world-name setting pointing at the old world.
@@ -1636,7 +1663,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 imported.FilesCopied,
                 profile.Id);
             WorldImportSettingsApplyResult? settingsApplyResult = null;
-            if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.Valheim))
+            if (NamedSaveProviderBinding.Selects(profile, named, GameAdapterSaveProviderKind.ValheimWorldSet))
             {
                 settingsApplyResult = await ApplyImportedValheimWorldNameAsync(
                     profile,
@@ -1675,7 +1702,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
         if (!NamedSaveProviderBinding.Selects(
                 profile,
                 named,
-                GameAdapterSaveProviderKind.Valheim)
+                GameAdapterSaveProviderKind.ValheimWorldSet)
             || string.IsNullOrWhiteSpace(selectedWorldName)
             || _importedWorldSettingsApplier is null
             || (named is not null
@@ -1706,7 +1733,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 + "not be synchronized to profile {ProfileId} ({FailureType}).",
                 profile.Id,
                 exception.GetType().Name);
-            return new(WorldImportSettingsApplyStatus.RolledBack, 1);
+            return new(WorldImportSettingsApplyStatus.Failed, 1);
         }
     }
 
@@ -1815,7 +1842,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 "WindRose world import completed, but the selected settings transaction was rolled back for profile {ProfileId} ({ExceptionType})",
                 profile.Id,
                 exception.GetType().Name);
-            return new(WorldImportSettingsApplyStatus.RolledBack, selectedSettings.Count);
+            return new(WorldImportSettingsApplyStatus.Failed, selectedSettings.Count);
         }
     }
 
@@ -1862,9 +1889,9 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                     initiallySelectedSettings.Count);
             }
             var currentInspection =
-                await ReviewedWorldImportSettingsInspector.InspectAsync(
+                await WorldImportSettingsInspector.InspectAsync(
                     profile,
-                    ReviewedWorldImportSourceFormat.WindRose,
+                    WorldImportSourceFormat.Directory,
                     frozenPreview.SourcePath,
                     imported.SelectedWorldId,
                     frozenPreview.SelectedWorldName,
@@ -1907,7 +1934,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
                 profile.Id,
                 exception.GetType().Name);
             return new(
-                WorldImportSettingsApplyStatus.RolledBack,
+                WorldImportSettingsApplyStatus.Failed,
                 initiallySelectedSettings.Count);
         }
     }
@@ -1920,7 +1947,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
         _logger.LogWarning(
             "WindRose world import completed, but its reviewed settings source no longer matched the frozen imported selection for profile {ProfileId}; selected settings were not applied",
             profileId);
-        return new(WorldImportSettingsApplyStatus.RolledBack, selectedSettingCount);
+        return new(WorldImportSettingsApplyStatus.Failed, selectedSettingCount);
     }
 
     /// <summary>
@@ -2083,7 +2110,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
             // portable root.
             if (key.Kind == LaunchArgumentKind.Literal
                 && string.Equals(key.Value, "-datapath", StringComparison.Ordinal)
-                && value.Kind == LaunchArgumentKind.RootRelative)
+                && value.Kind == LaunchArgumentKind.PeldedexRootRelativePath)
             {
                 return _paths.ResolveRootRelative(value.Value);
             }
@@ -2142,7 +2169,7 @@ internal sealed class CoreKeeperMigrationCoordinator : IAsyncDisposable
             // scan does not.
             if (key?.Kind == LaunchArgumentKind.Literal
                 && key.Value == "-savedir"
-                && value?.Kind == LaunchArgumentKind.RootRelative)
+                && value?.Kind == LaunchArgumentKind.PeldedexRootRelativePath)
             {
                 return Path.Combine(
                     _paths.ResolveRootRelative(value.Value),
