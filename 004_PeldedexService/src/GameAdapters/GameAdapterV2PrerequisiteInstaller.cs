@@ -162,6 +162,100 @@ internal sealed class GameAdapterV2PrerequisiteInstaller
     }
 
     /// <summary>
+    /// Installs each missing prerequisite of the selected package through its reviewed installer,
+    /// one installation at a time on this PC, then evaluates again. A prerequisite without a
+    /// reviewed installer, present but untrusted, or still missing afterwards fails the call. The
+    /// Steam client libraries are left to Install, update and Start.
+    /// </summary>
+    internal async Task EnsureAsync(ResolvedGameAdapterRuntimeProfile runtimeProfile, CancellationToken token)
+    {
+        ArgumentNullException.ThrowIfNull(runtimeProfile);
+        var package = runtimeProfile.CompiledPackageV2
+            ?? throw new InvalidDataException("Game libraries require the server's signed adapter package.");
+        await InstallGate.WaitAsync(token).ConfigureAwait(false);
+        try
+        {
+            foreach (var item in _evaluate(runtimeProfile, token).Items.Where(static item => !item.IsSatisfied))
+            {
+                token.ThrowIfCancellationRequested();
+                var definition = package.Manifest.Prerequisites.SingleOrDefault(value => value.Id == item.Id);
+                if (definition?.Kind is GameAdapterPrerequisiteKind.SteamCmdClientLibraries32
+                    or GameAdapterPrerequisiteKind.SteamCmdClientLibraries64)
+                {
+                    continue;
+                }
+                var recipe = definition is null ? null : GetRecipe(definition.Kind);
+                if (recipe is null)
+                {
+                    throw Missing(item.DisplayName, null, "No reviewed automatic installer is available.");
+                }
+                if (item.State != GameAdapterV2PrerequisiteState.Unavailable)
+                {
+                    throw Missing(recipe.DisplayName, recipe, "The installed library could not be trusted, so Peldedex did not reinstall it.");
+                }
+                await InstallAsync(recipe, definition!.Kind, token).ConfigureAwait(false);
+            }
+            var remaining = _evaluate(runtimeProfile, token).Items.FirstOrDefault(item => !item.IsSatisfied
+                && package.Manifest.Prerequisites.SingleOrDefault(value => value.Id == item.Id)?.Kind
+                    is not (GameAdapterPrerequisiteKind.SteamCmdClientLibraries32 or GameAdapterPrerequisiteKind.SteamCmdClientLibraries64));
+            if (remaining is not null)
+            {
+                var recipe = package.Manifest.Prerequisites.SingleOrDefault(value => value.Id == remaining.Id) is { } definition
+                    ? GetRecipe(definition.Kind)
+                    : null;
+                throw Missing(recipe?.DisplayName ?? remaining.DisplayName, recipe, "It is still missing after its installer finished.");
+            }
+        }
+        finally
+        {
+            InstallGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Downloads into a fresh folder, verifies and runs one reviewed installer. Exit codes 0, 1638
+    /// (already installed), 1641 and 3010 (restart needed) count as installed.
+    /// </summary>
+    private async Task InstallAsync(ReviewedGameLibraryInstaller recipe, GameAdapterPrerequisiteKind kind, CancellationToken token)
+    {
+        var directory = _paths.ResolveRootRelative($"Data/State/GameLibraries/{Guid.NewGuid():N}");
+        Directory.CreateDirectory(directory);
+        var path = Path.Combine(directory, recipe.FileName);
+        try
+        {
+            int exitCode;
+            try
+            {
+                await _transport.DownloadAsync(recipe, path, token).ConfigureAwait(false);
+                _transport.Verify(path, kind);
+                exitCode = await _transport.RunAsync(recipe, path, token).ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                throw Missing(recipe.DisplayName, recipe, "The reviewed installer could not be downloaded, verified or run.", exception);
+            }
+            if (exitCode is not (0 or 1638 or 1641 or 3010))
+            {
+                throw Missing(recipe.DisplayName, recipe, $"The installer ended with code {exitCode}.");
+            }
+        }
+        finally
+        {
+            try
+            {
+                Directory.Delete(directory, true);
+            }
+            catch (IOException)
+            {
+                // A running or locked installer file is left for the next attempt's fresh folder.
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
+        }
+    }
+
+    /// <summary>
     /// Appends the information page, not the download URI, only when a recipe exists. For example,
     /// name "Foo" and reason "Failed." give "Foo: Failed. Official download: " followed by the page
     /// URI.

@@ -568,6 +568,10 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
             ? $"{serverName}'s console is answering again. The stall warning has cleared."
             : $"{serverName}'s log is back to normal. The stall warning has cleared.";
 
+    /// <summary>A start the Service makes itself, such as after maintenance, with no caller credential.</summary>
+    public Task<ServerStatus> StartAsync(Guid profileId, CancellationToken cancellationToken)
+        => StartAsync(profileId, transientPassword: null, cancellationToken);
+
     public async Task<ServerStatus> StartAsync(Guid profileId, string? transientPassword, CancellationToken cancellationToken)
         => await StartAsync(profileId, transientPassword, allowDesktopFirewallMutation: false, cancellationToken)
             .ConfigureAwait(false);
