@@ -16,7 +16,7 @@ namespace Peldedex.Service.Games;
 /// <summary>Checks the fixed base console configuration against its signed owned values and encodes the world-path and world-creation variants.</summary>
 internal static class TerrariaConsoleConfigurationPolicy
 {
-    internal static (byte[] WorldPath, byte[] Creation) Prepare(
+    internal static (byte[] ExistingCandidate, byte[] FreshCandidate) Prepare(
         byte[] baseBytes, IReadOnlyList<GameAdapterFlatOwnedValue> owned)
     {
         // Between 1 and 32 owned values are accepted.

@@ -12,11 +12,11 @@ public sealed class TerrariaConsoleConfigurationTests
     [Fact]
     public void The_world_path_variant_is_the_base_and_only_the_creation_variant_adds_autocreate()
     {
-        var (worldPath, creation) = TerrariaConsoleConfigurationPolicy.Prepare(
+        var (existing, fresh) = TerrariaConsoleConfigurationPolicy.Prepare(
             Base, [new GameAdapterFlatOwnedValue("port", "7777", GameAdapterDocumentValueKind.Integer)]);
 
-        Assert.Equal("world=Worlds/first.wld\nport=7777\n", Encoding.UTF8.GetString(worldPath));
-        Assert.Equal("world=Worlds/first.wld\nport=7777\nautocreate=1\n", Encoding.UTF8.GetString(creation));
+        Assert.Equal("world=Worlds/first.wld\nport=7777\n", Encoding.UTF8.GetString(existing));
+        Assert.Equal("world=Worlds/first.wld\nport=7777\nautocreate=1\n", Encoding.UTF8.GetString(fresh));
     }
 
     [Fact]
