@@ -22,6 +22,7 @@ public sealed class WebServiceTests : IDisposable
         var output = AppContext.BaseDirectory;
         using var service = Process.Start(ServiceStartTests.Start(ServiceStartTests.DotnetHost(), false,
             "exec", Path.Combine(output, "Peldedex.Service.dll"), "--home", _home))!;
+        Process? client = null;
         try
         {
             // The Web stands in <home>/App/Web as installed, under the root's marker.
@@ -29,7 +30,7 @@ public sealed class WebServiceTests : IDisposable
             var web = Path.Combine(_home, "App", "Web");
             CopyDirectory(output, web);
             var host = ServiceStartTests.ClientHost(web);
-            using var client = Process.Start(ServiceStartTests.Start(host, true, "exec",
+            client = Process.Start(ServiceStartTests.Start(host, true, "exec",
                 Path.Combine(web, "Peldedex.Tests.dll"), "web-client", _home))!;
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(3));
             var answers = (await client.StandardOutput.ReadToEndAsync(timeout.Token))
@@ -60,6 +61,12 @@ public sealed class WebServiceTests : IDisposable
         }
         finally
         {
+            if (client is { HasExited: false })
+            {
+                client.Kill(entireProcessTree: true);
+            }
+
+            client?.Dispose();
             if (!service.HasExited)
             {
                 service.Kill(entireProcessTree: true);
