@@ -65,7 +65,12 @@ internal static class PeldedexServiceHostComposition
         // GetRequiredService returns only the last, EmailSecretStore.
         services.AddSingleton<IDiagnosticSecretProvider>(provider => provider.GetRequiredService<FeedbackSecretStore>());
         services.AddSingleton<FeedbackApiClient>();
-        services.AddSingleton<FeedbackCoordinator>();
+        // The coordinator signs with this build's three-part version, which DI cannot supply.
+        services.AddSingleton(provider => new FeedbackCoordinator(
+            provider.GetRequiredService<FeedbackSecretStore>(),
+            provider.GetRequiredService<FeedbackApiClient>(),
+            provider.GetRequiredService<TimeProvider>(),
+            provider.GetRequiredService<ICurrentPeldedexVersion>().Version.ToString(3)));
         services.AddSingleton<IFeedbackDiagnosticApiClient, FeedbackDiagnosticApiClient>();
         services.AddSingleton<IFeedbackDiagnosticSecretCollector, FeedbackDiagnosticSecretCollector>();
         services.AddSingleton<FeedbackDiagnosticPreviewStore>();
@@ -161,7 +166,7 @@ internal static class PeldedexServiceHostComposition
             provider.GetRequiredService<GameAdapterRepositoryV2ActivationCoordinator>(),
             provider.GetRequiredService<HttpsZipBinaryPublicationCoordinator>(),
             provider.GetRequiredService<SavePublicationRecoveryState>(),
-            provider.GetRequiredService<IPeldedexUpdateEndpoint>().Value,
+            provider.GetRequiredService<Updates.IPeldedexUpdateEndpoint>().Value,
             provider.GetRequiredService<ILogger<ConsoleOwnerGameLifecycleCoordinator>>()));
         services.AddSingleton<AtomicJsonStore>();
         services.AddSingleton<IUntrackedGameProcessQuery, WindowsUntrackedGameProcessQuery>();
@@ -327,9 +332,9 @@ internal static class PeldedexServiceHostComposition
         services.AddSingleton<IElevatedBrokerWarmup, ElevatedBrokerWarmup>();
         services.AddSingleton<ExternalTestElevationGate>();
         services.AddSingleton<ICrashRecoveryExternalCheck, CrashRecoveryExternalCheck>();
-        services.AddSingleton<IElevatedFirewallHelperRunner, ElevatedFirewallMutationRunner>();
+        services.AddSingleton<Firewall.IElevatedFirewallHelperRunner, ElevatedFirewallMutationRunner>();
         services.AddSingleton<IServerStartFirewallPrerequisite, ServerStartFirewallPrerequisite>();
-        services.AddSingleton<IServerFirewallRemovalPrerequisite, ServerFirewallRemovalPrerequisite>();
+        services.AddSingleton<Firewall.IServerFirewallRemovalPrerequisite, ServerFirewallRemovalPrerequisite>();
         services.AddSingleton<ServerFirewallCoordinator>();
         services.AddSingleton<ITemporaryEndpointHelperRunner, ElevatedTemporaryEndpointBrokerRunner>();
         services.AddSingleton<ITemporaryEndpointAvailabilityProbe, SystemTemporaryEndpointAvailabilityProbe>();
@@ -342,7 +347,7 @@ internal static class PeldedexServiceHostComposition
         services.AddSingleton<IPowerCfgRunner, PowerCfgRunner>();
         services.AddSingleton<IWindowsPowerPlanReader, WindowsPowerPlanReader>();
         services.AddSingleton<IWindowsSleepDiagnosticsReader, WindowsSleepDiagnosticsReader>();
-        services.AddSingleton<IWindowsPowerSourceReader, WindowsPowerSourceReader>();
+        services.AddSingleton<HostPower.IWindowsPowerSourceReader, WindowsPowerSourceReader>();
         services.AddSingleton<IWindowsWakeTimerPrerequisite, WindowsWakeTimerPrerequisite>();
         services.AddSingleton<IWindowsSleepTimeoutWriter, WindowsSleepTimeoutWriter>();
         services.AddSingleton<ISteamReachabilityProbe, SteamReachabilityProbe>();
@@ -359,12 +364,12 @@ internal static class PeldedexServiceHostComposition
         services.AddSingleton<WakeRelayCoordinator>();
         services.AddSingleton<HostPowerCoordinator>();
         services.AddSingleton<IWindowsTemperatureSource, WindowsAcpiTemperatureSource>();
-        services.AddSingleton<IHostPerformanceSampler, WindowsHostPerformanceSampler>();
+        services.AddSingleton<Diagnostics.IHostPerformanceSampler, WindowsHostPerformanceSampler>();
         services.AddSingleton<IHostInventorySampler, WindowsHostInventorySampler>();
         services.AddSingleton<PlayerActivityHistoryStore>();
         services.AddSingleton<PerformanceHistoryCoordinator>();
         services.AddSingleton<ServerManagementCoordinator>();
-        services.AddSingleton<IImportedWorldSettingsApplier>(provider =>
+        services.AddSingleton<Supervisor.IImportedWorldSettingsApplier>(provider =>
             provider.GetRequiredService<ServerManagementCoordinator>());
         services.AddSingleton<RemotePortalConfigurationStore>();
         // Interface registrations that resolve the concrete type forward to that one singleton.
@@ -449,7 +454,7 @@ internal static class PeldedexServiceHostComposition
                 provider.GetRequiredService<MikroTikNatClient>()));
         services.AddSingleton<IManagedPortsRouterDriver>(provider =>
             new ArcadyanNh20aManagedPortsRouterDriver(
-                verifiedDefinition: provider.GetRequiredService<RouterDefinitionProvider>()));
+                definitions: provider.GetRequiredService<RouterDefinitionProvider>()));
         services.AddSingleton<IUpnpIgdTransport, UpnpIgdTransport>();
         services.AddSingleton<IManagedPortsRouterDriver>(provider =>
             new UpnpIgdManagedPortsRouterDriver(
@@ -477,7 +482,7 @@ internal static class PeldedexServiceHostComposition
                 Timeout = TimeSpan.FromSeconds(30)
             },
             logger: provider.GetRequiredService<ILoggerFactory>().CreateLogger<RouterEntitlements>(),
-            timeProvider: provider.GetRequiredService<TimeProvider>()));
+            time: provider.GetRequiredService<TimeProvider>()));
         services.AddSingleton<ManagedPortsRouterDriverRegistry>();
         services.AddSingleton<ManagedPortsCoordinator>();
         services.AddSingleton<DiscordConfigurationStore>();
@@ -515,7 +520,7 @@ internal static class PeldedexServiceHostComposition
             provider.GetRequiredService<RemotePortalSecretStore>());
         services.AddSingleton<IRemotePortalClient, RemotePortalClient>();
         services.AddSingleton<IRemotePortalUpdateTrust, EmbeddedRemotePortalUpdateTrust>();
-        services.AddSingleton<IPeldedexUpdateEndpoint, ConfiguredPeldedexUpdateEndpoint>();
+        services.AddSingleton<Updates.IPeldedexUpdateEndpoint, ConfiguredPeldedexUpdateEndpoint>();
         services.AddSingleton<ICurrentPeldedexVersion, CurrentPeldedexVersion>();
         services.AddSingleton(provider => new GameAdapterRepositoryV2Paths(
             provider.GetRequiredService<PeldedexPaths>(),
@@ -570,12 +575,13 @@ internal static class PeldedexServiceHostComposition
         // The refresh delegate resolves its services on each call. All of them are singletons, so
         // every call sees the same instances.
         services.AddSingleton(provider => new GameAdapterGalleryRepositoryV2Orchestrator(
-            provider.GetRequiredService<GameAdapterRepositoryV2Coordinator>(),
-            provider.GetRequiredService<GameAdapterRepositoryV2ActivationCoordinator>(),
-            provider.GetRequiredService<ActiveGameAdapterPackageGalleryProvider>(),
-            provider.GetRequiredService<IGameAdapterPackageV2ActivationValidator>(),
-            provider.GetRequiredService<IGameAdapterPackageProfileCountSource>(),
-            cancellationToken => PackageAvailability.RefreshAsync(
+            (_, cancellationToken) => provider.GetRequiredService<GameAdapterRepositoryV2Coordinator>().FetchAndStageAsync(cancellationToken),
+            provider.GetRequiredService<GameAdapterRepositoryV2ActivationCoordinator>().LoadActiveAsync,
+            provider.GetRequiredService<GameAdapterRepositoryV2ActivationCoordinator>().ActivateAsync,
+            provider.GetRequiredService<ActiveGameAdapterPackageGalleryProvider>().LoadAsync,
+            provider.GetRequiredService<IGameAdapterPackageV2ActivationValidator>().ValidateForActivation,
+            provider.GetRequiredService<IGameAdapterPackageProfileCountSource>().GetCountsByPackageIdAsync,
+            availabilityChanged: cancellationToken => PackageAvailability.RefreshAsync(
                 provider.GetRequiredService<PeldedexPaths>(),
                 provider.GetRequiredService<Peldedex.Core.Persistence.ServerProfileStore>(),
                 provider.GetRequiredService<GameAdapterRepositoryV2ActivationCoordinator>(),
@@ -592,7 +598,7 @@ internal static class PeldedexServiceHostComposition
         services.AddSingleton<IPeldedexUpdateChecker>(provider =>
             Peldedex.Service.Updates.PeldedexUpdateChecker.CreateDefault(
                 provider.GetRequiredService<TimeProvider>(),
-                provider.GetRequiredService<IPeldedexUpdateEndpoint>(),
+                provider.GetRequiredService<Updates.IPeldedexUpdateEndpoint>(),
                 provider.GetRequiredService<PeldedexPaths>(),
                 provider.GetRequiredService<IPeldedexCaRequestSigner>(),
                 () => !provider.GetRequiredService<PeldedexEditionCoordinator>().Current.IsDemo));
