@@ -332,9 +332,9 @@ internal static class PeldedexServiceHostComposition
         services.AddSingleton<IElevatedBrokerWarmup, ElevatedBrokerWarmup>();
         services.AddSingleton<ExternalTestElevationGate>();
         services.AddSingleton<ICrashRecoveryExternalCheck, CrashRecoveryExternalCheck>();
-        services.AddSingleton<Firewall.IElevatedFirewallHelperRunner, ElevatedFirewallMutationRunner>();
+        services.AddSingleton<IElevatedFirewallHelperRunner, ElevatedFirewallMutationRunner>();
         services.AddSingleton<IServerStartFirewallPrerequisite, ServerStartFirewallPrerequisite>();
-        services.AddSingleton<Firewall.IServerFirewallRemovalPrerequisite, ServerFirewallRemovalPrerequisite>();
+        services.AddSingleton<IServerFirewallRemovalPrerequisite, ServerFirewallRemovalPrerequisite>();
         services.AddSingleton<ServerFirewallCoordinator>();
         services.AddSingleton<ITemporaryEndpointHelperRunner, ElevatedTemporaryEndpointBrokerRunner>();
         services.AddSingleton<ITemporaryEndpointAvailabilityProbe, SystemTemporaryEndpointAvailabilityProbe>();
@@ -364,7 +364,7 @@ internal static class PeldedexServiceHostComposition
         services.AddSingleton<WakeRelayCoordinator>();
         services.AddSingleton<HostPowerCoordinator>();
         services.AddSingleton<IWindowsTemperatureSource, WindowsAcpiTemperatureSource>();
-        services.AddSingleton<Diagnostics.IHostPerformanceSampler, WindowsHostPerformanceSampler>();
+        services.AddSingleton<IHostPerformanceSampler, WindowsHostPerformanceSampler>();
         services.AddSingleton<IHostInventorySampler, WindowsHostInventorySampler>();
         services.AddSingleton<PlayerActivityHistoryStore>();
         services.AddSingleton<PerformanceHistoryCoordinator>();
@@ -454,7 +454,7 @@ internal static class PeldedexServiceHostComposition
                 provider.GetRequiredService<MikroTikNatClient>()));
         services.AddSingleton<IManagedPortsRouterDriver>(provider =>
             new ArcadyanNh20aManagedPortsRouterDriver(
-                definitions: provider.GetRequiredService<RouterDefinitionProvider>()));
+                verifiedDefinition: provider.GetRequiredService<RouterDefinitionProvider>()));
         services.AddSingleton<IUpnpIgdTransport, UpnpIgdTransport>();
         services.AddSingleton<IManagedPortsRouterDriver>(provider =>
             new UpnpIgdManagedPortsRouterDriver(
@@ -482,7 +482,7 @@ internal static class PeldedexServiceHostComposition
                 Timeout = TimeSpan.FromSeconds(30)
             },
             logger: provider.GetRequiredService<ILoggerFactory>().CreateLogger<RouterEntitlements>(),
-            time: provider.GetRequiredService<TimeProvider>()));
+            timeProvider: provider.GetRequiredService<TimeProvider>()));
         services.AddSingleton<ManagedPortsRouterDriverRegistry>();
         services.AddSingleton<ManagedPortsCoordinator>();
         services.AddSingleton<DiscordConfigurationStore>();
