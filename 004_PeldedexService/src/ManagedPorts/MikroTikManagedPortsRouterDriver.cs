@@ -1,7 +1,10 @@
 namespace Peldedex.Service.ManagedPorts;
 
-/// <summary>The MikroTik driver's reservation naming, shared by the drivers that mark reservations with a comment.</summary>
-internal static class MikroTikManagedPortsRouterDriver
+/// <summary>
+/// Drives a MikroTik router's destination NAT over its REST API; its reservation naming is shared
+/// by the drivers that mark reservations with a comment.
+/// </summary>
+internal sealed partial class MikroTikManagedPortsRouterDriver
 {
     /// <summary>
     /// The comment a Peldedex reservation carries: the "*Peldedex" mark the drivers recognise their
