@@ -327,7 +327,15 @@ internal static class PeldedexServiceHostComposition
             new EditionGatedElevatedBrokerTaskScheduler(
                 provider.GetRequiredService<WindowsElevatedBrokerTaskScheduler>(),
                 provider.GetRequiredService<PeldedexEditionCoordinator>()));
-        services.AddSingleton<ElevatedFirewallBrokerRunner>();
+        // The broker is this same executable started elevated with --firewall-broker; its peer is
+        // identified from the pipe, so the helper is watched by its own process.
+        services.AddSingleton(provider => new ElevatedFirewallBrokerRunner(
+            provider.GetRequiredService<PeldedexPaths>(),
+            provider.GetRequiredService<IElevatedProcessLauncher>(),
+            provider.GetRequiredService<ILogger<ElevatedFirewallBrokerRunner>>(),
+            Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "Peldedex.Service.exe"),
+            taskScheduler: provider.GetRequiredService<IElevatedBrokerTaskScheduler>(),
+            identifyPeer: NamedPipePeerIdentity.RequireServiceClient));
         services.AddSingleton<ElevationApprovalCoordinator>();
         services.AddSingleton<IElevatedBrokerWarmup, ElevatedBrokerWarmup>();
         services.AddSingleton<ExternalTestElevationGate>();
