@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using Peldedex.Service.SteamCmd;
+using Peldedex.Service.SteamCmd;
 
 namespace Peldedex.Service;
 

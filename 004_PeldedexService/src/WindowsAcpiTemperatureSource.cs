@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.Ipc;
 using Microsoft.Win32;
+using Peldedex.Service.Diagnostics;
 
 namespace Peldedex.Service;
 

@@ -32,8 +32,10 @@ internal static class PipeClientProgram
         }
 
         Console.WriteLine("ping " + ping.ServiceVersion);
-        var compatibility = await client.SendAsync<PipeCompatibilityResult>(PipeOperation.GetProtocolCompatibility);
-        Console.WriteLine("root " + compatibility.ServicePortableRootPath);
+        // The compatibility query travels bare, never wrapped; the client checks the answer's
+        // schema, contract range and portable root against its own.
+        await client.VerifyCurrentServiceIdentityAsync();
+        Console.WriteLine("compatible");
         var servers = await client.SendAsync<IReadOnlyList<ServerListItem>>(PipeOperation.ListServers);
         Console.WriteLine("servers " + servers.Count);
         try

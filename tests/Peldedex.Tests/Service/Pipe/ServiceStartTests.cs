@@ -39,7 +39,7 @@ public sealed class ServiceStartTests : IDisposable
 
             Assert.Equal(0, client.ExitCode);
             Assert.StartsWith("ping ", lines[0]);
-            Assert.Equal("root " + _home, lines[1]);
+            Assert.Equal("compatible", lines[1]);
             Assert.Equal("servers 0", lines[2]);
             Assert.Equal("refused Duplicating a server is available only in verified Peldedex Desktop on this PC.", lines[3]);
             Assert.Equal("shutdown", lines[4]);
