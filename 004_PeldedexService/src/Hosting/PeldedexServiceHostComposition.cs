@@ -583,13 +583,12 @@ internal static class PeldedexServiceHostComposition
         // The refresh delegate resolves its services on each call. All of them are singletons, so
         // every call sees the same instances.
         services.AddSingleton(provider => new GameAdapterGalleryRepositoryV2Orchestrator(
-            (_, cancellationToken) => provider.GetRequiredService<GameAdapterRepositoryV2Coordinator>().FetchAndStageAsync(cancellationToken),
-            provider.GetRequiredService<GameAdapterRepositoryV2ActivationCoordinator>().LoadActiveAsync,
-            provider.GetRequiredService<GameAdapterRepositoryV2ActivationCoordinator>().ActivateAsync,
-            provider.GetRequiredService<ActiveGameAdapterPackageGalleryProvider>().LoadAsync,
-            provider.GetRequiredService<IGameAdapterPackageV2ActivationValidator>().ValidateForActivation,
-            provider.GetRequiredService<IGameAdapterPackageProfileCountSource>().GetCountsByPackageIdAsync,
-            availabilityChanged: cancellationToken => PackageAvailability.RefreshAsync(
+            provider.GetRequiredService<GameAdapterRepositoryV2Coordinator>(),
+            provider.GetRequiredService<GameAdapterRepositoryV2ActivationCoordinator>(),
+            provider.GetRequiredService<ActiveGameAdapterPackageGalleryProvider>(),
+            provider.GetRequiredService<IGameAdapterPackageV2ActivationValidator>(),
+            provider.GetRequiredService<IGameAdapterPackageProfileCountSource>(),
+            cancellationToken => PackageAvailability.RefreshAsync(
                 provider.GetRequiredService<PeldedexPaths>(),
                 provider.GetRequiredService<Peldedex.Core.Persistence.ServerProfileStore>(),
                 provider.GetRequiredService<GameAdapterRepositoryV2ActivationCoordinator>(),

@@ -1,57 +1,85 @@
 using System.Net;
+using System.Net.Http.Headers;
 
 namespace Peldedex.Service.Packages;
 
 /// <summary>
-/// Downloads a repository file over HTTPS into memory, refusing a body larger than the caller's
-/// cap before or while it is read. Redirects are not followed and no cookies are kept.
+/// Downloads one file of the signed game adapter repository over HTTPS: no redirects, no caches,
+/// and a body bounded by the caller's limit. What the file is worth is decided by its signature,
+/// not by this transport.
 /// </summary>
-internal sealed class HttpGameAdapterRepositoryV2Downloader : IGameAdapterRepositoryV2Downloader
+internal sealed class HttpGameAdapterRepositoryV2Downloader : IGameAdapterRepositoryV2Downloader, IDisposable
 {
-    private readonly HttpClient _http;
+    /// <summary>The most of a refusal body kept to explain it.</summary>
+    internal const int MaximumRefusalBytes = 16 * 1024;
+    private readonly HttpClient _client;
 
     public HttpGameAdapterRepositoryV2Downloader()
-        : this(new HttpClient(new SocketsHttpHandler
-        {
-            AllowAutoRedirect = false,
-            UseCookies = false,
-            AutomaticDecompression = DecompressionMethods.None
-        }))
+        : this(new HttpClientHandler { AllowAutoRedirect = false })
     {
     }
 
-    internal HttpGameAdapterRepositoryV2Downloader(HttpClient http) => _http = http;
+    internal HttpGameAdapterRepositoryV2Downloader(HttpMessageHandler handler)
+    {
+        _client = new HttpClient(handler, disposeHandler: true) { Timeout = TimeSpan.FromMinutes(10) };
+    }
 
     public async Task<byte[]> DownloadAsync(Uri uri, int maximumBytes, CancellationToken cancellationToken)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Get, uri);
-        using var response = await SendAsync(request, cancellationToken).ConfigureAwait(false);
-        return await ReadAsync(response, maximumBytes, cancellationToken).ConfigureAwait(false);
+        var (status, body) = await SendAsync(uri, maximumBytes, null, cancellationToken).ConfigureAwait(false);
+        return status == HttpStatusCode.OK
+            ? body
+            : throw new InvalidDataException($"The game package repository answered HTTP {(int)status}.");
     }
 
-    internal Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-        _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-
-    /// <summary>The body of a successful answer, at most maximumBytes long.</summary>
-    internal static async Task<byte[]> ReadAsync(HttpResponseMessage response, int maximumBytes, CancellationToken cancellationToken)
+    /// <summary>
+    /// Sends one GET, letting the caller prepare the request (to sign it), and answers the status
+    /// with the body: the whole body for 200, at most <see cref="MaximumRefusalBytes"/> otherwise.
+    /// A redirect, a moved request or an empty 200 body fails.
+    /// </summary>
+    internal async Task<(HttpStatusCode Status, byte[] Body)> SendAsync(
+        Uri uri,
+        int maximumBytes,
+        Func<HttpRequestMessage, CancellationToken, Task>? prepare,
+        CancellationToken cancellationToken)
     {
-        if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException(
-                $"The game package repository answered {(int)response.StatusCode}.", null, response.StatusCode);
-        if (response.Content.Headers.ContentLength > maximumBytes)
-            throw new InvalidDataException("The game package repository file is larger than allowed.");
+        ArgumentNullException.ThrowIfNull(uri);
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maximumBytes);
+        if (uri.Scheme != Uri.UriSchemeHttps)
+            throw new InvalidDataException("The game package repository must be reached over HTTPS.");
+        using var request = new HttpRequestMessage(HttpMethod.Get, uri);
+        request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true, MaxAge = TimeSpan.Zero };
+        if (prepare is not null)
+            await prepare(request, cancellationToken).ConfigureAwait(false);
+        using var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
+            .ConfigureAwait(false);
+        if ((int)response.StatusCode is >= 300 and < 400
+            || !string.Equals(response.RequestMessage?.RequestUri?.AbsoluteUri, uri.AbsoluteUri, StringComparison.Ordinal))
+            throw new InvalidDataException("The game package repository redirected the request; redirects are not accepted.");
 
-        await using var body = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-        using var buffer = new MemoryStream();
-        var chunk = new byte[81920];
+        var limit = response.StatusCode == HttpStatusCode.OK ? maximumBytes : MaximumRefusalBytes;
+        if (response.StatusCode == HttpStatusCode.OK && response.Content.Headers.ContentLength is { } length && length > limit)
+            throw new InvalidDataException("The game package repository response exceeds its byte limit.");
+        await using var input = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        using var output = new MemoryStream(Math.Min(limit, 64 * 1024));
+        var buffer = new byte[16 * 1024];
         int read;
-        while ((read = await body.ReadAsync(chunk, cancellationToken).ConfigureAwait(false)) > 0)
+        while ((read = await input.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) != 0)
         {
-            if (buffer.Length + read > maximumBytes)
-                throw new InvalidDataException("The game package repository file is larger than allowed.");
-            buffer.Write(chunk, 0, read);
+            if (output.Length + read > limit)
+            {
+                if (response.StatusCode == HttpStatusCode.OK)
+                    throw new InvalidDataException("The game package repository response exceeds its byte limit.");
+                output.Write(buffer, 0, (int)(limit - output.Length));
+                break;
+            }
+            output.Write(buffer, 0, read);
         }
 
-        return buffer.ToArray();
+        if (response.StatusCode == HttpStatusCode.OK && output.Length == 0)
+            throw new InvalidDataException("The game package repository returned an empty response.");
+        return (response.StatusCode, output.ToArray());
     }
+
+    public void Dispose() => _client.Dispose();
 }

@@ -1,42 +1,36 @@
 using System.Net;
+using System.Text;
 using Peldedex.Core.Licensing;
 
 namespace Peldedex.Service.Packages;
 
 /// <summary>
-/// Fetches a package under the public package root from its licensed route, signed with this
-/// installation's proof; the licence server decides what it serves. A request this installation
-/// cannot sign, and any file outside the package root, goes to the public address unchanged.
+/// Asks the game package repository with this PC's licence proof on every request, so the
+/// repository decides which games this PC may download. A PC that cannot sign asks without the
+/// proof and gets what the repository allows an unlicensed PC. A 401 the signer asks to retry is
+/// sent once more, signed afresh; any other refusal fails the download with the repository's own
+/// status.
 /// </summary>
-internal sealed class LicensedGameAdapterRepositoryV2Downloader : IGameAdapterRepositoryV2Downloader
+internal sealed class LicensedGameAdapterRepositoryV2Downloader(
+    HttpGameAdapterRepositoryV2Downloader http,
+    IPeldedexCaRequestSigner signer) : IGameAdapterRepositoryV2Downloader
 {
-    private readonly HttpGameAdapterRepositoryV2Downloader _http;
-    private readonly IPeldedexCaRequestSigner _signer;
-
-    public LicensedGameAdapterRepositoryV2Downloader(HttpGameAdapterRepositoryV2Downloader http, IPeldedexCaRequestSigner signer)
-    {
-        _http = http;
-        _signer = signer;
-    }
-
     public async Task<byte[]> DownloadAsync(Uri uri, int maximumBytes, CancellationToken cancellationToken)
     {
-        if (PeldedexCaProof.LicensedRouteFor(uri) is not { } licensed)
-            return await _http.DownloadAsync(uri, maximumBytes, cancellationToken).ConfigureAwait(false);
-
         for (var attempt = 0; ; attempt++)
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, licensed);
-            if (!await _signer.SignAsync(request, cancellationToken).ConfigureAwait(false))
-                return await _http.DownloadAsync(uri, maximumBytes, cancellationToken).ConfigureAwait(false);
-
-            using var response = await _http.SendAsync(request, cancellationToken).ConfigureAwait(false);
-            // One more try when the refusal says a fresh proof can pass (a corrected clock or a
-            // forgotten registration).
-            if (response.StatusCode == HttpStatusCode.Unauthorized && attempt == 0
-                && _signer.ShouldRetry(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false)))
+            var (status, body) = await http.SendAsync(
+                uri,
+                maximumBytes,
+                async (request, token) => await signer.SignAsync(request, token).ConfigureAwait(false),
+                cancellationToken).ConfigureAwait(false);
+            if (status == HttpStatusCode.OK)
+                return body;
+            if (status == HttpStatusCode.Unauthorized && attempt == 0 && signer.ShouldRetry(Encoding.UTF8.GetString(body)))
                 continue;
-            return await HttpGameAdapterRepositoryV2Downloader.ReadAsync(response, maximumBytes, cancellationToken).ConfigureAwait(false);
+            throw new InvalidDataException(status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden
+                ? "peldedex.ca did not let this PC download that game package."
+                : $"The game package repository answered HTTP {(int)status}.");
         }
     }
 }
