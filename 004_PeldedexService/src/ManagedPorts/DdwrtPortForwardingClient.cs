@@ -4,7 +4,7 @@ using System.Net.Sockets;
 
 namespace Peldedex.Service.ManagedPorts;
 
-internal sealed class DdwrtPortForwardingClient
+internal sealed partial class DdwrtPortForwardingClient
 {
     /// <summary>
     /// This PC's IPv4 default gateway: the configured router address when it is one of them, else the
