@@ -116,7 +116,8 @@ internal sealed partial class GameServerSupervisor
         _gameProcessLauncher = gameProcessLauncher ?? new SystemGameProcessLauncher();
         _partialStartProcessCleanup = partialStartProcessCleanup ?? new WindowsPartialStartProcessCleanup();
         _untrackedGameProcessQuery = untrackedGameProcessQuery ?? new WindowsUntrackedGameProcessQuery();
-        _prerequisiteEvaluator = new GameAdapterV2PrerequisiteEvaluator(paths);
+        // Built at first use: it reads the Windows system directory, which a start elsewhere lacks.
+        _prerequisiteEvaluator = new(() => new GameAdapterV2PrerequisiteEvaluator(paths));
         _icarusRegistrationSnapshotCache = icarusRegistrationSnapshotCache ?? new IcarusSteamRegistrationSnapshotCache();
         _icarusRegistrationStateStore = icarusRegistrationStateStore ?? new IcarusSteamRegistrationStateStore(paths);
         _icarusRegistrationMutationGate = icarusRegistrationMutationGate ?? new IcarusSteamRegistrationMutationGate();

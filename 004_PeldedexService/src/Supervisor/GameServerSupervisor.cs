@@ -99,7 +99,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     private readonly IGameProcessLauncher _gameProcessLauncher;
     private readonly IPartialStartProcessCleanup _partialStartProcessCleanup;
     private readonly IUntrackedGameProcessQuery _untrackedGameProcessQuery;
-    private readonly GameAdapterV2PrerequisiteEvaluator _prerequisiteEvaluator;
+    private readonly Lazy<GameAdapterV2PrerequisiteEvaluator> _prerequisiteEvaluator;
     private readonly IcarusSteamRegistrationSnapshotCache _icarusRegistrationSnapshotCache;
     private readonly IcarusSteamRegistrationStateStore _icarusRegistrationStateStore;
     private readonly IcarusSteamRegistrationMutationGate _icarusRegistrationMutationGate;
@@ -300,7 +300,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         EnsureInstallationReadyForStart(await _installationStore.GetAsync(profile.Id, token).ConfigureAwait(false));
         await (_officialDistribution ?? throw new InvalidOperationException("The official distribution ownership service is unavailable.")).VerifyInstalledForLaunchAsync(profile, token).ConfigureAwait(false);
         // Only the first unsatisfied prerequisite is reported, in the evaluator's order.
-        GameAdapterV2PrerequisiteItemResult unsatisfied = _prerequisiteEvaluator.Evaluate(selected, token).Items.FirstOrDefault(item => !item.IsSatisfied);
+        GameAdapterV2PrerequisiteItemResult unsatisfied = _prerequisiteEvaluator.Value.Evaluate(selected, token).Items.FirstOrDefault(item => !item.IsSatisfied);
         if (unsatisfied is not null)
             throw new InvalidOperationException(unsatisfied.DisplayName + ": " + unsatisfied.Message);
         // With no start firewall prerequisite configured, this step is skipped.
