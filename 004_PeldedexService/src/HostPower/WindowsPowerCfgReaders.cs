@@ -42,7 +42,7 @@ internal sealed class WindowsSleepDiagnosticsReader(IPowerCfgRunner powerCfg) : 
         PowerCfgResult states = await powerCfg.RunAsync(["/availablesleepstates"], cancellationToken)
             .ConfigureAwait(false);
         // The available states come first; the unavailable ones follow a second heading.
-        string available = states.StandardOutput.Split("\n\n", 2)[0];
+        string available = states.StandardOutput.ReplaceLineEndings("\n").Split("\n\n", 2)[0];
         bool sleepSupported = available.Contains("Standby", StringComparison.OrdinalIgnoreCase);
         var capability = new WindowsSleepCapabilityStatus(
             states.ExitCode == 0,
