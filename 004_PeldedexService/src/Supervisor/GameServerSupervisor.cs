@@ -116,7 +116,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
     private readonly ConcurrentDictionary<Guid, DateTimeOffset> _advertisedMaximumPlayersAttemptAt;
     private readonly ConcurrentDictionary<Guid, string> _rememberedSaveRoots;
 
-    internal Func<IReadOnlyList<string>, bool> BlockedServerProcessProbe { get; set; }
+    internal Func<IReadOnlyList<string>, bool> BlockedServerProcessProbe { get; set; } = AnyProcessRunsFrom;
 
     private async Task<bool> IsBlockedAsync(ServerProfile profile, CancellationToken cancellationToken)
     {
@@ -298,7 +298,8 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         RequireCurrentSettingRulesForStart(selected);
         await EnsureNoManagedPortConflictAsync(profile, token).ConfigureAwait(false);
         EnsureInstallationReadyForStart(await _installationStore.GetAsync(profile.Id, token).ConfigureAwait(false));
-        await (_officialDistribution ?? throw new InvalidOperationException("The official distribution ownership service is unavailable.")).VerifyInstalledForLaunchAsync(profile, token).ConfigureAwait(false);
+        if (selected.CompiledPackageV2?.Manifest.Distribution.Kind == Peldedex.Core.Packages.GameAdapterDistributionKind.HttpsZip)
+            await (_officialDistribution ?? throw new InvalidOperationException("The official distribution ownership service is unavailable.")).VerifyInstalledForLaunchAsync(profile, token).ConfigureAwait(false);
         // Only the first unsatisfied prerequisite is reported, in the evaluator's order.
         GameAdapterV2PrerequisiteItemResult unsatisfied = _prerequisiteEvaluator.Value.Evaluate(selected, token).Items.FirstOrDefault(item => !item.IsSatisfied);
         if (unsatisfied is not null)
