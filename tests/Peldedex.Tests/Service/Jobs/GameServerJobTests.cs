@@ -8,20 +8,24 @@ using Peldedex.Core.Runtime;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV2 to SV5 through their operations, on a server of the signed test game the stand-in repository
-/// publishes. The game's own server process and SteamCMD are hosts and are not reached.
+/// SV2 to SV5 through their operations, on a server of the signed test game. The game's own server
+/// process and SteamCMD are hosts and are not reached.
 /// </summary>
 public sealed class GameServerJobTests
 {
-    private readonly SignedRepositoryStandIn _repository = new();
+    private readonly SignedTestGame _game = new();
 
-    public GameServerJobTests() => _repository.Publish(sequence: 1);
+    private async Task<ServerProfile> AddServerAsync(ServiceUnderTest service)
+    {
+        await _game.ActivateAsync(service.Services);
+        return await SignedTestGame.AddServerAsync(service.Services);
+    }
 
     [Fact]
     public async Task A_server_is_listed_renamed_reordered_and_its_updates_switched_off()
     {
-        using var service = new ServiceUnderTest(_repository.Replace);
-        var server = await _repository.AddTestServerAsync(service);
+        using var service = new ServiceUnderTest(services => SignedTestGame.Use(services, _game));
+        var server = await AddServerAsync(service);
 
         var listed = Assert.Single(await service.CallAsync<IReadOnlyList<ServerListItem>>(PipeOperation.ListServers));
         Assert.Equal(server.Id, listed.ProfileId);
@@ -42,8 +46,8 @@ public sealed class GameServerJobTests
     [Fact]
     public async Task A_server_whose_game_is_not_installed_is_refused_a_start_and_reports_its_install_state()
     {
-        using var service = new ServiceUnderTest(_repository.Replace);
-        var server = await _repository.AddTestServerAsync(service);
+        using var service = new ServiceUnderTest(services => SignedTestGame.Use(services, _game));
+        var server = await AddServerAsync(service);
 
         var installation = await service.CallAsync<GamePackageInstallationResult>(PipeOperation.GetGamePackageInstallation, new ServerIdPayload(server.Id));
         Assert.Equal(GamePackageInstallationState.NotInstalled, installation.Status.State);
@@ -60,8 +64,8 @@ public sealed class GameServerJobTests
     [Fact]
     public async Task A_server_is_removed_only_with_the_typed_word_and_then_no_longer_listed()
     {
-        using var service = new ServiceUnderTest(_repository.Replace);
-        var server = await _repository.AddTestServerAsync(service);
+        using var service = new ServiceUnderTest(services => SignedTestGame.Use(services, _game));
+        var server = await AddServerAsync(service);
 
         var refused = await service.SendAsync(PipeOperation.RemoveGame, new RemoveGamePayload(server.Id, "remove"));
         Assert.Equal("Type the exact uppercase word REMOVE to remove this game. (Parameter 'confirmation')", refused.Error!.Message);
