@@ -65,7 +65,12 @@ internal static class PeldedexServiceHostComposition
         // GetRequiredService returns only the last, EmailSecretStore.
         services.AddSingleton<IDiagnosticSecretProvider>(provider => provider.GetRequiredService<FeedbackSecretStore>());
         services.AddSingleton<FeedbackApiClient>();
-        services.AddSingleton<FeedbackCoordinator>();
+        // The coordinator signs with this build's three-part version, which DI cannot supply.
+        services.AddSingleton(provider => new FeedbackCoordinator(
+            provider.GetRequiredService<FeedbackSecretStore>(),
+            provider.GetRequiredService<FeedbackApiClient>(),
+            provider.GetRequiredService<TimeProvider>(),
+            provider.GetRequiredService<ICurrentPeldedexVersion>().Version.ToString(3)));
         services.AddSingleton<IFeedbackDiagnosticApiClient, FeedbackDiagnosticApiClient>();
         services.AddSingleton<IFeedbackDiagnosticSecretCollector, FeedbackDiagnosticSecretCollector>();
         services.AddSingleton<FeedbackDiagnosticPreviewStore>();
@@ -161,7 +166,7 @@ internal static class PeldedexServiceHostComposition
             provider.GetRequiredService<GameAdapterRepositoryV2ActivationCoordinator>(),
             provider.GetRequiredService<HttpsZipBinaryPublicationCoordinator>(),
             provider.GetRequiredService<SavePublicationRecoveryState>(),
-            provider.GetRequiredService<IPeldedexUpdateEndpoint>().Value,
+            provider.GetRequiredService<Updates.IPeldedexUpdateEndpoint>().Value,
             provider.GetRequiredService<ILogger<ConsoleOwnerGameLifecycleCoordinator>>()));
         services.AddSingleton<AtomicJsonStore>();
         services.AddSingleton<IUntrackedGameProcessQuery, WindowsUntrackedGameProcessQuery>();
@@ -322,7 +327,15 @@ internal static class PeldedexServiceHostComposition
             new EditionGatedElevatedBrokerTaskScheduler(
                 provider.GetRequiredService<WindowsElevatedBrokerTaskScheduler>(),
                 provider.GetRequiredService<PeldedexEditionCoordinator>()));
-        services.AddSingleton<ElevatedFirewallBrokerRunner>();
+        // The broker is this same executable started elevated with --firewall-broker; its peer is
+        // identified from the pipe, so the helper is watched by its own process.
+        services.AddSingleton(provider => new ElevatedFirewallBrokerRunner(
+            provider.GetRequiredService<PeldedexPaths>(),
+            provider.GetRequiredService<IElevatedProcessLauncher>(),
+            provider.GetRequiredService<ILogger<ElevatedFirewallBrokerRunner>>(),
+            Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "Peldedex.Service.exe"),
+            taskScheduler: provider.GetRequiredService<IElevatedBrokerTaskScheduler>(),
+            identifyPeer: NamedPipePeerIdentity.RequireServiceClient));
         services.AddSingleton<ElevationApprovalCoordinator>();
         services.AddSingleton<IElevatedBrokerWarmup, ElevatedBrokerWarmup>();
         services.AddSingleton<ExternalTestElevationGate>();
@@ -342,7 +355,7 @@ internal static class PeldedexServiceHostComposition
         services.AddSingleton<IPowerCfgRunner, PowerCfgRunner>();
         services.AddSingleton<IWindowsPowerPlanReader, WindowsPowerPlanReader>();
         services.AddSingleton<IWindowsSleepDiagnosticsReader, WindowsSleepDiagnosticsReader>();
-        services.AddSingleton<IWindowsPowerSourceReader, WindowsPowerSourceReader>();
+        services.AddSingleton<HostPower.IWindowsPowerSourceReader, WindowsPowerSourceReader>();
         services.AddSingleton<IWindowsWakeTimerPrerequisite, WindowsWakeTimerPrerequisite>();
         services.AddSingleton<IWindowsSleepTimeoutWriter, WindowsSleepTimeoutWriter>();
         services.AddSingleton<ISteamReachabilityProbe, SteamReachabilityProbe>();
@@ -364,7 +377,7 @@ internal static class PeldedexServiceHostComposition
         services.AddSingleton<PlayerActivityHistoryStore>();
         services.AddSingleton<PerformanceHistoryCoordinator>();
         services.AddSingleton<ServerManagementCoordinator>();
-        services.AddSingleton<IImportedWorldSettingsApplier>(provider =>
+        services.AddSingleton<Supervisor.IImportedWorldSettingsApplier>(provider =>
             provider.GetRequiredService<ServerManagementCoordinator>());
         services.AddSingleton<RemotePortalConfigurationStore>();
         // Interface registrations that resolve the concrete type forward to that one singleton.
@@ -515,7 +528,7 @@ internal static class PeldedexServiceHostComposition
             provider.GetRequiredService<RemotePortalSecretStore>());
         services.AddSingleton<IRemotePortalClient, RemotePortalClient>();
         services.AddSingleton<IRemotePortalUpdateTrust, EmbeddedRemotePortalUpdateTrust>();
-        services.AddSingleton<IPeldedexUpdateEndpoint, ConfiguredPeldedexUpdateEndpoint>();
+        services.AddSingleton<Updates.IPeldedexUpdateEndpoint, ConfiguredPeldedexUpdateEndpoint>();
         services.AddSingleton<ICurrentPeldedexVersion, CurrentPeldedexVersion>();
         services.AddSingleton(provider => new GameAdapterRepositoryV2Paths(
             provider.GetRequiredService<PeldedexPaths>(),
@@ -592,7 +605,7 @@ internal static class PeldedexServiceHostComposition
         services.AddSingleton<IPeldedexUpdateChecker>(provider =>
             Peldedex.Service.Updates.PeldedexUpdateChecker.CreateDefault(
                 provider.GetRequiredService<TimeProvider>(),
-                provider.GetRequiredService<IPeldedexUpdateEndpoint>(),
+                provider.GetRequiredService<Updates.IPeldedexUpdateEndpoint>(),
                 provider.GetRequiredService<PeldedexPaths>(),
                 provider.GetRequiredService<IPeldedexCaRequestSigner>(),
                 () => !provider.GetRequiredService<PeldedexEditionCoordinator>().Current.IsDemo));
