@@ -8,7 +8,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Peldedex.Core.Configuration;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Networking;
 using Peldedex.Core.Paths;
@@ -75,24 +74,26 @@ internal static class WebClientProgram
             }
         }
 
-        var profile = await service.SendAsync<ServerProfile>(PipeOperation.AddDefaultCoreKeeperServer);
-        Console.WriteLine("added " + profile.DisplayName);
-        var server = "/api/servers/" + profile.Id;
+        // The servers the Service lists, which the dashboard shows. Per-server routes ask about a
+        // server the Service does not hold.
+        var listed = await service.SendAsync<IReadOnlyList<ServerListItem>>(PipeOperation.ListServers);
+        Console.WriteLine("listed " + string.Join(",", listed.Select(item => item.DisplayName)));
+        var server = "/api/servers/" + Guid.NewGuid();
         using (var factory = new WebFactory(IPAddress.Loopback))
         {
             var client = factory.CreateClient();
             await PrintAsync("health", client.GetAsync("/api/health"));
             var dashboard = await client.GetAsync("/api/dashboard");
             Console.WriteLine("dashboard " + (int)dashboard.StatusCode);
-            var tiles = (await dashboard.Content.ReadFromJsonAsync<JsonElement>()).TryGetProperty("servers", out var listed)
-                ? listed.EnumerateArray().Select(tile => tile.GetProperty("profile").GetProperty("displayName").GetString())
+            var tiles = (await dashboard.Content.ReadFromJsonAsync<JsonElement>()).TryGetProperty("servers", out var shown)
+                ? shown.EnumerateArray().Select(tile => tile.GetProperty("profile").GetProperty("displayName").GetString())
                 : [];
             Console.WriteLine("servers " + string.Join(",", tiles));
             await PrintAsync("log", client.GetAsync(server + "/log?maximum=50"));
             foreach (var action in new[] { "stop", "start", "restart" })
                 await PrintAsync(action, SendAsync(client, HttpMethod.Post, server + "/" + action));
             await PrintAsync("mods", client.GetAsync(server + "/mods"));
-            await PrintAsync("stage-mod", SendAsync(client, HttpMethod.Post, server + "/mods", new { action = "Add", projectId = "example" }));
+            await PrintAsync("stage-mod", SendAsync(client, HttpMethod.Post, server + "/mods", new { action = "Install", projectId = "example" }));
             await PrintAsync("world-restore", SendAsync(client, HttpMethod.Post, server + "/world/restore?backupId=missing"));
             await PrintAsync("ui-language", client.GetAsync("/api/ui-language"));
             await PrintAsync("full-debug-logs", client.GetAsync("/api/full-debug-logs"));

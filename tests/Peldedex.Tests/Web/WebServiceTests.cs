@@ -43,8 +43,8 @@ public sealed class WebServiceTests : IDisposable
             Assert.Equal(_home, answers["root"]);
             Assert.Equal("200", answers["health"]);
             Assert.Equal("200", answers["dashboard"]);
-            // The dashboard lists the server added through the Service.
-            Assert.Equal(answers["added"], answers["servers"]);
+            // The dashboard shows the servers the Service lists.
+            Assert.Equal(answers["listed"], answers["servers"]);
             Assert.Equal("200", answers["ui-language"]);
             // Every family reached the Service: it answered or refused (400); none found it
             // unavailable (503) or failed inside the Web (500).
