@@ -776,23 +776,22 @@ public static class PipeContractValidator
         {
             StageServerModChangePayload change =
                 request.GetRequiredPayload<StageServerModChangePayload>();
-            bool addsMod = change.Action is ServerModStageAction.Install or
-                ServerModStageAction.Upload or
+            bool addsMod = change.Action is ServerModStageAction.Add or
+                ServerModStageAction.Remove or
                 ServerModStageAction.Enable or
                 ServerModStageAction.Disable or
-                ServerModStageAction.AddSource or
-                ServerModStageAction.AddWorkshopMap;
+                ServerModStageAction.Update or
+                ServerModStageAction.Move or
+                ServerModStageAction.InstallPack;
             bool requiresIndex = change.Action is ServerModStageAction.Move;
             bool validIdentity = change.ProjectId is null ||
                 ModSetRules.IsSourceId(change.ProjectId) ||
                 ModSetRules.IsNumericId(change.ProjectId) ||
                 ModSetRules.IsSlug(change.ProjectId);
-            bool owned = change.Action is ServerModStageAction.Enable or
-                ServerModStageAction.Disable or
-                ServerModStageAction.ChooseConfig;
+            bool owned = change.Action is ServerModStageAction.ChooseConfig;
             // The rules, in order, are as follows. ProjectId is required exactly for the actions
             // in addsMod and must be absent for the rest; when present it must be a source ID,
-            // numeric ID or slug. Enable, Disable and ChooseConfig need a Reference, and any
+            // numeric ID or slug. ChooseConfig needs a Reference, and any
             // Reference is at most 300 characters with no control characters. Index is required
             // exactly for Move and must lie in 0..200. Choice is required exactly for ChooseConfig
             // and must be a defined member. A null Index fails both range patterns and a null

@@ -52,7 +52,7 @@ public class PipeProtocolTests
         PipeRequest.Create(PipeOperation.SaveRemotePortalConfiguration, new SaveRemotePortalConfigurationPayload(
             new RemotePortalConfiguration { Enabled = true, PortalUrl = "http://portal.example", SiteId = "site" })),
         PipeRequest.Create(PipeOperation.SendPlayerMessage, new SendPlayerMessagePayload(Guid.NewGuid(), " ??? ")),
-        PipeRequest.Create(PipeOperation.StageServerModChange, new StageServerModChangePayload(Guid.NewGuid(), ServerModStageAction.Install, null!)),
+        PipeRequest.Create(PipeOperation.StageServerModChange, new StageServerModChangePayload(Guid.NewGuid(), ServerModStageAction.Add, null!)),
         PipeRequest.Create(PipeOperation.StageServerModChange, new StageServerModChangePayload(Guid.NewGuid(), ServerModStageAction.Move, null!, Index: 201)),
     };
 
@@ -66,7 +66,7 @@ public class PipeProtocolTests
     {
         PipeContractValidator.Validate(PipeRequest.Create(PipeOperation.RollBackWorld, new RollBackWorldPayload(Guid.NewGuid(), "20240102T030405Z")));
         PipeContractValidator.Validate(PipeRequest.Create(PipeOperation.SendPlayerMessage, new SendPlayerMessagePayload(Guid.NewGuid(), "Restart in 5 minutes!")));
-        PipeContractValidator.Validate(PipeRequest.Create(PipeOperation.StageServerModChange, new StageServerModChangePayload(Guid.NewGuid(), ServerModStageAction.Install, "sodium")));
+        PipeContractValidator.Validate(PipeRequest.Create(PipeOperation.StageServerModChange, new StageServerModChangePayload(Guid.NewGuid(), ServerModStageAction.Add, "sodium")));
         PipeContractValidator.Validate(PipeRequest.Create(PipeOperation.StageServerModChange, new StageServerModChangePayload(Guid.NewGuid(), ServerModStageAction.UpdateAll, null!)));
         PipeContractValidator.Validate(PipeRequest.Create(PipeOperation.SaveRemotePortalConfiguration, new SaveRemotePortalConfigurationPayload(
             new RemotePortalConfiguration { Enabled = true, PortalUrl = "https://portal.example", SiteId = "site" })));
