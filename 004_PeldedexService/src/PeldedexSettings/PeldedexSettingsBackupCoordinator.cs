@@ -139,11 +139,11 @@ internal sealed partial class PeldedexSettingsBackupCoordinator
         "Unlock with the restore phrase",
         "Read settings",
         "Write the backup",
-    }, null, PeldedexActivityOperation.Backup, string.Empty, string.Empty);
+    }, null, PeldedexActivityOperation.Backup, "Back up Peldedex settings", "The Peldedex settings were backed up.");
 
-    internal static readonly ProgressedChange InspectChange = new("Opening Peldedex settings backup", new[] { "Read the backup", "Check the restore phrase" }, null, PeldedexActivityOperation.Restore, string.Empty, string.Empty);
+    internal static readonly ProgressedChange InspectChange = new("Opening Peldedex settings backup", new[] { "Read the backup", "Check the restore phrase" }, null, PeldedexActivityOperation.Restore, "Open Peldedex settings backup", "The Peldedex settings backup was opened.");
 
-    internal static readonly ProgressedChange RestoreChange = new("Restoring Peldedex settings", new[] { "Read the backup", "Check the restore phrase", "Restore settings", "Finish" }, null, PeldedexActivityOperation.Restore, string.Empty, string.Empty);
+    internal static readonly ProgressedChange RestoreChange = new("Restoring Peldedex settings", new[] { "Read the backup", "Check the restore phrase", "Restore settings", "Finish" }, null, PeldedexActivityOperation.Restore, "Restore Peldedex settings", "The Peldedex settings were restored.");
 
     public async Task<InspectPeldedexSettingsBackupResult> InspectAsync(PeldedexSettingsSource source, string? typedPhrase, IOperationSteps? steps, CancellationToken cancellationToken)
     {

@@ -1,0 +1,40 @@
+using Peldedex.Core.Activity;
+using Peldedex.Core.Ipc;
+
+namespace Peldedex.Tests.Service.Jobs;
+
+/// <summary>SV19 through the pipe: a diagnostics bundle, its live progress and Activity row, and stopping.</summary>
+public sealed class DiagnosticsJobTests
+{
+    [Fact]
+    public async Task ABundleIsSavedAndItsProgressAndActivityRowReportIt()
+    {
+        using var service = new ServiceUnderTest();
+
+        var response = await service.SendAsync(PipeOperation.CreateDiagnosticBundle);
+        var bundle = response.GetRequiredResult<CreateDiagnosticBundleResult>();
+
+        Assert.True(File.Exists(Path.Combine(service.Home, bundle.Download!.PortableRelativePath)));
+        var progress = await service.CallAsync<OperationProgressResult>(PipeOperation.GetOperationProgress, new OperationProgressPayload(response.RequestId));
+        Assert.Equal((true, false, true), (progress.Known, progress.InProgress, progress.Succeeded));
+        var page = await service.CallAsync<PeldedexActivityHistoryPageResult>(PipeOperation.GetPeldedexActivityHistoryPage, new PeldedexActivityHistoryPagePayload());
+        var row = Assert.Single(page.Activities);
+        Assert.Equal((PeldedexActivityOperation.Diagnostics, PeldedexActivityStatus.Completed), (row.Operation, row.Status));
+        // A finished operation can no longer be stopped.
+        var stop = await service.CallAsync<StopActivityResult>(PipeOperation.StopActivity, new StopActivityPayload(row.ActivityId));
+        Assert.Equal(StopActivityOutcome.NotFound, stop.Outcome);
+    }
+
+    [Fact]
+    public async Task ALogThatWasNotSentRepliesAndIsRecordedAsFailed()
+    {
+        using var service = new ServiceUnderTest();
+
+        // A blank description is refused before anything leaves this PC.
+        var result = await service.CallAsync<SendLogToDevelopersResult>(PipeOperation.SendLogToDevelopers, new SendLogToDevelopersPayload(" \n "));
+
+        Assert.Equal(new SendLogToDevelopersResult(false, null, DeveloperLogSendFailure.InvalidDescription), result);
+        var row = Assert.Single((await service.CallAsync<PeldedexActivityReportResult>(PipeOperation.GetPeldedexActivity)).Activities);
+        Assert.Equal(("Send log to developers", PeldedexActivityStatus.Failed), (row.Title, row.Status));
+    }
+}
