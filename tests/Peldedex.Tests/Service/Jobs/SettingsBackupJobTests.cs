@@ -19,15 +19,20 @@ public sealed class SettingsBackupJobTests : IDisposable
 
     public void Dispose() => Directory.Delete(_other, recursive: true);
 
+    private PeldedexSettingsBackupCoordinator OnAnotherPc(TimeProvider time, out PeldedexPaths paths)
+    {
+        paths = PeldedexPaths.Discover(AppContext.BaseDirectory, _other);
+        paths.EnsureDirectories();
+        return new PeldedexSettingsBackupCoordinator(paths,
+            new RestorePhraseStore(paths, new PlainProtector()) { IterationsForNewPhrase = 100_000 },
+            [new PreferencesSettingsGroup(paths)], new ServerProfileStore(paths), () => null, time,
+            NullLogger<PeldedexSettingsBackupCoordinator>.Instance);
+    }
+
     /// <summary>A backup file and its phrase, written by the coordinator of another installation.</summary>
     private async Task<(string FileText, string Phrase)> BackupFromAnotherPcAsync()
     {
-        var paths = PeldedexPaths.Discover(AppContext.BaseDirectory, _other);
-        paths.EnsureDirectories();
-        var coordinator = new PeldedexSettingsBackupCoordinator(paths,
-            new RestorePhraseStore(paths, new PlainProtector()) { IterationsForNewPhrase = 100_000 },
-            [new PreferencesSettingsGroup(paths)], new ServerProfileStore(paths), () => null, TimeProvider.System,
-            NullLogger<PeldedexSettingsBackupCoordinator>.Instance);
+        var coordinator = OnAnotherPc(TimeProvider.System, out var paths);
         await UiLanguageSetting.WriteAsync(paths, UiLanguageSetting.Spanish, CancellationToken.None);
         var phrase = await coordinator.CreatePhraseAsync(CancellationToken.None);
         await coordinator.ConfirmPhraseAsync(phrase, CancellationToken.None);
@@ -71,6 +76,36 @@ public sealed class SettingsBackupJobTests : IDisposable
         var status = await service.CallAsync<PeldedexSettingsBackupStatus>(PipeOperation.GetPeldedexSettingsBackupStatus);
         Assert.Equal((RestorePhraseStatus.None, false), (status.Phrase, status.Enabled));
         Assert.Empty(status.Backups);
+    }
+
+    [Fact]
+    public async Task ScheduledPassesSkipUnchangedSettingsAndTheNewestThirtyAreKept()
+    {
+        var clock = new SteppedClock();
+        var coordinator = OnAnotherPc(clock, out _);
+        await coordinator.ConfirmPhraseAsync(await coordinator.CreatePhraseAsync(CancellationToken.None), CancellationToken.None);
+        var first = Assert.Single((await coordinator.GetStatusAsync(CancellationToken.None)).Backups);
+
+        clock.Now = clock.Now.AddDays(1);
+        await coordinator.RunScheduledAsync(CancellationToken.None);
+        Assert.Single((await coordinator.GetStatusAsync(CancellationToken.None)).Backups);
+
+        for (var i = 0; i < PeldedexSettingsBackupRules.KeepCount; i++)
+        {
+            clock.Now = clock.Now.AddMinutes(1);
+            await coordinator.BackUpNowAsync(null, CancellationToken.None);
+        }
+
+        var kept = (await coordinator.GetStatusAsync(CancellationToken.None)).Backups;
+        Assert.Equal(PeldedexSettingsBackupRules.KeepCount, kept.Count);
+        Assert.DoesNotContain(kept, backup => backup.BackupId == first.BackupId);
+        Assert.Equal(clock.Now, kept[0].CreatedUtc);
+    }
+
+    private sealed class SteppedClock : TimeProvider
+    {
+        internal DateTimeOffset Now = new(2026, 3, 1, 12, 0, 0, TimeSpan.Zero);
+        public override DateTimeOffset GetUtcNow() => Now;
     }
 
     private sealed class PlainProtector : Peldedex.Service.IRemotePortalSecretProtector
