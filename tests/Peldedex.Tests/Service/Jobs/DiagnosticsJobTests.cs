@@ -1,5 +1,7 @@
+using Microsoft.Extensions.DependencyInjection;
 using Peldedex.Core.Activity;
 using Peldedex.Core.Ipc;
+using Peldedex.Service.Activity;
 
 namespace Peldedex.Tests.Service.Jobs;
 
@@ -36,5 +38,26 @@ public sealed class DiagnosticsJobTests
         Assert.Equal(new SendLogToDevelopersResult(false, null, DeveloperLogSendFailure.InvalidDescription), result);
         var row = Assert.Single((await service.CallAsync<PeldedexActivityReportResult>(PipeOperation.GetPeldedexActivity)).Activities);
         Assert.Equal(("Send log to developers", PeldedexActivityStatus.Failed), (row.Title, row.Status));
+    }
+
+    [Fact]
+    public async Task HistoryPagesHoldTwentyFiveRowsAndCanLeaveRunningWorkOut()
+    {
+        using var service = new ServiceUnderTest();
+        var recorder = service.Services.GetRequiredService<PeldedexActivityRecorder>();
+        for (var i = 0; i < 26; i++)
+        {
+            var done = await recorder.BeginSystemAsync(PeldedexActivityOperation.Diagnostics, "Diagnostics", "Collecting.", CancellationToken.None);
+            await recorder.CompleteOperationAsync(done, "Collected.");
+        }
+        await recorder.BeginSystemAsync(PeldedexActivityOperation.Diagnostics, "Diagnostics", "Collecting.", CancellationToken.None);
+
+        var all = await service.CallAsync<PeldedexActivityHistoryPageResult>(PipeOperation.GetPeldedexActivityHistoryPage, new PeldedexActivityHistoryPagePayload(0));
+        // A page past the end is moved to the last one.
+        var history = await service.CallAsync<PeldedexActivityHistoryPageResult>(PipeOperation.GetPeldedexActivityHistoryPage, new PeldedexActivityHistoryPagePayload(7, IncludeRunning: false));
+
+        Assert.Equal((27, 25, 2), (all.TotalCount, all.Activities.Count, all.PageCount));
+        Assert.Equal((26, 1), (history.TotalCount, history.PageIndex));
+        Assert.Equal(PeldedexActivityStatus.Completed, Assert.Single(history.Activities).Status);
     }
 }
