@@ -252,7 +252,7 @@ public sealed class ServerModsTests : IDisposable
     }
 
     /// <summary>The few Modrinth v2 calls the planner and download make, served on 127.0.0.1.</summary>
-    private sealed class ModrinthStandIn : IDisposable
+    internal sealed class ModrinthStandIn : IDisposable
     {
         private readonly HttpListener _listener = new();
         private readonly Dictionary<string, (string Slug, ModSideRequirement Server, byte[] File, string? Requires)> _projects = new();

@@ -36,6 +36,9 @@ internal sealed class SignedTestGame : IGameAdapterCatalogV2Trust, IGameAdapterP
     public string SigningKeyId => Id;
     public string PublisherId => "test-publisher";
 
+    /// <summary>The package's Mods definition, when its servers take mods.</summary>
+    internal JsonNode? Mods { get; init; }
+
     internal static void Use(IServiceCollection services, SignedTestGame game)
     {
         services.AddSingleton<IGameAdapterCatalogV2Trust>(game);
@@ -93,6 +96,7 @@ internal sealed class SignedTestGame : IGameAdapterCatalogV2Trust, IGameAdapterP
                 "IncludeGlobs": ["**/*"], "ExcludeGlobs": [] } ],
               "LiveRollback": { "Method": "CopyFinishedSave", "SettleSeconds": 0, "IncludeGlobs": ["*.dat"] } }
             """);
+        json["Mods"] = Mods?.DeepClone();
         var manifest = json.Deserialize<GameAdapterPackageV2Manifest>(
             new JsonSerializerOptions { Converters = { new JsonStringEnumConverter(null, false) } })!;
         var unsignedManifest = GameAdapterPackageV2Codec.WriteCanonicalUnsignedEnvelope(manifest, Id);
