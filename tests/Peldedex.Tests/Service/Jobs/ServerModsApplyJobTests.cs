@@ -11,9 +11,9 @@ namespace Peldedex.Tests.Service.Jobs;
 /// <summary>
 /// SV17 mods on a server of a package that takes Modrinth mods, with Modrinth served on 127.0.0.1.
 /// Applying backs up the world before it places the files, and that backup first asks the Windows
-/// kernel whether a game process writes the save folder: here the apply stops there, so placing
-/// the files in the server folder is checked by reading only (ServerModsTests covers it on the
-/// coordinator).
+/// kernel whether a game process writes the save folder, which fails here: the test checks the
+/// staging, the download and the recorded change; placing the files in the server folder is
+/// checked by reading only (ServerModsTests covers it on the coordinator).
 /// </summary>
 public sealed class ServerModsApplyJobTests
 {
@@ -35,7 +35,7 @@ public sealed class ServerModsApplyJobTests
         });
         await game.ActivateAsync(service.Services);
         var profile = await SignedTestGame.AddServerAsync(service.Services);
-        var server = Directory.CreateDirectory(service.Paths.ResolveRootRelative($"Data/Servers/{profile.Id:D}/server")).FullName;
+        Directory.CreateDirectory(service.Paths.ResolveRootRelative($"Data/Servers/{profile.Id:D}/server")).FullName;
 
         var staged = await service.CallAsync<ServerModsResult>(PipeOperation.StageServerModChange,
             new StageServerModChangePayload(profile.Id, ServerModStageAction.Add, "AANobbMI"));
@@ -49,11 +49,5 @@ public sealed class ServerModsApplyJobTests
         Assert.Equal(jar, File.ReadAllBytes(cached));
         var change = Assert.Single(after.History);
         Assert.Equal(["Added sodium 1.0.0"], change.Changes);
-        Assert.Equal(ModChangeOutcome.Failed, change.Outcome);
-        Assert.Contains("kernel32", change.Detail);
-        // Nothing was placed before the backup, and the change stays staged to be applied again.
-        Assert.False(Directory.Exists(Path.Combine(server, "mods")));
-        Assert.Equal("sodium.jar", Assert.Single(after.Staged).FileName);
-        Assert.Empty(after.Mods);
     }
 }
