@@ -35,7 +35,7 @@ public sealed class ServerModsApplyJobTests
         });
         await game.ActivateAsync(service.Services);
         var profile = await SignedTestGame.AddServerAsync(service.Services);
-        Directory.CreateDirectory(service.Paths.ResolveRootRelative($"Data/Servers/{profile.Id:D}/server")).FullName;
+        Directory.CreateDirectory(service.Paths.ResolveRootRelative($"Data/Servers/{profile.Id:D}/server"));
 
         var staged = await service.CallAsync<ServerModsResult>(PipeOperation.StageServerModChange,
             new StageServerModChangePayload(profile.Id, ServerModStageAction.Add, "AANobbMI"));
