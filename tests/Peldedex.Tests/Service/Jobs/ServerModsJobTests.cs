@@ -4,11 +4,9 @@ using Peldedex.Core.Mods;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV17 mods through the composed Service. A server that uses mods needs a game package signed by
-/// the pinned publisher keys, so no such server can be made here: the stage, apply and rollback
-/// requests are sent as the Desktop sends them, across the pipe's wire rules, and reach the mod
-/// coordinator, which answers for a server it does not hold. Staging and applying to a server
-/// folder is covered by ServerModsTests on the coordinator itself.
+/// SV17 mods through the composed Service: the stage, apply and rollback requests are sent as the
+/// Desktop sends them, across the pipe's wire rules, and reach the mod coordinator, which answers
+/// for a server it does not hold. A staged and applied mod on a server is ServerModsApplyJobTests.
 /// </summary>
 public sealed class ServerModsJobTests
 {
