@@ -81,19 +81,12 @@ function renderTile(tile) {
     button("Mods", () => call("GET", base + "/mods")));
 
   const stage = document.createElement("form");
-  // Install, Enable and Disable name the mod's project; Enable, Disable, Remove and Update name the
-  // installed mod by its reference; Update all and Discard take neither.
-  stage.innerHTML = '<select name="action"><option>Install</option><option>Enable</option><option>Disable</option>' +
-    '<option>Remove</option><option>Update</option><option value="UpdateAll">Update all</option><option>Discard</option></select>' +
-    ' <input name="projectId" placeholder="Mod project id"> <input name="reference" placeholder="Installed mod reference">' +
+  stage.innerHTML = '<select name="action"><option>Add</option><option>Remove</option><option>Enable</option>' +
+    '<option>Disable</option><option>Update</option></select> <input name="projectId" placeholder="Mod project id" required>' +
     ' <button type="submit">Stage mod change</button>';
   stage.addEventListener("submit", event => {
     event.preventDefault();
-    run(() => call("POST", base + "/mods", {
-      action: stage.action.value,
-      projectId: stage.projectId.value || null,
-      reference: stage.reference.value || null
-    }));
+    run(() => call("POST", base + "/mods", { action: stage.action.value, projectId: stage.projectId.value }));
   });
 
   const restore = document.createElement("form");

@@ -260,10 +260,6 @@ public enum ServerModStageAction
     InstallPack,
     RemovePack,
     ChooseConfig,
-    Install,
-    Upload,
-    AddSource,
-    AddWorkshopMap,
 }
 
 /// <summary>

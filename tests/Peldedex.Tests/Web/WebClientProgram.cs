@@ -93,7 +93,7 @@ internal static class WebClientProgram
             foreach (var action in new[] { "stop", "start", "restart" })
                 await PrintAsync(action, SendAsync(client, HttpMethod.Post, server + "/" + action));
             await PrintAsync("mods", client.GetAsync(server + "/mods"));
-            await PrintAsync("stage-mod", SendAsync(client, HttpMethod.Post, server + "/mods", new { action = "Install", projectId = "example" }));
+            await PrintAsync("stage-mod", SendAsync(client, HttpMethod.Post, server + "/mods", new { action = "Add", projectId = "example" }));
             await PrintAsync("world-restore", SendAsync(client, HttpMethod.Post, server + "/world/restore?backupId=missing"));
             await PrintAsync("ui-language", client.GetAsync("/api/ui-language"));
             await PrintAsync("full-debug-logs", client.GetAsync("/api/full-debug-logs"));
