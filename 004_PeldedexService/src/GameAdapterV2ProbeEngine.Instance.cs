@@ -106,7 +106,56 @@ internal sealed partial class GameAdapterV2ProbeEngine
             observations[probe.Id] = await ObserveAsync(resolved.Profile, probe, boundary, cancellationToken)
                 .ConfigureAwait(false);
         }
-        return Fold(package.Manifest.Readiness, package.Manifest.Players, observations.ToImmutable());
+        return Fold(package.Manifest.Readiness, package.Manifest.Players, observations.ToImmutable(),
+            CountStalls(resolved.Profile, package.Manifest, boundary, observations));
+    }
+
+    /// <summary>
+    /// Cumulative counts for the package's stall rules, keyed by rule id. A log rule counts this
+    /// run's lines of its log that hold the literal; a console rule counts this run's queries of its
+    /// probe without a usable answer, once the probe first answered. A rule with nothing to read
+    /// gets no count.
+    /// </summary>
+    private Dictionary<string, long>? CountStalls(
+        ServerProfile profile,
+        GameAdapterPackageV2Manifest manifest,
+        GameAdapterV2RunProbeBoundary boundary,
+        IReadOnlyDictionary<string, GameAdapterV2ProbeObservation> observations)
+    {
+        if (manifest.StallRules is not { Count: > 0 } rules)
+        {
+            return null;
+        }
+        var counts = new Dictionary<string, long>(StringComparer.Ordinal);
+        foreach (var rule in rules)
+        {
+            if (rule.ProbeId is { } probeId)
+            {
+                bool answered = observations.TryGetValue(probeId, out var seen) && seen.State == GameAdapterV2ProbeObservationState.Matched;
+                lock (boundary.StallGate)
+                {
+                    if (boundary.ConsoleStallMisses.TryGetValue(rule.Id, out long misses) || answered)
+                    {
+                        counts[rule.Id] = boundary.ConsoleStallMisses[rule.Id] = misses + (answered ? 0 : 1);
+                    }
+                }
+                continue;
+            }
+            var log = manifest.Probes.FirstOrDefault(probe => probe.CurrentRunOnly && IsFileSource(probe.SourceKind)
+                && string.Equals(probe.SourceRelativePath, rule.SourceRelativePath, StringComparison.Ordinal));
+            try
+            {
+                if (log is not null && rule.Literal is { } literal && ReadSince(profile, log, boundary) is { } text)
+                {
+                    counts[rule.Id] = text.Split('\n').Count(line => line.Contains(literal, StringComparison.Ordinal));
+                }
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                // An unreadable log gives no count this sample, as an unreadable probe gives no evidence.
+            }
+        }
+        return counts;
     }
 
     /// <summary>
@@ -116,7 +165,8 @@ internal sealed partial class GameAdapterV2ProbeEngine
     internal static GameAdapterV2ProbeEvaluation Fold(
         GameAdapterReadinessDefinition readiness,
         GameAdapterPlayerDefinition players,
-        ImmutableDictionary<string, GameAdapterV2ProbeObservation> observations)
+        ImmutableDictionary<string, GameAdapterV2ProbeObservation> observations,
+        IReadOnlyDictionary<string, long>? stallCounts = null)
     {
         GameAdapterV2ProbeObservationState StateOf(string id) =>
             observations.TryGetValue(id, out var observation)
@@ -190,7 +240,7 @@ internal sealed partial class GameAdapterV2ProbeEngine
             : new PlayerActivitySnapshot(currentPlayers, names, [], reliable ?? eventsAvailable, message);
         return new GameAdapterV2ProbeEvaluation(
             state, message, evidence, currentPlayers, names, joinMetadata!, worldName!, eventsAvailable,
-            joins, leaves, activity!, observations, reliable);
+            joins, leaves, activity!, observations, reliable) { StallCounts = stallCounts };
     }
 
     private async Task<GameAdapterV2ProbeObservation> ObserveAsync(

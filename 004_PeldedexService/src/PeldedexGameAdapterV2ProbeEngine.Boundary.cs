@@ -55,6 +55,11 @@ internal sealed class GameAdapterV2RunProbeBoundary
     /// </summary>
     internal object StallGate { get; } = new();
     internal Peldedex.Core.Runtime.GameStallDetector? StallDetector { get; set; }
+    /// <summary>
+    /// Guarded by StallGate: per console stall rule, the queries without a usable answer since its
+    /// probe first answered in this run; a rule is absent until then.
+    /// </summary>
+    internal Dictionary<string, long> ConsoleStallMisses { get; } = [];
     internal Dictionary<string, WorldLogScanState> WorldLogScans { get; } = [];
     internal Dictionary<ProbeSourceKey, UnrealReadyLogSourceState> UnrealReadyLogs { get; } = [];
     /// <summary>
