@@ -44,7 +44,16 @@ public abstract class ReviewedGameSaveBackupStore
     public ServerBackupCatalogResult GetCatalog(Guid profileId)
     {
         string relative = $"Data/Backups/Servers/{profileId:D}/Reviewed/{_packageId}";
-        string directory = _paths.ResolveRootRelative(relative);
+        return Catalog(profileId, relative, _paths.ResolveRootRelative(relative), (archive, zip, kind) =>
+        {
+            ZipArchiveEntry[] entries = SaveEntries(zip);
+            return new(archive.Name, kind, new DateTimeOffset(archive.LastWriteTimeUtc, TimeSpan.Zero), archive.Length, entries.Length, entries.Sum(entry => entry.Length));
+        });
+    }
+
+    /// <summary>The save archives of directory, newest first; one that item refuses (InvalidDataException) is passed over.</summary>
+    internal static ServerBackupCatalogResult Catalog(Guid profileId, string relative, string directory, Func<FileInfo, ZipArchive, ServerBackupKind, ServerBackupItem> item)
+    {
         List<ServerBackupItem> items = [];
         if (Directory.Exists(directory))
         {
@@ -53,9 +62,8 @@ public abstract class ReviewedGameSaveBackupStore
                 try
                 {
                     using ZipArchive zip = ZipFile.OpenRead(archive.FullName);
-                    ZipArchiveEntry[] entries = SaveEntries(zip);
                     ServerBackupKind kind = archive.Name.Contains("-prerestore-", StringComparison.Ordinal) ? ServerBackupKind.PreRestoreSafety : ServerBackupKind.Manual;
-                    items.Add(new(archive.Name, kind, new DateTimeOffset(archive.LastWriteTimeUtc, TimeSpan.Zero), archive.Length, entries.Length, entries.Sum(entry => entry.Length)));
+                    items.Add(item(archive, zip, kind));
                 }
                 catch (InvalidDataException)
                 {
@@ -65,11 +73,14 @@ public abstract class ReviewedGameSaveBackupStore
         return new(profileId, relative, [.. items.OrderByDescending(item => item.CreatedAtUtc).ThenBy(item => item.BackupId, StringComparer.Ordinal)]);
     }
 
-    public string ResolveBackupPath(Guid profileId, string backupId)
+    public string ResolveBackupPath(Guid profileId, string backupId) =>
+        ResolveArchivePath(_paths.ResolveRootRelative($"Data/Backups/Servers/{profileId:D}/Reviewed/{_packageId}"), backupId);
+
+    internal static string ResolveArchivePath(string directory, string backupId)
     {
         if (!Offsite.OffsiteBackupRules.IsBackupId(backupId) || !backupId.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("The backup id is not a save archive name.");
-        string path = Path.Combine(_paths.ResolveRootRelative($"Data/Backups/Servers/{profileId:D}/Reviewed/{_packageId}"), backupId);
+        string path = Path.Combine(directory, backupId);
         return File.Exists(path) ? path : throw new FileNotFoundException("The backup archive does not exist.", backupId);
     }
 
@@ -78,10 +89,15 @@ public abstract class ReviewedGameSaveBackupStore
         string[] files = SaveFiles(destination);
         if (CountActiveWorlds(files) == 0)
             throw new InvalidDataException(EmptySaveData.Message);
-        string directory = _paths.ResolveRootRelative($"Data/Backups/Servers/{profileId:D}/Reviewed/{_packageId}");
+        return WriteArchive(_paths.ResolveRootRelative($"Data/Backups/Servers/{profileId:D}/Reviewed/{_packageId}"), _packageId, _archiveRoot, _time, destination, files, kind, cancellationToken);
+    }
+
+    /// <summary>Zips the save files, by their paths relative to destination, under the archive root into a new archive of directory.</summary>
+    internal static CreateServerBackupResult WriteArchive(string directory, string packageId, string archiveRoot, TimeProvider time, string destination, string[] files, ServerBackupKind kind, CancellationToken cancellationToken)
+    {
         Directory.CreateDirectory(directory);
         string marker = kind == ServerBackupKind.PreRestoreSafety ? "prerestore" : "manual";
-        string backupId = $"{_packageId}-{marker}-{_time.GetUtcNow():yyyyMMdd'T'HHmmssfff'Z'}-{Guid.NewGuid():N}.zip";
+        string backupId = $"{packageId}-{marker}-{time.GetUtcNow():yyyyMMdd'T'HHmmssfff'Z'}-{Guid.NewGuid():N}.zip";
         string path = Path.Combine(directory, backupId);
         long expanded = 0;
         try
@@ -93,7 +109,7 @@ public abstract class ReviewedGameSaveBackupStore
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     using FileStream input = new(Path.Combine(destination, file), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                    using Stream output = zip.CreateEntry($"{_archiveRoot}/{file}", CompressionLevel.Optimal).Open();
+                    using Stream output = zip.CreateEntry($"{archiveRoot}/{file}", CompressionLevel.Optimal).Open();
                     input.CopyTo(output);
                     expanded += input.Length;
                 }

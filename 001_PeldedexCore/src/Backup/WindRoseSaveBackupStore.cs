@@ -41,70 +41,24 @@ public sealed class WindRoseSaveBackupStore
     public ServerBackupCatalogResult GetCatalog(Guid profileId, string destination)
     {
         string relative = $"Data/Backups/Servers/{profileId:D}/WindRose";
-        string directory = _paths.ResolveRootRelative(relative);
-        List<ServerBackupItem> items = [];
-        if (Directory.Exists(directory))
+        return ReviewedGameSaveBackupStore.Catalog(profileId, relative, _paths.ResolveRootRelative(relative), (archive, zip, kind) =>
         {
-            foreach (FileInfo archive in new DirectoryInfo(directory).EnumerateFiles("*.zip"))
-            {
-                try
-                {
-                    using ZipArchive zip = ZipFile.OpenRead(archive.FullName);
-                    ZipArchiveEntry[] entries = SaveEntries(zip, out _);
-                    IReadOnlyList<WindRoseWorld> worlds = Worlds(entries.Select(entry => (Relative(entry), (Func<Stream>)entry.Open, entry.LastWriteTime)));
-                    ServerBackupKind kind = archive.Name.Contains("-prerestore-", StringComparison.Ordinal) ? ServerBackupKind.PreRestoreSafety : ServerBackupKind.Manual;
-                    items.Add(new(archive.Name, kind, new DateTimeOffset(archive.LastWriteTimeUtc, TimeSpan.Zero), archive.Length, entries.Length, entries.Sum(entry => entry.Length),
-                        [.. worlds.Select(world => new ServerBackupWorldOption(world.Id, world.Name))], Choose(worlds, null)?.Id));
-                }
-                catch (InvalidDataException)
-                {
-                }
-            }
-        }
-        return new(profileId, relative, [.. items.OrderByDescending(item => item.CreatedAtUtc).ThenBy(item => item.BackupId, StringComparer.Ordinal)]);
+            ZipArchiveEntry[] entries = SaveEntries(zip, out _);
+            IReadOnlyList<WindRoseWorld> worlds = Worlds(entries.Select(entry => (Relative(entry), (Func<Stream>)entry.Open, entry.LastWriteTime)));
+            return new(archive.Name, kind, new DateTimeOffset(archive.LastWriteTimeUtc, TimeSpan.Zero), archive.Length, entries.Length, entries.Sum(entry => entry.Length),
+                [.. worlds.Select(world => new ServerBackupWorldOption(world.Id, world.Name))], Choose(worlds, null)?.Id);
+        });
     }
 
-    public string ResolveBackupPath(Guid profileId, string backupId)
-    {
-        if (!Offsite.OffsiteBackupRules.IsBackupId(backupId) || !backupId.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException("The backup id is not a save archive name.");
-        string path = Path.Combine(_paths.ResolveRootRelative($"Data/Backups/Servers/{profileId:D}/WindRose"), backupId);
-        return File.Exists(path) ? path : throw new FileNotFoundException("The backup archive does not exist.", backupId);
-    }
+    public string ResolveBackupPath(Guid profileId, string backupId) =>
+        ReviewedGameSaveBackupStore.ResolveArchivePath(_paths.ResolveRootRelative($"Data/Backups/Servers/{profileId:D}/WindRose"), backupId);
 
     public CreateServerBackupResult Create(Guid profileId, string destination, ServerBackupKind kind, CancellationToken cancellationToken)
     {
         string[] files = SaveFiles(destination);
         if (Worlds(destination, files).Count == 0)
             throw new InvalidDataException(EmptySaveData.Message);
-        string directory = _paths.ResolveRootRelative($"Data/Backups/Servers/{profileId:D}/WindRose");
-        Directory.CreateDirectory(directory);
-        string marker = kind == ServerBackupKind.PreRestoreSafety ? "prerestore" : "manual";
-        string backupId = $"{PackageId}-{marker}-{_time.GetUtcNow():yyyyMMdd'T'HHmmssfff'Z'}-{Guid.NewGuid():N}.zip";
-        string path = Path.Combine(directory, backupId);
-        long expanded = 0;
-        try
-        {
-            using (FileStream stream = new(path + ".partial", FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            using (ZipArchive zip = new(stream, ZipArchiveMode.Create))
-            {
-                foreach (string file in files)
-                {
-                    cancellationToken.ThrowIfCancellationRequested();
-                    using FileStream input = new(Path.Combine(destination, file), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                    using Stream output = zip.CreateEntry($"{ArchiveRoot}/{file}", CompressionLevel.Optimal).Open();
-                    input.CopyTo(output);
-                    expanded += input.Length;
-                }
-            }
-            File.Move(path + ".partial", path);
-        }
-        finally
-        {
-            File.Delete(path + ".partial");
-        }
-        FileInfo info = new(path);
-        return new(new(backupId, kind, new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero), info.Length, files.Length, expanded));
+        return ReviewedGameSaveBackupStore.WriteArchive(_paths.ResolveRootRelative($"Data/Backups/Servers/{profileId:D}/WindRose"), PackageId, ArchiveRoot, _time, destination, files, kind, cancellationToken);
     }
 
     /// <param name="selectedWorldId">The world to select after the restore; null picks the archive's newest world.</param>
