@@ -1,6 +1,3 @@
-using System.Globalization;
-using System.Net;
-using System.Net.Sockets;
 using Peldedex.Core.Configuration;
 using Peldedex.Core.ManagedPorts;
 using Peldedex.Core.Networking;
@@ -141,7 +138,7 @@ internal sealed partial class MikroTikManagedPortsRouterDriver : IManagedPortsRo
     private static async Task<(ManagedPortsDhcpInventory Inventory, string? Server)> ReadDhcpAsync(IMikroTikDhcpClient api, MikroTikSession session, string hostIpv4, CancellationToken cancellationToken)
     {
         var addresses = await api.ListAddressesAsync(session, cancellationToken).ConfigureAwait(false);
-        var hostInterface = addresses.FirstOrDefault(item => item.Interface is not null && Covers(item.Address, hostIpv4))?.Interface;
+        var hostInterface = addresses.FirstOrDefault(item => item.Interface is not null && OpnSenseManagedPortsRouterDriver.Covers(item.Address, hostIpv4))?.Interface;
         var servers = await api.ListDhcpServersAsync(session, cancellationToken).ConfigureAwait(false);
         var server = hostInterface is null ? null : servers.FirstOrDefault(item => item.Interface == hostInterface)?.Name;
         if (server is null)
@@ -156,7 +153,7 @@ internal sealed partial class MikroTikManagedPortsRouterDriver : IManagedPortsRo
             .ToArray();
         var reservations = leases.Where(lease => !lease.Dynamic)
             .Select(lease => new ManagedPortsDhcpReservation(lease.Id, lease.Comment is { Length: > 0 } comment ? comment : lease.MacAddress,
-                ManagedPortsHardwareAddress.Normalize(lease.MacAddress)!, lease.Address, IsMarked(lease.Comment ?? "")))
+                ManagedPortsHardwareAddress.Normalize(lease.MacAddress)!, lease.Address, OpnSenseManagedPortsRouterDriver.IsMarked(lease.Comment ?? "")))
             .ToArray();
         var active = leases.Where(lease => !lease.Disabled && lease.Status == "bound")
             .Select(lease => new ManagedPortsDhcpLease(ManagedPortsHardwareAddress.Normalize(lease.MacAddress)!, lease.Address))
@@ -230,19 +227,4 @@ internal sealed partial class MikroTikManagedPortsRouterDriver : IManagedPortsRo
     }
 
     private IMikroTikDhcpClient RequireDhcp() => dhcp ?? throw new InvalidOperationException("This Peldedex build cannot manage RouterOS DHCP reservations.");
-
-    private static bool IsMarked(string comment) => comment.StartsWith("*Peldedex", StringComparison.Ordinal);
-
-    private static bool Covers(string cidr, string ipv4)
-    {
-        var parts = cidr.Split('/', 2);
-        return parts.Length == 2 &&
-               IPAddress.TryParse(parts[0], out var network) &&
-               network.AddressFamily == AddressFamily.InterNetwork &&
-               IPAddress.TryParse(ipv4, out var candidate) &&
-               candidate.AddressFamily == AddressFamily.InterNetwork &&
-               int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var prefix) &&
-               prefix is >= 1 and <= 32 &&
-               LocalLanIpv4Resolver.SameSubnet(network, candidate, OpenWrtDhcpTable.PrefixMask(prefix));
-    }
 }

@@ -158,9 +158,9 @@ internal sealed class OpnSenseManagedPortsRouterDriver : IManagedPortsRouterDriv
     /// <summary>
     /// Ordinal prefix test. SelfTestDescription also starts with this prefix.
     /// </summary>
-    private static bool IsMarked(string description) => description.StartsWith("*Peldedex", StringComparison.Ordinal);
+    internal static bool IsMarked(string description) => description.StartsWith("*Peldedex", StringComparison.Ordinal);
 
-    private static bool Covers(string cidr, string ipv4)
+    internal static bool Covers(string cidr, string ipv4)
     {
         var parts = cidr.Split('/', 2);
         return parts.Length == 2 &&
