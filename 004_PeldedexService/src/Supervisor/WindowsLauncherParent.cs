@@ -10,30 +10,13 @@ namespace Peldedex.Service.Supervisor;
 /// </summary>
 internal static class WindowsLauncherParent
 {
-    private const int ProcessBasicInformation = 0;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct ProcessBasicInformationData
-    {
-        public IntPtr ExitStatus;
-        public IntPtr PebBaseAddress;
-        public IntPtr AffinityMask;
-        public IntPtr BasePriority;
-        public IntPtr UniqueProcessId;
-        public IntPtr InheritedFromUniqueProcessId;
-    }
-
-    [DllImport("ntdll.dll")]
-    private static extern int NtQueryInformationProcess(
-        IntPtr processHandle, int processInformationClass, out ProcessBasicInformationData processInformation,
-        int processInformationLength, out int returnLength);
-
     internal static Process? Open(Process process)
     {
         ArgumentNullException.ThrowIfNull(process);
-        var status = NtQueryInformationProcess(
-            process.Handle, ProcessBasicInformation, out var information,
-            Marshal.SizeOf<ProcessBasicInformationData>(), out _);
+        var information = default(Peldedex.Core.IO.NativeMethods.ProcessBasicInformation);
+        var status = Peldedex.Core.IO.NativeMethods.NtQueryInformationProcess(
+            process.Handle, Peldedex.Core.IO.NativeMethods.BasicInformation, ref information,
+            Marshal.SizeOf<Peldedex.Core.IO.NativeMethods.ProcessBasicInformation>(), out _);
         var parentId = information.InheritedFromUniqueProcessId.ToInt64();
         if (status != 0 || parentId <= 0 || parentId > int.MaxValue)
         {
