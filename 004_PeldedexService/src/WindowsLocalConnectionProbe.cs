@@ -303,7 +303,7 @@ internal sealed class WindowsLocalConnectionProbe : ILocalConnectionProbe
         (exception is COMException or FileNotFoundException)
         && exception.HResult == unchecked((int)0x80070002);
 
-    private static object CreateComObject(string programmaticIdentifier)
+    internal static object CreateComObject(string programmaticIdentifier)
     {
         var type = Type.GetTypeFromProgID(programmaticIdentifier, throwOnError: true)
             ?? throw new InvalidOperationException($"Windows COM class '{programmaticIdentifier}' is unavailable.");
@@ -311,7 +311,7 @@ internal sealed class WindowsLocalConnectionProbe : ILocalConnectionProbe
             ?? throw new InvalidOperationException($"Windows COM class '{programmaticIdentifier}' could not be created.");
     }
 
-    private static void ReleaseComObject(object? value)
+    internal static void ReleaseComObject(object? value)
     {
         if (value is not null && Marshal.IsComObject(value))
         {

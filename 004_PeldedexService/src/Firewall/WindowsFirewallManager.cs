@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using static Peldedex.Service.WindowsLocalConnectionProbe;
 
 namespace Peldedex.Service.Firewall;
 
@@ -156,21 +157,5 @@ internal sealed class WindowsFirewallManager : IWindowsFirewallManager
         }
 
         return names;
-    }
-
-    private static object CreateComObject(string programmaticIdentifier)
-    {
-        var type = Type.GetTypeFromProgID(programmaticIdentifier, throwOnError: true)
-            ?? throw new InvalidOperationException($"Windows COM class '{programmaticIdentifier}' is unavailable.");
-        return Activator.CreateInstance(type)
-            ?? throw new InvalidOperationException($"Windows COM class '{programmaticIdentifier}' could not be created.");
-    }
-
-    private static void ReleaseComObject(object? value)
-    {
-        if (value is not null && Marshal.IsComObject(value))
-        {
-            Marshal.FinalReleaseComObject(value);
-        }
     }
 }
