@@ -58,12 +58,17 @@ internal sealed class GameServerMaintenanceGate
         }
     }
 
+    /// <summary>
+    /// The stopped-only replacement commits here with no earlier reservation; only a reserved
+    /// update handoff refuses it.
+    /// </summary>
     internal void CommitStopGamesShutdown()
     {
         lock (_sync)
         {
-            if (_shutdownMode != ShutdownReservationMode.StopGames)
-                throw new InvalidOperationException("No stop-games shutdown is reserved.");
+            if (_shutdownMode == ShutdownReservationMode.LeaveGamesRunningForUpdate)
+                throw new InvalidOperationException("Peldedex is already shutting down in another mode.");
+            _shutdownMode = ShutdownReservationMode.StopGames;
             _stopGamesShutdownCommitted = true;
         }
     }
