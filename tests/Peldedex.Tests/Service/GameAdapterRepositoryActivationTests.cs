@@ -1,13 +1,11 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Service;
 using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Packages;
 using Peldedex.Tests.Core;
+using Peldedex.Tests.Service.Jobs;
 using Xunit;
 
 namespace Peldedex.Tests.Service;
@@ -54,39 +52,8 @@ public sealed class GameAdapterRepositoryActivationTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(() => Stager(paths).FetchAndStageAsync(CancellationToken.None));
     }
 
-    private void Publish(long sequence)
-    {
-        var manifest = GameAdapterPackageCodecTests.Manifest().Deserialize<GameAdapterPackageV2Manifest>(
-            new JsonSerializerOptions { Converters = { new JsonStringEnumConverter(null, false) } })!;
-        var unsignedManifest = GameAdapterPackageV2Codec.WriteCanonicalUnsignedEnvelope(manifest, _key.Id);
-        var envelope = GameAdapterPackageV2Codec.WriteCanonicalManifestEnvelope(
-            manifest, _key.Id, _key.Sign(GameAdapterPackageV2Codec.CreateSignatureInput(unsignedManifest)));
-        using var zip = new MemoryStream();
-        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
-        using (var entry = archive.CreateEntry("manifest-v2.json").Open())
-        {
-            entry.Write(envelope);
-        }
-        var bytes = zip.ToArray();
-        var sha = Convert.ToHexStringLower(SHA256.HashData(bytes));
-        var packageUri = new Uri($"https://packages.example/games/{manifest.PackageId}/{manifest.PackageVersion}/{sha}.peldedex-game");
-        var catalog = new GameAdapterCatalogV2
-        {
-            Sequence = sequence,
-            PublishedAt = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero),
-            MinimumPeldedexVersion = "0.9.0",
-            Entries = [new GameAdapterCatalogV2Entry
-            {
-                PackageId = manifest.PackageId, PublisherId = manifest.PublisherId, PackageVersion = manifest.PackageVersion,
-                PackageSequence = manifest.Sequence, PackageUri = packageUri.AbsoluteUri, ArchiveLength = bytes.Length,
-                ArchiveSha256 = sha, Visible = true, Order = 1
-            }]
-        };
-        var unsignedCatalog = GameAdapterCatalogV2Codec.WriteCanonicalUnsignedEnvelope(catalog, _key.Id);
-        _published[CatalogUri] = GameAdapterCatalogV2Codec.WriteCanonicalEnvelope(
-            catalog, _key.Id, _key.Sign(GameAdapterCatalogV2Codec.CreateSignatureInput(unsignedCatalog)));
-        _published[packageUri] = bytes;
-    }
+    private void Publish(long sequence) =>
+        SignedRepositoryStandIn.PublishPackage(_published, CatalogUri, _key.Ecdsa, GameAdapterPackageCodecTests.Manifest(), sequence);
 
     private GameAdapterRepositoryV2Coordinator Stager(GameAdapterRepositoryV2Paths paths) =>
         new(new Endpoint(), new Downloader(_published), _key, new Resolver(_key), Host, TimeProvider.System, paths);
@@ -113,16 +80,12 @@ public sealed class GameAdapterRepositoryActivationTests : IDisposable
     /// <summary>One ECDSA P-256 key made for the test, trusted for the catalog and for the test publisher.</summary>
     private sealed class Key : IGameAdapterCatalogV2Trust, IGameAdapterPackageV2Trust
     {
-        private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        internal readonly ECDsa Ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
-        public string Id => Convert.ToHexStringLower(SHA256.HashData(_key.ExportSubjectPublicKeyInfo()));
-        public string SigningKeyId => Id;
+        public string SigningKeyId => Convert.ToHexStringLower(SHA256.HashData(Ecdsa.ExportSubjectPublicKeyInfo()));
         public string PublisherId => "test-publisher";
 
-        public string Sign(byte[] input) =>
-            Convert.ToBase64String(_key.SignData(input, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
-
         public bool Verify(ReadOnlySpan<byte> content, ReadOnlySpan<byte> signature) =>
-            _key.VerifyData(content, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+            Ecdsa.VerifyData(content, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
     }
 }

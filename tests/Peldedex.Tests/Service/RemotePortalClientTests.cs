@@ -50,17 +50,12 @@ public sealed class RemotePortalClientTests : IDisposable
                 await using (var tls = new SslStream(client.GetStream()))
                 {
                     await tls.AuthenticateAsServerAsync(Certificate);
-                    var head = new StringBuilder();
-                    var one = new byte[1];
-                    while (!head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal) && await tls.ReadAsync(one) == 1)
-                        head.Append((char)one[0]);
-                    var headers = head.ToString().Split("\r\n").Skip(1).Where(line => line.Contains(':'))
-                        .ToDictionary(line => line[..line.IndexOf(':')].Trim(), line => line[(line.IndexOf(':') + 1)..].Trim(), StringComparer.OrdinalIgnoreCase);
+                    var (head, headers) = await ReadHeadAsync(tls);
                     var body = new byte[int.Parse(headers["Content-Length"])];
                     await tls.ReadExactlyAsync(body);
                     Sites.Add(headers["X-DSM-Site"]);
                     var signed = RemotePortalClient.ComputeSignature(headers["X-DSM-Timestamp"], headers["X-DSM-Nonce"], body, ApiKey);
-                    var presence = head.ToString().StartsWith("POST /api/presence.php ", StringComparison.Ordinal);
+                    var presence = head.StartsWith("POST /api/presence.php ", StringComparison.Ordinal);
                     if (presence)
                         Notices.Add(JsonDocument.Parse(body).RootElement.Clone());
                     var (status, json) = signed != headers["X-DSM-Signature"]
@@ -83,6 +78,17 @@ public sealed class RemotePortalClientTests : IDisposable
             : null;
 
         public void Dispose() => _listener.Stop();
+    }
+
+    /// <summary>Reads a request's head from the stream: the whole head, and its headers by name.</summary>
+    internal static async Task<(string Head, Dictionary<string, string> Headers)> ReadHeadAsync(Stream stream)
+    {
+        var head = new StringBuilder();
+        var one = new byte[1];
+        while (!head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal) && await stream.ReadAsync(one) == 1)
+            head.Append((char)one[0]);
+        return (head.ToString(), head.ToString().Split("\r\n").Skip(1).Where(line => line.Contains(':'))
+            .ToDictionary(line => line[..line.IndexOf(':')].Trim(), line => line[(line.IndexOf(':') + 1)..].Trim(), StringComparer.OrdinalIgnoreCase));
     }
 
     private sealed class PlainProtector : IRemotePortalSecretProtector

@@ -52,12 +52,7 @@ public sealed class RemotePortalJobTests : IDisposable
                 await using (var tls = new SslStream(client.GetStream()))
                 {
                     await tls.AuthenticateAsServerAsync(Certificate);
-                    var head = new StringBuilder();
-                    var one = new byte[1];
-                    while (!head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal) && await tls.ReadAsync(one) == 1)
-                        head.Append((char)one[0]);
-                    var headers = head.ToString().Split("\r\n").Skip(1).Where(line => line.Contains(':'))
-                        .ToDictionary(line => line[..line.IndexOf(':')].Trim(), line => line[(line.IndexOf(':') + 1)..].Trim(), StringComparer.OrdinalIgnoreCase);
+                    var (_, headers) = await RemotePortalClientTests.ReadHeadAsync(tls);
                     string json;
                     if (!headers.TryGetValue("Content-Length", out var length))
                         json = """{"success":true,"ipv4":"81.2.69.142","addressFamily":"IPv4"}""";

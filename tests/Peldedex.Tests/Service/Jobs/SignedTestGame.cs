@@ -1,8 +1,5 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using Peldedex.Core.Backup;
 using Peldedex.Core.Configuration;
@@ -97,40 +94,8 @@ internal sealed class SignedTestGame : IGameAdapterCatalogV2Trust, IGameAdapterP
               "LiveRollback": { "Method": "CopyFinishedSave", "SettleSeconds": 0, "IncludeGlobs": ["*.dat"] } }
             """);
         json["Mods"] = Mods?.DeepClone();
-        var manifest = json.Deserialize<GameAdapterPackageV2Manifest>(
-            new JsonSerializerOptions { Converters = { new JsonStringEnumConverter(null, false) } })!;
-        var unsignedManifest = GameAdapterPackageV2Codec.WriteCanonicalUnsignedEnvelope(manifest, Id);
-        var envelope = GameAdapterPackageV2Codec.WriteCanonicalManifestEnvelope(
-            manifest, Id, Sign(GameAdapterPackageV2Codec.CreateSignatureInput(unsignedManifest)));
-        using var zip = new MemoryStream();
-        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
-        using (var entry = archive.CreateEntry("manifest-v2.json").Open())
-        {
-            entry.Write(envelope);
-        }
-        var bytes = zip.ToArray();
-        var sha = Convert.ToHexStringLower(SHA256.HashData(bytes));
-        var packageUri = new Uri($"https://packages.example/games/{manifest.PackageId}/{manifest.PackageVersion}/{sha}.peldedex-game");
-        var catalog = new GameAdapterCatalogV2
-        {
-            Sequence = 1,
-            PublishedAt = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero),
-            MinimumPeldedexVersion = "0.9.0",
-            Entries = [new GameAdapterCatalogV2Entry
-            {
-                PackageId = manifest.PackageId, PublisherId = manifest.PublisherId, PackageVersion = manifest.PackageVersion,
-                PackageSequence = manifest.Sequence, PackageUri = packageUri.AbsoluteUri, ArchiveLength = bytes.Length,
-                ArchiveSha256 = sha, Visible = true, Order = 1
-            }]
-        };
-        var unsignedCatalog = GameAdapterCatalogV2Codec.WriteCanonicalUnsignedEnvelope(catalog, Id);
-        _published[CatalogUri!] = GameAdapterCatalogV2Codec.WriteCanonicalEnvelope(
-            catalog, Id, Sign(GameAdapterCatalogV2Codec.CreateSignatureInput(unsignedCatalog)));
-        _published[packageUri] = bytes;
+        SignedRepositoryStandIn.PublishPackage(_published, CatalogUri!, _key, json, 1);
     }
-
-    private string Sign(byte[] input) =>
-        Convert.ToBase64String(_key.SignData(input, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
 
     public bool Verify(ReadOnlySpan<byte> content, ReadOnlySpan<byte> signature) =>
         _key.VerifyData(content, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
