@@ -91,19 +91,19 @@ public sealed class RemotePortalClientTests : IDisposable
             .ToDictionary(line => line[..line.IndexOf(':')].Trim(), line => line[(line.IndexOf(':') + 1)..].Trim(), StringComparer.OrdinalIgnoreCase));
     }
 
-    private sealed class PlainProtector : IRemotePortalSecretProtector
+    internal sealed class PlainProtector : IRemotePortalSecretProtector
     {
         public string Protect(string plaintext, string purpose) => purpose + ":" + plaintext;
         public string Unprotect(string ciphertext, string purpose) => ciphertext[(purpose.Length + 1)..];
     }
 
-    private sealed class Adapter : IWakeAdapterReader
+    internal sealed class Adapter : IWakeAdapterReader
     {
         public (string Name, string Description, string HardwareAddress, bool IsWireless)? Read() =>
             ("Ethernet", "Wired adapter", "00:11:22:33:44:55", false);
     }
 
-    private sealed class WakeArmed : INetworkWakeReader
+    internal sealed class WakeArmed : INetworkWakeReader
     {
         public Task<NetworkWakeState> ReadAsync(string adapterDescription, CancellationToken cancellationToken) =>
             Task.FromResult(NetworkWakeState.Allowed);

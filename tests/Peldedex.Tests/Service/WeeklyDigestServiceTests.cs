@@ -15,20 +15,22 @@ public sealed class WeeklyDigestServiceTests : IDisposable
         if (Directory.Exists(_home)) Directory.Delete(_home, true);
     }
 
+    private static WeeklyDigestCoordinator Digests(PeldedexPaths paths, RecordingPoster poster, TimeZoneInfo zone) => new(
+        paths,
+        new ServerHistoryRecorder(paths, TimeProvider.System, NullLogger<ServerHistoryRecorder>.Instance),
+        new FixedSources(),
+        new EmailNotificationChannel(new EmailSecretStore(paths), new RefusingSmtp(), TimeProvider.System, NullLogger<EmailNotificationChannel>.Instance),
+        poster,
+        TimeProvider.System,
+        NullLogger<WeeklyDigestCoordinator>.Instance) { Zone = zone };
+
     [Fact]
     public async Task SendNowComposesTheWeekAndDeliversItToEachTurnedOnChannel()
     {
         var paths = PeldedexPaths.Discover(AppContext.BaseDirectory, _home);
         paths.EnsureDirectories();
         var poster = new RecordingPoster();
-        var digests = new WeeklyDigestCoordinator(
-            paths,
-            new ServerHistoryRecorder(paths, TimeProvider.System, NullLogger<ServerHistoryRecorder>.Instance),
-            new FixedSources(),
-            new EmailNotificationChannel(new EmailSecretStore(paths), new RefusingSmtp(), TimeProvider.System, NullLogger<EmailNotificationChannel>.Instance),
-            poster,
-            TimeProvider.System,
-            NullLogger<WeeklyDigestCoordinator>.Instance) { Zone = TimeZoneInfo.Utc };
+        var digests = Digests(paths, poster, TimeZoneInfo.Utc);
         await digests.SaveSettingsAsync(new WeeklyDigestSettings { Enabled = true, SendToDiscord = true, SendByEmail = true }, CancellationToken.None);
 
         var result = await digests.SendNowAsync(CancellationToken.None);
@@ -51,14 +53,7 @@ public sealed class WeeklyDigestServiceTests : IDisposable
         var paths = PeldedexPaths.Discover(AppContext.BaseDirectory, _home);
         paths.EnsureDirectories();
         var poster = new RecordingPoster();
-        var digests = new WeeklyDigestCoordinator(
-            paths,
-            new ServerHistoryRecorder(paths, TimeProvider.System, NullLogger<ServerHistoryRecorder>.Instance),
-            new FixedSources(),
-            new EmailNotificationChannel(new EmailSecretStore(paths), new RefusingSmtp(), TimeProvider.System, NullLogger<EmailNotificationChannel>.Instance),
-            poster,
-            TimeProvider.System,
-            NullLogger<WeeklyDigestCoordinator>.Instance);
+        var digests = Digests(paths, poster, TimeZoneInfo.Local);
         await digests.SaveSettingsAsync(new WeeklyDigestSettings { SendToDiscord = false, SendByEmail = false }, CancellationToken.None);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => digests.SendNowAsync(CancellationToken.None));

@@ -40,7 +40,7 @@ public sealed class WebAppTests
         }
     }
 
-    private sealed class RemoteAddress(IPAddress address) : IStartupFilter
+    internal sealed class RemoteAddress(IPAddress address) : IStartupFilter
     {
         public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
         {

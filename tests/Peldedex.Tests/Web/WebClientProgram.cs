@@ -35,22 +35,9 @@ internal static class WebClientProgram
             builder.ConfigureHostConfiguration(configuration => configuration.Sources.Clear());
             // Standard output carries the answers only.
             builder.ConfigureLogging(logging => logging.ClearProviders());
-            builder.ConfigureServices(services => services.AddSingleton<IStartupFilter>(new RemoteAddress(remote)));
+            builder.ConfigureServices(services => services.AddSingleton<IStartupFilter>(new WebAppTests.RemoteAddress(remote)));
             return base.CreateHost(builder);
         }
-    }
-
-    private sealed class RemoteAddress(IPAddress address) : IStartupFilter
-    {
-        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
-        {
-            app.Use((context, following) =>
-            {
-                context.Connection.RemoteIpAddress = address;
-                return following(context);
-            });
-            next(app);
-        };
     }
 
     public static async Task<int> RunAsync(string home)

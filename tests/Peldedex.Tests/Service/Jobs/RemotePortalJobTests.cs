@@ -12,6 +12,7 @@ using Peldedex.Core.Persistence;
 using Peldedex.Core.RemotePortal;
 using Peldedex.Service;
 using Peldedex.Service.RemotePortal;
+using static Peldedex.Tests.Service.RemotePortalClientTests;
 
 namespace Peldedex.Tests.Service.Jobs;
 
@@ -52,7 +53,7 @@ public sealed class RemotePortalJobTests : IDisposable
                 await using (var tls = new SslStream(client.GetStream()))
                 {
                     await tls.AuthenticateAsServerAsync(Certificate);
-                    var (_, headers) = await RemotePortalClientTests.ReadHeadAsync(tls);
+                    var (_, headers) = await ReadHeadAsync(tls);
                     string json;
                     if (!headers.TryGetValue("Content-Length", out var length))
                         json = """{"success":true,"ipv4":"81.2.69.142","addressFamily":"IPv4"}""";
@@ -78,24 +79,6 @@ public sealed class RemotePortalJobTests : IDisposable
         }
 
         public void Dispose() => _listener.Stop();
-    }
-
-    private sealed class PlainProtector : IRemotePortalSecretProtector
-    {
-        public string Protect(string plaintext, string purpose) => purpose + ":" + plaintext;
-        public string Unprotect(string ciphertext, string purpose) => ciphertext[(purpose.Length + 1)..];
-    }
-
-    private sealed class Adapter : IWakeAdapterReader
-    {
-        public (string Name, string Description, string HardwareAddress, bool IsWireless)? Read() =>
-            ("Ethernet", "Wired adapter", "00:11:22:33:44:55", false);
-    }
-
-    private sealed class WakeArmed : INetworkWakeReader
-    {
-        public Task<NetworkWakeState> ReadAsync(string adapterDescription, CancellationToken cancellationToken) =>
-            Task.FromResult(NetworkWakeState.Allowed);
     }
 
     private readonly PortalStandIn _portal = new();
