@@ -8,13 +8,16 @@ namespace Peldedex.Tests.Core;
 
 public sealed class GameAdapterProfileTests
 {
-    private static CompiledGameAdapterPackageV2 Compile()
+    private static CompiledGameAdapterPackageV2 Compile() => GameAdapterPackageV2Compiler.Compile(Verified(
+        GameAdapterPackageCodecTests.Manifest().Deserialize<GameAdapterPackageV2Manifest>(
+            new JsonSerializerOptions { Converters = { new JsonStringEnumConverter(null, false) } })!));
+
+    /// <summary>The manifest as a verified package of a made-up key and archive.</summary>
+    internal static VerifiedGameAdapterPackageV2 Verified(GameAdapterPackageV2Manifest manifest)
     {
-        var manifest = GameAdapterPackageCodecTests.Manifest().Deserialize<GameAdapterPackageV2Manifest>(
-            new JsonSerializerOptions { Converters = { new JsonStringEnumConverter(null, false) } })!;
         var keyId = new string('a', 64);
         var envelope = GameAdapterPackageV2Codec.WriteCanonicalUnsignedEnvelope(manifest, keyId);
-        return GameAdapterPackageV2Compiler.Compile(new VerifiedGameAdapterPackageV2
+        return new VerifiedGameAdapterPackageV2
         {
             Manifest = manifest,
             SigningKeyId = keyId,
@@ -22,7 +25,7 @@ public sealed class GameAdapterProfileTests
             SignedUnsignedEnvelope = envelope,
             ArchiveSha256 = new string('b', 64),
             IsCompatible = true
-        });
+        };
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Peldedex.Core.Configuration;
@@ -12,23 +11,9 @@ namespace Peldedex.Tests.Service;
 
 public sealed class GameAdapterRuntimeProfileResolverTests
 {
-    private static VerifiedGameAdapterPackageV2 Verified()
-    {
-        var manifest = GameAdapterPackageCodecTests.Manifest().Deserialize<GameAdapterPackageV2Manifest>(
-            new JsonSerializerOptions { Converters = { new JsonStringEnumConverter(null, false) } })!;
-        var keyId = new string('a', 64);
-        var envelope = GameAdapterPackageV2Codec.WriteCanonicalUnsignedEnvelope(manifest, keyId);
-        return new VerifiedGameAdapterPackageV2
-        {
-            Manifest = manifest,
-            SigningKeyId = keyId,
-            UnsignedEnvelopeSha256 = Convert.ToHexStringLower(SHA256.HashData(envelope)),
-            SignedUnsignedEnvelope = envelope,
-            ArchiveSha256 = new string('b', 64),
-            IsCompatible = true,
-            IsExactReplay = true
-        };
-    }
+    private static VerifiedGameAdapterPackageV2 Verified() => GameAdapterProfileTests.Verified(
+        GameAdapterPackageCodecTests.Manifest().Deserialize<GameAdapterPackageV2Manifest>(
+            new JsonSerializerOptions { Converters = { new JsonStringEnumConverter(null, false) } })!) with { IsExactReplay = true };
 
     private static GameAdapterRepositoryV2ActivePackage State(VerifiedGameAdapterPackageV2 verified) => new()
     {

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Peldedex.Core.Packages;
@@ -36,13 +35,7 @@ public sealed class GameStallCountTests : IDisposable
                 WindowMinutes = 1, WarnAtCount = 3, SustainMinutes = 1, ClearBelowCount = 1, ClearAfterMinutes = 1
             }]
         };
-        var keyId = new string('a', 64);
-        var envelope = GameAdapterPackageV2Codec.WriteCanonicalUnsignedEnvelope(manifest, keyId);
-        var package = GameAdapterPackageV2Compiler.Compile(new VerifiedGameAdapterPackageV2
-        {
-            Manifest = manifest, SigningKeyId = keyId, UnsignedEnvelopeSha256 = Convert.ToHexStringLower(SHA256.HashData(envelope)),
-            SignedUnsignedEnvelope = envelope, ArchiveSha256 = new string('b', 64), IsCompatible = true
-        });
+        var package = GameAdapterPackageV2Compiler.Compile(GameAdapterProfileTests.Verified(manifest));
         var resolved = ResolvedGameAdapterRuntimeProfile.PackageV2(
             GameAdapterProfileV2Materializer.Materialize(package, new GameAdapterProfileSetupV2()), package);
         var paths = PeldedexPaths.Discover(_root, _root);

@@ -156,17 +156,7 @@ public sealed class ServerModsTests : IDisposable
                 }
             }
         };
-        var keyId = new string('a', 64);
-        var envelope = GameAdapterPackageV2Codec.WriteCanonicalUnsignedEnvelope(manifest, keyId);
-        var package = GameAdapterPackageV2Compiler.Compile(new VerifiedGameAdapterPackageV2
-        {
-            Manifest = manifest,
-            SigningKeyId = keyId,
-            UnsignedEnvelopeSha256 = Convert.ToHexStringLower(SHA256.HashData(envelope)),
-            SignedUnsignedEnvelope = envelope,
-            ArchiveSha256 = new string('b', 64),
-            IsCompatible = true
-        });
+        var package = GameAdapterPackageV2Compiler.Compile(GameAdapterProfileTests.Verified(manifest));
         return ResolvedGameAdapterRuntimeProfile.PackageV2(
             GameAdapterProfileV2Materializer.Materialize(package, new GameAdapterProfileSetupV2()), package);
     }
