@@ -50,17 +50,12 @@ public sealed class RemotePortalClientTests : IDisposable
                 await using (var tls = new SslStream(client.GetStream()))
                 {
                     await tls.AuthenticateAsServerAsync(Certificate);
-                    var head = new StringBuilder();
-                    var one = new byte[1];
-                    while (!head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal) && await tls.ReadAsync(one) == 1)
-                        head.Append((char)one[0]);
-                    var headers = head.ToString().Split("\r\n").Skip(1).Where(line => line.Contains(':'))
-                        .ToDictionary(line => line[..line.IndexOf(':')].Trim(), line => line[(line.IndexOf(':') + 1)..].Trim(), StringComparer.OrdinalIgnoreCase);
+                    var (head, headers) = await ReadHeadAsync(tls);
                     var body = new byte[int.Parse(headers["Content-Length"])];
                     await tls.ReadExactlyAsync(body);
                     Sites.Add(headers["X-DSM-Site"]);
                     var signed = RemotePortalClient.ComputeSignature(headers["X-DSM-Timestamp"], headers["X-DSM-Nonce"], body, ApiKey);
-                    var presence = head.ToString().StartsWith("POST /api/presence.php ", StringComparison.Ordinal);
+                    var presence = head.StartsWith("POST /api/presence.php ", StringComparison.Ordinal);
                     if (presence)
                         Notices.Add(JsonDocument.Parse(body).RootElement.Clone());
                     var (status, json) = signed != headers["X-DSM-Signature"]
@@ -85,19 +80,30 @@ public sealed class RemotePortalClientTests : IDisposable
         public void Dispose() => _listener.Stop();
     }
 
-    private sealed class PlainProtector : IRemotePortalSecretProtector
+    /// <summary>Reads a request's head from the stream: the whole head, and its headers by name.</summary>
+    internal static async Task<(string Head, Dictionary<string, string> Headers)> ReadHeadAsync(Stream stream)
+    {
+        var head = new StringBuilder();
+        var one = new byte[1];
+        while (!head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal) && await stream.ReadAsync(one) == 1)
+            head.Append((char)one[0]);
+        return (head.ToString(), head.ToString().Split("\r\n").Skip(1).Where(line => line.Contains(':'))
+            .ToDictionary(line => line[..line.IndexOf(':')].Trim(), line => line[(line.IndexOf(':') + 1)..].Trim(), StringComparer.OrdinalIgnoreCase));
+    }
+
+    internal sealed class PlainProtector : IRemotePortalSecretProtector
     {
         public string Protect(string plaintext, string purpose) => purpose + ":" + plaintext;
         public string Unprotect(string ciphertext, string purpose) => ciphertext[(purpose.Length + 1)..];
     }
 
-    private sealed class Adapter : IWakeAdapterReader
+    internal sealed class Adapter : IWakeAdapterReader
     {
         public (string Name, string Description, string HardwareAddress, bool IsWireless)? Read() =>
             ("Ethernet", "Wired adapter", "00:11:22:33:44:55", false);
     }
 
-    private sealed class WakeArmed : INetworkWakeReader
+    internal sealed class WakeArmed : INetworkWakeReader
     {
         public Task<NetworkWakeState> ReadAsync(string adapterDescription, CancellationToken cancellationToken) =>
             Task.FromResult(NetworkWakeState.Allowed);
