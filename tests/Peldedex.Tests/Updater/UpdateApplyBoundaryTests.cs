@@ -17,10 +17,8 @@ public sealed class UpdateApplyBoundaryTests : IDisposable
     {
         Write(".peldedex-root", Marker);
         Write("App/Desktop/Peldedex.Desktop.exe", "live desktop");
-        Write("App/Service/appsettings.json", JsonSerializer.Serialize(new
-        {
-            OfficialEndpoints = new OfficialEndpointOptions(),
-        }));
+        // The Service's shipped settings file, copied here with the Service's build output.
+        Write("App/Service/appsettings.json", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
     }
 
     [Fact]
@@ -33,8 +31,11 @@ public sealed class UpdateApplyBoundaryTests : IDisposable
         var verified = PeldedexUpdateManifestCodec.VerifyAndParse(
             PeldedexUpdateManifestCodec.WriteCanonicalManifest(manifest), new KeyTrust(key), endpoint);
         Assert.Equal(new Version(2, 0, 0), verified.Version);
-        Assert.Throws<InvalidDataException>(() => PeldedexUpdateManifestCodec.VerifyAndParse(
+        var refusal = Assert.Throws<InvalidDataException>(() => PeldedexUpdateManifestCodec.VerifyAndParse(
             PeldedexUpdateManifestCodec.WriteCanonicalManifest(manifest), PeldedexNativeUpdateManifestTrust.Instance, endpoint));
+        Assert.Equal("The update publisher identity or hash is invalid.", refusal.Message);
+        // The endpoints are read from the Service's settings, so the boundary gets as far as the signature.
+        Assert.True(OfficialEndpointOptionsLoader.TryLoadForServiceApplication(Full("App/Service"), out _));
 
         var inspection = await PeldedexUpdateApplyBoundary.InspectAsync(requestPath, TimeProvider.System, CancellationToken.None, root);
         Assert.False(inspection.CanApply);
