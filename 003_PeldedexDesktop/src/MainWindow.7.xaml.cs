@@ -4,11 +4,13 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Net.NetworkInformation;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Shapes;
 using System.Windows.Threading;
@@ -68,17 +70,17 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
     internal TextBox ServiceStatusText = new();
     internal Button TopBarPeldedexUpdateButton = new();
     internal Button GetFullVersionButton = new();
-    internal Button QuickJumpButton = new();
-    internal Button SetupGuideButton = new();
-    internal Button NavigationPerformanceButton = new();
+    internal Button QuickJumpButton = new() { Content = "Quick Jump" };
+    internal Button SetupGuideButton = new() { Content = "Setup guide" };
+    internal Button NavigationPerformanceButton = new() { Content = "Live Performance" };
     internal Border NavigationSidebar = new();
     internal Grid NavigationBar = new();
     internal StackPanel NavigationTopPagesList = new();
     internal DockPanel NavigationServersHeadingRow = new();
-    internal ToggleButton NavigationRunningFirstButton = new();
+    internal ToggleButton NavigationRunningFirstButton = new() { Content = "Running first" };
     internal TextBlock NavigationServersHeading = new();
     internal DockPanel NavigationServerFilterPanel = new();
-    internal ToggleButton NavigationRunningOnlyButton = new();
+    internal ToggleButton NavigationRunningOnlyButton = new() { Content = "Running only" };
     internal TextBox NavigationServerFilterBox = new();
     internal StackPanel NavigationServersList = new();
     internal TextBlock NavigationNoServersText = new();
@@ -93,17 +95,17 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
     internal DockPanel WebControlStatusRow = new();
     internal Border WebStatusBullet = new();
     internal TextBox WebStatusText = new();
-    internal Button OpenWebButton = new();
+    internal Button OpenWebButton = new() { Content = "Open Web Control" };
     internal TextBox HostText = new();
     internal TextBox IpText = new();
-    internal Button LanIpCopyButton = new();
+    internal Button LanIpCopyButton = new() { Content = "Copy LAN IP" };
     internal TextBox HostPublicIpv4Text = new();
-    internal Button ExternalIpCopyButton = new();
+    internal Button ExternalIpCopyButton = new() { Content = "Copy External IP" };
     internal TextBox FirewallProfileText = new();
     internal Border RunningNowSection = new();
     internal TextBlock RunningNowSummaryText = new();
-    internal Button MoveWorldsButton = new();
-    internal Button AddGameServerButton = new();
+    internal Button MoveWorldsButton = new() { Content = "Move worlds" };
+    internal Button AddGameServerButton = new() { Content = "Add game server" };
     internal TextBlock DemoServerLimitText = new();
     internal ItemsControl RunningNowItemsControl = new();
     internal TextBlock NoServerProfilesText = new();
@@ -117,10 +119,10 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
     internal ItemsControl DemoHeldFeaturesList = new();
     internal TextBlock DemoKeptText = new();
     internal TextBlock DemoSteamBuyText = new();
-    internal Button CheckEditionNowButton = new();
+    internal Button CheckEditionNowButton = new() { Content = "Check again" };
     internal Border DemoUpgradePanel = new();
     internal TextBlock DemoUpgradeSummaryText = new();
-    internal Button DismissUpgradeButton = new();
+    internal Button DismissUpgradeButton = new() { Content = "Hide summary" };
     internal ScrollViewer NetworkPageScrollViewer = new();
     internal StackPanel NetworkPage = new();
     internal ManagedPortsCard ManagedPortsSection = new();
@@ -134,8 +136,8 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
     internal HostScheduleCard HostPowerCard = new();
     internal PeldedexUpdatesCard PeldedexUpdatesCard = new();
     internal Border AdminApprovalSection = new();
-    internal Button RegisterAdminApprovalButton = new();
-    internal Button UnregisterAdminApprovalButton = new();
+    internal Button RegisterAdminApprovalButton = new() { Content = "Register task" };
+    internal Button UnregisterAdminApprovalButton = new() { Content = "Remove task" };
     internal TextBox AdminApprovalStatusText = new();
     internal PlayerWarningsCard PlayerWarningsSection = new();
     internal ScrollViewer SettingsPageScrollViewer = new();
@@ -146,21 +148,21 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
     internal FeedbackCard WebsiteFeedbackSection = new();
     internal Border DesktopGadgetsSection = new();
     internal TextBlock DesktopGadgetsErrorText = new();
-    internal ToggleButton DesktopGadgetsToggle = new();
+    internal ToggleButton DesktopGadgetsToggle = new() { Content = "Desktop Gadgets" };
     internal Border LanguageSection = new();
     internal StackPanel LanguageSelectorPanel = new();
     internal ComboBox LanguageComboBox = new();
     internal Border UsageStatisticsSection = new();
     internal TextBlock UsageStatisticsErrorText = new();
-    internal Button UsageStatisticsSeeButton = new();
-    internal ToggleButton UsageStatisticsToggle = new();
+    internal Button UsageStatisticsSeeButton = new() { Content = UsageStatisticsPresentation.SeeWhatIsSent };
+    internal ToggleButton UsageStatisticsToggle = new() { Content = UsageStatisticsPresentation.SettingLabel };
     internal Border StartupOverlay = new();
     internal OperationProgressPanel StartupStepsPanel = new();
     internal Border ShutdownOverlay = new();
     internal ProgressBar ShutdownIndeterminateBar = new();
     internal OperationProgressPanel ShutdownStepsPanel = new();
     internal TextBlock ShutdownProgressText = new();
-    internal Button HardShutdownButton = new();
+    internal Button HardShutdownButton = new() { Content = "Hard shutdown" };
     internal Border ShortcutOverlay = new();
     internal TextBlock ShortcutOverlayText = new();
     internal Border CopyConfirmationToast = new();
@@ -239,6 +241,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         MoveWorldsButton.Click += MoveWorldsButton_Click;
         AddGameServerButton.Click += AddGameServerButton_Click;
         var runningNowServerButton = new FrameworkElementFactory(typeof(Button));
+        runningNowServerButton.SetBinding(ContentControl.ContentProperty, new Binding(nameof(ServerCardViewModel.DisplayName)));
         runningNowServerButton.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(RunningNowServerButton_Click));
         RunningNowItemsControl.ItemTemplate = new DataTemplate { VisualTree = runningNowServerButton };
         RunningNowSection.Child = AddChildren(new StackPanel(),
@@ -253,7 +256,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
             LicenceCodePanel, DemoHeldFeaturesList, DemoKeptText, DemoSteamBuyText, CheckEditionNowButton);
         DemoFullVersionSection.Child = DemoHeldPanel;
 
-        var upgradeAddGameServerButton = new Button();
+        var upgradeAddGameServerButton = new Button { Content = "Add game server" };
         upgradeAddGameServerButton.Click += UpgradeAddGameServerButton_Click;
         DismissUpgradeButton.Click += DismissUpgradeButton_Click;
         DemoUpgradePanel.Child = AddChildren(new StackPanel(),
@@ -280,6 +283,8 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         // Settings page
         DesktopGadgetsToggle.Click += DesktopGadgetsToggle_Click;
         DesktopGadgetsSection.Child = AddChildren(new StackPanel(), DesktopGadgetsErrorText, DesktopGadgetsToggle);
+        LanguageComboBox.Items.Add("English");
+        LanguageComboBox.Items.Add("Español");
         LanguageComboBox.SelectionChanged += LanguageComboBox_SelectionChanged;
         AddChildren(LanguageSelectorPanel, LanguageComboBox);
         LanguageSection.Child = LanguageSelectorPanel;
@@ -292,6 +297,15 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
             DesktopGadgetsSection, LanguageSection, UsageStatisticsSection);
         SettingsPageScrollViewer.Content = SettingsPage;
 
+        // Each server's view sits in its own DetachableViewHost, which FocusPopOutButton_Click pops out.
+        var serverPopOutHost = new FrameworkElementFactory(typeof(DetachableViewHost));
+        serverPopOutHost.SetBinding(DetachableViewHost.ViewKeyProperty, new Binding(nameof(ServerCardViewModel.PopOutKey)));
+        serverPopOutHost.SetBinding(DetachableViewHost.ViewTitleProperty, new Binding(nameof(ServerCardViewModel.DisplayName)));
+        serverPopOutHost.AddHandler(LoadedEvent, new RoutedEventHandler((sender, _) =>
+        {
+            if (sender is DetachableViewHost { View: null } host) host.View = new ContentControl { Content = host.DataContext };
+        }));
+        ServerPopOutHosts.ItemTemplate = new DataTemplate { VisualTree = serverPopOutHost };
         AddChildren(PageHost,
             ServerEditor, ServerPopOutHosts, ServerPage, ActivityPageScrollViewer,
             NetworkPageScrollViewer, HostPageScrollViewer, SettingsPageScrollViewer);
@@ -342,6 +356,18 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
         AddChildren(WindowRoot,
             TitleBar, StickyNavigationBar, body,
             StartupOverlay, ShutdownOverlay, ShortcutOverlay, CopyConfirmationToast, QuickJumpOverlay);
+
+        // As x:Name would, each field's element takes the field's name in the window's name scope,
+        // so FindName and Button.Name find it.
+        NameScope.SetNameScope(this, new NameScope());
+        foreach (var field in typeof(MainWindow).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+        {
+            if (field.IsAssembly && field.GetValue(this) is FrameworkElement element)
+            {
+                element.Name = field.Name;
+                RegisterName(field.Name, element);
+            }
+        }
 
         Content = WindowRoot;
     }
