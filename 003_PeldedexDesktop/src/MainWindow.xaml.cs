@@ -511,10 +511,11 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
     private async Task<bool> OfferIncompatibleCompanionReplacementAsync(
         PeldedexServiceCompatibilityException exception)
     {
-        // If the service answered the compatibility check with a contract revision other than 54,
-        // it gets no shutdown request at all. The Desktop only explains and closes.
+        // If the service answered the compatibility check with a contract revision other than
+        // Core's PeldedexServiceClient.IpcContractRevision (55), it gets no shutdown request at
+        // all. The Desktop only explains and closes.
         if (exception.CompatibilityEndpointAnswered
-            && exception.ServiceContractRevision != 54)
+            && exception.ServiceContractRevision != PeldedexServiceClient.IpcContractRevision)
         {
             SetServiceState(ReadinessState.Error, "Incompatible Peldedex engine needs its matching Desktop");
             DsmDialogWindow.ShowMessage(this, "Incompatible Peldedex companions",
@@ -551,7 +552,7 @@ public partial class MainWindow : Window, IDesktopShell, IPeldedexUpdateHandoff,
             // Do not send the revision-3 request to an arbitrary portable
             // Service. The only acted-on profile is same-Peldedex-version but a
             // different, independently verified portable root.
-            if (exception.ServiceContractRevision == 54
+            if (exception.ServiceContractRevision == PeldedexServiceClient.IpcContractRevision
                 && (!string.Equals(PeldedexCompanionTrust.NormalizeVersion(exception.ServiceVersion),
                         PeldedexCompanionTrust.NormalizeVersion(GetVersion()), StringComparison.OrdinalIgnoreCase)
                     || exception.ServicePortableRootPath is null

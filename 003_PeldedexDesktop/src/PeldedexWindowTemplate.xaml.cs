@@ -11,4 +11,18 @@ public partial class PeldedexWindowTemplate : ResourceDictionary
     {
         InitializeComponent();
     }
+
+    // The caption buttons act on the window whose template holds them, as PeldedexTitleBar does.
+    private void PeldedexMinimizeButton_Click(object sender, RoutedEventArgs e) =>
+        SystemCommands.MinimizeWindow(Window.GetWindow((DependencyObject)sender));
+
+    private void PeldedexMaximizeButton_Click(object sender, RoutedEventArgs e)
+    {
+        var window = Window.GetWindow((DependencyObject)sender);
+        if (window.WindowState == WindowState.Maximized) SystemCommands.RestoreWindow(window);
+        else SystemCommands.MaximizeWindow(window);
+    }
+
+    private void PeldedexCloseButton_Click(object sender, RoutedEventArgs e) =>
+        SystemCommands.CloseWindow(Window.GetWindow((DependencyObject)sender));
 }

@@ -98,7 +98,7 @@ public partial class ServerPageEditor : UserControl, IServerPageView
 
     private async void CopySelectedPortAddressButton_Click(object sender, RoutedEventArgs e)
     {
-        // The copy buttons carry "LAN" or "Public" as Tag. Port text that TryGetPortCopyValue
+        // The copy buttons carry "LAN" or "WEB" as Tag. Port text that TryGetPortCopyValue
         // rejects makes the click do nothing.
         if (sender is not FrameworkElement { Tag: string displayName } || !NativePresentationRules.TryGetPortCopyValue(PortTextBox.Text, out var port)) return;
         var profileId = ViewModel.ProfileId;

@@ -96,7 +96,7 @@ public sealed class PeldedexServiceRequestTimeoutException : TimeoutException
 /// <summary>Named-pipe client used by Desktop components.</summary>
 public sealed class PeldedexServiceClient
 {
-    private const int IpcContractRevision = 55;
+    public const int IpcContractRevision = 55;
     private const int CurrentPipeSchemaVersion = 1;
     private const string ServicePipeName = "Peldedex.Service.v1";
 
