@@ -80,6 +80,8 @@ internal static class Program
                 paths,
                 new Peldedex.Stubs.UnixKernelProcessIdentityReader(),
                 Peldedex.Stubs.UnixSocketPeer.ReadProcessId));
+            // So does the host's power; its stand-in holds nothing awake and refuses sleep.
+            builder.Services.AddSingleton<Peldedex.Service.HostPower.IHostPowerController, Peldedex.Stubs.PlainHostPowerController>();
         }
 
         // The broker and the temporary endpoint helper run one command on the same services and

@@ -160,13 +160,15 @@ internal sealed partial class PeldedexActivityRecorder
             null);
     }
 
-    /// <summary>The public text of a failure: a cancellation reads as stopped, anything else names the operation.</summary>
+    /// <summary>The public text of a failure: a cancellation reads as stopped, anything else names the operation, with the
+    /// exception's message only where the activity store takes it (no path, URL or control character, 512 at most).</summary>
     public static string ExceptionMessage(PeldedexActivityItem? activity, Exception exception)
     {
         var what = activity is null ? "The operation" : activity.Title;
+        var failed = what + " failed: " + exception.Message;
         return exception is OperationCanceledException
             ? what + " was stopped."
-            : what + " failed: " + exception.Message;
+            : failed.Length > 512 || failed.IndexOfAny(['/', '\\']) >= 0 || failed.Any(char.IsControl) ? what + " failed." : failed;
     }
 
     /// <summary>One sentence on what an update changed, from the build ids and game versions before and after.</summary>

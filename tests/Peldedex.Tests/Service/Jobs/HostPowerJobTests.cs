@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
+using Peldedex.Core.Activity;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Power;
 using Peldedex.Service;
@@ -82,6 +83,20 @@ public sealed class HostPowerJobTests
         Assert.Equal(WindowsWakeTimerPolicy.Enabled, status.WakeTimers?.AcPolicy);
         Assert.Equal(45u * 60, status.PowerPlan.AcIdleSleepTimeoutSeconds);
         Assert.Equal(900u, status.PowerPlan.DcIdleSleepTimeoutSeconds);
+    }
+
+    /// <summary>A failure whose message names a path (PowerCfg, which this machine lacks, with the working
+    /// directory) answers with its own error and closes its Activity row as failed.</summary>
+    [Fact]
+    public async Task AFailureNamingAPathAnswersWithItsOwnErrorAndClosesItsActivityAsFailed()
+    {
+        using var service = new ServiceUnderTest();
+
+        var response = await service.SendAsync(PipeOperation.SetHostWindowsSleepTimeout, new SetWindowsSleepTimeoutPayload(30, null));
+
+        Assert.Equal("The operation failed. See the local Peldedex service log for details.", response.Error?.Message);
+        var row = Assert.Single((await service.CallAsync<PeldedexActivityReportResult>(PipeOperation.GetPeldedexActivity)).Activities);
+        Assert.Equal((PeldedexActivityStatus.Failed, row.Title + " failed."), (row.Status, row.Message));
     }
 
     /// <summary>All Day availability disarms the wake timer again.</summary>

@@ -16,7 +16,7 @@ internal static class PipeClientProgram
             return await Peldedex.Tests.Web.WebClientProgram.RunAsync(home);
         }
 
-        if (args is not ["pipe-client", var root])
+        if (args is not [("pipe-client" or "schedule-client") and var mode, var root])
         {
             return 2;
         }
@@ -37,6 +37,11 @@ internal static class PipeClientProgram
         }
 
         Console.WriteLine("ping " + ping.ServiceVersion);
+        if (mode == "schedule-client")
+        {
+            return await ScheduleAsync(client);
+        }
+
         // The compatibility query travels bare, never wrapped; the client checks the answer's
         // schema, contract range and portable root against its own.
         await client.VerifyCurrentServiceIdentityAsync();
@@ -56,6 +61,28 @@ internal static class PipeClientProgram
 
         await client.SendAsync(PipeOperation.ShutdownServiceAndGames);
         Console.WriteLine("shutdown");
+        return 0;
+    }
+
+    /// <summary>
+    /// A timed Schedule Override turns All Day off; after the next scheduler tick, which holds the
+    /// host awake, the Service still answers.
+    /// </summary>
+    private static async Task<int> ScheduleAsync(PeldedexServiceClient client)
+    {
+        try
+        {
+            await client.SendAsync(PipeOperation.SetScheduleOverride, new SetScheduleOverridePayload(true, DurationHours: 2));
+        }
+        catch (InvalidOperationException)
+        {
+            // Its answer reads PowerCfg, which this machine lacks; All Day is already off by then.
+        }
+
+        await Task.Delay(Peldedex.Service.HostPower.HostSleepSchedulerService.PollInterval + TimeSpan.FromSeconds(3));
+        await client.PingAsync();
+        Console.WriteLine("answers");
+        await client.SendAsync(PipeOperation.ShutdownServiceAndGames);
         return 0;
     }
 }

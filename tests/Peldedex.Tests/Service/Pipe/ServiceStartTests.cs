@@ -52,6 +52,35 @@ public sealed class ServiceStartTests : IDisposable
         }
     }
 
+    /// <summary>All Day turned off through the pipe: the scheduler's next tick holds the host awake and the Service still answers.</summary>
+    [Fact]
+    public async Task TurningAllDayOffLeavesTheServiceAnsweringPastASchedulerTick()
+    {
+        var output = AppContext.BaseDirectory;
+        using var service = Process.Start(Start(DotnetHost(), false, "exec", Path.Combine(output, "Peldedex.Service.dll"), "--home", _home))!;
+        try
+        {
+            using var client = Process.Start(Start(ClientHost(Path.Combine(_home, "App", "Client")), true, "exec",
+                "--runtimeconfig", Path.Combine(output, "Peldedex.Tests.runtimeconfig.json"),
+                "--depsfile", Path.Combine(output, "Peldedex.Tests.deps.json"),
+                Path.Combine(output, "Peldedex.Tests.dll"), "schedule-client", _home))!;
+            using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            var lines = (await client.StandardOutput.ReadToEndAsync(timeout.Token)).Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            await client.WaitForExitAsync(timeout.Token);
+
+            Assert.Contains("\"allDay\":false", File.ReadAllText(Path.Combine(_home, "Config", "host-schedule.json")));
+            Assert.Equal((0, "answers"), (client.ExitCode, lines[^1]));
+            await service.WaitForExitAsync(timeout.Token);
+        }
+        finally
+        {
+            if (!service.HasExited)
+            {
+                service.Kill(entireProcessTree: true);
+            }
+        }
+    }
+
     /// <summary>
     /// A copy of the dotnet host inside the root runs the client; the runtime it loads stays where
     /// it is installed.
