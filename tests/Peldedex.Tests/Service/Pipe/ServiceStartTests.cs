@@ -20,16 +20,10 @@ public sealed class ServiceStartTests : IDisposable
     [Fact]
     public async Task AClientInTheRootGetsAnswersAndARefusalAndShutdownEndsTheService()
     {
-        var output = AppContext.BaseDirectory;
-        var dotnet = DotnetHost();
-        using var service = Process.Start(Start(dotnet, false, "exec", Path.Combine(output, "Peldedex.Service.dll"), "--home", _home))!;
+        using var service = StartService();
         try
         {
-            var clientHost = ClientHost(Path.Combine(_home, "App", "Client"));
-            using var client = Process.Start(Start(clientHost, true, "exec",
-                "--runtimeconfig", Path.Combine(output, "Peldedex.Tests.runtimeconfig.json"),
-                "--depsfile", Path.Combine(output, "Peldedex.Tests.deps.json"),
-                Path.Combine(output, "Peldedex.Tests.dll"), "pipe-client", _home))!;
+            using var client = StartClient("pipe-client");
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
             var lines = (await client.StandardOutput.ReadToEndAsync(timeout.Token)).Split('\n', StringSplitOptions.RemoveEmptyEntries);
             await client.WaitForExitAsync(timeout.Token);
@@ -56,14 +50,10 @@ public sealed class ServiceStartTests : IDisposable
     [Fact]
     public async Task TurningAllDayOffLeavesTheServiceAnsweringPastASchedulerTick()
     {
-        var output = AppContext.BaseDirectory;
-        using var service = Process.Start(Start(DotnetHost(), false, "exec", Path.Combine(output, "Peldedex.Service.dll"), "--home", _home))!;
+        using var service = StartService();
         try
         {
-            using var client = Process.Start(Start(ClientHost(Path.Combine(_home, "App", "Client")), true, "exec",
-                "--runtimeconfig", Path.Combine(output, "Peldedex.Tests.runtimeconfig.json"),
-                "--depsfile", Path.Combine(output, "Peldedex.Tests.deps.json"),
-                Path.Combine(output, "Peldedex.Tests.dll"), "schedule-client", _home))!;
+            using var client = StartClient("schedule-client");
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
             var lines = (await client.StandardOutput.ReadToEndAsync(timeout.Token)).Split('\n', StringSplitOptions.RemoveEmptyEntries);
             await client.WaitForExitAsync(timeout.Token);
@@ -79,6 +69,19 @@ public sealed class ServiceStartTests : IDisposable
                 service.Kill(entireProcessTree: true);
             }
         }
+    }
+
+    private Process StartService() =>
+        Process.Start(Start(DotnetHost(), false, "exec", Path.Combine(AppContext.BaseDirectory, "Peldedex.Service.dll"), "--home", _home))!;
+
+    /// <summary>This test assembly run as the pipe client in the given mode, from inside the root.</summary>
+    private Process StartClient(string mode)
+    {
+        var output = AppContext.BaseDirectory;
+        return Process.Start(Start(ClientHost(Path.Combine(_home, "App", "Client")), true, "exec",
+            "--runtimeconfig", Path.Combine(output, "Peldedex.Tests.runtimeconfig.json"),
+            "--depsfile", Path.Combine(output, "Peldedex.Tests.deps.json"),
+            Path.Combine(output, "Peldedex.Tests.dll"), mode, _home))!;
     }
 
     /// <summary>
