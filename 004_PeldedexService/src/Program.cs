@@ -82,6 +82,11 @@ internal static class Program
                 Peldedex.Stubs.UnixSocketPeer.ReadProcessId));
             // So does the host's power; its stand-in holds nothing awake and refuses sleep.
             builder.Services.AddSingleton<Peldedex.Service.HostPower.IHostPowerController, Peldedex.Stubs.PlainHostPowerController>();
+            // PowerCfg, the wake timer and the adapter's DHCP facts: stand-ins do their work with this machine.
+            builder.Services.AddSingleton<Peldedex.Service.HostPower.IPowerCfgRunner, Peldedex.Stubs.PowerCfgStandIn>();
+            builder.Services.AddSingleton<Peldedex.Service.HostPower.IScheduledWakeTimer, Peldedex.Stubs.WakeTimerStandIn>();
+            builder.Services.AddSingleton<Peldedex.Service.RemotePortal.IWakeAdapterReader, Peldedex.Stubs.HostAdapterStandIn>();
+            builder.Services.AddSingleton<Func<string, Peldedex.Core.ManagedPorts.ManagedPortsHostAdapter?>>(Peldedex.Stubs.HostAdapterStandIn.Describe);
         }
 
         // The broker and the temporary endpoint helper run one command on the same services and

@@ -1,58 +1,21 @@
-using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Peldedex.Core.Activity;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.Power;
 using Peldedex.Service;
 using Peldedex.Service.HostPower;
+using Peldedex.Stubs;
 
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
 /// SV15. Windows power management is the host: PowerCfg, the waitable wake timer and the sleep
-/// request are replaced by stand-ins that keep the plan's settings the way Windows does.
+/// request are replaced by stand-ins that keep the plan's settings the way Windows does (PowerCfg's
+/// and the wake timer's are those the start hands in off Windows, in stubs/).
 /// </summary>
 public sealed class HostPowerJobTests
 {
-    /// <summary>PowerCfg as far as the Service asks it: one active plan whose settings it keeps.</summary>
-    private sealed class PowerCfgStandIn : IPowerCfgRunner
-    {
-        internal uint AcStandbySeconds = 1800, DcStandbySeconds = 900, AcWakeTimers, DcWakeTimers;
-
-        public Task<PowerCfgResult> RunAsync(IReadOnlyList<string> arguments, CancellationToken cancellationToken = default)
-        {
-            string Indexes(uint ac, uint dc) =>
-                $"    Current AC Power Setting Index: 0x{ac:x8}\n    Current DC Power Setting Index: 0x{dc:x8}\n";
-            uint Minutes() => uint.Parse(arguments[2], CultureInfo.InvariantCulture) * 60;
-            PowerCfgResult result = string.Join(' ', arguments) switch
-            {
-                "/getactivescheme" => new(0, "Power Scheme GUID: 381b4222-f694-41f0-9685-ff5bb260df2e  (Balanced)\n"),
-                "/query SCHEME_CURRENT SUB_SLEEP STANDBYIDLE" => new(0, Indexes(AcStandbySeconds, DcStandbySeconds)),
-                "/query SCHEME_CURRENT SUB_SLEEP RTCWAKE" => new(0, Indexes(AcWakeTimers, DcWakeTimers)),
-                "/availablesleepstates" => new(0, "The following sleep states are available on this system:\n    Standby (S3)\n"),
-                "/waketimers" => new(0, "There are no active wake timers in the system.\n"),
-                "/setactive SCHEME_CURRENT" => new(0, ""),
-                "/setacvalueindex SCHEME_CURRENT SUB_SLEEP RTCWAKE 1" => Set(ref AcWakeTimers, 1),
-                var line when line.StartsWith("/change standby-timeout-ac ", StringComparison.Ordinal) => Set(ref AcStandbySeconds, Minutes()),
-                var line when line.StartsWith("/change standby-timeout-dc ", StringComparison.Ordinal) => Set(ref DcStandbySeconds, Minutes()),
-                _ => new(1, "Invalid Parameters -- try \"/?\" for help\n"),
-            };
-            return Task.FromResult(result);
-        }
-
-        private static PowerCfgResult Set(ref uint setting, uint value)
-        {
-            setting = value;
-            return new(0, "");
-        }
-    }
-
-    private sealed class WakeTimerStandIn : IScheduledWakeTimer
-    {
-        internal DateTimeOffset? WakeAtUtc;
-        public void Configure(DateTimeOffset? wakeAtUtc) => WakeAtUtc = wakeAtUtc;
-    }
-
     private sealed class NoSleep : IHostPowerController
     {
         public Task RequestSleepAsync(CancellationToken cancellationToken) =>
@@ -62,11 +25,10 @@ public sealed class HostPowerJobTests
     [Fact]
     public async Task AWakeTimerScheduleArmsTheTimerAndTheSleepTimeoutReachesThePlan()
     {
-        var powerCfg = new PowerCfgStandIn();
-        var timer = new WakeTimerStandIn();
+        var timer = new WakeTimerStandIn(NullLogger<WakeTimerStandIn>.Instance);
         using var service = new ServiceUnderTest(services =>
         {
-            services.AddSingleton<IPowerCfgRunner>(powerCfg);
+            services.AddSingleton<IPowerCfgRunner>(new PowerCfgStandIn());
             services.AddSingleton<IScheduledWakeTimer>(timer);
             services.AddSingleton<IHostPowerController>(new NoSleep());
         });
@@ -103,7 +65,7 @@ public sealed class HostPowerJobTests
     [Fact]
     public async Task AllDayDisarmsTheWakeTimer()
     {
-        var timer = new WakeTimerStandIn();
+        var timer = new WakeTimerStandIn(NullLogger<WakeTimerStandIn>.Instance);
         using var service = new ServiceUnderTest(services =>
         {
             services.AddSingleton<IPowerCfgRunner>(new PowerCfgStandIn());

@@ -1,4 +1,6 @@
 using Peldedex.Core.Ipc;
+using Peldedex.Core.ManagedPorts;
+using Peldedex.Core.Power;
 
 namespace Peldedex.Tests.Service.Pipe;
 
@@ -66,22 +68,20 @@ internal static class PipeClientProgram
 
     /// <summary>
     /// A timed Schedule Override turns All Day off; after the next scheduler tick, which holds the
-    /// host awake, the Service still answers.
+    /// host awake, the Service still answers. Then a wake-timer schedule is saved and the Managed
+    /// Ports status read, whose answers come through PowerCfg, the wake timer and this PC's adapter.
     /// </summary>
     private static async Task<int> ScheduleAsync(PeldedexServiceClient client)
     {
-        try
-        {
-            await client.SendAsync(PipeOperation.SetScheduleOverride, new SetScheduleOverridePayload(true, DurationHours: 2));
-        }
-        catch (InvalidOperationException)
-        {
-            // Its answer reads PowerCfg, which this machine lacks; All Day is already off by then.
-        }
-
+        await client.SendAsync(PipeOperation.SetScheduleOverride, new SetScheduleOverridePayload(true, DurationHours: 2));
         await Task.Delay(Peldedex.Service.HostPower.HostSleepSchedulerService.PollInterval + TimeSpan.FromSeconds(3));
         await client.PingAsync();
         Console.WriteLine("answers");
+        var schedule = await client.SendAsync<SetHostSchedulePayload, HostPowerStatus>(PipeOperation.SetHostSchedule,
+            new SetHostSchedulePayload(false, HostWakeMode.WindowsWakeTimers, new TimeOnly(7, 0), new TimeOnly(23, 0)));
+        Console.WriteLine("wake timers " + schedule.WakeTimers?.AcPolicy);
+        var ports = await client.SendAsync<ManagedPortsStatus>(PipeOperation.GetManagedPortsStatus);
+        Console.WriteLine("ports " + ports.Detail);
         await client.SendAsync(PipeOperation.ShutdownServiceAndGames);
         return 0;
     }

@@ -46,7 +46,8 @@ public sealed class ServiceStartTests : IDisposable
         }
     }
 
-    /// <summary>All Day turned off through the pipe: the scheduler's next tick holds the host awake and the Service still answers.</summary>
+    /// <summary>All Day turned off through the pipe: the scheduler's next tick holds the host awake and the Service still answers;
+    /// a wake-timer schedule and the Managed Ports status answer with results.</summary>
     [Fact]
     public async Task TurningAllDayOffLeavesTheServiceAnsweringPastASchedulerTick()
     {
@@ -59,7 +60,10 @@ public sealed class ServiceStartTests : IDisposable
             await client.WaitForExitAsync(timeout.Token);
 
             Assert.Contains("\"allDay\":false", File.ReadAllText(Path.Combine(_home, "Config", "host-schedule.json")));
-            Assert.Equal((0, "answers"), (client.ExitCode, lines[^1]));
+            Assert.Equal((0, "answers"), (client.ExitCode, lines[^3]));
+            // Off Windows the start's stand-ins answer for PowerCfg, the wake timer and the adapter.
+            Assert.Equal("wake timers Enabled", lines[^2]);
+            Assert.StartsWith("ports Managed Ports is turned off.", lines[^1]);
             await service.WaitForExitAsync(timeout.Token);
         }
         finally
