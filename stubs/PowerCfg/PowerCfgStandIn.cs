@@ -25,7 +25,7 @@ internal sealed class PowerCfgStandIn : IPowerCfgRunner
             "/query SCHEME_CURRENT SUB_SLEEP STANDBYIDLE" => new(0, Indexes(_acStandbySeconds, _dcStandbySeconds)),
             "/query SCHEME_CURRENT SUB_SLEEP RTCWAKE" => new(0, Indexes(_acWakeTimers, _dcWakeTimers)),
             "/availablesleepstates" => new(0, "The following sleep states are available on this system:\n"
-                + (File.ReadAllText("/sys/power/state").Contains("mem", StringComparison.Ordinal) ? "    Standby (S3)\n" : "")),
+                + (File.Exists("/sys/power/state") && File.ReadAllText("/sys/power/state").Contains("mem", StringComparison.Ordinal) ? "    Standby (S3)\n" : "")),
             "/waketimers" => new(0, "There are no active wake timers in the system.\n"),
             "/devicequery wake_armed" => new(0, WakeArmed() + "\n"),
             "/setactive SCHEME_CURRENT" => new(0, ""),
