@@ -17,7 +17,7 @@ public class PeldedexSettingsBackupTests : IDisposable
     {
         paths = PeldedexPaths.Discover(AppContext.BaseDirectory, Path.Combine(_root, home));
         paths.EnsureDirectories();
-        var phrase = new RestorePhraseStore(paths, new PlainProtector()) { IterationsForNewPhrase = 100_000 };
+        var phrase = new RestorePhraseStore(paths, new Peldedex.Service.WindowsCurrentUserRemotePortalSecretProtector()) { IterationsForNewPhrase = 100_000 };
         return new PeldedexSettingsBackupCoordinator(paths, phrase, [new PreferencesSettingsGroup(paths)],
             new ServerProfileStore(paths), () => null, TimeProvider.System, NullLogger<PeldedexSettingsBackupCoordinator>.Instance);
     }
@@ -47,11 +47,5 @@ public class PeldedexSettingsBackupTests : IDisposable
 
         Assert.Equal([PeldedexSettingsGroupOutcome.Restored, PeldedexSettingsGroupOutcome.NotInBackup], restored.Groups.Select(g => g.Outcome));
         Assert.Equal(UiLanguageSetting.Spanish, UiLanguageSetting.Read(targetPaths));
-    }
-
-    private sealed class PlainProtector : Peldedex.Service.IRemotePortalSecretProtector
-    {
-        public string Protect(string plaintext, string purpose) => purpose + ":" + plaintext;
-        public string Unprotect(string ciphertext, string purpose) => ciphertext[(purpose.Length + 1)..];
     }
 }

@@ -91,12 +91,6 @@ public sealed class RemotePortalClientTests : IDisposable
             .ToDictionary(line => line[..line.IndexOf(':')].Trim(), line => line[(line.IndexOf(':') + 1)..].Trim(), StringComparer.OrdinalIgnoreCase));
     }
 
-    internal sealed class PlainProtector : IRemotePortalSecretProtector
-    {
-        public string Protect(string plaintext, string purpose) => purpose + ":" + plaintext;
-        public string Unprotect(string ciphertext, string purpose) => ciphertext[(purpose.Length + 1)..];
-    }
-
     internal sealed class Adapter : IWakeAdapterReader
     {
         public (string Name, string Description, string HardwareAddress, bool IsWireless)? Read() =>
@@ -151,7 +145,7 @@ public sealed class RemotePortalClientTests : IDisposable
         await configuration.SaveAsync(Configuration);
         var state = new RemotePortalStateStore(paths);
         await state.SaveAsync(new RemotePortalPersistentState { PortalVersion = "1.0.60", ConnectionState = RemotePortalConnectionState.Connected }, DateTimeOffset.UtcNow);
-        var secrets = new RemotePortalSecretStore(paths, new PlainProtector());
+        var secrets = new RemotePortalSecretStore(paths, new WindowsCurrentUserRemotePortalSecretProtector());
         await secrets.SetApiKeyAsync(ApiKey);
         var relay = new WakeRelayCoordinator(paths, configuration, state, secrets, _client, new Adapter(), new WakeArmed(),
             TimeProvider.System, NullLogger<WakeRelayCoordinator>.Instance);

@@ -38,8 +38,9 @@ public sealed class WakerTests
     public async Task PairingIsRefusedAcceptedAndRemoved()
     {
         using var portal = new PortalStandIn(wake: false);
-        var store = new PairingStore();
-        using var service = new WakerService(store, new WakerLog(Path.Combine(Path.GetTempPath(), "waker-" + Guid.NewGuid().ToString("N"))));
+        var folder = Path.Combine(Path.GetTempPath(), "waker-" + Guid.NewGuid().ToString("N"));
+        var store = new PairingStore(folder);
+        using var service = new WakerService(store, new WakerLog(folder));
 
         Assert.Equal(WakerText.ProblemNotAPairingString, service.Pair("hello"));
         Assert.Equal(WakerText.ProblemDamaged, service.Pair(WakePairingString.Prefix + "!!!"));
@@ -48,7 +49,7 @@ public sealed class WakerTests
         Assert.Null(service.Pair(portal.PairingString()));
         Assert.True(service.IsPaired);
         Assert.Equal("Test PC", service.PcName);
-        Assert.NotNull(store.Saved);
+        Assert.Equal(portal.PairingString(), store.Load());
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (service.Status != string.Format(WakerText.StatusWatching, "Test PC") && DateTime.UtcNow < deadline)
         {
@@ -58,7 +59,7 @@ public sealed class WakerTests
 
         service.Unpair();
         Assert.False(service.IsPaired);
-        Assert.Null(store.Saved);
+        Assert.Null(store.Load());
         Assert.Equal(WakerText.StatusNotPaired, service.Status);
     }
 

@@ -9,12 +9,6 @@ namespace Peldedex.Tests.Service.Feedback;
 
 public sealed class FeedbackCoordinatorTests : IDisposable
 {
-    private sealed class PlainProtector : IFeedbackSecretProtector
-    {
-        public byte[] Protect(byte[] clear) => clear.ToArray();
-        public byte[] Unprotect(byte[] cipher) => cipher.ToArray();
-    }
-
     private sealed class SteppedClock : TimeProvider
     {
         internal DateTimeOffset Now = DateTimeOffset.UtcNow;
@@ -34,7 +28,7 @@ public sealed class FeedbackCoordinatorTests : IDisposable
 
     private (FeedbackCoordinator Coordinator, FeedbackSecretStore Store) Create()
     {
-        var store = new FeedbackSecretStore(PeldedexPaths.Discover(_root, _root), new PlainProtector());
+        var store = new FeedbackSecretStore(PeldedexPaths.Discover(_root, _root), new WindowsCurrentUserFeedbackSecretProtector());
         var api = new FeedbackApiClient(new OfficialEndpointOptions { FeedbackServiceBaseUri = _server.BaseUri });
         return (new FeedbackCoordinator(store, api, _clock, "1.2.3"), store);
     }

@@ -24,7 +24,7 @@ namespace Peldedex.Tests.Service.Jobs;
 /// <summary>
 /// SV13 Discord bot through the Service as its start composes it; Discord's REST API is a stand-in on
 /// 127.0.0.1 reached through the coordinator's TestHandler. The bot token, webhook and allowed users
-/// live in the DPAPI secret store (Windows only), so the poll is handed the secrets that store holds.
+/// are saved into the protected secret store, and the end-to-end test polls with them.
 /// </summary>
 public sealed class DiscordBotJobTests : IDisposable
 {
@@ -48,17 +48,17 @@ public sealed class DiscordBotJobTests : IDisposable
 
         _discord.Messages.Add(Message("400000000000000001", OtherUser, "!peldedex help"));
         _discord.Messages.Add(Message("400000000000000002", OtherUser, "!peldedex override 2"));
-        var secrets = new DiscordSecrets(new string('t', 40),
-            new Dictionary<Guid, string> { [Guid.Empty] = "https://discord.com/api/webhooks/500000000000000001/hook-token" },
-            new HashSet<string>(), new HashSet<string>(), new HashSet<string> { AllowedUser });
-        var coordinator = service.Services.GetRequiredService<DiscordCoordinator>();
-        await coordinator.PollAsync(saved.Configuration, secrets, CancellationToken.None);
-        await coordinator.PollAsync(saved.Configuration, secrets, CancellationToken.None);
+        var botToken = new string('t', 40);
+        await service.CallAsync<DiscordStatusResult>(PipeOperation.SaveDiscordConfiguration, new SaveDiscordConfigurationPayload(saved.Configuration, botToken,
+            WebhookUrls: new Dictionary<Guid, string> { [Guid.Empty] = "https://discord.com/api/webhooks/500000000000000001/hook-token" },
+            AllowedMutatingUserIds: [AllowedUser]));
+        await service.CallAsync<DiscordStatusResult>(PipeOperation.TestDiscordConnection);
+        await service.CallAsync<DiscordStatusResult>(PipeOperation.TestDiscordConnection);
 
         Assert.Equal(["400000000000000001", "400000000000000002"], _discord.Replies.Select(reply => reply.ReplyTo));
         Assert.Contains("!peldedex", _discord.Replies[0].Content);
         Assert.Contains("This command is not authorized.", _discord.Replies[1].Content);
-        Assert.All(_discord.Replies, reply => Assert.Equal("Bot " + secrets.BotToken, reply.Authorization));
+        Assert.All(_discord.Replies, reply => Assert.Equal("Bot " + botToken, reply.Authorization));
         Assert.Equal(DiscordConnectionState.Connected,
             (await service.CallAsync<DiscordStatusResult>(PipeOperation.GetDiscordStatus)).ConnectionState);
     }

@@ -7,17 +7,18 @@ using Peldedex.Service.Pipe;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV20 through the pipe. Linking keeps the device key with DPAPI (Windows only), and it is saved
-/// before the feedback server is asked, so here pairing is refused before any request leaves.
+/// SV20 through the pipe. Linking keeps a new device key, protected for the current user, before the
+/// feedback server is asked; that server (portal.example) cannot be reached from here.
 /// </summary>
 public sealed class FeedbackJobTests
 {
     [Fact]
-    public async Task WithoutALinkPairingIsRefusedHereAndNoReportIsPrepared()
+    public async Task WithoutALinkPairingIsUnavailableHereAndNoReportIsPrepared()
     {
         using var service = new ServiceUnderTest();
 
-        Assert.False((await service.SendAsync(PipeOperation.BeginFeedbackPairing)).Success);
+        var pairing = await service.CallAsync<FeedbackStatusResult>(PipeOperation.BeginFeedbackPairing);
+        Assert.StartsWith("Linking is unavailable.", pairing.Detail);
         var status = await service.CallAsync<FeedbackStatusResult>(PipeOperation.GetFeedbackStatus);
         Assert.Equal((FeedbackLinkState.Unlinked, false), (status.State, status.HasConfirmedLink));
         Assert.False((await service.SendAsync(PipeOperation.SetFeedbackUsage, new SetFeedbackUsagePayload(true))).Success);

@@ -18,8 +18,8 @@ namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
 /// SV12 and SV16. The portal is a stand-in on 127.0.0.1 (HTTPS with its own certificate, reached
-/// through the client's handler); the current user's secret protection and this PC's network
-/// adapter are Windows hosts and get plain stand-ins.
+/// through the client's handler); this PC's network adapter is a Windows host and gets a plain
+/// stand-in.
 /// </summary>
 public sealed class RemotePortalJobTests : IDisposable
 {
@@ -102,7 +102,6 @@ public sealed class RemotePortalJobTests : IDisposable
         _service = new ServiceUnderTest(services =>
         {
             services.AddSingleton<IRemotePortalClient>(new RemotePortalClient(Handler(), Handler()));
-            services.AddSingleton<IRemotePortalSecretProtector>(new PlainProtector());
             services.AddSingleton<IWakeAdapterReader>(new Adapter());
             services.AddSingleton<INetworkWakeReader>(new WakeArmed());
         });

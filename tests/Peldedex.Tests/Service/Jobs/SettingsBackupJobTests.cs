@@ -10,8 +10,8 @@ using Peldedex.Service.PeldedexSettings;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV24 through the pipe. The Service keeps the restore phrase with DPAPI (Windows only), so here
-/// making a phrase is refused; a backup made by another installation is opened and restored.
+/// SV24 through the pipe. The Service keeps the restore phrase protected for the current user; a
+/// backup made by another installation is opened and restored.
 /// </summary>
 public sealed class SettingsBackupJobTests : IDisposable
 {
@@ -24,7 +24,7 @@ public sealed class SettingsBackupJobTests : IDisposable
         paths = PeldedexPaths.Discover(AppContext.BaseDirectory, _other);
         paths.EnsureDirectories();
         return new PeldedexSettingsBackupCoordinator(paths,
-            new RestorePhraseStore(paths, new PlainProtector()) { IterationsForNewPhrase = 100_000 },
+            new RestorePhraseStore(paths, new Peldedex.Service.WindowsCurrentUserRemotePortalSecretProtector()) { IterationsForNewPhrase = 100_000 },
             [new PreferencesSettingsGroup(paths)], new ServerProfileStore(paths), () => null, time,
             NullLogger<PeldedexSettingsBackupCoordinator>.Instance);
     }
@@ -66,15 +66,15 @@ public sealed class SettingsBackupJobTests : IDisposable
     {
         using var service = new ServiceUnderTest();
 
-        // The phrase is kept with DPAPI, which is Windows only: here making one is refused.
+        // A phrase made and not yet typed back switches nothing on.
         var create = await service.SendAsync(PipeOperation.CreatePeldedexSettingsBackupPhrase);
-        Assert.False(create.Success);
+        Assert.True(create.Success, create.Error?.Message);
         var enable = await service.SendAsync(PipeOperation.SetPeldedexSettingsBackupEnabled, new SetPeldedexSettingsBackupPayload(true));
         Assert.Equal("Write down the restore phrase and type it back first.", enable.Error!.Message);
         Assert.False((await service.SendAsync(PipeOperation.BackUpPeldedexSettingsNow)).Success);
 
         var status = await service.CallAsync<PeldedexSettingsBackupStatus>(PipeOperation.GetPeldedexSettingsBackupStatus);
-        Assert.Equal((RestorePhraseStatus.None, false), (status.Phrase, status.Enabled));
+        Assert.Equal((RestorePhraseStatus.WaitingForConfirmation, false), (status.Phrase, status.Enabled));
         Assert.Empty(status.Backups);
     }
 
@@ -106,11 +106,5 @@ public sealed class SettingsBackupJobTests : IDisposable
     {
         internal DateTimeOffset Now = new(2026, 3, 1, 12, 0, 0, TimeSpan.Zero);
         public override DateTimeOffset GetUtcNow() => Now;
-    }
-
-    private sealed class PlainProtector : Peldedex.Service.IRemotePortalSecretProtector
-    {
-        public string Protect(string plaintext, string purpose) => purpose + ":" + plaintext;
-        public string Unprotect(string ciphertext, string purpose) => ciphertext[(purpose.Length + 1)..];
     }
 }

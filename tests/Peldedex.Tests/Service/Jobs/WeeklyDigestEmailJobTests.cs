@@ -12,9 +12,9 @@ namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
 /// SV14 weekly digest and email through the composed Service. What runs here stops short of a mail
-/// server: the email settings are kept only under DPAPI (Windows), and composing the week reads the
-/// host's power plan through powercfg (Windows). The mail transport is tested on its own against a
-/// mail-server stand-in on 127.0.0.1, up to the TLS it insists on.
+/// server: composing the week reads the host's power plan through powercfg (Windows). The test email
+/// goes from the saved settings, password protected for the current user, to a mail-server stand-in
+/// on 127.0.0.1, up to the TLS it insists on.
 /// </summary>
 public sealed class WeeklyDigestEmailJobTests
 {
@@ -56,18 +56,21 @@ public sealed class WeeklyDigestEmailJobTests
     }
 
     [Theory]
-    [InlineData(false, SmtpFailureKind.StartTlsUnavailable, new[] { "EHLO peldedex" })]
-    [InlineData(true, SmtpFailureKind.Tls, new[] { "EHLO peldedex", "STARTTLS" })]
-    public async Task The_mail_transport_signs_in_and_sends_only_over_trusted_TLS(bool offersStartTls, SmtpFailureKind failure, string[] commands)
+    [InlineData(false, "The mail server does not offer STARTTLS.", new[] { "EHLO peldedex" })]
+    [InlineData(true, "The mail server's TLS certificate was not accepted.", new[] { "EHLO peldedex", "STARTTLS" })]
+    public async Task The_mail_transport_signs_in_and_sends_only_over_trusted_TLS(bool offersStartTls, string failure, string[] commands)
     {
         using var server = new MailServerStandIn(offersStartTls);
-        var delivery = new SmtpDelivery("127.0.0.1", server.Port, SmtpSecurityMode.StartTls, "ann", "secret",
-            "server@home.example", ["ann@home.example"]);
+        using var service = new ServiceUnderTest();
+        var saved = await service.CallAsync<EmailStatusResult>(PipeOperation.SaveEmailSettings, new SaveEmailSettingsPayload(new EmailSettings
+        {
+            Host = "127.0.0.1", Port = server.Port, Username = "ann", FromAddress = "server@home.example", Recipients = ["ann@home.example"],
+        }, Password: "secret"));
 
-        var refused = await Assert.ThrowsAsync<SmtpDeliveryException>(() => new SmtpTransport().SendAsync(
-            delivery, new EmailMessage("Weekly digest", "Valheim ran 2 h.", "<p>Valheim ran 2 h.</p>"), CancellationToken.None));
+        var refused = await service.SendAsync(PipeOperation.SendTestEmail);
 
-        Assert.Equal(failure, refused.Kind);
+        Assert.True(saved.HasPassword);
+        Assert.Equal("The test email was not sent. " + failure, refused.Error?.Message);
         Assert.Equal(commands, await server.Commands);
     }
 
