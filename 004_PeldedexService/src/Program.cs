@@ -82,6 +82,8 @@ internal static class Program
                 Peldedex.Stubs.UnixSocketPeer.ReadProcessId));
             // So does the host's power; its stand-in holds nothing awake and refuses sleep.
             builder.Services.AddSingleton<Peldedex.Service.HostPower.IHostPowerController, Peldedex.Stubs.PlainHostPowerController>();
+            // So does performance sampling; its stand-in reads processor use and memory from /proc.
+            builder.Services.AddSingleton<Peldedex.Service.Diagnostics.IHostPerformanceSampler, Peldedex.Stubs.ProcHostPerformanceSampler>();
         }
 
         // The broker and the temporary endpoint helper run one command on the same services and

@@ -16,7 +16,7 @@ internal static class PipeClientProgram
             return await Peldedex.Tests.Web.WebClientProgram.RunAsync(home);
         }
 
-        if (args is not [("pipe-client" or "schedule-client") and var mode, var root])
+        if (args is not [("pipe-client" or "schedule-client" or "performance-client") and var mode, var root])
         {
             return 2;
         }
@@ -40,6 +40,11 @@ internal static class PipeClientProgram
         if (mode == "schedule-client")
         {
             return await ScheduleAsync(client);
+        }
+
+        if (mode == "performance-client")
+        {
+            return await PerformanceAsync(client);
         }
 
         // The compatibility query travels bare, never wrapped; the client checks the answer's
@@ -82,6 +87,26 @@ internal static class PipeClientProgram
         await Task.Delay(Peldedex.Service.HostPower.HostSleepSchedulerService.PollInterval + TimeSpan.FromSeconds(3));
         await client.PingAsync();
         Console.WriteLine("answers");
+        await client.SendAsync(PipeOperation.ShutdownServiceAndGames);
+        return 0;
+    }
+
+    /// <summary>
+    /// The dashboard's host history fills from the Service's own sampling: once a sample measures
+    /// processor use (the second one), it prints that sample's processor use and memory.
+    /// </summary>
+    private static async Task<int> PerformanceAsync(PeldedexServiceClient client)
+    {
+        var dashboard = await client.SendAsync<PerformanceDashboardResult>(PipeOperation.GetPerformanceDashboard);
+        for (var attempt = 0; dashboard.Host.Current?.CpuPercent is null && attempt < 60; attempt++)
+        {
+            await Task.Delay(500);
+            dashboard = await client.SendAsync<PerformanceDashboardResult>(PipeOperation.GetPerformanceDashboard);
+        }
+
+        var current = dashboard.Host.Current;
+        Console.WriteLine($"cpu {current?.CpuPercent is >= 0 and <= 100}");
+        Console.WriteLine($"memory {current?.AvailablePhysicalMemoryBytes is > 0 && current.AvailablePhysicalMemoryBytes <= current.TotalPhysicalMemoryBytes}");
         await client.SendAsync(PipeOperation.ShutdownServiceAndGames);
         return 0;
     }

@@ -71,6 +71,31 @@ public sealed class ServiceStartTests : IDisposable
         }
     }
 
+    /// <summary>The Service's own sampling fills the performance dashboard with processor use and memory.</summary>
+    [Fact]
+    public async Task ThePerformanceDashboardGetsTheHostsSamples()
+    {
+        using var service = StartService();
+        try
+        {
+            using var client = StartClient("performance-client");
+            using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            var lines = (await client.StandardOutput.ReadToEndAsync(timeout.Token)).Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            await client.WaitForExitAsync(timeout.Token);
+
+            Assert.Equal(0, client.ExitCode);
+            Assert.Equal(["cpu True", "memory True"], lines[1..]);
+            await service.WaitForExitAsync(timeout.Token);
+        }
+        finally
+        {
+            if (!service.HasExited)
+            {
+                service.Kill(entireProcessTree: true);
+            }
+        }
+    }
+
     private Process StartService() =>
         Process.Start(Start(DotnetHost(), false, "exec", Path.Combine(AppContext.BaseDirectory, "Peldedex.Service.dll"), "--home", _home))!;
 
