@@ -87,6 +87,8 @@ internal static class Program
             builder.Services.AddSingleton<Peldedex.Service.HostPower.IScheduledWakeTimer, Peldedex.Stubs.WakeTimerStandIn>();
             builder.Services.AddSingleton<Peldedex.Service.RemotePortal.IWakeAdapterReader, Peldedex.Stubs.HostAdapterStandIn>();
             builder.Services.AddSingleton<Func<string, Peldedex.Core.ManagedPorts.ManagedPortsHostAdapter?>>(Peldedex.Stubs.HostAdapterStandIn.Describe);
+            // So does performance sampling; its stand-in reads processor use and memory from /proc.
+            builder.Services.AddSingleton<Peldedex.Service.Diagnostics.IHostPerformanceSampler, Peldedex.Stubs.ProcHostPerformanceSampler>();
         }
 
         // The broker and the temporary endpoint helper run one command on the same services and
