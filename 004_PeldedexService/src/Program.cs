@@ -89,6 +89,9 @@ internal static class Program
             builder.Services.AddSingleton<Func<string, Peldedex.Core.ManagedPorts.ManagedPortsHostAdapter?>>(Peldedex.Stubs.HostAdapterStandIn.Describe);
             // So does performance sampling; its stand-in reads processor use and memory from /proc.
             builder.Services.AddSingleton<Peldedex.Service.Diagnostics.IHostPerformanceSampler, Peldedex.Stubs.ProcHostPerformanceSampler>();
+            // So do the installation key's store and this PC's identifier; their stand-in keeps the key in a file.
+            builder.Services.AddSingleton<Peldedex.Service.Licensing.IInstallationKeyStore, Peldedex.Stubs.FileInstallationKeyStore>();
+            builder.Services.AddSingleton<Peldedex.Service.Licensing.IMachineIdentifier, Peldedex.Stubs.MachineIdFileIdentifier>();
         }
 
         // The broker and the temporary endpoint helper run one command on the same services and

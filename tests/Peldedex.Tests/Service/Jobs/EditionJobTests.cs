@@ -9,14 +9,16 @@ using Peldedex.Core.Runtime;
 using Peldedex.Service.Edition;
 using Peldedex.Service.Hosting;
 using Peldedex.Service.Licensing;
+using Peldedex.Stubs;
 using Peldedex.Stubs.LicenceServer;
 
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV23 through the pipe, with the licence server pointed at the refusing stand-in on this machine.
-/// A well-formed code needs this PC's installation key (a Windows key store), so activating one
-/// is checked by reading and by LicenceActivationTests; here the text that is no code is refused.
+/// SV23 through the pipe, with the licence server pointed at the refusing stand-in on this machine
+/// and this PC's installation key in the key store the start hands in off Windows: the text that is
+/// no code is refused here; for a well-formed code the installation registers with the licence
+/// server, which refuses it.
 /// </summary>
 public sealed class EditionJobTests
 {
@@ -24,8 +26,18 @@ public sealed class EditionJobTests
     public async Task WithoutALicenceTheServiceRunsLimitedAndRefusesTextThatIsNoCode()
     {
         var licenceServer = new RefusingLicenceServerHandler();
-        using var service = new ServiceUnderTest(services => services.AddSingleton<ILicenceServer>(provider => new HttpLicenceServer(
-            new HttpClient(licenceServer), new Uri("http://127.0.0.1:9/peldedex/licence/v2/"), provider.GetRequiredService<IPeldedexCaRequestSigner>())));
+        using var service = new ServiceUnderTest(services =>
+        {
+            var server = new Uri("http://127.0.0.1:9/peldedex/licence/v2/");
+            services.AddSingleton<ILicenceServer>(provider => new HttpLicenceServer(
+                new HttpClient(licenceServer), server, provider.GetRequiredService<IPeldedexCaRequestSigner>()));
+            services.AddSingleton<IPeldedexCaRequestSigner>(provider => new PeldedexCaRequestSigner(
+                provider.GetRequiredService<IInstallationIdentity>(), new HttpClient(licenceServer), server,
+                LicenceFiles.LicencePath(provider.GetRequiredService<PeldedexPaths>()), TimeProvider.System,
+                NullLogger<PeldedexCaRequestSigner>.Instance));
+            services.AddSingleton<IInstallationKeyStore, FileInstallationKeyStore>();
+            services.AddSingleton<IMachineIdentifier, MachineIdFileIdentifier>();
+        });
 
         var status = await service.CallAsync<PeldedexEditionStatus>(PipeOperation.GetEditionStatus);
         Assert.True(status.IsDemo);
@@ -39,6 +51,13 @@ public sealed class EditionJobTests
         Assert.StartsWith("That is not a licence code.", activation.Message);
         Assert.True(activation.Edition.IsDemo);
         Assert.Empty(licenceServer.Requests);
+
+        var refused = await service.CallAsync<LicenceActivationResult>(PipeOperation.ActivateLicenceCode, new ActivateLicenceCodePayload("keld 12345 6789o abcde fghjk"));
+
+        // The server refuses this installation's registration, so the code is never sent.
+        Assert.Equal((false, "The licence server could not be reached. Check the connection and try again."), (refused.Accepted, refused.Message));
+        Assert.True(refused.Edition.IsDemo);
+        Assert.Equal("register", Assert.Single(licenceServer.Requests).Segments[^1]);
         Assert.False(File.Exists(LicenceFiles.LicencePath(service.Paths)));
     }
 
