@@ -20,30 +20,15 @@ public sealed class ServiceStartTests : IDisposable
     [Fact]
     public async Task AClientInTheRootGetsAnswersAndARefusalAndShutdownEndsTheService()
     {
-        using var service = StartService();
-        try
-        {
-            using var client = StartClient("pipe-client");
-            using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-            var lines = (await client.StandardOutput.ReadToEndAsync(timeout.Token)).Split('\n', StringSplitOptions.RemoveEmptyEntries);
-            await client.WaitForExitAsync(timeout.Token);
+        var (exitCode, lines, serviceExitCode) = await RunClientAsync("pipe-client");
 
-            Assert.Equal(0, client.ExitCode);
-            Assert.StartsWith("ping ", lines[0]);
-            Assert.Equal("compatible", lines[1]);
-            Assert.Equal("servers 0", lines[2]);
-            Assert.Equal("refused Duplicating a server is available only in verified Peldedex Desktop on this PC.", lines[3]);
-            Assert.Equal("shutdown", lines[4]);
-            await service.WaitForExitAsync(timeout.Token);
-            Assert.Equal(0, service.ExitCode);
-        }
-        finally
-        {
-            if (!service.HasExited)
-            {
-                service.Kill(entireProcessTree: true);
-            }
-        }
+        Assert.Equal(0, exitCode);
+        Assert.StartsWith("ping ", lines[0]);
+        Assert.Equal("compatible", lines[1]);
+        Assert.Equal("servers 0", lines[2]);
+        Assert.Equal("refused Duplicating a server is available only in verified Peldedex Desktop on this PC.", lines[3]);
+        Assert.Equal("shutdown", lines[4]);
+        Assert.Equal(0, serviceExitCode);
     }
 
     /// <summary>All Day turned off through the pipe: the scheduler's next tick holds the host awake and the Service still answers;
@@ -51,45 +36,42 @@ public sealed class ServiceStartTests : IDisposable
     [Fact]
     public async Task TurningAllDayOffLeavesTheServiceAnsweringPastASchedulerTick()
     {
-        using var service = StartService();
-        try
-        {
-            using var client = StartClient("schedule-client");
-            using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-            var lines = (await client.StandardOutput.ReadToEndAsync(timeout.Token)).Split('\n', StringSplitOptions.RemoveEmptyEntries);
-            await client.WaitForExitAsync(timeout.Token);
+        var (exitCode, lines, _) = await RunClientAsync("schedule-client");
 
-            Assert.Contains("\"allDay\":false", File.ReadAllText(Path.Combine(_home, "Config", "host-schedule.json")));
-            Assert.Equal((0, "answers"), (client.ExitCode, lines[^3]));
-            // Off Windows the start's stand-ins answer for PowerCfg, the wake timer and the adapter.
-            Assert.Equal("wake timers Enabled", lines[^2]);
-            Assert.StartsWith("ports Managed Ports is turned off.", lines[^1]);
-            await service.WaitForExitAsync(timeout.Token);
-        }
-        finally
-        {
-            if (!service.HasExited)
-            {
-                service.Kill(entireProcessTree: true);
-            }
-        }
+        Assert.Contains("\"allDay\":false", File.ReadAllText(Path.Combine(_home, "Config", "host-schedule.json")));
+        Assert.Equal((0, "answers"), (exitCode, lines[^3]));
+        // Off Windows the start's stand-ins answer for PowerCfg, the wake timer and the adapter.
+        Assert.Equal("wake timers Enabled", lines[^2]);
+        Assert.StartsWith("ports Managed Ports is turned off.", lines[^1]);
     }
 
     /// <summary>The Service's own sampling fills the performance dashboard with processor use and memory.</summary>
     [Fact]
     public async Task ThePerformanceDashboardGetsTheHostsSamples()
     {
+        var (exitCode, lines, _) = await RunClientAsync("performance-client");
+
+        Assert.Equal(0, exitCode);
+        Assert.Equal(["cpu True", "memory True"], lines[1..]);
+    }
+
+    /// <summary>Starts the Service, runs the client in the given mode to its end and, when it ended well (it shuts the
+    /// Service down), waits for the Service to end; a Service still running is killed.</summary>
+    private async Task<(int ExitCode, string[] Lines, int? ServiceExitCode)> RunClientAsync(string mode)
+    {
         using var service = StartService();
         try
         {
-            using var client = StartClient("performance-client");
+            using var client = StartClient(mode);
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
             var lines = (await client.StandardOutput.ReadToEndAsync(timeout.Token)).Split('\n', StringSplitOptions.RemoveEmptyEntries);
             await client.WaitForExitAsync(timeout.Token);
+            if (client.ExitCode == 0)
+            {
+                await service.WaitForExitAsync(timeout.Token);
+            }
 
-            Assert.Equal(0, client.ExitCode);
-            Assert.Equal(["cpu True", "memory True"], lines[1..]);
-            await service.WaitForExitAsync(timeout.Token);
+            return (client.ExitCode, lines, service.HasExited ? service.ExitCode : null);
         }
         finally
         {
