@@ -3,14 +3,14 @@
 // wake-timer setting) and answers every command the Service's power readers and writers send, in
 // PowerCfg's output shape. The sleep states are the kernel's (/sys/power/state: "mem" is
 // Standby); `/devicequery wake_armed` lists this machine's adapter (as stubs/NetworkAdapter
-// describes it) when the kernel lets its device wake the system. The start used here registers it
-// in place of PowerCfgRunner.
+// describes it) when the kernel lets its device wake the system; `/waketimers` lists the wake time
+// the wake timer (stubs/WakeTimer) holds. The start used here registers it in place of PowerCfgRunner.
 using System.Globalization;
 using Peldedex.Service.HostPower;
 
 namespace Peldedex.Stubs;
 
-internal sealed class PowerCfgStandIn : IPowerCfgRunner
+internal sealed class PowerCfgStandIn(IScheduledWakeTimer wakeTimer) : IPowerCfgRunner
 {
     private uint _acStandbySeconds = 1800, _dcStandbySeconds = 900, _acWakeTimers, _dcWakeTimers;
 
@@ -26,7 +26,9 @@ internal sealed class PowerCfgStandIn : IPowerCfgRunner
             "/query SCHEME_CURRENT SUB_SLEEP RTCWAKE" => new(0, Indexes(_acWakeTimers, _dcWakeTimers)),
             "/availablesleepstates" => new(0, "The following sleep states are available on this system:\n"
                 + (File.Exists("/sys/power/state") && File.ReadAllText("/sys/power/state").Contains("mem", StringComparison.Ordinal) ? "    Standby (S3)\n" : "")),
-            "/waketimers" => new(0, "There are no active wake timers in the system.\n"),
+            "/waketimers" => new(0, wakeTimer is WakeTimerStandIn { WakeAtUtc: { } at }
+                ? $"Timer set by [PROCESS] Peldedex.Service expires at {at.ToLocalTime():T} on {at.ToLocalTime():d}.\n"
+                : "There are no active wake timers in the system.\n"),
             "/devicequery wake_armed" => new(0, WakeArmed() + "\n"),
             "/setactive SCHEME_CURRENT" => new(0, ""),
             "/setacvalueindex SCHEME_CURRENT SUB_SLEEP RTCWAKE 1" => Set(ref _acWakeTimers, 1),

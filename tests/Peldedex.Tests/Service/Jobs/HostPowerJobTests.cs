@@ -28,7 +28,7 @@ public sealed class HostPowerJobTests
         var timer = new WakeTimerStandIn(NullLogger<WakeTimerStandIn>.Instance);
         using var service = new ServiceUnderTest(services =>
         {
-            services.AddSingleton<IPowerCfgRunner>(new PowerCfgStandIn());
+            services.AddSingleton<IPowerCfgRunner>(new PowerCfgStandIn(timer));
             services.AddSingleton<IScheduledWakeTimer>(timer);
             services.AddSingleton<IHostPowerController>(new NoSleep());
         });
@@ -42,7 +42,7 @@ public sealed class HostPowerJobTests
         var wakeAt = Assert.IsType<DateTimeOffset>(timer.WakeAtUtc);
         Assert.Equal(new TimeOnly(7, 0), TimeOnly.FromDateTime(TimeZoneInfo.ConvertTime(wakeAt, TimeZoneInfo.Local).DateTime));
         Assert.InRange(wakeAt, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
-        Assert.Equal(WindowsWakeTimerPolicy.Enabled, status.WakeTimers?.AcPolicy);
+        Assert.Equal((WindowsWakeTimerPolicy.Enabled, 1), (status.WakeTimers?.AcPolicy, status.WakeTimers?.ActiveTimerCount));
         Assert.Equal(45u * 60, status.PowerPlan.AcIdleSleepTimeoutSeconds);
         Assert.Equal(900u, status.PowerPlan.DcIdleSleepTimeoutSeconds);
     }
@@ -68,7 +68,7 @@ public sealed class HostPowerJobTests
         var timer = new WakeTimerStandIn(NullLogger<WakeTimerStandIn>.Instance);
         using var service = new ServiceUnderTest(services =>
         {
-            services.AddSingleton<IPowerCfgRunner>(new PowerCfgStandIn());
+            services.AddSingleton<IPowerCfgRunner>(new PowerCfgStandIn(timer));
             services.AddSingleton<IScheduledWakeTimer>(timer);
             services.AddSingleton<IHostPowerController>(new NoSleep());
         });
