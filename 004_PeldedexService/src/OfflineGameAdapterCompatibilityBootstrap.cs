@@ -2,7 +2,6 @@ using Peldedex.Core.Configuration;
 using Peldedex.Core.Packages;
 using Peldedex.Core.Paths;
 using Peldedex.Core.Persistence;
-using Peldedex.Service.Packages;
 using Microsoft.Extensions.DependencyInjection;
 using Peldedex.Service.GameAdapters;
 using Peldedex.Service.Firewall;

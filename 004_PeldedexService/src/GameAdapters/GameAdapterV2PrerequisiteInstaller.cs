@@ -31,7 +31,7 @@ internal sealed class GameLibraryInstallationIncompleteException : InvalidOperat
     }
 }
 
-internal sealed partial class GameAdapterV2PrerequisiteInstaller
+internal sealed class GameAdapterV2PrerequisiteInstaller
 {
     /// <summary>
     /// Static with one permit, so every instance in the process shares a single gate.
