@@ -80,17 +80,20 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                 apply.RollbackRestorePointId != null, apply.RestoreWorld, due);
         }
 
-        // Config merges are computed once: the rows to decide on, and the summary line of the same
-        // comparison.
+        // Config merges are computed once: the rows to decide on, and the summary line of
+        // the same comparison, which the what-will-change list needs anyway.
         IReadOnlyList<ServerModConfigItem>? configChanges = null;
         var changes = document.Staged == null
             ? new List<string>()
             : ModSetRules.Diff(document.Mods, document.Staged).Select(ModSetRules.Describe).ToList();
         if (document.Staged != null && document.StagedPacks != null)
         {
+            // The one sentence about the pack (spec 31.2).
             var to = document.StagedPacks.FirstOrDefault();
             var from = document.Packs.FirstOrDefault();
-            // The pack sentence always goes first.
+            // The pack sentence always goes first. For example, a current X 1.0 and a prepared X
+            // 1.1 give "Update X 1.0 → 1.1". An empty prepared list with no current pack gives the
+            // generic sentence.
             changes.Insert(0, from == null && to == null
                 ? "Change the mod pack"
                 : from == null
@@ -100,10 +103,13 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
                         : from.Title == to.Title
                             ? $"Update {to.Title} {from.VersionNumber} → {to.VersionNumber}"
                             : $"Replace {from.Title} with {to.Title} {to.VersionNumber}");
+            // A failed config comparison is reported as a change line rather than failing the
+            // projection. configChanges then stays null, so no choice problem is added.
             try
             {
                 var merges = PlanConfig(context, document);
-                // The rows the user decides on: files both sides changed, answered or not.
+                // The rows the user decides on: files both sides changed, answered or not. The
+                // summary line still counts every merge.
                 configChanges = merges
                     .Where(item => item.Action == ModConfigMergeAction.Conflict || item.Choice != null)
                     .Select(item => new ServerModConfigItem(item.Key, item.RelativePath, item.Action, item.Choice))
