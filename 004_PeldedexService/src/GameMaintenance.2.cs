@@ -1,7 +1,11 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using Peldedex.Core.Accounts;
+using Peldedex.Core.Backups;
 using Peldedex.Core.Configuration;
+using Peldedex.Core.IdleShutdown;
 using Peldedex.Core.Packages;
+using Peldedex.Core.Windows;
 
 namespace Peldedex.Service;
 

@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Peldedex.Core;
 using Peldedex.Core.Discord;
+using Peldedex.Core.GameServers;
 
 namespace Peldedex.Service;
 

@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using Peldedex.Core.Configuration;
+using Peldedex.Core.Orchestration;
 using Peldedex.Core.Packages;
 using Peldedex.Service;
 

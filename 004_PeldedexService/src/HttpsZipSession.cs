@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Peldedex.Core.Configuration;
+using Peldedex.Core.Security;
 
 namespace Peldedex.Service;
 

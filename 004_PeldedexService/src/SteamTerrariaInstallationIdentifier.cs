@@ -1,3 +1,4 @@
+using Peldedex.Core.Resolver;
 
 namespace Peldedex.Service;
 
