@@ -998,11 +998,6 @@ internal sealed partial class BuiltInGamePackageRegistry
     }
 
     /// <summary>
-    /// The catalog is built first, then port reservations are added. If any existing profile cannot
-    /// be resolved, adding is blocked for every package rather than suggesting ports that might
-    /// clash.
-    /// </summary>
-    /// <summary>
     /// The catalog answer for the signed Gallery: its packages as the active snapshot lists them,
     /// and the repository state of the last check. refreshed marks an answer from a check made
     /// now rather than from the held state.
@@ -1035,6 +1030,11 @@ internal sealed partial class BuiltInGamePackageRegistry
         };
     }
 
+    /// <summary>
+    /// The catalog is built first, then port reservations are added. If any existing profile cannot
+    /// be resolved, adding is blocked for every package rather than suggesting ports that might
+    /// clash.
+    /// </summary>
     private async Task<GamePackageCatalogResult> PrepareSetupPortsAsync(
         GamePackageCatalogResult catalog,
         CancellationToken token)
