@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Peldedex.Core.IO;
 using Peldedex.Core.Packages;
 using Peldedex.Service.Firewall;
 
@@ -28,7 +29,7 @@ internal static class HttpsZipPayloadTree
         foreach (GameAdapterHttpsZipFileDefinition file in files)
         {
             token.ThrowIfCancellationRequested();
-            string path = Resolve(root, file.DestinationRelativePath);
+            string path = PathSafety.ResolveUnder(root, file.DestinationRelativePath);
             FirewallCommand.EnsureNoReparsePointTraversal(rootDirectory, path);
             if (!File.Exists(path))
             {
@@ -61,7 +62,7 @@ internal static class HttpsZipPayloadTree
         var folders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (GameAdapterHttpsZipFileDefinition file in files)
         {
-            string path = Resolve(root, file.DestinationRelativePath);
+            string path = PathSafety.ResolveUnder(root, file.DestinationRelativePath);
             if (File.Exists(path)) File.Delete(path);
             for (string? parent = Path.GetDirectoryName(path);
                  parent is not null && parent.Length > full.TrimEnd(Path.DirectorySeparatorChar).Length;
@@ -88,17 +89,5 @@ internal static class HttpsZipPayloadTree
         var exception = new InvalidDataException(message);
         exception.Data[ChangedPathKey] = path;
         return exception;
-    }
-
-    private static string Resolve(string root, string relativePath)
-    {
-        if (string.IsNullOrWhiteSpace(relativePath) || Path.IsPathRooted(relativePath))
-            throw new InvalidDataException("A signed game file path must be relative to its folder.");
-        string full = Path.GetFullPath(root);
-        string path = Path.GetFullPath(Path.Combine(full, relativePath));
-        string prefix = full.EndsWith(Path.DirectorySeparatorChar) ? full : full + Path.DirectorySeparatorChar;
-        if (!path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException("A signed game file path left its folder.");
-        return path;
     }
 }
