@@ -14,3 +14,4 @@ internal sealed record SteamCmdBootstrapProgress(
 
 internal sealed record SteamCmdBootstrapResult(string ExecutablePath, bool InstalledNow);
 
+internal sealed record SteamCmdExecutableVerification(string PublisherOrganization, string SignerThumbprint);
