@@ -18,7 +18,7 @@ public sealed class FeedbackServerStandIn : IDisposable
     private readonly Dictionary<string, (string InstallationId, string Purpose, string Nonce, long ExpiresAt)> _challenges = [];
     /// <summary>The usage consent of each heartbeat taken, in order.</summary>
     public readonly List<bool> Heartbeats = [];
-    public const long AccountId = 42;
+    private const long AccountId = 42;
 
     public FeedbackServerStandIn()
     {

@@ -10,12 +10,10 @@ namespace Peldedex.Service.RemotePortal;
 /// </summary>
 internal static class KnownPublicIpv4
 {
-    private static readonly TimeSpan Retention = TimeSpan.FromHours(24);
     private static readonly TimeSpan LookupTimeout = TimeSpan.FromSeconds(10);
 
-    /// <summary>The lookup answers with the caller's address as plain text; a setting may point it elsewhere.</summary>
-    private const string LookupUrlVariable = "PELDEDEX_PUBLIC_IPV4_LOOKUP_URL";
-    private const string DefaultLookupUrl = "https://ipcheck.example/";
+    /// <summary>The lookup answers with the caller's address as plain text.</summary>
+    private const string LookupUrl = "https://ipcheck.example/";
 
     private static readonly object Sync = new();
     private static (string Address, DateTimeOffset ObservedAtUtc)? _latest;
@@ -79,11 +77,10 @@ internal static class KnownPublicIpv4
             return;
         }
 
-        var url = Environment.GetEnvironmentVariable(LookupUrlVariable);
         try
         {
             using var http = new HttpClient { Timeout = LookupTimeout };
-            var answer = (await http.GetStringAsync(string.IsNullOrWhiteSpace(url) ? DefaultLookupUrl : url, cancellationToken).ConfigureAwait(false)).Trim();
+            var answer = (await http.GetStringAsync(LookupUrl, cancellationToken).ConfigureAwait(false)).Trim();
             if (!RemotePortalConfigurationValidator.TryParsePublicIpv4(answer, out var address))
             {
                 return;
@@ -100,5 +97,5 @@ internal static class KnownPublicIpv4
     }
 
     private static bool IsFresh(DateTimeOffset observedAtUtc, DateTimeOffset nowUtc) =>
-        observedAtUtc <= nowUtc && nowUtc - observedAtUtc < Retention;
+        observedAtUtc <= nowUtc && nowUtc - observedAtUtc < RemotePortalCoordinator.LastKnownPublicIpv4Retention;
 }
