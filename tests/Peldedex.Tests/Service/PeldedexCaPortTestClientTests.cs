@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Peldedex.Core.Licensing;
@@ -25,45 +23,33 @@ public sealed class PeldedexCaPortTestClientTests
     /// A port tester stand-in on 127.0.0.1: echoes every check's nonce as its reply, or answers
     /// 429 with Retry-After when told to.
     /// </summary>
-    private static (HttpListener Listener, Uri Endpoint) Serve(bool busy)
+    private static (LoopbackHttpStandIn Listener, Uri Endpoint) Serve(bool busy)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        _ = Task.Run(async () =>
+        var listener = new LoopbackHttpStandIn(async context =>
         {
-            while (listener.IsListening)
+            using var request = JsonDocument.Parse(context.Request.InputStream);
+            string body = "";
+            if (busy)
             {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
-                using var request = JsonDocument.Parse(context.Request.InputStream);
-                string body = "";
-                if (busy)
-                {
-                    context.Response.StatusCode = 429;
-                    context.Response.Headers["Retry-After"] = "120";
-                }
-                else
-                {
-                    var results = request.RootElement.GetProperty("checks").EnumerateArray().Select(check => new
-                    {
-                        protocol = check.GetProperty("protocol").GetString(),
-                        port = check.GetProperty("port").GetInt32(),
-                        reply = check.GetProperty("nonce").GetString(),
-                        latencyMs = 12,
-                    });
-                    body = JsonSerializer.Serialize(new { observedIpv4 = "127.0.0.1", results });
-                }
-                var bytes = Encoding.UTF8.GetBytes(body);
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
+                context.Response.StatusCode = 429;
+                context.Response.Headers["Retry-After"] = "120";
             }
+            else
+            {
+                var results = request.RootElement.GetProperty("checks").EnumerateArray().Select(check => new
+                {
+                    protocol = check.GetProperty("protocol").GetString(),
+                    port = check.GetProperty("port").GetInt32(),
+                    reply = check.GetProperty("nonce").GetString(),
+                    latencyMs = 12,
+                });
+                body = JsonSerializer.Serialize(new { observedIpv4 = "127.0.0.1", results });
+            }
+            var bytes = Encoding.UTF8.GetBytes(body);
+            await context.Response.OutputStream.WriteAsync(bytes);
+            context.Response.Close();
         });
-        return (listener, new Uri($"http://127.0.0.1:{port}/port-test"));
+        return (listener, new Uri(listener.BaseAddress, "port-test"));
     }
 
     [Fact]

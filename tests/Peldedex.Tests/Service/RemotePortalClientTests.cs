@@ -91,6 +91,21 @@ public sealed class RemotePortalClientTests : IDisposable
             .ToDictionary(line => line[..line.IndexOf(':')].Trim(), line => line[(line.IndexOf(':') + 1)..].Trim(), StringComparer.OrdinalIgnoreCase));
     }
 
+    /// <summary>
+    /// A handler for the client that connects every call to the stand-in's port on this machine and
+    /// trusts only the stand-in's certificate.
+    /// </summary>
+    internal static SocketsHttpHandler ToStandIn(int port, X509Certificate2 certificate) => new()
+    {
+        ConnectCallback = async (_, cancellationToken) =>
+        {
+            var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+            await socket.ConnectAsync(IPAddress.Loopback, port, cancellationToken);
+            return new NetworkStream(socket, ownsSocket: true);
+        },
+        SslOptions = { RemoteCertificateValidationCallback = (_, presented, _, _) => presented?.GetCertHashString() == certificate.GetCertHashString() },
+    };
+
     internal sealed class Adapter : IWakeAdapterReader
     {
         public (string Name, string Description, string HardwareAddress, bool IsWireless)? Read() =>
@@ -114,16 +129,7 @@ public sealed class RemotePortalClientTests : IDisposable
 
     public RemotePortalClientTests()
     {
-        var handler = new SocketsHttpHandler
-        {
-            ConnectCallback = async (_, cancellationToken) =>
-            {
-                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
-                await socket.ConnectAsync(IPAddress.Loopback, _portal.Port, cancellationToken);
-                return new NetworkStream(socket, ownsSocket: true);
-            },
-            SslOptions = { RemoteCertificateValidationCallback = (_, certificate, _, _) => certificate?.GetCertHashString() == _portal.Certificate.GetCertHashString() },
-        };
+        var handler = ToStandIn(_portal.Port, _portal.Certificate);
         _client = new RemotePortalClient(handler, handler);
     }
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -244,57 +243,34 @@ public sealed class ServerModsTests : IDisposable
     /// <summary>The few Modrinth v2 calls the planner and download make, served on 127.0.0.1.</summary>
     internal sealed class ModrinthStandIn : IDisposable
     {
-        private readonly HttpListener _listener = new();
+        private readonly LoopbackHttpStandIn _http;
         private readonly Dictionary<string, (string Slug, ModSideRequirement Server, byte[] File, string? Requires)> _projects = new();
 
-        public ModrinthStandIn()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseAddress = new Uri($"http://127.0.0.1:{port}/");
-            _listener.Prefixes.Add(BaseAddress.ToString());
-            _listener.Start();
-            _ = ServeAsync();
-        }
+        public ModrinthStandIn() => _http = new LoopbackHttpStandIn(AnswerAsync);
 
-        public Uri BaseAddress { get; }
+        public Uri BaseAddress => _http.BaseAddress;
 
         public void Add(string id, string slug, ModSideRequirement server, byte[] file, string? requires = null) =>
             _projects[id] = (slug, server, file, requires);
 
-        public void Dispose() => _listener.Close();
+        public void Dispose() => _http.Dispose();
 
-        private async Task ServeAsync()
+        private async Task AnswerAsync(HttpListenerContext context)
         {
-            while (_listener.IsListening)
+            var path = context.Request.Url!.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries);
+            byte[] body = path switch
             {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync();
-                }
-                catch (Exception) when (!_listener.IsListening)
-                {
-                    return;
-                }
-
-                var path = context.Request.Url!.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries);
-                byte[] body = path switch
-                {
-                    ["v2", "projects"] => Json("[" + string.Join(",", Ids(context.Request.QueryString["ids"]!)
-                        .Where(_projects.ContainsKey).Select(Project)) + "]"),
-                    ["v2", "project", var id, "version"] => Json("[" + Version(id) + "]"),
-                    ["v2", "version", var version] => Json(Version(Reverse(version))),
-                    ["v2", "version_files"] => Json(VersionFiles(context.Request.InputStream)),
-                    ["files", var id] => _projects[id].File,
-                    _ => [],
-                };
-                context.Response.StatusCode = body.Length == 0 ? 404 : 200;
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
+                ["v2", "projects"] => Json("[" + string.Join(",", Ids(context.Request.QueryString["ids"]!)
+                    .Where(_projects.ContainsKey).Select(Project)) + "]"),
+                ["v2", "project", var id, "version"] => Json("[" + Version(id) + "]"),
+                ["v2", "version", var version] => Json(Version(Reverse(version))),
+                ["v2", "version_files"] => Json(VersionFiles(context.Request.InputStream)),
+                ["files", var id] => _projects[id].File,
+                _ => [],
+            };
+            context.Response.StatusCode = body.Length == 0 ? 404 : 200;
+            await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
         }
 
         // The hash lookup: each asked SHA-512 that a project's file has, keyed to that file's version.

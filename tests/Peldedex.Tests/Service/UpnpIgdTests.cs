@@ -17,23 +17,16 @@ public sealed class UpnpIgdTests : IDisposable
     internal sealed class GatewayStandIn : IDisposable
     {
         private readonly UdpClient _ssdp = new(new IPEndPoint(IPAddress.Loopback, 0));
-        private readonly HttpListener _http = new();
+        private readonly LoopbackHttpStandIn _http;
         internal readonly List<Dictionary<string, string>> Table = [];
 
         public GatewayStandIn()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            HttpPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _http.Prefixes.Add($"http://127.0.0.1:{HttpPort}/");
-            _http.Start();
+            _http = new LoopbackHttpStandIn(AnswerAsync);
             _ = Task.Run(AnswerSearchesAsync);
-            _ = Task.Run(ServeAsync);
         }
 
         public int SsdpPort => ((IPEndPoint)_ssdp.Client.LocalEndPoint!).Port;
-        private int HttpPort { get; }
 
         private async Task AnswerSearchesAsync()
         {
@@ -42,56 +35,50 @@ public sealed class UpnpIgdTests : IDisposable
                 UdpReceiveResult search;
                 try { search = await _ssdp.ReceiveAsync(); }
                 catch (Exception) { return; }
-                var reply = $"HTTP/1.1 200 OK\r\nST: urn:schemas-upnp-org:device:InternetGatewayDevice:1\r\nLOCATION: http://127.0.0.1:{HttpPort}/igd.xml\r\n\r\n";
+                var reply = $"HTTP/1.1 200 OK\r\nST: urn:schemas-upnp-org:device:InternetGatewayDevice:1\r\nLOCATION: {_http.BaseAddress}igd.xml\r\n\r\n";
                 await _ssdp.SendAsync(Encoding.ASCII.GetBytes(reply), search.RemoteEndPoint);
             }
         }
 
-        private async Task ServeAsync()
+        private async Task AnswerAsync(HttpListenerContext context)
         {
-            while (_http.IsListening)
+            string body;
+            if (context.Request.HttpMethod == "GET")
+                body = """<root xmlns="urn:schemas-upnp-org:device-1-0"><device><serviceList><service><serviceType>urn:schemas-upnp-org:service:WANIPConnection:1</serviceType><controlURL>/ctl/IPConn</controlURL></service></serviceList></device></root>""";
+            else
             {
-                HttpListenerContext context;
-                try { context = await _http.GetContextAsync(); }
-                catch (Exception) { return; }
-                string body;
-                if (context.Request.HttpMethod == "GET")
-                    body = """<root xmlns="urn:schemas-upnp-org:device-1-0"><device><serviceList><service><serviceType>urn:schemas-upnp-org:service:WANIPConnection:1</serviceType><controlURL>/ctl/IPConn</controlURL></service></serviceList></device></root>""";
-                else
+                var call = XDocument.Parse(new StreamReader(context.Request.InputStream).ReadToEnd())
+                    .Descendants().First(element => element.Name.NamespaceName == "urn:schemas-upnp-org:service:WANIPConnection:1");
+                var args = call.Elements().ToDictionary(element => element.Name.LocalName, element => element.Value);
+                var action = call.Name.LocalName;
+                var result = new StringBuilder();
+                lock (Table)
                 {
-                    var call = XDocument.Parse(new StreamReader(context.Request.InputStream).ReadToEnd())
-                        .Descendants().First(element => element.Name.NamespaceName == "urn:schemas-upnp-org:service:WANIPConnection:1");
-                    var args = call.Elements().ToDictionary(element => element.Name.LocalName, element => element.Value);
-                    var action = call.Name.LocalName;
-                    var result = new StringBuilder();
-                    lock (Table)
+                    if (action == "AddPortMapping") Table.Add(args);
+                    else if (action == "DeletePortMapping")
+                        Table.RemoveAll(row => row["NewExternalPort"] == args["NewExternalPort"] && row["NewProtocol"] == args["NewProtocol"]);
+                    else if (int.Parse(args["NewPortMappingIndex"]) < Table.Count)
+                        foreach (var (name, value) in Table[int.Parse(args["NewPortMappingIndex"])])
+                            result.Append($"<{name}>{value}</{name}>");
+                    else
                     {
-                        if (action == "AddPortMapping") Table.Add(args);
-                        else if (action == "DeletePortMapping")
-                            Table.RemoveAll(row => row["NewExternalPort"] == args["NewExternalPort"] && row["NewProtocol"] == args["NewProtocol"]);
-                        else if (int.Parse(args["NewPortMappingIndex"]) < Table.Count)
-                            foreach (var (name, value) in Table[int.Parse(args["NewPortMappingIndex"])])
-                                result.Append($"<{name}>{value}</{name}>");
-                        else
-                        {
-                            context.Response.StatusCode = 500;
-                            result = null;
-                        }
+                        context.Response.StatusCode = 500;
+                        result = null;
                     }
-                    body = result is null
-                        ? """<s:Envelope xmlns:s="http://schemas.xmlsoap.org/soap/envelope/"><s:Body><s:Fault><detail><UPnPError><errorCode>713</errorCode></UPnPError></detail></s:Fault></s:Body></s:Envelope>"""
-                        : $"""<s:Envelope xmlns:s="http://schemas.xmlsoap.org/soap/envelope/"><s:Body><u:{action}Response xmlns:u="urn:schemas-upnp-org:service:WANIPConnection:1">{result}</u:{action}Response></s:Body></s:Envelope>""";
                 }
-                var bytes = Encoding.UTF8.GetBytes(body);
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
+                body = result is null
+                    ? """<s:Envelope xmlns:s="http://schemas.xmlsoap.org/soap/envelope/"><s:Body><s:Fault><detail><UPnPError><errorCode>713</errorCode></UPnPError></detail></s:Fault></s:Body></s:Envelope>"""
+                    : $"""<s:Envelope xmlns:s="http://schemas.xmlsoap.org/soap/envelope/"><s:Body><u:{action}Response xmlns:u="urn:schemas-upnp-org:service:WANIPConnection:1">{result}</u:{action}Response></s:Body></s:Envelope>""";
             }
+            var bytes = Encoding.UTF8.GetBytes(body);
+            await context.Response.OutputStream.WriteAsync(bytes);
+            context.Response.Close();
         }
 
         public void Dispose()
         {
             _ssdp.Dispose();
-            _http.Close();
+            _http.Dispose();
         }
     }
 

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using Peldedex.Core.Networking;
 using Peldedex.Core.Paths;
+using Peldedex.Tests.Service.Pipe;
 
 namespace Peldedex.Tests.Web;
 
@@ -18,10 +19,8 @@ public sealed class WebStartTests : IDisposable
     [Fact]
     public async Task HomeCommandRecordsItsPortUnderThatRootAndHealthAnswers503()
     {
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { UseShellExecute = false };
-        foreach (var argument in new[] { "exec", Path.Combine(AppContext.BaseDirectory, "Peldedex.Web.dll"), "--home", _home })
-            start.ArgumentList.Add(argument);
-        using var web = Process.Start(start)!;
+        using var web = Process.Start(ServiceStartTests.Start(ServiceStartTests.DotnetHost(), false,
+            "exec", Path.Combine(AppContext.BaseDirectory, "Peldedex.Web.dll"), "--home", _home))!;
         try
         {
             var paths = PeldedexPaths.Discover(AppContext.BaseDirectory, _home);

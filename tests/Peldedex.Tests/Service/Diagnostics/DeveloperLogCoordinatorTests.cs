@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Peldedex.Core.Ipc;
@@ -13,35 +11,23 @@ public sealed class DeveloperLogCoordinatorTests
     /// A peldedex.ca log-intake stand-in on 127.0.0.1: takes the upload and answers a reference, or
     /// 429 with Retry-After when told to.
     /// </summary>
-    private static (HttpListener Listener, Uri Endpoint, List<string> Bodies) Serve(bool busy)
+    private static (LoopbackHttpStandIn Listener, Uri Endpoint, List<string> Bodies) Serve(bool busy)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
         var bodies = new List<string>();
-        _ = Task.Run(async () =>
+        var listener = new LoopbackHttpStandIn(async context =>
         {
-            while (listener.IsListening)
+            using (var reader = new StreamReader(context.Request.InputStream)) bodies.Add(await reader.ReadToEndAsync());
+            var body = "";
+            if (busy)
             {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
-                using (var reader = new StreamReader(context.Request.InputStream)) bodies.Add(await reader.ReadToEndAsync());
-                var body = "";
-                if (busy)
-                {
-                    context.Response.StatusCode = 429;
-                    context.Response.Headers["Retry-After"] = "120";
-                }
-                else body = """{"reference":"KD-AB12-CD34"}""";
-                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-                context.Response.Close();
+                context.Response.StatusCode = 429;
+                context.Response.Headers["Retry-After"] = "120";
             }
+            else body = """{"reference":"KD-AB12-CD34"}""";
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
+            context.Response.Close();
         });
-        return (listener, new Uri($"http://127.0.0.1:{port}/developer-log"), bodies);
+        return (listener, new Uri(listener.BaseAddress, "developer-log"), bodies);
     }
 
     private static DeveloperLogCoordinator Coordinator(Uri endpoint) => new(

@@ -9,12 +9,6 @@ namespace Peldedex.Tests.Service.Feedback;
 
 public sealed class FeedbackCoordinatorTests : IDisposable
 {
-    private sealed class SteppedClock : TimeProvider
-    {
-        internal DateTimeOffset Now = DateTimeOffset.UtcNow;
-        public override DateTimeOffset GetUtcNow() => Now;
-    }
-
     private readonly string _root = Directory.CreateTempSubdirectory("feedback-").FullName;
     private readonly FeedbackServerStandIn _server = new();
 
@@ -24,7 +18,7 @@ public sealed class FeedbackCoordinatorTests : IDisposable
         Directory.Delete(_root, true);
     }
 
-    private readonly SteppedClock _clock = new();
+    private readonly SteppedClock _clock = new(DateTimeOffset.UtcNow);
 
     private (FeedbackCoordinator Coordinator, FeedbackSecretStore Store) Create()
     {

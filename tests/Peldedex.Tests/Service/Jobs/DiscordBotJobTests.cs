@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
@@ -97,25 +96,16 @@ public sealed class DiscordBotJobTests : IDisposable
     /// </summary>
     private sealed class DiscordStandIn : IDisposable
     {
-        private readonly HttpListener _listener = new();
+        private readonly LoopbackHttpStandIn _http;
         private readonly string _channelId;
         private readonly List<string> _posted = [];
 
         public DiscordStandIn(string channelId)
         {
             _channelId = channelId;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseAddress = new Uri($"http://127.0.0.1:{port}/");
-            _listener.Prefixes.Add(BaseAddress.ToString());
-            _listener.Start();
-            Redirect = new ToStandIn(BaseAddress) { InnerHandler = new SocketsHttpHandler() };
-            _ = ServeAsync();
+            _http = new LoopbackHttpStandIn(AnswerAsync);
+            Redirect = new ToStandIn(_http.BaseAddress) { InnerHandler = new SocketsHttpHandler() };
         }
-
-        public Uri BaseAddress { get; }
 
         public HttpMessageHandler Redirect { get; }
 
@@ -126,64 +116,51 @@ public sealed class DiscordBotJobTests : IDisposable
 
         public void Dispose()
         {
-            _listener.Close();
+            _http.Dispose();
             Redirect.Dispose();
         }
 
-        private async Task ServeAsync()
+        private async Task AnswerAsync(HttpListenerContext context)
         {
-            while (_listener.IsListening)
+            var request = context.Request;
+            var path = request.Url!.AbsolutePath;
+            string body;
+            if (path.StartsWith("/api/webhooks/", StringComparison.Ordinal))
             {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync();
-                }
-                catch (Exception) when (!_listener.IsListening)
-                {
-                    return;
-                }
-
-                var request = context.Request;
-                var path = request.Url!.AbsolutePath;
-                string body;
-                if (path.StartsWith("/api/webhooks/", StringComparison.Ordinal))
-                {
-                    body = $$"""{"id":"500000000000000001","channel_id":"{{_channelId}}","guild_id":"600000000000000001"}""";
-                }
-                else if (path == $"/api/v10/channels/{_channelId}/messages" && request.HttpMethod == "GET")
-                {
-                    // Discord lists newest first; "around" asks for the replies already posted.
-                    body = "[" + string.Join(",", request.QueryString["around"] is null
-                        ? Enumerable.Reverse(Messages)
-                        : Enumerable.Reverse(_posted)) + "]";
-                }
-                else if (path == $"/api/v10/channels/{_channelId}/messages" && request.HttpMethod == "POST")
-                {
-                    using var reply = await JsonDocument.ParseAsync(request.InputStream);
-                    var root = reply.RootElement;
-                    var replyTo = root.GetProperty("message_reference").GetProperty("message_id").GetString()!;
-                    Replies.Add((replyTo, root.GetProperty("content").GetString()!, request.Headers["Authorization"]));
-                    body = JsonSerializer.Serialize(new
-                    {
-                        id = "70000000000000000" + Replies.Count,
-                        nonce = root.GetProperty("nonce").GetString(),
-                        message_reference = new { message_id = replyTo },
-                    });
-                    _posted.Add(body);
-                }
-                else
-                {
-                    context.Response.StatusCode = 404;
-                    context.Response.Close();
-                    continue;
-                }
-
-                var bytes = Encoding.UTF8.GetBytes(body);
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
+                body = $$"""{"id":"500000000000000001","channel_id":"{{_channelId}}","guild_id":"600000000000000001"}""";
             }
+            else if (path == $"/api/v10/channels/{_channelId}/messages" && request.HttpMethod == "GET")
+            {
+                // Discord lists newest first; "around" asks for the replies already posted.
+                body = "[" + string.Join(",", request.QueryString["around"] is null
+                    ? Enumerable.Reverse(Messages)
+                    : Enumerable.Reverse(_posted)) + "]";
+            }
+            else if (path == $"/api/v10/channels/{_channelId}/messages" && request.HttpMethod == "POST")
+            {
+                using var reply = await JsonDocument.ParseAsync(request.InputStream);
+                var root = reply.RootElement;
+                var replyTo = root.GetProperty("message_reference").GetProperty("message_id").GetString()!;
+                Replies.Add((replyTo, root.GetProperty("content").GetString()!, request.Headers["Authorization"]));
+                body = JsonSerializer.Serialize(new
+                {
+                    id = "70000000000000000" + Replies.Count,
+                    nonce = root.GetProperty("nonce").GetString(),
+                    message_reference = new { message_id = replyTo },
+                });
+                _posted.Add(body);
+            }
+            else
+            {
+                context.Response.StatusCode = 404;
+                context.Response.Close();
+                return;
+            }
+
+            var bytes = Encoding.UTF8.GetBytes(body);
+            context.Response.ContentType = "application/json";
+            await context.Response.OutputStream.WriteAsync(bytes);
+            context.Response.Close();
         }
 
         /// <summary>Sends each call meant for discord.com to the stand-in, keeping its path and query.</summary>

@@ -76,7 +76,7 @@ public sealed class EditionJobTests
 public sealed class DemoLimitTests : IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory("peldedex-demo-").FullName;
-    private readonly SteppedClock _clock = new();
+    private readonly SteppedClock _clock = new(DateTimeOffset.UtcNow);
     private readonly Inventory _inventory = new();
 
     public void Dispose() => Directory.Delete(_home, recursive: true);
@@ -125,12 +125,6 @@ public sealed class DemoLimitTests : IDisposable
         await new EditionGatedHostedService(allowed, HeldBackFeatureIds.OffsiteBackups, full, NullLogger<EditionGatedHostedService>.Instance).StartAsync(CancellationToken.None);
 
         Assert.Equal((false, true), (held.Started, allowed.Started));
-    }
-
-    private sealed class SteppedClock : TimeProvider
-    {
-        internal DateTimeOffset Now = DateTimeOffset.UtcNow;
-        public override DateTimeOffset GetUtcNow() => Now;
     }
 
     private sealed class Inner : IHostedService

@@ -22,16 +22,19 @@ public sealed class HostPowerJobTests
             throw new InvalidOperationException("No sleep was asked for in this test.");
     }
 
+    /// <summary>The Service with PowerCfg and the wake timer on their stand-ins, and no sleep allowed.</summary>
+    private static ServiceUnderTest WithStandIns(WakeTimerStandIn timer) => new(services =>
+    {
+        services.AddSingleton<IPowerCfgRunner>(new PowerCfgStandIn(timer));
+        services.AddSingleton<IScheduledWakeTimer>(timer);
+        services.AddSingleton<IHostPowerController>(new NoSleep());
+    });
+
     [Fact]
     public async Task AWakeTimerScheduleArmsTheTimerAndTheSleepTimeoutReachesThePlan()
     {
         var timer = new WakeTimerStandIn(NullLogger<WakeTimerStandIn>.Instance);
-        using var service = new ServiceUnderTest(services =>
-        {
-            services.AddSingleton<IPowerCfgRunner>(new PowerCfgStandIn(timer));
-            services.AddSingleton<IScheduledWakeTimer>(timer);
-            services.AddSingleton<IHostPowerController>(new NoSleep());
-        });
+        using var service = WithStandIns(timer);
 
         var saved = await service.CallAsync<HostPowerStatus>(PipeOperation.SetHostSchedule,
             new SetHostSchedulePayload(false, HostWakeMode.WindowsWakeTimers, new TimeOnly(7, 0), new TimeOnly(23, 0)));
@@ -66,12 +69,7 @@ public sealed class HostPowerJobTests
     public async Task AllDayDisarmsTheWakeTimer()
     {
         var timer = new WakeTimerStandIn(NullLogger<WakeTimerStandIn>.Instance);
-        using var service = new ServiceUnderTest(services =>
-        {
-            services.AddSingleton<IPowerCfgRunner>(new PowerCfgStandIn(timer));
-            services.AddSingleton<IScheduledWakeTimer>(timer);
-            services.AddSingleton<IHostPowerController>(new NoSleep());
-        });
+        using var service = WithStandIns(timer);
         await service.CallAsync<HostPowerStatus>(PipeOperation.SetHostSchedule,
             new SetHostSchedulePayload(false, HostWakeMode.WindowsWakeTimers, new TimeOnly(7, 0), new TimeOnly(23, 0)));
 

@@ -89,19 +89,10 @@ public sealed class RemotePortalJobTests : IDisposable
 
     public RemotePortalJobTests()
     {
-        SocketsHttpHandler Handler() => new()
-        {
-            ConnectCallback = async (_, cancellationToken) =>
-            {
-                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
-                await socket.ConnectAsync(IPAddress.Loopback, _portal.Port, cancellationToken);
-                return new NetworkStream(socket, ownsSocket: true);
-            },
-            SslOptions = { RemoteCertificateValidationCallback = (_, certificate, _, _) => certificate?.GetCertHashString() == _portal.Certificate.GetCertHashString() },
-        };
         _service = new ServiceUnderTest(services =>
         {
-            services.AddSingleton<IRemotePortalClient>(new RemotePortalClient(Handler(), Handler()));
+            services.AddSingleton<IRemotePortalClient>(new RemotePortalClient(
+                ToStandIn(_portal.Port, _portal.Certificate), ToStandIn(_portal.Port, _portal.Certificate)));
             services.AddSingleton<IWakeAdapterReader>(new Adapter());
             services.AddSingleton<INetworkWakeReader>(new WakeArmed());
         });

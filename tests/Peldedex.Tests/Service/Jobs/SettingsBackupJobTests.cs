@@ -81,7 +81,7 @@ public sealed class SettingsBackupJobTests : IDisposable
     [Fact]
     public async Task ScheduledPassesSkipUnchangedSettingsAndTheNewestThirtyAreKept()
     {
-        var clock = new SteppedClock();
+        var clock = new SteppedClock(new DateTimeOffset(2026, 3, 1, 12, 0, 0, TimeSpan.Zero));
         var coordinator = OnAnotherPc(clock, out _);
         await coordinator.ConfirmPhraseAsync(await coordinator.CreatePhraseAsync(CancellationToken.None), CancellationToken.None);
         var first = Assert.Single((await coordinator.GetStatusAsync(CancellationToken.None)).Backups);
@@ -100,11 +100,5 @@ public sealed class SettingsBackupJobTests : IDisposable
         Assert.Equal(PeldedexSettingsBackupRules.KeepCount, kept.Count);
         Assert.DoesNotContain(kept, backup => backup.BackupId == first.BackupId);
         Assert.Equal(clock.Now, kept[0].CreatedUtc);
-    }
-
-    private sealed class SteppedClock : TimeProvider
-    {
-        internal DateTimeOffset Now = new(2026, 3, 1, 12, 0, 0, TimeSpan.Zero);
-        public override DateTimeOffset GetUtcNow() => Now;
     }
 }

@@ -15,7 +15,7 @@ public sealed class DiscordLiveStatusTests : IDisposable
     private const string SecondId = "223456789012345678";
     private readonly string _home = Path.Combine(Path.GetTempPath(), "peldedex-live-" + Guid.NewGuid().ToString("N"));
     private readonly DiscordLiveStatusDestination _destination = DiscordLiveStatusDestination.ForWebhook("https://discord.com/api/webhooks/1/token");
-    private readonly Clock _clock = new(new DateTimeOffset(2026, 3, 1, 12, 0, 0, TimeSpan.Zero));
+    private readonly SteppedClock _clock = new(new DateTimeOffset(2026, 3, 1, 12, 0, 0, TimeSpan.Zero));
     private readonly PeldedexPaths _paths;
 
     public DiscordLiveStatusTests()
@@ -49,11 +49,11 @@ public sealed class DiscordLiveStatusTests : IDisposable
         var publisher = Publisher(transport);
         await publisher.PublishAsync(_destination, Snapshot(ServerState.Running, players: 1), CancellationToken.None);
 
-        _clock.Advance(TimeSpan.FromSeconds(30));
+        _clock.Now += TimeSpan.FromSeconds(30);
         Assert.False(publisher.IsDue(Snapshot(ServerState.Running).StateFingerprint, _destination.Key));
         Assert.True(publisher.IsDue(Snapshot(ServerState.Stopped).StateFingerprint, _destination.Key));
 
-        _clock.Advance(TimeSpan.FromSeconds(30));
+        _clock.Now += TimeSpan.FromSeconds(30);
         await publisher.PublishAsync(_destination, Snapshot(ServerState.Running, players: 1), CancellationToken.None);
         await publisher.PublishAsync(_destination, Snapshot(ServerState.Running, players: 2), CancellationToken.None);
 
@@ -75,7 +75,7 @@ public sealed class DiscordLiveStatusTests : IDisposable
         await publisher.PublishAsync(_destination, Snapshot(ServerState.Starting), CancellationToken.None);
         var next = Snapshot(ServerState.Running).StateFingerprint;
         Assert.False(publisher.IsDue(next, _destination.Key));
-        _clock.Advance(TimeSpan.FromSeconds(30));
+        _clock.Now += TimeSpan.FromSeconds(30);
         Assert.True(publisher.IsDue(next, _destination.Key));
 
         Assert.Equal(["POST", "PATCH " + FirstId, "POST", "PATCH " + SecondId], transport.Calls);
@@ -108,12 +108,5 @@ public sealed class DiscordLiveStatusTests : IDisposable
             Messages.Add(message);
             return Task.FromResult(EditResult);
         }
-    }
-
-    private sealed class Clock(DateTimeOffset now) : TimeProvider
-    {
-        private DateTimeOffset _now = now;
-        public override DateTimeOffset GetUtcNow() => _now;
-        public void Advance(TimeSpan by) => _now += by;
     }
 }
