@@ -6,7 +6,7 @@ namespace Peldedex.Tests.Service;
 public sealed class RemotePortalExternalDiagnosticClassifierTests
 {
     [Fact]
-    public void ProjectTemporaryEchoResult_GivesFixedTextAndKeepsTheFlagOnlyOnFailed()
+    public void AnEchoResultGetsFixedTextAndKeepsItsFlagOnlyWhenFailed()
     {
         var failed = RemotePortalExternalDiagnosticClassifier.ProjectTemporaryEchoResult(
             new ExternalCheckResult { Status = ExternalCheckStatus.Failed, Flagged = true, Message = "<b>portal text</b>", Protocol = "peldedex-udp-echo" });
@@ -18,7 +18,7 @@ public sealed class RemotePortalExternalDiagnosticClassifierTests
     }
 
     [Fact]
-    public void ProjectTemporaryEchoResult_CollapsesUnexpectedStatusAndSuppressesUnknownPortalText()
+    public void AnUnexpectedStatusBecomesUnavailableAndUnknownPortalTextIsDropped()
     {
         var projected = RemotePortalExternalDiagnosticClassifier.ProjectTemporaryEchoResult(
             new ExternalCheckResult { Status = ExternalCheckStatus.Pending, Flagged = true, Message = "secret detail", Protocol = "peldedex-udp-echo" });
@@ -30,7 +30,7 @@ public sealed class RemotePortalExternalDiagnosticClassifierTests
     }
 
     [Fact]
-    public void BuildUnavailableAggregateMessage_PrefersTargetPolicyAndIgnoresStaleChecks()
+    public void TheUnavailableMessagePrefersTheTargetPolicyAndIgnoresStaleChecks()
     {
         var policy = RemotePortalExternalDiagnosticClassifier.ProjectTemporaryEchoResult(new ExternalCheckResult
         {

@@ -11,7 +11,7 @@ public sealed class ConsoleOwnerPreparationHistoryTests
         new(admission, session, Guid.NewGuid(), Stamp, Stamp, Stamp);
 
     [Fact]
-    public void Validate_AcceptsFirstAdmissionAndDistinctEarlierOnes()
+    public void A_first_admission_and_distinct_earlier_ones_are_accepted()
     {
         Guid admission = Guid.NewGuid(), session = Guid.NewGuid();
         ConsoleOwnerPreparationHistoryPolicy.Validate(null, admission, session);
@@ -21,7 +21,7 @@ public sealed class ConsoleOwnerPreparationHistoryTests
     }
 
     [Fact]
-    public void Validate_RefusesCurrentIdsRepeatsAndBadStamps()
+    public void Current_ids_repeats_and_bad_stamps_are_refused()
     {
         Guid admission = Guid.NewGuid(), session = Guid.NewGuid(), earlier = Guid.NewGuid();
         ConsoleOwnerPreparationHistory[] refused =
