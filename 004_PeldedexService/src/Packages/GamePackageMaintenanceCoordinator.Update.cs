@@ -28,6 +28,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator
         PeldedexActivityItem? activity = null;
         IDisposable? stopRegistration = null;
         var stage = StagePreparing;
+        GamePackageInstallationStatus? latest = null;
         try
         {
             var profile = await profileStore.GetAsync(profileId, cancellationToken).ConfigureAwait(false)
@@ -46,7 +47,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator
                 },
                 () => UpdateStopBlockedReason(
                     stage,
-                    null,
+                    latest,
                     displayName,
                     _runningInstallJob is { } job ? installations.RunningJobCanPause(job.Value) : null));
 
@@ -70,6 +71,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator
                 () => stage = StageRestarting,
                 async status =>
                 {
+                    latest = status;
                     // Installer progress 0-100 is mapped onto 45-90 of the activity bar; without a
                     // percentage the bar stays at 55.
                     var progress = status.ProgressPercent.HasValue
