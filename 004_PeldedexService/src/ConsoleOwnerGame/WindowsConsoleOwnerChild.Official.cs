@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
-using System.Text;
 using Microsoft.Win32.SafeHandles;
 using Peldedex.Service.ConsoleOwner;
 using Peldedex.Service.Hosting;
@@ -24,8 +23,6 @@ internal sealed partial class WindowsConsoleOwnerChild : IConsoleOwnerGameSaveEx
     private const int JobObjectAssociateCompletionPortInformation = 7;
     private const nuint JobCompletionKey = 1;
     private const uint Infinite = 0xFFFFFFFF;
-    /// <summary>The game's console command that saves the world and exits.</summary>
-    private static readonly byte[] FixedSaveExit = Encoding.ASCII.GetBytes("exit\r\n");
 
     private readonly ConsoleOwnerFrozenLaunchPlan plan;
     private readonly ConsoleOwnerGameOwnerLifetime lifetime;
@@ -204,7 +201,7 @@ internal sealed partial class WindowsConsoleOwnerChild : IConsoleOwnerGameSaveEx
         admission.Recheck(identity, plan.RunId);
         if (Interlocked.CompareExchange(ref saveExitWritten, 1, 0) != 0)
             throw new InvalidOperationException("Fixed save/exit already written.");
-        input.Write(FixedSaveExit);
+        input.Write(Games.TerrariaConsoleSaveExitProvider.CopyFixedBytes());
         input.Flush();
     }
 
