@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using Peldedex.Core.Paths;
-
 using Peldedex.Service.ConsoleOwner;
 
 namespace Peldedex.Service;

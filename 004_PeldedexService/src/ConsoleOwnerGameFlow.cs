@@ -1,7 +1,5 @@
 using System.Security.Cryptography;
-
 using Peldedex.Service.ConsoleOwner;
-
 
 namespace Peldedex.Service.ConsoleOwnerGame;
 

@@ -1,7 +1,5 @@
 using System.IO;
-
 using Peldedex.Service.ConsoleOwner;
-
 
 namespace Peldedex.Service.ConsoleOwnerGame;
 

@@ -1,7 +1,5 @@
 using System.Text.Json.Serialization;
-
 using Peldedex.Service.ConsoleOwner;
-
 
 namespace Peldedex.Service.ConsoleOwnerGame;
 

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-
 using Peldedex.Service.ConsoleOwner;
 
 namespace Peldedex.Service;

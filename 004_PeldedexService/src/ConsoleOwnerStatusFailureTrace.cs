@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Security.Cryptography;
-
 using Peldedex.Service.ConsoleOwner;
 
 namespace Peldedex.Service;
