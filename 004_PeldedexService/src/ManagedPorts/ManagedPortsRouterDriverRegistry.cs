@@ -15,6 +15,12 @@ internal sealed class ManagedPortsRouterDriverRegistry
     private readonly RouterEntitlements? entitlements;
 
     private readonly IReadOnlyDictionary<string, IManagedPortsRouterDriver> compiledIn;
+    /// <summary>
+    /// Keyed by listing instance, compared by reference. A listing object keeps its driver while it
+    /// is alive, and a provider that hands out new listing objects gets new drivers built for them.
+    /// The table itself does not keep a listing alive.
+    /// </summary>
+    private readonly ConditionalWeakTable<RouterPackageListing, IManagedPortsRouterDriver> packageDrivers = new();
 
     internal const string PasswordRejectedDetail = "Password rejected: the router did not accept the user name or password. Enter them again and save.";
 
@@ -37,14 +43,55 @@ internal sealed class ManagedPortsRouterDriverRegistry
         FrontPageFetcher = RouterFrontPages.FetchAsync;
     }
 
-    // The set the Service runs right now: the compiled-in set.
-    private IReadOnlyDictionary<string, IManagedPortsRouterDriver> byId => compiledIn;
+    // How a delivered package is turned into its package driver. Unset, one is built over the entitlements.
+    internal Func<RouterPackageListing, PackageManagedPortsRouterDriver?>? CreatePackageDriver { get; init; }
+
+    // The set the Service runs right now. A delivered package becomes a package driver; without a package
+    // provider it is the compiled-in set.
+    // The package drivers themselves are kept per listing, not rebuilt for every request.
+    private IReadOnlyDictionary<string, IManagedPortsRouterDriver> byId
+    {
+        get
+        {
+            // Without a package provider, this returns the compiled-in dictionary itself. With
+            // one, a fresh dictionary is built on every read from the provider's current listings,
+            // so each call site sees the listings as they stand at that moment.
+            if (packages is null)
+                return compiledIn;
+
+            // A compiled-in entry is never displaced: a delivered listing keeps its own id and would
+            // otherwise shadow a driver that works here.
+            var delivered = new Dictionary<string, IManagedPortsRouterDriver>(compiledIn, StringComparer.OrdinalIgnoreCase);
+            foreach (var listing in packages.Current.All)
+                if (!delivered.ContainsKey(listing.PackageId))
+                    delivered[listing.PackageId] = packageDrivers.GetValue(listing, CreateDriver);
+
+            return delivered;
+        }
+    }
+
+    // A delivered package becomes a package driver, wrapped as a guidance driver when its listing carries
+    // guidance.
+    private IManagedPortsRouterDriver CreateDriver(RouterPackageListing package)
+    {
+        // A factory that returns null falls back to the default construction. Without
+        // entitlements, the package driver is given NoRouterPackages.Instance.
+        var driver = CreatePackageDriver?.Invoke(package)
+            ?? new PackageManagedPortsRouterDriver(package, (IRouterPackageSource?)entitlements ?? NoRouterPackages.Instance);
+        // The wrapper is what gets cached and looked up, so type checks elsewhere see
+        // GuidancePackageRouterDriver. FamilyOf returns null for it, so a guidance driver is never
+        // licensed.
+        return package.Guidance is not null
+            ? new GuidancePackageRouterDriver(driver)
+            : driver;
+    }
 
     // The licensed family a driver belongs to, or null where none is needed: the fallbacks, guidance
     // packages and the free compiled-in families.
     internal static string? FamilyOf(IManagedPortsRouterDriver driver) => driver switch
     {
-        IManagedPortsFallbackRouterDriver => null,
+        IManagedPortsFallbackRouterDriver or GuidancePackageRouterDriver => null,
+        PackageManagedPortsRouterDriver package => package.Listing.Family,
         _ => RouterFamilies.Free.Contains(driver.Descriptor.Id) ? null : driver.Descriptor.Id
     };
 
@@ -54,9 +101,11 @@ internal sealed class ManagedPortsRouterDriverRegistry
         ? held.Descriptor.Label
         : packages?.Current.All.FirstOrDefault(listing => listing.Family == family)?.ShortName ?? family;
 
-    // The entitlement for a driver's family.
-    private async Task<RouterEntitlement> EntitleAsync(IManagedPortsRouterDriver driver, string family, CancellationToken cancellationToken) =>
-        await entitlements!.EnsureCompiledInAsync(family, cancellationToken).ConfigureAwait(false);
+    // The entitlement for a driver's family: a package driver is judged by its listing, any other driver
+    // by its family.
+    private async Task<RouterEntitlement> EntitleAsync(IManagedPortsRouterDriver driver, string family, CancellationToken cancellationToken) => driver is PackageManagedPortsRouterDriver package
+        ? await entitlements!.EnsurePackageAsync(package.Listing, cancellationToken).ConfigureAwait(false)
+        : await entitlements!.EnsureCompiledInAsync(family, cancellationToken).ConfigureAwait(false);
 
     // The drivers that have code here, by display name, for the client to say what it can do on this PC.
     internal IReadOnlyList<ManagedPortsRouterDriverDescriptor> ImplementedDrivers =>
@@ -70,15 +119,20 @@ internal sealed class ManagedPortsRouterDriverRegistry
         return operations is not null;
     }
 
-    // The delivered package behind a package driver whose listing is untested: no package driver runs here.
+    // The delivered package behind a package driver whose listing is untested.
     internal bool TryGetUntestedPackage(string packageId, out RouterPackageListing? package)
     {
-        package = null;
-        return false;
+        // Only a package driver counts here. A guidance wrapper around an untested listing does
+        // not.
+        var driver = byId.TryGetValue(packageId ?? string.Empty, out var found) ? found as PackageManagedPortsRouterDriver : null;
+        package = driver?.Listing is { Level: RouterPackageLevel.Recorded } listing ? listing : null;
+        return package is not null;
     }
 
-    // Whether a driver is a package that gives guidance rather than runs one: no package driver runs here.
-    internal bool GivesGuidance(string driverId) => false;
+    // Whether a driver is a package that gives guidance rather than runs one: the client shows the text
+    // instead of a diagnosis and an action.
+    internal bool GivesGuidance(string driverId) =>
+        byId.TryGetValue(driverId ?? string.Empty, out var driver) && driver is GuidancePackageRouterDriver;
 
     internal bool TryGetDescriptor(string driverId, out ManagedPortsRouterDriverDescriptor? descriptor)
     {
@@ -100,6 +154,15 @@ internal sealed class ManagedPortsRouterDriverRegistry
     // definition. Null for any other driver, in which case the overview keeps the card it is given.
     internal string? TestedHoverText(ManagedPortsRouterDriverDescriptor descriptor)
     {
+        if (byId.TryGetValue(descriptor.Id, out var driver))
+        {
+            if (driver is PackageManagedPortsRouterDriver package)
+                return RouterPackageText.HoverText(package.Listing);
+
+            if (driver is GuidancePackageRouterDriver guidance)
+                return RouterPackageText.HoverText(guidance.Listing);
+        }
+
         // Without a definition provider, the built-in set is used. The id must still be in
         // KnownRouters, whatever the set holds.
         var set = (definitions ?? RouterDefinitionProvider.BuiltInOnly).Current;
@@ -211,7 +274,7 @@ internal sealed class ManagedPortsRouterDriverRegistry
     }
 
     // The remembered pick wins where it answered. Otherwise a single specific driver stands; where fallbacks
-    // answered too, it still stands.
+    // answered too, a guidance package or a package that may not change this setup does not count as one.
     // With no specific driver, the most capable fallback wins unless two share its rank; failing that, a
     // single answer of any kind stands, and otherwise nothing is chosen.
     private static (IManagedPortsRouterDriver Driver, ManagedPortsRouterDetection Detection)? Choose(
@@ -226,8 +289,10 @@ internal sealed class ManagedPortsRouterDriverRegistry
         }
 
         var fallback = answered.Where(match => match.Driver is IManagedPortsFallbackRouterDriver).ToArray();
-        // Every specific match counts.
-        var mayChange = answered.Where(match => match.Driver is not IManagedPortsFallbackRouterDriver).ToArray();
+        // With no fallback answering, every specific match counts. With fallbacks present, a
+        // guidance driver does not count, and a package counts unless MayChange returns false. A
+        // compiled-in driver gives null from the cast and so counts.
+        var mayChange = answered.Where(match => match.Driver is not IManagedPortsFallbackRouterDriver && (fallback.Length == 0 || (match.Driver is not GuidancePackageRouterDriver && (match.Driver as PackageManagedPortsRouterDriver)?.MayChange(configuration) != false))).ToArray();
         if (mayChange.Length == 1)
             return mayChange[0];
 
@@ -318,6 +383,11 @@ internal sealed class ManagedPortsRouterDriverRegistry
                 bool recognised;
                 try
                 {
+                    if (candidate is PackageManagedPortsRouterDriver package)
+                        recognised = await package.IdentifyAsync(configuration, cancellationToken).ConfigureAwait(false);
+                    else if (candidate is GuidancePackageRouterDriver guidance)
+                        recognised = await guidance.IdentifyAsync(configuration, cancellationToken).ConfigureAwait(false);
+                    else
                     {
                         // A compiled-in driver with no fingerprint is never recognised here. A
                         // page beyond the root pages is fetched only when a fingerprint names it.
@@ -382,6 +452,8 @@ internal sealed class ManagedPortsRouterDriverRegistry
         return new ManagedPortsRouterIdentification(driver?.Descriptor, ownership?.Descriptor, fetched || fetchedSecure, fromResolve)
         {
             HoverText = driver is null ? null : TestedHoverText(driver.Descriptor),
+            IsGuidance = driver is GuidancePackageRouterDriver,
+            Untested = driver is PackageManagedPortsRouterDriver { Listing.Level: RouterPackageLevel.Recorded } untested ? untested.Listing : null,
         };
     }
 
@@ -397,7 +469,10 @@ internal sealed class ManagedPortsRouterDriverRegistry
     }
 
     // The text a guidance package gives for its router, or a plain refusal for any other driver.
-    internal string GuidanceText(string driverId) => "Peldedex can't manage this router.";
+    internal string GuidanceText(string driverId) =>
+        byId.TryGetValue(driverId, out var driver) && driver is GuidancePackageRouterDriver guidance
+            ? RouterPackageText.GuidanceDetail(guidance.Listing)
+            : "Peldedex can't manage this router.";
 
     // The licensing message for a driver this PC may not run, naming the family the licence does hold.
     internal string NotEntitledText(RouterEntitlement entitlement, string driverId)

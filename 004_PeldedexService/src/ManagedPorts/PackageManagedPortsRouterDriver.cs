@@ -45,9 +45,9 @@ internal sealed class PackageManagedPortsRouterDriver : IManagedPortsRouterDrive
 		Descriptor = new ManagedPortsRouterDriverDescriptor(listing.PackageId, listing.DisplayName,
 			listing.SessionKind switch
 			{
-				RouterPackageSessionKind.Form => "Router sign-in form and session cookie (Peldedex router package)",
-				RouterPackageSessionKind.Digest => "Router API with HTTP Digest sign-in (Peldedex router package)",
-				RouterPackageSessionKind.Hnap => "D-Link HNAP sign-in (Peldedex router package)",
+				RouterPackageSessionKind.FormCookie => "Router sign-in form and session cookie (Peldedex router package)",
+				RouterPackageSessionKind.HttpDigest => "Router API with HTTP Digest sign-in (Peldedex router package)",
+				RouterPackageSessionKind.DLinkHnapLogin => "D-Link HNAP sign-in (Peldedex router package)",
 				RouterPackageSessionKind.SagemcomXmo => "Sagemcom XMO sign-in (Peldedex router package)",
 				_ => "Router API authorization header (Peldedex router package)",
 			}, listing.ShortName);
@@ -77,7 +77,7 @@ internal sealed class PackageManagedPortsRouterDriver : IManagedPortsRouterDrive
 			return false;
 		// An untested package may change the router only when the configuration names this exact
 		// package id. The comparison is ordinal.
-		return Listing.Level != RouterPackageLevel.Untested
+		return Listing.Level != RouterPackageLevel.Recorded
 			|| string.Equals(configuration.AllowedUntestedRouterPackageId, Listing.PackageId, StringComparison.Ordinal);
 	}
 
@@ -164,7 +164,7 @@ internal sealed class PackageManagedPortsRouterDriver : IManagedPortsRouterDrive
 		Port = Listing.Port,
 		Level = Listing.Level,
 		Evidence = Listing.Evidence,
-		Session = new RouterPackageSession { Kind = Listing.SessionKind },
+		Session = new Peldedex.Core.ManagedPorts.RouterPackageSession { Kind = Listing.SessionKind },
 		Detect = Listing.Detect,
 		Forwards = Array.Empty<RouterPackageForwardTable>(),
 		Guidance = Listing.Guidance,
@@ -594,7 +594,7 @@ internal sealed class PackageManagedPortsRouterDriver : IManagedPortsRouterDrive
 		var removed = new List<System.Text.Json.Nodes.JsonObject>();
 		var added = new List<System.Text.Json.Nodes.JsonObject>();
 		// Rows are found by position unless the table is a JSON list with key fields.
-		var byPosition = table.Format != RouterPackageTableFormat.JsonList || table.KeyFields.Count == 0;
+		var byPosition = table.Format != RouterPackageTableFormat.JsonArray || table.KeyFields.Count == 0;
 		var length = before.Rows.Count;
 
 		async Task<RouterPackageTableData> Answer(CancellationToken token)
@@ -660,7 +660,7 @@ internal sealed class PackageManagedPortsRouterDriver : IManagedPortsRouterDrive
 				["{row}"] = RouterPackageTables.RowValue(table, item),
 				["{index}"] = length.ToString(CultureInfo.InvariantCulture),
 			};
-			if (table.Format is RouterPackageTableFormat.HtmlForm or RouterPackageTableFormat.ModernGui)
+			if (table.Format is RouterPackageTableFormat.HtmlRows or RouterPackageTableFormat.IndexedForm)
 				foreach (var field in table.Fields)
 				{
 					var text = RouterPackageTables.Text(item[field]);

@@ -131,7 +131,7 @@ internal static class RouterPackageForwards
         var answer = forward.Fields;
         // Numbers go out as JSON numbers only for a JSON table without StringValues; every other
         // table gets invariant digits as text.
-        var json = table.Format == RouterPackageTableFormat.Json && !table.StringValues;
+        var json = table.Format == RouterPackageTableFormat.JsonArray && !table.StringValues;
 
         JsonNode Number(int value) => json
             ? JsonValue.Create(value)!
@@ -290,7 +290,7 @@ internal static class RouterPackageForwards
     internal static JsonObject Complete(RouterPackageTable table, JsonObject row)
     {
         // A JSON table takes the row as built, with no padding.
-        if (table.Format == RouterPackageTableFormat.Json)
+        if (table.Format == RouterPackageTableFormat.JsonArray)
         {
             return row;
         }

@@ -85,7 +85,7 @@ internal static class RouterPackageReservations
         RouterPackageReservationTable reservations, JsonObject client, string name, string ipv4, bool reserved)
     {
         var table = reservations.Table;
-        var json = table.Format == RouterPackageTableFormat.Json;
+        var json = table.Format == RouterPackageTableFormat.JsonArray;
 
         // A JSON table takes "true" and "false" as Booleans, unless it keeps its values as text.
         JsonNode Value(string text) => json && !table.StringValues && text is "true" or "false"

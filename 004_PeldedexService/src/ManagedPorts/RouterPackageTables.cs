@@ -19,7 +19,7 @@ internal static class RouterPackageTables
 
         switch (table.Format)
         {
-            case RouterPackageTableFormat.Block:
+            case RouterPackageTableFormat.Delimited:
                 string block;
                 if (table.ValuePath is not null)
                 {
@@ -65,7 +65,7 @@ internal static class RouterPackageTables
                 rows.AddRange( XmlRows( table, answer ) );
                 break;
 
-            case RouterPackageTableFormat.Json:
+            case RouterPackageTableFormat.JsonArray:
                 document = table.DocumentPath is null ? answer : RouterPackageJson.Find( answer, table.DocumentPath );
                 var array = RouterPackageJson.Find( document, table.ArrayPath );
                 // A keenetic table with no rows comes back as an empty object, and Peldedex takes it for an empty table.
@@ -80,7 +80,7 @@ internal static class RouterPackageTables
                         : throw new InvalidDataException( "A row of the router's table is not an object." ) );
                 break;
 
-            case RouterPackageTableFormat.JsArrays:
+            case RouterPackageTableFormat.JsArray:
                 var sets = JsArrayValues( response.Body, table.ArrayPath )
                     ?? throw new InvalidDataException( "The router's page did not hold the table Peldedex expected." );
                 if (table.PageArray is { } page)
@@ -114,7 +114,7 @@ internal static class RouterPackageTables
                 }
                 break;
 
-            case RouterPackageTableFormat.Html:
+            case RouterPackageTableFormat.HtmlRows:
                 var (pageOnly, tableRows) = HtmlRows( table, response.Body );
                 // For html the answer holds only the page values, not the rows.
                 answer = pageOnly;
@@ -420,7 +420,7 @@ internal static class RouterPackageTables
         if (rows.Count > table.MaximumRows)
             throw new InvalidOperationException( "The router's table would be longer than it holds; nothing was changed." );
 
-        if (table.Format == RouterPackageTableFormat.Block)
+        if (table.Format == RouterPackageTableFormat.Delimited)
         {
             // Each row is led by the record separator, the layout Parse requires. Rows 1,2 and 3,4
             // with "|" and "," give "|1,2|3,4".
@@ -472,7 +472,7 @@ internal static class RouterPackageTables
     internal static string Identity( RouterPackageTable table, JsonObject row )
     {
         // The key is dropped from the identity only when the row holds it.
-        if (table.Format == RouterPackageTableFormat.Html && table.KeyField is { } key && row.ContainsKey( key ))
+        if (table.Format == RouterPackageTableFormat.HtmlRows && table.KeyField is { } key && row.ContainsKey( key ))
         {
             var rest = (JsonObject)row.DeepClone();
             rest.Remove( key );
