@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Peldedex.Core.Ipc;
 using Peldedex.Core.ManagedPorts;
+using Peldedex.Service;
 using Peldedex.Service.Hosting;
 using Peldedex.Service.ManagedPorts;
 
@@ -35,6 +36,35 @@ public sealed class ManagedPortsJobTests : IDisposable
         Assert.Equal(27015, Assert.Single(saved.RouterRows ?? []).Rule.StartPort);
         Assert.Equal("127.0.0.1", status.Configuration.RouterAddress);
         Assert.Equal("upnp-igd", status.RouterIdentity.DriverId);
+    }
+
+    /// <summary>A delivered package listing checked only against reference answers is one the owner may try; any other id is refused.</summary>
+    [Fact]
+    public async Task AnUntestedDeliveredRouterPackageMayBeTried()
+    {
+        var listing = new RouterPackageListing
+        {
+            PackageId = "test-router", Family = "test-router", Revision = 1, PublishedAtUtc = DateTimeOffset.UnixEpoch,
+            MinimumPeldedexVersion = "0.0.1", DisplayName = "Test Router", ShortName = "Test Router", Level = RouterPackageLevel.Recorded,
+            Evidence = [new("TR-1", "1.0", RouterPackageLevel.Recorded, new DateOnly(2026, 1, 1), "reference answers")],
+            SessionKind = RouterPackageSessionKind.FormCookie,
+            Detect = new() { Request = new() { Method = "GET", Path = "/" }, AllMarkers = ["Test Router"] },
+            Sha256 = new string('a', 64), Length = 100,
+        };
+        var delivered = new VerifiedRouterPackagesV1 { Document = new() { CatalogUnsignedEnvelopeSha256 = new string('b', 64), Packages = [listing] }, SigningKeyId = "test" };
+        using var service = new ServiceUnderTest(services =>
+        {
+            services.AddSingleton<IUpnpIgdTransport>(new UpnpIgdTransport(_gateway.SsdpPort));
+            services.AddSingleton(new RouterPackageProvider(_ => Task.FromResult<VerifiedRouterPackagesV1?>(delivered), new Version(1, 0, 0)));
+        });
+        await service.CallAsync<ManagedPortsStatus>(PipeOperation.SaveManagedPortsConfiguration,
+            new SaveManagedPortsConfigurationPayload(new ManagedPortsSavePayload(new ManagedPortsConfiguration { Enabled = true, RouterAddress = "127.0.0.1" })));
+
+        var allowed = await service.CallAsync<ManagedPortsStatus>(PipeOperation.AllowUntestedManagedPortsRouterPackage, new AllowUntestedManagedPortsRouterPackagePayload("test-router"));
+        var refused = await service.SendAsync(PipeOperation.AllowUntestedManagedPortsRouterPackage, new AllowUntestedManagedPortsRouterPackagePayload("upnp-igd"));
+
+        Assert.Equal("test-router", allowed.Configuration.AllowedUntestedRouterPackageId);
+        Assert.Equal("That router package is not one Peldedex offers to try.", refused.Error?.Message);
     }
 
     /// <summary>Reserving this PC's address on the router is the Desktop's alone.</summary>
