@@ -55,17 +55,8 @@ internal sealed class RouterPackageKeptNames
         string[] key = keyed.Length != 0 ? keyed : [.. table.Fields];
         // Joined with U+001F so values cannot run together. For example, "a","bc" and "ab","c"
         // give different keys.
-        return string.Join("\u001F", key.Select(field => Text(row[field])));
+        return string.Join("\u001F", key.Select(field => RouterPackageTables.Text(row[field])));
     }
-
-    // A string as itself, a boolean in its own terms, the rest in the JSON it was.
-    private static string Text(JsonNode? node) => node switch
-    {
-        JsonValue value when value.TryGetValue<string>(out var text) => text,
-        JsonValue value when value.TryGetValue<bool>(out var boolean) => boolean ? "true" : "false",
-        not null => node.ToJsonString(),
-        _ => "",
-    };
 
     /// <summary>
     /// Every row the router reported, with the kept name in the table's name field, or
