@@ -64,21 +64,22 @@ public static partial class OffsiteBackupRules
         // Only a name that already passed the file-name check is taken apart, so a path never
         // reaches the marker search.
         if (!IsBackupId(backupId)) return null;
-        // The name ends "<package>-<marker>-<token>.zip": cut at the first
-        // marker found, require the remainder to be a real package id.
-        foreach (var marker in new[] { "-manual-", "-prerestore-" })
-        {
-            var at = backupId.IndexOf(marker, StringComparison.Ordinal);
-            // A marker at index 0 would leave an empty package, so it counts as absent. A prefix
-            // that fails the package form falls through to the next marker and then to the stamped
-            // form.
-            if (at <= 0) continue;
-            var package = backupId[..at];
-            if (PackageIdPattern().IsMatch(package)) return package;
-        }
         // The lazy package group takes the shortest prefix after which a stamp and token still
         // fit, so "my-server-12345678T123456789Z-<32 hex>.zip" yields "my-server".
         var stamped = StampedBackupIdPattern().Match(backupId);
+        // The name ends "<package>-<marker>-<token>.zip": cut at the last
+        // marker found, require the remainder to be a real package id.
+        foreach (var marker in new[] { "-manual-", "-prerestore-" }
+            .OrderByDescending(m => backupId.LastIndexOf(m, StringComparison.Ordinal)))
+        {
+            var at = backupId.LastIndexOf(marker, StringComparison.Ordinal);
+            // A marker at index 0 would leave an empty package, so it counts as absent. A prefix
+            // that fails the package form falls through to the next marker and then to the stamped
+            // form. A marker lying wholly inside a stamped name's package is part of that package.
+            if (at <= 0 || (stamped.Success && at + marker.Length <= stamped.Groups["package"].Length)) continue;
+            var package = backupId[..at];
+            if (PackageIdPattern().IsMatch(package)) return package;
+        }
         // The stamped pattern leaves the package length open, so it is checked again here to hold
         // it to 64 characters and the safe-name form.
         if (!stamped.Success || !PackageIdPattern().IsMatch(stamped.Groups["package"].Value)) return null;
