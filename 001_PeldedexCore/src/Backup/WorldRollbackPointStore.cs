@@ -111,6 +111,11 @@ public sealed partial class WorldRollbackPointStore
                 continue;
             }
             var info = new FileInfo(path);
+            if (!info.Exists)
+            {
+                // The game removed it between the listing and here; it is gone either way.
+                continue;
+            }
             // A link anywhere under the root, on the file itself or on a parent folder, fails the
             // whole fingerprint instead of being followed.
             if ((info.Attributes & FileAttributes.ReparsePoint) != 0 ||
