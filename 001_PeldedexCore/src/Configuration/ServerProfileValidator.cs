@@ -84,11 +84,11 @@ public static partial class ServerProfileValidator
                 {
                     errors.Add($"Launch argument {index} must not be empty.");
                 }
-                // Schema-v2 profiles reject a prefix on every kind except the two port kinds.
-                // Path-with-prefix arguments therefore always fail here in v2, even with a valid
-                // prefix.
+                // Schema-v2 profiles reject a prefix on every kind except the two port kinds and
+                // the path-with-prefix kind.
                 if (isSchemaV2 &&
-                    argument.Kind is not LaunchArgumentKind.ProfilePort and not LaunchArgumentKind.ProfilePortWithPrefix &&
+                    argument.Kind is not LaunchArgumentKind.ProfilePort and not LaunchArgumentKind.ProfilePortWithPrefix
+                        and not LaunchArgumentKind.PeldedexRootRelativePathWithPrefix &&
                     argument.Prefix is not null)
                 {
                     errors.Add($"Launch argument {index} has an unexpected prefix.");
@@ -370,7 +370,7 @@ public static partial class ServerProfileValidator
         // Firewall entries are checked against ports here, after ValidatePackage has already
         // reported null entries, so nulls are skipped.
         if (profile.Package?.FirewallRequirements is null) return;
-        foreach (var requirement in profile.Package.FirewallRequirements.Where(value => value is not null))
+        foreach (var requirement in profile.Package.FirewallRequirements.Where(value => value is not null && value.PortName is not null))
         {
             if (!profile.Network.Ports.TryGetValue(requirement.PortName, out var port))
             {
