@@ -341,7 +341,7 @@ public sealed partial class CoreKeeperWorldArchive
             item is not null;
             item = item is FileInfo file ? file.Directory : (item as DirectoryInfo)?.Parent)
         {
-            if ((item.Attributes & FileAttributes.ReparsePoint) != 0)
+            if (item.Exists && (item.Attributes & FileAttributes.ReparsePoint) != 0)
             {
                 throw new CoreKeeperMigrationException(
                     "The world archive path cannot traverse a link or reparse point.");
