@@ -25,7 +25,7 @@ public sealed record ModSetDocument
     /// <summary>The archive set whose extracted contents are selected after the next boundary.</summary>
     public IReadOnlyList<ModPackRecord>? StagedPacks { get; init; }
     /// <summary>Operator-approved unchecked full-change ids and hash-pinned user values.</summary>
-    public IReadOnlyDictionary<string, ModConfigChoice> ConfigChoices { get; init; } = null!;
+    public IReadOnlyDictionary<string, ModConfigChoice> ConfigChoices { get; init; } = new Dictionary<string, ModConfigChoice>();
     public ModPendingApply? PendingApply { get; init; }
     /// <summary>
     /// Left out of written JSON when null, so documents with no unchecked change carry no key.
