@@ -82,16 +82,28 @@ public sealed class ModSetPlanner
             current.ClientSide,
             current.ServerSide);
         var result = list.ToList();
+        var dependencies = new List<(string ProjectId, string? VersionId)>(
+            RequiredDependencies(version).Select(dependency => (dependency.ProjectId!, dependency.VersionId)));
+        foreach (var dependency in version.Dependencies.Where(dependency =>
+            dependency.Kind == ModrinthDependencyKind.Required && dependency.ProjectId is null && dependency.VersionId is not null))
+        {
+            var dependencyProjectId = (await this.api.GetVersionAsync(dependency.VersionId!, cancellationToken).ConfigureAwait(false)).ProjectId;
+            if (dependencies.All(item => item.ProjectId != dependencyProjectId))
+            {
+                dependencies.Add((dependencyProjectId, dependency.VersionId));
+            }
+        }
         // The entry keeps its Enabled flag and whether it was added as a dependency.
         result[index] = this.CreateEntry(project, version, current.AddedAsDependency) with
         {
-            Enabled = current.Enabled
+            Enabled = current.Enabled,
+            RequiredProjectIds = dependencies.Select(item => item.ProjectId).Distinct(StringComparer.Ordinal).ToArray()
         };
-        // Only required dependencies with a project ID are followed here. Dependencies already in
-        // the list stay at their current versions.
-        foreach (var dependency in RequiredDependencies(version).Where(dependency => result.All(mod => mod.ProjectId != dependency.ProjectId)))
+        // Required dependencies are followed here, including those given only by version ID.
+        // Dependencies already in the list stay at their current versions.
+        foreach (var dependency in dependencies.Where(item => result.All(mod => mod.ProjectId != item.ProjectId)))
         {
-            var row = await this.api.GetProjectsAsync([dependency.ProjectId!], cancellationToken).ConfigureAwait(false);
+            var row = await this.api.GetProjectsAsync([dependency.ProjectId], cancellationToken).ConfigureAwait(false);
             var dependencyProject = row.SingleOrDefault() ??
                 throw new ModPlanningException(current.Title + " needs a project Modrinth no longer lists.");
             await this.AddWithDependenciesAsync(result, dependencyProject, dependency.VersionId, true, cancellationToken)
@@ -324,7 +336,7 @@ public sealed class ModSetPlanner
             // The filter sees result only after this entry is added. The same project can still be
             // queued twice by two parents, and the check at the top of the loop skips the second
             // copy.
-            foreach (var dependency in dependencies.Where(item => result.All(mod => mod.ProjectId != item.ProjectId)))
+            foreach (var dependency in dependencies.Where(item => !result.Any(mod => mod.ProjectId == item.ProjectId && mod.Enabled)))
             {
                 var row = await this.api.GetProjectsAsync([dependency.ProjectId], cancellationToken).ConfigureAwait(false);
                 var dependencyProject = row.SingleOrDefault() ??
