@@ -301,7 +301,7 @@ public static partial class GameAdapterPackageV2Codec
             throw new InvalidDataException("Managed mods require Peldedex 0.9.166 or newer.");
         }
         var save = manifest.SaveData;
-        if (!manifest.Capabilities.SupportsBackupRestore || !save.SupportsBackup || !save.SupportsRestore
+        if (!manifest.Capabilities.SupportsBackupRestore || save is null || !save.SupportsBackup || !save.SupportsRestore
             || !save.RequiresStoppedServer || save.Roots.Count == 0)
         {
             throw new InvalidDataException("Managed mods require stopped backup and restore support.");
