@@ -184,7 +184,7 @@ public static partial class GameAdapterPackageV2Codec
             // and cleared at once. With WarnAtCount 1, ClearBelowCount can only be 0.
             if (rule.WindowMinutes is < 1 or > 15
                 || rule.WarnAtCount is < 1 or > 1_000_000
-                || rule.SustainMinutes is < 1 or > MinimumConsoleQueryIntervalSeconds
+                || rule.SustainMinutes is < 1 or > 10
                 || rule.ClearBelowCount < 0 || rule.ClearBelowCount >= rule.WarnAtCount
                 || rule.ClearAfterMinutes is < 1 or > 30)
                 throw new InvalidDataException(
