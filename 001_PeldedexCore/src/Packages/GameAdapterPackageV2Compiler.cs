@@ -98,12 +98,12 @@ public sealed class CompiledGameAdapterPackageV2
 }
 
 /// <summary>
-/// A generated name is an 8-character prefix plus 4 digits, 12 characters in all. For example,
+/// A generated name is a 9-character prefix plus 4 digits, 13 characters in all. For example,
 /// "Peldedex 0042" or "Peldedex-0042".
 /// </summary>
 public static class DefaultGameName
 {
-    public const int Length = 12;
+    public const int Length = 13;
 
     public static string Create()
     {
@@ -126,7 +126,7 @@ public static class DefaultGameName
     }
 
     /// <summary>
-    /// Null returns false. Prefix.Length is used for both prefixes because both are 8 characters. A
+    /// Null returns false. Prefix.Length is used for both prefixes because both are 9 characters. A
     /// name a user typed in the same shape also matches.
     /// </summary>
     public static bool HasGeneratedShape(string? value)
