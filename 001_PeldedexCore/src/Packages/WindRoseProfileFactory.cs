@@ -63,7 +63,7 @@ public static class WindRoseProfileFactory
         var profile = new ServerProfile
         {
             Id = profileId ?? Guid.NewGuid(),
-            DisplayName = "WindRose",
+            DisplayName = displayName,
             Package = new GamePackageMetadata
             {
                 PackageId = PackageId,
