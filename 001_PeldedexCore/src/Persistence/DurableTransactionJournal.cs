@@ -44,12 +44,12 @@ internal static class DurableTransactionJournal
                 stream.Flush(true);
             }
 
-            // The destination is reopened and flushed after the move, which flushes the
-            // destination file, not its directory.
+            // The destination is reopened read-only after the move; its contents were already
+            // flushed through the temporary file, and its directory is not flushed.
             File.Move(temporary, destination, true);
             using var directory = new FileStream(
-                destination, FileMode.Open, FileAccess.ReadWrite,
-                FileShare.Read, 1, FileOptions.WriteThrough);
+                destination, FileMode.Open, FileAccess.Read,
+                FileShare.ReadWrite | FileShare.Delete, 1, FileOptions.WriteThrough);
             directory.Flush(true);
         }
         finally
