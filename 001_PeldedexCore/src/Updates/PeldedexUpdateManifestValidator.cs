@@ -188,8 +188,3 @@ public static class PeldedexUpdateManifestValidator
         return value is (>= '0' and <= '9') or (>= 'A' and <= 'F') or (>= 'a' and <= 'f');
     }
 }
-
-/// <summary>
-/// Holds the parsed version and package URI from a manifest that passed every check.
-/// </summary>
-public sealed record PeldedexUpdateManifestValidation(Version Version, Uri PackageUri);
