@@ -134,15 +134,15 @@ internal static class DesktopLanguage
 
     private static void RestoreEnglish()
     {
-        // The table is swapped before the walk. Pairs recorded for hidden elements are dropped,
-        // and those elements keep their Spanish text.
+        // The table is swapped before the walk. Pairs recorded for hidden elements are restored
+        // as well, so those elements show English when they appear again.
         var originals = _originals;
         _originals = [];
         foreach (var (element, propertyValues) in originals)
         {
-            // A DataGridColumn is not a Visual, so IsShowing is always false for it; columns are
-            // exempted to get their headers back.
-            if (element is not DependencyObject target || (!IsShowing(target) && target is not DataGridColumn))
+            // Every target is restored whether showing or not; a DataGridColumn is not a Visual
+            // but gets its header back the same way.
+            if (element is not DependencyObject target)
             {
                 continue;
             }
@@ -455,8 +455,7 @@ internal static class DesktopLanguage
     {
         if (header.Column is { } column)
         {
-            // The pair is recorded against the column, not a Visual, which is why RestoreEnglish
-            // exempts columns from the showing check.
+            // The pair is recorded against the column, not a Visual.
             TranslateProperty(column, DataGridColumn.HeaderProperty);
         }
 
