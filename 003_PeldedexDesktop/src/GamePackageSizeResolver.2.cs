@@ -76,15 +76,19 @@ internal sealed partial class GamePackageSizeResolver {
 			package.SteamAppId,
 			package.InstallationRelativePath
 		);
-		// The cached task captures the first caller's token; if that caller cancels, the cancelled
-		// or failed task stays cached for the key.
-		return _cache.GetOrAdd(
+		// The cached task runs without any caller's token; each caller waits with its own token,
+		// and a failed task is dropped from the cache so a later caller measures again.
+		var entry = _cache.GetOrAdd(
 			key,
 			_ => new Lazy<Task<GamePackageSizeResult>>(
-				() => ResolveInstalledAsync(package, cancellationToken),
+				() => ResolveInstalledAsync(package, CancellationToken.None),
 				LazyThreadSafetyMode.ExecutionAndPublication
 			)
-		).Value;
+		);
+		if (entry.Value.IsFaulted || entry.Value.IsCanceled) {
+			_cache.TryRemove(new KeyValuePair<SizeCacheKey, Lazy<Task<GamePackageSizeResult>>>(key, entry));
+		}
+		return entry.Value.WaitAsync(cancellationToken);
 	}
 
 	private async Task<GamePackageSizeResult> ResolveInstalledAsync(
