@@ -61,8 +61,9 @@ internal sealed partial class GamePackageSizeResolver
         // a fresh measurement.
         SizeCacheKey key = new SizeCacheKey(package.PackageId, package.SteamAppId, package.InstallationRelativePath);
         // Lazy with ExecutionAndPublication makes concurrent callers for the same key share one
-        // measurement task. The token captured is the one from the caller that created the entry.
-        return _cache.GetOrAdd(key, (SizeCacheKey _) => new Lazy<Task<GamePackageSizeResult>>(() => ResolveInstalledAsync(package, cancellationToken), LazyThreadSafetyMode.ExecutionAndPublication)).Value;
+        // measurement task. The shared measurement uses no caller's token; each caller stops
+        // waiting when its own token is cancelled.
+        return _cache.GetOrAdd(key, (SizeCacheKey _) => new Lazy<Task<GamePackageSizeResult>>(() => ResolveInstalledAsync(package, CancellationToken.None), LazyThreadSafetyMode.ExecutionAndPublication)).Value.WaitAsync(cancellationToken);
     }
 
     private async Task<GamePackageSizeResult> ResolveInstalledAsync(GamePackageCatalogItem package, CancellationToken cancellationToken)
