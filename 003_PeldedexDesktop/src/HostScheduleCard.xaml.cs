@@ -238,7 +238,15 @@ public partial class HostScheduleCard : UserControl, IHostScheduleView
         SleepCapabilityText.Text = "Windows sleep capability unavailable";
         SleepCapabilityText.Foreground = (Brush)FindResource("WarningBrush");
         WakeTimerStatusText.Text = "Windows wake-timer status unavailable";
-        AcSleepMinutesInput.Clear();
+        _populatingPowerInputs = true;
+        try
+        {
+            AcSleepMinutesInput.Clear();
+        }
+        finally
+        {
+            _populatingPowerInputs = false;
+        }
         _refreshWindowActions();
     }
 
