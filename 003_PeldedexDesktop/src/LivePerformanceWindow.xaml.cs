@@ -16,6 +16,7 @@ public partial class LivePerformanceWindow : Window
     private readonly DispatcherTimer _timer;
     private bool _refreshing;
     private bool _paused;
+    private bool _closed;
 
     private readonly ObservableCollection<PerformanceServerView> _servers = [];
     private readonly ObservableCollection<LogicalProcessorView> _logicalProcessors = [];
@@ -55,14 +56,18 @@ public partial class LivePerformanceWindow : Window
             await RefreshDashboardAsync();
             // The user may press Pause before the first refresh finishes; in that case the timer
             // must stay stopped.
-            if (!_paused)
+            if (!_paused && !_closed)
             {
                 _timer.Start();
             }
         };
         // Stops further ticks once the window is gone; a request already in flight can still
         // complete and render into the closed window.
-        Closed += (_, _) => _timer.Stop();
+        Closed += (_, _) =>
+        {
+            _closed = true;
+            _timer.Stop();
+        };
     }
 
     private void PauseButton_Click(object sender, RoutedEventArgs e)
