@@ -259,7 +259,9 @@ public partial class MainWindow : Window
             SleepCapabilityText.Text = "Windows sleep capability unavailable";
             SleepCapabilityText.Foreground = (Media.Brush)FindResource("WarningBrush");
             WakeTimerStatusText.Text = "Windows wake-timer status unavailable";
+            _populatingPowerInputs = true;
             AcSleepMinutesInput.Clear();
+            _populatingPowerInputs = false;
             SetActionButtonsEnabled(!_busy);
         }
         finally
