@@ -515,7 +515,7 @@ public partial class MainWindow : Window
 
             var transitioning = servers.Where(server => server.State == ServerState.Running).ToArray();
             var transitioningGames = transitioning
-                .Where(server => server.DesiredState != DesiredServerState.Stopped)
+                .Where(server => server.DesiredState == DesiredServerState.Stopped)
                 .Select(server => server.DisplayName)
                 .ToArray();
             if (transitioningGames.Length != 0)
