@@ -109,7 +109,7 @@ public partial class MainWindow : Window
                     acceptButtonText: "Allow Public Profile",
                     kind: DsmDialogKind.Warning,
                     cancelButtonText: "Cancel",
-                    showCancelButton: false))
+                    showCancelButton: true))
             {
                 SetFeedback("Windows Access cancelled; Windows Firewall was not changed.", FeedbackKind.Info);
                 return null;
