@@ -570,6 +570,7 @@ namespace Peldedex.Desktop
             _savedRuleButtons.Clear();
             foreach (var game in ManagedPortGroupRules.Games(status.Rules))
                 ManagedPortsRulesPanel.Children.Add(BuildGameCard(game));
+            RenderAdditionalRules(status);
             UpdateEditorControls();
         }
 
