@@ -227,6 +227,9 @@ internal sealed class ModsWindow : Window
 		try
 		{
 			var result = await _client.SendAsync<TPayload, ServerModsResult>(operation, payload);
+			// Cleared before Render, because RenderPlayers reads _busy to decide which players'
+			// controls are enabled.
+			_busy = false;
 			Render(result);
 			var message = result.LastMessage;
 			// An empty message does not overwrite the last one shown to the owner.
