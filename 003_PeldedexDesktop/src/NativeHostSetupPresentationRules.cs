@@ -270,8 +270,9 @@ internal sealed class HostScheduleViewModel : ViewModelBase
         public Task ApplySleepTimeoutAsync(string input) => _shell.RunUiOperationAsync(async () =>
         {
             if (!NativePresentationRules.TryParseSleepMinutesInput(input, out var m)) throw new InvalidOperationException("Enter whole minutes for plugged-in idle sleep. Use 0 for Never.");
-            // Status may be null here, before any successful refresh.
-            var currentSeconds = Status?.PowerPlan.DcIdleSleepTimeoutSeconds;
+            // Status may be null here, before any successful refresh, so a fresh one is fetched.
+            var powerStatus = Status ?? await _shell.Client.SendAsync<HostPowerStatus>(PipeOperation.GetHostPowerStatus);
+            var currentSeconds = powerStatus?.PowerPlan.DcIdleSleepTimeoutSeconds;
             // This is the battery (DC) value, sent back as the value to keep. Integer division
             // truncates, so 600 s gives 10 and 90 s gives 1.
             var currentMinutes = currentSeconds.GetValueOrDefault() / 60u;
