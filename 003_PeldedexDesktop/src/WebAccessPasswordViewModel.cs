@@ -15,6 +15,7 @@ internal sealed class WebAccessPasswordViewModel(IDesktopShell shell) : ViewMode
     /// This default is also what the card keeps when the Service cannot be read.
     /// </summary>
     private string _status = "Web Control password is Off.";
+    private string _stateStatus = "Web Control password is Off.";
     private bool _canSet;
     private bool _canClear;
 
@@ -72,7 +73,7 @@ internal sealed class WebAccessPasswordViewModel(IDesktopShell shell) : ViewMode
     {
         // Any state other than NotConfigured, including an unreadable one, can be turned off.
         CanClear = state != WebAccessPasswordState.Off;
-        Status = state switch
+        Status = _stateStatus = state switch
         {
             WebAccessPasswordState.Off =>
                 "Web Control password is Off: any device on your network can use Web Control.",
@@ -93,8 +94,8 @@ internal sealed class WebAccessPasswordViewModel(IDesktopShell shell) : ViewMode
     /// <param name="confirmation">The confirmation parameter.</param>
     public void InputChanged(string password, string confirmation)
     {
-        // An empty password skips validation, so empty boxes show no rule failure and leave Status
-        // unchanged.
+        // An empty password skips validation, so empty boxes show no rule failure and Status shows
+        // the current state again.
         var rejected = password.Length == 0 ? null : WebAccessPassword.Validate(password);
         var matches = password == confirmation;
         // For example, "abc" with a confirmation of "ab" keeps Set off. The mismatch is only
@@ -108,6 +109,10 @@ internal sealed class WebAccessPasswordViewModel(IDesktopShell shell) : ViewMode
         else if (password.Length > 0 && confirmation.Length > 0 && !matches)
         {
             Status = "The two passwords do not match.";
+        }
+        else
+        {
+            Status = _stateStatus;
         }
     }
 
