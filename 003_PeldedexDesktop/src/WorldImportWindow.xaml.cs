@@ -1111,6 +1111,7 @@ public partial class WorldImportWindow
                 " The world import completed, but the selected settings were unchanged because Peldedex could not apply them.",
             WorldImportSettingsApplyStatus.Failed =>
                 " The world import completed, but Peldedex could not confirm the selected settings outcome. Local recovery is required before WindRose is started.",
+            WorldImportSettingsApplyStatus.Applied or WorldImportSettingsApplyStatus.NotRequested => string.Empty,
             _ when selectedCount > 0 =>
                 " The world import completed, but Peldedex did not report a settings-update result.",
             _ => string.Empty
