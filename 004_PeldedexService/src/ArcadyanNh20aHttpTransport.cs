@@ -327,7 +327,7 @@ internal sealed class ArcadyanNh20aHttpTransport : IArcadyanNh20aEvidenceSource,
                 throw new InvalidDataException("Lock router writes re-authenticated; inspect the table before retrying.");
             }
         }
-        if (!response.IsSuccessStatusCode)
+        if (!response.IsSuccessStatusCode && !(allowLoginRedirect && (int)response.StatusCode is >= 300 and < 400))
         {
             throw new HttpRequestException("The router denied a supported test-row request.");
         }
