@@ -54,49 +54,69 @@ internal sealed class ConsoleOwnerGameClient
         throw new InvalidOperationException("Game client session is already retained or capacity refused.");
     }
 
-    client.payload = ConsoleOwnerPayloadStore.OpenRetained(
-      paths, binding.NativeGenerationSha256, endpoint, admissionToken);
-    admissionToken.ThrowIfCancellationRequested();
-    client.key = new ConsoleOwnerGameSessionStore(paths).OpenSessionKey(binding);
-    ConsoleOwnerGameReceipt receipt = client.key.Receipt;
-    ConsoleOwnerGameContract.Validate(receipt);
-    // The signed receipt must name this binding, and its owner image and generation must match the
-    // retained payload.
-    if (receipt.Binding != binding
-      || !string.Equals(receipt.Owner.Image, client.payload.Executable, StringComparison.OrdinalIgnoreCase)
-      || client.payload.GenerationSha256 != binding.NativeGenerationSha256)
+    try
     {
-      throw new InvalidDataException("Game client signed generation/session differs.");
-    }
-
-    WindowsKernelProcessIdentityReader reader = new();
-    using (IKernelProcessIdentityHandle read = reader.Open(checked((uint)Environment.ProcessId)))
-    {
-      KernelProcessIdentitySnapshot observed = read.ReadIdentity();
-      client.service = new(
-        observed.ProcessId, observed.StartedAtFileTimeUtc, observed.SessionId, observed.ExecutablePath);
-      // Admits only the running service executable under the root, in the binding's Windows
-      // session.
-      if (!observed.IsRunning
-        || observed.SessionId != binding.WindowsSession
-        || !string.Equals(
-          observed.ExecutablePath,
-          Path.Combine(paths.RootDirectory, "App", "Service", "Peldedex.Service.exe"),
-          StringComparison.OrdinalIgnoreCase))
+      client.payload = ConsoleOwnerPayloadStore.OpenRetained(
+        paths, binding.NativeGenerationSha256, endpoint, admissionToken);
+      admissionToken.ThrowIfCancellationRequested();
+      client.key = new ConsoleOwnerGameSessionStore(paths).OpenSessionKey(binding);
+      ConsoleOwnerGameReceipt receipt = client.key.Receipt;
+      ConsoleOwnerGameContract.Validate(receipt);
+      // The signed receipt must name this binding, and its owner image and generation must match the
+      // retained payload.
+      if (receipt.Binding != binding
+        || !string.Equals(receipt.Owner.Image, client.payload.Executable, StringComparison.OrdinalIgnoreCase)
+        || client.payload.GenerationSha256 != binding.NativeGenerationSha256)
       {
-        throw new UnauthorizedAccessException("Only the exact current Service may query a retained game owner.");
+        throw new InvalidDataException("Game client signed generation/session differs.");
       }
-    }
 
-    ConsoleOwnerProcessIdentity trustedService = client.service
-      ?? throw new InvalidDataException("Actual Service identity unavailable.");
-    // Leases pin each peer to its exact pid and recorded identity, for later rechecks.
-    client.serviceLease = ConsoleOwnerPeerLease.RequireExact(trustedService.Pid, trustedService, reader);
-    client.ownerLease = ConsoleOwnerPeerLease.RequireExact(receipt.Owner.Pid, receipt.Owner, reader);
-    admissionToken.ThrowIfCancellationRequested();
-    client.state = new(receipt);
-    client.admitted = true;
-    return client;
+      WindowsKernelProcessIdentityReader reader = new();
+      using (IKernelProcessIdentityHandle read = reader.Open(checked((uint)Environment.ProcessId)))
+      {
+        KernelProcessIdentitySnapshot observed = read.ReadIdentity();
+        client.service = new(
+          observed.ProcessId, observed.StartedAtFileTimeUtc, observed.SessionId, observed.ExecutablePath);
+        // Admits only the running service executable under the root, in the binding's Windows
+        // session.
+        if (!observed.IsRunning
+          || observed.SessionId != binding.WindowsSession
+          || !string.Equals(
+            observed.ExecutablePath,
+            Path.Combine(paths.RootDirectory, "App", "Service", "Peldedex.Service.exe"),
+            StringComparison.OrdinalIgnoreCase))
+        {
+          throw new UnauthorizedAccessException("Only the exact current Service may query a retained game owner.");
+        }
+      }
+
+      ConsoleOwnerProcessIdentity trustedService = client.service
+        ?? throw new InvalidDataException("Actual Service identity unavailable.");
+      // Leases pin each peer to its exact pid and recorded identity, for later rechecks.
+      client.serviceLease = ConsoleOwnerPeerLease.RequireExact(trustedService.Pid, trustedService, reader);
+      client.ownerLease = ConsoleOwnerPeerLease.RequireExact(receipt.Owner.Pid, receipt.Owner, reader);
+      admissionToken.ThrowIfCancellationRequested();
+      client.state = new(receipt);
+      client.admitted = true;
+      return client;
+    }
+    catch
+    {
+      lock (RegistryGate)
+      {
+        if (Retained.TryGetValue(client.registryKey, out ConsoleOwnerGameClient? registered)
+          && ReferenceEquals(registered, client))
+        {
+          Retained.Remove(client.registryKey);
+        }
+      }
+
+      client.ownerLease?.Dispose();
+      client.serviceLease?.Dispose();
+      client.key?.Dispose();
+      client.payload?.Dispose();
+      throw;
+    }
   }
 
   internal Task<ConsoleOwnerGameStatus> GetStatusAsync(CancellationToken token)
