@@ -499,8 +499,9 @@ sealed class ConsoleOwnerGameCommand
         var resources = completedResources
             ?? throw new InvalidDataException("Actual completed resources absent.");
         resources.RequireRetained(child, plan, store);
-        return finalizationAttempt = new FinalizationAttempt(
-            this, resources, peer, pipe, request, challenge, reply, completion).RequirePending();
+        finalizationAttempt = new FinalizationAttempt(
+            this, resources, peer, pipe, request, challenge, reply, completion);
+        return finalizationAttempt.RequirePending();
     }
     private void BeginRetainedQuiescenceObservation(ConsoleOwnerGameReceipt current)
     {
