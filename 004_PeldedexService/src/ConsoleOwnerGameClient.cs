@@ -23,7 +23,7 @@ internal sealed class ConsoleOwnerGameClient
         private static readonly object RegistryGate = new();
         /// <summary>
         /// Keyed by binding hash, so at most one retained client exists per binding; entries leave
-        /// only through TryRetireAfterPositiveOwnerExitAsync.
+        /// only through TryRetireAfterPositiveOwnerExitAsync or a failed Open.
         /// </summary>
         private static readonly Dictionary<string, ConsoleOwnerGameClient> Retained = new();
         private readonly ConsoleOwnerBinding binding;
@@ -55,8 +55,8 @@ internal sealed class ConsoleOwnerGameClient
         /// <summary>
         /// Validates the binding, reserves its registry slot, then opens the payload and session
         /// key and pins both process identities. The slot is taken before the slow opens, so a
-        /// concurrent Open for the same binding fails fast; if a later step throws, the entry stays
-        /// registered and admitted stays false.
+        /// concurrent Open for the same binding fails fast; if a later step throws, whatever was
+        /// opened is released and the entry is removed.
         /// </summary>
         internal static ConsoleOwnerGameClient Open(PeldedexPaths paths, ConsoleOwnerBinding binding,
             PeldedexUpdateEndpoint endpoint, CancellationToken admissionToken)
@@ -71,6 +71,8 @@ internal sealed class ConsoleOwnerGameClient
                     throw new InvalidOperationException("Game client session is already retained or capacity refused.");
                 Retained.Add(client.registryKey, client);
             }
+            try
+            {
             client.payload = ConsoleOwnerPayloadStore.OpenRetained(paths, binding.NativeGenerationSha256, endpoint, admissionToken);
             admissionToken.ThrowIfCancellationRequested();
             client.key = new ConsoleOwnerGameSessionStore(paths).OpenSessionKey(binding);
@@ -98,6 +100,13 @@ internal sealed class ConsoleOwnerGameClient
             // admitted is set last, so a client that threw partway through Open never passes
             // RequireAdmitted.
             client.state = new(receipt); client.admitted = true; return client;
+            }
+            catch
+            {
+                client.key?.Dispose(); client.serviceLease?.Dispose(); client.ownerLease?.Dispose(); client.payload?.Dispose();
+                lock (RegistryGate) Retained.Remove(client.registryKey);
+                throw;
+            }
         }
 
         internal Task<ConsoleOwnerGameStatus> GetStatusAsync(CancellationToken token) => ExchangeAsync(ConsoleOwnerGameOperation.GetStatus, token);
