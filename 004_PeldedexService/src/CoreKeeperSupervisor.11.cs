@@ -369,6 +369,6 @@ internal sealed partial class CoreKeeperSupervisor : IAsyncDisposable
     [GeneratedRegex(@"Keep socket for (?<identity>playfab/[A-Za-z0-9_-]{6,96}), try to reconnect before timeout", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex ValheimPlayFabKeepSocketRegex();
 
-    [GeneratedRegex(@"^\s*ZRpc timeout detected\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"ZRpc timeout detected\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex ValheimRpcTimeoutRegex();
 }
