@@ -444,7 +444,8 @@ internal sealed partial class CoreKeeperSupervisor : IAsyncDisposable
             FirewallCommand.EnsureNoReparsePointTraversal(ciu.RootDirectory, target);
         }
 
-        var nativeWorld = firstRun.Provider is GameAdapterFirstRunProviderKind.WindRoseProbe
+        var nativeWorld = firstRun.Provider is GameAdapterFirstRunProviderKind.Native
+                or GameAdapterFirstRunProviderKind.WindRoseProbe
             ? new WindRoseWorldDocumentCoordinator(ciu, null, null, null).BindToSignedProfile(resolved)
             : null;
         var completionEngine = firstRun.Provider is GameAdapterFirstRunProviderKind.PickedInitialSettingProbe
