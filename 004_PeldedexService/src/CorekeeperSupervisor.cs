@@ -286,8 +286,8 @@ internal sealed partial class CoreKeeperSupervisor : IAsyncDisposable
                                 "WindRose's profile disappeared during startup recovery.");
                     }
 
-                    // The built-in check and the upgrade both use storedProfile, the profile as it
-                    // was loaded, not the copy reread after recovery. Legacy hydration applies
+                    // The built-in check uses storedProfile, the profile as it was loaded, while
+                    // the upgrade uses the copy reread after recovery. Legacy hydration applies
                     // only to WindRose package version "1.0", compared ordinally.
                     bool isBuiltInWindRose = TrustedServerProfile.IsWindRose(storedProfile)
                         && string.Equals(
@@ -295,7 +295,7 @@ internal sealed partial class CoreKeeperSupervisor : IAsyncDisposable
                             "1.0",
                             StringComparison.Ordinal);
 
-                    if (TrustedServerProfile.TryUpgradeReleasedProfile(storedProfile, out ServerProfile upgraded))
+                    if (TrustedServerProfile.TryUpgradeReleasedProfile(profile, out ServerProfile upgraded))
                     {
                         if (isBuiltInWindRose)
                         {
