@@ -161,7 +161,7 @@ internal sealed class PerformanceHistoryCoordinator(
                 }
 
                 // Do not retain stale tiles for deleted servers.
-                foreach (var id in _serverSnapshots.Keys.Where(id => !activeIds.Contains(id)).ToArray())
+                foreach (var id in _serverSnapshots.Keys.Where(id => !activeIds.Contains(id) && !servers.Any(server => server.ProfileId == id)).ToArray())
                 {
                     _serverSnapshots.Remove(id);
                     _serverHistory.Remove(id);
