@@ -174,12 +174,13 @@ internal sealed class ElevatedFirewallBrokerRunner : IAsyncDisposable, IElevated
     }
 
     /// <summary>
-    /// This does not take _gate, so the close exchange can overlap another transaction on the same
+    /// This takes _gate, so the close exchange cannot overlap another transaction on the same
     /// pipe. The session is never retired here, even on timeout.
     /// </summary>
     private async ValueTask CloseTemporaryEndpointsAsync(BrokerSession session, TemporaryEndpointLeaseManifest manifest)
     {
         bool confirmed;
+        await _gate.WaitAsync().ConfigureAwait(false);
         try
         {
             using var closeDeadline = new CancellationTokenSource(_operationTimeout);
@@ -196,6 +197,7 @@ internal sealed class ElevatedFirewallBrokerRunner : IAsyncDisposable, IElevated
         {
             throw CleanupUnconfirmed(manifest, "The elevated broker disconnected before confirming cleanup.", exception);
         }
+        finally { _ = _gate.Release(); }
     }
 
     private static TemporaryEndpointCleanupUnconfirmedException CleanupUnconfirmed(
