@@ -235,6 +235,7 @@ sealed partial class FeedbackCoordinator
             if (!enabled)
             {
                 _enrollment = updated;
+                _desiredUsage = false;
             }
             // Only a failed opt-out save is absorbed, and only when not cancelled. The sticky flag
             // then appends a restart warning to every status. A failed opt-in save propagates to
