@@ -263,7 +263,9 @@ internal sealed class ElevatedFirewallBrokerRunner : IAsyncDisposable, IElevated
             }
             catch (OperationCanceledException exception)
             {
-                await RetireSessionAsync(opened, true).ConfigureAwait(false);
+                var failed = opened;
+                opened = null;
+                await RetireSessionAsync(failed, true).ConfigureAwait(false);
                 throw new TimeoutException(
                     $"Pre-authorizing the temporary endpoint path exceeded its {_operationTimeout.TotalSeconds:0}-second limit. The broker was terminated. " +
                     "No firewall path was probed while one was pending.",
@@ -271,7 +273,9 @@ internal sealed class ElevatedFirewallBrokerRunner : IAsyncDisposable, IElevated
             }
             catch (IOException exception)
             {
-                await RetireSessionAsync(opened, true).ConfigureAwait(false);
+                var failed = opened;
+                opened = null;
+                await RetireSessionAsync(failed, true).ConfigureAwait(false);
                 throw new InvalidOperationException(
                     "The elevated Windows Firewall broker disconnected while preparing temporary endpoint approval. No candidate port was opened.",
                     exception);
@@ -353,7 +357,23 @@ internal sealed class ElevatedFirewallBrokerRunner : IAsyncDisposable, IElevated
             // repeated disposal.
             if (Interlocked.Exchange(ref _disposed, 1) == 0)
             {
-                await _owner.CloseTemporaryEndpointsAsync(_session, _manifest).ConfigureAwait(false);
+                await _owner._gate.WaitAsync().ConfigureAwait(false);
+                try
+                {
+                    // A retired session's pipe is already disposed, so closure cannot be confirmed over it.
+                    if (!ReferenceEquals(_owner._session, _session))
+                    {
+                        throw CleanupUnconfirmed(_manifest,
+                            "Peldedex could not confirm closure of its temporary Windows Firewall approval. The broker was terminated for retry on the next Peldedex launch.",
+                            new ObjectDisposedException(nameof(BrokerSession)));
+                    }
+
+                    await _owner.CloseTemporaryEndpointsAsync(_session, _manifest).ConfigureAwait(false);
+                }
+                finally
+                {
+                    _owner._gate.Release();
+                }
             }
         }
     }
@@ -635,7 +655,6 @@ internal sealed class ElevatedFirewallBrokerRunner : IAsyncDisposable, IElevated
         finally
         {
             _gate.Release();
-            _gate.Dispose();
         }
     }
 
