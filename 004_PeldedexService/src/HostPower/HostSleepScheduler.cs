@@ -162,7 +162,7 @@ internal sealed class HostSleepScheduler(
                     // Uses the date captured at acceptance, so the decision is recorded against
                     // the missed day even if midnight passes before the run starts.
                     await RequestScheduledSleepUnderLockAsync(
-                        today,
+                        _state.LastEvaluatedSleepLocalDate ?? today,
                         "The local operator explicitly ran missed host maintenance: stop, backup and Windows sleep now.",
                         token);
                 }
