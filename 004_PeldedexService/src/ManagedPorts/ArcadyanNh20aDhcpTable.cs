@@ -118,7 +118,7 @@ internal sealed class ArcadyanNh20aDhcpTable
         expected["static_enable"] = rows.Count == 0 ? "0" : "1";
         for (int slot = 0; slot < Capacity; slot++)
         {
-            if (slot >= rows.Count) foreach (var (field, _) in RowFields) expected[Key(field, slot)] = "";
+            if (slot >= rows.Count) foreach (var (field, _) in RowFields) expected[Key(field, slot)] = field == "active" ? "0" : "";
             else { var row = rows[slot]; expected[Key("mac", slot)] = row.Mac; expected[Key("ip", slot)] = row.Ip; expected[Key("name", slot)] = row.Name; expected[Key("active", slot)] = row.Active; }
         }
         return expected;
