@@ -151,7 +151,7 @@ internal sealed class DdwrtManagedPortsRouterDriver : IManagedPortsRouterDriver,
     {
         var api = RequireLeases();
         var before = await ReadTableAsync(api, configuration, password, cancellationToken).ConfigureAwait(false);
-        var blank = before.Rows.Where(row => row.IsBlank && !before.Rows.Contains(row)).ToArray();
+        var blank = before.Rows.Where(row => row.IsBlank).ToArray();
         if (blank.Length != 1)
         {
             throw new InvalidOperationException(
