@@ -134,7 +134,7 @@ internal sealed class ExternalVerificationStore
         {
             var all = await LoadUnderGateAsync(cancellationToken).ConfigureAwait(false);
 
-            if (all is null || !Same(all.GetValueOrDefault(profileId), expected))
+            if (all is null || (expected is null ? all.ContainsKey(profileId) : !Same(all.GetValueOrDefault(profileId), expected)))
             {
                 return false;
             }
