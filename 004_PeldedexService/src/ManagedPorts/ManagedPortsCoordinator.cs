@@ -121,7 +121,8 @@ internal sealed class ManagedPortsCoordinator(
         if (signable && hasPassword)
         {
             ReportCheck(steps, 4);
-            return await ReadSignedInAsync(configuration with { LastMatchedRouterDriverId = identification.Router!.Id }, gateway, cancellationToken)
+            configuration = await RememberMatchAsync(configuration, identification.Router!.Id, cancellationToken).ConfigureAwait(false);
+            return await ReadSignedInAsync(configuration, gateway, cancellationToken)
                 .ConfigureAwait(false);
         }
         // Recognised and allowed, but no stored password: the router is not read. The status only
@@ -153,8 +154,9 @@ internal sealed class ManagedPortsCoordinator(
         if (identification.Free is { } freeRouter)
         {
             ReportCheck(steps, 4);
+            configuration = await RememberMatchAsync(configuration, freeRouter.Id, cancellationToken).ConfigureAwait(false);
             return await ReadSignedInAsync(
-                    configuration with { LastMatchedRouterDriverId = freeRouter.Id },
+                    configuration,
                     gateway,
                     cancellationToken,
                     hasPassword ? null : string.Empty)
