@@ -141,7 +141,7 @@ internal sealed partial class MikroTikNatClient : IMikroTikNatClient, IMikroTikD
     // HTTPS first, because the user name and password are sent with every request
     // and must not travel in the clear where an HTTPS port exists to carry them.
     // HTTP is only the fallback, for a router with no HTTPS service: a failure that
-    // brings no HTTP status falls through to plain HTTP, while a rejected account never does.
+    // refuses the HTTPS connection outright falls through to plain HTTP, while a rejected account never does.
     public async Task<MikroTikSession> ConnectAsync(
         ManagedPortsConfiguration configuration,
         string password,
@@ -158,7 +158,8 @@ internal sealed partial class MikroTikNatClient : IMikroTikNatClient, IMikroTikD
             return await OpenAsync(new Uri($"https://{address}"), configuration, password, cancellationToken)
                 .ConfigureAwait(false);
         }
-        catch (HttpRequestException ex) when (ex.StatusCode is null)
+        catch (HttpRequestException ex) when (ex.StatusCode is null &&
+            ex.InnerException is SocketException { SocketErrorCode: SocketError.ConnectionRefused })
         {
             return await OpenAsync(new Uri($"http://{address}"), configuration, password, cancellationToken)
                 .ConfigureAwait(false);
