@@ -139,12 +139,12 @@ internal sealed class PfSenseManagedPortsRouterDriver : IManagedPortsRouterDrive
             // Sorted so the comparison does not depend on the read-back order.
             var beforeKeys = before.Select(ForwardKey).OrderBy(key => key, StringComparer.Ordinal).ToArray();
 
-            await client.AddAsync(session, new PfSensePortForward(0, "tcp", unusedPublicPort, unusedPublicPort,
-                targetIpv4, unusedPublicPort, unusedPublicPort, SelfTestDescription, true), cancellationToken).ConfigureAwait(false);
-            await client.ApplyAsync(session, cancellationToken).ConfigureAwait(false);
             // From here until the delete is applied, the finally block looks for a row with the
             // self-test description and removes it.
             created = true;
+            await client.AddAsync(session, new PfSensePortForward(0, "tcp", unusedPublicPort, unusedPublicPort,
+                targetIpv4, unusedPublicPort, unusedPublicPort, SelfTestDescription, true), cancellationToken).ConfigureAwait(false);
+            await client.ApplyAsync(session, cancellationToken).ConfigureAwait(false);
 
             var listed = await client.ListAsync(session, cancellationToken).ConfigureAwait(false);
             // The match uses port, target and description, so an unrelated row with the same
@@ -200,12 +200,12 @@ internal sealed class PfSenseManagedPortsRouterDriver : IManagedPortsRouterDrive
                 {
                     try
                     {
-                        var stray = (await client.ListAsync(session, cancellationToken).ConfigureAwait(false))
+                        var stray = (await client.ListAsync(session, CancellationToken.None).ConfigureAwait(false))
                             .FirstOrDefault(forward => forward.Description == SelfTestDescription);
                         if (stray is not null)
                         {
-                            await client.DeleteAsync(session, stray.Id, cancellationToken).ConfigureAwait(false);
-                            await client.ApplyAsync(session, cancellationToken).ConfigureAwait(false);
+                            await client.DeleteAsync(session, stray.Id, CancellationToken.None).ConfigureAwait(false);
+                            await client.ApplyAsync(session, CancellationToken.None).ConfigureAwait(false);
                         }
                     }
                     catch
