@@ -277,10 +277,13 @@ internal sealed class ManagedPortsCoordinator
         ManagedPortsConfiguration configuration, string driverId, CancellationToken cancellationToken)
     {
         // Skipping the save when nothing changed avoids a write on every read. Save failures keep
-        // the old configuration, because remembering the match is only a convenience.
+        // the old configuration, because remembering the match is only a convenience. A stored
+        // configuration that changed since this read began is left as it is.
         if (string.Equals(configuration.LastMatchedRouterDriverId, driverId, StringComparison.OrdinalIgnoreCase)) return configuration;
         try
         {
+            var stored = await configurationStore.GetAsync(cancellationToken).ConfigureAwait(false);
+            if (stored != configuration) return configuration;
             return await configurationStore.SaveAsync(configuration with { LastMatchedRouterDriverId = driverId }, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException)
