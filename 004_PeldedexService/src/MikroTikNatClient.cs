@@ -40,8 +40,8 @@ internal sealed record MikroTikNatRule(
 /// (<c>to-addresses</c>) are supported; other rules in the table are never
 /// touched. HTTPS is tried first with certificate validation skipped, because
 /// routers ship a device-local self-signed certificate that the service could
-/// not validate anyway; plain HTTP is the fallback for routers with the HTTPS
-/// service off. Credentials travel over Basic authentication.
+/// not validate anyway; plain HTTP is the fallback only for routers that refuse
+/// the HTTPS connection (the service is off). Credentials travel over Basic authentication.
 /// </summary>
 internal sealed partial class MikroTikNatClient : IMikroTikNatClient
 {
@@ -75,11 +75,12 @@ internal sealed partial class MikroTikNatClient : IMikroTikNatClient
             return await OpenAsync(new Uri($"https://{address}"), configuration, password, cancellationToken)
                 .ConfigureAwait(false);
         }
-        catch (HttpRequestException exception) when (exception.StatusCode is null)
+        catch (HttpRequestException exception) when (exception.StatusCode is null &&
+            exception.InnerException is System.Net.Sockets.SocketException { SocketErrorCode: System.Net.Sockets.SocketError.ConnectionRefused })
         {
-            // No HTTP status at all means the TLS handshake failed -- the port
-            // works but the router offers no HTTPS -- so one plain HTTP attempt
-            // follows. Anything with a status code was a real REST conversation.
+            // A refused connection means the router offers no HTTPS service, so one
+            // plain HTTP attempt follows. A failed TLS handshake on an open port does
+            // not fall back. Anything with a status code was a real REST conversation.
             return await OpenAsync(new Uri($"http://{address}"), configuration, password, cancellationToken)
                 .ConfigureAwait(false);
         }
