@@ -204,7 +204,17 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         CancellationToken cancellationToken)
     {
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        if (await ActiveServerAsync(game, cancellationToken).ConfigureAwait(false))
+        bool active;
+        try
+        {
+            active = await ActiveServerAsync(game, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            gate.Release();
+            throw;
+        }
+        if (active)
         {
             gate.Release();
             await NotifyActiveServerAsync(game, sid, cancellationToken).ConfigureAwait(false);
@@ -421,8 +431,6 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         await Collect(context.Mods.Enabled, context.User!.Packs).ConfigureAwait(false);
         ModPackStore.Selection selection = await _packs.LoadSelectionAsync(context.GameId, cancellationToken)
             .ConfigureAwait(false);
-        await _mods.BeginStagingAsync(context.Revision, expectedRevision, referenced, cancellationToken)
-            .ConfigureAwait(false);
         // A server-origin selection whose source differs from the user slug counts as diverged, as
         // does one whose revision differs. A null source is treated as the server pack id. When it
         // diverges, the app-locked pack's hashes are collected, if an app lock exists.
@@ -439,6 +447,8 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
             if (appLock.Origin != ModPackSelectionOrigin.App
                 || string.IsNullOrWhiteSpace(appLock.PackId))
             {
+                await _mods.BeginStagingAsync(context.Revision, expectedRevision, referenced, cancellationToken)
+                    .ConfigureAwait(false);
                 return;
             }
             ModPackStore? appPacks = await _packStores.LoadCommittedAsync(appLock.PackId, cancellationToken)
@@ -455,6 +465,8 @@ internal sealed partial class ServerModCoordinator : PeriodicWorker
         {
             await Collect(context.Mods.Enabled, context.User.Packs).ConfigureAwait(false);
         }
+        await _mods.BeginStagingAsync(context.Revision, expectedRevision, referenced, cancellationToken)
+            .ConfigureAwait(false);
     }
 
     private async Task BeginStagingSelectionsAsync(
