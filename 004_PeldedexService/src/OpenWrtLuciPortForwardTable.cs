@@ -111,11 +111,16 @@ internal static class OpenWrtLuciPortForwardTable
 
     /// <summary>
     /// Matching is by substring, so "tcp udp" gives Both, and the numbers 6 and 17 count as well.
-    /// Any "6" digit counts as TCP. Empty or unknown input falls back to Tcp.
+    /// Any "6" digit counts as TCP. Empty input or "all" gives Both; unknown input falls back to Tcp.
     /// </summary>
     private static OpenWrtRedirectProtocol ParseProtocol(string proto)
     {
         var lower = proto.ToLowerInvariant();
+        if (lower.Trim().Length == 0 || lower.Trim() == "all")
+        {
+            return OpenWrtRedirectProtocol.Both;
+        }
+
         var tcp = lower.Contains("tcp") || lower.Contains('6');
         var udp = lower.Contains("udp") || lower.Contains("17");
         return tcp && udp ? OpenWrtRedirectProtocol.Both
