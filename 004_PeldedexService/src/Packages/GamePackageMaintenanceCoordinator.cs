@@ -136,7 +136,7 @@ internal sealed partial class GamePackageMaintenanceCoordinator(
             await activityRecorder.CompleteExceptionAsync(activity, cancelled).ConfigureAwait(false);
             throw;
         }
-        catch (Exception exception) when (exception is not OperationCanceledException)
+        catch (Exception exception) when (exception is not OperationCanceledException || !coreStarted)
         {
             if (activity is not null)
             {
