@@ -382,7 +382,7 @@ internal sealed class PeldedexUpdateChecker : IPeldedexUpdateChecker, IDisposabl
         // Only a declared length is compared; with no Content-Length header the byte count is
         // trusted as read. A body shorter or longer than declared fails after it has been written
         // to the temporary file.
-        if (total != response.Content.Headers.ContentLength)
+        if (response.Content.Headers.ContentLength is long declaredLength && total != declaredLength)
         {
             throw new InvalidDataException("The Peldedex update package length changed during download.");
         }
