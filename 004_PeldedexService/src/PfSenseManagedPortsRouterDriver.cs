@@ -150,15 +150,15 @@ internal sealed class PfSenseManagedPortsRouterDriver : IManagedPortsRouterDrive
             // the list comes back in.
             string[] beforeKeys = before.Select(ForwardKey).OrderBy(k => k, StringComparer.Ordinal).ToArray();
 
+            // The flag is set before the add is attempted. From there on the finally block
+            // deletes any rule carrying the self-test description if a later step throws or
+            // returns early.
+            created = true;
             await client.AddAsync(
                 session,
                 new PfSensePortForward(0, "tcp", unusedPublicPort, unusedPublicPort, targetIpv4, unusedPublicPort, unusedPublicPort, SelfTestDescription, true),
                 cancellationToken).ConfigureAwait(false);
             await client.ApplyAsync(session, cancellationToken).ConfigureAwait(false);
-            // The flag is set only after the apply succeeds. From here on the finally block
-            // deletes any rule carrying the self-test description if a later step throws or
-            // returns early.
-            created = true;
 
             IReadOnlyList<PfSensePortForward> afterCreate = await client.ListAsync(session, cancellationToken).ConfigureAwait(false);
             // The probe is matched by port, target and description, so a rule that only shares the
@@ -217,15 +217,15 @@ internal sealed class PfSenseManagedPortsRouterDriver : IManagedPortsRouterDrive
                 {
                     try
                     {
-                        IReadOnlyList<PfSensePortForward> leftovers = await client.ListAsync(session, cancellationToken).ConfigureAwait(false);
+                        IReadOnlyList<PfSensePortForward> leftovers = await client.ListAsync(session, CancellationToken.None).ConfigureAwait(false);
                         // Cleanup matches on description alone, and the description starts with
                         // "*" to keep it apart from normal rule names. Only the first match is
                         // removed.
                         PfSensePortForward? probe = leftovers.FirstOrDefault(f => f.Description == SelfTestDescription);
                         if (probe is not null)
                         {
-                            await client.DeleteAsync(session, probe.Id, cancellationToken).ConfigureAwait(false);
-                            await client.ApplyAsync(session, cancellationToken).ConfigureAwait(false);
+                            await client.DeleteAsync(session, probe.Id, CancellationToken.None).ConfigureAwait(false);
+                            await client.ApplyAsync(session, CancellationToken.None).ConfigureAwait(false);
                         }
                     }
                     catch
