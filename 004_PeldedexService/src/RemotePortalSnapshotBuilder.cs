@@ -453,7 +453,7 @@ internal sealed class RemotePortalSnapshotBuilder
         return new(
             $"package-{serverId}",
             "PackageInstall",
-            Bounded(displayName + " package", 160),
+            BoundedWithoutSecrets(displayName + " package", 160, secrets),
             failed ? "Failed" : completed ? "Completed" : "Running",
             failed ? "Failed" : completed ? "Completed" : "Installing",
             ProjectPackageJobMessage(installation.Message, fallback, secrets),
