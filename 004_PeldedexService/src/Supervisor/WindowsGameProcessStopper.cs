@@ -874,6 +874,10 @@ internal sealed class WindowsGameProcessStopper : IGameProcessStopper
         {
             return false;
         }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            return false;
+        }
     }
 
     /// <summary>
@@ -962,7 +966,7 @@ internal sealed class WindowsGameProcessStopper : IGameProcessStopper
             return true;
         }
         catch (Exception exception) when (exception is IOException or SocketException
-            or OperationCanceledException or ArgumentException)
+            or OperationCanceledException or ArgumentException or InvalidDataException)
         {
             return false;
         }
