@@ -40,9 +40,9 @@ internal static class TerrariaXnaAvailability
         || observation.RelatedProducts.IsDefault || observation.RelatedProducts.Length > 16 || observation.Assemblies.IsDefault
         || observation.Assemblies.Length != RequiredNames.Length || observation.Assemblies.Any(row => row is null)
         || !observation.Assemblies.Select(row=>row.Name).Order(StringComparer.Ordinal).SequenceEqual(RequiredNames.Order(StringComparer.Ordinal))) return Unavailable(TerrariaXnaAvailabilityReason.IncompleteObservation);
-    // Each related product must carry a braced GUID, an advertised state and a four-part version,
+    // Each related product must carry a braced GUID, an installed state and a four-part version,
     // and no code may appear twice (case ignored), or the inventory is treated as ambiguous.
-    if (observation.RelatedProducts.Any(row=>row is null || !Guid.TryParseExact(row.ProductCode,"B",out _) || row.State != MsiProductState.Advertised || !Version.TryParse(row.Version,out var v) || v.Revision<0) || observation.RelatedProducts.Select(row=>row.ProductCode).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=observation.RelatedProducts.Length) return Unavailable(TerrariaXnaAvailabilityReason.AmbiguousRelatedProduct);
+    if (observation.RelatedProducts.Any(row=>row is null || !Guid.TryParseExact(row.ProductCode,"B",out _) || row.State != MsiProductState.Installed || !Version.TryParse(row.Version,out var v) || v.Revision<0) || observation.RelatedProducts.Select(row=>row.ProductCode).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=observation.RelatedProducts.Length) return Unavailable(TerrariaXnaAvailabilityReason.AmbiguousRelatedProduct);
     if (observation.Assemblies.Any(row => row.State == TerrariaXnaReadState.Unavailable || !Enum.IsDefined(row.State))) return Unavailable(TerrariaXnaAvailabilityReason.AssemblyInspectionUnavailable);
     var product = observation.ExactProduct;
     // Missing is reported only when nothing at all is found: no product, no version, no related
@@ -50,7 +50,7 @@ internal static class TerrariaXnaAvailability
     if (product.State == MsiProductState.NotInstalled && product.Version is null
         && observation.RelatedProducts.IsEmpty && observation.Assemblies.All(row=>row.State==TerrariaXnaReadState.Absent))
       return new(TerrariaXnaAvailabilityState.Missing, TerrariaXnaAvailabilityReason.ReviewedXna4NotInstalled);
-    if (product.State != MsiProductState.Advertised || product.Version != ProductVersion) return Unavailable(TerrariaXnaAvailabilityReason.ReviewedProductNotInstalledOrDifferentVersion);
+    if (product.State != MsiProductState.Installed || product.Version != ProductVersion) return Unavailable(TerrariaXnaAvailabilityReason.ReviewedProductNotInstalledOrDifferentVersion);
     // The upgrade family must resolve to exactly one entry, the reviewed product itself, so a
     // side-by-side or newer release blocks availability.
     if (observation.RelatedProducts.Length!=1 || observation.RelatedProducts[0].ProductCode != ProductCode || observation.RelatedProducts[0].Version != ProductVersion) return Unavailable(TerrariaXnaAvailabilityReason.RelatedProductInventoryMismatch);
