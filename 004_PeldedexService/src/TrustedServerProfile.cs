@@ -520,10 +520,14 @@ internal static class TrustedServerProfile
             }
         }
         // A current-version profile that already matches is returned unchanged with false. A
-        // current-version profile that differs is replaced by the canonical one and true is
-        // returned.
-        if (!migratingFromPendingRelease && ProfilesEqual(profile, upgraded))
+        // current-version profile that differs is drift and is rejected.
+        if (!migratingFromPendingRelease)
         {
+            if (!ProfilesEqual(profile, upgraded))
+            {
+                throw new InvalidDataException(
+                    "The profile does not match Peldedex's trusted Valheim package definition.");
+            }
             upgraded = profile;
             return false;
         }
@@ -609,8 +613,13 @@ internal static class TrustedServerProfile
                     "The released Icarus profile does not match the allowlisted 1.8.3 adapter shape.");
             }
         }
-        if (!migratingFromPendingRelease && ProfilesEqual(profile, upgraded))
+        if (!migratingFromPendingRelease)
         {
+            if (!ProfilesEqual(profile, upgraded))
+            {
+                throw new InvalidDataException(
+                    "The profile does not match Peldedex's trusted Icarus package definition.");
+            }
             upgraded = profile;
             return false;
         }
