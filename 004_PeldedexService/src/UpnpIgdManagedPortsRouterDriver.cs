@@ -193,7 +193,7 @@ internal sealed class UpnpIgdManagedPortsRouterDriver(IUpnpIgdTransport transpor
                 // already on its way out.
                 try
                 {
-                    await m_transport.DeleteMappingAsync(device, unusedPublicPort, "TCP", cancellationToken).ConfigureAwait(false);
+                    await m_transport.DeleteMappingAsync(device, unusedPublicPort, "TCP", CancellationToken.None).ConfigureAwait(false);
                 }
                 catch
                 {
