@@ -65,6 +65,10 @@ internal sealed class WindowsUntrackedGameProcessQuery : IUntrackedGameProcessQu
                         {
                             continue;
                         }
+                        catch (System.ComponentModel.Win32Exception)
+                        {
+                            return UntrackedGameProcessState.InspectionFailed;
+                        }
 
                         return UntrackedGameProcessState.InspectionFailed;
                     }
