@@ -104,7 +104,11 @@ public partial class Program
             configuration.AddJsonFile(Path.Combine(configDir, "host-power.json"), optional: true, reloadOnChange: true);
         });
 
-        builder.WebHost.ConfigureKestrel(options => options.Listen(listenAddress, port));
+        builder.WebHost.ConfigureKestrel(options => options.Listen(listenAddress, port, listen =>
+        {
+            var listenHttps = options.ApplicationServices.GetRequiredService<LocalWebHttps>();
+            if (listenHttps.Available) listen.UseHttps(listenHttps.CreateListenerCertificate("Local Web"));
+        }));
         builder.Services.AddSingleton(accessControl);
         // Runs after the container is built, so the HTTPS material can be resolved from
         // application services. The certificate is made when HTTPS defaults are applied, and no
@@ -144,8 +148,8 @@ public partial class Program
         });
 
         // Security headers are added first, so every response carries them, including 421
-        // responses, authorization failures and 410 responses. The CSP allows only same-origin
-        // resources, plus data: images.
+        // responses and authorization failures. The CSP allows only same-origin resources, plus
+        // data: images.
         app.Use(async (context, next) =>
         {
             context.Response.Headers.Append("X-Content-Type-Options", "nosniff");
@@ -237,11 +241,10 @@ public partial class Program
             var proxied = proxyPath.StartsWith(GpInsightsProxy.Route, StringComparison.Ordinal)
                 && (HttpMethods.IsGet(context.Request.Method) || HttpMethods.IsHead(context.Request.Method))
                 && await gpInsights.WriteResponseAsync(proxyPath[GpInsightsProxy.Route.Length..], context, context.RequestAborted);
-            // When HTTPS is available, this middleware ends every non-API request except the TLS
-            // authority path. A GET or HEAD under the insights route keeps the status the proxy
-            // wrote. Anything else, including the mapped page and asset routes below, gets 410
-            // Gone.
-            context.Response.StatusCode = proxied ? context.Response.StatusCode : StatusCodes.Status410Gone;
+            // When HTTPS is available, a GET or HEAD under the insights route that the proxy
+            // answers ends here and keeps the status the proxy wrote. Anything else goes on to the
+            // mapped page and asset routes below.
+            if (!proxied) await next();
         });
 
         app.MapGet("/", (LocalWebFrontendStamper stamper) =>
