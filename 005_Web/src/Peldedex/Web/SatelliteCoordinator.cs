@@ -31,6 +31,7 @@ internal sealed class SatelliteCoordinator
     /// </summary>
     private readonly HttpClient _httpClient = new(new SocketsHttpHandler { Expect100ContinueTimeout = TimeSpan.Zero }) { Timeout = TimeSpan.FromHours(2) };
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly SemaphoreSlim _stateFileLock = new(1, 1);
     private readonly string _statePath;
     private readonly string _diagnosticLogPath;
     /// <summary>
@@ -422,6 +423,11 @@ internal sealed class SatelliteCoordinator
         {
             SatelliteHostState state = await ReadStateAsync(cancellationToken).ConfigureAwait(false);
             SatelliteNode satellite = state.Satellite ?? throw new InvalidOperationException("No Peldedex Satellite is paired.");
+            if (satellite.ActiveProfileId != profileId)
+            {
+                throw new InvalidOperationException("This game is not the one currently running on the paired Satellite.");
+            }
+
             ServerProfile profile = await _profiles.GetAsync(profileId, cancellationToken).ConfigureAwait(false) ?? throw new InvalidOperationException("The requested game server no longer exists.");
 
             // The bytes are authoritative only after the remote owner has released files via its confirmed stop path.
@@ -532,7 +538,7 @@ internal sealed class SatelliteCoordinator
 
         // Snapshots size and write time, then compares after 3 seconds. Any change or deleted file
         // means Icarus is still saving.
-        Dictionary<string, FileInfo> before = candidates.ToDictionary(path => path, path => new FileInfo(path), StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, FileInfo> before = candidates.ToDictionary(path => path, path => { FileInfo info = new(path); info.Refresh(); return info; }, StringComparer.OrdinalIgnoreCase);
         await Task.Delay(TimeSpan.FromSeconds(3), cancellationToken).ConfigureAwait(false);
         foreach (string path in candidates)
         {
@@ -782,18 +788,26 @@ internal sealed class SatelliteCoordinator
     /// </summary>
     private async Task<SatelliteHostState> ReadStateAsync(CancellationToken cancellationToken)
     {
-        if (!File.Exists(_statePath))
+        await _stateFileLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
         {
-            string code = CreatePairingCode();
-            Guid hostId = Guid.NewGuid();
-            var created = new SatelliteHostState(code, null, hostId.ToString("N"));
-            await WriteStateAsync(created, cancellationToken).ConfigureAwait(false);
-            return created;
-        }
+            if (!File.Exists(_statePath))
+            {
+                string code = CreatePairingCode();
+                Guid hostId = Guid.NewGuid();
+                var created = new SatelliteHostState(code, null, hostId.ToString("N"));
+                await WriteStateFileAsync(created, cancellationToken).ConfigureAwait(false);
+                return created;
+            }
 
-        await using Stream stream = File.OpenRead(_statePath);
-        SatelliteHostState? state = await System.Text.Json.JsonSerializer.DeserializeAsync<SatelliteHostState>(stream, cancellationToken: cancellationToken).ConfigureAwait(false);
-        return state ?? new SatelliteHostState(CreatePairingCode(), null, Guid.NewGuid().ToString("N"));
+            await using Stream stream = File.OpenRead(_statePath);
+            SatelliteHostState? state = await System.Text.Json.JsonSerializer.DeserializeAsync<SatelliteHostState>(stream, cancellationToken: cancellationToken).ConfigureAwait(false);
+            return state ?? new SatelliteHostState(CreatePairingCode(), null, Guid.NewGuid().ToString("N"));
+        }
+        finally
+        {
+            _stateFileLock.Release();
+        }
     }
 
     private async Task<SatelliteHealth?> GetSatelliteHealthAsync(SatelliteNode? satellite, CancellationToken cancellationToken)
@@ -831,6 +845,19 @@ internal sealed class SatelliteCoordinator
     /// file.
     /// </summary>
     private async Task WriteStateAsync(SatelliteHostState state, CancellationToken cancellationToken)
+    {
+        await _stateFileLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await WriteStateFileAsync(state, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _stateFileLock.Release();
+        }
+    }
+
+    private async Task WriteStateFileAsync(SatelliteHostState state, CancellationToken cancellationToken)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_statePath)!);
         string temporary = _statePath + ".new";
