@@ -104,9 +104,18 @@ internal sealed class WebAccessGate
         // At most two password verifications run at once.
         await _verifyGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         bool accepted;
+        TimeSpan? retryAfter = null;
         try
         {
+            // Checked again once the gate is held, as attempts that queued here may have locked
+            // the address in the meantime.
+            var checkedAt = _time.GetUtcNow();
+            if (_failures.TryGetValue(key, out var latest) && latest.LockedUntil > checkedAt)
+                return LoginResult.LockedOut(latest.LockedUntil - checkedAt);
+
             accepted = WebAccessPassword.Verify(snapshot.Verifier, password);
+            if (!accepted)
+                retryAfter = RecordFailure(key, _time.GetUtcNow());
         }
         finally
         {
@@ -120,7 +129,6 @@ internal sealed class WebAccessGate
             return LoginResult.Succeeded;
         }
 
-        var retryAfter = RecordFailure(key, _time.GetUtcNow());
         return retryAfter is { } delay
             ? LoginResult.LockedOut(delay)
             : LoginResult.WrongPassword;
