@@ -999,7 +999,7 @@ public partial class Program
             {
                 string relativePath = await service.SendAsync<WorldFileSaveAsRequest, string>(
                     PipeOperation.SaveWebServerFileAs,
-                    new WorldFileSaveAsRequest(id, request.Path, request.Content, request.DestinationPath, "managed_server_file"), cancellation);
+                    new WorldFileSaveAsRequest(id, request.Path, request.Content, request.DestinationPath, request.Area ?? "managed_server_file"), cancellation);
                 return Results.Ok(new { ok = true, saved = true, relativePath });
             }
             catch (Exception exception) when (IsRecoverableServiceProblem(exception))
