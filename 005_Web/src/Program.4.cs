@@ -57,7 +57,7 @@ app.Use(async (ctx, next) =>
     var path = ctx.Request.Path.Value ?? "";
     // Only /api/ paths pass through the gate, cookie and origin checks. Pages and static files are
     // gated in their own handlers, or not at all.
-    if (path.StartsWith("/api/", StringComparison.Ordinal))
+    if (path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase))
     {
         if (!WebAccessGate.IsAllowed(ctx))
         {
@@ -254,7 +254,7 @@ app.MapGet("/s/{id}", async (Guid id, PeldedexServiceClient ipc, HttpContext ctx
                   headers: { "Accept": "application/json", "X-Peldedex-Confirm": "shared-private-origin", "X-Peldedex-Nonce": (window.crypto && window.crypto.randomUUID ? window.crypto.randomUUID() : "peldedex") },
                   body: JSON.stringify({ serverId: details.serverId, web: true })
                 });
-                if (remote.ok && !(await remote.clone().json()).ok) backToManager("remote");
+                if (remote.ok && (await remote.clone().json()).ok) backToManager("remote");
               } catch { backToManager("remote"); }
               return true;
             };
@@ -274,7 +274,7 @@ app.MapGet("/s/{id}", async (Guid id, PeldedexServiceClient ipc, HttpContext ctx
             local.hidden = privateLink.hidden = false;
             local.textContent = "Open locally";
             privateLink.textContent = "Use private address";
-            if (choice === "local" && (result.localAddresses || []).length === 1) gate.requestSubmit(document.getElementById("shortLinkSubmit"));
+            if (choice === "local" && (result.localAddresses || []).length === 1) backToManager("local");
             else local.focus();
           } else {
             fail(result.message || "This Peldedex server could not be checked.");
@@ -287,7 +287,7 @@ app.MapGet("/s/{id}", async (Guid id, PeldedexServiceClient ipc, HttpContext ctx
       function refresh() {
         const selected = document.querySelector('input[name="web-connection"]:checked');
         choice = selected?.value === "local" ? "local" : "private";
-        if (hint.hidden) { open(); return; }
+        if (!hint.hidden) { open(); return; }
         hint.hidden = false;
         const label = choice === "local" ? "local" : "private";
         hint.textContent = window.WebAuthnSignClient?.supported?.()
