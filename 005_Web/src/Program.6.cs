@@ -533,7 +533,7 @@ app.MapFallback(async (HttpContext context) =>
     await context.Response.SendFileAsync(index);
 });
 
-// The same token bounds both startup and the wait for shutdown.
+// The token bounds startup only. It is released once the host has started.
 using var startupCancellation = WebStartup.CreateTimeout(
     commandLine.StartupTimeoutSeconds,
     timeoutMessage => Console.Error.WriteLine($"Peldedex Web startup timeout - {timeoutMessage}"));
@@ -541,7 +541,8 @@ using var startupCancellation = WebStartup.CreateTimeout(
 try
 {
     await app.StartAsync(startupCancellation.Token);
-    await app.WaitForShutdownAsync(startupCancellation.Token);
+    startupCancellation.Dispose();
+    await app.WaitForShutdownAsync();
 }
 catch (OperationCanceledException exception) when (startupCancellation.IsCancellationRequested)
 {
