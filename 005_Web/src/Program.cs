@@ -66,15 +66,15 @@ public partial class Program
                 .UseUrls("http://127.0.0.1:0"))
             .Build();
 
-        var loopbackUrl = host.Services.GetRequiredService<IServer>().Features.GetRequiredFeature<IServerAddressesFeature>().Addresses
-            .Select(value => SensitiveLoopbackUrl.TryCreate(value, parsedOptions.Paths)).OfType<SensitiveLoopbackUrl>().First();
         try
         {
             await host.StartAsync();
+            var loopbackUrl = host.Services.GetRequiredService<IServer>().Features.GetRequiredFeature<IServerAddressesFeature>().Addresses
+                .Select(value => SensitiveLoopbackUrl.TryCreate(value, parsedOptions.Paths)).OfType<SensitiveLoopbackUrl>().First();
             await File.WriteAllTextAsync(options.PortFile, $"{loopbackUrl.Port}\n");
             File.SetUnixFileMode(options.PortFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             Console.WriteLine(loopbackUrl.Url);
-            while (!Console.IsInputRedirected)
+            while (true)
             {
                 var line = await Console.In.ReadLineAsync();
                 if (string.Equals(line, "stop", StringComparison.OrdinalIgnoreCase) ||
