@@ -609,7 +609,8 @@ internal static class PeldedexUpdateApplyBoundary
         }
         catch (Exception exception)
         {
-            await AppendLogAsync(logPath, "Update failed during replacement (" + exception.GetType().Name + "); rolling back.").ConfigureAwait(false);
+            try { await AppendLogAsync(logPath, "Update failed during replacement (" + exception.GetType().Name + "); rolling back.").ConfigureAwait(false); }
+            catch (Exception logException) when (logException is IOException or UnauthorizedAccessException) { }
             // Installed items are deleted before backups return, which frees the original names. A
             // backup is moved back only while the original name is still free.
             for (int index = installedFiles.Count - 1; index >= 0; index--)
@@ -748,10 +749,10 @@ internal static class PeldedexUpdateApplyBoundary
         }
         catch
         {
-            // The same reverse order as in ApplyPackageAsync: restored items are removed first so
-            // the moved-aside current items can reclaim their names.
-            for (int index = restoredFiles.Count - 1; index >= 0; index--) { TryDeleteFile(restoredFiles[index]); }
-            for (int index = restoredDirectories.Count - 1; index >= 0; index--) { TryDeleteDirectory(restoredDirectories[index]); }
+            // The same reverse order as in ApplyPackageAsync: restored items go back into the
+            // retained rollback first so the moved-aside current items can reclaim their names.
+            for (int index = restoredFiles.Count - 1; index >= 0; index--) { TryMoveFile(restoredFiles[index], Path.Combine(rollbackRoot, "RootFiles", Path.GetFileName(restoredFiles[index]))); }
+            for (int index = restoredDirectories.Count - 1; index >= 0; index--) { TryMoveDirectory(restoredDirectories[index], Path.Combine(rollbackRoot, Path.GetFileName(restoredDirectories[index]))); }
             for (int index = movedCurrentDirectories.Count - 1; index >= 0; index--)
             {
                 var (original, current) = movedCurrentDirectories[index];
@@ -936,6 +937,20 @@ internal static class PeldedexUpdateApplyBoundary
     private static void TryDeleteDirectory(string path)
     {
         try { if (Directory.Exists(path)) { Directory.Delete(path, recursive: true); } }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+    }
+
+    private static void TryMoveFile(string path, string destination)
+    {
+        try { if (File.Exists(path) && !File.Exists(destination)) { File.Move(path, destination); } }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+    }
+
+    private static void TryMoveDirectory(string path, string destination)
+    {
+        try { if (Directory.Exists(path) && !Directory.Exists(destination)) { Directory.Move(path, destination); } }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
     }
