@@ -459,9 +459,11 @@ internal static partial class PeldedexUpdateApplyBoundary
         }
         catch (Exception exception)
         {
-            await AppendLogAsync(logPath, $"Update failed during replacement ({exception.GetType().Name}); rolling back.").ConfigureAwait(false);
+            try { await AppendLogAsync(logPath, $"Update failed during replacement ({exception.GetType().Name}); rolling back.").ConfigureAwait(false); }
+            catch (Exception logException) when (logException is IOException or UnauthorizedAccessException) { }
             UpdateBlock? block = UpdateBlockerDiagnostics.Inspect(exception, moveTarget);
-            if (block is not null) await AppendLogAsync(logPath, block.LogLine()).ConfigureAwait(false);
+            try { if (block is not null) await AppendLogAsync(logPath, block.LogLine()).ConfigureAwait(false); }
+            catch (Exception logException) when (logException is IOException or UnauthorizedAccessException) { }
             string failedRoot = Path.Combine(rollbackRoot, "Failed");
             List<string> problems = [];
             // Give companions a bounded 30 s to close before rolling back.
@@ -676,12 +678,16 @@ internal static partial class PeldedexUpdateApplyBoundary
             for (int i = movedCurrentDirectories.Count - 1; i >= 0; i--)
             {
                 var (live, current) = movedCurrentDirectories[i];
-                if (Directory.Exists(current) && !Directory.Exists(live)) Directory.Move(current, live);
+                TryWithRetry(() => {
+                    if (Directory.Exists(current) && !Directory.Exists(live)) Directory.Move(current, live);
+                });
             }
             for (int i = movedCurrentFiles.Count - 1; i >= 0; i--)
             {
                 var (live, current) = movedCurrentFiles[i];
-                if (File.Exists(current) && !File.Exists(live)) File.Move(current, live);
+                TryWithRetry(() => {
+                    if (File.Exists(current) && !File.Exists(live)) File.Move(current, live);
+                });
             }
             throw;
         }
