@@ -7,6 +7,8 @@ public sealed class BackupRulesTests
     [Theory]
     [InlineData("core-keeper-manual-20250101.zip", "core-keeper")]
     [InlineData("my-server-20250101T123456789Z-0123456789abcdef0123456789abcdef.zip", "my-server")]
+    [InlineData("my-manual-server-manual-20250101T123456789Z-0123456789abcdef0123456789abcdef.zip", "my-manual-server")]
+    [InlineData("my-manual-server-20250101T123456789Z-0123456789abcdef0123456789abcdef.zip", "my-manual-server")]
     [InlineData("..\\core-keeper-manual-x.zip", null)]
     [InlineData("core-keeper-manual-x.txt", null)]
     public void ABackupIdNamesItsGameOnlyWhenItIsOneSafeFileName(string backupId, string? packageId)
