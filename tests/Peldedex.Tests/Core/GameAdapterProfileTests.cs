@@ -45,6 +45,28 @@ public sealed class GameAdapterProfileTests
     }
 
     [Fact]
+    public void ASchemaV2ProfileAcceptsAPathArgumentWithAPrefix()
+    {
+        var profile = GameAdapterProfileV2Materializer.Materialize(Compile(), new GameAdapterProfileSetupV2());
+        var withPath = profile with
+        {
+            Launch = profile.Launch with
+            {
+                Arguments = [.. profile.Launch.Arguments, LaunchArgument.RootRelativePathWithPrefix("-log=", "Logs/server.log")]
+            }
+        };
+
+        Assert.Empty(ServerProfileValidator.Validate(withPath));
+    }
+
+    [Fact]
+    public void AGeneratedNameHasTheGeneratedShape()
+    {
+        Assert.True(DefaultGameName.HasGeneratedShape(DefaultGameName.Create()));
+        Assert.True(DefaultGameName.HasGeneratedShape(DefaultGameName.Create(GameAdapterCharacterPolicy.CommandLineWord)));
+    }
+
+    [Fact]
     public void RematerializingASavedProfileGivesTheSameProfile()
     {
         var package = Compile();
