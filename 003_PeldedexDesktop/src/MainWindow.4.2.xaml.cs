@@ -115,13 +115,15 @@ public partial class MainWindow
         }
     }
 
+    private string? _webAccessStateText;
+
     private async Task RefreshWebAccessPasswordStateAsync()
     {
         try
         {
             var configured = await _webAccessPasswordStore.GetAsync() is not null;
             ClearWebAccessPasswordButton.IsEnabled = configured;
-            WebAccessStatusText.Text = configured
+            WebAccessStatusText.Text = _webAccessStateText = configured
                 ? "Web Control password is On: other devices must sign in."
                 : "Web Control password is Off: any device on your network can use Web Control.";
         }
@@ -130,7 +132,7 @@ public partial class MainWindow
             // An unreadable store is treated as protected, so the clear button stays enabled to
             // let the user reset it.
             ClearWebAccessPasswordButton.IsEnabled = true;
-            WebAccessStatusText.Text = "Web Control password setting is unreadable, so other devices are blocked. Set it again or turn it off.";
+            WebAccessStatusText.Text = _webAccessStateText = "Web Control password setting is unreadable, so other devices are blocked. Set it again or turn it off.";
         }
     }
 
@@ -145,6 +147,8 @@ public partial class MainWindow
             WebAccessStatusText.Text = validationMessage;
         else if (candidate.Length > 0 && WebAccessPasswordConfirmBox.Password.Length > 0 && !matches)
             WebAccessStatusText.Text = "The two passwords do not match.";
+        else if (_webAccessStateText is not null)
+            WebAccessStatusText.Text = _webAccessStateText;
     }
 
     private async void SetWebAccessPasswordButton_Click(object sender, RoutedEventArgs e)
