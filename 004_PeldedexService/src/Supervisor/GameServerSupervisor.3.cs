@@ -278,7 +278,7 @@ internal sealed partial class GameServerSupervisor : IAsyncDisposable
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex ValheimPlayFabKeepSocketRegex();
 
-    [GeneratedRegex("^\\s*ZRpc timeout detected\\s*$",
+    [GeneratedRegex("ZRpc timeout detected\\s*$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex ValheimRpcTimeoutRegex();
 
