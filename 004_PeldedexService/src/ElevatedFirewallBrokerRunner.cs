@@ -193,7 +193,7 @@ internal sealed class ElevatedFirewallBrokerRunner : IAsyncDisposable, IElevated
         {
             throw CleanupUnconfirmed(manifest, "The elevated broker did not confirm cleanup before its deadline.", exception);
         }
-        catch (IOException exception)
+        catch (Exception exception) when (exception is IOException or ObjectDisposedException)
         {
             throw CleanupUnconfirmed(manifest, "The elevated broker disconnected before confirming cleanup.", exception);
         }
@@ -394,7 +394,7 @@ internal sealed class ElevatedFirewallBrokerRunner : IAsyncDisposable, IElevated
                 catch (Exception exception) { _logger.LogWarning("Windows Firewall broker shutdown was not clean ({ExceptionType})", exception.GetType().Name); }
             }
         }
-        finally { _ = _gate.Release(); _gate.Dispose(); }
+        finally { _ = _gate.Release(); }
     }
 
     private sealed record BrokerSession(NamedPipeServerStream Pipe, IElevatedProcessHandle Process);
