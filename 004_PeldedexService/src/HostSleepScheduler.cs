@@ -106,7 +106,7 @@ internal sealed class HostSleepScheduler
                         throw new InvalidOperationException("The schedule was disabled before the manual run began.");
                     // Uses the date captured at acceptance, not the date when the run starts. The
                     // retry therefore always records against the day the operator confirmed.
-                    await RequestScheduledSleepUnderLockAsync(today, "The local operator explicitly ran missed host maintenance: stop, backup and Windows sleep now.", token).ConfigureAwait(false);
+                    await RequestScheduledSleepUnderLockAsync(_state.LastEvaluatedSleepLocalDate ?? today, "The local operator explicitly ran missed host maintenance: stop, backup and Windows sleep now.", token).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested) { _logger.LogInformation("Manual missed-schedule maintenance canceled during Service shutdown"); }
                 catch (Exception exception) { _logger.LogError(exception, "Manual missed-schedule maintenance did not complete"); }
