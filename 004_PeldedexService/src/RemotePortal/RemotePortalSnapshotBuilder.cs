@@ -847,7 +847,7 @@ internal sealed class RemotePortalSnapshotBuilder
         return new RemotePortalJobSnapshot(
             JobId: $"package-{serverId}",
             Type: "PackageInstall",
-            Title: Bounded(displayName + " package", 160),
+            Title: BoundedWithoutSecrets(displayName + " package", 160, secrets),
             Status: isFailed ? "Failed" : isCompleted ? "Completed" : "Running",
             Phase: isFailed ? "Failed" : isCompleted ? "Completed" : "Installing",
             Message: message,
