@@ -84,4 +84,35 @@ public sealed class FeedbackCoordinatorTests : IDisposable
         Assert.Equal([true, false], _server.Heartbeats);
         Assert.Equal(FeedbackLinkState.Linked, (await coordinator.GetStatusAsync(CancellationToken.None)).State);
     }
+
+    private sealed class FailingSaveProtector : IFeedbackSecretProtector
+    {
+        private readonly WindowsCurrentUserFeedbackSecretProtector _inner = new();
+        public bool FailSaves;
+        public byte[] Protect(byte[] clear) => FailSaves ? throw new System.Security.Cryptography.CryptographicException("save failed") : _inner.Protect(clear);
+        public byte[] Unprotect(byte[] cipher) => _inner.Unprotect(cipher);
+    }
+
+    [Fact]
+    public async Task An_opt_out_whose_save_fails_as_the_first_call_keeps_usage_off()
+    {
+        var (linked, _) = Create();
+        await LinkAsync(linked);
+        await linked.SetUsageAsync(true, CancellationToken.None);
+        await linked.RunCycleAsync(CancellationToken.None);
+        Assert.Equal([true], _server.Heartbeats);
+
+        // A fresh process loads the stored opt-in during the opt-out, whose save then fails.
+        var protector = new FailingSaveProtector { FailSaves = true };
+        var store = new FeedbackSecretStore(PeldedexPaths.Discover(_root, _root), protector);
+        var coordinator = new FeedbackCoordinator(store, new FeedbackApiClient(new OfficialEndpointOptions { FeedbackServiceBaseUri = _server.BaseUri }), _clock, "1.2.3");
+        var status = await coordinator.SetUsageAsync(false, CancellationToken.None);
+        Assert.False(status.UsageOptIn);
+
+        protector.FailSaves = false;
+        await coordinator.RunCycleAsync(CancellationToken.None);
+        _clock.Now = _clock.Now.AddSeconds(900);
+        await coordinator.RunCycleAsync(CancellationToken.None);
+        Assert.Equal([true, false], _server.Heartbeats);
+    }
 }
