@@ -180,7 +180,7 @@ public partial class Program
             }
 
             var path = context.Request.Path.Value ?? string.Empty;
-            if (!path.StartsWith("/api/", StringComparison.Ordinal))
+            if (!path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase))
             {
                 await next();
                 return;
