@@ -624,20 +624,12 @@ internal static class PeldedexUpdateApplyBoundary
             for (int index = backedUpDirectories.Count - 1; index >= 0; index--)
             {
                 var (original, backup) = backedUpDirectories[index];
-                if (Directory.Exists(backup) && !Directory.Exists(original))
-                {
-                    // An exception thrown while moving backups back is not caught here. It
-                    // replaces the original exception, and the rest of the restore is skipped.
-                    Directory.Move(backup, original);
-                }
+                TryMoveDirectory(backup, original);
             }
             for (int index = backedUpFiles.Count - 1; index >= 0; index--)
             {
                 var (original, backup) = backedUpFiles[index];
-                if (File.Exists(backup) && !File.Exists(original))
-                {
-                    File.Move(backup, original);
-                }
+                TryMoveFile(backup, original);
             }
             await AppendLogAsync(logPath, "Rollback completed.").ConfigureAwait(false);
             string oldDesktop = Path.Combine(validated.PortableRoot, "App", "Desktop", "Peldedex.Desktop.exe");
@@ -756,12 +748,12 @@ internal static class PeldedexUpdateApplyBoundary
             for (int index = movedCurrentDirectories.Count - 1; index >= 0; index--)
             {
                 var (original, current) = movedCurrentDirectories[index];
-                if (Directory.Exists(current) && !Directory.Exists(original)) { Directory.Move(current, original); }
+                TryMoveDirectory(current, original);
             }
             for (int index = movedCurrentFiles.Count - 1; index >= 0; index--)
             {
                 var (original, current) = movedCurrentFiles[index];
-                if (File.Exists(current) && !File.Exists(original)) { File.Move(current, original); }
+                TryMoveFile(current, original);
             }
             throw;
         }
