@@ -296,7 +296,7 @@ internal sealed class SatelliteReceiver : IAsyncDisposable
         {
             throw new InvalidDataException("Icarus has no JSON save files.");
         }
-        Dictionary<string, FileInfo> before = candidates.ToDictionary(path => path, path => new FileInfo(path), StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, FileInfo> before = candidates.ToDictionary(path => path, path => { FileInfo info = new(path); info.Refresh(); return info; }, StringComparer.OrdinalIgnoreCase);
         await Task.Delay(TimeSpan.FromSeconds(3), cancellationToken).ConfigureAwait(false);
         foreach (string path in candidates)
         {
