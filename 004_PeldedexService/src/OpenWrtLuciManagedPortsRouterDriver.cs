@@ -245,8 +245,8 @@ internal sealed class OpenWrtLuciManagedPortsRouterDriver : IManagedPortsRouterD
                 {
                     try
                     {
-                        await transport.DeleteSectionAsync(session, createdSection, cancellationToken).ConfigureAwait(false);
-                        await transport.CommitFirewallAsync(session, cancellationToken).ConfigureAwait(false);
+                        await transport.DeleteSectionAsync(session, createdSection, CancellationToken.None).ConfigureAwait(false);
+                        await transport.CommitFirewallAsync(session, CancellationToken.None).ConfigureAwait(false);
                     }
                     catch
                     {
