@@ -143,7 +143,7 @@ internal sealed class UpnpIgdManagedPortsRouterDriver(IUpnpIgdTransport transpor
 		finally {
 			if (created) {
 				try {
-					await transport.DeleteMappingAsync(device, unusedPublicPort, "TCP", cancellationToken).ConfigureAwait(false);
+					await transport.DeleteMappingAsync(device, unusedPublicPort, "TCP", CancellationToken.None).ConfigureAwait(false);
 				}
 				catch {
 				}
