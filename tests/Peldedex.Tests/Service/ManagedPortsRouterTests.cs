@@ -12,7 +12,8 @@ public sealed class ManagedPortsRouterTests
 {
     /// <summary>
     /// A RouterOS REST stand-in on 127.0.0.1: the system resource, and a NAT table that PUT adds
-    /// to and DELETE removes from. Plain HTTP only, so the client's HTTPS attempt fails first.
+    /// to and DELETE removes from. Plain HTTP only: like a router with its HTTPS service off, the
+    /// client's HTTPS attempt is refused first.
     /// </summary>
     private sealed class RouterOsStandIn : IDisposable
     {
@@ -71,12 +72,14 @@ public sealed class ManagedPortsRouterTests
         public void Dispose() => _listener.Close();
     }
 
-    private static MikroTikNatClient ClientFor(RouterOsStandIn router) => new(new SocketsHttpHandler
+    private static MikroTikNatClient ClientFor(RouterOsStandIn router, bool httpsRefused = true) => new(new SocketsHttpHandler
     {
         // The router address in the settings names this machine; the stand-in listens on a
         // free port there instead of 443/80.
-        ConnectCallback = async (_, cancellationToken) =>
+        ConnectCallback = async (context, cancellationToken) =>
         {
+            if (httpsRefused && context.DnsEndPoint.Port == 443)
+                throw new SocketException((int)SocketError.ConnectionRefused);
             var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
             await socket.ConnectAsync(IPAddress.Loopback, router.Port, cancellationToken);
             return new NetworkStream(socket, ownsSocket: true);
@@ -111,6 +114,17 @@ public sealed class ManagedPortsRouterTests
 
         await Assert.ThrowsAsync<RouterSignInRejectedException>(() =>
             ClientFor(router).ConnectAsync(configuration, "wrong", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task MikroTik_client_does_not_fall_back_to_plain_http_when_the_https_port_answers()
+    {
+        using var router = new RouterOsStandIn();
+        var configuration = new ManagedPortsConfiguration { RouterAddress = "127.0.0.1", RouterUserName = "admin" };
+
+        // The HTTPS port is open but speaks no TLS: the password is not sent again over plain HTTP.
+        await Assert.ThrowsAsync<HttpRequestException>(() =>
+            ClientFor(router, httpsRefused: false).ConnectAsync(configuration, "secret", CancellationToken.None));
     }
 
     private static ManagedPortRule Rule(string application, int port, string target = "192.168.1.20") =>
