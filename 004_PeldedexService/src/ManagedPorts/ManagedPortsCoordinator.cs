@@ -474,7 +474,7 @@ internal sealed class ManagedPortsCoordinator(
 
     /// <summary>
     /// An id that already matches, ignoring case, causes no write. A store failure keeps the
-    /// previous configuration.
+    /// previous configuration, and so does a stored configuration that changed since this read began.
     /// </summary>
     private async Task<ManagedPortsConfiguration> RememberMatchAsync(
         ManagedPortsConfiguration configuration,
@@ -485,6 +485,8 @@ internal sealed class ManagedPortsCoordinator(
             return configuration;
         try
         {
+            if (await configurationStore.GetAsync(cancellationToken).ConfigureAwait(false) != configuration)
+                return configuration;
             return await configurationStore.SaveAsync(
                     configuration with { LastMatchedRouterDriverId = driverId },
                     cancellationToken)
