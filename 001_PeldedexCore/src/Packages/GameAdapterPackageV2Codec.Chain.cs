@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Peldedex.Core.Packages;
 
 /// <summary>
-/// Validators that ValidateManifestAndThrow (Codec.2.2) calls whose only bodies stand in the
+/// Validators that ValidateManifestAndThrow (Codec.Manifest) calls whose only bodies stand in the
 /// newer files kept out of the build (Codec.3, .6, .8), fitted to today's model types.
 /// </summary>
 public static partial class GameAdapterPackageV2Codec
