@@ -58,26 +58,26 @@ public static class ModPackConfigMerge
                 action = ModConfigMergeAction.Conflict;
             }
             /* A choice only has an effect on a Conflict row. */
-            ModConfigChoice? value2 = null;
-            if (action == ModConfigMergeAction.Conflict && choices is not null && choices.TryGetValue(key, out var value3))
+            ModConfigChoice? choice = null;
+            if (action == ModConfigMergeAction.Conflict && choices is not null && choices.TryGetValue(key, out var answer))
             {
-                value2 = value3;
+                choice = answer;
                 // Any answer other than TakeNew keeps the user's file. The answer is kept on the
                 // row.
-                action = ((value3 != ModConfigChoice.TakeNew) ? ModConfigMergeAction.KeepMine : ModConfigMergeAction.TakeNew);
+                action = ((answer != ModConfigChoice.TakeNew) ? ModConfigMergeAction.KeepMine : ModConfigMergeAction.TakeNew);
             }
-            items.Add(new ModConfigMergeItem(key, after.ConfigRootIndex, after.RelativePath, action, after, value2));
+            items.Add(new ModConfigMergeItem(key, after.ConfigRootIndex, after.RelativePath, action, after, choice));
         }
         foreach (var item in from pair in oldIndex
             where !newIndex.ContainsKey(pair.Key)
             select pair)
         {
-            var (text, before2) = item;
+            var (key, before) = item;
             // A dropped file is listed only if it is still on disk. It is removed only when
             // untouched; an edited one is kept with no new default.
-            if (diskSha512.TryGetValue(text, out var value4) && value4 != null)
+            if (diskSha512.TryGetValue(key, out var disk) && disk != null)
             {
-                items.Add(new ModConfigMergeItem(text, before2.ConfigRootIndex, before2.RelativePath, ((!(value4 == before2.Sha512)) ? ModConfigMergeAction.KeepMine : ModConfigMergeAction.Remove), null, null));
+                items.Add(new ModConfigMergeItem(key, before.ConfigRootIndex, before.RelativePath, ((!(disk == before.Sha512)) ? ModConfigMergeAction.KeepMine : ModConfigMergeAction.Remove), null, null));
             }
         }
         return items.OrderBy(item => item.Key, System.StringComparer.Ordinal).ToArray();
@@ -86,29 +86,29 @@ public static class ModPackConfigMerge
     /// <summary>One-line summary of a plan.</summary>
     public static string Describe(IReadOnlyList<ModConfigMergeItem> items)
     {
-        var num = items.Count((ModConfigMergeItem item) => item.Action == ModConfigMergeAction.TakeNew);
+        var takeNewCount = items.Count((ModConfigMergeItem item) => item.Action == ModConfigMergeAction.TakeNew);
         // Requiring NewDefault leaves kept dropped files out of the count. Remove rows are
         // never summarised.
-        var num2 = items.Count((ModConfigMergeItem item) => item.Action == ModConfigMergeAction.KeepMine && item.NewDefault != null);
-        var num3 = items.Count((ModConfigMergeItem item) => item.Action == ModConfigMergeAction.Conflict);
-        var list = new List<string>();
-        if (num > 0)
+        var keepMineCount = items.Count((ModConfigMergeItem item) => item.Action == ModConfigMergeAction.KeepMine && item.NewDefault != null);
+        var conflictCount = items.Count((ModConfigMergeItem item) => item.Action == ModConfigMergeAction.Conflict);
+        var parts = new List<string>();
+        if (takeNewCount > 0)
         {
-            list.Add($"{num} config file(s) take the pack's new defaults");
+            parts.Add($"{takeNewCount} config file(s) take the pack's new defaults");
         }
-        if (num2 > 0)
+        if (keepMineCount > 0)
         {
-            list.Add($"{num2} keep your edits");
+            parts.Add($"{keepMineCount} keep your edits");
         }
-        if (num3 > 0)
+        if (conflictCount > 0)
         {
-            list.Add($"{num3} need your choice");
+            parts.Add($"{conflictCount} need your choice");
         }
-        if (list.Count == 0)
+        if (parts.Count == 0)
         {
             return "No config changes.";
         }
-        return string.Join("; ", list) + ".";
+        return string.Join("; ", parts) + ".";
     }
 
     /// <summary>`config_root_index/relative_path`. The root index keeps files
@@ -123,17 +123,17 @@ public static class ModPackConfigMerge
     {
         // Keys differing only in case collide here and throw. For example, KeyOf(2, "a.toml")
         // gives "2/a.toml".
-        var dictionary = new Dictionary<string, ModPackConfigFile>(
+        var index = new Dictionary<string, ModPackConfigFile>(
             System.StringComparer.OrdinalIgnoreCase);
         foreach (var file in files)
         {
-            var text = KeyOf(file.ConfigRootIndex, file.RelativePath);
-            if (!dictionary.TryAdd(text, file))
+            var key = KeyOf(file.ConfigRootIndex, file.RelativePath);
+            if (!index.TryAdd(key, file))
             {
                 throw new System.IO.InvalidDataException("Two installed packs both ship " +
                     file.RelativePath + ".");
             }
         }
-        return dictionary;
+        return index;
     }
 }
