@@ -252,11 +252,11 @@ public sealed partial class PeldedexActivityStore : IAsyncDisposable
         ValidatePublicText(activity.Message, 512, "message");
         // The only valid pairings are Running with progress 0 to 99, and any other status with
         // exactly 100.
-        if (activity.ProgressPercent < 0 || activity.ProgressPercent > 100 ||
+        if (activity.ProgressPercent < 0 || activity.ProgressPercent > PeldedexActivityItem.MaximumProgressPercent ||
             activity.Status == PeldedexActivityStatus.Running &&
-            activity.ProgressPercent == 100 ||
+            activity.ProgressPercent == PeldedexActivityItem.MaximumProgressPercent ||
             activity.Status != PeldedexActivityStatus.Running &&
-            activity.ProgressPercent != 100)
+            activity.ProgressPercent != PeldedexActivityItem.MaximumProgressPercent)
         {
             throw new InvalidDataException(
                 "Peldedex activity progress must be below 100 while running and exactly 100 when terminal.");
