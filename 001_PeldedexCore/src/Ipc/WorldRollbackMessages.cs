@@ -1,7 +1,7 @@
 namespace Peldedex.Core.Ipc;
 
 /// <summary>
-/// Payload del método <see cref="IpcMethods.RollBackWorld"/>. Acciona la reversión
+/// Payload del método <see cref="PipeOperation.RollBackWorld"/>. Acciona la reversión
 /// manual de los datos de UN mundo concreto a un punto de reversión.
 /// </summary>
 public sealed record RollBackWorldPayload(Guid ProfileId, string PointId);
@@ -18,7 +18,7 @@ public sealed record WorldRollbackSettingsPayload(Guid ProfileId, bool Enabled);
 public sealed record WorldRollbackPointItem(string PointId, DateTimeOffset CapturedAtUtc);
 
 /// <summary>
-/// Resultado del método <see cref="IpcMethods.GetWorldRollbackStatus"/>: soporte del
+/// Resultado del método <see cref="PipeOperation.GetWorldRollback"/>: soporte del
 /// save de un mundo, si su reversión periódica está activa (y los minutos
 /// configurados), los puntos de reversión disponibles, detalle legible y, si los hay,
 /// el último intento y el último problema.
@@ -35,7 +35,7 @@ public sealed record WorldRollbackStatusResult(
     string? LastProblem = null);
 
 /// <summary>
-/// Resultado del método <see cref="IpcMethods.RollBackWorld"/>: el punto de
+/// Resultado del método <see cref="PipeOperation.RollBackWorld"/>: el punto de
 /// reversión al que se revirtió, el instante al que se revirtió, la copia de
 /// seguridad previa, el número de archivos restaurados, el reinicio y detalle legible.
 /// </summary>
