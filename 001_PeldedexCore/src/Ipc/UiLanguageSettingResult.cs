@@ -4,6 +4,6 @@ namespace Peldedex.Core.Ipc;
 /// <param name="Language">
 /// Requested language code: <c>en</c>, <c>tr</c>, or <c>system</c> when Peldedex may
 /// follow the local Core clock. An invalid saved setting is returned as
-/// <see cref="WebAccessProtocol.DefaultUiLanguage"/>.
+/// <see cref="Localization.UiLanguageSetting.English"/>.
 /// </param>
 public sealed record UiLanguageSettingResult(string Language);

@@ -6,8 +6,8 @@ using System.Linq;
 
 /// <summary>
 /// One game, as the digest understands it. Everything here arrives already filtered and
-/// already aggregated. <see cref="MorningDigest"/> works from the snapshots, and
-/// <see cref="IDigestCollector"/> is the place that reads the logs and the backup folder.
+/// already aggregated. <see cref="WeeklyDigestComposer"/> works from the snapshots, and
+/// the Service's <c>IWeeklyDigestSources</c> is the place that reads the logs and the backup folder.
 /// </summary>
 public sealed record DigestGame
 {
