@@ -4,8 +4,8 @@ namespace Peldedex.Service.Backups;
 
 // Another version of two of OffsiteBackupCoordinator's methods, moved here from
 // OffsiteBackupCoordinator.cs: a settings save with keep counts and path prefixes, and a listing
-// by place. The pipe handler and the settings group fit SaveSettingsAsync (.7) and
-// GetSafeCatalogAsync (.5), on Core's payload and catalog result.
+// by place. The pipe handler and the settings group fit SaveSettingsAsync (.SettingsAndService.cs) and
+// GetSafeCatalogAsync (.Catalog.cs), on Core's payload and catalog result.
 internal sealed partial class OffsiteBackupCoordinator
 {
     public async Task<OffsiteBackupStatus> SaveAsync(OffsiteBackupSettingsPayload payload, CancellationToken cancellationToken)
