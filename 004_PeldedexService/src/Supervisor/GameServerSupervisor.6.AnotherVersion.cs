@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace Peldedex.Service.Supervisor;
 
 /// <summary>
-/// Members of GameServerSupervisor.6.cs from another version: a built-server-folder start check
+/// Members of GameServerSupervisor.FoldersAndShutdown.cs from another version: a built-server-folder start check
 /// (download fingerprints) and an update-handoff probe harness. Nothing in this version calls them.
 /// </summary>
 internal sealed partial class GameServerSupervisor
