@@ -1,6 +1,6 @@
 // Another version of ServerModCoordinator's staging and cache-pruning code: StageCoreAsync reads
 // StageServerModChangePayload.Change (ServerModChangeKind, a recovery subsystem) where Core's payload and
-// PipeContractValidator carry an Action (ServerModStageAction), which StageEdit (.9) fits; the pruning block
+// PipeContractValidator carry an Action (ServerModStageAction), which StageEdit (.NestedHelpers.cs) fits; the pruning block
 // reads pack records' IncludedArchives and client-pack definition files under paths PeldedexPaths lacks;
 // ProjectAsync builds another shape of ServerModsResult (CanApplyOrder, Item, PackItem, ModConfigMergeKind).
 // Kept word for word, out of the build.
