@@ -1,8 +1,8 @@
 using System.Text.RegularExpressions;
 
-namespace PeldedexService.Discord.Dashboard;
+namespace Peldedex.Infrastructure;
 
-public static partial class CockpitCards
+public static partial class WindRosePatterns
 {
     /// <summary>
     /// Both alternatives fill the same name and account groups; only the numbered form quotes the
@@ -15,7 +15,7 @@ public static partial class CockpitCards
     private static partial Regex ServerAccountStateRegex();
 
     [GeneratedRegex(@"Join succeeded:\s*(?<name>.+?)\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex JoinQueuedRegex();
+    private static partial Regex JoinSucceededRegex();
 
     /// <summary>
     /// Takes the first AccountId after the keyword, quoted or not.
