@@ -21,14 +21,14 @@ namespace Peldedex.Service;
 /// </summary>
 internal sealed partial class BuiltInGamePackageRegistry
 {
-    private Peldedex.Core.Paths.PeldedexPaths bsd; private ServerProfileStore bse;
-    private ServerRuntimeStateStore bsf; private GamePackageInstallationStatusStore bsg;
-    private Supervisor.GameServerSupervisor bsh; private IOnlineGamePackageCatalog bsi;
-    private SteamCmdInstallationCoordinator? bsj;
-    private PackageSettingsMaterializer? bsk; private IAddGamePublicationCheckpoint? bsl;
-    private GameAdapterGalleryRepositoryV2Orchestrator? bsm;
-    private GameAdapterRuntimeProfileResolver? bsn; private GameAdapterProfileV2Updater? bso;
-    private PeldedexActivityRecorder? bsp;
+    private Peldedex.Core.Paths.PeldedexPaths _paths; private ServerProfileStore _profileStore;
+    private ServerRuntimeStateStore _runtimeStore; private GamePackageInstallationStatusStore _installationStore;
+    private Supervisor.GameServerSupervisor _supervisor; private IOnlineGamePackageCatalog _onlineCatalog;
+    private SteamCmdInstallationCoordinator? _installationCoordinator;
+    private PackageSettingsMaterializer? _settingsMaterializer; private IAddGamePublicationCheckpoint? _publicationCheckpoint;
+    private GameAdapterGalleryRepositoryV2Orchestrator? _adapterRepositoryV2;
+    private GameAdapterRuntimeProfileResolver? _runtimeProfileResolver; private GameAdapterProfileV2Updater? _adapterProfileUpdater;
+    private PeldedexActivityRecorder? _activityRecorder;
 
     /// <summary>
     /// Catalog items use this limit. Adapter-plan adds instead use the limit in the signed
@@ -54,19 +54,19 @@ internal sealed partial class BuiltInGamePackageRegistry
         GameAdapterProfileV2Updater? adapterProfileUpdater = null,
         PeldedexActivityRecorder? activityRecorder = null)
     {
-        bsd = paths;
-        bse = profileStore;
-        bsf = runtimeStore;
-        bsg = installationStore;
-        bsh = supervisor;
-        bsi = onlineCatalog;
-        bsj = installationCoordinator;
-        bsk = settingsMaterializer;
-        bsl = publicationCheckpoint;
-        bsm = adapterRepositoryV2;
-        bsn = runtimeProfileResolver;
-        bso = adapterProfileUpdater;
-        bsp = activityRecorder;
+        _paths = paths;
+        _profileStore = profileStore;
+        _runtimeStore = runtimeStore;
+        _installationStore = installationStore;
+        _supervisor = supervisor;
+        _onlineCatalog = onlineCatalog;
+        _installationCoordinator = installationCoordinator;
+        _settingsMaterializer = settingsMaterializer;
+        _publicationCheckpoint = publicationCheckpoint;
+        _adapterRepositoryV2 = adapterRepositoryV2;
+        _runtimeProfileResolver = runtimeProfileResolver;
+        _adapterProfileUpdater = adapterProfileUpdater;
+        _activityRecorder = activityRecorder;
         _passwordGenerator = passwordGenerator ?? new CsprngGamePasswordGenerator();
     }
 
@@ -81,37 +81,37 @@ internal sealed partial class BuiltInGamePackageRegistry
         await _mutationGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            if (bsm is null) throw new InvalidOperationException("Signed adapter package updates are unavailable.");
-            var profile = await bse.GetAsync(profileId, cancellationToken).ConfigureAwait(false)
+            if (_adapterRepositoryV2 is null) throw new InvalidOperationException("Signed adapter package updates are unavailable.");
+            var profile = await _profileStore.GetAsync(profileId, cancellationToken).ConfigureAwait(false)
                 ?? throw new InvalidOperationException("The server profile no longer exists.");
             if (profile.SchemaVersion is not (1 or 2))
                 throw new InvalidOperationException("This server profile format is not supported by the signed adapter updater.");
-            var repository = await bsm.CheckAsync(cancellationToken).ConfigureAwait(false);
+            var repository = await _adapterRepositoryV2.CheckAsync(cancellationToken).ConfigureAwait(false);
             if (repository.RepositoryCheckState == GamePackageRepositoryCheckState.Failed)
                 throw new InvalidOperationException(repository.RepositoryStatusMessage);
             // When the repository reports a pending update token, that update is applied first, so
             // the package is looked up in the newest verified gallery rather than the stale one.
             var loaded = repository.ExpectedUpdateToken is null ? repository
-                : await bsm.ApplyAsync(repository.ExpectedUpdateToken, cancellationToken).ConfigureAwait(false);
+                : await _adapterRepositoryV2.ApplyAsync(repository.ExpectedUpdateToken, cancellationToken).ConfigureAwait(false);
             if (!loaded.Gallery.GalleryPlansByPackageId.TryGetValue(profile.Package.PackageId, out var package))
                 throw new InvalidOperationException("No compatible signed package is available for this server.");
 
             // The activity is begun only after the package has been found, so a rejected request
             // never leaves an open activity record.
-            var activity = bsp is null ? null : await bsp.BeginAsync(profile,
+            var activity = _activityRecorder is null ? null : await _activityRecorder.BeginAsync(profile,
                 PeldedexActivityOperation.Update, cancellationToken,
                 title: profile.DisplayName + " game package update",
                 message: $"Updating {profile.DisplayName}'s signed game package from {profile.Package.PackageVersion} to {package.Manifest.PackageVersion}.")
                 .ConfigureAwait(false);
             try
             {
-                var result = await bsh.ApplyAdapterPackageUpdateAsync(profileId, package, cancellationToken).ConfigureAwait(false);
-                if (activity is not null) await bsp!.CompleteOperationAsync(activity, result.Message).ConfigureAwait(false);
+                var result = await _supervisor.ApplyAdapterPackageUpdateAsync(profileId, package, cancellationToken).ConfigureAwait(false);
+                if (activity is not null) await _activityRecorder!.CompleteOperationAsync(activity, result.Message).ConfigureAwait(false);
                 return result;
             }
             catch (Exception exception) when (activity is not null)
             {
-                await bsp!.CompleteExceptionAsync(activity, exception).ConfigureAwait(false);
+                await _activityRecorder!.CompleteExceptionAsync(activity, exception).ConfigureAwait(false);
                 throw;
             }
         }
@@ -124,24 +124,24 @@ internal sealed partial class BuiltInGamePackageRegistry
 
     public async Task<GamePackageCatalogResult> GetCatalogAsync(CancellationToken cancellationToken)
     {
-        if (bsm is not null)
+        if (_adapterRepositoryV2 is not null)
         {
-            var state = await bsm.LoadAsync(cancellationToken).ConfigureAwait(false);
+            var state = await _adapterRepositoryV2.LoadAsync(cancellationToken).ConfigureAwait(false);
             return await PrepareSetupPortsAsync(CreateV2CatalogResult(state, false), cancellationToken).ConfigureAwait(false);
         }
-        var snapshot = await bsi.GetCachedAsync(cancellationToken).ConfigureAwait(false);
+        var snapshot = await _onlineCatalog.GetCachedAsync(cancellationToken).ConfigureAwait(false);
         var catalog = await BuildCatalogAsync(snapshot, cancellationToken).ConfigureAwait(false);
         return await PrepareSetupPortsAsync(catalog, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<GamePackageCatalogResult> RefreshCatalogAsync(CancellationToken cancellationToken)
     {
-        if (bsm is not null)
+        if (_adapterRepositoryV2 is not null)
         {
-            var state = await bsm.CheckAsync(cancellationToken).ConfigureAwait(false);
+            var state = await _adapterRepositoryV2.CheckAsync(cancellationToken).ConfigureAwait(false);
             return await PrepareSetupPortsAsync(CreateV2CatalogResult(state, true), cancellationToken).ConfigureAwait(false);
         }
-        var snapshot = await bsi.RefreshAsync(cancellationToken).ConfigureAwait(false);
+        var snapshot = await _onlineCatalog.RefreshAsync(cancellationToken).ConfigureAwait(false);
         var catalog = await BuildCatalogAsync(snapshot, cancellationToken).ConfigureAwait(false);
         return await PrepareSetupPortsAsync(catalog, cancellationToken).ConfigureAwait(false);
     }
@@ -149,14 +149,14 @@ internal sealed partial class BuiltInGamePackageRegistry
     public async Task<GamePackageCatalogResult> ApplyCatalogUpdateAsync(string expectedUpdateToken,
         CancellationToken cancellationToken)
     {
-        if (bsm is not null)
+        if (_adapterRepositoryV2 is not null)
         {
-            var result = await bsm.ApplyAsync(expectedUpdateToken, cancellationToken).ConfigureAwait(false);
-            if (bso is not null)
-                await bso.ApplyCompatibleCurrentPackagesAsync(result.Gallery.GalleryPlansByPackageId, cancellationToken, bsh).ConfigureAwait(false);
+            var result = await _adapterRepositoryV2.ApplyAsync(expectedUpdateToken, cancellationToken).ConfigureAwait(false);
+            if (_adapterProfileUpdater is not null)
+                await _adapterProfileUpdater.ApplyCompatibleCurrentPackagesAsync(result.Gallery.GalleryPlansByPackageId, cancellationToken, _supervisor).ConfigureAwait(false);
             return await PrepareSetupPortsAsync(CreateV2CatalogResult(result, true), cancellationToken).ConfigureAwait(false);
         }
-        var snapshot = await bsi.ApplyPendingAsync(expectedUpdateToken, cancellationToken).ConfigureAwait(false);
+        var snapshot = await _onlineCatalog.ApplyPendingAsync(expectedUpdateToken, cancellationToken).ConfigureAwait(false);
         var catalog = await BuildCatalogAsync(snapshot, cancellationToken).ConfigureAwait(false);
         return await PrepareSetupPortsAsync(catalog, cancellationToken).ConfigureAwait(false);
     }
@@ -170,9 +170,9 @@ internal sealed partial class BuiltInGamePackageRegistry
     {
         ArgumentNullException.ThrowIfNull(packageIds);
         IReadOnlyDictionary<string, string?> artwork = new Dictionary<string, string?>(StringComparer.Ordinal);
-        if (bsm is not null)
+        if (_adapterRepositoryV2 is not null)
         {
-            var state = await bsm.LoadAsync(cancellationToken).ConfigureAwait(false);
+            var state = await _adapterRepositoryV2.LoadAsync(cancellationToken).ConfigureAwait(false);
             artwork = state.Gallery.GalleryArtworkByPackageId.ToDictionary(
                 static pair => pair.Key, static pair => (string?)pair.Value, StringComparer.Ordinal);
         }
@@ -186,7 +186,7 @@ internal sealed partial class BuiltInGamePackageRegistry
     public async Task<GamePackageCatalogResult> PrepareGamePackageAsync(string packageId,
         CancellationToken cancellationToken, IOperationSteps? steps = null)
     {
-        var repository = bsm ?? throw new InvalidOperationException("Signed game packages are unavailable.");
+        var repository = _adapterRepositoryV2 ?? throw new InvalidOperationException("Signed game packages are unavailable.");
         var result = await repository.PrepareAsync(packageId, cancellationToken, steps).ConfigureAwait(false);
         return await PrepareSetupPortsAsync(CreateV2CatalogResult(result, true), cancellationToken).ConfigureAwait(false);
     }
@@ -194,7 +194,7 @@ internal sealed partial class BuiltInGamePackageRegistry
     private async Task<GamePackageCatalogResult> BuildCatalogAsync(OnlineGamePackageCatalogSnapshot snapshot,
         CancellationToken cancellationToken)
     {
-        var profiles = await bse.ListAsync(cancellationToken).ConfigureAwait(false);
+        var profiles = await _profileStore.ListAsync(cancellationToken).ConfigureAwait(false);
         var definitions = GetDefinitions().ToDictionary(
             static definition => definition.PackageId,
             StringComparer.Ordinal);
@@ -252,7 +252,7 @@ internal sealed partial class BuiltInGamePackageRegistry
                 InstallationRequired = installationState != GamePackageInstallationState.Installed,
                 SteamCmdInstallAvailable = true,
                 EstimatedRequiredDiskBytes = definition.MinimumInstallBytes,
-                AvailableDiskBytes = GetAvailableDiskBytes(bsd.RootDirectory),
+                AvailableDiskBytes = GetAvailableDiskBytes(_paths.RootDirectory),
                 MaximumInstances = MaximumInstancesPerBuiltInPackage,
                 CurrentInstances = currentInstances.Length,
                 CanAdd = canAdd,
@@ -352,15 +352,15 @@ internal sealed partial class BuiltInGamePackageRegistry
         await _mutationGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var publication = await bsh.ExecuteProfilePublicationAsync(async token =>
+            var publication = await _supervisor.ExecuteProfilePublicationAsync(async token =>
             {
-                var profiles = await bse.ListAsync(token).ConfigureAwait(false);
+                var profiles = await _profileStore.ListAsync(token).ConfigureAwait(false);
                 Peldedex.Core.Packages.CompiledGameAdapterPackageV2? adapterPlan = null;
                 ResolvedGameAdapterRuntimeProfile? resolvedForNativeSettings = null;
                 ServerProfile profile;
-                if (bsm is not null)
+                if (_adapterRepositoryV2 is not null)
                 {
-                    var state = await bsm.LoadAsync(token).ConfigureAwait(false);
+                    var state = await _adapterRepositoryV2.LoadAsync(token).ConfigureAwait(false);
                     if (!state.Gallery.GalleryPlansByPackageId.TryGetValue(payload.PackageId, out adapterPlan))
                         throw new InvalidOperationException("The requested game is not visible in the active signed package Gallery.");
                     // Capacity is counted over profiles read inside the publication callback while
@@ -372,7 +372,7 @@ internal sealed partial class BuiltInGamePackageRegistry
                         throw new InvalidOperationException("This signed package already has its supported " +
                             adapterPlan.Manifest.Presentation.DisplayName + " server capacity.");
                     profile = GameAdapterV2ProfileFactory.Create(adapterPlan, payload);
-                    var resolver = bsn ?? throw new InvalidOperationException("The signed package runtime resolver is unavailable.");
+                    var resolver = _runtimeProfileResolver ?? throw new InvalidOperationException("The signed package runtime resolver is unavailable.");
                     var resolved = await resolver.ResolveAsync(profile, token).ConfigureAwait(false);
                     if (resolved.CompiledPackageV2 is null)
                         throw new InvalidDataException("The selected signed package did not resolve to a declarative adapter plan.");
@@ -381,13 +381,13 @@ internal sealed partial class BuiltInGamePackageRegistry
                     TrustedProfileEquality.Ensure(resolved.Profile, profile, "new signed adapter profile");
                     profile = resolved.Profile;
                     adapterPlan = resolved.CompiledPackageV2;
-                    PortableSaveDirectoryChoices.RequireConfigured(bsd, resolved, token);
+                    PortableSaveDirectoryChoices.RequireConfigured(_paths, resolved, token);
                     resolvedForNativeSettings = resolved;
                 }
                 else
                 {
                     var definition = GetRequiredDefinition(payload.PackageId);
-                    var activeCatalog = await bsi.GetCachedAsync(token).ConfigureAwait(false);
+                    var activeCatalog = await _onlineCatalog.GetCachedAsync(token).ConfigureAwait(false);
                     if (!activeCatalog.IsVerified || !activeCatalog.Packages.Any(package =>
                         package.Visible && string.Equals(package.PackageId, definition.PackageId, StringComparison.Ordinal)))
                         throw new InvalidOperationException("The requested game is not visible in the current verified online or cached package catalog.");
@@ -425,25 +425,25 @@ internal sealed partial class BuiltInGamePackageRegistry
                     && ConsoleOwnerGameProfileHoldGuard.RequireSelectedDeclaration(resolvedForNativeSettings);
                 // The runtime state and install status are written before the profile itself, so
                 // the cleanup below has a known set of files to remove if the profile save fails.
-                await bsf.SaveAsync(ServerStatus.Stopped(profile.Id), token).ConfigureAwait(false);
+                await _runtimeStore.SaveAsync(ServerStatus.Stopped(profile.Id), token).ConfigureAwait(false);
                 var installation = CreatePhysicalInstallationStatus(profile,
                     adapterPlan?.Manifest.Presentation.EstimatedRequiredDiskBytes
                     ?? GetRequiredInstallBytes(profile.Package.PackageId));
-                await bsg.SaveAsync(installation, token).ConfigureAwait(false);
+                await _installationStore.SaveAsync(installation, token).ConfigureAwait(false);
                 try
                 {
-                    await bse.SaveAsync(profile, token).ConfigureAwait(false);
+                    await _profileStore.SaveAsync(profile, token).ConfigureAwait(false);
                     // Settings are written only when the executable is already present and the
                     // owner-hold guard has not prepared them; otherwise they are left for a later
                     // step.
-                    if (bsk is not null && installation.State == GamePackageInstallationState.Installed && !ownerPreparedSettings)
-                        await bsk.MaterializeAsync(profile, token).ConfigureAwait(false);
+                    if (_settingsMaterializer is not null && installation.State == GamePackageInstallationState.Installed && !ownerPreparedSettings)
+                        await _settingsMaterializer.MaterializeAsync(profile, token).ConfigureAwait(false);
                 }
                 catch
                 {
-                    TryDelete(bsd.GetProfilePath(profile.Id));
-                    TryDelete(bsd.GetServerRuntimeStatePath(profile.Id));
-                    TryDelete(bsd.GetGamePackageInstallationStatePath(profile.Id));
+                    TryDelete(_paths.GetProfilePath(profile.Id));
+                    TryDelete(_paths.GetServerRuntimeStatePath(profile.Id));
+                    TryDelete(_paths.GetGamePackageInstallationStatePath(profile.Id));
                     throw;
                 }
 
@@ -451,12 +451,12 @@ internal sealed partial class BuiltInGamePackageRegistry
                 var queued = false;
                 try
                 {
-                    if (bsl is not null)
-                        await bsl.ProfilePublishedAsync(profile, token).ConfigureAwait(false);
+                    if (_publicationCheckpoint is not null)
+                        await _publicationCheckpoint.ProfilePublishedAsync(profile, token).ConfigureAwait(false);
                     // The profile is already saved and published at this point, so an install
                     // failure below is recorded as a Failed status rather than thrown; the add
                     // itself still succeeds.
-                    if (bsj is not null)
+                    if (_installationCoordinator is not null)
                     {
                         // The creation pipeline still owns the profile lifecycle gate.
                         // Queue the wrapper directly; calling the public or service
@@ -464,7 +464,7 @@ internal sealed partial class BuiltInGamePackageRegistry
                         // cancel an otherwise valid download.
                         try
                         {
-                            var start = await bsj.StartWhileLifecycleHeldAsync(profile, token, activity).ConfigureAwait(false);
+                            var start = await _installationCoordinator.StartWhileLifecycleHeldAsync(profile, token, activity).ConfigureAwait(false);
                             queuedStatus = start.Status;
                             queued = start.Status.State == GamePackageInstallationState.Installing;
                         }
@@ -477,7 +477,7 @@ internal sealed partial class BuiltInGamePackageRegistry
                                 CompletedAtUtc = DateTimeOffset.UtcNow,
                                 Message = BoundInstallFailure(exception)
                             };
-                            await bsg.SaveAsync(queuedStatus, token).ConfigureAwait(false);
+                            await _installationStore.SaveAsync(queuedStatus, token).ConfigureAwait(false);
                         }
                     }
                 }
@@ -494,7 +494,7 @@ internal sealed partial class BuiltInGamePackageRegistry
                     // Saved with CancellationToken.None because the token is already cancelled,
                     // and the Failed status must still be stored so the profile does not appear
                     // stuck.
-                    await bsg.SaveAsync(queuedStatus, CancellationToken.None).ConfigureAwait(false);
+                    await _installationStore.SaveAsync(queuedStatus, CancellationToken.None).ConfigureAwait(false);
                 }
                 return new AddPublication(profile, queuedStatus, queued);
             }, cancellationToken).ConfigureAwait(false);
@@ -512,15 +512,15 @@ internal sealed partial class BuiltInGamePackageRegistry
         CancellationToken cancellationToken)
     {
         ServerProfileValidator.ValidateAndThrow(profile);
-        if (bsj is not null)
+        if (_installationCoordinator is not null)
         {
-            var coordinatedStatus = await bsj.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
+            var coordinatedStatus = await _installationCoordinator.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
             return coordinatedStatus.Status;
         }
         long requiredBytes;
         if (profile.SchemaVersion == 2)
         {
-            var resolver = bsn ?? throw new InvalidOperationException("The signed package runtime resolver is unavailable.");
+            var resolver = _runtimeProfileResolver ?? throw new InvalidOperationException("The signed package runtime resolver is unavailable.");
             var resolved = await resolver.ResolveAsync(profile, cancellationToken).ConfigureAwait(false);
             var plan = resolved.CompiledPackageV2 ?? throw new InvalidDataException("The signed package profile has no resolved declarative adapter plan.");
             requiredBytes = plan.Manifest.Presentation.EstimatedRequiredDiskBytes;
@@ -531,7 +531,7 @@ internal sealed partial class BuiltInGamePackageRegistry
             TrustedServerProfile.Validate(profile);
             requiredBytes = GetRequiredInstallBytes(profile.Package.PackageId);
         }
-        var status = await bsg.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
+        var status = await _installationStore.GetAsync(profile.Id, cancellationToken).ConfigureAwait(false);
         // An in-progress download is reported as it is, without looking for the executable, since
         // a partial install may already contain it.
         if (status is not null && status.State == GamePackageInstallationState.Installing)
@@ -541,7 +541,7 @@ internal sealed partial class BuiltInGamePackageRegistry
 
         // A stored Installed or Failed status is kept only when it agrees with the file on disk;
         // in every other case a fresh status is built from the file check.
-        if (File.Exists(bsd.ResolveRootRelative(profile.Launch.ExecutableRelativePath)))
+        if (File.Exists(_paths.ResolveRootRelative(profile.Launch.ExecutableRelativePath)))
         {
             return status?.State == GamePackageInstallationState.Installed
                 ? status
@@ -577,7 +577,7 @@ internal sealed partial class BuiltInGamePackageRegistry
         ServerProfile profile,
         long estimatedRequiredDiskBytes)
     {
-        var executablePath = bsd.ResolveRootRelative(profile.Launch.ExecutableRelativePath);
+        var executablePath = _paths.ResolveRootRelative(profile.Launch.ExecutableRelativePath);
         var installed = File.Exists(executablePath);
         return new GamePackageInstallationStatus
         {
@@ -592,13 +592,13 @@ internal sealed partial class BuiltInGamePackageRegistry
                 : "The package has not been installed at its portable path.",
             InstalledPackageVersion = profile.Package.PackageVersion,
             EstimatedRequiredDiskBytes = estimatedRequiredDiskBytes,
-            AvailableDiskBytesAtPreflight = GetAvailableDiskBytes(bsd.RootDirectory)
+            AvailableDiskBytesAtPreflight = GetAvailableDiskBytes(_paths.RootDirectory)
         };
     }
 
     private GamePackageInstallationState GetPhysicalInstallationState(string executableRelativePath)
     {
-        return File.Exists(bsd.ResolveRootRelative(executableRelativePath))
+        return File.Exists(_paths.ResolveRootRelative(executableRelativePath))
             ? GamePackageInstallationState.Installed
             : GamePackageInstallationState.NotInstalled;
     }
@@ -1041,7 +1041,7 @@ internal sealed partial class BuiltInGamePackageRegistry
     {
         try
         {
-            var profiles = await bse.ListAsync(token).ConfigureAwait(false);
+            var profiles = await _profileStore.ListAsync(token).ConfigureAwait(false);
             var reservations = await ReadSetupPortReservationsAsync(profiles, token).ConfigureAwait(false);
             return catalog with
             {
@@ -1096,7 +1096,7 @@ internal sealed partial class BuiltInGamePackageRegistry
             token.ThrowIfCancellationRequested();
             if (profile.SchemaVersion == 2)
             {
-                var resolver = bsn ?? throw new InvalidOperationException("Installed port verification is unavailable.");
+                var resolver = _runtimeProfileResolver ?? throw new InvalidOperationException("Installed port verification is unavailable.");
                 var resolved = await resolver.ResolveAsync(profile, token).ConfigureAwait(false);
                 ranges.AddRange(ProfileSetupPortRanges(resolved.Profile,
                     resolved.CompiledPackageV2 ?? throw new InvalidDataException("Installed port plan missing.")));
