@@ -174,12 +174,12 @@ sealed class ConsoleOwnerFrozenLaunchPlan {
             pins.Add(payload);
             var reader = new WindowsKernelProcessIdentityReader();
             using var self = reader.Open(checked((uint)Environment.ProcessId));
-            var sf = self.ReadIdentity();
+            var selfIdentity = self.ReadIdentity();
             var owner = new ConsoleOwnerProcessIdentity(
-                sf.ProcessId, sf.StartedAtFileTimeUtc, sf.SessionId, sf.ExecutablePath);
+                selfIdentity.ProcessId, selfIdentity.StartedAtFileTimeUtc, selfIdentity.SessionId, selfIdentity.ExecutablePath);
             // The owner is this process itself. It must be running the image held by the retained
             // payload, in the Windows session the binding names.
-            if (!sf.IsRunning || !string.Equals(owner.Image, payload.Executable, StringComparison.OrdinalIgnoreCase) ||
+            if (!selfIdentity.IsRunning || !string.Equals(owner.Image, payload.Executable, StringComparison.OrdinalIgnoreCase) ||
                 owner.WindowsSession != binding.WindowsSession)
                 throw new UnauthorizedAccessException("Game owner is not the signed retained image.");
             pins.Add(ConsoleOwnerPeerLease.RequireExact(owner.Pid, owner, reader));

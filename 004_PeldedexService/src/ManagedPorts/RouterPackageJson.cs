@@ -43,7 +43,7 @@ internal static class RouterPackageJson
                 }
             }
 
-            if (node is not JsonObject obj2 || !obj2.TryGetPropertyValue(segment, out node))
+            if (node is not JsonObject container || !container.TryGetPropertyValue(segment, out node))
             {
                 return null;
             }

@@ -269,8 +269,8 @@ internal sealed partial class PeldedexSettingsBackupCoordinator
         if (source.OffsiteTarget is { } target)
         {
             var offsite = _offsite() ?? throw new InvalidOperationException("Offsite backups are not available in this Peldedex Service.");
-            var text2 = await offsite.FetchPeldedexSettingsAsync(target, source.BackupId!, cancellationToken).ConfigureAwait(false);
-            var content = PeldedexSettingsBackupFile.Read(text2);
+            var fetchedText = await offsite.FetchPeldedexSettingsAsync(target, source.BackupId!, cancellationToken).ConfigureAwait(false);
+            var content = PeldedexSettingsBackupFile.Read(fetchedText);
             // The fetched content must carry the id that was asked for, or it is rejected.
             if (content.BackupId != source.BackupId)
             {

@@ -464,12 +464,12 @@ internal sealed class PipeHandlerContext
     {
         // A DHCP reservation refusal logs its public summary instead of the
         // exception itself.
-        if (exception is DhcpReservationGuardException drgNote)
+        if (exception is DhcpReservationGuardException refusal)
         {
             // Only the refusal's public summary is logged, without the exception object or its
             // stack trace.
-            Logger.LogError("Activity operation {Operation} stopped: {Summary}", activity.Operation, drgNote.PublicSummary);
-            await ActivityRecorder.CompleteExceptionAsync(activity, drgNote).ConfigureAwait(false);
+            Logger.LogError("Activity operation {Operation} stopped: {Summary}", activity.Operation, refusal.PublicSummary);
+            await ActivityRecorder.CompleteExceptionAsync(activity, refusal).ConfigureAwait(false);
             return;
         }
         // Every other failure is logged in full, with the profile id, before the row is closed.
