@@ -1,4 +1,4 @@
-// Routes of Program.6.cs that no Service operation serves, checked against the Service's handler table
+// Routes of Program.Main.cs that no Service operation serves, checked against the Service's handler table
 // (Pipe/PipeOperationTable.cs and the *PipeHandlers.cs families): clearing one staged mod change by its
 // id or every staged change of every server (the Service discards only one server's staged set), reverting
 // one staged mod file, uploading a mod file's bytes (the Service imports a pack from a path), the server

@@ -14,7 +14,7 @@ using Peldedex.Web;
 namespace Peldedex.Tests.Web;
 
 /// <summary>
-/// The Web as Program.6 builds it, with the Service absent: the client's pipe exchange fails the
+/// The Web as Program.Main.cs builds it, with the Service absent: the client's pipe exchange fails the
 /// way a missing pipe does. A remote caller is made by setting the connection's remote address.
 /// </summary>
 public sealed class WebAppTests
