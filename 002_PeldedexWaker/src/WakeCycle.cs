@@ -145,7 +145,7 @@ public sealed partial class WakeCycle
                 };
                 if (error is null)
                 {
-                    report["packets"] = 3;
+                    report["packets"] = MagicPacket.Repeats;
                 }
                 else
                 {
