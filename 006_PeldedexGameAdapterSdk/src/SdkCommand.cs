@@ -48,10 +48,10 @@ internal static partial class SdkCommand
         if(signed){var result=GameAdapterPackageV2Compiler.Compile(GameAdapterPackageV2Codec.VerifyArchive(bytes,new OfficialPublicTrust(),host));manifest=result.Manifest;}
         else {manifest=ParseStrict<GameAdapterPackageV2Manifest>(bytes,262_144);GameAdapterPackageV2Compiler.ValidateAuthoringManifestAndThrow(manifest);}
         // The hash covers the raw input bytes, including any BOM, not the parsed manifest.
-        var ids=Convert.ToHexStringLower(SHA256.HashData(bytes));
+        var inputSha256=Convert.ToHexStringLower(SHA256.HashData(bytes));
         // Both bounds are inclusive, and a null maximum leaves the upper end open.
         bool hostCompatible=host>=ParseVersion(manifest.MinimumPeldedexVersion)&&(manifest.MaximumPeldedexVersion is null||host<=ParseVersion(manifest.MaximumPeldedexVersion));
-        var ledger=VerificationLedger.Build(ids,evidence);
+        var ledger=VerificationLedger.Build(inputSha256,evidence);
         var passwordSettings=manifest.Settings.Where(setting=>setting.Kind==GameAdapterSettingKind.Password).ToArray();
         // Any secret setting without a RandomPassword default, or with a MaximumLength below 12,
         // makes the whole policy unsafe.
@@ -61,8 +61,7 @@ internal static partial class SdkCommand
         var passwordPolicy=new DeclarationPolicyCheck(passwordSettings.Length==0||unsafePasswordDefault?"Not Verified":"Verified","DeclarationOnly",passwordSettings.Length==0?"No password fields declared; this does not waive V03.":unsafePasswordDefault?"V2FC new Setup requires RandomPassword with MaximumLength at least 12. Existing and explicit values are not changed.":"Declared new Setup defaults support ChangeMe plus four cryptographically selected digits. This does not verify native credentials or secret isolation.");
         // An unsafe default overrides the V03 ledger row regardless of the evidence.
         if(unsafePasswordDefault)ledger=[.. ledger.Select(row=>row.Id=="V03"?row with{Status="Not Verified",Reason=passwordPolicy.Reason,Assurance="DeclarationPolicyNotVerified"}:row)];
-        var report=new SdkReport("Validated", signed?"SignedPackage":"UnsignedAuthorLint", ids, manifest.PackageId, manifest.PackageVersion, host.ToString(), true, signed, signed, hostCompatible, false, false, false, "Author claims are not independently verified; references are not opened or executed.", CapabilityChecks(manifest), ledger, passwordPolicy){AuthorContractChecked=true};
-        return report;
+        return new SdkReport("Validated", signed?"SignedPackage":"UnsignedAuthorLint", inputSha256, manifest.PackageId, manifest.PackageVersion, host.ToString(), true, signed, signed, hostCompatible, false, false, false, "Author claims are not independently verified; references are not opened or executed.", CapabilityChecks(manifest), ledger, passwordPolicy){AuthorContractChecked=true};
     }
     internal static T ParseStrict<T>(byte[] bytes,int maximum)
     {
