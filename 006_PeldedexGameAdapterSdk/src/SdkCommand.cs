@@ -35,7 +35,7 @@ internal static partial class SdkCommand
         // undefined build of -1 clamped to 0.
         var host=values.TryGetValue("--host-version",out var hostText)?ParseVersion(hostText):new Version(assemblyVersion.Major,assemblyVersion.Minor,Math.Max(0,assemblyVersion.Build));
         // Archives may be up to 1 MiB, manifests 256 KiB and fixture files 64 KiB.
-        var report=SdkFixtureRunner.Run(ReadBounded(values[archive?"--archive":"--manifest"],archive?1_048_576:262_144),archive,host,ReadBounded(fixturesPath,65_536));
+        var report=SdkFixtureRunner.Run(ReadBounded(values[archive?"--archive":"--manifest"],archive?1_048_576:262_144),archive,host,ReadBounded(fixturesPath,SdkFixtureRunner.MaximumFixtureBytes));
         Write(output,report);
         // Exit code 0 means the fixtures passed; any other state gives 1.
         return report.State=="Passed"?0:1;
