@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Peldedex.Tests.Service;
 
-// SV3 watchdogs: the Icarus Steam-registration watchdog asks for a restart only after
+// Watchdogs: the Icarus Steam-registration watchdog asks for a restart only after
 // back-to-back confirmed failures, and never on an ambiguous log.
 public class IcarusRegistrationWatchdogTests
 {

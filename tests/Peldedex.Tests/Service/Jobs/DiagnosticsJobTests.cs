@@ -5,7 +5,7 @@ using Peldedex.Service.Activity;
 
 namespace Peldedex.Tests.Service.Jobs;
 
-/// <summary>SV19 through the pipe: a diagnostics bundle, its live progress and Activity row, and stopping.</summary>
+/// <summary>Diagnostics through the pipe: a diagnostics bundle, its live progress and Activity row, and stopping.</summary>
 public sealed class DiagnosticsJobTests
 {
     [Fact]

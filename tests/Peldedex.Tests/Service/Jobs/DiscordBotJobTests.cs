@@ -21,7 +21,7 @@ using Peldedex.Service.Supervisor;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV13 Discord bot through the Service as its start composes it; Discord's REST API is a stand-in on
+/// The Discord bot through the Service as its start composes it; Discord's REST API is a stand-in on
 /// 127.0.0.1 reached through the coordinator's TestHandler. The bot token, webhook and allowed users
 /// are saved into the protected secret store, and the end-to-end test polls with them.
 /// </summary>

@@ -7,7 +7,7 @@ using Peldedex.Service.Pipe;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV20 through the pipe. Linking keeps a new device key, protected for the current user, before the
+/// Feedback through the pipe. Linking keeps a new device key, protected for the current user, before the
 /// feedback server is asked; that server (portal.example) cannot be reached from here.
 /// </summary>
 public sealed class FeedbackJobTests

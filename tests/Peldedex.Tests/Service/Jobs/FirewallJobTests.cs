@@ -6,7 +6,7 @@ using Peldedex.Service.Hosting;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV10. Windows Firewall, the elevated broker's approval prompt and Task Scheduler are hosts
+/// Windows Firewall, the elevated broker's approval prompt and Task Scheduler are hosts
 /// that don't run here: what runs is the admission of the changes and the checks made before
 /// the broker would be started.
 /// </summary>

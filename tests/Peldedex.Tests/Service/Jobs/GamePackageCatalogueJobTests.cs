@@ -4,7 +4,7 @@ using Peldedex.Core.Packages;
 
 namespace Peldedex.Tests.Service.Jobs;
 
-/// <summary>SV18, the game package catalogue: the signed repository stands in at the configured catalogue address.</summary>
+/// <summary>The game package catalogue: the signed repository stands in at the configured catalogue address.</summary>
 public sealed class GamePackageCatalogueJobTests
 {
     [Fact]

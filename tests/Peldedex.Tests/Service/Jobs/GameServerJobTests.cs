@@ -8,7 +8,7 @@ using Peldedex.Core.Runtime;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV2 to SV5 through their operations, on a server of the signed test game. The game's own server
+/// The game server jobs through their operations, on a server of the signed test game. The game's own server
 /// process and SteamCMD are hosts and are not reached.
 /// </summary>
 public sealed class GameServerJobTests

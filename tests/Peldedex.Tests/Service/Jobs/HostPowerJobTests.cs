@@ -10,7 +10,7 @@ using Peldedex.Stubs;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV15. Windows power management is the host: PowerCfg, the waitable wake timer and the sleep
+/// Windows power management is the host: PowerCfg, the waitable wake timer and the sleep
 /// request are replaced by stand-ins that keep the plan's settings the way Windows does (PowerCfg's
 /// and the wake timer's are those the start hands in off Windows, in stubs/).
 /// </summary>

@@ -5,7 +5,7 @@ namespace Peldedex.Tests.Service.Jobs;
 
 public sealed class HostSettingsJobTests
 {
-    /// <summary>SV21: each host toggle is saved through its operation and read back the same way.</summary>
+    /// <summary>Each host toggle is saved through its operation and read back the same way.</summary>
     [Fact]
     public async Task TheHostTogglesAreSavedAndReadBack()
     {

@@ -4,7 +4,7 @@ using Peldedex.Core.Ipc;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV6 local backups. Taking, restoring and exporting a backup check that no game process writes the
+/// Local backups. Taking, restoring and exporting a backup check that no game process writes the
 /// save folder first (Windows process queries), so they are checked by reading only; the catalog and
 /// the download run here.
 /// </summary>

@@ -7,7 +7,7 @@ using Peldedex.Service.ManagedPorts;
 
 namespace Peldedex.Tests.Service.Jobs;
 
-/// <summary>SV11. The home router is a UPnP gateway stand-in on 127.0.0.1, reached through the transport's search port.</summary>
+/// <summary>The home router is a UPnP gateway stand-in on 127.0.0.1, reached through the transport's search port.</summary>
 public sealed class ManagedPortsJobTests : IDisposable
 {
     private readonly UpnpIgdTests.GatewayStandIn _gateway = new();

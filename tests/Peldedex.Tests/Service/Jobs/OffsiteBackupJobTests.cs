@@ -4,7 +4,7 @@ using Peldedex.Core.Ipc;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV9 offsite backups. The local-folder place must be a Windows path on another drive than Peldedex,
+/// Offsite backups. The local-folder place must be a Windows path on another drive than Peldedex,
 /// which no folder made here is, and S3/B2 want https hosts; so the passes that copy and the restore
 /// from an offsite copy are checked by reading only, and the settings, status, listing and finding run here.
 /// </summary>

@@ -13,7 +13,7 @@ using Peldedex.Service.Updates;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV18 through the pipe. The setting points the update feed at this machine, where a stand-in
+/// Peldedex updates through the pipe. The setting points the update feed at this machine, where a stand-in
 /// answers with a manifest the pinned publisher key did not sign.
 /// </summary>
 public sealed class PeldedexUpdateJobTests

@@ -17,7 +17,7 @@ using static Peldedex.Tests.Service.RemotePortalClientTests;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV12 and SV16. The portal is a stand-in on 127.0.0.1 (HTTPS with its own certificate, reached
+/// The portal is a stand-in on 127.0.0.1 (HTTPS with its own certificate, reached
 /// through the client's handler); this PC's network adapter is a Windows host and gets a plain
 /// stand-in.
 /// </summary>

@@ -9,7 +9,7 @@ using Peldedex.Service.Mods;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV17 mods on a server of a package that takes Modrinth mods, with Modrinth served on 127.0.0.1.
+/// Mods on a server of a package that takes Modrinth mods, with Modrinth served on 127.0.0.1.
 /// Applying backs up the world before it places the files, and that backup first asks the Windows
 /// kernel whether a game process writes the save folder, which fails here: the test checks the
 /// staging, the download and the recorded change; placing the files in the server folder is

@@ -4,7 +4,7 @@ using Peldedex.Core.Mods;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV17 mods through the composed Service: the stage, apply and rollback requests are sent as the
+/// Mods through the composed Service: the stage, apply and rollback requests are sent as the
 /// Desktop sends them, across the pipe's wire rules, and reach the mod coordinator, which answers
 /// for a server it does not hold. A staged and applied mod on a server is ServerModsApplyJobTests.
 /// </summary>

@@ -5,7 +5,7 @@ using Peldedex.Core.Ipc;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV1 shutdown modes beyond ShutdownServiceAndGames (which ServiceStartTests ends a process with):
+/// Shutdown modes beyond ShutdownServiceAndGames (which ServiceStartTests ends a process with):
 /// the retired operation, the replacement request's rules, and an accepted terminal shutdown.
 /// </summary>
 public sealed class ServiceShutdownJobTests

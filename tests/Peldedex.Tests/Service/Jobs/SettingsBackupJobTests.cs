@@ -10,7 +10,7 @@ using Peldedex.Service.PeldedexSettings;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV24 through the pipe. The Service keeps the restore phrase protected for the current user; a
+/// Settings backups through the pipe. The Service keeps the restore phrase protected for the current user; a
 /// backup made by another installation is opened and restored.
 /// </summary>
 public sealed class SettingsBackupJobTests : IDisposable

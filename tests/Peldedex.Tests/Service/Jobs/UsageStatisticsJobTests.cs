@@ -4,7 +4,7 @@ using Peldedex.Service.Hosting;
 
 namespace Peldedex.Tests.Service.Jobs;
 
-/// <summary>SV22 through the pipe: the answer is asked for, kept, and the report previewed; only the Desktop may change it.</summary>
+/// <summary>Usage statistics through the pipe: the answer is asked for, kept, and the report previewed; only the Desktop may change it.</summary>
 public sealed class UsageStatisticsJobTests
 {
     [Fact]

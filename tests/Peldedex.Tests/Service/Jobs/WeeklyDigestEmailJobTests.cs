@@ -11,7 +11,7 @@ using Peldedex.Service.Notifications;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV14 weekly digest and email through the composed Service. What runs here stops short of a mail
+/// The weekly digest and email through the composed Service. What runs here stops short of a mail
 /// server: composing the week reads the host's power plan through powercfg (Windows). The test email
 /// goes from the saved settings, password protected for the current user, to a mail-server stand-in
 /// on 127.0.0.1, up to the TLS it insists on.

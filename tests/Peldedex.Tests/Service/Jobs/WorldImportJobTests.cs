@@ -5,7 +5,7 @@ using Peldedex.Core.Persistence;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV7 world import. Discovery, preview and import of a portable save first make sure no game
+/// World import. Discovery, preview and import of a portable save first make sure no game
 /// process writes the save folder (SignedSaveWriterGuard asks the Windows kernel), so a full import
 /// is checked by reading only; the refusal that comes before that step runs here.
 /// </summary>

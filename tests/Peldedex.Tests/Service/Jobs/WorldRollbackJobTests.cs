@@ -3,7 +3,7 @@ using Peldedex.Core.Ipc;
 namespace Peldedex.Tests.Service.Jobs;
 
 /// <summary>
-/// SV8 world rollback. Rolling back stops the server and swaps the save folder under the Windows
+/// World rollback. Rolling back stops the server and swaps the save folder under the Windows
 /// process checks, so RollBackWorld is checked by reading only (WorldRollbackTests covers its order).
 /// </summary>
 public sealed class WorldRollbackJobTests

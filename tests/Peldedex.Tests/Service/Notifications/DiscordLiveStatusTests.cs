@@ -6,7 +6,7 @@ using Peldedex.Service.Notifications;
 namespace Peldedex.Tests.Service.Notifications;
 
 /// <summary>
-/// SV13 live status: one card per destination, posted once and edited in place, through the
+/// Discord live status: one card per destination, posted once and edited in place, through the
 /// publisher's transport seam.
 /// </summary>
 public sealed class DiscordLiveStatusTests : IDisposable
