@@ -1,16 +1,12 @@
-using System.Collections.Generic;
-using System.Text.Json;
-using Peldedex.Core.Persistence;
+using Peldedex.Core.Configuration;
 
 namespace Peldedex.Core.Activity;
 
-/// <summary>Schema-versioned root of the activity ledger.</summary>
+/// <summary>
+/// On-disk container for activity items, versioned with the same schema constant as each item.
+/// </summary>
 internal sealed record PeldedexActivityLedger
 {
-    /// <summary>
-    /// System.Text.Json keeps these defaults when a field is absent, so a bare ledger reads as
-    /// version 1 with no activity.
-    /// </summary>
-    public int SchemaVersion { get; init; } = 1;
+    public int SchemaVersion { get; init; } = SchemaVersions.PeldedexActivity;
     public IReadOnlyList<PeldedexActivityItem> Activities { get; init; } = [];
 }

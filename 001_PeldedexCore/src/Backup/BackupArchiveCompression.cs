@@ -2,11 +2,10 @@ using System.IO.Compression;
 
 namespace Peldedex.Core.Backup;
 
-/// <summary>The compression level used for backup archives.</summary>
-public static class BackupArchiveCompression
+internal static class BackupArchiveCompression
 {
     /// <summary>
-    /// This one level is used for every backup archive. It favours speed over size.
+    /// Fastest trades archive size for shorter backup time.
     /// </summary>
     public const CompressionLevel Level = CompressionLevel.Fastest;
 }

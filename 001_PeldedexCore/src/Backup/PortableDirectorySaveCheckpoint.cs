@@ -1,15 +1,14 @@
 namespace Peldedex.Core.Backup;
 
 /// <summary>
-/// This has one more step than the transaction phases: ProfileSelectionPublished comes after
-/// JournalCommitted.
+/// Ordered steps of a directory save; recovery relies on this order, so keep values ascending.
 /// </summary>
 internal enum PortableDirectorySaveCheckpoint
 {
-    JournalStaging,
-    JournalPrepared,
-    OriginalDirectoryMoved,
-    NewDirectoryPublished,
-    JournalCommitted,
-    ProfileSelectionPublished,
+    JournalStaging = 0,
+    JournalPrepared = 1,
+    OriginalDirectoryMoved = 2,
+    NewDirectoryPublished = 3,
+    JournalCommitted = 4,
+    ProfileSelectionPublished = 5
 }

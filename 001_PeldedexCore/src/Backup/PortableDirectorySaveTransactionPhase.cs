@@ -1,13 +1,13 @@
 namespace Peldedex.Core.Backup;
 
 /// <summary>
-/// Values are implicit from position, 0 to 4. Reordering the members changes them.
+/// Coarser phases than the checkpoints; order matters for resuming.
 /// </summary>
 internal enum PortableDirectorySaveTransactionPhase
 {
-    Staging,
-    Prepared,
-    OriginalMoved,
-    Published,
-    Committed,
+    Staging = 0,
+    Prepared = 1,
+    OriginalMoved = 2,
+    Published = 3,
+    Committed = 4
 }

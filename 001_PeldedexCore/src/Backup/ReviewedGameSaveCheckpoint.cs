@@ -1,13 +1,13 @@
 namespace Peldedex.Core.Backup;
 
 /// <summary>
-/// Values are implicit from position. Reordering the members changes every later value.
+/// Ascending order matches the sequence of moves during a save.
 /// </summary>
 internal enum ReviewedGameSaveCheckpoint
 {
-    JournalStaging,
-    JournalPrepared,
-    OriginalDatasetMoved,
-    NewDatasetPublished,
-    JournalCommitted,
+    JournalStaging = 0,
+    JournalPrepared = 1,
+    OriginalDatasetMoved = 2,
+    NewDatasetPublished = 3,
+    JournalCommitted = 4
 }

@@ -1,11 +1,11 @@
 namespace Peldedex.Core.Backup;
 
 /// <summary>
-/// Values are implicit, 0 to 2. Append new kinds so existing values stay the same.
+/// Persisted by number; append new kinds at the end.
 /// </summary>
 internal enum ReviewedGameSaveKind
 {
-    Valheim,
-    Icarus,
-    Conan,
+    Valheim = 0,
+    Icarus = 1,
+    Conan = 2
 }

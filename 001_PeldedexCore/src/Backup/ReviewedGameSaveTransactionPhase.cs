@@ -1,13 +1,12 @@
 namespace Peldedex.Core.Backup;
 
 /// <summary>
-/// RolledBack sits between Prepared and Committed, so the values do not follow a single forward
-/// path.
+/// RolledBack and Committed are both terminal phases.
 /// </summary>
 internal enum ReviewedGameSaveTransactionPhase
 {
-    Staging,
-    Prepared,
-    RolledBack,
-    Committed,
+    Staging = 0,
+    Prepared = 1,
+    RolledBack = 2,
+    Committed = 3
 }

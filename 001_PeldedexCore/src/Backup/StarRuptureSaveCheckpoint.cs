@@ -1,12 +1,12 @@
 namespace Peldedex.Core.Backup;
 
 /// <summary>
-/// There is no staging step here: Prepared is the first member and has value 0.
+/// Starts at Prepared with no staging step; keep order ascending.
 /// </summary>
 internal enum StarRuptureSaveCheckpoint
 {
-    Prepared,
-    OriginalMoved,
-    Published,
-    Committed,
+    Prepared = 0,
+    OriginalMoved = 1,
+    Published = 2,
+    Committed = 3
 }

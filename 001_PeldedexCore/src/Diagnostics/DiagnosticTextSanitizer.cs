@@ -6,104 +6,114 @@ namespace Peldedex.Core.Diagnostics;
 public static partial class DiagnosticTextSanitizer
 {
     public const string RedactedLine = "[REDACTED: diagnostic line contained sensitive material]";
+    /// <summary>
+    /// Sanitize caps output at 128 KiB (131072 characters) and 1024 lines; SanitizeComplete lifts
+    /// both limits.
+    /// </summary>
     private const int MaximumCharacters = 128 * 1024;
     private const int MaximumLines = 1024;
-
+    /// <summary>
+    /// Matched case-insensitively as substrings, so "Passwords" or "DISCORD" redact a whole line,
+    /// including harmless ones.
+    /// </summary>
     private static readonly string[] SensitiveTerms =
     [
-        "password", "passwd", "pwd", "secret", "token", "credential", "authorization", "cookie",
-        "api key", "apikey", "api_key", "private key", "game id", "gameid", "join code", "discord",
+        "password", "passwd", "pwd", "secret", "token", "credential", "authorization",
+        "cookie", "api key", "apikey", "api_key", "private key", "game id", "gameid",
+        "join code", "discord"
     ];
 
-    public static string Sanitize(string text, IReadOnlyCollection<string>? exactSensitiveValues = null) =>
+    public static string Sanitize(
+        string? text,
+        IReadOnlyCollection<string>? exactSensitiveValues = null) =>
         SanitizeCore(text, exactSensitiveValues, MaximumCharacters, MaximumLines);
 
-    // Same redaction without the character and line limits.
-    public static string SanitizeComplete(string text, IReadOnlyCollection<string>? exactSensitiveValues = null) =>
+    public static string SanitizeComplete(
+        string? text,
+        IReadOnlyCollection<string>? exactSensitiveValues = null) =>
         SanitizeCore(text, exactSensitiveValues, int.MaxValue, int.MaxValue);
 
     private static string SanitizeCore(
-        string text,
+        string? text,
         IReadOnlyCollection<string>? exactSensitiveValues,
         int maximumCharacters,
         int maximumLines)
     {
         if (string.IsNullOrEmpty(text))
-        {
             return string.Empty;
-        }
 
-        // CRLF is replaced before lone CR, so each line break splits exactly once.
-        var normalized = text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
-        var lines = normalized.Split('\n');
+        // CRLF and lone CR both become LF first, so one split finds every line and none carries a
+        // stray '\r'.
+        string normalized = text.Replace("\r\n", "\n", StringComparison.Ordinal)
+            .Replace('\r', '\n');
         var builder = new StringBuilder(Math.Min(normalized.Length, maximumCharacters));
-        var included = 0;
-        foreach (var originalLine in lines)
+        int lines = 0;
+        foreach (string rawLine in normalized.Split('\n'))
         {
-            // Limits are checked before each line, so the truncation marker follows the last line
-            // that fit.
-            if (included >= maximumLines || builder.Length >= maximumCharacters)
+            // Checked before each line, so at most maximumLines lines are kept and then one
+            // truncation marker is appended.
+            if (lines >= maximumLines || builder.Length >= maximumCharacters)
             {
                 AppendLine(builder, "[TRUNCATED: diagnostic text exceeded the safe export limit]");
                 break;
             }
 
-            var line = StripUnsafeControlCharacters(originalLine);
-            // The whole line is replaced, so no part of a matching line survives.
+            string line = StripUnsafeControlCharacters(rawLine);
+            // Redaction replaces the whole line, because a partial mask could leave a secret's
+            // neighbouring fragments in the export.
             if (ContainsSensitiveMaterial(line, exactSensitiveValues))
-            {
                 line = RedactedLine;
-            }
 
-            var available = maximumCharacters - builder.Length;
-            // The last line is cut to the room left, keeping space for its newline. When the room
-            // is smaller than a newline, only the marker follows.
-            if (line.Length + Environment.NewLine.Length > available)
+            int remaining = maximumCharacters - builder.Length;
+            // Counts the newline AppendLine adds. Example: with 10 characters left and a
+            // two-character newline, at most 8 characters of the line are kept.
+            if (line.Length + Environment.NewLine.Length > remaining)
             {
-                var length = Math.Max(0, available - Environment.NewLine.Length);
-                AppendLine(builder, line[..Math.Min(line.Length, length)]);
+                // Clamped at zero so a nearly full buffer yields an empty cut rather than a
+                // negative range.
+                int take = Math.Max(0, remaining - Environment.NewLine.Length);
+                AppendLine(builder, line[..Math.Min(line.Length, take)]);
                 AppendLine(builder, "[TRUNCATED: diagnostic text exceeded the safe export limit]");
                 break;
             }
 
             AppendLine(builder, line);
-            included++;
+            lines++;
         }
 
-        // This drops the line break that AppendLine adds after the final line.
+        // Removes the final newline that AppendLine always adds, so the result has no trailing
+        // blank line.
         return builder.ToString().TrimEnd('\r', '\n');
     }
 
-    private static bool ContainsSensitiveMaterial(string line, IReadOnlyCollection<string>? exactSensitiveValues)
+    private static bool ContainsSensitiveMaterial(
+        string line,
+        IReadOnlyCollection<string>? exactSensitiveValues)
     {
-        if (exactSensitiveValues is not null && exactSensitiveValues.Any(value =>
-            !string.IsNullOrEmpty(value) && line.Contains(value, StringComparison.Ordinal)))
+        // Caller-supplied values are compared ordinally and case-sensitively; empty entries are
+        // skipped because they would match every line.
+        if (exactSensitiveValues?.Any(value => !string.IsNullOrEmpty(value) &&
+            line.Contains(value, StringComparison.Ordinal)) == true)
         {
             return true;
         }
 
-        // Terms match as substrings in any case, so a line such as "Loaded 3 tokens" or one naming
-        // Discord is redacted.
-        return SensitiveTerms.Any(term => line.Contains(term, StringComparison.OrdinalIgnoreCase))
-            || BearerValueRegex().IsMatch(line)
-            || UriUserInfoRegex().IsMatch(line);
+        return SensitiveTerms.Any(term =>
+                line.Contains(term, StringComparison.OrdinalIgnoreCase)) ||
+               BearerValueRegex().IsMatch(line) ||
+               UriUserInfoRegex().IsMatch(line);
     }
 
     private static string StripUnsafeControlCharacters(string line)
     {
-        if (!line.Any(character => char.IsControl(character) && character is not '\t'))
-        {
+        // Tab is kept for indentation; other control characters, including escape sequences,
+        // become U+FFFD so the output cannot drive a terminal.
+        if (!line.Any(character => char.IsControl(character) && character != '\t'))
             return line;
-        }
 
         var builder = new StringBuilder(line.Length);
-        foreach (var character in line)
-        {
-            // Tab is kept. Every other control unit, line breaks excepted since they were split
-            // out earlier, becomes U+FFFD.
-            builder.Append(char.IsControl(character) && character is not '\t' ? '�' : character);
-        }
-
+        foreach (char character in line)
+            builder.Append(char.IsControl(character) && character != '\t' ? '�' : character);
         return builder.ToString();
     }
 

@@ -1,28 +1,24 @@
-using System;
 using System.Text.Json.Serialization;
+
 namespace Peldedex.Core.Packages;
 
+/// <summary>
+/// Best-effort, bounded summary of one profile's published SteamCMD branch and installed
+/// manifest.
+/// </summary>
 public sealed record SteamUpdateCheck
 {
-    public Guid ProfileId { get; init; }
-
-    public uint SteamAppId { get; init; }
-
+    public required Guid ProfileId { get; init; }
+    public required uint SteamAppId { get; init; }
     public string? InstalledBuildId { get; init; }
-
     public string? LatestBuildId { get; init; }
-
-    public DateTimeOffset CheckedAtUtc { get; init; }
-
+    public required DateTimeOffset CheckedAtUtc { get; init; }
     public string? Failure { get; init; }
-
     /// <summary>
-    /// Derived and not serialized. False when either build id is null or blank, and ids are
-    /// compared ordinally, so a difference only in letter case counts as an update.
+    /// Reports no update when either build ID is blank, such as after a failed check, and compares
+    /// the IDs by exact ordinal match. It is computed, so it is left out of JSON.
     /// </summary>
-    [JsonIgnore]
-    public bool UpdateAvailable =>
-        !string.IsNullOrWhiteSpace(LatestBuildId)
-        && !string.IsNullOrWhiteSpace(InstalledBuildId)
+    [JsonIgnore] public bool UpdateAvailable =>
+        !string.IsNullOrWhiteSpace(LatestBuildId) && !string.IsNullOrWhiteSpace(InstalledBuildId)
         && !string.Equals(LatestBuildId, InstalledBuildId, StringComparison.Ordinal);
 }

@@ -1,13 +1,11 @@
 namespace Peldedex.Core.Persistence;
 
 /// <summary>
-/// Internal, so only this assembly or its friend assemblies can implement it.
+/// Only existence, attributes and reading are reachable here; nothing in this seam writes.
 /// </summary>
 internal interface IPeldedexActivityLedgerFileSystem
 {
     bool PathExists(string path);
-
-    System.IO.FileAttributes GetAttributes(string path);
-
+    FileAttributes GetAttributes(string path);
     Stream OpenRead(string path);
 }

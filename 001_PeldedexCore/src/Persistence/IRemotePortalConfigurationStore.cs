@@ -4,11 +4,11 @@ namespace Peldedex.Core.Persistence;
 
 public interface IRemotePortalConfigurationStore
 {
-    /// <summary>
-    /// Omitting the token passes CancellationToken.None, so the call cannot be cancelled.
-    /// </summary>
     Task<RemotePortalConfiguration> GetAsync(CancellationToken cancellationToken = default);
-
+    /// <summary>
+    /// SaveAsync returns a configuration rather than void, so the saved form comes back to the
+    /// caller.
+    /// </summary>
     Task<RemotePortalConfiguration> SaveAsync(
         RemotePortalConfiguration configuration,
         CancellationToken cancellationToken = default);

@@ -1,10 +1,11 @@
 namespace Peldedex.Core.Persistence;
 
-/// <summary>
-/// The overwrite flag decides whether an existing destination file is replaced.
-/// </summary>
 public interface IPeldedexActivityRecoveryFileSystem
 {
     bool FileExists(string path);
+
+    /// <summary>
+    /// overwrite decides whether an existing destination file may be replaced.
+    /// </summary>
     void MoveFile(string sourcePath, string destinationPath, bool overwrite);
 }

@@ -1,11 +1,13 @@
 namespace Peldedex.Core.Persistence;
 
 /// <summary>
-/// Only existence, attributes and reading are reachable here; nothing in this seam writes.
+/// Internal, so only this assembly or its friend assemblies can implement it.
 /// </summary>
 internal interface IPeldedexActivityLedgerFileSystem
 {
     bool PathExists(string path);
-    FileAttributes GetAttributes(string path);
+
+    System.IO.FileAttributes GetAttributes(string path);
+
     Stream OpenRead(string path);
 }
