@@ -88,35 +88,35 @@ internal sealed partial class GamePackageSizeResolver
         {
             throw new ArgumentOutOfRangeException("bytes");
         }
-        double num = bytes;
-        string[] array = new string[5] { "B", "KiB", "MiB", "GiB", "TiB" };
-        int num2 = 0;
+        double value = bytes;
+        string[] units = new string[5] { "B", "KiB", "MiB", "GiB", "TiB" };
+        int unitIndex = 0;
         // Stops at TiB. For example, 1536 gives "1.5 KiB" and 1023 gives "1,023 B".
-        while (num >= 1024.0 && num2 < array.Length - 1)
+        while (value >= 1024.0 && unitIndex < units.Length - 1)
         {
-            num /= 1024.0;
-            num2++;
+            value /= 1024.0;
+            unitIndex++;
         }
-        if (num2 != 0)
+        if (unitIndex != 0)
         {
-            return num.ToString("N1", CultureInfo.InvariantCulture) + " " + array[num2];
+            return value.ToString("N1", CultureInfo.InvariantCulture) + " " + units[unitIndex];
         }
-        return num.ToString("N0", CultureInfo.InvariantCulture) + " " + array[num2];
+        return value.ToString("N0", CultureInfo.InvariantCulture) + " " + units[unitIndex];
     }
 
     internal static long? TryParseSteamAppManifest(string text, uint expectedAppId)
     {
         ArgumentNullException.ThrowIfNull(text, "text");
-        Match match = SteamAppIdRegex().Match(text);
-        Match match2 = SteamSizeOnDiskRegex().Match(text);
+        Match appIdMatch = SteamAppIdRegex().Match(text);
+        Match sizeMatch = SteamSizeOnDiskRegex().Match(text);
         // Only the first appid and the first SizeOnDisk match count. NumberStyles.None rejects
         // signs and whitespace. A manifest for another app, or a size outside
         // 1..MaximumReportedBytes, gives null.
-        if (!match.Success || !match2.Success || !uint.TryParse(match.Groups["id"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var result) || result != expectedAppId || !long.TryParse(match2.Groups["size"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var result2) || result2 <= 0 || result2 > 17592186044416L)
+        if (!appIdMatch.Success || !sizeMatch.Success || !uint.TryParse(appIdMatch.Groups["id"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var appId) || appId != expectedAppId || !long.TryParse(sizeMatch.Groups["size"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var sizeOnDisk) || sizeOnDisk <= 0 || sizeOnDisk > 17592186044416L)
         {
             return null;
         }
-        return result2;
+        return sizeOnDisk;
     }
 
     private GamePackageSizeResult ResolveInstalled(GamePackageCatalogItem package, CancellationToken cancellationToken)
@@ -127,18 +127,18 @@ internal sealed partial class GamePackageSizeResolver
         // a size.
         if (steamAppId.HasValue)
         {
-            uint valueOrDefault = steamAppId.GetValueOrDefault();
-            if (TryReadManifestSize(valueOrDefault, package.InstallationRelativePath, cancellationToken) is long valueOrDefault2)
+            uint appId = steamAppId.GetValueOrDefault();
+            if (TryReadManifestSize(appId, package.InstallationRelativePath, cancellationToken) is long manifestSize)
             {
-                return new GamePackageSizeResult(valueOrDefault2, GamePackageSizeSource.SteamAppManifest);
+                return new GamePackageSizeResult(manifestSize, GamePackageSizeSource.SteamAppManifest);
             }
         }
         try
         {
             string installationDirectory = _paths.ResolveRootRelative(package.InstallationRelativePath);
-            if (TryMeasureInstalledDirectory(installationDirectory, cancellationToken) is long valueOrDefault3)
+            if (TryMeasureInstalledDirectory(installationDirectory, cancellationToken) is long measuredSize)
             {
-                return new GamePackageSizeResult(valueOrDefault3, GamePackageSizeSource.InstalledDirectory);
+                return new GamePackageSizeResult(measuredSize, GamePackageSizeSource.InstalledDirectory);
             }
             return GamePackageSizeResult.Unavailable;
         }
@@ -151,32 +151,32 @@ internal sealed partial class GamePackageSizeResolver
     internal static IReadOnlyList<string> SteamAppManifestCandidates(PeldedexPaths paths, string installationRelativePath, uint appId)
     {
         string fileName = $"appmanifest_{appId}.acf";
-        List<string> list = new List<string>(2);
+        List<string> candidates = new List<string>(2);
         // The manifest inside the install folder comes first. A blank or unresolvable path falls
         // through to the shared SteamCMD manifest.
         if (!string.IsNullOrWhiteSpace(installationRelativePath))
         {
             try
             {
-                list.Add(Path.Combine(paths.ResolveRootRelative(installationRelativePath), "steamapps", fileName));
+                candidates.Add(Path.Combine(paths.ResolveRootRelative(installationRelativePath), "steamapps", fileName));
             }
             catch (Exception ex) when (ex is ArgumentException || ex is InvalidDataException)
             {
             }
         }
-        list.Add(paths.ResolveRootRelative("Runtime/SteamCMD/steamapps/" + fileName));
-        return list;
+        candidates.Add(paths.ResolveRootRelative("Runtime/SteamCMD/steamapps/" + fileName));
+        return candidates;
     }
 
     private long? TryReadManifestSize(uint appId, string installationRelativePath, CancellationToken cancellationToken)
     {
-        foreach (string item in SteamAppManifestCandidates(_paths, installationRelativePath, appId))
+        foreach (string candidate in SteamAppManifestCandidates(_paths, installationRelativePath, appId))
         {
-            long? num = TryReadManifestSize(item, appId, cancellationToken);
-            if (num.HasValue)
+            long? size = TryReadManifestSize(candidate, appId, cancellationToken);
+            if (size.HasValue)
             {
-                long valueOrDefault = num.GetValueOrDefault();
-                return valueOrDefault;
+                long manifestSize = size.GetValueOrDefault();
+                return manifestSize;
             }
         }
         return null;
@@ -186,59 +186,59 @@ internal sealed partial class GamePackageSizeResolver
     {
         try
         {
-            DirectoryInfo directoryInfo = new DirectoryInfo(installationDirectory);
+            DirectoryInfo root = new DirectoryInfo(installationDirectory);
             // Reparse points are never followed, here or below. This keeps links from looping or
             // counting outside the install.
-            if (!directoryInfo.Exists || directoryInfo.Attributes.HasFlag(FileAttributes.ReparsePoint))
+            if (!root.Exists || root.Attributes.HasFlag(FileAttributes.ReparsePoint))
             {
                 return null;
             }
-            Stack<(DirectoryInfo, int)> stack = new Stack<(DirectoryInfo, int)>();
-            stack.Push((directoryInfo, 0));
-            int num = 0;
-            long num2 = 0L;
-            while (stack.TryPop(out (DirectoryInfo, int) item))
+            Stack<(DirectoryInfo Directory, int Depth)> stack = new Stack<(DirectoryInfo Directory, int Depth)>();
+            stack.Push((root, 0));
+            int entryCount = 0;
+            long totalBytes = 0L;
+            while (stack.TryPop(out (DirectoryInfo Directory, int Depth) current))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // The root is depth 0. Any directory deeper than 64 makes the whole result
                 // unavailable rather than being skipped.
-                if (item.Item2 > 64)
+                if (current.Depth > 64)
                 {
                     return null;
                 }
-                foreach (FileSystemInfo item2 in item.Item1.EnumerateFileSystemInfos())
+                foreach (FileSystemInfo entry in current.Directory.EnumerateFileSystemInfos())
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     // Directories count toward the entry limit as well as files.
-                    if (++num > _maximumMeasuredEntries || item2.Attributes.HasFlag(FileAttributes.ReparsePoint))
+                    if (++entryCount > _maximumMeasuredEntries || entry.Attributes.HasFlag(FileAttributes.ReparsePoint))
                     {
                         return null;
                     }
-                    if (item2 is DirectoryInfo directoryInfo2)
+                    if (entry is DirectoryInfo subdirectory)
                     {
-                        stack.Push((directoryInfo2, item.Item2 + 1));
+                        stack.Push((subdirectory, current.Depth + 1));
                         continue;
                     }
                     // Any entry that is neither a file nor a directory makes the result
                     // unavailable.
-                    if (!(item2 is FileInfo fileInfo))
+                    if (!(entry is FileInfo fileInfo))
                     {
                         return null;
                     }
                     // Overflow throws here and is caught below as unavailable.
-                    num2 = checked(num2 + fileInfo.Length);
-                    if (num2 > 17592186044416L)
+                    totalBytes = checked(totalBytes + fileInfo.Length);
+                    if (totalBytes > 17592186044416L)
                     {
                         return null;
                     }
                 }
             }
             // An empty or zero-byte install reports unavailable rather than 0.
-            if (num2 <= 0)
+            if (totalBytes <= 0)
             {
                 return null;
             }
-            return num2;
+            return totalBytes;
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is OverflowException)
         {
