@@ -28,7 +28,7 @@ internal sealed partial class GamePackageSizeResolver
     private readonly SemaphoreSlim _measurementGate = new(2, 2);
     private readonly ConcurrentDictionary<SizeCacheKey, Lazy<Task<GamePackageSizeResult>>> _cache = new();
 
-    internal GamePackageSizeResolver(PeldedexPaths paths, int maximumMeasuredEntries = 100000)
+    internal GamePackageSizeResolver(PeldedexPaths paths, int maximumMeasuredEntries = DefaultMaximumMeasuredEntries)
     {
         _paths = paths ?? throw new ArgumentNullException("paths");
         if (maximumMeasuredEntries <= 0)
@@ -112,7 +112,7 @@ internal sealed partial class GamePackageSizeResolver
         // Only the first appid and the first SizeOnDisk match count. NumberStyles.None rejects
         // signs and whitespace. A manifest for another app, or a size outside
         // 1..MaximumReportedBytes, gives null.
-        if (!appIdMatch.Success || !sizeMatch.Success || !uint.TryParse(appIdMatch.Groups["id"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var appId) || appId != expectedAppId || !long.TryParse(sizeMatch.Groups["size"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var sizeOnDisk) || sizeOnDisk <= 0 || sizeOnDisk > 17592186044416L)
+        if (!appIdMatch.Success || !sizeMatch.Success || !uint.TryParse(appIdMatch.Groups["id"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var appId) || appId != expectedAppId || !long.TryParse(sizeMatch.Groups["size"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var sizeOnDisk) || sizeOnDisk <= 0 || sizeOnDisk > MaximumReportedBytes)
         {
             return null;
         }
@@ -122,13 +122,11 @@ internal sealed partial class GamePackageSizeResolver
     private GamePackageSizeResult ResolveInstalled(GamePackageCatalogItem package, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        uint? steamAppId = package.SteamAppId;
         // The Steam manifest is tried first. The directory walk runs only when no manifest yields
         // a size.
-        if (steamAppId.HasValue)
+        if (package.SteamAppId is uint steamAppId)
         {
-            uint appId = steamAppId.GetValueOrDefault();
-            if (TryReadManifestSize(appId, package.InstallationRelativePath, cancellationToken) is long manifestSize)
+            if (TryReadManifestSize(steamAppId, package.InstallationRelativePath, cancellationToken) is long manifestSize)
             {
                 return new GamePackageSizeResult(manifestSize, GamePackageSizeSource.SteamAppManifest);
             }
@@ -172,11 +170,9 @@ internal sealed partial class GamePackageSizeResolver
     {
         foreach (string candidate in SteamAppManifestCandidates(_paths, installationRelativePath, appId))
         {
-            long? size = TryReadManifestSize(candidate, appId, cancellationToken);
-            if (size.HasValue)
+            if (TryReadManifestSize(candidate, appId, cancellationToken) is long size)
             {
-                long manifestSize = size.GetValueOrDefault();
-                return manifestSize;
+                return size;
             }
         }
         return null;
@@ -202,7 +198,7 @@ internal sealed partial class GamePackageSizeResolver
                 cancellationToken.ThrowIfCancellationRequested();
                 // The root is depth 0. Any directory deeper than 64 makes the whole result
                 // unavailable rather than being skipped.
-                if (current.Depth > 64)
+                if (current.Depth > MaximumDirectoryDepth)
                 {
                     return null;
                 }
@@ -227,7 +223,7 @@ internal sealed partial class GamePackageSizeResolver
                     }
                     // Overflow throws here and is caught below as unavailable.
                     totalBytes = checked(totalBytes + fileInfo.Length);
-                    if (totalBytes > 17592186044416L)
+                    if (totalBytes > MaximumReportedBytes)
                     {
                         return null;
                     }
