@@ -1,32 +1,18 @@
-using System;
-using System.Collections.Generic;
-
 namespace Peldedex.Desktop;
 
-/// <summary>
-/// Which startup the caller asked for: the packaged-startup smoke or the ordinary user.
-/// </summary>
+/// <summary>Exact arguments accepted by Peldedex Desktop before WPF starts.</summary>
 internal sealed record DesktopCommandLine(bool PackagedStartupSmoke)
 {
-    /// <summary>
-    /// Accepts no arguments or only the exact, solitary switch; anything else throws.
-    /// </summary>
+    /// <summary>Accepts an empty command line or the internal packaging-only smoke mode.</summary>
+    /// <exception cref="ArgumentNullException"><paramref name="arguments"/> is null.</exception>
+    /// <exception cref="ArgumentException">The process was started with any unsupported argument.</exception>
     public static DesktopCommandLine Parse(IReadOnlyList<string> arguments)
     {
+        // Only zero arguments or exactly one ordinal match of the smoke switch is accepted; any
+        // other casing, extra argument or unknown switch throws.
         ArgumentNullException.ThrowIfNull(arguments);
-        // With no arguments, this is the ordinary user start.
-        if (arguments.Count == 0)
-        {
-            return new DesktopCommandLine(false);
-        }
-
-        // The match is ordinal and case-sensitive. The switch alongside any other argument, or
-        // given twice, falls through to the throw.
-        if (arguments.Count == 1 && string.Equals(arguments[0], "--packaged-startup-smoke", StringComparison.Ordinal))
-        {
-            return new DesktopCommandLine(true);
-        }
-
+        if (arguments.Count == 0) return new(false);
+        if (arguments.Count == 1 && string.Equals(arguments[0], "--packaged-startup-smoke", StringComparison.Ordinal)) return new(true);
         throw new ArgumentException("Peldedex Desktop accepts only the exact packaged-startup smoke switch.");
     }
 }

@@ -1,16 +1,11 @@
-using System.IO;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
+using System.Threading;
 
 namespace Peldedex.Desktop;
 
-/// <summary>
-/// Serializes practical Desktop ownership for one normalized portable root and
-/// one Windows user. It is deliberately not a service or per-profile lock:
-/// another root or Windows user uses a different name, and per-game mutation
-/// locks still decide whether a mandatory game is busy.
-/// </summary>
+/// <summary>Creates a deterministic, current-user Local namespace for this portable Desktop copy.</summary>
 internal sealed class DesktopSingleInstance : IDisposable
 {
     private readonly Mutex _mutex;
@@ -20,103 +15,51 @@ internal sealed class DesktopSingleInstance : IDisposable
 
     internal DesktopSingleInstance(string portableRoot)
     {
-        // "C:\Games\" and "c:\games" normalize to the same name.
-        var normalizedRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(portableRoot))
-            .ToUpperInvariant();
-        // SID plus newline plus normalized root. Case-insensitive lookup assumes
-        // this suite uses Windows root comparison semantics.
-        var user = WindowsIdentity.GetCurrent().User?.Value
-            ?? throw new InvalidOperationException("The current Windows user could not be identified.");
-        // The newline separates the SID from the root.
-        var hashInput = user + "\n" + normalizedRoot;
-        // Hashing gives a fixed 64-character hex name with none of the root's backslashes.
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(hashInput)));
-        var baseName = "Local\\Peldedex.Desktop.v1." + hash;
-        // Not owned on creation; ownership is taken only in TryAcquireOrActivate.
-        _mutex = new Mutex(initiallyOwned: false, baseName);
-        try
-        {
-            // Auto-reset: each Set releases one wait, once.
-            _activation = new EventWaitHandle(
-                initialState: false,
-                EventResetMode.AutoReset,
-                baseName + ".Activate");
-        }
-        catch
-        {
-            // The mutex handle is closed if the event cannot be created.
-            _mutex.Dispose();
-            throw;
-        }
+        // Full path without a trailing separator, upper-cased, so two spellings of the same folder
+        // share one instance.
+        var portableIdentity = System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(portableRoot)).ToUpperInvariant();
+        var sid = WindowsIdentity.GetCurrent().User?.Value ?? throw new InvalidOperationException("The current Windows user could not be identified.");
+        // Hashing SID and folder keeps the kernel object name fixed-length and unique per user per
+        // portable copy.
+        var digest = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sid + "\n" + portableIdentity)));
+        var baseName = "Local\\Peldedex.Desktop.v1." + digest;
+        // The mutex is created unowned; ownership is taken only in TryAcquireOrActivate.
+        _mutex = new Mutex(false, baseName);
+        // If the event cannot be created, the mutex is disposed here, since Dispose never runs for
+        // a failed constructor.
+        try { _activation = new EventWaitHandle(false, EventResetMode.AutoReset, baseName + ".Activate"); }
+        catch { _mutex.Dispose(); throw; }
     }
 
-    /// <summary>
-    /// Returns true when this process owns the mutex, also on repeated calls.
-    /// When another process owns it, that process is signalled to activate.
-    /// </summary>
+    /// <summary>Returns true for the live owner; false after signalling that owner to bring itself forward.</summary>
     internal bool TryAcquireOrActivate()
     {
-        if (_ownsMutex)
-        {
-            return true;
-        }
-
-        try
-        {
-            // A zero timeout never blocks: ownership is taken now or not at all.
-            _ownsMutex = _mutex.WaitOne(0);
-        }
-        catch (AbandonedMutexException)
-        {
-            // Windows has granted this process ownership after its previous
-            // owner died.
-            _ownsMutex = true;
-        }
-
-        if (!_ownsMutex)
-        {
-            _activation.Set();
-        }
-
+        if (_ownsMutex) return true;
+        // A zero timeout never blocks; an abandoned mutex means the previous owner died, and this
+        // launch takes ownership.
+        try { _ownsMutex = _mutex.WaitOne(0); }
+        catch (AbandonedMutexException) { _ownsMutex = true; }
+        // The auto-reset event wakes one registered wait in the running owner.
+        if (!_ownsMutex) _activation.Set();
         return _ownsMutex;
     }
 
-    /// <summary>
-    /// Requires ownership and allows a single registration.
-    /// </summary>
+    /// <summary>Invokes the supplied action on a thread-pool completion whenever another launch requests activation.</summary>
     internal void ListenForActivation(Action activate)
     {
-        if (!_ownsMutex)
-        {
-            throw new InvalidOperationException("Only the owning Desktop can receive activation.");
-        }
-        if (_activationWait is not null)
-        {
-            throw new InvalidOperationException("Activation is already registered.");
-        }
-
-        // Deliberately not tied to a window handle; the caller's handler
-        // decides which window to raise.
-        _activationWait = ThreadPool.RegisterWaitForSingleObject(
-            _activation,
-            (_, _) => activate(),
-            state: null,
-            millisecondsTimeOutInterval: Timeout.Infinite,
-            executeOnlyOnce: false);
+        if (!_ownsMutex) throw new InvalidOperationException("Only the owning Desktop can receive activation.");
+        if (_activationWait is not null) throw new InvalidOperationException("Activation is already registered.");
+        // The callback runs on a thread-pool thread, not the UI thread, and repeats for every
+        // signal until unregistered.
+        _activationWait = ThreadPool.RegisterWaitForSingleObject(_activation, (_, _) => activate(), null, Timeout.Infinite, false);
     }
 
     public void Dispose()
     {
-        // Unregistered before the event is disposed, so no callback runs against a closed handle.
         _activationWait?.Unregister(null);
         _activationWait = null;
-        if (_ownsMutex)
-        {
-            // ReleaseMutex must run on the thread that acquired the mutex.
-            _mutex.ReleaseMutex();
-            _ownsMutex = false;
-        }
-
+        // ReleaseMutex must come before disposal and only from the owner, or it throws.
+        if (_ownsMutex) { _mutex.ReleaseMutex(); _ownsMutex = false; }
         _activation.Dispose();
         _mutex.Dispose();
     }

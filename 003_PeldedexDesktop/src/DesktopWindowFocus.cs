@@ -1,44 +1,29 @@
 using System.Windows;
+using System.Windows.Threading;
 
 namespace Peldedex.Desktop;
 
-/// <summary>
-/// Keeps multi-window workflow foreground transfer at the application edge.
-/// Owning-frame/page methods pass the intended target here, while core and
-/// viewmodels remain unaware of WPF window taxonomy.
-/// </summary>
+/// <summary>Safely asks Windows to bring an existing Desktop window forward from UI or completion-port code.</summary>
 internal static class DesktopWindowFocus
 {
-    internal static Window? GetContainingWindow(DependencyObject? view, Window? fallback)
-    {
-        // The fallback is used when the view is in no window.
-        return Window.GetWindow(view) ?? fallback;
-    }
+    /// <summary>Finds the window that actually contains a view, with a fallback for explicit visual ancestry.</summary>
+    internal static Window GetContainingWindow(DependencyObject view, Window fallback)
+        => Window.GetWindow(view) ?? fallback;
 
+    /// <summary>
+    /// Can be called from any thread; the window work is marshalled onto its dispatcher.
+    /// </summary>
     internal static void RequestActivation(Window? window)
     {
-        // During dispatcher shutdown the queued call might never run.
-        if (window is null || window.Dispatcher.HasShutdownStarted || window.Dispatcher.HasShutdownFinished)
+        // Posting to a dispatcher that is shutting down would never run, so it returns early.
+        if (window is null || window.Dispatcher.HasShutdownStarted || window.Dispatcher.HasShutdownFinished) return;
+        _ = window.Dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
         {
-            return;
-        }
-
-        // Completion notices can reach this edge while a modal workflow has
-        // temporarily disabled the window; a hidden or disabled window is
-        // left as it is.
-        window.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, () =>
-        {
-            // Checked again when the call runs, since the window may have changed since it was
-            // queued.
-            if (!window.IsVisible || !window.IsEnabled)
-            {
-                return;
-            }
-            if (window.WindowState == WindowState.Minimized)
-            {
-                // A minimized window is restored first so that Activate brings it into view.
-                window.WindowState = WindowState.Normal;
-            }
+            // Checked again at run time because the window may have been hidden or disabled since
+            // the request was queued.
+            if (!window.IsVisible || !window.IsEnabled) return;
+            // Activate alone does not restore a minimized window.
+            if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
             window.Activate();
             window.Focus();
         });

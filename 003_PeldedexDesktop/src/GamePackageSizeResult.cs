@@ -1,13 +1,12 @@
 namespace Peldedex.Desktop;
 
-internal readonly record struct GamePackageSizeResult(
-    long? SizeBytes,
-    GamePackageSizeSource Source)
+/// <summary>
+/// SizeBytes is null when no size is known.
+/// </summary>
+readonly record struct GamePackageSizeResult(long? SizeBytes, GamePackageSizeSource Source)
 {
     /// <summary>
-    /// Shared result when no size is known: no byte count, and source Unavailable.
+    /// Shared value pairing no size with the Unavailable source.
     /// </summary>
-    internal static GamePackageSizeResult Unavailable { get; } = new(
-        null,
-        GamePackageSizeSource.Unavailable);
+    internal static GamePackageSizeResult Unavailable { get; } = new(null, GamePackageSizeSource.Unavailable);
 }

@@ -1,36 +1,33 @@
-using System;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 
 namespace Peldedex.Desktop;
 
-/// <summary>
-/// Tints the native window border on Windows 11.
-/// </summary>
-internal static class NativeWindowChrome
-{
-    internal static void Attach(Window window)
-    {
+internal static class NativeWindowChrome {
+    internal static void Attach(Window window) {
         ArgumentNullException.ThrowIfNull(window);
-        // The window handle exists only from SourceInitialized on, so applying earlier would find
-        // a zero handle.
         window.SourceInitialized += (_, _) => Apply(window);
     }
 
-    private static void Apply(Window window)
-    {
-        // Build 22000 is the first Windows 11 build.
+    private static void Apply(Window window) {
+        // These caption attributes are applied only on build 22000 or later; older systems keep
+        // the default title bar.
         if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 22000)) return;
-
-        IntPtr hwnd = new WindowInteropHelper(window).Handle;
-        if (hwnd == IntPtr.Zero) return;
-
-        // DWMWA_BORDER_COLOR is only available on Windows 11.
-        int borderColor = 0x3373B8;
-        NativeMethods.DwmSetWindowAttribute(
-            hwnd,
-            NativeMethods.DWMWA_BORDER_COLOR,
-            ref borderColor,
-            sizeof(int));
+        // Attach defers to SourceInitialized because the handle is zero before then.
+        var handle = new WindowInteropHelper(window).Handle;
+        if (handle == IntPtr.Zero) return;
+        int border = 0x3373B8, caption = 0x1C375A, text = 0xFFFFFF;
+        // Each value is a 4-byte int, matching the size argument.
+        DwmSetWindowAttribute(handle, 34, ref border, 4);
+        DwmSetWindowAttribute(handle, 35, ref caption, 4);
+        DwmSetWindowAttribute(handle, 36, ref text, 4);
     }
+
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmSetWindowAttribute(
+        IntPtr windowHandle,
+        int attribute,
+        ref int attributeValue,
+        int attributeSize);
 }

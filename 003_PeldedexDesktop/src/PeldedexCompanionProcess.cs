@@ -1,17 +1,15 @@
+using System;
 using System.Diagnostics;
 
 namespace Peldedex.Desktop;
 
 /// <summary>
-/// Holds a still-verified operating-system process handle until the caller finishes waiting for it to
-/// exit. Disposing the handle never requests termination; Peldedex first asks the Service to stop and only
-/// uses this process handle for verified graceful-exit waiting.
+/// Pairs an open process handle with the identity verified for it.
 /// </summary>
 internal sealed class PeldedexCompanionProcess : IDisposable
 {
     internal PeldedexCompanionProcess(Process process, PeldedexCompanionIdentity identity)
     {
-        // This object owns the handle; disposing it disposes the Process.
         Process = process;
         Identity = identity;
     }
@@ -21,7 +19,10 @@ internal sealed class PeldedexCompanionProcess : IDisposable
     internal PeldedexCompanionIdentity Identity { get; }
 
     /// <summary>
-    /// Releases the handle only and never terminates the process.
+    /// Frees only the handle and leaves the process running.
     /// </summary>
-    public void Dispose() => Process.Dispose();
+    public void Dispose()
+    {
+        Process.Dispose();
+    }
 }

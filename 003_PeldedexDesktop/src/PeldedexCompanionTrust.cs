@@ -1,35 +1,24 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using Peldedex.Core.Ipc;
-using Peldedex.Core.IO;
+using System.Linq;
 
 namespace Peldedex.Desktop;
 
-/// <summary>
-/// Verifies supported Peldedex portable sidecar processes before an operator-approved stop. Every decision
-/// is based on the canonical executable location, an exact portable marker, strict vendor metadata, and
-/// full process start identity; understandable process names alone are never trusted.
-/// </summary>
 internal static class PeldedexCompanionTrust
 {
-    /// <summary>
-    /// Compared ordinally against the version resource's company name, so any change in case or
-    /// spacing rejects the process.
-    /// </summary>
     private const string ExpectedCompany = "Peldedex contributors";
 
-    /// <summary>
-    /// Accepts only the fixed portable layout, root\App\Service or Web\exe, with a .peldedex-root
-    /// marker at root and no reparse point along the way.
-    /// </summary>
     internal static bool TryCreatePortableIdentity(
         PeldedexCompanionProcessSnapshot snapshot,
         out PeldedexCompanionIdentity? identity)
     {
         identity = null;
-        if (!TryGetKind(snapshot.ProcessName, out PeldedexCompanionKind kind) ||
+
+        if (!TryGetKind(snapshot.ProcessName, out var kind) ||
             !HasTrustedMetadata(snapshot, kind) ||
-            !TryGetStrictPortableRoot(snapshot.ExecutablePath, kind, out string root))
+            !TryGetStrictPortableRoot(snapshot.ExecutablePath, kind, out var root))
         {
             return false;
         }
@@ -38,10 +27,6 @@ internal static class PeldedexCompanionTrust
         return true;
     }
 
-    /// <summary>
-    /// For a copy whose executable and root are already known: the process must run exactly that
-    /// executable, inside that root, next to the marker.
-    /// </summary>
     internal static bool TryCreateExpectedIdentity(
         PeldedexCompanionProcessSnapshot snapshot,
         PeldedexCompanionKind kind,
@@ -50,21 +35,23 @@ internal static class PeldedexCompanionTrust
         out PeldedexCompanionIdentity? identity)
     {
         identity = null;
-        string normalizedExecutable = Path.GetFullPath(expectedExecutable);
-        // Trimmed so that "C:\Tools\Peldedex\" and "C:\Tools\Peldedex" compare equal as roots.
-        string normalizedRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(expectedRoot));
-        if (!TryGetKind(snapshot.ProcessName, out PeldedexCompanionKind actualKind) ||
+        var canonicalExecutable = Path.GetFullPath(expectedExecutable);
+        var canonicalRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(expectedRoot));
+
+        // The executable must be the expected file, sit under the expected root, and the root must
+        // hold the marker file. Nothing between the root and the file may be a link.
+        if (!TryGetKind(snapshot.ProcessName, out var actualKind) ||
             actualKind != kind ||
             !HasTrustedMetadata(snapshot, kind) ||
-            !PathsEqual(snapshot.ExecutablePath, normalizedExecutable) ||
-            !PathSafety.IsAtOrWithin(normalizedRoot, normalizedExecutable) ||
-            !File.Exists(Path.Combine(normalizedRoot, ".peldedex-root")) ||
-            HasReparsePointWithinRoot(normalizedRoot, normalizedExecutable))
+            !PathsEqual(snapshot.ExecutablePath, canonicalExecutable) ||
+            !IsDescendant(canonicalExecutable, canonicalRoot) ||
+            !File.Exists(Path.Combine(canonicalRoot, ".peldedex-root")) ||
+            HasReparsePointWithinRoot(canonicalRoot, canonicalExecutable))
         {
             return false;
         }
 
-        identity = CreateIdentity(snapshot, kind, normalizedRoot);
+        identity = CreateIdentity(snapshot, kind, canonicalRoot);
         return true;
     }
 
@@ -75,47 +62,51 @@ internal static class PeldedexCompanionTrust
         string incompatibleServiceVersion)
     {
         ArgumentNullException.ThrowIfNull(candidates);
-        PeldedexCompanionIdentity[] verified = candidates.ToArray();
-        string canonicalCurrentRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(currentRoot));
-        string normalizedCurrentVersion = NormalizeVersion(currentVersion);
-        string normalizedIncompatibleVersion = NormalizeVersion(incompatibleServiceVersion);
 
-        // A Service counts only if it reports the incompatible version and is not this copy; it is
-        // excluded only when both root and version match the current one.
-        PeldedexCompanionIdentity[] services = verified
+        var all = candidates.ToArray();
+        var canonicalCurrentRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(currentRoot));
+        var normalizedCurrentVersion = NormalizeVersion(currentVersion);
+        var normalizedIncompatibleVersion = NormalizeVersion(incompatibleServiceVersion);
+
+        // Skips the running bundle only when both its root and its version match the current copy.
+        // A service at the current root with a different version still counts as incompatible.
+        var services = all
             .Where(candidate =>
                 candidate.Kind == PeldedexCompanionKind.Service &&
                 VersionsEqual(candidate.Version, normalizedIncompatibleVersion) &&
                 (!PathsEqual(candidate.PortableRoot, canonicalCurrentRoot) ||
                  !VersionsEqual(candidate.Version, normalizedCurrentVersion)))
             .ToArray();
-        // Zero or several matches both throw before anything is stopped; the plan never guesses
-        // between copies.
+
         if (services.Length == 0)
         {
             throw new InvalidOperationException(
-                "Peldedex could not verify which incompatible Service owns the local control pipe. No process was stopped. Close the older portable Peldedex copy manually, then retry.");
+                "Peldedex could not verify which incompatible Service owns the local control pipe. " +
+                "No process was stopped. Close the older portable Peldedex copy manually, then retry.");
         }
 
-        if (services.Length > 1)
+        // Two matching services are refused rather than picking one, because stopping the wrong
+        // copy cannot be undone.
+        if (services.Length != 1)
         {
             throw new InvalidOperationException(
-                "More than one verified incompatible Peldedex Service matches the reported version. Peldedex did not guess which process to stop. Close the older portable copies manually, then retry.");
+                "More than one verified incompatible Peldedex Service matches the reported version. " +
+                "Peldedex did not guess which process to stop. Close the older portable copies manually, then retry.");
         }
 
-        PeldedexCompanionIdentity service = services[0];
-        // false sorts before true, so Web processes come first and the Service last, each group by
-        // PID; e.g. Web 900, Web 4120, Service 300.
-        PeldedexCompanionIdentity[] processes = verified
+        var service = services[0];
+        var companions = all
             .Where(candidate =>
                 PathsEqual(candidate.PortableRoot, service.PortableRoot) &&
                 VersionsEqual(candidate.Version, service.Version) &&
                 candidate.Kind is PeldedexCompanionKind.Service or PeldedexCompanionKind.Web)
-            .OrderBy(candidate => candidate.Kind != PeldedexCompanionKind.Web)
+            .OrderBy(candidate => candidate.Kind is PeldedexCompanionKind.Web ? 0 : 1)
             .ThenBy(candidate => candidate.ProcessId)
             .ToArray();
-        // The stop order must hold exactly one Service, or no plan is returned.
-        if (processes.Count(candidate => candidate.Kind == PeldedexCompanionKind.Service) != 1)
+
+        // Rechecks that exactly one service shares the chosen root and version. A second one here
+        // means the bundle is ambiguous.
+        if (companions.Count(candidate => candidate.Kind == PeldedexCompanionKind.Service) != 1)
         {
             throw new InvalidOperationException(
                 "The incompatible portable Peldedex bundle has an ambiguous Service process set. No process was stopped.");
@@ -125,23 +116,27 @@ internal static class PeldedexCompanionTrust
             service.PortableRoot,
             service.Version,
             service,
-            processes);
+            companions);
     }
 
     /// <summary>
-    /// PID plus start time rule out a reused PID; metadata and version are checked again because
-    /// the executable may have changed since the plan was made.
+    /// The start time must match as well as the id, so a reused process id belonging to a new
+    /// process is never taken for the original.
     /// </summary>
     internal static bool MatchesOriginalProcess(
         PeldedexCompanionProcessSnapshot snapshot,
-        PeldedexCompanionIdentity identity) =>
-        snapshot.ProcessId == identity.ProcessId &&
-        snapshot.StartTimeUtc == identity.StartTimeUtc &&
-        PathsEqual(snapshot.ExecutablePath, identity.ExecutablePath) &&
-        TryGetKind(snapshot.ProcessName, out PeldedexCompanionKind kind) &&
-        kind == identity.Kind &&
-        HasTrustedMetadata(snapshot, identity.Kind) &&
-        VersionsEqual(snapshot.ProductVersion, identity.Version);
+        PeldedexCompanionIdentity identity)
+    {
+        // Metadata and version are checked again because the executable could have been replaced
+        // since the identity was captured.
+        return snapshot.ProcessId == identity.ProcessId &&
+               snapshot.StartTimeUtc == identity.StartTimeUtc &&
+               PathsEqual(snapshot.ExecutablePath, identity.ExecutablePath) &&
+               TryGetKind(snapshot.ProcessName, out var kind) &&
+               kind == identity.Kind &&
+               HasTrustedMetadata(snapshot, identity.Kind) &&
+               VersionsEqual(snapshot.ProductVersion, identity.Version);
+    }
 
     internal static bool IsTrustedCompanionExecutable(
         string executablePath,
@@ -151,53 +146,67 @@ internal static class PeldedexCompanionTrust
     {
         try
         {
-            FileVersionInfo version = FileVersionInfo.GetVersionInfo(executablePath);
-            string product = kind == PeldedexCompanionKind.Service ? "Peldedex.Service" : "Peldedex.Web";
-            // TryCreateExpectedIdentity never compares PID or start time, so only the path and
-            // file metadata decide. The name is set to the product so the kind check passes.
+            var info = FileVersionInfo.GetVersionInfo(executablePath);
+            var name = kind == PeldedexCompanionKind.Service ? "Peldedex.Service" : "Peldedex.Web";
+            // The expected-identity check never reads the process id or start time, so these fixed
+            // values have no effect on the result.
             var snapshot = new PeldedexCompanionProcessSnapshot(
                 1,
-                product,
+                name,
                 DateTime.UnixEpoch,
                 executablePath,
-                version.ProductName ?? string.Empty,
-                version.FileDescription ?? string.Empty,
-                version.CompanyName ?? string.Empty,
-                version.OriginalFilename ?? string.Empty,
-                version.ProductVersion ?? string.Empty);
-            // Missing version fields become empty strings and then fail the exact metadata
-            // comparisons.
-            return TryCreateExpectedIdentity(snapshot, kind, executablePath, portableRoot, out PeldedexCompanionIdentity? identity) &&
+                info.ProductName ?? string.Empty,
+                info.FileDescription ?? string.Empty,
+                info.CompanyName ?? string.Empty,
+                info.OriginalFilename ?? string.Empty,
+                info.ProductVersion ?? string.Empty);
+
+            return TryCreateExpectedIdentity(
+                       snapshot,
+                       kind,
+                       executablePath,
+                       portableRoot,
+                       out var identity) &&
                    identity is not null &&
                    VersionsEqual(identity.Version, expectedVersion);
         }
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException or ArgumentException)
         {
-            // A file that cannot be read counts as untrusted instead of failing the caller.
             return false;
         }
     }
 
-    internal static string NormalizeVersion(string value) =>
-        PeldedexServiceClient.NormalizeVersion(value);
+    internal static string NormalizeVersion(string? value)
+    {
+        var raw = (value ?? string.Empty).Trim();
+        var suffix = raw.IndexOfAny(['+', '-']);
+        if (suffix >= 0)
+        {
+            raw = raw[..suffix];
+        }
+
+        return Version.TryParse(raw, out var parsed)
+            ? parsed.ToString(parsed.Build >= 0 ? 3 : 2)
+            : raw;
+    }
 
     private static PeldedexCompanionIdentity CreateIdentity(
         PeldedexCompanionProcessSnapshot snapshot,
         PeldedexCompanionKind kind,
-        string root) =>
-        new(
+        string root)
+    {
+        return new PeldedexCompanionIdentity(
             snapshot.ProcessId,
             kind,
             snapshot.StartTimeUtc,
             Path.GetFullPath(snapshot.ExecutablePath),
             Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)),
             NormalizeVersion(snapshot.ProductVersion));
+    }
 
     private static bool TryGetKind(string processName, out PeldedexCompanionKind kind)
     {
-        // Process names match case-insensitively, but the metadata checks that follow are
-        // case-sensitive.
         if (string.Equals(processName, "Peldedex.Service", StringComparison.OrdinalIgnoreCase))
         {
             kind = PeldedexCompanionKind.Service;
@@ -210,54 +219,62 @@ internal static class PeldedexCompanionTrust
             return true;
         }
 
-        // The out value is meaningless when this returns false.
+        // The kind is meaningless when the result is false.
         kind = PeldedexCompanionKind.Service;
         return false;
     }
 
+    /// <summary>
+    /// All four text fields must match exactly. A product version that normalizes to empty or blank
+    /// fails.
+    /// </summary>
     private static bool HasTrustedMetadata(
         PeldedexCompanionProcessSnapshot snapshot,
         PeldedexCompanionKind kind)
     {
-        string product = kind == PeldedexCompanionKind.Service ? "Peldedex.Service" : "Peldedex.Web";
-        // OriginalFilename is the managed assembly, e.g. "Peldedex.Web.dll" for the Web host.
-        return string.Equals(snapshot.ProductName, product, StringComparison.Ordinal) &&
-               string.Equals(snapshot.FileDescription, product, StringComparison.Ordinal) &&
+        var assemblyName = kind == PeldedexCompanionKind.Service ? "Peldedex.Service" : "Peldedex.Web";
+        return string.Equals(snapshot.ProductName, assemblyName, StringComparison.Ordinal) &&
+               string.Equals(snapshot.FileDescription, assemblyName, StringComparison.Ordinal) &&
                string.Equals(snapshot.CompanyName, ExpectedCompany, StringComparison.Ordinal) &&
-               string.Equals(snapshot.OriginalFilename, product + ".dll", StringComparison.Ordinal) &&
+               string.Equals(snapshot.OriginalFilename, assemblyName + ".dll", StringComparison.Ordinal) &&
                !string.IsNullOrWhiteSpace(NormalizeVersion(snapshot.ProductVersion));
     }
 
+    /// <summary>
+    /// Accepts only the layout &lt;bundle&gt;\App\Service\Peldedex.Service.exe or
+    /// &lt;bundle&gt;\App\Web\Peldedex.Web.exe. The bundle folder must also contain the marker
+    /// file. Folder and file names are compared case-sensitively.
+    /// </summary>
     private static bool TryGetStrictPortableRoot(
         string executablePath,
         PeldedexCompanionKind kind,
         out string root)
     {
         root = string.Empty;
+
         try
         {
-            string executable = Path.GetFullPath(executablePath);
-            string appChild = kind == PeldedexCompanionKind.Service ? "Service" : "Web";
-            string expectedFile = kind == PeldedexCompanionKind.Service
-                ? "Peldedex.Service.exe"
-                : "Peldedex.Web.exe";
-            DirectoryInfo? appDirectory = Directory.GetParent(executable);
-            DirectoryInfo? appRoot = appDirectory?.Parent;
-            DirectoryInfo? candidateRoot = appRoot?.Parent;
-            if (appDirectory is null ||
-                appRoot is null ||
-                candidateRoot is null ||
-                !string.Equals(appDirectory.Name, appChild, StringComparison.Ordinal) ||
-                !string.Equals(appRoot.Name, "App", StringComparison.Ordinal) ||
+            var executable = Path.GetFullPath(executablePath);
+            var expectedDirectory = kind == PeldedexCompanionKind.Service ? "Service" : "Web";
+            var expectedFile = kind == PeldedexCompanionKind.Service ? "Peldedex.Service.exe" : "Peldedex.Web.exe";
+            var directory = Directory.GetParent(executable);
+            var app = directory?.Parent;
+            var bundle = app?.Parent;
+
+            if (directory is null ||
+                app is null ||
+                bundle is null ||
+                !string.Equals(directory.Name, expectedDirectory, StringComparison.Ordinal) ||
+                !string.Equals(app.Name, "App", StringComparison.Ordinal) ||
                 !string.Equals(Path.GetFileName(executable), expectedFile, StringComparison.Ordinal) ||
-                !PathsEqual(executable, Path.Combine(candidateRoot.FullName, "App", appChild, expectedFile)) ||
-                !File.Exists(Path.Combine(candidateRoot.FullName, ".peldedex-root")) ||
-                HasReparsePointWithinRoot(candidateRoot.FullName, executable))
+                !PathsEqual(executable, Path.Combine(bundle.FullName, "App", expectedDirectory, expectedFile)) ||
+                !File.Exists(Path.Combine(bundle.FullName, ".peldedex-root")) ||
+                HasReparsePointWithinRoot(bundle.FullName, executable))
             {
                 return false;
             }
 
-            root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(candidateRoot.FullName));
+            root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(bundle.FullName));
             return true;
         }
         catch (Exception exception) when (
@@ -267,32 +284,73 @@ internal static class PeldedexCompanionTrust
         }
     }
 
+    /// <summary>
+    /// Returns true (reject) when the target is outside the root or any attribute read fails. The
+    /// root, every folder below it and the target file itself must all be free of links.
+    /// </summary>
     private static bool HasReparsePointWithinRoot(string root, string target)
     {
         try
         {
-            // Any reparse point on an existing segment between root and target disqualifies the
-            // copy.
-            return PathSafety.CheckUnderRoot(root, target, ReparseWalk.AllExisting, null) != ReparsePointKind.None;
+            var canonicalRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
+            var canonicalTarget = Path.GetFullPath(target);
+            if (!IsDescendant(canonicalTarget, canonicalRoot))
+            {
+                return true;
+            }
+
+            var current = canonicalRoot;
+            if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0)
+            {
+                return true;
+            }
+
+            var relative = Path.GetRelativePath(canonicalRoot, canonicalTarget);
+            foreach (var piece in relative.Split(
+                         [Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar],
+                         StringSplitOptions.RemoveEmptyEntries))
+            {
+                current = Path.Combine(current, piece);
+                if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0)
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException or ArgumentException)
         {
-            // An unreadable path is treated as containing a reparse point, so the copy is
-            // rejected.
             return true;
         }
     }
 
     /// <summary>
-    /// Both sides are normalized, so callers may pass raw version strings.
+    /// A candidate equal to the root gives "." and counts as a descendant. A path on another drive
+    /// comes back fully qualified and is rejected.
     /// </summary>
-    private static bool VersionsEqual(string left, string right) =>
-        string.Equals(
-            NormalizeVersion(left),
-            NormalizeVersion(right),
-            StringComparison.OrdinalIgnoreCase);
+    private static bool IsDescendant(string candidate, string root)
+    {
+        var relative = Path.GetRelativePath(root, candidate);
+        return relative != ".." &&
+               !relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal) &&
+               !Path.IsPathFullyQualified(relative);
+    }
 
-    internal static bool PathsEqual(string left, string right) =>
-        PathSafety.PathsEqual(left, right);
+    private static bool VersionsEqual(string left, string right)
+    {
+        return string.Equals(NormalizeVersion(left), NormalizeVersion(right), StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Compares full paths ignoring case, with any trailing separator removed.
+    /// </summary>
+    internal static bool PathsEqual(string left, string right)
+    {
+        return string.Equals(
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(left)),
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(right)),
+            StringComparison.OrdinalIgnoreCase);
+    }
 }

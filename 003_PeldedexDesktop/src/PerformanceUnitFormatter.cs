@@ -1,61 +1,42 @@
 using System.Globalization;
 
-namespace Peldedex.Desktop
-{
+namespace Peldedex.Desktop;
+
+internal static class PerformanceUnitFormatter {
+    private static readonly string[] ByteSizeSuffixes = [
+        "B", "KiB", "MiB", "GiB", "TiB"
+    ];
+    private static readonly string[] BitRateSuffixes = [
+        "bit/s", "Kbit/s", "Mbit/s", "Gbit/s", "Tbit/s"
+    ];
+
     /// <summary>
-    /// Performance host rendering for wire/demand units. Data sizes use binary
-    /// (1024) scaling with KiB-style suffixes; rates are shown in bits/s with
-    /// decimal (1000) scaling, and byte rates are converted to bits exactly once,
-    /// here, at the boundary.
+    /// Null shows a dash and negative values clamp to 0. For example, 1536 gives "1.5 KiB".
     /// </summary>
-    internal static class PerformanceUnitFormatter
-    {
-        private static readonly string[] ByteSizeSuffixes = ["B", "KiB", "MiB", "GiB", "TiB"];
+    public static string FormatDataBytes(long? bytes) =>
+        bytes is not { } value
+            ? "—"
+            : FormatScaled(Math.Max(0, value), 1024, ByteSizeSuffixes, "0.#");
 
-        private static readonly string[] BitRateSuffixes = ["bit/s", "Kbit/s", "Mbit/s", "Gbit/s", "Tbit/s"];
+    public static string FormatByteRateAsBits(double? bytesPerSecond) =>
+        bytesPerSecond is not { } value
+            ? "—"
+            : FormatBitsPerSecond(Math.Max(0, value) * 8);
 
-        public static string FormatDataBytes(long? bytes)
-        {
-            // Null renders as a dash. A negative size is clamped and shows as "0 B".
-            return bytes is null
-                ? "—"
-                : FormatScaled(Math.Max(0L, bytes.Value), 1024.0, ByteSizeSuffixes, "0.#");
+    public static string FormatBitsPerSecond(double bitsPerSecond) =>
+        FormatScaled(Math.Max(0, bitsPerSecond), 1000, BitRateSuffixes, "0.##");
+
+    private static string FormatScaled(
+        double value,
+        double scale,
+        IReadOnlyList<string> suffixes,
+        string numberFormat) {
+        var suffix = 0;
+        // Values stop at the last suffix, so 2048 TiB shows as "2048 TiB".
+        while (value >= scale && suffix < suffixes.Count - 1) {
+            value /= scale;
+            suffix++;
         }
-
-        /// <summary>
-        /// A rate in bytes/s rendered as bits/s: × 8 then decimal scaling. Rates
-        /// that already arrive as bits/s go through
-        /// <see cref="FormatBitsPerSecond"/> directly.
-        /// </summary>
-        public static string FormatByteRateAsBits(double? bytesPerSecond)
-        {
-            return bytesPerSecond is null
-                ? "—"
-                : FormatBitsPerSecond(Math.Max(0.0, bytesPerSecond.Value) * 8.0);
-        }
-
-        public static string FormatBitsPerSecond(double bitsPerSecond)
-        {
-            return FormatScaled(Math.Max(0.0, bitsPerSecond), 1000.0, BitRateSuffixes, "0.##");
-        }
-
-        private static string FormatScaled(
-            double value,
-            double scale,
-            IReadOnlyList<string> suffixes,
-            string numberFormat)
-        {
-            int index = 0;
-            // Scaling stops at the last suffix, so a size past the TiB range stays in TiB with a
-            // large number rather than running off the array. Example: 1536 bytes gives "1.5 KiB".
-            while (value >= scale && index < suffixes.Count - 1)
-            {
-                value /= scale;
-                index++;
-            }
-
-            // Invariant culture always uses "." as the decimal mark, whatever the user's locale.
-            return value.ToString(numberFormat, CultureInfo.InvariantCulture) + " " + suffixes[index];
-        }
+        return $"{value.ToString(numberFormat, CultureInfo.InvariantCulture)} {suffixes[suffix]}";
     }
 }

@@ -1,75 +1,87 @@
-using System.Windows;
-using System.Collections.Generic;
-using Peldedex.Core.Paths;
 using System.IO;
 using System.Text.Json;
-using System.Linq;
-using System;
 using Peldedex.Core.Diagnostics;
-using Peldedex.Core.IO;
+using Peldedex.Core.Paths;
+using IoPath = System.IO.Path;
 
 namespace Peldedex.Desktop;
 
 /// <summary>
-/// Persists only explicit, key-bounded native-window geometry.
+/// Keeps detached-window placements in one JSON file keyed by short lowercase names, holding at
+/// most 64 entries.
 /// </summary>
-internal sealed class PopOutPlacementStore(PeldedexPaths paths)
+internal sealed class PopOutPlacementStore
 {
-    private string FilePath => paths.ResolveRootRelative(
+    private readonly PeldedexPaths _paths;
+
+    public PopOutPlacementStore(PeldedexPaths paths) => _paths = paths;
+
+    private string FilePath => _paths.ResolveRootRelative(
         "Data/State/Desktop/pop-out-windows.json");
-    internal DesktopWindowPlacement? Load(string key) =>
-        Read().GetValueOrDefault(key);
+
+    internal DesktopWindowPlacement? Load(string key)
+    {
+        return Read().GetValueOrDefault(key);
+    }
+
     private Dictionary<string, DesktopWindowPlacement> Read()
     {
         try
         {
-            // The stored file is untrusted: reject unplain paths and oversized or invalid content.
-            OwnedArtifactRetention.EnsurePlainPath(
-                paths.RootDirectory, FilePath);
-            // Missing files and files over 64 KiB read as empty without parsing.
-            if (!File.Exists(FilePath) || new FileInfo(FilePath).Length > 65_536)
+            OwnedArtifactRetention.EnsurePlainPath(_paths.RootDirectory, FilePath);
+            // A missing file or one over 64 KiB is treated as empty rather than read.
+            if (!File.Exists(FilePath) || new FileInfo(FilePath).Length > 64 * 1024)
                 return new();
-            var data = JsonSerializer.Deserialize<
-                Dictionary<string, DesktopWindowPlacement>>(File.ReadAllText(FilePath));
-            // One invalid key or placement, or more than 64 entries, discards the whole file.
-            return data is { Count: <= 64 } &&
-                data.All(pair => ValidKey(pair.Key) &&
-                    DesktopWindowPlacementRules.IsValid(pair.Value))
-                ? data : new();
+            Dictionary<string, DesktopWindowPlacement>? values = JsonSerializer.Deserialize<Dictionary<string, DesktopWindowPlacement>>(
+                File.ReadAllText(FilePath));
+            // The whole file is discarded if it has more than 64 entries or any bad key or
+            // placement, so one bad record resets every placement.
+            return values is { Count: <= 64 } && values.All(pair => ValidKey(pair.Key)
+                && DesktopWindowPlacementRules.IsValid(pair.Value))
+                ? values : new();
         }
-        catch (Exception ex) when (
-            ex is IOException or UnauthorizedAccessException or
-                InvalidDataException or JsonException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or JsonException)
         {
+            // Read and parse failures read as no saved placements; callers never see these
+            // exceptions.
             return new();
         }
     }
+
     internal void Save(string key, DesktopWindowPlacement value)
     {
-        // Invalid keys or placements are dropped without writing.
+        // Invalid input is dropped silently, so only well-formed entries ever reach the file.
         if (!ValidKey(key) || !DesktopWindowPlacementRules.IsValid(value)) return;
+        // A unique temporary name lets the write finish fully before it replaces the real file.
+        var temporary = FilePath + $".{Guid.NewGuid():N}.tmp";
         try
         {
-            OwnedArtifactRetention.EnsurePlainPath(
-                paths.RootDirectory, FilePath);
-            var data = Read();
-            data.Remove(key);
-            data[key] = value;
-            // Keeps the file within the 64 entries Read accepts; a 65th entry would make every
-            // later Read return empty.
-            data = data.TakeLast(64).ToDictionary(pair => pair.Key, pair => pair.Value);
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            AtomicFile.WriteJson(FilePath, data, null,
-                new AtomicFileOptions { ReparsePointRoot = paths.RootDirectory });
+            OwnedArtifactRetention.EnsurePlainPath(_paths.RootDirectory, FilePath);
+            Dictionary<string, DesktopWindowPlacement> values = Read();
+            // Removing before re-adding moves the key to the end, so TakeLast keeps the most
+            // recently saved placements.
+            values.Remove(key);
+            values[key] = value;
+            // Caps the file at 64 entries by dropping the oldest in insertion order.
+            values = values.TakeLast(64).ToDictionary(pair => pair.Key, pair => pair.Value);
+            Directory.CreateDirectory(IoPath.GetDirectoryName(FilePath)!);
+            File.WriteAllText(temporary, JsonSerializer.Serialize(values));
+            // The overwrite move swaps in the complete file, so readers see either the old or the
+            // new content, never a partial write.
+            File.Move(temporary, FilePath, true);
         }
-        catch (Exception ex) when (
-            ex is IOException or UnauthorizedAccessException or InvalidDataException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException) { }
+        finally
+        {
+            // Clears the temporary file if the write or move failed partway.
+            try { if (File.Exists(temporary)) File.Delete(temporary); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
     }
+
     /// <summary>
-    /// Keys are 1 to 80 chars of lowercase ASCII letters, digits and '-': "section" passes,
-    /// "Section" fails.
+    /// Keys are 1 to 80 characters of a to z, 0 to 9 and hyphen; uppercase or spaces are rejected.
     /// </summary>
-    private static bool ValidKey(string key) =>
-        key.Length is > 0 and <= 80 &&
-        key.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '-');
+    private static bool ValidKey(string key) => key.Length is > 0 and <= 80
+        && key.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '-');
 }

@@ -1,5 +1,5 @@
+using System.Linq;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace Peldedex.Web;
 
@@ -9,17 +9,15 @@ internal static class WebApiJson
     {
         options.PropertyNamingPolicy = JsonNamingPolicy.CamelCase;
         options.DictionaryKeyPolicy = JsonNamingPolicy.CamelCase;
-        // Skip when an enum converter is already registered, so calling Configure again, or on
-        // options that already have one, adds no duplicate.
-        if (!options.Converters.OfType<JsonStringEnumConverter>().Any())
-        {
-            options.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
-        }
+        // Skips adding when a string-enum converter is already registered, so calling Configure
+        // twice adds no second one; enums read either number or name.
+        if (!options.Converters.OfType<System.Text.Json.Serialization.JsonStringEnumConverter>().Any())
+            options.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter(JsonNamingPolicy.CamelCase, true));
     }
 
     internal static JsonSerializerOptions CreateSerializerOptions()
     {
-        // Web defaults also make property matching case-insensitive when reading.
+        // Web defaults also make property-name matching case-insensitive when reading.
         var options = new JsonSerializerOptions(JsonSerializerDefaults.Web);
         Configure(options);
         return options;
