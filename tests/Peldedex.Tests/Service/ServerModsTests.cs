@@ -238,6 +238,11 @@ public sealed class ServerModsTests : IDisposable
         Assert.True(planned[1].AddedAsDependency);
         await Assert.ThrowsAsync<ModPlanningException>(() => planner.AddAsync(planned, "YL57xq9U", CancellationToken.None));
         await Assert.ThrowsAsync<ModPlanningException>(() => planner.AddAsync(planned, "AANobbMI", CancellationToken.None));
+
+        // A required mod already in the list but switched off is switched back on.
+        var replanned = await planner.AddAsync([planned[1] with { Enabled = false }], "AANobbMI", CancellationToken.None);
+        Assert.Equal(["P7dR8mSH", "AANobbMI"], replanned.Select(mod => mod.ProjectId));
+        Assert.All(replanned, mod => Assert.True(mod.Enabled));
     }
 
     /// <summary>The few Modrinth v2 calls the planner and download make, served on 127.0.0.1.</summary>
