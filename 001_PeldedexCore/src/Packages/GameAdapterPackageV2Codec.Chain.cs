@@ -4,7 +4,8 @@ namespace Peldedex.Core.Packages;
 
 /// <summary>
 /// Validators that ValidateManifestAndThrow (Codec.Manifest) calls whose only bodies stand in the
-/// newer files kept out of the build (Codec.3, .6, .8), fitted to today's model types.
+/// newer files kept out of the build (Codec.EnvelopeAndDistribution, .ModsAndMapLists,
+/// .SharedFilesAndConsole), fitted to today's model types.
 /// </summary>
 public static partial class GameAdapterPackageV2Codec
 {

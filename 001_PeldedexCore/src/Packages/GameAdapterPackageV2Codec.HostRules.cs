@@ -2,9 +2,11 @@ namespace Peldedex.Core.Packages;
 
 /// <summary>
 /// The codec's rules that the Service applies when it writes settings files, stops a game by its
-/// console, reads struct text and builds a client pack, moved here from GameAdapterPackageV2Codec.8.cs
+/// console, reads struct text and builds a client pack, moved here from
+/// GameAdapterPackageV2Codec.SharedFilesAndConsole.cs
 /// (IsSeedFileText, IsStdinStopCommand, IsStructFieldName), GameAdapterPackageV2Codec_Manifest.cs
-/// (IsFixedLineList, IniSectionOf), GameAdapterPackageV2Codec.6.cs (ModrinthClientPackDependencyKey)
+/// (IsFixedLineList, IniSectionOf), GameAdapterPackageV2Codec.ModsAndMapLists.cs
+/// (ModrinthClientPackDependencyKey)
 /// and GameAdapterPackageV2.Codec.cs (LineListDestination) while those pieces are out of the build.
 /// </summary>
 public static partial class GameAdapterPackageV2Codec

@@ -5,7 +5,8 @@ namespace Peldedex.Core.Packages;
 
 /// <summary>
 /// The codec's rules that the pipe checks requests against, moved here from
-/// GameAdapterPackageV2Codec.6.cs (IsWorkshopTag), .7.cs (NormalizePlayerMessageText) and
+/// GameAdapterPackageV2Codec.ModsAndMapLists.cs (IsWorkshopTag), .LogsAndRoleCredentials.cs
+/// (NormalizePlayerMessageText) and
 /// GameAdapterPackageV2.Codec.cs (MaximumPlayerMessageLength) while those pieces are out of the build.
 /// </summary>
 public static partial class GameAdapterPackageV2Codec
