@@ -1,3 +1,6 @@
+using Peldedex.Core;
+using Peldedex.Core.Ipc;
+using Peldedex.Core.RemotePortal;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
@@ -6,22 +9,56 @@ using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Peldedex.Core.Ipc;
-using Peldedex.Core.RemotePortal;
+using System.Windows.Media.Effects;
 
 namespace Peldedex.Desktop;
 
-/// <summary>
-/// Native editor for Peldedex's optional outbound Remote Portal bridge and the
-/// external-connectivity verdict it carries from the deployed portal.
-/// </summary>
 public partial class RemotePortalCard : UserControl
 {
-    private readonly PeldedexServiceClient _client = new();
-    private readonly ObservableCollection<ExternalResultPresentation> _externalResults = new();
-    private readonly SemaphoreSlim _refreshGate = new(1, 1);
+    private sealed record ExternalGamePresentation(
+        string Title,
+        string StatusLabel,
+        Brush StatusBrush,
+        string Note,
+        Visibility NoteVisibility,
+        string FailureText,
+        Visibility FailureVisibility,
+        IReadOnlyList<ExternalPortPresentation> Ports,
+        Visibility PortsVisibility,
+        Brush PackageAccentBrush)
+    {
+        /// <summary>
+        /// The same text is used for every game and is bound as the title's tooltip.
+        /// </summary>
+        public string Explanation
+        {
+            get
+            {
+                return "Peldedex sends a one-use challenge to this PC's public address and waits for it to come back. "
+                    + "Open means the router forwards the port; joining from outside is the final test.";
+            }
+        }
+    }
+
+    private sealed record ExternalPortPresentation(
+        string Name,
+        string Target,
+        string Checked,
+        string StatusLabel,
+        Visibility StatusVisibility,
+        Brush StatusBrush,
+        string PortValue,
+        bool CanCopyPort,
+        string PortCopyAutomationName);
+
+    private readonly PeldedexServiceClient _client = DesktopServiceClients.Create();
+
+    private readonly ObservableCollection<ExternalGamePresentation> _externalResults = [];
+
     private IReadOnlyDictionary<Guid, string> _projectedPackageAccents =
         new Dictionary<Guid, string>();
+
+    private readonly SemaphoreSlim _refreshGate = new(1, 1);
     private RemotePortalStatusResult? _status;
     private RemotePortalStatusResult? _operationsUpdateStatus;
     private bool _loaded;
@@ -29,443 +66,560 @@ public partial class RemotePortalCard : UserControl
     private bool _automaticPortalUpdateCheckInProgress;
     private bool _serviceAvailable;
     private string? _automaticPortalUpdateCheckKey;
+    private bool _setupFormOpen;
     private DateTimeOffset _lastRefreshAtUtc = DateTimeOffset.MinValue;
     private DateTimeOffset _automaticPortalUpdateRetryNotBeforeUtc = DateTimeOffset.MinValue;
-    private string _presentationMode = "All";
-
-    internal event Action<string?>? PublicIpv4EvidenceChanged;
-    internal event Action<RemotePortalStatusResult?, bool>? UpdateAvailabilityChanged;
-
-    private Window OwnerWindow =>
-        Window.GetWindow(this)
-        ?? throw new InvalidOperationException(
-            "Remote Portal controls are not attached to a Peldedex window.");
+    private bool _fillingPortalSetup;
+    private RemotePortalSetupPayloadKind _portalSetupDragKind;
+    private bool _portalSetupDragLeft;
 
     /// <summary>
-    /// Native visual host for the External Access section owned by this card.
+    /// This throws when the card is not in a window, so every dialog has an owner.
     /// </summary>
-    internal FrameworkElement ExternalAccessAnchor => ExternalAccessAnchorElement;
-
-    internal void SetProjectedPackageAccents(
-        IReadOnlyDictionary<Guid, string> accentColors)
-    {
-        _projectedPackageAccents = new Dictionary<Guid, string>(accentColors);
-        if (_status is not null)
-        {
-            RenderExternalResults(_status);
-        }
-    }
-
-    internal ServerExternalPortTestStatus? GetExternalPortTestStatus(Guid profileId)
-    {
-        RemotePortalStatusResult? status = _status;
-        if (status is null)
-        {
-            return null;
-        }
-
-        return status.ExternalPortTests.FirstOrDefault(
-            test => test.ProfileId == profileId);
-    }
-
-    /// <summary>
-    /// Selects the native Operations layout. External Access moves entirely
-    /// into its dedicated sidebar mode, while Portal mode retains every cloud,
-    /// bridge, setup, sync and API-key control.
-    /// </summary>
-    public string PresentationMode
-    {
-        get => _presentationMode;
-        set
-        {
-            _presentationMode = value ?? "All";
-            ApplyPresentationMode();
-        }
-    }
-
-    private void ApplyPresentationMode()
-    {
-        if (PortalHeader is null)
-        {
-            return;
-        }
-
-        bool externalOnly = string.Equals(
-            _presentationMode, "External", StringComparison.OrdinalIgnoreCase);
-        bool portalOnly = string.Equals(
-            _presentationMode, "Portal", StringComparison.OrdinalIgnoreCase);
-
-        PortalHeader.Visibility = externalOnly ? Visibility.Collapsed : Visibility.Visible;
-        PortalSetupGrid.Visibility = externalOnly ? Visibility.Collapsed : Visibility.Visible;
-        ExternalAccessAnchorElement.Visibility = portalOnly
-            ? Visibility.Collapsed
-            : Visibility.Visible;
-        ExternalFailureBanner.Visibility = portalOnly
-            ? Visibility.Collapsed
-            : ExternalFailureBanner.Visibility;
-        ExternalResultsItemsControl.Visibility = portalOnly
-            ? Visibility.Collapsed
-            : Visibility.Visible;
-    }
+    private Window OwnerWindow => Window.GetWindow(this) ?? throw new InvalidOperationException(
+        "Remote Portal controls are not attached to a Peldedex window.");
 
     public RemotePortalCard()
     {
         InitializeComponent();
         ExternalResultsItemsControl.ItemsSource = _externalResults;
+        // This runs before any status exists, so Clear API key starts disabled.
         UpdateSecretActionStates();
         Loaded += RemotePortalCard_Loaded;
+
+        // Each setup field intercepts pastes so that a full setup payload fills all three fields.
+        DataObject.AddPastingHandler(PortalUrlTextBox, PortalSetupField_Pasting);
+        DataObject.AddPastingHandler(PortalSiteIdTextBox, PortalSetupField_Pasting);
+        DataObject.AddPastingHandler(PortalApiKeyPasswordBox, PortalSetupField_Pasting);
     }
+
+    internal void SetProjectedPackageAccents(
+        IReadOnlyDictionary<Guid, string> accentColors
+    )
+    {
+        // The dictionary is copied so that later changes to the caller's dictionary do not alter
+        // the colours.
+        _projectedPackageAccents =
+            new Dictionary<Guid, string>(accentColors);
+
+        // Re-project the retained snapshot so its results pick up
+        // the new package colours.
+        if (_status is not null)
+            RenderExternalResults(_status);
+    }
+
+    /// <summary>
+    /// Null when no status has arrived yet or no test matches the profile.
+    /// </summary>
+    internal ServerExternalPortTestStatus? GetExternalPortTestStatus(Guid profileId) =>
+        _status?.ExternalPortTests.FirstOrDefault(test => test.ProfileId == profileId);
+
+    internal event Action<string?>? PublicIpv4EvidenceChanged;
+    internal event Action<RemotePortalStatusResult?, bool>? UpdateAvailabilityChanged;
 
     internal async Task RefreshStatusBestEffortAsync(bool force = false)
     {
-        // Before Loaded there is no window to resolve resources or dialogs against, and during a
-        // user operation a poll would overwrite its in-progress status text.
+        // Refreshes stay silent until the card is loaded and while a user operation runs, so they
+        // cannot overwrite its progress text or race its result.
         if (!_loaded || _operationInProgress)
+            return;
+
+        // Non-forced refreshes are throttled. A call 3 s after the last refresh returns without
+        // contacting the service; a call 6 s after goes ahead.
+        if (!force &&
+            DateTimeOffset.UtcNow - _lastRefreshAtUtc < TimeSpan.FromSeconds(5))
         {
             return;
         }
 
-        // Routine refreshes are throttled to one per five seconds; force bypasses both this
-        // throttle and the non-blocking gate check.
-        if (!force && DateTimeOffset.UtcNow - _lastRefreshAtUtc < TimeSpan.FromSeconds(5))
-        {
-            return;
-        }
-
-        // Non-forced refreshes take the gate with a zero timeout, so a routine refresh that finds
-        // one already running returns at once instead of queueing behind it.
+        // A non-forced refresh that finds another refresh running is dropped, not queued.
         if (!force && !_refreshGate.Wait(0))
-        {
             return;
-        }
 
-        // A forced refresh waits for the gate; a non-forced one already holds it from Wait(0).
-        // Either way ownsGate is true on entry to the try, so the finally always releases exactly
-        // one count.
-        bool ownsGate = force;
+        // Non-forced callers already hold the gate from Wait(0); forced callers wait until any
+        // running refresh finishes. A forced refresh is therefore never dropped and never overlaps
+        // another. Both paths set ownsGate before the try, so the finally releases the gate
+        // exactly once.
+        var ownsGate = force;
         if (force)
-        {
             await _refreshGate.WaitAsync();
-        }
         else
-        {
             ownsGate = true;
-        }
 
         try
         {
-            RemotePortalStatusResult status = await _client.SendAsync<RemotePortalStatusResult>(
-                PipeOperation.GetRemotePortalStatus);
-            // Inputs are populated only on the first successful status; later polls leave the
-            // operator's unsaved edits alone.
-            RenderStatus(status, populateInputs: _status is null, publishHostEvidence: true);
+            var status = await _client.SendAsync<RemotePortalStatusResult>(PipeOperation.GetRemotePortalStatus);
+            // Inputs are filled from the service only on the first status, so later refreshes do
+            // not overwrite what the user is typing.
+            RenderStatus(status, populateInputs: _status is null);
             _lastRefreshAtUtc = DateTimeOffset.UtcNow;
         }
         catch (Exception exception)
         {
-            // Health refresh must not reset a received authenticated bridge exchange to
-            // "Starting" merely because the local service pipe is momentarily busy. Genuine
-            // service-unavailability transitions are still rendered by SetServiceAvailable.
             if (ShouldRetainLastConnectedStatus(
-                    exception, _status?.ConnectionState, _serviceAvailable))
+                    exception,
+                    _status?.ConnectionState,
+                    _serviceAvailable))
             {
-                PortalOperationStatusText.Foreground =
-                    (Brush)FindResource("WarningBrush");
+                PortalOperationStatusText.Foreground = (Brush)FindResource("WarningBrush");
                 PortalOperationStatusText.Text =
-                    "Portal status refresh is delayed while Peldedex.Service is busy. The last confirmed " +
-                    "Connected state is retained; Peldedex will retry automatically.";
-
-                // Do not stampede an already-busy service. The next routine
-                // five-second lifecycle refresh will retry automatically.
+                    "Portal status refresh is delayed while Peldedex.Service is busy. "
+                    + "The last confirmed Connected state is retained; Peldedex will retry automatically.";
+                // Stamping the time here limits retries to one per 5 s while the retained
+                // Connected state is shown.
                 _lastRefreshAtUtc = DateTimeOffset.UtcNow;
-                return;
             }
-
-            SetUnavailable($"Remote Portal status is unavailable: {exception.Message}");
+            else
+            {
+                SetUnavailable($"Remote Portal status is unavailable: {exception.Message}");
+            }
         }
         finally
         {
             if (ownsGate)
-            {
                 _refreshGate.Release();
-            }
         }
     }
 
     internal void SetServiceAvailable(bool available)
     {
-        // Computed before the field is overwritten, so it is true only on a false-to-true
-        // transition; repeated "available" calls do not re-render.
-        bool becameAvailable = available && !_serviceAvailable;
+        // This is true only on a change from unavailable to available.
+        var availabilityChanged = available && !_serviceAvailable;
         _serviceAvailable = available;
         SetActionsEnabled(available && !_operationInProgress);
         UpdateSecretActionStates();
+
         if (!available)
         {
             SetUnavailable(
-                "Peldedex's local engine is unavailable; Remote Portal actions will return when it reconnects.");
+                "Peldedex's local engine is unavailable; " +
+                "Remote Portal actions will return when it reconnects.");
         }
-        else if (becameAvailable && _status is not null)
+        else if (availabilityChanged && _status is not null)
         {
-            // Re-renders the cached status to undo the "Unavailable" text written by
-            // SetUnavailable, without touching inputs.
+            // On reconnection, show the retained status again
+            // instead of waiting for the next refresh.
             RenderStatus(_status, populateInputs: false);
         }
     }
 
-    /// <summary>
-    /// Retains the last state only when all three hold: the service is believed available, the
-    /// failure is a TimeoutException, and the last known state was Connected. Any other exception,
-    /// or a non-Connected last state, falls through to SetUnavailable.
-    /// </summary>
     internal static bool ShouldRetainLastConnectedStatus(
         Exception exception,
         RemotePortalConnectionState? lastConnectionState,
-        bool serviceAvailable) =>
-        serviceAvailable &&
-        exception is TimeoutException &&
-        lastConnectionState == RemotePortalConnectionState.Connected;
+        bool serviceAvailable)
+    {
+        // A timeout on an established pipe is not the same as an
+        // unavailable service, so one delayed status read does not
+        // hide a connection that was last confirmed as working.
+        return
+            serviceAvailable &&
+            exception is TimeoutException &&
+            lastConnectionState == RemotePortalConnectionState.Connected;
+    }
 
     private async void RemotePortalCard_Loaded(object sender, RoutedEventArgs e)
     {
+        // _loaded is set before the refresh, which returns at once while it is false.
         _loaded = true;
         await RefreshStatusBestEffortAsync(force: true);
     }
 
-    private void PortalApiKeyPasswordBox_PasswordChanged(object sender, RoutedEventArgs e) =>
+    private void PortalApiKeyPasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+    {
         UpdateSecretActionStates();
+
+        // Filling the box programmatically also raises this event;
+        // only text carrying the setup-payload prefix is treated
+        // as a setup payload.
+        if (_fillingPortalSetup ||
+            !PortalApiKeyPasswordBox.Password.StartsWith(
+                "peldedex-portal:",
+                StringComparison.Ordinal))
+        {
+            return;
+        }
+
+        var kind = RemotePortalSetupDropRules.Classify(
+            PortalApiKeyPasswordBox.Password,
+            out var details);
+        // Clearing raises PasswordChanged again with an empty password, which the prefix check
+        // above turns away, so the payload is handled once.
+        PortalApiKeyPasswordBox.Clear();
+        FillPortalSetup(kind, details);
+    }
+
+    private bool CanFillPortalSetup =>
+        _serviceAvailable && !_operationInProgress;
+
+    private void PortalSetup_PreviewDragEnter(object sender, DragEventArgs e)
+    {
+        // The payload is classified once on enter; DragOver reuses the stored kind instead of
+        // reading the data on every move.
+        _portalSetupDragKind = RemotePortalSetupDropRules.Read(
+            e.Data,
+            out _);
+        ShowPortalSetupDrag(e);
+    }
+
+    private void PortalSetup_PreviewDragOver(object sender, DragEventArgs e)
+    {
+        ShowPortalSetupDrag(e);
+    }
+
+    private void ShowPortalSetupDrag(DragEventArgs e)
+    {
+        _portalSetupDragLeft = false;
+
+        if (_portalSetupDragKind == RemotePortalSetupPayloadKind.NotAPayload)
+        {
+            PortalSetupDropHighlight.Visibility = Visibility.Collapsed;
+            return;
+        }
+
+        // Any recognised payload is accepted as a copy. The highlight also needs an invite code
+        // and a card that can accept the fill.
+        e.Effects = DragDropEffects.Copy;
+        e.Handled = true;
+        PortalSetupDropHighlight.Visibility =
+            _portalSetupDragKind == RemotePortalSetupPayloadKind.Valid &&
+            CanFillPortalSetup
+                ? Visibility.Visible
+                : Visibility.Collapsed;
+    }
+
+    private void PortalSetup_PreviewDragLeave(object sender, DragEventArgs e)
+    {
+        _portalSetupDragLeft = true;
+        // WPF also raises DragLeave when the pointer crosses between child elements. The check is
+        // queued so that a DragOver arriving first can reset the flag. Only a real leave clears
+        // the stored kind and the highlight.
+        Dispatcher.BeginInvoke(() =>
+        {
+            if (!_portalSetupDragLeft)
+                return;
+
+            _portalSetupDragKind = RemotePortalSetupPayloadKind.NotAPayload;
+            PortalSetupDropHighlight.Visibility = Visibility.Collapsed;
+        });
+    }
+
+    private void PortalSetup_PreviewDrop(object sender, DragEventArgs e)
+    {
+        _portalSetupDragKind = RemotePortalSetupPayloadKind.NotAPayload;
+        PortalSetupDropHighlight.Visibility = Visibility.Collapsed;
+
+        var kind = RemotePortalSetupDropRules.Read(
+            e.Data,
+            out var details);
+        if (kind == RemotePortalSetupPayloadKind.NotAPayload)
+            return;
+
+        e.Effects = DragDropEffects.Copy;
+        e.Handled = true;
+
+        Window.GetWindow(this)?.Activate();
+        FillPortalSetup(kind, details);
+    }
+
+    private void PortalSetupField_Pasting(object sender, DataObjectPastingEventArgs e)
+    {
+        var kind = RemotePortalSetupDropRules.Read(
+            e.SourceDataObject,
+            out var details);
+        // Ordinary text pastes normally.
+        if (kind == RemotePortalSetupPayloadKind.NotAPayload)
+            return;
+
+        // A setup payload fills all setup fields instead of being
+        // pasted into this one.
+        e.CancelCommand();
+        // The fill is queued so that it runs after the cancelled paste command has unwound, not
+        // inside the pasting event.
+        Dispatcher.BeginInvoke(() => FillPortalSetup(kind, details));
+    }
+
+    private void FillPortalSetup(
+        RemotePortalSetupPayloadKind kind,
+        RemotePortalSetupDetails? details)
+    {
+        var refusal = RemotePortalSetupDropRules.Refusal(kind, CanFillPortalSetup);
+        // Refusal text from the drop rules takes precedence. Without a refusal, missing details
+        // get the generic message.
+        if (refusal is not null || details is null)
+        {
+            Notify(
+                refusal ??
+                "Remote Portal details were not filled in: the text is incomplete or is not a " +
+                "Portal address, Site ID and API key Peldedex accepts. Use the Portal's handle " +
+                "or Copy all again.",
+                false);
+            return;
+        }
+
+        // The form is opened before re-rendering so that the summary does not hide the fields
+        // about to be filled.
+        _setupFormOpen = true;
+        if (_status is not null)
+            RenderStatus(_status, populateInputs: false);
+
+        // The guard stops the password assignment below from being read again as a pasted payload.
+        // The finally clears the guard even if an assignment throws.
+        _fillingPortalSetup = true;
+        try
+        {
+            PortalUrlTextBox.Text = details.PortalUrl;
+            PortalSiteIdTextBox.Text = details.SiteId;
+            PortalApiKeyPasswordBox.Password = details.ApiKey;
+        }
+        finally
+        {
+            _fillingPortalSetup = false;
+        }
+
+        PortalSetupForm.BringIntoView();
+        SaveAndTestPortalButton.Focus();
+        Notify("Remote Portal details filled in. Choose Save & Test to connect.", true);
+    }
 
     private async void SaveAndTestPortalButton_Click(object sender, RoutedEventArgs e)
     {
         await RunOperationAsync(async () =>
         {
-            RemotePortalConfiguration configuration = ReadConfiguration();
+            var configuration = ReadConfiguration();
+            var apiKey = ReadOptionalSecret(PortalApiKeyPasswordBox);
 
-            string? apiKey = ReadOptionalSecret(PortalApiKeyPasswordBox);
-
-            // Exercise the exact requested URL and Site ID before persisting a
-            // potentially malformed or unauthorised enrollment.
-            PortalOperationStatusText.Text =
-                "Testing the supplied Remote Portal setup before saving it…";
-            PortalOperationStatusText.Foreground = (Brush)FindResource("WarningBrush");
-
-            // The probe uses the typed values and the optional new key; nothing is persisted by
-            // this call.
-            RemotePortalStatusResult tested = await _client.SendAsync<
-                TestRemotePortalConnectionPayload,
-                RemotePortalStatusResult>(
-                PipeOperation.InspectRemotePortalConnection,
+            Notify("Testing the supplied Remote Portal setup before saving it…");
+            var tested = await _client.SendAsync<TestRemotePortalConnectionPayload, RemotePortalStatusResult>(
+                PipeOperation.TestRemotePortalConnection,
                 new TestRemotePortalConnectionPayload(configuration, apiKey));
-            // Host evidence is not published from an unsaved probe, so other views do not adopt a
-            // public IPv4 from a setup that may never be saved.
+            // The tested result is shown but not published to listeners, because these settings
+            // are not saved yet and may still be discarded.
             RenderStatus(tested, populateInputs: false, publishHostEvidence: false);
-            // Only a Connected probe result proceeds to the save; any other state returns here
-            // with the saved configuration unchanged.
+
+            // Nothing is saved unless the test connects, so an address or key that fails never
+            // replaces the stored configuration.
             if (tested.ConnectionState != RemotePortalConnectionState.Connected)
             {
-                // Leave the authoritative saved configuration untouched.
-                PortalOperationStatusText.Foreground =
-                    GetConnectionBrush(tested.ConnectionState);
-                PortalOperationStatusText.Text =
+                Notify(
                     "Remote Portal test did not connect, so settings were not saved: " +
-                    tested.ConnectionDetail;
+                    tested.ConnectionDetail,
+                    false);
                 return;
             }
 
-            RemotePortalStatusResult saved = await _client.SendAsync<
-                SaveRemotePortalConfigurationPayload,
-                RemotePortalStatusResult>(
+            var saved = await _client.SendAsync<SaveRemotePortalConfigurationPayload, RemotePortalStatusResult>(
                 PipeOperation.SaveRemotePortalConfiguration,
-                new SaveRemotePortalConfigurationPayload(configuration, apiKey));
-            // The typed key is cleared only after the save call returns; if the save throws,
-            // RunOperationAsync reports it and the entry is kept for another attempt.
+                new SaveRemotePortalConfigurationPayload(
+                    configuration,
+                    apiKey,
+                    ClearApiKey: false));
+            // The key box is cleared only after the save succeeds; if the save throws, the entered
+            // key stays for another attempt.
             ClearSecretEntry(PortalApiKeyPasswordBox);
             PublishPublicIpv4Evidence(saved);
-            // Rendering the probe result with only the saved authority fields merged keeps the
-            // probe's external-test evidence while showing the persisted configuration and key
-            // state.
-            RenderStatus(tested with
-            {
-                // External-test timestamps/results observed during the pre-save probe are
-                // already current. Adopt only configuration and secret-presence authority.
-                Configuration = saved.Configuration,
-                HasStoredApiKey = saved.HasStoredApiKey,
-                HasApiKey = saved.HasApiKey,
-                BridgeSession = saved.BridgeSession
-            }, populateInputs: false, publishHostEvidence: false);
-            PortalOperationStatusText.Foreground =
-                GetConnectionBrush(tested.ConnectionState);
-            PortalOperationStatusText.Text =
-                "The authenticated bridge test connected, then Remote Portal settings were saved.";
+
+            // The connection state and detail come from the test. The configuration, key flags and
+            // bridge session come from the save.
+            RenderStatus(
+                tested with
+                {
+                    Configuration = saved.Configuration,
+                    HasStoredApiKey = saved.HasStoredApiKey,
+                    HasApiKey = saved.HasApiKey,
+                    BridgeSession = saved.BridgeSession,
+                },
+                populateInputs: false,
+                publishHostEvidence: false);
+            _setupFormOpen = false;
+            Notify(
+                "The authenticated bridge test connected, then Remote Portal settings were saved.",
+                true);
         });
     }
 
     private async void ClearPortalApiKeyButton_Click(object sender, RoutedEventArgs e)
     {
-        // The clear path needs a stored key and also dereferences _status.Configuration below;
-        // with no status or no stored key there is nothing to clear.
-        if (_status?.HasStoredApiKey != true)
-        {
-            return;
-        }
-
-        if (!DsmDialogWindow.Confirm(
+        // Only a stored key can be cleared. A cancelled confirmation ends here without starting an
+        // operation.
+        if (_status?.HasStoredApiKey != true ||
+            !DsmDialogWindow.Confirm(
                 OwnerWindow,
                 "Clear Remote Portal API key — Peldedex",
                 "Clear the locally protected Remote Portal API key?",
                 "Peldedex will disable its outbound bridge before clearing the key. Enter a replacement key and choose Save & Test to reconnect later. The portal deployment itself will not be changed.",
-                confirmButtonText: "Clear API key", kind: DsmDialogKind.Warning, cancelButtonText: "Cancel"))
+                "Clear API key",
+                DsmDialogKind.Warning,
+                "Cancel",
+                isDestructive: false))
         {
             return;
         }
 
         await RunOperationAsync(async () =>
         {
-            RemotePortalStatusResult status = await _client.SendAsync<
-                SaveRemotePortalConfigurationPayload,
-                RemotePortalStatusResult>(
+            Notify("Clearing the Remote Portal API key…");
+            // _status is non-null here because it passed the check above and is never set back to
+            // null. The bridge is disabled in the same save that clears the key.
+            var cleared = await _client.SendAsync<SaveRemotePortalConfigurationPayload, RemotePortalStatusResult>(
                 PipeOperation.SaveRemotePortalConfiguration,
                 new SaveRemotePortalConfigurationPayload(
                     _status.Configuration with { Enabled = false },
                     ApiKey: null,
                     ClearApiKey: true));
             ClearSecretEntry(PortalApiKeyPasswordBox);
-            RenderStatus(status, populateInputs: false);
-            PortalOperationStatusText.Foreground = (Brush)FindResource("GoodBrush");
-            PortalOperationStatusText.Text =
-                "The outbound bridge was disabled and its local API key was cleared. No stored value was displayed.";
+            RenderStatus(cleared, populateInputs: false);
+            Notify("The outbound bridge was disabled and its local API key was cleared. No stored value was displayed.", true);
         });
     }
 
-    private async void InstallPortalUpdateButton_Click(object sender, RoutedEventArgs e) =>
+    private async void InstallPortalUpdateButton_Click(object sender, RoutedEventArgs e)
+    {
         await InstallAvailablePortalUpdateAsync();
-
-    internal async Task CheckPortalUpdateFromOperationsAsync()
-    {
-        // Skipped while an automatic check runs or the last status does not allow checks; also a
-        // no-op without a status.
-        if (!_serviceAvailable ||
-            _automaticPortalUpdateCheckInProgress ||
-            _status?.PortalUpdate.CanCheck != true)
-        {
-            return;
-        }
-
-        await RunOperationAsync(async () =>
-        {
-            SetPortalUpdateProgress(
-                "Checking the bundled signed Portal update…", progress: null);
-            RemotePortalStatusResult checkedStatus = await _client.SendAsync<RemotePortalStatusResult>(
-                PipeOperation.CheckRemotePortalUpdate);
-            RenderStatus(checkedStatus, populateInputs: false);
-        });
     }
 
-    internal async Task InstallAvailablePortalUpdateAsync()
+    internal Task InstallAvailablePortalUpdateAsync()
     {
-        if (!_serviceAvailable || _automaticPortalUpdateCheckInProgress)
+        return InstallPortalUpdateAsync(alreadyConfirmed: false);
+    }
+
+    internal Task<PortalUpdateOutcome> InstallConfirmedPortalUpdateAsync()
+    {
+        return InstallPortalUpdateAsync(alreadyConfirmed: true);
+    }
+
+    private async Task<PortalUpdateOutcome> InstallPortalUpdateAsync(
+        bool alreadyConfirmed)
+    {
+        // No update is offered while the engine is down or an automatic check runs, because that
+        // check may change the phase.
+        var update = _serviceAvailable && !_automaticPortalUpdateCheckInProgress
+            ? _status?.PortalUpdate
+            : null;
+        if (update is null ||
+            (!update.CanUpdate && !CanRecheckPortalUpdateFailure(update)))
         {
-            return;
+            return new PortalUpdateOutcome(
+                false,
+                "the Remote Portal update is not available right now.");
         }
 
-        RemotePortalUpdateStatus? update = _status?.PortalUpdate;
-        // Proceeds only when an install is currently offered, or when a Failed phase can be
-        // rechecked first.
-        if (update is null || (!update.CanUpdate && !CanRecheckPortalUpdateFailure(update)))
-        {
-            return;
-        }
+        // This outcome is returned unchanged if RunOperationAsync skips the delegate because
+        // another operation is already running.
+        var outcome = new PortalUpdateOutcome(
+            false,
+            "the Remote Portal update did not run.");
 
         await RunOperationAsync(async () =>
         {
-            if (CanRecheckPortalUpdateFailure(update!))
+            try
             {
-                // A manual retry must not reuse a stale failed phase. An explicit
-                // bundled-manifest check materialises the current update eligibility
-                // before installation is offered again.
-                SetPortalUpdateProgress(
-                    "Rechecking the bundled signed Portal update before retry…",
-                    progress: null);
-                RemotePortalStatusResult rechecked =
-                    await _client.SendAsync<RemotePortalStatusResult>(
-                        PipeOperation.CheckRemotePortalUpdate);
-                RenderStatus(rechecked, populateInputs: false);
-                // After a recheck the decision below uses the fresh status, not the captured
-                // failed one.
-                update = rechecked.PortalUpdate;
-            }
+                // A RecheckRequired phase is rechecked first, and the fresh status replaces the
+                // captured one, so the decision below uses the service's current answer.
+                if (CanRecheckPortalUpdateFailure(update))
+                {
+                    SetPortalUpdateProgress(
+                        "Rechecking the bundled signed Portal update before retry…");
+                    var recheck = await _client.SendAsync<RemotePortalStatusResult>(
+                        PipeOperation.CheckForRemotePortalUpdate);
+                    RenderStatus(recheck, populateInputs: false);
+                    update = recheck.PortalUpdate;
+                }
 
-            string? releaseVersion = update?.AvailableVersion;
-            // The confirmation is shown only when the rechecked or original status offers an
-            // update with a known version; cancelling returns without installing.
-            if (update?.CanUpdate != true ||
-                releaseVersion is null ||
-                !DsmDialogWindow.Confirm(
+                if (update is null ||
+                    !update.CanUpdate ||
+                    update.AvailableVersion is not { } availableVersion)
+                {
+                    outcome = new PortalUpdateOutcome(
+                        false,
+                        update?.Detail ??
+                        "no signed Portal update can be installed right now.");
+                    return;
+                }
+
+                // Callers passing alreadyConfirmed have already asked the user, so the dialog is
+                // shown at most once.
+                if (!alreadyConfirmed && !DsmDialogWindow.Confirm(
                     OwnerWindow,
                     "Update Remote Portal — Peldedex",
-                    $"Update Remote Portal to {releaseVersion}?",
-                    "Peldedex will verify the signed Portal package bundled with this Peldedex release, then send it to the authenticated Portal installer for independent verification, atomic staging, health checking, and rollback. Running game servers will not be stopped.",
-                    confirmButtonText: "Update Portal",
-                    kind: DsmDialogKind.Warning,
-                    cancelButtonText: "Cancel"))
-            {
-                return;
-            }
+                    $"Update Remote Portal to {availableVersion}?",
+                    "Peldedex will verify the signed Portal package bundled with this Peldedex release, " +
+                    "then send it to the authenticated Portal installer for independent verification, " +
+                    "atomic staging, health checking, and rollback. Running game servers will not be stopped.",
+                    "Update Portal",
+                    DsmDialogKind.Warning,
+                    "Cancel",
+                    isDestructive: false))
+                {
+                    outcome = new PortalUpdateOutcome(
+                        false,
+                        "the update was cancelled.");
+                    return;
+                }
 
-            SetPortalUpdateProgress(
-                $"Updating Remote Portal to {releaseVersion}…", progress: null);
-            RemotePortalStatusResult updated = await _client.SendAsync<RemotePortalStatusResult>(
-                PipeOperation.InstallRemotePortalUpdate);
-            RenderStatus(updated, populateInputs: false);
-            // Any phase other than Updated after installation is shown as a failure colour, with
-            // the service's detail as the message.
-            PortalOperationStatusText.Foreground = updated.PortalUpdate.Phase ==
-                RemotePortalUpdatePhase.Updated
-                    ? (Brush)FindResource("GoodBrush")
-                    : (Brush)FindResource("BadBrush");
-            PortalOperationStatusText.Text = updated.PortalUpdate.Detail;
+                SetPortalUpdateProgress($"Updating Remote Portal to {availableVersion}…");
+                Notify($"Updating Remote Portal to {availableVersion}…");
+                var updated = await _client.SendAsync<RemotePortalStatusResult>(
+                    PipeOperation.InstallRemotePortalUpdate);
+                RenderStatus(updated, populateInputs: false);
+                var succeeded =
+                    updated.PortalUpdate.Phase == RemotePortalUpdatePhase.Succeeded;
+                Notify(updated.PortalUpdate.Detail, succeeded);
+                outcome = new PortalUpdateOutcome(
+                    succeeded,
+                    updated.PortalUpdate.Detail);
+            }
+            catch (Exception exception)
+            {
+                outcome = new PortalUpdateOutcome(false, exception.Message);
+                // The rethrow lets RunOperationAsync show the warning dialog, while the outcome
+                // keeps the message for callers awaiting the result.
+                throw;
+            }
         });
+
+        return outcome;
     }
 
     private void UpdateSecretActionStates()
     {
         ClearPortalApiKeyButton.IsEnabled =
-            _serviceAvailable && !_operationInProgress && _status?.HasStoredApiKey == true;
+            _serviceAvailable &&
+            !_operationInProgress &&
+            _status?.HasStoredApiKey == true;
     }
 
     /// <summary>
-    /// Single-flight: a second operation started while one runs is dropped, not queued. All
-    /// exceptions are surfaced as status text plus a dialog, so async void handlers that call this
-    /// do not crash the dispatcher.
+    /// Only one operation runs at a time; a request made while one is running is dropped.
+    /// Exceptions are reported here and not rethrown, so they never escape the async void click
+    /// handlers.
     /// </summary>
     private async Task RunOperationAsync(Func<Task> operation)
     {
         if (_operationInProgress)
-        {
             return;
-        }
 
+        // Automatic status refreshes are skipped while this is set.
         _operationInProgress = true;
         SetActionsEnabled(false);
+
         try
         {
             await operation();
         }
         catch (Exception exception)
         {
-            PortalOperationStatusText.Foreground = (Brush)FindResource("BadBrush");
-            PortalOperationStatusText.Text = exception.Message;
+            Notify(exception.Message, false);
             DsmDialogWindow.ShowMessage(
-                OwnerWindow, "Remote Portal — Peldedex",
+                OwnerWindow,
+                "Remote Portal — Peldedex",
                 "The Remote Portal operation could not complete",
                 exception.Message,
-                kind: DsmDialogKind.Warning);
+                DsmDialogKind.Warning);
         }
         finally
         {
             _operationInProgress = false;
-            // Re-enables from current service availability rather than the pre-operation state, so
-            // a disconnect during the operation leaves controls disabled.
+            // Actions come back only if the engine is still available when the operation ends.
             SetActionsEnabled(_serviceAvailable);
             UpdateSecretActionStates();
         }
@@ -473,21 +627,22 @@ public partial class RemotePortalCard : UserControl
 
     private RemotePortalConfiguration ReadConfiguration()
     {
-        if (!Uri.TryCreate(PortalUrlTextBox.Text.Trim(), UriKind.Absolute, out Uri? portalUri) ||
-            !string.Equals(portalUri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) ||
-            !string.IsNullOrEmpty(portalUri.Query) ||
-            !string.IsNullOrEmpty(portalUri.Fragment))
+        if (!Uri.TryCreate(PortalUrlTextBox.Text.Trim(), UriKind.Absolute, out var uri) ||
+            !string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) ||
+            !string.IsNullOrEmpty(uri.Query) ||
+            !string.IsNullOrEmpty(uri.Fragment))
         {
             throw new InvalidOperationException(
                 "Portal URL must be an absolute HTTPS address without a query string or fragment.");
         }
 
-        string siteId = PortalSiteIdTextBox.Text.Trim();
-        // Site ID must be 1 to 64 ASCII letters, digits, '_' or '-'; e.g. "site-01" passes, "site
-        // 01" or "sité" fails.
-        if (siteId.Length > 64 || siteId.Length == 0 ||
-            siteId.Any(character =>
-                !char.IsAsciiLetterOrDigit(character) && character != '_' && character != '-'))
+        var siteId = PortalSiteIdTextBox.Text.Trim();
+        // Site ID must be 1–64 ASCII letters, digits, '_' or '-'. "home-pc_1" passes; an empty ID,
+        // a 65-character ID or an accented letter fails.
+        if (siteId.Length is 0 or > 64 ||
+            siteId.Any(character => !char.IsAsciiLetterOrDigit(character) &&
+                character != '_' &&
+                character != '-'))
         {
             throw new InvalidOperationException(
                 "Site ID must contain 1–64 letters, numbers, underscores or hyphens before the bridge can be enabled.");
@@ -496,276 +651,293 @@ public partial class RemotePortalCard : UserControl
         return new RemotePortalConfiguration
         {
             Enabled = true,
-            PortalUrl = portalUri.AbsoluteUri.TrimEnd('/'),
+            PortalUrl = uri.AbsoluteUri.TrimEnd('/'),
             SiteId = siteId
         };
     }
-
 
     private void RenderStatus(
         RemotePortalStatusResult status,
         bool populateInputs,
         bool publishHostEvidence = true)
     {
-        // Cached before anything else so handlers and later renders read the status now being
-        // shown.
+        // _status is replaced first so that the helpers called below read the new snapshot.
         _status = status;
+        // With publishHostEvidence false, the public IPv4 and the update status seen by listeners
+        // stay as they were.
         if (publishHostEvidence)
         {
             PublishPublicIpv4Evidence(status);
-            // Keep Operations' quiet update affordance synchronised everywhere the native
-            // Portal card materialises status, including Portal-page-only update checks.
             _operationsUpdateStatus = status;
             PublishUpdateAvailability();
         }
 
-        // populateInputs is true only for an intentional first/reset materialisation; later
-        // refreshes leave the user's in-progress edits untouched.
         if (populateInputs)
         {
-            // A stored URL is shown only if something else indicates real prior setup: enabled, a
-            // stored key, or a non-blank Site ID. Otherwise the URL box starts empty.
-            bool meaningfulStoredConfiguration =
-                status.Configuration.Enabled ||
+            // The URL is shown only when something has been saved. Otherwise the field stays empty
+            // rather than showing the URL of an unsaved configuration.
+            var hasSavedConnection = status.Configuration.Enabled ||
                 status.HasStoredApiKey ||
                 !string.IsNullOrWhiteSpace(status.Configuration.SiteId);
-            PortalUrlTextBox.Text = meaningfulStoredConfiguration
-                ? status.Configuration.PortalUrl
-                : string.Empty;
+            PortalUrlTextBox.Text = hasSavedConnection ? status.Configuration.PortalUrl : string.Empty;
             PortalSiteIdTextBox.Text = status.Configuration.SiteId;
         }
 
-        string visibleState = NativePresentationRules.FormatRemotePortalState(
+        PortalStatusText.Text = NativePresentationRules.FormatRemotePortalState(
             status.ConnectionState);
-        PortalStatusText.Text = visibleState;
         PortalConnectionDetailText.Text = status.ConnectionDetail;
         SetPortalStatusVisual(status.ConnectionState);
-        // While an operation runs, its own progress or result message owns this line and is not
-        // replaced by the connection detail.
+        // While an operation runs, its progress message keeps the status line.
         if (!_operationInProgress)
         {
-            PortalOperationStatusText.Foreground = GetConnectionBrush(status.ConnectionState);
+            PortalOperationStatusText.Foreground =
+                GetConnectionBrush(status.ConnectionState);
             PortalOperationStatusText.Text = status.ConnectionDetail;
         }
 
         PortalVersionText.Text = EmptyAsDash(
             status.PortalVersion ?? status.ExternalConnectivity.PortalVersion);
-        PortalLastSyncText.Text = FormatTimestamp(status.LastSuccessAtUtc, fallback: "Never");
+        PortalLastSyncText.Text = FormatTimestamp(status.LastSuccessAtUtc, "Never");
         PortalObservedBridgeText.Text =
             EmptyAsDash(status.ExternalConnectivity.ObservedBridgeAddress);
-        PortalPublicIpv4Text.Text = NativePresentationRules.SelectFreshRemotePortalPublicIpv4(
-            status, DateTimeOffset.UtcNow) ?? "Not discovered";
-        PortalPublicIpv4Text.ToolTip = status.LastKnownPublicIpv4ObservedAtUtc is DateTimeOffset observedAt
+        PortalPublicIpv4Text.Text = NativePresentationRules
+            .SelectFreshRemotePortalPublicIpv4(status, DateTimeOffset.UtcNow)
+            ?? "Not discovered";
+        PortalPublicIpv4Text.ToolTip = status.LastKnownPublicIpv4ObservedAtUtc is { } observedAt
             ? $"Last observed {observedAt.ToLocalTime():g}. Retained for up to 24 hours; not evidence of port reachability."
             : "No retained public IPv4 observation is available.";
         PortalBridgeSessionText.Text =
+            NativePresentationRules.FormatPortalBridgeTransfer(status.BridgeSession);
+        PortalBridgeSessionText.ToolTip =
             NativePresentationRules.FormatPortalBridgeSession(status.BridgeSession);
         PortalIpv6PolicyText.Text = BuildIpv6Policy(status.ExternalConnectivity);
+        PortalPublicIpv4Card.ToolTip =
+            $"{PortalPublicIpv4Text.ToolTip} {PortalIpv6PolicyText.Text}";
+        var observedBridgeAddress = status.ExternalConnectivity.ObservedBridgeAddress;
+        // The bridge card is hidden when it would repeat the public IPv4; the comparison is made
+        // against the displayed text.
+        PortalObservedBridgeCard.Visibility = string.IsNullOrWhiteSpace(observedBridgeAddress) ||
+            string.Equals(observedBridgeAddress, PortalPublicIpv4Text.Text, StringComparison.Ordinal)
+                ? Visibility.Collapsed
+                : Visibility.Visible;
+
         PortalApiKeyStateText.Text = status.HasApiKey
             ? "Stored locally · usable · hidden · enter a value only to replace"
             : status.HasStoredApiKey
                 ? "Stored locally but unavailable to this Windows account · replace or clear"
                 : "No API key is stored.";
-        string? portalRequiredNotice =
-            NativePresentationRules.FormatExternalChecksPortalNotice(status.ConnectionState);
-        ExternalPortalRequiredBanner.Visibility =
-            portalRequiredNotice is null ? Visibility.Collapsed : Visibility.Visible;
-        ExternalPortalRequiredText.Text = portalRequiredNotice ?? string.Empty;
+        ApplyCompactSetup(status);
 
-        // The summary is left unchanged only when a portal-required notice is shown and the
-        // verdict is Pass, so a Pass is not presented alongside a notice that the portal is
-        // needed.
-        if (portalRequiredNotice is null ||
-            status.ExternalConnectivity.Status != ExternalConnectivityStatus.Pass)
+        // Checks routed through peldedex.ca need no Portal, so they carry no Portal notice.
+        var externalNotice = status.ExternalTestRoute == ExternalPortTestRoute.PeldedexCa
+            ? null
+            : NativePresentationRules.FormatExternalChecksPortalNotice(status.ConnectionState);
+        ExternalPortalRequiredBanner.Visibility = externalNotice is null
+            ? Visibility.Collapsed
+            : Visibility.Visible;
+        ExternalPortalRequiredText.Text = externalNotice ?? string.Empty;
+        var routeAvailable = externalNotice is null;
+        ExternalResultsItemsControl.IsEnabled = routeAvailable;
+        ExternalResultsItemsControl.Opacity = routeAvailable ? 1 : 0.45;
+        ExternalPortalPrerequisiteText.Visibility = routeAvailable
+            ? Visibility.Collapsed
+            : Visibility.Visible;
+        if (externalNotice is null)
         {
-            ExternalSummaryText.Text = status.ExternalConnectivity.Message;
+            ExternalSummaryText.Text = ExternalPortGroupRules.Intro(
+                NativePresentationRules.SelectFreshRemotePortalPublicIpv4(
+                    status,
+                    DateTimeOffset.UtcNow),
+                status.ExternalTestRoute);
+            if (status.ExternalConnectivity.Status == ExternalConnectivityStatus.Unavailable &&
+                !string.IsNullOrWhiteSpace(status.ExternalConnectivity.Message))
+            {
+                ExternalSummaryText.Text +=
+                    " " + status.ExternalConnectivity.Message;
+            }
         }
 
+        // The update panel is rendered before the automatic check is queued, so the check's
+        // progress text is drawn over it and is not then replaced.
         RenderExternalResults(status);
         RenderPortalUpdate(status.PortalUpdate);
         QueueAutomaticPortalUpdateCheck(status);
         UpdateSecretActionStates();
     }
 
-    private void RenderExternalResults(RemotePortalStatusResult status)
+    private void ApplyCompactSetup(RemotePortalStatusResult status)
     {
-        // The list is rebuilt from scratch each render; the collection is bound directly, so items
-        // appear in ExternalPortTests order.
-        _externalResults.Clear();
-        List<ServerExternalPortTestEndpoint> failedFlaggedEndpoints = new();
-        foreach (ServerExternalPortTestStatus testStatus in status.ExternalPortTests)
-        {
-            Brush packageAccent = ResolveExternalPackageAccent(testStatus.ProfileId);
-            // A server with no endpoints yields one muted placeholder row and is never counted as
-            // a failure.
-            if (testStatus.Endpoints.Count == 0)
-            {
-                _externalResults.Add(new ExternalResultPresentation(
-                    Title: EmptyAsDash(testStatus.ServerName),
-                    StatusLabel: testStatus.Availability ==
-                        ExternalPortTestAvailability.NotNecessary
-                            ? "Not necessary"
-                            : "Unavailable",
-                    EndpointLabel: "No fixed external endpoint",
-                    PortValue: string.Empty,
-                    PortCopyVisibility: Visibility.Collapsed,
-                    CanCopyPort: false,
-                    PortCopyAutomationName: string.Empty,
-                    Message: EmptyAsDash(testStatus.DisabledReason),
-                    EvidenceLabel: "No portal-origin probe was sent.",
-                    PackageAccentBrush: packageAccent,
-                    StatusBrush: (Brush)FindResource("MutedBrush")));
-                continue;
-            }
+        var connected = status.ConnectionState == RemotePortalConnectionState.Connected;
+        var setUp = NativePresentationRules.IsRemotePortalSetUp(status);
+        // The compact summary needs a saved setup, a live connection and a closed form; in every
+        // other case the form is shown.
+        var showSummary = setUp && connected && !_setupFormOpen;
 
-            foreach (ServerExternalPortTestEndpoint endpointStatus in testStatus.Endpoints)
-            {
-                if (endpointStatus.Status == ExternalCheckStatus.Fail)
-                {
-                    failedFlaggedEndpoints.Add(endpointStatus);
-                }
+        PortalSetupSummary.Visibility = showSummary ? Visibility.Visible : Visibility.Collapsed;
+        PortalSetupForm.Visibility = showSummary ? Visibility.Collapsed : Visibility.Visible;
+        CancelPortalSetupButton.Visibility = setUp && _setupFormOpen
+            ? Visibility.Visible
+            : Visibility.Collapsed;
 
-                string endpointName = EmptyAsDash(endpointStatus.DisplayName);
-                int port = endpointStatus.Port;
-                string portValue = port.ToString(CultureInfo.InvariantCulture);
-                bool canCopyPort = NativePresentationRules.TryGetPortCopyValue(
-                    portValue, out string copyAutomationName);
-                // Without a discovered public address the label shows the literal "Public IPv4" as
-                // host, e.g. "Public IPv4:27015".
-                string fallbackAddress =
-                    string.IsNullOrWhiteSpace(status.ExternalConnectivity.PublicAddress)
-                        ? $"Public IPv4:{endpointStatus.Port}"
-                        : $"{status.ExternalConnectivity.PublicAddress}:{endpointStatus.Port}";
-                _externalResults.Add(new ExternalResultPresentation(
-                    Title: $"{EmptyAsDash(testStatus.ServerName)} — {endpointName}",
-                    StatusLabel: NativePresentationRules.FormatExternalCheckStatus(
-                        endpointStatus.Status,
-                        flagged: endpointStatus.Status == ExternalCheckStatus.Fail),
-                    EndpointLabel: $"{endpointStatus.Protocol} · {fallbackAddress}",
-                    PortValue: portValue,
-                    PortCopyVisibility: canCopyPort ? Visibility.Visible : Visibility.Collapsed,
-                    CanCopyPort: canCopyPort,
-                    PortCopyAutomationName: $"Copy {endpointName}",
-                    Message: EmptyAsDash(endpointStatus.Message),
-                    EvidenceLabel: endpointStatus.CheckedAtUtc is null
-                        ? "Not checked yet · portal-origin evidence; gameplay join not proven."
-                        : $"Checked {endpointStatus.CheckedAtUtc.Value.ToLocalTime():g} · portal-origin evidence; gameplay join not proven.",
-                    PackageAccentBrush: packageAccent,
-                    StatusBrush: GetExternalBrush(
-                        endpointStatus.Status,
-                        endpointStatus.Status == ExternalCheckStatus.Fail)));
-            }
-        }
+        PortalSummaryUrlText.Text = NativePresentationRules.FormatPortalSummaryUrl(
+            status.Configuration.PortalUrl);
+        PortalSummarySiteText.Text = EmptyAsDash(status.Configuration.SiteId);
 
-        // The banner is hidden in Portal mode even when endpoints failed, matching
-        // ApplyPresentationMode.
-        ExternalFailureBanner.Visibility = !string.Equals(
-            _presentationMode, "Portal", StringComparison.OrdinalIgnoreCase)
-            && failedFlaggedEndpoints.Count > 0
-                ? Visibility.Visible : Visibility.Collapsed;
-        // The 0 case is never displayed because the banner is collapsed then; one failure shows
-        // its own message, several show a count, e.g. 3 gives "3 required external endpoints
-        // failed…".
-        ExternalFailureText.Text = failedFlaggedEndpoints.Count switch
-        {
-            0 => "A required external endpoint failed its confirmation test.",
-            1 => failedFlaggedEndpoints[0].Message,
-            _ => $"{failedFlaggedEndpoints.Count} required external endpoints failed their confirmation tests. Review the game-owned result cards below."
-        };
+        // While connected, the connection detail is hidden; while the
+        // setup is summarised, the operation status is hidden too.
+        PortalConnectionDetailText.Visibility = connected
+            ? Visibility.Collapsed
+            : Visibility.Visible;
+        PortalOperationStatusText.Visibility = showSummary
+            ? Visibility.Collapsed
+            : Visibility.Visible;
     }
 
-    private async void CopyExternalPortButton_Click(object sender, RoutedEventArgs e)
+    private async void CopyPortalPublicIpv4Button_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not FrameworkElement {
-                // Both the binding data and the port are revalidated at click time rather than
-                // trusting the visibility of the button.
-                DataContext: ExternalResultPresentation result
-            } || !result.CanCopyPort ||
-            !NativePresentationRules.TryGetPortCopyValue(
-                result.PortValue, out string portText))
+        var publicIpv4 = _status is null
+            ? null
+            : NativePresentationRules.SelectFreshRemotePortalPublicIpv4(
+                _status,
+                DateTimeOffset.UtcNow);
+        if (string.IsNullOrWhiteSpace(publicIpv4))
         {
+            Notify("The public IPv4 is not known yet.", false);
             return;
         }
 
-        if (await NativeClipboard.TrySetTextAsync(portText))
-        {
-            PortalOperationStatusText.Foreground = (Brush)FindResource("GoodBrush");
-            PortalOperationStatusText.Text =
-                $"{result.PortCopyAutomationName[5..]} copied to the Windows clipboard.";
-            ShowCopyConfirmation($"{result.PortCopyAutomationName[5..]} copied to clipboard.");
-        }
+        if (await NativeClipboard.TrySetTextAsync(publicIpv4))
+            ShowCopyConfirmation("Public IPv4 copied to clipboard.");
         else
+            Notify("The Windows clipboard is busy. Try Copy again.", false);
+    }
+
+    private void ChangePortalSetupButton_Click(object sender, RoutedEventArgs e)
+    {
+        _setupFormOpen = true;
+        if (_status is not null)
+            RenderStatus(_status, populateInputs: true);
+        PortalUrlTextBox.Focus();
+    }
+
+    private void CancelPortalSetupButton_Click(object sender, RoutedEventArgs e)
+    {
+        _setupFormOpen = false;
+        PortalApiKeyPasswordBox.Clear();
+        if (_status is not null)
+            RenderStatus(_status, populateInputs: true);
+    }
+
+    private void RenderExternalResults(RemotePortalStatusResult status)
+    {
+        // The list is rebuilt in full on every render, and the bound control follows the
+        // collection.
+        _externalResults.Clear();
+        var failedOpenPorts = new List<(
+            string AppName,
+            ServerExternalPortTestEndpoint Port)>();
+        var now = DateTimeOffset.UtcNow;
+
+        foreach (var test in status.ExternalPortTests)
         {
-            PortalOperationStatusText.Foreground = (Brush)FindResource("WarningBrush");
-            PortalOperationStatusText.Text = "The Windows clipboard is busy. Try Copy again.";
+            var packageAccentBrush = ResolveExternalPackageAccent(
+                test.ProfileId);
+            var game = ExternalPortGroupRules.Game(test, now);
+            foreach (var port in test.Endpoints)
+            {
+                // Closed ports are gathered across all games for the shared failure banner.
+                if (port.Status == ExternalCheckStatus.Failed)
+                    failedOpenPorts.Add((game.Title, port));
+            }
+
+            _externalResults.Add(new ExternalGamePresentation(
+                game.Title,
+                game.StatusLabel,
+                (Brush)FindResource(ExternalPortGroupRules.BrushKey(game.StatusTone)),
+                game.Note,
+                game.Note.Length == 0 ? Visibility.Collapsed : Visibility.Visible,
+                game.FailureText,
+                game.FailureText.Length == 0 ? Visibility.Collapsed : Visibility.Visible,
+                game.Ports.Select(port => new ExternalPortPresentation(
+                    port.Name,
+                    port.Target,
+                    port.Checked,
+                    port.StatusLabel ?? string.Empty,
+                    port.StatusLabel is null ? Visibility.Collapsed : Visibility.Visible,
+                    (Brush)FindResource(ExternalPortGroupRules.BrushKey(port.StatusTone)),
+                    port.Port.ToString(CultureInfo.InvariantCulture),
+                    NativePresentationRules.TryGetPortCopyValue(
+                        port.Port.ToString(CultureInfo.InvariantCulture),
+                        out _),
+                    "Copy " + port.Name))
+                    .ToList(),
+                PortsVisibility: game.Ports.Count == 0
+                    ? Visibility.Collapsed
+                    : Visibility.Visible,
+                PackageAccentBrush: packageAccentBrush));
         }
+
+        ExternalFailureBanner.Visibility = failedOpenPorts.Count == 0
+            ? Visibility.Collapsed
+            : Visibility.Visible;
+        ExternalFailureText.Text =
+            ExternalPortGroupRules.FailureBanner(failedOpenPorts);
     }
 
     private async void CopyExternalPortAddressButton_Click(
-        object sender, RoutedEventArgs e)
+        object sender,
+        RoutedEventArgs e
+    )
     {
-        if (sender is not FrameworkElement {
-                DataContext: ExternalResultPresentation result
-            } ||
-            !result.CanCopyPort ||
-            sender is not FrameworkElement copyControl ||
-            copyControl.Tag is not string sourceToken ||
+        // Only enabled rows carrying a tag and a port value that still parses are copied.
+        if (sender is not FrameworkElement { DataContext: ExternalPortPresentation { CanCopyPort: true } result, Tag: string kind } ||
             !NativePresentationRules.TryGetPortCopyValue(
-                result.PortValue, out string port))
+                result.PortValue,
+                out var port))
         {
             return;
         }
 
-        // The template tags the external button "WEB" and the LAN button "LAN"; any tag other than
-        // "WEB" is treated as LAN.
-        bool external = string.Equals(sourceToken, "WEB", StringComparison.OrdinalIgnoreCase);
-        string? address = external
-            ? NativePresentationRules.SelectFreshRemotePortalPublicIpv4(_status, DateTimeOffset.UtcNow)
+        // The "WEB" tag pairs the port with the public IPv4; any other tag pairs it with the LAN
+        // address.
+        var web = string.Equals(kind, "WEB", StringComparison.OrdinalIgnoreCase);
+        var host = web
+            ? NativePresentationRules.SelectFreshRemotePortalPublicIpv4(
+                _status,
+                DateTimeOffset.UtcNow)
             : GetLocalLanIpv4();
-        string kind = external ? "external" : "LAN";
-        // Without an address the bare port is copied so the click still yields something usable,
-        // and the warning says so.
-        if (string.IsNullOrWhiteSpace(address))
+        var kindLabel = web ? "external" : "LAN";
+
+        if (string.IsNullOrWhiteSpace(host))
         {
+            // Without a host, only the port number is copied, and the notice says so.
             if (await NativeClipboard.TrySetTextAsync(port))
             {
-                PortalOperationStatusText.Foreground = (Brush)FindResource("WarningBrush");
-                PortalOperationStatusText.Text =
-                    $"The {kind} IP is unavailable; {result.PortCopyAutomationName[5..]} port {port} was copied instead.";
-                ShowCopyConfirmation($"{result.PortCopyAutomationName[5..]} port copied to clipboard.");
+                // result.PortCopyAutomationName is "Copy <name>".
+                Notify(
+                    $"The {kindLabel} IP is unavailable; {result.PortCopyAutomationName[5..]} port {port} was copied instead.");
             }
             else
             {
-                PortalOperationStatusText.Foreground = (Brush)FindResource("WarningBrush");
-                PortalOperationStatusText.Text = "The Windows clipboard is busy. Try Copy again.";
+                Notify("The Windows clipboard is busy. Try Copy again.", false);
             }
             return;
         }
 
-        string endpoint = $"{address}:{port}";
-        if (await NativeClipboard.TrySetTextAsync(endpoint))
-        {
-            PortalOperationStatusText.Foreground = (Brush)FindResource("GoodBrush");
-            PortalOperationStatusText.Text =
-                $"{kind} address for {result.PortCopyAutomationName[5..]} copied to the Windows clipboard.";
-            ShowCopyConfirmation($"{kind} address copied to clipboard.");
-        }
+        if (await NativeClipboard.TrySetTextAsync($"{host}:{port}"))
+            ShowCopyConfirmation($"{kindLabel} address copied to clipboard.");
         else
-        {
-            PortalOperationStatusText.Foreground = (Brush)FindResource("WarningBrush");
-            PortalOperationStatusText.Text = "The Windows clipboard is busy. Try Copy again.";
-        }
+            Notify("The Windows clipboard is busy. Try Copy again.", false);
     }
 
     private static string? GetLocalLanIpv4()
     {
+        // The first non-loopback IPv4 address of this host.
         try
         {
-            string hostName = Dns.GetHostName();
-            // Picks the first non-loopback IPv4 the resolver returns; on a host with several
-            // adapters this depends on resolver order. Returns null when none exists or resolution
-            // throws SocketException.
-            return Dns.GetHostAddresses(hostName)
+            // On a host with several adapters, the first IPv4 in resolver order is used. The
+            // result is null when there is none or resolution fails.
+            return Dns.GetHostAddresses(Dns.GetHostName())
                 .FirstOrDefault(address =>
                     address.AddressFamily == AddressFamily.InterNetwork &&
                     !IPAddress.IsLoopback(address))
@@ -777,94 +949,103 @@ public partial class RemotePortalCard : UserControl
         }
     }
 
+    private void Notify(string message, bool? succeeded = null)
+    {
+        // Outside MainWindow, notices are dropped.
+        if (Window.GetWindow(this) is MainWindow main)
+            main.ShowTileFeedback(message, succeeded, false);
+    }
+
     private void ShowCopyConfirmation(string message)
     {
-        // Confirmation toasts appear only when hosted in MainWindow; elsewhere this is silently
-        // skipped.
-        if (Window.GetWindow(this) is MainWindow mainWindow)
-        {
-            mainWindow.ShowCopyConfirmation(message);
-        }
+        if (Window.GetWindow(this) is MainWindow main)
+            main.ShowCopyConfirmation(message);
     }
 
     private void SetActionsEnabled(bool enabled)
     {
+        // Availability is published again on every enable change, so listeners see the current
+        // busy flag.
         PublishUpdateAvailability();
         PortalUrlTextBox.IsEnabled = enabled;
         PortalSiteIdTextBox.IsEnabled = enabled;
         PortalApiKeyPasswordBox.IsEnabled = enabled;
-
         SaveAndTestPortalButton.IsEnabled = enabled;
-        // Install stays disabled during an automatic check and is enabled only when an update is
-        // offered or a failure can be rechecked.
-        InstallPortalUpdateButton.IsEnabled = enabled &&
+        var update = _status?.PortalUpdate;
+        // The install button also stays disabled during an automatic check.
+        InstallPortalUpdateButton.IsEnabled =
+            enabled &&
             !_automaticPortalUpdateCheckInProgress &&
-            (_status?.PortalUpdate.CanUpdate == true ||
-             (_status?.PortalUpdate is RemotePortalUpdateStatus failedUpdate &&
-              CanRecheckPortalUpdateFailure(failedUpdate)));
+            update is not null &&
+            (update.CanUpdate || CanRecheckPortalUpdateFailure(update));
     }
 
     private void SetPortalStatusVisual(RemotePortalConnectionState state)
     {
-        Brush semantic = GetConnectionBrush(state);
-        PortalStatusBadge.BorderBrush = semantic;
-        // The Connected badge uses a fixed translucent tint instead of a theme resource.
+        var brush = GetConnectionBrush(state);
+        PortalStatusBadge.BorderBrush = brush;
         PortalStatusBadge.Background = state == RemotePortalConnectionState.Connected
-            ? new SolidColorBrush(Color.FromArgb(0x34, 0x5D, 0xE0, 0x92))
+            ? new SolidColorBrush(Color.FromArgb(52, 93, 224, 146))
             : (Brush)FindResource("PanelTwoBrush");
         PortalStatusText.Foreground = state == RemotePortalConnectionState.Connected
-            ? semantic
+            ? brush
             : (Brush)FindResource("TextBrush");
-        PortalStatusBullet.Background = semantic;
-        PortalStatusBullet.Effect = state == RemotePortalConnectionState.Connected ||
-                                     state == RemotePortalConnectionState.Rejected
-            ? new System.Windows.Media.Effects.DropShadowEffect
-            {
-                Color = ((SolidColorBrush)semantic).Color,
-                BlurRadius = 14,
-                ShadowDepth = 0,
-                Opacity = 0.9
-            }
-            : null;
+        PortalStatusBullet.Background = brush;
+        PortalStatusBullet.Effect =
+            state is RemotePortalConnectionState.Connected or RemotePortalConnectionState.Unavailable
+                ? new DropShadowEffect
+                {
+                    Color = ((SolidColorBrush)brush).Color,
+                    BlurRadius = 14,
+                    ShadowDepth = 0,
+                    Opacity = 0.9
+                }
+                : null;
     }
 
     private Brush GetConnectionBrush(RemotePortalConnectionState state) => state switch
     {
         RemotePortalConnectionState.Connected => (Brush)FindResource("GoodBrush"),
-        RemotePortalConnectionState.Rejected => (Brush)FindResource("BadBrush"),
-        RemotePortalConnectionState.Starting => (Brush)FindResource("WarningBrush"),
+        RemotePortalConnectionState.Unavailable => (Brush)FindResource("BadBrush"),
+        RemotePortalConnectionState.NeverConnected => (Brush)FindResource("WarningBrush"),
         _ => (Brush)FindResource("MutedBrush")
     };
 
     private Brush GetExternalBrush(ExternalCheckStatus status, bool flagged) =>
         (Brush)FindResource(NativePresentationRules.ExternalCheckBrushResourceKey(
-            status, flagged));
+            status,
+            flagged));
 
     private Brush ResolveExternalPackageAccent(Guid profileId)
     {
-        // A missing profile passes a null colour; the shared rule supplies the fallback RGB.
-        _projectedPackageAccents.TryGetValue(profileId, out string? accentColor);
-        (byte red, byte green, byte blue) =
-            NativePresentationRules.GetProjectedPackageAccentRgb(accentColor);
-        SolidColorBrush brush = new(Color.FromRgb(red, green, blue));
-        // Frozen brushes are immutable and cheaper to bind, and one is created per result row.
+        // A profile without a projected colour passes null on to GetProjectedPackageAccentRgb.
+        _projectedPackageAccents.TryGetValue(
+            profileId,
+            out var accentColor);
+        var (red, green, blue) =
+            NativePresentationRules.GetProjectedPackageAccentRgb(
+                accentColor);
+        var brush = new SolidColorBrush(
+            Color.FromRgb(red, green, blue));
+        // A frozen brush is read-only, so WPF does not track it for changes. One brush is built
+        // per result.
         brush.Freeze();
         return brush;
     }
 
     private void SetUnavailable(string message)
     {
-        // Failed refreshes preserve in-progress UI edits; clear only the polled authority that
-        // a subsequent successful native refresh will supply again.
+        // Listeners are told that no update status is available, while the last fresh public IPv4
+        // is still reported.
         _operationsUpdateStatus = null;
         PublishUpdateAvailability();
-        // Re-publishes IPv4 from the cached status so the freshness window still applies; evidence
-        // older than its limit drops out even while offline.
-        PublicIpv4EvidenceChanged?.Invoke(NativePresentationRules.SelectFreshRemotePortalPublicIpv4(
-            _status, DateTimeOffset.UtcNow));
+        PublicIpv4EvidenceChanged?.Invoke(
+            NativePresentationRules.SelectFreshRemotePortalPublicIpv4(
+                _status,
+                DateTimeOffset.UtcNow));
         PortalStatusText.Text = "Unavailable";
         PortalConnectionDetailText.Text = message;
-        SetPortalStatusVisual(RemotePortalConnectionState.Rejected);
+        SetPortalStatusVisual(RemotePortalConnectionState.Unavailable);
         PortalOperationStatusText.Foreground = (Brush)FindResource("BadBrush");
         PortalOperationStatusText.Text = message;
         PortalBridgeSessionText.Text =
@@ -875,16 +1056,18 @@ public partial class RemotePortalCard : UserControl
         PortalVersionCard.ToolTip = PortalUpdateStatusText.Text;
     }
 
-    private void PublishPublicIpv4Evidence(RemotePortalStatusResult status)
+    private void PublishPublicIpv4Evidence(RemotePortalStatusResult? status)
     {
         PublicIpv4EvidenceChanged?.Invoke(
-            NativePresentationRules.SelectFreshRemotePortalPublicIpv4(status, DateTimeOffset.UtcNow));
+            NativePresentationRules.SelectFreshRemotePortalPublicIpv4(
+                status,
+                DateTimeOffset.UtcNow));
     }
 
     private void PublishUpdateAvailability()
     {
-        // Subscribers receive null whenever the service is unavailable, and a busy flag that
-        // covers both user operations and automatic checks.
+        // Listeners get null while the engine is down; the second argument reports whether the
+        // card is busy.
         UpdateAvailabilityChanged?.Invoke(
             _serviceAvailable ? _operationsUpdateStatus : null,
             _operationInProgress || _automaticPortalUpdateCheckInProgress);
@@ -892,43 +1075,55 @@ public partial class RemotePortalCard : UserControl
 
     private void RenderPortalUpdate(RemotePortalUpdateStatus update)
     {
-        bool adminView = string.Equals(
-            _presentationMode, "Portal", StringComparison.OrdinalIgnoreCase);
-        bool recheckFailure = CanRecheckPortalUpdateFailure(update);
-        // Use action-specific copy so a failed revalidation still identifies the exact
-        // operation before the detail status explains whether the blocker was transient.
+        var recheck = CanRecheckPortalUpdateFailure(update);
         InstallPortalUpdateButton.Content = update.Phase == RemotePortalUpdatePhase.Failed
             ? "Recheck / Retry"
             : "Update";
-        // The update button is shown only in Portal mode, and only when an update is offered or
-        // the last attempt failed.
-        InstallPortalUpdateButton.Visibility = adminView && (update.CanUpdate || update.Phase == RemotePortalUpdatePhase.Failed)
-            ? Visibility.Visible : Visibility.Collapsed;
-        InstallPortalUpdateButton.IsEnabled = _serviceAvailable &&
+        // The button shows on RecheckRequired even when a recheck is not yet allowed; the line
+        // below then disables it.
+        InstallPortalUpdateButton.Visibility =
+            update.CanUpdate || update.Phase == RemotePortalUpdatePhase.Failed
+                ? Visibility.Visible
+                : Visibility.Collapsed;
+        InstallPortalUpdateButton.IsEnabled =
+            _serviceAvailable &&
             !_operationInProgress &&
             !_automaticPortalUpdateCheckInProgress &&
-            (update.CanUpdate || recheckFailure);
+            (update.CanUpdate || recheck);
         PortalUpdateStatusText.Text = update.Detail;
+        // The full detail is also the version card's tooltip.
         PortalVersionCard.ToolTip = update.Detail;
+        PortalUpdateStatusText.Visibility =
+            update.Phase is RemotePortalUpdatePhase.Current
+                or RemotePortalUpdatePhase.Succeeded
+                ? Visibility.Collapsed
+                : Visibility.Visible;
+        PortalVersionCurrentText.Visibility =
+            update.Phase is RemotePortalUpdatePhase.Current
+                or RemotePortalUpdatePhase.Succeeded
+                ? Visibility.Visible
+                : Visibility.Collapsed;
         PortalUpdateStatusText.Foreground = update.Phase switch
         {
             RemotePortalUpdatePhase.Failed => (Brush)FindResource("BadBrush"),
-            RemotePortalUpdatePhase.UpdateAvailable => (Brush)FindResource("WarningBrush"),
-            RemotePortalUpdatePhase.Updated or RemotePortalUpdatePhase.Integrated => (Brush)FindResource("GoodBrush"),
+            RemotePortalUpdatePhase.Available => (Brush)FindResource("WarningBrush"),
+            RemotePortalUpdatePhase.Current or RemotePortalUpdatePhase.Succeeded => (Brush)FindResource("GoodBrush"),
             _ => (Brush)FindResource("MutedBrush")
         };
-        // Keep indeterminate feedback visible while a check or installation is in progress.
         PortalUpdateProgressBar.Visibility = update.OperationInProgress ||
-            update.Phase is RemotePortalUpdatePhase.Checking or RemotePortalUpdatePhase.Updating
-                ? Visibility.Visible
-                : Visibility.Collapsed;
-        // A null percentage means indeterminate; otherwise the value is drawn on the bar's 0 to
-        // 100 range.
+            update.Phase is RemotePortalUpdatePhase.Checking or RemotePortalUpdatePhase.Installing
+            ? Visibility.Visible
+            : Visibility.Collapsed;
         PortalUpdateProgressBar.IsIndeterminate = update.ProgressPercent is null;
         PortalUpdateProgressBar.Value = update.ProgressPercent ?? 0;
+        // Success completes the step trail; any other phase clears it once no progress is shown.
+        if (update.Phase == RemotePortalUpdatePhase.Succeeded)
+            PortalUpdateSteps.Complete();
+        else if (PortalUpdateProgressBar.Visibility != Visibility.Visible)
+            PortalUpdateSteps.Clear();
     }
 
-    private void SetPortalUpdateProgress(string detail, int? progress)
+    private void SetPortalUpdateProgress(string detail, int? progress = null)
     {
         PortalUpdateStatusText.Text = detail;
         PortalVersionCard.ToolTip = detail;
@@ -936,14 +1131,15 @@ public partial class RemotePortalCard : UserControl
         PortalUpdateProgressBar.Visibility = Visibility.Visible;
         PortalUpdateProgressBar.IsIndeterminate = progress is null;
         PortalUpdateProgressBar.Value = progress ?? 0;
+        PortalUpdateSteps.Report(detail);
     }
 
     private void QueueAutomaticPortalUpdateCheck(RemotePortalStatusResult status)
     {
-        // Automatic checks run only in Portal mode, with the service up, no operation or check
-        // running, past any cooldown, and with a Connected bridge.
-        if (!string.Equals(_presentationMode, "Portal", StringComparison.OrdinalIgnoreCase) ||
-            !_serviceAvailable || _operationInProgress ||
+        // Automatic checks run only on a connected Portal, outside operations, after any retry
+        // window, and for phases ShouldAutomaticallyCheckPortalUpdate allows.
+        if (!_serviceAvailable ||
+            _operationInProgress ||
             _automaticPortalUpdateCheckInProgress ||
             DateTimeOffset.UtcNow < _automaticPortalUpdateRetryNotBeforeUtc ||
             status.ConnectionState != RemotePortalConnectionState.Connected ||
@@ -952,155 +1148,135 @@ public partial class RemotePortalCard : UserControl
             return;
         }
 
-        // Automatic checks wait until the portal-authenticated bridge is connected. Failures
-        // retain a cooldown to defend the deployment and Peldedex service from a tight polling loop.
-        string checkKey = BuildAutomaticPortalUpdateCheckKey(
+        var key = BuildAutomaticPortalUpdateCheckKey(
             status.Configuration.PortalUrl,
             status.Configuration.SiteId,
             status.PortalVersion ?? status.ExternalConnectivity.PortalVersion,
             status.PortalUpdate);
-        // The key dedupes checks: the same URL, Site ID, version and update state already checked
-        // (or being checked) is not checked again on every five-second refresh.
-        if (string.Equals(checkKey, _automaticPortalUpdateCheckKey, StringComparison.Ordinal))
-        {
+        if (string.Equals(key, _automaticPortalUpdateCheckKey, StringComparison.Ordinal))
             return;
-        }
 
-        _automaticPortalUpdateCheckKey = checkKey;
-        // Fire-and-forget; the method handles its own exceptions, so nothing escapes the discarded
-        // task.
+        // A result waits for the next changed Portal identity,
+        // version, update phase, or candidate version.
+        _automaticPortalUpdateCheckKey = key;
+        // Fire-and-forget is acceptable because CheckPortalUpdateAutomaticallyAsync catches every
+        // exception. The key is stored first so that renders during the check do not start another
+        // one.
         _ = CheckPortalUpdateAutomaticallyAsync();
     }
 
-    internal static bool ShouldAutomaticallyCheckPortalUpdate(RemotePortalUpdateStatus update)
+    internal static bool ShouldAutomaticallyCheckPortalUpdate(
+        RemotePortalUpdateStatus update)
     {
-        // Unknown, Integrated and Updated phases are checked automatically; UpdateAvailable only
-        // when installation is not yet offered. Failed, Checking and Updating never auto-check.
-        return update.CanCheck && update.Phase switch
-        {
-            RemotePortalUpdatePhase.Unknown or
-            RemotePortalUpdatePhase.Integrated or
-            RemotePortalUpdatePhase.Updated => true,
-
-            // A newer signed release reported by the portal can be rechecked while Portal admin
-            // mode is visible.
-            RemotePortalUpdatePhase.UpdateAvailable => !update.CanUpdate,
-
-            _ => false
-        };
+        // && binds tighter than ||, so this reads: CanCheck and one of NotChecked, Current,
+        // UpdateSucceeded, or UpdateAvailable that cannot be installed. An installable update is
+        // never rechecked automatically.
+        return update.CanCheck &&
+            (update.Phase is RemotePortalUpdatePhase.Ready
+                or RemotePortalUpdatePhase.Current
+                or RemotePortalUpdatePhase.Succeeded ||
+            update.Phase == RemotePortalUpdatePhase.Available &&
+                !update.CanUpdate);
     }
 
-    /// <summary>
-    /// A failure can be rechecked only if checks are permitted and no service-side operation is
-    /// still running.
-    /// </summary>
-    internal static bool CanRecheckPortalUpdateFailure(RemotePortalUpdateStatus update) =>
-        update.Phase == RemotePortalUpdatePhase.Failed &&
-        update.CanCheck &&
-        !update.OperationInProgress;
+    internal static bool CanRecheckPortalUpdateFailure(
+        RemotePortalUpdateStatus update)
+    {
+        return update.Phase == RemotePortalUpdatePhase.Failed &&
+            update.CanCheck &&
+            !update.OperationInProgress;
+    }
 
     internal static string BuildAutomaticPortalUpdateCheckKey(
         string portalUrl,
         string siteId,
         string? portalVersion,
-        RemotePortalUpdateStatus update) =>
-        string.Join("|",
+        RemotePortalUpdateStatus update)
+    {
+        return string.Join(
+            '|',
             portalUrl,
             siteId,
             portalVersion ?? string.Empty,
             update.Phase,
             update.AvailableVersion ?? string.Empty,
             update.CanUpdate);
+    }
 
     private async Task CheckPortalUpdateAutomaticallyAsync()
     {
         _automaticPortalUpdateCheckInProgress = true;
         PublishUpdateAvailability();
-        SetPortalUpdateProgress(
-            "Checking the bundled signed Portal update…", progress: null);
+        SetPortalUpdateProgress("Checking the bundled signed Portal update…");
         InstallPortalUpdateButton.IsEnabled = false;
-
         try
         {
-            RemotePortalStatusResult status = await _client.SendAsync<RemotePortalStatusResult>(
-                PipeOperation.CheckRemotePortalUpdate);
+            var status = await _client.SendAsync<RemotePortalStatusResult>(
+                PipeOperation.CheckForRemotePortalUpdate);
+            // RenderStatus queues a check of its own, but the in-progress flag set above makes
+            // that call return.
             RenderStatus(status, populateInputs: false);
-
-            // On failure the key is cleared so the same state may retry, but not before a
-            // 30-second cooldown.
             if (status.PortalUpdate.Phase == RemotePortalUpdatePhase.Failed)
             {
+                // A later refresh retries after this short window.
                 _automaticPortalUpdateCheckKey = null;
+                // With the key cleared and a 30-second window set, a refresh after the window
+                // queues one retry rather than one per refresh.
                 _automaticPortalUpdateRetryNotBeforeUtc = DateTimeOffset.UtcNow.AddSeconds(30);
+                return;
             }
-            else
-            {
-                // The key is rebuilt from the post-check status, since the check itself changes
-                // phase and versions; the next refresh with that status is then suppressed.
-                _automaticPortalUpdateCheckKey = BuildAutomaticPortalUpdateCheckKey(
-                    status.Configuration.PortalUrl,
-                    status.Configuration.SiteId,
-                    status.PortalVersion ?? status.ExternalConnectivity.PortalVersion,
-                    status.PortalUpdate);
-            }
+
+            // The key is rebuilt from the returned status, whose phase may differ from the one
+            // that queued the check. The next identical render then does not check again.
+            _automaticPortalUpdateCheckKey = BuildAutomaticPortalUpdateCheckKey(
+                status.Configuration.PortalUrl,
+                status.Configuration.SiteId,
+                status.PortalVersion ?? status.ExternalConnectivity.PortalVersion,
+                status.PortalUpdate);
         }
         catch (Exception exception)
         {
-            // A transport failure gets the same key reset and 30-second cooldown as a reported
-            // failure.
+            // Do not mask a transient engine/Portal failure as a verified
+            // current result.
             _automaticPortalUpdateCheckKey = null;
             _automaticPortalUpdateRetryNotBeforeUtc = DateTimeOffset.UtcNow.AddSeconds(30);
             PortalUpdateStatusText.Foreground = (Brush)FindResource("BadBrush");
-            PortalUpdateStatusText.Text =
-                $"Portal update check failed: {exception.Message}";
+            PortalUpdateStatusText.Text = $"Portal update check failed: {exception.Message}";
             PortalVersionCard.ToolTip = PortalUpdateStatusText.Text;
             PortalUpdateProgressBar.Visibility = Visibility.Collapsed;
+            PortalUpdateSteps.Clear();
         }
         finally
         {
             _automaticPortalUpdateCheckInProgress = false;
-            // Restores control states now that the check flag is cleared and republishes
-            // availability.
+            // SetActionsEnabled also publishes the availability again, now with the busy flag
+            // cleared.
             SetActionsEnabled(_serviceAvailable && !_operationInProgress);
         }
     }
 
     private static string BuildIpv6Policy(ExternalConnectivityState external)
     {
-        // Any ':' in the observed address is taken as IPv6; IPv4 text never contains one.
-        bool observedIPv6 = external.ObservedBridgeAddress.Contains(':', StringComparison.Ordinal);
-        return observedIPv6
+        return external.ObservedBridgeAddress.Contains(':', StringComparison.Ordinal)
             ? $"Bridge observed over IPv6 ({external.ObservedBridgeAddress}); IPv6 is informational and intentionally ignored because router-forward testing uses public IPv4."
             : "IPv6 is informational only and ignored for external forwarding tests; the router target remains public IPv4.";
     }
 
-    private static string FormatTimestamp(DateTimeOffset? timestamp, string fallback) =>
-        timestamp?.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) ?? fallback;
-
-    private static string EmptyAsDash(string? value) => string.IsNullOrWhiteSpace(value) ? "—" : value;
-
     /// <summary>
-    /// An empty entry maps to null, meaning "keep the stored key" in the save payload, rather than
-    /// an empty key.
+    /// A null timestamp gives the fallback; otherwise the value is shown in local time and the
+    /// current culture's short format.
     /// </summary>
+    private static string FormatTimestamp(DateTimeOffset? timestamp, string fallback) =>
+        timestamp?.ToLocalTime().ToString("g", CultureInfo.CurrentCulture)
+        ?? fallback;
+
+    private static string EmptyAsDash(string? value)
+        => string.IsNullOrWhiteSpace(value) ? "—" : value;
+
+    // An empty box means no new key was entered.
     private static string? ReadOptionalSecret(PasswordBox passwordBox) =>
-        passwordBox.Password.Length == 0
-            ? null
-            : passwordBox.Password;
+        passwordBox.Password.Length == 0 ? null : passwordBox.Password;
 
-    private static void ClearSecretEntry(PasswordBox passwordBox) =>
-        passwordBox.Clear();
-
-    private sealed record ExternalResultPresentation(
-        string Title,
-        string StatusLabel,
-        string EndpointLabel,
-        string PortValue,
-        Visibility PortCopyVisibility,
-        bool CanCopyPort,
-        string PortCopyAutomationName,
-        string Message,
-        string EvidenceLabel,
-        Brush PackageAccentBrush,
-        Brush StatusBrush);
+    private static void ClearSecretEntry(PasswordBox passwordBox)
+        => passwordBox.Clear();
 }
