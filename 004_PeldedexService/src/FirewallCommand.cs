@@ -60,7 +60,7 @@ internal sealed class FirewallCommand
 
         switch (mode)
         {
-            case FirewallMode.Game:
+            case FirewallMode.ApplyGame:
                 // Rules are only added for installed packages; removal skips this so rules for an
                 // uninstalled game can still be cleared.
                 await FirewallPackageReadiness.EnsureInstalledForApplyAsync(
