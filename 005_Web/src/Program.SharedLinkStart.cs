@@ -383,7 +383,7 @@ app.MapPost("/api/shared/{serverId}/open-local", async (Guid serverId, PeldedexS
             // One web operator's explicit handoff may unlock exactly the requested,
             // already-proven shared server, once, for the same browser. It is never a
             // sticky permanent approval, request-supplied, or inferred from a link.
-            if (!IPAddress.IsLoopback(context.Connection.RemoteIpAddress ?? IPAddress.None)) return opened with { ExpandWebAccess = true };
+            if (!IPAddress.IsLoopback(context.Connection.RemoteIpAddress ?? IPAddress.None)) return opened with { ExpandWebAccess = false };
             // The device is approved only when the service returned an address and the device is
             // not already approved. A repeat call therefore does not approve it again.
             if (opened.Address is not null && !WebDeviceApprovals.IsCurrentDeviceApproved(opened.Address, context.Connection.RemoteIpAddress, false)) WebDeviceApprovals.ApproveCurrentDevice(opened.Address, serverId);
