@@ -70,6 +70,8 @@ public partial class Program
             context.Response.Headers.CacheControl = "no-store";
             await next();
         });
+        app.UseMiddleware<WebRequestSecurityMiddleware>();
+        app.UseMiddleware<WebAccessGateMiddleware>();
         app.Use(async (context, next) =>
         {
             bool changesState = !HttpMethods.IsGet(context.Request.Method) && !HttpMethods.IsHead(context.Request.Method) && !HttpMethods.IsOptions(context.Request.Method);

@@ -61,8 +61,10 @@ internal sealed class WebAccessGate
                 || path == "/styles.css"
                 || path == "/api/security/csrf"
                 || path == "/api/access/status"
+                || path == "/api/web-control/state"
+                || path == "/api/web-control/access"
             : HttpMethods.IsPost(request.Method)
-                && (path == "/api/access/login" || path == "/api/access/logout");
+                && (path == "/api/access/login" || path == "/api/access/logout" || path == "/api/web-control/login");
     }
 
     internal async Task<AccessRequirement> GetRequirementAsync(CancellationToken cancellationToken)
