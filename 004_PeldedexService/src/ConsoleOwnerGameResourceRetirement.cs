@@ -31,7 +31,7 @@ internal static class ConsoleOwnerGameResourceContract
         // A receipt with no retirement record is valid here, so this check only constrains records
         // that exist.
         if (resources is null) return;
-        if (phase is not (ConsoleOwnerGamePhase.Exiting or ConsoleOwnerGamePhase.Terminating)
+        if (phase is not (ConsoleOwnerGamePhase.Running or ConsoleOwnerGamePhase.Held)
             || child is null
             || originalStop is not { Stage: ConsoleOwnerGameStopStage.ExitedSaveUnverified, Exit: not null }
             || resources.TicketId == Guid.Empty
