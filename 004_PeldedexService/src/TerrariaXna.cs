@@ -59,7 +59,7 @@ internal static class TerrariaXnaAvailability
       // Every pinned field must match on every row. The hash must be 64 lowercase hex characters,
       // so uppercase text fails even when it is valid hex.
       if (row.State == TerrariaXnaReadState.Present && row.ExactPinnedPath && row.AssemblyVersion == AssemblyVersion
-          && row.PublicKeyToken == PublicKeyToken && row.ClrMetadata == "v4.0.30319" && row.Architecture == TerrariaXnaArchitecture.AnyCpu
+          && row.PublicKeyToken == PublicKeyToken && row.ClrMetadata == "v4.0.30319" && row.Architecture == TerrariaXnaArchitecture.X86
           && row.NumericFileVersion == new Version(4,0,30901,0) && row.Sha256 is { Length: 64 } && row.Sha256.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f')) continue;
       return Unavailable(TerrariaXnaAvailabilityReason.RequiredAssemblyIdentityUnavailable);
     }
