@@ -345,11 +345,10 @@ internal sealed partial class CoreKeeperSupervisor : IAsyncDisposable
             profile.Id,
             profile.CanonicalDirectory);
         // A null confirmation means metadata-only removal. Any non-null value asks for file
-        // deletion, and off Windows it must match the confirmation bound to this profile's id and
-        // directory byte-for-byte.
+        // deletion, and it must match the confirmation bound to this profile's id and directory
+        // byte-for-byte.
         var deleteRequested = confirmation is not null;
         if (deleteRequested
-            && !OperatingSystem.IsWindows()
             && !String.Equals(
                 confirmation,
                 expectedConfirmation,
