@@ -77,9 +77,9 @@ public static partial class GameAdapterPackageV2Codec
                 throw new InvalidDataException("A firewall endpoint can become active while its referenced port is inactive.");
 
             // && binds tighter than ||, so this rejects two cases: no external probe with a
-            // non-TCP protocol, and an HTTP or TCP probe with a non-UDP protocol.
+            // non-TCP protocol, and an HTTP or TCP probe with a non-TCP protocol.
             if (value.ExternalProbe == GameAdapterExternalProbeKind.None && value.Protocol != GameAdapterNetworkProtocol.Tcp ||
-                value.ExternalProbe is GameAdapterExternalProbeKind.Http or GameAdapterExternalProbeKind.TcpConnect && value.Protocol != GameAdapterNetworkProtocol.Udp)
+                value.ExternalProbe is GameAdapterExternalProbeKind.Http or GameAdapterExternalProbeKind.TcpConnect && value.Protocol != GameAdapterNetworkProtocol.Tcp)
                 throw new InvalidDataException("The external probe kind does not match the declared network protocol.");
         }
     }

@@ -69,6 +69,22 @@ public sealed class GameAdapterPackageCodecTests
         Assert.Contains(expected, error.Message);
     }
 
+    [Theory]
+    [InlineData("Tcp", "TcpConnect", true)]
+    [InlineData("Tcp", "Http", true)]
+    [InlineData("Udp", "TcpConnect", false)]
+    public void AFirewallEndpointsProbeMustFitItsProtocol(string protocol, string probe, bool valid)
+    {
+        var json = Manifest();
+        json["Capabilities"]!["SupportsWindowsFirewall"] = true;
+        json["Firewall"] = JsonNode.Parse($$"""
+            [ { "Id": "game", "DisplayName": "Game", "Protocol": "{{protocol}}", "Direction": "Inbound", "PortId": "game",
+              "ExecutableRelativePath": "Runtime/SteamCMD/steamapps/common/TestGame/server.exe", "NetworkProfiles": ["Private"], "ExternalProbe": "{{probe}}" } ]
+            """);
+        var error = Record.Exception(() => GameAdapterPackageV2Codec.ValidateManifestAndThrow(Read(json)));
+        Assert.Equal(valid, error is null);
+    }
+
     [Fact]
     public void ReadinessMustComeFromCurrentRunEvidence()
     {
