@@ -426,6 +426,13 @@ public sealed partial class WorldRollbackPointStore
                 File.Move(from, to);
                 movedAside.Add(relative);
             }
+            // With the chosen group aside, the journal also names the point's files, so recovery
+            // removes copies whose names the world did not have.
+            File.WriteAllBytes(
+                journalPath,
+                JsonSerializer.SerializeToUtf8Bytes(
+                    new WorldRollbackRestoreJournal(destinationRoot, aside, manifest.Files.Select(file => file.Path).ToArray()),
+                    PeldedexJson.Options));
             foreach (var file in manifest.Files)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -495,6 +502,14 @@ public sealed partial class WorldRollbackPointStore
         if (!aside.StartsWith(directory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException("The rollback journal is invalid.");
+        }
+        foreach (var relative in journal.Restored ?? [])
+        {
+            var copied = Path.Combine(journal.Destination, relative);
+            if (File.Exists(copied))
+            {
+                File.Delete(copied);
+            }
         }
         if (Directory.Exists(journal.Aside))
         {
@@ -645,7 +660,7 @@ public sealed partial class WorldRollbackPointStore
 }
 
 /// <summary>
-/// Durable marker of a restore in progress: which folder was being refilled and where
-/// its previous contents were set aside.
+/// Durable marker of a restore in progress: which folder was being refilled, where
+/// its previous contents were set aside and, once they are, which point files are copied in.
 /// </summary>
-internal sealed record WorldRollbackRestoreJournal(string Destination, string Aside);
+internal sealed record WorldRollbackRestoreJournal(string Destination, string Aside, IReadOnlyList<string>? Restored = null);

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using Peldedex.Core.Backup;
 using Peldedex.Core.Ipc;
@@ -38,6 +39,27 @@ public sealed class WorldRollbackTests : IDisposable
         Assert.Equal(["stop", "restore", "start"], servers.Calls);
         Assert.True(result.Restarted);
         Assert.Equal("safety.zip", result.SafetyBackupId);
+    }
+
+    [Fact]
+    public void RecoveryRemovesPointFilesTheWorldDidNotHave()
+    {
+        var store = new WorldRollbackPointStore(PeldedexPaths.Discover(_home, _home));
+        var profileId = Guid.NewGuid();
+        var saves = Path.Combine(_home, "saves", "worlds");
+        var aside = Path.Combine(store.DirectoryOf(profileId), WorldRollbackPointStore.AsidePrefix + "1");
+        Directory.CreateDirectory(saves);
+        Directory.CreateDirectory(Path.Combine(aside, "worlds"));
+        // The process died after the current main.wld went aside and both point files were copied in.
+        File.WriteAllText(Path.Combine(aside, "worlds", "main.wld"), "current");
+        File.WriteAllText(Path.Combine(saves, "main.wld"), "point");
+        File.WriteAllText(Path.Combine(saves, "extra.wld"), "point");
+        File.WriteAllText(Path.Combine(store.DirectoryOf(profileId), WorldRollbackPointStore.RestoreJournalName), JsonSerializer.Serialize(
+            new { destination = Path.GetDirectoryName(saves), aside, restored = new[] { "worlds/main.wld", "worlds/extra.wld" } }));
+
+        Assert.True(store.RecoverIncompleteRestore(profileId));
+        Assert.Equal(["main.wld"], Directory.GetFiles(saves).Select(Path.GetFileName));
+        Assert.Equal("current", File.ReadAllText(Path.Combine(saves, "main.wld")));
     }
 
     private sealed class Servers(WorldRollbackTarget target) : IWorldRollbackServers
