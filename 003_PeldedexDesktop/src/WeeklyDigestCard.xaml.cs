@@ -428,12 +428,12 @@ public partial class WeeklyDigestCard : UserControl
             return;
         }
 
+        // Snapshot what is being sent before waiting for the gate, so a field edited during the
+        // wait or the save still differs from its saved value and saves again later.
+        var sent = EmailControls.ToDictionary(control => control, SavedField.Read);
         await _saveGate.WaitAsync();
         try
         {
-            // Snapshot what is being sent before awaiting, so a field edited during the save still
-            // differs from its saved value and saves again later.
-            var sent = EmailControls.ToDictionary(control => control, SavedField.Read);
             await _client.SendAsync<SaveEmailSettingsPayload, EmailStatusResult>(
                 PipeOperation.SaveEmailSettings, draft.Payload);
             _rendering = true;
