@@ -2,7 +2,7 @@ namespace Peldedex.Core.Power;
 
 /// <summary>
 /// The defaults describe an enabled, all-day schedule sleeping at 01:00 local time and waking in
-/// NextMidnight mode.
+/// ExternalWakeOnLan mode.
 /// </summary>
 public sealed record HostSleepScheduleConfiguration
 {
@@ -12,7 +12,7 @@ public sealed record HostSleepScheduleConfiguration
 
     public bool AllDay { get; init; } = true;
 
-    public HostWakeMode WakeMode { get; init; } = HostWakeMode.NextMidnight;
+    public HostWakeMode WakeMode { get; init; } = HostWakeMode.ExternalWakeOnLan;
 
     public TimeOnly SleepLocalTime { get; init; } = new(1, 0);
 
